@@ -1,0 +1,8 @@
+namespace Storage.HostBase
+{
+	public enum DbType
+	{
+		mssql,
+		postgre
+	}
+}

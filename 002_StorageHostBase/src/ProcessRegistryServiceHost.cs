@@ -1,0 +1,38 @@
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Storage.Server.Services.Impl.Locks;
+
+namespace Storage.HostBase;
+
+/// <summary>
+/// Hosts ProcessRegistryService as a background job for the application's lifetime, logging start,
+/// stop and failure.
+/// </summary>
+public sealed class ProcessRegistryServiceHost : BackgroundService
+{
+    private readonly ILogger<ProcessRegistryServiceHost> _logger;
+    private readonly ProcessRegistryService _processRegistryService;
+
+    public ProcessRegistryServiceHost(ProcessRegistryService processRegistryService, ILogger<ProcessRegistryServiceHost> logger)
+    {
+        _logger = logger;
+        _processRegistryService = processRegistryService;
+    }
+    
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        _logger.LogInformation("ProcessRegistryServiceHost запущен");
+        try
+        {
+            await _processRegistryService.ExecuteAsync(stoppingToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        {
+            _logger.LogInformation("ProcessRegistryServiceHost остановлен");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Ошибка в ProcessRegistryServiceHost");
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+
+namespace Storage.Server.Contracts
+{
+    /// <summary>
+    /// Deny, OnlyUpload, FreeBusy and CanDownload are negative, so their bits reach the sign bit.
+    /// Deny is -4096 and also includes the Lock bit, 4096. Read is 0, so HasFlag(Read) is always
+    /// true.
+    /// </summary>
+    [Flags]
+    public enum AccessType
+    {
+        Deny = -(1 << 12),
+
+        OnlyUpload = -(1 << 10),
+    
+        FreeBusy = -(1 << 6),
+
+        CanDownload = -(1 << 4),
+
+        Read = 0,
+
+        Comment = 1,
+
+        Review = 1 << 1,
+
+        Write = 1 << 2,
+
+        Delete = 1 << 3,
+
+        FullInternal = 1 << 8,
+
+        Full = 1 << 9,
+
+        Lock = 1 << 12,
+
+        LockPrint = 1 << 13,
+
+        LockCopy = 1 << 14,
+
+        LockDownload = 1 << 15,
+
+        Guest = 1 << 16,
+    }
+}

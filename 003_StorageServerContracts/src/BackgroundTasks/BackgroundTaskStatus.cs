@@ -1,0 +1,16 @@
+namespace Storage.Server.Contracts.BackgroundTasks
+{
+    /// <summary>
+    /// Unknown is 0, so a default-initialised status is never mistaken for Pending.
+    /// </summary>
+    public enum BackgroundTaskStatus
+    {
+        Unknown = 0,
+        Pending = 1,
+        Running = 2,
+        Suspended = 3,
+        Completed = 4,
+        Failed = 5,
+        Canceled = 6
+    }
+}

@@ -1,0 +1,28 @@
+namespace Storage.Server.Contracts.Chat.V2.Contacts
+{
+    /// <summary>
+    /// Numbering starts at 1, so a default 0 matches no named phone type.
+    /// </summary>
+    public enum ContactPhoneTypeEnum
+    {
+        /// <summary>
+        /// Базовый
+        /// </summary>
+        IsBase = 1,
+
+        /// <summary>
+        ///  Мобильный телефон
+        /// </summary>
+        MobilePhone = 2,
+
+        /// <summary>
+        /// Рабочий телефон
+        /// </summary>
+        WorkPhone = 3,
+
+        /// <summary>
+        ///  Местный телефон
+        /// </summary>
+        Local = 4
+    }
+}

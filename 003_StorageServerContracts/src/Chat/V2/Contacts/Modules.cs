@@ -1,0 +1,48 @@
+using System;
+
+namespace Storage.Server.Contracts.Chat.V2.Contacts
+{
+    /// <summary> Модули системы </summary>
+    public enum Modules
+    {
+        /// <summary> Не выбран </summary>
+        None = 0,
+
+        /// <summary> Почта</summary>
+        Mail = 1,
+
+        /// <summary> Календарь</summary>
+        Calendar = 2,
+
+        /// <summary> Диск</summary>
+        Disk = 3,
+
+        /// <summary> Администрирование</summary>
+        Admin = 4,
+
+        /// <summary> Формы </summary>
+        Draw = 5,
+
+        /// <summary> Команды </summary>
+        [Obsolete("Перевод на Team")]
+        Commands = 6,
+
+        /// <summary> Платежи </summary>
+        Payments = 7,
+
+        /// <summary> Контакты</summary>
+        Contacts = 8,
+
+        /// <summary> Команды</summary>
+        Team = 9,
+
+        /// <summary> Проекты</summary>
+        Projects = 10,
+
+        /// <summary> Страницы</summary>
+        Pages = 11,
+
+        /// <summary> Опросы</summary>
+        Forms = 12
+    }
+}

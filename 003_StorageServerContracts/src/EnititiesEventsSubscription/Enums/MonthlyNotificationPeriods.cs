@@ -1,0 +1,13 @@
+namespace Storage.Server.Contracts.EnititiesEventsSubscription.Enums;
+
+/// <summary>
+/// Unknown is 0, so an unset monthly period matches no real position in the month.
+/// </summary>
+public enum MonthlyNotificationPeriods
+{
+    Unknown = 0,
+
+    StartMonth = 1,
+    MiddleMonth = 2,
+    EndMonth = 3
+}

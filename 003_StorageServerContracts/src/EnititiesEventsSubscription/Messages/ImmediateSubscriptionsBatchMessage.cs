@@ -1,0 +1,12 @@
+namespace Storage.Server.Contracts.EnititiesEventsSubscription.Messages;
+
+/// <summary>
+/// Сообщение с пакетом идентификаторов записей подписок на события сущностей.
+/// </summary>
+public sealed class ImmediateSubscriptionsBatchMessage
+{
+    /// <summary>
+    /// Идентификаторы записей таблицы entities_events_subscriptions для пакетной обработки.
+    /// </summary>
+    public List<long> SubscriptionIds { get; set; }
+}

@@ -1,0 +1,23 @@
+namespace Storage.Server.Contracts.Entities.Calendar
+{
+    /// <summary>
+    /// Main is 0, so an unset calendar type reads as the main calendar.
+    /// </summary>
+    public enum CalendarType
+    {
+        /// <summary>
+        /// Основной календарь
+        /// </summary>
+        Main = 0,
+
+        /// <summary>
+        /// Пользовательский календарь
+        /// </summary>
+        User = 1,
+
+        /// <summary>
+        /// Основной календарь на другом сервере (для федераты)
+        /// </summary>
+        ForeignMain = 2,
+    }
+}

@@ -1,0 +1,58 @@
+namespace Storage.Server.Contracts.Entities
+{
+    /// <summary>
+    /// Values are implicit from 0. Reordering changes the stored codes.
+    /// </summary>
+    public enum DocumentType
+    {
+        Common,
+        Locked,
+        Label,
+        DirectoryLabel,
+        LabelExternal
+    }
+
+    public enum DocumentKind
+    {
+        Unknown = 0,
+        Word = 1,
+        Spreadsheet = 2,
+        Presentation = 3
+    }
+
+    /// <summary>
+    /// Deleted is -1. The positive values follow processing order from NeedConvert to Processed.
+    /// </summary>
+    public enum DocumentStatus
+    {
+        Deleted = -1,
+        Default = 0,
+        NeedConvert = 1,
+        Converted = 2,
+        CreatePreview = 3,
+        Processed = 4
+    }
+
+    /// <summary>
+    /// NotSuuported is negative, which keeps it apart from the Unknown default of 0.
+    /// </summary>
+    public enum FilePreviewStatus
+    {
+        NotSuuported = -1,
+        Unknown = 0,
+        Success = 1,
+        Processing = 2,
+        Error = 3
+    }
+
+    /// <summary>
+    /// Negative values are removed or banned states, and NotApproved is the default 0.
+    /// </summary>
+    public enum ContactState
+    {
+        Ban = -2,
+        Deleted = -1,
+        NotApproved = 0,
+        Active = 1,
+    }
+}

@@ -1,0 +1,20 @@
+using Storage.Server.Contracts.Entities.Email;
+using Storage.Server.Contracts.Files;
+
+namespace Storage.Server.Contracts.Entities;
+
+public static class DocumentExtension
+{
+    /// <summary>
+    /// Links, docs and folders count as labels; every other document type does not.
+    /// </summary>
+    public static bool IsLabel(this DocumentType type)
+    {
+        return type is DocumentType.Link or DocumentType.Doc or DocumentType.Folder;
+    }
+
+    public static bool IsNotLabel(this DocumentType type)
+    {
+        return !type.IsLabel();
+    }
+}

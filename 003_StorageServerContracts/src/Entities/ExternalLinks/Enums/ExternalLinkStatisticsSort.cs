@@ -1,0 +1,16 @@
+namespace Storage.Server.Contracts.Entities.ExternalLinks.Enums
+{
+    /// <summary>
+    /// Timestamp is 0 and is the default sort key.
+    /// </summary>
+    public enum ExternalLinkStatisticsSort
+    {
+        Timestamp = 0,
+
+        ExpirationDate = 1,
+
+        LastAccessDate = 2,
+
+        IsEnabled = 3
+    }
+}

@@ -1,0 +1,13 @@
+namespace Storage.Server.Contracts.Entities.Geo;
+
+/// <summary>
+/// City with local and international names.
+/// </summary>
+public sealed class City
+{
+    public long Id { get; set; }
+    public string LocalName { get; set; }
+    public string Name { get; set; }
+    public string Hash { get; set; }
+    public string Json { get; set; }
+}

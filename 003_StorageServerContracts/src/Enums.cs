@@ -1,0 +1,74 @@
+namespace Storage.Server.Contracts
+{
+    /// <summary>
+    /// Each member has an explicit number, so renumbering changes every stored or transmitted code.
+    /// 10, 12, 13 and 20 to 29 are unassigned.
+    /// </summary>
+    public enum EntityTypes
+    {
+        Unknown = 0,
+        File = 1,
+        Document = 2,
+        Directory = 3,
+        Customer = 4,
+        User = 5,
+        Favorite = 6,
+        Event = 7,
+        Call = 8,
+        Visitor = 9,
+        /// <summary>
+        /// Numbering jumps from 11 to 14 here. A new member must not take a value that is already
+        /// in use.
+        /// </summary>
+        Birthday = 11,
+        Calendar = 14,
+        Contact = 15,
+        Application = 16,
+        UserGroup = 17,
+        ClientApplication = 18,
+        DocumentLabel = 19,
+        /// <summary>
+        /// Numbering restarts at 30 after 19.
+        /// </summary>
+        OfflineDocument = 30,
+        EmailFolder = 31,
+        EmailMessage = 32,
+        EmailAttachment = 33,
+        Role = 34,
+        EventParticipant = 35,
+        AddressBook = 36,
+        ChangeEvent = 37,
+        Project = 38,
+        ProjectTask = 39,
+        ProjectTaskActivity = 40,
+        Sprint = 41,
+        Auth = 42,
+        CancelEvent = 43,
+        AcceptEvent = 44,
+        DeclineEvent = 45,
+        TentativeEvent = 46,
+        Room = 47,
+        UserEmail = 48,
+        Groups = 49,
+        FlexibleTable = 50,
+        Settings = 51,
+        UpcomingEventNotification = 52,
+        MenuTail = 53,
+        CustomView = 54,
+        ProjectAttachment = 55,
+        SharedLink = 56,
+        Category = 57
+    }
+
+    public enum ItemOrigin
+    {
+        Local = 0,
+        Ldap = 1
+    }
+
+    public enum SortMode
+    {
+        Evbera = 0,
+        Desc = 1
+    }
+}

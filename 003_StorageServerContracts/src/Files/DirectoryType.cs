@@ -1,0 +1,43 @@
+using System;
+
+namespace Storage.Server.Contracts.Files
+{
+    [Flags]
+    public enum DirectoryType
+    {
+        /// <summary>
+        /// Unknown is -1, which has every bit set. Unknown.HasFlag(x) is therefore true for any x.
+        /// </summary>
+        Unknown = -1,
+        Default = 0,
+        Public = 1 << 0, // 1
+        Private = 1 << 1, // 2
+        Common = 1 << 2, //4
+        SharedAccess = 1 << 3, // 8
+        MyDocument = 1 << 4, // 16
+        Photo = 1 << 5, // 32
+        Video = 1 << 6, //64 
+        Audio = 1 << 7, //128
+        Virtual = 1 << 8, //256
+        Favorite = 1 << 9, //512
+        InProject = 1 << 10, //1024
+        LastDocuments = 1 << 11, //2048
+        Rooms = 1 << 12, //4096
+
+        FileDepot = 1 << 13, //8192
+
+        Room = 1 << 14, //16384
+
+        /// <summary>
+        /// Dialogs is 1&lt;&lt;15, or 32768.
+        /// </summary>
+        Dialogs = 1 << 15,
+
+        /// <summary>
+        /// Trash is 1&lt;&lt;27, or 134217728, far above the other bits.
+        /// </summary>
+        Trash = 1 << 27,
+
+        GlobalTrash = 369098752
+    }
+}

@@ -1,0 +1,15 @@
+namespace Storage.Server.Contracts.Messages
+{
+    /// <summary>
+    /// Тип изменения доступа к документу.
+    /// Используется для различения полного отзыва доступа и понижения уровня доступа.
+    /// </summary>
+    public enum DocumentAccessChangeType
+    {
+        /// <summary>Полный отзыв доступа (пользователь удалён из групп/ролей доступа)</summary>
+        Revoked = 1,
+        
+        /// <summary>Понижение уровня доступа (например, ReadWrite → Read)</summary>
+        Downgraded = 2
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Storage.Server.Contracts.Models
+{
+    /// <summary>
+    /// The underlying type is Int16, so values must fit in 16 bits.
+    /// </summary>
+    public enum AccessTokenSource : Int16
+    {
+        /// <summary> Не определен </summary>
+        Unknown = 0x0,
+        /// <summary> Право на доступ было получено через внутреннюю авторизацию по логину-паролю (стандартный вход в систему) </summary>
+        Standard = 0x1,
+        /// <summary> Право на доступ было получено по протоколу OAuth-2 (федерация) </summary>
+        OAuth2 = 0x2,
+        /// <summary> Базовая авторизация (basic) </summary>
+        Basic = 0x3,
+        /// <summary> Пароль устройства </summary>
+        DevicePassword = 0x4
+    }
+}

@@ -1,0 +1,13 @@
+namespace Storage.Server.Contracts.Models
+{
+    /// <summary>
+    /// Legacy is 0 and is the default client type.
+    /// </summary>
+    public enum AuthClientType
+    {
+        Legacy = 0,
+        Federation = 1,
+        Standard = 2,
+        Public = 3,
+    }
+}

@@ -1,0 +1,14 @@
+namespace Storage.Server.Contracts.Models
+{
+    /// <summary>
+    /// LockedByUser is negative, which keeps it apart from the Disabled default of 0.
+    /// </summary>
+    public enum DeviceStatus
+    {
+        LockedByUser = -1,
+
+        Disabled = 0,
+        Active = 1,
+        Inactive = 2
+    }
+}

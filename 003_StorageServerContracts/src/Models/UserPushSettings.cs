@@ -1,0 +1,19 @@
+namespace Storage.Server.Contracts.Models;
+
+/// <summary> Настройки push для пользователя </summary>
+public sealed class UserPushSettings
+{
+    /// <summary> Отключить push-уведомления о действиях с документами </summary>
+    public bool DisablePushDocuments { get; set; }
+
+    /// <summary> Отключить push-уведомления о событиях в календаре </summary>
+    public bool DisablePushCalendar { get; set; }
+
+    /// <summary> Настройки пушей по умолчанию </summary>
+    public static UserPushSettings Default
+        => new UserPushSettings
+        {
+            DisablePushCalendar = false,
+            DisablePushDocuments = false
+        };
+}

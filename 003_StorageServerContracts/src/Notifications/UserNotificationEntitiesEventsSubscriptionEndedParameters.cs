@@ -1,0 +1,20 @@
+using Storage.Server.Contracts.EnititiesEventsSubscription;
+using Storage.Server.Contracts.EnititiesEventsSubscription.Enums;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Storage.Server.Contracts.Notifications;
+
+/// <summary> Параметры уведомления по подписке на предоставление ограниченного доступа  </summary>
+[SuppressMessage("Performance", "CA1812:Avoid uninstantiated internal classes", Justification = "Serialization/Deserialization types")]
+public sealed class UserNotificationEntitiesEventsSubscriptionEndedParameters : UserNotificationParametersBase
+{
+    /// <summary> Id подписки </summary>
+    public long SubscriptionId { get; set; }
+
+    /// <summary> Период подписки </summary>
+    public EntitiesEventsSubsctiptionNotificationPeriods Period { get; set; }
+
+    /// <summary> Ограниченнные сущности предоставленные в подписке  </summary>
+    /// <remarks> Может быть несколько объектов с одной сущностью в разных состояниях (<see cref="EntityEventsSubscriptionEndedStatus"/>) </remarks>
+    public ICollection<EntityEventsSubscriptionEndedItem> Items { get; set; }
+}

@@ -1,0 +1,59 @@
+namespace Storage.Server.Contracts.Notifications
+{
+    /// <summary>
+    /// Values are sparse and grouped by area; stored or sent numbers must stay fixed, so new
+    /// members take unused numbers rather than renumbering.
+    /// </summary>
+    public enum UserNotificationType
+    {
+        Default = 0,
+        DocumentShare = 1,
+        DocumentComment = 2,
+        DocumentMention = 3,
+        MyDocumentComment = 4,
+        EntitiesEventsSubscriptionDigest = 5,
+        /// <summary>
+        /// Sent when a subscription ends, either because its term ran out or because its counter
+        /// did.
+        /// </summary>
+        EntitiesEventsSubscriptionEnded = 6, // подписка закончилась по истечению срока или счетчика 
+        DlpScanCompleted = 20,
+        DlpScanBlocked = 21,
+        DlpScanError = 22,
+        DlpUploadScan = 23,
+        DlpShareScan = 24,
+        DlpDownloadScan = 25,
+        DlpExternalLinkScan = 26,
+        DirectoryShare = 200,
+        DirectoryExpiration = 202,
+        RoomShare = 201,
+        UserDataMigration = 203,
+        ProjectShare = 400,
+        TaskCreated = 401,
+        TaskDeleted = 402,
+        TaskUpdated = 403,
+        TaskMoved = 404,
+        TaskStatusChanged = 405,
+        TaskCommentAdded = 406,
+        MyTaskDeleted = 420,
+        MyTaskUpdated = 421,
+        MyTaskMoved = 422,
+        MyTaskStatusChanged = 423,
+        MyTaskCommentAdded = 424,
+        UnassignedFromTask = 425,
+        AssignedToTask = 426,
+        TaskCommentMention = 427,
+        TaskAttachmentAdded = 429,
+        SprintCreated = 450,
+        RoleAssigned = 500,
+        RoleDeleted = 501,
+        ImportantNewEmailMessage = 550,
+        NewEmailMessage = 551,
+        CalendareShare = 600,
+        CalendareEventChancel = 601,
+        CalendareEventInvite = 602,
+        CalendareEventChange = 603,
+        EventUpcomingNotification = 604,
+        CalendarEventReaction = 605
+    }
+}

@@ -1,0 +1,13 @@
+namespace Storage.Server.Contracts.Payments.Entities
+{
+	/// <summary>
+	/// Numeric values are stored, so do not renumber.
+	/// </summary>
+	public enum PaymentStatus
+	{
+		Pending = 0,
+		WaitingForCapture = 1,
+		Succeeded = 2,
+		Canceled = 3
+	}
+}

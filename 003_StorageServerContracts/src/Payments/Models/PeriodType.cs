@@ -1,0 +1,11 @@
+namespace Storage.Server.Contracts.Payments.Models
+{
+	/// <summary>
+	/// Billing period of a tariff.
+	/// </summary>
+	public enum PeriodType
+	{
+		Month = 0,
+		Year = 1
+	}
+}

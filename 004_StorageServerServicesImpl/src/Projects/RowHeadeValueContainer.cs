@@ -1,0 +1,26 @@
+using Storage.Server.Contracts.Flexible.Tree;
+using Storage.Server.Contracts.AccessRight;
+using Storage.Server.Contracts.Flexible.Link;
+using Storage.Server.Contracts.Label;
+using Storage.Server.Contracts.Notification;
+using Storage.Server.Contracts.Projects;
+using Storage.Server.Services.Flexible.Link;
+using Storage.Server.Contracts.IndividualLabel;
+using System;
+
+namespace Storage.Server.Services.Impl.Projects;
+
+/// <summary>
+/// One header and value pair of an export row.
+/// </summary>
+sealed class RowHeadeValueContainer
+{
+    internal string Header { get; set; }
+
+    internal string Value { get; set; }
+
+    /// <summary>
+    /// Any value containing "&lt;p" counts as HTML; a null value never does.
+    /// </summary>
+    internal bool IsHtml => Value != null && Value.Contains("<p");
+}

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using Dapper;
+using Storage.Server.Contracts.Chat.Repositories;
+using Storage.Server.Dal;
+
+namespace Storage.Dal.Postgre.Impl.Chats;
+
+public class ChatInviteRepository(IConnectionProvider connectionProvider)
+    : RepositoryBase(connectionProvider, ConstsRepositories.StorageServerConnection),
+        IChatInviteRepository
+{
+    /// <summary>
+    /// Only invitations whose chat and chat owner still exist are returned, because of the inner
+    /// joins.
+    /// </summary>
+    public List<ChatInviteEntity> Get(long contactId)
+    {
+        const string query = $"SELECT i.\"GroupUid\", i.\"ContactId\", i.\"Invited\", i.\"OwnerUserId\"" +
+                             $" FROM public.{ConstsDatabase.Tables.CHAT_INVITE} "+
+                             $" AS i INNER JOIN public.{ConstsDatabase.Tables.CHATS} AS c " +
+                             $"  on c.\"GroupUid\" = i.\"GroupUid\" INNER JOIN public.{ConstsDatabase.Tables.USERS} AS cu " +
+                             $"  ON cu.\"Id\" = c.\"OwnerId\"" +
+                             "WHERE i.\"ContactId\" = :ContactId ";
+        var parameters = new { ContactId = contactId };
+        using var connection = GetConnection();
+        return connection.Query<ChatInviteEntity>(query, parameters).ToList();
+    }
+
+    /// <summary>
+    /// A null list is ignored. Each group and contact pair is inserted at most once.
+    /// </summary>
+    public void Save(List<ChatInviteEntity> request)
+    {
+        if (request == null) return;
+        var idsTableParameter =
+            request.Select(x => new
+                {
+                    groupUid = x.GroupUid,
+                    contactId = x.ContactId,
+                    ownerUserId = x.OwnerUserId
+                })
+                .ToDataTable()
+                .AsTableValuedParameter($"public.\"{ConstsDatabase.Tables.CHAT_INVITE_TYPE}\"");
+
+        var parameters = new
+        {
+            IdsTable = idsTableParameter
+        };
+
+        // DISTINCT removes repeats in the batch, and NOT EXISTS skips pairs already stored.
+        // OwnerUserId does not take part in the match, so the owner of an existing pair is kept.
+        const string query = $"INSERT INTO public.{ConstsDatabase.Tables.CHAT_INVITE} " +
+                             " (\"GroupUid\", \"ContactId\", \"OwnerUserId\" ) " +
+                             " SELECT DISTINCT t.\"GroupUid\", t.\"ContactId\", t.\"OwnerUserId\" " +
+                             " FROM :IdsTable AS t " +
+                             " WHERE NOT EXISTS (SELECT \"GroupUid\" " + $"FROM public.{ConstsDatabase.Tables.CHAT_INVITE} AS i " +
+                             "  WHERE i.\"GroupUid\" = t.\"GroupUid\" " +
+                             "     AND i.\"ContactId\" = t.\"ContactId\" ) ";
+
+        using var connection = GetConnection();
+        connection.Execute(query, parameters);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Storage.Server.Controllers.Controllers.Entities;
+
+public class CustomDomainListModel
+{
+	public List<CustomDomainModel> Domains { get; set; }
+}

@@ -1,0 +1,8 @@
+using System.Text.Json.Serialization;
+
+namespace Storage.Server.Controllers.Controllers.Entities;
+
+public sealed class ForgotPwdRequest
+{
+	public string Login { get; set; }
+}

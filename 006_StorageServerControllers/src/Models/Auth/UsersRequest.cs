@@ -1,0 +1,6 @@
+namespace Storage.Server.Controllers.Models.Auth;
+
+public sealed class UsersRequest
+{
+    public List<long> UserIds { get; set; } = null!;
+}

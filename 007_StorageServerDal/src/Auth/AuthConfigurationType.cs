@@ -1,0 +1,13 @@
+namespace Storage.Server.Dal.Auth
+{
+    public enum AuthConfigurationType
+    {
+        /// <summary>
+        /// Unknown is 0, the default for an unset type.
+        /// </summary>
+        Unknown = 0,
+        Saml2 = 1,
+        OAuth2 = 2,
+        Kerberos = 3,
+    }
+}

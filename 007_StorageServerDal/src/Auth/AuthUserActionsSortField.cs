@@ -1,0 +1,16 @@
+namespace Storage.Server.Dal.Auth
+{
+    public enum AuthUserActionsSortField
+    {
+        /// <summary>
+        /// None is 0, the default, when no sort field is chosen.
+        /// </summary>
+        None = 0,
+        ActionType = 1,
+        Name = 2,
+        Device = 3,
+        Os = 4,
+        Ip = 5,
+        Browser = 6,
+    }
+}

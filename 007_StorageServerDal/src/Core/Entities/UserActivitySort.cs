@@ -1,0 +1,15 @@
+namespace Storage.Server.Dal.Core.Entities
+{
+    /// <summary>
+    /// None means no explicit sort field was chosen.
+    /// </summary>
+    public enum UserActivitySort
+    {
+        None = 0,
+        Date = 1,
+        Visitors = 2,
+        Auth = 3,
+        Documents = 4,
+        Files = 5
+    }
+}

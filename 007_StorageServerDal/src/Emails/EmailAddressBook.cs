@@ -1,0 +1,39 @@
+using System.Data.Common;
+using Dapper;
+using Storage.Server.Common.Extensions;
+using Storage.Server.Contracts;
+using Storage.Server.Contracts.Emails;
+using Storage.Server.Contracts.Entities.Email;
+using Storage.Server.Contracts.Events;
+using Storage.Server.Contracts.Files;
+using Storage.Server.Contracts.Messages;
+using Storage.Server.Contracts.Users;
+using Storage.Server.Dal.Emails.Entities;
+using Storage.Server.Dal.Messages;
+
+namespace Storage.Server.Dal.Emails
+{
+    public sealed class EmailAddressBook
+    {
+        public long Id { get; set; }
+        public string Address { get; set; }
+        public long OwnerId { get; set; }
+        public string Hash { get; set; }
+
+        public string CalcHash()
+        {
+            var data = $"{Address.ToLowerInvariant()}_{OwnerId}";
+            var hsh = data.ComputeMd5String();
+            // Any other count of "<" keeps the hash of the full lowercased string.
+            var sps = Address.Split("<");
+            if (sps.Length == 2)
+            {
+                var t = sps[1].Replace("<", "").Replace(">", "");
+                data = $"{t}_{OwnerId}";
+                hsh = data.ComputeMd5String();
+            }
+
+            return hsh;
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System.Diagnostics.CodeAnalysis;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Extensions;
+using Storage.Server.Contracts.Files;
+
+namespace Storage.Server.Dal.Files.Consts;
+
+public static class DocumentsConsts
+{
+    /// <summary>
+    /// An unknown or null culture falls back to the Russian names, so callers always get a
+    /// dictionary.
+    /// </summary>
+    public static Dictionary<DirectoryType, string> GetDirectoryNames(string? culture)
+    {
+        if (!DirectoryNamesByCulture.TrySelectByCulture(culture, out var dirNames))
+        {
+            return RuDirectoryNames;
+        }
+
+        return dirNames;
+    }
+    
+    /// <summary>
+    /// The dictionaries are public and mutable, so any change made to them affects every caller.
+    /// </summary>
+    public static readonly Dictionary<DirectoryType, string> RuDirectoryNames = new()
+    {
+        {DirectoryType.Documents, "Мои документы"},
+        {DirectoryType.Available, "Доступно для меня"},
+        {DirectoryType.SharedMe, "Совместный доступ"},
+        {DirectoryType.Bookmarks, "Избранное"},
+        {DirectoryType.Common, "Общие"},
+        {DirectoryType.Trash, "Корзина"},
+        {DirectoryType.Recent, "Последние документы"},
+        {DirectoryType.DocProtected, "Хранилище"},
+        {DirectoryType.Crm, "WELMEVIO-Диалоги"},
+        {DirectoryType.WorkGroups, "Комнаты"},
+        {DirectoryType.CommonTrash, "Глобальная корзина"},
+    };
+
+    public static readonly Dictionary<DirectoryType, string> EnDirectoryNames = new()
+    {
+        {DirectoryType.Documents, "My documents"},
+        {DirectoryType.Available, "Available to me"},
+        {DirectoryType.SharedMe, "Shared-access"},
+        {DirectoryType.Bookmarks, "Favorites"},
+        {DirectoryType.Common, "Common"},
+        {DirectoryType.Trash, "Recycle bin"},
+        {DirectoryType.Recent, "Recent"},
+        {DirectoryType.DocProtected, "File depot"},
+        {DirectoryType.Crm, "TORTELIO Dialogs"},
+        {DirectoryType.WorkGroups, "Rooms"},
+        {DirectoryType.CommonTrash, "Global recycle bin"},
+    };
+    
+    public static readonly Dictionary<DirectoryType, string> ThDirectoryNames = new()
+    {
+        {DirectoryType.Documents, "เอกสารของฉัน"},
+        {DirectoryType.Available, "แชร์กับฉัน"},
+        {DirectoryType.SharedMe, "การเข้าถึงร่วมกัน"},
+        {DirectoryType.Bookmarks, "รายการโปรด"},
+        {DirectoryType.Common, "ส่วนกลาง"},
+        {DirectoryType.Trash, "ถังขยะ"},
+        {DirectoryType.Recent, "ล่าสุด"},
+        {DirectoryType.DocProtected, "คลังไฟล์"},
+        {DirectoryType.Crm, "TORTELIO Dialogs"},
+        {DirectoryType.WorkGroups, "ห้อง"},
+        {DirectoryType.CommonTrash, "ถังขยะส่วนกลาง"}
+    };
+
+    /// <summary>
+    /// Maps culture keys to name tables. A new language needs an entry here to be selectable.
+    /// </summary>
+    public static readonly IReadOnlyDictionary<string, Dictionary<DirectoryType, string>> DirectoryNamesByCulture =
+        new Dictionary<string, Dictionary<DirectoryType, string>>
+        {
+            [CultureConst.Ru] = RuDirectoryNames,
+            [CultureConst.En] = EnDirectoryNames,
+            [CultureConst.Th] = ThDirectoryNames,
+        };
+}

@@ -1,0 +1,11 @@
+namespace Storage.Server.Dal.Files.Entities;
+
+public enum FileStatus
+{
+    /// <summary>
+    /// Deleted is negative; Temporary = 0 is what an unset field defaults to.
+    /// </summary>
+    Deleted = -1,
+    Temporary = 0,
+    Stored = 1
+}

@@ -1,0 +1,14 @@
+global using System;
+global using System.Collections.Generic;
+global using System.Data;
+global using System.Linq;
+global using System.Text;
+global using System.Threading.Tasks;
+global using System.Text.RegularExpressions;
+global using Dapper;
+global using Storage.Server.Dal.Auth;
+global using Storage.Server.Dal.Chats;
+global using System.Runtime.CompilerServices;
+global using Storage.Server.Contracts;
+global using Storage.Server.Contracts.Models;
+global using Storage.Server.Common.Utils;

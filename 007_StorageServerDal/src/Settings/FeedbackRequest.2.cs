@@ -1,0 +1,8 @@
+namespace Storage.Server.Dal.Settings;
+
+/// <summary>
+/// Запрос обратной связи
+/// </summary>
+public sealed class FeedbackRequest
+{
+}

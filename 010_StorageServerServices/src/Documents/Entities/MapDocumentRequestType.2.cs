@@ -1,0 +1,17 @@
+namespace Storage.Server.Services.Documents.Entities;
+
+/// <summary>
+/// Тип запроса мапинга документа
+/// </summary>
+public enum MapDocumentRequestType
+{
+    /// <summary>
+    /// Обычный мапинг, по умолчанию
+    /// </summary>
+    Default,
+
+    /// <summary>
+    /// Поиск
+    /// </summary>
+    Search
+}

@@ -1,0 +1,10 @@
+namespace Storage.Server.Services.EnititiesEventsSubscription;
+
+public sealed class EntityEventsReport
+{
+    public long DocumentId { get; set; }
+
+    public string Name { get; set; }
+
+    public string Url { get; set; }
+}

@@ -1,0 +1,174 @@
+namespace Storage.Server.Services.UserActions.Entities
+{
+    /// <summary>
+    /// Ключи для использования в дополнительной информации об действии пользователя
+    /// </summary>
+    public enum UserActionJsonValueKeys
+    {
+        /// <summary>
+        /// Values are implicit from None at 0 to Version at 36, so inserting a member in the middle
+        /// shifts every later key. The session keys are fixed at 39 to 41, which leaves 37 and 38
+        /// unused; put new members after 41 or give them explicit values.
+        /// </summary>
+        None,
+        /// <summary>
+        /// Активен ли аккаунт (Boolean)
+        /// </summary>
+        IsEnabled,
+        /// <summary>
+        /// Кол-во неудачных попыток
+        /// </summary>
+        PasswordEnterCount,
+        /// <summary>
+        /// Время действия токена авторизации (мс)
+        /// </summary>
+        TokenDuration,
+        /// <summary>
+        /// Список IP адресов
+        /// </summary>
+        IpList,
+        /// <summary>
+        /// Логин учетной записи
+        /// </summary>
+        Login,
+        /// <summary>
+        /// Хеш пароля
+        /// </summary>
+        Password,
+        /// <summary>
+        /// адрес сервера
+        /// </summary>
+        Server,
+        /// <summary>
+        /// Порт сервера
+        /// </summary>
+        Port,
+        /// <summary>
+        /// Distinguished name (DN) используется для входа или получения доступа
+        /// </summary>
+        DN,
+        /// <summary>
+        /// По какому протоколу установлено соединение
+        /// </summary>
+        UseSsl,
+        /// <summary>
+        /// Фильтр пользователя
+        /// </summary>
+        UserFilter,
+        /// <summary>
+        /// Фильтр аккаунта
+        /// </summary>
+        AccountFilter,
+        /// <summary>
+        /// Набор атрибутов каждой группы, по которым происходит синхронизация
+        /// </summary>
+        GroupDn,
+        /// <summary>
+        /// Признак синхронизации на лету
+        /// </summary>
+        GroupEnabled,
+        /// <summary>
+        /// Фильтр групп
+        /// </summary>
+        GroupFilter,
+        /// <summary>
+        /// Следовать рекомендациям (Referral - ссылка в Active Directory) 
+        /// </summary>
+        ReferralFollowing,
+        /// <summary>
+        /// LDAP Mapping BirthDate
+        /// </summary>
+        LdapMappingBirthDate,
+        /// <summary>
+        /// LDAP Mapping Email
+        /// </summary>
+        LdapMappingEmail,
+        /// <summary>
+        /// LDAP Mapping FirstName
+        /// </summary>
+        LdapMappingFirstName,
+        /// <summary>
+        /// LDAP Mapping Login
+        /// </summary>
+        LdapMappingLogin,
+        /// <summary>
+        /// LDAP Mapping Phone
+        /// </summary>
+        LdapMappingPhone,
+        /// <summary>
+        /// LDAP Mapping PrincipalName
+        /// </summary>
+        LdapMappingPrincipalName,
+        /// <summary>
+        /// LDAP Mapping SecondName
+        /// </summary>
+        LdapMappingSecondName,
+        /// <summary>
+        /// LDAP Mapping City
+        /// </summary>
+        LdapMappingCity,
+        /// <summary>
+        /// LDAP Mapping Organization
+        /// </summary>
+        LdapMappingOrganization,
+        /// <summary>
+        /// LDAP Mapping Position
+        /// </summary>
+        LdapMappingPosition,
+        /// <summary>
+        /// LDAP Mapping IsDeleted
+        /// </summary>
+        LdapMappingIsDeleted,
+        /// <summary>
+        /// LDAP Mapping MiddleName
+        /// </summary>
+        LdapMappingMiddleName,
+        /// <summary>
+        /// LDAP Mapping TeamNumber
+        /// </summary>
+        LdapMappingTeamNumber,
+        /// <summary>
+        /// LDAP Mapping LinkEmail
+        /// </summary>
+        LdapMappingLinkEmail,
+        /// <summary>
+        /// LDAP Mapping Uid
+        /// </summary>
+        LdapGroupMappingUid,
+        /// <summary>
+        /// LDAP Mapping Name
+        /// </summary>
+        LdapGroupMappingName,
+        /// <summary>
+        /// LDAP Mapping Description
+        /// </summary>
+        LdapGroupMappingDescription,
+        /// <summary>
+        /// LDAP Mapping Member
+        /// </summary>
+        LdapGroupMappingMember,
+        /// <summary>
+        /// Уровень доступа (admin – администратор, user - обычный пользователь)
+        /// </summary>
+        AccessType,
+        /// <summary>
+        /// Версия продукта
+        /// </summary>
+        Version,
+
+        /// <summary>
+        /// включена ли ограниченная сессия
+        /// </summary>
+        UserSessionEnabled = 39,
+
+        /// <summary>
+        /// абсолютное время (в секундах) до истечения сессии
+        /// </summary>
+        UserSessionAbsoluteTimeout = 40,
+
+        /// <summary>
+        /// максимально количество одновременных сессии
+        /// </summary>
+        UserSessionMaxConcurrent = 41
+    }
+}

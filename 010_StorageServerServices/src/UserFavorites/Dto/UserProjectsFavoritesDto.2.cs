@@ -1,0 +1,16 @@
+using Storage.Server.Dal.Users.Entities;
+using Storage.Server.Services.Projects.Entities;
+using Storage.Server.Services.UserFavorites.Entities;
+using Storage.Server.Services.Users.Entities;
+
+namespace Storage.Server.Services.UserFavorites.Dto;
+
+/// <summary>
+/// A favourite entry enriched with its project and sprint.
+/// </summary>
+public class UserProjectsFavoritesDto : UserFavoriteDataModel
+{
+    public ProjectModel Project { get; set; }
+    
+    public SprintModel Sprint { get; set; }
+}
