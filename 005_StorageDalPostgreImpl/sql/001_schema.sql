@@ -1,0 +1,2 @@
+-- Schema that the PostgreSQL repositories of this part read and write.
+-- Applied by scripts/db-setup.sh; every statement may run again without harm.
