@@ -10,7 +10,7 @@ public static class DocumentExtension
     /// </summary>
     public static bool IsLabel(this DocumentType type)
     {
-        return type is DocumentType.Link or DocumentType.Doc or DocumentType.Folder;
+        return type is DocumentType.LabelExternal or DocumentType.Label or DocumentType.DirectoryLabel;
     }
 
     public static bool IsNotLabel(this DocumentType type)

@@ -1,5 +1,4 @@
 using Storage.Server.Contracts.Entities.ExternalLinks.Dtos;
-using Storage.Server.Contracts.Entities.Links;
 using Storage.Server.Contracts.Files;
 using System;
 

@@ -1,4 +1,3 @@
-using Storage.Server.Contracts.Entities.Links;
 using System;
 
 namespace Storage.Server.Contracts.Entities;

@@ -1,5 +1,4 @@
 using Storage.Server.Common;
-using Storage.Server.Contracts.Entities.Links;
 using System;
 using System.Collections.Generic;
 

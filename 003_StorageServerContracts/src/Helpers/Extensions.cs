@@ -229,10 +229,10 @@ namespace Storage.Server.Contracts.Helpers
 
             switch ((DeviceType)application)
             {
-                case DeviceType.IPhone:
+                case DeviceType.Iphone:
                     appType = "JALBENIAChat iPhone";
                     break;
-                case DeviceType.IPad:
+                case DeviceType.Ipad:
                     appType = "JALBENIAChat iPad";
                     break;
                 case DeviceType.Android:
@@ -262,11 +262,11 @@ namespace Storage.Server.Contracts.Helpers
 
                 case "ios":
                 case "psmmchat iphone":
-                    appType = DeviceType.IPhone;
+                    appType = DeviceType.Iphone;
                     break;
 
                 case "psmmchat ipad":
-                    appType = DeviceType.IPad;
+                    appType = DeviceType.Ipad;
                     break;
             }
 

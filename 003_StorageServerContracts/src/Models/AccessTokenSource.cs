@@ -16,6 +16,12 @@ namespace Storage.Server.Contracts.Models
         /// <summary> Базовая авторизация (basic) </summary>
         Basic = 0x3,
         /// <summary> Пароль устройства </summary>
-        DevicePassword = 0x4
+        DevicePassword = 0x4,
+        /// <summary> Доверенное устройство </summary>
+        TrustedDevice = 0x5,
+        /// <summary> Краткоживущий токен корпоративной учётной записи </summary>
+        EnterpriseIdentityShortLived = 0x6,
+        /// <summary> Соединение со старым узлом (токен и refresh-токен — Guid) </summary>
+        Connections = 0x7
     }
 }

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Storage.Server.Contracts.Common;
 using Storage.Server.Contracts.Helpers;
 
 namespace Storage.Server.Contracts.Models;

@@ -18,6 +18,12 @@ namespace Storage.Server.Contracts.Models
         Active = 1,
 
         /// <summary>Пользователь приглашен</summary>
-        Invited = 2
+        Invited = 2,
+
+        /// <summary> Пользователь заблокирован (то же, что <see cref="Ban"/>) </summary>
+        Blocked = Ban,
+
+        /// <summary> Пользователь не подтвердил учётную запись </summary>
+        Unconfirmed = 3
     }
 }

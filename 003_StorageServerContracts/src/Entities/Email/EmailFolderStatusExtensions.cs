@@ -8,10 +8,10 @@ public static class EmailFolderStatusExtensions
     public static bool IsDeleting(this EmailFolderStatus status)
     {
         return status is 
-            EmailFolderStatus.UserDelete or
-            EmailFolderStatus.SyncDelete or
-            EmailFolderStatus.SpamDelete or
-            EmailFolderStatus.FullDelete;
+            EmailFolderStatus.Deleted or
+            EmailFolderStatus.PendingDeleting or
+            EmailFolderStatus.AwaitingImapDeletion or
+            EmailFolderStatus.AwaitingLocalDeletion;
     }
 
     /// <summary>
@@ -20,6 +20,6 @@ public static class EmailFolderStatusExtensions
     /// </summary>
     public static bool IsVisible(this EmailFolderStatus status)
     {
-        return status is EmailFolderStatus.Ok or EmailFolderStatus.SyncNeed;
+        return status is EmailFolderStatus.None or EmailFolderStatus.Expanded;
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Storage.Server.Common.Models;
 using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Services.Connection;
 
 namespace Storage.Server.Contracts.V2.Users
 {

@@ -1,6 +1,7 @@
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Auth.Entities;
+using UserSortField = Storage.Server.Dal.Auth.Entities.UserSortField;
 
 namespace Storage.Server.Dal.Addresses.Entities
 {

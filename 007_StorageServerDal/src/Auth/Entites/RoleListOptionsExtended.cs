@@ -1,4 +1,5 @@
 using Storage.Server.Contracts.Models;
+using Storage.Server.Dal.Auth.Entities;
 using SortMode = Storage.Server.Contracts.SortMode;
 
 namespace Storage.Server.Dal.Auth.Entites

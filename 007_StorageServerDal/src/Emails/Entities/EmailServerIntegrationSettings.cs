@@ -21,9 +21,9 @@ namespace Storage.Server.Dal.Emails.Entities
             // before Api. The inferred type is cached in _type.
             get
             {
-                if(_type == EmailServerIntegrationType.Unknown && Ssh != null)
+                if(_type == EmailServerIntegrationType.None && Ssh != null)
                     _type = EmailServerIntegrationType.Ssh;
-                if(_type == EmailServerIntegrationType.Unknown && Api != null)
+                if(_type == EmailServerIntegrationType.None && Api != null)
                     _type = EmailServerIntegrationType.Api;
 
                 return _type;

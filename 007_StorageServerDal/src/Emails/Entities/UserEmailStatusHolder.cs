@@ -63,7 +63,7 @@ namespace Storage.Server.Dal.Emails.Entities
             {
                 // With an unchanged status, an empty error clears the stored one only when the
                 // status is NotConnected; otherwise the old error is kept.
-                if (e != null || (status == EmailProtocolConnectionStatus.NotConnected))
+                if (e != null || (status == EmailProtocolConnectionStatus.None))
                 {
                     if (!string.Equals(Email.ImapSendError, e, StringComparison.OrdinalIgnoreCase))
                     {

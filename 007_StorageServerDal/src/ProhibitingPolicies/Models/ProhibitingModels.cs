@@ -43,7 +43,7 @@ public sealed class ProhibitingPolicyWithMembers
             ProhibitingPolicyRules = policy.Prohibitions?.Select(ProhibitingPolicyRuleDto.Map).ToList() ?? [],
             Roles = members.Where(member => member.EntityType == EntityTypes.Role).ToList(),
             Users = members.Where(member => member.EntityType == EntityTypes.User).ToList(),
-            Categories = members.Where(member => member.EntityType == EntityTypes.UserCategory).ToList()
+            Categories = members.Where(member => member.EntityType == EntityTypes.Category).ToList()
         };
     }
 

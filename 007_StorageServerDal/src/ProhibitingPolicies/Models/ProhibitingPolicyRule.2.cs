@@ -36,7 +36,7 @@ public sealed class ProhibitingPolicyRule
             Modules.Contacts => "/source/modules/icon-contacts.svg",
             Modules.Team => "/source/modules/icon-team.svg",
             Modules.Projects => "/source/modules/icon-projects.svg",
-            Modules.Templates => "/source/modules/icon-pages.svg",
+            Modules.Pages => "/source/modules/icon-pages.svg",
             Modules.Forms => "/source/modules/icon-forms.svg"
         };
 

@@ -1,4 +1,3 @@
-using Storage.Server.Contracts.Entities.Links;
 using Storage.Server.Contracts.Files;
 using System;
 
