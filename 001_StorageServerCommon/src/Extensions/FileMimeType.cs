@@ -6,7 +6,7 @@ using System.IO;
 
 namespace Storage.Server.Common.Extensions;
 
-public static class FileMimeType
+public static partial class FileMimeType
 {
     private const string Svg = "image/svg+xml";
     private const string TextPlain = "text/plain";

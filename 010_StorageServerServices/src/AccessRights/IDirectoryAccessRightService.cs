@@ -6,7 +6,6 @@ using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Entities;
-using Storage.Server.Dal.Extensions;
 using Storage.Server.Services.Common;
 using Storage.Server.Services.Documents.Entities;
 

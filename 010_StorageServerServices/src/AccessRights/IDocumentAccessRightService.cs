@@ -2,14 +2,11 @@ using Microsoft.EntityFrameworkCore;
 using Storage.Server.Common;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.EtdV2;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Entities;
-using Storage.Server.Dal.Extensions;
 using Storage.Server.Services.Common;
-using Document = Storage.Server.Dal.Entities.Document;
 
 namespace Storage.Server.Services.AccessRights;
 

@@ -4,7 +4,6 @@ using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Entities;
-using Storage.Server.Dal.Export;
 
 namespace Storage.Server.Services.AccessRights
 {

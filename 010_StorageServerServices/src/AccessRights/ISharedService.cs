@@ -7,7 +7,6 @@ using Storage.Server.Contracts.Messages;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Entities;
-using Storage.Server.Dal.Extensions;
 using Storage.Server.Services.Entities;
 using Storage.Server.Services.Documents.Entities;
 

@@ -4,10 +4,8 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Chat.Repositories;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Setting;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Entities;
-using Storage.Server.Dal.Export;
 
 namespace Storage.Server.Services.AccessRights
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Models.Proto;
 
 namespace Storage.Server.Services.Auth
 {

@@ -12,7 +12,6 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Entities.Calendar;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Models.Avatar;
 using Storage.Server.Services.Settings;
 using System;
 using System.Collections.Generic;

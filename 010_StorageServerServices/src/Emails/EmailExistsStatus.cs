@@ -1,4 +1,3 @@
-using Storage.Server.Dal.Organization.Models;
 
 namespace Storage.Server.Services.Emails
 {

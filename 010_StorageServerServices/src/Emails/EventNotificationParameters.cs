@@ -5,8 +5,6 @@ using MailKit.Net.Smtp;
 using MimeKit;
 using MimeKit.Text;
 using Storage.Server.Dal.Emails;
-using Storage.Server.Dal.Emails.Models;
-using Storage.Server.Dal.Log;
 using Storage.Server.Common;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Dal;

@@ -6,13 +6,10 @@ using MailKit.Net.Smtp;
 using MimeKit;
 using MimeKit.Text;
 using Storage.Server.Dal.Emails;
-using Storage.Server.Dal.Emails.Models;
-using Storage.Server.Dal.Log;
 using Storage.Server.Common;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Dal;
 using Storage.Server.Contracts.Entities.Email;
-using Storage.Server.Dal.Export;
 using Storage.Server.Services.Notifications.Entities;
 
 namespace Storage.Server.Services.Emails

@@ -1,9 +1,6 @@
-using Storage.Server.Contracts.Entities.Customers.Setting;
 using Storage.Server.Contracts.EnititiesEventsSubscription.Models;
-using Storage.Server.Dal.SqlDataProviders.EnititiesEventsSubscription.Filters;
 using System.Collections.Generic;
 using Storage.Server.Dal.UserActions.Entities;
-using Storage.Server.Contracts.EventLogger.Models;
 
 
 

@@ -1,10 +1,6 @@
 using Storage.Server.Contracts.EnititiesEventsSubscription.Enums;
 using Storage.Server.Contracts.EnititiesEventsSubscription.Models;
-using Storage.Server.Contracts.EventLogger.Models;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Users.Models;
-using Storage.Server.Dal.SqlDataProviders.EventLogger.Filters;
-using Storage.Server.Dal.SqlDataProviders.Users.Filters;
 using System;
 using System.Linq;
 

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Http;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Import.Entities;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Storage;
 using System.Collections.Generic;
 using Storage.Server.Dal.Entities;
 

@@ -1,6 +1,5 @@
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.FileUploadPolicies;
-using Storage.Server.Dal.FileUploadPolicies.Dto;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,6 +1,4 @@
 using System.Numerics;
-using Storage.Server.Common.Configurations;
-using Storage.Server.Contracts.Constants;
 
 namespace Storage.Server.Services.Helpers;
 

@@ -3,7 +3,6 @@ using Storage.Server.Dal.UserQuotas.Entities;
 using Storage.Server.Services.UserQuotas.Entities;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Storage.Server.Services.ViewEntities.Users.Admin;
 
 namespace Storage.Server.Services.UserQuotas
 {

@@ -1,6 +1,5 @@
 #nullable enable
 
-using Storage.Server.Common.Web;
 
 namespace Storage.Server.Services.Web;
 

@@ -19,11 +19,11 @@ namespace Bsa.Msa.Autofac;
 public static class AutofacContainerInstaller
 {
     /// <summary>
-    /// Registers: the bus (<see cref="BusManager"/> as IBusManager, ISingleRmqBus and IResilientSingleRmqBus, one
-    /// per container), the broker settings, the unit manager, a hosted service that subscribes the container's
-    /// message handlers at start, the command scheduler, and the module that gives every component taking
-    /// ISettings its settings from the "services" configuration. When the container holds an IConfiguration
-    /// (the host's), the library's settings types read it.
+    /// Registers: the bus (<see cref="BusManager"/> as IBusManager and ISingleRmqBus, one per container) and
+    /// its connection (ISimpleBus), the broker settings, the unit manager, a hosted service that subscribes the
+    /// container's message handlers at start, the command scheduler, and the module that gives every component
+    /// taking ISettings its settings from the "services" configuration. When the container holds an
+    /// IConfiguration (the host's), the library's settings types read it.
     /// </summary>
     public static void InstallServices(ContainerBuilder builder)
     {
@@ -35,8 +35,9 @@ public static class AutofacContainerInstaller
             .AsSelf()
             .As<IBusManager>()
             .As<ISingleRmqBus>()
-            .As<IResilientSingleRmqBus>()
             .SingleInstance();
+        // The connection under the bus, for code that publishes through it directly; it closes with the bus.
+        builder.Register<ISimpleBus>(c => c.Resolve<BusManager>().Broker).ExternallyOwned().SingleInstance();
 
         builder.RegisterType<RabbitMqSettings>().As<IRabbitMqSettings>().SingleInstance();
         builder.RegisterType<ServiceUnitManager>()

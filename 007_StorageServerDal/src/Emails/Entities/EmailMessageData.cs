@@ -3,7 +3,6 @@ using Storage.Server.Common;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Events;
 using Storage.Server.Contracts.Messages;
-using Storage.Server.Json;
 using Storage.Server.Contracts.Emails;
 
 namespace Storage.Server.Dal.Emails.Entities

@@ -1,7 +1,5 @@
-using Storage.Server.Dal.Users.Entities;
 using Storage.Server.Services.Projects.Entities;
 using Storage.Server.Services.UserFavorites.Entities;
-using Storage.Server.Services.Users.Entities;
 
 namespace Storage.Server.Services.UserFavorites.Dto;
 

@@ -15,7 +15,7 @@ namespace Bsa.Msa.RabbitMq.Core;
 /// The bus. Publish/Send return at once; the handlers registered in the container
 /// (<c>IMessageHandler&lt;T&gt;</c>) get the message on worker threads, each in a lifetime scope of its own.
 /// </summary>
-public class BusManager : IResilientSingleRmqBus
+public class BusManager : ISingleRmqBus
 {
     private readonly ILogger _logger;
 

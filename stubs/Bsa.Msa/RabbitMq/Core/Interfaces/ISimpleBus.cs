@@ -1,5 +1,6 @@
 // Stand-in for the outside library Bsa.Msa (not served by any package registry): the connection under
-// BusManager (its private "Bus" property), which the project's ResilientSingleRmqBus reconnects.
+// BusManager (its private "Bus" property), which the project's ResilientSingleRmqBus reconnects and which some
+// controllers and handlers take to publish directly.
 
 namespace Bsa.Msa.RabbitMq.Core.Interfaces;
 
@@ -14,4 +15,7 @@ public interface ISimpleBus
 
     /// <summary>Reopens the connection and channel; <paramref name="reason"/> is logged.</summary>
     void Reconnect(string reason);
+
+    /// <summary>Hands the message to every handler of its type, as IBusManager.Publish does.</summary>
+    void Publish<TMessage>(TMessage message) where TMessage : class;
 }

@@ -145,6 +145,9 @@ public sealed class InProcessBroker : ISimpleBus, IDisposable
     }
 
     /// <summary>Hands the message to every consumer of its type (and its responders).</summary>
+    public void Publish<TMessage>(TMessage message) where TMessage : class => Publish(message, typeof(TMessage));
+
+    /// <summary>Hands the message to every consumer of its type (and its responders).</summary>
     public void Publish(object message, Type declaredType, int? ttl = null)
     {
         ArgumentNullException.ThrowIfNull(message);

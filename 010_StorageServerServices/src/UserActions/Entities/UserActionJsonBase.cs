@@ -1,0 +1,25 @@
+using Storage.Server.Contracts.Models;
+
+namespace Storage.Server.Services.UserActions.Entities;
+
+/// <summary>
+/// Common payload of every user action record: the operation context plus optional old and new
+/// values as plain strings; derived classes add the action-specific fields.
+/// </summary>
+public class UserActionJsonBase
+{
+    /// <summary>
+    /// Context of the operation.
+    /// </summary>
+    public ApiContext Context { get; set; }
+
+    /// <summary>
+    /// Old value.
+    /// </summary>
+    public string OldValue { get; set; }
+
+    /// <summary>
+    /// New value.
+    /// </summary>
+    public string NewValue { get; set; }
+}
