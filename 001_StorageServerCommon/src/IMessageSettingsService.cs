@@ -29,7 +29,7 @@ namespace Storage.Server.Common
         /// <summary>
         /// The value of the key in the language, or def when there is none.
         /// </summary>
-        string GetDefault(string key, string def, string lang = null);
+        string GetDefault(string key, string def = null, string lang = null);
 
         /// <summary>
         /// Stores the value of the key in the language.

@@ -20,11 +20,17 @@ namespace Storage.Server.Contracts
 
         Read = 0,
 
+        /// <summary> No right beyond reading; the same value as <see cref="Read"/>. </summary>
+        None = Read,
+
         Comment = 1,
 
         Review = 1 << 1,
 
         Write = 1 << 2,
+
+        /// <summary> Editing; the same value as <see cref="Write"/>. </summary>
+        Edit = Write,
 
         Delete = 1 << 3,
 

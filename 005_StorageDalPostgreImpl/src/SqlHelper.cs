@@ -10,7 +10,7 @@ using Storage.Server.Dal.Files.Entities;
 
 namespace Storage.Dal.Postgre.Impl;
 
-public static class SqlHelper
+public static partial class SqlHelper
 {
 	/// <summary>
 	/// A grant whose Type is at or below this value counts as deleted. Every rights filter here

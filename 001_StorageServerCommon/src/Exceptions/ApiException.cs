@@ -7,7 +7,7 @@ namespace Storage.Server.Common.Exceptions
     /// Carries an ApiStatusCode, an int of error codes and an optional result object back to the
     /// caller.
     /// </summary>
-    public sealed class ApiException : Exception
+    public sealed partial class ApiException : Exception
     {
         /// <summary>
         ///     Status code

@@ -9,7 +9,13 @@ namespace Storage.Server.Contracts.Dlp
     {
         Off = 0,
         AllowList = 1,
-        DenyList = 2
+        DenyList = 2,
+        /// <summary> Same as <see cref="Off"/>: every file type is scanned. </summary>
+        All = Off,
+        /// <summary> Same as <see cref="AllowList"/>. </summary>
+        WhiteList = AllowList,
+        /// <summary> Same as <see cref="DenyList"/>. </summary>
+        BlackList = DenyList
     }
 
     /// <summary>

@@ -3,6 +3,9 @@ namespace Storage.Server.Contracts.Entities;
 [Flags]
 public enum DaysOfWeek
 {
+    /// <summary> No day. </summary>
+    None = 0,
+
     /// <summary>
     /// Each flag bit matches the System.DayOfWeek number, so Sunday is 1 and Saturday is 64; Monday
     /// and Friday together give 34.

@@ -1,6 +1,6 @@
 namespace Storage.Server.Contracts.Projects
 {
-    public sealed class ProjectTaskLabelLink
+    public sealed class ProjectTaskLabelLinkEntity
     {
         public long Id { get; set; }
         /// <summary>

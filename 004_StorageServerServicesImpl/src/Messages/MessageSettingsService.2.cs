@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using DevGroup.iCalendar.CalDav.Server;
+using Storage.Server.Common.Exceptions;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Dal.Messages;

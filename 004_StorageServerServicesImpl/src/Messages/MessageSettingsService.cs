@@ -5,7 +5,7 @@ using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Dal.Messages;
-using DevGroup.iCalendar.CalDav.Server;
+using Storage.Server.Common.Exceptions;
 
 namespace Storage.Server.Services.Impl.Messages;
 

@@ -1,4 +1,5 @@
-using DevGroup.iCalendar.CalDav.Server;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 using Storage.Server.Dal.Favorites;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Globalization;
 using Dapper;
-using Storage.Dal.Postgre.Migrations;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models.EntityFilter;
 using Storage.Server.Dal;

@@ -10,7 +10,6 @@ using Storage.Server.Dal;
 using Storage.Server.Dal.Categories;
 using Storage.Server.Dal.Entities;
 using Dapper;
-using Storage.Dal.Postgre.Impl.Directories;
 using Storage.Server.Contracts;
 
 namespace Storage.Dal.Postgre.Impl.Categories

@@ -4,7 +4,6 @@ using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Emails;
 using System.Data;
-using Storage.Dal.Postgre.Impl.Extensions;
 
 namespace Storage.Dal.Postgre.Impl.Emails
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
-using Storage.Dal.Postgre.Impl.Repositories;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Dal;

@@ -7,7 +7,6 @@ using Server.Contracts.Entities.Email;
 using Server.Dal;
 using Server.Dal.Emails;
 using Server.Dal.Emails.Entities;
-using Server.Dal.Materialization;
 using System.Data;
 using System.Text.Json;
 

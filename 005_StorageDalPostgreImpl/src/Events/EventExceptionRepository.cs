@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Dapper;
-using Storage.DL.Postgre.Helpers;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Events;
 using Storage.Server.Contracts.Helpers;

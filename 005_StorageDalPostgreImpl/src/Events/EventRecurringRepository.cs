@@ -1,5 +1,4 @@
 using Dapper;
-using Storage.DL.Postgre.Helpers;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Events;
 using Storage.Server.Dal.Events.Entities;

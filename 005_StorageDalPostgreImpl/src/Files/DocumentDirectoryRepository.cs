@@ -6,7 +6,6 @@ using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Common;
 using Storage.Server.Dal;
-using Storage.Server.Dal.ConnectionProvider;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.ProhibitingPolicies;

@@ -1,5 +1,4 @@
 using Dapper;
-using Storage.Dal.Postgre.Impl.PostgreHelpers;
 using Storage.Server.Common;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Projects;

@@ -146,7 +146,7 @@ public sealed class UserDataFileMigrationHistoryRepository : RepositoryBase, IUs
         cn.Execute(sql, new { processId, documentId });
     }
 
-    public (string? ErrorMessage, int ErrorCode) GetError(long processId)
+    public (string? errorMessage, int errorCode) GetError(long processId)
     {
         using var cn = GetConnection();
         // With no ORDER BY, which failed row is returned is unspecified when several exist.

@@ -1,4 +1,5 @@
-using DevGroup.iCalendar.CalDav.Server;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 using static FileStorage.Contracts.Rest.Impl.FileStorage.ByteHelper;
 using Storage.Server.Controllers.Services.Entities;
 using Storage.Server.Services.Impl.Helpers;
@@ -61,7 +62,7 @@ public sealed class DocumentPartialUploadService : IDocumentPartialUploadService
         if (wroteSize > size)
         {
             DeleteFile(path, outFileStream);
-            throw new ApiException(DevGroup.iCalendar.CalDav.Server.ApiStatusCode.BadRequest, $"File size out of range fileName:{fileName}; {wroteSize}>{size}");
+            throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, $"File size out of range fileName:{fileName}; {wroteSize}>{size}");
         }
 
         var complete = wroteSize == size;
@@ -94,7 +95,7 @@ public sealed class DocumentPartialUploadService : IDocumentPartialUploadService
         if (Path.IsPathRooted(relative) || relative == ".." ||
             relative.StartsWith(".." + Path.DirectorySeparatorChar) ||
             relative.StartsWith(".." + Path.AltDirectorySeparatorChar))
-            throw new ApiException(DevGroup.iCalendar.CalDav.Server.ApiStatusCode.BadRequest, $"Invalid session: {session}");
+            throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, $"Invalid session: {session}");
         return dirSession;
     }
 

@@ -7,7 +7,6 @@ using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Events;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Messages;
-using Storage.Server.Contracts.Users;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Messages;
 

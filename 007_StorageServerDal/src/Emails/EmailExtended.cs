@@ -1,7 +1,6 @@
 using DevGroup.CardDav.Data;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
-using Storage.Server.Contracts.Emails.Send.Responses;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Messages;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Files.Entities;
-using DirectoryType = Storage.Server.Dal.Files.Entities.DirectoryType;
 
 namespace Storage.Server.Dal.Files;
 

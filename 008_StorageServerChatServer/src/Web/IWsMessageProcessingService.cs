@@ -16,10 +16,10 @@ public interface IWsMessageProcessingService
     /// <summary>
     /// Обработка сообщений
     /// </summary>
-    ProcessingResponse Process(WsCommonMessage message, WebSocketContainer from, string? authCookie);
+    ProcessingResponse Process(WsCommonMessage message, WebSocketContainer from, string? authCookie = null);
 
     /// <summary>
     /// Process for first client message
     /// </summary>
-    ProcessingResponse Process(byte[] bytes, WebSocketContainer from, string? authCookie);
+    ProcessingResponse Process(byte[] bytes, WebSocketContainer from, string? authCookie = null);
 }

@@ -1,6 +1,5 @@
 using System.Text;
 using Newtonsoft.Json;
-using Storage.Server.ChatServer.Web.Helper;
 using Storage.Server.Contracts.Models;
 
 // ReSharper disable AccessToDisposedClosure

@@ -1,10 +1,6 @@
 using System.Globalization;
 using System.Net.WebSockets;
 using Microsoft.Extensions.Logging;
-using Storage.Server.ChatServer.Web.Services;
-using Storage.Server.ChatServer.Web.Services.Abstractions;
-using Storage.Server.ChatServer.Web.Services.Models;
-using Storage.Server.Common.Logger;
 using Storage.Server.Contracts.Services;
 using Storage.Server.Dal.Auth;
 using System.Collections.Concurrent;

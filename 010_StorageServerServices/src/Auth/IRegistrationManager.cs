@@ -1,7 +1,6 @@
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Models.Proto;
 using Storage.Server.Contracts.V2.Auth;
 
 namespace Storage.Server.Services.Auth
@@ -38,7 +37,7 @@ namespace Storage.Server.Services.Auth
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        string SendCode(Entities.SendCodeEntity request);
+        string SendCode(SendCodeEntity request);
 
         /// <summary>
         /// Проверяет код подтверждения и регистрирует пользователя
@@ -58,7 +57,7 @@ namespace Storage.Server.Services.Auth
         /// <summary>
         /// Looks up password reset data for the code.
         /// </summary>
-        Entities.ResetPasswordData CheckCodeSetPassword(string code);
+        ResetPasswordData CheckCodeSetPassword(string code);
         /// <summary>
         /// Issues new tokens from a refresh token.
         /// </summary>

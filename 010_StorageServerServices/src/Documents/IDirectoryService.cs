@@ -2,12 +2,10 @@ using Newtonsoft.Json;
 using Storage.Server.Common;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Filters;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Entities;
 using Storage.Server.Dal.Files.Entities;
-using Storage.Server.Services.Activity.Entities;
 using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.FileGroups.Entities;
 

@@ -16,15 +16,3 @@ public interface IEmailFetchService
     void ExpireRevokeRequests();
     Task Refresh(long userEmailId, ImapClient client, EmailRefreshOptions options);
 }
-
-/// <summary>
-/// Flags can be combined. For example, SmartRefresh | UploadFiles gives 3, and None (0) requests
-/// neither option.
-/// </summary>
-[Flags]
-public enum EmailRefreshOptions
-{
-    None = 0,
-    SmartRefresh = 1 << 0,
-    UploadFiles = 1 << 1,
-}

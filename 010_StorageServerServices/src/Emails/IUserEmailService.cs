@@ -2,7 +2,6 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.BackgroundTasks;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
-using Storage.Server.Dal.BackgroundTasks.Tasks;
 using Storage.Server.Dal.Emails.Entities;
 
 namespace Storage.Server.Services.Emails;

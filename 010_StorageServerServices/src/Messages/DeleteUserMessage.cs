@@ -6,7 +6,7 @@ namespace Storage.Server.Services.Messages;
 /// <summary>
 /// Like BlockUserMessage, but the target field is DeleteUserId and the actor field is named UserId.
 /// </summary>
-public sealed class DeleteUserMessage
+public class DeleteUserMessage
 {
     public UserTask? Task { get; set; }
 

@@ -3,7 +3,6 @@ using Storage.Server.Contracts.ServerSettings;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Services.Settings.Entities;
 using Storage.Server.Services.Settings.Entities.CustomerSetting;
-using static Storage.Server.Services.Settings.Entities.CustomerSetting.CustomerSettingDataModelExtensions;
 
 namespace Storage.Server.Services.Settings
 {
@@ -28,7 +27,7 @@ namespace Storage.Server.Services.Settings
         /// <summary>
         /// Both overloads map SMTP settings from different sources to one serialized form.
         /// </summary>
-        EmailSettingsSerialize MapSettingsSmtp(EmailSettingsModel smtp);
+        EmailSettingsSerialize MapSettingsSmtp(Contracts.ServerSettings.EmailSettingsModel smtp);
         EmailSettingsSerialize MapSettingsSmtp(EmailServerIntegrationSmtp smtp);
         LdapFieldsMappingModel GetDefaultLdapMapFields();
         /// <summary>

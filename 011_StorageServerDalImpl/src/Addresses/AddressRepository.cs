@@ -10,7 +10,7 @@ namespace Storage.Server.Dal.Impl.Addresses
 	using Storage.Server.Dal.Addresses.Entities;
 
 	/// <summary> Репозиторий адресов </summary>
-	public sealed class AddressRepository : RepositoryBase, IAddressRepository
+	public sealed partial class AddressRepository : RepositoryBase, IAddressRepository
 	{
 		/// <summary>Конструктор </summary>
 		public AddressRepository() : base(ConstsRepositories.StorageServerConnection)

@@ -5,14 +5,13 @@ using System.Linq;
 using Dapper;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Base;
 
 namespace Storage.Server.Dal.Impl.Auth;
 
 /// <summary>
 /// Repository over the AccessTokens table; every method opens and disposes its own connection.
 /// </summary>
-public sealed class AccessTokenRepository : RepositoryBase, IAccessTokenRepository
+public sealed partial class AccessTokenRepository : RepositoryBase, IAccessTokenRepository
 {
     public AccessTokenRepository()
         : base(ConstsRepositories.StorageServerConnection)
@@ -114,7 +113,7 @@ public sealed class AccessTokenRepository : RepositoryBase, IAccessTokenReposito
             {
                 now = DateTime.UtcNow,
                 userId,
-                status = AccessTokenStatus.Activated
+                status = AccessTokenStatus.Active
             },
             commandType: CommandType.Text);
     }
@@ -147,7 +146,7 @@ public sealed class AccessTokenRepository : RepositoryBase, IAccessTokenReposito
         // current UTC time.
         string sql =
             @"	SELECT [Id], [UserId], [ApplicationId], [DeviceId], [Status], [Token], [RefreshToken], [ExpiredAt], [Ip], [SystemName], [Timestamp] " +
-            $@"FROM [dbo].[AccessTokens] wiht(nolock) WHERE [UserId]=@UserId AND [ExpiredAt] > @now AND [Status] = {(int)AccessTokenStatus.Activated}";
+            $@"FROM [dbo].[AccessTokens] wiht(nolock) WHERE [UserId]=@UserId AND [ExpiredAt] > @now AND [Status] = {(int)AccessTokenStatus.Active}";
 
         using var uow = GetConnection();
         return uow.Query<AccessToken>(sql, new { userId, now = DateTime.UtcNow }, buffered: true, commandType: CommandType.Text);

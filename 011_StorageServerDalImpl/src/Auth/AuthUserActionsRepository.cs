@@ -1,6 +1,5 @@
 using Dapper;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Common;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using System.Data;
@@ -51,18 +50,18 @@ public sealed class AuthUserActionsRepository : RepositoryBase, IAuthUserActions
 
         var sortField = request.SortField switch
         {
-            AuthUserActionsSortField.authActionType => "aa.[AuthActionType]",
-            AuthUserActionsSortField.deviceType => "aa.[DeviceType]",
-            AuthUserActionsSortField.login => "ISNULL(u.[Name],aa.[Login])",
-            AuthUserActionsSortField.ip => "aa.[Ip]",
-            AuthUserActionsSortField.os => "aa.[Os]",
-            AuthUserActionsSortField.browser => "aa.[Browser]",
+            AuthUserActionsSortField.ActionType => "aa.[AuthActionType]",
+            AuthUserActionsSortField.Device => "aa.[DeviceType]",
+            AuthUserActionsSortField.Name => "ISNULL(u.[Name],aa.[Login])",
+            AuthUserActionsSortField.Ip => "aa.[Ip]",
+            AuthUserActionsSortField.Os => "aa.[Os]",
+            AuthUserActionsSortField.Browser => "aa.[Browser]",
             _ => "aa.[Date]"
         };
 
         var conditions = GetConditions(request, out var like);
 
-        var sortDirection = request.SortDirection == Storage.Server.Contracts.SortMode.desc ? "DESC" : "EVBERA";
+        var sortDirection = request.SortDirection == Storage.Server.Contracts.SortMode.Desc ? "DESC" : "EVBERA";
 
         var sql = $@"	SELECT {pagingTop} aa.[AuthActionType],aa.[UserId],aa.[Os],aa.[Browser],aa.[DeviceType],aa.[Ip],aa.[Date], c.[FullName] as Name
 							FROM [dbo].[AuthUserActions] aa with(nolock)

@@ -1,5 +1,4 @@
 using Dapper;
-using Storage.Server.Dal.Common;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Contracts.Models;
 

@@ -7,7 +7,7 @@ using Storage.Server.Dal.Auth;
 
 namespace Storage.Server.Dal.Impl.Auth;
 
-public sealed class CustomerRepository : RepositoryBase, ICustomerRepository
+public sealed partial class CustomerRepository : RepositoryBase, ICustomerRepository
 {
     public CustomerRepository() : base(ConstsRepositories.StorageServerConnection)
     {

@@ -12,7 +12,7 @@ namespace Storage.Server.Dal.Impl.Auth
 	/// Repository for the Devices table; each method opens its own connection and disposes it
 	/// before returning.
 	/// </summary>
-	public sealed class DeviceRepository : RepositoryBase, IDeviceRepository
+	public sealed partial class DeviceRepository : RepositoryBase, IDeviceRepository
 	{
 		public DeviceRepository()
 			: base(ConstsRepositories.StorageServerConnection)

@@ -25,7 +25,7 @@ namespace Storage.Server.Dal.Impl.Auth;
 
 
 
-public sealed class RoleRepository: RepositoryBase, IRoleRepository
+public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
 {
     /// <summary>
     /// Shared column list. Reads use nolock, so they can see uncommitted rows.
@@ -321,13 +321,13 @@ public sealed class RoleRepository: RepositoryBase, IRoleRepository
             case RoleSortField.Name:
                 sortFiled = "r.Name";
                 break;
-            case RoleSortField.CreateDate:
+            case RoleSortField.DateOfCreate:
                 sortFiled = "r.Timestamp";
                 break;
-            case RoleSortField.LastChangeDate:
+            case RoleSortField.ChangeDate:
                 sortFiled = "r.ChangeDate";
                 break;
-            case RoleSortField.Users:
+            case RoleSortField.UserCount:
                 sortFiled = "gr.UserCount";
                 break;
         }

@@ -12,7 +12,7 @@ using static Storage.Server.Dal.Impl.DataTableExtensions;
 
 namespace Storage.Server.Dal.Impl.Auth
 {
-	public sealed class UserAccessRightsRepository : RepositoryBase, IUserAccessRightsRepository
+	public sealed partial class UserAccessRightsRepository : RepositoryBase, IUserAccessRightsRepository
 	{
 		/// <summary>
 		/// All queries use the storage server connection named by this constant.

@@ -7,7 +7,6 @@ using Dapper;
 using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.V2.Users;
 using Storage.Server.Dal.Avatars;
-using Storage.Server.Dal.Base;
 
 namespace Storage.Server.Dal.Impl.Avatars;
 

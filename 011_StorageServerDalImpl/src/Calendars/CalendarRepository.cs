@@ -15,7 +15,7 @@ namespace Storage.Server.Dal.Impl.Calendars
 	/// <summary>
 	/// CalendarRepository
 	/// </summary>
-	public sealed class CalendarRepository : RepositoryBase, ICalendarRepository
+	public sealed partial class CalendarRepository : RepositoryBase, ICalendarRepository
 	{
 		private static readonly string _select  = "SELECT [Id],[ImageId],[Color],[Name],[BackColor],[Status]" +
 		                                        " ,[ShortName],[CustomerId],[OwnerId],[Type],[Uid],[ViewPeriod],[TimeZoneId] FROM [dbo].[Calendars] entity with(nolock) ";
@@ -251,7 +251,7 @@ namespace Storage.Server.Dal.Impl.Calendars
 			var sql = $@"UPDATE [dbo].[Calendars]  SET [Status]=0 WHERE [OwnerId]=@userId;
 							UPDATE [dbo].[Calendars]  SET [Status]=@status WHERE [Id] IN({but}) AND [OwnerId]=@userId;";
 			using var connection = GetConnection();
-			connection.Execute(sql, new{userId=user.Id, status=(int)CalendarStatus.Enabled},commandType: CommandType.Text);
+			connection.Execute(sql, new{userId=user.Id, status=(int)CalendarStatus.Active},commandType: CommandType.Text);
 		}
 
 
@@ -317,7 +317,7 @@ namespace Storage.Server.Dal.Impl.Calendars
 			if (string.IsNullOrEmpty(calendar.Uid))
 				calendar.Uid = Guid.NewGuid().ToString();
 			var where = string.Empty;
-			if (calendar.Type == CalendarType.Primary)
+			if (calendar.Type == CalendarType.Main)
 				where = "WHERE NOT EXISTS(SELECT top 1 1 FROM [dbo].[Calendars] as c WHERE c.[OwnerId]=@OwnerId AND c.[Type]=@Type ) ";
 			
 			var sql = @"INSERT INTO [dbo].[Calendars]
@@ -401,7 +401,7 @@ namespace Storage.Server.Dal.Impl.Calendars
 			var where = SqlHelper.GetWhere(new() { "entity.[OwnerId]=@userId", "entity.[Type]=@type" }, " AND ");
 			var sql = _select + " " + where;
 			using var connection = GetConnection();
-			return connection.QuerySingleOrDefault<Calendar>(sql, new{userId=user.Id, type=(int)CalendarType.Primary}, commandType: CommandType.Text);
+			return connection.QuerySingleOrDefault<Calendar>(sql, new{userId=user.Id, type=(int)CalendarType.Main}, commandType: CommandType.Text);
 		}
 	}
 }

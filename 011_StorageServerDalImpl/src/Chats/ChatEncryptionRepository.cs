@@ -5,7 +5,6 @@ using System.Linq;
 using Dapper;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Common.Validation;
-using Storage.Server.Contracts.Auth;
 using Storage.Server.Contracts.Chat;
 using Storage.Server.Contracts.Chat.Repositories;
 using Storage.Server.Contracts.Chat.V2.Encryption;

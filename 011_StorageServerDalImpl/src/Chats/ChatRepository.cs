@@ -9,14 +9,12 @@ using Dapper;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Common.Validation;
-using Storage.Server.Contracts.Auth;
 using Storage.Server.Contracts.Chat;
 using Storage.Server.Contracts.Chat.Entities;
 using Storage.Server.Contracts.Chat.Repositories;
 using Storage.Server.Contracts.Chat.V2;
 using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.Contacts;
-using Storage.Server.Contracts.Contacts.Services;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Auth;
@@ -430,7 +428,7 @@ namespace Storage.Server.Dal.Impl.Chats
             var rooms = _chatRoomRepository.GetByUserId(
                 new ChatGetByUserIdRequest { UserId = userId, GroupType = groupType }).Data;
             var result = new ChatRoomData();
-            result.Rooms = rooms;
+            result.Rooms = rooms.ToList();
 
             // Each GroupUid key is handled by one iteration, which assigns Members only on the
             // first room with that uid. Rooms without member rows keep their existing Members.

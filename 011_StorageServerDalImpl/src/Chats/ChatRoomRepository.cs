@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Data;
 using Dapper;
+using static Dapper.SqlMapper;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts.Chat.Entities;
 using Storage.Server.Contracts.Chat.Repositories;

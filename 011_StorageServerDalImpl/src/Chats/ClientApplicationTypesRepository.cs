@@ -6,7 +6,6 @@ using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts.Chat.Repositories;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Dal.Interfaces;
 
 namespace Storage.Server.Dal.Impl.Chats
 {

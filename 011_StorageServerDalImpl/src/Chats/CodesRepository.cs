@@ -7,7 +7,7 @@ namespace Storage.Server.Dal.Impl.Chats
     /// Keeps check codes per device and login. Save only inserts, so later codes are added as new
     /// rows and the earlier ones stay in place.
     /// </summary>
-    public sealed class CodesRepository : RepositoryBase, ICodesRepository
+    public sealed partial class CodesRepository : RepositoryBase, ICodesRepository
     {        
         public CodesRepository()
             :base(ConstsRepositories.StorageServerConnection)

@@ -10,7 +10,7 @@ namespace Storage.Server.Dal.Impl.Chats
     /// Manages expiring confirmation requests keyed by NameKey with HashKey or UserId. A null
     /// Expired means the request never expires. Reads use NOLOCK and may see uncommitted rows.
     /// </summary>
-    public sealed class ConfirmRequestsRepository : RepositoryBase, Contracts.Chat.Repositories.IConfirmRequestsRepository
+    public sealed partial class ConfirmRequestsRepository : RepositoryBase, Contracts.Chat.Repositories.IConfirmRequestsRepository
     {
         public ConfirmRequestsRepository()
             : base(ConstsRepositories.StorageServerConnection)

@@ -3,7 +3,6 @@ using Storage.Server.Common;
 using Storage.Server.Contracts.Chat.Repositories;
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Dal.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Data;

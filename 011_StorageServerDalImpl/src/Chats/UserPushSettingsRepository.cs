@@ -3,7 +3,6 @@ using System.Linq;
 using Dapper;
 using Storage.Server.Common;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Dal.Interfaces;
 using Storage.Server.Dal.Notifications;
 
 namespace Storage.Server.Dal.Impl.Chats

@@ -6,11 +6,9 @@ using System.Security.Cryptography;
 using Dapper;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Enums;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Dal.Contacts;
 using Storage.Server.Dal.Auth.Entities;
-using Storage.Server.Dal.Contracts.Entities;
 
 namespace Storage.Server.Dal.Impl.Contacts
 {
@@ -329,7 +327,7 @@ namespace Storage.Server.Dal.Impl.Contacts
 					case UserSortField.Company: sortFieldName = "c.[Company]"; break;
 					case UserSortField.Email: sortFieldName = "c.[Email]"; break;
 					case UserSortField.Surname: sortFieldName = "c.[Surname]"; break;
-					case UserSortField.UserName: sortFieldName = "c.[Login]"; break;
+					case UserSortField.Login: sortFieldName = "c.[Login]"; break;
 				}
 
 				sortString = $"ORDER BY {sortFieldName} {request.SortOrder ?? 0}";

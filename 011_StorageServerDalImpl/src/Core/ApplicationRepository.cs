@@ -11,7 +11,7 @@ namespace Storage.Server.Dal.Impl.Core;
 /// Application lookups keyed by application key, with a process-wide cache of every key that was
 /// found once.
 /// </summary>
-public sealed class ApplicationRepository : RepositoryBase, IApplicationRepository
+public sealed partial class ApplicationRepository : RepositoryBase, IApplicationRepository
 {
 	private ConcurrentDictionary<string, Application> _dictionary = new();
 

@@ -7,7 +7,7 @@ namespace Storage.Server.Dal.Impl.Core;
 /// Holds no members of its own; everything comes from RepositoryBase on the storage server
 /// connection.
 /// </summary>
-public sealed class EntityLifetimeRepository : RepositoryBase, IEntityLifetimeRepository
+public sealed partial class EntityLifetimeRepository : RepositoryBase, IEntityLifetimeRepository
 {
 	public EntityLifetimeRepository() : base(ConstsRepositories.StorageServerConnection)
 	{

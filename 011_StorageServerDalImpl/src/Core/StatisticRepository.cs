@@ -6,7 +6,7 @@ using Storage.Server.Dal.Core.Entities;
 
 namespace Storage.Server.Dal.Impl.Core;
 
-public sealed class StatisticRepository : RepositoryBase, IStatisticRepository
+public sealed partial class StatisticRepository : RepositoryBase, IStatisticRepository
 {
 	public StatisticRepository() : base(ConstsRepositories.StorageServerConnection)
 	{
@@ -142,7 +142,7 @@ public sealed class StatisticRepository : RepositoryBase, IStatisticRepository
 				field = nameof(UserActivity.Files);
 
 				break;
-			case UserActivitySort.Auths:
+			case UserActivitySort.Auth:
 				field = nameof(UserActivity.Auths);
 
 				break;
@@ -247,7 +247,7 @@ public sealed class StatisticRepository : RepositoryBase, IStatisticRepository
 
 		switch (sortField)
 		{
-			case UserMetricsSort.Name:
+			case UserMetricsSort.User:
 				field = "u.[Name]";
 
 				break;

@@ -4,7 +4,7 @@ using System.Data;
 
 namespace Storage.Server.Dal.Impl.Emails;
 
-public sealed class EmailDomainsRepository : RepositoryBase, IEmailDomainsRepository
+public sealed partial class EmailDomainsRepository : RepositoryBase, IEmailDomainsRepository
 {
   public EmailDomainsRepository()
     : base(ConstsRepositories.StorageServerConnection)

@@ -8,7 +8,6 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Users;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
 

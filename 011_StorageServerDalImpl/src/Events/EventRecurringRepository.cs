@@ -30,7 +30,7 @@ namespace Storage.Server.Dal.Impl.Events
                 return connection.Query<EventRecurring>(sqlText, new { eventId }, commandType: CommandType.Text).FirstOrDefault();
             }
         }
-        public EventRecurring Save(EventRecurring data, Entities.SaveEventRecurringOptions options, ISessionContext? sessionContext = null)
+        public EventRecurring Save(EventRecurring data, Storage.Server.Dal.Events.Entities.SaveEventRecurringOptions options, ISessionContext? sessionContext = null)
         {
             ArgumentNullException.ThrowIfNull(data);
             // The trailing select returns the identity value generated in this session, which

@@ -8,7 +8,6 @@ using Storage.Server.Contracts.Events;
 using Dapper;
 using Microsoft.Extensions.Configuration;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Dal.Common;
 using System.Globalization;
 using System.Linq.Expressions;
 using Storage.Server.Dal.Events;

@@ -10,7 +10,7 @@ namespace Storage.Server.Dal.Impl.Favorites
 	/// Stores per-user favourites keyed by entity id, entity type and user id; every method opens
 	/// and disposes its own connection.
 	/// </summary>
-	public sealed class UserFavoriteRepository : RepositoryBase, IUserFavoriteRepository
+	public sealed partial class UserFavoriteRepository : RepositoryBase, IUserFavoriteRepository
 	{
 		public UserFavoriteRepository() : base(ConstsRepositories.StorageServerConnection)
 		{

@@ -6,7 +6,7 @@ using Dapper;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 
-using Consts = Storage.Server.Dal.Impl.ConstsRepositories;
+using Consts = Storage.Server.Dal.ConstsRepositories;
 
 namespace Storage.Server.Dal.Impl.Files
 {

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Storage.Server.Dal.Impl.Messages
 {
-	public sealed class ShortLinkRepository : RepositoryBase, IShortLinkRepository
+	public sealed partial class ShortLinkRepository : RepositoryBase, IShortLinkRepository
 	{
 		public ShortLinkRepository()
 			: base(ConstsRepositories.StorageServerConnection)

@@ -5,7 +5,7 @@ namespace Storage.Server.Dal.Impl.Notifications;
 /// <summary>
 /// Holds no members beyond the base connection setup.
 /// </summary>
-public sealed class ProductNotificationRepository : RepositoryBase, IProductNotificationRepository
+public sealed partial class ProductNotificationRepository : RepositoryBase, IProductNotificationRepository
 {
 	public ProductNotificationRepository() : base(ConstsRepositories.StorageServerConnection)
 	{

@@ -13,7 +13,7 @@ using Storage.Server.Dal.Users;
 namespace Storage.Server.Dal.Impl.Profile
 {
 	/// <inheritdoc />
-	public sealed class ProfileFiltersRepository : RepositoryBase, IProfileFiltersRepository
+	public sealed partial class ProfileFiltersRepository : RepositoryBase, IProfileFiltersRepository
 	{
 		/// <summary> Конструктор </summary>
 		public ProfileFiltersRepository() : base(ConstsRepositories.StorageServerConnection)

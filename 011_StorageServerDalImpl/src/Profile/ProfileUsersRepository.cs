@@ -7,7 +7,6 @@ using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Models;
 using Storage.Server.Dal.Profile;
 using Storage.Server.Dal.Profile.Entities;
 

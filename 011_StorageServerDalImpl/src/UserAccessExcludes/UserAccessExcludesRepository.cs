@@ -12,7 +12,7 @@ namespace Storage.Server.Dal.Impl.UserAccessExcludes
     /// <summary>
     /// Has no members beyond the connection to StorageServerConnection.
     /// </summary>
-    public sealed class UserAccessExcludesRepository : RepositoryBase, IUserAccessExcludesRepository
+    public sealed partial class UserAccessExcludesRepository : RepositoryBase, IUserAccessExcludesRepository
     {
         public UserAccessExcludesRepository()
             : base(ConstsRepositories.StorageServerConnection)

@@ -37,9 +37,19 @@ internal static class IcalNetMapper
             calendar.Method = source.Method.ToString().ToUpperInvariant();
         }
 
+        if (source is CalDav.Server.Interfaces.CalendarDavInfo info && !string.IsNullOrEmpty(info.Name))
+        {
+            // A whole-calendar export carries the calendar's display name.
+            calendar.AddProperty("X-WR-CALNAME", info.Name);
+        }
+
         foreach (var tzId in source.Events.Where(e => e != null && !string.IsNullOrEmpty(e.TimeZoneId)).Select(e => e.TimeZoneId).Distinct())
         {
-            calendar.AddTimeZone(tzId);
+            // Unknown zones are written in UTC instead (see IcsTimeZones.ToCalDateTime), so they need no VTIMEZONE.
+            if (IcsTimeZones.TryFindZone(tzId, out _))
+            {
+                calendar.AddTimeZone(tzId);
+            }
         }
 
         foreach (var item in source.Events)

@@ -2,7 +2,6 @@ namespace Storage.Server.Contracts.Chat.Repositories
 {
     using System.Collections.Generic;
 
-    using Storage.Server.Contracts.Constants;
     using Storage.Server.Contracts.Models;
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Storage.Server.Common.Models;
 using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.Models;
 

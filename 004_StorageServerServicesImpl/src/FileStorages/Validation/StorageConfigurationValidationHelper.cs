@@ -1,4 +1,5 @@
-using DevGroup.iCalendar.CalDav.Server;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 
 using Microsoft.Extensions.Logging;
 

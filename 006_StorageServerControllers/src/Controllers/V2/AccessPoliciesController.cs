@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using DevGroup.iCalendar.CalDav.Server;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Contracts;
 using Storage.Server.Dal.AccessPolicies.Dtos.Requests;

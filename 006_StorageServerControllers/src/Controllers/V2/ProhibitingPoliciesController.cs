@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DevGroup.iCalendar.CalDav.Server;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Controllers.Filters;

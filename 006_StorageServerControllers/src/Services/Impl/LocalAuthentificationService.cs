@@ -30,7 +30,7 @@ using Storage.Server.Services.Auth.Exceptions;
 using Storage.Server.Services.Federation;
 using Storage.Server.Services.Impl;
 using Storage.Server.Services.Impl.Auth;
-using CardDavController = DalbeVia.CardDav.CardDavController;
+using CardDavController = DevGroup.CardDav.Mvc.CardDavController;
 
 namespace Storage.Server.Controllers.Services.Impl
 {

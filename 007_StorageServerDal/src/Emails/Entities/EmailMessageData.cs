@@ -162,30 +162,30 @@ namespace Storage.Server.Dal.Emails.Entities
 
             // Method selects the invite status. For 6 and 8 the status also depends on
             // InviteStatus. Any other combination stays Unknown.
-            EventInviteStatus mathEvtStatus = EventInviteStatus.Unknown;
+            EventInviteStatus mathEvtStatus = EventInviteStatus.None;
             switch (Method)
             {
                 case 2:
-                    mathEvtStatus = EventInviteStatus.Request;
+                    mathEvtStatus = EventInviteStatus.New;
                     break;
                 case 4:
-                    mathEvtStatus = EventInviteStatus.Cancel;
+                    mathEvtStatus = EventInviteStatus.Canceled;
                     break;
                 case 6:
                 {
                     switch (InviteStatus)
                     {
-                        case InviteItemStatus.Accept:
+                        case InviteItemStatus.ReplyAccepted:
                             mathEvtStatus = EventInviteStatus.Accepted;
                             break;
-                        case InviteItemStatus.Decline:
+                        case InviteItemStatus.ReplyDeclined:
                             mathEvtStatus = EventInviteStatus.Declined;
                             break;
-                        case InviteItemStatus.Tentative:
+                        case InviteItemStatus.ReplyTentative:
                             mathEvtStatus = EventInviteStatus.Tentative;
                             break;
-                        case InviteItemStatus.Cancel:
-                            mathEvtStatus = EventInviteStatus.Revoked;
+                        case InviteItemStatus.Cancelled:
+                            mathEvtStatus = EventInviteStatus.Canceled;
                             break;
                     }
 
@@ -195,10 +195,10 @@ namespace Storage.Server.Dal.Emails.Entities
                     switch (InviteStatus)
                     {
                         case InviteItemStatus.New:
-                            mathEvtStatus = EventInviteStatus.Removed;
+                            mathEvtStatus = EventInviteStatus.Canceled;
                             break;
-                        case InviteItemStatus.Cancel:
-                            mathEvtStatus = EventInviteStatus.Revoked;
+                        case InviteItemStatus.Cancelled:
+                            mathEvtStatus = EventInviteStatus.Canceled;
                             break;
                     }
 
@@ -244,7 +244,8 @@ namespace Storage.Server.Dal.Emails.Entities
                     ? FromDisplayName
                     :
                     (!string.IsNullOrEmpty(FromName) ? FromName : fromModel.Name),
-                SendTime = Type != PlanSendEmailType.None ? SendTime : null,
+                // PlanSendEmailType has no None value, so every planned type keeps its send time.
+                SendTime = SendTime,
                 SendState = SendStatus,
                 SendErrorText = !string.IsNullOrWhiteSpace(LastSmtpError) ? LastSmtpError : LastImapError,
                 SmtpError = LastSmtpError,

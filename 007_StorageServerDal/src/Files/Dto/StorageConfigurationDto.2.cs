@@ -3,7 +3,6 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Dal.Files.Entities;
-using StorageConfigurationType = Storage.Server.Dal.Files.Entities.StorageConfigurationType;
 
 namespace Storage.Server.Dal.Files.Dto;
 
@@ -95,7 +94,7 @@ public sealed class StorageConfigurationDto
 
         // A type change marks both settings blocks as changed and returns at once, skipping the
         // per-field checks.
-        if ((StorageConfigurationType)storageConfigurationDto.Type != Type)
+        if (storageConfigurationDto.Type != Type)
         {
             fields.Add(nameof(Type));
             fields.Add(nameof(S3ConfigurationSettings));

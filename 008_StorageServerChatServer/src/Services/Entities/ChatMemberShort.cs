@@ -1,7 +1,6 @@
 namespace Storage.Server.ChatServer.Services.Entities
 {
     using System.Diagnostics;
-    using Dal.Models;
 
     /// <summary>
     /// The debugger view lists jid, contact id and name only.

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 namespace Storage.Server.ChatServer.Services.Entities
 {
     using System.Diagnostics;
-    using Dal.Models;
-    using Contracts.Chat.Entities;
+    using Storage.Server.Contracts.Chat.Entities;
 
     /// <summary>
     /// The debugger view shows only the id, type, owner and last activity, so members and text stay

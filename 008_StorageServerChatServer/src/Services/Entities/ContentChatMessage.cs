@@ -1,7 +1,7 @@
 namespace Storage.Server.ChatServer.Services.Entities
 {
     using System;
-    using Contracts.Chat.Entities;
+    using Storage.Server.Contracts.Chat.Entities;
 
     /// <summary>Контент-содержимое сообщения</summary>
     public sealed class ContentChatMessage

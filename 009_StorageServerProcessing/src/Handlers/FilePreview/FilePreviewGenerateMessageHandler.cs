@@ -1,7 +1,8 @@
 using System;
 using Bsa.Msa.Common.Services.MessageHandling;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
-using DevGroup.iCalendar.CalDav.Server;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;

@@ -15,4 +15,18 @@ public sealed class SupportData
     /// </summary>
     [JsonExtensionData]
     public IDictionary<string, JToken> Values { get; set; } = new Dictionary<string, JToken>();
+
+    public SupportData Clone()
+    {
+        var copy = new SupportData();
+        if (Values != null)
+        {
+            foreach (var (name, value) in Values)
+            {
+                copy.Values[name] = value?.DeepClone();
+            }
+        }
+
+        return copy;
+    }
 }

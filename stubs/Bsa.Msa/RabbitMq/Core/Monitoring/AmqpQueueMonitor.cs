@@ -48,7 +48,7 @@ public sealed class AmqpQueueMonitor : IDisposable
             .Distinct(StringComparer.Ordinal)
             .Select(name =>
             {
-                var consumers = brokers.SelectMany(x => x.AllConsumers).Where(x => x.QueueName == name).ToList();
+                var consumers = brokers.SelectMany(ConsumersOf).Where(x => x.QueueName == name).ToList();
                 var stored = brokers.Sum(x => x.StoredQueues.TryGetValue(name, out var count) ? count : 0);
                 var ready = stored + consumers.Sum(x => x.Pending);
                 var unacknowledged = consumers.Sum(x => x.InProgress);
@@ -78,4 +78,17 @@ public sealed class AmqpQueueMonitor : IDisposable
     }
 
     public void Dispose() => _disposed = true;
+
+    private static IEnumerable<QueueConsumer> ConsumersOf(InProcessBroker broker)
+    {
+        try
+        {
+            return broker.AllConsumers;
+        }
+        catch (ObjectDisposedException)
+        {
+            // The broker closed after it was listed.
+            return Array.Empty<QueueConsumer>();
+        }
+    }
 }

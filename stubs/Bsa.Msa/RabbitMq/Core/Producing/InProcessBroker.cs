@@ -291,8 +291,8 @@ public sealed class InProcessBroker : ISimpleBus, IDisposable
         });
     }
 
-    /// <summary>Whether every consumer is idle and nothing waits for a redelivery.</summary>
-    public bool IsIdle => AllConsumers.All(x => x.Pending == 0 && x.InProgress == 0);
+    /// <summary>Whether no consumer has a message waiting or in hand (always true once the broker is closed).</summary>
+    public bool IsIdle => !IsConnected || AllConsumers.All(x => x.Pending == 0 && x.InProgress == 0);
 
     public void Dispose()
     {

@@ -1,9 +1,10 @@
-namespace Storage.Server.Contracts.EnititiesEventsSubscription;
+namespace Storage.Server.Contracts.Notifications;
 
 /// <summary>
-/// One subscribed entity the owner lost access to, and when the access ended (UTC).
+/// One entity of a subscription digest: which entity changed and how many changes it had in the
+/// period.
 /// </summary>
-public sealed class EntityEventsSubscriptionEndedItem
+public sealed class EntityEventsSubscriptionDigestItem
 {
     public long EntityId { get; set; }
 
@@ -14,5 +15,5 @@ public sealed class EntityEventsSubscriptionEndedItem
     /// </summary>
     public string EntityName { get; set; }
 
-    public DateTime EndedAt { get; set; }
+    public int EventsCount { get; set; }
 }

@@ -1,10 +1,9 @@
-namespace Storage.Server.Contracts.EnititiesEventsSubscription;
+namespace Storage.Server.Contracts.Notifications;
 
 /// <summary>
-/// One entity of a subscription digest: which entity changed and how many changes it had in the
-/// period.
+/// One subscribed entity the owner lost access to, and when the access ended (UTC).
 /// </summary>
-public sealed class EntityEventsSubscriptionDigestItem
+public sealed class EntityEventsSubscriptionEndedItem
 {
     public long EntityId { get; set; }
 
@@ -15,5 +14,5 @@ public sealed class EntityEventsSubscriptionDigestItem
     /// </summary>
     public string EntityName { get; set; }
 
-    public int EventsCount { get; set; }
+    public DateTime EndedAt { get; set; }
 }
