@@ -1,10 +1,8 @@
 using System.IO;
-using Storage.Server.Common.Json;
 using System.Net.Http.Headers;
 using System.Runtime.Serialization.Json;
 using Storage.Server.Common.Extensions;
 using System.Net.Http;
-using Storage.Server.Common.Enums;
 using Newtonsoft.Json;
 
 namespace Storage.Server.Services.Impl.Sync

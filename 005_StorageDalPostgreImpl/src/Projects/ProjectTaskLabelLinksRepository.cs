@@ -33,7 +33,7 @@ public sealed class ProjectTaskLabelLinksRepository(
         var fullQuery = @$"{DeleteQuery} {where}";
 
         using var conn = GetConnection();
-        conn.Execute(fullQuery, type: CommandType.Text);
+        conn.Execute(fullQuery, commandType: CommandType.Text);
     }
 
     public void Delete(IEnumerable<long> ids)
@@ -46,7 +46,7 @@ public sealed class ProjectTaskLabelLinksRepository(
         var fullQuery = @$"{DeleteQuery} {where}";
 
         using var conn = GetConnection();
-        conn.Execute(fullQuery, type: CommandType.Text);
+        conn.Execute(fullQuery, commandType: CommandType.Text);
     }
 
     public List<ProjectTaskLabelLinkEntity> GetByEntity(long entityId, EntityTypes type)
@@ -55,7 +55,7 @@ public sealed class ProjectTaskLabelLinksRepository(
         var fullQuery = @$"{SelectQuery} {where}";
 
         using var conn = GetConnection();
-        var rows = conn.Query<ProjectTaskLabelLinkEntity>(fullQuery, type: CommandType.Text);
+        var rows = conn.Query<ProjectTaskLabelLinkEntity>(fullQuery, commandType: CommandType.Text);
         return rows.ToList();
     }
 
@@ -89,7 +89,7 @@ public sealed class ProjectTaskLabelLinksRepository(
                 {
                     // Writes the database-generated Id back onto the passed item, so callers see
                     // it mutated.
-                    item.Id = conn.ExecuteScalar<long>(InsertQuery, o, type: CommandType.Text);
+                    item.Id = conn.ExecuteScalar<long>(InsertQuery, o, commandType: CommandType.Text);
                 }
             }
 
@@ -115,7 +115,7 @@ public sealed class ProjectTaskLabelLinksRepository(
         {
             if (item.Id == 0)
             {
-                item.Id = conn.ExecuteScalar<long>(InsertQuery, o, type: CommandType.Text);
+                item.Id = conn.ExecuteScalar<long>(InsertQuery, o, commandType: CommandType.Text);
             }
         }
 
@@ -128,7 +128,7 @@ public sealed class ProjectTaskLabelLinksRepository(
         var fullQuery = @$"{DeleteQuery} {where}";
 
         using var conn = GetConnection();
-        conn.Execute(fullQuery, type: CommandType.Text);
+        conn.Execute(fullQuery, commandType: CommandType.Text);
     }
 
     public Dictionary<long, List<long>> GetEntityIdsByLabels(List<long> labelIds, EntityTypes type)
@@ -149,7 +149,7 @@ public sealed class ProjectTaskLabelLinksRepository(
                         $@"GROUP BY ""EntityId"";";
 
         using var conn = GetConnection();
-        var rows = conn.Query<(long, long[])>(fullQuery, type: CommandType.Text);
+        var rows = conn.Query<(long, long[])>(fullQuery, commandType: CommandType.Text);
 
         // ARRAY_AGG never yields null for a group here, but a null array still maps to an empty
         // list.

@@ -20,7 +20,7 @@ namespace Storage.Dal.Postgre.Impl.Widgets
             // LEFT JOIN returns every widget; UserId is null on rows the user has not chosen, so
             // callers tell chosen from unchosen by that column.
             string query = @"SELECT w.""Id"" ,w.""Name"" ,w.""Type""  ,w.""Timestamp"" ,w.""IconId"" ,wu.""UserId""  FROM public.""Widgets"" AS w  LEFT JOIN public.""WidgetUsers"" AS wu  on wu.""WidgetId""=w.""Id"" and wu.""UserId""=:userId";
-            return db.Query<Widget>(query: query,param: new {userId = user.Id}).ToList();
+            return db.Query<Widget>(sql: query,param: new {userId = user.Id}).ToList();
         } 
         public void Add(User user,int widgetId)
         {

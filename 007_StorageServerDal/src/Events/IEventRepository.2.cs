@@ -11,7 +11,7 @@ namespace Storage.Server.Dal.Events;
 /// Main calendar storage: event details, participants, materials, customizations and status
 /// updates.
 /// </summary>
-public interface IEventRepository
+public partial interface IEventRepository
 {
     /// <summary>
     /// Deleted-event records for one uid in a calendar; a list, since one uid may be deleted more

@@ -11,7 +11,7 @@ namespace Storage.Server.Dal.Files
     /// <summary>
     /// Интерфейс репозитория документов
     /// </summary>
-    public interface IDocumentRepository
+    public partial interface IDocumentRepository
     {
         /// <summary>
         /// Удаление версий файлов

@@ -4,7 +4,7 @@ using Storage.Server.Contracts.Models;
 
 namespace Storage.Server.Dal.Impl.Auth;
 
-public sealed class ClientsRepository :RepositoryBase,IClientsRepository
+public sealed partial class ClientsRepository :RepositoryBase,IClientsRepository
 {
     private readonly string _select = @"SELECT a.[Id]
 								  ,a.[Name]

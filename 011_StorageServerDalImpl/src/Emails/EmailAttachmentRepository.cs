@@ -5,7 +5,7 @@ using System.Data;
 
 namespace Storage.Server.Dal.Impl.Emails;
 
-public sealed class EmailAttachmentRepository : RepositoryBase, IEmailAttachmentRepository
+public sealed partial class EmailAttachmentRepository : RepositoryBase, IEmailAttachmentRepository
 {
   public EmailAttachmentRepository()
       : base(ConstsRepositories.StorageServerConnection)
