@@ -77,3 +77,8 @@ INSERT INTO public."Permissions" ("Code", "Description", "CreatedAt", "UpdatedAt
     ('users.locale.management', 'users.locale.management', timezone('utc', now()), timezone('utc', now())),
     ('users.managediskdata.transfer', 'users.managediskdata.transfer', timezone('utc', now()), timezone('utc', now()))
 ON CONFLICT ("Code") DO NOTHING;
+
+-- The schema above already holds what migration 031 brought in, so its marker row is present;
+-- DocumentVersionRepository.IsCleanupAllowed looks it up by Path before version clean-up may run.
+INSERT INTO public."Versions" ("Path") VALUES ('031_InitVersionCleanupAllowed')
+ON CONFLICT ("Path") DO NOTHING;

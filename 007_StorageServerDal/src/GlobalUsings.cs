@@ -11,4 +11,3 @@ global using Storage.Server.Dal.Chats;
 global using System.Runtime.CompilerServices;
 global using Storage.Server.Contracts;
 global using Storage.Server.Contracts.Models;
-global using Storage.Server.Common.Utils;

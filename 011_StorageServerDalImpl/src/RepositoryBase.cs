@@ -27,21 +27,24 @@ public abstract class RepositoryBase
 	/// </summary>
 	protected const string Schema = "dbo";
 
-	private readonly string _connectionName;
-
 	/// <summary>
 	/// Binds the repository to the connection string with this name in the ConnectionStrings section.
 	/// </summary>
 	/// <param name="connectionName">Name of the connection string, e.g. <see cref="ConstsRepositories.StorageServerConnection"/></param>
 	protected RepositoryBase(string connectionName)
 	{
-		_connectionName = connectionName;
+		ConnectionName = connectionName;
 	}
+
+	/// <summary>
+	/// Name of the connection string in the ConnectionStrings section.
+	/// </summary>
+	protected string ConnectionName { get; }
 
 	/// <summary>
 	/// The connection string this repository works on.
 	/// </summary>
-	protected string ConnectionString => ConnectionStrings.GetOrAdd(_connectionName, ReadConnectionString);
+	protected string ConnectionString => ConnectionStrings.GetOrAdd(ConnectionName, ReadConnectionString);
 
 	/// <summary>
 	/// A new, not yet opened connection to SQL Server; Dapper opens it on the first command and the

@@ -451,7 +451,7 @@ namespace Storage.Server.Services.Impl.Dlp
                 BackoffMs = 500,
                 ResultTimeoutMs = 60000,
                 WhenDownWaitMs = 30000,
-                OnTimeout = DlpOnTimeout.Error,
+                OnTimeout = DlpOnTimeout.Block,
                 FileTypesMode = DlpFileTypesMode.All,
                 AllowedExt = new List<string>(),
                 BlockedExt = new List<string>(),

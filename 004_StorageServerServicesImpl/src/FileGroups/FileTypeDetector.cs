@@ -1,3 +1,4 @@
+using Storage.Server.Services.FileGroups;
 using Storage.Server.Services.FileGroups.Entities;
 
 namespace Storage.Server.Services.Impl.FileGroups;

@@ -22,18 +22,18 @@ public static class FileUploadPolicyEvaluator
             extension ?? string.Empty, StringComparer.OrdinalIgnoreCase);
         // The equality flips the membership test by mode: in ConditionalAllow an extension outside
         // the list is denied, in the other mode one inside it is.
-        return (policy.Mode == FileUploadPolicyMode.ConditionalAllow) == !contains;
+        return (policy.Mode == FileUploadPolicyMode.Whitelist) == !contains;
     }
 
     public static List<FileUploadPolicyViolation> Evaluate(
         IEnumerable<FileUploadPolicy> policies,
         string extension,
         FileTypeDetectionResult? detection,
-        FileUploadChecks checks = FileUploadChecks.NativeExtensions |
-                                  FileUploadChecks.NativeMime |
-                                  FileUploadChecks.ManualMime |
-                                  FileUploadChecks.OfficeCuratedDenials |
-                                  FileUploadChecks.ConditionalFallback)
+        FileUploadChecks checks = FileUploadChecks.Extension |
+                                  FileUploadChecks.ContentSignature |
+                                  FileUploadChecks.ManualMimeList |
+                                  FileUploadChecks.MimeCompatibility |
+                                  FileUploadChecks.Undetermined)
     {
         var violations = new List<FileUploadPolicyViolation>();
         foreach (var policy in policies.OrderBy(x => x.Id))
@@ -55,13 +55,13 @@ public static class FileUploadPolicyEvaluator
             var expectedMime = FileMimeRules.GetExpectedMimeType("file" + extension, extension);
             // The extension rule is checked before the reliability test, so it still reports when
             // the content type cannot be trusted.
-            if (Has(checks, FileUploadChecks.NativeExtensions) && IsExtensionDenied(policy, extension))
-                Deny(FileGroupValidationReason.ExtensionDenied, extension, []);
+            if (Has(checks, FileUploadChecks.Extension) && IsExtensionDenied(policy, extension))
+                Deny(FileGroupValidationReason.FileTypeNotAllowed, extension, []);
 
             // With only NativeExtensions requested, no content-based check runs, so the detection
             // result is not needed.
-            if ((checks & (FileUploadChecks.NativeMime | FileUploadChecks.ManualMime |
-                           FileUploadChecks.OfficeCuratedDenials | FileUploadChecks.ConditionalFallback)) == 0)
+            if ((checks & (FileUploadChecks.ContentSignature | FileUploadChecks.ManualMimeList |
+                           FileUploadChecks.MimeCompatibility | FileUploadChecks.Undetermined)) == 0)
                 continue;
 
             // An unreliable or missing detection ends this policy's checks. The one exception is
@@ -69,16 +69,16 @@ public static class FileUploadPolicyEvaluator
             // binary type and which the manual list explicitly accepts.
             if (detection == null || !detection.IsReliable)
             {
-                if (!(policy.Mode == FileUploadPolicyMode.ConditionalAllow && isMatch &&
+                if (!(policy.Mode == FileUploadPolicyMode.Whitelist && isMatch &&
                       expectedMime == Generic && policy.ManualMimeCheckEnabled &&
                       policy.ManualMimeTypes.Contains(Generic) && detection?.MimeType is Generic) &&
-                    Has(checks, FileUploadChecks.ConditionalFallback))
-                    Deny(FileGroupValidationReason.MimeTypeUndetermined, extension, [expectedMime]);
+                    Has(checks, FileUploadChecks.Undetermined))
+                    Deny(FileGroupValidationReason.FileTypeUndetermined, extension, [expectedMime]);
                 continue;
             }
 
-            if (Has(checks, FileUploadChecks.NativeMime) &&
-                policy.Mode == FileUploadPolicyMode.ConditionalRestrict)
+            if (Has(checks, FileUploadChecks.ContentSignature) &&
+                policy.Mode == FileUploadPolicyMode.Blacklist)
                 foreach (var deniedExtension in effective)
                 {
                     var deniedMime = FileMimeRules.GetExpectedMimeType("file" + deniedExtension, deniedExtension);
@@ -90,32 +90,32 @@ public static class FileUploadPolicyEvaluator
                         (deniedMime == detection.MimeType ||
                          deniedMime == "application/x-msdownload" &&
                          detection.MimeType is "application/x-executable" or "application/x-mach-binary"))
-                        Deny(FileGroupValidationReason.ExtensionDenied, deniedExtension, [deniedMime]);
+                        Deny(FileGroupValidationReason.FileTypeNotAllowed, deniedExtension, [deniedMime]);
                 }
 
             // This check only applies when the extension has a specific expected type. It fires
             // when the detected content is not compatible with that type.
-            if (Has(checks, FileUploadChecks.OfficeCuratedDenials) && expectedMime != Generic &&
+            if (Has(checks, FileUploadChecks.MimeCompatibility) && expectedMime != Generic &&
                 !FileMimeRules.IsCompatible(extension, expectedMime, detection.MimeType))
-                Deny(FileGroupValidationReason.MimeTypeDenied, extension, [expectedMime]);
+                Deny(FileGroupValidationReason.MimeTypeMismatch, extension, [expectedMime]);
 
             if (policy.ManualMimeCheckEnabled)
             {
-                if (Has(checks, FileUploadChecks.ManualMime))
+                if (Has(checks, FileUploadChecks.ManualMimeList))
                 {
                     var manualMatch = policy.ManualMimeTypes.Contains(detection.MimeType, StringComparer.OrdinalIgnoreCase);
                     // In ConditionalAllow the detected type must appear in the manual list; in the
                     // other mode appearing in it is a violation.
-                    if (policy.Mode == FileUploadPolicyMode.ConditionalAllow ? !manualMatch : manualMatch)
-                        Deny(FileGroupValidationReason.MimeTypeDenied, extension, policy.ManualMimeTypes);
+                    if (policy.Mode == FileUploadPolicyMode.Whitelist ? !manualMatch : manualMatch)
+                        Deny(FileGroupValidationReason.MimeTypeMismatch, extension, policy.ManualMimeTypes);
                 }
             }
-            else if ((Has(checks, FileUploadChecks.ConditionalFallback) &&
-                     policy.Mode == FileUploadPolicyMode.ConditionalAllow &&
+            else if ((Has(checks, FileUploadChecks.Undetermined) &&
+                     policy.Mode == FileUploadPolicyMode.Whitelist &&
                      isMatch && expectedMime == Generic) &&
                      (policy.CustomExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase) ||
                       FileMimeRules.GetDetectionSupport(extension) == "D"))
-                Deny(FileGroupValidationReason.MimeTypeUndetermined, extension, []);
+                Deny(FileGroupValidationReason.FileTypeUndetermined, extension, []);
         }
 
         return violations;

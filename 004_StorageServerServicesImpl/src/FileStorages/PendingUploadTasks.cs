@@ -25,7 +25,7 @@ namespace Storage.Server.Services.Impl.FileStorages
 
             return GetTasks<FileOriginalData>(
                 taskRepository,
-                UserTaskType.UploadFile,
+                UserTaskType.UploadFileToStorage,
                 data => IsSameStorage(data.StorageId, storageId)
                     && ((!string.IsNullOrWhiteSpace(fileId) && data.FileId == fileId)
                         || (!string.IsNullOrWhiteSpace(externalId) && data.ExternalId == externalId)));
@@ -37,7 +37,7 @@ namespace Storage.Server.Services.Impl.FileStorages
 
             return GetTasks<FolderOriginalData>(
                 taskRepository,
-                UserTaskType.UploadFolder,
+                UserTaskType.UploadFileToFolderStorage,
                 data => data.FileId == fileId && IsSameStorage(data.StorageId, storageId));
         }
 
@@ -48,7 +48,7 @@ namespace Storage.Server.Services.Impl.FileStorages
             {
                 // Cancellation marks tasks Deleted and saves them one by one; the same status is
                 // what IsCanceled checks for.
-                task.Status = UserTaskStatus.Deleted;
+                task.Status = UserTaskStatus.Canceled;
                 task.Message = reason;
                 taskRepository.Save(task);
             }
@@ -64,7 +64,7 @@ namespace Storage.Server.Services.Impl.FileStorages
             // Reloads the task so a cancel saved elsewhere is seen; a task with no positive Id is
             // treated as never canceled.
             var current = taskRepository.Get(task.Id);
-            return current?.Status == UserTaskStatus.Deleted;
+            return current?.Status == UserTaskStatus.Canceled;
         }
 
         private static List<UserTask> GetTasks<TData>(
@@ -74,7 +74,7 @@ namespace Storage.Server.Services.Impl.FileStorages
         {
             // Only New tasks are fetched; the type is checked again in case the repository returns
             // other types.
-            return (taskRepository.Get(-1, UserTaskStatus.New, type) ?? new List<UserTask>())
+            return (taskRepository.Get(-1, UserTaskStatus.Register, type) ?? new List<UserTask>())
                 .Where(task => task.Type == type && Matches(task, match))
                 .ToList();
         }

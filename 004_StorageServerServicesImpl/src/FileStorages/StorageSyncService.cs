@@ -96,7 +96,7 @@ public sealed class StorageSyncService : IStorageSyncService
 				else if (task.Retry < _maxRetryCount)
 				{
 					task.Retry++;
-					task.Status = UserTaskStatus.Init;
+					task.Status = UserTaskStatus.Register;
 				}
 			}
 
@@ -168,7 +168,7 @@ public sealed class StorageSyncService : IStorageSyncService
 				else if (task.Retry < _maxRetryCount)
 				{
 					task.Retry++;
-					task.Status = UserTaskStatus.Init;
+					task.Status = UserTaskStatus.Register;
 				}
 			}
 

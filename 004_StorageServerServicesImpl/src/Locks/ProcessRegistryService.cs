@@ -9,7 +9,7 @@ using Storage.Server.Services.Locks;
 
 namespace Storage.Server.Services.Impl.Locks;
 
-public sealed class ProcessRegistryService : IProcessRegistryService
+public sealed partial class ProcessRegistryService : IProcessRegistryService
 {
     private readonly ProcessInfoParams _processInfoParams;
     private readonly IProcessRegistryRepository _repository;
@@ -90,6 +90,8 @@ public sealed class ProcessRegistryService : IProcessRegistryService
                             await _repository.CleanupAsync(ctx).ConfigureAwait(false);
                             _lastCleanup = DateTime.Now;
                         }
+
+                        OnCoordination();
                     }
                 }
                 catch (Exception ex)
@@ -135,8 +137,8 @@ public sealed class ProcessRegistryService : IProcessRegistryService
         {
             // Coordinator status changes only for Backup processes and only when a key is
             // returned. Otherwise the previous _isCoordinator value stays.
-            if (res.Key != null && _processInfoParams.Type == ProcessType.Backup)
-                _isCoordinator = res.Key == _processInfo.Key;
+            if (res.Key != null && _processInfoParams.Type == ProcessType.Processing)
+                SetCoordinator(res.Key == _processInfo.Key);
         }
     }
 

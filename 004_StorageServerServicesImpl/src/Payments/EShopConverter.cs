@@ -1,8 +1,6 @@
 using Storage.Server.Common.Helpers;
 using Storage.Server.Contracts.Exceptions;
 using Storage.Server.Contracts.Payments;
-using Storage.Server.Dal.Payments.Entities;
-using Storage.Server.Services.Payments;
 
 namespace Storage.Server.Services.Impl.Payments
 {

@@ -4,7 +4,7 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Categories;
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Files;
-using Storage.Server.Contracts.Helpers.DiffEntitiesExtensions;
+using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.ProhibitingPolicies;
 using Storage.Server.Dal.Categories;
 using Storage.Server.Dal.ProhibitingPolicies.Models;

@@ -91,7 +91,7 @@ namespace Storage.Server.Services.Impl.Searcher
             document.Add(new IndexField("Login", item.Login ?? string.Empty));
 
             document.Add(new IndexField("Address", item.Address ?? string.Empty));
-            document.Add(new IndexField("FullName", DiffEntitiesExtensions.GetFullName(item) ?? string.Empty));
+            document.Add(new IndexField("FullName", Extensions.GetFullName(item) ?? string.Empty));
             // "FullName" holds the composed name and "displayname" holds the raw FullName
             // property.
             document.Add(new IndexField("displayname", item.FullName ?? string.Empty));
@@ -179,7 +179,7 @@ namespace Storage.Server.Services.Impl.Searcher
                 new IndexFieldData()
                 {
                     Name = "FullName",
-                    Value = DiffEntitiesExtensions.GetFullName(item) ?? string.Empty
+                    Value = Extensions.GetFullName(item) ?? string.Empty
                 },
                 new IndexFieldData()
                 {

@@ -18,7 +18,7 @@ using Storage.Server.Services.UserActions.Entities;
 
 namespace Storage.Server.Services.Impl.Settings
 {
-    public sealed class CommonSettingsService : ICommonSettingsService
+    public sealed partial class CommonSettingsService : ICommonSettingsService
     {
         private readonly IMessageSettingsService _messageSettingsService;
         private readonly ICustomerSettingsRepository _customerSettingsRepository;
@@ -87,7 +87,7 @@ namespace Storage.Server.Services.Impl.Settings
 
                 switch (container.Type)
                 {
-                    case CommonSettingType.TeamSettings:
+                    case CommonSettingType.Commands:
                         // Holds the same instance that SwitchTeamAccess mutates, so read IsEnabled
                         // from it before that call; reading it afterwards would always match the
                         // new value.
@@ -97,7 +97,7 @@ namespace Storage.Server.Services.Impl.Settings
                         // export message is published only when access goes from disabled to
                         // enabled, not on repeated saves with access already on.
                         if (!old.IsEnabled && container.Data.TeamSettings.IsEnabled) // передаем данные о юзерах только при первом включении тимспейса
-                            _bus.Publish(new Messages.StartExportUserOtherSystemMessage());
+                            _bus.Publish(new StartExportUserOtherSystemMessage());
                         PersistSettings(settings);
                         break;
                     case CommonSettingType.CommonViewSettings:
@@ -254,7 +254,7 @@ namespace Storage.Server.Services.Impl.Settings
                 .Select(x => new UserActionPriorityItem
                 {
                     Id = x.Id,
-                    Type = Enum.TryParse(x.TypeCode, out UserActionType userActionType) ? userActionType : UserActionType.None,
+                    Type = Enum.TryParse(x.TypeCode, out UserActionType userActionType) ? userActionType : UserActionType.Unknown,
                     TypeName = x.Name,
                     Level = (UserActionPriorityLevel)x.Level,
                     ModuleName = x.System

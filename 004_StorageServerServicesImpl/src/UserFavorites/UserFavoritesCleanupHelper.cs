@@ -28,6 +28,6 @@ public sealed class UserFavoritesCleanupHelper(IUserFavoriteRepository userFavor
             return;
         }
 
-        userFavoriteRepository.Remove(sprintIds, EntityTypes.ProjectSprint);
+        userFavoriteRepository.Remove(sprintIds, EntityTypes.Sprint);
     }
 }

@@ -6,6 +6,7 @@ using Storage.Server.Dal;
 using Storage.Server.Dal.Notifications;
 using Storage.Server.Dal.Notifications.Entities;
 using System.Data;
+using NotificationState = Storage.Server.Contracts.Notifications.NotificationState;
 
 namespace Storage.Dal.Postgre.Impl.Notifications;
 

@@ -8,7 +8,7 @@ namespace Storage.Server.Dal.Locks
     /// <summary>
     /// Репозиторий блокировок сущностей (staff.lock_stat).
     /// </summary>
-    public interface ILockStatRepository
+    public partial interface ILockStatRepository
     {
         /// <summary>
         /// Атомарный захват блокировки сущности.

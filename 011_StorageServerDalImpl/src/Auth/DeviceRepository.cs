@@ -180,7 +180,7 @@ namespace Storage.Server.Dal.Impl.Auth
 		{
 			// Ids are joined into the SQL text; an empty sequence produces "in()", which SQL
 			// Server rejects.
-			string qry = $@"UPDATE dbo.[Devices] WITH(ROWLOCK) SET [Status]={(int) DeviceStatus.Blocked} WHERE [Id] in({string.Join(",", deviceIds)})
+			string qry = $@"UPDATE dbo.[Devices] WITH(ROWLOCK) SET [Status]={(int) DeviceStatus.Disabled} WHERE [Id] in({string.Join(",", deviceIds)})
                  SELECT @@ROWCOUNT as cnt";
 			using (var connection = GetConnection())
 				connection.Query(qry);

@@ -94,7 +94,7 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
         using var c = GetConnection();
 
         var roles = c.Query<Role>(sql, new { userId = user.Id }, commandType: CommandType.Text).ToList();
-        roles.AddRange(GetByType(RoleType.CustomerUser, user.CustomerId));
+        roles.AddRange(GetByType(RoleType.All, user.CustomerId));
         return roles;
     }
 
@@ -112,7 +112,7 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
         using var c = GetConnection();
 
         var roles = c.Query<Role>(sql, commandType: CommandType.Text).ToList();
-        roles.AddRange(GetByType(RoleType.CustomerUser, customerId));
+        roles.AddRange(GetByType(RoleType.All, customerId));
         return roles;
     }
 

@@ -6,7 +6,7 @@ using System.Data;
 
 namespace Storage.Server.Dal.Impl.Emails;
 
-public sealed class EmailFolderRepository : RepositoryBase, IEmailFolderRepository
+public sealed partial class EmailFolderRepository : RepositoryBase, IEmailFolderRepository
 {
   private readonly string _select = "SELECT [Id] ,[Name],[OwnerId],[ParentId],[Type],[Hash],[UserEmailId],[Status],[UidValidity],[UidNext] " +
                     "FROM [dbo].[EmailFolders] with(nolock)";

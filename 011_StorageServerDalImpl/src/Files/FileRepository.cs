@@ -10,7 +10,7 @@ using Consts = Storage.Server.Dal.ConstsRepositories;
 
 namespace Storage.Server.Dal.Impl.Files
 {
-	public sealed class FileRepository : RepositoryBase, IFileRepository
+	public sealed partial class FileRepository : RepositoryBase, IFileRepository
 	{
 		#region Инициализация
 
@@ -83,26 +83,26 @@ namespace Storage.Server.Dal.Impl.Files
 					case DocumentSortField.Id:
 						orderExpression = "f.[Id]";
 						break;
-					case DocumentSortField.CreationDate:
+					case DocumentSortField.Date:
 						orderExpression = "f.[Timestamp]";
 						break;
-					case DocumentSortField.Creator:
+					case DocumentSortField.Author:
 						// Sorting by creator needs the owner's contact name; LEFT JOINs keep files
 						// whose owner or contact is missing, and those sort as NULL.
 						sortField = " LEFT JOIN [dbo].[Users] u  on u.[Id]=f.[OwnerId]  LEFT JOIN [dbo].[Contacts] c    on c.[Id]=u.[ContactId] ";
 						orderExpression = "c.[FullName]";
 						break;
-					case DocumentSortField.FileName:
+					case DocumentSortField.Name:
 						orderExpression = "f.[Name]";
 						break;
-					case DocumentSortField.Format:
+					case DocumentSortField.Type:
 						orderExpression = "f.[MimeType]";
 						break;
-					case DocumentSortField.FileSize:
+					case DocumentSortField.Size:
 						orderExpression = "f.[Size]";
 						break;
 					// Modification date sorts on the same Timestamp column as creation date.
-					case DocumentSortField.ModificationDate:
+					case DocumentSortField.UpdateDate:
 						orderExpression = "f.[Timestamp]";
 						break;
 					default:

@@ -6,7 +6,7 @@ using Dapper;
 
 namespace Storage.Server.Dal.Impl.FlexibleTables;
 
-public sealed class FlexibleTableFieldRepository : RepositoryBase, IFlexibleTableFieldRepository
+public sealed partial class FlexibleTableFieldRepository : RepositoryBase, IFlexibleTableFieldRepository
 {
     public FlexibleTableFieldRepository() : base(ConstsRepositories.StorageServerConnection) { }
 

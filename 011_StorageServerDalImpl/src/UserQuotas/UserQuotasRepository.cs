@@ -51,7 +51,7 @@ public sealed partial class UserQuotasRepository : RepositoryBase, IUserQuotasRe
         var sql = $@"SELECT SUM([FilesCount]) as FilesCount , SUM([DocumentsCount]) as DocumentsCount, SUM([UsedMemory]) as UsedMemory" +
                   $" FROM [dbo].[Users] u " +
                   $" JOIN [dbo].[UserMetrics] as m   ON u.[Id] =m.[UserId] " +
-                  $" WHERE  u.[CustomerId] =@customerId AND u.[Status] != {(int)UserEntityState.Deleted}  ";
+                  $" WHERE  u.[CustomerId] =@customerId AND u.[Status] != {(int)UserStatus.Deleted}  ";
 
         using var connection = this.GetConnection();
 
@@ -200,7 +200,7 @@ public sealed partial class UserQuotasRepository : RepositoryBase, IUserQuotasRe
         // Only quotas that have at least one user come back; quotas with no users get no row
         // rather than a count of zero.
         var sql = $"SELECT Count(*) as Count, m.QuotaId as Entity FROM [dbo].[UserMetrics] m with(nolock) " +
-                  $"JOIN [dbo].[Users] u with(nolock) ON u.Id = m.UserId {customerSql} AND u.[Status] != {(int)UserEntityState.Deleted} " +
+                  $"JOIN [dbo].[Users] u with(nolock) ON u.Id = m.UserId {customerSql} AND u.[Status] != {(int)UserStatus.Deleted} " +
                   $"WHERE m.QuotaId IN ({ids	.ToInJoin(x => x.ToString(CultureInfo.InvariantCulture))}) GROUP BY m.QuotaId ";
         using var connection = this.GetConnection();
 

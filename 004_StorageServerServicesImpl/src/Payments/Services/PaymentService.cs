@@ -2,7 +2,6 @@ using System.Data;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using Storage.Server.Contracts.Enums;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Payments;
 using Storage.Server.Contracts.Payments.Entities;
@@ -28,7 +27,7 @@ using System.Threading.Tasks;
 /// licence e-mail, CalcPayment prices a request and credits the unused part of the current plan,
 /// and the rest store orders and queue refresh messages.
 /// </summary>
-public sealed class PaymentService : IPaymentService
+public sealed partial class PaymentService : IPaymentService
 {
     private readonly IPaymentServiceProxy _paymentProxy;
     private readonly ITenantRepository _tenantRepository;

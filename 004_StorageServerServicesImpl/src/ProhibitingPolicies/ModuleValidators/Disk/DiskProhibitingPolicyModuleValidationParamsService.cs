@@ -108,7 +108,7 @@ public sealed class DiskProhibitingPolicyModuleValidationParamsService : IProhib
     /// and ToDictionary throws if one entity lists the same type twice.
     /// </summary>
     private static bool TryGetAllowedParams(ProhibitingPolicyRule prohibition,
-        out Dictionary<Contracts.ProhibitingPolicies.ProhibitionParamTypes, ProhibitionModuleActions.ModuleActionEntityParam>? allowedParams)
+        out Dictionary<Contracts.ProhibitingPolicies.ProhibitionParamTypes, Dal.ProhibitingPolicies.Models.ProhibitionModuleActions.ModuleActionEntityParam>? allowedParams)
     {
         var module = ProhibitingPoliciesService.Prohibitions
             .FirstOrDefault(module => module.Module == prohibition.Module);
