@@ -8,11 +8,16 @@ if [ ! -d /usr/lib/postgresql ] || ! command -v pg_ctlcluster >/dev/null; then
 fi
 ver=$(ls /usr/lib/postgresql | sort -n | tail -1)
 pg_lsclusters -h | grep -q "^$ver main" || pg_createcluster "$ver" main >/dev/null
-pg_ctlcluster "$ver" main start 2>/dev/null || true
+pg_ctlcluster "$ver" main start >/dev/null 2>&1 || true
+export PGOPTIONS="-c client_min_messages=warning"
 for _ in $(seq 1 30); do pg_isready -q -h localhost && break; sleep 1; done
 as_pg() { su postgres -c "psql -v ON_ERROR_STOP=1 -qtAc \"$1\""; }
 [ "$(as_pg "SELECT 1 FROM pg_roles WHERE rolname='storage'")" = 1 ] || as_pg "CREATE ROLE storage LOGIN PASSWORD 'storage'"
 [ "$(as_pg "SELECT 1 FROM pg_database WHERE datname='storage'")" = 1 ] || as_pg "CREATE DATABASE storage OWNER storage"
+[ "$(as_pg "SELECT 1 FROM pg_database WHERE datname='pagesdb'")" = 1 ] || as_pg "CREATE DATABASE pagesdb OWNER storage"
 for f in "$here"/005_StorageDalPostgreImpl/sql/*.sql; do
   PGPASSWORD=storage psql -q -h localhost -U storage -d storage -v ON_ERROR_STOP=1 -f "$f"
+done
+for f in "$here"/005_StorageDalPostgreImpl/sql/pages/*.sql; do
+  PGPASSWORD=storage psql -q -h localhost -U storage -d pagesdb -v ON_ERROR_STOP=1 -f "$f"
 done

@@ -23,6 +23,9 @@ namespace Storage.Server.Contracts
         /// <summary> No right beyond reading; the same value as <see cref="Read"/>. </summary>
         None = Read,
 
+        /// <summary> No access level asked for: the same as <see cref="None"/> (EmailAccessRightsService's default) </summary>
+        NotSet = None,
+
         Comment = 1,
 
         Review = 1 << 1,
@@ -47,5 +50,8 @@ namespace Storage.Server.Contracts
         LockDownload = 1 << 15,
 
         Guest = 1 << 16,
+
+        /// <summary> Owner of the entity: above every granted right </summary>
+        Owner = 1 << 17,
     }
 }

@@ -10,6 +10,8 @@ namespace Storage.Server.Contracts
         File = 1,
         Document = 2,
         Directory = 3,
+        /// <summary>A folder is a directory.</summary>
+        Folder = Directory,
         Customer = 4,
         User = 5,
         Favorite = 6,
@@ -57,7 +59,19 @@ namespace Storage.Server.Contracts
         CustomView = 54,
         ProjectAttachment = 55,
         SharedLink = 56,
-        Category = 57
+        Category = 57,
+
+        // Other names of the same entity types used by the PostgreSQL repositories.
+        /// <summary>A project task; the same as ProjectTask.</summary>
+        Task = ProjectTask,
+        /// <summary>The same as Calendar.</summary>
+        Calendars = Calendar,
+        /// <summary>The same as MenuTail.</summary>
+        MenuTails = MenuTail,
+        /// <summary>A room (quota relations join it to DocumentDirectories); the same as Room.</summary>
+        RoomMember = Room,
+        /// <summary>A user (quota relations join it to Users); the same as User.</summary>
+        MemberUser = User
     }
 
     public enum ItemOrigin
@@ -69,6 +83,10 @@ namespace Storage.Server.Contracts
     public enum SortMode
     {
         Evbera = 0,
-        Desc = 1
+        Desc = 1,
+        /// <summary>Ascending order; the same as Evbera.</summary>
+        Ascending = Evbera,
+        /// <summary>Descending order; the same as Desc.</summary>
+        DESC = Desc
     }
 }

@@ -16,8 +16,8 @@ namespace Storage.Server.Controllers
         /// Признак включенной интеграции Kerberos
         /// Active Directory и Federation Service
         /// </summary>
-        public static bool IsKerberos => EsiaType == EsiaType.ActiveDirectoryPriority ||
-                                         EsiaType == EsiaType.ActiveDirectoryOnlyWindow;
+        public static bool IsKerberos => EsiaType == EsiaType.kerberos ||
+                                         EsiaType == EsiaType.kerberosOnly || EsiaType == EsiaType.kerberosonly;
 
         /// <summary>
         /// Количество документов для загрузки от пользователя

@@ -4,10 +4,7 @@ using Storage.Server.Dal;
 using Storage.Server.Dal.Users;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Services.Cache;
 using Storage.Server.Services.Events;
-using Storage.Server.Services.Exceptions;
-using Storage.Server.Services.Workflow.Security;
 
 namespace Storage.Server.Services
 {

@@ -7,6 +7,8 @@ namespace Storage.Server.Contracts.BackgroundTasks
     {
         Unknown = 0,
         Pending = 1,
+        /// <summary>Waiting to run; the same as Pending.</summary>
+        WaitToRun = Pending,
         Running = 2,
         Suspended = 3,
         Completed = 4,

@@ -17,6 +17,18 @@ namespace Storage.Server.Contracts.Entities
         SingleUnlimited = 12,
         TimeLimit = 13,
         HideUnlimited = 14,
-        DsSingleCall = 15
+        DsSingleCall = 15,
+
+        /// <summary> The same as FiveMinutes (a "minute" link lives five minutes) </summary>
+        Minute = FiveMinutes,
+
+        /// <summary> The same as OneHour </summary>
+        Hour = OneHour,
+
+        /// <summary> The same as Unlimited </summary>
+        Permanent = Unlimited,
+
+        /// <summary> Marked for deletion; the next free number after DsSingleCall </summary>
+        NearDelete = 16
     }
 }

@@ -125,7 +125,10 @@ namespace Storage.Server.Contracts.Events
         /// <summary>
         /// Повтор в году, в определённые дни
         /// </summary>
-        EachYear = 4
+        EachYear = 4,
+
+        /// <summary>Not recurring; the same as OneTime.</summary>
+        None = OneTime
     }
 
     /// <summary> Единица времени для установки повтора </summary>

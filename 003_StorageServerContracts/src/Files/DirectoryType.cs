@@ -10,6 +10,8 @@ namespace Storage.Server.Contracts.Files
         /// </summary>
         Unknown = -1,
         Default = 0,
+        /// <summary>No flag set; the same as Default.</summary>
+        None = Default,
         Public = 1 << 0, // 1
         Private = 1 << 1, // 2
         Common = 1 << 2, //4
@@ -38,6 +40,35 @@ namespace Storage.Server.Contracts.Files
         /// </summary>
         Trash = 1 << 27,
 
-        GlobalTrash = 369098752
+        GlobalTrash = 369098752,
+
+        // Names of the same types used by the repositories of another version (005/011).
+
+        /// <summary> Ordinary folder: no special type bit </summary>
+        Folder = Default,
+
+        /// <summary> Public folder (the "publicType" every user may see) </summary>
+        PublicPersonal = Public,
+
+        /// <summary> Organisation root ("Общие" / "Common") </summary>
+        Root = Common,
+
+        /// <summary> Organisation root owned by the organisation (OwnerId = -CustomerId) </summary>
+        PublicOrganization = Common,
+
+        /// <summary> Organisation trash owned by the organisation (OwnerId = -CustomerId) </summary>
+        PublicOrganizationTrash = GlobalTrash,
+
+        /// <summary> User's own documents ("Мои документы" / "My documents") </summary>
+        Personal = MyDocument,
+
+        /// <summary> User's own documents (MyDocument) </summary>
+        MyDocuments = MyDocument,
+
+        /// <summary> Favourites (Favorite) </summary>
+        Favorites = Favorite,
+
+        /// <summary> Recently read documents (LastDocuments) </summary>
+        Recent = LastDocuments
     }
 }

@@ -9,6 +9,8 @@ namespace Storage.Server.Contracts.FlexibleTable
         Unknown = 0,
         Active = 1,
         Archive = 2,
-        Delete = 16
+        Delete = 16,
+        /// <summary>The same as Delete.</summary>
+        Deleted = Delete
     }
 }

@@ -22,6 +22,10 @@ namespace Storage.Server.Contracts.Models
         /// <summary> Краткоживущий токен корпоративной учётной записи </summary>
         EnterpriseIdentityShortLived = 0x6,
         /// <summary> Соединение со старым узлом (токен и refresh-токен — Guid) </summary>
-        Connections = 0x7
+        Connections = 0x7,
+        /// <summary> Remote access session; the next free number after Connections </summary>
+        RemoteAccess = 0x8,
+        /// <summary> Session opened through the user broker; counted as remote access </summary>
+        UserBroker = 0x9
     }
 }

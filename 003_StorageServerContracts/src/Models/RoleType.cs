@@ -33,7 +33,9 @@ namespace Storage.Server.Contracts.Models
         /// </summary>
         Hidden = 7,
         Calendar = 8,
-        MeetingRoom = 9
+        MeetingRoom = 9,
+        /// <summary> Manager; the next free number after MeetingRoom </summary>
+        Manager = 10
 
     }
 }

@@ -24,6 +24,17 @@ namespace Storage.Server.Contracts.Models
         Blocked = Ban,
 
         /// <summary> Пользователь не подтвердил учётную запись </summary>
-        Unconfirmed = 3
+        Unconfirmed = 3,
+
+        // Names of the same statuses used by files of another version.
+
+        /// <summary> Active user (the opposite of Disabled) </summary>
+        Normal = Active,
+
+        /// <summary> Active user (set on a newly created user) </summary>
+        Enabled = Active,
+
+        /// <summary> Banned user (counted as "StatusBan") </summary>
+        Banned = Ban
     }
 }

@@ -13,7 +13,7 @@ public class NotificationInfo
     public DateTime Date { get; set; }
 
     /// <summary> Пользователь, от которого уведомление </summary>
-    public long SourceUserId { get; set; }
+    public long? SourceUserId { get; set; }
 
     /// <summary> Имя пользователя, от которого уведомление </summary>
     public string? SourceUserName { get; set; }

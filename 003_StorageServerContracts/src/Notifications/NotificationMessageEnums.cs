@@ -25,6 +25,8 @@ namespace Storage.Server.Contracts.Notifications
         Mail = 4,
         Contacts = 5,
         Admin = 6,
+        /// <summary> Shown on the site; the next free number after Admin </summary>
+        Site = 7,
         /// <summary> Все источники. Только для фильтра</summary>
         All = 4096
     }

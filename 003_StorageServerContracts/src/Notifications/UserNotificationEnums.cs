@@ -17,7 +17,13 @@ namespace Storage.Server.Contracts.Notifications
         User,
 
         /// <summary> Настройки календаря</summary>
-        CalendarSettings
+        CalendarSettings,
+
+        /// <summary> Set by hand; the same as User </summary>
+        Manual = User,
+
+        /// <summary> Taken from the settings; the same as CalendarSettings </summary>
+        FromSettings = CalendarSettings
     }
 
     /// <summary>

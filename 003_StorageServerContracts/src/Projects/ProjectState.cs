@@ -13,6 +13,8 @@ namespace Storage.Server.Contracts.Projects
         DeleteParent = 8, // 8
         Delete = 16, // 16
         DeleteFromArchive = 18, // 18
-        DeleteParentArchive = 20 // 20
+        DeleteParentArchive = 20, // 20
+        /// <summary>The same as Delete.</summary>
+        Deleted = Delete
     }
 }

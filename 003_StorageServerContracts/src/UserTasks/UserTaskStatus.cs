@@ -13,6 +13,12 @@ namespace Storage.Server.Contracts.UserTasks
 		Start = 2,
 		Done = 3,
 		DoneWithErrors = 4,
-		LocalCleared = 5
+		LocalCleared = 5,
+		/// <summary>The same as Register.</summary>
+		Registered = Register,
+		/// <summary>The same as Start.</summary>
+		Started = Start,
+		/// <summary>The same as DoneWithErrors.</summary>
+		DoneWithWarnings = DoneWithErrors
 	}
 }

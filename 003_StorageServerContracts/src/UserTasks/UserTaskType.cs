@@ -28,6 +28,8 @@ namespace Storage.Server.Contracts.UserTasks
 		FederationSync = 20,
 		MigrateQuotaStorage = 21,
 		MigrateQuotaUser = 22,
+		/// <summary>Clear the disk space of a quota; the next free number after MigrateQuotaUser.</summary>
+		ClearDiskQuota = 23,
 
 		/// <summary>
 		/// Document operations start at 100.

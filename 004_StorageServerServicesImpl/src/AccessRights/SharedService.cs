@@ -20,7 +20,6 @@ using Storage.Server.Dal.Categories;
 using Storage.Server.Dal.Entities;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.ProhibitingPolicies.Dtos.Requests;
-using Storage.Server.Dal.ProhibitingPolicies.ProhibitingDictionary;
 using Storage.Server.Dal.ProhibitingPolicies.Services;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Dal.UserHiddenEntities;

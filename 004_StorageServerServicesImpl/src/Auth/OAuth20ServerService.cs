@@ -18,7 +18,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
-using Storage.Server.Common.Models;
 
 namespace Storage.Server.Services.Impl.Auth
 {

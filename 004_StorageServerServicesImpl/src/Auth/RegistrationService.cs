@@ -31,8 +31,6 @@ using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.UserImport;
 using Storage.Server.Dal.UserQuotas;
 using Storage.Server.Dal.Users;
-using Storage.Server.Services.Impl.ChatPermission;
-using Storage.Server.Services.Payments.Interfaces;
 using Storage.Server.Services.Settings;
 using Storage.Server.Services.Settings.Entities;
 using Storage.Server.Services.Settings.Entities.CustomerSetting;

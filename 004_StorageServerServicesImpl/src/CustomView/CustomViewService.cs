@@ -1,22 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Storage.Server.Api.Models.Response.Projects;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
-using Storage.Server.Common.Sort;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.AgileBlocks;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Processing;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Contracts.Views;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Boards;
 using Storage.Server.Dal.CustomViews;
 using Storage.Server.Dal.Projects;
 using Storage.Server.Services.AccessRights;
@@ -76,7 +71,7 @@ namespace Storage.Server.Services.Impl.CustomView
 				throw new ApiException(ApiStatusCode.NotAcceptable, "Item cannot be null");
 			}
 
-			if (item.EntityType == EntityTypes.None || item.EntityId == null || item.EntityId < 1) {
+			if (item.EntityType == EntityTypes.Unknown || item.EntityId == null || item.EntityId < 1) {
 				throw new ApiException(ApiStatusCode.NotAcceptable, "EntityType or EntityId is incorrect");
 			}
 
@@ -359,7 +354,7 @@ namespace Storage.Server.Services.Impl.CustomView
 
 		public void RemoveByEntity(long entityId, EntityTypes type, User user)
 		{
-			if (entityId < 1 || type == EntityTypes.None) {
+			if (entityId < 1 || type == EntityTypes.Unknown) {
 				throw new ApiException(ApiStatusCode.NotAcceptable, "EntityType or EntityId is incorrect");
 			}
 
@@ -435,7 +430,7 @@ namespace Storage.Server.Services.Impl.CustomView
 				if (project.RootProjectId is not null) {
 					projectId = project.RootProjectId.Value;
 				} else if (project.ParentId is not null) {
-					var distinctParentId = _projectRepository.GetDistinctWithParents(new() {
+					var distinctParentId = _projectRepository.GetDistinctWithParents(new List<long> {
 						project.ParentId.Value,
 					});
 					var projParent = _projectRepository.GetByIds(distinctParentId)?.FirstOrDefault(x => !x.ParentId.HasValue);
@@ -448,7 +443,7 @@ namespace Storage.Server.Services.Impl.CustomView
 				return;
 			}
 
-			var hasTagsField = _projectSettingsService.IsEnabledFeature(projectId, ProjectFeatures.Tags);
+			var hasTagsField = _projectSettingsService.IsEnabledFeature(projectId, ProjectFeatures.Labels);
 			if (!values.FastAny()) {
 				values = new Dictionary<string, GenericFieldView>();
 			}
@@ -468,15 +463,15 @@ namespace Storage.Server.Services.Impl.CustomView
 
 			var projectAttributes = _projectTaskAttributeRepository
 				.Get(projectId)
-				.Where(x => x.Type is not ProjectAttributeType.File).ToList();
-			var attributesIds = projectAttributes.Select(x => x.AttributeId).ToList();
+				.ToList();
+			var attributesIds = projectAttributes.Select(x => x.Id).ToList();
 			var removeKeys = values.Keys.Where(key => int.TryParse(key, out int id) && !attributesIds.Contains(id)).ToList();
 			foreach (var key in removeKeys) {
 				values.Remove(key);
 			}
 
 			foreach (var attribute in projectAttributes) {
-				var attributeId = attribute.AttributeId.ToString();
+				var attributeId = attribute.Id.ToString();
 				if (!values.ContainsKey(attributeId)) {
 					values.TryAdd(attributeId, new GenericFieldView()
 					{

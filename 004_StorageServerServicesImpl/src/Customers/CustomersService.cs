@@ -3,8 +3,6 @@ using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
-using Storage.Server.Common.Utils;
-using Storage.Server.Common.Validator.Helpers;
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Helpers;
@@ -20,7 +18,6 @@ using Storage.Server.Services.Customers.Entities;
 using Storage.Server.Services.ExportUsers;
 using Storage.Server.Services.Federation;
 using Storage.Server.Services.Impl.Helpers;
-using Storage.Server.Services.LocalizationServices.Entities;
 using Storage.Server.Services.Settings;
 using Storage.Server.Services.Settings.Entities.CustomerSetting;
 using Storage.Server.Services.Users;
@@ -126,7 +123,7 @@ public sealed class CustomersService : ICustomersService
         var newCustomer = customer.MapCustomer();
         var result = Add(newCustomer, isPack);
 
-        return result.MapCustomerInfoModel();
+        return result.MapCustomerInfoModel(usersCount: 0);
     }
 
     /// <summary>

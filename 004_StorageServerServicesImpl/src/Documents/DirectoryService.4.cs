@@ -12,27 +12,15 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.EventLog;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Telemetry;
 using Storage.Server.Dal;
-using Storage.Server.Dal.BgTaskQueue;
 using Storage.Server.Dal.Entities;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
-using Storage.Server.Services.Common.Configuration;
-using Storage.Server.Services.Common.Entities;
-using Storage.Server.Services.Common.Extensions;
-using Storage.Server.Services.Common.Services;
 using Storage.Server.Services.Documents;
-using Storage.Server.Services.Documents.DataModels;
 using Storage.Server.Services.Documents.Entities;
-using Storage.Server.Services.Documents.Logic;
-using Storage.Server.Services.Documents.Settings.Core;
-using Storage.Server.Services.Impl.Security;
-using Storage.Server.Services.Security;
 
 namespace Storage.Server.Services.Impl.Documents
 {

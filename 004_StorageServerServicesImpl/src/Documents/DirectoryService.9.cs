@@ -11,7 +11,6 @@ using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.Helpers;
 using Storage.Server.Services.Impl.Mappings;
-using Storage.Server.Services.Models;
 
 namespace Storage.Server.Services.Impl.Documents;
 

@@ -43,16 +43,9 @@ namespace Storage.Server.Services.Impl.Documents;
 /// </summary>
 public sealed partial class DocumentService : IDocumentService, IDisposable
 {
-    private readonly IDocumentDirectoryRepository _documentDirectoryRepository;
-    private readonly ISingleRmqBus _singleRmqBus;
-    private readonly ITaskRepository _taskRepository;
-    private readonly ILogger _logger;
-    private readonly IUserActionService _userActionService;
-    private readonly ICreatePathService _createPathService;
-    private readonly IDirectoryService _directoryService;
-    private readonly IUserRepository _userRepository;
-    private readonly IAccessRightsService _accessRightsService;
-    private readonly IEntityVisibilityLossDetector _entityVisibilityLossDetector;
+    // The fields used here (_documentDirectoryRepository, _singleRmqBus, _taskRepository, _logger,
+    // _userActionService, _createPathService, _directoryService, _userRepository,
+    // _accessRightsService, _entityVisibilityLossDetector) are declared once, in DocumentService.cs.
 
     /// <summary>
     /// Очищает входной список документов — возвращает только те, к которым у пользователя есть указанные права

@@ -46,7 +46,7 @@ public sealed class SubscribedEntitiesInfoService : ISubscribedEntitiesInfoServi
             .Select(key => key.EntityId)
             .ToList();
         var folderIds = keys
-            .Where(key => key.EntityType == EntityTypes.Folder)
+            .Where(key => key.EntityType == EntityTypes.Directory)
             .Select(key => key.EntityId)
             .ToList();
         // Folders are filtered by IsDeleted below but documents are not, so any document GetShort
@@ -85,7 +85,7 @@ public sealed class SubscribedEntitiesInfoService : ISubscribedEntitiesInfoServi
                     return new SubscribedEntityInfoDto
                     {
                         EntityId = directory.Id,
-                        EntityType = EntityTypes.Folder,
+                        EntityType = EntityTypes.Directory,
                         Name = directory.Name,
                         Size = directory.Size,
                         CreatedAt = directory.Date ?? directory.Timestamp,
@@ -101,7 +101,7 @@ public sealed class SubscribedEntitiesInfoService : ISubscribedEntitiesInfoServi
         // its default and they show as unavailable.
         return keys
             .Select(key =>
-                (key.EntityType == EntityTypes.Folder ? directories : documents).TryGetValue(key.EntityId, out var info)
+                (key.EntityType == EntityTypes.Directory ? directories : documents).TryGetValue(key.EntityId, out var info)
                     ? info
                     // Сущность не найдена в справочнике — недоступна для подписки (например, удалённый документ)
                     : new SubscribedEntityInfoDto { EntityId = key.EntityId, EntityType = key.EntityType })

@@ -57,7 +57,7 @@ namespace Storage.Server.Services.Impl.EnititiesEventsSubscription
 		{
 			// Channels are flags, so a subscription can use both; each is tried independently, and
 			// a failure in one does not stop the other.
-			if (subscription.NotificationChannels.HasFlag(NotificationChannels.PlatformBell))
+			if (subscription.NotificationChannels.HasFlag(NotificationChannels.Bell))
 			{
 				TrySendBell(subscription, owner, notificationType, notificationParameters, deliverAt);
 			}
@@ -100,7 +100,7 @@ namespace Storage.Server.Services.Impl.EnititiesEventsSubscription
 			}
 			catch (Exception exception)
 			{
-				LogChannelError(subscription, NotificationChannels.PlatformBell, exception.Message);
+				LogChannelError(subscription, NotificationChannels.Bell, exception.Message);
 			}
 		}
 

@@ -52,8 +52,8 @@ namespace Storage.Server.Services.Impl.EnititiesEventsSubscription
 			// FifteenMinutes gives 15 minutes, anything else besides TenMinutes gives 5.
 			return orgSettings?.NotificationAggregationWindow switch
 			{
-				Contracts.EnititiesEventsSubscription.Enums.NotificationAggregationWindowPeriods.TenMinutes => TimeSpan.FromMinutes(10),
-				Contracts.EnititiesEventsSubscription.Enums.NotificationAggregationWindowPeriods.FifteenMinutes => TimeSpan.FromMinutes(15),
+				Contracts.EnititiesEventsSubscription.Enums.NotificationAggregationWindowPeriods.TenMin => TimeSpan.FromMinutes(10),
+				Contracts.EnititiesEventsSubscription.Enums.NotificationAggregationWindowPeriods.FifteenMin => TimeSpan.FromMinutes(15),
 				_ => DefaultAggregationWindow
 			};
 		}

@@ -13,7 +13,6 @@ using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Entities;
-using Storage.Server.Dal.Export.CommunityServer;
 using Storage.Server.Dal.Favorites;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;

@@ -131,7 +131,7 @@ public sealed class FederationAvatarService
 
 			// The key is recorded as applied only after the upload, so a crash before this point
 			// lets a repeated event retry.
-			await _applyRepository.CompleteReplicaAvatarAsync(state.Id, message.AvatarKey, applied: true, cancellationToken)
+			await _applyRepository.CompleteReplicaAvatarAsync(state.Id, message.AvatarKey, success: true, cancellationToken)
 				.ConfigureAwait(false);
 
 			_logger.LogInformation("Federation: аватар пользователя {Uid} перенесён (ключ {Key})", message.UserUid,
@@ -144,7 +144,7 @@ public sealed class FederationAvatarService
 
 			// Any failure, including a missing service key or empty download, stores the key with
 			// applied false.
-			await _applyRepository.CompleteReplicaAvatarAsync(state.Id, message.AvatarKey, applied: false, cancellationToken)
+			await _applyRepository.CompleteReplicaAvatarAsync(state.Id, message.AvatarKey, success: false, cancellationToken)
 				.ConfigureAwait(false);
 		}
 	}

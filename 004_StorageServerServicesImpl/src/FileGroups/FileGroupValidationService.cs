@@ -165,7 +165,7 @@ namespace Storage.Server.Services.Impl.FileGroups
 
             // The stream is read only when a MIME or signature check is requested; otherwise
             // detection is skipped and the evaluator receives null.
-            FileTypeDetectionResult? detected = (checks & FileUploadChecks.Content) != 0
+            FileTypeDetectionResult? detected = (checks & (FileUploadChecks.Mime | FileUploadChecks.MimeSig)) != 0
                 ? _fileTypeDetector.Detect(stream)
                 : null;
 

@@ -83,7 +83,7 @@ public class FileDownloadOrchestrationService : IFileDownloadOrchestrationServic
 
         // DLP and antivirus checks apply only to portal downloads; other modules stop after the
         // local-file check.
-        if (module != Modules.Portal)
+        if (module != Modules.Disk)
         {
             return;
         }

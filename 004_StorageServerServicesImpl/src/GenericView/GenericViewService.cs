@@ -2,7 +2,6 @@ using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.Documents;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Projects;

@@ -13,7 +13,6 @@ using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Avatars;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Users;
-using Storage.Server.Dal.Users.Entities;
 using Storage.Server.Services.Chats;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Emails.Entities;
@@ -34,7 +33,7 @@ public sealed class LdapExportService : ILdapExportService
 {
     private readonly IAvatarUploadService _avatarUploadService;
     private readonly ILdapProviderAuthService _ldapProviderAuthService;
-    private readonly Auth.IRegistrationService _registrationService;
+    private readonly Storage.Server.Services.Auth.IRegistrationService _registrationService;
     private readonly IRoleRepository _roleRepository;
     private readonly IAvatarsRepository _avatarsRepository;
     private readonly ILogger _logger;
@@ -49,7 +48,7 @@ public sealed class LdapExportService : ILdapExportService
 
     public LdapExportService(ILdapProviderAuthService ldapProviderAuthService,
         IAvatarUploadService avatarUploadService,
-        Auth.IRegistrationService registrationService, IRoleRepository roleRepository,
+        Storage.Server.Services.Auth.IRegistrationService registrationService, IRoleRepository roleRepository,
         IAvatarsRepository avatarsRepository, IUserRepository userRepository, ILoggerFactory loggerFactory,
         IUserPositionsRepository userPositionsRepository, ICache<string, UserManagerContainer> managerLoadedCache,
         IExportUserOtherSystemService exportUserOtherSystemService, IEmailService emailService,

@@ -12,7 +12,6 @@ using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
-using Storage.Server.Common.Logger.Extensions;
 using Storage.Server.Common.Validation;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Chat.V2.Contacts;

@@ -122,18 +122,18 @@ internal sealed class EntityTypeCache
                 EntityType: _options.EntityType,
                 EntityId: entityId,
                 Aspect: aspect,
-                LockKind: LockKind.Entity,
+                Kind: LockKind.Ownership,
                 LockDuration: _options.LockDuration,
-                LockExpireAtUtc: null,
+                MinInterval: null,
                 ProcessType: _processRegistry.ProcessType,
                 ProcessId: _processRegistry.ProcessId,
                 RoundAllowance: _options.RoundAllowance,
-                Comment: description);
+                Description: description);
 
             var result = await _lockStats.TryAcquireOwnershipAsync(ctx, request, cancellationToken)
                 .ConfigureAwait(false);
 
-            if (result.Outcome == LockAcquireOutcome.Success)
+            if (result.Outcome == LockAcquireOutcome.Acquired)
             {
                 lock (entry.Sync)
                 {

@@ -1,4 +1,3 @@
-using Storage.Server.Contracts.Models.UserMessages;
 
 namespace Storage.Server.Services.Impl.Managers
 {

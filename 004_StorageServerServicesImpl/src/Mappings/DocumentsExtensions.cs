@@ -1,5 +1,6 @@
 using Storage.Server.Dal.Entities;
 using Storage.Server.Dal.Files.Entities;
+using Storage.Server.Dal.Users;
 using Storage.Server.Services.UserFavorites.Entities;
 using Storage.Server.Services.Files.Entities;
 using Storage.Server.Services.Impl.Settings;

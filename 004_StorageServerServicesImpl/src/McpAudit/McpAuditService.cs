@@ -50,7 +50,7 @@ namespace Storage.Server.Services.Impl.McpAudit
             ArgumentNullException.ThrowIfNull(action);
 
             // Фоновые и служебные запросы не являются действиями пользователя через ассистента
-            if (_requestSourceContext.Current != RequestSource.Human)
+            if (_requestSourceContext.Current != RequestSource.Mcp)
             {
                 return;
             }

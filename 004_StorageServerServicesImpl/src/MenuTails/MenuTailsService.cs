@@ -60,12 +60,12 @@ namespace Storage.Server.Services.Impl.MenuTails
                 new Dictionary<string, Modules>
                     {
                         { "Mail", Modules.Mail },
-                        { "Admin", Modules.Security },
+                        { "Admin", Modules.Admin },
                         { "Calendar", Modules.Calendar },
                         { "Draw", Modules.Draw },
                         { "Payments", Modules.Payments },
-                        { "Contacts", Modules.Contact },
-                        { "Disk", Modules.File },
+                        { "Contacts", Modules.Contacts },
+                        { "Disk", Modules.Disk },
                         { "Team", Modules.Team },
                         { "Projects", Modules.Projects },
                         { "Pages", Modules.Pages },
@@ -159,7 +159,7 @@ namespace Storage.Server.Services.Impl.MenuTails
                 .Select(x => x.Id)
                 .ToList();
 
-            var accessRights = _accessRightsService.GetRights(resourceIds, user, EntityTypes.MenuTail);
+            var accessRights = _accessRightsService.GetRights(resourceIds, user, EntityTypes.MenuTail, AccessType.Read);
 
             var result = new List<MenuTailShortModel>();
             // Team tiles are shown to every user without any module or per-tile access check.
@@ -334,7 +334,7 @@ namespace Storage.Server.Services.Impl.MenuTails
             
             // Custom tiles keep per-tile rights. Module tiles take their access from module roles
             // and users, without an access type.
-            if (tail.Module == Modules.NotSet)
+            if (tail.Module == Modules.None)
             {
                 var rights = _accessRightsService.GetRights(id, EntityTypes.MenuTail);
 
@@ -385,7 +385,7 @@ namespace Storage.Server.Services.Impl.MenuTails
             // Users and roles from other organisations are dropped before anything is granted.
             request = FilterByCustomer(request, tail.CustomerId);
 
-            if (tail.Module == Modules.NotSet)
+            if (tail.Module == Modules.None)
             {
                 if (request.RoleIds?.Count > 0)
                 {
@@ -435,7 +435,7 @@ namespace Storage.Server.Services.Impl.MenuTails
             if (tail == null)
                 throw new ApiException(ApiStatusCode.BadRequest, 51019, "NotFoundAll");
 
-            if (tail.Module == Modules.NotSet)
+            if (tail.Module == Modules.None)
             {
                 if (request.RoleIds?.Count > 0)
                 {
@@ -512,7 +512,7 @@ namespace Storage.Server.Services.Impl.MenuTails
                 }
                 var moduleListInCaptcha = MenuTailConsts.MenuTailModuleTiles.Select(x => x.Value).ToList();
                 var tailList = _menuTailsRepository.GetTails(customerId, null);
-                var existModuleTilesInDb = tailList.Where(x => x.Module != Modules.NotSet).Select(x => x.Module).ToList();
+                var existModuleTilesInDb = tailList.Where(x => x.Module != Modules.None).Select(x => x.Module).ToList();
                 // Only modules without a tile of their own are created. Tiles with Module NotSet
                 // are left out of the comparison, so custom tiles never block a default tile.
                 var resultListForCreate = moduleListInCaptcha.Except(existModuleTilesInDb).ToList();
@@ -566,13 +566,13 @@ namespace Storage.Server.Services.Impl.MenuTails
 
             tail.Url = module switch
             {
-                Modules.File => _messageSettingsService.GetByKey(MessageKeys.SiteUrl),
-                Modules.Security => _messageSettingsService.GetByKey(MessageKeys.AdminUrl),
+                Modules.Disk => _messageSettingsService.GetByKey(MessageKeys.SiteUrl),
+                Modules.Admin => _messageSettingsService.GetByKey(MessageKeys.AdminUrl),
                 Modules.Calendar => _messageSettingsService.GetByKey(MessageKeys.CalendarUrl),
                 Modules.Draw => _messageSettingsService.GetByKey(MessageKeys.DrawUrl),
                 Modules.Mail => _messageSettingsService.GetByKey(MessageKeys.MailUrl),
                 Modules.Projects => _messageSettingsService.GetByKey(MessageKeys.ProjectsUrl),
-                Modules.Contact => _messageSettingsService.GetByKey(MessageKeys.ContactsUrl),
+                Modules.Contacts => _messageSettingsService.GetByKey(MessageKeys.ContactsUrl),
                 Modules.Pages => _messageSettingsService.GetByKey(MessageKeys.PagesUrl),
                 Modules.Forms => _messageSettingsService.GetByKey(MessageKeys.FormsUrl),
                 Modules.Payments => _messageSettingsService.GetByKey(MessageKeys.PaymentsUrl),
@@ -606,10 +606,10 @@ namespace Storage.Server.Services.Impl.MenuTails
                 Modules.Mail => MenuTailConsts.ModuleIconUrlConst.Mail,
                 Modules.Calendar => MenuTailConsts.ModuleIconUrlConst.Calendar,
                 Modules.Draw => MenuTailConsts.ModuleIconUrlConst.Draw,
-                Modules.File => MenuTailConsts.ModuleIconUrlConst.Disk,
+                Modules.Disk => MenuTailConsts.ModuleIconUrlConst.Disk,
                 Modules.Projects => MenuTailConsts.ModuleIconUrlConst.Projects,
-                Modules.Security => MenuTailConsts.ModuleIconUrlConst.Admin,
-                Modules.Contact => MenuTailConsts.ModuleIconUrlConst.Contacts,
+                Modules.Admin => MenuTailConsts.ModuleIconUrlConst.Admin,
+                Modules.Contacts => MenuTailConsts.ModuleIconUrlConst.Contacts,
                 Modules.Pages => MenuTailConsts.ModuleIconUrlConst.Pages,
                 Modules.Forms => MenuTailConsts.ModuleIconUrlConst.Forms,
                 Modules.Payments => MenuTailConsts.ModuleIconUrlConst.Payments,

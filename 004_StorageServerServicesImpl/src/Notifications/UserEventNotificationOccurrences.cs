@@ -41,8 +41,8 @@ public static class UserEventNotificationOccurrences
         // Matches within 22 hours either side of NotifyAt, preferring the closest, so a
         // recalculated notify time still resolves to the same occurrence.
         return GetActive(events, notification)
-            .Where(x => (x.OccurrenceDate - notification.NotifyAt).Duration() < SameOccurrenceWindow)
-            .OrderBy(x => (x.OccurrenceDate - notification.NotifyAt).Duration())
+            .Where(x => (x.OccurrenceDate - notification.NotifyAt)?.Duration() < SameOccurrenceWindow)
+            .OrderBy(x => (x.OccurrenceDate - notification.NotifyAt)?.Duration())
             .Select(x => x.Event)
             .FirstOrDefault();
     }
@@ -77,7 +77,7 @@ public static class UserEventNotificationOccurrences
         // Events without a start date or with Cancelled status are dropped, and IsAllDay null
         // counts as false. OccurrenceDate holds the computed notify moment, not the event start.
         return events
-            .Where(x => x.StartDate.HasValue && x.Status != EventStatus.Cancelled)
+            .Where(x => x.StartDate.HasValue && x.Status != EventStatus.Canceled)
             .Select(x => (
                 Event: x,
                 OccurrenceDate: GetNotifyAt(notification, x.StartDate!.Value, x.IsAllDay.GetValueOrDefault())));

@@ -10,7 +10,6 @@ using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Profile;
 using Storage.Server.Dal.Profile.Entities;
-using Storage.Server.Services.Profiles.Models;
 using Storage.Server.Services.Users;
 using Storage.Server.Services.UserQuotas;
 
@@ -64,7 +63,7 @@ namespace Storage.Server.Services.Impl.Profiles
             {
                 switch (condition.Type)
                 {
-                    case FilterType.Role:
+                    case FilterType.RoleFilter:
                         {
                             // The role list is reset even when the condition carries no values, so
                             // an empty Role filter still yields an empty (not null) Roles list.
@@ -102,55 +101,55 @@ namespace Storage.Server.Services.Impl.Profiles
                             }
                         }
                         break;
-                    case FilterType.UserStatus:
+                    case FilterType.UserStatusFilter:
                         usersRequest.UserStatuses = condition.NumValues?.ToList();
                         break;
-                    case FilterType.Customer:
+                    case FilterType.CustomerFilter:
                         // Values are narrowed to int by cast, so ids beyond the int range wrap
                         // instead of failing.
                         usersRequest.CustomerIds = condition.NumValues?.Select(x => (int)x).ToList();
                         break;
-                    case FilterType.Position:
+                    case FilterType.PositionFilter:
                         {
                             // The requested positions are widened to their equivalent ids, so
                             // users holding an equivalent position also match.
                             usersRequest.PositionIds = _userPositionsService.GetEquivalentPositionIds(condition.NumValues?.ToList()).ToList();
                         }
                         break;
-                    case FilterType.Supervisor:
+                    case FilterType.SupervisorFilter:
                         usersRequest.SupervisorIds = condition.NumValues?.ToList();
                         break;
-                    case FilterType.RoleType:
+                    case FilterType.RoleTypeFilter:
                         usersRequest.RoleTypes = condition.NumValues?.ToList();
                         break;
-                    case FilterType.UserType:
+                    case FilterType.UserTypeFilter:
                         usersRequest.UserTypes = condition.NumValues?.ToList();
                         break;
-                    case FilterType.Gender:
+                    case FilterType.GenderFilter:
                         usersRequest.Genders = condition.NumValues?.ToList();
                         break;
-                    case FilterType.EmailActivation:
+                    case FilterType.EmailStatusFilter:
                         usersRequest.EmailActivation = condition.NumValues?.ToList();
                         break;
-                    case FilterType.Address:
+                    case FilterType.AddressFilter:
                         usersRequest.AddressIds = condition.NumValues?.ToList();
                         break;
-                    case FilterType.Birtdate:
+                    case FilterType.BirthDateFilter:
                         usersRequest.BirtdateFrom = condition.DateRange?.From;
                         usersRequest.BirtdateTo = condition.DateRange?.To;
                         break;
-                    case FilterType.DateOfCreate:
+                    case FilterType.DateOfCreateFilter:
                         usersRequest.DateOfCreateFrom = condition.DateRange?.From;
                         usersRequest.DateOfCreateTo = condition.DateRange?.To;
                         break;
-                    case FilterType.LoginDate:
+                    case FilterType.LastVisitDateFilter:
                         usersRequest.LastVisitDateFrom = condition.DateRange?.From;
                         usersRequest.LastVisitDateTo = condition.DateRange?.To;
                         break;
-                    case FilterType.UserQuota:
+                    case FilterType.QuotaFilter:
                         usersRequest.QuotaIds = condition.NumValues?.ToList();
                         break;
-                    case FilterType.UsingQuotaSize:
+                    case FilterType.UsingQuotaSizeFilter:
                         usersRequest.UsingQuotaSizeFrom = condition.NumRange?.From;
                         usersRequest.UsingQuotaSizeTo = condition.NumRange?.To;
                         break;

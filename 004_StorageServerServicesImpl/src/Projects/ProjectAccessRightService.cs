@@ -4,9 +4,9 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Projects;
-using Storage.Server.Dal.Interfaces;
 using Storage.Server.Dal.Projects;
 using Storage.Server.Services.AccessRights;
+using Storage.Server.Services.Projects;
 
 namespace Storage.Server.Services.Impl.Projects;
 
@@ -45,7 +45,7 @@ public sealed class ProjectAccessRightService(IAccessRightsService accessRightsS
         // For groups, the loop walks up through every parent and needs the same access on each
         // one. It stops at the first project with no ParentId. A cycle in the parent chain would
         // never end.
-        if (project.Type == ProjectType.Group)
+        if (project.Type == ProjectType.SubProject)
         {
             while (project.ParentId != null)
             {
@@ -84,7 +84,7 @@ public sealed class ProjectAccessRightService(IAccessRightsService accessRightsS
                 foundRights = HasRights(user, id, accessType) != null;
                 break;
 
-            case EntityTypes.ProjectSprint:
+            case EntityTypes.Sprint:
                 ProjectSprint? projectSprint = _projectSprintRepository.GetById(id);
                 if (projectSprint == null)
                 {

@@ -75,7 +75,7 @@ namespace Storage.Server.Services.Impl.Projects
             // member's daily hours.
             return (WorkCalendarDayType)calendarDay.DayType == WorkCalendarDayType.Holiday
                 ? 0m
-                : (WorkCalendarDayType)calendarDay.DayType == WorkCalendarDayType.ShortPreholiday
+                : (WorkCalendarDayType)calendarDay.DayType == WorkCalendarDayType.Short
                     ? Math.Min(hoursPerDay, calendarDay.Hours ?? Math.Max(0m, hoursPerDay - 1m))
                     : Math.Min(hoursPerDay, calendarDay.Hours ?? hoursPerDay);
         }
@@ -109,7 +109,7 @@ namespace Storage.Server.Services.Impl.Projects
             if (member?.IsIncluded != null)
             {
                 result.IsIncluded = member.IsIncluded.Value;
-                result.Reason = (int)ProjectCapacityReason.Manual;
+                result.Reason = (int)ProjectCapacityReason.Member;
             }
             else if (positionRules.Count > 0)
             {
@@ -118,12 +118,12 @@ namespace Storage.Server.Services.Impl.Projects
             }
             else
             {
-                result.IsIncluded = unmatched == ProjectCapacityUnmatchedMode.Exclude ? false
-                    : unmatched == ProjectCapacityUnmatchedMode.TasksOrParticipants
+                result.IsIncluded = unmatched == ProjectCapacityUnmatchedMode.Never ? false
+                    : unmatched == ProjectCapacityUnmatchedMode.Always
                         ? candidate.IsParticipant || candidate.HasTasks : candidate.HasTasks;
-                // With no project settings at all the reason is Legacy rather than Default, though
+                // With no project settings at all the reason is Default rather than Unmatched, though
                 // the unmatched mode then falls back to its zero value.
-                result.Reason = settings == null ? (int)ProjectCapacityReason.Legacy : (int)ProjectCapacityReason.Default;
+                result.Reason = settings == null ? (int)ProjectCapacityReason.Default : (int)ProjectCapacityReason.Unmatched;
             }
             var includedRules = positionRules.Where(x => x.IsIncluded).ToList();
             // Allocation stays 100 unless a person rule sets it or an including role gives one;

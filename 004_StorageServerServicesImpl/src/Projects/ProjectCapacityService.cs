@@ -59,7 +59,7 @@ public sealed class ProjectCapacityService : IProjectCapacityService
     public ProjectCapacitySettings GetSettings(long projectId, User user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        Project project = _projectAccessRightService.CheckRights(user, projectId, AccessType.Viewer);
+        Project project = _projectAccessRightService.CheckRights(user, projectId, AccessType.Read);
         Project root = GetRoot(project, user);
 
         var settings = _repository.GetSettings(root.Id);
@@ -125,9 +125,9 @@ public sealed class ProjectCapacityService : IProjectCapacityService
 
         // Viewer rights on the requested project are checked first to resolve the root. Editing
         // then requires Redactor rights on the root, since all subprojects share its settings.
-        Project project = _projectAccessRightService.CheckRights(user, projectId, AccessType.Viewer);
+        Project project = _projectAccessRightService.CheckRights(user, projectId, AccessType.Read);
         Project root = GetRoot(project, user);
-        _projectAccessRightService.CheckRights(user, root.Id, AccessType.Redactor);
+        _projectAccessRightService.CheckRights(user, root.Id, AccessType.Write);
         ValidateHours(request.HoursPerDay);
         if (request.FocusFactor < 1 || request.FocusFactor > 100)
             throw BadRequest("FocusFactor must be in 1..100");
@@ -153,7 +153,7 @@ public sealed class ProjectCapacityService : IProjectCapacityService
     public ProjectSprintCapacity GetSprintCapacity(long sprintId, User user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        var ctx = GetSprint(sprintId, user, AccessType.Viewer);
+        var ctx = GetSprint(sprintId, user, AccessType.Read);
         ProjectSprint sprint = ctx.Sprint;
         Project project = ctx.Project;
         Project root = ctx.Root;
@@ -310,7 +310,7 @@ public sealed class ProjectCapacityService : IProjectCapacityService
         if (request == null)
             throw BadRequest("Empty request");
 
-        var ctx = GetSprint(sprintId, user, AccessType.Redactor);
+        var ctx = GetSprint(sprintId, user, AccessType.Write);
         ProjectSprint sprint = ctx.Sprint;
 
         // Project id 0 is passed because sprint rules are keyed by sprint. Only the validation and
@@ -334,7 +334,7 @@ public sealed class ProjectCapacityService : IProjectCapacityService
     public ProjectSprintCapacity ResetSnapshot(long sprintId, User user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        ProjectSprint sprint = GetSprint(sprintId, user, AccessType.Redactor).Sprint;
+        ProjectSprint sprint = GetSprint(sprintId, user, AccessType.Write).Sprint;
         _repository.DeleteSnapshot(sprint.Id);
         return GetSprintCapacity(sprintId, user);
     }
@@ -344,9 +344,9 @@ public sealed class ProjectCapacityService : IProjectCapacityService
         ProjectSprint sprint = _sprintRepository.GetById(sprintId);
         if (sprint == null || sprint.DeleteUserId.HasValue)
             throw new ApiException(ApiStatusCode.NotFound, 51001, $"Sprint {sprintId} not found");
-        Project project = _projectAccessRightService.CheckRights(user, sprint.ProjectId, AccessType.Viewer);
+        Project project = _projectAccessRightService.CheckRights(user, sprint.ProjectId, AccessType.Read);
         Project root = GetRoot(project, user);
-        if (accessType != AccessType.Viewer)
+        if (accessType != AccessType.Read)
             _projectAccessRightService.CheckRights(user, root.Id, accessType);
         return (sprint, project, root);
     }
@@ -357,7 +357,7 @@ public sealed class ProjectCapacityService : IProjectCapacityService
         long? rootId = project.RootProjectId;
         if (!rootId.HasValue || rootId.Value <= 0 || rootId.Value == project.Id)
             return project;
-        Project root = _projectAccessRightService.HasRights(user, rootId.Value, AccessType.Viewer);
+        Project root = _projectAccessRightService.HasRights(user, rootId.Value, AccessType.Read);
         // If the caller cannot see the root, a stub with the root id is built. It takes the
         // customer and owner from the child, so settings can still be read by root id without
         // exposing the root project.
@@ -370,7 +370,7 @@ public sealed class ProjectCapacityService : IProjectCapacityService
         // read.
         try
         {
-            return _projectAccessRightService.HasRights(user, root.Id, AccessType.Redactor) != null;
+            return _projectAccessRightService.HasRights(user, root.Id, AccessType.Write) != null;
         }
         catch (ApiException)
         {
@@ -384,7 +384,7 @@ public sealed class ProjectCapacityService : IProjectCapacityService
         if (project.OwnerId > 0)
             result.Add(project.OwnerId);
         // A null result from the repository is treated as no rights.
-        foreach (var right in _userAccessRightsRepository.Get(EntityTypes.ProjectCapacity, project.Id) ?? Enumerable.Empty<UserAccessRight>())
+        foreach (var right in _userAccessRightsRepository.Get(EntityTypes.Project, project.Id) ?? Enumerable.Empty<UserAccessRight>())
         {
             if (right.PrincipalId > 0)
                 result.Add(right.PrincipalId);

@@ -4,7 +4,6 @@ using Storage.Server.Contracts.Entities.Calendar;
 using Storage.Server.Contracts.Messages;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Projects;
-using Storage.Server.Dal.Enums;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.FlexibleTables.Entites;

@@ -1,5 +1,4 @@
 using Storage.Contracts.Helpers;
-using Storage.Dal.Projects;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;

@@ -305,16 +305,16 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
             var changes = string.Empty;
             switch (projectTaskActivity.Type)
             {
-                case ProjectTaskActivityType.StatusChanged:
+                case ProjectTaskActivityType.ChangeStatus:
                     type = "ProjectChangedStatus";
                     break;
-                case ProjectTaskActivityType.TaskCreated:
+                case ProjectTaskActivityType.AddTask:
                     type = "ProjectAddNewTask";
                     break;
-                case ProjectTaskActivityType.TaskAssigned:
+                case ProjectTaskActivityType.AssignTask:
                     type = ProjectAssignTaskNotificationType;
                     break;
-                case ProjectTaskActivityType.TaskChanged:
+                case ProjectTaskActivityType.ChangeTask:
                     // Each changed field becomes one line, "old->new", with "Empty" standing in
                     // for a null side. A change with both sides null is left out.
                     var sb = new System.Text.StringBuilder();
@@ -337,7 +337,7 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
                 case ProjectTaskActivityType.CommentChanged:
                     type = "ProjectChangedComment";
                     break;
-                case ProjectTaskActivityType.ProjectUploadAttachment:
+                case ProjectTaskActivityType.UploadAttachments:
                     type = "ProjectUploadAttachment";
                     break;
             }
@@ -353,7 +353,7 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
             // For an assignment, only users newly added to Performers are notified. For example,
             // old [3, 5] and new [5, 7, 9] by actor 9 notifies only user 7. Performers who were
             // already there and the actor who made the change are skipped.
-            if (projectTaskActivity.Type == ProjectTaskActivityType.TaskAssigned)
+            if (projectTaskActivity.Type == ProjectTaskActivityType.AssignTask)
             {
                 if (projectTaskActivity.ChangeItems.FastAny())
                 {
@@ -513,7 +513,7 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
                         {
                             EmailId = notificationUser.Id,
                             CustomerId = user.CustomerId,
-                            Type = EmailMessageSendType.Notification
+                            Type = EmailMessageSendType.Notify
                         });
                     }
                 }

@@ -69,7 +69,7 @@ namespace Storage.Server.Services.Impl.Projects
             {
                 // When a project is given, missing view rights on it fail the whole call instead
                 // of returning an empty list.
-                _projectAccessRightService.CheckRights(user, projectId.Value, AccessType.View);
+                _projectAccessRightService.CheckRights(user, projectId.Value, AccessType.Read);
             }
 
             var entities = _repository.GetAvailable(user.CustomerId, user.Id, projectId);
@@ -79,7 +79,7 @@ namespace Storage.Server.Services.Impl.Projects
                                         .SelectMany(x => x.ProjectIds)
                                         .Distinct()
                                         .ToList();
-            var availableProjects = GetAccessible(user, allProjectIds, AccessType.View);
+            var availableProjects = GetAccessible(user, allProjectIds, AccessType.Read);
 
             // A filter is listed only if the user can view every one of its projects; one missing
             // right hides the whole filter, and filters without projects always pass.
@@ -202,7 +202,7 @@ namespace Storage.Server.Services.Impl.Projects
         /// <returns><c>true</c>, если чтение разрешено.</returns>
         private bool CanRead(ProjectSavedFilterEntity entity, User user)
         {
-            var isShared = entity.Visibility == (int)ProjectSavedFilterVisibility.Shared;
+            var isShared = entity.Visibility == (int)ProjectSavedFilterVisibility.Project;
             // Private filters are readable only by their owner; for shared ones ownership is not
             // required, but the project check below still applies to everyone, the owner included.
             if (entity.OwnerId != user.Id && !isShared)
@@ -210,7 +210,7 @@ namespace Storage.Server.Services.Impl.Projects
                 return false;
             }
 
-            return HasAllProjectsRights(user, entity.ProjectIds, AccessType.View);
+            return HasAllProjectsRights(user, entity.ProjectIds, AccessType.Read);
         }
 
         /// <summary>
@@ -228,8 +228,8 @@ namespace Storage.Server.Services.Impl.Projects
 
             // Non-owners may edit only shared filters, and only with UpdateHeader on every
             // attached project; a shared filter without projects is never editable by others.
-            return entity.ProjectIds != null && entity.Visibility == (int)ProjectSavedFilterVisibility.Shared &&
-                   HasAllProjectsRights(user, entity.ProjectIds, AccessType.UpdateHeader);
+            return entity.ProjectIds != null && entity.Visibility == (int)ProjectSavedFilterVisibility.Project &&
+                   HasAllProjectsRights(user, entity.ProjectIds, AccessType.Write);
         }
 
         /// <summary>
@@ -378,14 +378,14 @@ namespace Storage.Server.Services.Impl.Projects
 
             // Runs after normalization, so a shared filter whose ids were all zero, negative or
             // absent is rejected here, because NormalizeProjectIds turned that list into null.
-            if (request.Visibility == ProjectSavedFilterVisibility.Shared && request.ProjectIds == null)
+            if (request.Visibility == ProjectSavedFilterVisibility.Project && request.ProjectIds == null)
             {
                 throw BadRequest("Shared filter requires projects");
             }
 
             // Creating or sharing needs only view rights on each project, while other users need
             // UpdateHeader to edit a shared filter later.
-            if (!HasAllProjectsRights(user, request.ProjectIds, AccessType.View))
+            if (!HasAllProjectsRights(user, request.ProjectIds, AccessType.Read))
             {
                 throw new ApiException(ApiStatusCode.IllegalOperation, (int)ApiCustomStatusCode.SavedFilterForbidden,
                                        "User does not have rights to all filter projects");

@@ -1,35 +1,22 @@
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.Email;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Notification;
-using Storage.Server.Contracts.Notification.Detail;
-using Storage.Server.Contracts.Mail;
 using Storage.Server.Contracts.AccessRights;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Dal;
-using Storage.Server.Dal.Companies;
 using Storage.Server.Dal.FlexibleTables;
 using Storage.Server.Dal.FlexibleTables.Entites;
-using Storage.Server.Dal.Notification;
 using Storage.Server.Dal.Projects;
 using Storage.Server.Services.AccessRights;
-using Storage.Server.Services.Notification;
-using Storage.Server.Services.Notification.Detail;
 using Storage.Server.Services.Projects;
 using Storage.Server.Services.Projects.Entities;
-using Storage.Server.Services.Projects.Workers;
 using Storage.Server.Common.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Storage.Server.Dal.Routing;
-using Storage.Server.Contracts.Users;
-using Storage.Server.Dal.Automation;
-using Storage.Server.Contracts.FlexibleTables.Entities;
 
 namespace Storage.Server.Services.Impl.Projects
 {

@@ -585,7 +585,7 @@ public partial class ProjectService
     #endregion
 
     private void SaveActivityWithoutNotification(long? id, long? newId, long userId, long taskId, long projectId, string itemName,
-        ProjectTaskActivityType projectTaskActivityType = ProjectTaskActivityType.Update)
+        ProjectTaskActivityType projectTaskActivityType = ProjectTaskActivityType.ChangeTask)
     {
         var items = new List<ChangeItem>
         {

@@ -1,7 +1,6 @@
 using System.Linq;
 using Storage.Server.Common;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Flexible.Tree;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Services.Projects;
 using Storage.Server.Services.Projects.Entities;
@@ -95,7 +94,7 @@ public static class ProjectTaskExtensions
             EndDate = x.EndDate,
             Order = x.Order,
             ClosedDate = x.ClosedDate,
-            State = x.State ?? ProjectState.PRJ_TODO
+            State = x.State ?? ProjectState.Active
         };
     }
 }

@@ -1,11 +1,4 @@
-using Storage.Server.Contracts.Flexible.Tree;
-using Storage.Server.Contracts.AccessRight;
-using Storage.Server.Contracts.Flexible.Link;
-using Storage.Server.Contracts.Label;
-using Storage.Server.Contracts.Notification;
 using Storage.Server.Contracts.Projects;
-using Storage.Server.Services.Flexible.Link;
-using Storage.Server.Contracts.IndividualLabel;
 using System;
 
 namespace Storage.Server.Services.Impl.Projects;

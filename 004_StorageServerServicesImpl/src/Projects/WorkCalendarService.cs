@@ -78,7 +78,7 @@ namespace Storage.Server.Services.Impl.Projects
                     CustomerId = user.CustomerId,
                     Date = day.Date.Date,
                     DayType = (int)day.DayType,
-                    Hours = day.DayType == WorkCalendarDayType.DayOff ? null : day.Hours,
+                    Hours = day.DayType == WorkCalendarDayType.Holiday ? null : day.Hours,
                     Comment = string.IsNullOrWhiteSpace(day.Comment) ? null : day.Comment.Trim()
                 };
             }

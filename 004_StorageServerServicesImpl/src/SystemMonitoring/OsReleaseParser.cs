@@ -73,7 +73,7 @@ public static class OsReleaseParser
             return SystemOsFamily.RedOs;
 
         // Generic is returned for a null or empty ID with no recognised parent family.
-        return SystemOsFamily.Generic;
+        return SystemOsFamily.Unknown;
     }
 
     public static SystemOsInfo Parse(string? content)

@@ -92,16 +92,16 @@ namespace Storage.Server.Services.Impl.SystemMonitoring
             switch (state)
             {
                 case "RUNNING":
-                    return SystemServiceState.Running;
+                    return SystemServiceState.Active;
                 case "STOPPED":
                 case "EXITED":
-                    return SystemServiceState.Stopped;
+                    return SystemServiceState.Inactive;
                 case "BACKOFF":
                 case "FATAL":
                     return SystemServiceState.Failed;
                 case "STARTING":
                 case "STOPPING":
-                    return SystemServiceState.Transitional;
+                    return SystemServiceState.Changing;
                 default:
                     return SystemServiceState.Unknown;
             }

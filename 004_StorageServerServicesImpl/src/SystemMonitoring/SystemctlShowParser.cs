@@ -48,14 +48,14 @@ namespace Storage.Server.Services.Impl.SystemMonitoring
             {
                 case "active":
                 case "reloading":
-                    return SystemServiceState.Running;
+                    return SystemServiceState.Active;
                 case "inactive":
-                    return SystemServiceState.Stopped;
+                    return SystemServiceState.Inactive;
                 case "failed":
                     return SystemServiceState.Failed;
                 case "activating":
                 case "deactivating":
-                    return SystemServiceState.Transitional;
+                    return SystemServiceState.Changing;
                 default:
                     return SystemServiceState.Unknown;
             }

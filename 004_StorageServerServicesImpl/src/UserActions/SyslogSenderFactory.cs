@@ -24,12 +24,12 @@ public static class SyslogSenderFactory
         // prefix. UDP sends one message per datagram.
         return transport switch
         {
-            SiemTransport.TCP => new SyslogTcpSender(host, port)
+            SiemTransport.Tcp => new SyslogTcpSender(host, port)
             {
                 messageTransfer = MessageTransfer.NonTransparentFraming,
                 trailer = 0x0A
             },
-            SiemTransport.UDP => new SyslogUdpSender(host, port),
+            SiemTransport.Udp => new SyslogUdpSender(host, port),
             _ => throw new ArgumentOutOfRangeException(nameof(transport), transport, null)
         };
     }

@@ -13,8 +13,6 @@ using Storage.Server.Services.Common;
 using Storage.Server.Services.Customers;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
-using Storage.Server.Services.UserActions.Serialization;
-using Storage.Server.Services.UserActions.Serialization.Description;
 using UserActionData = Storage.Server.Dal.UserActions.Entities.UserActionData;
 
 namespace Storage.Server.Services.Impl.UserActions;

@@ -2,16 +2,11 @@ using System.Threading.Channels;
 using Newtonsoft.Json;
 using Storage.Server.Common;
 using Storage.Server.Common.Extensions;
-using Storage.Server.Common.Settings.UserActions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Categories;
 using Storage.Server.Contracts.Files;
-using Storage.Server.Dal.Categories.Entities;
-using Storage.Server.Dal.Categories.Enums;
-using Storage.Server.Dal.Categories.Interfaces;
 using Storage.Server.Dal.Files.Consts;
 using Storage.Server.Dal.UserActions.Entities;
-using Storage.Server.Dal.UserActions.Interfaces;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
 

@@ -5,21 +5,12 @@ using System.Linq;
 using System.Reflection;
 using FileStorage.Core.Encodings;
 using Newtonsoft.Json;
-using Storage.Server.Common.Utils;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.Documents.Filter;
 using Storage.Server.Dal;
-using Storage.Server.Dal.Common.UnitOfWork;
-using Storage.Server.Dal.Common;
 using Storage.Server.Dal.UserActions.Entities;
-using Storage.Server.Dal.UserActions.Filters;
-using Storage.Server.Services.Interfaces;
-using Storage.Server.Services.Mail;
-using Storage.Server.Services.Mail.Entities;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
 using UAParser;
-using Module = Storage.Server.Services.UserActions.Entities.Module;
 
 namespace Storage.Server.Services.Impl.UserActions
 {

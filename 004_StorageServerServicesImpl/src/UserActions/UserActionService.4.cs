@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Storage.Server.Common.Consts;
-using Storage.Server.Common.Enums;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.UserActions.Entities;

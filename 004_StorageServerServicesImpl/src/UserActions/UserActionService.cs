@@ -6,7 +6,6 @@ using Storage.Server.Common.Helpers;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Models.Directory;
 using Storage.Server.Dal.UserActions;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Services.Common;

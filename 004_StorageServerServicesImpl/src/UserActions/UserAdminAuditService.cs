@@ -68,7 +68,7 @@ public sealed class UserAdminAuditService : IUserAdminAuditService
 
         // Every call writes exactly one EditUser record, with the section name stored as the new
         // value.
-        _userActionService.Save([Create(actor, target, UserActionType.EditUser, section)]);
+        _userActionService.Save([Create(actor, target, UserActionType.UpdateUser, section)]);
     }
 
     #region Private helpers

@@ -53,7 +53,7 @@ public sealed class UserHiddenEntitiesService : IUserHiddenEntitiesService
     {
         ArgumentNullException.ThrowIfNull(user);
 
-        if (entityTypes == EntityTypes.None || entityId < 0)
+        if (entityTypes == EntityTypes.Unknown || entityId < 0)
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, "EntityType or EntityId is incorrect");
         }
@@ -80,7 +80,7 @@ public sealed class UserHiddenEntitiesService : IUserHiddenEntitiesService
     {
         ArgumentNullException.ThrowIfNull(user);
 
-        if (entityTypes == EntityTypes.None || entityId < 0)
+        if (entityTypes == EntityTypes.Unknown || entityId < 0)
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, "EntityType or EntityId is incorrect");
         }
@@ -98,7 +98,7 @@ public sealed class UserHiddenEntitiesService : IUserHiddenEntitiesService
 
         // An empty id list or type None yields an empty list instead of an exception, unlike the
         // single-id methods.
-        if (entityTypes == EntityTypes.None || entityIds.FastAny() == false)
+        if (entityTypes == EntityTypes.Unknown || entityIds.FastAny() == false)
         {
             return new List<long>(0);
         }
@@ -109,7 +109,7 @@ public sealed class UserHiddenEntitiesService : IUserHiddenEntitiesService
     public void Remove(long entityId, EntityTypes entityTypes, User user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        if (entityTypes == EntityTypes.None || entityId < 0)
+        if (entityTypes == EntityTypes.Unknown || entityId < 0)
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, "EntityType or EntityId is incorrect");
         }
@@ -193,13 +193,13 @@ public sealed class UserHiddenEntitiesService : IUserHiddenEntitiesService
         var parsedIds = entityIds.Distinct().ToList();
         var hasUserRights = new HashSet<long>(
             _userAccessRightsRepository.GetAsync(user.Id, entityType, parsedIds).GetAwaiter().GetResult()
-                .Where(right => right.Type != AccessType.Forbidden)
+                .Where(right => right.Type != AccessType.Deny)
                 .Select(right => right.EntityId));
 
         if (roleIds.Any())
         {
             var rightsByRoles = _roleAccessRightsRepository.GetAsync(roleIds, entityType, parsedIds).GetAwaiter().GetResult();
-            hasUserRights.UnionWith(rightsByRoles.Where(right => right.Type != AccessType.Forbidden)
+            hasUserRights.UnionWith(rightsByRoles.Where(right => right.Type != AccessType.Deny)
                 .Select(right => right.EntityId));
         }
 

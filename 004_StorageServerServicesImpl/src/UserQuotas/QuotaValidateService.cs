@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.Enums;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.UserQuotas;
@@ -8,7 +7,6 @@ using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.UserQuotas;
 using Storage.Server.Dal.UserQuotas.Entities;
-using Storage.Server.Services.Quotas;
 using Storage.Server.Services.Settings;
 using Storage.Server.Services.UserQuotas;
 using Storage.Server.Services.UserQuotas.Entities;

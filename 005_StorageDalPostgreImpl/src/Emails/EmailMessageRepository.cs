@@ -18,13 +18,14 @@ using Storage.Server.Dal;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Entities;
+using ShortEmailMessage = Storage.Server.Dal.Emails.Entities.ShortEmailMessage;
 
 namespace Storage.Dal.Postgre.Impl.Emails;
 
 /// <summary>
 /// Email message repository PostgreSQL realization.
 /// </summary>
-public sealed class EmailMessageRepository : RepositoryBase, IEmailMessageRepository
+public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessageRepository
 {
     /// <summary>
     /// The table fields for select.
@@ -1823,7 +1824,7 @@ where ""Id"" = :Id", updateList);
     }
 
     /// <inheritdoc />
-    public (long LastProcessedId, int UpdatedCount) BackfillWasSentForOutgoingMessages(long lastProcessedId, int batchSize)
+    public (long LastProcessedId, int ProcessedCount) BackfillWasSentForOutgoingMessages(long lastProcessedId, int batchSize)
     {
         if (batchSize <= 0)
             return (lastProcessedId, 0);

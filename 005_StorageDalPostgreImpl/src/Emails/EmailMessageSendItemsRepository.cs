@@ -4,6 +4,7 @@ using Dapper;
 using Npgsql;
 using Server.Contracts;
 using Server.Contracts.Entities.Email;
+using Server.Contracts.Emails;
 using Server.Dal;
 using Server.Dal.Emails;
 using Server.Dal.Emails.Entities;
@@ -140,7 +141,7 @@ public class EmailMessageSendItemsRepository : RepositoryBase, IEmailMessageSend
                 startId,
                 none = EmailMessageSendState.None,
                 sending = EmailMessageSendState.Sending,
-                smtpSuccess = (int)EmailSmtpStatus.Success,
+                smtpSuccess = (int)EmailMessageSmtpStatus.Success,
                 messageType = (int)EmailMessageSendType.Message,
                 smtpTryCountMax,
                 imapTryCountMax,
@@ -180,7 +181,7 @@ public class EmailMessageSendItemsRepository : RepositoryBase, IEmailMessageSend
                 ids = ids.ToArray(),
                 none = (int)EmailMessageSendState.None,
                 sending = (int)EmailMessageSendState.Sending,
-                smtpSuccess = (int)EmailSmtpStatus.Success,
+                smtpSuccess = (int)EmailMessageSmtpStatus.Success,
                 messageType = (int)EmailMessageSendType.Message,
                 smtpTryCountMax,
                 imapTryCountMax,

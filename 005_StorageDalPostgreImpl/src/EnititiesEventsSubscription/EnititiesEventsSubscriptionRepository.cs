@@ -12,7 +12,7 @@ namespace Storage.Dal.Postgre.Impl.EnititiesEventsSubscription
     public sealed class EnititiesEventsSubscriptionRepository : RepositoryBase, IEnititiesEventsSubscriptionRepository
     {
         /// <summary>
-        /// Срок аренды воркером подписок со статусом <see cref="EntitiesEventsSubscriptionNotificationStatus.InProgress"/>: воркер считается упавшим,
+        /// Срок аренды воркером подписок со статусом <see cref="SubscriptionNotificationsWindowStatuses.InProgress"/>: воркер считается упавшим,
         /// если за это время не доставил событие. Подписка вернётся в очередь обработчиков <see cref="ClaimDueSubscriptions"/>.
         /// </summary>
         private const int ClaimLeaseMinutes = 30;
@@ -194,8 +194,8 @@ namespace Storage.Dal.Postgre.Impl.EnititiesEventsSubscription
                 batchSize,
                 now,
                 leaseExpiredBefore = now.AddMinutes(-ClaimLeaseMinutes),
-                inProgress = (int)EntitiesEventsSubscriptionNotificationStatus.InProgress,
-                open = (int)EntitiesEventsSubscriptionNotificationStatus.Open
+                inProgress = (int)SubscriptionNotificationsWindowStatuses.InProgress,
+                open = (int)SubscriptionNotificationsWindowStatuses.Open
             }).ToList();
         }
 
@@ -215,7 +215,7 @@ namespace Storage.Dal.Postgre.Impl.EnititiesEventsSubscription
             {
                 subscriptionId,
                 handledAt,
-                open = (int)EntitiesEventsSubscriptionNotificationStatus.Open
+                open = (int)SubscriptionNotificationsWindowStatuses.Open
             });
         }
 

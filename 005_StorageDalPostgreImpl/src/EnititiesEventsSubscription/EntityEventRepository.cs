@@ -1,5 +1,6 @@
 using Dapper;
 using Storage.Server.Contracts;
+using Storage.Server.Contracts.EnititiesEventsSubscription.Consts;
 using Storage.Server.Contracts.EnititiesEventsSubscription.Enums;
 using Storage.Server.Contracts.EnititiesEventsSubscription.Models;
 using Storage.Server.Contracts.EnititiesEventsSubscription.Repositories;
@@ -128,7 +129,7 @@ namespace Storage.Dal.Postgre.Impl.EnititiesEventsSubscription
                     subscriptionId,
                     from,
                     to,
-                    accessRightsLost = (int)EntityEventType.AccessRightsLost
+                    accessRightsLost = DiskEntityEventsConsts.AccessRightsLost
                 }).ToList();
         }
 
@@ -151,7 +152,7 @@ namespace Storage.Dal.Postgre.Impl.EnititiesEventsSubscription
             WHERE e.""EventType"" = :accessRightsLost
             ORDER BY l.""SubscriptionId"", e.""CreatedAt"", e.""Id""";
             return connection.Query<SubscriptionAccessLossModel>(query,
-                new { accessRightsLost = (int)EntityEventType.AccessRightsLost }).ToList();
+                new { accessRightsLost = DiskEntityEventsConsts.AccessRightsLost }).ToList();
         }
 
         /// <summary>

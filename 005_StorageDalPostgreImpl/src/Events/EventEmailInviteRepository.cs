@@ -1,5 +1,4 @@
 using Dapper;
-using Storage.Server.Common.Logging;
 using Storage.Dal.Postgre.Impl;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Events;

@@ -22,7 +22,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 	/// Dapper-based repository over the "Documents" and "DocumentVersions" tables. Ids arriving as
 	/// numeric lists are inlined into SQL text; string filters are passed as parameters.
 	/// </summary>
-	public sealed class DocumentRepository : RepositoryBase, IDocumentRepository
+	public sealed partial class DocumentRepository : RepositoryBase, IDocumentRepository
 	{
 		/// <summary>
 		/// The v e r s i o n_ i n_ e d i t_ s e s s i o n_ c o n d i t i o n.

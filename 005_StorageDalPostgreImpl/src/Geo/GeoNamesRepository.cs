@@ -191,8 +191,8 @@ namespace Storage.Dal.Postgre.Impl.Geo
                              " ,co.\"LocalName\" CountryLocalName,co.\"Name\" CountryName,co.\"Json\" CountryJson,co.\"Hash\" CountryHash" +
                              " ,c.\"LocalName\" CityLocalName,c.\"Name\" CityName,c.\"Json\" CityJson,c.\"Hash\" CityHash" +
                              " FROM public.\"GeoNames\" g " +
-                             " JOIN public.\"Countries\" co (nolock) ON co.\"Id\"=g.\"CountryId\"" +
-                             " JOIN public.\"Cities\" c (nolock) ON c.\"Id\"=g.\"CityId\" where g.Hash=" +
+                             " JOIN public.\"Countries\" co ON co.\"Id\"=g.\"CountryId\"" +
+                             " JOIN public.\"Cities\" c ON c.\"Id\"=g.\"CityId\" where g.\"Hash\"=" +
                              "'" + name.ToLowerInvariantLocal().ComputeMd5String() + "'", null,
                              commandTimeout: 300,
                              commandType: CommandType.Text)
@@ -246,8 +246,8 @@ namespace Storage.Dal.Postgre.Impl.Geo
                          " ,co.\"LocalName\" CountryLocalName,co.\"Name\" CountryName,co.\"Json\" CountryJson,co.\"Hash\" CountryHash" +
                          " ,c.\"LocalName\" CityLocalName,c.\"Name\" CityName,c.\"Json\" CityJson,c.\"Hash\" CityHash" +
                          " FROM public.\"GeoNames\" g " +
-                         " JOIN public.\"Countries\" co (nolock) ON co.\"Id\"=g.\"CountryId\"" +
-                         " JOIN public.\"Cities\" c (nolock) ON c.\"Id\"=g.\"CityId\"", null,
+                         " JOIN public.\"Countries\" co ON co.\"Id\"=g.\"CountryId\"" +
+                         " JOIN public.\"Cities\" c ON c.\"Id\"=g.\"CityId\"", null,
                          commandTimeout: 300,
                          commandType: CommandType.Text).ToList())
             {

@@ -5,7 +5,6 @@ using Dapper;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Users;
 using Storage.Server.Dal.Users.Models;
-using Storage.Server.Contracts.Sources;
 using Storage.Server.Contracts.UserTasks;
 
 namespace Storage.Dal.Postgre.Impl.Users;

@@ -1,12 +1,10 @@
 using Dapper;
-using Storage.Server.Common.Extentions.Helpers;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Users;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Storage.Server.Common.Objects;
 using Storage.Server.Contracts.Helpers;
 
 namespace Storage.Dal.Postgre.Impl.Users

@@ -17,7 +17,7 @@ internal static class CurrentUserHelper
     /// Returns null when the principal carries no UserIdentity or the user no longer exists. This
     /// overload never throws.
     /// </summary>
-    public static User? GetActualCurrentUser(FilterContext context, IUserRepository userRepository)
+    public static User? GetActualCurrentUser(this FilterContext context, IUserRepository userRepository)
     {
         User currentUser = (context.HttpContext.User as LocalClaimsPrincipal)?.CurrentIdentity is UserIdentity userIdentity ? userIdentity.User : null;
         return currentUser == null ? null : userRepository.Get(currentUser.Id);

@@ -4,7 +4,7 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Controllers.Services.Impl;
-using Storage.Server.HostBase;
+using Microsoft.AspNetCore.Http;
 using Npgsql;
 using Newtonsoft.Json;
 using System.Data.Common;
@@ -80,11 +80,11 @@ public sealed class ErrorHandlingMiddleware
 		}
 		else if (ex is ApiException apiException)
 		{
-			code = apiException.Code;
+			code = (HttpStatusCode)apiException.Code;
 			errorCode = apiException.ErrorCodes;
 			// For an ApiException with status 500, the message stays the generic text and no
 			// object is returned, so internal details are not exposed.
-			if (apiException.Code != HttpStatusCode.InternalServerError)
+			if (code != HttpStatusCode.InternalServerError)
 			{
 				responseMessage = LocalizeMessage(context, apiException.Message);
 				returnObject = apiException.Object;

@@ -4,6 +4,9 @@ using Storage.Server.Services.Impl.Auth;
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace Storage.Server.Controllers.Common;
 

@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Controllers.Extensions;
@@ -46,7 +48,7 @@ public sealed class ProhibitingPolicyVisibilityMiddleware
 			.GetRequiredService<IProhibitingPolicyCheckAccessService>()
 			.GetHiddenCategoryIds(new CheckAccessActionRequest
 			{
-				Module = Modules.Files,
+				Module = Modules.Disk,
 				Action = 100004,
 				User = user,
 				CustomerId = user.CustomerId,

@@ -396,6 +396,6 @@ public sealed class RequestSourceMiddleware
     // Browser.
     return request.Headers.TryGetValue("X-Request-Source", out var source) && string.Equals(source.ToString(), "MCP", StringComparison.OrdinalIgnoreCase)
       ? RequestSource.Mcp
-      : RequestSource.Browser;
+      : RequestSource.Unknown;
   }
 }

@@ -62,7 +62,7 @@ public sealed class MyDocumentsRootResultFilter : IAsyncResultFilter
                 // result. Only the user's own MY_DOCUMENT root is removed, and other owners' roots
                 // stay.
                 directories.RemoveAll(x =>
-                    x.Type == DirectoryType.MY_DOCUMENT &&
+                    x.Type == DirectoryType.MyDocument &&
                     x.OwnerId == currentUser.Id);
             }
         }

@@ -3,7 +3,7 @@ namespace Storage.Server.Controllers.Filters;
 /// <summary>
 /// The result of evaluating dynamic access to the action based on the request.
 /// </summary>
-public sealed class ResolvedPermissionResult
+public sealed partial class ResolvedPermissionResult
 {
     /// <summary>
     /// Creates an instance of the dynamic access resolution result.

@@ -4,7 +4,6 @@ using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Contracts.V2.Users;
-using Storage.Server.Controllers.Controllers.V2.Profiles;
 using Storage.Server.Controllers.Models.V2.Profile;
 using Storage.Server.Controllers.Models.V2.UserInfo;
 using Storage.Server.Services.Impl.Profiles;

@@ -12,5 +12,9 @@ namespace Storage.Server.Dal.Auth
         Os = 4,
         Ip = 5,
         Browser = 6,
+        /// <summary>The same as ActionType.</summary>
+        AuthActionType = ActionType,
+        /// <summary>The same as Device.</summary>
+        DeviceType = Device,
     }
 }

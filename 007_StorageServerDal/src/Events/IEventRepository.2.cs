@@ -306,4 +306,6 @@ public enum EventFields
     /// </summary>
     ResponseSendStatus = 1,
     ResponseSendStatusTimestamp = 2,
+    /// <summary>The send status; the same as ResponseSendStatus.</summary>
+    ResponseStatus = ResponseSendStatus,
 }

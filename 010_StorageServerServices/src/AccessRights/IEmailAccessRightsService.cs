@@ -3,7 +3,6 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Entities;
-using Storage.Server.Dal.Extensions;
 
 namespace Storage.Server.Services.AccessRights;
 

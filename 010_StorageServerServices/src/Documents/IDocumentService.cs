@@ -12,7 +12,7 @@ using Storage.Server.Dal.FileGroups.Entities;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Services.AccessRights;
-using Storage.Server.Services.Activity.Entities;
+using Storage.Server.Common;
 using Storage.Server.Services.Dlp;
 using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.FileGroups.Entities;

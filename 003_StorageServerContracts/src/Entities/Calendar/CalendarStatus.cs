@@ -19,5 +19,8 @@ namespace Storage.Server.Contracts.Entities.Calendar
         /// Active
         /// </summary>
         Active = 1,
+
+        /// <summary>Enabled; the same as Active.</summary>
+        Enabled = Active,
     }
 }

@@ -19,5 +19,8 @@ namespace Storage.Server.Contracts.Entities.Calendar
         /// Основной календарь на другом сервере (для федераты)
         /// </summary>
         ForeignMain = 2,
+
+        /// <summary>The user's default calendar; the same as Main.</summary>
+        Default = Main,
     }
 }

@@ -114,7 +114,11 @@ namespace Storage.Server.Contracts.Entities.Email
         None = 0,
         Sending = 1,
         Success = 2,
-        Failed = 3
+        Failed = 3,
+        /// <summary> The same as Failed </summary>
+        Failure = Failed,
+        /// <summary> Marked for removal by Clean; the next free number after Failed </summary>
+        Deleting = 4
     }
 
     /// <summary>

@@ -6,6 +6,8 @@ namespace Storage.Server.Contracts.Payments.Models
 	public enum PeriodType
 	{
 		Month = 0,
-		Year = 1
+		Year = 1,
+		/// <summary>Yearly; the same as Year.</summary>
+		Years = Year
 	}
 }

@@ -91,7 +91,7 @@ namespace Storage.Server.Services.Impl.Auth.Etd
             {
                 // The device gets a hash of a random value that is never returned, so no one knows
                 // the device password.
-                var passwordHash = _passwordService.GetHash(Guid.NewGuid().ToString(), type: string.Empty);
+                var passwordHash = _passwordService.GetHash(Guid.NewGuid().ToString(), externalId: string.Empty);
 
                 var device = new Device
                 {

@@ -107,8 +107,8 @@ public sealed class LdapSyncResultsModel
 		{
 			Items = page.Items.Select(LdapSyncResultItemModel.FromResult).ToList(),
 			Total = page.Total,
-			ChangesTotal = counts != null && counts.TryGetValue(LdapSyncResultKind.Changed, out var changed) ? changed : 0,
-			ErrorsTotal = counts != null && counts.TryGetValue(LdapSyncResultKind.Failed, out var failed) ? failed : 0,
+			ChangesTotal = counts != null && counts.TryGetValue(LdapSyncResultKind.Change, out var changed) ? changed : 0,
+			ErrorsTotal = counts != null && counts.TryGetValue(LdapSyncResultKind.Error, out var failed) ? failed : 0,
 		};
 	}
 }

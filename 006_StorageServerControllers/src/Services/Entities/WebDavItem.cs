@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System.Net;
-using static Storage.Server.Controllers.Services.WebDavService;
 
 namespace Storage.Server.Controllers.Services.Entities;
 

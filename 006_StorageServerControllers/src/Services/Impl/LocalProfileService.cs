@@ -25,7 +25,6 @@ using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Services;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Contracts.V2.Users;
-using Storage.Server.Controllers.Aspects.Attributes;
 using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Models.V2.Profile;
 using Storage.Server.Controllers.Models.V2.UserInfo;

@@ -24,7 +24,6 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Entities.Calendar;
 using Storage.Server.Contracts.Chat.V2.Contacts;
-using Storage.Server.Controllers.V1.V2.Chat.Models.Frontend;
 using Storage.Server.Services.Impl.Helpers;
 using Storage.Server.Services.Impl.Settings;
 

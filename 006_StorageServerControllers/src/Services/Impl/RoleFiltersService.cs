@@ -56,7 +56,7 @@ public sealed class RoleFiltersService : IRoleFiltersService
         // order the filter is shown in.
         return new List<CatalogValue>(4)
         {
-            new CatalogValue{Name = "Супер-админ", Id = (long)RoleType.SuperAdmin, Count = counters.FirstOrDefault(x => x.Entity == RoleType.SuperAdmin)?.Count ?? 0},
+            new CatalogValue{Name = "Супер-админ", Id = (long)RoleType.SuperUser, Count = counters.FirstOrDefault(x => x.Entity == RoleType.SuperUser)?.Count ?? 0},
             new CatalogValue{Name = "Пользователь", Id = (long)RoleType.User, Count = counters.FirstOrDefault(x => x.Entity == RoleType.User)?.Count ?? 0},
             new CatalogValue{Name = "Админ", Id = (long)RoleType.Admin, Count = counters.FirstOrDefault(x => x.Entity == RoleType.Admin)?.Count ?? 0},
             new CatalogValue{Name = "Гость", Id = (long)RoleType.Guest, Count = counters.FirstOrDefault(x => x.Entity == RoleType.Guest)?.Count ?? 0},

@@ -10,6 +10,10 @@ namespace Storage.Server.Dal.Core.Entities
         Visitors = 2,
         Auth = 3,
         Documents = 4,
-        Files = 5
+        Files = 5,
+        /// <summary>The same as Date.</summary>
+        By_Date = Date,
+        /// <summary>The same as Auth.</summary>
+        Auths = Auth
     }
 }

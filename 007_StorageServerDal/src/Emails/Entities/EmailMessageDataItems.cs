@@ -18,6 +18,10 @@ public enum EmailMessageDataItems
     IsRevoked =     1 << 5,
     Uid =           1 << 6,
     FolderId =      1 << 7,
+    /// <summary>The same as FolderId.</summary>
+    Folder = FolderId,
+    /// <summary>The same as WasRead.</summary>
+    Read = WasRead,
     WasSent =       1 << 8,
     WasReplied =    1 << 9,
     ThreadId =      1 << 10,

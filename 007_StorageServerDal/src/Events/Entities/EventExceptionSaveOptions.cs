@@ -10,5 +10,11 @@ public enum EventExceptionSaveOptions
 {
     Date = 0,
     Status = 1 << 0,
-    Full = Status
+    Full = Status,
+    /// <summary>The same as Date.</summary>
+    WithDate = Date,
+    /// <summary>The same as Status.</summary>
+    WithStatus = Status,
+    /// <summary>The same as Full.</summary>
+    AllFields = Full
 }

@@ -6,5 +6,7 @@ namespace Storage.Server.Dal.Events.Entities;
 public enum SaveEventRecurringOptions
 {
     Full = 0,
-    Date = 1
+    Date = 1,
+    /// <summary>Every field; the same as Full.</summary>
+    AllFields = Full
 }

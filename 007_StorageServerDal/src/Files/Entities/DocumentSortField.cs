@@ -12,5 +12,19 @@ public enum DocumentSortField
     Author = 4,
     Date = 5,
     UpdateDate = 6,
-    Owner = 7
+    Owner = 7,
+
+    // Other names of the same fields, as sort field strings name them (Enum.Parse).
+    /// <summary>The same as Owner.</summary>
+    OwnerName = Owner,
+    /// <summary>The same as Owner.</summary>
+    User = Owner,
+    /// <summary>The same as UpdateDate.</summary>
+    Timestamp = UpdateDate,
+    /// <summary>The same as UpdateDate.</summary>
+    Edited = UpdateDate,
+    /// <summary>The same as Date.</summary>
+    Created = Date,
+    /// <summary>The same as Type.</summary>
+    MimeType = Type
 }

@@ -22,7 +22,13 @@ public enum DocumentVersionNameStatus
     NotFound = 1,
     RevisionConflict = 2,
     DuplicateName = 3,
-    RepeatedRequest = 4
+    RepeatedRequest = 4,
+    /// <summary>A write collision; the same as RevisionConflict.</summary>
+    Conflict = RevisionConflict,
+    /// <summary>Another writer changed the version first; the same as RevisionConflict.</summary>
+    UpdatedExternally = RevisionConflict,
+    /// <summary>The same request id replayed; the same as RepeatedRequest.</summary>
+    DuplicateRequest = RepeatedRequest
 }
 
 public enum DocumentVersionOperation

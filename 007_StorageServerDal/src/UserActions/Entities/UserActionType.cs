@@ -263,4 +263,11 @@ public enum UserActionType
     /// </summary>
     UpdateProhibitingPolicy = 562,
     DeleteProhibitingPolicy = 563,
+
+    // Names of the same actions used by files of another version.
+
+    /// <summary>
+    /// A plain document move (IDocumentService.MoveDocument's default).
+    /// </summary>
+    DOCUMENT_MOVE = MoveDocument,
 }

@@ -11,6 +11,9 @@ namespace Storage.Server.Contracts.Entities.ExternalLinks.Enums
 
         LastAccessDate = 2,
 
-        IsEnabled = 3
+        IsEnabled = 3,
+
+        /// <summary>Link creation date; the same as Timestamp.</summary>
+        ExternalLinkCreateDate = Timestamp
     }
 }

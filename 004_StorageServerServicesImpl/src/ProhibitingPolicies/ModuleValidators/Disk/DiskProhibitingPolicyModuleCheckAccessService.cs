@@ -6,7 +6,6 @@ using System.Linq;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.Enums;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Dal.Files;

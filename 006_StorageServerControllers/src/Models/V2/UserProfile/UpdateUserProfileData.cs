@@ -1,4 +1,3 @@
-using Storage.Server.Controllers.Services.Common;
 using Storage.Server.Dal;
 
 namespace Storage.Server.Controllers.Models.V2.UserProfile;

@@ -3,6 +3,7 @@ using Storage.Server.Contracts.FileStorages;
 using Storage.Server.Contracts.ServerSettings;
 using Storage.Server.Contracts.UserQuotas;
 using Storage.Server.Dal.Files.Entities;
+using Storage.Server.Dal.Users;
 using System.Text.Json.Serialization;
 
 namespace Storage.Server.Services.Settings.Entities.CustomerSetting;
