@@ -1,6 +1,7 @@
 using System.Reflection;
 using Autofac.Extensions.DependencyInjection;
 using Storage.HostBase;
+using Storage.Server.Controllers.Common;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
@@ -12,6 +13,9 @@ builder.Services.AddControllers()
     .AddApplicationPart(Assembly.Load("Storage.Server.Controllers"));
 
 var app = builder.Build();
+
+app.UseMiddleware<ErrorHandlingMiddleware>();
+app.UseMiddleware<RequestLoggingMiddleware>();
 
 app.MapControllers();
 

@@ -6,7 +6,7 @@ namespace Storage.Server.Contracts.Emails;
 /// Filter and page for reading e-mail messages. Explicit Ids win over the folder filters; every
 /// filter left null or empty is not applied.
 /// </summary>
-public sealed class GetEmailMessageRequest
+public class GetEmailMessageRequest
 {
     /// <summary>
     /// User the messages are read for; with no folder given, the user's folders are read.

@@ -9,6 +9,9 @@ namespace Storage.Server.Contracts.Models
 
         Disabled = 0,
         Active = 1,
-        Inactive = 2
+        Inactive = 2,
+
+        /// <summary> Blocked; the same as LockedByUser </summary>
+        Blocked = LockedByUser
     }
 }

@@ -22,6 +22,7 @@ using Storage.Server.Services.Users;
 namespace Storage.Server.Services.Impl.Auth;
 
 using Models = Storage.Server.Contracts.Models;
+using AccessDeniedException = Storage.Server.Services.Auth.Exceptions.AccessDeniedException;
 
 /// <summary>
 /// Issues, validates, refreshes and revokes access tokens; tokens bound to a user session follow

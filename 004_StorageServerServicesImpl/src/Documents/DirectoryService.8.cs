@@ -5,6 +5,7 @@ using System.Data;
 using Storage.Server.Contracts.Helpers;
 using System.Linq;
 using Storage.Server.Services.Documents;
+using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.Users;
 
 namespace Storage.Server.Services.Impl.Documents;

@@ -28,14 +28,11 @@ using Storage.Server.Services.Settings;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserHiddenEntities;
 using Storage.Server.Services.Users;
-using MassNotificationMessage = Storage.Server.Contracts.V2.MassNotification.MessageDoc;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Dal.Entities;
 using Storage.Server.Services.Categories;
 using Storage.Server.Services.PermissionRoles;
 using Storage.Server.Services.UserQuotas;
-using IExtensionService = Storage.Server.Services.EmailsService.IExtensionService;
-using Organization = Storage.Server.Dal.Organizations.Entities.Organization;
 
 namespace Storage.Server.Services.Impl.Documents;
 

@@ -113,7 +113,7 @@ public sealed class GenericViewService : IGenericViewService
             {
                 // Project and sprint defaults go through the same feature check as saved views, so
                 // tags and custom fields match the project's current settings.
-                if (entityType is EntityTypes.Project or EntityTypes.ProjectSprint)
+                if (entityType is EntityTypes.Project or EntityTypes.Sprint)
                 {
                     if (!entityIds.FastAny())
                     {
@@ -168,7 +168,7 @@ public sealed class GenericViewService : IGenericViewService
     {
         var result = _genericViewRepository.GetByOwner(userId, entityType, entityIds, type);
 
-        if (entityType is EntityTypes.Project or EntityTypes.ProjectSprint)
+        if (entityType is EntityTypes.Project or EntityTypes.Sprint)
         {
             result.ForEach(x =>
             {
@@ -198,7 +198,7 @@ public sealed class GenericViewService : IGenericViewService
         EntityTypes entityType)
     {
         var values = JsonConvert.DeserializeObject<Dictionary<string, GenericFieldView>>(json);
-        if (entityType == EntityTypes.ProjectSprint && entityId.HasValue)
+        if (entityType == EntityTypes.Sprint && entityId.HasValue)
         {
             // A sprint view takes its settings from the sprint's root project, or from its own
             // project when it has no root.
@@ -238,7 +238,7 @@ public sealed class GenericViewService : IGenericViewService
         }
 
         //обновим visibility тегов
-        var tagsEnabled = _projectSettingsService.IsEnabledFeature(entityId, ProjectFeatures.Tags);
+        var tagsEnabled = _projectSettingsService.IsEnabledFeature(entityId, ProjectFeatures.Labels);
         // This fresh dictionary exists only inside this method, so keys added to it are never seen
         // by the caller.
         if (!values.FastAny()) values = new Dictionary<string, GenericFieldView>(); //таким образом новая конфигурация добавить тэг

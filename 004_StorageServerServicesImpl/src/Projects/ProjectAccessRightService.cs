@@ -42,7 +42,7 @@ public sealed class ProjectAccessRightService(IAccessRightsService accessRightsS
             throw new ApiException(ApiStatusCode.AccessDenied, $"User does not have rights to project {projectId}");
         }
 
-        // For groups, the loop walks up through every parent and needs the same access on each
+        // For subprojects, the loop walks up through every parent and needs the same access on each
         // one. It stops at the first project with no ParentId. A cycle in the parent chain would
         // never end.
         if (project.Type == ProjectType.SubProject)

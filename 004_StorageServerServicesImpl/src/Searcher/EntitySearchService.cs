@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Repositories;
-using Storage.Server.Contracts.Resources;
 using Storage.Server.Dal.Chats;
 using Storage.Server.Dal.Contacts;
 using Storage.Server.Dal.Entities;

@@ -1,3 +1,4 @@
+using Storage.Server.Contracts;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Services.UserActions;

@@ -15,7 +15,7 @@ namespace Storage.Dal.Postgre.Impl.Auth
 	/// Devices table access. Every method opens its own connection and disposes it before
 	/// returning, so no call shares a transaction with another.
 	/// </summary>
-	public class DeviceRepository : RepositoryBase, IDeviceRepository
+	public partial class DeviceRepository : RepositoryBase, IDeviceRepository
 	{
 		private const string SelectQuery = @"SELECT ""Id"",""UserId"",""Status"",""Type"",""DeviceUid"",""DevicePushToken"",""PasswordHash"",""Description"",""ClientVersion"",""DeviceModel"",""OsVersion"",""CreatedAt"" FROM public.""Devices"" AS d ";
 

@@ -13,7 +13,6 @@ using Storage.Server.Dal;
 using Storage.Server.Dal.Core;
 using Storage.Server.Dal.Core.Entities;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Dal.Repository;
 using UserActivity = Storage.Server.Dal.Core.Entities.UserActivity;
 using UserSpaceStatisticsPage = Server.Dal.Core.Entities.UserSpaceStatisticsPage;
 

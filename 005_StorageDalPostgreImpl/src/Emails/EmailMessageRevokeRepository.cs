@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Dapper;
 using Storage.Server.Common.Extensions;
+using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Emails;
@@ -50,7 +51,7 @@ SELECT EXISTS (
         /// Returns an empty list without querying when messageId is blank or folderIds is null or
         /// empty. Only messages with WasSent = FALSE are eligible.
         /// </summary>
-        public List<(long EmailMessageId, long FolderId)> GetMessagesForRevoke(string messageId, List<long> folderIds)
+        public List<(long folderId, long emailMessageId)> GetMessagesForRevoke(string messageId, List<long> folderIds)
         {
             messageId = NormalizeValue(messageId);
 
@@ -69,12 +70,12 @@ SELECT EXISTS (
             // ANY(:folderIds) binds the whole list as one array parameter, so the SQL text stays
             // the same no matter how many folders are passed.
             const string sql = @"
-SELECT ""Id"" AS ""EmailMessageId"", ""FolderId"" AS ""FolderId"" FROM public.""EmailMessages"" WHERE ""MessageId"" = :messageId AND ""FolderId"" = ANY(:folderIds) AND ""WasSent"" = FALSE ";
+SELECT ""FolderId"" AS ""FolderId"", ""Id"" AS ""EmailMessageId"" FROM public.""EmailMessages"" WHERE ""MessageId"" = :messageId AND ""FolderId"" = ANY(:folderIds) AND ""WasSent"" = FALSE ";
 
             using (var cn = GetConnection())
             {
-                // The tuple is filled by column position, so the SELECT order (Id, then FolderId)
-                // must match (EmailMessageId, FolderId).
+                // The tuple is filled by column position, so the SELECT order (FolderId, then Id)
+                // must match (folderId, emailMessageId).
                 return cn.Query<(long, long)>(sql, prms).ToList();
             }
         }

@@ -14,9 +14,9 @@ namespace Storage.Server.Dal.Emails;
 public interface IEmailTasksMapRepository
 {
     /// <summary>
-    /// Refreshes the per-mailbox counters of unsent items.
+    /// Refreshes the per-mailbox counters of unsent items; returns how many map rows were inserted or changed and how many were removed.
     /// </summary>
-    Task<(int smtpItemCount, int imapItemCount)> RefreshStatsAsync(int maxSmtpTryCount, int maxImapTryCount,
+    Task<(int Updated, int Deleted)> RefreshStatsAsync(int maxSmtpTryCount, int maxImapTryCount,
         ISessionContext ctx, CancellationToken cancellationToken);
 
     /// <summary>
@@ -46,7 +46,7 @@ public interface IEmailTasksMapRepository
     /// <summary>
     /// Ids of the mailbox's unsent items, bounded by the try limits and the given limit.
     /// </summary>
-    Task<List<long>> GetUnsentItemIdsAsync(EmailTasksMapItem mailbox, (int smtpTryCountMax, int imapTryCountMax) tryLimits,
+    Task<List<long>> GetUnsentItemIdsAsync(EmailTasksMapItem mailbox, (int SmtpTryCount, int ImapTryCount) tryLimits,
         int limit, ISessionContext ctx, CancellationToken cancellationToken);
 
     /// <summary>

@@ -118,7 +118,12 @@ namespace Storage.Server.Contracts.Entities.Email
         /// <summary> The same as Failed </summary>
         Failure = Failed,
         /// <summary> Marked for removal by Clean; the next free number after Failed </summary>
-        Deleting = 4
+        Deleting = 4,
+        /// <summary>
+        /// Sending put off after an SMTP error: the item waits to be sent again, as None
+        /// (the send queue claims items whose status is None).
+        /// </summary>
+        Postpone = None
     }
 
     /// <summary>

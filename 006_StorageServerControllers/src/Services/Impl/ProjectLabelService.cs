@@ -1,6 +1,6 @@
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using Storage.Server.Common.Models;
+using Microsoft.Extensions.Logging;
 using Storage.Server.Controllers.Models.ProjectLabels;
 using Storage.Server.Controllers.Models.ProjectLabels.Requests;
 using Storage.Server.Contracts;
@@ -14,6 +14,7 @@ using Storage.Server.Services.McpAudit;
 using Storage.Server.Services.Projects;
 using Storage.Server.Services.Projects.Entities;
 using System.Globalization;
+using IProjectSettingsService = Storage.Server.Services.Projects.IProjectSettingsService;
 
 namespace Storage.Server.Controllers.Services.Impl;
 

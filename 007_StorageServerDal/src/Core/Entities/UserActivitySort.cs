@@ -14,6 +14,14 @@ namespace Storage.Server.Dal.Core.Entities
         /// <summary>The same as Date.</summary>
         By_Date = Date,
         /// <summary>The same as Auth.</summary>
-        Auths = Auth
+        Auths = Auth,
+        /// <summary>The same as Visitors.</summary>
+        By_Visitors = Visitors,
+        /// <summary>The same as Files.</summary>
+        By_Files = Files,
+        /// <summary>The same as Auth.</summary>
+        By_Auths = Auth,
+        /// <summary>The same as Documents.</summary>
+        By_Documents = Documents
     }
 }
