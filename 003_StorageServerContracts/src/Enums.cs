@@ -62,16 +62,10 @@ namespace Storage.Server.Contracts
         Category = 57,
 
         // Other names of the same entity types used by the PostgreSQL repositories.
-        /// <summary>A project task; the same as ProjectTask.</summary>
-        Task = ProjectTask,
         /// <summary>The same as Calendar.</summary>
         Calendars = Calendar,
-        /// <summary>The same as MenuTail.</summary>
-        MenuTails = MenuTail,
         /// <summary>A room (quota relations join it to DocumentDirectories); the same as Room.</summary>
-        RoomMember = Room,
-        /// <summary>A user (quota relations join it to Users); the same as User.</summary>
-        MemberUser = User
+        RoomMember = Room
     }
 
     public enum ItemOrigin

@@ -40,7 +40,11 @@ namespace Storage.Server.Contracts.Emails
         None = 0,
         PendingDeleting = 1,
         LocalDeleted = 2,
-        Deleted = 3
+        Deleted = 3,
+        /// <summary> A message in normal use; the same as None </summary>
+        Ready = None,
+        /// <summary> Marked for removal by the clean task; the same as PendingDeleting </summary>
+        Deleting = PendingDeleting
     }
 
     /// <summary>

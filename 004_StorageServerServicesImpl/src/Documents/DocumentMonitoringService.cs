@@ -116,7 +116,7 @@ public sealed class DocumentMonitoringService : IDocumentMonitoringService
 
             // External opens are recorded under their own action type, and everything else is kept
             // the same.
-            var type = request.IsExternal ? UserActionType.DocumentExternalOpen : UserActionType.DocumentOpen;
+            var type = request.IsExternal ? UserActionType.DocumentOpenUid : UserActionType.DocumentOpen;
             _userActionService.Save(
             [
                 new UserActionData

@@ -141,8 +141,8 @@ namespace Storage.Server.Services.Impl.Files
             FFMpegArguments
                 .FromFileInput(filePath, true)
                 .OutputToPipe(new StreamPipeSink(outputStream), options => options
-                                .Seek(_captureTime)
-                                .WithFrameOutputCount(1)
+                                .WithStartTime(_captureTime)
+                                .WithFrameCount(1)
                                 .ForceFormat("image2")
                                 .WithVideoCodec("mjpeg")
                                 .WithCustomArgument($"-vf scale={_width}:-1"))
@@ -173,7 +173,7 @@ namespace Storage.Server.Services.Impl.Files
 
                 var resizeInfo = new SKImageInfo(newWidth, newHeight);
                 var quality = 75;
-                using (var resizedBitmap = sourceBitmap.Resize(resizeInfo, SKFilterQuality.High))
+                using (var resizedBitmap = sourceBitmap.Resize(resizeInfo, new SKSamplingOptions(SKCubicResampler.Mitchell)))
                 using (var image = SKImage.FromBitmap(resizedBitmap))
                 using (var data = image.Encode(SKEncodedImageFormat.Jpeg, quality))
                 {

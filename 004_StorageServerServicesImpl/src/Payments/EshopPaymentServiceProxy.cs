@@ -26,11 +26,7 @@ namespace Storage.Server.Services.Impl.Payments
 
         public EshopPaymentServiceProxy(IConfiguration configuration)
         {
-            var url = configuration[EShopUrlSetting];
-            if (string.IsNullOrWhiteSpace(url))
-                throw new InvalidOperationException($"Setting {EShopUrlSetting} is not set");
-
-            _baseUrl = url.TrimEnd('/');
+            _baseUrl = configuration[EShopUrlSetting]?.TrimEnd('/');
         }
 
         public PaymentOrder ProcessPayment(string orderId)
@@ -114,6 +110,10 @@ namespace Storage.Server.Services.Impl.Payments
 
         private HttpRequestMessage CreateMessage(HttpMethod method, string path, object body)
         {
+            // Checked on use, so the service can be built without the setting and fails only when a payment is made.
+            if (string.IsNullOrWhiteSpace(_baseUrl))
+                throw new InvalidOperationException($"Setting {EShopUrlSetting} is not set");
+
             var message = new HttpRequestMessage(method, _baseUrl + path);
             message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             if (body != null)

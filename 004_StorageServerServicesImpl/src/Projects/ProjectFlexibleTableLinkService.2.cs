@@ -21,13 +21,13 @@ namespace Storage.Server.Services.Impl.Projects;
 /// </summary>
 public sealed class ProjectFlexibleTableLinkService : IProjectFlexibleTableLinkService
 {
-    private readonly Storage.Dal.Projects.IProjectFlexibleTableLinkRepository _repository;
+    private readonly Storage.Server.Dal.Projects.IProjectFlexibleTableLinkRepository _repository;
     private readonly IProjectAccessRightService _projectAccessRightService;
     private readonly IFlexibleTableService _flexibleTableService;
     private readonly Storage.Server.Services.UserActions.IUserActionService _userActionService;
     private readonly Storage.Server.Services.AccessRights.ISharedService _sharedService;
     
-    public ProjectFlexibleTableLinkService(Storage.Dal.Projects.IProjectFlexibleTableLinkRepository repository, IProjectAccessRightService projectAccessRightService, IFlexibleTableService flexibleTableService, Storage.Server.Services.UserActions.IUserActionService userActionService, Storage.Server.Services.AccessRights.ISharedService sharedService)
+    public ProjectFlexibleTableLinkService(Storage.Server.Dal.Projects.IProjectFlexibleTableLinkRepository repository, IProjectAccessRightService projectAccessRightService, IFlexibleTableService flexibleTableService, Storage.Server.Services.UserActions.IUserActionService userActionService, Storage.Server.Services.AccessRights.ISharedService sharedService)
     {
         _repository = repository;
         _projectAccessRightService = projectAccessRightService;
@@ -67,7 +67,7 @@ public sealed class ProjectFlexibleTableLinkService : IProjectFlexibleTableLinkS
                 {
                     request.TableId
                 },
-                Type = AccessType.EditTable,
+                Type = AccessType.Edit,
                 UserIds = new List<long>
                 {
                     project.OwnerId
@@ -76,7 +76,7 @@ public sealed class ProjectFlexibleTableLinkService : IProjectFlexibleTableLinkS
             });
         }
         
-        SaveAction(result, UserActionType.FlexibleTableLinkProjectCreated, user);
+        SaveAction(result, UserActionType.AddProjectFlexibleTableLink, user);
 
         return result;
     }
@@ -116,7 +116,7 @@ public sealed class ProjectFlexibleTableLinkService : IProjectFlexibleTableLinkS
         
         // The audit entry records the mapped request rather than the saved result, with the
         // previous link as the old value.
-        SaveAction(saveItem, UserActionType.FlexibleTableLinkProjectChanged, user, link);
+        SaveAction(saveItem, UserActionType.ChangeProjectFlexibleTableLink, user, link);
 
         return result;
     }
@@ -242,7 +242,7 @@ public sealed class ProjectFlexibleTableLinkService : IProjectFlexibleTableLinkS
         // The link is read before deletion so the audit entry can still describe it.
         _repository.Delete(id);
         
-        SaveAction(link, UserActionType.FlexibleTableLinkProjectDeleted, user);
+        SaveAction(link, UserActionType.RemoveProjectFlexibleTableLink, user);
     }
 
     private void HasRights(long projectId, long tableId, User user, AccessType accessType = AccessType.Edit)
@@ -274,18 +274,18 @@ public sealed class ProjectFlexibleTableLinkService : IProjectFlexibleTableLinkS
 
         UserActionJsonBase json = userActionType switch
         {
-            UserActionType.FlexibleTableLinkProjectCreated => new ProjectFlexibleTableLinkUserActionJson
+            UserActionType.AddProjectFlexibleTableLink => new ProjectFlexibleTableLinkUserActionJson
             {
                 Link = link,
                 Context = context
             },
-            UserActionType.FlexibleTableLinkProjectChanged => new ChangeProjectFlexibleTableLinkUserActionJson
+            UserActionType.ChangeProjectFlexibleTableLink => new ChangeProjectFlexibleTableLinkUserActionJson
             {
                 Link = link,
                 OldLink = oldLink,
                 Context = context
             },
-            UserActionType.FlexibleTableLinkProjectDeleted => new ProjectFlexibleTableLinkUserActionJson
+            UserActionType.RemoveProjectFlexibleTableLink => new ProjectFlexibleTableLinkUserActionJson
             {
                 Link = link,
                 Context = context

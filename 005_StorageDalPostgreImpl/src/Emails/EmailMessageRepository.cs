@@ -791,7 +791,7 @@ public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessa
         {
             outboxFolderId,
             scheduledFolderId,
-            scheduledType = (int)EmailTimeSentItemType.Scheduled
+            scheduledType = (int)Storage.Server.Contracts.Messages.PlanSendEmailType.Sheduled
         };
 
         using var connection = GetConnection(sessionContext);
@@ -1867,7 +1867,7 @@ where ""Id"" = :Id", updateList);
             {
                 lastProcessedId,
                 batchSize,
-                sentFolderType = (int)FolderType.Sent
+                sentFolderType = (int)EmailFolderType.Sent
             });
 
         return (result.LastProcessedId, result.UpdatedCount);

@@ -115,7 +115,7 @@ public sealed class MenuTailsRepository : RepositoryBase, IMenuTailsRepository
         {
             var parameters = new
             {
-                entityType = EntityTypes.MenuTails,
+                entityType = EntityTypes.MenuTail,
                 id
             };
 

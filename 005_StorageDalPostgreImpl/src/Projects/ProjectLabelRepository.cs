@@ -171,7 +171,7 @@ public sealed class ProjectLabelRepository : RepositoryBase, IProjectLabelReposi
 		var joinClause = string.Empty;
 		// The project filter applies only to task links, since the join goes through ProjectTasks;
 		// for other entity types projectIds is ignored.
-		if (projectIds.FastAny() && type == Server.Contracts.EntityTypes.Task)
+		if (projectIds.FastAny() && type == Server.Contracts.EntityTypes.ProjectTask)
 		{
 			joinClause = @"INNER JOIN public.""ProjectTasks"" pt ON pt.""Id"" = ptll.""EntityId"" AND pt.""ProjectId"" = ANY (:projectIds)";
 		}

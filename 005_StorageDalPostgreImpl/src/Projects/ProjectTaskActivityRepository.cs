@@ -1,6 +1,5 @@
 using Dapper;
 using Npgsql;
-using Service.Platform.Server.Dal;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Projects;

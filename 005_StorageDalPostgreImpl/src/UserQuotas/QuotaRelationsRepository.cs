@@ -108,7 +108,7 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
                    WHEN qr."EntityType" = {(int)EntityTypes.Role} THEN r."Name"
                    WHEN qr."EntityType" = {(int)EntityTypes.Document} THEN dd."Name"
                    WHEN qr."EntityType" = {(int)EntityTypes.RoomMember} THEN rm."Name"
-                   WHEN qr."EntityType" = {(int)EntityTypes.MemberUser} THEN u."Name"
+                   WHEN qr."EntityType" = {(int)EntityTypes.User} THEN u."Name"
                 END AS EntityName,
                  uq."Name" AS QuotaName, 
                  uq."Id" AS QuotaId,
@@ -116,19 +116,19 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
                  CASE
                    WHEN qr."EntityType" = {(int)EntityTypes.Document} THEN dd."OwnerId"
                    WHEN qr."EntityType" = {(int)EntityTypes.RoomMember} THEN rm."OwnerId"
-                   WHEN qr."EntityType" = {(int)EntityTypes.MemberUser} THEN u."Id"
+                   WHEN qr."EntityType" = {(int)EntityTypes.User} THEN u."Id"
                 END AS OwnerId,
                 CASE
                    WHEN qr."EntityType" = {(int)EntityTypes.Document} THEN du."Name"
                    WHEN qr."EntityType" = {(int)EntityTypes.RoomMember} THEN ru."Name"
-                   WHEN qr."EntityType" = {(int)EntityTypes.MemberUser} THEN u."Name"
+                   WHEN qr."EntityType" = {(int)EntityTypes.User} THEN u."Name"
                END AS OwnerName
                  FROM public."QuotaEntityRelations" qr 
                  JOIN public."UserQuotas" uq ON uq."Id" = qr."QuotaId"
                  LEFT JOIN public."Roles" r ON r."Id"=qr."EntityId"  AND qr."EntityType" = {(int)EntityTypes.Role}
                  LEFT JOIN public."DocumentDirectories" dd ON dd."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.Document}
                  LEFT JOIN public."DocumentDirectories" rm ON rm."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.RoomMember}
-                 LEFT JOIN public."Users" u ON u."Id" = qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.MemberUser}
+                 LEFT JOIN public."Users" u ON u."Id" = qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.User}
                  LEFT JOIN public."Users" du ON du."Id" = dd."OwnerId" Left JOIN public."Users" ru ON ru."Id" = rm."OwnerId"
            """;
         // The search text is bound as the :query parameter. Only numeric id lists and enum values
@@ -151,7 +151,7 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
               JOIN public."UserQuotas" uq ON uq."Id" = qr."QuotaId"
               LEFT JOIN public."Roles" r ON r."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.Role}
               LEFT JOIN public."DocumentDirectories" dd ON dd."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.Document}
-              LEFT JOIN public."Users" u ON u."Id" = qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.MemberUser}
+              LEFT JOIN public."Users" u ON u."Id" = qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.User}
         """;
         IList<string> conditions = GetConditions(request);
         using IDbConnection connection = GetConnection();

@@ -1,7 +1,6 @@
 using Bsa.Msa.Common.Services.Commands;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
-using Storage.Server.Common.Tools.Zip;
 using Storage.Server.Contracts.Events;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Emails;

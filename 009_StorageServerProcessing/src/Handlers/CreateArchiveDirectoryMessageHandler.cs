@@ -17,7 +17,6 @@ using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.UserActions.Entities;
-using Storage.Server.Processing.Handlers.Helpers;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.Files;

@@ -1,3 +1,12 @@
+using Bsa.Msa.Common.Services.MessageHandling;
+using Bsa.Msa.RabbitMq.Core.Interfaces;
+using Microsoft.Extensions.Logging;
+using Storage.Server.Common;
+using Storage.Server.Contracts.Messages;
+using Storage.Server.Contracts.UserTasks;
+using Storage.Server.Dal.Files;
+using Storage.Server.Dal.Files.Entities;
+using Storage.Server.Services.Documents;
 using Task = System.Threading.Tasks.Task;
 
 namespace Storage.Server.Processing.Handlers;

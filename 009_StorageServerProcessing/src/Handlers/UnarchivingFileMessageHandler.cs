@@ -47,7 +47,7 @@ namespace Storage.Server.Processing.Handlers
         private readonly ILogger _logger;
         private readonly ISingleRmqBus _singleRmqBus;
         private readonly string _folder;
-        private readonly Services.Impl.Helpers.ZipExtractionLimits _extractionLimits;
+        private readonly Storage.Server.Services.Impl.Helpers.ZipExtractionLimits _extractionLimits;
 
         public UnarchivingFileMessageHandler(
             ISettings settings,
@@ -77,7 +77,7 @@ namespace Storage.Server.Processing.Handlers
             // value lands next to the binaries rather than the process working directory.
             var dir = MessageHandlerSettingsHelper.GetAttStrValue(_settings, "dir", TempFileHelpers.GetTempDir());
             _folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dir);
-            _extractionLimits = Services.Impl.Helpers.ZipExtractionLimits.Create(
+            _extractionLimits = Storage.Server.Services.Impl.Helpers.ZipExtractionLimits.Create(
                 MessageHandlerSettingsHelper.GetAttIntValue(_settings, "maxUnzipSizeMb"),
                 MessageHandlerSettingsHelper.GetAttIntValue(_settings, "maxUnzipEntries"),
                 MessageHandlerSettingsHelper.GetAttIntValue(_settings, "maxUnzipDepth"),

@@ -9,7 +9,7 @@ namespace Storage.Server.Dal.UserQuotas.Entities;
 public enum QuotaEntityType
 {
     /// <summary> A user (joined to Users) </summary>
-    User = (int)EntityTypes.MemberUser,
+    User = (int)EntityTypes.User,
 
     /// <summary> A role (joined to Roles) </summary>
     Role = (int)EntityTypes.Role,

@@ -40,7 +40,7 @@ namespace Storage.Server.Processing.Handlers.Exchange
                 _logger.LogInformation("Exchange sync (customer {CustomerId}) started. CorrelationId={CorrelationId}", message.CustomerId, message.CorrelationId);
                 // Blocks on the async sync because Handle is synchronous, so the consumer thread
                 // stays busy until the customer's sync ends.
-                _service.SyncCustomerAsync(message.CustomerId).GetAwaiter().GetResult();
+                _service.SyncCustomerAsync(message.CustomerId, CancellationToken.None).GetAwaiter().GetResult();
                 _logger.LogInformation("Exchange sync (customer {CustomerId}) finished. CorrelationId={CorrelationId}", message.CustomerId, message.CorrelationId);
             }
             catch (OperationCanceledException)

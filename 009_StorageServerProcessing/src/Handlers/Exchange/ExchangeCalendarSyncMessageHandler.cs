@@ -40,7 +40,7 @@ namespace Storage.Server.Processing.Handlers.Exchange
             {
                 _logger.LogInformation("Exchange sync (all customers) started. CorrelationId={CorrelationId}", message?.CorrelationId);
                 // This thread blocks until the whole all-customer sync completes.
-                _service.SyncAsync().GetAwaiter().GetResult();
+                _service.SyncAsync(CancellationToken.None).GetAwaiter().GetResult();
                 _logger.LogInformation("Exchange sync (all customers) finished. CorrelationId={CorrelationId}", message?.CorrelationId);
             }
             catch (OperationCanceledException)

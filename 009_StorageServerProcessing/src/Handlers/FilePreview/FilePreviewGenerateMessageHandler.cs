@@ -13,6 +13,7 @@ using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.Projects;
 using Storage.Server.Services.FilePreview;
 using Storage.Server.Services.Files;
+using IFilePreviewService = Storage.Server.Services.FilePreview.IFilePreviewService;
 
 namespace Storage.Server.Processing.Handlers.FilePreview;
 

@@ -19,6 +19,7 @@ using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.FilePreview;
 using Storage.Server.Services.Files;
+using IFilePreviewService = Storage.Server.Services.FilePreview.IFilePreviewService;
 using Storage.Server.Services.Impl.Emails;
 
 namespace Storage.Server.Processing.Handlers.FilePreview;

@@ -3,7 +3,7 @@ using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Common;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.EntityTypes;
+using Storage.Server.Contracts;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;

@@ -2,7 +2,6 @@ using HtmlAgilityPack;
 using Newtonsoft.Json;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
-using Storage.Server.Common.Consts.Generic;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities.Calendar;
@@ -10,13 +9,9 @@ using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Contracts.Views;
-using Storage.Server.Dal.Common;
 using Storage.Server.Dal.Projects;
-using Storage.Server.Services.Common.Entities;
 using Storage.Server.Services.CustomViews;
 using Storage.Server.Services.GenericViews;
-using Storage.Server.Services.Impl.Common.Extensions;
-using Storage.Server.Services.Impl.Common.Extensions.Entities;
 using Storage.Server.Services.Impl.Projects;
 using Storage.Server.Services.Projects.Entities;
 using Storage.Server.Services.Users;
@@ -50,7 +45,7 @@ public sealed class ProjectTaskExportFieldHelper(
     IGenericViewService genericViewService,
     IProjectTaskAttributeRepository projectTaskAttributeRepository,
     ICustomViewService customViewService,
-    IProjectLabelRepository projectLabelRepository) : IProjectTaskExportFieldHelper
+    IProjectLabelRepository projectLabelRepository) : Storage.Server.Services.Impl.Projects.IProjectTaskExportFieldHelper
 {
     /// <summary>
     /// Per-instance cache of display names by user id, filled on first lookup and never evicted, so
