@@ -45,7 +45,7 @@ public sealed class SaveImportedUsersMessageHandler : IMessageHandler<SaveImport
                 {
                     // Only a conflict means the user already exists. Any other API error is
                     // rethrown to the logging handlers below.
-                    if (e.Code != Contracts.ApiExceptionType.ConflictError)
+                    if (e.Code != Storage.Server.Common.Consts.ApiStatusCode.Conflict)
                         throw;
 
                     if (_logger.IsEnabled(LogLevel.Information))
