@@ -7,7 +7,6 @@ using Storage.Server.Dal;
 using Storage.Server.Dal.Contacts;
 using Storage.Server.Services.Federation;
 using Storage.Server.Services.Impl.Searcher;
-using Storage.Server.Services.Searcher;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -17,6 +17,7 @@ using Storage.Server.Dal.Events;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Events;
 using Storage.Server.Services.Events.Entities;
+using Calendar = Storage.Server.Contracts.Entities.Calendar.Calendar;
 
 
 namespace Storage.Server.Services.Impl.Events;
@@ -202,8 +203,8 @@ public sealed class CalDavMapperService : ICalDavMapperService
             Address = dav.Location,
             OwnerId = user.Id,
             Uid = dav.UID,
-            SourceType = EventSourceType.EventDav,
-            Type = EventRecurringType.Once,
+            SourceType = EventSourceType.CalDav,
+            Type = EventRecurringType.OneTime,
             Timestamp = dav.Created ?? DateTime.UtcNow,
             LastModificationDate = DateTime.UtcNow,
             Sequence = dav.Sequence,
@@ -223,16 +224,16 @@ public sealed class CalDavMapperService : ICalDavMapperService
             switch (rule.Frequency!.Value)
             {
                 case Frequencies.Weekly:
-                    eventDetail.Type = EventRecurringType.Weekly;
+                    eventDetail.Type = EventRecurringType.EachWeek;
                     break;
                 case Frequencies.Yearly:
-                    eventDetail.Type = EventRecurringType.Annually;
+                    eventDetail.Type = EventRecurringType.EachYear;
                     break;
                 case Frequencies.Monthly:
-                    eventDetail.Type = EventRecurringType.Monthly;
+                    eventDetail.Type = EventRecurringType.EachMonth;
                     break;
                 case Frequencies.Daily:
-                    eventDetail.Type = EventRecurringType.Daily;
+                    eventDetail.Type = EventRecurringType.EachDay;
                     break;
             }
 
@@ -367,9 +368,9 @@ public sealed class CalDavMapperService : ICalDavMapperService
             // leave just the participant entry.
             var type = attendee.PartStat switch
             {
-                AttendeePartStat.Accepted => AttendingType.Accepted,
-                AttendeePartStat.Declined => AttendingType.Rejected,
-                AttendeePartStat.Tentative => AttendingType.Tentative,
+                AttendeePartStat.Accepted => AttendingType.WillVisit,
+                AttendeePartStat.Declined => AttendingType.NotVisit,
+                AttendeePartStat.Tentative => AttendingType.Maybe,
                 _ => (AttendingType?)null,
             };
 
@@ -387,7 +388,7 @@ public sealed class CalDavMapperService : ICalDavMapperService
 
             // A one-off reply gets a one-hour window; replies to a recurring event keep an open
             // end.
-            if (eventDetail.Type == EventRecurringType.Once)
+            if (eventDetail.Type == EventRecurringType.OneTime)
             {
                 eventAttending.EndDate = eventDetail.StartDate.AddHours(1);
             }
@@ -454,7 +455,7 @@ public sealed class CalDavMapperService : ICalDavMapperService
             RecurrenceId = eventDetail.RecurrenceDt
         };
 
-        if (eventDetail.Type != EventRecurringType.Once)
+        if (eventDetail.Type != EventRecurringType.OneTime)
         {
             // Every type other than Once is expected to carry Recurring; it is read without a null
             // check.
@@ -541,16 +542,16 @@ public sealed class CalDavMapperService : ICalDavMapperService
 
             switch (eventDetail.Type)
             {
-                case EventRecurringType.Weekly:
+                case EventRecurringType.EachWeek:
                     rule.Frequency = Frequencies.Weekly;
                     break;
-                case EventRecurringType.Annually:
+                case EventRecurringType.EachYear:
                     rule.Frequency = Frequencies.Yearly;
                     break;
-                case EventRecurringType.Monthly:
+                case EventRecurringType.EachMonth:
                     rule.Frequency = Frequencies.Monthly;
                     break;
-                case EventRecurringType.Daily:
+                case EventRecurringType.EachDay:
                     rule.Frequency = Frequencies.Daily;
                     break;
             }
@@ -613,16 +614,16 @@ public sealed class CalDavMapperService : ICalDavMapperService
                     {
                         switch (attending.Type)
                         {
-                            case AttendingType.Accepted:
+                            case AttendingType.WillVisit:
                             // Additional is sent as accepted, since iCalendar has no separate
                             // status for it.
-                            case AttendingType.Additional:
+                            case AttendingType.VisitAll:
                                 attendee.PartStat = AttendeePartStat.Accepted;
                                 break;
-                            case AttendingType.Rejected:
+                            case AttendingType.NotVisit:
                                 attendee.PartStat = AttendeePartStat.Declined;
                                 break;
-                            case AttendingType.Tentative:
+                            case AttendingType.Maybe:
                                 attendee.PartStat = AttendeePartStat.Tentative;
                                 break;
                         }

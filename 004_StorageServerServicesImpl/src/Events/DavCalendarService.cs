@@ -323,7 +323,7 @@ public sealed class DavCalendarService
                 };
             }
         }
-        if (eventDetail.Type != EventRecurringType.Once && eventDetail.Recurring is not null)
+        if (eventDetail.Type != EventRecurringType.OneTime && eventDetail.Recurring is not null)
         {
             var eventRecurring = eventDetail.Recurring;
             
@@ -405,16 +405,16 @@ public sealed class DavCalendarService
 
             switch (eventDetail.Type)
             {
-                case EventRecurringType.Daily:
+                case EventRecurringType.EachDay:
                     rRule.Frequency = Frequencies.DAILY;
                     break;
-                case EventRecurringType.Weekly:
+                case EventRecurringType.EachWeek:
                     rRule.Frequency = Frequencies.WEEKLY;
                     break;
-                case EventRecurringType.Monthly:
+                case EventRecurringType.EachMonth:
                     rRule.Frequency = Frequencies.MONTHLY;
                     break;
-                case EventRecurringType.Yearly:
+                case EventRecurringType.EachYear:
                     rRule.Frequency = Frequencies.YEARLY;
                     break;
             }
@@ -466,17 +466,16 @@ public sealed class DavCalendarService
             {
                 switch (attending.Type)
                 {
-                    case AttendingType.Unknown:
+                    case AttendingType.None:
                         attendee.PartStat = AttendeePartStat.NEEDS_ACTION;
                         break;
-                    case AttendingType.Yes:
+                    case AttendingType.WillVisit:
                         attendee.PartStat = AttendeePartStat.ACCEPTED;
                         break;
-                    case AttendingType.No:
-                    case AttendingType.Maybe:
+                    case AttendingType.NotVisit:
                         attendee.PartStat = AttendeePartStat.DECLINED;
                         break;
-                    case AttendingType.Skip:
+                    case AttendingType.Maybe:
                         attendee.PartStat = AttendeePartStat.TENTATIVE;
                         break;
                 }
@@ -579,7 +578,7 @@ public sealed class DavCalendarService
 
         internalUser = ((DavUserInfo)user).User;
 
-        using var eventSession = _eventService.CreateSession(sessionContext, NotifyChannels.Email, internalUser, EventSourceType.Ics, null);
+        using var eventSession = _eventService.CreateSession(sessionContext, NotifyChannels.Email, internalUser, EventSourceType.CalDav, null);
         
         // Process only organizer by owner of event, and process reactions for organizer, not by owner
         var email = @event.Events[0].Organizer?.Email;
@@ -601,7 +600,7 @@ public sealed class DavCalendarService
             var originals = _eventRepository.GetEvent(group.Uid, internalUser.Id, sessionContext);
             if (originals.Count == 0)
             {
-                detail.SourceType = EventSourceType.Ics;
+                detail.SourceType = EventSourceType.CalDav;
                 detail.CalendarId = foundCalendar.Id;
                 _eventService.CreateMasterEvent(detail, eventSession);
             }
@@ -659,7 +658,7 @@ public sealed class DavCalendarService
                                 {
                                     newAttending.EndDate = reactionStartDate.AddSeconds(foundEvent.DurationInSeconds);
                                 }
-                                else if (foundEvent.Type == EventRecurringType.Once)
+                                else if (foundEvent.Type == EventRecurringType.OneTime)
                                 {
                                     newAttending.EndDate = foundEvent.StartDate.AddSeconds(foundEvent.DurationInSeconds);
                                 }
@@ -741,16 +740,16 @@ public sealed class DavCalendarService
         switch (partStat)
         {
             case AttendeePartStat.DECLINED:
-                reactionType = AttendingType.No;
+                reactionType = AttendingType.NotVisit;
                 return true;
             case AttendeePartStat.ACCEPTED:
-                reactionType = AttendingType.Yes;
+                reactionType = AttendingType.WillVisit;
                 return true;
             case AttendeePartStat.TENTATIVE:
-                reactionType = AttendingType.Skip;
+                reactionType = AttendingType.Maybe;
                 return true;
             default:
-                reactionType = AttendingType.Unknown;
+                reactionType = AttendingType.None;
                 return false;
         }
     }
@@ -783,7 +782,7 @@ public sealed class DavCalendarService
         var participants = _eventRepository.GetParticipants(eventId);
         eventDetails.Participants = participants;
 
-        if (eventDetails.Type == EventRecurringType.Once)
+        if (eventDetails.Type == EventRecurringType.OneTime)
         {
             var date = eventDetails.StartDate;
 
@@ -831,7 +830,7 @@ public sealed class DavCalendarService
 
         eventDav.Sequence = eventDetail.Sequence;
 
-        if (eventDetail.Status == EventStatus.Cancelled)
+        if (eventDetail.Status == EventStatus.Canceled)
         {
             eventDav.Status = Statuses.CANCELLED;
         }
@@ -971,7 +970,7 @@ public sealed class DavCalendarService
         }
 
         var linkedToRecurring = events
-            .Where(x => x.Type != EventRecurringType.Once)
+            .Where(x => x.Type != EventRecurringType.OneTime)
             .Where(r => r?.Recurring != null)
             .Select(x => x.Recurring.Id)
             .ToList();
@@ -1000,7 +999,7 @@ public sealed class DavCalendarService
                     _logger.LogInformation("Event added {EventId}; {EventStartDate}", item.Id, item.StartDate);
                 }
 
-                if (item.Type != EventRecurringType.Once)
+                if (item.Type != EventRecurringType.OneTime)
                 {
                     if (item.RecurringId.HasValue)
                     {
@@ -1053,7 +1052,7 @@ public sealed class DavCalendarService
                     {
                         exRoot.RecurrenceId = exception.StartDate.Value;
                         exRoot.UID = original.Uid;
-                        if (exception.Status == EventStatus.Cancelled)
+                        if (exception.Status == EventStatus.Canceled)
                         {
                             exRoot.Status = Statuses.CANCELLED;
                         }
@@ -1088,11 +1087,11 @@ public sealed class DavCalendarService
             return;
         }
 
-        var hasAccessRights = _calendarService.HasRightsCalendar(requestCalendar.Id, u, AccessType.Admin);
+        var hasAccessRights = _calendarService.HasRightsCalendar(requestCalendar.Id, u, AccessType.Full);
         if (hasAccessRights)
         {
             using var sessionContext = _sessionProvider.Get();
-            using var eventSession = _eventService.CreateSession(sessionContext, NotifyChannels.Email, u, EventSourceType.Ics, null);
+            using var eventSession = _eventService.CreateSession(sessionContext, NotifyChannels.Email, u, EventSourceType.CalDav, null);
             _eventService.DeleteMasterEvent(uid, eventSession);
         }
     }

@@ -44,7 +44,7 @@ internal sealed class EventDavMappingSession : IEventDavMappingSession
                 {
                     detail.Exceptions.Add(new EventException
                     {
-                        Status = EventStatus.Cancelled,
+                        Status = EventStatus.Canceled,
                         StartDate = exception.RecurrenceId,
                         EndDate = exception.RecurrenceId.Value.AddHours(1),
                         Detail = MapEvent(exception),

@@ -48,7 +48,7 @@ public static class EventExtensions
         {
             var exceptionEvent = data.Event.MapEvent(user.Id);
 
-            if (data.Event.Type != EventRecurringType.NotRecurring)
+            if (data.Event.Type != EventRecurringType.OneTime)
             {
                 if (data.EventId > 0 && exceptionEvent.Id == 0)
                 {
@@ -140,7 +140,7 @@ public static class EventExtensions
 
         var addException = !data.IsSameInterval(originalEvent.Recurring);
 
-        if (data.Type == EventExceptionType.Instance)
+        if (data.Type == EventExceptionType.Default)
         {
             addException = false;
 
@@ -207,7 +207,7 @@ public static class EventExtensions
 
             var exceptionRecurring = result.ExceptionDetails.Recurring;
 
-            if (result.ExceptionDetails.Type != EventRecurringType.NotRecurring)
+            if (result.ExceptionDetails.Type != EventRecurringType.OneTime)
             {
                 if (result.AddException && originalEvent.Recurring.Count != null && result.IntervalCount > 1)
                 {
@@ -261,7 +261,7 @@ public static class EventExtensions
 
         switch (item.Type)
         {
-            case EventRecurringType.Daily:
+            case EventRecurringType.EachDay:
                 result = request.GetDaily(item);
 
                 break;
@@ -338,7 +338,7 @@ public static class EventExtensions
 
         var result = new List<Event>();
 
-        if (!item.Validate().isRecurring)
+        if (!item.Validate().Item1)
         {
             return result;
         }
@@ -354,7 +354,7 @@ public static class EventExtensions
 
         var result = new List<Event>();
 
-        if (!item.Validate().isRecurring)
+        if (!item.Validate().Item1)
         {
             return result;
         }
@@ -432,7 +432,7 @@ public static class EventExtensions
 
         var result = new List<Event>();
 
-        if (!item.Validate().isRecurring)
+        if (!item.Validate().Item1)
         {
             return result;
         }
@@ -658,7 +658,7 @@ public static class EventExtensions
 
         var result = new List<Event>();
 
-        if (!item.Validate().isRecurring)
+        if (!item.Validate().Item1)
         {
             return result;
         }
@@ -785,7 +785,7 @@ public static class EventExtensions
 
         var result = new List<Event>();
 
-        if (!item.Validate().isRecurring)
+        if (!item.Validate().Item1)
         {
             return result;
         }
@@ -916,7 +916,7 @@ public static class EventExtensions
                     result.Participants.Add(new EventParticipant
                                             {
                                                 EntityId = participant.RoleId.Value,
-                                                EntityType = EntityTypes.ResourceRole,
+                                                EntityType = EntityTypes.Role,
                                                 AccessType = participant.AccessType
                                             });
                 }
@@ -1009,7 +1009,7 @@ public static class EventExtensions
                     result.Participants.Add(new EventParticipant
                                             {
                                                 EntityId = participant.RoleId.Value,
-                                                EntityType = EntityTypes.ResourceRole,
+                                                EntityType = EntityTypes.Role,
                                                 AccessType = participant.AccessType
                                             });
                 }
@@ -1088,7 +1088,7 @@ public static class EventExtensions
             }
         }
 
-        if (eventDetail.Type != EventRecurringType.NotRecurring)
+        if (eventDetail.Type != EventRecurringType.OneTime)
         {
             var recurring = eventDetail.Recurring;
 
@@ -1172,7 +1172,7 @@ public static class EventExtensions
 
             switch (eventDetail.Type)
             {
-                case EventRecurringType.Daily:
+                case EventRecurringType.EachDay:
                     recurrence.Frequency = Frequencies.Daily;
 
                     break;

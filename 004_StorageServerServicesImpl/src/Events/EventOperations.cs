@@ -94,25 +94,25 @@ namespace Storage.Server.Services.Impl.Events
             if (attendee == null)
                 throw new ArgumentNullException(nameof(attendee));
 
-            AttendingType type = AttendingType.NoResponse;
+            AttendingType type = AttendingType.None;
 
             switch (attendee.PartStat)
             {
                 case DevGroup.iCalendar.Enums.AttendeePartStat.Accepted:
-                    type = AttendingType.Accept;
+                    type = AttendingType.WillVisit;
                     break;
                 case DevGroup.iCalendar.Enums.AttendeePartStat.InProgress:
-                    type = AttendingType.InProgress;
+                    type = AttendingType.Maybe;
                     break;
                 case DevGroup.iCalendar.Enums.AttendeePartStat.Declined:
-                    type = AttendingType.Decline;
+                    type = AttendingType.NotVisit;
                     break;
                 case DevGroup.iCalendar.Enums.AttendeePartStat.NeedsAction:
-                    type = AttendingType.NoResponse;
+                    type = AttendingType.None;
                     break;
                 // Any reply not listed above is stored as no response.
                 default:
-                    type = AttendingType.NoResponse;
+                    type = AttendingType.None;
                     break;
             }
 

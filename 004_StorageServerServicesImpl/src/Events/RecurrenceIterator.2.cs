@@ -67,7 +67,7 @@ namespace Storage.Server.Services.Impl.Events
             
             switch (detail.Type)
             {
-                case EventRecurringType.EVERYDAY:
+                case EventRecurringType.EachDay:
                 {
                     while ((includeEnd && startTime <= maxEnd) || startTime < maxEnd)
                     {
@@ -82,10 +82,10 @@ namespace Storage.Server.Services.Impl.Events
 
                     break;
                 }
-                case EventRecurringType.WEEKLY:
+                case EventRecurringType.EachWeek:
                 {
                     // get week day
-                    var dayOfWeek = detail.Recurring.DayOfWeek ?? (DaysOfWeek.MONDAY | DaysOfWeek.TUESDAY | DaysOfWeek.WEDNESDAY | DaysOfWeek.THURSDAY | DaysOfWeek.FRIDAY);
+                    var dayOfWeek = detail.Recurring.DayOfWeek ?? (DaysOfWeek.Monday | DaysOfWeek.Tuesday | DaysOfWeek.Wednesday | DaysOfWeek.Thursday | DaysOfWeek.Friday);
 
                     while ((includeEnd && startTime <= maxEnd) || startTime < maxEnd)
                     {
@@ -108,7 +108,7 @@ namespace Storage.Server.Services.Impl.Events
 
                     break;
                 }
-                case EventRecurringType.MONTHLY:
+                case EventRecurringType.EachMonth:
                 {
                     // Nth-weekday form. A positive WeekNumber counts from the start of the month
                     // and a negative one counts from the end.
@@ -224,7 +224,7 @@ namespace Storage.Server.Services.Impl.Events
 
                     break;
                 }
-                case EventRecurringType.YEARLY:
+                case EventRecurringType.EachYear:
                 {
                     var day = detail.StartDate.Day;
                     var month = detail.StartDate.Month;
@@ -350,13 +350,13 @@ namespace Storage.Server.Services.Impl.Events
         {
             return dayOfWeek switch
             {
-                DaysOfWeek.MONDAY => 1,
-                DaysOfWeek.TUESDAY => 2,
-                DaysOfWeek.WEDNESDAY => 3,
-                DaysOfWeek.THURSDAY => 4,
-                DaysOfWeek.FRIDAY => 5,
-                DaysOfWeek.SATURDAY => 6,
-                DaysOfWeek.SUNDAY => 0,
+                DaysOfWeek.Monday => 1,
+                DaysOfWeek.Tuesday => 2,
+                DaysOfWeek.Wednesday => 3,
+                DaysOfWeek.Thursday => 4,
+                DaysOfWeek.Friday => 5,
+                DaysOfWeek.Saturday => 6,
+                DaysOfWeek.Sunday => 0,
                 _ => -1
             };
         }

@@ -27,7 +27,6 @@ using Storage.Server.Services.Common;
 using Storage.Server.Services.Contacts;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
-using Storage.Server.Services.DocumentsUsers;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
 using System;

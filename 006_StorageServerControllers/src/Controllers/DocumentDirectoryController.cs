@@ -29,7 +29,6 @@ using Storage.Server.Common;
 using Storage.Server.Common.Helpers;
 using DocumentRequest = Storage.Server.Services.Documents.Entities.DocumentRequest;
 using Storage.Server.Contracts.Dlp;
-using Storage.Server.Contracts.Entities.Docs;
 using LinkService = Storage.Server.Services.AccessRights.ILinkService;
 using CacheService = Storage.Server.Services.ICache<string, List<Storage.Server.Services.Documents.Entities.DocumentDirectoryDataModel>>;
 using CacheDeleteService = Storage.Server.Services.ICache<string, string>;

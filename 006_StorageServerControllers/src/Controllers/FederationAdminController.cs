@@ -186,7 +186,7 @@ public sealed class FederationAdminController : BaseController
     UserTask task = _taskRepository.Save(new UserTask
     {
       Type = UserTaskType.FederationSync,
-      Status = UserTaskStatus.Queue,
+      Status = UserTaskStatus.Register,
       UserId = CurrentUser.Id,
       OwnerId = CurrentUser.Id,
       Percent = 0,

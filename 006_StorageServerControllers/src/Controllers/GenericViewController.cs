@@ -26,7 +26,7 @@ public class GenericViewController : BaseController
     public IActionResult Get(EntityTypes type, long? id = null, string? view = null)
     {
         // None is the zero value, which is what binding yields when type is missing or unparsable.
-        if (type == EntityTypes.None)
+        if (type == EntityTypes.Unknown)
         {
             return BadRequest("type  can not be 0");
         }

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using Storage.Server.Contracts.ControllersFilter;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Controllers.Entities;
 using System;
@@ -14,7 +13,6 @@ using Storage.Server.Dal.Licenses;
 using Storage.Server.Services.Impl.Helpers.EVBERA.FederatedLogin.Helpers;
 using Newtonsoft.Json;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Dal.Licenses.Entities;
 using Storage.Server.Contracts.Payments.Repositories;
 
 namespace Storage.Server.Controllers.Controllers

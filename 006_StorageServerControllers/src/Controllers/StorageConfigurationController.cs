@@ -40,7 +40,7 @@ namespace Storage.Server.Controllers.Controllers
             {
                 throw new ApiException(ApiStatusCode.BadRequest, (int)StorageApiStatusCode.NewStorageConfigurationSettingsNull, "New storage configuration settings is null.");
             }
-            if (!(newStorageConfiguration.Type == StorageConfigurationType.File || newStorageConfiguration.Type == StorageConfigurationType.S3))
+            if (!(newStorageConfiguration.Type == StorageConfigurationType.Fs || newStorageConfiguration.Type == StorageConfigurationType.S3))
             {
                 throw new ApiException(ApiStatusCode.BadRequest, (int)StorageApiStatusCode.NewStorageConfigurationSettingsNull, "Unknown storage type");
             }
@@ -67,7 +67,7 @@ namespace Storage.Server.Controllers.Controllers
             {
                 throw new ApiException(ApiStatusCode.BadRequest, (int)StorageApiStatusCode.NewStorageConfigurationSettingsNull, "Storage configuration settings is null.");
             }
-            if (!(storageConfiguration.Type == StorageConfigurationType.File || storageConfiguration.Type == StorageConfigurationType.S3))
+            if (!(storageConfiguration.Type == StorageConfigurationType.Fs || storageConfiguration.Type == StorageConfigurationType.S3))
             {
                 throw new ApiException(ApiStatusCode.BadRequest, (int)StorageApiStatusCode.NewStorageConfigurationSettingsNull, "Unknown storage type");
             }

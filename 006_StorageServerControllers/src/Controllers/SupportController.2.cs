@@ -9,7 +9,6 @@ using Storage.Server.Controllers.Services;
 using Storage.Server.Controllers.Services.Impl;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.Settings;
-using Storage.Server.Controllers.Interceptors.Permission;
 
 namespace Storage.Server.Controllers.Controllers
 {

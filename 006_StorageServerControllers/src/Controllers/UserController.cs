@@ -8,60 +8,37 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Common.Helpers;
-using Storage.Server.Common.Models.Jwt;
-using Storage.Server.Common.Resources;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.Auth.V2;
 using Storage.Server.Contracts.Chat;
-using Storage.Server.Contracts.Chat.V2.Customers;
-using Storage.Server.Contracts.Constants;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Enums.Settings;
 using Storage.Server.Contracts.Events;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Models.Helpers;
 using Storage.Server.Contracts.V2.Auth;
-using Storage.Server.Contracts.Verification;
 using Storage.Server.Controllers.Common;
-using Storage.Server.Controllers.Controllers.Common;
 using Storage.Server.Controllers.Controllers.Entities;
 using Storage.Server.Controllers.Filters;
-using Storage.Server.Controllers.Helpers;
 using Storage.Server.Controllers.Models.User;
 using Storage.Server.Controllers.Models.Users;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Auth.Entities;
-using Storage.Server.Dal.Chat;
-using Storage.Server.Dal.MailTransport;
-using Storage.Server.Dal.MailTransport.Entities;
-using Storage.Server.Dal.MediaLibary;
 using Storage.Server.Dal.UserActions;
 using Storage.Server.Dal.UserQuotas;
 using Storage.Server.Dal.UserQuotas.Entities;
-using Storage.Server.Dal.VerificationCodeRepositories;
 using Storage.Server.Services;
-using Storage.Server.Services.Chat;
 using Storage.Server.Services.Customers;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.Entities;
-using Storage.Server.Services.Identity;
 using Storage.Server.Services.Impl.Helpers;
-using Storage.Server.Services.MailTransport;
-using Storage.Server.Services.ReindexQueue;
-using Storage.Server.Services.Sipuni;
-using Storage.Server.Services.Speech;
-using Storage.Server.Services.System;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserQuotas;
 using Storage.Server.Services.Users;
-using Storage.Server.Services.Users.TemporaryToken;
-using Storage.Server.Services.VerificationCodeServices;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ErrorCode = Storage.Server.Common.Consts.ErrorCode;
 
 namespace Storage.Server.Controllers.Controllers
 {
@@ -290,7 +267,7 @@ namespace Storage.Server.Controllers.Controllers
             {
                 return BadRequest($"Role not found {roleId}");
             }
-            if (role.Type == RoleType.Superuser && !CurrentUser.IsSuperAdmin())
+            if (role.Type == RoleType.SuperUser && !CurrentUser.IsSuperAdmin())
             {
                 return BadRequest($"Can not add super user role {roleId}");
             }
@@ -342,15 +319,15 @@ namespace Storage.Server.Controllers.Controllers
             {
                 throw new ApiException(ApiStatusCode.Status406NotAcceptable, ErrorCode.NoRights, "NoRights");
             }
-            if (role.Type == RoleType.Superuser)
+            if (role.Type == RoleType.SuperUser)
             {
                 if (!currentUser.IsSuperAdmin() || userId == currentUser.Id)
                 {
                     if (userId == currentUser.Id)
                     {
-                        return BadRequest($"User can not remove role {RoleType.Superuser} for him self roleId:{roleId}, userId:{userId}");
+                        return BadRequest($"User can not remove role {RoleType.SuperUser} for him self roleId:{roleId}, userId:{userId}");
                     }
-                    return BadRequest($"Role {RoleType.Superuser} can remove only superuser roleId:{roleId}, userId:{userId}");
+                    return BadRequest($"Role {RoleType.SuperUser} can remove only superuser roleId:{roleId}, userId:{userId}");
                 }
             }
 

@@ -13,13 +13,13 @@ using Microsoft.AspNetCore.WebUtilities;
 using Storage.Server.Common;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Controllers.Common;
-using Storage.Server.Controllers.Constants;
 using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Models.WebDav;
 using Storage.Server.Controllers.Services;
 using Storage.Server.Controllers.Services.Entities;
 using Storage.Server.Controllers.Services.Impl;
 using Storage.Server.Services.Entities;
+using WebDavServiceUtils = Storage.Server.Controllers.Services.Impl.WebDavServiceUtils;
 
 namespace Storage.Server.Controllers.Controllers
 {

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using System.Security.Claims;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Controllers.Entities;
-using Storage.Server.Controllers.Controllers.Files.Entities;
 using Storage.Server.Controllers.Filters;
 using Storage.Server.Controllers.Models.Documents;
 using Storage.Server.Controllers.Services.Impl;

@@ -92,7 +92,7 @@ namespace Storage.Server.Controllers.Services
         /// <param name="field">Поле</param>
         /// <param name="currentUser">Параметр строки</param>
         /// <returns>результат</returns>
-        IActionResult Search(string text, long? directoryId = null, SearchField field = SearchField.None, User currentUser = null);
+        IActionResult Search(string text, long? directoryId = null, SearchField field = SearchField.All, User currentUser = null);
 
         /// <summary>Прочитать документ</summary>
         /// <param name="id">Параметр строки</param>
@@ -179,7 +179,7 @@ namespace Storage.Server.Controllers.Services
         /// <param name="request">Запрос</param>
         /// <param name="currentUser">Параметр строки</param>
         /// <returns>результат</returns>
-        IActionResult Create([FromBody] Services.Impl.CreateDocumentRequest request, User currentUser = null);
+        IActionResult Create([FromBody] Services.CreateDocumentRequest request, User currentUser = null);
 
         /// <summary>перенос документа</summary>
         /// <param name="request">запрос</param>
@@ -255,7 +255,7 @@ namespace Storage.Server.Controllers.Services
         /// <param name="currentUser">Параметр строки</param>
         /// <returns>результат</returns>
         IActionResult GenerateLink(long id, EntityTypes type = EntityTypes.File,
-            Contracts.Entities.LinkLifeTimeType lifeTime = Contracts.Entities.LinkLifeTimeType.OneDay,
+            Contracts.Entities.LinkLifeTimeType lifeTime = Contracts.Entities.LinkLifeTimeType.Day,
             AccessType accessType = AccessType.Read, User currentUser = null);
 
         /// <summary>

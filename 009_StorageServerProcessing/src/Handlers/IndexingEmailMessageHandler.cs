@@ -1,3 +1,8 @@
+using Bsa.Msa.Common.Services.MessageHandling;
+using Microsoft.Extensions.Logging;
+using Storage.Server.Contracts.Emails;
+using Storage.Server.Contracts.Entities.Email;
+using Storage.Server.Services.Impl.Contacts;
 using Task = System.Threading.Tasks.Task;
 
 namespace Storage.Server.Processing.Handlers;

@@ -142,7 +142,7 @@ namespace Storage.Server.Processing.Handlers
             // Documents shared by several changed directories are deduplicated so one event per
             // user and document is sent.
             var documentIds = changedDirectoryIds
-                .SelectMany(_documentRepository.GetShort)
+                .SelectMany(directoryId => _documentRepository.GetShort(directoryId))
                 .Select(x => x.Id)
                 .Distinct()
                 .ToList();

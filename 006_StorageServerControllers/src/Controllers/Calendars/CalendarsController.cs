@@ -210,7 +210,7 @@ public sealed class CalendarsController(
 			{
 				// Ids the user has no rights to are dropped without an error. If none pass, the
 				// event request goes out with an empty id list.
-				if (_accessRightsService.HasRights(calendarId, CurrentIdentity.User, EntityTypes.Calendar))
+				if (_accessRightsService.HasRights(calendarId, CurrentIdentity.User, EntityTypes.Calendar, AccessType.Read))
 				{
 					calendarIds.Add(calendarId);
 				}

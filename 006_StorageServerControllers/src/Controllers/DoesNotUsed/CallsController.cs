@@ -192,7 +192,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
             // entries in Data.
             return new GetCallHistoryResponse
             {
-                TotalCount = info.TotalCount,
+                TotalCount = (int)info.TotalCount,
                 Data = resultValued.Values.ToList()
             };
         }

@@ -16,7 +16,6 @@ using Storage.Server.Common;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts.Chat.V2;
 using Storage.Server.Contracts.Chat.V2.Contacts.Messages;
-using Storage.Server.Contracts.Logging;
 using Storage.Server.Services.SearchServices.Enitites;
 using Storage.Server.Services.Impl;
 

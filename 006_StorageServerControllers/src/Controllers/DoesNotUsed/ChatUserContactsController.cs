@@ -12,7 +12,6 @@ using Storage.Server.Services.Entities;
 using Storage.Server.Services.Messages;
 using System;
 using System.Collections.Generic;
-using Storage.Server.Services.Accounts.Entities;
 
 namespace Storage.Server.Controllers.Controllers.DoesNotUsed
 {

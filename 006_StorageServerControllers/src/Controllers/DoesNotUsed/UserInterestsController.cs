@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Contracts.Chat.Repositories;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Extensions;
-using Storage.Server.Controllers.UserActions;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Services.UserActions;
 using System;

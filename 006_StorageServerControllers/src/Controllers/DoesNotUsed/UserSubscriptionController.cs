@@ -44,7 +44,7 @@ public class UserSubscriptionController : BaseControllerV2Disabled
         // instead of an object.
         var result = JsonConvert.SerializeObject(
             _subscriptionFeedRepository.GetBySubscription(
-                subscriptions),
+                subscriptions, null),
             Formatting.Indented);
 
         return Ok(result);

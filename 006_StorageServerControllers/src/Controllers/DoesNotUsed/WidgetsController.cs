@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Extensions;
-using Storage.Server.Controllers.Models.Widgets;
-using Storage.Server.Controllers.UserActions;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Dal.Widgets;
 using Storage.Server.Services.UserActions;

@@ -3,7 +3,6 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Entities.InformationContexts;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Services.AccessRights;
 using Storage.Server.Services.Emails;
@@ -47,9 +46,9 @@ namespace Storage.Server.Controllers.Controllers.Emails
 			var linkItem = new LinkItem
 			{
 				EntityId = id,
-				LifeTime = LinkLifeTimeType.TemporaryOneDay,
+				LifeTime = LinkLifeTimeType.Day,
                 AccessType = AccessType.Edit,
-				EntityType = EntityTypes.EmailMessageAttachment,
+				EntityType = EntityTypes.EmailAttachment,
 				ExpirationDate = DateTime.UtcNow.AddDays(1)
 			};
 

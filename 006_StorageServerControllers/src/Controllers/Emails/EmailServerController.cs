@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Emails.EmailServers;
-using Storage.Server.Contracts.Emails.Models;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
@@ -25,7 +24,6 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Storage.Server.Contracts.Converters;
 using DevGroup.iCalendar;
 using Storage.Server.Contracts.Emails;
 

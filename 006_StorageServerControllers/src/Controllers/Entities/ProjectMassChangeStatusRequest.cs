@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Projects;
-using Storage.Server.Dal.Common.Entities;
 using Storage.Server.Dal.Projects.Entities;
 using Storage.Server.Services.Projects.Entities;
 

@@ -1,7 +1,5 @@
-using Storage.Server.Dal.Common.Entities;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Common.Validation;
-using Storage.Server.Dal.Files.Models;
 using System.ComponentModel.DataAnnotations;
 
 namespace Storage.Server.Controllers.Controllers.Entities;

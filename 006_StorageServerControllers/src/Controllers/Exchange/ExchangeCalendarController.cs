@@ -77,7 +77,7 @@ public sealed class ExchangeCalendarController : BaseController
             return StatusCode(403);
         }
 
-        var result = await _syncService.GetCalendarsAsync(customerId).ConfigureAwait(false);
+        var result = await _syncService.GetCalendarsAsync(customerId, HttpContext.RequestAborted).ConfigureAwait(false);
         return Ok(result);
     }
 

@@ -1,5 +1,5 @@
+using Microsoft.Extensions.Logging;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
-using Kerberos.NET.Ndr;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Server.HttpSys;

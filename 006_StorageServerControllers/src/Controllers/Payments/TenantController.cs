@@ -1,14 +1,11 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Payments.Documents;
 using Storage.Server.Contracts.Payments.Entities;
-using Storage.Server.Contracts.Payments.Helpers;
 using Storage.Server.Contracts.Payments.Repositories;
 using Storage.Server.Contracts.Payments.Repositories.Entities;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Controllers.Payments.Entities;
-using Storage.Server.Controllers.Controllers.People.Entities;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Services.Customers;
 using Swashbuckle.AspNetCore.Annotations;

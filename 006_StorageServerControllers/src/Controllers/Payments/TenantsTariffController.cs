@@ -1,4 +1,3 @@
-using Kerberos.NET.Ndr;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Common.Exceptions;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Storage.Server.Common;
 using Storage.Server.Controllers.Common;
-using Storage.Server.Controllers.Controllers.Projects.Entities;
 using Storage.Server.Controllers.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

@@ -58,7 +58,7 @@ namespace Storage.Server.Controllers.Controllers.Projects
 
             // An attribute sent without a type is stored as a string attribute.
             if (!request.Type.HasValue)
-                request.Type = ProjectAttributeType.String;
+                request.Type = ProjectAttributeType.Text;
 
             var attLink = _projectService.Save(request, CurrentUser);
             return Ok(attLink);

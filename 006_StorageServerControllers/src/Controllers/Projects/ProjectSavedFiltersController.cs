@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Contracts.Projects;
-using Storage.Server.Contracts.Auth.Models;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Services.Projects;
 

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using Storage.Server.Contracts.Constants;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Contracts.UserTasks;

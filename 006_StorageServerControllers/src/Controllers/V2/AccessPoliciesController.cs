@@ -42,13 +42,13 @@ public class AccessPoliciesController : BaseControllerV2
             if ( request.Roles.Count > 0 )
                 members.AddRange( request.Roles.Select( roleId => new AccessPolicyMember
                 {
-                    PolicyId = createdPolicy.Id, EntityId = roleId, EntityType = EntityTypes.Roles
+                    PolicyId = createdPolicy.Id, EntityId = roleId, EntityType = EntityTypes.Role
                 } ) );
 
             if ( request.Users.Count > 0 )
                 members.AddRange( request.Users.Select( userId => new AccessPolicyMember
                 {
-                    PolicyId = createdPolicy.Id, EntityId = userId, EntityType = EntityTypes.Users
+                    PolicyId = createdPolicy.Id, EntityId = userId, EntityType = EntityTypes.User
                 } ) );
 
             _accessPoliciesService.AddMembers( members );
@@ -99,13 +99,13 @@ public class AccessPoliciesController : BaseControllerV2
         if ( request.Roles != null && request.Roles.Count > 0 )
             members.AddRange( request.Roles.Select( roleId => new AccessPolicyMember
             {
-                PolicyId = id, EntityId = roleId, EntityType = EntityTypes.Roles
+                PolicyId = id, EntityId = roleId, EntityType = EntityTypes.Role
             } ) );
 
         if ( request.Users != null && request.Users.Count > 0 )
             members.AddRange( request.Users.Select( userId => new AccessPolicyMember
             {
-                PolicyId = id, EntityId = userId, EntityType = EntityTypes.Users
+                PolicyId = id, EntityId = userId, EntityType = EntityTypes.User
             } ) );
 
         // The policy and its member list go to the service in one call.

@@ -72,7 +72,7 @@ public class ModuleAccessController : BaseControllerV2
         customerId ??= CurrentUser.CustomerId;
         if (!_customerScopeAccessService.HasAccess(CurrentUser, customerId.Value))
             throw new ApiException(ApiStatusCode.NotAcceptable, (int)ErrorCode.NoRights, "NoRights");
-        if (module == Modules.All)
+        if (module == Modules.None)
             throw new ApiException(ApiStatusCode.BadRequest, (int)ErrorCode.EmptyParameter, "EmptyParameter");
 
         return customerId;
@@ -139,7 +139,7 @@ public class ModuleAccessController : BaseControllerV2
         if (request == null)
             throw new ApiException(ApiStatusCode.BadRequest, (int)ErrorCode.EmptyParameter, "EmptyParameter");
 
-        if (request.Module == Modules.All)
+        if (request.Module == Modules.None)
             throw new ApiException(ApiStatusCode.BadRequest, (int)ErrorCode.EmptyParameter, "EmptyParameter");
 
         if (!_customerScopeAccessService.HasAccess(CurrentUser, CurrentUser.CustomerId))

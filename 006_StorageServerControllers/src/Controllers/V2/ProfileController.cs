@@ -125,7 +125,7 @@ namespace Storage.Server.Controllers.Controllers.V2
         [Route("GetAvatar")]
         public IActionResult GetAvatar(
             [FromQuery] long id,
-            AvatarType type = AvatarType.UserAvatar,
+            AvatarType type = AvatarType.User,
             int numPhoto = 0,
             string secure = null)
         {

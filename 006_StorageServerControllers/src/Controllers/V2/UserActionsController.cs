@@ -5,7 +5,6 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Helpers.Permissions;
 using Storage.Server.Controllers.Filters;
 using Storage.Server.Controllers.Models.V2.Common;
 using Storage.Server.Controllers.Models.V2.Profile;

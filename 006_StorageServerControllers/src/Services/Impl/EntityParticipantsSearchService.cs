@@ -79,7 +79,7 @@ public sealed class EntityParticipantsSearchService : IEntityParticipantsSearchS
         foreach (var user in users)
         {
             var right = user.Id == request.OwnerId
-                ? AccessType.FullControl
+                ? AccessType.Owner
                 : rights?.UserAccessRights?.FirstOrDefault(x => x.PrincipalId == user.Id)?.Type;
             // Users without a resolved right are dropped, which covers principals that match none
             // of the collected ids.

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Bsa.Msa.Common.Services.MessageHandling;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Storage.Server.Contracts.Helpers;
+using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Dal.Files;

@@ -9,7 +9,6 @@ using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Avatars;
-using Storage.Server.Dal.Avatars.Entities;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Import.Entities;
 using Storage.Server.Dal.Users;

@@ -2,7 +2,6 @@ using Bsa.Msa.Common.Services.MessageHandling;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Notifications;
-using Storage.Server.Contracts.Users;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Events;
 using Storage.Server.Dal.Notifications;

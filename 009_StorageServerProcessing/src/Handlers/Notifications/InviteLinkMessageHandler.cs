@@ -6,7 +6,6 @@ using Storage.Server.Common;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Entities.Document;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;

@@ -20,7 +20,6 @@ using Storage.Server.Contracts.Projects;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.Projects;
-using Storage.Server.Dal.Projects.ProjectReports;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Impl.Helpers;
 using Storage.Server.Services.Projects;

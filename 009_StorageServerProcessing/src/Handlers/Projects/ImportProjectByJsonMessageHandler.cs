@@ -19,7 +19,6 @@ using Storage.Server.Services.Files;
 using Storage.Server.Services.Impl.Helpers;
 using Storage.Server.Services.Projects;
 using Storage.Server.Services.Projects.Entities;
-using Storage.Server.Services.UserTasks;
 using Storage.Server.Services.Users;
 using FileMode = System.IO.FileMode;
 

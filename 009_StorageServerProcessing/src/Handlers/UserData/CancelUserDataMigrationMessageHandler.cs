@@ -1,7 +1,6 @@
 using Bsa.Msa.Common.Services.MessageHandling;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Facade.Documents;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Messages.UserData;
 using Storage.Server.Dal.Auth;
