@@ -1,4 +1,3 @@
-using Storage.Server.Dal.Customers.Models;
 using Storage.Server.Services.Emails.Entities;
 using Storage.Server.Services.Web;
 

@@ -7,10 +7,8 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.Documents.Types;
 using Storage.Server.Contracts.Entities.Calendar;
 using Storage.Server.Contracts.Events;
-using Storage.Server.Contracts.Events.Types;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Notifications;
@@ -26,7 +24,6 @@ using Storage.Server.Services.Impl.Mappings;
 using Storage.Server.Services.Notifications;
 using Storage.Server.Services.Notifications.Entities;
 using Storage.Server.Services.Users;
-using RecurringEventType = Storage.Server.Contracts.Events.RecurringEventType;
 
 namespace Storage.Server.Services.Impl.Events;
 

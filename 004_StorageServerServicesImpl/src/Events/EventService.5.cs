@@ -18,11 +18,8 @@ using Storage.Server.Dal.Events.Entities;
 using Storage.Server.Services.Events;
 using Storage.Server.Services.Events.Entities;
 using Storage.Server.Services.Files;
-using Storage.Server.Services.Files.Entities.Cloud;
 using Storage.Server.Services.Impl.Events.Entities;
 using Storage.Server.Services.Impl.Mappings;
-using Storage.Server.Services.Notification;
-using Storage.Server.Services.Personal;
 using Storage.Server.Services.Users;
 using Contact = Storage.Server.Contracts.Entities.Contact;
 

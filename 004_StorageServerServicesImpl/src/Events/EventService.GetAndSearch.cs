@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using Storage.Server.Common.Utils;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Events;

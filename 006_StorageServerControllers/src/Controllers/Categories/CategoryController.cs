@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Categories;

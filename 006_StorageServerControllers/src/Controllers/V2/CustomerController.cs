@@ -9,6 +9,7 @@ using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Controllers.Entities;
 using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Filters;
+using Storage.Server.Controllers.Models.Common;
 using Storage.Server.Controllers.Models.Customer;
 using Storage.Server.Controllers.Models.V2.Common;
 using Storage.Server.Controllers.Models.V2.Customers;

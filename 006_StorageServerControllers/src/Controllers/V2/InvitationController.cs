@@ -8,6 +8,7 @@ using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Filters;
+using Storage.Server.Controllers.Models.Response;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Services.Customers;
 using Storage.Server.Services.Impl.Confirms;
