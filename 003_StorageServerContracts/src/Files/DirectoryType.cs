@@ -34,6 +34,21 @@ namespace Storage.Server.Contracts.Files
         /// Dialogs is 1&lt;&lt;15, or 32768.
         /// </summary>
         Dialogs = 1 << 15,
+        /// <summary>
+        /// Customer-wide root created once per customer from the patterns (OwnerId = -CustomerId).
+        /// A bit of its own (no value is given by the code): 1&lt;&lt;16, or 65536.
+        /// </summary>
+        UserRoot = 1 << 16,
+        /// <summary>
+        /// Customer-wide archive created once per customer from the patterns (OwnerId = -CustomerId).
+        /// A bit of its own (no value is given by the code): 1&lt;&lt;17, or 131072.
+        /// </summary>
+        Archive = 1 << 17,
+        /// <summary>
+        /// Filter value of a folder request: folders the owner has not excluded from sharing.
+        /// A bit of its own (no value is given by the code): 1&lt;&lt;18, or 262144.
+        /// </summary>
+        ShareAllowed = 1 << 18,
 
         /// <summary>
         /// Trash is 1&lt;&lt;27, or 134217728, far above the other bits.

@@ -14,6 +14,7 @@ using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Emails.Entities;
+using EmailExistsStatus = Storage.Server.Services.Emails.EmailExistsStatus;
 using Storage.Server.Services.Impl.ApiEmailServer;
 using Storage.Server.Services.Impl.Auth;
 using Storage.Server.Services.Web;
@@ -127,7 +128,7 @@ namespace Storage.Server.Services.Impl.Emails
 
             switch (CheckEmailExists(userEmail))
             {
-                case EmailExistsStatus.Found:
+                case EmailExistsStatus.Exists:
                     throw new ApiException(ApiStatusCode.BadRequest, 54015, "Check exists errors");
                 case EmailExistsStatus.NoServerIntegrationSetting:
                     throw new ApiException(ApiStatusCode.BadRequest, 54016, "Check exists errors");
@@ -617,7 +618,7 @@ namespace Storage.Server.Services.Impl.Emails
         {
             if (!HasIntegrationSetup(userEmail))
             {
-                return EmailExistsStatus.NotFound;
+                return EmailExistsStatus.NotExists;
             }
 
             if (!userEmail.Email.IsValidateEmailIntegration())
@@ -630,10 +631,10 @@ namespace Storage.Server.Services.Impl.Emails
 
             if (!_emailServiceProxy.IsExistsAsync(userEmail.Email, settings).Result)
             {
-                return EmailExistsStatus.NotFound;
+                return EmailExistsStatus.NotExists;
             }
 
-            return EmailExistsStatus.Found;
+            return EmailExistsStatus.Exists;
         }
 
         public void AddGroup(string groupEmail, List<string> userEmails, UserEmail userEmail)
@@ -692,7 +693,7 @@ namespace Storage.Server.Services.Impl.Emails
                         LoginAttribute = settings.Mapping?.Login,
                         EmailAttribute = settings.Mapping?.Email ?? "mail",
                         UidAttribute = settings.Mapping?.PrincipalName ?? "objectSid",
-                        Status = settings.Enabled == true ? LdapServerStatus.Enabled : LdapServerStatus.Disabled
+                        Status = settings.Enabled == true ? LdapServerStatus.Active : LdapServerStatus.Inactive
                     },
                     LdapSyncConfigs = new List<LdapSyncConfig>()
                     {
@@ -702,7 +703,7 @@ namespace Storage.Server.Services.Impl.Emails
                             Name = $"{settings.Server} sync config",
                             BaseDN = settings.DN,
                             SearchFilter = settings.UserFilter,
-                            Status = settings.Enabled == true ? LdapSyncConfigStatus.Enabled : LdapSyncConfigStatus.Disabled,
+                            Status = settings.Enabled == true ? LdapSyncConfigStatus.Active : LdapSyncConfigStatus.Inactive,
                             AuthOnly = true,
                         }
                     }

@@ -9,7 +9,6 @@ using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Entities.Email;
-using Storage.Server.Contracts.Entities.Emails;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;

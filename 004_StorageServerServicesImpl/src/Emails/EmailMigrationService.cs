@@ -205,7 +205,7 @@ public sealed class EmailMigrationService : IEmailMigrationService
             throw;
         }
 
-        if (connection.LoginType != EmailLoginType.Anonymous)
+        if (connection.LoginType != EmailLoginType.ANONYMOUS)
         {
             var mechanism = GetMechanism(connection.LoginType);
             var credentials = new System.Net.NetworkCredential
@@ -235,9 +235,9 @@ public sealed class EmailMigrationService : IEmailMigrationService
         return loginType switch
         {
             EmailLoginType.Login => "LOGIN",
-            EmailLoginType.Anonymous => "ANONYMOUS",
-            EmailLoginType.Ntlm => "NTLM",
-            EmailLoginType.XOAuth2 => "XOAUTH2",
+            EmailLoginType.ANONYMOUS => "ANONYMOUS",
+            EmailLoginType.NTLM => "NTLM",
+            EmailLoginType.XOAUTH2 => "XOAUTH2",
             _ => "PLAIN"
         };
     }

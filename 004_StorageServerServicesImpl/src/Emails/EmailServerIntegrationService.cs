@@ -1,11 +1,11 @@
 using Newtonsoft.Json;
 using Storage.Server.Contracts.Emails.EmailServers;
-using Storage.Server.Contracts.Emails.Users;
 using Storage.Server.Contracts.ServerSettings;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Emails.Entities;
+using EmailExistsStatus = Storage.Server.Services.Emails.EmailExistsStatus;
 using System;
 using System.Collections.Generic;
 

@@ -12,7 +12,6 @@ using Storage.Server.Services.Emails;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Services.Users;
-using Storage.Server.Contracts.Models.Email;
 using Storage.Server.Contracts.Entities.Email;
 
 namespace Storage.Server.Services.Impl.Emails;
@@ -85,7 +84,7 @@ public sealed class UserEmailService : IUserEmailService, IDisposable
     {
         ArgumentNullException.ThrowIfNull(user);
         // Blocks on the async rights call because this method is synchronous.
-        var rightResponse = _accessRightsService.GetRightsAsync(user, EntityTypes.UserEmails).GetAwaiter().GetResult();
+        var rightResponse = _accessRightsService.GetRightsAsync(user, EntityTypes.UserEmail).GetAwaiter().GetResult();
         var res = _userEmailRepository.GetByUserId(user.Id);
         if (rightResponse.HasRights)
         {
@@ -125,7 +124,7 @@ public sealed class UserEmailService : IUserEmailService, IDisposable
         // The owner always has every access type, so the rights service is not asked.
         if (userEmail.UserId == user.Id) return true;
 
-        return _accessRightsService.HasRights(userEmail.Id, user, EntityTypes.UserEmails, accessType);
+        return _accessRightsService.HasRights(userEmail.Id, user, EntityTypes.UserEmail, accessType);
     }
 
     private static UserEmail? FindMatchingEmail(IEnumerable<UserEmail> emails, string normalizedFrom)
@@ -243,7 +242,7 @@ public sealed class UserEmailService : IUserEmailService, IDisposable
         }
         
         // OAuth2 mailboxes and mailboxes without a stored password have nothing to decrypt.
-        if (entity.EmailServer?.ImapLoginType == EmailLoginType.OAuth2
+        if (entity.EmailServer?.ImapLoginType == EmailLoginType.XOAUTH2
             || string.IsNullOrEmpty(entity.Password))
         {
             throw new ApiException(ApiStatusCode.BadRequest, "У ящика нет пароля: вход выполняется через OAuth");

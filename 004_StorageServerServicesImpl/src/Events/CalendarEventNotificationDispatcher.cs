@@ -25,7 +25,6 @@ using Storage.Server.Dal.Notifications;
 using Storage.Server.Dal.Notifications.Entities;
 using Storage.Server.Common;
 using Storage.Server.Common.Extensions;
-using Storage.Server.Common.Security;
 using Microsoft.Extensions.Logging;
 using MimeKit;
 using Storage.Server.Contracts.Models;
@@ -53,7 +52,6 @@ using DevGroup.iCalendar.CalDav.Server;
 using DevGroup.iCalendar.Components;
 using DevGroup.iCalendar.Enums;
 using MailboxAddress = MimeKit.MailboxAddress;
-using UrlHelper = Storage.Server.Services.Impl.Emails.UrlHelper;
 
 namespace Storage.Server.Services.Impl.Events
 {

@@ -190,7 +190,7 @@ namespace Storage.Server.Services.Impl.Events
                         // The calendar is emptied before it is removed. A main calendar is only
                         // emptied and never deleted.
                         Clear(calendar, user);
-                        if (calendar.Type != CalendarType.MainCalendar)
+                        if (calendar.Type != CalendarType.Main)
                             _calendarRepository.Delete(id);
                     }
                     else
@@ -226,7 +226,7 @@ namespace Storage.Server.Services.Impl.Events
                             EntityType = EntityTypes.Calendar,
                             EntityId = calendar.Id,
                             UserId = user.Id,
-                            Type = UserActionType.Delete,
+                            Type = UserActionType.DeleteCalendar,
                             CustomerId = user.CustomerId,
                             Obj = new DeleteCalendarUserActionJson
                             {
@@ -323,12 +323,12 @@ namespace Storage.Server.Services.Impl.Events
             var allowedCalendars = new Dictionary<long, Contracts.Entities.Calendar.Calendar>(calendars.Count);
             foreach (var calendar in calendars)
             {
-                if (calendar.Type == CalendarType.MainCalendar)
+                if (calendar.Type == CalendarType.Main)
                 {
                     // Another user's main calendar is reported as shared. The returned calendar
                     // objects are changed in place.
                     if (calendar.OwnerId != user.Id)
-                        calendar.Type = CalendarType.SharedCalendar;
+                        calendar.Type = CalendarType.ForeignMain;
                 }
 
                 if (!string.IsNullOrEmpty(calendar.Json))
@@ -360,7 +360,7 @@ namespace Storage.Server.Services.Impl.Events
                     stored.SettingsContainer = JsonConvert.DeserializeObject<CalendarSettingsContainer>(stored.Json);
             }
 
-            if (calendar.Type == CalendarType.SharedCalendar || calendar.Type == CalendarType.MainCalendar)
+            if (calendar.Type == CalendarType.ForeignMain || calendar.Type == CalendarType.Main)
             {
                 if (calendar.OwnerId != user.Id)
                 {
@@ -381,7 +381,7 @@ namespace Storage.Server.Services.Impl.Events
             calendar = _calendarRepository.Save(calendar, context);
             // If the repository returned no Uid, it is read back from storage so that the URL
             // below always has one.
-            if (calendar.Uid.IsNullOrEmpty())
+            if (string.IsNullOrEmpty(calendar.Uid))
                 calendar.Uid = _calendarRepository.Get(calendar.Id, null).Uid;
             calendar.Url =
                 $"{_messageSettingsService.GetByKey(MessageKeys.ApiUrl)}/v1/caldav/{calendar.Uid}";
@@ -400,7 +400,7 @@ namespace Storage.Server.Services.Impl.Events
                 var availableCalendars = GetAvailableCalendars(user);
                 // Every user is guaranteed a main calendar. One is created and saved on the first
                 // listing that finds none.
-                if (availableCalendars.Values.All(x => x.Type != CalendarType.MainCalendar))
+                if (availableCalendars.Values.All(x => x.Type != CalendarType.Main))
                 {
                     var currentUser = user;
                     var calendar = AddMainCalendar(currentUser, dbContext);
@@ -512,7 +512,7 @@ namespace Storage.Server.Services.Impl.Events
                 ShortName = currentContact.FullName,
                 OwnerId = currentUser.Id,
                 Color = "#74C0FC",
-                Type = CalendarType.MainCalendar,
+                Type = CalendarType.Main,
                 Status = CalendarStatus.Active,
                 BackColor = "#74C0FC",
                 ViewPeriod = CalendarViewPeriod.Month
@@ -653,7 +653,7 @@ namespace Storage.Server.Services.Impl.Events
                 RecurrenceIterator.Iterate(eventDetail, timeZone, eventDetail.StartDate, RecurrenceIterator.MaxDate, occurrence =>
                 {
                     lastOccurrence = occurrence;
-                }, includeOriginalStartDate: true);
+                });
                 return lastOccurrence.HasValue && lastOccurrence.Value >= nowUtc;
             }
 
@@ -683,7 +683,7 @@ namespace Storage.Server.Services.Impl.Events
                 return;
 
             var declinedContactIds = _attendingRepository.GetByEvents(new List<long> { baseEventDetail.Id }, null, dbContext)
-                ?.Where(a => a.Type == AttendingType.No)
+                ?.Where(a => a.Type == AttendingType.NotVisit)
                 .Select(a => a.ContactId)
                 .ToHashSet();
             declinedContactIds ??= new HashSet<long>();
@@ -759,7 +759,7 @@ namespace Storage.Server.Services.Impl.Events
                 ContactId = contactId,
                 StartDate = eventDetail.StartDate,
                 EndDate = eventDetail.Type == EventRecurringType.None ? eventDetail.StartDate.AddSeconds(eventDetail.DurationInSeconds) : null,
-                Type = AttendingType.No
+                Type = AttendingType.NotVisit
             };
 
             EventAttending existing = null;
@@ -806,8 +806,8 @@ namespace Storage.Server.Services.Impl.Events
                 return;
 
             // The modification session is disposed once the reaction has been dispatched.
-            using var emSession = new EventModificationSession(dbContext, NotifyChannels.Notify, calendarOwner, EventSourceType.Api, _calendarRepository);
-            _calendarEventNotificationDispatcher.SendReaction(eventDetail, contactId, AttendingType.No, emSession);
+            using var emSession = new EventModificationSession(dbContext, NotifyChannels.Email, calendarOwner, EventSourceType.Api, _calendarRepository);
+            _calendarEventNotificationDispatcher.SendReaction(eventDetail, contactId, AttendingType.NotVisit, emSession, null);
         }
     }
 }

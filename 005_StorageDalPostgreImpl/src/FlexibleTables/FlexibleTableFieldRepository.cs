@@ -107,11 +107,11 @@ namespace Storage.Dal.Postgre.Impl.FlexibleTables
                     tableByType.Name = "public.\"FlexibleFieldBigInt\"";
                     tableByType.Alias = "ffbi";
                     break;
-                case FlexibleTableFieldType.Bit:
+                case FlexibleTableFieldType.Boolean:
                     tableByType.Name = "public.\"FlexibleFieldBit\"";
                     tableByType.Alias = "ffb";
                     break;
-                case FlexibleTableFieldType.Decimal:
+                case FlexibleTableFieldType.Double:
                     tableByType.Name = "public.\"FlexibleFieldFloat\"";
                     tableByType.Alias = "fff";
                     break;
@@ -120,7 +120,7 @@ namespace Storage.Dal.Postgre.Impl.FlexibleTables
                     tableByType.Alias = "ffi";
                     break;
                 case FlexibleTableFieldType.NStr:
-                case FlexibleTableFieldType.Str:
+                case FlexibleTableFieldType.String:
                     tableByType.Name = "public.\"FlexibleFieldString\"";
                     tableByType.Alias = "ffs";
                     break;

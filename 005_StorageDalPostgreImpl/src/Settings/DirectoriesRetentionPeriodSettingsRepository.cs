@@ -242,7 +242,7 @@ public sealed class DirectoriesRetentionPeriodSettingsRepository : RepositoryBas
         return dapperConnection.Query<DirectoryRetentionPeriodSetting>(query, new
         {
             ownerType = (int)EntityTypes.User,
-            directoryType = (int)DirectoryType.UserTrash,
+            directoryType = (int)DirectoryType.Trash,
             userIds = userIds.ToArray()
         }).ToList();
     }

@@ -497,12 +497,12 @@ public sealed class UserActionRepository : RepositoryBase, IUserActionRepository
         // example, one user who signs in 3 times in a day gives Auths 3 and Visitors 1.
         var query =
               "SELECT date(ua.\"Date\"), ua.\"CustomerId\", "
-            + $"sum(ua.count) filter (where ua.\"TypeCode\" = '{UserActionType.DocumentCreated}') as Documents,"
-            + $"sum(ua.count) filter (where ua.\"TypeCode\" = '{UserActionType.FileTakenFromStorage}') as Files,"
-            + $"sum(ua.count) filter (where ua.\"TypeCode\" = '{UserActionType.SignIn}') as Auths,"
-            + $"count(distinct ua.\"UserId\") filter (where ua.\"TypeCode\" = '{UserActionType.SignIn}') as Visitors "
+            + $"sum(ua.count) filter (where ua.\"TypeCode\" = '{UserActionType.AddDocument}') as Documents,"
+            + $"sum(ua.count) filter (where ua.\"TypeCode\" = '{UserActionType.DownloadFile}') as Files,"
+            + $"sum(ua.count) filter (where ua.\"TypeCode\" = '{UserActionType.UserLogin}') as Auths,"
+            + $"count(distinct ua.\"UserId\") filter (where ua.\"TypeCode\" = '{UserActionType.UserLogin}') as Visitors "
             + "from (select date(u.\"Date\") as \"Date\", u.\"UserId\", u.\"CustomerId\", u.\"TypeCode\", count(*) as count "
-            + $"from \"UserActions\" u where u.\"TypeCode\" in ('{UserActionType.DocumentCreated}', '{UserActionType.SignIn}', '{UserActionType.FileTakenFromStorage}') "
+            + $"from \"UserActions\" u where u.\"TypeCode\" in ('{UserActionType.AddDocument}', '{UserActionType.UserLogin}', '{UserActionType.DownloadFile}') "
             + (conditions.FastAny() ? " and " + conditions.JoinWhere(" AND ") : string.Empty)
             + " group by date(u.\"Date\"), u.\"TypeCode\", u.\"UserId\", u.\"CustomerId\") as ua"
             + " GROUP BY \"Date\", ua.\"CustomerId\" ORDER BY "

@@ -319,7 +319,7 @@ namespace Storage.Server.Controllers.Controllers
         [HttpGet]
         [Route("GenerateLink")]
         [RequiresResolvedPermission(typeof(MyDocumentsDocumentIdPermissionResolver), AllowEmpty = true)]
-        public IActionResult GenerateLink(long id, EntityTypes type = EntityTypes.Document, LinkLifeTimeType lifeTime = LinkLifeTimeType.Infinity, AccessType accessType = AccessType.View)
+        public IActionResult GenerateLink(long id, EntityTypes type = EntityTypes.Document, LinkLifeTimeType lifeTime = LinkLifeTimeType.Unlimited, AccessType accessType = AccessType.Read)
         {
             return _documents.GenerateLink(id, type, lifeTime, accessType, CurrentUser);
         }

@@ -15,5 +15,11 @@ public enum FlexibleTableFieldType
 
     Boolean,
 
-    BigInt
+    BigInt,
+
+    /// <summary>Unicode string; shares the string value table with String.</summary>
+    NStr,
+
+    /// <summary>Date; its values are kept in the FlexibleFieldDate table.</summary>
+    Data
 }

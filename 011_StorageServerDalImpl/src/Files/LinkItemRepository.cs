@@ -131,8 +131,8 @@ namespace Storage.Server.Dal.Impl.Files
                 // present and CheckLink can judge expiry.
                 switch (item.LifeTime)
                 {
-                    case LinkLifeTimeType.NoExpires:
-                    case LinkLifeTimeType.Logout:
+                    case LinkLifeTimeType.Permanent:
+                    case LinkLifeTimeType.NearDelete:
                         insertedItem = item;
                         break;
                     default:
@@ -177,32 +177,32 @@ namespace Storage.Server.Dal.Impl.Files
             // because AddMonths clamps the day.
             switch (item.LifeTime)
             {
-                case LinkLifeTimeType.NoExpires:
-                case LinkLifeTimeType.Logout:
+                case LinkLifeTimeType.Permanent:
+                case LinkLifeTimeType.NearDelete:
                     expired = true;
                     break;
-                case LinkLifeTimeType.OneWeek:
+                case LinkLifeTimeType.Week:
                     if (item.Timestamp.AddDays(7) < DateTime.UtcNow)
                     {
                         expired = true;
                     }
 
                     break;
-                case LinkLifeTimeType.OneDay:
+                case LinkLifeTimeType.Day:
                     if (item.Timestamp.AddDays(1) < DateTime.UtcNow)
                     {
                         expired = true;
                     }
 
                     break;
-                case LinkLifeTimeType.OneYear:
+                case LinkLifeTimeType.Year:
                     if (item.Timestamp.AddYears(1) < DateTime.UtcNow)
                     {
                         expired = true;
                     }
 
                     break;
-                case LinkLifeTimeType.OneMonth:
+                case LinkLifeTimeType.Month:
                     if (item.Timestamp.AddMonths(1) < DateTime.UtcNow)
                     {
                         expired = true;

@@ -212,7 +212,7 @@ namespace Storage.Server.Dal.Impl.Settings
 							// New links always get an empty JSON object.
 							connection.Execute(putQuery, new { userId, newsFeedId = change.Id, json = "{}" });
 							break;
-						case ChangeType.Remove:
+						case ChangeType.Delete:
 							connection.Execute(dropQuery, new { userId, newsFeedId = change.Id });
 							break;
 					}

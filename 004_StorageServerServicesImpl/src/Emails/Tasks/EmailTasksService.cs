@@ -85,7 +85,7 @@ public sealed class EmailTasksService : IDisposable, IEmailTasksService
     public const string FetchInboxAspect = "fetch-inbox";
 
     public EmailTasksService(
-        ILogger<EmailTasksService> logger,
+        Microsoft.Extensions.Logging.ILogger<EmailTasksService> logger,
         ISystemClock clock,
         ISessionProvider sessionProvider,
         IEmailTasksMapRepository mapRepository,

@@ -46,7 +46,12 @@ namespace Storage.Server.Dal.Settings.Entities
         Smi = 28,
         SocialMedia = 32,
         Feed = 64,
-        Actual = 128
+        Actual = 128,
+        /// <summary>
+        /// Every type bit (1 | 2 | 4 | 8 | 16 | 32 | 64 | 128); a filter by All matches any feed
+        /// sharing a bit with it.
+        /// </summary>
+        All = Subject | Person | Internet | Tv | Newspaper | SocialMedia | Feed | Actual
     }
 
     public enum ChangeType
