@@ -1630,7 +1630,7 @@ SELECT array_agg(parents.""DirectoryId"") AS ""DirectoryIds"", root.*
 FROM parents
 JOIN public.""DocumentDirectories"" root ON root.""Id"" = parents.""Id""
 WHERE parents.""ParentId"" IS NULL
-GROUP BY root.""Hash"", root.""OwnerId"";";
+GROUP BY root.""Id"", root.""Hash"", root.""OwnerId"";";
 			context.Query<long[], DocumentDirectory, DocumentDirectory>(recursiveRootsSql,
 				(directoryIds, root) =>
 				{
