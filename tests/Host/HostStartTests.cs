@@ -1,5 +1,6 @@
 using System.Net;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Storage.Server.Tests.Host;
@@ -11,12 +12,14 @@ public class HostStartTests : IClassFixture<WebApplicationFactory<Program>>
     public HostStartTests(WebApplicationFactory<Program> factory) => _factory = factory;
 
     [Fact]
-    public async Task HostStartsAndAnswersHttp()
+    public async Task HostStartsAndAnswersTheVersionRoute()
     {
         using var client = _factory.CreateClient();
 
-        using var response = await client.GetAsync("/no-such-route");
+        using var response = await client.GetAsync("/api/v1/Version");
 
-        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var body = JObject.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal("Storage.Server.Controllers", (string)body["name"] ?? (string)body["Name"]);
     }
 }

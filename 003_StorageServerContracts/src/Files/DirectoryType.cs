@@ -49,6 +49,16 @@ namespace Storage.Server.Contracts.Files
         /// A bit of its own (no value is given by the code): 1&lt;&lt;18, or 262144.
         /// </summary>
         ShareAllowed = 1 << 18,
+        /// <summary>
+        /// Customer-wide shared folders (OwnerId = -CustomerId), created once per customer on user import.
+        /// A bit of its own (no value is given by the code): 1&lt;&lt;19, or 524288.
+        /// </summary>
+        Shareds = 1 << 19,
+        /// <summary>
+        /// Customer-wide inbox of the shared folders (OwnerId = -CustomerId), created once per customer on user import.
+        /// A bit of its own (no value is given by the code): 1&lt;&lt;20, or 1048576.
+        /// </summary>
+        SharedsInbox = 1 << 20,
 
         /// <summary>
         /// Trash is 1&lt;&lt;27, or 134217728, far above the other bits.

@@ -28,7 +28,18 @@ namespace Storage.Server.Contracts.Projects
         /// <summary>
         /// Коллекция объектов
         /// </summary>
-        Collection = 8
+        Collection = 8,
+
+        /// <summary>
+        /// Attribute bound to a project field. The code gives no value: the next free power of two, 16.
+        /// </summary>
+        Field = 16,
+
+        /// <summary>
+        /// Attribute bound to a flexible table: its Name holds the table id. The code gives no
+        /// value: the next free power of two, 32.
+        /// </summary>
+        FlexibleField = 32
     }
 
     /// <summary>

@@ -89,11 +89,11 @@ namespace Storage.Server.Services.Impl.Emails
 			// before a connection is opened.
 			var mdn = BuildMdn(userEmail.Email, recipient, message.MessageId, message.Subject);
 
-			var saslMechanism = _saslMechanismProvider.GetSaslMechanisms(userEmail, EmailSaslMechanismType.Default);
+			var saslMechanism = _saslMechanismProvider.GetSaslMechanisms(userEmail, EmailSaslMechanismType.Smtp);
 			// The connection is disposed at the end of the method on every path, including the
 			// throw on a bad status.
 			using var connection = await _smtpConnectionProvider.GetSmtpConnectionAsync(userEmail, saslMechanism.SmtpSaslMechanism, ct).ConfigureAwait(false);
-			if (connection.Status != EmailProtocolConnectionStatus.Ok)
+			if (connection.Status != EmailProtocolConnectionStatus.Success)
 			{
 				_logger.LogWarning("Read receipt for message {Id}: SMTP is unavailable ({Status}: {Error})",
 					messageId, connection.Status, connection.StatusError);
@@ -108,7 +108,7 @@ namespace Storage.Server.Services.Impl.Emails
 
 			// Only the flags item set is written, so other stored fields of the message are left
 			// as they are.
-			_emailMessageRepository.SaveData([new EmailMessageData { Id = message.Id, MdnSent = true }], EmailMessageDataItems.EmailMessageFlags);
+			_emailMessageRepository.SaveData([new EmailMessageData { Id = message.Id, MdnSent = true }], EmailMessageDataItems.MdnSent);
 
 			_logger.LogInformation("Read receipt sent for message {Id} to {Recipient}", messageId, recipient);
 

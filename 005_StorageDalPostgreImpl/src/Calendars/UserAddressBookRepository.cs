@@ -259,7 +259,7 @@ public sealed class UserAddressBookRepository : RepositoryBase, IUserAddressBook
 		}
 
 		// Contacts in the Deleting state are always excluded, whatever other criteria are given.
-		wheres.Add($"c.\"State\" <> {(int)EntityState.Deleting}");
+		wheres.Add($"c.\"State\" <> {(int)Storage.Server.Contracts.Entities.ContactState.Deleted}");
 		if (filter.FastAny())
 		{
 			// E-mail and phone filters are OR'ed, so either match is enough.
@@ -289,13 +289,13 @@ public sealed class UserAddressBookRepository : RepositoryBase, IUserAddressBook
 				case UserSortField.Email:
 					sortField = "c.\"Email\"";
 					break;
-				case UserSortField.LastName:
+				case UserSortField.Surname:
 					sortField = "c.\"Surname\"";
 					break;
 				case UserSortField.Login:
 					sortField = "c.\"Login\"";
 					break;
-				case UserSortField.Updated:
+				case UserSortField.Timestamp:
 					sortField = "c.\"Timestamp\"";
 					break;
 			}

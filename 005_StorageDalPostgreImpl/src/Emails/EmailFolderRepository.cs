@@ -15,9 +15,9 @@ namespace Storage.Dal.Postgre.Impl.Emails
     {
         private const string Select = @"SELECT ""Id"" ,""Name"" ,""Hash"",""OwnerId"",""ParentId"",""Type"",""UserEmailId"",""Status"",""UidValidity"",""UidNext"",""Path"",""Order"",""Version"" FROM public.""EmailFolders""";
         private static readonly string VisibleStatusCondition =
-            $@"""Status"" IN ({(int)EmailFolderStatus.Fetched},{(int)EmailFolderStatus.NotFetched})";
+            $@"""Status"" IN ({(int)EmailFolderStatus.Expanded},{(int)EmailFolderStatus.None})";
         private static readonly string DeletingStatusCondition =
-            $@"""Status"" IN ({(int)EmailFolderStatus.Deleting},{(int)EmailFolderStatus.DeletingPending},{(int)EmailFolderStatus.DeletingProcessing},{(int)EmailFolderStatus.DeletingFailed})";
+            $@"""Status"" IN ({(int)EmailFolderStatus.PendingDeleting},{(int)EmailFolderStatus.DeletingPending},{(int)EmailFolderStatus.DeletingProcessing},{(int)EmailFolderStatus.DeletingFailed})";
 
         public EmailFolderRepository(IConnectionProvider connectionProvider) : base(connectionProvider,
         ConstsRepositories.StorageServerConnection)
@@ -213,7 +213,7 @@ WHERE ef.""Id"" = ord.id;";
                 return await conn.ExecuteAsync(new CommandDefinition(sql, new
                 {
                     FolderIds = folderIds.ToArray(),
-                    PendingStatus = (int)EmailFolderStatus.Deleting
+                    PendingStatus = (int)EmailFolderStatus.PendingDeleting
                 }, cancellationToken: cancellationToken)).ConfigureAwait(false);
             }
         }

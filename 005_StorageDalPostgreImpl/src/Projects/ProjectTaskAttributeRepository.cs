@@ -1,6 +1,7 @@
 using Dapper;
 using Storage.Server.Common;
 using Storage.Server.Contracts.Helpers;
+using Storage.Server.Contracts.FlexibleTable;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Projects;
@@ -18,7 +19,7 @@ public sealed class ProjectTaskAttributeRepository : RepositoryBase, IProjectTas
     private readonly string _select = $"SELECT pa.\"Id\",pa.\"Name\",pa.\"ValueType\",pa.\"Hash\",pa.\"Type\" FROM public.\"ProjectAttributes\" pa " +
                                       $"LEFT JOIN public.\"FlexibleTables\" ft ON pa.\"Type\" = {(int) ProjectAttributeType.FlexibleField} AND ft.\"Id\"::text = pa.\"Name\" " +
                                       $"WHERE (pa.\"Type\" != {(int) ProjectAttributeType.FlexibleField} OR (pa.\"Type\" = {(int) ProjectAttributeType.FlexibleField} AND ft.\"Id\" IS NOT NULL " +
-                                      $"AND ft.\"State\" != {(int) FlexibleEntityState.Deleted})) ";
+                                      $"AND ft.\"State\" != {(int) FlexibleTableState.Deleted})) ";
 
     /// <summary>
     /// Same visibility rule as _select, applied to per-task values. Values of a hidden
@@ -30,7 +31,7 @@ public sealed class ProjectTaskAttributeRepository : RepositoryBase, IProjectTas
         $" INNER JOIN public.\"ProjectAttributes\" pa ON pa.\"Id\"=ptav.\"AttributeId\" " +
         $" LEFT JOIN public.\"FlexibleTables\" ft ON pa.\"Type\" = {(int) ProjectAttributeType.FlexibleField} AND ft.\"Id\"::text = pa.\"Name\" " +
         $" WHERE (pa.\"Type\" != {(int) ProjectAttributeType.FlexibleField} OR (pa.\"Type\" = {(int) ProjectAttributeType.FlexibleField} " +
-        $" AND ft.\"Id\" IS NOT NULL AND ft.\"State\" != {(int) FlexibleEntityState.Deleted})) ";
+        $" AND ft.\"Id\" IS NOT NULL AND ft.\"State\" != {(int) FlexibleTableState.Deleted})) ";
 
     public ProjectTaskAttributeRepository(IConnectionProvider connectionProvider) : base(connectionProvider, ConstsRepositories.StorageServerConnection)
     {            
@@ -71,7 +72,7 @@ public sealed class ProjectTaskAttributeRepository : RepositoryBase, IProjectTas
                 $"INNER JOIN public.\"ProjectAttributes\" pa ON pa.\"Id\"=pal.\"AttributeId\" " +
                 $"LEFT JOIN public.\"FlexibleTables\" ft ON pa.\"Type\" = {(int)ProjectAttributeType.FlexibleField} AND ft.\"Id\"::text = pa.\"Name\" " + 
                 $"{where} AND (pa.\"Type\" != {(int)ProjectAttributeType.FlexibleField} OR (pa.\"Type\" = {(int)ProjectAttributeType.FlexibleField} AND ft.\"Id\" IS NOT NULL " +
-                $"AND ft.\"State\" != {(int)FlexibleEntityState.Deleted})); ";
+                $"AND ft.\"State\" != {(int)FlexibleTableState.Deleted})); ";
         
         var p=new{projectId,attributeId};
         using var connection = GetConnection();
@@ -274,7 +275,7 @@ public sealed class ProjectTaskAttributeRepository : RepositoryBase, IProjectTas
                   $" INNER JOIN public.\"ProjectAttributes\" pa ON pa.\"Id\"=pav.\"AttributeId\" " +
                   $" LEFT JOIN public.\"FlexibleTables\" ft ON pa.\"Type\" = {(int)ProjectAttributeType.FlexibleField} AND ft.\"Id\"::text = pa.\"Name\" " +
                   $" WHERE (pa.\"Type\" != {(int)ProjectAttributeType.FlexibleField} OR (pa.\"Type\" = {(int)ProjectAttributeType.FlexibleField} " + 
-                  $" AND ft.\"Id\" IS NOT NULL AND ft.\"State\" != {(int)FlexibleEntityState.Deleted})) " + 
+                  $" AND ft.\"Id\" IS NOT NULL AND ft.\"State\" != {(int)FlexibleTableState.Deleted})) " + 
                   $" AND pav.\"AttributeId\" = :AttributeId;";
         var p=new{attributeId};
         using var connection = GetConnection();

@@ -98,7 +98,7 @@ namespace Storage.Dal.Postgre.Impl.UserActions
         {
             var sql =
                 "SELECT \"EventKey\" FROM public.\"UserActions\" "
-                + "WHERE \"EntityId\" = :documentId AND \"EntityType\" = " + (int)Server.Dal.EntityType.FILE + " AND \"Type\" = " + (int)Server.Dal.UserActionType.COLLABORATION + " "
+                + "WHERE \"EntityId\" = :documentId AND \"EntityType\" = " + (int)Server.Contracts.EntityTypes.Document + " AND \"Type\" = " + (int)Server.Dal.UserActions.Entities.UserActionType.DocumentCollaboration + " "
                 + "AND \"IsAdditional\" = false AND \"EventKey\" IS NOT NULL";
 
             using (var connection = GetConnection())

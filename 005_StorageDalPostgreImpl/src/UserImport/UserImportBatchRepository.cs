@@ -148,7 +148,7 @@ SELECT (SELECT (data->>'QuotaId')::bigint FROM payload),""Id"",:userEntityType F
 			{
 				switch((Storage.Server.Contracts.Files.DirectoryType)pattern.Type)
 				{
-				case Storage.Server.Contracts.Files.DirectoryType.Shared:
+				case Storage.Server.Contracts.Files.DirectoryType.SharedAccess:
 				case Storage.Server.Contracts.Files.DirectoryType.Shareds:
 				case Storage.Server.Contracts.Files.DirectoryType.SharedsInbox:
 					// A shared folder type the customer already has is skipped, so re-importing

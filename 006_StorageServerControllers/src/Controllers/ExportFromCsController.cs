@@ -51,9 +51,9 @@ namespace Storage.Server.Controllers.Controllers
             return _taskRepository.Save(new UserTask
             {
                 OwnerId = CurrentUser.Id,
-                Status = UserTaskStatus.Received,
+                Status = UserTaskStatus.Register,
                 UserId = CurrentUser.Id,
-                Type = UserTaskType.ExportFromCs
+                Type = UserTaskType.StartExportFromCs
             });
         }
 

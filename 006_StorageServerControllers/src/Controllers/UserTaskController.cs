@@ -59,7 +59,7 @@ public class
         }
         // The link is looked up by the task owner, so a device caller still gets files linked
         // under the owning user.
-        var linked = _taskRepository.GetLinks(id: id, ownerId: userTask.OwnerId).FirstOrDefault();
+        var linked = _taskRepository.GetLinks(id: id, userId: userTask.OwnerId).FirstOrDefault();
         if (linked == null)
         {
             return StatusCode(404, "File does not found");
@@ -151,7 +151,7 @@ public class
         }
 
         // Only recognition tasks can be created or changed through this endpoint.
-        if (task.Type != UserTaskType.Recognition)
+        if (task.Type != UserTaskType.RecognitionDocument)
             throw new ApiException(ApiStatusCode.BadRequest, $"Unsupported task type {task.Type}");
 
         var taskId = task.Id;

@@ -287,7 +287,7 @@ namespace Storage.Server.Dal.Impl.Calendars
                 $"entity.[OwnerId]={user.Id}"
             };
 
-            var conditionSql = SqlHelper.GetConditionAccessRightsExists(user, EntityTypes.UserAddressBook);
+            var conditionSql = SqlHelper.GetConditionAccessRightsExists(user, EntityTypes.AddressBook);
 
             if (!string.IsNullOrEmpty(conditionSql))
                 whereItems.Add(conditionSql);

@@ -54,7 +54,13 @@ namespace Storage.Server.Contracts.Entities.Email
         PendingDeleting = 3,
         MovingMessages = 4,
         AwaitingImapDeletion = 5,
-        AwaitingLocalDeletion = 6
+        AwaitingLocalDeletion = 6,
+        /// <summary>Deleting, waiting its turn. The code gives no value: the next free one, 7.</summary>
+        DeletingPending = 7,
+        /// <summary>Deleting, being processed. The code gives no value: the next free one, 8.</summary>
+        DeletingProcessing = 8,
+        /// <summary>Deleting failed. The code gives no value: the next free one, 9.</summary>
+        DeletingFailed = 9
     }
 
     /// <summary>

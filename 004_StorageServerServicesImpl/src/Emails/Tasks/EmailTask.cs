@@ -2,7 +2,6 @@ using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Services.Emails;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Contracts.BackgroundTasks;
-using Storage.Server.Services.BackgroundTasks;
 
 namespace Storage.Server.Services.Impl.Emails.Tasks;
 

@@ -24,7 +24,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
         {
             // A null stream means no avatar with that guid. Content is always labelled as JPEG
             // whatever was stored.
-            var stream = _persistFileStorageService.GetStream(guid, FileStorageConsts.Avatar);
+            var stream = _persistFileStorageService.GetStream(new PersistStorageRequest { ExternalId = guid, StorageName = FileStorageConsts.Avatar });
             if (stream == null)
             {
                 return new NotFoundResult();

@@ -69,7 +69,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 		{
 			RequireProcess( id );
 			var users = _tasks.GetMigrationChildren( id, afterId, limit, errorsOnly )
-				.Where( x => x.Type == UserTaskType.MigrateUser )
+				.Where( x => x.Type == UserTaskType.MigrateQuotaUser )
 				.Select( x => new QuotaStorageMigrationUserModel
 				{
 					TaskId = x.Id,
@@ -99,7 +99,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 			var userTask = _tasks.Get( userTaskId );
 			// The user task must belong to this process, otherwise a caller with rights to one
 			// process could list files of another customer's run.
-			if( userTask == null || userTask.ParentId != id || userTask.Type != UserTaskType.MigrateUser )
+			if( userTask == null || userTask.ParentId != id || userTask.Type != UserTaskType.MigrateQuotaUser )
 				throw NotFound();
 			var files = _tasks.GetMigrationChildren( userTaskId, afterId, limit, errorsOnly )
 				.Where( x => x.Type == UserTaskType.MigrateFile )
@@ -117,7 +117,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 						SourceStorageId = d.SourceStorageId,
 						TargetStorageId = d.TargetStorageId,
 						Status = x.Status,
-						Error = x.Status == UserTaskStatus.Fail || x.Status == UserTaskStatus.Warning ? x.Message : null
+						Error = x.Status == UserTaskStatus.Error || x.Status == UserTaskStatus.DoneWithWarnings ? x.Message : null
 					};
 				} ).ToArray();
 			return Ok( files );
@@ -184,7 +184,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 		/// </summary>
 		private static double CalculatePercent( UserTaskStatus status, long totalBytes, long doneBytes )
 		{
-			if( status == UserTaskStatus.Completed ) return 100;
+			if( status == UserTaskStatus.Done ) return 100;
 			// Zero or negative totals give 0 instead of dividing by zero, so a run with no bytes
 			// to move reads 0 until it completes.
 			if( totalBytes <= 0 ) return 0;
