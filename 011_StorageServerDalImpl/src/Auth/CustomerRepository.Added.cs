@@ -17,7 +17,7 @@ public sealed partial class CustomerRepository
             return Array.Empty<Customer>();
         }
 
-        var where = new List<string> { $"c.[Status] = {(int)Statuses.Active}" };
+        var where = new List<string> { $"c.[Status] = {(int)StorageStatus.ActiveStatus}" };
         if (accessibleIds is not null)
         {
             where.Add("c.[Id] IN (SELECT [Id] FROM @customerIds)");

@@ -101,7 +101,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
         // The number read back with SELECT @@Identity is stored into customer.Id, and the same
         // instance is returned.
         customer.Id = conn.Query<int>(sql,
-            new { title = customer.Title, company = customer.Company,parentId= customer.ParentId, status= (int)Statuses.Active, AuthType= (int?) customer.AuthType,isParentSettings= customer.IsParentSettings,customer.Alias,customer.OwnerId, customer.Domain}).First();
+            new { title = customer.Title, company = customer.Company,parentId= customer.ParentId, status= (int)StorageStatus.ActiveStatus, AuthType= (int?) customer.AuthType,isParentSettings= customer.IsParentSettings,customer.Alias,customer.OwnerId, customer.Domain}).First();
         return customer;
     }
 
@@ -195,7 +195,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
     /// </summary>
     public bool Delete(int id)
     {
-        var sql = $"Update [dbo].[Customers] SET Status = {(int)Statuses.Deleted} WHERE Id = @id";
+        var sql = $"Update [dbo].[Customers] SET Status = {(int)StorageStatus.Deleted} WHERE Id = @id";
 
         using var conn = GetConnection();
         conn.Query(sql, new { id });
@@ -217,7 +217,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
         }
 
         var sql = $"{_selectParent}"+
-                  $" WHERE c.[Status] = {(int)Statuses.Active} " + where +
+                  $" WHERE c.[Status] = {(int)StorageStatus.ActiveStatus} " + where +
                   "ORDER BY c.[Id] EVBERA " +
                   "OFFSET @offset ROWS " +
                   "FETCH NEXT @count ROWS ONLY";
@@ -241,7 +241,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
             where = " AND c.Company like @like";
         }
 
-        var sql = $" SELECT Count(*) FROM [dbo].[Customers] c with(nolock) WHERE c.[Status] = {(int)Statuses.Active} {where}";
+        var sql = $" SELECT Count(*) FROM [dbo].[Customers] c with(nolock) WHERE c.[Status] = {(int)StorageStatus.ActiveStatus} {where}";
 
         using var conn = GetConnection();
 
@@ -262,7 +262,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
         if (id != null)
             additional = " AND Id <> @id ";
 
-        var sql = $"SELECT Top 1 Id FROM [dbo].[Customers] WHERE Status = {(int)Statuses.Active} AND  Company = @company {additional}";
+        var sql = $"SELECT Top 1 Id FROM [dbo].[Customers] WHERE Status = {(int)StorageStatus.ActiveStatus} AND  Company = @company {additional}";
 
         using var conn = GetConnection();
         return conn.Query(sql, new { company, id }).Any();
@@ -305,7 +305,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
 
         var sql = "SELECT Count(*) as Count, CustomerId as Entity " +
                   $"FROM [dbo].[Users] with(nolock) WHERE CustomerId IN ({customerIds.ToInJoin(x => x.ToString())}) " + 
-                  $"AND Status IN ({(int)Statuses.Active},{(int)Statuses.Suspended}) GROUP BY CustomerId";
+                  $"AND Status IN ({(int)StorageStatus.ActiveStatus},{(int)UserStatus.Disabled}) GROUP BY CustomerId";
 
         using var conn = GetConnection();
         return conn.Query<CounterContainer<int>>(sql);
@@ -314,7 +314,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
     public IEnumerable<Customer>  GetChild(int customerId)
     {
         var sql = $"{_selectParent} " +
-                  $" WHERE c.[ParentId] =  @customerId AND c.Status ={(int)Statuses.Active}";
+                  $" WHERE c.[ParentId] =  @customerId AND c.Status ={(int)StorageStatus.ActiveStatus}";
 
         using var conn = GetConnection();
         return conn.Query<Customer>(sql,
@@ -323,7 +323,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
     public IEnumerable<Customer>  All()
     {
           var sql = $"{_selectParent} " +
-                  $" WHERE c.[Status] ={(int)Statuses.Active}";
+                  $" WHERE c.[Status] ={(int)StorageStatus.ActiveStatus}";
 
         using var conn = GetConnection();
         return conn.Query<Customer>(sql);
