@@ -9,7 +9,7 @@ using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Emails.Entities;
-using EventNotificationParameters = Storage.Server.Services.Emails.EventNotificationParameters;
+using EventNotificationParameters = Storage.Server.Services.Emails.Entities.EventNotificationParameters;
 using System;
 using Storage.Server.Services.Events.Entities;
 using Storage.Server.Services.Impl.Helpers;

@@ -56,7 +56,7 @@ public interface IEmailFolderService
     /// <summary>
     /// Takes a session context rather than a user, so no user rights are part of this call.
     /// </summary>
-    EmailFolder GetSpecialFolder(long userEmailId, EmailFolderType folderType, ISessionContext sessionContext);
+    EmailFolder GetSpecialFolder(long userEmailId, EmailFolderType folderType, ISessionContext sessionContext = null);
     /// <summary>
     /// Returns the templates folder and creates it when missing, so calling it has side effects.
     /// </summary>
