@@ -26,6 +26,8 @@ namespace Storage.Server.Contracts.Models
         /// <summary> Remote access session; the next free number after Connections </summary>
         RemoteAccess = 0x8,
         /// <summary> Session opened through the user broker; counted as remote access </summary>
-        UserBroker = 0x9
+        UserBroker = 0x9,
+        /// <summary> Token issued without a known source (older sign-in paths); the next free number after UserBroker </summary>
+        Legacy = 0xA
     }
 }

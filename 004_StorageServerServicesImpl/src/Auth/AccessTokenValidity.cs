@@ -24,7 +24,7 @@ public static class AccessTokenValidity
 
         // An expired token passes only while its expiry is still ahead of now and at most 30
         // seconds out, which covers tokens rotated by refresh.
-        return token.Status == AccessTokenStatus.Expired &&
+        return token.Status == AccessTokenStatus.Refreshed &&
             token.ExpiredAt > now && token.ExpiredAt <= now.Add(RefreshGracePeriod);
     }
 

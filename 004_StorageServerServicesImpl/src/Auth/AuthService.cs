@@ -71,14 +71,14 @@ public sealed class AuthService : IAuthService
 
         string description;
         bool isNewDevice = false;
-        UserActionType deviceAction = UserActionType.AuthLogin;
+        UserActionType deviceAction = UserActionType.UserLogin;
         if (device != null)
         {
             device.UserId = user.Id;
             List<Models.Device> userDevices = _deviceRepository.GetDevices(user.Id);
             // A user with no known devices yet is logged as a first device login, not a plain
             // login.
-            deviceAction = userDevices.FastAny() ? UserActionType.AuthLogin : UserActionType.AuthDevicesLoginNew;
+            deviceAction = userDevices.FastAny() ? UserActionType.UserLogin : UserActionType.FirstLoginFromDevice;
             Models.Device userDevice = userDevices.Find(d => d.DeviceUid == device.DeviceUid);
             if (userDevice == null)
             {
@@ -91,7 +91,7 @@ public sealed class AuthService : IAuthService
                 if (userDevice.Status == Models.DeviceStatus.Disabled)
                 {
                     description = $"Устройство {userDevice.DeviceModel} ({userDevice.OsVersion}) с идентификатором \"{userDevice.DeviceUid}\" отключено";
-                    LogUserActions(user, UserActionType.AuthLogout, description, new { Device = userDevice });
+                    LogUserActions(user, UserActionType.AuthError, description, new { Device = userDevice });
                     throw new DeviceDisabledException(userDevice);
                 }
                 else
@@ -144,7 +144,7 @@ public sealed class AuthService : IAuthService
         if (user == null)
         {
             string msg = "Пользователь \"" + login + "\" не найден";
-            LogUserActions(null, UserActionType.AuthLogout, msg, new { Login = login });
+            LogUserActions(null, UserActionType.AuthError, msg, new { Login = login });
             throw new UserNotFoundException(login);
         }
             
@@ -154,21 +154,21 @@ public sealed class AuthService : IAuthService
         if (string.IsNullOrEmpty(passwordHash) || user.PasswordHash != passwordHash)
         {
             string msg = "Неверный пароль";
-            LogUserActions(user, UserActionType.AuthLogout, msg, new { User = user });
+            LogUserActions(user, UserActionType.AuthError, msg, new { User = user });
             throw new InvalidLoginOrPasswordException(user);
         }
             
         if (user.Status == Models.UserStatus.Disabled)
         {
             string msg = "Пользователь отключён";
-            LogUserActions(user, UserActionType.AuthLogout, msg, new { User = user });
+            LogUserActions(user, UserActionType.AuthError, msg, new { User = user });
             throw new UserDisabledException(user);
         }
             
-        if (!_accessRightsService.HasRights(application.Id, user, EntityTypes.Application))
+        if (!_accessRightsService.HasRights(application.Id, user, EntityTypes.Application, AccessType.None))
         {
             string msg = "Нет доступа к приложению \"" + application.Name + "\"";
-            LogUserActions(user, UserActionType.AuthLogout, msg, new { Application = application, User = user });
+            LogUserActions(user, UserActionType.AuthError, msg, new { Application = application, User = user });
             throw new AccessDeniedException(user, msg);
         }
             
@@ -355,7 +355,7 @@ public sealed class AuthService : IAuthService
 
         // Removed users are reported as not found, while blocked or disabled users get a separate
         // error.
-        if (user.Status == Models.UserStatus.Removed)
+        if (user.Status == Models.UserStatus.Deleted)
         {
             throw new UserNotFoundException(user.Login);
         }
@@ -407,7 +407,7 @@ public sealed class AuthService : IAuthService
             {
                 // Legacy path: the old token is marked expired with the same grace window before
                 // the new one is added.
-                accessToken.Status = Models.AccessTokenStatus.Expired;
+                accessToken.Status = Models.AccessTokenStatus.Refreshed;
                 accessToken.ExpiredAt = AccessTokenValidity.GetRefreshedExpiration(now);
                 _accessTokenRepository.Update(accessToken);
                 result = _accessTokenRepository.Add(newToken);
@@ -438,7 +438,7 @@ public sealed class AuthService : IAuthService
         // Connection-managed tokens are revoked through their connection, not by status change.
         if (accessToken.CanManageAsSession)
         {
-            _connectionRepository.RevokeConnections(accessToken.UserId, new[] { accessToken.Id });
+            _connectionRepository.RevokeConnections(accessToken.UserId, new[] { accessToken.Id }, null, false, true);
             return;
         }
 
@@ -565,7 +565,7 @@ public sealed class AuthService : IAuthService
 
         if (token.CanManageAsSession)
         {
-            _connectionRepository.RevokeConnections(token.UserId, new[] { token.Id });
+            _connectionRepository.RevokeConnections(token.UserId, new[] { token.Id }, null, false, true);
             return;
         }
 

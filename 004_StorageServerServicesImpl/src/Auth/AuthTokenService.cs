@@ -19,6 +19,7 @@ using Storage.Server.Contracts.Services;
 using Storage.Server.Contracts.Services.Entities;
 using Storage.Server.Contracts.V2;
 using Storage.Server.Contracts.V2.Auth;
+using Storage.Server.Contracts.Helpers;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
@@ -116,7 +117,7 @@ namespace Storage.Server.Services.Impl.Auth
 			var accessToken = _tokenRepository.Get(token);
 			if (accessToken?.CanManageAsSession == true)
 			{
-				_connectionRepository.RevokeConnections(accessToken.UserId, new[] { accessToken.Id });
+				_connectionRepository.RevokeConnections(accessToken.UserId, new[] { accessToken.Id }, null, false, true);
 				return;
 			}
 
@@ -232,7 +233,7 @@ namespace Storage.Server.Services.Impl.Auth
             // Phone logins are normalized before lookup so that different spellings of one number
             // find the same user.
             if (credentials.Login.IsPhone())
-                credentials.Login = credentials.Login.PhoneNormalize();
+                credentials.Login = credentials.Login.NormalizePhone();
 
             var user = _userRepository.Get(credentials.Login);
             if (user == null)
@@ -287,7 +288,7 @@ namespace Storage.Server.Services.Impl.Auth
                         throw new AuthenticationException(ErrorTypes.Auth_PasswordIncorrect.ToString());
 
                     credentials.ApiContext ??= new ApiContext();
-                    credentials.ApiContext.TokenSource = AccessTokenSource.Guest;
+                    credentials.ApiContext.TokenSource = AccessTokenSource.DevicePassword;
                 }
             }
 
@@ -489,7 +490,7 @@ namespace Storage.Server.Services.Impl.Auth
 
             // SSO accounts can never sign in with a password. The error given is the same as for a
             // wrong password.
-            if (user?.Type == UserType.Sso)
+            if (user?.Type == UserType.SSO)
             {
                 IncrementErrorAuthAttemptsCount(credentials);
                 _logger.LogWarning(
@@ -515,7 +516,7 @@ namespace Storage.Server.Services.Impl.Auth
                 throw new AuthenticationException(ErrorTypes.Auth_PasswordIncorrect.ToString());
             }
 
-            var isLdapUser = user?.Type == UserType.Ldap;
+            var isLdapUser = user?.Type == UserType.LDAP;
             var allowDefaultAuth = user != null && !isLdapUser;
             // LDAP users always go to the directory, and local users go there only after their
             // local password fails. Unknown users also try LDAP when a customer could be chosen.
@@ -716,7 +717,7 @@ namespace Storage.Server.Services.Impl.Auth
                 // to LockedTry.
                 if (settings.PassEnterCount?.Enabled == true && settings.PassEnterCount.Count - 1 < attemptIteration.Count)
                 {
-                    _userService.ChangeStatus(user.Id, UserStatus.LockedTry);
+                    _userService.ChangeStatus(user.Id, UserStatus.Blocked);
 
                     throw new ApiException(ApiStatusCode.TooManyRequests, 52008, "User try auth to many times: " + key);
                 }
@@ -751,7 +752,7 @@ namespace Storage.Server.Services.Impl.Auth
             if (user == null)
                 user = _userRepository.GetByEmail(credentials.Login);
             if (user == null && credentials.Login.IsPhone())
-                credentials.Login = credentials.Login.PhoneNormalize();
+                credentials.Login = credentials.Login.NormalizePhone();
             return user;
         }
 
@@ -759,7 +760,7 @@ namespace Storage.Server.Services.Impl.Auth
         {
             if (user == null)
                 return false;
-            return user.Type == UserType.Ldap || user.Type == UserType.Sso;
+            return user.Type == UserType.LDAP || user.Type == UserType.SSO;
         }
 
         private Customer GetAuthenticationCustomer(User user)
@@ -832,7 +833,7 @@ namespace Storage.Server.Services.Impl.Auth
                         return false;
 
                     credentials.ApiContext ??= new ApiContext();
-                    credentials.ApiContext.TokenSource = AccessTokenSource.Guest;
+                    credentials.ApiContext.TokenSource = AccessTokenSource.DevicePassword;
                 }
             }
 

@@ -423,7 +423,7 @@ namespace Storage.Server.Services.Impl.Auth
             token.AccessToken = JwtEncoder.Encode(header, payload, Array.Empty<byte>());
             token.RefreshToken = JwtEncoder.Encode(header, refreshPayload, Array.Empty<byte>());
            
-            oldToken.Status = AccessTokenStatus.Expired;
+            oldToken.Status = AccessTokenStatus.Refreshed;
             // The old row gets a refreshed expiration instead of now, which gives the previous
             // access token a grace period decided by AccessTokenValidity.
             oldToken.ExpiredAt = AccessTokenValidity.GetRefreshedExpiration(DateTime.UtcNow);
@@ -557,7 +557,7 @@ namespace Storage.Server.Services.Impl.Auth
             var tokenEntity = new AccessToken
             {
                 UserId = user.Id,
-                Source = AccessTokenSource.OAuth20,
+                Source = AccessTokenSource.OAuth2,
                 ExpiredAt = expired,
                 ApplicationId = application.Id,
                 SystemName = application.Name,

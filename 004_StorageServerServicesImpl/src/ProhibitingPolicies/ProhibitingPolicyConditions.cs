@@ -54,8 +54,8 @@ public static class ProhibitingPolicyConditions
     // network lookup happens.
     return scope switch
     {
-      ProhibitingPolicyNetworkScope.LocalOnly => isLocalNetwork.Value,
-      ProhibitingPolicyNetworkScope.ExternalOnly => !isLocalNetwork.Value,
+      ProhibitingPolicyNetworkScope.Internal => isLocalNetwork.Value,
+      ProhibitingPolicyNetworkScope.External => !isLocalNetwork.Value,
       _ => true
     };
   }

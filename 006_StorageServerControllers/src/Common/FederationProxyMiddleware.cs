@@ -75,12 +75,12 @@ public sealed class FederationProxyMiddleware
 		// locally.
 		switch (resolution.Status)
 		{
-			case FederationProxyStatus.AuthRequired:
+			case FederationProxyStatus.NeedsAuthorization:
 				await WriteAuthRequiredAsync(context, resolution).ConfigureAwait(false);
 				return;
 
-			case FederationProxyStatus.Proxy:
-				var token = MintFederationToken(context, user.Id);
+			case FederationProxyStatus.Ready:
+				var token = MintFederationToken(context, user);
 				await ForwardAsync(context, resolution.Target!, token).ConfigureAwait(false);
 				return;
 		}
@@ -137,8 +137,9 @@ public sealed class FederationProxyMiddleware
 	/// Токен федерации кэшируется в памяти процесса на 50 секунд и переиспользуется,
 	/// пока до его истечения остаётся больше 5 секунд.
 	/// </summary>
-	private static string MintFederationToken(HttpContext context, long userId)
+	private static string MintFederationToken(HttpContext context, User user)
 	{
+		var userId = user.Id;
 		// The 5-second margin keeps a token that is about to expire from being sent upstream; with
 		// a 50-second lifetime, a token is reused for about 45 seconds.
 		if (FederationTokenCache.TryGetValue(userId, out var cached) &&
@@ -148,7 +149,7 @@ public sealed class FederationProxyMiddleware
 		}
 
 		var oauthService = context.RequestServices.GetRequiredService<OAuth20ServerService>();
-		var token = oauthService.CreateToken(userId,
+		var token = oauthService.CreateToken(user,
 			new Application { Id = -1, Name = "Federation" });
 
 		FederationTokenCache[userId] = (token.Token, DateTime.UtcNow.AddSeconds(50));

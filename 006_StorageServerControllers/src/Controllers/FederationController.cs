@@ -257,7 +257,7 @@ public sealed class FederationController : BaseController
         // A ClientId already owned by a non-federation client is refused, so a peer can only
         // overwrite its own federation clients, never an ordinary application.
         var existing = _clientsRepository.GetByClientId(dto.ClientId);
-        if (existing != null && existing.ClientType != AuthClientType.FederationServer)
+        if (existing != null && existing.ClientType != AuthClientType.Federation)
         {
             return Conflict("ClientId is already used by another application");
         }
@@ -271,7 +271,7 @@ public sealed class FederationController : BaseController
             ClientSecret = dto.ClientSecret,
             ValidRedirectUrisJson = redirectUris.GetValidRedirectUrisJsonUrl(),
             RedirectUrl = dto.RedirectUri ?? string.Empty,
-            ClientType = AuthClientType.FederationServer,
+            ClientType = AuthClientType.Federation,
             AllowPasswordGrant = false
         });
 

@@ -375,7 +375,7 @@ namespace Storage.Server.Controllers.Services.Impl
                                                                          Login = login,
                                                                          Password = password,
                                                                          DeviceId = deviceUid,
-                                                                         ApiContext = context ?? new ApiContext { TokenSource = AccessTokenSource.Password },
+                                                                         ApiContext = context ?? new ApiContext { TokenSource = AccessTokenSource.Basic },
                                                                      });
                 }
             }
@@ -719,7 +719,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
                 foreach (FederationServerEntity peer in repository.GetAllAsync().GetAwaiter().GetResult())
                 {
-                    if (!peer.IsSelf && peer.State != FederationServerState.Delete && !string.IsNullOrEmpty(peer.Endpoint)
+                    if (!peer.IsSelf && peer.State != FederationServerState.Disabled && !string.IsNullOrEmpty(peer.Endpoint)
                         && candidates.All(c => c.Id != peer.Id))
                     {
                         candidates.Add(peer);
@@ -765,7 +765,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 var accessToken = new AccessToken
                 {
                     UserId = localUserId.Value,
-                    Source = AccessTokenSource.OAuth,
+                    Source = AccessTokenSource.OAuth2,
                     Status = AccessTokenStatus.Active,
                     Token = token,
                     ExpiredAt = DateTime.UtcNow.AddSeconds(TokenExpirationReserveSeconds),
@@ -855,7 +855,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
             ControllerActionDescriptor controller = request.HttpContext.GetEndpoint()?
                 .Metadata.GetMetadata<ControllerActionDescriptor>();
-            ConnectionProtocol protocol = ConnectionProtocol.None;
+            ConnectionProtocol protocol = ConnectionProtocol.Unknown;
             if (controller?.ControllerTypeInfo.AsType() == typeof(WebDavController))
             {
                 protocol = ConnectionProtocol.WebDav;
@@ -871,7 +871,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 protocol = ConnectionProtocol.CardDav;
             }
 
-            if (protocol == ConnectionProtocol.None || (token.Protocols & protocol) == protocol)
+            if (protocol == ConnectionProtocol.Unknown || (token.Protocols & protocol) == protocol)
             {
                 return;
             }
@@ -965,7 +965,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 else if (value.StartsWith("Basic "))
                 {
                     var apiContext = request.GetApiContext();
-                    apiContext.TokenSource = AccessTokenSource.Password;
+                    apiContext.TokenSource = AccessTokenSource.Basic;
                     AuthTokenEntity token = GetBasicAuth(value, uid, out bool fromCache, apiContext);
                     attempt.CacheKey = GetAuthHeaderCacheKey(value);
                     attempt.FromCache = fromCache;
@@ -1009,10 +1009,10 @@ namespace Storage.Server.Controllers.Services.Impl
                 if (cacheTicket != null && cachedUser != null &&
                     !IsCachedSessionTokenExpired(((cacheTicket.Principal as LocalClaimsPrincipal)?.CurrentIdentity as UserIdentity)?.AccessToken))
                 {
-                    AuthenticateResult userBlockedResult = GetBlockedUserResult(cachedUser);
-                    if (userBlockedResult != null)
+                    AuthenticateResult cachedUserBlockedResult = GetBlockedUserResult(cachedUser);
+                    if (cachedUserBlockedResult != null)
                     {
-                        return userBlockedResult;
+                        return cachedUserBlockedResult;
                     }
 
                     if (!CanAccessByModule(cachedUser.Id, request))
@@ -1034,7 +1034,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
                 AccessToken at = _authService.Login(value);
                 // Токены приложений с источником OAuth доступа к API не дают.
-                if (at.Source == AccessTokenSource.OAuth &&
+                if (at.Source == AccessTokenSource.OAuth2 &&
                     !string.IsNullOrEmpty(_oAuth20ServerService.GetRestrictedClientId(value)))
                 {
                     return GetFailResult(RestrictedClientTokenMessage);
