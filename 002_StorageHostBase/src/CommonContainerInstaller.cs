@@ -290,6 +290,10 @@ public static class CommonContainerInstaller
         builder.RegisterType<EmailMessageOutboxService>().As<IEmailMessageOutboxService>().SingleInstance();
         builder.RegisterType<FederationOutbox>().As<IFederationOutbox>().SingleInstance();
         builder.RegisterType<FederationChangeNotifier>().As<IFederationChangeNotifier>().SingleInstance();
+        builder.RegisterType<FederationAvatarService>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.AccessPolicies.AccessPoliciesService>()
+            .As<Storage.Server.Dal.AccessPolicies.Services.IAccessPoliciesService>().SingleInstance();
+        builder.RegisterType<PermissionRoleService>().As<IPermissionRoleService>().SingleInstance();
         builder.RegisterType<RoleService>().As<IRoleService>().SingleInstance();
         builder.RegisterType<UserDataMigrationTaskCacheService>().As<IUserDataMigrationTaskCacheService>().SingleInstance();
 
@@ -347,6 +351,9 @@ public static class CommonContainerInstaller
         builder.RegisterType<MachineKeyService>().As<IMachineKeyService>().SingleInstance();
         builder.RegisterType<StorageSyncService>().As<IStorageSyncService>().SingleInstance();
         builder.RegisterType<ExternalStorageFactory>().As<IExternalStorageFactory>().SingleInstance();
+        // The storage of this server itself, for callers that take one storage rather than the factory.
+        builder.RegisterType<PersistFileStorageService>().As<IPersistFileStorageService>().SingleInstance();
+        builder.RegisterType<PersistFolderStorageService>().As<IPersistFolderStorageService>().SingleInstance();
         builder.RegisterType<FolderLocalStorageFactory>().As<IFolderLocalStorageFactory>().SingleInstance();
         builder.RegisterType<FileLocalStorageFactory>().As<IFileLocalStorageFactory>().SingleInstance();
         builder.RegisterType<UserActionService>().As<IUserActionService>().SingleInstance();
@@ -483,6 +490,21 @@ public static class CommonContainerInstaller
         // registry whichever type they ask for.
         builder.RegisterType<ProcessRegistryService>().AsSelf().As<Storage.Server.Services.Locks.IProcessRegistryService>().SingleInstance();
         builder.RegisterType<EmailTasksRegistrationService>().As<IEmailTasksRegistrationService>().SingleInstance();
+        // Mail background tasks (sending, folder sync, folder delete and cleanup) of the 009 e-mail handlers:
+        // options from the "EmailTasks" section (defaults when it is missing), the task service and its parts.
+        builder
+            .Register(c => c.Resolve<IConfiguration>().GetSection("EmailTasks").Get<EmailTasksOptions>()
+                           ?? new EmailTasksOptions())
+            .AsSelf()
+            .SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailFolderDeleteRecovery>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailTasksCoordinator>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.SmtpServerStatusCache>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailSendItemsLoader>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailSendingVisitor>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailSendResultWriter>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailSendingDependencies>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailTasksService>().As<IEmailTasksService>().SingleInstance();
         // The qualified name binds the Locks-namespace ILockService.
         builder.RegisterType<LockService>().As<Storage.Server.Services.Locks.ILockService>().SingleInstance();
         // Chat, mail, project and search services are registered here as part of RegisterService,

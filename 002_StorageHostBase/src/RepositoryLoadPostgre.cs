@@ -25,6 +25,14 @@ public static class RepositoryLoadPostgre
 		// resolves to one shared instance for the lifetime of the container.
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Auth.ClientsRepository>().As<Storage.Server.Dal.Auth.IClientsRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Auth.OAuthSigningKeyRepository>().As<Storage.Server.Dal.Auth.IOAuthSigningKeyRepository>().SingleInstance();
+		// The chat key and invitation stores that the built chat managers and handlers need.
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatEncryptionRepository>().As<Storage.Server.Contracts.Chat.Repositories.IChatEncryptionRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatInviteRepository>().As<Storage.Server.Contracts.Chat.Repositories.IChatInviteRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatMessageRepository>().As<Storage.Server.Contracts.Chat.Repositories.IChatMessageRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatLocationRepository>().As<Storage.Server.Dal.Chats.IChatLocationRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatCallsRepository>().As<Storage.Server.Contracts.V2.Calls.IChatCallsRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatCallsHistoryRepository>().As<Storage.Server.Contracts.V2.Calls.IChatCallsHistoryRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ClientApplicationTypesRepository>().As<Storage.Server.Contracts.Chat.Repositories.IClientApplicationTypesRepository>().SingleInstance();
 	}
 
 	/// <summary>
@@ -50,6 +58,7 @@ public static class RepositoryLoadPostgre
 		builder.RegisterType<Dal.Postgre.Impl.Dlp.FileSharePendingRepository>().As<Server.Dal.Dlp.IFileSharePendingRepository>().SingleInstance();
 		builder.RegisterType<Dal.Postgre.Impl.Settings.UserSettingsRepository>().As<Server.Dal.Settings.IUserSettingsRepository>().SingleInstance();
 		builder.RegisterType<Dal.Postgre.Impl.Settings.SettingsRepository>().As<Server.Dal.Settings.ISettingsRepository>().SingleInstance();
+		builder.RegisterType<Dal.Postgre.Impl.Settings.NewsFeedRepository>().As<Server.Dal.Settings.INewsFeedRepository>().SingleInstance();
 		builder.RegisterType<Dal.Postgre.Impl.Settings.DirectoriesRetentionPeriodSettingsRepository>().As<Server.Dal.Settings.IDirectoriesRetentionPeriodSettingsRepository>().SingleInstance();
 		// The directory cleanup state store sits beside the retention period settings above, but
 		// it is registered under the Files namespace interface, not the Settings one.
@@ -232,6 +241,10 @@ public static class RepositoryLoadPostgre
 		builder.RegisterType<Storage.Dal.Postgre.Impl.CustomViews.CustomViewRepository>().As<Storage.Server.Dal.CustomViews.ICustomViewRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.UserAccessExcludes.UserAccessExcludesRepository>().As<Storage.Server.Dal.UserAccessExcludes.IUserAccessExcludesRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.UserHiddenEntities.UserHiddenEntitiesRepository>().As<Storage.Server.Dal.UserHiddenEntities.IUserHiddenEntitiesRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Departments.DepartmentsRepository>().As<Storage.Server.Dal.Departments.IDepartmentsRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Widgets.WidgetRepository>().As<Storage.Server.Dal.Widgets.IWidgetRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.SearchQueryStatistics.SearchQueryStatisticRepository>().As<Storage.Server.Dal.SearchQueryStatistics.ISearchQueryStatisticRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.UserNotes.UserNotesRepository>().As<Storage.Server.Dal.UserNotes.IUserNotesRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.McpAction.McpActionLogRepository>().As<Storage.Server.Dal.McpAction.IMcpActionLogRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Locks.ProcessRegistryRepository>().As<Storage.Server.Dal.Locks.IProcessRegistryRepository>().SingleInstance();
 		builder.RegisterType<Dal.Postgre.Impl.Notifications.EventReminderRepository>().As<Server.Dal.Notifications.IEventReminderRepository>().SingleInstance();

@@ -60,8 +60,22 @@ namespace Storage.Server.Contracts
         ProjectAttachment = 55,
         SharedLink = 56,
         Category = 57,
+        /// <summary> A flagged sprint used as a custom task list: its statuses are keyed by its own id (ProjectService, another version); a new value </summary>
+        TaskCustomList = 58,
+        /// <summary>A file attached to an entity, addressed by its file id (used by the link and favourites services of 004).</summary>
+        Attachment = 59,
+        /// <summary>A user's avatar, reached by a link (LinkService of 004).</summary>
+        UserAvatar = 60,
+        /// <summary>A document of a project, reached by a link (LinkService of 004).</summary>
+        ProjectDocument = 61,
+        /// <summary> Invitation to an event, beside ChangeEvent and CancelEvent (keys of the calendar notification e-mails, another version); a new value </summary>
+        Invites = 62,
 
         // Other names of the same entity types used by the PostgreSQL repositories.
+        /// <summary> "No entity type" as the access policies and user access excludes name it </summary>
+        None = Unknown,
+        /// <summary> "No entity type" as the user access excludes name it </summary>
+        Undefined = Unknown,
         /// <summary>The same as Calendar.</summary>
         Calendars = Calendar,
         /// <summary>A room (quota relations join it to DocumentDirectories); the same as Room.</summary>
@@ -81,6 +95,8 @@ namespace Storage.Server.Contracts
         /// <summary>Ascending order; the same as Evbera.</summary>
         Ascending = Evbera,
         /// <summary>Descending order; the same as Desc.</summary>
-        DESC = Desc
+        DESC = Desc,
+        /// <summary>Descending order; the same as Desc (EmailController of another version).</summary>
+        Descending = Desc
     }
 }

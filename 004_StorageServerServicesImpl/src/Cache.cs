@@ -71,6 +71,28 @@ public class Cache<TKey, TValue> : ICache<TKey, TValue> where TValue : class
         _cache.Set(key, value, policy2);
     }
 
+    /// <summary>
+    /// Sets the entry for the default lifetime, with the eviction priority given.
+    /// </summary>
+    public void SetValue(TKey key, TValue value, ReplacementPriorityLevel priority)
+    {
+        if (value == null)
+        {
+            Delete(key);
+            return;
+        }
+
+        var policy = new MemoryCacheEntryOptions();
+        policy.SetAbsoluteExpiration(TimeSpan.FromSeconds(_seconds));
+        policy.SetPriority(priority switch
+        {
+            ReplacementPriorityLevel.Medium => CacheItemPriority.Normal,
+            _ => CacheItemPriority.Normal
+        });
+
+        _cache.Set(key, value, policy);
+    }
+
     public bool IsExists(TKey key)
     {
         // Only a non-null entry counts as present, and SetValue never stores null.

@@ -17,12 +17,12 @@ public static class UserExtensions
 	{
 		// Mobile numbers start as a mutable list so the contact's single main number can be
 		// appended. With no phone list, the result holds at most that number.
-		var mobilePhone = contact.PhoneNumbers?.Where(x => x.PhoneType == ContactPhoneTypeEnum.Mobile).Select(x => x.PhoneNumber)
+		var mobilePhone = contact.PhoneNumbers?.Where(x => x.PhoneType == ContactPhoneTypeEnum.MobilePhone).Select(x => x.PhoneNumber)
 			.ToList() ?? new List<string>(1);
 
 		// Work numbers stay a lazy query over the phone list. This is null when the contact has no
 		// phone list.
-		var mobilePhoneNumbers = contact.PhoneNumbers?.Where(x => x.PhoneType == ContactPhoneTypeEnum.Work).Select(x => x.PhoneNumber);
+		var mobilePhoneNumbers = contact.PhoneNumbers?.Where(x => x.PhoneType == ContactPhoneTypeEnum.WorkPhone).Select(x => x.PhoneNumber);
 		if (!string.IsNullOrEmpty(contact.PhoneNumber))
 		{
 			mobilePhone.Add(contact.PhoneNumber);
@@ -220,7 +220,7 @@ public static class UserExtensions
 
 		if (string.Equals(basePhone, normalizePhone))
 		{
-			return ContactPhoneTypeEnum.Main;
+			return ContactPhoneTypeEnum.IsBase;
 		}
 
 		// A missing number, or one shorter than 10 digits, counts as work. So do numbers with the
@@ -228,10 +228,10 @@ public static class UserExtensions
 		// work and "79161234567" is mobile.
 		if (string.IsNullOrEmpty(normalizePhone) || normalizePhone.Length < 10 || normalizePhone.StartsWith("7495") || normalizePhone.StartsWith("7499"))
 		{
-			return ContactPhoneTypeEnum.Work;
+			return ContactPhoneTypeEnum.WorkPhone;
 		}
 
-		return ContactPhoneTypeEnum.Mobile;
+		return ContactPhoneTypeEnum.MobilePhone;
 	}
 
 	public static ContactDetails MapContactDetails(this User contact)

@@ -150,7 +150,7 @@ namespace Storage.Server.Services.Impl
             // ленты созданные администраторами 
             var staticCustomersFeeds = _newsFeedRepository.CustomerNewsFeeds(user.CustomerId)
                 .Where(feed => (long)feed.Type > 3)
-                .Select(feed => new NewsFeedChange() { Id = feed.Id, Type = ChangeType.Link })
+                .Select(feed => new NewsFeedChange() { Id = feed.Id, Type = ChangeType.Add })
                 .ToList();
 
             _newsFeedRepository.Link(user.Id, staticCustomersFeeds);

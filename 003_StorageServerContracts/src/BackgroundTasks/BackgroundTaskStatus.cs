@@ -13,6 +13,14 @@ namespace Storage.Server.Contracts.BackgroundTasks
         Suspended = 3,
         Completed = 4,
         Failed = 5,
-        Canceled = 6
+        Canceled = 6,
+        /// <summary> Names of another version (004 EmailTaskWorker): the same as Pending </summary>
+        Waiting = Pending,
+        /// <summary> The same as Running </summary>
+        Executing = Running,
+        /// <summary> The same as Completed </summary>
+        Finished = Completed,
+        /// <summary> The same as Failed </summary>
+        Error = Failed
     }
 }

@@ -39,7 +39,11 @@ namespace Storage.Server.Contracts.Dlp
         Download = 1 << 1,
         ShareInternal = 1 << 2,
         ShareGuest = 1 << 3,
-        ExternalLink = 1 << 4
+        ExternalLink = 1 << 4,
+        /// <summary>A plain scan, asked for by no user action (FileDlpProcessingStartMessageHandler); a free bit.</summary>
+        Scan = 1 << 5,
+        /// <summary>No action given; the same as None (FileDlpProcessingStartMessageHandler scans it as Scan).</summary>
+        Default = None
     }
 
     /// <summary>

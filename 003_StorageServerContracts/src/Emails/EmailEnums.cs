@@ -29,7 +29,23 @@ namespace Storage.Server.Contracts.Emails
         CalendarEventResponse = 4,
         AutoReply = 5,
         AutoForwarding = 6,
-        EventReminder = 7
+        EventReminder = 7,
+
+        /// <summary>Message sent directly by the server administrator (EmailServerController); value not in the other version.</summary>
+        DirectSend = 8,
+
+        /// <summary> Names of another version (004 Tasks): a stored MIME message; the same as Message </summary>
+        MIME = Message,
+        /// <summary> A new message; the same as Message </summary>
+        New = Message,
+        /// <summary> A notification e-mail; the same as Notify </summary>
+        EmailNotify = Notify,
+        /// <summary> An event invitation; the same as CalendarEventRequest </summary>
+        EventNotify = CalendarEventRequest,
+        /// <summary> An answer to an event; the same as CalendarEventResponse </summary>
+        EventResponseNotify = CalendarEventResponse,
+        /// <summary> An event reminder; the same as EventReminder </summary>
+        EventReminderNotify = EventReminder
     }
 
     /// <summary>
@@ -44,7 +60,11 @@ namespace Storage.Server.Contracts.Emails
         /// <summary> A message in normal use; the same as None </summary>
         Ready = None,
         /// <summary> Marked for removal by the clean task; the same as PendingDeleting </summary>
-        Deleting = PendingDeleting
+        Deleting = PendingDeleting,
+        /// <summary> Name of another version (004 Tasks/EmailCleanFolderTask): the same as None </summary>
+        New = None,
+        /// <summary> Name of another version (004 Tasks/EmailCleanFolderTask): the same as PendingDeleting </summary>
+        DeletePending = PendingDeleting
     }
 
     /// <summary>
@@ -59,12 +79,38 @@ namespace Storage.Server.Contracts.Emails
         AuthenticationError = -2,
         ConfigurationError = -3,
         FolderOperationError = -4,
-        Cancelled = -5
+        Cancelled = -5,
+        /// <summary> Names of another version (004 Emails: connections, session pool, task workers): the same as the values above </summary>
+        Ok = Success,
+        /// <summary> The same as Success </summary>
+        OK = Success,
+        /// <summary> The same as Success </summary>
+        Connected = Success,
+        /// <summary> The same as Success </summary>
+        Online = Success,
+        /// <summary> Not handled yet; the same as None </summary>
+        NEW = None,
+        /// <summary> The same as ConnectError </summary>
+        Error = ConnectError,
+        /// <summary> The same as ConnectError </summary>
+        ERROR = ConnectError,
+        /// <summary> The same as ConnectError </summary>
+        Failed = ConnectError,
+        /// <summary> The same as ConnectError </summary>
+        ConnectionError = ConnectError,
+        /// <summary> The same as AuthenticationError </summary>
+        AuthorizationError = AuthenticationError,
+        /// <summary> The same as ConfigurationError </summary>
+        SettingsError = ConfigurationError,
+        /// <summary> The same as ConfigurationError </summary>
+        NotConfigured = ConfigurationError
     }
 
     public enum EmailType
     {
         Default = 0,
-        Shared = 1
+        Shared = 1,
+        /// <summary> A mail gateway mailbox (004 EmailService.7); the next free value </summary>
+        EmailGateway = 2
     }
 }

@@ -33,6 +33,9 @@ namespace Storage.Server.Contracts.Emails
         Timeout,
 
         /// <summary> Прочая ошибка </summary>
-        Other
+        Other,
+
+        /// <summary> The recipient deleted the message before opening it (004 EmailFetchService); the next value </summary>
+        RevokedBeforeOpen
     }
 }

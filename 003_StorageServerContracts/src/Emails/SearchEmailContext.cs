@@ -28,4 +28,20 @@ public sealed class SearchEmailContext
 
     public List<string>? Labels { get; set; }
     public List<long>? FolderIds { get; set; }
+
+    /// <summary>
+    /// Owners of the folders searched (004 EmailService adds the owner of each folder it checks).
+    /// </summary>
+    public List<long>? OwnerIds { get; set; }
+
+    /// <summary>
+    /// True while a text query is set; EmailService clears Query once the ids are found, so the
+    /// text search runs once per context.
+    /// </summary>
+    public bool HasQuery => !string.IsNullOrWhiteSpace(Query);
+
+    /// <summary>
+    /// Whether the listing goes on when the text search finds no ids; false returns the empty answer at once.
+    /// </summary>
+    public bool NeedContinue { get; set; }
 }

@@ -9,7 +9,9 @@ namespace Storage.Server.Contracts.Entities
         Locked,
         Label,
         DirectoryLabel,
-        LabelExternal
+        LabelExternal,
+        /// <summary>A saved mail message, only its owner opens it by link (LinkService of 004).</summary>
+        MailMessage
     }
 
     public enum DocumentKind

@@ -14,6 +14,8 @@ public sealed class GroupEntity
     public long OwnerId { get; set; }
 
     public long? ParentId { get; set; }
+    /// <summary> Type of a department ("Departments"."TypeId", 005 and 011 DepartmentsRepository). </summary>
+    public int? TypeId { get; set; }
     public string Color { get; set; }
     public string Url { get; set; }
     public string Uid { get; set; }

@@ -29,6 +29,25 @@ namespace Storage.Server.Contracts.Entities
         Permanent = Unlimited,
 
         /// <summary> Marked for deletion; the next free number after DsSingleCall </summary>
-        NearDelete = 16
+        NearDelete = 16,
+
+        /// <summary> A link to a business process task, addressed as "/link/{Uid}" (UserActionsHelper, another version); the next free number after NearDelete </summary>
+        BusinessProcessTask = 17,
+
+        /// <summary>A protected link, opened with share rights like an unlimited one (LinkService of 004).</summary>
+        Protected = 18,
+
+        /// <summary>A removed link (LinkService of 004).</summary>
+        Removed = 19,
+
+        /// <summary>A link with no lifetime set (LinkService of 004).</summary>
+        None = 20,
+
+        /// <summary>Lifetimes of external links that DocumentSessionService (004) refreshes along with Day..Year.</summary>
+        ThreeYears = 21,
+        FiveYears = 22,
+        TenYears = 23,
+        ThirtyDays = 24,
+        SixMonths = 25
     }
 }

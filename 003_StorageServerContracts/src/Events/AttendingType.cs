@@ -18,6 +18,18 @@ namespace Storage.Server.Contracts.Events
         VisitAll = 3,
 
         /// <summary> Статус неизвестен </summary>
-        Maybe = 4
+        Maybe = 4,
+
+        /// <summary>Required attendance, set when an event has no participant (EventsController of the other version); a new value.</summary>
+        Required = 5,
+
+        /// <summary> Invitation sent, not answered yet (EventService.ResendInvitations, another version); a new value </summary>
+        Sent = 6,
+
+        /// <summary> Invitation read, not answered yet (EventService.ResendInvitations, another version); a new value </summary>
+        Read = 7,
+
+        /// <summary> The organizer's own entry, answered as accepted (CalendarEventNotificationDispatcher, another version); a new value </summary>
+        Organizer = 8
     }
 }

@@ -13,7 +13,13 @@ namespace Storage.Server.Contracts.Events
         Success = 2,
 
         /// <summary> Одно или несколько уведомлений завершились ошибкой </summary>
-        Fail = 3
+        Fail = 3,
+
+        /// <summary> Some participants were notified, not all; the next free value (004 Tasks/EmailSendResultWriter) </summary>
+        Partial = 4,
+
+        /// <summary> Name of another version (004 Tasks/EmailSendResultWriter): the same as Fail </summary>
+        Failed = Fail
     }
 
     /// <summary>
@@ -34,7 +40,13 @@ namespace Storage.Server.Contracts.Events
         Exchange = 3,
 
         /// <summary>InternalParticipant </summary>
-        InternalParticipant = 4
+        InternalParticipant = 4,
+
+        /// <summary>Sources of another version used by EventService (004 Events): no source (None), the web interface (UI)
+        /// and a public event link (Weblink); new values.</summary>
+        None = -1,
+        UI = 5,
+        Weblink = 6
     }
 
     /// <summary> Статус приглашения в ивент </summary>
@@ -92,7 +104,16 @@ namespace Storage.Server.Contracts.Events
         Moved = 3,
 
         /// <summary> Событие отредактировано </summary>
-        Edited = 4
+        Edited = 4,
+
+        /// <summary>Statuses of another version that EventService (004 Events) reads and writes: a participant's
+        /// reply or a stored change of that version (Rejected/Declined, Confirmed, Tentative, CounterProposal, Upsert); new values.</summary>
+        Rejected = 5,
+        Confirmed = 6,
+        Tentative = 7,
+        Declined = 8,
+        CounterProposal = 9,
+        Upsert = 10
     }
 
     /// <summary>

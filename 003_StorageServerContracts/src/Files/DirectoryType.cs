@@ -59,6 +59,17 @@ namespace Storage.Server.Contracts.Files
         /// A bit of its own (no value is given by the code): 1&lt;&lt;20, or 1048576.
         /// </summary>
         SharedsInbox = 1 << 20,
+        /// <summary>
+        /// Folder of an external user: a folder moved into it goes back to its original owner (MoveDirectoryMessageHandler).
+        /// A bit of its own (no value is given by the code): 1&lt;&lt;21, or 2097152.
+        /// </summary>
+        ExternalUser = 1 << 21,
+
+        /// <summary>
+        /// The user's folder for saved e-mail attachments (004 EmailService, DocumentService, DirectoryService of another version);
+        /// the next free bit, 1&lt;&lt;22.
+        /// </summary>
+        Mail = 1 << 22,
 
         /// <summary>
         /// Trash is 1&lt;&lt;27, or 134217728, far above the other bits.
@@ -84,6 +95,16 @@ namespace Storage.Server.Contracts.Files
         /// <summary> Organisation trash owned by the organisation (OwnerId = -CustomerId) </summary>
         PublicOrganizationTrash = GlobalTrash,
 
+        /// <summary> The user's own trash, "Моя корзина" (DirectoryAccessRightService of another version): the same as Trash </summary>
+        MyTrash = Trash,
+
+        /// <summary> The common (organisation) trash (DirectoryAccessRightService of another version): the same as GlobalTrash </summary>
+        CommonTrash = GlobalTrash,
+
+        /// <summary> The trash of form-filling rooms, which the global trash carries together with the common one
+        /// (DirectoryAccessRightService of another version): the same as GlobalTrash </summary>
+        FormFillingRoomsTrash = GlobalTrash,
+
         /// <summary> User's own documents ("Мои документы" / "My documents") </summary>
         Personal = MyDocument,
 
@@ -94,6 +115,21 @@ namespace Storage.Server.Contracts.Files
         Favorites = Favorite,
 
         /// <summary> Recently read documents (LastDocuments) </summary>
-        Recent = LastDocuments
+        Recent = LastDocuments,
+
+        /// <summary> Shared with the user (005 DocumentRepository, 004 DirectoryService): the same as SharedAccess </summary>
+        Shared = SharedAccess,
+
+        /// <summary> Scope of the 005 DocumentRepository: the user's own documents that have rights or a share. A bit of its own: 1&lt;&lt;29 (1&lt;&lt;22 is Mail) </summary>
+        Own = 1 << 29,
+
+        /// <summary>Folder the audit (user actions) exports are saved in (UserActionsController of another version); a new free bit.</summary>
+        Audit = 1 << 23,
+
+        /// <summary>Virtual folder "available to me" (display names of 007 DocumentsConsts of another version); a new free bit.</summary>
+        Available = 1 << 24,
+
+        /// <summary>The user's folder for calendar event materials (EventService stores e-mail attachments of events there); a new free bit (1&lt;&lt;25 is part of GlobalTrash).</summary>
+        CalendarMaterials = 1 << 30
     }
 }

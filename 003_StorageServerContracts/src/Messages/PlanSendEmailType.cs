@@ -7,6 +7,15 @@ namespace Storage.Server.Contracts.Messages
         Cancellable = 0,
 
         /// <summary> Запланированная отправка</summary>
-        Sheduled    = 1
+        Sheduled    = 1,
+
+        /// <summary> Names of another version (004 EmailMessageOutboxService): the same as Cancellable </summary>
+        SendOnly = Cancellable,
+
+        /// <summary> The same as Sheduled </summary>
+        ScheduledSend = Sheduled,
+
+        /// <summary> The same as Sheduled </summary>
+        ScheduleSend = Sheduled
     }
 }

@@ -9,5 +9,8 @@ namespace Storage.Server.Contracts.Models
         Federation = 1,
         Standard = 2,
         Public = 3,
+
+        /// <summary>Application of the dialogs service; its tokens are bound to the client (OAuth20Controller v2 of another version); a new value.</summary>
+        DialogsServiceApp = 4,
     }
 }

@@ -11,6 +11,9 @@ namespace Storage.Server.Contracts.Models
         Unknown     = 0b_000,
         CalDav      = 0b_001,
         WebDav      = 0b_010,
-        CardDav     = 0b_100
+        CardDav     = 0b_100,
+
+        /// <summary>No protocol (UserInfoController of another version): the same as Unknown.</summary>
+        None        = Unknown
     }
 }

@@ -8,5 +8,8 @@ namespace Storage.Server.Contracts.Models
         None = 0,
         Desktop = 1,
         Mobile = 2,
+
+        /// <summary>Platform that is neither desktop nor mobile (ConnectionModelMapper of another version): the same as None.</summary>
+        Other = None,
     }
 }

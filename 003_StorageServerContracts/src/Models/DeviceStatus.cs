@@ -12,6 +12,8 @@ namespace Storage.Server.Contracts.Models
         Inactive = 2,
 
         /// <summary> Blocked; the same as LockedByUser </summary>
-        Blocked = LockedByUser
+        Blocked = LockedByUser,
+        /// <summary>A device just registered at sign-in (KerberosService of another version): usable at once, the same as Active.</summary>
+        Created = Active
     }
 }

@@ -10,5 +10,11 @@ namespace Storage.Server.Contracts.Models
         Android = 0x2,
         Ipad = 0x3,
         Iphone = 0x4,
+
+        /// <summary>Names of the same types used by files of another version (ConnectionModelMapper).</summary>
+        MobileAndroid = Android,
+        MobileIOS = Iphone,
+        /// <summary>Huawei phone (no Google services), ConnectionModelMapper of another version; a new value.</summary>
+        MobileHuawei = 0x5,
     }
 }

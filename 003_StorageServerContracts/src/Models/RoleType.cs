@@ -35,7 +35,41 @@ namespace Storage.Server.Contracts.Models
         Calendar = 8,
         MeetingRoom = 9,
         /// <summary> Manager; the next free number after MeetingRoom </summary>
-        Manager = 10
+        Manager = 10,
+
+        /// <summary> Names of the same types used by files of another version (RoleController, RoleRemovableHelper, CustomersService). </summary>
+        SuperAdmin = SuperUser,
+        Superuser = SuperUser,
+        /// <summary> The role every user of a customer holds (CustomersService collects it as "allRoleIds"). </summary>
+        Default = All,
+
+        /// <summary> System user role that may not be edited (RoleController of another version); a new value. </summary>
+        SystemUser = 11,
+        /// <summary> Special role that may not be edited (RoleController of another version); a new value. </summary>
+        Special = 12,
+
+        /// <summary> Names used by RoleService, AdminService, ProfileService and CustomersService (another version): the customer's
+        /// all-users role (011 RoleRepository reads it as All), a customer's administrator, the global superadministrator. </summary>
+        Customer = All,
+        CustomerAdmin = Admin,
+        Administrator = Admin,
+        SuperAdministrator = SuperUser,
+        GlobalSystemAdmin = SuperUser,
+        /// <summary> A group role whose members are child users (UserQuotaService, RolesController); a new value. </summary>
+        Group = 13,
+        /// <summary> Access-group roles (a group holding one kind of right), emitted with Group as OIDC groups (OidcScopes of another version); new values. </summary>
+        ReadAccess = 14,
+        WriteAccess = 15,
+        ExecuteAccess = 16,
+        CreateAccess = 17,
+        RenameAccess = 18,
+        DeleteAccess = 19,
+        /// <summary> The customer's role that every user holds without a relation row (005 RoleRepository; 011 reads it as All). </summary>
+        Service = All,
+        /// <summary> Organisational roles that can not be deleted (RolesController v2 of another version): a department, a space, a user's personal role; new values. </summary>
+        Department = 20,
+        Space = 21,
+        Personal = 22
 
     }
 }

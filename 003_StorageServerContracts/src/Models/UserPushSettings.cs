@@ -9,6 +9,12 @@ public sealed class UserPushSettings
     /// <summary> Отключить push-уведомления о событиях в календаре </summary>
     public bool DisablePushCalendar { get; set; }
 
+    /// <summary> Disable push notifications of the reception (011 UserPushSettingsRepository stores it) </summary>
+    public bool DisablePushReception { get; set; }
+
+    /// <summary> Disable push notifications of the chat (011 UserPushSettingsRepository stores it) </summary>
+    public bool DisablePushChat { get; set; }
+
     /// <summary> Настройки пушей по умолчанию </summary>
     public static UserPushSettings Default
         => new UserPushSettings

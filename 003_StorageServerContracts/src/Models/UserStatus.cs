@@ -35,6 +35,15 @@ namespace Storage.Server.Contracts.Models
         Enabled = Active,
 
         /// <summary> Banned user (counted as "StatusBan") </summary>
-        Banned = Ban
+        Banned = Ban,
+
+        /// <summary> Active user (UserService of another version): the same as Active </summary>
+        Ok = Active,
+
+        /// <summary> Sign-in blocked; tokens expire as for Blocked (UserService of another version); a new value </summary>
+        BlockedLogin = 4,
+
+        /// <summary> Deleted user (UserInfoController of another version): the same as Deleted </summary>
+        Delete = Deleted
     }
 }

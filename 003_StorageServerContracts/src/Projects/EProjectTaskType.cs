@@ -44,6 +44,10 @@ namespace Storage.Server.Contracts.Projects
         /// <summary>
         /// Стори-поинт.
         /// </summary>
-        StoryPoint = 9
+        StoryPoint = 9,
+        /// <summary>
+        /// Base type of a project that tasks of a deleted type fall back to (ProjectService, another version); a new value.
+        /// </summary>
+        Root = 10
     }
 }

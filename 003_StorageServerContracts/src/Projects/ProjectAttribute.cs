@@ -39,7 +39,12 @@ namespace Storage.Server.Contracts.Projects
         /// Attribute bound to a flexible table: its Name holds the table id. The code gives no
         /// value: the next free power of two, 32.
         /// </summary>
-        FlexibleField = 32
+        FlexibleField = 32,
+
+        /// <summary>
+        /// File attribute (GenericViewService leaves it out of view columns). No value in the code: the next free power of two, 64.
+        /// </summary>
+        File = 64
     }
 
     /// <summary>

@@ -21,6 +21,10 @@ namespace Storage.Server.Contracts.Projects
 		SubtaskDeleted = 14,
 		TagAdded = 15,
 		TagDeleted = 16,
-		Webhook = 17
+		Webhook = 17,
+		/// <summary>
+		/// Resolution note of another version (ProjectService copies it with the comments when a task is cloned); a new value.
+		/// </summary>
+		Resolve = 18
 	}
 }

@@ -5,6 +5,16 @@ namespace Storage.Server.Contracts.Projects;
 /// </summary>
 public sealed class ProjectTaskFieldName
 {
+    public ProjectTaskFieldName()
+    {
+    }
+
+    /// <summary>A field of the given name, its column title not set yet (ProjectTaskExportFieldHelper's default fields).</summary>
+    public ProjectTaskFieldName(string name)
+    {
+        Name = name;
+    }
+
     /// <summary>
     /// Field name, for example "Title" or "ParentId".
     /// </summary>

@@ -27,4 +27,9 @@ public sealed class ProjectTaskType
     public long? PatternId { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    /// <summary>
+    /// The type's image as base64, filled on read (ProjectService.GetTypes); not stored.
+    /// </summary>
+    public string? ImageBase64 { get; set; }
 }

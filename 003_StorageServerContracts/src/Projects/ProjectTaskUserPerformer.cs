@@ -8,4 +8,6 @@ public sealed class ProjectTaskUserPerformer
     public long TaskId { get; set; }
     public long UserId { get; set; }
     public long ProjectId { get; set; }
+    /// <summary> Root project of the task's project tree (005 ProjectTaskRepository stores it). </summary>
+    public long? RootProjectId { get; set; }
 }

@@ -8,6 +8,16 @@ namespace Storage.Server.Contracts.UserQuotas
 		None = 0,
 		Large = 1,
 		Lower = 2,
-		Summary = 3
+		Summary = 3,
+
+		/// <summary>Names of another version (UserQuotaService, QuotaValidateService): the largest quota applies, as for None.</summary>
+		MinQuota = None,
+		Minimum = None,
+		/// <summary>Names of another version: the smallest quota applies, as for Lower.</summary>
+		MaxQuota = Lower,
+		Maximum = Lower,
+		/// <summary>Names of another version: the quotas are summed (and the storage must agree), as for Summary.</summary>
+		SummaryStorage = Summary,
+		MaxSumAndIndividual = Summary
 	}
 }

@@ -13,6 +13,10 @@ namespace Storage.Server.Contracts.UserTasks
 		/// <summary>
 		/// Скопировать файлы из источника в приёмник.
 		/// </summary>
-		Copy = 1
+		Copy = 1,
+		/// <summary>
+		/// Передать данные удаляемого пользователя приёмнику (LocalProfileService другой версии): то же, что Move.
+		/// </summary>
+		ReassignOrMerge = Move
 	}
 }

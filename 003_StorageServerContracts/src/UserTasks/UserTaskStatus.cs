@@ -19,6 +19,29 @@ namespace Storage.Server.Contracts.UserTasks
 		/// <summary>The same as Start.</summary>
 		Started = Start,
 		/// <summary>The same as DoneWithErrors.</summary>
-		DoneWithWarnings = DoneWithErrors
+		DoneWithWarnings = DoneWithErrors,
+		// Names of the same states used by the handlers of part 009 (another version).
+		/// <summary>The same as Done.</summary>
+		Completed = Done, Complete = Done, Success = Done, OnDone = Done, Finish = Done, Ok = Done,
+		/// <summary>The same as Error.</summary>
+		Failed = Error, Fail = Error, ProcessingError = Error,
+		/// <summary>The same as Start (the task is being worked on).</summary>
+		Run = Start, InProgress = Start, InProccess = Start, Processing = Start, Running = Start, InWork = Start,
+		Process = Start, ExecutionByUser = Start, Confirmed = Start,
+		/// <summary>The same as Register (waiting to be taken).</summary>
+		New = Register, Created = Register, Waiting = Register, ReadyForProcessing = Register,
+		/// <summary>The same as DoneWithErrors.</summary>
+		CompletedWithErrors = DoneWithErrors, Warning = DoneWithErrors,
+		/// <summary>Paused by the user (storage migrations); the next free number after LocalCleared.</summary>
+		Suspended = 6,
+		/// <summary>The same as Register (LocalProfileService of another version).</summary>
+		Pending = Register,
+		// Names used by the 006 data migration service (another version).
+		/// <summary>The same as Start.</summary>
+		Working = Start,
+		/// <summary>The same as Canceled (cancelled by the user).</summary>
+		CancelledByUser = Canceled,
+		/// <summary>Cancelled by the program, not by the user (UserDataMigrationService of another version); a new value below Canceled.</summary>
+		CancelledBySystem = -3
 	}
 }

@@ -30,6 +30,29 @@ namespace Storage.Server.Contracts.UserTasks
 		MigrateQuotaUser = 22,
 		/// <summary>Clear the disk space of a quota; the next free number after MigrateQuotaUser.</summary>
 		ClearDiskQuota = 23,
+		/// <summary>The processing of the files of a quota storage migration; the next free number after ClearDiskQuota.</summary>
+		MigrateQuotaStorageProcessFiles = 24,
+
+		// Names of the same task types used by the handlers of part 009 (another version).
+		/// <summary>The same as SendSmtpEmailMessage (an e-mail sent by SMTP on a user's behalf).</summary>
+		SendNotificationEmail = SendSmtpEmailMessage,
+		/// <summary>The same as MigrateFile.</summary>
+		FileMigration = MigrateFile,
+		/// <summary>The same as MigrateQuotaStorage.</summary>
+		QuotaStorageMigration = MigrateQuotaStorage,
+		/// <summary>The same as MigrateQuotaUser.</summary>
+		UserStorageMigration = MigrateQuotaUser,
+		/// <summary>The same as MigrateUserData (one pair of a data migration batch).</summary>
+		DataMigration = MigrateUserData,
+		// Names used by the 006 profile and data migration services (another version).
+		/// <summary>The same as MigrateUserDataBatch (the batch task of a data migration).</summary>
+		UserDataMigration = MigrateUserDataBatch, MigrateUsersBatch = MigrateUserDataBatch,
+		/// <summary>The same as UploadAvatar.</summary>
+		UpdatePhoto = UploadAvatar,
+		/// <summary>The same as DeleteUser (deletion after the user's data is handed over).</summary>
+		SafeDeleteUser = DeleteUser,
+		/// <summary>The same as BlockUser (blocking after the user's data is handed over).</summary>
+		SafeBlockUser = BlockUser,
 
 		/// <summary>
 		/// Document operations start at 100.
@@ -45,6 +68,8 @@ namespace Storage.Server.Contracts.UserTasks
 
 		EmailPstExport = 203,
 		PreviewDocument = 204,
+		/// <summary>The same as PreviewDocument.</summary>
+		FilePreview = PreviewDocument,
 		PreviewEmailAttachment = 205,
 
 		RecognitionDocument = 206

@@ -290,7 +290,7 @@ public sealed class AccessRightsService : IAccessRightsService, IDisposable
 				loadIds = entityIds;
 			
 			// Получаем права доступа по пользователю.
-			var userAccessRights = await _userAccessRightsRepository.GetAsync(user.Id, types, loadIds, sessionContext).ConfigureAwait(false);
+			var userAccessRights = await _userAccessRightsRepository.GetAsync(user.Id, types, loadIds.ToList(), sessionContext).ConfigureAwait(false);
 
 			foreach (var userAccessRight in userAccessRights)
 			{

@@ -56,6 +56,6 @@ public sealed class EmailAccessRightsService : IEmailAccessRightsService
         if (email == null) return false;
         if (user?.IsSuperAdmin() == true) return true;
         if (email.UserId == user.Id) return true;
-        return _accessRightsService.HasRights(email.Id, user, EntityTypes.MailAccount, accessType);
+        return _accessRightsService.HasRights(email.Id, user, EntityTypes.UserEmail, accessType);
     }
 }

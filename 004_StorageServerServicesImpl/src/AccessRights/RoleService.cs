@@ -1179,8 +1179,8 @@ public sealed class RoleService(
     /// </summary>
     public void ResetUserCache(long userId)
     {
-        _rolesCache.SetValue(userId);
-        _cacheUser.SetValue(userId);
+        _rolesCache.SetValue(userId, null);
+        _cacheUser.SetValue(userId, null);
     }
 
     private void ResetRoleAssignmentCaches()
@@ -1208,6 +1208,6 @@ public sealed class RoleService(
             _roleRepository.AddUserRole(user.Id, [.. rolesToAdd.Select(x => x.Id)]);
         }
 
-        _rolesCache.SetValue(user.Id);
+        _rolesCache.SetValue(user.Id, null);
     }
 }

@@ -78,7 +78,7 @@ namespace Storage.Server.Services.Impl.Auth
                         foreach (var app in applications)
                         {
                             // Keys are compared in lower case, so "Mail" and "mail" both map to
-                            // Modules.Mails. Applications with other keys are skipped and never
+                            // Modules.Mail. Applications with other keys are skipped and never
                             // appear in either dictionary.
                             switch (app.Key.ToLowerInvariantLocal())
                             {
@@ -86,16 +86,16 @@ namespace Storage.Server.Services.Impl.Auth
                                     // Add throws if two applications share a key regardless of
                                     // case. The field then stays null, so the next property access
                                     // runs the whole load again.
-                                    dict.Add(Modules.Calendars, app);
+                                    dict.Add(Modules.Calendar, app);
                                     break;
                                 case "mail":
-                                    dict.Add(Modules.Mails, app);
+                                    dict.Add(Modules.Mail, app);
                                     break;
                                 case "payments":
                                     dict.Add(Modules.Payments, app);
                                     break;
                                 case "draw":
-                                    dict.Add(Modules.Drawings, app);
+                                    dict.Add(Modules.Draw, app);
                                     break;
                                 case "contacts":
                                     dict.Add(Modules.Contacts, app);
@@ -147,8 +147,8 @@ namespace Storage.Server.Services.Impl.Auth
             _userAccessRightsRepository.Save([.. idsArray.Select(x => new UserAccessRight()
             {
                 EntityId = app.Id,
-                Type = AccessType.Guests,
-                EntityType = (int)EntityTypes.Applications,
+                Type = AccessType.Guest,
+                EntityType = (int)EntityTypes.Application,
                 PrincipalId = x,
                 OwnerId = user?.Id ?? 0L
             })]);
@@ -169,8 +169,8 @@ namespace Storage.Server.Services.Impl.Auth
             _roleAccessRightsRepository.Save([.. idsArray.Select(x => new RoleAccessRight()
             {
                 EntityId = app.Id,
-                Type = AccessType.Guests,
-                EntityType = (int)EntityTypes.Applications,
+                Type = AccessType.Guest,
+                EntityType = (int)EntityTypes.Application,
                 PrincipalId = x,
                 OwnerId = user?.Id ?? 0L
             })]);
@@ -202,8 +202,8 @@ namespace Storage.Server.Services.Impl.Auth
                     entities.AddRange(ids.Select(roleId => new RoleAccessRight()
                     {
                         EntityId = app.Id,
-                        Type = AccessType.Guests,
-                        EntityType = (int)EntityTypes.Applications,
+                        Type = AccessType.Guest,
+                        EntityType = (int)EntityTypes.Application,
                         PrincipalId = roleId,
                         OwnerId = user?.Id ?? 0L
                     }));
@@ -229,7 +229,7 @@ namespace Storage.Server.Services.Impl.Auth
                 return Array.Empty<User>();
             }
 
-            var userIds = _userAccessRightsRepository.Get(EntityTypes.Applications, app.Id).Select(x => x.PrincipalId).ToList();
+            var userIds = _userAccessRightsRepository.Get(EntityTypes.Application, app.Id).Select(x => x.PrincipalId).ToList();
             if (!userIds.FastAny())
             {
                 return Array.Empty<User>();
@@ -254,7 +254,7 @@ namespace Storage.Server.Services.Impl.Auth
                 return Array.Empty<Role>();
             }
 
-            var roleIds = _roleAccessRightsRepository.GetByEntityId(EntityTypes.Applications, app.Id).Select(x => x.PrincipalId).ToList();
+            var roleIds = _roleAccessRightsRepository.GetByEntityId(EntityTypes.Application, app.Id).Select(x => x.PrincipalId).ToList();
             if (!roleIds.FastAny())
             {
                 return Array.Empty<Role>();
@@ -296,7 +296,7 @@ namespace Storage.Server.Services.Impl.Auth
             var hasApp = TryGetApplication(module, out var app);
             if (hasApp)
             {
-                _userAccessRightsRepository.Delete(EntityTypes.Applications, app.Id, ids);
+                _userAccessRightsRepository.Delete(EntityTypes.Application, app.Id, ids);
             }
         }
 
@@ -310,7 +310,7 @@ namespace Storage.Server.Services.Impl.Auth
             var hasApp = TryGetApplication(module, out var app);
             if (hasApp)
             {
-                _roleAccessRightsRepository.Delete(EntityTypes.Applications, app.Id, ids);
+                _roleAccessRightsRepository.Delete(EntityTypes.Application, app.Id, ids);
             }
         }
 
@@ -343,7 +343,7 @@ namespace Storage.Server.Services.Impl.Auth
             var result = new List<Modules>
             {
                 Modules.Timer,
-                Modules.Drives
+                Modules.Disk
             };
 
             var availableApp = new List<Application>();
@@ -353,17 +353,17 @@ namespace Storage.Server.Services.Impl.Auth
                 availableApp.Add(payments);
             }
 
-            if (TryGetApplication(Modules.Mails, out var mails))
+            if (TryGetApplication(Modules.Mail, out var mails))
             {
                 availableApp.Add(mails);
             }
 
-            if (TryGetApplication(Modules.Calendars, out var calendars))
+            if (TryGetApplication(Modules.Calendar, out var calendars))
             {
                 availableApp.Add(calendars);
             }
 
-            if (TryGetApplication(Modules.Drawings, out var drawings))
+            if (TryGetApplication(Modules.Draw, out var drawings))
             {
                 availableApp.Add(drawings);
             }
@@ -399,7 +399,7 @@ namespace Storage.Server.Services.Impl.Auth
             var roleIds = user.Roles.Select(x => x.Id).ToList();
             // The async call is awaited synchronously through Result. Any failure surfaces wrapped
             // in an AggregateException.
-            var rightEntities = _userAccessRightsRepository.GetCommonByUserAsync([userId], roleIds, EntityTypes.Applications).Result;
+            var rightEntities = _userAccessRightsRepository.GetCommonByUserAsync([userId], roleIds, EntityTypes.Application).Result;
 
             var rightEntitiesArray = rightEntities as CommonAccessRight[] ?? [.. rightEntities];
 
@@ -445,7 +445,7 @@ namespace Storage.Server.Services.Impl.Auth
                 return false;
             }
 
-            return _userAccessRightsRepository.GetByUser([userId], EntityTypes.Applications).Any(x => x.EntityId == application.Id);
+            return _userAccessRightsRepository.GetByUser([userId], EntityTypes.Application).Any(x => x.EntityId == application.Id);
         }
     }
 }

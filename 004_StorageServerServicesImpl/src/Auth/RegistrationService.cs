@@ -35,6 +35,7 @@ using Storage.Server.Services.Settings;
 using Storage.Server.Services.Settings.Entities;
 using Storage.Server.Services.Settings.Entities.CustomerSetting;
 using System.Security.Cryptography;
+using TenantQuotaState = Storage.Server.Contracts.Payments.Repositories.TenantQuotaState;
 
 namespace Storage.Server.Services.Impl.Auth;
 
@@ -196,7 +197,7 @@ public sealed class RegistrationService : IRegistrationService
                                   Surname = request.Surname,
                                   Login = request.LoginLdap ?? login,
                                   Email = request.Email,
-                                  Type = UserType.Default,
+                                  Type = UserType.User,
                                   BirthDate = request.BirthDate,
                                   Address = request.Address,
                                   IsConfirmed = request.IsConfirmed,
@@ -380,7 +381,7 @@ public sealed class RegistrationService : IRegistrationService
         if (adminRoles.FastAny())
             _roleRepository.AddUserRole(user.Id, adminRoles);
 
-        var tariff = _paymentTariffRepository.GetAll().FirstOrDefault(x => x.Id > 0 && x.Type == TariffType.FreeTemporary);
+        var tariff = _paymentTariffRepository.GetAll().FirstOrDefault(x => x.Id > 0 && x.Type == PaymentTariffType.Free);
 
         if (tariff is not null)
         {
@@ -405,7 +406,7 @@ public sealed class RegistrationService : IRegistrationService
                             ActiveUsers = activeUsers,
                             MaxFileSize = 100,
                             MaxTotalSize = diskSpace,
-                            Visible = TenantQuotaState.Hidden,
+                            Visible = TenantQuotaState.None,
                             TenantId = customerResult.Id,
                             Price = (double)tariff.Price,
                             TotalPrice = 0,
@@ -627,7 +628,7 @@ public sealed class RegistrationService : IRegistrationService
         }
         if (user is not null && request.IsBlocked)
         {
-            user.Contact.State = ContactState.Blocked;
+            user.Contact.State = ContactState.Ban;
             user.Status = UserStatus.Blocked;
             _userRepository.ChangeStatus(user.Id, UserStatus.Blocked);
 
@@ -682,7 +683,7 @@ public sealed class RegistrationService : IRegistrationService
                                PhoneNumber = request.ShouldUpdatePhone ? phoneNumber : null,
                                Login = request.LoginLdap ?? request.Login,
                                Email = request.Email,
-                               Type = UserType.Default,
+                               Type = UserType.User,
                                BirthDate = request.BirthDate,
                                Address = request.Address,
                                IsConfirmed = request.IsConfirmed,
@@ -800,7 +801,7 @@ public sealed class RegistrationService : IRegistrationService
                 new ContactPhoneEntity
                 {
                     PhoneNumber = request.AdditionalPhoneNumber,
-                    PhoneType = ContactPhoneTypeEnum.Mobile,
+                    PhoneType = ContactPhoneTypeEnum.MobilePhone,
                 }
             };
         }
@@ -814,7 +815,7 @@ public sealed class RegistrationService : IRegistrationService
 
         if (request.IsBlocked)
         {
-            user.Contact.State = ContactState.Blocked;
+            user.Contact.State = ContactState.Ban;
             user.Status = UserStatus.Blocked;
             status = UserStatus.Blocked;
         }
@@ -849,7 +850,7 @@ public sealed class RegistrationService : IRegistrationService
 
         if (request.QuotaId is not null)
         {
-            _quotaRelationsService.Update(EntityTypes.User, user.Id, request.QuotaId.Value);
+            _quotaRelationsService.Update(EntityTypes.User, user.Id, request.QuotaId.Value, null);
         }
 
         if (!request.IsNewUser && !request.IsConfirmed && !string.IsNullOrEmpty(request.Email))

@@ -205,7 +205,7 @@ public sealed class CustomersService : ICustomersService
         {
             var roleIds = user.Roles.Select(x => x.Id).ToList();
             var roleAccessRights = _roleAccessRightsRepository
-                .GetByRole(roleIds, EntityTypes.RoleCard)
+                .GetByRole(roleIds, Storage.Server.Contracts.EntityTypes.Role)
                 .GroupBy(x => x.EntityId).ToDictionary(x => x.Key, y => y.Select(x => x.PrincipalId).ToList());
             var checkedResult = new List<Role>();
             foreach (var role in result)
@@ -452,7 +452,7 @@ public sealed class CustomersService : ICustomersService
         {
             var adminRoleIds =
                 roles.Where(x => x.Type == RoleType.Administrator).Select(x => x.Id).ToList();
-            _moduleAccessService.AddRolesAccess(Modules.Finances, adminRoleIds);
+            _moduleAccessService.AddRolesAccess(Modules.Payments, adminRoleIds, null);
         }
 
         var allRoleIds = roles.Where(x => x.Type == RoleType.Default).Select(x => x.Id).ToList();
@@ -460,12 +460,12 @@ public sealed class CustomersService : ICustomersService
         var defaultModules =
             new List<Modules>()
             {
-                Modules.Docs,
+                Modules.Disk,
                 Modules.Calendar,
                 Modules.Mail,
-                Modules.Kanban,
-                Modules.AddressBook,
-                Modules.Messenger
+                Modules.Projects,
+                Modules.Contacts,
+                Modules.Team
             };
 
         if (MessageSettingsHelper.IsEnableProjects(_messageSettingsService))
@@ -473,7 +473,7 @@ public sealed class CustomersService : ICustomersService
             defaultModules.Add(Modules.Channels);
         }
 
-        _moduleAccessService.AddRolesAccess(defaultModules, allRoleIds);
+        _moduleAccessService.AddRolesAccess(defaultModules, allRoleIds, null);
     }
 
     /// <summary>

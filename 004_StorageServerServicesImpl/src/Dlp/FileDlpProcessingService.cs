@@ -140,7 +140,7 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
         Action = action,
         DlpSettingsId = profile.Id,
         InitiatorUserId = initiatorUserId,
-        Status = FileDlpProcessingStatus.New,
+        Status = FileDlpProcessingStatus.Pending,
         Attempts = 0,
         MaxAttempts = maxAttempts,
         CreatedAtUtc = now,
@@ -410,7 +410,7 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
       activeEntries.Add(entry);
       switch (entry.Status)
       {
-        case FileDlpProcessingStatus.Threat:
+        case FileDlpProcessingStatus.Blocked:
           result2.IsAllowed = false;
           result2.BlockingStatus = entry.Status;
           result2.Message = entry.LastError ?? "Доступ к файлу запрещён системой DLP/антивирусом.";
@@ -418,7 +418,7 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
 
         // A failed check blocks unless the profile allows skipping on ICAP errors; a null profile
         // counts as not allowing it.
-        case FileDlpProcessingStatus.Failed:
+        case FileDlpProcessingStatus.Error:
           if (!(profile?.SkipOnIcapErrors ?? false))
           {
             result2.IsAllowed = false;
@@ -429,8 +429,8 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
 
           break;
 
-        case FileDlpProcessingStatus.New:
-        case FileDlpProcessingStatus.Processing:
+        case FileDlpProcessingStatus.Pending:
+        case FileDlpProcessingStatus.InProgress:
           result2.IsAllowed = false;
           result2.BlockingStatus = entry.Status;
           result2.HasActiveScan = true;
@@ -439,7 +439,7 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
           result2.Message ??= "Проверка файла системой DLP/антивирусом ещё не завершена.";
           return result2;
 
-        case FileDlpProcessingStatus.Clean:
+        case FileDlpProcessingStatus.Completed:
         case FileDlpProcessingStatus.Skipped:
           break;
 
@@ -455,7 +455,7 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
 
     // Always false when reached, since New and Processing entries return from inside the loop; it
     // is kept as the final value.
-    result2.HasActiveScan = activeEntries.Any(x => x.Status is FileDlpProcessingStatus.New or FileDlpProcessingStatus.Processing);
+    result2.HasActiveScan = activeEntries.Any(x => x.Status is FileDlpProcessingStatus.Pending or FileDlpProcessingStatus.InProgress);
     if (_logger.IsEnabled(LogLevel.Debug))
     {
       _logger.LogDebug(
@@ -541,7 +541,7 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
   public DlpUploadStatus GetUploadStatus(long fileId, long? customerId, long? documentId = null)
   {
     var resolvedDocumentId = ResolveDocumentId(documentId);
-    var entries = _repository.GetByDocumentAndAction(resolvedDocumentId, fileId, DlpScanActions.UploadFile);
+    var entries = _repository.GetByDocumentAndAction(resolvedDocumentId, fileId, DlpScanActions.Upload);
     if (entries.Count == 0)
     {
       if (_logger.IsEnabled(LogLevel.Debug))
@@ -564,32 +564,32 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
     {
       var profile = GetCachedSettings(entry.DlpSettingsId, settingsCache);
       var effectiveCustomerId = entry.CustomerId ?? customerId;
-      if (!IsProfileRelevant(profile, effectiveCustomerId, DlpScanActions.UploadFile))
+      if (!IsProfileRelevant(profile, effectiveCustomerId, DlpScanActions.Upload))
       {
         continue;
       }
 
       switch (entry.Status)
       {
-        case FileDlpProcessingStatus.New:
-        case FileDlpProcessingStatus.Processing:
+        case FileDlpProcessingStatus.Pending:
+        case FileDlpProcessingStatus.InProgress:
           hasRelevantProfile = true;
           break;
 
-        case FileDlpProcessingStatus.Threat:
-          return DlpUploadStatus.Threat;
+        case FileDlpProcessingStatus.Blocked:
+          return DlpUploadStatus.Blocked;
 
         // SkipOnIcapErrors must be exactly true; null counts as not skipping.
-        case FileDlpProcessingStatus.Failed:
+        case FileDlpProcessingStatus.Error:
           if (profile?.SkipOnIcapErrors != true)
           {
-            return DlpUploadStatus.Failed;
+            return DlpUploadStatus.Error;
           }
 
           hasSkippedProfile = true;
           break;
 
-        case FileDlpProcessingStatus.Clean:
+        case FileDlpProcessingStatus.Completed:
         case FileDlpProcessingStatus.Skipped:
           hasSkippedProfile = true;
           break;
@@ -598,10 +598,10 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
 
     if (hasRelevantProfile)
     {
-      return DlpUploadStatus.Processing;
+      return DlpUploadStatus.InProgress;
     }
 
-    return hasSkippedProfile ? DlpUploadStatus.Clean : DlpUploadStatus.Skipped;
+    return hasSkippedProfile ? DlpUploadStatus.Completed : DlpUploadStatus.Skipped;
   }
 
   /// <summary>
@@ -698,11 +698,11 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
   {
     return action switch
     {
-      DlpScanActions.UploadFile => settings?.ScanOnUpload == true,
-      DlpScanActions.DownloadFile => settings?.ScanOnDownload == true,
-      DlpScanActions.ShareWithInternalUser => settings?.ScanOnShareInternal == true,
-      DlpScanActions.ShareWithGuest => settings?.ScanOnShareGuest == true,
-      DlpScanActions.CreateExternalLink => settings?.ScanOnExternalLink == true,
+      DlpScanActions.Upload => settings?.ScanOnUpload == true,
+      DlpScanActions.Download => settings?.ScanOnDownload == true,
+      DlpScanActions.ShareInternal => settings?.ScanOnShareInternal == true,
+      DlpScanActions.ShareGuest => settings?.ScanOnShareGuest == true,
+      DlpScanActions.ExternalLink => settings?.ScanOnExternalLink == true,
       _ => false
     };
   }
@@ -778,11 +778,11 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
   {
     return action switch
     {
-      DlpScanActions.UploadFile => string.IsNullOrWhiteSpace(reqmod) ? defaultService : reqmod,
-      DlpScanActions.DownloadFile => string.IsNullOrWhiteSpace(respmod) ? defaultService : respmod,
-      DlpScanActions.ShareWithInternalUser => defaultService,
-      DlpScanActions.ShareWithGuest => defaultService,
-      DlpScanActions.CreateExternalLink => defaultService,
+      DlpScanActions.Upload => string.IsNullOrWhiteSpace(reqmod) ? defaultService : reqmod,
+      DlpScanActions.Download => string.IsNullOrWhiteSpace(respmod) ? defaultService : respmod,
+      DlpScanActions.ShareInternal => defaultService,
+      DlpScanActions.ShareGuest => defaultService,
+      DlpScanActions.ExternalLink => defaultService,
       _ => defaultService
     };
   }
@@ -864,9 +864,9 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
 
   private static bool IsFinalCachedStatus(FileDlpProcessingStatus status)
   {
-    return status is FileDlpProcessingStatus.Clean
-      or FileDlpProcessingStatus.Threat
-      or FileDlpProcessingStatus.Failed
+    return status is FileDlpProcessingStatus.Completed
+      or FileDlpProcessingStatus.Blocked
+      or FileDlpProcessingStatus.Error
       or FileDlpProcessingStatus.Skipped;
   }
 

@@ -50,11 +50,11 @@ internal static class DocumentVersionAuditActions
     {
         if (newName is null)
         {
-            return UserActionType.DocumentVersionNameClear;
+            return UserActionType.RemoveDocumentVersionName;
         }
 
         return oldName is null
-            ? UserActionType.DocumentVersionNameSet
-            : UserActionType.DocumentVersionNameUpdate;
+            ? UserActionType.SetDocumentVersionName
+            : UserActionType.ChangeDocumentVersionName;
     }
 }

@@ -196,9 +196,9 @@ public sealed class DocumentVersionService : IDocumentVersionService
         switch (result.Status)
         {
             // Success without a returned version is treated the same as NotFound.
-            case DocumentVersionNameStatus.Success when result.Version is not null:
+            case DocumentVersionNameStatus.Updated when result.Version is not null:
                 return;
-            case DocumentVersionNameStatus.Success:
+            case DocumentVersionNameStatus.Updated:
             case DocumentVersionNameStatus.NotFound:
                 throw new ApiException(ApiStatusCode.NotFound, 53006, "VersionNotFound");
             case DocumentVersionNameStatus.DuplicateName:

@@ -10,6 +10,7 @@ namespace Storage.Server.Services.Impl.Documents
     using Storage.Server.Common.Extensions;
     using Storage.Server.Contracts;
     using Storage.Server.Contracts.Entities;
+    using Storage.Server.Contracts.Files;
     using Storage.Server.Contracts.Helpers;
     using Storage.Server.Contracts.Messages;
     using Storage.Server.Contracts.Models;
@@ -125,7 +126,7 @@ namespace Storage.Server.Services.Impl.Documents
                 throw new ApiException(ApiStatusCode.BadRequest, "Id can not be less that 1");
             }
 
-            if (!_canGenerateUnlimite && link.LifeTime == LinkLifeTimeType.Unlimite)
+            if (!_canGenerateUnlimite && link.LifeTime == LinkLifeTimeType.Unlimited)
             {
                 throw new ApiException(ApiStatusCode.CustomerSecurityKeyInvalid, "Locked generate external link");
             }
@@ -152,7 +153,7 @@ namespace Storage.Server.Services.Impl.Documents
                     var urlDescriptor = _jwtManager.GetPayload(chkLnkResult.Name, chkLnkResult.MimeType, link, user, resultDataModel);
                     resultDataModel.Jwt = urlDescriptor.Item1;
                     resultDataModel.Payload = urlDescriptor.Item2;
-                    if (link.EntityType == EntityTypes.Document && link.LifeTime == LinkLifeTimeType.Unlimite)
+                    if (link.EntityType == EntityTypes.Document && link.LifeTime == LinkLifeTimeType.Unlimited)
                     {
                         _documentRepository.UpdateShare(new List<long> { link.EntityId }, true);
                     }
@@ -247,7 +248,7 @@ namespace Storage.Server.Services.Impl.Documents
                         throw new ApiException(ApiStatusCode.CustomerSecurityKeyInvalid, "User can not be null or empty");
                     }
 
-                    var project = _projectAccessRightService.HasRights(user, link.EntityId, AccessType.ShareAccess);
+                    var project = _projectAccessRightService.HasRights(user, link.EntityId, AccessType.ShareManage);
                     if (project == null)
                     {
                         throw new ApiException(ApiStatusCode.CustomerSecurityKeyInvalid, $"Project not found {link.EntityId}");
@@ -292,12 +293,12 @@ namespace Storage.Server.Services.Impl.Documents
         private DocumentInfo GenerateDocumentLink(LinkItem link, User user, LinkItem contextLink)
         {
             var linkAccessType = link.AccessType;
-            if (link.LifeTime == LinkLifeTimeType.Unlimite || link.LifeTime == LinkLifeTimeType.Protected)
+            if (link.LifeTime == LinkLifeTimeType.Unlimited || link.LifeTime == LinkLifeTimeType.Protected)
             {
-                linkAccessType = AccessType.ShareAccess;
+                linkAccessType = AccessType.ShareManage;
             }
 
-            if (user != null && link.LifeTime == LinkLifeTimeType.OneVisit)
+            if (user != null && link.LifeTime == LinkLifeTimeType.SingleCall)
             {
                 //Отмечем ссылку как просмотренную пользователем
                 _userReadRepository.Add(link.EntityId, user.Id, link.EntityType);
@@ -431,7 +432,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             var getProtectedFileVisibilityAction = _prohibitingPolicyCheckAccessService.IsAccessActionAllowed(new CheckAccessActionRequest()
             {
-                Module = Contracts.Chat.V2.Contacts.Modules.Documents,
+                Module = Contracts.Chat.V2.Contacts.Modules.Disk,
                 Action = (int)DirectoryChatActionType.ReadYourFile,
                 EntityType = EntityTypes.Document,
                 EntityIds = [doc.Id],
@@ -460,7 +461,7 @@ namespace Storage.Server.Services.Impl.Documents
             {
                 return _prohibitingPolicyCheckAccessService.IsAccessActionAllowed(new CheckAccessActionRequest()
                 {
-                    Module = Contracts.Chat.V2.Contacts.Modules.Documents,
+                    Module = Contracts.Chat.V2.Contacts.Modules.Disk,
                     Action = (int)DirectoryChatActionType.ProtectFile,
                     EntityType = EntityTypes.Document,
                     EntityIds = [doc.Id],
@@ -513,10 +514,10 @@ namespace Storage.Server.Services.Impl.Documents
             }
 
             var canBroke = CanIndexing(FileMimeType.GetCurrentOrDefaultExtension(document.MimeType, document.Name), document.Name);
-            var linkLifeTimeType = canBroke ? LinkLifeTimeType.OneDay : LinkLifeTimeType.OneHour;
-            if (link.LifeTime == LinkLifeTimeType.OneTime && !canBroke)
+            var linkLifeTimeType = canBroke ? LinkLifeTimeType.Day : LinkLifeTimeType.OneHour;
+            if (link.LifeTime == LinkLifeTimeType.SingleCall && !canBroke)
             {
-                linkLifeTimeType = LinkLifeTimeType.OneTime;
+                linkLifeTimeType = LinkLifeTimeType.SingleCall;
             }
 
             var linkNew = _linkItemRepository.Save(new LinkItem
@@ -655,7 +656,7 @@ namespace Storage.Server.Services.Impl.Documents
                 switch (linkItem.EntityType)
                 {
                     case EntityTypes.Directory:
-                        if (_directoryService.HasRightsToDirectory(linkItem.EntityId, user, AccessType.Delegate))
+                        if (_directoryService.HasRightsToDirectory(linkItem.EntityId, user, AccessType.ShareManage))
                         {
                             _linkItemRepository.DeleteLink(uid);
                         }
@@ -665,7 +666,7 @@ namespace Storage.Server.Services.Impl.Documents
                         break;
                     case EntityTypes.Document:
 
-                        if (_documentService.HasRightsToDocuments(user, AccessType.Delegate, items).FastAny())
+                        if (_documentService.HasRightsToDocuments(user, AccessType.ShareManage, items).FastAny())
                         {
                             _linkItemRepository.DeleteLink(uid);
                         }
@@ -674,7 +675,7 @@ namespace Storage.Server.Services.Impl.Documents
                         _documentRepository.UpdateShare(items, shareDocument.FastAny());
                         break;
                     case EntityTypes.ProjectDocument:
-                        var project = _projectAccessRightService.HasRights(user, linkItem.EntityId, AccessType.ShareAccess);
+                        var project = _projectAccessRightService.HasRights(user, linkItem.EntityId, AccessType.ShareManage);
                         if (project != null)
                         {
                             _linkItemRepository.Delete(linkItem.Id);
@@ -723,7 +724,7 @@ namespace Storage.Server.Services.Impl.Documents
             if (result.UserId != user.Id)
             {
                 var right = _documentService.GetMaxRightsDocuments(user, result.EntityId, result.EntityType);
-                if (right == null || !right.Value.HasFlag(AccessType.ShareAccess))
+                if (right == null || !right.Value.HasFlag(AccessType.ShareManage))
                 {
                     throw new ApiException(ApiStatusCode.CustomerSecurityKeyInvalid,
                         $"User does not have access rights to link id:{id}, userId:{user.Id}");
@@ -779,9 +780,9 @@ namespace Storage.Server.Services.Impl.Documents
             if (link != null)
             {
                 if (link.LifeTime == LinkLifeTimeType.Removed
-                           || link.LifeTime == LinkLifeTimeType.Unlimite
+                           || link.LifeTime == LinkLifeTimeType.Unlimited
                            || link.LifeTime == LinkLifeTimeType.None
-                           || link.LifeTime == LinkLifeTimeType.OneDay
+                           || link.LifeTime == LinkLifeTimeType.Day
                            || link.LifeTime == LinkLifeTimeType.OneHour)
                 {
                     return;
@@ -794,7 +795,7 @@ namespace Storage.Server.Services.Impl.Documents
                         case EntityTypes.Document:
                         case EntityTypes.Directory:
                             var right = _documentService.GetMaxRightsDocuments(user, link.EntityId, link.EntityType);
-                            if (right == null || right == AccessType.Denied)
+                            if (right == null || right == AccessType.Deny)
                             {
                                 throw new ApiException(ApiStatusCode.CustomerSecurityKeyInvalid, "Did not have access rights Directory");
                             }
@@ -822,7 +823,7 @@ namespace Storage.Server.Services.Impl.Documents
             ArgumentNullException.ThrowIfNull(result);
 
             var dsMapAction = "/api/v1/Link";
-            if (result.LifeTime == LinkLifeTimeType.OneDay)
+            if (result.LifeTime == LinkLifeTimeType.Day)
             {
                 dsMapAction = "/api/v1/Link/ds";
             }

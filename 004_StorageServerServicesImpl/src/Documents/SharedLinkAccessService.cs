@@ -297,7 +297,7 @@ namespace Storage.Server.Services.Impl.Documents
                 if (entityType == EntityTypes.Directory)
                 {
                     var hasFullRightsToDirectory =
-                        _directoryService.HasRightToDirectory(scope.Link, entityId, AccessType.ReadDocument);
+                        _directoryService.HasRightToDirectory(scope.Link, entityId, AccessType.Read);
 
                     isInside = hasFullRightsToDirectory;
                 }
@@ -305,7 +305,7 @@ namespace Storage.Server.Services.Impl.Documents
                 {
                     var document = _documentService.GetDocuments(new List<long> { entityId }).FirstOrDefault();
                     var hasFullRightsToDocument =
-                        document != null && _documentService.HasRightDocument(scope.Link, document, AccessType.ReadDocument);
+                        document != null && _documentService.HasRightDocument(scope.Link, document, AccessType.Read);
 
                     isInside = hasFullRightsToDocument;
                 }
@@ -403,12 +403,12 @@ namespace Storage.Server.Services.Impl.Documents
 
             return link.LifeTime switch
             {
-                LinkLifeTimeType.Minutes5 => link.Timestamp.AddMinutes(5) >= now,
-                LinkLifeTimeType.Hours1 => link.Timestamp.AddHours(1) >= now,
-                LinkLifeTimeType.Days1 => link.Timestamp.AddDays(1) >= now,
-                LinkLifeTimeType.Days7 => link.Timestamp.AddDays(7) >= now,
-                LinkLifeTimeType.Month1 => link.Timestamp.AddMonths(1) >= now,
-                LinkLifeTimeType.Year1 => link.Timestamp.AddYears(1) >= now,
+                LinkLifeTimeType.FiveMinutes => link.Timestamp.AddMinutes(5) >= now,
+                LinkLifeTimeType.OneHour => link.Timestamp.AddHours(1) >= now,
+                LinkLifeTimeType.Day => link.Timestamp.AddDays(1) >= now,
+                LinkLifeTimeType.Week => link.Timestamp.AddDays(7) >= now,
+                LinkLifeTimeType.Month => link.Timestamp.AddMonths(1) >= now,
+                LinkLifeTimeType.Year => link.Timestamp.AddYears(1) >= now,
                 _ => true
             };
         }

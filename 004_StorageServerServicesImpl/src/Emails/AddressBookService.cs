@@ -15,7 +15,6 @@ using Storage.Server.Common.Extensions;
 using Storage.Server.Common.Helpers;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Chat.V2.Contacts;
-using Storage.Server.Contracts.Email;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
@@ -61,11 +60,11 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
     private readonly bool _canLikeSearch;
     private static readonly Dictionary<UserAddressBookType, int> AddressBookPriorities = new()
     {
-        [UserAddressBookType.Personal] = 300,
-        [UserAddressBookType.Favorites] = 200,
-        [UserAddressBookType.Common] = 100,
+        [UserAddressBookType.Private] = 300,
+        [UserAddressBookType.Favorite] = 200,
+        [UserAddressBookType.Main] = 100,
         [UserAddressBookType.Other] = 100,
-        [UserAddressBookType.Inbox] = 0
+        [UserAddressBookType.Organization] = 0
     };
     private static readonly char[] Separator = { '<', ' ', '>', '"' };
 
@@ -83,7 +82,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
         _roleService = roleService;
         _customersService = customersService;
         _userFavoriteRepository = userFavoriteRepository;
-        _cacheAddressBook = new Cache<long, List<UserAddressBook>>(cacheTimeSec: 600);
+        _cacheAddressBook = new Cache<long, List<UserAddressBook>>(seconds: 600);
         _userPositionsService = userPositionsService;
         _logger = loggerFactory.CreateLogger<AddressBookService>();
     }
@@ -122,7 +121,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
         }
         // Favorites and Inbox are virtual views without stored links. Writing a link into them is
         // rejected.
-        if (addressBook.Type == UserAddressBookType.Favorites || addressBook.Type == UserAddressBookType.Inbox)
+        if (addressBook.Type == UserAddressBookType.Favorite || addressBook.Type == UserAddressBookType.Organization)
         {
             throw new ApiException(ApiStatusCode.BadRequest);
         }
@@ -156,7 +155,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
         }
 
         var contact = GetOrAddContact(item.Contact, currentUser);
-        if (addressBook.Type == UserAddressBookType.Personal)
+        if (addressBook.Type == UserAddressBookType.Private)
         {
             // Adding a contact to the personal book removes its automatic links from the user's
             // own Other books, so it is not listed twice.
@@ -439,13 +438,13 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
                 {
                     switch (item.Type)
                     {
-                        case UserAddressBookType.Personal:
+                        case UserAddressBookType.Private:
                             isPersonal = true;
                             break;
-                        case UserAddressBookType.Favorites:
+                        case UserAddressBookType.Favorite:
                             isFavorite = true;
                             break;
-                        case UserAddressBookType.Inbox:
+                        case UserAddressBookType.Organization:
                             // The organisation book tag follows the newest user change date, so
                             // CardDAV clients resync when any user changes.
                             var dateAi = _userService.GetMaxDate();
@@ -468,17 +467,17 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
             // repository, yet they enter the cache with whatever ids the unsaved objects had.
             if (!isPersonal)
             {
-                Create(user.Contact.GetShortName(), UserAddressBookType.Personal);
+                Create(user.Contact.GetShortName(), UserAddressBookType.Private);
             }
 
             if (!isFavorite)
             {
-                Create("Избранное", UserAddressBookType.Favorites);
+                Create("Избранное", UserAddressBookType.Favorite);
             }
 
             if (!isInbox)
             {
-                Create("Организация", UserAddressBookType.Inbox);
+                Create("Организация", UserAddressBookType.Organization);
             }
 
             if (!isOther)
@@ -515,7 +514,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
 
     public bool Delete(long id, User currentUser)
     {
-        CheckRights(id, currentUser, AccessType.Admin);
+        CheckRights(id, currentUser, AccessType.Full);
         _userAddressBookRepository.Delete(id);
         return true;
     }
@@ -546,7 +545,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
             throw new ApiException(ApiStatusCode.NotFound, message: $"Link not found {id}, for user id {currentUser.Id}");
         }
 
-        CheckRights(link.AddressBookId, currentUser, AccessType.Admin);
+        CheckRights(link.AddressBookId, currentUser, AccessType.Full);
         // Deleting a link also un-favourites the contact and clears the cached favourites, so the
         // favourites view stays consistent.
         _userFavoriteRepository.Remove([link.ContactId], currentUser.Id, EntityTypes.Contact);
@@ -561,7 +560,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
             // When the owner deletes a link, every link to that contact in the owner's Personal,
             // Common and Other books goes too, along with its group memberships.
             var otherBooksIds = GetUserAddressBooks(currentUser)
-                .Where(x => x.OwnerId == currentUser.Id && x.Type is UserAddressBookType.Personal or UserAddressBookType.Common or UserAddressBookType.Other)
+                .Where(x => x.OwnerId == currentUser.Id && x.Type is UserAddressBookType.Private or UserAddressBookType.Main or UserAddressBookType.Other)
                 .Select(x => x.Id)
                 .ToList();
             if (otherBooksIds.FastAny())
@@ -863,7 +862,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
         {
             switch (book.Type)
             {
-                case UserAddressBookType.Favorites:
+                case UserAddressBookType.Favorite:
                     foreach (var contactId in contactIds)
                     {
                         if (favorites.ContainsKey(contactId))
@@ -872,7 +871,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
                         }
                     }
                     break;
-                case UserAddressBookType.Inbox:
+                case UserAddressBookType.Organization:
                     var request = new ContactSearchRequest
                     {
                         IsConcut = true,
@@ -890,6 +889,34 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
         return MapLinksExact(existingLinks, favorites, contactsById);
     }
 
+    /// <summary>
+    /// Number of links the request matches over all pages: the GetLinks search without paging.
+    /// </summary>
+    public long GetCountLinks(AddressBookRequestData request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var allPages = new AddressBookRequestData
+        {
+            User = request.User,
+            Timestamp = request.Timestamp,
+            Ids = request.Ids,
+            CustomerIds = request.CustomerIds,
+            AllCustomerIds = request.AllCustomerIds,
+            ContactIds = request.ContactIds,
+            RoleIds = request.RoleIds,
+            GroupIds = request.GroupIds,
+            Like = request.Like,
+            Email = request.Email,
+            Phone = request.Phone,
+            OrderField = request.OrderField,
+            SortOrder = request.SortOrder,
+            AllowSyntheticInExactMode = request.AllowSyntheticInExactMode,
+            Offset = 0,
+            Count = int.MaxValue
+        };
+        return GetLinks(allPages).Count;
+    }
+
     public ICollection<UserAddressBookLink> GetLinks(AddressBookRequestData request)
     {
         var user = request.User;
@@ -905,13 +932,13 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
             // Favorites: the contact search is restricted to favourite ids. Inbox, a customer
             // filter, or a free-text query not tied to one book switches to a customer-wide search
             // over the customers the user may see.
-            if (userAddressBookRequest.AddressBookType == UserAddressBookType.Favorites && favorites.FastAny())
+            if (userAddressBookRequest.AddressBookType == UserAddressBookType.Favorite && favorites.FastAny())
             {
                 contactRequest.Ids ??= new List<long>();
                 var favoriteIds = favorites.Keys.ToList();
                 contactRequest.Ids.AddRange(favoriteIds);
             }
-            else if (userAddressBookRequest.AddressBookType == UserAddressBookType.Inbox
+            else if (userAddressBookRequest.AddressBookType == UserAddressBookType.Organization
                 || request.CustomerIds.FastAny()
                 || (!string.IsNullOrWhiteSpace(userAddressBookRequest.Query) && request.Ids?.Length != 1))
             {
@@ -939,7 +966,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
 
             // A single non-Inbox book whose search has no ids to restrict to returns empty, rather
             // than searching all contacts.
-            if (userAddressBookRequest.AddressBookType != UserAddressBookType.Inbox && !contactRequest.Ids.FastAny())
+            if (userAddressBookRequest.AddressBookType != UserAddressBookType.Organization && !contactRequest.Ids.FastAny())
             {
                 if (request.Ids?.Length == 1)
                 {
@@ -971,10 +998,10 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
                 RoleIds = request.RoleIds,
                 GroupIds = request.GroupIds,
                 UseLike = _canLikeSearch,
-                State = ContactState.Declared,
+                State = ContactState.Active,
                 Timestamp = request.Timestamp,
             };
-            if (userAddressBookRequest.AddressBookType == UserAddressBookType.Inbox)
+            if (userAddressBookRequest.AddressBookType == UserAddressBookType.Organization)
             {
                 var customers = _customersService.GetAvailableCustomers(user);
                 if (request.CustomerIds.FastAny())
@@ -1008,13 +1035,13 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
             addressBookTypes[book.Id] = book.Type;
             switch (book.Type)
             {
-                case UserAddressBookType.Favorites:
+                case UserAddressBookType.Favorite:
                     favoriteBook = book;
                     break;
-                case UserAddressBookType.Personal:
+                case UserAddressBookType.Private:
                     personalBook = book;
                     break;
-                case UserAddressBookType.Inbox:
+                case UserAddressBookType.Organization:
                     organization = book;
                     break;
             }
@@ -1024,8 +1051,8 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
         // query/email/phone): их надо дедуплицировать, иначе один контакт породит несколько строк.
         contacts = contacts?.Where(c => c != null).GroupBy(c => c.Id).Select(g => g.First()).ToList();
         var contactsById = contacts.ToDictionary(c => c.Id);
-        var isInbox = userAddressBookRequest.AddressBookType == UserAddressBookType.Inbox;
-        var isFavorites = userAddressBookRequest.AddressBookType == UserAddressBookType.Favorites;
+        var isInbox = userAddressBookRequest.AddressBookType == UserAddressBookType.Organization;
+        var isFavorites = userAddressBookRequest.AddressBookType == UserAddressBookType.Favorite;
         var hasGroupIds = request.GroupIds.FastAny();
         var hasExactFilter = request.Ids.FastAny()
                              || request.ContactIds.FastAny()
@@ -1108,7 +1135,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
             Email = request.Email,
             Phone = request.Phone,
             AllCustomerIds = request.AllCustomerIds,
-            State = ContactState.Declared
+            State = ContactState.Active
         };
     }
 
@@ -1167,7 +1194,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
 
         // Favorites has no stored links, so the book ids are widened to all of the user's books
         // and the filter becomes the favourite contact ids.
-        if (addressBookType == UserAddressBookType.Favorites && favorites.FastAny()
+        if (addressBookType == UserAddressBookType.Favorite && favorites.FastAny()
             && !request.ContactIds.FastAny())
         {
             ids = GetUserAddressBooks(user).Select(x => x.Id).ToArray();
@@ -1284,7 +1311,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
             {
                 if (role.CustomerId.HasValue)
                 {
-                    if (role.Type == RoleType.Base)
+                    if (role.Type == RoleType.Customer)
                     {
                         customerIds.Add(role.CustomerId.Value);
                     }
@@ -1476,7 +1503,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
                         if (matchedUser.Roles.FastAny())
                         {
                             newConnection.Contact.Departments = matchedUser.Roles
-                                .Where(r => r.Type == RoleType.Organization)
+                                .Where(r => r.Type == RoleType.Group)
                                 .Select(r => r.Name)
                                 .Select(r => new DepartmentModel { Name = r })
                                 .ToArray();
@@ -1863,7 +1890,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
             Ids = new[] { addressBook.Id },
             Count = perPage,
             Offset = safeOffset,
-            OrderField = UserSortField.Id,
+            OrderField = Storage.Server.Dal.Auth.Entities.UserSortField.Id,
         };
 
         // Для книги-группы (с префиксом) запрашиваем контакты этой группы

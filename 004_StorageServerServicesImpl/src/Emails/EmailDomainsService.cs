@@ -70,7 +70,7 @@ namespace Storage.Server.Services.Impl.Emails
             // Domains are stored lowercased, so the lookup uses the lowercased name; a domain the
             // customer already has is rejected even when check is false.
             if (_emailDomainsRepository.GetByDomain(domain, server.CustomerId) != null)
-                return CheckDomainStatus.DomainExists;
+                return CheckDomainStatus.Exists;
             var status = CheckDomainStatus.None;
             if (check)
             {
@@ -80,16 +80,16 @@ namespace Storage.Server.Services.Impl.Emails
                     // A missing domain is reported separately from a domain that exists but lacks
                     // the TXT record.
                     if (dns.HasError && dns.ErrorMessage == "Non-Existent Domain")
-                        return CheckDomainStatus.DomainNotExists;
+                        return CheckDomainStatus.NotExists;
                     var dnsRecords = LookupClient.Query(domain, QueryType.TXT).Answers.OfType<TxtRecord>();
                     // The ownership record must be the first string of a TXT record on the domain
                     // itself, after trimming, and equal LinkRecordInfo for this server.
-                    return dnsRecords.Any(x => x.Text.First().Trim() == checkRecord) ? CheckDomainStatus.Success : CheckDomainStatus.NotHasRecord;
+                    return dnsRecords.Any(x => x.Text.First().Trim() == checkRecord) ? CheckDomainStatus.Success : CheckDomainStatus.NotExistsRecord;
                 }
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Check email domain {Domain} error, {ExMessage}", domain, ex.Message);
-                    return CheckDomainStatus.ErrorCheck;
+                    return CheckDomainStatus.Error;
                 }
             }
 
@@ -118,7 +118,7 @@ namespace Storage.Server.Services.Impl.Emails
                     {
                         // If a lookup throws, TryGetRecord returns false and the group falls
                         // through without changing IsSuccess, keeping the previous result.
-                        if (rec.Key == DnsRecord.Mx && TryGetRecord<MxRecord>(domain.Domain, QueryType.MX, out var records))
+                        if (rec.Key == DnsRecord.MX && TryGetRecord<MxRecord>(domain.Domain, QueryType.MX, out var records))
                         {
                             var mxRecords = records as MxRecord[] ?? records.ToArray();
                             foreach (var record in rec)
@@ -131,7 +131,7 @@ namespace Storage.Server.Services.Impl.Emails
                             continue;
                         }
 
-                        if (rec.Key == DnsRecord.Spf && TryGetRecord<TxtRecord>(domain.Domain, QueryType.TXT, out var txtRecords))
+                        if (rec.Key == DnsRecord.SPF && TryGetRecord<TxtRecord>(domain.Domain, QueryType.TXT, out var txtRecords))
                         {
                             var txtRr = txtRecords as TxtRecord[] ?? txtRecords.ToArray();
                             foreach (var record in rec)
@@ -146,7 +146,7 @@ namespace Storage.Server.Services.Impl.Emails
 
                         // DKIM is looked up under the fixed selector "dkim", matching the
                         // "dkim._domainkey" name used when the records are created.
-                        if (rec.Key == DnsRecord.Dkim && TryGetRecord<TxtRecord>("dkim._domainkey." + domain.Domain, QueryType.TXT, out var dkimRecords))
+                        if (rec.Key == DnsRecord.DKIM && TryGetRecord<TxtRecord>("dkim._domainkey." + domain.Domain, QueryType.TXT, out var dkimRecords))
                         {
                             var dkimRr = dkimRecords as TxtRecord[] ?? dkimRecords.ToArray();
                             foreach (var record in rec)
@@ -195,7 +195,7 @@ namespace Storage.Server.Services.Impl.Emails
             {
                 Records = new List<EmailDomainRecord>()
                 {
-                    new EmailDomainRecord(){Name = "", Type = DnsRecordType.Txt, Value = "v=spf1 +mx ~all", Record = DnsRecord.Spf}
+                    new EmailDomainRecord(){Name = "", Type = DnsRecordType.TXT, Value = "v=spf1 +mx ~all", Record = DnsRecord.SPF}
                 }
             };
             var server = _emailServerRepository.Get(serverId);
@@ -210,7 +210,7 @@ namespace Storage.Server.Services.Impl.Emails
             if (dkimKeysArr.FastAny() && dkimKeysArr.Any(x => !string.IsNullOrWhiteSpace(x)))
             {
                 domainInfo.Records.AddRange(dkimKeysArr.Where(x => !string.IsNullOrEmpty(x)).Select(x => new EmailDomainRecord()
-                    {Type = DnsRecordType.Txt, Value = "k=rsa;p=" + x, Name = "dkim._domainkey", Record = DnsRecord.Dkim}));
+                    {Type = DnsRecordType.TXT, Value = "k=rsa;p=" + x, Name = "dkim._domainkey", Record = DnsRecord.DKIM}));
             }
             else
             {
@@ -223,7 +223,7 @@ namespace Storage.Server.Services.Impl.Emails
             // MX records come from the server's domains and are stored with priority 0, so
             // verification in GetEmailDomain only accepts DNS MX entries whose preference is 0.
             if (_emailServerIntegrationService.TryGetMXRecords(server.Domains, new UserEmail() {EmailServer = new EmailServer(){Id = serverId}}, out var recs))
-                domainInfo.Records.AddRange(recs.Select(x => new EmailDomainRecord(){Type = DnsRecordType.Mx, Value = x, Priority = 0, Record = DnsRecord.Mx}));
+                domainInfo.Records.AddRange(recs.Select(x => new EmailDomainRecord(){Type = DnsRecordType.MX, Value = x, Priority = 0, Record = DnsRecord.MX}));
             else
                 throw new ApiException(ApiStatusCode.BadRequest, 54007, "NotExistsMxRecords");
             // The database row is written only after DKIM and MX records are both resolved, so a

@@ -1382,7 +1382,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
                     }
 
                     RevokeEmailMessageFailureReason reason = _emailMessageRepository
-                        .WasDeleted(request.MessageId, mailbox.Id)
+                        .WasDeleted(request.MessageId, mailbox.Id, false)
                         ? RevokeEmailMessageFailureReason.RevokedBeforeOpen
                         : RevokeEmailMessageFailureReason.Timeout;
                     results.Add(new RevokeEmailMessageResultInfo
@@ -1501,7 +1501,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
         foreach (string messageId in messageIds)
         {
             if (processedByUserMessageIds.Contains(messageId)
-                || _emailMessageRepository.WasDeleted(messageId, userEmailId))
+                || _emailMessageRepository.WasDeleted(messageId, userEmailId, false))
             {
                 SaveRevokeResultAndTryFinalize(messageId, email, userEmailId,
                     RevokeEmailMessageResult.Failed, RevokeEmailMessageFailureReason.RevokedBeforeOpen);
@@ -1555,7 +1555,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
 
         foreach (RevokeEmailMessageRequestInfo request in activeRequests)
         {
-            if (_emailMessageRepository.WasDeleted(request.MessageId, userEmailId))
+            if (_emailMessageRepository.WasDeleted(request.MessageId, userEmailId, false))
             {
                 SaveRevokeResultAndTryFinalize(request.MessageId, email, userEmailId,
                     RevokeEmailMessageResult.Failed, RevokeEmailMessageFailureReason.RevokedBeforeOpen);
@@ -1915,7 +1915,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
             EmailFolderType.Inbox => 1,
             EmailFolderType.Sent => 2,
             EmailFolderType.Draft => 3,
-            EmailFolderType.ErrorDelivery => 4,
+            EmailFolderType.Errors => 4,
             EmailFolderType.Spam => 5,
             EmailFolderType.Trash => 6,
             _ => 0
@@ -1953,7 +1953,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
         };
 
         // Calendar invitations are extracted only for messages in Inbox.
-        MessageLinkedEventInvite? invite = message.ExtractAttachments(emailMessage,
+        MessageLinkedEventInvite? invite = AttachmentsHelper.ExtractAttachments(message, emailMessage,
             emailFolder.Type == EmailFolderType.Inbox);
         emailMessage.Important = IsImportantMessage(message, messageSummary);
         if (message.Headers[HeaderId.AutoSubmitted] == "auto-generated")

@@ -136,7 +136,7 @@ public sealed class EmailFolderAclService(
             }
             else
             {
-                imapFolder.SetAccessRights(identifier, new AccessRights(rights));
+                imapFolder.SetAccessRights(identifier, new MailKit.AccessRights(rights));
             }
 
             // The list is re-read after the change, so the caller sees what the server actually

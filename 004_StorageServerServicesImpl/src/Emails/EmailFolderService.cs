@@ -337,7 +337,7 @@ namespace Storage.Server.Services.Impl.Emails
 			// The mailbox owner may always delete. Any other user needs Delete rights on the
 			// EmailAccount entity, not just folder rights.
 			if (user.Id != userEmail.UserId &&
-			    !_accessRightsService.HasRights(userEmail.Id, user, EntityTypes.EmailAccount, AccessType.Delete))
+			    !_accessRightsService.HasRights(userEmail.Id, user, EntityTypes.UserEmail, AccessType.Delete))
 			{
 				throw new ApiException(ExceptionStatus.Forbidden,
 					$"user {userEmail.UserId} do not have rights for delete folder {id}");
@@ -1679,8 +1679,8 @@ namespace Storage.Server.Services.Impl.Emails
 			foreach (var folder in tree.Tree)
 			{
 				// Namespace-type roots are matched per namespace below, not in the flat pass.
-				if (folder.Type is EmailFolderType.Cancellation or EmailFolderType.Synchronizing
-					or EmailFolderType.ImapCancellation)
+				if (folder.Type is EmailFolderType.PersonalNamespace or EmailFolderType.OtherNamespace
+					or EmailFolderType.SharedNamespace)
 				{
 					continue;
 				}
@@ -1750,7 +1750,7 @@ namespace Storage.Server.Services.Impl.Emails
 			}
 
 			// remove root folders that exist only locally
-			var folderIds = tree.Tree.Where(x => x != null && (x.Type == EmailFolderType.Cancellation || x.Type == EmailFolderType.Synchronizing || x.Type == EmailFolderType.ImapCancellation))
+			var folderIds = tree.Tree.Where(x => x != null && (x.Type == EmailFolderType.PersonalNamespace || x.Type == EmailFolderType.OtherNamespace || x.Type == EmailFolderType.SharedNamespace))
 				.Select(x => x.Id).ToArray();
 			if (folderIds.Length > 0)
 			{
@@ -1870,15 +1870,15 @@ namespace Storage.Server.Services.Impl.Emails
 			var folders = new Dictionary<string, FolderTreeNode>();
 			// Only the first personal namespace is listed and checked for special folders. Others
 			// are logged as a warning.
-			GetFolders(imapClient.PersonalNamespaces[0], EmailFolderType.Cancellation, true);
+			GetFolders(imapClient.PersonalNamespaces[0], EmailFolderType.PersonalNamespace, true);
 			foreach (var folderNamespace in imapClient.OtherNamespaces)
 			{
-				GetFolders(folderNamespace, EmailFolderType.Synchronizing);
+				GetFolders(folderNamespace, EmailFolderType.OtherNamespace);
 			}
 
 			foreach (var folderNamespace in imapClient.SharedNamespaces)
 			{
-				GetFolders(folderNamespace, EmailFolderType.ImapCancellation);
+				GetFolders(folderNamespace, EmailFolderType.SharedNamespace);
 			}
 
 			try

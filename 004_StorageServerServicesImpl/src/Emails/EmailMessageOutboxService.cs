@@ -452,7 +452,7 @@ public sealed class EmailMessageOutboxService : IEmailMessageOutboxService
         PlanSendEmailType type, ISessionContext session)
     {
         _emailTimeSentRepository.Save(
-            new EmailTimeSentItem { MessageId = messageId, UserId = user.Id, SendTime = sendTime, Type = type },
+            new Storage.Server.Dal.Emails.Entities.EmailTimeSentItem { MessageId = messageId, UserId = user.Id, SendTime = sendTime, Type = type },
             session);
         return new PlanSendEmailMessage { MessageId = messageId, UserId = user.Id, SendTime = sendTime, Type = type };
     }

@@ -16,8 +16,6 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Entities.Email;
-using Storage.Server.Contracts.Entities.Ems;
-using Storage.Server.Contracts.Entities.Search;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
 using Storage.Server.Contracts.Models;
@@ -28,19 +26,14 @@ using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Services.AccessRights;
-using Storage.Server.Services.Codes.Args;
 using Storage.Server.Services.Contacts;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Emails.Entities;
 using Storage.Server.Services.FilePreview;
 using Storage.Server.Services.Files;
-using Storage.Server.Services.FileStorage.Rest;
 using Storage.Server.Services.Impl.AccessRights;
-using Storage.Server.Services.Impl.FilePreview;
-using Storage.Server.Services.Impl.Memberships;
 using Storage.Server.Services.Impl.Users;
-using Storage.Server.Services.Memberships;
 using Storage.Server.Services.Projects;
 using Storage.Server.Services.Users;
 using System.IO.Compression;
@@ -524,7 +517,7 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
         var ids = attachments.Select( r => r.Id )
                              .ToList();
 
-        var links = _filePreviewRepository.GetByEntityId( ids, EntityTypes.Email, session )
+        var links = _filePreviewRepository.GetByEntityId( ids, EntityTypes.EmailAttachment, session )
                                           .ToList();
 
         foreach( var attach in attachments )
@@ -536,7 +529,7 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
                     {
                         FileIds = new List<long> { attach.FileId.Value },
                         EntityIds = new List<long> { attach.Id },
-                        EntityType = EntityTypes.Email,
+                        EntityType = EntityTypes.EmailAttachment,
                         UserId = attach.OwnerId,
                         Height = 130,
                         Width = 230
@@ -547,13 +540,13 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
 
     private void RemovePreview( List<long> attachmentIds, ISessionContext session )
     {
-        var previewIds = _filePreviewRepository.GetByEntityId( attachmentIds, EntityTypes.Email, session )
+        var previewIds = _filePreviewRepository.GetByEntityId( attachmentIds, EntityTypes.EmailAttachment, session )
                                                .ToList()
                                                .Select( p => p.PreviewFileId )
                                                .ToList();
 
         _fileService.Delete( previewIds, false, session );
-        _filePreviewRepository.Delete( attachmentIds, EntityTypes.Email, session );
+        _filePreviewRepository.Delete( attachmentIds, EntityTypes.EmailAttachment, session );
     }
 
     public EmailMessage PrepareEditableMessage( EmailMessage message, User user )
@@ -672,7 +665,7 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
                         SkipSaveLocalStorage = true,
                         Item = new FileEntity
                         {
-                            AccessModifier = FileAccessModifier.Private,
+                            AccessModifier = (int)FileAccessModifier.Private,
                             Description = attachment.FileName,
                             Name = attachment.FileName,
                             Size = attachment.Stream.Length,
@@ -752,7 +745,7 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
                     SkipSaveLocalStorage = true,
                     Item = new FileEntity
                     {
-                        AccessModifier = FileAccessModifier.Private,
+                        AccessModifier = (int)FileAccessModifier.Private,
                         Description = attachment.FileName ?? source.Name,
                         Name = attachment.FileName ?? source.Name,
                         Size = source.Size,
@@ -905,7 +898,7 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
 
     private static bool IsLocalOutgoingFolder( EmailFolderType folderType )
     {
-        return folderType is EmailFolderType.Draft or EmailFolderType.Outcoming or EmailFolderType.Outbox;
+        return folderType is EmailFolderType.Draft or EmailFolderType.Sent or EmailFolderType.Outbox;
     }
 
     /// <summary>
@@ -1045,8 +1038,8 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
 
             var task = _taskRepository.Save( new UserTask
             {
-                Status = UserTaskStatus.Pending,
-                Type = UserTaskType.GeneratingEmailAttachmentPreview,
+                Status = UserTaskStatus.Register,
+                Type = UserTaskType.PreviewEmailAttachment,
                 UserId = user.Id
             } );
 
@@ -1437,7 +1430,7 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
                             ms.Position = 0;
                             var file = new FileEntity
                             {
-                                AccessModifier = FileAccessModifier.Private,
+                                AccessModifier = (int)FileAccessModifier.Private,
                                 Description = at.FileName,
                                 Name = at.FileName,
                                 Size = ms.Length,
@@ -1482,7 +1475,7 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
                     at.Stream.Position = 0;
                     var file = new FileEntity
                     {
-                        AccessModifier = FileAccessModifier.Private,
+                        AccessModifier = (int)FileAccessModifier.Private,
                         Description = at.FileName,
                         Name = at.FileName,
                         Size = at.Stream.Length,

@@ -18,15 +18,10 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.DataContracts.AzureBlobSharedStorage.Rest.Response.AzureSearch;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Entities.Email;
-using Storage.Server.Contracts.Entities.Payments;
 using Storage.Server.Contracts.Exceptions;
-using Storage.Server.Contracts.Extensions;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Mail;
-using Storage.Server.Contracts.Mail.Enums;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
@@ -36,9 +31,6 @@ using Storage.Server.Services.Emails;
 using Storage.Server.Services.Impl.Contacts;
 using Counters = Storage.Server.Dal.Entities.Counters;
 using Storage.Server.Services.Emails.Entities;
-using Storage.Server.Services.Emails.Models;
-using Storage.Server.Services.Impl.PaymentHistories;
-using Storage.Server.Services.PaymentHistories;
 using Task = System.Threading.Tasks.Task;
 
 namespace Storage.Server.Services.Impl.Emails
@@ -512,7 +504,7 @@ namespace Storage.Server.Services.Impl.Emails
             // move happens.
             if (!action.Remove &&
                 action.MoveToFolderId == null &&
-                action.Type == EmailFilterAction.DeleteAndSkip)
+                action.Type == EmailFilterAction.Remove)
             {
                 var trashFolder = _emailFolderService.GetSpecialFolder(userEmailId, EmailFolderType.Deleted);
                 return trashFolder?.Id;

@@ -3,14 +3,12 @@ using MimeKit;
 using MimeKit.Cryptography;
 using Storage.Server.Common;
 using Storage.Server.Common.Extensions;
-using Telegram.Bot;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Consts;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Emails;
-using Storage.Server.Contracts.Tasks;
 using Storage.Server.Dal;
 using MimeKit.Text;
 using Bsa.Search.Core.Client;
@@ -18,14 +16,11 @@ using Microsoft.Extensions.Logging;
 using MimeKit.Utils;
 using Newtonsoft.Json;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Auth.Repositories;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
-using Storage.Server.Dal.Emails.Models;
 using Storage.Server.Dal.Addresses;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Files;
-using Storage.Server.Services.Search;
 
 namespace Storage.Server.Services.Impl.Emails;
 
@@ -52,7 +47,7 @@ public sealed partial class EmailService : IEmailService
         }
 
         var forwardCopy = PrepareForwardCopy(emailMessage, recipients);
-        _emailMessageService.Save(forwardCopy, user, EmailFolderType.Sent);
+        _emailMessageService.Save(forwardCopy, user, EmailFolderType.Sent, null);
         // Attachments are reloaded after Save so they carry the saved copy's ids rather than the
         // reset zeros.
         forwardCopy.Attachments = GetEmailMessageAttachments(forwardCopy.Id);
@@ -158,7 +153,7 @@ public sealed partial class EmailService : IEmailService
                     emailMessage.Id, toSend, string.Join(",", emailMessage.To));
             }
 
-            _emailMessageOutboxService.EnqueueSend(newMessage, user, queueOfflineNotification: true);
+            _emailMessageOutboxService.EnqueueSend(newMessage, user);
         }
     }
 
@@ -224,7 +219,7 @@ public sealed partial class EmailService : IEmailService
 
                     break;
 
-                case EmailField.Message:
+                case EmailField.Body:
                     isMatch = IsMatchCondition(condition, mailMessage.Body, user);
                     break;
                 case EmailField.Subject:
@@ -257,7 +252,7 @@ public sealed partial class EmailService : IEmailService
         {
             // NotIn and InAdBook need contact ids. With none configured, both return false. Each
             // id must parse as a long.
-            case EmailFilterCondition.NotIn:
+            case EmailFilterCondition.NotContainsAddressBook:
                 if (contactIds.FastAny())
                 {
                     var results = _addressBookService.GetContainsContactInAdBooks(contactIds.Select(long.Parse).ToList(), value, user);
@@ -269,7 +264,7 @@ public sealed partial class EmailService : IEmailService
                 }
 
                 return false;
-            case EmailFilterCondition.InAdBook:
+            case EmailFilterCondition.ContainsAddressBook:
                 if (contactIds.FastAny())
                 {
                     var results = _addressBookService.GetContainsContactInAdBooks(contactIds.Select(long.Parse).ToList(), value, user);
@@ -287,7 +282,7 @@ public sealed partial class EmailService : IEmailService
         // matches.
         if (string.IsNullOrWhiteSpace(condition.Value))
         {
-            if (condition.Type == EmailFilterCondition.IsNotEmpty)
+            if (condition.Type == EmailFilterCondition.IsEmpty)
             {
                 if (_logger.IsEnabled(LogLevel.Information))
                     _logger.LogInformation("IsMatchCondition condition:{EmailSettingsFilterCondition};IsNullOrWhiteSpace", condition);
@@ -438,7 +433,7 @@ public sealed partial class EmailService : IEmailService
             {
                 // Only messages with no ForwardCopy record for this address are returned, so each
                 // message is forwarded once per recipient.
-                var sendedEmails = GetNotSentMessages(autoActions, email, template, EmailFilterAction.ForwardCopy);
+                var sendedEmails = GetNotSentMessages(autoActions, email, template, EmailFilterAction.SentCopy);
                 
                 if (sendedEmails.FastAny())
                 {
@@ -454,7 +449,7 @@ public sealed partial class EmailService : IEmailService
                         {
                             HashCode = messageTuple.Item1,
                             UserEmailId = folder.UserEmailId,
-                            ActionType = EmailFilterAction.ForwardCopy,
+                            ActionType = EmailFilterAction.SentCopy,
                             ToSend = email.Trim().ToLowerInvariantLocal()
                         };
                         saveAllAutoActions.Add(messageAutoActions);

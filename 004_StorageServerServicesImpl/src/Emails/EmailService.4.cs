@@ -62,7 +62,7 @@ namespace Storage.Server.Services.Impl.Emails
                     continue;
                 }
 
-                var access = HasRights(user, message, AccessType.Select);
+                var access = HasRights(user, message, AccessType.Read);
                 if (!access)
                 {
                     throw new ApiException(ApiStatusCode.NotAcceptable, $"User {user.Id} does not have access rights to message {message.Id}");
@@ -81,7 +81,7 @@ namespace Storage.Server.Services.Impl.Emails
             }
 
             var message = _emailMessageRepository.GetByIds(new List<long> { id }).FirstOrDefault();
-            if (message == null || !HasRights(user, message, AccessType.Select))
+            if (message == null || !HasRights(user, message, AccessType.Read))
             {
                 throw new ApiException(ApiStatusCode.NotAcceptable, $"Message not found {id}");
             }
@@ -278,7 +278,7 @@ namespace Storage.Server.Services.Impl.Emails
                 return;
             }
 
-            var folder = _emailFolderService.GetFolderWithRights(targetFolderId.Value, user, AccessType.Insert);
+            var folder = _emailFolderService.GetFolderWithRights(targetFolderId.Value, user, AccessType.Write);
             if (folder == null)
             {
                 throw new ApiException(ApiStatusCode.NotFound, $"Email folder not found {targetFolderId.Value} for user {user.Id}");
@@ -328,7 +328,7 @@ namespace Storage.Server.Services.Impl.Emails
                 return true;
             }
 
-            return action.Type == EmailFilterAction.Reply;
+            return action.Type == EmailFilterAction.AutoReply;
         }
 
         public void CheckConnectSmtp(UserEmail email, int? timeout)
@@ -379,7 +379,7 @@ namespace Storage.Server.Services.Impl.Emails
             try
             {
                 var loginPlain = _saslMechanismProvider.GetLoginPlain(server.SmtpLoginType);
-                if (server.SmtpLoginType != EmailLoginType.None)
+                if (server.SmtpLoginType != EmailLoginType.EmailWithoutLoginAndPassword)
                 {
                     var oauth2 = SaslMechanism.Create(loginPlain, new NetworkCredential { Password = password, UserName = login });
                     client.Authenticate(oauth2);
@@ -392,7 +392,7 @@ namespace Storage.Server.Services.Impl.Emails
             }
         }
 
-        public bool HasRights(long userEmailId, User user, AccessType accessType = AccessType.Select)
+        public bool HasRights(long userEmailId, User user, AccessType accessType = AccessType.Read)
         {
             return _userEmailService.HasRightsToEmail(userEmailId, user, accessType);
         }
@@ -417,7 +417,7 @@ namespace Storage.Server.Services.Impl.Emails
 
         public EmailBlockedSenderResponse AddBlockedSender(long userEmailId, string? email, User user)
         {
-            if (!HasRights(userEmailId, user, AccessType.Insert))
+            if (!HasRights(userEmailId, user, AccessType.Write))
             {
                 throw new ApiException(ApiStatusCode.NotAcceptable, $"Does not have access to email {userEmailId}");
             }
@@ -440,7 +440,7 @@ namespace Storage.Server.Services.Impl.Emails
 
         public bool DeleteBlockedSender(long userEmailId, long id, User user)
         {
-            if (!HasRights(userEmailId, user, AccessType.Insert))
+            if (!HasRights(userEmailId, user, AccessType.Write))
             {
                 throw new ApiException(ApiStatusCode.NotAcceptable, $"Does not have access to email {userEmailId}");
             }

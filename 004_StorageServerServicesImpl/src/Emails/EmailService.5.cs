@@ -44,8 +44,8 @@ namespace Storage.Server.Services.Impl.Emails
             {
                 var messages = _emailMessageRepository.GetData(new GetEmailMessageDataRequest
                 {
-                    Ids = messageIds
-                }, Dal.Emails.Entities.EmailMessageDataItems.Master);
+                    Ids = messageIds.ToList()
+                }, Dal.Emails.Entities.EmailMessageDataItems.Labels);
                 // Messages without a ThreadId are labelled on their own; those with one pull in
                 // the rest of their thread.
                 var threadIds = messages.Where(x => !string.IsNullOrEmpty(x.ThreadId)).Select(s => s.ThreadId).Distinct().ToList();
@@ -76,8 +76,8 @@ namespace Storage.Server.Services.Impl.Emails
                 {
                     var extra = _emailMessageRepository.GetData(new GetEmailMessageDataRequest
                     {
-                        Ids = extraData
-                    }, Dal.Emails.Entities.EmailMessageDataItems.Master);
+                        Ids = extraData.ToList()
+                    }, Dal.Emails.Entities.EmailMessageDataItems.Labels);
                     messages.AddRange(extra);
                 }
                 //update
@@ -130,7 +130,7 @@ namespace Storage.Server.Services.Impl.Emails
                 }
                 if (saveData.Count > 0)
                 {
-                    _emailMessageRepository.SaveData(saveData, Dal.Emails.Entities.EmailMessageDataItems.Master);
+                    _emailMessageRepository.SaveData(saveData, Dal.Emails.Entities.EmailMessageDataItems.Labels);
                     // The cache is cleared only when something was saved.
                     ClearCache();
                 }
@@ -183,7 +183,7 @@ namespace Storage.Server.Services.Impl.Emails
 
         public void AddImapAcl(long userEmailId, EmailAclItem aclItem, User user)
         {
-            if (HasRights(userEmailId, user, AccessType.Admin) == false)
+            if (HasRights(userEmailId, user, AccessType.Full) == false)
                 throw new ApiException(ApiStatusCode.LowPermission, $@"Does not have access to email Folder {userEmailId}");
             var account = _userEmailRepository.GetById(userEmailId);
             if (account == null)
@@ -195,12 +195,12 @@ namespace Storage.Server.Services.Impl.Emails
             // Only the d/w/a/r kinds of AccessType are mapped; any other value is dropped and adds
             // no right.
             var accessRights = MapAccessRights(aclItem.AccessTypes);
-            imapClient.Inbox.AddAccessRights(aclItem.Email, new AccessRights(accessRights));
+            imapClient.Inbox.AddAccessRights(aclItem.Email, new MailKit.AccessRights(accessRights));
         }
 
         public void DeleteImapAcl(long userEmailId, EmailAclItem aclItem, User user)
         {
-            if (HasRights(userEmailId, user, AccessType.Admin) == false)
+            if (HasRights(userEmailId, user, AccessType.Full) == false)
                 throw new ApiException(ApiStatusCode.LowPermission, $@"Does not have access to email Folder {userEmailId}");
             var account = _userEmailRepository.GetById(userEmailId);
             if (account == null)
@@ -210,12 +210,12 @@ namespace Storage.Server.Services.Impl.Emails
                 Email = account
             });
             var inbox = imapClient.Inbox;
-            inbox.RemoveAccessRights(aclItem.Email, new AccessRights(MapAccessRights(aclItem.AccessTypes)));
+            inbox.RemoveAccessRights(aclItem.Email, new MailKit.AccessRights(MapAccessRights(aclItem.AccessTypes)));
         }
 
         public List<EmailAclItem> GetImapAcl(long userEmailId, User user)
         {
-            if (HasRights(userEmailId, user, AccessType.Admin) == false)
+            if (HasRights(userEmailId, user, AccessType.Full) == false)
                 throw new ApiException(ApiStatusCode.LowPermission, $@"Does not have access to email Folder {userEmailId}");
             var account = _userEmailRepository.GetById(userEmailId);
             if (account == null)
@@ -242,7 +242,7 @@ namespace Storage.Server.Services.Impl.Emails
         /// Maps IMAP ACL letters back to AccessType; any letter other than x, w, a or r is ignored,
         /// so round trips can lose rights.
         /// </summary>
-        private static List<AccessType> MapAccessRights(AccessRights accessTypes)
+        private static List<AccessType> MapAccessRights(MailKit.AccessRights accessTypes)
         {
             var result = new List<AccessType>();
             foreach (var right in accessTypes)
@@ -256,7 +256,7 @@ namespace Storage.Server.Services.Impl.Emails
                         result.Add(AccessType.Write);
                         break;
                     case 'a':
-                        result.Add(AccessType.Admin);
+                        result.Add(AccessType.Full);
                         break;
                     case 'r':
                         result.Add(AccessType.Read);
@@ -283,7 +283,7 @@ namespace Storage.Server.Services.Impl.Emails
                     case AccessType.Write:
                         result.Add(AccessRight.SetMessageFlags);
                         break;
-                    case AccessType.Admin:
+                    case AccessType.Full:
                         result.Add(AccessRight.Administer);
                         break;
                     case AccessType.Read:

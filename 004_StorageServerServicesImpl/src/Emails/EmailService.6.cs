@@ -59,7 +59,7 @@ namespace Storage.Server.Services.Impl.Emails
             var attachmentIds = attachments.Select(a => a.Id).ToList();
             // Preview rows are removed before the attachment rows so that no preview ever points
             // at an attachment id that no longer exists.
-            _filePreviewRepository.Delete(attachmentIds, EntityTypes.EmailMessageAttachment, null);
+            _filePreviewRepository.Delete(attachmentIds, EntityTypes.EmailAttachment, null);
             _emailMessageRepository.DeleteAttachments(messageIds);
 
             foreach (var message in messages)

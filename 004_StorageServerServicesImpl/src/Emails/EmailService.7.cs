@@ -368,7 +368,7 @@ namespace Storage.Server.Services.Impl.Emails
                 throw new ApiException(ApiStatusCode.BadRequest, 54003, $"User does not have email address {user.Id}");
             }
 
-            var defaultUserEmail = _userEmailService.GetDefaultEmail(user);
+            var defaultUserEmail = _userEmailService.GetDefaultEmail(user, null);
             var server = _emailServerRepository
                 .GetServer(user.CustomerId)
                 .FirstOrDefault(x => user.Email.Contains(x.Domains));
@@ -529,7 +529,7 @@ namespace Storage.Server.Services.Impl.Emails
                     var emailExistsStatus = EmailExistsStatus.Exists;
                     errorCode = emailExistsStatus switch
                     {
-                        EmailExistsStatus.NotFound => 54021,
+                        EmailExistsStatus.NotExists => 54021,
                         EmailExistsStatus.BadGatewayFault => 54016,
                         _ => -1,
                     };
@@ -668,7 +668,7 @@ namespace Storage.Server.Services.Impl.Emails
             email.Email = email.Email.ToLowerInvariantLocal();
             // Skips the domain check, so a mailbox on another domain can be added on the
             // customer's servers.
-            FillEmailServer(email, user, false, skipDomainCheck: true);
+            FillEmailServer(email, user, false);
             NormalizeEmailByServer(email);
             email.Email = email.Email.ToLowerInvariantLocal();
             var integrationType = _emailServerIntegrationService.GetIntegrationType(email);

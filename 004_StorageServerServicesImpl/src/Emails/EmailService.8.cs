@@ -15,59 +15,30 @@ using MimeKit;
 using Newtonsoft.Json;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Configurations;
 using Storage.Server.Dal.Emails;
-using Storage.Server.Dal.Emails.Dtos;
 using Storage.Server.Dal.Emails.Entities;
-using Storage.Server.Dal.Exceptions;
-using Storage.Server.Dal.Extensions;
 using Storage.Server.Dal.Files;
-using Storage.Server.Dal.Folders;
-using Storage.Server.Dal.MailRules;
-using Storage.Server.Dal.Watcher.Repository;
 using Storage.Server.Services.Auth;
-using Storage.Server.Services.CommonTasks;
-using Storage.Server.Services.Common.Tasks;
 using Storage.Server.Services.Emails;
 using MailKit.Security;
-using Storage.Server.Services.Emails.Actions;
 using Storage.Server.Services.Emails.Entities;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Files.Entities;
-using Storage.Server.Services.Impl.Files.FileCollectors.Entities;
-using Storage.Server.Services.MailRules;
-using Storage.Server.Services.NotificationManager;
-using Storage.Server.Services.NotificationManager.Entitites;
-using Storage.Server.Services.NotificationManager.Rabbit;
 using Storage.Server.Services.Users;
-using Storage.Server.Services.Watchers;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Helpers;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
-using Storage.Server.Contracts.Emails.Rabbit.Events;
-using Storage.Server.Contracts.Emails.Rabbit.Producing;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Entities.Files;
-using Storage.Server.Contracts.Entities.Notifications;
-using Storage.Server.Contracts.Entities.Users;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Rabbits.EmailMlThemes;
-using Storage.Server.Contracts.Watchers;
-using Storage.Server.Services.Emails.ImapPool;
 using Storage.Server.Services.Impl;
 using Storage.Server.Services.Impl.Customers;
-using Storage.Server.Services.Impl.Emails.ImapPool;
-using Storage.Server.Services.Impl.Emails.ImapPool.Entities;
 using Storage.Server.Services.Impl.Files;
-using Storage.Server.Services.Impl.Files.FileCollectors;
 using Storage.Server.Services.Impl.Users;
-using Storage.Server.Services.KnowledgeBase;
-using Storage.Server.Services.Linq;
-using Storage.Server.Contracts.Extensions;
 
 namespace Storage.Server.Services.Impl.Emails
 {
@@ -208,7 +179,7 @@ namespace Storage.Server.Services.Impl.Emails
                 return null;
             }
 
-            if (email.EmailServer?.ImapLoginType == EmailLoginType.EmailLocalPart)
+            if (email.EmailServer?.ImapLoginType == EmailLoginType.Login)
             {
                 return email.Email?.Split("@").FirstOrDefault();
             }
@@ -387,7 +358,7 @@ namespace Storage.Server.Services.Impl.Emails
                         // is reset below to the first candidate.
                         email.EmailServer = serverItem;
 
-                        if (_emailServerIntegrationService.CheckEmailExists(email) != EmailExistsStatus.TrueExist)
+                        if (_emailServerIntegrationService.CheckEmailExists(email) != EmailExistsStatus.Exists)
                         {
                             continue;
                         }
@@ -582,7 +553,7 @@ namespace Storage.Server.Services.Impl.Emails
             var userEmail = new UserEmail { Email = email, EmailServer = server };
             return _emailServerIntegrationService.HasIntegrationSetup(userEmail)
                 ? _emailServerIntegrationService.CheckEmailExists(userEmail)
-                : EmailExistsStatus.Unknown;
+                : EmailExistsStatus.None;
         }
         /// <summary>
         /// Throws for missing or unparsable JSON, or for a null result. Required fields are listed
@@ -689,7 +660,7 @@ namespace Storage.Server.Services.Impl.Emails
             {
                 throw new ApiException(ApiStatusCode.BadRequest, ManageEmailRules.InvalidEmail, "InvalidEmail");
             }
-            if (!user.IsSuperAdmin() && !HasRights(userEmail.Id, user, AccessType.Admin))
+            if (!user.IsSuperAdmin() && !HasRights(userEmail.Id, user, AccessType.Full))
             {
                 throw new ApiException(ApiStatusCode.NotAcceptable, ManageEmailRules.InvalidEmail, $"User does not has right to email {request.Id}");
             }
@@ -744,7 +715,7 @@ namespace Storage.Server.Services.Impl.Emails
                 return true;
             }
 
-            return HasRights(userEmail.Id, user, AccessType.Admin);
+            return HasRights(userEmail.Id, user, AccessType.Full);
         }
         public bool ValidateEmailPassword(long serverId, string password)
         {
@@ -803,7 +774,7 @@ namespace Storage.Server.Services.Impl.Emails
 
         public async Task ClearFolderAsync(long folderId, User user)
         {
-            var folder = _emailFolderService.CheckRights(folderId, user, AccessType.Admin);
+            var folder = _emailFolderService.CheckRights(folderId, user, AccessType.Full);
 
             // The folder version is bumped before the cleanup is queued, and the new version
             // travels with the task.

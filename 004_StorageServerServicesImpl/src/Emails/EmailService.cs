@@ -13,7 +13,6 @@ using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Customers.Entities;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Files;
@@ -150,7 +149,7 @@ namespace Storage.Server.Services.Impl.Emails
 	        {
 		        Stream = att.Stream, File = new FileDataModel
 		        {
-			        AccessModifier = FileAccessModifier.PrivateToUser,
+			        AccessModifier = FileAccessModifier.Private,
 			        Description = att.FileName,
 			        MimeType = att.MimeType,
 			        OwnerId = user.Id,
@@ -395,7 +394,7 @@ namespace Storage.Server.Services.Impl.Emails
 
 		        // An unfinished reminder alert stays in the queue. Only completed reminders may be
 		        // removed.
-		        if (item.Type == EmailMessageSendType.ReminderAlert && item.Status != EmailMessageSendState.Completed)
+		        if (item.Type == EmailMessageSendType.EventReminder && item.Status != EmailMessageSendState.Success)
 			        throw new ApiException(ApiStatusCode.BadRequest, "Active event reminder cannot be deleted from the mail queue");
 
 		        _emailMessageSendItemsRepository.Delete(new List<long> { sendItemId }, session);

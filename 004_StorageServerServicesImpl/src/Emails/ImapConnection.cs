@@ -98,7 +98,7 @@ public sealed class ImapConnection : IImapConnection
                 SpecialUseFolder.Trash => GetSpecialFolderInternal(_folders, FolderAttributes.Trash, TrashNames),
                 SpecialUseFolder.Inbox => GetSpecialFolderInternal(_folders, FolderAttributes.None, InboxNames),
                 SpecialUseFolder.Templates => GetSpecialFolderInternal(_folders, FolderAttributes.None, TemplatesNames),
-                SpecialUseFolder.Snoozed => GetSpecialFolderInternal(_folders, FolderAttributes.None, SnoozeNames),
+                SpecialUseFolder.Snooze => GetSpecialFolderInternal(_folders, FolderAttributes.None, SnoozeNames),
                 _ => null,
             };
         }

@@ -12,7 +12,7 @@ public static class ImapMessageSummaryHeaders
     /// <summary>
     /// The headers <see cref="CreateRequest"/> asks the server for.
     /// </summary>
-    public static readonly HeaderSet RequestedHeaders = [HeaderId.MessageId, HeaderId.Importance, HeaderId.Priority, HeaderId.References, HeaderId.ReplyTo, HeaderId.DispositionNotificationTo];
+    public static readonly HeaderSet RequestedHeaders = new HeaderSet { HeaderId.MessageId, HeaderId.Importance, HeaderId.Priority, HeaderId.References, HeaderId.ReplyTo, HeaderId.DispositionNotificationTo };
 
     /// <summary>
     /// Builds a fetch request for the given items plus the unique id, asking for the headers in

@@ -9,5 +9,17 @@ public enum ServerStatus
 
     Available = 1,
 
-    Unavailable = 2
+    Unavailable = 2,
+
+    /// <summary> Names of another version (Tasks/EmailSendingVisitor, Sending/EmailSendingWorker): the same as Available </summary>
+    OK = Available,
+
+    /// <summary> The same as Available </summary>
+    Opened = Available,
+
+    /// <summary> The same as Unavailable </summary>
+    ERROR = Unavailable,
+
+    /// <summary> The same as Unavailable </summary>
+    Ajar = Unavailable
 }

@@ -140,7 +140,7 @@ namespace Storage.Server.Services.Impl.Events
 
 		private readonly SendRequestEmailKeys _sendRequestCancelMessagePartKeys = new()
 		{
-			Type = EntityTypes.CancellationEvent,
+			Type = EntityTypes.CancelEvent,
 			SubjectKey = "Notification.EventCancel.Subject",
 			SubjectDef = "Отмена события",
 			PlainKey = "Notification.EventCancel.Body",
@@ -181,7 +181,7 @@ namespace Storage.Server.Services.Impl.Events
 				// no organizer and no reminder, both lists stay empty and nothing is sent.
 				if (reminder != null || eventDetail.OrganizerId.HasValue)
 				{
-					var items = participants.Where(participant => participant.EntityType == EntityTypes.Contacts &&
+					var items = participants.Where(participant => participant.EntityType == EntityTypes.Contact &&
 						(reminder != null || participant.EntityId != ModifierUser.ContactId.GetValueOrDefault()))
 						.ToList();
 
@@ -430,7 +430,7 @@ namespace Storage.Server.Services.Impl.Events
 				{
 					ContactId = contact.Id,
 					RecipientEmail = item.Email,
-					EmailStatus = EventReminderStatus.Queued,
+					EmailStatus = EventReminderStatus.InProgress,
 					EmailSendItemId = saved[index]
 				})).Concat(invalidRecipients).ToList();
 			// ReminderId is only known after Register, so it is set on all rows just before they
@@ -522,7 +522,7 @@ namespace Storage.Server.Services.Impl.Events
 				{
 					EmailId = sender.Id,
 					CustomerId = reminder.CustomerId,
-					Type = EmailMessageSendType.EventReminderReport
+					Type = EmailMessageSendType.EventReminder
 				}, transaction);
 			// Exactly one positive id is expected. Anything else throws, the transaction rolls
 			// back, and the reminder stays pending for a retry.
@@ -805,7 +805,7 @@ namespace Storage.Server.Services.Impl.Events
 			var sourceKey = source.RecurrenceDt ?? requested ?? source.StartDate;
 			// Single events and occurrence copies accept only their own start or RecurrenceDt as
 			// OccurrenceStart. Leaving it out is allowed.
-			if ((source.Type == Contracts.Events.EventRecurringType.NoRepeat ||
+			if ((source.Type == Contracts.Events.EventRecurringType.OneTime ||
 			     source.RecurrenceDt != null) && requested != null &&
 			    requested != source.StartDate && requested != source.RecurrenceDt)
 			{
@@ -814,21 +814,21 @@ namespace Storage.Server.Services.Impl.Events
 			}
 
 			// A recurring series with no occurrence given is ambiguous and is rejected.
-			if (source.Type != Contracts.Events.EventRecurringType.NoRepeat &&
+			if (source.Type != Contracts.Events.EventRecurringType.OneTime &&
 			    source.RecurrenceDt == null && requested == null)
 			{
 				throw new ApiException(ApiStatusCode.BadRequest,
 					"OccurrenceStart is required for a recurring event");
 			}
 
-			var detail = source.Type == Contracts.Events.EventRecurringType.NoRepeat &&
+			var detail = source.Type == Contracts.Events.EventRecurringType.OneTime &&
 			             source.RecurrenceDt == null
 				? source
 				: ResolveReminderOccurrence(source, sourceKey, user, session);
 			// Detached details and single events carry their real start. A series row keeps the
 			// series start, so the requested occurrence key is used instead.
 			var absoluteStart = detail.RecurrenceDt != null ||
-			                    detail.Type == Contracts.Events.EventRecurringType.NoRepeat
+			                    detail.Type == Contracts.Events.EventRecurringType.OneTime
 				? detail.StartDate : sourceKey;
 			// Example: an occurrence starting 10:00 UTC lasting 3600 s ends at 11:00. From 11:00
 			// onwards reminders are refused.
@@ -845,7 +845,7 @@ namespace Storage.Server.Services.Impl.Events
 			// Only contact participants that were both chosen and are participants of the resolved
 			// detail remain. Chosen ids that are not participants are dropped silently.
 			var recipients = _eventRepository.GetParticipants(eventId, session)
-				.Where(x => x.EntityType == EntityTypes.Contacts &&
+				.Where(x => x.EntityType == EntityTypes.Contact &&
 				            selectedContactIds.Contains(x.EntityId)).ToList();
 			if (recipients.Count == 0)
 				throw new ApiException(ApiStatusCode.BadRequest,
@@ -880,7 +880,7 @@ namespace Storage.Server.Services.Impl.Events
 				? source
 				: related.Where(x => x.RecurrenceDt == null && x.OriginalId == 0 &&
 				                     x.OwnerId == source.OwnerId &&
-				                     x.Type != Contracts.Events.EventRecurringType.NoRepeat &&
+				                     x.Type != Contracts.Events.EventRecurringType.OneTime &&
 				                     (source.RecurringId == null || x.RecurringId == source.RecurringId))
 					.OrderByDescending(x => x.StartDate).FirstOrDefault() ?? source;
 			if (source.RecurrenceDt != null)
@@ -920,7 +920,7 @@ namespace Storage.Server.Services.Impl.Events
 			if (selected.RecurrenceDt.HasValue && selected.RecurrenceDt.Value != occurrence)
 				throw new ApiException(ApiStatusCode.NotFound, "Event occurrence not found");
 			if (selected.RecurrenceDt == null &&
-			    parent.Type != Contracts.Events.EventRecurringType.NoRepeat)
+			    parent.Type != Contracts.Events.EventRecurringType.OneTime)
 			{
 				// A series occurrence must not be before the series start or at or after
 				// RecurrenceIterator.MaxDate, and must be an actual generated date.
@@ -1179,7 +1179,7 @@ namespace Storage.Server.Services.Impl.Events
 				if (user.ContactId.Value == eventDetail.OrganizerId.Value)
 				{
 					var participantContactIds = participants
-						.Where(x => x.EntityType == EntityTypes.Contacts && x.EntityId != user.ContactId.Value)
+						.Where(x => x.EntityType == EntityTypes.Contact && x.EntityId != user.ContactId.Value)
 						.Select(x => x.EntityId)
 						.Distinct()
 						.ToList();
@@ -1255,7 +1255,7 @@ namespace Storage.Server.Services.Impl.Events
 					// A non-organizer cancellation reaches the organizer as a Declined reply, not
 					// as a CANCEL.
 					SendReactionCore(eventDetail, organizer, senderEmail, attendee.Email, attendee.FullName,
-						Contracts.Events.AttendingType.Declined);
+						Contracts.Events.AttendingType.NotVisit);
 
 				}
 
@@ -1570,7 +1570,7 @@ namespace Storage.Server.Services.Impl.Events
 				var calendarObject = CreateCalendarObject(actionContext.EventDetail, actionContext.Owner.Contact, actionContext.Keys.Method, actionContext.DbContext);
 				// Cancellations take their own path with one message per participant. The
 				// recipients filtered above are not used there.
-				if (actionContext.Keys.Type == EntityTypes.CancellationEvent)
+				if (actionContext.Keys.Type == EntityTypes.CancelEvent)
 				{
 					SendCancellationCore(actionContext, senderEmail);
 					return;
@@ -1632,7 +1632,7 @@ namespace Storage.Server.Services.Impl.Events
 					_emailMessageOutboxService.EnqueueSmtpSend(msg, new EnqueueSmtpSendRequest
 					{
 						EmailId = senderEmail.Id,
-						Type = EmailMessageSendType.EventNotification,
+						Type = EmailMessageSendType.CalendarEventRequest,
 						ParticipantIds = actionContext.Recepients
 							.Where(x => actionContext.Contacts.Any(c => c.Id == x.EntityId &&
 							                                           string.Equals(c.Email.Trim(), recipient.Address, StringComparison.OrdinalIgnoreCase)))
@@ -1709,7 +1709,7 @@ namespace Storage.Server.Services.Impl.Events
 						EntityId = document.FileId,
 						LifeTime = LinkLifeTimeType.Week,
 						AccessType = AccessType.View,
-						EntityType = EntityTypes.Files,
+						EntityType = EntityTypes.File,
 						ExpirationDate = DateTime.UtcNow.AddDays(1)
 					};
 					_linkItemRepository.Save(linkItem);
@@ -2157,7 +2157,7 @@ namespace Storage.Server.Services.Impl.Events
 					_emailMessageOutboxService.EnqueueSmtpSend(message, new EnqueueSmtpSendRequest
 					{
 						EmailId = senderEmail.Id,
-						Type = EmailMessageSendType.EventNotification
+						Type = EmailMessageSendType.CalendarEventRequest
 					});
 				}
 			}
@@ -2248,7 +2248,7 @@ namespace Storage.Server.Services.Impl.Events
 				AttendeePartStat partStat;
 				switch (reaction)
 				{
-					case Contracts.Events.AttendingType.Accept:
+					case Contracts.Events.AttendingType.WillVisit:
 					case Contracts.Events.AttendingType.Organizer:
 						plainTemplate = _messageSettingsService.GetByKey("Notification.EventInviteAccept.Body", lang) ??
 						                "Пользователь {0} подтвердил участие в событии \"{1}\". Начало события: {2}";
@@ -2256,14 +2256,14 @@ namespace Storage.Server.Services.Impl.Events
 						                  "Приглашение на \"{0}\" принято";
 						partStat = AttendeePartStat.Accepted;
 						break;
-					case Contracts.Events.AttendingType.Declined:
+					case Contracts.Events.AttendingType.NotVisit:
 						plainTemplate = _messageSettingsService.GetByKey("Notification.EventInviteDeclin.Body", lang) ??
 						                "Пользователь {0} отказался от участия в событии \"{1}\". Начало события: {2}";
 						subjectTemplate = _messageSettingsService.GetByKey("Notification.EventInviteDeclin.Subject", lang) ??
 						                  "Приглашение на \"{0}\" отклонено";
 						partStat = AttendeePartStat.Declined;
 						break;
-					case Contracts.Events.AttendingType.Tentatively:
+					case Contracts.Events.AttendingType.Maybe:
 						plainTemplate = _messageSettingsService.GetByKey("Notification.EventInviteTentative.Body", lang) ??
 						                "Пользователь {0} ответил \"может быть\" на приглашение в событие \"{1}\". Начало события: {2}";
 						subjectTemplate = _messageSettingsService.GetByKey("Notification.EventInviteTentative.Subject", lang) ??
@@ -2343,7 +2343,7 @@ namespace Storage.Server.Services.Impl.Events
 				_emailMessageOutboxService.EnqueueSmtpSend(message, new EnqueueSmtpSendRequest
 				{
 					EmailId = senderEmail.Id,
-					Type = EmailMessageSendType.EventReaction
+					Type = EmailMessageSendType.CalendarEventResponse
 				});
 			}
 			catch (Exception ex)
@@ -2611,16 +2611,16 @@ namespace Storage.Server.Services.Impl.Events
 			};
 			
 			var eventExceptions = new List<EventDav>();
-			if (eventData.Type != Contracts.Events.EventRecurringType.NoRepeat && eventData.Recurring != null)
+			if (eventData.Type != Contracts.Events.EventRecurringType.OneTime && eventData.Recurring != null)
 			{
 				eventItem.RRule = new Recurrence
 				{
 					Frequency = eventData.Type switch
 					{
-						Contracts.Events.EventRecurringType.Weekly => Frequencies.Weekly,
-						Contracts.Events.EventRecurringType.Daily => Frequencies.Daily,
-						Contracts.Events.EventRecurringType.Monthly => Frequencies.Monthly,
-						Contracts.Events.EventRecurringType.Yearly => Frequencies.Yearly,
+						Contracts.Events.EventRecurringType.EachWeek => Frequencies.Weekly,
+						Contracts.Events.EventRecurringType.EachDay => Frequencies.Daily,
+						Contracts.Events.EventRecurringType.EachMonth => Frequencies.Monthly,
+						Contracts.Events.EventRecurringType.EachYear => Frequencies.Yearly,
 						_ => Frequencies.None
 					},
 					Count = eventData.Recurring.Count,
@@ -2710,10 +2710,10 @@ namespace Storage.Server.Services.Impl.Events
 					if (attending != null)
 						partStat =attending.Type switch 
 						{
-							Contracts.Events.AttendingType.Tentatively => AttendeePartStat.Tentative,
-							Contracts.Events.AttendingType.Declined => AttendeePartStat.Declined,
+							Contracts.Events.AttendingType.Maybe => AttendeePartStat.Tentative,
+							Contracts.Events.AttendingType.NotVisit => AttendeePartStat.Declined,
 							Contracts.Events.AttendingType.Organizer => AttendeePartStat.Accepted,
-							Contracts.Events.AttendingType.Accept => AttendeePartStat.Accepted,
+							Contracts.Events.AttendingType.WillVisit => AttendeePartStat.Accepted,
 							_ => partStat
 						};
 

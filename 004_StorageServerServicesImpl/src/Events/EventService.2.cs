@@ -50,7 +50,7 @@ public sealed partial class EventService : IEventService
         {
             // Skipped events are only left out of link resolution and exception lookup; the second
             // loop still walks every event from the repository.
-            if (checkRights && !HasRights(eventDetail, request.User!, AccessType.CreateDeleteFull))
+            if (checkRights && !HasRights(eventDetail, request.User!, AccessType.Full))
                 continue;
 
             // Linked copies take the series and recurrence rule of the event they point to, so
@@ -58,7 +58,7 @@ public sealed partial class EventService : IEventService
             if (eventDetail.OriginalId > 0)
                 linkDetails.Add(eventDetail);
 
-            if (eventDetail.Type != EventRecurringType.Single)
+            if (eventDetail.Type != EventRecurringType.OneTime)
                 eventDetails.Add(eventDetail);
         }
 
@@ -88,9 +88,9 @@ public sealed partial class EventService : IEventService
         {
             // Without an owner contact id there is no participant to resolve, so access falls back
             // to Restricted.
-            var accessTypeValue = ownerContactId > 0 ? GetParticipantAccessType(item, ownerContactId) : AccessType.Restricted;
+            var accessTypeValue = ownerContactId > 0 ? GetParticipantAccessType(item, ownerContactId) : AccessType.FreeBusy;
 
-            if (item.Type != EventRecurringType.Single && item.RecurringId.HasValue && item.Recurring != null)
+            if (item.Type != EventRecurringType.OneTime && item.RecurringId.HasValue && item.Recurring != null)
             {
                 // The rule is anchored at the event's own start before expansion, so iteration
                 // always starts from the stored start date.
@@ -110,7 +110,7 @@ public sealed partial class EventService : IEventService
                                                                    && x.StartDate.HasValue && x.StartDate.Value == dt);
                     if (exception != null)
                     {
-                        if (exception.Status == EventStatus.Cancelled)
+                        if (exception.Status == EventStatus.Canceled)
                         {
                             // A cancelled occurrence prefers a stored override row for the same
                             // series and time, so the override's details appear on the cancelled
@@ -119,7 +119,7 @@ public sealed partial class EventService : IEventService
                             recurrenceIndex.TryGetValue(recurrenceKey, out var overrideDetail);
                             var cancelledSource = overrideDetail ?? item;
                             var cancelled = BuildRecurringModel(cancelledSource, item, dt, accessTypeValue, ownerContactId);
-                            cancelled.Status = EventStatus.Cancelled;
+                            cancelled.Status = EventStatus.Canceled;
                             // Cancellation time is taken from the override first, then the chosen
                             // source, then the series event.
                             cancelled.CancelledAt = overrideDetail?.CancelledAt ?? cancelledSource.CancelledAt ?? item.CancelledAt;
@@ -132,7 +132,7 @@ public sealed partial class EventService : IEventService
 
                     var model = BuildRecurringModel(item, item, dt, accessTypeValue, ownerContactId);
                     eventDataModels.Add(model);
-                }, includeBase: true);
+                });
             }
             else if (item.StartDate >= startDate && item.StartDate.AddSeconds(item.DurationInSeconds) <= endDate)
             {
@@ -281,7 +281,7 @@ public sealed partial class EventService : IEventService
         if (hasContentFilters)
         {
             calendars = calendars
-                .Where(x => x.AccessType >= AccessType.Restricted)
+                .Where(x => x.AccessType >= AccessType.FreeBusy)
                 .ToList();
         }
 
@@ -294,9 +294,9 @@ public sealed partial class EventService : IEventService
         {
             // Selected scope with no ids returns nothing rather than falling back to all
             // calendars.
-            case EventSearchCalendarScope.Selected when !request.CalendarIds.FastAny():
+            case EventSearchCalendarScope.SelectedCalendars when !request.CalendarIds.FastAny():
                 return new List<CalendarModel>();
-            case EventSearchCalendarScope.Selected:
+            case EventSearchCalendarScope.SelectedCalendars:
             {
                 var calendarIds = request.CalendarIds!.Distinct().ToHashSet();
                 return calendars
@@ -306,7 +306,7 @@ public sealed partial class EventService : IEventService
             // Without an explicit selection only calendars with status Yes are searched.
             default:
                 return calendars
-                    .Where(x => x.Status == CalendarStatus.Yes)
+                    .Where(x => x.Status == CalendarStatus.Active)
                     .ToList();
         }
     }
@@ -336,7 +336,7 @@ public sealed partial class EventService : IEventService
                     startDate = todayLocal.AddDays(1);
                     endDateExclusive = todayLocal.AddDays(2);
                     break;
-                case EventSearchPeriodPreset.Week:
+                case EventSearchPeriodPreset.CurrentWeek:
                 {
                     startDate = GetStartOfWeek(todayLocal);
                     // End bounds are exclusive: for Week, a Wednesday today gives Monday through
@@ -344,14 +344,14 @@ public sealed partial class EventService : IEventService
                     endDateExclusive = startDate.Value.AddDays(7);
                     break;
                 }
-                case EventSearchPeriodPreset.Month:
+                case EventSearchPeriodPreset.CurrentMonth:
                 {
                     startDate = new DateTime(todayLocal.Year, todayLocal.Month, 1);
                     // For Month, any day in March gives March 1 up to April 1.
                     endDateExclusive = startDate.Value.AddMonths(1);
                     break;
                 }
-                case EventSearchPeriodPreset.Custom:
+                case EventSearchPeriodPreset.CustomRange:
                 {
                     var customRange = CreateCustomSearchDateRange(request, defaultRange);
                     startDate = customRange.StartDate;
@@ -410,7 +410,7 @@ public sealed partial class EventService : IEventService
         // today.
         if (request.DateFrom.HasValue || request.DateTo.HasValue)
         {
-            return EventSearchPeriodPreset.Custom;
+            return EventSearchPeriodPreset.CustomRange;
         }
 
         return EventSearchPeriodPreset.Today;

@@ -187,7 +187,7 @@ public sealed partial class EventService : IEventService
 
         // The session is created before the calendar and rights checks, so it is disposed on every
         // exit path, including the exceptions below.
-        using var session = CreateSession(sessionContext, NotifyChannels.All, request.User);
+        using var session = CreateSession(sessionContext, NotifyChannels.All, request.User, EventSourceType.Api);
 
         // The event's start date is synced from the request date before anything is created or
         // updated.
@@ -397,7 +397,7 @@ public sealed partial class EventService : IEventService
                 request.EventData.Attendees = [organizerAttending];
             }
 
-            using var session = CreateSession(sessionContext, NotifyChannels.All, calendarOwner);
+            using var session = CreateSession(sessionContext, NotifyChannels.All, calendarOwner, EventSourceType.Api);
             CreateMasterEvent(request.EventData, session);
 
             _userEventNotificationsService.Process(new SaveUserEventNotificationsRequest
@@ -456,7 +456,7 @@ public sealed partial class EventService : IEventService
 
                 // Materials are added through the same DbContext as the session that created the
                 // copy, so they share its unit of work.
-                using var session = CreateSession(sessionContext, NotifyChannels.All, calendarOwner);
+                using var session = CreateSession(sessionContext, NotifyChannels.All, calendarOwner, EventSourceType.Api);
                 CreateMasterEvent(request.EventData, session);
 
                 foreach (var material in materials)
@@ -526,7 +526,7 @@ public sealed partial class EventService : IEventService
 
             // When the caller is a listed participant, they are passed as the caller so the
             // session can tell their change apart from the owner's.
-            using var save = CreateSession(sessionContext, NotifyChannels.All, calendarOwner, caller: participantUser);
+            using var save = CreateSession(sessionContext, NotifyChannels.All, calendarOwner, EventSourceType.Api, participantUser);
 
             if (request.SaveType == EventSaveType.Move)
             {
@@ -606,7 +606,7 @@ public sealed partial class EventService : IEventService
         _eventRepository.UpdateHasMaterial(@event.Id, true);
         _eventRepository.AddMaterial(request.DocumentId, @event.Id);
 
-        var participants = GetParticipantUsers(@event.Id);
+        var participants = GetParticipantUsers(@event.Id, null);
         ShareMaterialsWithParticipants(@event.Id, [request.DocumentId], participants, request.User);
     }
 
@@ -676,7 +676,7 @@ public sealed partial class EventService : IEventService
 
         if (@event.HasParticipant && accessType >= AccessType.View)
         {
-            var participants = _eventRepository.GetParticipants(@event.Id).Any(x => x.EntityId == user.ContactId && x.ParticipantType.HasValue);
+            var participants = _eventRepository.GetParticipants(@event.Id).Any(x => x.EntityType == EntityTypes.Contact && x.EntityId == user.ContactId);
             if (participants)
             {
                 return true;

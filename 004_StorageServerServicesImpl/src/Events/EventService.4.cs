@@ -60,7 +60,7 @@ public sealed partial class EventService : IEventService
                 EntityType = EntityTypes.Event,
                 EntityId = actualEvent.Id,
                 UserId = user.Id,
-                Type = UserActionType.CalendarEventDeleted,
+                Type = UserActionType.DeleteEvent,
                 CustomerId = user.CustomerId,
                 Obj = new DeleteEventActionJson
                 {
@@ -70,7 +70,7 @@ public sealed partial class EventService : IEventService
             }
         });
 
-        using var session = CreateSession(dbContext, NotifyChannels.InAppNotification, user);
+        using var session = CreateSession(dbContext, NotifyChannels.InAppNotification, user, EventSourceType.Api);
 
         // A detail with no RecurrenceDt is the master. Deleting it removes the whole series, while
         // a detail that has one removes only that occurrence.
@@ -158,7 +158,7 @@ public sealed partial class EventService : IEventService
                 EntityType = EntityTypes.Event,
                 EntityId = actualEvent.Id,
                 UserId = user.Id,
-                Type = UserActionType.CalendarEventCanceled,
+                Type = UserActionType.CancelEvent,
                 CustomerId = user.CustomerId,
                 Obj = new DeleteEventActionJson
                 {
@@ -168,7 +168,7 @@ public sealed partial class EventService : IEventService
             }
         });
 
-        using var session = CreateSession(dbContext, NotifyChannels.InAppNotification, user);
+        using var session = CreateSession(dbContext, NotifyChannels.InAppNotification, user, EventSourceType.Api);
         // Cancel works on every detail that shares the Uid and owner, so that a single occurrence
         // can be found among them. The comment on the line notes that their order is not
         // guaranteed, so no code may rely on the first item being the master.
@@ -213,7 +213,7 @@ public sealed partial class EventService : IEventService
 
         // The session is opened for the calendar owner, not for the acting user. Invitations are
         // sent in the owner's name.
-        using var session = CreateSession(dbContext, notifyChannel, calendarOwner);
+        using var session = CreateSession(dbContext, notifyChannel, calendarOwner, EventSourceType.Api);
         session.ChangeCalendar(detail.CalendarId);
 
         // The event is set back to Upsert. The start date is replaced only when a new start was

@@ -10,6 +10,7 @@ using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities.Calendar;
 using Storage.Server.Contracts.Events;
+using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Entities;
@@ -79,7 +80,7 @@ public sealed partial class EventService : IEventService
                 // The participant needs either free/busy rights on the calendar or a scheduler
                 // match. Without one of them, neither their calendar events nor calendar-based
                 // access are used.
-                if (!accessType.HasRights(AccessType.FreeBusyRead) && !canUseSchedulerFreeBusy)
+                if (!accessType.HasRights(AccessType.FreeBusy) && !canUseSchedulerFreeBusy)
                 {
                     continue;
                 }
@@ -382,7 +383,7 @@ public sealed partial class EventService : IEventService
         try
         {
             // Any failure while checking rights counts as no access.
-            return HasRights(eventId, user, AccessType.FreeBusyRead);
+            return HasRights(eventId, user, AccessType.FreeBusy);
         }
         catch (Exception exception)
         {
@@ -439,7 +440,7 @@ public sealed partial class EventService : IEventService
         return participantUser != null &&
                currentUser != null &&
                participantUser.CustomerId == currentUser.CustomerId &&
-               participantUser.Status == UserStatus.Confirm;
+               participantUser.Status == UserStatus.Active;
     }
 
     private static (long EventId, DateTime? StartDate) GetBusyEventKey(EventDataModel eventDataModel)
@@ -532,7 +533,7 @@ public sealed partial class EventService : IEventService
     {
         var eventDetail = _eventRepository.GetEvent(
             eventId,
-            dbContext: null);
+            null);
 
         if (eventDetail == null)
         {
@@ -599,22 +600,22 @@ public sealed partial class EventService : IEventService
         {
             ContactId = session.EventOwner.ContactId.Value,
             StartDate = declinedStartDate,
-            Type = AttendingType.Declined
+            Type = AttendingType.NotVisit
         };
 
         switch (actionRange)
         {
-            case EventActionRange.Event:
+            case EventActionRange.This:
                 attending.EndDate = declinedStartDate.AddSeconds(eventDetail.DurationInSeconds);
                 break;
-            case EventActionRange.AllSeries:
+            case EventActionRange.ThisAndFollowing:
                 attending.EndDate = null;
                 break;
             // For a recurring event the decline covers the whole series from its first start with
             // an open end. A single event gets its own duration.
-            case EventActionRange.Recurrence:
+            case EventActionRange.Full:
                 attending.StartDate = eventDetail.StartDate;
-                attending.EndDate = eventDetail.Type != EventRecurringType.NonRecurring
+                attending.EndDate = eventDetail.Type != EventRecurringType.OneTime
                     ? null
                     : eventDetail.StartDate.AddSeconds(eventDetail.DurationInSeconds);
                 break;
@@ -629,15 +630,15 @@ public sealed partial class EventService : IEventService
         // from a later date. Otherwise it applies to the whole event.
         var reactedStartDate = actionRange switch
         {
-            EventActionRange.Event => attending.StartDate,
-            EventActionRange.AllSeries when attending.StartDate > eventDetail.StartDate => attending.StartDate,
+            EventActionRange.This => attending.StartDate,
+            EventActionRange.ThisAndFollowing when attending.StartDate > eventDetail.StartDate => attending.StartDate,
             _ => null
         };
 
         _calendarEventNotificationDispatcher.SendReaction(
             eventDetail,
             session.EventOwner.Contact.Id,
-            AttendingType.Declined,
+            AttendingType.NotVisit,
             session,
             reactedStartDate);
     }

@@ -63,8 +63,8 @@ public sealed partial class EventService : IEventService
             @event.StartDate += diff;
             // IgnoreExceptions leaves the exception rows to the explicit save on the next line,
             // which writes the already-shifted values.
-            _eventRecurringRepository.Save(@event.Recurring, SaveEventRecurringOptions.IgnoreExceptions, session.DbContext);
-            _eventExceptionRepository.Save(exceptions, EventExceptionSaveOptions.None, session.DbContext);
+            _eventRecurringRepository.Save(@event.Recurring, SaveEventRecurringOptions.Full, session.DbContext);
+            _eventExceptionRepository.Save(exceptions, EventExceptionSaveOptions.Date, session.DbContext);
             _eventRepository.SaveTime(@event, session.DbContext);
         }
         else
@@ -158,7 +158,7 @@ public sealed partial class EventService : IEventService
         if (candidate.ParticipantContacts == null) candidate.ParticipantContacts = existingEvent.ParticipantContacts;
         if (candidate.HasParticipant == false && existingEvent.HasParticipant) candidate.HasParticipant = true;
         // A DAV client cannot take over the source type of an event that came from another source.
-        if (candidate.SourceType == EventSourceType.DavCalendar && existingEvent.SourceType != EventSourceType.DavCalendar)
+        if (candidate.SourceType == EventSourceType.CalDav && existingEvent.SourceType != EventSourceType.CalDav)
         {
             candidate.SourceType = existingEvent.SourceType;
         }
@@ -230,9 +230,9 @@ public sealed partial class EventService : IEventService
                 switch (session.SourceType)
                 {
                     case EventSourceType.UI:
-                    case EventSourceType.DavCalendar:
+                    case EventSourceType.CalDav:
                     case EventSourceType.Exchange:
-                    case EventSourceType.Rest:
+                    case EventSourceType.Api:
                         AddEventsToParticipants(item, user, session);
                         break;
                 }
@@ -249,7 +249,7 @@ public sealed partial class EventService : IEventService
                     }
                 }
 
-                if (notifies.HasFlag(NotifyChannels.EMail))
+                if (notifies.HasFlag(NotifyChannels.Email))
                 {
                     if (context.Participants.FastAny())
                     {
@@ -274,7 +274,7 @@ public sealed partial class EventService : IEventService
 
         // Attachment streams are uploaded only for these sources. Upload checks such as quota and
         // size may reject a file after the event has already been saved.
-        if (session.SourceType is EventSourceType.Rest or EventSourceType.DavCalendar or EventSourceType.Exchange)
+        if (session.SourceType is EventSourceType.Api or EventSourceType.CalDav or EventSourceType.Exchange)
         {
             SaveAttachmentsInternal(item, user);
         }
@@ -339,7 +339,7 @@ public sealed partial class EventService : IEventService
         newEventDetail.HasMaterials = _eventRepository.HasMaterials(newEventDetail.Id, dbContext);
         // DAV clients manage the sequence themselves. Every other source bumps it by one so
         // receivers can tell that the invitation changed.
-        if (session.SourceType != EventSourceType.DavCalendar) newEventDetail.Sequence = original.Sequence + 1;
+        if (session.SourceType != EventSourceType.CalDav) newEventDetail.Sequence = original.Sequence + 1;
 
         SaveEvent(newEventDetail, dbContext, nameof(UpdateEventDetails));
         if (newEventDetail.Attendees != null)
@@ -430,7 +430,7 @@ public sealed partial class EventService : IEventService
         List<EventParticipant> addedParticipants,
         List<EventParticipant> removedParticipants)
     {
-        if (notifies.HasFlag(NotifyChannels.EMail))
+        if (notifies.HasFlag(NotifyChannels.Email))
         {
             // If the caller sent no attendees, they are loaded from the store. When the original
             // has none either, it gets the same list, so the update mail shows no attendee change.

@@ -56,7 +56,7 @@ public sealed partial class EventService : IEventService
                     IsAllDay = item.IsAllDay,
                     Uid = item.Uid,
                     OwnerId = participant.Id,
-                    SourceType = EventSourceType.Participant,
+                    SourceType = EventSourceType.InternalParticipant,
                     Type = item.Type,
                     Name = item.Name,
                     OrganizerId = item.OrganizerId,
@@ -77,7 +77,7 @@ public sealed partial class EventService : IEventService
             // The acting user's own contact is left out of the action log.
             var users = item.Participants.Where(x => x.EntityId != user.ContactId)
                 .Select(x => x.EntityId).Distinct().ToList();
-            LogUserAction(user, item, UserActionType.EventParticipant, users);
+            LogUserAction(user, item, UserActionType.EntityShareEvent, users);
         }
     }
 
@@ -105,7 +105,7 @@ public sealed partial class EventService : IEventService
                     IsAllDay = newEventDetail.IsAllDay,
                     Uid = newEventDetail.Uid,
                     OwnerId = participant.Id,
-                    SourceType = EventSourceType.Participant,
+                    SourceType = EventSourceType.InternalParticipant,
                     Type = newEventDetail.Type,
                     Name = newEventDetail.Name,
                     OrganizerId = newEventDetail.OrganizerId,
@@ -130,7 +130,7 @@ public sealed partial class EventService : IEventService
             
             var users = addedParticipants.Where(x => x.EntityId != user.ContactId)
                 .Select(x => x.EntityId).Distinct().ToList();
-            LogUserAction(user, newEventDetail, UserActionType.EventParticipant, users);
+            LogUserAction(user, newEventDetail, UserActionType.EntityShareEvent, users);
             
             var documentIds = _eventRepository.GetMaterials(newEventDetail.Id, sessionContext);
             ShareMaterialsWithParticipants(newEventDetail.Id, documentIds, participants, user);
@@ -533,7 +533,7 @@ public sealed partial class EventService : IEventService
             // isDeclined then stops a second decline reaction from being sent below.
             if (processEvent?.OrganizerId != null && session.EventOwner.Contact.Id != processEvent.OrganizerId.Value)
             {
-                DeclineParticipation(processEvent, session, EventActionRange.All, processEvent.StartDate);
+                DeclineParticipation(processEvent, session, EventActionRange.Full, processEvent.StartDate);
                 isDeclined = true;
             }
         }
@@ -553,13 +553,13 @@ public sealed partial class EventService : IEventService
                     }
                     else if (!isDeclined)
                     {
-                        _calendarEventNotificationDispatcher.SendReaction(master, session.EventOwner.Contact.Id, AttendingType.Declined, session);
+                        _calendarEventNotificationDispatcher.SendReaction(master, session.EventOwner.Contact.Id, AttendingType.NotVisit, session, null);
                     }
                 }
             }
             else if (!isDeclined && existed.Count > 0)
             {
-                _calendarEventNotificationDispatcher.SendReaction(existed[0], session.EventOwner.Contact.Id, AttendingType.Declined, session);
+                _calendarEventNotificationDispatcher.SendReaction(existed[0], session.EventOwner.Contact.Id, AttendingType.NotVisit, session, null);
             }
         }
 
@@ -590,7 +590,7 @@ public sealed partial class EventService : IEventService
                         // every Save makes the repository insert a fresh clone instead of
                         // overwriting the previous one, so no two events end up sharing a rule.
                         recurring.Id = 0;
-                        recurring = _eventRecurringRepository.Save(recurring, SaveEventRecurringOptions.None, session.DbContext);
+                        recurring = _eventRecurringRepository.Save(recurring, SaveEventRecurringOptions.Full, session.DbContext);
                         traceableEvent.RecurringId = recurring.Id;
                         traceableEvent.Status = EventStatus.Deleted;
                         SaveEvent(traceableEvent, session.DbContext, "DeleteMasterEventInternal");

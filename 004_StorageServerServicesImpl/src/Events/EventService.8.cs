@@ -52,7 +52,7 @@ public sealed partial class EventService : IEventService
                 EndDate = recurrence.RecurrenceDt.Value.AddHours(1),
                 FromRecurringId = master.Recurring.Id,
                 OwnerId = session.EventOwner.Id,
-                Status = EventStatus.Exception,
+                Status = EventStatus.Edited,
                 Detail = recurrence,
                 DetailId = recurrence.Id
             };
@@ -86,7 +86,7 @@ public sealed partial class EventService : IEventService
         };
         CreateEventDetails(ctx, session.EventOwner, recurrence.CalendarId, session.Notifies, session);
         if (master != null)
-            CreateException(master, recurrence.RecurrenceDt.Value, EventStatus.Exception, session);
+            CreateException(master, recurrence.RecurrenceDt.Value, EventStatus.Edited, session);
     }
 
     public bool UpdateEventRecurrence(EventDetail recurrence, EventDetail prev, EventModificationSession session)
@@ -147,7 +147,7 @@ public sealed partial class EventService : IEventService
             }
             // With no exception yet, a Cancelled exception keeps the rule from producing this
             // occurrence again.
-            CreateException(master, recurrenceId, EventStatus.Cancelled, session);
+            CreateException(master, recurrenceId, EventStatus.Canceled, session);
             return;
         }
 
@@ -164,7 +164,7 @@ public sealed partial class EventService : IEventService
         if (session.EventOwner.ContactId.HasValue && recurrence.OrganizerId.HasValue && session.EventOwner.Contact.Id != recurrence.OrganizerId.Value)
         {
             var forRecurrence = recurrence.RecurrenceDt ?? recurrence.StartDate;
-            DeclineParticipation(recurrence, session, EventActionRange.One, forRecurrence);
+            DeclineParticipation(recurrence, session, EventActionRange.This, forRecurrence);
             skipSendReaction = true;
         }
         if (session.Notifies.HasFlag(NotifyChannels.Email) && session.EventOwner.ContactId.HasValue && recurrence.OrganizerId.HasValue)
@@ -174,7 +174,7 @@ public sealed partial class EventService : IEventService
             if (session.EventOwner.Contact.Id == recurrence.OrganizerId.Value)
                 _calendarEventNotificationDispatcher.SendCancellation(recurrence, _eventRepository.GetParticipants(recurrence.Id, session.DbContext), session.EventOwner, session.DbContext);
             else if (!skipSendReaction)
-                _calendarEventNotificationDispatcher.SendReaction(recurrence, session.EventOwner.Contact.Id, AttendingType.Decline, session, recurrence.RecurrenceDt);
+                _calendarEventNotificationDispatcher.SendReaction(recurrence, session.EventOwner.Contact.Id, AttendingType.NotVisit, session, recurrence.RecurrenceDt);
         }
         // The row is removed after the notices, so participants can still be read for the
         // cancellation mail.
@@ -203,7 +203,7 @@ public sealed partial class EventService : IEventService
         // calendar access worked out for the caller.
         if (calendar.OwnerId != interactiveUser.Id)
         {
-            owner = _userService.Get(calendar.OwnerId, makeIntegrationCalls: false);
+            owner = _userService.Get(calendar.OwnerId);
             if (owner == null)
                 throw new ApiException(ApiStatusCode.BadRequest, $"Calendar owner {calendar.OwnerId} not found");
             calendarAccess = _calendarService.GetAccessType(calendar, interactiveUser);
@@ -262,14 +262,14 @@ public sealed partial class EventService : IEventService
         var ex = master.Exceptions.FirstOrDefault(x => x.StartDate == recurrenceId);
         if (ex == null)
         {
-            CreateException(master, recurrenceId, EventStatus.Cancelled, session);
+            CreateException(master, recurrenceId, EventStatus.Canceled, session);
             return;
         }
 
         // Saving only on a status change keeps repeated cancels from rewriting the row.
-        if (ex.Status != EventStatus.Cancelled)
+        if (ex.Status != EventStatus.Canceled)
         {
-            ex.Status = EventStatus.Cancelled;
+            ex.Status = EventStatus.Canceled;
             _eventExceptionRepository.Save(ex, session.DbContext);
         }
     }
@@ -307,12 +307,12 @@ public sealed partial class EventService : IEventService
 
         // A cancel no newer than the stored cancellation time is skipped, so the earliest
         // cancellation time is kept.
-        if (existing.Status == EventStatus.Cancelled && existing.CancelledAt.HasValue && existing.CancelledAt.Value >= cancelledAt)
+        if (existing.Status == EventStatus.Canceled && existing.CancelledAt.HasValue && existing.CancelledAt.Value >= cancelledAt)
             return;
 
         var updated = _eventRepository.UpdateEventState(
             detail.Id,
-            EventStatus.Cancelled,
+            EventStatus.Canceled,
             cancelledAt,
             false,
             null,
@@ -351,7 +351,7 @@ public sealed partial class EventService : IEventService
         {
             var calendarRights = _accessRightsService.GetRights(new List<long> { eventDetail.CalendarId }, currentUser, EntityTypes.Calendar, AccessType.Write);
             if (calendarRights.TryGetValue(eventDetail.CalendarId, out var rights) && rights is { HasAccess: true } && rights.Type >= AccessType.Write)
-                attendingUser = _userService.Get(eventDetail.OwnerId, makeIntegrationCalls: false);
+                attendingUser = _userService.Get(eventDetail.OwnerId);
             else
                 throw new ApiException(ApiStatusCode.ProcessError, $"User {currentUser.Id} does not have write rights to change RSVP for event {eventDetail.Id}");
         }
@@ -359,7 +359,7 @@ public sealed partial class EventService : IEventService
         if (!attendingUser.ContactId.HasValue)
             throw new ApiException(ApiStatusCode.ProcessError, $"User {attendingUser.Id} does not have ContactId");
 
-        using var session = CreateSession(dbContext, NotifyChannels.Email, attendingUser, EventSourceType.Web);
+        using var session = CreateSession(dbContext, NotifyChannels.Email, attendingUser, EventSourceType.UI);
         // The RSVP is stored against the original event, so answers for an occurrence land on its
         // series.
         var originalId = eventDetail.OriginalId > 0 ? eventDetail.OriginalId : eventDetail.Id;
@@ -368,7 +368,7 @@ public sealed partial class EventService : IEventService
         {
             ContactId = contactId,
             StartDate = startDate,
-            EndDate = actionRange == EventActionRange.One && eventDetail.Type != EventRecurringType.None && startDate.HasValue
+            EndDate = actionRange == EventActionRange.This && eventDetail.Type != EventRecurringType.None && startDate.HasValue
                 ? startDate.Value.AddSeconds(eventDetail.DurationInSeconds > 0 ? eventDetail.DurationInSeconds : 3600)
                 : null,
             EventId = originalId,
@@ -380,7 +380,7 @@ public sealed partial class EventService : IEventService
         // series start; otherwise it covers the whole series.
         var forRecurrence = actionRange switch
         {
-            EventActionRange.One => startDate,
+            EventActionRange.This => startDate,
             EventActionRange.ThisAndFollowing => startDate.HasValue && startDate.Value > eventDetail.StartDate ? startDate : null,
             _ => null
         };

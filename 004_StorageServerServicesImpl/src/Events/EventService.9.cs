@@ -34,13 +34,13 @@ public sealed partial class EventService : IEventService
     private EventOriginals GetEventOriginals(long eventId, User currentUser, ISessionContext dbContext)
     {
         var eventDetails = _eventRepository.GetEvent(eventId, dbContext);
-        var accessType = AccessType.EventMembers;
+        var accessType = AccessType.Full;
         if (eventDetails is null)
         {
             throw new ApiException(ApiStatusCode.NotFound, $"Event {eventId} not found");
         }
 
-        var eventAccessType = AccessType.EventMembers;
+        var eventAccessType = AccessType.Full;
         User eventOwner = currentUser;
         if (currentUser.Id != eventDetails.OwnerId)
         {
@@ -52,7 +52,7 @@ public sealed partial class EventService : IEventService
             {
                 // Deleted marks the caller as having no view of the event; the preview later
                 // strips private details for this value.
-                eventAccessType = AccessType.Deleted;
+                eventAccessType = AccessType.Deny;
                 // Returns before participants are loaded, so the caller gets an event with no
                 // participant data.
                 return new EventOriginals(eventDetails, eventOwner,
@@ -94,7 +94,7 @@ public sealed partial class EventService : IEventService
             // calendar access or loading the original.
             if (eventDetails.Status == EventStatus.CounterProposal)
             {
-                return new EventOriginals(eventDetails, currentUser, AccessType.Client);
+                return new EventOriginals(eventDetails, currentUser, AccessType.Read);
             }
 
             eventDetails.OriginalDetail = _eventRepository.GetEvent(eventDetails.OriginalId, dbContext);
@@ -107,7 +107,7 @@ public sealed partial class EventService : IEventService
                 // With the original missing, the link's own participants are used and access is
                 // capped at Client, so a broken link never grants more than read access.
                 LoadParticipants(eventDetails, dbContext);
-                var normalizedAccessType = eventAccessType < AccessType.Client ? eventAccessType : AccessType.Client;
+                var normalizedAccessType = eventAccessType < AccessType.Read ? eventAccessType : AccessType.Read;
                 return new EventOriginals(eventDetails, eventOwner, normalizedAccessType);
             }
 
@@ -128,7 +128,7 @@ public sealed partial class EventService : IEventService
             {
                 // No participant list on the original means the owner cannot be shown as a member,
                 // so Client is used.
-                accessType = AccessType.Client;
+                accessType = AccessType.Read;
             }
         }
         else
@@ -138,7 +138,7 @@ public sealed partial class EventService : IEventService
             // the owner is the organizer.
             if (eventDetails.OrganizerId.HasValue && eventDetails.OrganizerId.Value != eventOwner.ContactId.Value)
             {
-                accessType = AccessType.Client;
+                accessType = AccessType.Read;
             }
         }
 
@@ -189,7 +189,7 @@ public sealed partial class EventService : IEventService
         // For a linked event, recurrence, calendar and attendance are read from the original, not
         // the link.
         var @base = result.EventDetail.OriginalDetail ?? result.EventDetail;
-        var eventContactId = ResolveAttendingContactId(result.EventDetail, currentUser, result.Owner, result.AccessType);
+        var eventContactId = ResolveAttendingContactId(result.EventDetail, currentUser, result.Owner, result.AccessType, false);
         if (@base.Type != EventRecurringType.None)
         {
             if (!dateStart.HasValue)
@@ -246,7 +246,7 @@ public sealed partial class EventService : IEventService
         var model = SanitizeEventModel(result.EventDetail.MapDetails());
         // Viewers below Client, or with Deleted, get a card stripped of private details and no
         // participants, notifications or proposals.
-        if (!result.AccessType.HasRights(AccessType.Client) || result.AccessType == AccessType.Deleted)
+        if (!result.AccessType.HasRights(AccessType.Read) || result.AccessType == AccessType.Deny)
         {
             var simpleCard = RemovePrivateInformation(model);
             simpleCard.AccessType = result.AccessType;
@@ -281,8 +281,8 @@ public sealed partial class EventService : IEventService
                 .Where(x => x.UserId is not null).Select(x => x.UserId!.Value).ToList());
             // Attendance is read for the base event, so a link shows the responses recorded on the
             // original.
-            var attendings = _attendingRepository.GetByEvents(new List<long> { @base.Id },
-                session: session);
+            var attendings = _attendingRepository.GetByEvents(new List<long> { @base.Id }, null,
+                session);
             foreach (var participant in model.Participants)
             {
                 if (participant.UserId is not null &&
@@ -357,7 +357,7 @@ public sealed partial class EventService : IEventService
             if (result.Owner.ContactId == result.EventDetail.OrganizerId.Value)
             {
                 model.CounterProposals = _eventCounterProposalRepository.GetByEvent(result.EventDetail.Id, session)
-                    .Where(x => x.Status == EventCounterStatus.Proposal)
+                    .Where(x => x.Status == EventCounterStatus.Proposed)
                     .Select(x => new EventCounterProposalModel
                     {
                         ContactId = x.GuestContactId,
@@ -369,7 +369,7 @@ public sealed partial class EventService : IEventService
             else
             {
                 model.CounterProposals = _eventCounterProposalRepository.GetByEvent(result.EventDetail.Id, session)
-                    .Where(x => x.Status == EventCounterStatus.Proposal && x.GuestContactId == result.Owner.ContactId!.Value).Select(x => new EventCounterProposalModel
+                    .Where(x => x.Status == EventCounterStatus.Proposed && x.GuestContactId == result.Owner.ContactId!.Value).Select(x => new EventCounterProposalModel
                     {
                         ContactId = x.GuestContactId,
                         StartDateTime = x.ProposedStartDate,
@@ -446,11 +446,11 @@ public sealed partial class EventService : IEventService
             {
                 // A non-linked event gives EventMembers to the organizer, or to everyone when no
                 // organizer is set, and Client to all others.
-                result = eventDetails.OrganizerId.Value == contactId ? AccessType.EventMembers : AccessType.Client;
+                result = eventDetails.OrganizerId.Value == contactId ? AccessType.Full : AccessType.Read;
             }
             else
             {
-                result = AccessType.EventMembers;
+                result = AccessType.Full;
             }
         }
 
@@ -484,8 +484,8 @@ public sealed partial class EventService : IEventService
             // itself.
             var eventDetails = eventDetail.OriginalDetail ?? eventDetail;
             LoadParticipants(eventDetails, session);
-            eventDetails.Attendees = _eventAttendingRepository.GetByEvents(new List<long> { eventDetails.Id },
-                session: session);
+            eventDetails.Attendees = _eventAttendingRepository.GetByEvents(new List<long> { eventDetails.Id }, null,
+                session);
         }
 
         return eventDetail;
@@ -501,7 +501,7 @@ public sealed partial class EventService : IEventService
 
         switch (actionType)
         {
-            case UserActionType.StorageCalendarAddEvent:
+            case UserActionType.AddEvent:
                 data = new Services.UserActions.Entities.AddEventUserActionJson()
                 {
                     Event = eventDetail,
@@ -509,7 +509,7 @@ public sealed partial class EventService : IEventService
                     CustomerId = customerId is null ? null : (long?)customerId
                 };
                 break;
-            case UserActionType.StorageCalendarEventShared:
+            case UserActionType.EntityShareEvent:
                 // Participants are looked up by the given contact ids. The names recorded are the
                 // contacts' full names.
                 var users = _contactRepository.Get(ids, null);

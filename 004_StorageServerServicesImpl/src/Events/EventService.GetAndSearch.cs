@@ -32,7 +32,7 @@ namespace Storage.Server.Services.Impl.Events
             using (var sessionContext = _sessionProvider.Get())
             {
                 var calendars = _calendarRepository.Get(request.CalendarIds, sessionContext);
-                var accessRigts = _accessRightsService.GetRights(request.CalendarIds, request.User, EntityTypes.Calendar, AccessType.EventRead);
+                var accessRigts = _accessRightsService.GetRights(request.CalendarIds, request.User, EntityTypes.Calendar, AccessType.Read);
                 var calendarRights = new Dictionary<long, AccessType>();
                 var calendarIds = new List<long>();
                 foreach (var calendarId in request.CalendarIds)
@@ -44,14 +44,14 @@ namespace Storage.Server.Services.Impl.Events
                     }
                     if (calendar.OwnerId == request.User.Id)
                     {
-                        calendarRights[calendar.Id] = AccessType.EventCrud;
+                        calendarRights[calendar.Id] = AccessType.Full;
                     }
                     else
                     {
                         // Users other than the owner need an explicit right that grants access at
                         // EventRead or above; calendars missing from the rights map are dropped
                         // silently.
-                        if (!accessRigts.TryGetValue(calendarId, out var accessRight) || !accessRight.HasAccess || accessRight.Type < AccessType.EventRead)
+                        if (!accessRigts.TryGetValue(calendarId, out var accessRight) || !accessRight.HasAccess || accessRight.Type < AccessType.Read)
                         {
                             continue;
                         }
@@ -209,7 +209,7 @@ namespace Storage.Server.Services.Impl.Events
                              && eventItem.StartDate.AddSeconds(eventItem.DurationInSeconds) <= request.EndDate!.Value)
                     {
                         var eventModel = BuildRecurringModel(masterEvent, eventItem, eventItem.StartDate, currentAccessType, owner.ContactId!.Value);
-                        eventModel.IsEventCanceled = eventItem.Status == EventStatus.Cancelled;
+                        eventModel.IsEventCanceled = eventItem.Status == EventStatus.Canceled;
                         ret.Add(eventModel);
                     }
                 }
@@ -235,7 +235,7 @@ namespace Storage.Server.Services.Impl.Events
             if (exception != null)
             {
                 // 2. Recurrence has been excluded/canceled.
-                if (exception.Status == EventStatus.Cancelled)
+                if (exception.Status == EventStatus.Canceled)
                 {
                     if (isGuest)
                     {
@@ -249,8 +249,8 @@ namespace Storage.Server.Services.Impl.Events
                         cancelled.IsRecurrenceCanceled = true;
                         // IsEventCanceled reflects the whole series, while IsRecurrenceCanceled
                         // marks only this date.
-                        cancelled.IsEventCanceled = item.Status == EventStatus.Cancelled;
-                        cancelled.Status = EventStatus.Cancelled;
+                        cancelled.IsEventCanceled = item.Status == EventStatus.Canceled;
+                        cancelled.Status = EventStatus.Canceled;
                         // The cancellation time is taken first from the occurrence row, then from
                         // the row used to build the model, then from the series.
                         cancelled.CancelledAt = occurrenceRow?.CancelledAt ?? sourceRow.CancelledAt ?? item.CancelledAt;
@@ -269,7 +269,7 @@ namespace Storage.Server.Services.Impl.Events
             var eventModel = BuildRecurringModel(ev, item, dt, accessType, ownerId);
             // An occurrence with no exception inherits the series status, so every date of a
             // cancelled series is flagged.
-            eventModel.IsEventCanceled = item.Status == EventStatus.Cancelled;
+            eventModel.IsEventCanceled = item.Status == EventStatus.Canceled;
             list.Add(eventModel);
             return false;
         }

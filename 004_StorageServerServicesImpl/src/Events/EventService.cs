@@ -2,6 +2,7 @@ using Microsoft.Extensions.Internal;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Common;
 using Storage.Server.Common.Exceptions;
+using Consts = Storage.Server.Common.Consts;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities.Calendar;
 using Storage.Server.Contracts.Events;
@@ -124,7 +125,7 @@ namespace Storage.Server.Services.Impl.Events {
             // the rest of the method then acts as the owner, not as the caller.
             var eventOwner = user;
             if (originalEvent.OwnerId != user.Id) {
-                if (!_calendarService.HasRightsCalendar(originalEvent.CalendarId, user, AccessType.Impersonation)) {
+                if (!_calendarService.HasRightsCalendar(originalEvent.CalendarId, user, AccessType.Full)) {
                     throw new ApiException(Consts.ApiStatusCode.UserDoesNotHaveRights,
                         $"User {user.Id} does not have rights for calendar {originalEvent.CalendarId}");
                 }
@@ -152,11 +153,11 @@ namespace Storage.Server.Services.Impl.Events {
                         originalEvent.OriginalDetail = _eventRepository.GetEvent(originalEvent.OriginalId, session);
                         if (originalEvent.OriginalDetail != null) {
                             LoadParticipants(originalEvent.OriginalDetail, session);
-                            var organizerParticipant = originalEvent.OriginalDetail.Participants?.FirstOrDefault(m => m.ContactId == eventOwner.Contact.Id);
+                            var organizerParticipant = originalEvent.OriginalDetail.Participants?.FirstOrDefault(m => m.EntityType == EntityTypes.Contact && m.EntityId == eventOwner.Contact.Id);
                             // A lifted comparison with a null participant is false, so an owner
                             // missing from the participant list is not limited to notifications
                             // here.
-                            if (organizerParticipant?.AccessType < AccessType.Impersonation) {
+                            if (organizerParticipant?.AccessType < AccessType.Full) {
                                 isShowNotification = true;
                             }
                         }
@@ -212,7 +213,7 @@ namespace Storage.Server.Services.Impl.Events {
                 var dateToDelete = data.StartDate;
 
                 switch (data.Status) {
-                    case EventStatus.Cancelled:
+                    case EventStatus.Canceled:
                     case EventStatus.Rejected:
                         // delete from end => make exceptional from start until new start
                         if (data.EndDate != null) {
@@ -232,8 +233,8 @@ namespace Storage.Server.Services.Impl.Events {
                                 // is bounded only by Count.
                                 var datesInRecurrence = RecurrenceIterator.GenerateDateList(originalEvent, eventTimeZone,
                                     recurring.StartDate.Value, recurring.EndDate ?? RecurrenceIterator.MaxDate);
-                                var exceptionsDates = exceptions.Where(m => m.ExceptionDt != null)
-                                    .Select(m => m.ExceptionDt).ToList();
+                                var exceptionsDates = exceptions.Where(m => m.StartDate != null)
+                                    .Select(m => m.StartDate).ToList();
                                 // The date being cancelled counts as already handled, so
                                 // cancelling the last remaining occurrence deletes the whole
                                 // master.
@@ -256,11 +257,11 @@ namespace Storage.Server.Services.Impl.Events {
                                     DeleteMasterEventInternal(originalEvent, null, session2, true);
                                 }
                                 else {
-                                    CreateException(originalEvent, dateToDelete.Value, EventStatus.Cancelled, session2);
+                                    CreateException(originalEvent, dateToDelete.Value, EventStatus.Canceled, session2);
                                 }
                             }
                             else {
-                                CreateException(originalEvent, dateToDelete.Value, EventStatus.Cancelled, session2);
+                                CreateException(originalEvent, dateToDelete.Value, EventStatus.Canceled, session2);
                             }
                         }
                         else if (recurring.StartDate.Value == dateToDelete.Value) {
@@ -289,7 +290,7 @@ namespace Storage.Server.Services.Impl.Events {
                             //Deleting any exceptions after date deleted
                             foreach (var exception in _eventExceptionRepository.GetByRecurringIds(new List<long> {
                                 recurring.Id
-                            }, session).Where(m => m.ExceptionDt > dateToDelete.Value)) {
+                            }, session).Where(m => m.StartDate > dateToDelete.Value)) {
                                 // An exception may own a detail event with the moved data, so that
                                 // event is removed together with the exception row.
                                 if (exception.DetailId != null) {
@@ -302,7 +303,7 @@ namespace Storage.Server.Services.Impl.Events {
                             // This save runs on the owner session context, while the exception
                             // deletes above run on the outer session.
                             _eventRecurringRepository.Save(originalEvent.Recurring,
-                                SaveEventRecurringOptions.Default, session2.DbContext);
+                                SaveEventRecurringOptions.Full, session2.DbContext);
 
                             // Participants are told about the shortened series using the snapshot
                             // taken before the change.
@@ -392,7 +393,7 @@ namespace Storage.Server.Services.Impl.Events {
                                 // This save runs without the session context, unlike the save in
                                 // the cancel branch.
                                 _eventRecurringRepository.Save(originalEvent.Recurring,
-                                    SaveEventRecurringOptions.Default);
+                                    SaveEventRecurringOptions.Full);
 
                                 // The organizer is added as an attendee of the new series. The
                                 // one-hour attendance window starts at the new event's start.
@@ -431,7 +432,7 @@ namespace Storage.Server.Services.Impl.Events {
                                 //Deleting any exceptions after date deleted
                                 foreach (var exception in _eventExceptionRepository.GetByRecurringIds(new List<long> {
                                     recurring.Id
-                                }, session).Where(m => m.ExceptionDt >= dateToDelete.Value)) {
+                                }, session).Where(m => m.StartDate >= dateToDelete.Value)) {
                                     if (exception.DetailId != null) {
                                         _eventRepository.Delete(exception.DetailId.Value, session);
                                     }

@@ -161,7 +161,7 @@ public sealed class FederationAvatarService
 			entities.Add(new PersistAvatarEntity
 			{
 				Id = state.ContactId.Value,
-				Type = AvatarType.RosterContact,
+				Type = AvatarType.Contact,
 			});
 		}
 

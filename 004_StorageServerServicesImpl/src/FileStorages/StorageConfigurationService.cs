@@ -10,7 +10,6 @@ using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Messages.Migration;
 using Storage.Server.Services.Common;
 using Storage.Server.Services.FileStorages;
-using Storage.Server.Services.FileStorages.Actions;
 using Storage.Server.Services.Impl.FileStorages.Validation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -81,8 +80,8 @@ public sealed class StorageConfigurationService : IStorageConfigurationService
             Type = newConfig.Type,
             Json = newConfig.Type switch
             {
-                StorageConfigurationType.S3 or StorageConfigurationType.EncryptedS3 => JsonConvert.SerializeObject(newConfig.S3ConfigurationSettings),
-                StorageConfigurationType.Fs or StorageConfigurationType.EncryptedFs => JsonConvert.SerializeObject(newConfig.FsConfigurationSettings),
+                StorageConfigurationType.S3 or StorageConfigurationType.S3Encrypted => JsonConvert.SerializeObject(newConfig.S3ConfigurationSettings),
+                StorageConfigurationType.Fs or StorageConfigurationType.FsEncrypted => JsonConvert.SerializeObject(newConfig.FsConfigurationSettings),
                 _ => throw new ApiException(ApiStatusCode.BadRequest, (int)ApiStorageErrorCode.StorageServer_UnknownConfigType, "Unknown storage configuration type."),
             },
             IsEnabled = true,
@@ -95,8 +94,8 @@ public sealed class StorageConfigurationService : IStorageConfigurationService
             // settings either way.
             configuration.Type = newConfig.Type switch
             {
-                StorageConfigurationType.S3 => StorageConfigurationType.EncryptedS3,
-                StorageConfigurationType.Fs => StorageConfigurationType.EncryptedFs,
+                StorageConfigurationType.S3 => StorageConfigurationType.S3Encrypted,
+                StorageConfigurationType.Fs => StorageConfigurationType.FsEncrypted,
                 _ => newConfig.Type
             };
         }
@@ -124,8 +123,8 @@ public sealed class StorageConfigurationService : IStorageConfigurationService
             Type = config.Type,
             Json = config.Type switch
             {
-                StorageConfigurationType.S3 or StorageConfigurationType.EncryptedS3 => JsonConvert.SerializeObject(config.S3ConfigurationSettings),
-                StorageConfigurationType.Fs or StorageConfigurationType.EncryptedFs => JsonConvert.SerializeObject(config.FsConfigurationSettings),
+                StorageConfigurationType.S3 or StorageConfigurationType.S3Encrypted => JsonConvert.SerializeObject(config.S3ConfigurationSettings),
+                StorageConfigurationType.Fs or StorageConfigurationType.FsEncrypted => JsonConvert.SerializeObject(config.FsConfigurationSettings),
                 _ => throw new ApiException(ApiStatusCode.BadRequest, (int)ApiStorageErrorCode.StorageServer_UnknownConfigType, "Unknown storage configuration type."),
             },
             IsEnabled = config.IsEnabled,
@@ -136,8 +135,8 @@ public sealed class StorageConfigurationService : IStorageConfigurationService
         {
             configuration.Type = config.Type switch
             {
-                StorageConfigurationType.S3 => StorageConfigurationType.EncryptedS3,
-                StorageConfigurationType.Fs => StorageConfigurationType.EncryptedFs,
+                StorageConfigurationType.S3 => StorageConfigurationType.S3Encrypted,
+                StorageConfigurationType.Fs => StorageConfigurationType.FsEncrypted,
                 _ => config.Type
             };
         }
@@ -304,7 +303,7 @@ public sealed class StorageConfigurationService : IStorageConfigurationService
         {
             //Проверяем не идет ли миграция
             var migrationTask = _taskRepository.Get(fromConfig.MigrationTaskId.Value);
-            if (migrationTask?.Status is UserTaskStatus.Awaiting or UserTaskStatus.InProgress)
+            if (migrationTask?.Status is UserTaskStatus.Waiting or UserTaskStatus.InProgress)
             {
                 return new StorageMigrationInfoDto(migrationTask, fromStorageConfigId, 0, 0, ArraySegment<long>.Empty);
             }
@@ -321,7 +320,7 @@ public sealed class StorageConfigurationService : IStorageConfigurationService
         UserTask task = new()
         {
             Type = UserTaskType.MigrateStorage,
-            Status = UserTaskStatus.Awaiting,
+            Status = UserTaskStatus.Waiting,
             Json = JsonConvert.SerializeObject(message),
         };
 
@@ -347,7 +346,7 @@ public sealed class StorageConfigurationService : IStorageConfigurationService
         // A storage never migrated reports status None and 0 percent instead of an error.
         if (!storageConfiguration.MigrationTaskId.HasValue)
         {
-            return new StorageMigrationInfoDto(new UserTask { Status = UserTaskStatus.None, Percent = 0d }, storageConfigId, 0, 0, ArraySegment<long>.Empty);
+            return new StorageMigrationInfoDto(new UserTask { Status = UserTaskStatus.Unknown, Percent = 0d }, storageConfigId, 0, 0, ArraySegment<long>.Empty);
         }
 
         UserTask migrationTask = _taskRepository.Get(storageConfiguration.MigrationTaskId.Value) ?? 

@@ -96,11 +96,11 @@ public sealed class ConvertFileService : IConvertFileService
     /// </summary>
     private static readonly Dictionary<DocumentKind, (HashSet<string> Openable, HashSet<string> Convertible)> AllowedFormats = new()
     {
-        [DocumentKind.Text] = (
+        [DocumentKind.Word] = (
             Openable: new HashSet<string> { "doc", "docx", "dotx", "odt", "rtf", "txt", "pdf" },
             Convertible: new HashSet<string> { "docx", "dotx", "odt", "ott", "rtf", "txt", "fb2", "epub", "html", "pdf", "jpg", "png" }
         ),
-        [DocumentKind.Tables] = (
+        [DocumentKind.Spreadsheet] = (
             Openable: new HashSet<string> { "xls", "xlsx", "xltx", "ods", "csv" },
             Convertible: new HashSet<string> { "xlsx", "xltx", "ods", "ots", "csv", "pdf", "jpg", "png" }
         ),

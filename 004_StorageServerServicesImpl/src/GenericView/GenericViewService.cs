@@ -67,7 +67,7 @@ public sealed class GenericViewService : IGenericViewService
         {
             var directoryEntity = _directoryService.GetLocalDir(item.EntityId.Value);
             // View settings cannot be saved for repository directories.
-            if (directoryEntity.Type == FileSystemDirTypes.Repository)
+            if (directoryEntity.Type == Storage.Server.Contracts.Files.DirectoryType.FileDepot)
             {
                 throw new ApiException(ApiStatusCode.NotAcceptable,
                     "You cannot save a view settings for this type of directory");
@@ -256,7 +256,7 @@ public sealed class GenericViewService : IGenericViewService
 
 
         var storyPointsEnabled = _projectSettingsService.IsEnabledFeature(entityId, ProjectFeatures.InStoryPoints);
-        var attributes = _projectTaskAttributeRepository.Get(entityId)?
+        var attributes = _projectTaskAttributeRepository.Get(entityId, null)?
             .Where(x => x.Type != ProjectAttributeType.File).ToList();
         var attributesIds = attributes.Select(x => x.AttributeId).ToList();
 

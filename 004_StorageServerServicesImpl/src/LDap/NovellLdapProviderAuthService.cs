@@ -314,7 +314,7 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
                             Description = "Ошибка авторизации Ldap",
                             EntityType = EntityTypes.User,
                             EntityId = user.Id,
-                            Type = UserActionType.LDapAuthenticationFail,
+                            Type = UserActionType.AuthLdapError,
                             UserId = user.Id,
                             Obj = new UserActionJsonBase
                             {
@@ -383,8 +383,8 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
 
                 result = new AddAdminUserRequest
                 {
-                    UserType = UserType.LdapUser,
-                    UserStatus = UserStatus.ApprovedAndConfirmed
+                    UserType = UserType.LDAP,
+                    UserStatus = UserStatus.Active
                 };
 
                 ApplyPhoneMappingOptions(result, settings.Mapping);
@@ -618,7 +618,7 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
     {
         var request = new AddAdminUserRequest
         {
-            UserStatus = UserStatus.ApprovedAndConfirmed
+            UserStatus = UserStatus.Active
         };
 
         ApplyPhoneMappingOptions(request, settings.Mapping);
@@ -668,8 +668,8 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
         
         var request = new AddAdminUserRequest
         {
-            UserStatus = UserStatus.ApprovedAndConfirmed,
-            UserType = UserType.LdapUser,
+            UserStatus = UserStatus.Active,
+            UserType = UserType.LDAP,
             CustomerId = customerId
         };
 

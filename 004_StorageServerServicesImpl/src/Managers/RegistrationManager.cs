@@ -11,7 +11,6 @@ using Storage.Server.Common;
 using Storage.Server.Common.Balancers;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using Storage.Server.Common.Logging;
 using Storage.Server.Common.Validation;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Chat;
@@ -138,7 +137,7 @@ public sealed class RegistrationManager : IRegistrationManager
                 UserId = user.Id,
                 DeviceUid = contact.DeviceId,
                 Description = "QR CODE",
-                Status = DeviceStatus.Enabled,
+                Status = DeviceStatus.Active,
                 CreatedAt = DateTime.UtcNow,
                 PasswordHash = Guid.NewGuid().ToString(),
                 DeviceModel = "Unknown",
@@ -211,7 +210,7 @@ public sealed class RegistrationManager : IRegistrationManager
                 Type = type,
                 UserId = user.Id,
                 DeviceUid = request.DeviceId,
-                Status = DeviceStatus.Enabled,
+                Status = DeviceStatus.Active,
                 PasswordHash = _passwordService.GetHash(request.Password, request.ExternalId),
                 CreatedAt = DateTime.UtcNow,
                 Description = "Unknown",
@@ -247,7 +246,7 @@ public sealed class RegistrationManager : IRegistrationManager
             var findUserByPhone = _userRepository.GetByPhone(phone);
             if (findUserByPhone != null && string.IsNullOrEmpty(request.UserPassword))
             {
-                if (findUserByPhone.Status is UserStatus.NotConfirmEmail or UserStatus.NotConfirm)
+                if (findUserByPhone.Status is UserStatus.Unconfirmed or UserStatus.Invited)
                     return "SendCode_UserWasBlocked";
                 if (!string.IsNullOrEmpty(findUserByPhone.PasswordHash))
                     return "SendCode_ExistsPassword";
@@ -275,7 +274,7 @@ public sealed class RegistrationManager : IRegistrationManager
             var findUserByEmail = _userRepository.GetByEmail(request.Email);
             if (findUserByEmail != null && string.IsNullOrEmpty(request.UserPassword))
             {
-                if (findUserByEmail.Status is UserStatus.NotConfirmEmail or UserStatus.NotConfirm)
+                if (findUserByEmail.Status is UserStatus.Unconfirmed or UserStatus.Invited)
                     return "SendCode_UserWasBlocked";
                 if (!string.IsNullOrEmpty(findUserByEmail.PasswordHash))
                     return "SendCode_ExistsPassword";
@@ -477,7 +476,7 @@ public sealed class RegistrationManager : IRegistrationManager
             UserId = newUser.Id,
             DeviceUid = deviceUid,
             Description = request.DeviceDescription,
-            Status = DeviceStatus.Enabled,
+            Status = DeviceStatus.Active,
             DeviceModel = app,
             ClientVersion = "1.1",
             OsVersion = "empty"
@@ -563,7 +562,7 @@ public sealed class RegistrationManager : IRegistrationManager
                 Type = type,
                 UserId = request.Result.User.Id,
                 DeviceUid = request.DeviceId,
-                Status = DeviceStatus.Enabled,
+                Status = DeviceStatus.Active,
                 PasswordHash = _passwordService.GetHash(request.Password, user.Contact.ExternalId),
                 CreatedAt = DateTime.UtcNow,
                 Description = request.Description,
@@ -665,7 +664,7 @@ public sealed class RegistrationManager : IRegistrationManager
                 UserId = newUser.Id,
                 DeviceUid = request.DeviceId,
                 Description = request.DeviceDescription,
-                Status = DeviceStatus.Enabled,
+                Status = DeviceStatus.Active,
                 CreatedAt = DateTime.UtcNow,
                 PasswordHash = _passwordService.GetHash(request.Password, request.ExternalId),
                 DeviceModel = type.ToString(),
@@ -728,7 +727,7 @@ public sealed class RegistrationManager : IRegistrationManager
 
         var device = _deviceRepository.GetByUid(request.DeviceId, user.Id);
 
-        if (device == null || device.Status != DeviceStatus.Enabled)
+        if (device == null || device.Status != DeviceStatus.Active)
         {
             response.State = "User devices not found";
 
@@ -807,7 +806,7 @@ public sealed class RegistrationManager : IRegistrationManager
         var confirmRequest = _confirmRequestsRepository.GetByKey("ResetPaswordByUser", code, false);
         if (confirmRequest == null || (confirmRequest.Expired != null && confirmRequest.Expired.Value < DateTime.UtcNow))
         {
-            return ChangePasswordStatus.CodeNotFoundOrExpired;
+            return ChangePasswordStatus.ExpiredLink;
         }
 
         var user = _userRepository.Get(confirmRequest.UserId) ??
@@ -817,13 +816,13 @@ public sealed class RegistrationManager : IRegistrationManager
         confirmRequest = _confirmRequestsRepository.GetAndDelete("ResetPaswordByUser", code);
         if (confirmRequest == null || confirmRequest.UserId != user.Id || (confirmRequest.Expired != null && confirmRequest.Expired.Value < DateTime.UtcNow))
         {
-            return ChangePasswordStatus.CodeNotFoundOrExpired;
+            return ChangePasswordStatus.ExpiredLink;
         }
 
         var hash = _passwordService.GetHash(request.UserPassword, user.Contact.ExternalId);
         _userRepository.UpdatePassword(confirmRequest.UserId, hash);
 
-        return ChangePasswordStatus.Success;
+        return ChangePasswordStatus.Changed;
     }
 
     public ResetPasswordData CheckCodeSetPassword(string code)

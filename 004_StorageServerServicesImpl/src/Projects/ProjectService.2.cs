@@ -33,7 +33,7 @@ public sealed partial class ProjectService : IProjectService, IDisposable
         List<ProjectSprint> sprints = _projectSprintRepository.Get(ids);
         List<long> projectIds = sprints.Select(x => x.ProjectId).Distinct().ToList();
 
-        _projectAccessRightService.HasRights(user, projectIds, AccessType.ChangeState);
+        _projectAccessRightService.HasRights(user, projectIds, AccessType.Delete);
         
         // The same set of states as in ChangeProjectState clears favourites. Created and Closed
         // leave favourites untouched.
@@ -50,7 +50,7 @@ public sealed partial class ProjectService : IProjectService, IDisposable
             {
                 UserId = user.Id,
                 ToolName = "board_state_changed",
-                EntityType = EntityTypes.Board,
+                EntityType = EntityTypes.Sprint,
                 EntityId = sprint.Id,
                 OperationType = "ChangeState",
                 Result = $"{sprint.State}->{state}"
@@ -90,10 +90,10 @@ public sealed partial class ProjectService : IProjectService, IDisposable
     {
         ArgumentNullException.ThrowIfNull(user);
 
-        List<ProjectTask> tasks = _projectTaskRepository.GetByIds(ids);
+        List<ProjectTask> tasks = _projectTaskRepository.GetByIds(ids, user);
         List<long> projectIds = tasks.Select(x => x.ProjectId).Distinct().ToList();
 
-        var allowedProjects = _projectAccessRightService.HasRights(user, projectIds, AccessType.ChangeTasks);
+        var allowedProjects = _projectAccessRightService.HasRights(user, projectIds, AccessType.Write);
         if (allowedProjects.FastAny())
         {
             HashSet<long> allowedProjectIds = allowedProjects.Select(x => x.Id).ToHashSet();
@@ -163,7 +163,7 @@ public sealed partial class ProjectService : IProjectService, IDisposable
         ArgumentNullException.ThrowIfNull(user);
         ArgumentNullException.ThrowIfNull(ids);
 
-        ICollection<Project> projects = _projectAccessRightService.HasRights(user, ids, AccessType.ChangeState, true);
+        ICollection<Project> projects = _projectAccessRightService.HasRights(user, ids, AccessType.Delete, true);
         List<long> recursiveChildrenProjectIds = GetRecursiveChildren(ids)
             .Select(x => x.Id)
             .Distinct()
@@ -250,8 +250,7 @@ public sealed partial class ProjectService : IProjectService, IDisposable
         switch (project.State)
         {
             case ProjectState.Created:
-            case ProjectState.Archived:
-            case ProjectState.Closed:
+            case ProjectState.Archived: // Closed is the same value as Archived
                 ProjectState newChildrenProjectState =  ProjectState.Deleted;
                 List<long> childrenProjectIds = projects.Select(x => x.Id).ToList();
                 
@@ -303,7 +302,7 @@ public sealed partial class ProjectService : IProjectService, IDisposable
     public void UpdateTaskStatus(long taskId, long? status, User user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        ProjectTask projectTask = GetProjectTask(taskId, user, AccessType.ChangeTasks);
+        ProjectTask projectTask = GetProjectTask(taskId, user, AccessType.Write);
         // Holds whether the task was closed before the change. ClosedDate is set only on an
         // open-to-closed move and cleared only on a closed-to-open move. A closed-to-closed or
         // open-to-open change leaves it as is.
@@ -327,7 +326,7 @@ public sealed partial class ProjectService : IProjectService, IDisposable
             AuthorId = user.Id,
             TaskId = taskId,
             ProjectId = projectTask.ProjectId,
-            Type = ProjectTaskActivityType.Status,
+            Type = ProjectTaskActivityType.ChangeStatus,
             Description = description
         };
 

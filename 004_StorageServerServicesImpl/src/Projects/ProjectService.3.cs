@@ -264,12 +264,12 @@ namespace Storage.Server.Services.Impl.Projects
             Task<IEnumerable<ProjectSprint>> sprintAsync = null;
             IEnumerable<FlexibleTable> flexibleTables = null;
             ProjectReturnDataType dateType = request.ReturnDataType;
-            if (HasFlag(dateType, ProjectReturnDataType.Sprint))
+            if (HasFlag(dateType, ProjectReturnDataType.Sprints))
             {
                 sprintAsync = _projectSprintRepository.GetAsync(request);
             }
 
-            if (HasFlag(dateType, ProjectReturnDataType.Task))
+            if (HasFlag(dateType, ProjectReturnDataType.Tasks))
             {
                 taskAsync = GetProjectTaskAsync(request);
             }
@@ -296,7 +296,7 @@ namespace Storage.Server.Services.Impl.Projects
             ProjectResultContainer projectContainer = await FillProjectsAsync(projects, user, states: request.States, ignoreStates: hasState).ConfigureAwait(false);
             List<ProjectModel> result = projectContainer.Projects;
             List<ProjectModel> projectResults = new List<ProjectModel>(0);
-            if (HasFlag(dateType, ProjectReturnDataType.Project))
+            if (HasFlag(dateType, ProjectReturnDataType.Projects))
             {
                 projectResults = result
                     .Where(x => CheckCond(request, x))
@@ -381,12 +381,12 @@ namespace Storage.Server.Services.Impl.Projects
         /// </summary>
         private static bool HasFlag(ProjectReturnDataType dataType, ProjectReturnDataType projectReturnDataType)
         {
-            if (dataType == ProjectReturnDataType.Undefined)
+            if (dataType == ProjectReturnDataType.All)
             {
                 return true;
             }
 
-            if (dataType == ProjectReturnDataType.FlexibleTables && projectReturnDataType == ProjectReturnDataType.Task)
+            if (dataType == ProjectReturnDataType.FlexibleTables && projectReturnDataType == ProjectReturnDataType.Tasks)
             {
                 return false;
             }

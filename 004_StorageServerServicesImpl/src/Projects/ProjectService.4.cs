@@ -22,7 +22,7 @@ namespace Storage.Server.Services.Impl.Projects
 {
 	public sealed partial class ProjectService : IProjectService, IDisposable
 	{
-		private async Task<ProjectResultContainer> FillProjectsAsync(List<Contracts.Projects.Project> projects, User user, Contracts.Projects.Project root = null, List<ProjectState> states = null, bool returnAll = false)
+		private async Task<ProjectResultContainer> FillProjectsAsync(List<Contracts.Projects.Project> projects, User user, Contracts.Projects.Project root = null, List<ProjectState> states = null, bool returnAll = false, bool ignoreStates = false)
 		{
 			ProjectResultContainer result = new();
 			Dictionary<long, ProjectModel> dict = new Dictionary<long, ProjectModel>(projects.Count);
@@ -33,7 +33,7 @@ namespace Storage.Server.Services.Impl.Projects
 			// The tree holds every project passed in, whatever its state. The dict holds only
 			// those whose state is in states, or all of them when states is null. So a parent can
 			// appear in the tree while missing from the dict.
-			FillProjectDict(projects, user, states, tree, dict);
+			FillProjectDict(projects, user, ignoreStates ? null : states, tree, dict);
 
 			var ids = dict.Keys.ToList();
 			GetProjectTaskRequest request = new GetProjectTaskRequest() { ProjectIds = ids, States = states, User = user };
@@ -112,7 +112,7 @@ namespace Storage.Server.Services.Impl.Projects
 				// lower right is stored.
 				if (project.OwnerId == user.Id)
 				{
-					project.AccessType = AccessType.Root;
+					project.AccessType = AccessType.Owner;
 				}
 				else if (userAccessRightsDict.TryGetValue(projectId, out var userRight))
 				{
@@ -177,7 +177,7 @@ namespace Storage.Server.Services.Impl.Projects
 				};
 				if (entry.OwnerId == user.Id)
 				{
-					treeEntry.AccessType = AccessType.Root;
+					treeEntry.AccessType = AccessType.Owner;
 				}
 				tree[entry.Id] = treeEntry;
 			}
@@ -190,7 +190,7 @@ namespace Storage.Server.Services.Impl.Projects
 
 					if (entry.OwnerId == user.Id)
 					{
-						projectModel.AccessType = AccessType.Root;
+						projectModel.AccessType = AccessType.Owner;
 					}
 
 					if (entry.ImageId.HasValue)
@@ -210,7 +210,7 @@ namespace Storage.Server.Services.Impl.Projects
 			ArgumentNullException.ThrowIfNull(item, nameof(item));
 			ArgumentNullException.ThrowIfNull(user, nameof(user));
 
-			ProjectTask projectTask = GetProjectTask(item.TaskId, user, Contracts.AccessType.Change);
+			ProjectTask projectTask = GetProjectTask(item.TaskId, user, Contracts.AccessType.Write);
 
 			if (item.Id > 0)
 			{
@@ -258,7 +258,7 @@ namespace Storage.Server.Services.Impl.Projects
 					Save(new Contracts.Projects.ProjectAttachment
 						{
 							EntityId = item.Id,
-							EntityType = EntityTypes.Comment,
+							EntityType = EntityTypes.ProjectTaskActivity,
 							FileId = fileId,
 							OwnerId = user.Id
 						},
@@ -663,7 +663,7 @@ namespace Storage.Server.Services.Impl.Projects
 				return;
 			}
 
-			Contracts.Projects.ProjectStatusType[] defaultStatuses = _projectRepository.GetStatusTypesDefault(EntityTypes.Project);
+			List<Contracts.Projects.ProjectStatusType> defaultStatuses = _projectRepository.GetStatusTypesDefault(EntityTypes.Project);
 			foreach (var status in defaultStatuses)
 			{
 				// Each default becomes a new row: the pattern Id is remembered and Id is reset to

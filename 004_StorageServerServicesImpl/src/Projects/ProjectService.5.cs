@@ -57,7 +57,7 @@ namespace Storage.Server.Services.Impl.Projects
                 AuthorId = user.Id,
                 TaskId = from.Id,
                 ProjectId = from.ProjectId,
-                Type = ProjectTaskActivityType.UnLinkTask,
+                Type = ProjectTaskActivityType.RemoveLink,
                 Description = $"Remove link from {from.Id}=>{to.Id}; {link.Type}",
                 Json = JsonConvert.SerializeObject(link),
             };
@@ -68,7 +68,7 @@ namespace Storage.Server.Services.Impl.Projects
                 AuthorId = user.Id,
                 TaskId = to.Id,
                 ProjectId = to.ProjectId,
-                Type = ProjectTaskActivityType.UnLinkTask,
+                Type = ProjectTaskActivityType.RemoveLink,
                 Description = $"Remove link from {from.Id}=>{to.Id}; {link.Type}",
                 Json = JsonConvert.SerializeObject(link),
             };
@@ -246,7 +246,7 @@ namespace Storage.Server.Services.Impl.Projects
                     AuthorId = user.Id,
                     TaskId = taskId,
                     ProjectId = projectId,
-                    Type = ProjectTaskActivityType.PerformersChanged,
+                    Type = ProjectTaskActivityType.AssignTask,
                     Description = $"Task changed {taskId}",
                     Json = JsonConvert.SerializeObject(new { changeItems }),
                     ChangeItems = changeItems
@@ -287,7 +287,7 @@ namespace Storage.Server.Services.Impl.Projects
             {
                 // Attachments that are also referenced in the description are removed from the
                 // task list and then added back from the parsed map, so each id appears only once.
-                attachments = GetAttachments(task.Id, EntityTypes.Task, request.User).Where(x => !descAttachments.ContainsKey(x.Id)).ToList();
+                attachments = GetAttachments(task.Id, EntityTypes.ProjectTask, request.User).Where(x => !descAttachments.ContainsKey(x.Id)).ToList();
                 attachments.AddRange(descAttachments.Values);
 
                 foreach (var attachment in attachments)
@@ -597,9 +597,9 @@ namespace Storage.Server.Services.Impl.Projects
             var entityId = item.Id;
             // A sprint with no flags gets its default status from its default project, while a
             // flagged sprint is treated as a TaskCustomList and looked up by its own id.
-            var entityType = item.Flags == ProjectFlags.None ? EntityTypes.Sprint : EntityTypes.TaskCustomList;
+            var entityType = item.Flags == ProjectFlags.Default ? EntityTypes.Project : EntityTypes.TaskCustomList;
 
-            if (item.Flags == ProjectFlags.None)
+            if (item.Flags == ProjectFlags.Default)
             {
                 var project = FindDefaultProject(item.ProjectId);
                 if (project == null)
@@ -627,7 +627,7 @@ namespace Storage.Server.Services.Impl.Projects
             {
                 UserId = userId,
                 ToolName = toolName,
-                EntityType = EntityTypes.Task,
+                EntityType = EntityTypes.ProjectTask,
                 EntityId = taskId,
                 OperationType = operationType,
                 Result = result

@@ -18,7 +18,7 @@ public sealed partial class ProjectService
     public List<ProjectAttributeLink> GetAttLinks(long projectId, User user)
     {
         CheckRights(user, projectId);
-        var links = _projectTaskAttributeRepository.Get(projectId);
+        var links = _projectTaskAttributeRepository.Get(projectId, null);
         foreach (var link in links)
         {
             if (!string.IsNullOrEmpty(link.ValuesJson))

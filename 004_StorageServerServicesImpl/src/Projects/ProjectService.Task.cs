@@ -344,7 +344,7 @@ public partial class ProjectService
             var accessType = IsUpdate()
                 ? AccessType.Write
                 : statusChanges
-                    ? AccessType.Move
+                    ? AccessType.Review
                     : AccessType.None;
 
             CheckRights(user, projectTask.ProjectId, accessType);
@@ -431,20 +431,20 @@ public partial class ProjectService
             model.Activities = new List<ProjectTaskActivity>();
             old.Activities = new List<ProjectTaskActivity>();
 
-            var activityType = ProjectTaskActivityType.Update;
+            var activityType = ProjectTaskActivityType.ChangeTask;
             // StatusChange is used only when Status is the sole change; any performer change
             // overrides both it and Update.
             if (listChanges.Count == 1 && listChanges.Any(x =>
                     x.FieldName.Equals(nameof(ProjectTask.Status), StringComparison.OrdinalIgnoreCase)))
             {
-                activityType = ProjectTaskActivityType.StatusChange;
+                activityType = ProjectTaskActivityType.ChangeStatus;
             }
 
             if (listChanges.Any(x =>
                     x.FieldName.Equals(nameof(ProjectTask.Performers), StringComparison.Ordinal) ||
                     x.FieldName.Equals(nameof(ProjectTask.PerformerId), StringComparison.Ordinal)))
             {
-                activityType = ProjectTaskActivityType.PerformersChange;
+                activityType = ProjectTaskActivityType.AssignTask;
                 performersChanged = true;
             }
 
@@ -516,7 +516,7 @@ public partial class ProjectService
         }
 
         // Saved before UpdateOrder and the Added activity so that a new task has its database Id.
-        projectTask = SaveProjectTask(model, activityTyped: performersChanged || isNew, moveTask: movedInProject || isNew);
+        projectTask = SaveProjectTask(model, performersChanged || isNew, movedInProject || isNew);
         model.Id = projectTask.Id;
 
         if (hasOrder)
@@ -571,7 +571,7 @@ public partial class ProjectService
                 AuthorId = user.Id,
                 TaskId = model.Id,
                 ProjectId = model.ProjectId,
-                Type = ProjectTaskActivityType.Added,
+                Type = ProjectTaskActivityType.AddTask,
                 Description = $"Task Added {model.Id}",
                 Json = JsonConvert.SerializeObject(new { Task = model })
             };
@@ -640,7 +640,7 @@ public partial class ProjectService
         if (hasOldParent)
         {
             activity.Id = 0;
-            activity.Type = ProjectTaskActivityType.SubtaskToParentUnlinked;
+            activity.Type = ProjectTaskActivityType.SubtaskDeleted;
             activity.TaskId = (long)parentIdChange.OldValue;
             activity.Description = $"Subtask unlinked: {model.Id}";
             _projectTaskActivityRepository.Save(activity);
@@ -649,7 +649,7 @@ public partial class ProjectService
         if (hasNewParent)
         {
             activity.Id = 0;
-            activity.Type = ProjectTaskActivityType.SubtaskToParentLinked;
+            activity.Type = ProjectTaskActivityType.SubtaskAdd;
             activity.TaskId = (long)parentIdChange.NewValue;
             activity.Description = $"Subtask linked: {model.Id}";
             _projectTaskActivityRepository.Save(activity);
@@ -686,7 +686,7 @@ public partial class ProjectService
         _projectTaskRepository.Touch(new List<long> { value.TaskId });
         // Password attribute values are masked in the action log; the stored value is not
         // affected.
-        var logVal = attribute.ValueType == ProjectAttributeValueType.Password ? "***" : value.Value;
+        var logVal = attribute.ValueType == ProjectAttributeValueType.Secure ? "***" : value.Value;
         LogMcpTaskAction(user.Id, "task_attribute_set", value.TaskId, "SetAttribute", attribute.Name + "=" + logVal);
         return saved;
     }

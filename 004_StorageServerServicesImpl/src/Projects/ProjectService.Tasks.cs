@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Service.Registry;
 using Storage.Server.Common;
 using Storage.Server.Common.Exceptions;
+using Consts = Storage.Server.Common.Consts;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
@@ -33,7 +34,7 @@ public sealed partial class ProjectService
         var taskActivity = _projectTaskActivityRepository.GetByRequest(new ProjectTaskActivityRequest { Ids = ids });
         foreach (var item in taskActivity)
         {
-            if (item.AuthorId != user.Id && CheckDeepRights(user, item.ProjectId, AccessType.Moderate) == null)
+            if (item.AuthorId != user.Id && CheckDeepRights(user, item.ProjectId, AccessType.Delete) == null)
             {
                 throw new ApiException(Consts.ApiStatusCode.StatusNotAcceptable, "You does not have rights to delete");
             }
@@ -135,7 +136,7 @@ public sealed partial class ProjectService
             case ProjectState.Delete:
             case ProjectState.Inactive:
 
-                CheckRights(user, task.ProjectId, AccessType.Moderate, false);
+                CheckRights(user, task.ProjectId, AccessType.Delete, false);
 
                 DeleteTaskLocal(user, task);
                 if (task.HasChildren)
@@ -252,7 +253,7 @@ public sealed partial class ProjectService
 
         foreach (var attachment in attachments)
         {
-            _ = _projectAttachmentRepository.Delete(attachment.Id);
+            _projectAttachmentRepository.Delete(attachment.Id);
         }
 
         foreach (var userId in attachments.Select(x => x.OwnerId).Distinct().ToList())
@@ -273,7 +274,7 @@ public sealed partial class ProjectService
         // A root project also needs Moderate rights. Subprojects need only Edit.
         if (project.ParentId == null)
         {
-            CheckRights(user, id, AccessType.Moderate);
+            CheckRights(user, id, AccessType.Delete);
         }
 
         // The project and all its descendants are removed from every user's favorites before
@@ -441,7 +442,7 @@ public sealed partial class ProjectService
             AuthorId = user.Id, // кто выполнил клонирование
             TaskId = projectTask.Id,
             ProjectId = projectTask.ProjectId,
-            Type = ProjectTaskActivityType.Clone,
+            Type = ProjectTaskActivityType.TaskCloned,
             Description = $"This task clones {oldTaskId}",
             Json = json
         };
@@ -517,7 +518,7 @@ public sealed partial class ProjectService
         }
 
         //Копирование активности, без системных
-        var activities = _projectTaskActivityRepository.GetByRequest(new ProjectTaskActivityRequest { TaskId = oldTaskId, Types = [.. new List<int>() { (int)ProjectTaskActivityType.Normal, (int)ProjectTaskActivityType.Resolve }], SortOrder = SortMode.EVBERA });
+        var activities = _projectTaskActivityRepository.GetByRequest(new ProjectTaskActivityRequest { TaskId = oldTaskId, Types = [.. new List<int>() { (int)ProjectTaskActivityType.Comment, (int)ProjectTaskActivityType.Resolve }], SortOrder = SortMode.Evbera });
 
         if (activities.FastAny())
         {
@@ -570,7 +571,7 @@ public sealed partial class ProjectService
             AuthorId = user.Id,// кто выполнил клонирование
             TaskId = projectTask.Id,
             ProjectId = projectTask.ProjectId,
-            Type = ProjectTaskActivityType.Add,
+            Type = ProjectTaskActivityType.AddTask,
             Description = $"Task Added {projectTask.Id}",
             Json = JsonConvert.SerializeObject(new { projectTask }) // object to json-string
         };

@@ -88,19 +88,19 @@ public sealed partial class ProjectService
         foreach (var type in foundProjects)
         {
             var projectTypes = _projectTaskRepository.GetTypes(type.Key.GetValueOrDefault());
-            var defType = projectTypes.FirstOrDefault(x => x.Type == EProjectTaskType.Defect);
-            defType = projectTypes.FirstOrDefault(x => ((x.PatternId == defType?.Id) || x.Type == EProjectTaskType.Defect) && x.ProjectId == type.Key) ?? defType;
+            var defType = projectTypes.FirstOrDefault(x => x.Type == EProjectTaskType.Bug);
+            defType = projectTypes.FirstOrDefault(x => ((x.PatternId == defType?.Id) || x.Type == EProjectTaskType.Bug) && x.ProjectId == type.Key) ?? defType;
             // любой Дефект
-            defType ??= projectTypes.FirstOrDefault(x => x.Type == EProjectTaskType.Defect);
+            defType ??= projectTypes.FirstOrDefault(x => x.Type == EProjectTaskType.Bug);
             if (defType != null)
             {
                 var tasksIds = type.Select(x => x.Id).ToList();
                 var updatedIds = _projectTaskRepository.UpdateType(tasksIds, defType.Id);
                 foreach (var change in updatedIds)
                 {
-                    SaveActivityWithoutNotification(newValue: defType.Id, taskId: change.Id, authorId: user.Id,
-                        projectId: change.ProjectId, oldValue: type.Key.GetValueOrDefault(), propName: "TypeId",
-                        activityType: ProjectTaskActivityType.SetField);
+                    // UpdateType returns each moved task's id and its old type id.
+                    SaveActivityWithoutNotification(change.Item2, defType.Id, user.Id, change.Item1,
+                        type.Key.GetValueOrDefault(), "TypeId", ProjectTaskActivityType.ChangeTask);
                 }
 
                 if (_logger.IsEnabled(LogLevel.Information))

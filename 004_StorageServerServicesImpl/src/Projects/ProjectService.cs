@@ -30,7 +30,7 @@ namespace Storage.Server.Services.Impl.Projects
             {
                 OwnerId = user.Id,
                 Status = UserTaskStatus.Created,
-                Type = UserTaskType.ExportProjectTaskToPdf,
+                Type = UserTaskType.TaskExport,
                 Json = JsonConvert.SerializeObject(request),
                 UserId = user.Id
             };
@@ -54,14 +54,14 @@ namespace Storage.Server.Services.Impl.Projects
 
             foreach (var id in request.ProjectIds.Distinct())
             {
-                CheckRights(user, id, AccessType.Export);
+                CheckRights(user, id, AccessType.Full);
             }
 
             var task = new UserTask
             {
                 OwnerId = user.Id,
                 Status = UserTaskStatus.Created,
-                Type = UserTaskType.ExportProject,
+                Type = UserTaskType.ProjectExport,
                 Json = JsonConvert.SerializeObject(request),
                 UserId = user.Id
             };
@@ -84,7 +84,7 @@ namespace Storage.Server.Services.Impl.Projects
             {
                 OwnerId = user.Id,
                 Status = UserTaskStatus.Created,
-                Type = UserTaskType.ImportProject,
+                Type = UserTaskType.ProjectImport,
                 Json = JsonConvert.SerializeObject(request),
                 UserId = user.Id
             };
@@ -155,7 +155,7 @@ namespace Storage.Server.Services.Impl.Projects
 
             // Statuses are recalculated only for sprints without flags that actually changed
             // project.
-            if (sprint.Flags == ProjectFlags.None && isMovedToNewProject)
+            if (sprint.Flags == ProjectFlags.Default && isMovedToNewProject)
             {
                 CheckAndUpdateSprintStatuses(sprint.Id, sprint.Flags, user.Id, newProjectId.Value, newProjectId);
             }
@@ -255,7 +255,7 @@ namespace Storage.Server.Services.Impl.Projects
                 if (attachment.PreviewFileId is null)
                 {
                     _documentService.PublishFilePreviewCreateMessage(new List<long> { attachment.Id },
-                        user.Id, EntityTypes.project_attachment);
+                        user.Id, EntityTypes.ProjectAttachment);
                 }
 
                 // Falls back to the original file whenever no preview exists.
@@ -275,13 +275,13 @@ namespace Storage.Server.Services.Impl.Projects
             var attachmentId = attachment.EntityId;
             switch (attachment.EntityType)
             {
-                case EntityTypes.project_task:
+                case EntityTypes.ProjectTask:
                     GetProjectTask(attachmentId, user, AccessType.None);
                     break;
-                case EntityTypes.project:
+                case EntityTypes.Project:
                     CheckRights(user, attachmentId, AccessType.None);
                     break;
-                case EntityTypes.project_task_attribute_value_activity:
+                case EntityTypes.ProjectTaskActivity:
                     var attrValueActivity = _projectTaskActivityRepository.GetById(attachmentId);
                     if (attrValueActivity is null)
                         throw new ApiException(ApiStatusCode.NotFound, $"Activity not found {attachmentId}");
@@ -303,13 +303,13 @@ namespace Storage.Server.Services.Impl.Projects
 
             switch (entityTypes)
             {
-                case EntityTypes.project_task:
+                case EntityTypes.ProjectTask:
                     GetProjectTask(id, user, AccessType.None);
                     break;
-                case EntityTypes.project:
+                case EntityTypes.Project:
                     CheckRights(user, id, AccessType.None);
                     break;
-                case EntityTypes.project_task_attribute_value_activity:
+                case EntityTypes.ProjectTaskActivity:
                     var attrValueActivity = _projectTaskActivityRepository.GetById(id);
                     if (attrValueActivity is null)
                         throw new ApiException(ApiStatusCode.NotFound, $"Activity not found {id}");
@@ -338,8 +338,8 @@ namespace Storage.Server.Services.Impl.Projects
             // taskId ends up -1 for attachments not tied to a task; no task is touched then, but
             // the activity is still logged with -1.
             var taskId = attachment.EntityId;
-            if (attachment.EntityType == EntityTypes.project_task) taskId = attachment.EntityId;
-            else if (attachment.EntityType == EntityTypes.project_task_attribute_value_activity)
+            if (attachment.EntityType == EntityTypes.ProjectTask) taskId = attachment.EntityId;
+            else if (attachment.EntityType == EntityTypes.ProjectTaskActivity)
             {
                 var attrValueActivity = _projectTaskActivityRepository.GetById(attachment.EntityId);
                 if (attrValueActivity is null)
@@ -356,7 +356,7 @@ namespace Storage.Server.Services.Impl.Projects
                 AuthorId = user.Id,
                 TaskId = taskId,
                 ProjectId = attachment.ProjectId,
-                Type = ProjectTaskActivityType.DeleteAttachment,
+                Type = ProjectTaskActivityType.DeleteAttachments,
                 Description = $"Delete attachments {taskId}",
                 Json = JsonConvert.SerializeObject(attachment),
             };
@@ -395,7 +395,7 @@ namespace Storage.Server.Services.Impl.Projects
 
             if (task.HasAttachments)
             {
-                taskModel.Attachments = _projectAttachmentRepository.GetByEntity(new List<long> { task.Id }, EntityTypes.project_task);
+                taskModel.Attachments = _projectAttachmentRepository.GetByEntity(new List<long> { task.Id }, EntityTypes.ProjectTask);
             }
 
             if (task.HasLinks)
@@ -421,7 +421,7 @@ namespace Storage.Server.Services.Impl.Projects
                     var subTasks = new List<ProjectTaskModel>(children.Count);
                     var ids = children.Select(x => x.Id).ToList();
                     var attributes = _projectTaskAttributeRepository
-                        .GetByTaskIds(ids).GroupBy(x => x.TaskId).ToList();
+                        .GetByTaskIds(ids, new List<long>()).GroupBy(x => x.TaskId).ToList();
                     foreach (var child in children)
                     {
                         var childModel = child.MapProjectTaskModel();
@@ -475,7 +475,7 @@ namespace Storage.Server.Services.Impl.Projects
             var task = _projectTaskRepository.GetById(taskId, user);
             if (task == null) throw new ApiException(ApiStatusCode.NotFound, $"Task not found {taskId}");
             CheckRights(user, task.ProjectId, AccessType.None);
-            _userReadRepository.Add(taskId, user.Id, EntityTypes.project_task);
+            _userReadRepository.Add(taskId, user.Id, EntityTypes.ProjectTask);
         }
 
         public ProjectTaskModel GetTask(long id 
@@ -555,13 +555,13 @@ namespace Storage.Server.Services.Impl.Projects
                 case ProjectState.OverduePendingDeletion:
                     // The hard delete asks for Export rights on top of the Delete rights checked
                     // above.
-                    CheckRights(user, sprint.ProjectId, AccessType.Export);
+                    CheckRights(user, sprint.ProjectId, AccessType.Full);
                     // Tasks are deleted in parallel, so DeleteTaskLocal runs on several threads at
                     // once and must tolerate concurrent calls; the sprint row is removed only
                     // after every task delete has returned.
                     Parallel.ForEach(children, task => DeleteTaskLocal(user, task, false));
                     _projectSprintRepository.Delete(id);
-                    _customViewRepository.RemoveByEntity(id, EntityTypes.project_sprint);
+                    _customViewRepository.RemoveByEntity(id, EntityTypes.Sprint);
                     break;
             }
 

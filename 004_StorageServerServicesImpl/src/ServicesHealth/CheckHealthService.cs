@@ -108,7 +108,7 @@ namespace Storage.Server.Services.Impl.ServicesHealth
             foreach (var emailServer in _emailService.GetServers(customerId))
             {
                 var server = emailServer;
-                var unavailable = Unavailable(server.Name, ServiceType.EmailServer);
+                var unavailable = Unavailable(server.Name, ServiceType.MailService);
                 // Task.Run moves the blocking mail check to the thread pool. On timeout the task
                 // is not stopped; it keeps running in the background and its result is dropped.
                 checks.Add(WithTimeoutAsync(
@@ -174,19 +174,19 @@ namespace Storage.Server.Services.Impl.ServicesHealth
                 case Modules.Site:
                     return (MessageKeys.SiteUrl, ServiceType.SiteServer);
                 case Modules.Mail:
-                    return (MessageKeys.MailUrl, ServiceType.MailServer);
+                    return (MessageKeys.MailUrl, ServiceType.MailModule);
                 case Modules.Calendar:
-                    return (MessageKeys.CalendarUrl, ServiceType.CalendarServer);
+                    return (MessageKeys.CalendarUrl, ServiceType.CalendarModule);
                 case Modules.Contacts:
-                    return (MessageKeys.ContactsUrl, ServiceType.ContactsServer);
-                case Modules.Reports:
-                    return (MessageKeys.DrawUrl, ServiceType.ReportsServer);
+                    return (MessageKeys.ContactsUrl, ServiceType.ContactsModule);
+                case Modules.Draw:
+                    return (MessageKeys.DrawUrl, ServiceType.DrawModule);
                 case Modules.Projects:
-                    return (MessageKeys.ProjectsUrl, ServiceType.TaskServer);
+                    return (MessageKeys.ProjectsUrl, ServiceType.ProjectsModule);
                 case Modules.Pages:
-                    return (MessageKeys.PagesUrl, ServiceType.PagesServer);
+                    return (MessageKeys.PagesUrl, ServiceType.PagesModule);
                 case Modules.Forms:
-                    return (MessageKeys.FormsUrl, ServiceType.FormsServer);
+                    return (MessageKeys.FormsUrl, ServiceType.FormsModule);
                 default:
                     return null;
             }
@@ -310,7 +310,7 @@ namespace Storage.Server.Services.Impl.ServicesHealth
             {
                 Name = emailServer.Name,
                 Health = isOk,
-                Type = ServiceType.EmailServer
+                Type = ServiceType.MailService
             };
         }
 
@@ -347,7 +347,7 @@ namespace Storage.Server.Services.Impl.ServicesHealth
             {
                 Name = emailServer.Name,
                 Health = isOk,
-                Type = ServiceType.EmailServer
+                Type = ServiceType.MailService
             };
         }
 

@@ -104,7 +104,7 @@ public sealed class ModuleUrlDataService : IModuleUrlDataService
                 {
                     Modules.Admin => HasAdminModuleAccess(user),
                     Modules.Home => tails.Any(x => x.Id == tail.Id),
-                    Modules.Billing => false,
+                    Modules.Payments => false,
                     _ => tails.Any(x => x.Module == tail.Module)
                 };
                 moduleUrl.HasAccess = tail.Module == Modules.Home
@@ -183,7 +183,7 @@ public sealed class ModuleUrlDataService : IModuleUrlDataService
         urls.Add(Modules.Calendar, calendarUrl);
         urls.Add(Modules.Mail, mailUrl);
         urls.Add(Modules.Draw, drawUrl);
-        urls.Add(Modules.Billing, billingUrl);
+        urls.Add(Modules.Payments, billingUrl);
         urls.Add(Modules.Projects, projectUrl);
         urls.Add(Modules.Contacts, contactsUrl);
         urls.Add(Modules.Team, teamUrl);

@@ -103,17 +103,17 @@ namespace Storage.Server.Services.Impl.UserQuotas
                 {
                     switch (filter.Type)
                     {
-                        case FilterType.UserIds:
+                        case FilterType.UsersFilter:
                             // Several conditions of the same type add to one list, so ids repeated
                             // across conditions can still appear twice.
                             dbRequest.UserIds.AddRange(filter.NumValues.Distinct());
                             break;
 
-                        case FilterType.QuotaIds:
+                        case FilterType.QuotaFilter:
                             dbRequest.QuotaIds.AddRange(filter.NumValues.Distinct());
                             break;
 
-                        case FilterType.Types:
+                        case FilterType.EntityTypesFilter:
                             // Values are cast to int before the enum check. Numbers that are not
                             // defined members of EntityTypes are dropped silently instead of
                             // failing the request.
@@ -188,7 +188,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
 
             if (entityType == EntityTypes.User)
             {
-                _userQuotaService.SetUserQuotaRelation(entityId, quotaId);
+                _userQuotaService.SetUserQuotaRelation(entityId, quotaId, false);
                 return;
             }
 
@@ -204,7 +204,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
 
             if (quotaEntityRelation.EntityType == EntityTypes.User)
             {
-                _userQuotaService.SetUserQuotaRelation(quotaEntityRelation.EntityId, quotaEntityRelation.QuotaId);
+                _userQuotaService.SetUserQuotaRelation(quotaEntityRelation.EntityId, quotaEntityRelation.QuotaId, false);
                 return;
             }
 
@@ -256,7 +256,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
             {
                 EntityTypes.Directory => _directoryService.GetDirectory(entityId)?.CustomerId ?? 0,
                 EntityTypes.Role => _roleService.GetRole(entityId)?.CustomerId ?? 0,
-                EntityTypes.Rooms => _directoryService.GetDirectory(entityId)?.CustomerId ?? 0,
+                EntityTypes.Room => _directoryService.GetDirectory(entityId)?.CustomerId ?? 0,
                 EntityTypes.User => _userService.GetByIds(new List<long> { entityId }).FirstOrDefault()?.CustomerId ?? 0,
                 _ => throw new ApiException(ApiStatusCode.BadRequest, 51006)
             };
@@ -347,7 +347,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
             {
                 EntityTypes.Directory => GetDirectoryRelation(relation),
                 EntityTypes.Role => GetRoleRelation(relation),
-                EntityTypes.Rooms => GetRoomRelation(relation),
+                EntityTypes.Room => GetRoomRelation(relation),
                 EntityTypes.User => GetUserRelation(relation),
                 _ => throw new ApiException(ApiStatusCode.BadRequest, 51006)
             };
@@ -411,7 +411,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
             {
                 EntityTypes.Directory => _directoryService.GetDirectory(entityId)?.CustomerId ?? 0,
                 EntityTypes.Role => _roleService.GetRole(entityId)?.CustomerId ?? 0,
-                EntityTypes.Rooms => _directoryService.GetDirectory(entityId)?.CustomerId ?? 0,
+                EntityTypes.Room => _directoryService.GetDirectory(entityId)?.CustomerId ?? 0,
                 EntityTypes.User => _userService.GetByIds(new List<long> { entityId }).FirstOrDefault()?.CustomerId ?? 0,
                 _ => throw new ApiException(ApiStatusCode.BadRequest, 51006)
             };
@@ -528,7 +528,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
             return new QuotaEntityRelation
             {
                 EntityId = id,
-                EntityType = EntityTypes.Rooms
+                EntityType = EntityTypes.Room
             };
         }
 
@@ -598,7 +598,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
                 EntityTypes.User => UserActionsHelper.GetProfileUrl(_messageSettingsService, quota.EntityId),
                 EntityTypes.Directory => UserActionsHelper.GetFolderUrl(_messageSettingsService, quota.EntityId),
                 EntityTypes.Role => UserActionsHelper.GetRoleUrl(_messageSettingsService, quota.EntityId),
-                EntityTypes.Rooms => UserActionsHelper.GetRoomsUrl(_messageSettingsService, quota.EntityId),
+                EntityTypes.Room => UserActionsHelper.GetRoomsUrl(_messageSettingsService, quota.EntityId),
                 _ => string.Empty
             };
 

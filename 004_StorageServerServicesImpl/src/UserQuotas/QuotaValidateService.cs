@@ -51,9 +51,9 @@ public sealed class QuotaValidateService(IUserQuotaService userQuotaService,
         var quotaRelations = new List<QuotaEntityRelation>();
         // A root user directory is checked only against its home-folder relation. Its parents are
         // never looked up.
-        if (directory.Type == DocumentDirectoryType.RootUserDirectory)
+        if (directory.Type == Storage.Server.Contracts.Files.DirectoryType.MyDocument)
         {
-            var directoryQuotaRelation = _quotaRelationsRepository.GetByEntityId(EntityTypes.UserHomeFolderApp, directoryId);
+            var directoryQuotaRelation = _quotaRelationsRepository.GetByEntityId(EntityTypes.Directory, directoryId);
 
             if (directoryQuotaRelation is not null)
             {

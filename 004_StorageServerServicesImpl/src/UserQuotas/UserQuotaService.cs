@@ -26,6 +26,7 @@ using Storage.Server.Services.UserQuotas.Entities;
 using Storage.Server.Contracts.Messages.Migration;
 using Microsoft.Extensions.Logging;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
+using TenantQuotaState = Storage.Server.Contracts.Payments.Repositories.TenantQuotaState;
 
 namespace Storage.Server.Services.Impl.UserQuotas
 {
@@ -242,7 +243,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
                     // move details are stored as JSON in the task.
                     migrationProcess = _taskRepository.Save(new UserTask
                     {
-                        Type = UserTaskType.MigrateStorageProcess,
+                        Type = UserTaskType.MigrateQuotaStorage,
                         Status = UserTaskStatus.Created,
                         UserId = -1L,
                         Json = Newtonsoft.Json.JsonConvert.SerializeObject(new QuotaStorageMigrationData
@@ -312,7 +313,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
                 else _taskRepository.CancelQuotaMigrations(quotaId);
                 process = _taskRepository.Save(new UserTask
                 {
-                    Type = UserTaskType.MigrateStorageProcess,
+                    Type = UserTaskType.MigrateQuotaStorage,
                     Status = UserTaskStatus.Created,
                     UserId = -1L,
                     Json = Newtonsoft.Json.JsonConvert.SerializeObject(new QuotaStorageMigrationData
@@ -378,7 +379,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
         {
             var result = new UserMetricsSummary { Metrics = metrics };
             // Задаём настройки квоты. Вначале пытаемся получить явную связь из метрик пользователя. Если связи нет, то получаем назначенные квоты через связь
-            var quotaId = metrics.QuotaId ?? _quotaRelationsRepository.GetByEntityId(EntityTypes.User, metrics.UserId)?.QuotaId;
+            var quotaId = _quotaRelationsRepository.GetByEntityId(EntityTypes.User, metrics.UserId)?.QuotaId;
             if (quotaId != null)
                 result.Quota = Get(quotaId.Value, culture);
             return result;
@@ -453,8 +454,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
                     : relatedQuotas.OrderByDescending(quota => quota.Size).ThenBy(quota => quota.Id).First().StorageId;
             }
             // Если квот у групп нет, применяем метрики и связи пользователя.
-            var quotaId = _userQuotasRepository.GetMetricsByUser(user.Id)?.QuotaId
-                ?? _quotaRelationsRepository.GetByEntityId(EntityTypes.User, user.Id)?.QuotaId;
+            var quotaId = _quotaRelationsRepository.GetByEntityId(EntityTypes.User, user.Id)?.QuotaId;
             if (quotaId == null)
                 return _userQuotasRepository.GetDefaultByCustomer(user.CustomerId)?.StorageId;
             return _userQuotasRepository.GetById(quotaId.Value)?.StorageId;
@@ -723,7 +723,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
                     _taskRepository.CancelUserQuotaMigrations(userId);
                     process = _taskRepository.Save(new UserTask
                     {
-                        Type = UserTaskType.MigrateStorageProcess,
+                        Type = UserTaskType.MigrateQuotaStorage,
                         Status = UserTaskStatus.Created,
                         UserId = -1L,
                         Json = Newtonsoft.Json.JsonConvert.SerializeObject(new QuotaStorageMigrationData
@@ -838,8 +838,8 @@ namespace Storage.Server.Services.Impl.UserQuotas
                         if (process == null)
                             process = _taskRepository.Save(new UserTask
                             {
-                                Type = UserTaskType.MigrateStorageProcess,
-                                Status = UserTaskStatus.IsProgress,
+                                Type = UserTaskType.MigrateQuotaStorage,
+                                Status = UserTaskStatus.InProgress,
                                 UserId = -1L,
                                 Json = Newtonsoft.Json.JsonConvert.SerializeObject(new QuotaStorageMigrationData
                                 {
@@ -853,7 +853,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
                         // one.
                         var children = changedUsers.Select(item => new UserTask
                         {
-                            Type = UserTaskType.MigrateUserStorage,
+                            Type = UserTaskType.MigrateQuotaUser,
                             Status = UserTaskStatus.Created,
                             ParentId = process.Id,
                             UserId = item.UserId,
@@ -901,7 +901,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
         private UserTask BuildMigrationRequest(long quotaId, int customerId, long source, long target, long? user)
             => new()
                    {
-                       Type = UserTaskType.MigrateStorageProcess,
+                       Type = UserTaskType.MigrateQuotaStorage,
                        Status = UserTaskStatus.Created,
                        UserId = -1L,
                        Json = Newtonsoft.Json.JsonConvert.SerializeObject(new QuotaStorageMigrationData { QuotaId = quotaId, CustomerId = customerId, SourceStorageId = source, TargetStorageId = target, SingleUserId = user })

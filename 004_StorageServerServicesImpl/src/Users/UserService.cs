@@ -372,7 +372,7 @@ namespace Storage.Server.Services.Impl.Users
             {
                 // A token is produced only when avatar metadata exists. A user flagged HasAvatar
                 // without metadata gets null, while a user without an avatar gets an empty string.
-                bool exists = _avatarManager.GetAvatarsInfo([user.Id]).FirstOrDefault() != null;
+                bool exists = _avatarManager.GetAvatarsInfo([user.Id], AvatarType.User).FirstOrDefault() != null;
                 tokenAvatar = exists ? UrlsHelper.GetAvatarUrlToken(user.Id, user.ApiContext?.Token) : null;
             }
             var contact = user.Contact;
@@ -429,7 +429,7 @@ namespace Storage.Server.Services.Impl.Users
             string tokenAvatar = null;
             if (user.HasAvatar)
             {
-                bool exists = _avatarManager.GetAvatarsInfo([user.Id]).FirstOrDefault() != null;
+                bool exists = _avatarManager.GetAvatarsInfo([user.Id], AvatarType.User).FirstOrDefault() != null;
                 if (exists)
                 {
                     tokenAvatar = UrlsHelper.GetAvatarUrlToken(user.Id, user.ApiContext?.Token);
@@ -492,7 +492,7 @@ namespace Storage.Server.Services.Impl.Users
             string tokenAvatar = null;
             if (user.HasAvatar)
             {
-                bool exists = _avatarManager.GetAvatarsInfo([user.Id]).FirstOrDefault() != null;
+                bool exists = _avatarManager.GetAvatarsInfo([user.Id], AvatarType.User).FirstOrDefault() != null;
                 if (exists)
                 {
                     tokenAvatar = UrlsHelper.GetAvatarUrlToken(user.Id, user.ApiContext?.Token);
@@ -801,7 +801,7 @@ namespace Storage.Server.Services.Impl.Users
 
             if (user.HasAvatar)
             {
-                AvatarMetadata avatarInfo = _avatarManager.GetAvatarsInfo([userId]).FirstOrDefault();
+                AvatarMetadata avatarInfo = _avatarManager.GetAvatarsInfo([userId], AvatarType.User).FirstOrDefault();
                 value.Avatar = avatarInfo != null ? UrlsHelper.GetAvatarUrlToken(user.Id, user.ApiContext?.Token) : null;
             }
 

@@ -737,7 +737,7 @@ namespace Storage.Dal.Postgre.Impl.Auth
 			{
 				throw new ArgumentOutOfRangeException(nameof(limit));
 			}
-			return GetActiveTokens(userId, limit);
+			return GetActiveTokens(userId, (int?)limit);
 		}
 
 		private List<AccessToken> GetActiveTokens(long userId, int? limit)

@@ -2,7 +2,6 @@ using System.Data;
 using System.Globalization;
 using Dapper;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Models.EntityFilter;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Auth.Entities;
@@ -21,13 +20,13 @@ public sealed class RoleRepository : RepositoryBase, IRoleRepository
     /// </summary>
     private readonly string _select = $"SELECT r.\"Id\",r.\"Name\",r.\"Type\",r.\"CustomerId\",r.\"ParentId\",r.\"ExternalId\", " +
                                       $"r.\"Timestamp\", r.\"ChangeDate\", r.\"OwnerId\", r.\"Origin\", r.\"PermissionRoleId\" FROM public.\"Roles\" as r " +
-                                      $"JOIN public.\"Customers\" as c ON c.\"Id\" = r.\"CustomerId\" AND c.\"Status\" = {(int)CustomerStatus.Normal} ";
+                                      $"JOIN public.\"Customers\" as c ON c.\"Id\" = r.\"CustomerId\" AND c.\"Status\" = {(int)Server.Contracts.Models.CustomerStatus.Active} ";
     /// <summary>
     /// Count counterpart of _select with the same customer-status join, so GetCount agrees with
     /// GetList for the same filters.
     /// </summary>
     private readonly string _selectCount = $"SELECT count(r.\"Id\") FROM public.\"Roles\" as r " +
-                                            $"JOIN public.\"Customers\" as c ON c.\"Id\" = r.\"CustomerId\" AND c.\"Status\" = {(int)CustomerStatus.Normal} ";
+                                            $"JOIN public.\"Customers\" as c ON c.\"Id\" = r.\"CustomerId\" AND c.\"Status\" = {(int)Server.Contracts.Models.CustomerStatus.Active} ";
 
     /// <summary>
     /// .ctor
@@ -391,7 +390,7 @@ public sealed class RoleRepository : RepositoryBase, IRoleRepository
             case RoleSortField.ChangeDate:
                 sortField = "r.\"ChangeDate\"";
                 break;
-            case RoleSortField.CountOfUsers:
+            case RoleSortField.UserCount:
                 sortField = "gr.UserCount";
                 break;
         }
@@ -678,7 +677,7 @@ SELECT EXISTS (
             Origin = (int)role.Origin,
             UseStoredScope = useStoredScope,
             UserType = (int)Server.Contracts.Models.RoleType.User,
-            LocalOrigin = (int)Server.Contracts.Models.RoleOrigin.Local
+            LocalOrigin = (int)Server.Contracts.ItemOrigin.Local
         });
 
         if (exists)

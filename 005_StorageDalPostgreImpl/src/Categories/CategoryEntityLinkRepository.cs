@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
-using Storage.Server.Common.Extensions.Rewrite.Contracts.Factories;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Categories;
-using Storage.Server.Contracts.Extensions;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Categories;
-using Storage.Server.Dal.Categories.Entities;
 using Storage.Server.Dal.Entities;
 
 namespace Storage.Dal.Postgre.Impl.Categories

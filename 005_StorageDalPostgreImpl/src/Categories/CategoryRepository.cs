@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Storage.Server.Common.Extensions.Rewrite.Contracts.Factories;
 using Storage.Server.Contracts.Categories;
-using Storage.Server.Contracts.Extensions;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
@@ -131,7 +129,7 @@ namespace Storage.Dal.Postgre.Impl.Categories
 				EntityId = entityId,
 				EntityType = (int)entityType,
 				DirectoryId = directoryId,
-				DirectoryType = (int)EntityTypes.DocumentDirectory,
+				DirectoryType = (int)EntityTypes.Directory,
 				Offset = offset,
 				Size = size
 			}, buffered: true).ToList();

@@ -209,7 +209,7 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
             // во всех кастомерс где есть хоть чтото
             var customerIds = string.Join(",", request.CustomerIds);
             //пользователи из источников кастомерс
-            string userIds = $"""u."Id" IN (SELECT DISTINCT uar."UserId" FROM public."UserAccessRights" AS  uar  WHERE uar."EntityId" IN ({customerIds}) AND uar."EntityType"={(int)AccessRightsEntityType.Customer} AND  uar."Type">{-(int)AccessRightFilterType.OnlyRead})""";
+            string userIds = $"""u."Id" IN (SELECT DISTINCT uar."UserId" FROM public."UserAccessRights" AS  uar  WHERE uar."EntityId" IN ({customerIds}) AND uar."EntityType"={(int)EntityTypes.Customer} AND  uar."Type">{(int)AccessType.Deny})""";
 
             var groups = string.Empty;
             if (request.GroupIds.FastAny())
@@ -343,7 +343,7 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
                 case UserSortField.Login:
                     fieldName = "u.\"Login\"";
                     break;
-                case UserSortField.DateAdded:
+                case UserSortField.Timestamp:
                     fieldName = "c.\"Timestamp\"";
                     break;
                 default:

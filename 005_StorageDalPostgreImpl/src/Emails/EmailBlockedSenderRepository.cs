@@ -1,6 +1,6 @@
 using System.Data;
 using Dapper;
-using Storage.Server.Contracts.Enums;
+using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Emails;
@@ -119,7 +119,7 @@ public sealed class EmailBlockedSenderRepository : RepositoryBase, IEmailBlocked
                         userEmailId,
                         customerIds = customerIds.ToArray(),
                         addressBookIds = addressBookIds.ToArray(),
-                        customerEntityType = (int)UserAccessRights.AccessRightEntityType.Customer,
+                        customerEntityType = (int)EntityTypes.Customer,
                         denyAccessType = (int)AccessType.Deny,
                         hasGlobalCustomerAccess
                     },
@@ -186,7 +186,7 @@ public sealed class EmailBlockedSenderRepository : RepositoryBase, IEmailBlocked
                     email,
                     customerIds = customerIds.ToArray(),
                     addressBookIds = addressBookIds.ToArray(),
-                    customerEntityType = (int)UserAccessRights.AccessRightEntityType.Customer,
+                    customerEntityType = (int)EntityTypes.Customer,
                     denyAccessType = (int)AccessType.Deny,
                     hasGlobalCustomerAccess
                 });

@@ -1,5 +1,8 @@
 using Dapper;
+using Storage.Server.Contracts;
 using Storage.Server.Contracts.BackgroundTasks;
+using Storage.Server.Contracts.Entities.Email;
+using Storage.Server.Contracts.Locks;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
@@ -44,7 +47,7 @@ namespace Storage.Dal.Postgre.Impl.Emails
         /// Alive-process condition over the "pr" (ProcessRegistry) alias
         /// </summary>
         private static readonly string AliveProcessCondition =
-            $"pr.\"Status\" = {(int)ProcessRegistryStatusType.Running} " +
+            $"pr.\"Status\" = {(int)ProcessStatus.Active} " +
             "AND pr.\"Heartbeat\" > timezone('utc', now()) " +
             $"- interval '{ProcessDeadThresholdSeconds} seconds'";
 
@@ -54,7 +57,7 @@ namespace Storage.Dal.Postgre.Impl.Emails
         /// </summary>
         private static readonly string UnsentCondition =
             $"(si.\"Status\" IS NULL OR si.\"Status\" IN " +
-            $"({(int)EmailStatusType.Pending}, {(int)EmailStatusType.Executing})) " +
+            $"({(int)EmailMessageSendState.None}, {(int)EmailMessageSendState.Sending})) " +
             "AND coalesce(si.\"SmtpTryCount\", 0) < @MaxSmtpTryCount " +
             "AND coalesce(si.\"ImapTryCount\", 0) < @MaxImapTryCount";
 
@@ -62,8 +65,8 @@ namespace Storage.Dal.Postgre.Impl.Emails
         /// Active background task condition over the "bt" (EmailBackgroundTasks) alias
         /// </summary>
         private static readonly string ActiveTaskCondition =
-            $"bt.\"Status\" IN ({(int)BackgroundTaskStatusType.HasBeenScheduled}, " +
-            $"{(int)BackgroundTaskStatusType.Running}, {(int)BackgroundTaskStatusType.Waiting})";
+            $"bt.\"Status\" IN ({(int)BackgroundTaskStatus.Pending}, " +
+            $"{(int)BackgroundTaskStatus.Running}, {(int)BackgroundTaskStatus.Waiting})";
 
         #endregion Helper SQL fragments
 
@@ -75,8 +78,8 @@ namespace Storage.Dal.Postgre.Impl.Emails
         /// </summary>
         private static string EntityTypeExpression(string alias) =>
             $"CASE WHEN {alias}.\"UserEmailId\" > 0 " +
-            $"THEN {(int)LockEntityType.UserEmail} " +
-            $"ELSE {(int)LockEntityType.Customer} END";
+            $"THEN {(int)EntityTypes.UserEmail} " +
+            $"ELSE {(int)EntityTypes.Customer} END";
 
         /// <summary>
         /// Owner lock entity id SQL expression of the email(user)/customer section selected by the "UserEmailId" column,
@@ -202,7 +205,7 @@ namespace Storage.Dal.Postgre.Impl.Emails
             string sql =
                 "SELECT pr.\"Key\" AS \"ProcessKey\", count(m.\"UserEmailId\")::int AS \"MailboxCount\" " +
                 "FROM public.\"ProcessRegistry\" pr LEFT JOIN public.\"EmailTasksMap\" m ON m.\"ProcessKey\" = pr.\"Key\" " +
-                $"WHERE pr.\"ProcessType\" = {(int)ProcessRegistryProcessType.CoordinatorProcess} AND {AliveProcessCondition} " +
+                $"WHERE pr.\"ProcessType\" = {(int)ProcessType.Processing} AND {AliveProcessCondition} " +
                 "GROUP BY pr.\"Key\", pr.\"Id\" ORDER BY pr.\"Id\";";
 
             IDbConnection con = GetConnection(ctx);
@@ -312,9 +315,9 @@ namespace Storage.Dal.Postgre.Impl.Emails
                 "RETURNING \"EntityType\", \"EntityId\", \"LockOwnerId\") " +
                 "UPDATE public.\"EmailTasksMap\" m SET \"ProcessKey\" = l.\"LockOwnerId\", \"UpdatedAt\" = timezone('utc', now()) " +
                 "FROM locked l WHERE m.\"UserEmailId\" = CASE WHEN l.\"EntityType\" = " +
-                $"{(int)LockEntityType.UserEmail} THEN l.\"EntityId\"::bigint ELSE 0 END " +
+                $"{(int)EntityTypes.UserEmail} THEN l.\"EntityId\"::bigint ELSE 0 END " +
                 "AND m.\"CustomerId\" = CASE WHEN l.\"EntityType\" = " +
-                $"{(int)LockEntityType.Customer} THEN l.\"EntityId\"::bigint ELSE 0 END;";
+                $"{(int)EntityTypes.Customer} THEN l.\"EntityId\"::bigint ELSE 0 END;";
 
             // The map update matches the locked rows back by key, so a customer lock binds (0,
             // CustomerId) and a user lock binds (UserEmailId, 0). For example, EntityId '42' with

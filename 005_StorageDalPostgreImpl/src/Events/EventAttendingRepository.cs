@@ -1,3 +1,9 @@
+using Dapper;
+using Storage.Server.Contracts.Events;
+using Storage.Server.Contracts.Helpers;
+using Storage.Server.Dal;
+using Storage.Server.Dal.Events;
+
 namespace Storage.Dal.Postgre.Impl.Events;
 
 public sealed class EventAttendingRepository : RepositoryBase, IEventAttendingRepository
@@ -110,7 +116,8 @@ public sealed class EventAttendingRepository : RepositoryBase, IEventAttendingRe
         else
         {
             const string query = @"UPDATE public.""EventAttending"" set ""Type"" = :Type, ""StartDate"" = :StartDate, ""EndDate"" = :EndDate, ""Description"" = :Description where ""Id""=:Id";
-            con.Execute(query, param);
+            // param was built before the Id lookup above, so the found Id is passed here.
+            con.Execute(query, new { item.Id, param.Type, param.StartDate, param.EndDate, param.Description });
         }
         return item;
     }

@@ -1,3 +1,10 @@
+using Dapper;
+using Storage.Server.Contracts.Events;
+using Storage.Server.Contracts.Helpers;
+using Storage.Server.Contracts.Models;
+using Storage.Server.Dal;
+using Storage.Server.Dal.Events;
+
 namespace Storage.Dal.Postgre.Impl.Events;
 
 public sealed class EventCategoryRepository : RepositoryBase, IEventCategoryRepository

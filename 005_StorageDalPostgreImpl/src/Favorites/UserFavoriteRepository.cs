@@ -1,3 +1,10 @@
+using Dapper;
+using Storage.Server.Contracts;
+using Storage.Server.Contracts.Helpers;
+using Storage.Server.Dal;
+using Storage.Server.Dal.Entities;
+using Storage.Server.Dal.Favorites;
+
 namespace Storage.Dal.Postgre.Impl.Favorites;
 
 public sealed class UserFavoriteRepository : RepositoryBase, IUserFavoriteRepository

@@ -1,3 +1,7 @@
+using Dapper;
+using Storage.Server.Dal;
+using Storage.Server.Dal.Federation;
+
 namespace Storage.Dal.Postgre.Impl.Federation;
 
 public sealed class ReplicationCursorRepository : RepositoryBase, IReplicationCursorRepository

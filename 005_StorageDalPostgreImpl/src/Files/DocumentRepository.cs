@@ -839,8 +839,8 @@ namespace Storage.Dal.Postgre.Impl.Files
 			}
 
 			p.Add(":documentEntityType", (int)EntityTypes.File);
-			p.Add(":denyAccessType", (int)AccessRight.Deny);
-			p.Add(":maxAccessRight", (int)AccessRight.ShareObject);
+			p.Add(":denyAccessType", (int)AccessType.Deny);
+			p.Add(":maxAccessRight", (int)AccessType.ShareManage);
 
 			if (hasGivenFilter)
 			{

@@ -13,7 +13,7 @@ namespace Storage.Dal.Postgre.Impl.Locks;
 /// <summary>
 /// LockStat repository implementation for PostgreSQL.
 /// </summary>
-public sealed class LockStatRepository : RepositoryBase, ILockStatRepository
+public sealed partial class LockStatRepository : RepositoryBase, ILockStatRepository
 {
     private const string DeadlockSqlState = "40P01";
     private const int RunningStatus = 1;
@@ -298,9 +298,9 @@ public sealed class LockStatRepository : RepositoryBase, ILockStatRepository
             if (nextAllowed.HasValue)
             {
                 return new TimeBasedLockResult(
-                    HasExecuted: true,
+                    Acquired: true,
                     NextAllowedAt: nextAllowed.Value,
-                    WaitDuration: null);
+                    TimeUntilNextAllowed: null);
             }
 
             // Read back actual state
@@ -313,9 +313,9 @@ public sealed class LockStatRepository : RepositoryBase, ILockStatRepository
                 : null;
 
             return new TimeBasedLockResult(
-                HasExecuted: false,
+                Acquired: false,
                 NextAllowedAt: nextAllowedAfter,
-                WaitDuration: waitDurationAfter);
+                TimeUntilNextAllowed: waitDurationAfter);
         }
         catch
         {
@@ -485,10 +485,10 @@ public sealed class LockStatRepository : RepositoryBase, ILockStatRepository
                 if (current == null || current.LockedUntil == null)
                     return new LockReleaseResult(LockReleaseOutcome.AlreadyReleased);
 
-                return new LockReleaseResult(LockReleaseOutcome.ReplacedOwner);
+                return new LockReleaseResult(LockReleaseOutcome.NotOwned);
             }
 
-            return new LockReleaseResult(LockReleaseOutcome.Success);
+            return new LockReleaseResult(LockReleaseOutcome.Released);
         }
         catch
         {

@@ -317,6 +317,11 @@ UPDATE public.""NotificationReads"" SET ""ReadDate""=:date WHERE ""UserId""=:use
 
     public void Delete(List<long> ids)
     {
+        // The ids are notification ids (the bell alerts of event reminders); their user links go with them.
+        if (!ids.FastAny()) return;
+        using var con = GetConnection();
+        con.Execute(@"DELETE FROM public.""NotificationUsers"" WHERE ""NotificationId"" = ANY(:ids); DELETE FROM public.""Notifications"" WHERE ""Id"" = ANY(:ids);",
+            new { ids = ids.ToArray() });
     }
 
     public void DeleteOldNotifications(DateTime from)

@@ -4,7 +4,8 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
-using Storage.Server.Contracts.DataTable;
+using Storage.Server.Contracts;
+using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
@@ -265,7 +266,7 @@ public sealed class ProfileFiltersRepository : RepositoryBase, IProfileFiltersRe
             ? "TRUE"
             : $"({customerCondition} OR " +
               $"u.\"Id\" IN (SELECT uar.\"UserId\" FROM public.\"UserAccessRights\" uar " +
-              $"WHERE uar.\"EntityId\" IN ({customerIdsInJoin}) AND uar.\"EntityType\" = {(int)EntityType.Customer} " +
+              $"WHERE uar.\"EntityId\" IN ({customerIdsInJoin}) AND uar.\"EntityType\" = {(int)EntityTypes.Customer} " +
               $"AND uar.\"Type\" > {-4096}))";
 
         // Gender counts only Active and Banned users. Email counts instead exclude only Deleted,

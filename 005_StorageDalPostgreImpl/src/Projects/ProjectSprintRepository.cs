@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
+using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Dal;
@@ -187,7 +188,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
 
             if (request.User != null)
             {
-                p.Add(":entityType", (int)EntityType.Sprint);
+                p.Add(":entityType", (int)EntityTypes.Sprint);
                 p.Add(":userId", request.User.Id);
 
                 query =
@@ -370,7 +371,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
             // The custom views that point at this project's sprints are deleted first, in the same
             // batch. The subquery needs the sprint rows to still exist, so this statement must run
             // before the sprint delete.
-            var queryCast = $@"DELETE FROM public.""CustomViews"" WHERE ""EntityType""={(int)EntityType.Sprint} " +
+            var queryCast = $@"DELETE FROM public.""CustomViews"" WHERE ""EntityType""={(int)EntityTypes.Sprint} " +
                             $@"and ""EntityId"" IN (SELECT ""Id"" FROM public.""ProjectSprints"" WHERE ""ProjectId""= {id}); ";
 
             var whereCond = SqlHelper.GetWhere(condition);

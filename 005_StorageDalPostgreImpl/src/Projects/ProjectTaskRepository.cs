@@ -237,7 +237,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
 			using var conn = GetConnection();
 			conn.Execute(idsQuery, parameters);
 		}
-		public List<(long id, long oldTypeId)> UpdateType(ICollection<long> oldTypeIds, long newTypeId)
+		public List<(long oldStatusId, long newStatusId)> UpdateType(ICollection<long> oldTypeIds, long newTypeId)
 		{
 			if (!oldTypeIds.FastAny())
 			{
@@ -509,7 +509,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 				{
 					// An unrecognised direction yields an empty string, and the column sorts in
 					// PostgreSQL's default ascending order.
-					orderByFields.Add($"{groupFieldName} {GetSortDirection(request.GroupOrderField)}");
+					orderByFields.Add($"{groupFieldName} {GetSortDirection(request.GroupOrderField.ToString())}");
 				}
 			}
 
@@ -536,7 +536,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 
 				if (!string.IsNullOrEmpty(groupFieldName))
 				{
-					orderByFields.Add($"{groupFieldName} {GetSortDirection(request.SubGroupField)}");
+					orderByFields.Add($"{groupFieldName} {GetSortDirection(request.SubGroupField.ToString())}");
 				}
 			}
 
@@ -564,7 +564,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 
 				if (!string.IsNullOrEmpty(sortFieldName))
 				{
-					orderByFields.Add($"{sortFieldName} {GetSortDirection(request.SortOrderField)}");
+					orderByFields.Add($"{sortFieldName} {GetSortDirection(request.SortOrderField.ToString())}");
 				}
 			}
 			//добавляем основную сортировку
@@ -660,7 +660,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 				condition.Add($"entity.\"ParentId\"=:parentId");
 				p.Add(":parentId", request.ParentId);
 			}
-			else if (request.Exclude.HasFlag(ItemsExcludeFilter.NotInParent))
+			else if (request.Exclude.HasFlag(ItemsExcludeFilter.Subtasks))
 			{
 				condition.Add($"entity.\"ParentId\" IS NULL");
 			}
@@ -873,31 +873,31 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 			string sqlOperator;
 			switch (additionalTaskFilter.Compare)
 			{
-				case TaskFilterCompare.Empty:
+				case TaskFilterCompare.IsEmpty:
 					// For text fields an empty string counts as empty, the same as NULL.
 					return valueKind == TaskFilterValueKind.Text ? $"({field} IS NULL OR {field}='')" : $"{field} IS NULL";
-				case TaskFilterCompare.NotEmpty:
+				case TaskFilterCompare.IsNotEmpty:
 					return valueKind == TaskFilterValueKind.Text ? $"({field} IS NOT NULL AND {field}<>'')" : $"{field} IS NOT NULL";
-				case TaskFilterCompare.NotEquals:
+				case TaskFilterCompare.NotEqual:
 					// IS DISTINCT FROM lets rows whose column is NULL match a not-equals filter.
 					sqlOperator = " IS DISTINCT FROM ";
 					break;
-				case TaskFilterCompare.Equals:
+				case TaskFilterCompare.Equal:
 					sqlOperator = "=";
 					break;
-				case TaskFilterCompare.Bigger:
+				case TaskFilterCompare.MoreThan:
 					sqlOperator = ">";
 					break;
-				case TaskFilterCompare.Lower:
+				case TaskFilterCompare.LessThan:
 					sqlOperator = "<";
 					break;
-				case TaskFilterCompare.BiggerOrEquals:
+				case TaskFilterCompare.MoreOrEqual:
 					sqlOperator = ">=";
 					break;
-				case TaskFilterCompare.LowerOrEquals:
+				case TaskFilterCompare.LessOrEqual:
 					sqlOperator = "<=";
 					break;
-				case TaskFilterCompare.NotDefined:
+				case TaskFilterCompare.None:
 				// Compare values not listed here, Contains among them, yield no condition, so the
 				// filter is ignored for plain fields.
 				default:
@@ -920,12 +920,12 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 			// the task carries no link to that label.
 			switch (additionalTaskFilter.Compare)
 			{
-				case TaskFilterCompare.Empty:
+				case TaskFilterCompare.IsEmpty:
 					return "NOT EXISTS (" + labelsSubQuery + ")";
-				case TaskFilterCompare.NotEmpty:
+				case TaskFilterCompare.IsNotEmpty:
 					return "EXISTS (" + labelsSubQuery + ")";
-				case TaskFilterCompare.Equals:
-				case TaskFilterCompare.NotEquals:
+				case TaskFilterCompare.Equal:
+				case TaskFilterCompare.NotEqual:
 					if (!TaskFilterValueConverter.TryConvert(additionalTaskFilter.Value,
 							TaskFilterValueKind.Number, out object labelIdObj))
 					{
@@ -933,7 +933,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 					}
 					p.Add(parameterName, labelIdObj);
 					var labelEquals = $"EXISTS ({labelsSubQuery} AND ll.\"LabelId\"=:{parameterName})";
-					return additionalTaskFilter.Compare == TaskFilterCompare.NotEquals ? "NOT " + labelEquals : labelEquals;
+					return additionalTaskFilter.Compare == TaskFilterCompare.NotEqual ? "NOT " + labelEquals : labelEquals;
 				default:
 					return string.Empty;
 			}
@@ -954,11 +954,11 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 			var valuesSubQuery = "SELECT 1 FROM public.\"ProjectTaskAttributeValues\" av WHERE av.\"TaskId\"=entity.\"Id\"" + attributeIdFilter;
 			switch (additionalTaskFilter.Compare)
 			{
-				case TaskFilterCompare.Empty:
+				case TaskFilterCompare.IsEmpty:
 					return "NOT EXISTS (" + valuesSubQuery + ")";
-				case TaskFilterCompare.NotEmpty:
+				case TaskFilterCompare.IsNotEmpty:
 					return "EXISTS (" + valuesSubQuery + ")";
-				case TaskFilterCompare.NotDefined:
+				case TaskFilterCompare.None:
 					return string.Empty;
 			}
 			if (!TaskFilterValueConverter.TryConvert(additionalTaskFilter.Value,
@@ -967,7 +967,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 				throw new ApiException(ApiStatusCode.BadRequest, "Incorrect filter value for field " + additionalTaskFilter.FieldName);
 			}
 			// Contains is a case-insensitive substring match on the stored text value.
-			if (additionalTaskFilter.Compare == TaskFilterCompare.Contains)
+			if (additionalTaskFilter.Compare == TaskFilterCompare.Like)
 			{
 				p.Add(parameterName, $"%{attributeValue}%");
 				return $"EXISTS ({valuesSubQuery} AND av.\"Value\" ILIKE :{parameterName})";
@@ -975,19 +975,19 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 			p.Add(parameterName, attributeValue);
 			var sqlOperator = additionalTaskFilter.Compare switch
 			{
-				TaskFilterCompare.Equals => "=",
-				TaskFilterCompare.Bigger => ">",
-				TaskFilterCompare.Lower => "<",
-				TaskFilterCompare.BiggerOrEquals => ">=",
-				TaskFilterCompare.LowerOrEquals => "<=",
-				TaskFilterCompare.NotEquals => " IS DISTINCT FROM ",
+				TaskFilterCompare.Equal => "=",
+				TaskFilterCompare.MoreThan => ">",
+				TaskFilterCompare.LessThan => "<",
+				TaskFilterCompare.MoreOrEqual => ">=",
+				TaskFilterCompare.LessOrEqual => "<=",
+				TaskFilterCompare.NotEqual => " IS DISTINCT FROM ",
 				_ => string.Empty
 			};
 			if (string.IsNullOrEmpty(sqlOperator))
 			{
 				return string.Empty;
 			}
-			if (additionalTaskFilter.Compare == TaskFilterCompare.NotEquals)
+			if (additionalTaskFilter.Compare == TaskFilterCompare.NotEqual)
 			{
 				// NotEquals means no value of the task, for that attribute, equals the given one.
 				// A task with no value at all therefore matches.

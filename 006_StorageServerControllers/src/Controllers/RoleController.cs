@@ -146,7 +146,7 @@ namespace Storage.Server.Controllers.Controllers
         [RequiresPermission("roles.read")]
         public IActionResult GetListWithCounter(string like = null)
         {
-            var roles = _roleRepository.GetRolesWithUsersCount(CurrentUser.CustomerId, like: like);
+            var roles = _roleRepository.GetRolesWithUsersCount(CurrentUser.CustomerId, null, like: like);
             var permissionRoles = GetPermissionRoles(roles.Select(x => x.PermissionRoleId));
             var resultRoles = roles
                 .Select(role => MapRoleModel(role, CurrentUser.CustomerId, permissionRoles))

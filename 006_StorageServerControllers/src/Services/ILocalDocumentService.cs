@@ -211,7 +211,7 @@ namespace Storage.Server.Controllers.Services
         /// <summary>
         /// Creates a new document from the request.
         /// </summary>
-        List<DocumentDataModel> Create(Services.Impl.CreateDocumentRequest request, User user, 
+        List<DocumentDataModel> Create(CreateDocumentRequest request, User user, 
             Contracts.Models.ApiContext context = null);
         /// <summary>
         /// Checks that an upload of the given size is allowed at the target and returns a long

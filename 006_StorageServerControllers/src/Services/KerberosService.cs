@@ -174,7 +174,7 @@ namespace Storage.Server.Controllers.Services
             {
                 // The device is looked up only by uid. A new one is saved with placeholder
                 // description, model and versions.
-                var device = _deviceRepository.Get(deviceUid);
+                var device = _deviceRepository.GetByUid(deviceUid);
 
                 if (device == null)
                 {

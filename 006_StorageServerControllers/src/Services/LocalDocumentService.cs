@@ -18,7 +18,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 
 using Storage.HostBase;
-using Storage.HostBase.Security;
 
 using Storage.Server.Controllers.Controllers.Helpers;
 using Storage.Server.Controllers.Controllers.Entities;
@@ -26,12 +25,10 @@ using Storage.Server.Controllers.Controllers.Entities;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Enums;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Services.Helpers;
-using Storage.Server.Services.Converters;
 using Storage.Server.Services.Contacts;
 using Storage.Server.Services.Dlp;
 using Storage.Server.Services.Files.Entities;
@@ -49,13 +46,10 @@ using Storage.Server.Services.FileGroups.Entities;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.Favorites;
-using Storage.Server.Dal.Exports;
 using Storage.Server.Dal.UserActions;
-using Storage.Server.Dal.UserActions.Enums;
 using Storage.Server.Dal.Auth;
 using Newtonsoft.Json;
 
-using Storage.Server.Contracts.Users;
 using Storage.Server.Contracts.Chat;
 
 using DevGroup.iCalendar.CalDav.Server.WebDav.Interfaces;
@@ -64,7 +58,6 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Common.Helpers;
-using Storage.Server.Contracts.Attribute;
 using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Services.Entities;
 using Storage.Server.Controllers.Services.Impl;
@@ -75,7 +68,6 @@ using Storage.Server.Services.AccessRights;
 using Storage.Server.Services.Impl;
 using Storage.Server.Services.Impl.Helpers;
 using Storage.Server.Services.Impl.Mappings;
-using Storage.Server.Services.Impl.Streams;
 using Storage.Server.Services.Users;
 using Storage.Server.Services.UserQuotas;
 using Storage.Server.Services.UserQuotas.Entities;
@@ -85,13 +77,13 @@ using Storage.Server.Services.UserActions.Entities;
 using Storage.Server.Dal.Dlp;
 using Storage.Server.Services.Customers;
 
-using Storage.Server.Common.Models;
 using Storage.Server.Dal;
 using Microsoft.Extensions.Primitives;
 using Storage.Server.Services.Categories;
 using Microsoft.Net.Http.Headers;
 
 using FileResult = Storage.Server.Services.Files.Entities.FileResult;
+using Device = Storage.Server.Contracts.Models.Device;
 
 
 namespace Storage.Server.Controllers.Services

@@ -21,5 +21,9 @@ namespace Storage.Server.Dal.Auth
         /// Выход из системы
         /// </summary>
         Logout = 3,
+        /// <summary>
+        /// Вход через внешнего поставщика удостоверений (OAuth 2.0; OAuth20Controller другой версии); новое значение.
+        /// </summary>
+        ExternalIdp = 4,
     }
 }

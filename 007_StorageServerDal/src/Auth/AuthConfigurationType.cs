@@ -9,5 +9,7 @@ namespace Storage.Server.Dal.Auth
         Saml2 = 1,
         OAuth2 = 2,
         Kerberos = 3,
+        /// <summary> KeyCloak (ЕСИА) sign-in settings, read by KeyCloakAuthService; a new value </summary>
+        KeyCloak = 4,
     }
 }

@@ -28,5 +28,11 @@ public enum FederationChangeAction : short
     /// <summary>Отзыв ключа пользователя</summary>
     KeyRevoke = 11,
     /// <summary>Изменение набора ролей пользователя</summary>
-    RoleChange = 12
+    RoleChange = 12,
+    /// <summary>Изменение настроек безопасности пользователя (FederationChangeNotifier.UserSecurityChanged)</summary>
+    SecurityChange = 13,
+    /// <summary>Сохранение новой сущности: то же, что Create (FederationChangeNotifier)</summary>
+    Save = Create,
+    /// <summary>Первичная выгрузка сущности: то же, что Create (FederationOutbox backfill)</summary>
+    Insert = Create
 }

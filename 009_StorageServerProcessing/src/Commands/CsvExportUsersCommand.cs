@@ -120,7 +120,7 @@ public sealed class CsvExportUsersCommand : ICommand
                     {
                         CustomerId = _customerId,
                         Name = roleExportParent,
-                        Type = RoleType.UsersRole,
+                        Type = RoleType.User,
                         ParentId = parent?.Id
                     });
 

@@ -22,7 +22,7 @@ public sealed class DeleteGlobalTrashCommand : ICommand
     private readonly ILogger _logger;
     private readonly int _retentionDays;
 
-    private readonly DirectoryType _directoryType = DirectoryType.TrashForLibrary;
+    private readonly DirectoryType _directoryType = DirectoryType.GlobalTrash;
     private const int DefaultRetentionDays = 30;
     private const int MinHoursBetweenCleanups = 12;
 

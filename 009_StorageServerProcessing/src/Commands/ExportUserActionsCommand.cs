@@ -30,7 +30,7 @@ public class ExportUserActionsCommand: ICommand, IDisposable
         {
             // The status is set before publishing but saved only after it, so if Publish throws,
             // the schedule is not stored as queued.
-            s.Status = ActionExportStatus.Queued;
+            s.Status = ActionExportStatus.Execute;
             
             var message = new ExportUserActionsMessage
             {

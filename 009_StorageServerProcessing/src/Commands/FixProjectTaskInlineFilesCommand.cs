@@ -235,7 +235,7 @@ namespace Storage.Server.Processing.Commands
                 EntityId = task.Id,
                 EntityType = EntityTypes.ProjectTask,
                 Name = file.Name,
-                Type = ProjectAttachmentType.File,
+                Type = ProjectAttachmentType.Default,
                 ProjectId = task.ProjectId,
                 Timestamp = null
             };

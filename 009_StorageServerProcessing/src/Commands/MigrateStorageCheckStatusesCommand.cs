@@ -35,13 +35,13 @@ public sealed class MigrateStorageCheckStatusesCommand : ICommand
         RecoverQuotaMigrations();
 
         var tasks = _taskRepository.GetTasksByType(UserTaskType.MigrateStorage)
-            .Where(x => x.Status == UserTaskStatus.InProcess);
+            .Where(x => x.Status == UserTaskStatus.InProgress);
 
         foreach (var task in tasks)
         {
             var fileTasks = _taskRepository.GetTasksByParentId(task.Id);
 
-            var pendingFiles = fileTasks.Where(file => file.Status is UserTaskStatus.SentForExecution or UserTaskStatus.InProcess).ToList();
+            var pendingFiles = fileTasks.Where(file => file.Status is UserTaskStatus.New or UserTaskStatus.InProgress).ToList();
 
             // Any child not in SentForExecution or InProcess counts as processed, whatever its
             // outcome.
@@ -64,7 +64,7 @@ public sealed class MigrateStorageCheckStatusesCommand : ICommand
 
             // An in-process file counts as done only when it can be read from the target storage.
             // Files still elsewhere stay InProcess and are checked again on the next run.
-            foreach (var fileTask in fileTasks.Where(task => task.Status == UserTaskStatus.InProcess))
+            foreach (var fileTask in fileTasks.Where(task => task.Status == UserTaskStatus.InProgress))
             {
                 var migrateFileCommand = JsonConvert.DeserializeObject<MigrateFileMessage>(fileTask.Json);
                 
@@ -164,7 +164,7 @@ public sealed class MigrateStorageCheckStatusesCommand : ICommand
                     }
                     else
                     {
-                        _taskRepository.SetMigrationStatusIfActive(task.Id, UserTaskStatus.InProcess, percent);
+                        _taskRepository.SetMigrationStatusIfActive(task.Id, UserTaskStatus.InProgress, percent);
                     }
                 }
                 catch (Exception ex)

@@ -55,9 +55,9 @@ public sealed class ProcessFoldersClearSettingsCommand : ICommand
     // A batch size below 1 is raised to 1 before chunking, because Chunk throws on sizes under 1.
     _batchSize = MessageHandlerSettingsHelper.GetAttIntValue(settings, "batchSize", 100);
     _defaultTrashRetentionPeriod = GetPeriodSetting(settings, "defaultTrashRetentionPeriod",
-      ClearDirectoryPeriods.MonthCleaning);
+      ClearDirectoryPeriods.Month);
     _defaultGlobalTrashRetentionPeriod = GetPeriodSetting(settings, "defaultGlobalTrashRetentionPeriod",
-      ClearDirectoryPeriods.MonthCleaning);
+      ClearDirectoryPeriods.Month);
   }
 
   public void Dispose()
@@ -110,7 +110,7 @@ public sealed class ProcessFoldersClearSettingsCommand : ICommand
   {
     // Disabled settings are dropped before loading directories, because PublishMessages throws on
     // NotEnabled.
-    var settingsList = settings.Where(s => s.RetentionPeriod != ClearDirectoryPeriods.NotEnabled).ToList();
+    var settingsList = settings.Where(s => s.RetentionPeriod != ClearDirectoryPeriods.None).ToList();
     if (settingsList.Count == 0)
     {
       return;
@@ -150,14 +150,14 @@ public sealed class ProcessFoldersClearSettingsCommand : ICommand
     // Customer-wide templates have DirectoryId 0 and are keyed by customer id; if a customer has
     // several, the first one is used.
     var customerSettings = _directoriesRetentionPeriodSettingsRepository
-                             .GetCustomerSettings(DirectoryType.UserTrash)
+                             .GetCustomerSettings(DirectoryType.Trash)
                              .Where(t => t.DirectoryId == 0)
                              .GroupBy(t => t.OwnerId)
                              .ToDictionary(g => g.Key, g => g.First());
 
     // The comparison is false for a null OwnerId, so the OwnerId!.Value calls below never see
     // null.
-    var trashes = _documentDirectoryRepository.Get(DirectoryType.UserTrash)
+    var trashes = _documentDirectoryRepository.Get(DirectoryType.Trash)
                     .Where(d => d.OwnerId > 0);
 
     foreach (var batch in trashes.ToList().Chunk(Math.Max(_batchSize, 1)))
@@ -242,7 +242,7 @@ public sealed class ProcessFoldersClearSettingsCommand : ICommand
     var fallback = new DirectoryRetentionPeriodSetting
     {
       RetentionPeriod = defaultPeriod,
-      NotificationPeriod = ClearDirectoryNotifyPeriods.NotEnabled,
+      NotificationPeriod = ClearDirectoryNotifyPeriods.None,
     };
 
     PublishIfEnabled(fallback, ownerId, ownerType, dir, candidates);
@@ -251,7 +251,7 @@ public sealed class ProcessFoldersClearSettingsCommand : ICommand
   private void PublishIfEnabled(DirectoryRetentionPeriodSetting setting, long ownerId, EntityTypes ownerType,
     DocumentDirectory directory, List<CleanupCandidate> candidates)
   {
-    if (setting.RetentionPeriod == ClearDirectoryPeriods.NotEnabled)
+    if (setting.RetentionPeriod == ClearDirectoryPeriods.None)
     {
       return;
     }
@@ -294,23 +294,23 @@ public sealed class ProcessFoldersClearSettingsCommand : ICommand
 
     switch (setting.RetentionPeriod)
     {
-      case ClearDirectoryPeriods.WeekCleaning:
+      case ClearDirectoryPeriods.Week:
         expirationDate = DateTime.UtcNow.AddDays(-WeekDays);
         break;
 
-      case ClearDirectoryPeriods.TwoWeekCleaning:
+      case ClearDirectoryPeriods.TwoWeeks:
         expirationDate = DateTime.UtcNow.AddDays(-TwoWeekDays);
         break;
 
-      case ClearDirectoryPeriods.MonthCleaning:
+      case ClearDirectoryPeriods.Month:
         expirationDate = DateTime.UtcNow.AddMonths(-1);
         break;
 
-      case ClearDirectoryPeriods.TwoMonthCleaning:
+      case ClearDirectoryPeriods.TwoMonths:
         expirationDate = DateTime.UtcNow.AddMonths(-2);
         break;
 
-      case ClearDirectoryPeriods.ThreeMonthCleaning:
+      case ClearDirectoryPeriods.ThreeMonths:
         expirationDate = DateTime.UtcNow.AddMonths(-3);
         break;
 
@@ -323,7 +323,7 @@ public sealed class ProcessFoldersClearSettingsCommand : ICommand
     // notices being enabled.
     candidates.Add(new CleanupCandidate(directoryId, directory.Type, directory.Timestamp, expirationDate));
 
-    if (setting.NotificationPeriod == ClearDirectoryNotifyPeriods.NotEnabled)
+    if (setting.NotificationPeriod == ClearDirectoryNotifyPeriods.None)
     {
       return;
     }
@@ -346,7 +346,7 @@ public sealed class ProcessFoldersClearSettingsCommand : ICommand
         notificationDate = expirationDate.AddDays(5);
         break;
 
-      case ClearDirectoryNotifyPeriods.WeekDays:
+      case ClearDirectoryNotifyPeriods.Week:
         notificationDate = expirationDate.AddDays(7);
         break;
 

@@ -25,7 +25,7 @@ public sealed class SpaceStatisticsCommand : ICommand
 
     public void Execute()
     {
-        var items = _statisticRepository.GetUser();
+        var items = _statisticRepository.GetUser(null, null, null);
         // Large initial capacity to avoid repeated buffer growth for big reports.
         StringBuilder sb = new StringBuilder(600000);
 

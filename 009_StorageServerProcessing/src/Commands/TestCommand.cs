@@ -36,7 +36,7 @@ public sealed class TestCommand : ICommand
     public void Execute()
     {
         // The same id is used to look up both the invite and the email message.
-        var selectedInvite = _eventEmailInviteRepository.GetInviteByMessage(27953001);
+        var selectedInvite = _eventEmailInviteRepository.GetInviteByMessage(27953001, null);
         var selectedEmail = _emailMessageRepository.GetByIds(new List<long>{27953001}, false);
 
         // The email is null if the message lookup returns nothing; it is passed on as is.

@@ -88,7 +88,7 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 		// A directory link without the Loading right stops the run here. Process checks the same
 		// condition again as hasLink, so the two must be kept in step.
 		if (message.AccessLink is { EntityType: EntityTypes.Directory, } &&
-			!message.AccessLink.AccessType.HasRights(FileAccess.Loading))
+			!message.AccessLink.AccessType.HasRights(FileAccess.CanDownload))
 		{
 			_logger.LogError("Does not have access rights to directory {DirectoryId}", directory.Id);
 			UserTaskUpdate(task, UserTaskStatus.Error);
@@ -99,7 +99,7 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 		// the link checks alone.
 		if (message.User != null && message.AccessLink == null)
 		{
-			var hasRightToDirectory = _directoryService.HasRightsToDirectory(directory.Id, message.User);
+			var hasRightToDirectory = _directoryService.HasRightsToDirectory(directory.Id, message.User, FileAccess.Read);
 			if (!hasRightToDirectory)
 			{
 				_logger.LogError("User {UserId} does not have access rights to directory {DirectoryId}",
@@ -186,7 +186,7 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 	/// <param name="directory">директория</param>
 	private static string GetNameDir(DocumentDirectory directory)
 	{
-		if (directory.Type == DirectoryType.UserDisk)
+		if (directory.Type == DirectoryType.Default)
 		{
 			return directory.Name;
 		}
@@ -212,7 +212,7 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 
 		var entity = new FileEntity
 		{
-			AccessModifier = AccessModifiers.Private,
+			AccessModifier = (int)FileAccessModifier.Private,
 			MimeType       = "application/zip",
 			Name           = fileName,
 			Size    = fs.Length,
@@ -271,7 +271,7 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 		var files                 = new List<DocumentInfo>();
 		var subDirs = new List<DocumentDirectory>();
 		var hasLink = accessLink is { EntityType: EntityTypes.Directory, } &&
-		              accessLink.AccessType.HasRights(FileAccess.Loading);
+		              accessLink.AccessType.HasRights(FileAccess.CanDownload);
 
 		if (_logger.IsEnabled(LogLevel.Information))
 		{
@@ -317,12 +317,12 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 				if (user != null)
 				{
 					var ids = files.Select(doc => doc.Id).ToList();
-					allowed = _documentService.HasRightsToDocuments(user, FileAccess.Loading, ids).ToHashSet();
+					allowed = _documentService.HasRightsToDocuments(user, FileAccess.CanDownload, ids).ToHashSet();
 				}
 
 				// A link that grants Loading on this directory allows all of its documents, on top
 				// of the user's own rights.
-				if (hasLink && _directoryService.HasRightToDirectory(accessLink!, directory.Id, FileAccess.Loading))
+				if (hasLink && _directoryService.HasRightToDirectory(accessLink!, directory.Id, FileAccess.CanDownload))
 				{
 					allowed.UnionWith(files.Select(document => document.Id));
 				}
@@ -337,14 +337,14 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 				var allowedDirs     = new HashSet<long>();
 				if (user != null)
 				{
-					allowedDirs = _directoryService.HasRightsToDirectories(subDirIds, user, FileAccess.Loading).ToHashSet();
+					allowedDirs = _directoryService.HasRightsToDirectories(subDirIds, user, FileAccess.CanDownload).ToHashSet();
 				}
 
 				if (hasLink)
 				{
 					foreach (var subDirId in subDirIds)
 					{
-						if (_directoryService.HasRightToDirectory(accessLink!, subDirId, FileAccess.Loading))
+						if (_directoryService.HasRightToDirectory(accessLink!, subDirId, FileAccess.CanDownload))
 						{
 							allowedDirs.Add(subDirId);
 						}

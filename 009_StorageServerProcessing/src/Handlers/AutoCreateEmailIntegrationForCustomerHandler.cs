@@ -107,7 +107,7 @@ public sealed class AutoCreateEmailIntegrationForCustomerHandler : IMessageHandl
 					switch (_emailServerIntegrationService.CheckEmailExists(userEmail))
 					{
 						// Если в системе уже существует такой пользователь - ставим пароль
-						case EmailExistsStatus.Confirmed:
+						case EmailExistsStatus.Exists:
 							// When the mailbox already exists, its password is reset to the new
 							// one before the link is saved, so the stored password matches the
 							// server.
@@ -117,7 +117,7 @@ public sealed class AutoCreateEmailIntegrationForCustomerHandler : IMessageHandl
 							_emailService.SaveExists(userEmail, user, true);
 
 							continue;
-						case EmailExistsStatus.Error:
+						case EmailExistsStatus.Invalid:
 							_logger.LogWarning("Invalid data {UserEmail}", user.Email);
 							continue;
 						default:

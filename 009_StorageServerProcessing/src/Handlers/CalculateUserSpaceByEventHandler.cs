@@ -105,7 +105,7 @@ public sealed class CalculateUserSpaceByEventHandler :
 
 		//Берем id корневых папок
 		var directoryIds = new List<long>(1);
-		var rootFolder = _directoryService.GetFolderByType(user, DirectoryType.Documents);
+		var rootFolder = _directoryService.GetFolderByType(user, DirectoryType.MyDocument);
 		if (rootFolder != null)
 		{
 			directoryIds.Add(rootFolder.Id);

@@ -113,10 +113,10 @@ public sealed class ConvertDocumentMessageHandler: IMessageHandler<ConvertDocume
 		// uses to fetch the source.
 		var linkItem = new LinkItem
 		{
-			AccessType = AccessType.Download,
+			AccessType = AccessType.CanDownload,
 			EntityId = doc.Id,
-			EntityType = EntityTypes.Documents,
-			LifeTime = LinkLifeTimeType.TimeCount,
+			EntityType = EntityTypes.Document,
+			LifeTime = LinkLifeTimeType.TimeLimit,
 			UserId = message.Task.UserId,
 			Version = doc.FileId,
 			Uid = Guid.NewGuid().ToString(),

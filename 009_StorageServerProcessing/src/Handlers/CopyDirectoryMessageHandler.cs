@@ -96,7 +96,7 @@ public sealed class CopyDirectoryMessageHandler: IMessageHandler<CopyDirectoryMe
 				var actionBase = new UserActionData
 				{
 					UserId = message.User.Id,
-					Type = UserActionType.DirectoryCopied,
+					Type = UserActionType.CopyDirectory,
 					EntityType = EntityTypes.Folder,
 					EntityId = fromDirectory.Id,
 					CustomerId = message.User.CustomerId,

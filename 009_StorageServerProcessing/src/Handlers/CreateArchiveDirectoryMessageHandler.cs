@@ -89,7 +89,7 @@ namespace Storage.Server.Processing.Handlers
                 return;
             }
 
-            if (!_directoryService.HasRightsToDirectory(directory.Id, message.User, AccessType.READ))
+            if (!_directoryService.HasRightsToDirectory(directory.Id, message.User, AccessType.Read))
             {
                 _logger.LogError("User {UserId} does not have access rights to directory {DirectoryId}", message.User.Id, directory.Id);
 
@@ -167,7 +167,7 @@ namespace Storage.Server.Processing.Handlers
                 // action's Id.
                 foreach (UserActionData a in baseActions)
                 {
-                    AddUserActions(a, actions, EntityTypes.Documents);
+                    AddUserActions(a, actions, EntityTypes.Document);
                 }
 
                 // The archive id and name are known only after ZipDir. Clones made earlier are
@@ -269,10 +269,10 @@ namespace Storage.Server.Processing.Handlers
             {
                 var action = new UserActionData
                 {
-                    UserId = message.User?.Id ?? UserService.Temp_nobody,
+                    UserId = message.User?.Id ?? -1,
                     Date = DateTime.UtcNow,
                     Type = UserActionType.APIDirDownload,
-                    EntityType = EntityTypes.Directories,
+                    EntityType = EntityTypes.Directory,
                     EntityId = directory.Id,
                     CustomerId = message.User?.CustomerId,
                     Obj = new DirectoryUserActionJson
@@ -302,10 +302,10 @@ namespace Storage.Server.Processing.Handlers
                     {
                         var action = new UserActionData
                         {
-                            UserId = message.User?.Id ?? UserService.Temp_nobody,
+                            UserId = message.User?.Id ?? -1,
                             Date = DateTime.UtcNow,
                             Type = UserActionType.APIDirDownload,
-                            EntityType = EntityTypes.Directories,
+                            EntityType = EntityTypes.Directory,
                             EntityId = messageSubDirectoryId,
                             CustomerId = message.User?.CustomerId,
                             Obj = new DirectoryUserActionJson
@@ -334,10 +334,10 @@ namespace Storage.Server.Processing.Handlers
                     {
                         var action = new UserActionData
                         {
-                            UserId = message.User?.Id ?? UserService.Temp_nobody,
+                            UserId = message.User?.Id ?? -1,
                             Date = DateTime.UtcNow,
                             Type = UserActionType.APIFileDownload,
-                            EntityType = EntityTypes.Documents,
+                            EntityType = EntityTypes.Document,
                             EntityId = +messageDocumentId,
                             CustomerId = message.User?.CustomerId,
                             Obj = new DocumentUserActionJson
@@ -370,12 +370,12 @@ namespace Storage.Server.Processing.Handlers
         {
             if (directory.HasValue)
             {
-                AddUserActions(baseAction, actions, EntityTypes.Directories, directory.Value);
+                AddUserActions(baseAction, actions, EntityTypes.Directory, directory.Value);
             }
 
             if (!directory.HasValue || directory.Value != message.DestDirId && message.DestDirId != 0)
             {
-                AddUserActions(baseAction, actions, EntityTypes.Directories, message.DestDirId);
+                AddUserActions(baseAction, actions, EntityTypes.Directory, message.DestDirId);
             }
         }
 
@@ -415,7 +415,7 @@ namespace Storage.Server.Processing.Handlers
 
             var fileMessage = new FileEntity
             {
-                AccessModifier = FileAccessModifiers.@private,
+                AccessModifier = (int)FileAccessModifier.Private,
                 DirectoryId = message.DestDirId,
                 MimeType = "application/zip",
                 Name = fileName,
@@ -512,7 +512,7 @@ namespace Storage.Server.Processing.Handlers
                 if (documents.FastAny())
                 {
                     List<long> idsDoc = documents.Select(doc => doc.Id).ToList();
-                    HashSet<long> allowed = _documentService.HasRightsToDocuments(user, AccessType.READ, idsDoc)
+                    HashSet<long> allowed = _documentService.HasRightsToDocuments(user, AccessType.Read, idsDoc)
                         .ToHashSet();
 
                     // Labels are dropped even when the user has rights to them. A document whose
@@ -523,7 +523,7 @@ namespace Storage.Server.Processing.Handlers
                 if (subDirectories.FastAny())
                 {
                     List<long> ids = subDirectories.Select(subDir => subDir.Id).ToList();
-                    HashSet<long> allowed = _directoryService.HasRightsToDirectories(ids, user, AccessType.READ)
+                    HashSet<long> allowed = _directoryService.HasRightsToDirectories(ids, user, AccessType.Read)
                         .ToHashSet();
                     subDirectories = subDirectories.Where(subDir => allowed.Contains(subDir.Id)).ToList();
                 }

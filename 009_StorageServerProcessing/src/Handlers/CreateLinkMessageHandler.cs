@@ -41,17 +41,17 @@ public sealed class CreateLinkMessageHandler : IMessageHandler<CreateLinkMessage
         var link = message.Link;
 
         // Type.
-        var type = UserActionType.LinkCreate;
+        var type = UserActionType.AddLink;
 
         // Lifetimes not listed here keep LinkCreate. Hour maps to the same type as Never.
         switch (link.LifeTime)
         {
-            case Contracts.Entities.LinkLifeTimeType.SoonEnds:
+            case Contracts.Entities.LinkLifeTimeType.TimeLimit:
                 type = UserActionType.LinkCreateSoonEnds;
                 break;
             
             case Contracts.Entities.LinkLifeTimeType.Hour:
-            case Contracts.Entities.LinkLifeTimeType.Never:
+            case Contracts.Entities.LinkLifeTimeType.Unlimited:
                 type = UserActionType.LinkCreateNeverEnds;
                 break;
         }

@@ -140,7 +140,7 @@ public sealed class IndexingDocumentMessageHandler : IMessageHandler<IndexingDoc
                     AccessType = AccessType.Read,
                     EntityId = doc.Id,
                     EntityType = EntityTypes.Document,
-                    LifeTime = LinkLifeTimeType.Time,
+                    LifeTime = LinkLifeTimeType.TimeLimit,
                     UserId = message.UserId,
                     Version = doc.FileId,
                     Uid = Guid.NewGuid().ToString(),

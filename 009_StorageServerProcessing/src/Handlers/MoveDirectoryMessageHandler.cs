@@ -88,7 +88,7 @@ public sealed class MoveDirectoryMessageHandler : IMessageHandler<MoveDirectoryM
                 return;
             
             var toDir = _directoryService.GetDirectory(message.ToDirectoryId);
-            if (toDir.Type == FileStorage.Contracts.DocumentDirectoryType.ExternalUser)
+            if (toDir.Type == Storage.Server.Contracts.Files.DirectoryType.ExternalUser)
             {
                 // For an external-user target, ownership goes back to the original owner, falling
                 // back to the author and then the current owner.

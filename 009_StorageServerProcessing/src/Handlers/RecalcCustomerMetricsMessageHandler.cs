@@ -27,7 +27,7 @@ public sealed class RecalcCustomerMetricsMessageHandler : IMessageHandler<Recalc
 
         // The pending request is completed before the recalculation, so a change arriving while it
         // runs can queue a new request instead of being absorbed by this one.
-        _recalcRequestRepository.Complete(RecalcEntityType.Customer, message.CustomerId);
+        _recalcRequestRepository.Complete(RecalcEntityType.CustomerMetrics, message.CustomerId);
         _quotasRepository.RecalcMetricsForCustomer(message.CustomerId);
     }
 }

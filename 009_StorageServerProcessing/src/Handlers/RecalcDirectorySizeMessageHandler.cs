@@ -46,7 +46,7 @@ public sealed class RecalcDirectorySizeMessageHandler : IMessageHandler<RecalcDi
         ArgumentNullException.ThrowIfNull(message);
 
         // Completed before recalculating so changes made during the run can raise a fresh request.
-        _recalcRequestRepository.Complete(RecalcEntityType.Directory, message.DirectoryId);
+        _recalcRequestRepository.Complete(RecalcEntityType.DirectorySize, message.DirectoryId);
         var result = _documentDirectoryRepository.RecalcSize(message.DirectoryId);
         if (result == null)
         {
@@ -74,7 +74,7 @@ public sealed class RecalcDirectorySizeMessageHandler : IMessageHandler<RecalcDi
     {
         // TryRequest lets only one pending request per directory publish a message, which
         // collapses bursts of changes into one recalculation.
-        if (_recalcRequestRepository.TryRequest(RecalcEntityType.Directory, directoryId, StaleRequestAfter))
+        if (_recalcRequestRepository.TryRequest(RecalcEntityType.DirectorySize, directoryId, StaleRequestAfter))
         {
             _bus.Publish(new RecalcDirectorySizeMessage { DirectoryId = directoryId });
         }
@@ -82,7 +82,7 @@ public sealed class RecalcDirectorySizeMessageHandler : IMessageHandler<RecalcDi
 
     private void RequestCustomerMetrics(int customerId)
     {
-        if (_recalcRequestRepository.TryRequest(RecalcEntityType.Customer, customerId, StaleRequestAfter))
+        if (_recalcRequestRepository.TryRequest(RecalcEntityType.CustomerMetrics, customerId, StaleRequestAfter))
         {
             _bus.Publish(new RecalcCustomerMetricsMessage { CustomerId = customerId });
         }

@@ -200,7 +200,7 @@ namespace Storage.Server.Processing.Handlers
                     {
                         EmailId = sendUser.Id,
                         CustomerId = user.CustomerId,
-                        Type = EmailMessageSendType.Notification,
+                        Type = EmailMessageSendType.Notify,
                     });
                 }
             }

@@ -181,7 +181,7 @@ namespace Storage.Server.Processing.Handlers
                     {
                         DocumentId = documentId,
                         UserId = user.Id,
-                        ChangeType = DocumentAccessChangeType.AccessRevoked,
+                        ChangeType = DocumentAccessChangeType.Revoked,
                         CorrelationId = correlationId,
                     };
 

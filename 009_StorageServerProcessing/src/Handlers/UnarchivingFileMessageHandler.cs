@@ -10,6 +10,7 @@ using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Files;
+using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
 using Storage.Server.Dal.Entities;
 using Storage.Server.Dal.Files;
@@ -120,7 +121,7 @@ namespace Storage.Server.Processing.Handlers
                     // checks fail, and the task is closed as Error without throwing so the message
                     // is not retried.
                     if (!_directoryService.HasRightsToDirectory(destDirId, message.User, Contracts.AccessType.Write) &&
-                        !_directoryService.HasRightsToDirectory(destDirId, message.User, Contracts.AccessType.All))
+                        !_directoryService.HasRightsToDirectory(destDirId, message.User, Contracts.AccessType.Full))
                     {
                         _logger.LogWarning("Unarchive rejected: user {UserId} has no write access to directory {DirectoryId}",
                             message.User?.Id, destDirId);
@@ -216,7 +217,7 @@ namespace Storage.Server.Processing.Handlers
                 UserId = message.User.Id,
                 Date = DateTime.UtcNow,
                 CustomerId = message.User.CustomerId,
-                Type = UserActionType.DocumentUnarchived,
+                Type = UserActionType.UnZipDocument,
                 EntityType = EntityTypes.Document,
                 EntityId = message.DocumentId,
                 Obj = new DocumentUserActionJson
@@ -263,7 +264,7 @@ namespace Storage.Server.Processing.Handlers
                 {
                     var file = new FileEntity
                     {
-                        AccessModifier = (byte)AccessModifier.ByDirectory,
+                        AccessModifier = (byte)FileAccessModifier.Private,
                         DirectoryId = parentDirId,
                         MimeType = FileMimeType.GetMimeType(name),
                         Name = name,
@@ -369,7 +370,7 @@ namespace Storage.Server.Processing.Handlers
                 var userAction = new UserActionData
                 {
                     UserId = user?.Id ?? -1,
-                    Type = UserActionType.CreateDirectory,
+                    Type = UserActionType.AddDirectory,
                     Date = DateTime.UtcNow,
                     EntityType = EntityTypes.Directory,
                     EntityId = newDir.Id,

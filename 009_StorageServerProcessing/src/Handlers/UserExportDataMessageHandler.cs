@@ -152,7 +152,7 @@ namespace Storage.Server.Processing.Handlers
 
                 // Root directories and the user are written back onto the incoming item, mutating
                 // the message.
-                var rootDictionary = _directoryService.GetRootDirectories(targetUser);
+                var rootDictionary = _directoryService.GetRootDirectories(targetUser, false);
                 user.RootDictionary = rootDictionary;
 
                 user.User = targetUser;

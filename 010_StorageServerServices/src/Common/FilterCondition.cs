@@ -19,4 +19,9 @@ public class FilterCondition
     /// Date bounds, for date filters.
     /// </summary>
     public DateRangeModel DateRange { get; set; }
+
+    /// <summary>
+    /// Numeric bounds, for range filters (used quota size).
+    /// </summary>
+    public NumRangeModel NumRange { get; set; }
 }

@@ -102,5 +102,28 @@ public enum FilterType
     [Description("CreateDate")]
     CreateDate,
     [Description("ModifiedDate")]
-    ModifiedDate
+    ModifiedDate,
+
+    /// <summary>Names of the same filters used by controllers of another version (Statistics, UserQuotas, UsersHistory, UserActions).</summary>
+    Customer = CustomerFilter,
+    User = UsersFilter,
+    Users = UsersFilter,
+    Type = RoleTypeFilter,
+    Role = RoleFilter,
+    RoleType = RoleTypeFilter,
+    UserType = UserTypeFilter,
+    Supervisor = SupervisorFilter,
+    Position = PositionFilter,
+    Quota = QuotaFilter,
+    Gender = GenderFilter,
+    EmailStatus = EmailStatusFilter,
+    UserAction = ActionTypesFilter,
+    AuthAction = ActionTypesFilter,
+
+    /// <summary>Date range of the listed actions (UsersHistory, UserActions, Statistics of another version); a new value.</summary>
+    [Description("Date")]
+    Date = 32,
+    /// <summary>Kinds of user actions (UserActionsController of another version); a new value.</summary>
+    [Description("KindUserAction")]
+    KindUserAction = 33
 }

@@ -28,6 +28,10 @@ namespace Storage.Server.Services.Contacts
     /// </summary>
     public enum SearchField
     {
-        All, FileName, Content, OwnerId, DocumentId, FileId
+        All, FileName, Content, OwnerId, DocumentId, FileId,
+
+        /// <summary>Names of All used by files of another version (ILocalDocumentService, MediaController): no field filter.</summary>
+        None = All,
+        Default = All
     }
 }

@@ -237,13 +237,13 @@ public sealed class ExternalLinkStatisticsService : IExternalLinkStatisticsServi
 				[
 					new ListFilterItemValue
 					{
-						Name = AccessType.View.ToString(),
+						Name = "View",
 						Id = (long)AccessType.View,
 						Count = await _externalLinkStatisticsRepository.GetAccessTypeFilterCounterAsync(repRequet, AccessType.View, allowedCustomers).ConfigureAwait(false)
 					},
 					new ListFilterItemValue
 					{
-						Name = AccessType.Download.ToString(),
+						Name = "Download",
 						Id = (long)AccessType.Download,
 						Count = await _externalLinkStatisticsRepository.GetAccessTypeFilterCounterAsync(repRequet, AccessType.Download, allowedCustomers).ConfigureAwait(false)
 					},

@@ -1,5 +1,6 @@
 using System.Globalization;
 
+using Storage.Server.Common;
 using Storage.Server.Common.Helpers;
 using Storage.Server.Contracts.Entities.ExternalLinks.Models;
 

@@ -9,6 +9,10 @@ namespace Storage.Server.Services.Emails
         None = 0,
         Exists = 1,
         NotExists = 2,
-        Invalid = 3
+        Invalid = 3,
+        /// <summary> The mailbox has no server integration set up; the next free value (004 ApiEmailServerIntegrationService) </summary>
+        NoServerIntegrationSetting = 4,
+        /// <summary> The mail server answered with a gateway fault; the next free value (004 EmailService.7) </summary>
+        BadGatewayFault = 5
     }
 }

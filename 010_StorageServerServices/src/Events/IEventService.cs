@@ -18,7 +18,13 @@ namespace Storage.Server.Services.Events
     public enum NotifyChannels
     {
         None    = 0b00,
-        Email   = 0b01
+        Email   = 0b01,
+        /// <summary>Channels of another version used by EventService (004 Events): in-app notification, the Outlook
+        /// integration and chat stickers; new bits. All is every channel.</summary>
+        InAppNotification = 0b0010,
+        Outlook = 0b0100,
+        Stickers = 0b1000,
+        All = Email | InAppNotification | Outlook | Stickers
     }
 
     public interface IEventService

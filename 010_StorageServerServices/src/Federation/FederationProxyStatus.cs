@@ -17,5 +17,13 @@ namespace Storage.Server.Services.Federation
         /// Готов к проксированию.
         /// </summary>
         Ready = 2,
+        /// <summary>
+        /// Сервер не федеративный (свой или без адреса): то же, что Local (FederationApiGateway).
+        /// </summary>
+        NotFederated = Local,
+        /// <summary>
+        /// Проксировать на сервер федерации: то же, что Ready (FederationApiGateway).
+        /// </summary>
+        Proxy = Ready,
     }
 }

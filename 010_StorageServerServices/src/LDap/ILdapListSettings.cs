@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Storage.Server.Dal.Customer;
-using Storage.Services.LDAP;
 
 namespace Storage.Server.Services.LDap
 {

@@ -1,4 +1,3 @@
-using Storage.Services.LDAP;
 
 namespace Storage.Server.Services.LDap
 {

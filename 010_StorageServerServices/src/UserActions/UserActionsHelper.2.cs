@@ -51,7 +51,7 @@ public static class UserActionsHelper
                 return "Роль";
             case EntityTypes.Project:
                 return "Проект";
-            case EntityTypes.MailAttacmentHash:
+            case EntityTypes.EmailAttachment:
                 return "Вложение почты";
         }
 
@@ -72,17 +72,17 @@ public static class UserActionsHelper
             case UserNotificationType.GROUP_CHAT_MADE_ADMIN:
             case UserNotificationType.GROUP_CHAT_RENAME:
                 return messageSettingsService.GetFolderUrl(id);
-            case UserNotificationType.ShareFile:
-            case UserNotificationType.ShareFolder:
+            case UserNotificationType.DocumentShare:
+            case UserNotificationType.DirectoryShare:
             case UserNotificationType.CollaboraNotification:
-            case UserNotificationType.TaskComment:
+            case UserNotificationType.TaskCommentAdded:
             case UserNotificationType.TaskDescriptionMention:
             case UserNotificationType.TaskCommentMention:
             case UserNotificationType.TaskChecklistMention:
             case UserNotificationType.WikiPageMention:
             case UserNotificationType.WikiSectionMention:
             case UserNotificationType.WikiCommentMention:
-            case UserNotificationType.DocumentCommentMention:
+            case UserNotificationType.DocumentMention:
                 return messageSettingsService.GetDocumentUrl(id);
             // Task reminders open the project folder page, not a single task.
             case UserNotificationType.TaskReminder:
@@ -235,50 +235,50 @@ public static class UserActionsHelper
 		    // Код модуля: 2 (Календарь)
 		    case UserActionType.DeleteCalendar:
 		    case UserActionType.AddEvent:
-		    case UserActionType.ShareEvent:
-		    case UserActionType.ShareCalendar:
+		    case UserActionType.EntityShareEvent:
+		    case UserActionType.EntityShareCalendar:
 		    case UserActionType.DeleteEvent:
 			    return Modules.Calendar;
 		    // Код модуля: 3 (Документы)
-		    case UserActionType.CreateDocument:
-		    case UserActionType.CreateLink:
-		    case UserActionType.CreateLinkExternal:
+		    case UserActionType.AddDocument:
+		    case UserActionType.AddLink:
+		    case UserActionType.AddExternalLink:
 		    case UserActionType.AddFavoriteDocument:
 		    case UserActionType.GetDocuments:
 		    case UserActionType.DownloadDocument:
 		    case UserActionType.UploadDocument:
-		    case UserActionType.DownloadSharedDocument:
-		    case UserActionType.OpenSharedDocument:
-		    case UserActionType.OpenExternalDocument:
-		    case UserActionType.EditDocument:
+		    case UserActionType.DownloadDocumentByLink:
+		    case UserActionType.DocumentOpen:
+		    case UserActionType.DocumentOpenUid:
+		    case UserActionType.DocumentEdit:
 		    case UserActionType.DeleteDocument:
 		    case UserActionType.DeleteDirectory:
 		    case UserActionType.RestoreDirectory:
-		    case UserActionType.DeleteDocumentFromTrash:
-		    case UserActionType.DeleteDocumentFromGlobalTrash:
+		    case UserActionType.DeleteTrashDocument:
+		    case UserActionType.DeleteGlobalTrashDocument:
 		    case UserActionType.MoveDocument:
-			    return Modules.Documents;
+			    return Modules.Disk;
 		    // Код модуля: 8 (Контакты)
 		    case UserActionType.AddFavoriteContact:
 			    return Modules.Contacts;
 		    // Код модуля: 10 (Проекты)
-		    case UserActionType.ShareProject:
+		    case UserActionType.EntityShareProjects:
 			    return Modules.Projects;
 		    // Код модуля: 4 (Администрирование)
-		    case UserActionType.LoginApiCheck:
-		    case UserActionType.LoginApiFail:
-		    case UserActionType.LoginApiLogout:
+		    case UserActionType.UserLogin:
+		    case UserActionType.AuthError:
+		    case UserActionType.Logout:
 		    case UserActionType.DeleteUser:
 		    case UserActionType.MigrateUserData:
 		    case UserActionType.BlockUser:
-		    case UserActionType.ImpersonationStart:
+		    case UserActionType.ImpersonationLogin:
 		    case UserActionType.ImpersonationEnd:
 		    case UserActionType.ImpersonationExpired:
 		    case UserActionType.ImpersonationRevoked:
 		    case UserActionType.ImpersonationAction:
                 return Modules.Admin;
             default:
-                return Modules.NotDefined;
+                return Modules.None;
         }
     }
     #endregion
@@ -289,27 +289,27 @@ public static class UserActionsHelper
     /// </summary>
     private static Dictionary<string, string> _actionDescriptons = new Dictionary<string, string>
     {
-        { $"{UserActionType.LoginApiCheck}_", "Успешная авторизация через Api" },
-        { $"{UserActionType.LoginApiFail}_", "Неудачная попытка авторизации через Api" },
-        { $"{UserActionType.LoginApiLogout}_", "Выход из системы" },
-        { $"{UserActionType.CreateDocument}_", "Создание документа {0} в папке {1}" },
+        { $"{UserActionType.UserLogin}_", "Успешная авторизация через Api" },
+        { $"{UserActionType.AuthError}_", "Неудачная попытка авторизации через Api" },
+        { $"{UserActionType.Logout}_", "Выход из системы" },
+        { $"{UserActionType.AddDocument}_", "Создание документа {0} в папке {1}" },
         { $"{UserActionType.DeleteDocument}_", "Удаление документа {0} из папки {1}" },
-        { $"{UserActionType.DeleteDocumentFromTrash}_", "Удаление документа {0} из корзины" },
-        { $"{UserActionType.DeleteDocumentFromGlobalTrash}_", "Удаление документа {0} из глобальной корзины" },
+        { $"{UserActionType.DeleteTrashDocument}_", "Удаление документа {0} из корзины" },
+        { $"{UserActionType.DeleteGlobalTrashDocument}_", "Удаление документа {0} из глобальной корзины" },
         { $"{UserActionType.DeleteCalendar}_", "Удаление календаря {0}" },
         { $"{UserActionType.AddFavoriteContact}_", "Добавление контакта {0} в избранное" },
         { $"{UserActionType.AddFavoriteDocument}_", "Добавление документа {0} в избранное" },
-        { $"{UserActionType.CreateLink}_", "Создание ссылки на {0} {1}" },
-        { $"{UserActionType.CreateLinkExternal}_", "Создание внешней ссылки на {0} {1}" },
+        { $"{UserActionType.AddLink}_", "Создание ссылки на {0} {1}" },
+        { $"{UserActionType.AddExternalLink}_", "Создание внешней ссылки на {0} {1}" },
         { $"{UserActionType.DownloadDocument}_", "Скачивание документа {0}" },
         { $"{UserActionType.UploadDocument}_", "Загрузка документа {0} в папку {1}" },
-        { $"{UserActionType.DownloadSharedDocument}_", "Скачивание документа {0} по ссылке" },
-        { $"{UserActionType.OpenSharedDocument}_", "Открытие документа {0} по внутренней ссылке" },
-        { $"{UserActionType.OpenExternalDocument}_", "Открытие документа {0} по внешней ссылке" },
-        { $"{UserActionType.EditDocument}_", "Редактирование документа {0}" },
-        { $"{UserActionType.ShareEvent}_", "Предоставление доступа к событиям {0} для {1}" },
-        { $"{UserActionType.ShareCalendar}_", "Предоставление доступа к календарям {0} для {1}" },
-        { $"{UserActionType.ShareProject}_", "Предоставление доступа к проектам {0} для {1}" },
+        { $"{UserActionType.DownloadDocumentByLink}_", "Скачивание документа {0} по ссылке" },
+        { $"{UserActionType.DocumentOpen}_", "Открытие документа {0} по внутренней ссылке" },
+        { $"{UserActionType.DocumentOpenUid}_", "Открытие документа {0} по внешней ссылке" },
+        { $"{UserActionType.DocumentEdit}_", "Редактирование документа {0}" },
+        { $"{UserActionType.EntityShareEvent}_", "Предоставление доступа к событиям {0} для {1}" },
+        { $"{UserActionType.EntityShareCalendar}_", "Предоставление доступа к календарям {0} для {1}" },
+        { $"{UserActionType.EntityShareProjects}_", "Предоставление доступа к проектам {0} для {1}" },
         { $"{UserActionType.DeleteEvent}_", "Удаление события {0}" },
         { $"{UserActionType.GetDocuments}_", "Получение списка документов папки {0}" },
         { $"{UserActionType.RestoreDirectory}_", "Восстановление папки {0} в папку {1}" },
@@ -325,27 +325,27 @@ public static class UserActionsHelper
     /// </summary>
     private static Dictionary<long, string> _listOfActions = new Dictionary<long, string>
     {
-        { (long)UserActionType.LoginApiCheck, "Успешная авторизация" },
-        { (long)UserActionType.LoginApiFail, "Неудачная попытка авторизации" },
-        { (long)UserActionType.LoginApiLogout, "Выход из системы" },
-        { (long)UserActionType.CreateDocument, "Создание документа" },
+        { (long)UserActionType.UserLogin, "Успешная авторизация" },
+        { (long)UserActionType.AuthError, "Неудачная попытка авторизации" },
+        { (long)UserActionType.Logout, "Выход из системы" },
+        { (long)UserActionType.AddDocument, "Создание документа" },
         { (long)UserActionType.DeleteDocument, "Удаление документа из папки" },
-        { (long)UserActionType.DeleteDocumentFromTrash, "Удаление документа из корзины" },
-        { (long)UserActionType.DeleteDocumentFromGlobalTrash, "Удаление документа из глобальной корзины" },
+        { (long)UserActionType.DeleteTrashDocument, "Удаление документа из корзины" },
+        { (long)UserActionType.DeleteGlobalTrashDocument, "Удаление документа из глобальной корзины" },
         { (long)UserActionType.DeleteCalendar, "Удаление календаря" },
         { (long)UserActionType.AddFavoriteContact, "Добавление контакта в избранное" },
         { (long)UserActionType.AddFavoriteDocument, "Добавление документа в избранное" },
-        { (long)UserActionType.CreateLink, "Создание ссылки" },
-        { (long)UserActionType.CreateLinkExternal, "Создание внешней ссылки" },
+        { (long)UserActionType.AddLink, "Создание ссылки" },
+        { (long)UserActionType.AddExternalLink, "Создание внешней ссылки" },
         { (long)UserActionType.DownloadDocument, "Скачивание документа" },
         { (long)UserActionType.UploadDocument, "Загрузка документа" },
-        { (long)UserActionType.DownloadSharedDocument, "Скачивание документа по ссылке" },
-        { (long)UserActionType.OpenSharedDocument, "Открытие документа" },
-        { (long)UserActionType.OpenExternalDocument, "Открытие документа по внешней ссылке" },
-        { (long)UserActionType.EditDocument, "Редактирование документа" },
-        { (long)UserActionType.ShareEvent, "Предоставление доступа к событию" },
-        { (long)UserActionType.ShareCalendar, "Предоставление доступа к календарю" },
-        { (long)UserActionType.ShareProject, "Предоставление доступа к проекту" },
+        { (long)UserActionType.DownloadDocumentByLink, "Скачивание документа по ссылке" },
+        { (long)UserActionType.DocumentOpen, "Открытие документа" },
+        { (long)UserActionType.DocumentOpenUid, "Открытие документа по внешней ссылке" },
+        { (long)UserActionType.DocumentEdit, "Редактирование документа" },
+        { (long)UserActionType.EntityShareEvent, "Предоставление доступа к событию" },
+        { (long)UserActionType.EntityShareCalendar, "Предоставление доступа к календарю" },
+        { (long)UserActionType.EntityShareProjects, "Предоставление доступа к проекту" },
         { (long)UserActionType.DeleteDirectory, "Удаление папки" },
         { (long)UserActionType.DeleteEvent, "Удаление события" },
         { (long)UserActionType.GetDocuments, "Получение списка документов" },

@@ -210,6 +210,10 @@ namespace Storage.Server.Services.Users
         /// <summary>
         /// Текущий пользователь является документ-сервером
         /// </summary>
-        IsDocumentServer = 4
+        IsDocumentServer = 4,
+        /// <summary>
+        /// Полные данные пользователя, не краткие (UserService другой версии); новый флаг
+        /// </summary>
+        Includes = 8
     }
 }

@@ -10,11 +10,13 @@ using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Auth.Entites;
 using Storage.Server.Dal.Auth.Entities;
 using Models = Storage.Server.Contracts.Models;
+using UserData = Storage.Server.Dal.Auth.UserData;
+using UserSortField = Storage.Server.Dal.Auth.Entities.UserSortField;
 
 namespace Storage.Server.Dal.Impl.Auth;
 
 [SuppressMessage("Design", "CA1033:Interface methods should be callable by child types", Justification = "<Ожидание>")]
-public sealed class UserRepository : RepositoryBase, IUserRepository
+public sealed partial class UserRepository : RepositoryBase, IUserRepository
 {
     private readonly IRoleService _roleService;
 
@@ -283,7 +285,7 @@ public sealed class UserRepository : RepositoryBase, IUserRepository
                 case UserSortField.Email:
                     sortField = "c2.[Email]";
                     break;
-                case UserSortField.FirstName:
+                case UserSortField.Name:
                     sortField = "c2.[FirstName]";
                     break;
                 case UserSortField.Surname:
@@ -506,7 +508,7 @@ public sealed class UserRepository : RepositoryBase, IUserRepository
         // Only Approved and WaitApprove users are counted; an empty customer list counts across
         // all customers.
         string query = $@" SELECT Count(*) FROM [dbo].[Users] u with(nolock) 
-WHERE u.[Status] IN ({(int)UserStatus.Approved},{(int)UserStatus.WaitApprove}) AND u.[Gender] = {(int)gender} {condition}";
+WHERE u.[Status] IN ({(int)UserStatus.Active},{(int)UserStatus.Unconfirmed}) AND u.[Gender] = {(int)gender} {condition}";
         using var con = GetConnection();
         return con.Query<int>(query).First();
     }

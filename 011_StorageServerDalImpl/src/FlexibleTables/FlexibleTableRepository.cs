@@ -6,7 +6,7 @@ using Dapper;
 
 namespace Storage.Server.Dal.Impl.FlexibleTables;
 
-public sealed class FlexibleTableRepository : RepositoryBase, IFlexibleTableRepository
+public sealed partial class FlexibleTableRepository : RepositoryBase, IFlexibleTableRepository
 {
     public FlexibleTableRepository() : base(ConstsRepositories.StorageServerConnection) { }
 

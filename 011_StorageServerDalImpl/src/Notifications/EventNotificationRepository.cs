@@ -4,7 +4,7 @@ using Storage.Server.Dal.Notifications;
 
 namespace Storage.Server.Dal.Impl.Notifications;
 
-public sealed class EventNotificationRepository : RepositoryBase, IEventNotificationRepository
+public sealed partial class EventNotificationRepository : RepositoryBase, IEventNotificationRepository
 {
 	public EventNotificationRepository() : base(ConstsRepositories.StorageServerConnection)
 	{

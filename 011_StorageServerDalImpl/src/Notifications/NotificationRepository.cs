@@ -5,7 +5,7 @@ using Storage.Server.Dal.Notifications;
 
 namespace Storage.Server.Dal.Impl.Notifications;
 
-public sealed class NotificationRepository : RepositoryBase, INotificationRepository
+public sealed partial class NotificationRepository : RepositoryBase, INotificationRepository
 {
 	public NotificationRepository() : base(ConstsRepositories.StorageServerConnection)
 	{

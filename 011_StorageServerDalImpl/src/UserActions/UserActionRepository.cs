@@ -19,7 +19,7 @@ namespace Storage.Server.Dal.Impl.UserActions
 	/// <summary>
 	/// Writes and queries the audit log of user actions in the StorageServerUserActions database.
 	/// </summary>
-	public sealed class UserActionRepository : RepositoryBase, IUserActionRepository
+	public sealed partial class UserActionRepository : RepositoryBase, IUserActionRepository
 	{
 		public UserActionRepository()
 			: base(ConstsRepositories.StorageServerUserActions)

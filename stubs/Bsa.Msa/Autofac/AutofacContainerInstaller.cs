@@ -18,6 +18,8 @@ namespace Bsa.Msa.Autofac;
 /// <summary>Registers the bus and its parts in an Autofac container.</summary>
 public static class AutofacContainerInstaller
 {
+    private const string InstalledKey = "Bsa.Msa.Autofac.Installed";
+
     /// <summary>
     /// Registers: the bus (<see cref="BusManager"/> as IBusManager and ISingleRmqBus, one per container) and
     /// its connection (ISimpleBus), the broker settings, the unit manager, a hosted service that subscribes the
@@ -28,6 +30,12 @@ public static class AutofacContainerInstaller
     public static void InstallServices(ContainerBuilder builder)
     {
         ArgumentNullException.ThrowIfNull(builder);
+        // A second call on the same builder (the host and the project's CommonContainerInstaller both install the
+        // bus) adds nothing: one bus, one set of hosted services, so no command is scheduled twice.
+        if (!builder.Properties.TryAdd(InstalledKey, true))
+        {
+            return;
+        }
 
         builder.RegisterModule<SettingsModule>();
 

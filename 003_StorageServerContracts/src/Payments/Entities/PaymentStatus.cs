@@ -8,6 +8,8 @@ namespace Storage.Server.Contracts.Payments.Entities
 		Pending = 0,
 		WaitingForCapture = 1,
 		Succeeded = 2,
-		Canceled = 3
+		Canceled = 3,
+		/// <summary>Payment failed (PaymentService of another version); a new value</summary>
+		Failed = 4
 	}
 }

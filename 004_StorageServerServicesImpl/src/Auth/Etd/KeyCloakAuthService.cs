@@ -98,7 +98,7 @@ namespace Storage.Server.Services.Impl.Auth.Etd
                     Type = appName.GetAppType(),
                     UserId = userByEsia.Id,
                     DeviceUid = deviceUid,
-                    Status = DeviceStatus.Registered,
+                    Status = DeviceStatus.Active,
                     PasswordHash = passwordHash,
                     CreatedAt = DateTime.UtcNow,
                     Description = "Unknown",
@@ -135,7 +135,7 @@ namespace Storage.Server.Services.Impl.Auth.Etd
                     ExternalId = userInfo.EsiaIdentifier,
                     IgnorePhoneEmail = true,
                     Ip = context?.Ip,
-                    Type = UserType.Employee,
+                    Type = UserType.User,
                     CustomerId = GetSettings().CustomerId
                 };
                 authToken = _registrationManager.AddUser(addUserRequest);

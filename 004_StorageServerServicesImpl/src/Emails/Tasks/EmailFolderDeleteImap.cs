@@ -7,12 +7,7 @@ using MailKit.Search;
 using Microsoft.Extensions.Logging;
 
 // The IMAP operations the DeleteFolder task needs, behind an interface so the task can
-// be tested without a real IMAP server.
-internal interface IEmailFolderDeleteImap
-{
-    Task<ImapMoveResult> MoveToTrashAsync(string sourcePath, long sourceUidValidity, string trashPath, IReadOnlyCollection<long> uids);
-    Task DeleteFolderAsync(string path);
-}
+// be tested without a real IMAP server (IEmailFolderDeleteImap, declared in EmailFolderDeleteImap.2.cs).
 
 // Production implementation of IEmailFolderDeleteImap: plain IMAP via MailKit
 // (UID MOVE with the COPYUID mapping, folder DELETE).
@@ -91,7 +86,7 @@ internal sealed class EmailFolderDeleteImap : IEmailFolderDeleteImap
             var uidMap = await source.MoveToAsync(ids, trash).ConfigureAwait(false);
             // The move has already happened on the server. Returning an empty map makes every
             // message of the batch count as having no new UID.
-            if (opened.Status != ImapFolderOpenStatus.Success || uidMap == null)
+            if (opened.Status != ImapFolderOpenStatus.Opened || uidMap == null)
             {
                 // No usable COPYUID mapping: nothing can be rebound to the new IDs locally.
                 return new ImapMoveResult(opened.Status, EmptyMap);

@@ -85,7 +85,7 @@ public sealed class EmailSendResultWriter
                 || data.Item.Timestamp.AddMinutes(30) <= Now());
             if (smtpOk || giveUp)
             {
-                reminderStatus = smtpOk ? EventReminderStatus.Delivered : EventReminderStatus.Failed;
+                reminderStatus = smtpOk ? EventReminderStatus.Success : EventReminderStatus.Failed;
                 // Both a delivered reminder and an abandoned one are final, so the send item is
                 // deleted and SmtpStatusChanged forces the save below to run.
                 data.NeedDelete = true;
@@ -278,7 +278,7 @@ public sealed class EmailSendResultWriter
             ResponseSendStatusTimestamp = Now()
         };
 
-        _eventRepository.UpdateResponseStatus(eventDetail, Dal.Events.EventFields.EventNotifyStatus, ctx);
+        _eventRepository.UpdateResponseStatus(eventDetail, Dal.Events.EventFields.ResponseSendStatus | Dal.Events.EventFields.ResponseSendStatusTimestamp, ctx);
     }
 
     private DateTime Now() => _clock.UtcNow.UtcDateTime;

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using Microsoft.Extensions.Internal;
+using Microsoft.Extensions.Logging;
 using Storage.Server.Contracts.BackgroundTasks;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Emails;
@@ -473,7 +474,7 @@ public sealed class EmailTasksService : IDisposable, IEmailTasksService
 
             // heavy: false keeps RabbitMQ-driven work off the limited heavy path so it is queued
             // urgently.
-            if (slot.TryEnqueue(lockHandle, heavy: false))
+            if (slot.TryEnqueue(lockHandle, allowHeavy: false))
             {
                 _scheduler.EnqueueUrgent(slot);
                 if (_logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information))
@@ -700,7 +701,7 @@ public sealed class EmailTasksService : IDisposable, IEmailTasksService
         }
 
         // Slot was idle: the send items are queued as urgent work.
-        if (slot.TryEnqueue(lockHandle, heavy: false))
+        if (slot.TryEnqueue(lockHandle, allowHeavy: false))
         {
             _scheduler.EnqueueUrgent(slot);
             if (_logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information))

@@ -18,7 +18,7 @@ public static class StorageConfigurationValidationHelper
 	/// Field errors are collected by property name, and the live connection test still runs even
 	/// when fields are missing.
 	/// </summary>
-	public static ValidationStorageConfigurationResultDto ValidateS3Configuration(IS3Settings settings,
+	public static ValidationStorageConfigurationResultDto ValidateS3Configuration(this IS3Settings settings,
 		ILogger logger)
 	{
 		var errors = new List<string>();
@@ -112,7 +112,7 @@ public static class StorageConfigurationValidationHelper
 	/// <summary>
 	/// Only Host is checked and no connection is tried, so the test result is null.
 	/// </summary>
-	public static ValidationStorageConfigurationResultDto ValidateFsConfiguration(FsConfigurationSettingsDto settings)
+	public static ValidationStorageConfigurationResultDto ValidateFsConfiguration(this FsConfigurationSettingsDto settings)
 	{
 		var errors = new List<string>();
 		if (settings == null)

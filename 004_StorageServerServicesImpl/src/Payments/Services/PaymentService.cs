@@ -13,6 +13,7 @@ using Storage.Server.Dal.Auth;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using TenantQuotaState = Storage.Server.Contracts.Payments.Repositories.TenantQuotaState;
 
 namespace Payments.Services;
 
@@ -502,7 +503,7 @@ public sealed partial class PaymentService : IPaymentService
 
     public void RefreshPaymentsByStatus()
     {
-        var checkStatus = PaymentStatus.Created;
+        var checkStatus = PaymentStatus.Pending;
         var orders = _paymentOrderRepository.GetByStatus(checkStatus);
         foreach (var order in orders)
         {
@@ -569,20 +570,20 @@ public sealed partial class PaymentService : IPaymentService
 
     private static PaymentStatus MapStatus(PaymentStatus paymentStatus)
     {
-        var status = PaymentStatus.Created;
+        var status = PaymentStatus.Pending;
         switch (paymentStatus)
         {
             case PaymentStatus.Canceled:
                 status = PaymentStatus.Canceled;
                 break;
-            case PaymentStatus.Created:
-                status = PaymentStatus.Created;
+            case PaymentStatus.Pending:
+                status = PaymentStatus.Pending;
                 break;
             case PaymentStatus.Failed:
                 status = PaymentStatus.Failed;
                 break;
-            case PaymentStatus.Success:
-                status = PaymentStatus.Success;
+            case PaymentStatus.Succeeded:
+                status = PaymentStatus.Succeeded;
                 break;
         }
 

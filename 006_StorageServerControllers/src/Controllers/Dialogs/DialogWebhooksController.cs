@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
 using R7.Dialogs.Service.Models;
 using R7.Dialogs.Service.Services;
 

@@ -37,7 +37,7 @@ public class UserInterestsController : BaseController
         // save fails.
         _actionService.LogUserActions(
             CurrentIdentity.UserId, 
-            UserActionType.MyFavoritesAdded, 
+            UserActionType.AddFavorite, 
             request, 
             "Добавили в избранное");
 

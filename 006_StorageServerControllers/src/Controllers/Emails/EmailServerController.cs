@@ -190,7 +190,7 @@ namespace Storage.Server.Controllers.Controllers.Emails
                     {
                         item.Integration.Ssh = null;
                     }
-                    else if(item.Integration.Type == EmailServerIntegrationType.SSH)
+                    else if(item.Integration.Type == EmailServerIntegrationType.Ssh)
                     {
                         item.Integration.Api = null;
                     }
@@ -327,7 +327,7 @@ namespace Storage.Server.Controllers.Controllers.Emails
             string host;
             switch (integrationSettings?.Type)
             {
-                case EmailServerIntegrationType.SSH:
+                case EmailServerIntegrationType.Ssh:
                     host = integrationSettings.Ssh?.Server;
                     break;
                 case EmailServerIntegrationType.Api:

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Server.HttpSys;
 using Newtonsoft.Json.Linq;

@@ -217,7 +217,7 @@ namespace Storage.Server.Controllers.Controllers.V2
             // built in memory first, so a large export does not need a full buffer.
             return new FileCallbackResult(
                 "text/csv; charset=utf-8",
-                (outputStream) => _service.WriteExportCsvAsync(request, roles, outputStream, userCulture))
+                (outputStream) => _service.WriteExportCsvAsync(request, roles.ToList(), outputStream, userCulture))
             {
                 FileDownloadName = _service.GetExportFileName(userCulture)
             };

@@ -43,7 +43,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 
                 foreach (var filterCondition in request.FilterConditions)
 
-                    if (filterCondition.Type == Services.Common.FilterType.Customer)
+                    if (filterCondition.Type == Storage.Server.Services.Common.FilterType.Customer)
                         customerIds = filterCondition.NumValues?.Select(x => (int)x).ToList();
             IList<int> items = null;
             if (customers.FastAny() && customerIds.FastAny())
@@ -104,10 +104,10 @@ namespace Storage.Server.Controllers.Controllers.V2
                 {
                     switch (filterCondition.Type)
                     {
-                        case Services.Common.FilterType.Customer:
+                        case Storage.Server.Services.Common.FilterType.Customer:
                             customerIds = filterCondition.NumValues?.Select(x => (int)x).ToList();
                             break;
-                        case Services.Common.FilterType.Date:
+                        case Storage.Server.Services.Common.FilterType.Date:
                             date = filterCondition;
                             break;
                     }

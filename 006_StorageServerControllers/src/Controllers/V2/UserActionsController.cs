@@ -139,7 +139,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                 {
                     var filter = new DefaultUserFilter
                     {
-                        Type = Services.Common.FilterType.Date
+                        Type = Storage.Server.Services.Common.FilterType.Date
                     };
 
                     filters.Add(filter);
@@ -148,7 +148,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                 {
                     var filter = new DefaultUserFilter
                     {
-                        Type = Services.Common.FilterType.Users,
+                        Type = Storage.Server.Services.Common.FilterType.Users,
                         Items = _userHistoryFiltersService
                             .GetUsersFilter(customerIds, count, 0, null).ToList(),
                         TotalCount = _userHistoryFiltersService
@@ -161,7 +161,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                 {
                     var filter = new DefaultUserFilter
                     {
-                        Type = Services.Common.FilterType.KindUserAction,
+                        Type = Storage.Server.Services.Common.FilterType.KindUserAction,
                         Items = _userHistoryFiltersService.GetUserActionsFilter(count, 0, null, CurrentUser.Culture)
                             .ToList(),
                         TotalCount = _userHistoryFiltersService.GetUserActionsFilterCount(null, CurrentUser.Culture)
@@ -190,7 +190,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 
             switch (request.Type)
             {
-                case Services.Common.FilterType.Users:
+                case Storage.Server.Services.Common.FilterType.Users:
 
                     response.FilterItems = _userHistoryFiltersService.GetUsersFilter(customerIds,
                         request.Count, request.Offset, request.Query).ToList();
@@ -201,7 +201,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 
                     break;
 
-                case Services.Common.FilterType.KindUserAction:
+                case Storage.Server.Services.Common.FilterType.KindUserAction:
 
                     response.FilterItems = _userHistoryFiltersService.GetUserActionsFilter(request.Count,
                         request.Offset, request.Query, CurrentUser.Culture).ToList();
@@ -218,7 +218,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 
         private void FillDefaultActions(BasePagedRequest request)
         {
-            if (request.FilterConditions?.FirstOrDefault(x => x.Type == Services.Common.FilterType.KindUserAction)
+            if (request.FilterConditions?.FirstOrDefault(x => x.Type == Storage.Server.Services.Common.FilterType.KindUserAction)
                     ?.NumValues.FastAny() != true)
             {
                 if (request.FilterConditions == null)
@@ -226,7 +226,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 
                 request.FilterConditions.Add(new FilterCondition
                 {
-                    Type = Services.Common.FilterType.KindUserAction,
+                    Type = Storage.Server.Services.Common.FilterType.KindUserAction,
                     NumValues =
                         _userHistoryFiltersService.GetUserActionsFilter(10000, 0, string.Empty, CurrentUser.Culture)
                             .Select(x => x.Id)

@@ -426,7 +426,7 @@ namespace Storage.Server.Controllers.Controllers.V2 {
             }
             // The avatar URL is set only when the flag is set and avatar info actually exists, so
             // a flag left set without stored data gives no link.
-            if (user.HasAvatar && _avatarManager.GetAvatarsInfo(new[] { user.Id }, AvatarType.Normal).FirstOrDefault() != null) {
+            if (user.HasAvatar && _avatarManager.GetAvatarsInfo(new[] { user.Id }, AvatarType.User).FirstOrDefault() != null) {
                 generalInfo.Avatar = UrlsHelper.GetAvatarUrl(user.Id, GetServerUrl(), string.Empty);
             }
             var userPositions = _userPositionsService.GetPositions(new[] { user.Id });

@@ -1216,7 +1216,7 @@ namespace Storage.Server.Controllers.Services.Impl
             return StatusCode(404);
         }
 
-        public IActionResult EditRights(long? id = null, string uid = null, long? fileId = null, EditorType editorType = EditorType.Auto, User currentUser = null)
+        public IActionResult EditRights(long? id = null, string uid = null, long? fileId = null, EditorType editorType = EditorType.Desktop, User currentUser = null)
         {
             LinkItem originalLink = null;
             LinkItem link = null;

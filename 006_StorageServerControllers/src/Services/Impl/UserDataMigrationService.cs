@@ -62,7 +62,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
             var context = currentUser.ApiContext;
             var userIds = request.Pairs.Select(x => x.FromUserId).Concat(request.Pairs.Select(x => x.ToUserId)).Distinct().ToList();
-            var usersResult = _userService.GetByIds(userIds, loadIsDeleted: false);
+            var usersResult = _userService.GetByIds(userIds).Where(x => x.Status != UserStatus.Deleted).ToList();
             if (usersResult.Count != userIds.Count || usersResult.Any(x => !_customerScopeAccessService.HasAccess(currentUser, x.CustomerId)))
             {
                 throw new ApiException(ApiStatusCode.NotAcceptable, ERROR_CODES.NoRights, "No rights");
@@ -455,7 +455,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 return new HashSet<long>();
             }
 
-            return _userService.GetByIds(ids, loadIsDeleted: false)
+            return _userService.GetByIds(ids).Where(x => x.Status != UserStatus.Deleted)
                 .Select(x => x.Id)
                 .ToHashSet();
         }

@@ -14,6 +14,8 @@ namespace Storage.Server.Dal.Auth.Entities
         Company = 5,
         City = 6,
         FullName = 7,
-        Timestamp = 8
+        Timestamp = 8,
+        /// <summary> By id (004 AddressBookService); the next free value </summary>
+        Id = 9
     }
 }

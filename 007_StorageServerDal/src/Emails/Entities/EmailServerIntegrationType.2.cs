@@ -6,5 +6,13 @@ public enum EmailServerIntegrationType
 {
     None = 0,
     Ssh = 1,
-    Api = 2
+    Api = 2,
+    /// <summary> Microsoft Graph mail server; the next free value (004 EmailCanonicalNameService) </summary>
+    MicrosoftGraph = 3,
+    /// <summary> Plain SMTP server; checked over the API when it has API settings and no SSH ones (004 CheckHealthService); the next free value </summary>
+    Smtp = 4,
+    /// <summary> GeniusLab mail server (004 EmailService.7: needs an empty login); the next free value </summary>
+    GeniusLab = 5,
+    /// <summary> Yandex mail (004 EmailService.7: needs an empty login); the next free value </summary>
+    YandexMail = 6
 }

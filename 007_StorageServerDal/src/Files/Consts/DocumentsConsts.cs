@@ -26,46 +26,46 @@ public static class DocumentsConsts
     /// </summary>
     public static readonly Dictionary<DirectoryType, string> RuDirectoryNames = new()
     {
-        {DirectoryType.Documents, "Мои документы"},
+        {DirectoryType.MyDocument, "Мои документы"},
         {DirectoryType.Available, "Доступно для меня"},
-        {DirectoryType.SharedMe, "Совместный доступ"},
-        {DirectoryType.Bookmarks, "Избранное"},
+        {DirectoryType.SharedAccess, "Совместный доступ"},
+        {DirectoryType.Favorite, "Избранное"},
         {DirectoryType.Common, "Общие"},
         {DirectoryType.Trash, "Корзина"},
         {DirectoryType.Recent, "Последние документы"},
-        {DirectoryType.DocProtected, "Хранилище"},
-        {DirectoryType.Crm, "WELMEVIO-Диалоги"},
-        {DirectoryType.WorkGroups, "Комнаты"},
+        {DirectoryType.FileDepot, "Хранилище"},
+        {DirectoryType.Dialogs, "WELMEVIO-Диалоги"},
+        {DirectoryType.Rooms, "Комнаты"},
         {DirectoryType.CommonTrash, "Глобальная корзина"},
     };
 
     public static readonly Dictionary<DirectoryType, string> EnDirectoryNames = new()
     {
-        {DirectoryType.Documents, "My documents"},
+        {DirectoryType.MyDocument, "My documents"},
         {DirectoryType.Available, "Available to me"},
-        {DirectoryType.SharedMe, "Shared-access"},
-        {DirectoryType.Bookmarks, "Favorites"},
+        {DirectoryType.SharedAccess, "Shared-access"},
+        {DirectoryType.Favorite, "Favorites"},
         {DirectoryType.Common, "Common"},
         {DirectoryType.Trash, "Recycle bin"},
         {DirectoryType.Recent, "Recent"},
-        {DirectoryType.DocProtected, "File depot"},
-        {DirectoryType.Crm, "TORTELIO Dialogs"},
-        {DirectoryType.WorkGroups, "Rooms"},
+        {DirectoryType.FileDepot, "File depot"},
+        {DirectoryType.Dialogs, "TORTELIO Dialogs"},
+        {DirectoryType.Rooms, "Rooms"},
         {DirectoryType.CommonTrash, "Global recycle bin"},
     };
     
     public static readonly Dictionary<DirectoryType, string> ThDirectoryNames = new()
     {
-        {DirectoryType.Documents, "เอกสารของฉัน"},
+        {DirectoryType.MyDocument, "เอกสารของฉัน"},
         {DirectoryType.Available, "แชร์กับฉัน"},
-        {DirectoryType.SharedMe, "การเข้าถึงร่วมกัน"},
-        {DirectoryType.Bookmarks, "รายการโปรด"},
+        {DirectoryType.SharedAccess, "การเข้าถึงร่วมกัน"},
+        {DirectoryType.Favorite, "รายการโปรด"},
         {DirectoryType.Common, "ส่วนกลาง"},
         {DirectoryType.Trash, "ถังขยะ"},
         {DirectoryType.Recent, "ล่าสุด"},
-        {DirectoryType.DocProtected, "คลังไฟล์"},
-        {DirectoryType.Crm, "TORTELIO Dialogs"},
-        {DirectoryType.WorkGroups, "ห้อง"},
+        {DirectoryType.FileDepot, "คลังไฟล์"},
+        {DirectoryType.Dialogs, "TORTELIO Dialogs"},
+        {DirectoryType.Rooms, "ห้อง"},
         {DirectoryType.CommonTrash, "ถังขยะส่วนกลาง"}
     };
 

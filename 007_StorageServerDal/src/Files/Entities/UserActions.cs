@@ -1,4 +1,5 @@
 using Storage.Server.Contracts.Files;
+using Storage.Server.Dal.UserActions.Entities;
 
 namespace Storage.Server.Dal.Files.Entities;
 
@@ -25,5 +26,5 @@ public sealed class UserActions
     /// <summary>
     /// Действие, выполненное пользователем
     /// </summary>
-    public UserAction Action { get; set; }
+    public UserActionType Action { get; set; }
 }

@@ -141,6 +141,14 @@ public enum UserActionType
     /// Имперсонирование для суперадмина. С целью перехода в аккаунт клиента для поддержки
     /// </summary>
     ImpersonationLogin = 270,
+    /// <summary>Impersonation session ended (UserActionsHelper GetModule, another version); the next free number after ImpersonationLogin.</summary>
+    ImpersonationEnd = 271,
+    /// <summary>Impersonation session expired (UserActionsHelper GetModule, another version); a new value.</summary>
+    ImpersonationExpired = 272,
+    /// <summary>Impersonation session revoked (UserActionsHelper GetModule, another version); a new value.</summary>
+    ImpersonationRevoked = 273,
+    /// <summary>An action made inside an impersonation session (UserActionsHelper GetModule, another version); a new value.</summary>
+    ImpersonationAction = 274,
     UpdateNewsFeedSubscription = 320,
     UpdateUserSettings = 321,
     ChangeTokenDuration = 500,
@@ -263,6 +271,15 @@ public enum UserActionType
     /// </summary>
     UpdateProhibitingPolicy = 562,
     DeleteProhibitingPolicy = 563,
+
+    /// <summary>A link with an end date was created (CreateLinkMessageHandler); the next free number after DeleteProhibitingPolicy.</summary>
+    LinkCreateSoonEnds = 564,
+    /// <summary>A link that never ends was created (CreateLinkMessageHandler).</summary>
+    LinkCreateNeverEnds = 565,
+    /// <summary>A folder was downloaded through the API as an archive (CreateArchiveDirectoryMessageHandler).</summary>
+    APIDirDownload = 566,
+    /// <summary>A file was downloaded through the API inside an archive (CreateArchiveDirectoryMessageHandler).</summary>
+    APIFileDownload = 567,
 
     // Names of the same actions used by files of another version.
 

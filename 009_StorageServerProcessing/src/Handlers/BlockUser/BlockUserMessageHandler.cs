@@ -59,7 +59,7 @@ public class BlockUserMessageHandler :
             }
             // The user is blocked before the action is logged. If logging fails, the block stays
             // but the task is marked as an error.
-            _userService.ChangeStatus(message.BlockUserId, UserStatus.Block);
+            _userService.ChangeStatus(message.BlockUserId, UserStatus.Blocked);
             LogBlockUserAction(message, blockUser);
             message.Task.Status = UserTaskStatus.Success;
             message.Task.Percent = 100;
@@ -105,7 +105,7 @@ public class BlockUserMessageHandler :
                 EntityType = EntityTypes.User,
                 EntityId = message.ActorUserId,
                 Date = DateTime.UtcNow,
-                Type = message.TransferUserId != null ? UserActionType.BlockUserTransferObject : UserActionType.BlockUser,
+                Type = message.TransferUserId != null ? UserActionType.BlockUserWithTransfer : UserActionType.BlockUser,
                 Description = "Блокировка пользователя",
                 CustomerId = currentUser?.CustomerId,
                 Obj = new BlockUserUserActionJson

@@ -85,8 +85,8 @@ public class DeleteMoveDirectoryMessageHandler : IMessageHandler<DeleteMoveDirec
             // The deleted user may have no Documents folder. In that case nothing is moved, but
             // the action is still recorded as a transfer-and-delete. The recipient must have one,
             // because First throws otherwise and the catch marks the task as Error.
-            var deleteUserDirectory = _documentDirectoryRepository.Get(new GetDocumentDirectory { Type = DirectoryType.Documents, User = deleteUser }).FirstOrDefault();
-            var handOverDirectory = _documentDirectoryRepository.Get(new GetDocumentDirectory { Type = DirectoryType.Documents, User = handOverUser }).First();
+            var deleteUserDirectory = _documentDirectoryRepository.GetDirectories(new GetDocumentDirectory { Type = DirectoryType.MyDocument, User = deleteUser }).FirstOrDefault();
+            var handOverDirectory = _documentDirectoryRepository.GetDirectories(new GetDocumentDirectory { Type = DirectoryType.MyDocument, User = handOverUser }).First();
 
             _logger.LogInformation($"Found my doc {deleteUserDirectory?.Id}; to: {handOverDirectory?.Id}");
             if (deleteUserDirectory != null)
@@ -107,7 +107,7 @@ public class DeleteMoveDirectoryMessageHandler : IMessageHandler<DeleteMoveDirec
                 _directoryService.RecursiveRestore(deleteUserDirectory, new List<long>{ handOverDirectory.Id });
             }
 
-            SendToDelete(message, UserActionType.TransferAndDeleteUser, deleteUser, handOverUser);
+            SendToDelete(message, UserActionType.DeleteUserWithTransfer, deleteUser, handOverUser);
         }
         catch (Exception e)
         {

@@ -140,7 +140,7 @@ public sealed class DeleteUserMessageHandler : IMessageHandler<DeleteUserMessage
                 EntityType = EntityTypes.User,
                 EntityId = message.UserId,
                 Date = DateTime.UtcNow,
-                Type = message.TransferUserId != null ? UserActionType.DeleteUserTransferObject : UserActionType.DeleteUser,
+                Type = message.TransferUserId != null ? UserActionType.DeleteUserWithTransfer : UserActionType.DeleteUser,
                 Description = "Удаление пользователя",
                 CustomerId = toUser?.CustomerId,
                 Obj = new DeleteUserUserActionJson

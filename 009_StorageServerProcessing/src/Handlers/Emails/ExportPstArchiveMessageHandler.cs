@@ -100,7 +100,7 @@ namespace Storage.Server.Processing.Handlers.Emails
 			{
 				// Upload access is checked against the owner, so the import runs with the owner's
 				// rights.
-				targetFolder = _emailFolderService.GetFolder(message.FolderId, owner, AccessType.Upload);
+				targetFolder = _emailFolderService.GetFolder(message.FolderId, owner, AccessType.Write);
 			}
 			catch (System.Exception ex)
 			{
@@ -156,7 +156,7 @@ namespace Storage.Server.Processing.Handlers.Emails
 							item.MimeMessage.Prepare(MimeKit.EncodingConstraint.SevenBit, 78);
 							// The read state from the archive becomes the Seen flag.
 							var flags = item.IsRead ? MailKit.MessageFlags.Seen : MailKit.MessageFlags.None;
-							imapFolder.Append(MimeKit.FormatOptions.Default, item.MimeMessage, flags);
+							imapFolder.Append(MimeKit.FormatOptions.Default, new MailKit.AppendRequest(item.MimeMessage, flags));
 						}
 						catch (System.Exception ex)
 						{

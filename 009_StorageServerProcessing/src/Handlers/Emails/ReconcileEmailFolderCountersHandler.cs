@@ -46,7 +46,7 @@ public sealed class ReconcileEmailFolderCountersHandler : IMessageHandler<Reconc
         var folders = _emailFolderRepository.GetByEmailId(message.EmailId);
         // Deleted and Drafts folders are left out of the mailbox-wide recount.
         var folderIds = folders
-            .Where(f => f.Type is not EmailFolderType.Deleted and not EmailFolderType.Drafts)
+            .Where(f => f.Type is not EmailFolderType.Trash and not EmailFolderType.Drafts)
             .Select(f => f.Id)
             .ToList();
 

@@ -122,7 +122,7 @@ public sealed class FilePreviewGenerateMessageHandler : IMessageHandler<FilePrev
         file.Item2.Description = $"preview_{fileId}";
         file.Item2.DirectoryId = default;
         // Previews are detached from any directory and readable by any authenticated user.
-        file.Item2.AccessModifier = AccessModifier.AllowForAuthenticatedUsers;
+        file.Item2.AccessModifier = (int)FileAccessModifier.Protected;
         file.Item2.OwnerId = -1;
 
         var fileInfo = _fileService.Save(new SaveFileServiceRequest

@@ -139,7 +139,7 @@ public sealed class GenerateAttachmentPreviewMessageHandler : IMessageHandler<Ge
                     fileEntity.Name = $"preview_{attachment.Id}";
                     fileEntity.Description = $"preview_{attachment.Id}";
                     fileEntity.DirectoryId = default;
-                    fileEntity.AccessModifier = AccessModifier.AllowForAuthenticatedUsers;
+                    fileEntity.AccessModifier = (int)FileAccessModifier.Protected;
                     // The preview belongs to the task's user, so that user's metrics are
                     // recalculated below.
                     fileEntity.OwnerId = task.UserId;
@@ -219,13 +219,13 @@ public sealed class GenerateAttachmentPreviewMessageHandler : IMessageHandler<Ge
             var attachmentMime = _emailMessageService.FindMimePart(mimeMessage, attachment);
             if (attachmentMime == null)
                 return null; // NOSONAR
-            var stream = attachmentMime.GetMemoryStream();
+            var stream = AttachmentsHelper.GetMemoryStream(attachmentMime);
             // The stream is rewound so the preview service and the later save read it from the
             // start.
             stream.Position = 0;
             var newFileEntity = new FileEntity
             {
-                AccessModifier = AccessModifier.AllowForAuthenticatedUsers,
+                AccessModifier = (int)FileAccessModifier.Protected,
                 Description = attachment.FileName,
                 Name = attachment.FileName,
                 Size = stream.Length,

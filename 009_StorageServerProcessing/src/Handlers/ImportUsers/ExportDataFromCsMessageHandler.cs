@@ -377,7 +377,7 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
                         // Owners are not given read access to their own calendars.
                         if (user.Id != item.OwnerId)
                         {
-                            _accessRightsService.AddUsers(new List<long> {item.Id}, new List<long> {user.Id}, EntityTypes.Calendar, AccessType.Reading, item.OwnerId);
+                            _accessRightsService.AddUsers(new List<long> {item.Id}, new List<long> {user.Id}, EntityTypes.Calendar, AccessType.Read, item.OwnerId);
                         }
                     }
                 }
@@ -416,7 +416,7 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
                             CustomerId = user.CustomerId,
                             Name = calendar.Name,
                             ShortName = calendar.Name,
-                            Type = existsCalendars.FastAny() ? CalendarType.Additional : CalendarType.Default,
+                            Type = existsCalendars.FastAny() ? CalendarType.User : CalendarType.Default,
                             Status = CalendarStatus.Active,
                             OwnerId = user.Id,
                             ViewPeriod = CalendarViewPeriod.Month,
@@ -484,7 +484,7 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
 
         private static EventRecurringType GetEventRecurringType(ExportEvent @event, out EventRecurring recurring)
         {
-            var type = EventRecurringType.Default;
+            var type = EventRecurringType.None;
             var interval = 1;
             int? count = null;
             DateTime? endDate = null;
@@ -506,16 +506,16 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
                                 switch (data[1])
                                 {
                                     case "daily":
-                                        type = EventRecurringType.Daily;
+                                        type = EventRecurringType.EachDay;
                                         break;
                                     case "weekly":
-                                        type = EventRecurringType.Weekly;
+                                        type = EventRecurringType.EachWeek;
                                         break;
                                     case "monthly":
-                                        type = EventRecurringType.Monthly;
+                                        type = EventRecurringType.EachMonth;
                                         break;
                                     case "yearly":
-                                        type = EventRecurringType.Yearly;
+                                        type = EventRecurringType.EachYear;
                                         break;
                                 }
                                 break;
@@ -573,7 +573,7 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
             recurring = null;
             // A recurrence is built only when freq holds one of the four recognised values.
             // Otherwise count, until and byday are discarded.
-            if (type != EventRecurringType.Default)
+            if (type != EventRecurringType.None)
             {
                 recurring = new EventRecurring
                 {
@@ -587,7 +587,7 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
                     Seconds = @event.StartDate.Second
                 };
                 // Yearly series are pinned to the start date's month and day.
-                if (type == EventRecurringType.Yearly)
+                if (type == EventRecurringType.EachYear)
                 {
                     recurring.MonthNumber = @event.StartDate.Month;
                     recurring.DayNumber = @event.StartDate.Day;

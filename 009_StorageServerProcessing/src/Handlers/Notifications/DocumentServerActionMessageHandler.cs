@@ -92,8 +92,8 @@ namespace Storage.Server.Processing.Handlers.Notifications
 
                     var mime = _mimeMessageBuilder.Create(
                         subject: subject,
-                        textBody: bodyText,
-                        htmlBody: bodyHtml,
+                        plainText: bodyText,
+                        htmlText: bodyHtml,
                         from: new MimeKit.MailboxAddress(string.Empty, user.Email),
                         to: new MimeKit.MailboxAddress(string.Empty, forUser.Email),
                         null);

@@ -214,7 +214,7 @@ public sealed class ShareEntityMessageHandler(IMessageSettingsService messageSet
                     {
                         strings.Add("Lock");
                     }
-                    if (request.Type.HasFlag(AccessType.LockDeny))
+                    if (request.Type.HasFlag(AccessType.Deny))
                     {
                         strings.Add("Deny");
                     }

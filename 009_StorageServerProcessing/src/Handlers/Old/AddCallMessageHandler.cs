@@ -89,7 +89,7 @@ public class AddCallMessageHandler : IMessageHandler<AddCallMessage>
                 if (room.Type == ChatRoomInfoTypesEnum.VideoCall)
                 {
                     // просто переводим в тип групповой видеозвонок
-                    room.Type = ChatRoomInfoTypesEnum.GroupVideoCall;
+                    room.Type = ChatRoomInfoTypesEnum.VideoGroupCall;
                 }
 
                 // This check is separate from the video one above, and a room set to

@@ -82,7 +82,7 @@ namespace Storage.Server.Processing.Handlers.Projects
                 request.NotCheckState = true;
                 // With no states given, only open projects are exported, so an empty or null list
                 // never means all states.
-                request.States = message.Request.States.FastAny() ? message.Request.States : new List<ProjectState> { ProjectState.Open };
+                request.States = message.Request.States.FastAny() ? message.Request.States : new List<ProjectState> { ProjectState.Active };
                 request.IncludeAllAttributes = true;
 
                 if (request.CustomViewId.HasValue)
@@ -188,18 +188,18 @@ namespace Storage.Server.Processing.Handlers.Projects
                 request.SortBy = settings.Sorting.SortBy;
                 // Any order text containing "desc" in any case sorts descending; null, empty or
                 // anything else sorts ascending.
-                request.SortOrderField = (settings.Sorting.SortByOrder?.ToLowerInvariant()?.Contains("desc") ?? false) ? SortMode.Descending : SortMode.Ascending;
+                request.SortOrderField = (settings.Sorting.SortByOrder?.ToLowerInvariant()?.Contains("desc") ?? false) ? SortMode.Desc : SortMode.Ascending;
             }
 
             if (settings.Grouping != null)
             {
                 request.GroupBy = settings.Grouping.GroupBy;
-                request.GroupOrderField = (settings.Grouping.SortOrder?.ToLowerInvariant()?.Contains("desc") ?? false) ? SortMode.Descending : SortMode.Ascending;
+                request.GroupOrderField = (settings.Grouping.SortOrder?.ToLowerInvariant()?.Contains("desc") ?? false) ? SortMode.Desc : SortMode.Ascending;
 
                 request.SubGroupBy = settings.Grouping.SubGroupBy;
                 // Sub-group order follows the same rule as sorting: "desc" anywhere means
                 // descending, otherwise ascending.
-                request.SubGroupField = (settings.Grouping.SubGroupSortOrder?.ToLowerInvariant()?.Contains("desc") ?? false) ? SortMode.Descending : SortMode.Ascending;
+                request.SubGroupField = (settings.Grouping.SubGroupSortOrder?.ToLowerInvariant()?.Contains("desc") ?? false) ? SortMode.Desc : SortMode.Ascending;
             }
 
             foreach (var filter in settings.Filters ?? new List<FilterConfig>())

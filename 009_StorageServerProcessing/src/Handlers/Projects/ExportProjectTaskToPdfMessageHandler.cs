@@ -221,7 +221,7 @@ namespace Storage.Server.Processing.Handlers.Projects
                     var mimeType = FileMimeType.GetMimeType(fileName);
                     // Size is read from the stream before saving; the file is private and owned by
                     // the user who queued the job.
-                    var fileEntity = new FileEntity { AccessModifier = AccessModifier.Private, Name = fileName, MimeType = mimeType, Size = outStream.Length, OwnerId = message.Task.UserId };
+                    var fileEntity = new FileEntity { AccessModifier = (int)FileAccessModifier.Private, Name = fileName, MimeType = mimeType, Size = outStream.Length, OwnerId = message.Task.UserId };
                     // The stored file is attributed to the requesting user, not to any service
                     // account.
                     var link = _fileService.Save(new SaveFileServiceRequest { SkipSaveLocalStorage = true, Item = fileEntity, Stream = outStream, User = _userService.Get(message.Task.UserId, false) });

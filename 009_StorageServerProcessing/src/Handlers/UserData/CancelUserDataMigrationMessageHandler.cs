@@ -181,7 +181,7 @@ public sealed class CancelUserDataMigrationMessageHandler
             new[] { row.DocumentId },
             actorUser,
             row.SourceDirectoryId.Value,
-            Dal.UserActions.Entities.UserActionType.DocumentMove);
+            Dal.UserActions.Entities.UserActionType.MoveDocument);
 
         // Ownership is restored after the move, so the move runs as the actor and not as the
         // original owner.

@@ -118,7 +118,7 @@ namespace Storage.Server.Processing.Services.Files
 
                 // Получаем исходное хранилище
                 var sourceStorageId = source.StorageId ??
-                    _externalStorageFactory.GetAsync().GetAwaiter().GetResult()?.StorageId;
+                    _externalStorageFactory.GetAsync(null).GetAwaiter().GetResult()?.StorageId;
 
                 // Получаем файл из исходного хранилища
                 var sourceFile = _fileService.Get(fileId);
@@ -364,7 +364,7 @@ namespace Storage.Server.Processing.Services.Files
             // A null stream counts as a mismatch rather than a crash.
             if (verified is null || !ComputeHash(verified).SequenceEqual(sourceHash))
             {
-                throw new StorageMigrationException(StorageMigrationException.FailureKind.VerificationFailed,
+                throw new StorageMigrationException(StorageMigrationException.FailureKind.IntegrityMismatch,
                     "Целевой файл не прошёл проверку целостности");
             }
         }
@@ -377,10 +377,10 @@ namespace Storage.Server.Processing.Services.Files
             {
                 return migration.Reason switch
                 {
-                    StorageMigrationException.FailureKind.NoSpace => "Local: недостаточно места в целевом хранилище",
+                    StorageMigrationException.FailureKind.LocalSpace => "Local: недостаточно места в целевом хранилище",
                     StorageMigrationException.FailureKind.SourceUnavailable => "Исходный файл недоступен",
                     StorageMigrationException.FailureKind.TargetUnavailable => "Целевое хранилище отключено или не настроено",
-                    StorageMigrationException.FailureKind.VerificationFailed => "Целевой файл не прошёл проверку SHA-256",
+                    StorageMigrationException.FailureKind.IntegrityMismatch => "Целевой файл не прошёл проверку SHA-256",
                     _ => "Не удалось завершить перенос файла; проверьте доступность исходного и целевого хранилищ"
                 };
             }

@@ -9,6 +9,8 @@ namespace Storage.Server.Services.Emails.Entities
     public enum EmailSaslMechanismType
     {
         Smtp = 0,
-        Imap = 1
+        Imap = 1,
+        /// <summary> Both protocols, a new free bit (004 EmailSessionPool asks for the SMTP and IMAP mechanisms at once) </summary>
+        All = 2
     }
 }

@@ -9,6 +9,10 @@ namespace Storage.Server.Services.Events.Entities
         /// </summary>
         All,
         DoNotSaveParticipants,
-        Copy
+        Copy,
+        /// <summary>Only the event itself, not the rest of its series (ExportDataFromCsMessageHandler); the next number after Copy.</summary>
+        OnlyThis,
+        /// <summary>Only move the event in time (EventService.Save, another version); the next number.</summary>
+        Move
     }
 }

@@ -16,6 +16,15 @@ namespace Storage.Server.Services.FileGroups.Entities
         ManualMimeList = 1 << 3,
         Undetermined = 1 << 4,
         TargetDirectoryQuotaOnly = 1 << 5,
+
+        /// <summary>Index the uploaded content for full-text search (UserActionsController of another version); a new free bit.</summary>
+        FullTextIndexContent = 1 << 6,
+        /// <summary>Checks of another version that EventService asks for when it stores e-mail attachments as event
+        /// materials (an existing document of that name, the size, the version lifetime, the quota); new bits.</summary>
+        ExistingDocumentCheck = 1 << 7,
+        FileSizeCheck = 1 << 8,
+        VersionExpireDaysCheck = 1 << 9,
+        QuotaCheck = 1 << 10,
         Content = ContentSignature | MimeCompatibility | ManualMimeList | Undetermined,
         All = Extension | ContentSignature | MimeCompatibility | ManualMimeList | Undetermined
     }

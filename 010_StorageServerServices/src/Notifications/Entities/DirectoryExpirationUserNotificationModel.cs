@@ -12,7 +12,7 @@ public sealed class DirectoryExpirationUserNotificationModel : UserNotificationM
 {
     public override UserNotificationType NotificationType => UserNotificationType.DirectoryExpiration;
 
-    public override NotificationSource Source => NotificationSource.Directory;
+    public override NotificationSource Source => NotificationSource.Disk;
 
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
     {

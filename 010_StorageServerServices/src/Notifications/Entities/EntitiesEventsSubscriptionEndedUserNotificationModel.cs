@@ -10,9 +10,9 @@ namespace Storage.Server.Services.Notifications.Entities;
 /// </summary>
 public sealed class EntitiesEventsSubscriptionEndedUserNotificationModel : UserNotificationModel
 {
-    public override UserNotificationType NotificationType => UserNotificationType.EntityEventsSubscriptionEnded;
+    public override UserNotificationType NotificationType => UserNotificationType.EntitiesEventsSubscriptionEnded;
 
-    public override NotificationSource Source => NotificationSource.Directory;
+    public override NotificationSource Source => NotificationSource.Disk;
 
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
     {

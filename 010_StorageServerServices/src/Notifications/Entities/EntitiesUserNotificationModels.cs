@@ -11,7 +11,7 @@ namespace Storage.Server.Services.Notifications.Entities;
 /// </summary>
 public class DirectoryShareUserNotificationModel : UserNotificationModel
 {
-    public override NotificationSource Source => NotificationSource.Directory;
+    public override NotificationSource Source => NotificationSource.Disk;
 
     public override UserNotificationType NotificationType => UserNotificationType.DirectoryShare;
 
@@ -37,7 +37,7 @@ public sealed class ProjectShareUserNotificationModel : DirectoryShareUserNotifi
 {
     public override UserNotificationType NotificationType => UserNotificationType.ProjectShare;
 
-    public override NotificationSource Source => NotificationSource.Project;
+    public override NotificationSource Source => NotificationSource.Projects;
 }
 
 /// <summary>
@@ -45,7 +45,7 @@ public sealed class ProjectShareUserNotificationModel : DirectoryShareUserNotifi
 /// </summary>
 public sealed class CalendareShareUserNotificationModel : DirectoryShareUserNotificationModel
 {
-    public override UserNotificationType NotificationType => UserNotificationType.CalendarShare;
+    public override UserNotificationType NotificationType => UserNotificationType.CalendareShare;
 
     public override NotificationSource Source => NotificationSource.Calendar;
 }
@@ -57,7 +57,7 @@ public sealed class RoomShareUserNotificationModel : DirectoryShareUserNotificat
 {
     public override UserNotificationType NotificationType => UserNotificationType.RoomShare;
 
-    public override NotificationSource Source => NotificationSource.Directory;
+    public override NotificationSource Source => NotificationSource.Disk;
 }
 
 /// <summary>
@@ -67,7 +67,7 @@ public class RoleAssignedUserNotificationModel : UserNotificationModel
 {
     public override UserNotificationType NotificationType => UserNotificationType.RoleAssigned;
 
-    public override NotificationSource Source => NotificationSource.Customer;
+    public override NotificationSource Source => NotificationSource.Admin;
 
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
     {
@@ -91,5 +91,5 @@ public sealed class RoleDeletedUserNotificationModel : RoleAssignedUserNotificat
 {
     public override UserNotificationType NotificationType => UserNotificationType.RoleDeleted;
 
-    public override NotificationSource Source => NotificationSource.Customer;
+    public override NotificationSource Source => NotificationSource.Admin;
 }

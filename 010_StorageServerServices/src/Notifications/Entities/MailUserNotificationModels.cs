@@ -9,7 +9,7 @@ namespace Storage.Server.Services.Notifications.Entities;
 /// </summary>
 public class NewEmailMessageUserNotificationModel : UserNotificationModel
 {
-    public override UserNotificationType NotificationType => UserNotificationType.NewMessageCreated;
+    public override UserNotificationType NotificationType => UserNotificationType.NewEmailMessage;
 
     public override NotificationSource Source => NotificationSource.Mail;
 
@@ -39,5 +39,5 @@ public class NewEmailMessageUserNotificationModel : UserNotificationModel
 /// </summary>
 public sealed class ImportantNewEmailMessageUserNotificationModel : NewEmailMessageUserNotificationModel
 {
-    public override UserNotificationType NotificationType => UserNotificationType.ImportantNewMessageCreated;
+    public override UserNotificationType NotificationType => UserNotificationType.ImportantNewEmailMessage;
 }

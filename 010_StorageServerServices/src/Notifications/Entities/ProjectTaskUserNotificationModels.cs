@@ -117,7 +117,7 @@ public class TaskCommentAddedUserNotificationModel : ProjectTaskUserNotification
 
 public sealed class MyTaskCommendAddedUserNotificationModel : TaskCommentAddedUserNotificationModel
 {
-    public override UserNotificationType NotificationType => UserNotificationType.MyTaskCommectAdded;
+    public override UserNotificationType NotificationType => UserNotificationType.MyTaskCommentAdded;
 }
 
 /// <summary>
@@ -125,12 +125,12 @@ public sealed class MyTaskCommendAddedUserNotificationModel : TaskCommentAddedUs
 /// </summary>
 public class AssignedToTaskUserNotificationModel : ProjectTaskUserNotificationModelBase
 {
-    public override UserNotificationType NotificationType => UserNotificationType.TaskAssignedTo;
+    public override UserNotificationType NotificationType => UserNotificationType.AssignedToTask;
 }
 
 public sealed class UnAssignedToTaskUserNotificationModel : AssignedToTaskUserNotificationModel
 {
-    public override UserNotificationType NotificationType => UserNotificationType.TaskUnAssignedFrom;
+    public override UserNotificationType NotificationType => UserNotificationType.UnassignedFromTask;
 }
 
 /// <summary>
@@ -181,7 +181,7 @@ public sealed class SprintCreatedUserNotificationModel : UserNotificationModel
 {
     public override UserNotificationType NotificationType => UserNotificationType.SprintCreated;
 
-    public override NotificationSource Source => NotificationSource.Project;
+    public override NotificationSource Source => NotificationSource.Projects;
 
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
     {

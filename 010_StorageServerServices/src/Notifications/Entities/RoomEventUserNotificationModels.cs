@@ -9,7 +9,7 @@ namespace Storage.Server.Services.Notifications.Entities;
 /// </summary>
 public class CalendareEventChancelUserNotificationModel : UserNotificationModel
 {
-    public override UserNotificationType NotificationType => UserNotificationType.CalendareEventChanged;
+    public override UserNotificationType NotificationType => UserNotificationType.CalendareEventChancel;
 
     public override NotificationSource Source => NotificationSource.Calendar;
 

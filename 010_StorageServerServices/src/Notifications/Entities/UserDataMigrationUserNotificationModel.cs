@@ -13,7 +13,7 @@ public sealed class UserDataMigrationUserNotificationModel : UserNotificationMod
 {
     public override UserNotificationType NotificationType => UserNotificationType.UserDataMigration;
 
-    public override NotificationSource Source => NotificationSource.Directory;
+    public override NotificationSource Source => NotificationSource.Disk;
 
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
     {

@@ -7,8 +7,8 @@ namespace Storage.Server.Services.Notifications.Entities
 {
     public class UserEventBellNotificationModel : UserNotificationModel
     {
-        public override UserNotificationType NotificationType => UserNotificationType.EventBellNotification;
-        public override NotificationSource Source => NotificationSource.Email;
+        public override UserNotificationType NotificationType => UserNotificationType.EventUpcomingNotification;
+        public override NotificationSource Source => NotificationSource.Mail;
 
         public override void Fill(UserNotificationInfo info, Dictionary<long, Contracts.Models.User> users, IMessageSettingsService messageSettingsService)
         {

@@ -18,7 +18,7 @@ public sealed class DocumentShareUserNotificationModel: UserNotificationModel
     public override UserNotificationType NotificationType => UserNotificationType.DocumentShare;
 
     /// <inheritdoc />
-    public override NotificationSource Source => NotificationSource.Document;
+    public override NotificationSource Source => NotificationSource.Disk;
 
     /// <inheritdoc />
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
@@ -52,10 +52,10 @@ public sealed class DocumentShareUserNotificationModel: UserNotificationModel
 public class ProjectTaskUserNotificationModelBase : UserNotificationModel
 {
     /// <inheritdoc />
-    public override UserNotificationType NotificationType => UserNotificationType.ProjectTaskAssigned;
+    public override UserNotificationType NotificationType => UserNotificationType.AssignedToTask;
 
     /// <inheritdoc />
-    public override NotificationSource Source => NotificationSource.ProjectTask;
+    public override NotificationSource Source => NotificationSource.Projects;
 
     /// <inheritdoc />
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
@@ -102,10 +102,10 @@ public class ProjectTaskUserNotificationModelBase : UserNotificationModel
 public sealed class DocumentMentionUserNotificationModel : UserNotificationModel
 {
 	/// <inheritdoc />
-	public override UserNotificationType NotificationType => UserNotificationType.MentionDocumentCommentary;
+	public override UserNotificationType NotificationType => UserNotificationType.DocumentMention;
 
 	/// <inheritdoc />
-	public override NotificationSource Source => NotificationSource.Document;
+	public override NotificationSource Source => NotificationSource.Disk;
 
 	/// <inheritdoc />
 	public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
@@ -136,10 +136,10 @@ public sealed class DocumentMentionUserNotificationModel : UserNotificationModel
 public class DocumentCommentUserNotificationModel : UserNotificationModel
 {
 	/// <inheritdoc />
-	public override UserNotificationType NotificationType => UserNotificationType.NewDocumentCommentary;
+	public override UserNotificationType NotificationType => UserNotificationType.DocumentComment;
 
 	/// <inheritdoc />
-	public override NotificationSource Source => NotificationSource.Document;
+	public override NotificationSource Source => NotificationSource.Disk;
 
 	/// <inheritdoc />
 	public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
@@ -171,7 +171,7 @@ public class DocumentCommentUserNotificationModel : UserNotificationModel
 public sealed class MyDocumentCommentUserNotificationModel : DocumentCommentUserNotificationModel
 {
     /// <inheritdoc />
-    public override UserNotificationType NotificationType => UserNotificationType.MyDocumentCommentary;
+    public override UserNotificationType NotificationType => UserNotificationType.MyDocumentComment;
 }
 
 
@@ -181,7 +181,7 @@ public sealed class MyDocumentCommentUserNotificationModel : DocumentCommentUser
 public abstract class DlpScanUserNotificationModel : UserNotificationModel
 {
     /// <inheritdoc />
-    public override NotificationSource Source => NotificationSource.Document;
+    public override NotificationSource Source => NotificationSource.Disk;
 
     /// <inheritdoc />
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)
@@ -314,7 +314,7 @@ public sealed class EntitiesEventsSubscriptionDigestUserNotificationModel : User
     public override UserNotificationType NotificationType => UserNotificationType.EntitiesEventsSubscriptionDigest;
 
     /// <inheritdoc />
-    public override NotificationSource Source => NotificationSource.Document;
+    public override NotificationSource Source => NotificationSource.Disk;
 
     /// <inheritdoc />
     public override void Fill(UserNotificationInfo info, Dictionary<long, User> users, IMessageSettingsService messageSettingsService)

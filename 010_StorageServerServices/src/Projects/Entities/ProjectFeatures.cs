@@ -18,6 +18,11 @@ namespace Storage.Server.Services.Projects.Entities
         /// <summary>
         /// Включает атрибуты задачи
         /// </summary>
-        Attributes = 1
+        Attributes = 1,
+
+        /// <summary>
+        /// Task estimates in story points (GenericViewService shows the story points column by it). No value in the code: the next free number.
+        /// </summary>
+        InStoryPoints = 2
     }
 }

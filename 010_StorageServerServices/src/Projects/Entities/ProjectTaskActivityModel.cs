@@ -27,4 +27,14 @@ public sealed class ProjectTaskActivityModel
     public List<long> FileIds { get; set; }
     public DateTime Timestamp { get; set; }
     public DateTime? Updated { get; set; }
+
+    /// <summary>
+    /// Attachments of the entry, filled on read for entries flagged HasAttachments (ProjectService.Get).
+    /// </summary>
+    public List<ProjectAttachment> Attachments { get; set; }
+
+    /// <summary>
+    /// Users mentioned in the entry, filled on read (ProjectService.Get).
+    /// </summary>
+    public List<Storage.Server.Dal.Projects.ProjectTaskMention> Mentions { get; set; }
 }

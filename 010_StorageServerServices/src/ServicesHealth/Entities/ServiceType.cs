@@ -29,5 +29,9 @@ namespace Storage.Server.Services.ServicesHealth.Entities
         PagesModule = 10,
 
         FormsModule = 11,
+        /// <summary>
+        /// Сайт (CheckHealthService проверяет его адрес); новое значение.
+        /// </summary>
+        SiteServer = 12,
     }
 }

@@ -22,4 +22,9 @@ public class UserActionJsonBase
     /// New value.
     /// </summary>
     public string NewValue { get; set; }
+
+    /// <summary>
+    /// Customer of the acting user (EventService writes it with the event actions).
+    /// </summary>
+    public long? CustomerId { get; set; }
 }

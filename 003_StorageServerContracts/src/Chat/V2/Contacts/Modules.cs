@@ -43,6 +43,18 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         Pages = 11,
 
         /// <summary> Опросы</summary>
-        Forms = 12
+        Forms = 12,
+
+        /// <summary> Таймер: доступен всем по умолчанию (ModuleAccessService.GetUserAccess); новое значение </summary>
+        Timer = 13,
+
+        /// <summary> Каналы: доступ по умолчанию, когда включены проекты (CustomersService); новое значение </summary>
+        Channels = 14,
+
+        /// <summary> Сайт: его адрес проверяется вместе с модулями (CheckHealthService); новое значение </summary>
+        Site = 15,
+
+        /// <summary> Главная: пункт меню, доступный по своей плитке (ModuleUrlDataService); новое значение </summary>
+        Home = 16
     }
 }

@@ -23,5 +23,11 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
 
         /// <summary>Расширенное логирование push-уведомлений</summary>
         ExtendedPushLog = 1 << 11,
+
+        /// <summary>Access not known (UserExtensions of another version): the same as Public, no flag</summary>
+        Unknown = Public,
+
+        /// <summary>Available to everyone, as group contacts are (UserExtensions of another version); a new free bit</summary>
+        Available = 1 << 12,
     }
 }

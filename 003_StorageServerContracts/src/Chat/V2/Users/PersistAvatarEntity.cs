@@ -8,5 +8,8 @@ namespace Storage.Server.Contracts.Chat.V2.Users
         public long Id { get; set; }
 
         public AvatarType Type { get; set; }
+
+        /// <summary>External id the avatar is stored under (ProfileController of another version); null when none.</summary>
+        public string ExtId { get; set; }
     }
 }

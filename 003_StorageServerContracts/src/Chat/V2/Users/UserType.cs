@@ -28,6 +28,18 @@ namespace Storage.Server.Contracts.Chat.V2.Users
         /// fixed when adding members.
         /// </summary>
         SSO = 21,
-        MPP = 22
+        MPP = 22,
+        /// <summary> Type not known (UserService of another version builds contacts with it); a new value </summary>
+        Undefined = -1,
+        /// <summary> Bot account, always mapped short (UserService of another version); a new value </summary>
+        Robot = 30,
+        /// <summary> User of another account, shown with limited data (UserService of another version); a new value </summary>
+        External = 31,
+        /// <summary> Group contact, without personal name or phones (UserExtensions of another version); a new value </summary>
+        Group = 32,
+        /// <summary> Chat user registered for a device (RegistrationManager of another version); a new value </summary>
+        Device = 33,
+        /// <summary> Name of LDAP used by files of another version (UserInfoController) </summary>
+        LdapUser = LDAP
     }
 }

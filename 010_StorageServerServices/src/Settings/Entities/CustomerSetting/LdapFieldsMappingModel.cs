@@ -24,6 +24,16 @@ public sealed class LdapFieldsMappingModel
     public string City { get; set; }
     public string IsDeleted { get; set; }
     public string TeamNumber { get; set; }
+    /// <summary>
+    /// Attributes read by NovellLdapProviderAuthService: change time (modifyTimestamp when unset), second phone,
+    /// notes (description when unset), department, group membership and photo.
+    /// </summary>
+    public string ChangeDate { get; set; }
+    public string AdditionalPhoneNumber { get; set; }
+    public string Notes { get; set; }
+    public string Department { get; set; }
+    public string GroupMember { get; set; }
+    public string Image { get; set; }
 
     public LdapFieldsMappingModel Clone() => (LdapFieldsMappingModel)MemberwiseClone();
 }

@@ -383,6 +383,13 @@ public sealed class InProcessBroker : ISimpleBus, IDisposable
                 var handlerType = registration.Activator.LimitType;
                 var settings = servicesSettings.FindHandler(handlerType)
                                ?? new MessageHandlerSettings(handlerType.FullName, null);
+                if (!settings.Enabled)
+                {
+                    _logger.LogInformation("Handler {Handler} is disabled in the configuration, not subscribed",
+                        handlerType.FullName);
+                    continue;
+                }
+
                 var queueName = EndpointNames.ForHandler(handlerType, messageType, settings.SubscriptionEndpoint);
                 var registrationId = registration.Id;
                 var handle = CreateHandle(service, registrationId, messageType, settings);

@@ -152,14 +152,14 @@ public sealed class ProjectTaskExportFieldHelper(
                 {
                     var links = projectTaskRepository.GetLinks([item.Id]);
                     var linkedIds = links?.Select(x => x.ToId).ToList();
-                    var linkedTasks = projectTaskRepository.GetByIds(linkedIds);
+                    var linkedTasks = projectTaskRepository.GetByIds(linkedIds, null);
                     resultString = linkedTasks.FastAny() ? string.Join(", ", linkedTasks.Select(x => x?.Key).ToList()) : string.Empty;
                 }
                 break;
             case "parentid":
                 if (item.ParentId.HasValue)
                 {
-                    var parentTask = projectTaskRepository.GetById(item.ParentId.Value);
+                    var parentTask = projectTaskRepository.GetById(item.ParentId.Value, null);
                     if (parentTask != null)
                     {
                         resultString = parentTask.Key;
@@ -244,7 +244,7 @@ public sealed class ProjectTaskExportFieldHelper(
         // SprintIds instead of project views.
         if (request.SprintIds.FastAny() || request.Ids.FastAny())
         {
-            entityType = EntityTypes.ProjectTaskSprint;
+            entityType = EntityTypes.Sprint;
             entityIds = request.SprintIds;
         }
 
@@ -295,7 +295,7 @@ public sealed class ProjectTaskExportFieldHelper(
             // exported rows can be linked back to their parents.
             fields.Add(new ProjectTaskFieldName() { Name = "Linked", ViewName = GetFieldViewName("Linked", dict) });
 
-            if (request.Exclude != ItemsExcludeFilter.Children)
+            if (request.Exclude != ItemsExcludeFilter.Subtasks)
             {
                 fields.Add(new ProjectTaskFieldName() { Name = "ParentId", ViewName = GetFieldViewName("ParentId", dict) });
             }

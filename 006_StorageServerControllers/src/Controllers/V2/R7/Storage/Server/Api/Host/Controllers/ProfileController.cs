@@ -818,7 +818,7 @@ namespace Storage.Server.Controllers.Controllers.V2.R7.Storage.Server.Api.Host.C
         [Route("Filters")]
         [HttpPost]
         [Authorize]
-        public IActionResult GetFilters([FromBody] FilterRequetCondition request)
+        public IActionResult GetFilters([FromBody] FilterRequestCondition request)
         {
             if (request == null)
             {
@@ -1006,13 +1006,13 @@ namespace Storage.Server.Controllers.Controllers.V2.R7.Storage.Server.Api.Host.C
             });
         }
 
-        private SafeDeleteUsersStatus MapSafeDeleteUsersStatus(UserTaskStatus status)
+        private SafeUserOperationStatus MapSafeDeleteUsersStatus(UserTaskStatus status)
         {
             switch (status)
             {
-                case UserTaskStatus.Error: return SafeDeleteUsersStatus.Error;
-                case UserTaskStatus.Success: return SafeDeleteUsersStatus.Success;
-                default: return SafeDeleteUsersStatus.None;
+                case UserTaskStatus.Error: return SafeUserOperationStatus.Error;
+                case UserTaskStatus.Success: return SafeUserOperationStatus.Success;
+                default: return SafeUserOperationStatus.None;
             }
         }
     }

@@ -1,0 +1,54 @@
+#!/usr/bin/env bash
+# Local mail servers for the e-mail jobs and tests: Debian's postfix (SMTP, port 25) and dovecot (IMAP, port 143),
+# installed when absent and started without systemd. Mailboxes are local system users with known passwords
+# (see README, "Mail servers"): alice@storage.local / alice-password, bob@storage.local / bob-password.
+# Mail for @storage.local is delivered to ~/Maildir, which dovecot serves. Safe to run again.
+set -euo pipefail
+domain=storage.local
+need=()
+command -v postfix >/dev/null || need+=(postfix)
+[ -x /usr/sbin/dovecot ] || need+=(dovecot-imapd)
+if [ ${#need[@]} -gt 0 ]; then
+  echo "postfix postfix/main_mailer_type select Internet Site" | debconf-set-selections
+  echo "postfix postfix/mailname string $domain" | debconf-set-selections
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+
+# Mailboxes: system users, their mail in ~/Maildir.
+for u in alice bob; do
+  id "$u" >/dev/null 2>&1 || useradd -m -s /usr/sbin/nologin "$u"
+  echo "$u:$u-password" | chpasswd
+  [ -d "/home/$u/Maildir" ] || install -d -o "$u" -g "$u" -m 700 "/home/$u/Maildir" "/home/$u/Maildir/cur" "/home/$u/Maildir/new" "/home/$u/Maildir/tmp"
+done
+
+# postfix: local delivery for the domain on the loopback only, no relaying elsewhere.
+echo "$domain" > /etc/mailname
+postconf -e "myhostname = mail.$domain" "mydomain = $domain" "myorigin = $domain" \
+  "mydestination = $domain, localhost, localhost.localdomain, mail.$domain" \
+  "inet_interfaces = loopback-only" "inet_protocols = ipv4" "mynetworks = 127.0.0.0/8" \
+  "home_mailbox = Maildir/" "mailbox_command =" "relayhost =" "smtputf8_enable = no" \
+  "smtpd_tls_security_level = none" "compatibility_level = 3.6"
+[ -f /etc/aliases.db ] || newaliases
+# postfix copies these into its chroot when it starts.
+if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1; else postfix start >/dev/null 2>&1; fi
+
+# dovecot: plain IMAP on the loopback, system users (PAM), mail in ~/Maildir.
+cat > /etc/dovecot/conf.d/99-storage.conf <<CONF
+# Written by scripts/mail-setup.sh: local IMAP for the storage server's e-mail jobs and tests.
+listen = 127.0.0.1
+protocols = imap
+ssl = no
+disable_plaintext_auth = no
+auth_mechanisms = plain login
+auth_username_format = %n
+mail_location = maildir:~/Maildir
+CONF
+if pgrep -x dovecot >/dev/null; then doveadm reload; else /usr/sbin/dovecot; fi
+
+# Wait until both answer.
+for _ in $(seq 1 30); do
+  (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null && exit 0
+  sleep 1
+done
+echo "mail-setup: IMAP (143) or SMTP (25) does not answer" >&2
+exit 1

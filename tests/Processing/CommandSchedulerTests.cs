@@ -1,0 +1,55 @@
+using Autofac;
+using Bsa.Msa.Autofac;
+using Bsa.Msa.Common.Services.Commands;
+using Bsa.Msa.Common.Services.MessageHandling.Entities.Ver001;
+using Bsa.Msa.Common.Services.Settings;
+using Bsa.Msa.RabbitMq.Core.Interfaces;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Storage.Server.Processing.Commands;
+using Xunit;
+
+namespace Storage.Server.Tests.Processing;
+
+/// <summary>A command of part 009 run by the scheduler with its entry of the "services" configuration.</summary>
+public class CommandSchedulerTests
+{
+    [Fact]
+    public void DeleteOldQueryCommandDeletesTheConfiguredQueuesAndFailsWithoutTheSetting()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["services:0:name"] = "Processing",
+            ["services:0:commands:0:type"] = "DeleteOldQueryCommand",
+            ["services:0:commands:0:interval"] = "1.00:00:00",
+            ["services:0:commands:0:attributes:queuesToDelete"] = "old.first, ,old.second",
+        }).Build();
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance<IConfiguration>(configuration);
+        builder.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
+        AutofacContainerInstaller.InstallServices(builder);
+        using var container = builder.Build();
+        var bus = container.Resolve<ISingleRmqBus>();
+        foreach (var queue in new[] { "old.first", "old.second", "kept" })
+        {
+            bus.Send(queue, new CommandProbe { Queue = queue }, delete: false);
+        }
+
+        var scheduler = container.Resolve<CommandScheduler>();
+        var settings = new ServicesSettings(configuration).GetCommands().Single(x => x.IsFor(typeof(DeleteOldQueryCommand)));
+
+        Assert.True(scheduler.Run(typeof(DeleteOldQueryCommand), settings));
+        Assert.Empty(bus.GetMessageExchange<CommandProbe>("old.first"));
+        Assert.Empty(bus.GetMessageExchange<CommandProbe>("old.second"));
+        Assert.Equal("kept", Assert.Single(bus.GetMessageExchange<CommandProbe>("kept")).Queue);
+
+        // Without "queuesToDelete" the run fails instead of doing nothing.
+        Assert.False(scheduler.Run(typeof(DeleteOldQueryCommand), new CommandSettings(typeof(DeleteOldQueryCommand).FullName)));
+    }
+
+    public sealed class CommandProbe
+    {
+        public string Queue { get; set; }
+    }
+}
