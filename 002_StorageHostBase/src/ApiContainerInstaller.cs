@@ -98,6 +98,10 @@ namespace Storage.HostBase
 				.As<IContactsIndexingService>()
 				.SingleInstance();
 
+			builder.RegisterType<EntitySearchService>()
+				.As<IEntitySearchService>()
+				.SingleInstance();
+
 			// Services for System Monitoring
 			builder.RegisterType<ProcessRunner>()
 				.As<IProcessRunner>()

@@ -33,6 +33,11 @@ public static class RepositoryLoadPostgre
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatCallsRepository>().As<Storage.Server.Contracts.V2.Calls.IChatCallsRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatCallsHistoryRepository>().As<Storage.Server.Contracts.V2.Calls.IChatCallsHistoryRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ClientApplicationTypesRepository>().As<Storage.Server.Contracts.Chat.Repositories.IClientApplicationTypesRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatMemberRepository>().As<Storage.Server.Contracts.Chat.Repositories.IChatMemberRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatRoomRepository>().As<Storage.Server.Contracts.Chat.Repositories.IChatRoomRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.UserInterestsRepository>().As<Storage.Server.Contracts.Chat.Repositories.IUserInterestsRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.UserSubscriptionRepository>().As<Storage.Server.Contracts.Chat.Repositories.IUserSubscriptionRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.SubscriptionFeedRepository>().As<Storage.Server.Contracts.Chat.Repositories.ISubscriptionFeedRepository>().SingleInstance();
 	}
 
 	/// <summary>

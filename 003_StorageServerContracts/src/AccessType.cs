@@ -107,5 +107,8 @@ namespace Storage.Server.Contracts
 
         /// <summary> Read-only link (document editor links of another version: 010 JwtDocumentServerManager), compared with == where its other copy compares with 0; the same as Read </summary>
         ReadOnly = Read,
+
+        /// <summary>Read access as ProjectController of another version names it: the same as Read.</summary>
+        Reader = Read,
     }
 }

@@ -68,8 +68,16 @@ namespace Storage.Server.Contracts
         UserAvatar = 60,
         /// <summary>A document of a project, reached by a link (LinkService of 004).</summary>
         ProjectDocument = 61,
+        /// <summary>The content of an uploaded file, as blocked by the file group rules (FileGroupValidationService of 004).</summary>
+        FileContent = 63,
         /// <summary> Invitation to an event, beside ChangeEvent and CancelEvent (keys of the calendar notification e-mails, another version); a new value </summary>
         Invites = 62,
+        /// <summary>Internal documents, listed with Document in a document's history (UserActionService of 004); a new value.</summary>
+        InternalDocuments = 64,
+        /// <summary>Document vault (a link to one document) (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        DocVault = 65,
+        /// <summary>Global entity, only rights from the access-rights service (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        Global = 66,
 
         // Other names of the same entity types used by the PostgreSQL repositories.
         /// <summary> "No entity type" as the access policies and user access excludes name it </summary>
@@ -79,7 +87,13 @@ namespace Storage.Server.Contracts
         /// <summary>The same as Calendar.</summary>
         Calendars = Calendar,
         /// <summary>A room (quota relations join it to DocumentDirectories); the same as Room.</summary>
-        RoomMember = Room
+        RoomMember = Room,
+        /// <summary>A project, as ProjectController of another version names it ("a project (TaskList)").</summary>
+        TaskList = Project,
+        /// <summary>A project task, as ProjectController of another version names it.</summary>
+        Task = ProjectTask,
+        /// <summary>A user's profile, as UserProfileService of another version names it for quota relations: the same as User.</summary>
+        Profile = User
     }
 
     public enum ItemOrigin

@@ -60,8 +60,8 @@ public sealed class EventAttendingTests
         var open = Assert.Single(left, x => x.EndDate == null);
         Assert.Equal(start.AddDays(1), open.StartDate);
         Assert.Equal(AttendingType.WillVisit, open.Type);
-        // The reply for the single occurrence before the open reply's start... is after it, and stays:
-        // only open-ended rows after the new start and rows at the same start are replaced.
+        // The reply for one occurrence has an end, so it stays: an open reply replaces only rows at
+        // its start and open-ended rows after it.
         Assert.Contains(left, x => x.StartDate == start.AddDays(3) && x.Type == AttendingType.Maybe);
         Assert.Equal(2, left.Count);
     }

@@ -101,6 +101,7 @@ public sealed class ExternalStorageFactoryTests : IDisposable
         var externalId = "enc-" + Guid.NewGuid().ToString("N");
         var request = new PersistStorageRequest { ExternalId = externalId, Stream = new MemoryStream(content), StorageId = storageId };
         storage.Save(request);
+        await request.Stream.DisposeAsync();
         Assert.True(request.EncryptionMetadata.IsEncrypted);
         Assert.Equal(content.Length, request.EncryptionMetadata.PlainSize);
 

@@ -14,7 +14,7 @@ namespace Storage.Server.Tests.Files;
 /// Locks of two processes on the LockStat store of PostgreSQL, through the real LockService,
 /// EntityTypeCache, LockStatRepository and ProcessRegistryService.
 /// </summary>
-public sealed class LockServiceTests : IAsyncDisposable
+public sealed class LockServiceTests : IAsyncLifetime
 {
     // An entity type of its own, so no other lock of the database is touched.
     private readonly int _entityType = 700000 + Random.Shared.Next(100000);
@@ -74,7 +74,9 @@ public sealed class LockServiceTests : IAsyncDisposable
         return service;
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var service in _services)
             await service.DisposeAsync();

@@ -5,11 +5,11 @@ using Xunit;
 
 namespace Storage.Server.Tests.Host;
 
-public class HostStartTests : IClassFixture<WebApplicationFactory<Program>>
+public class HostStartTests : IClassFixture<HostFactory>
 {
-    private readonly WebApplicationFactory<Program> _factory;
+    private readonly HostFactory _factory;
 
-    public HostStartTests(WebApplicationFactory<Program> factory) => _factory = factory;
+    public HostStartTests(HostFactory factory) => _factory = factory;
 
     [Fact]
     public async Task HostStartsAndAnswersTheVersionRoute()

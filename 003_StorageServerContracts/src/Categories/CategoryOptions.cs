@@ -7,7 +7,10 @@ public enum CategoryType
 {
     System = 0,                   
     Admin = 1,                
-    User = 2                
+    User = 2,
+
+    /// <summary>Categories of files, the default of CategoryController.GetByType (another version); a new value.</summary>
+    File = 3
 }
 
 /// <summary>

@@ -42,6 +42,10 @@ namespace Storage.Server.Contracts.Dlp
         ExternalLink = 1 << 4,
         /// <summary>A plain scan, asked for by no user action (FileDlpProcessingStartMessageHandler); a free bit.</summary>
         Scan = 1 << 5,
+        /// <summary>Conversion of a file (004 DocumentService/DirectoryService of another version); a new free bit.</summary>
+        Convert = 1 << 6,
+        /// <summary>Applying a required approval (004 DocumentService/DirectoryService of another version); a new free bit.</summary>
+        ApproveRequiredApply = 1 << 7,
         /// <summary>No action given; the same as None (FileDlpProcessingStartMessageHandler scans it as Scan).</summary>
         Default = None
     }

@@ -21,6 +21,12 @@ namespace Storage.Server.Contracts.Dlp
         Error = 4,
 
         /// <summary> Пропущено </summary>
-        Skipped = 5
+        Skipped = 5,
+        /// <summary>Scan cancelled (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        Cancelled = 6,
+        /// <summary>Scan being cancelled (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        Cancelling = 7,
+        /// <summary>Scanner found a threat in the file (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        Infected = 8
     }
 }

@@ -11,7 +11,13 @@ namespace Storage.Server.Contracts.Entities
         DirectoryLabel,
         LabelExternal,
         /// <summary>A saved mail message, only its owner opens it by link (LinkService of 004).</summary>
-        MailMessage
+        MailMessage,
+        /// <summary>Label of another entity (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        EntityLabel = 6,
+        /// <summary>Text of another entity (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        EntityText = 7,
+        /// <summary>Type hidden from the user (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        Unknown = -1
     }
 
     public enum DocumentKind
@@ -44,7 +50,9 @@ namespace Storage.Server.Contracts.Entities
         Unknown = 0,
         Success = 1,
         Processing = 2,
-        Error = 3
+        Error = 3,
+        /// <summary>No preview can be had for the file (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        NotAvailable = 4
     }
 
     /// <summary>

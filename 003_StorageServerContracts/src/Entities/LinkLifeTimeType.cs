@@ -48,6 +48,9 @@ namespace Storage.Server.Contracts.Entities
         FiveYears = 22,
         TenYears = 23,
         ThirtyDays = 24,
-        SixMonths = 25
+        SixMonths = 25,
+
+        /// <summary>A link that lives as long as its entity (ProjectController of another version): the same as Unlimited.</summary>
+        EntityLifeTime = Unlimited
     }
 }

@@ -130,6 +130,92 @@ namespace Storage.Server.Contracts.Files
         Available = 1 << 24,
 
         /// <summary>The user's folder for calendar event materials (EventService stores e-mail attachments of events there); a new free bit (1&lt;&lt;25 is part of GlobalTrash).</summary>
-        CalendarMaterials = 1 << 30
+        CalendarMaterials = 1 << 30,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SharedByMe = -2,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Local = -3,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        CurrentAttachTrash = -4,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Profile = -5,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        GlobalProfile = -6,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        MyProfile = -7,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SpecialProject = -8,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        ProjectArchive = -9,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        PrivateEditing = -10,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Global = -11,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Link = -12,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        ExtensionLink = -13,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        DocumentsBoard = -14,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Storage = -15,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        StoragesFolder = -16,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        StoragesDirectory = -17,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        RoleStorage = -18,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SkdFolder = -19,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        FilesSyncStorage = -20,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        DescriptionFolder = -21,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SystemRoot = -22,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        System = -23,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SYSTEM_MODULE_DIRECTORY = -24,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        DepartmentRoot = -25,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        FamilyFolder = -26,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        TracebackArchive = -27,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Templates = -28,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        PatternsDirectory = -29,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        RestoreDirectory = -30,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Library = -31,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SearchSavedPartition = -32,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        History = -33,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        ExternalMessengers = -34,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Applications = -35,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Sortdir = -36,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SortData = -37,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        InternalDocuments = -38,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SBISDocumentBook = -39,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        InternalBasic = -40,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        CustomerBasic = -41,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        UserDirectoryRecycleBinNew = -42,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        TrashDirectory = -43,
+        /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        SharedCustomerTrash = -44
     }
 }

@@ -10,6 +10,8 @@ namespace Storage.Server.Contracts.Messages
         Revoked = 1,
         
         /// <summary>Понижение уровня доступа (например, ReadWrite → Read)</summary>
-        Downgraded = 2
+        Downgraded = 2,
+        /// <summary>Access granted or changed (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        GrantOrUpdate = 3
     }
 }

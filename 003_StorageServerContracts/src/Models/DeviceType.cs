@@ -16,5 +16,7 @@ namespace Storage.Server.Contracts.Models
         MobileIOS = Iphone,
         /// <summary>Huawei phone (no Google services), ConnectionModelMapper of another version; a new value.</summary>
         MobileHuawei = 0x5,
+        /// <summary> Desktop computer, the type of a device first seen by DeviceManager.GetOrAddDevice (another version); a new value </summary>
+        Pc = 0x6,
     }
 }

@@ -69,7 +69,18 @@ namespace Storage.Server.Contracts.Models
         /// <summary> Organisational roles that can not be deleted (RolesController v2 of another version): a department, a space, a user's personal role; new values. </summary>
         Department = 20,
         Space = 21,
-        Personal = 22
+        Personal = 22,
+        /// <summary> Role kinds a user import may assign (UserImportApiService of another version): roles made in the organisation
+        /// (the ordinary User type), department roles, system roles. </summary>
+        Custom = User,
+        Domain = Department,
+        System = SystemUser,
+        /// <summary> Auditor role, hidden from an imported user's role list (UserImportApiService of another version); a new value. </summary>
+        Auditor = 23,
+        /// <summary> Contractor role (004 DocumentService/DirectoryService of another version); a new value. </summary>
+        Contractor = 24,
+        /// <summary> Role of the customer's My Documents folders (004 DocumentService/DirectoryService of another version); a new value. </summary>
+        MyDocuments = 25
 
     }
 }

@@ -44,6 +44,9 @@ namespace Storage.Server.Contracts.Models
         BlockedLogin = 4,
 
         /// <summary> Deleted user (UserInfoController of another version): the same as Deleted </summary>
-        Delete = Deleted
+        Delete = Deleted,
+
+        /// <summary> Not blocked: the same as Active (UserImportApiService of another version) </summary>
+        Unlocked = Active
     }
 }

@@ -8,6 +8,8 @@ namespace Storage.Server.Contracts.Projects
         // стандартное вложение
         Default = 0,
         // встроенное в описании
-        Embedded = 1
+        Embedded = 1,
+        // файл, вложенный как обычное вложение (ProjectController другой версии): то же, что Default
+        Digital = Default
     }
 }

@@ -71,6 +71,9 @@ namespace Storage.Server.Contracts.Projects
         Approved = 1017,
         MarkToRemove = 1018,
         MarkToClose = 1019,
-        IsRemoved = 1020
+        IsRemoved = 1020,
+
+        /// <summary>Marked to be deleted, as ProjectController of another version names it: the same as MarkToRemove.</summary>
+        MarkForDeletion = MarkToRemove
     }
 }

@@ -25,6 +25,14 @@ namespace Storage.Server.Contracts.Projects
 		/// <summary>
 		/// Resolution note of another version (ProjectService copies it with the comments when a task is cloned); a new value.
 		/// </summary>
-		Resolve = 18
+		Resolve = 18,
+		/// <summary>
+		/// Labels given to a task (ProjectLabelService of another version): the same as TagAdded.
+		/// </summary>
+		AddTags = TagAdded,
+		/// <summary>
+		/// A task's labels replaced (ProjectLabelService of another version); a new value.
+		/// </summary>
+		ChangeTags = 19
 	}
 }

@@ -9,5 +9,7 @@ namespace Storage.Server.Contracts.ServerSettings
         MyDocuments = 1,
         Rooms = 2,
 		Common = 3,
+        /// <summary>Family folders (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        Family = 4,
 	}
 }

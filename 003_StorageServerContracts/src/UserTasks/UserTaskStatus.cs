@@ -32,6 +32,8 @@ namespace Storage.Server.Contracts.UserTasks
 		New = Register, Created = Register, Waiting = Register, ReadyForProcessing = Register,
 		/// <summary>The same as DoneWithErrors.</summary>
 		CompletedWithErrors = DoneWithErrors, Warning = DoneWithErrors,
+		/// <summary>Finished with part of the work failed (009 FederationSyncMessageHandler: some servers synced, some not): the same as DoneWithErrors.</summary>
+		Finished = DoneWithErrors,
 		/// <summary>Paused by the user (storage migrations); the next free number after LocalCleared.</summary>
 		Suspended = 6,
 		/// <summary>The same as Register (LocalProfileService of another version).</summary>
@@ -42,6 +44,8 @@ namespace Storage.Server.Contracts.UserTasks
 		/// <summary>The same as Canceled (cancelled by the user).</summary>
 		CancelledByUser = Canceled,
 		/// <summary>Cancelled by the program, not by the user (UserDataMigrationService of another version); a new value below Canceled.</summary>
-		CancelledBySystem = -3
+		CancelledBySystem = -3,
+		/// <summary>The task's entity was not found (004 DocumentService/DirectoryService of another version); a new value.</summary>
+		NotFoundEntity = 7
 	}
 }

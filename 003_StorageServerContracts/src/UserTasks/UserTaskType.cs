@@ -67,6 +67,8 @@ namespace Storage.Server.Contracts.UserTasks
 		ProjectImport = 202,
 
 		EmailPstExport = 203,
+		/// <summary>The same as EmailPstExport (EmailExportService of 006, another version).</summary>
+		ExportPstArchive = EmailPstExport,
 		PreviewDocument = 204,
 		/// <summary>The same as PreviewDocument.</summary>
 		FilePreview = PreviewDocument,

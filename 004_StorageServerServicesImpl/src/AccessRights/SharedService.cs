@@ -141,7 +141,7 @@ public sealed class SharedService : ISharedService
                 break;
             case EntityTypes.Calendar:
                 foreach (var id in request.Ids)
-                    if (!_calendarService.HasRightsCalendar(id, request.User, AccessType.Share))
+                    if (!_calendarService.HasRightsCalendar(id, request.User, AccessType.ShareManage))
                         throw new ApiException(ApiStatusCode.NotAcceptable,
                             $"user {user.Id} does not have access right to share {request.EntityType}");
 
@@ -153,9 +153,9 @@ public sealed class SharedService : ISharedService
                             $"user {user.Id} does not have access right to share {request.EntityType}");
 
                 break;
-            case EntityTypes.Group:
+            case EntityTypes.Groups:
                 foreach (var id in request.Ids)
-                    if (!_groupService.HasRights(id, user, AccessType.Share))
+                    if (!_groupService.HasRights(id, user, AccessType.ShareManage))
                         throw new ApiException(ApiStatusCode.NotAcceptable,
                             $"user {user.Id} does not have access right to share {request.EntityType}");
 
@@ -181,7 +181,7 @@ public sealed class SharedService : ISharedService
             case EntityTypes.FlexibleTable:
                 foreach (var id in request.Ids)
                 {
-                    var access = _flexibleTableService.HasRights(user, id, AccessType.Share);
+                    var access = _flexibleTableService.HasRights(user, id, AccessType.ShareManage);
                     if (access is null)
                         throw new ApiException(ApiStatusCode.NotAcceptable,
                             $"user {user.Id} does not have access right to share {request.EntityType}");
@@ -209,13 +209,13 @@ public sealed class SharedService : ISharedService
 
         List<UserActionEntity> roles = null;
         List<UserActionEntity> users = null;
-        var actionType = UserActionType.None;
+        var actionType = UserActionType.Unknown;
         if (userIds.FastAny())
         {
             // For tables, any grant other than Share is checked first. A target user who owns a
             // project linked to the table makes the whole request fail before any rights are
             // added.
-            if (request.EntityType == EntityTypes.FlexibleTable && type != AccessType.Share)
+            if (request.EntityType == EntityTypes.FlexibleTable && type != AccessType.ShareManage)
             {
                 foreach (var id in ids)
                 foreach (var currentUserId in userIds)
@@ -251,7 +251,7 @@ public sealed class SharedService : ISharedService
                 actionEntities = request.Ids
                     .Select(x => _eventService.Get(new GetEventRequest { EventId = x }).FirstOrDefault()).Where(x => x is not null)
                     .Select(x => new UserActionEntity(request.EntityType) { Id = x.Id, Name = x.Name }).ToList();
-                actionType = UserActionType.AddSharedAccessEvent;
+                actionType = UserActionType.EntityShareEvent;
                 break;
             case EntityTypes.Calendar:
                 // Calendars also run their own share logic after the generic rights are added
@@ -262,12 +262,12 @@ public sealed class SharedService : ISharedService
                     Id = x.Id,
                     Name = x.Name
                 }).ToList();
-                actionType = UserActionType.AddSharedAccessCalendar;
+                actionType = UserActionType.EntityShareCalendar;
                 break;
             case EntityTypes.Project:
                 // Rights go to the child projects that the caller may share as well. Children the
                 // caller cannot share keep their current rights.
-                var childIds = _projectService.GetChildren(request.Ids, request.User, AccessType.Share)
+                var childIds = _projectService.GetChildren(request.Ids, request.User, AccessType.ShareManage)
                     .Select(x => x.Id).ToList();
 
                 if (userIds.FastAny())
@@ -285,7 +285,7 @@ public sealed class SharedService : ISharedService
                     Id = x.Id,
                     Name = x.Name
                 }).ToList();
-                actionType = UserActionType.AddSharedAccessProject;
+                actionType = UserActionType.EntityShareProjects;
                 // userIds is null here when the request had no users.
                 _projectService.ClearCache(userIds);
 
@@ -317,7 +317,7 @@ public sealed class SharedService : ISharedService
     private void SaveUserAction(ShareEntityRequest request, UserActionType actionType,
         List<UserActionEntity> actionEntities, List<UserActionEntity> roles, List<UserActionEntity> users)
     {
-        if (actionType != UserActionType.None && actionEntities != null)
+        if (actionType != UserActionType.Unknown && actionEntities != null)
         {
             var userActionEntities = new List<UserActionData>(actionEntities.Count);
             foreach (var entity in actionEntities)
@@ -404,7 +404,7 @@ public sealed class SharedService : ISharedService
         else if (rightRoles < rightUsers)
             model.RoleAccessRights.Clear();
 
-        model.SharedLinks = _linkItemRepository.GetLinks(ids, entityType, null, new List<LinkLifeTimeType> { LinkLifeTimeType.InfinitelyByUser, LinkLifeTimeType.InfinitelyByEmail }).ToList();
+        model.SharedLinks = _linkItemRepository.GetLinks(ids, entityType, null, new List<LinkLifeTimeType> { LinkLifeTimeType.Unlimited, LinkLifeTimeType.Protected }).ToList();
         model.IsEnabledExternalLinks = IsExternalLinksEnabled(entityType, entityId, currentUser);
         return model;
     }
@@ -451,7 +451,7 @@ public sealed class SharedService : ISharedService
             // links.
             _accessRightsService.RevokeUserAccessToEntity(userIds, entityType, entityId);
             _userHiddenEntitiesRepository.Remove(entityType, entityId, user.Id);
-            _categoryEntityLinkRepository.RemoveByEntity(entityId, entityType, CategoryType.Personal);
+            _categoryEntityLinkRepository.RemoveByEntity(entityId, entityType, CategoryType.User);
         }
     }
 
@@ -490,13 +490,13 @@ public sealed class SharedService : ISharedService
             userIds.Add(userId.Value);
             _accessRightsService.RevokeUserAccessToEntity(userIds, entityType, entityId);
             _userHiddenEntitiesRepository.Remove(entityType, entityId, userId.Value);
-            _categoryEntityLinkRepository.RemoveByEntity(entityId, entityType, CategoryType.Personal);
+            _categoryEntityLinkRepository.RemoveByEntity(entityId, entityType, CategoryType.User);
         }
 
         // Revoking on a project also revokes on the child projects the caller may share.
         if (entityType == EntityTypes.Project)
         {
-            var children = _projectService.GetChildren(new List<long> { entityId }, user, AccessType.Share);
+            var children = _projectService.GetChildren(new List<long> { entityId }, user, AccessType.ShareManage);
             var projectIds = children.Select(x => x.Id).ToList();
             projectIds.Add(entityId);
             if (userId != null)
@@ -547,7 +547,7 @@ public sealed class SharedService : ISharedService
             hasRights = false;
             switch (entityType)
             {
-                case EntityTypes.EmailMessageAttachment:
+                case EntityTypes.EmailAttachment:
                     // Any user who can reach the attachment through a message is allowed, whatever
                     // access type was asked for.
                     var attachment = _emailService.GetMessageAttachment(entityId, currentUser);
@@ -582,12 +582,12 @@ public sealed class SharedService : ISharedService
                         return true;
                     else
                         return false;
-                case EntityTypes.ChatActions:
+                case EntityTypes.UserEmail:
                     if (_emailService.HasRights(entityId, currentUser, accessType))
                         return true;
 
                     break;
-                case EntityTypes.Group:
+                case EntityTypes.Groups:
                     if (_groupService.HasRights(entityId, currentUser, accessType))
                         return true;
 
@@ -621,7 +621,7 @@ public sealed class SharedService : ISharedService
         var parent = model.Parent;
         switch (entityType)
         {
-            case EntityTypes.EmailMessageAttachment:
+            case EntityTypes.EmailAttachment:
                 // Если есть доступ к сообщению, то возвращаем для подсоединения (копии) файла у пользователя currentUser
                 if (currentUser != null)
                 {
@@ -652,9 +652,9 @@ public sealed class SharedService : ISharedService
                 if (currentUser != null)
                 {
                     // doc may be null here. The list passed on then holds a single null element.
-                    var right = _documentService.HasRightsToDocuments(currentUser, AccessType.Share, new List<DocumentInfo>(1) { doc });
+                    var right = _documentService.HasRightsToDocuments(currentUser, AccessType.ShareManage, new List<DocumentInfo>(1) { doc });
                     if (right.FastAny())
-                        model.SharedLinks = _linkItemRepository.GetLinks(ids, entityType, null, new List<LinkLifeTimeType> { LinkLifeTimeType.InfinitelyByUser }).ToList();
+                        model.SharedLinks = _linkItemRepository.GetLinks(ids, entityType, null, new List<LinkLifeTimeType> { LinkLifeTimeType.Unlimited }).ToList();
                 }
 
                 if (doc != null)
@@ -679,8 +679,8 @@ public sealed class SharedService : ISharedService
                 break;
             case EntityTypes.Directory:
 
-                if (currentUser != null && _directoryService.HasRightsToDirectory(entityId, currentUser, AccessType.Share))
-                    model.SharedLinks = _linkItemRepository.GetLinks(ids, entityType, null, new List<LinkLifeTimeType> { LinkLifeTimeType.InfinitelyByUser }).ToList();
+                if (currentUser != null && _directoryService.HasRightsToDirectory(entityId, currentUser, AccessType.ShareManage))
+                    model.SharedLinks = _linkItemRepository.GetLinks(ids, entityType, null, new List<LinkLifeTimeType> { LinkLifeTimeType.Unlimited }).ToList();
 
                 var folder = _directoryService.GetDirectory(entityId);
                 if (folder != null)
@@ -698,10 +698,10 @@ public sealed class SharedService : ISharedService
             case EntityTypes.Project:
                 if (currentUser != null)
                 {
-                    if (_projectAccessRightService.HasRights(currentUser, entityId, AccessType.Share, false) != null)
+                    if (_projectAccessRightService.HasRights(currentUser, entityId, AccessType.ShareManage, false) != null)
                     {
                         model.SharedLinks =
-                            _linkItemRepository.GetLinks(ids, entityType, null, new List<LinkLifeTimeType> { LinkLifeTimeType.InfinitelyByUser }).ToList();
+                            _linkItemRepository.GetLinks(ids, entityType, null, new List<LinkLifeTimeType> { LinkLifeTimeType.Unlimited }).ToList();
                     }
 
                     if (_projectAccessRightService.HasRights(currentUser, entityId, AccessType.None, false) != null)
@@ -720,7 +720,7 @@ public sealed class SharedService : ISharedService
                 }
 
                 break;
-            case EntityTypes.Group:
+            case EntityTypes.Groups:
                 // The group owner appears as holding Share rights, and only when the current user
                 // is that owner.
                 _groupService
@@ -729,9 +729,9 @@ public sealed class SharedService : ISharedService
                     .ForEach(item => model.UserAccessRights
                                         .Add(new UserAccessRight
                                         {
-                                            Type = AccessType.Share,
+                                            Type = AccessType.ShareManage,
                                             EntityId = entityId,
-                                            EntityType = (int)EntityTypes.Group,
+                                            EntityType = (int)EntityTypes.Groups,
                                             OwnerId = item.OwnerId,
                                             PrincipalId = item.OwnerId,
                                         }));
@@ -751,7 +751,7 @@ public sealed class SharedService : ISharedService
                         model.UserAccessRights
                                         .Add(new UserAccessRight
                                         {
-                                            Type = AccessType.Share,
+                                            Type = AccessType.ShareManage,
                                             EntityId = entityId,
                                             EntityType = (int)EntityTypes.Calendar,
                                             OwnerId = cal.OwnerId,
@@ -886,7 +886,7 @@ public sealed class SharedService : ISharedService
         // these entities.
         var request = new CheckAccessActionRequest()
         {
-            Module = Modules.Directory,
+            Module = Modules.Disk,
             Action = 100002,
             EntityType = entityType,
             EntityIds = new List<long>()
@@ -1011,7 +1011,7 @@ public sealed class SharedService : ISharedService
             {
                 foreach (var flexibleTable in flexibleTables)
                 {
-                    if (_flexibleTableService.HasRights(projectOwner, flexibleTable, AccessType.Share) is null)
+                    if (_flexibleTableService.HasRights(projectOwner, flexibleTable, AccessType.ShareManage) is null)
                     {
                         throw new ApiException(ApiStatusCode.NotAcceptable, $"The project {projectId} has links to flexible tables but the project owner does not have rights to a flexible table {flexibleTable}");
                     }
@@ -1027,9 +1027,10 @@ public sealed class SharedService : ISharedService
     {
         return type switch
         {
-            DirectoryType.Internship          => ExternalLinkRuleDirectory.File,
-            DirectoryType.ProjectFile         => ExternalLinkRuleDirectory.Project,
-            DirectoryType.FlexibleTableFilter => ExternalLinkRuleDirectory.FlexibleTable,
+            DirectoryType.MyDocument          => ExternalLinkRuleDirectory.MyDocuments,
+            DirectoryType.Rooms               => ExternalLinkRuleDirectory.Rooms,
+            DirectoryType.Room                => ExternalLinkRuleDirectory.Rooms,
+            DirectoryType.Common              => ExternalLinkRuleDirectory.Common,
             _                                 => ExternalLinkRuleDirectory.None
         };
     }

@@ -16,10 +16,10 @@ public static class CategoryAssignRules
 
         switch (category.Type)
         {
-            case CategoryType.Personal:
+            case CategoryType.User:
                 return category.OwnerId == user.Id;
 
-            case CategoryType.Customer:
+            case CategoryType.Admin:
                 // A user from another customer may still assign if isAdmin is true, then the
                 // availability rule applies as usual.
                 if (category.CustomerId != user.CustomerId && !isAdmin)
@@ -27,15 +27,15 @@ public static class CategoryAssignRules
                 return category.AssignmentAvailability switch
                 {
                     CategoryAssignmentAvailability.All => true,
-                    CategoryAssignmentAvailability.WithRights => isAdmin || hasRight,
-                    CategoryAssignmentAvailability.OnlyAdmins => isAdmin,
+                    CategoryAssignmentAvailability.Selected => isAdmin || hasRight,
+                    CategoryAssignmentAvailability.AdminsOnly => isAdmin,
                     _ => false
                 };
 
-            case CategoryType.Common:
+            case CategoryType.System:
                 // Nobody is checked before the super admin check, so not even a super admin can
                 // assign such a category.
-                if (category.AssignmentAvailability == CategoryAssignmentAvailability.Nobody)
+                if (category.AssignmentAvailability == CategoryAssignmentAvailability.SystemOnly)
                     return false;
 
                 if (user.IsSuperAdmin())
@@ -44,8 +44,8 @@ public static class CategoryAssignRules
                 return category.AssignmentAvailability switch
                 {
                     CategoryAssignmentAvailability.All => true,
-                    CategoryAssignmentAvailability.WithRights => hasRight,
-                    CategoryAssignmentAvailability.OnlyAdmins => isAdmin,
+                    CategoryAssignmentAvailability.Selected => hasRight,
+                    CategoryAssignmentAvailability.AdminsOnly => isAdmin,
                     _ => false
                 };
 
@@ -65,8 +65,8 @@ public static class CategoryAssignRules
 
         return category.Type switch
         {
-            CategoryType.Common => user.IsSuperAdmin(),
-            CategoryType.Customer => isCategoryCustomerAdmin,
+            CategoryType.System => user.IsSuperAdmin(),
+            CategoryType.Admin => isCategoryCustomerAdmin,
             _ => false
         };
     }

@@ -5,6 +5,7 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Categories;
+using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Categories;
 using Storage.Server.Dal.Files;
@@ -94,7 +95,7 @@ public sealed class CategoryLinkService : ICategoryLinkService
         _categoryEntityLinkRepository.Save(linkForSave);
 
         // Personal assignments are never written to the user action log.
-        if (category.Type != CategoryType.Personal)
+        if (category.Type != CategoryType.User)
         {
             var data = new UserActionData
             {
@@ -131,7 +132,7 @@ public sealed class CategoryLinkService : ICategoryLinkService
             case EntityTypes.Document:
             {
                 var document =
-                    _documentService.CheckRightsToDirectory(entityId, user, AccessType.ReadWriteWithoutDeletion);
+                    _documentService.CheckRightsToDirectory(entityId, user, AccessType.Write);
                 if (document == null)
                     return false;
                 if (document.Type.IsLabel())
@@ -148,35 +149,37 @@ public sealed class CategoryLinkService : ICategoryLinkService
                     throw new ApiException(ApiStatusCode.NotAcceptable,
                         "Setting a category to a root directory is not allowed");
                 if (!_directoryService.HasRightsToDirectory(directory,
-                        user, AccessType.ReadWriteWithoutDeletion))
+                        user, AccessType.Write))
                     return false;
                 break;
             }
         }
 
         // Personal categories need only ownership, so the customer and rights lookups are skipped.
-        if (category.Type == CategoryType.Personal)
+        if (category.Type == CategoryType.User)
             return CategoryAssignRules.CanAssign(category, user, isAdmin: false, hasRight: false);
 
         // isAdmin here only decides whether the customer admin lookup runs: it is true for
         // WithRights and OnlyAdmins, or for a customer category of another customer. For All on
         // the user's own customer no lookup is made and false is passed.
-        var isAdmin = category.AssignmentAvailability is CategoryAssignmentAvailability.WithRights
-                          or CategoryAssignmentAvailability.OnlyAdmins
-                      || category.Type == CategoryType.Customer &&
+        var isAdmin = category.AssignmentAvailability is CategoryAssignmentAvailability.Selected
+                          or CategoryAssignmentAvailability.AdminsOnly
+                      || category.Type == CategoryType.Admin &&
                       !(category.CustomerId == user.CustomerId);
 
         // For a customer category admin status is checked on the category's customer, otherwise on
         // the user's own.
-        var customerId = category.Type == CategoryType.Customer ? category.CustomerId : user.CustomerId;
+        var customerId = category.Type == CategoryType.Admin ? category.CustomerId : user.CustomerId;
 
         var isCategoryCustomerAdmin = isAdmin && _customersService.IsAdmin(user, customerId);
 
         // Category access rights are queried only for WithRights, the only availability that reads
         // hasRight.
-        var hasRight = category.AssignmentAvailability == CategoryAssignmentAvailability.WithRights &&
+        // CategoryService.SaveRights grants the selected users and roles Read on the category,
+        // and GetAvailable checks the same level.
+        var hasRight = category.AssignmentAvailability == CategoryAssignmentAvailability.Selected &&
                        _accessRightsService.HasRights(category.Id, user, EntityTypes.Category,
-                           AccessType.ReadWriteWithoutDeletion);
+                           AccessType.Read);
         return CategoryAssignRules.CanAssign(category, user, isCategoryCustomerAdmin, hasRight);
     }
 
@@ -188,7 +191,7 @@ public sealed class CategoryLinkService : ICategoryLinkService
         // every link of the entity is removed.
         var rights = _documentService.GetMaxRightsDocuments(user, entityId, entityType);
 
-        if (rights == null || !rights.Value.HasRights(AccessType.ReadWriteWithoutDeletion))
+        if (rights == null || !rights.Value.HasRights(AccessType.Write))
         {
             throw new ApiException(ApiStatusCode.NotAcceptable,
                 "User does not have permission to unassign category");
@@ -216,14 +219,14 @@ public sealed class CategoryLinkService : ICategoryLinkService
         // No check that the link exists; the audit record is written even if nothing was removed.
         _categoryEntityLinkRepository.Remove(categoryId, entityId, entityType);
 
-        if (category.Type != CategoryType.Personal)
+        if (category.Type != CategoryType.User)
         {
             var data = new UserActionData
             {
                 Date = DateTime.UtcNow,
                 EntityType = entityType,
                 EntityId = entityId,
-                Type = UserActionType.UnAssignCategory,
+                Type = UserActionType.UnassignCategory,
                 UserId = user.Id,
                 CustomerId = user.CustomerId,
                 Obj = new AssignCategoryUserActionJson

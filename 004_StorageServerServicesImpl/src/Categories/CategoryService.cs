@@ -81,9 +81,9 @@ namespace Storage.Server.Services.Impl.Categories
 
             switch (item.Type)
             {
-                case CategoryType.None:
-                    throw new ApiException(ApiStatusCode.NotAcceptable, "You are not allowed to create/change a category");
                 case CategoryType.System:
+                    throw new ApiException(ApiStatusCode.NotAcceptable, "You are not allowed to create/change a category");
+                case CategoryType.Admin:
                 {
                     // A caller may name another customer; admin rights are then checked against
                     // that customer, and it falls back to the caller's own customer when the id is
@@ -124,7 +124,7 @@ namespace Storage.Server.Services.Impl.Categories
                     item.CustomerId = customerId;
                     break;
                 }
-                case CategoryType.Personal:
+                case CategoryType.User:
                 {
                     if (!isCreate)
                     {
@@ -150,7 +150,7 @@ namespace Storage.Server.Services.Impl.Categories
 
                     // Personal names are unique only among the caller's own personal categories,
                     // with the same trimmed case-insensitive comparison.
-                    if (_categoryRepository.GetByType(CategoryType.Personal, null, user)?.Any(category => category.Id != item.Id && string.Equals(category.Name?.Trim(), name, StringComparison.OrdinalIgnoreCase)) == true)
+                    if (_categoryRepository.GetByType(CategoryType.User, null, user)?.Any(category => category.Id != item.Id && string.Equals(category.Name?.Trim(), name, StringComparison.OrdinalIgnoreCase)) == true)
                     {
                         throw new ApiException(ApiStatusCode.BadRequest, 51027, "Category name already exists");
                     }
@@ -173,7 +173,7 @@ namespace Storage.Server.Services.Impl.Categories
 
             // Only personal categories reach here; new ones take the caller's customer, and edits
             // are refused when the stored customer differs from the caller's.
-            if (item.Type != CategoryType.System)
+            if (item.Type != CategoryType.Admin)
             {
                 if (item.Id == 0)
                 {
@@ -189,7 +189,7 @@ namespace Storage.Server.Services.Impl.Categories
 
             // Only system categories are audited; the entry is written after the save so it holds
             // the saved item.
-            if (item.Type == CategoryType.System)
+            if (item.Type == CategoryType.Admin)
             {
                 _userActionService.Save(new List<UserActionData>
                 {
@@ -198,7 +198,7 @@ namespace Storage.Server.Services.Impl.Categories
                         Date = DateTime.UtcNow,
                         EntityType = EntityTypes.Category,
                         EntityId = item.Id,
-                        Type = isCreate ? UserActionType.CreateAdministrativeCategory : UserActionType.ChangeAdministrativeCategory,
+                        Type = isCreate ? UserActionType.CreateAdministrativeCategory : UserActionType.UpdateAdministrativeCategory,
                         UserId = user.Id,
                         CustomerId = user.CustomerId,
                         Obj = new AdministrativeCategoryUserActionJson
@@ -228,9 +228,9 @@ namespace Storage.Server.Services.Impl.Categories
             // their customer; personal ones only by their owner.
             var hasRights = item.Type switch
             {
-                CategoryType.None => true,
-                CategoryType.System => item.CustomerId == user.CustomerId || _customersService.IsAdmin(user, item.CustomerId),
-                CategoryType.Personal => item.OwnerId == user.Id,
+                CategoryType.System => true,
+                CategoryType.Admin => item.CustomerId == user.CustomerId || _customersService.IsAdmin(user, item.CustomerId),
+                CategoryType.User => item.OwnerId == user.Id,
                 _ => false
             };
 
@@ -251,7 +251,7 @@ namespace Storage.Server.Services.Impl.Categories
             // Read rights are looked up in one batch and only for restricted non-personal
             // categories, the only ones whose assignment depends on explicit grants.
             var toCheck = categories
-                .Where(x => x.Type != CategoryType.Personal && x.AssignmentAvailability == CategoryAssignmentAvailability.Restricted)
+                .Where(x => x.Type != CategoryType.User && x.AssignmentAvailability == CategoryAssignmentAvailability.Selected)
                 .Select(x => x.Id)
                 .ToList();
 
@@ -261,7 +261,7 @@ namespace Storage.Server.Services.Impl.Categories
 
             // The admin lookup is skipped when no non-personal category is Available or
             // Restricted, since the flag is then not needed by the assign rules used here.
-            var canAdministerSystem = categories.Any(x => x.Type != CategoryType.Personal && (x.AssignmentAvailability == CategoryAssignmentAvailability.Available || x.AssignmentAvailability == CategoryAssignmentAvailability.Restricted));
+            var canAdministerSystem = categories.Any(x => x.Type != CategoryType.User && (x.AssignmentAvailability == CategoryAssignmentAvailability.AdminsOnly || x.AssignmentAvailability == CategoryAssignmentAvailability.Selected));
             var isAdmin = canAdministerSystem && _customersService.IsAdmin(user, user.CustomerId);
 
             return categories
@@ -275,7 +275,7 @@ namespace Storage.Server.Services.Impl.Categories
 
             var category = Get(id, user);
 
-            if (category.Type == CategoryType.Personal)
+            if (category.Type == CategoryType.User)
             {
                 throw new ApiException(ApiStatusCode.NotAcceptable, "Personal category has no assignment rights");
             }
@@ -338,7 +338,7 @@ namespace Storage.Server.Services.Impl.Categories
                 throw new ApiException(ApiStatusCode.BadRequest, 51027, "Unknown assignment availability");
             }
 
-            if (category.Type != CategoryType.System && request.AssignmentAvailability == CategoryAssignmentAvailability.SystemOnly)
+            if (category.Type != CategoryType.Admin && request.AssignmentAvailability == CategoryAssignmentAvailability.SystemOnly)
             {
                 throw new ApiException(ApiStatusCode.BadRequest, 51027, "SystemOnly is allowed for system categories only");
             }
@@ -349,7 +349,7 @@ namespace Storage.Server.Services.Impl.Categories
 
             // Principal lists only matter for Restricted; for every other availability they are
             // emptied so the grants below leave no user or role rights behind.
-            if (request.AssignmentAvailability != CategoryAssignmentAvailability.Restricted)
+            if (request.AssignmentAvailability != CategoryAssignmentAvailability.Selected)
             {
                 userIds.Clear();
                 roleIds.Clear();
@@ -363,7 +363,7 @@ namespace Storage.Server.Services.Impl.Categories
             _accessRightsService.GrantUserAccessToEntity(userIds, EntityTypes.Category, category.Id, AccessType.Read, user);
             _accessRightsService.GrantRoleAccessToEntity(roleIds, EntityTypes.Category, category.Id, AccessType.Read, user);
 
-            if (category.Type == CategoryType.System)
+            if (category.Type == CategoryType.Admin)
             {
                 category.AssignmentAvailability = request.AssignmentAvailability;
                 _userActionService.Save(new List<UserActionData>
@@ -373,7 +373,7 @@ namespace Storage.Server.Services.Impl.Categories
                         Date = DateTime.UtcNow,
                         EntityType = EntityTypes.Category,
                         EntityId = category.Id,
-                        Type = UserActionType.ChangeAdministrativeCategory,
+                        Type = UserActionType.UpdateAdministrativeCategory,
                         UserId = user.Id,
                         CustomerId = user.CustomerId,
                         Obj = new AdministrativeCategoryUserActionJson { Context = user.ApiContext, Category = category }
@@ -391,7 +391,7 @@ namespace Storage.Server.Services.Impl.Categories
         {
             // Admin status only counts for system categories; for other types the rule decides
             // with isAdmin false.
-            var isAdmin = category.Type == CategoryType.System && _customersService.IsAdmin(user, category.CustomerId);
+            var isAdmin = category.Type == CategoryType.Admin && _customersService.IsAdmin(user, category.CustomerId);
             return CategoryAssignRules.CanManageRights(category, user, isAdmin);
         }
 
@@ -404,7 +404,7 @@ namespace Storage.Server.Services.Impl.Categories
                 // The first clause short-circuits, so First is only reached for ids that were
                 // found; for system categories every user must belong to the category's customer,
                 // while personal categories accept users of any customer.
-                if (userIds.Any(x => users.All(u => u.Id != x) || (category.Type == CategoryType.System && users.First(u => u.Id == x).CustomerId != category.CustomerId)))
+                if (userIds.Any(x => users.All(u => u.Id != x) || (category.Type == CategoryType.Admin && users.First(u => u.Id == x).CustomerId != category.CustomerId)))
                 {
                     throw new ApiException(ApiStatusCode.BadRequest, 51027, "Unknown users or users of another organization");
                 }
@@ -416,7 +416,7 @@ namespace Storage.Server.Services.Impl.Categories
 
                 // Same rule as for users: an unknown role id or, for a system category, a role of
                 // another customer rejects the whole request before anything is written.
-                if (roleIds.Any(x => roles.All(r => r.Id != x) || (category.Type == CategoryType.System && roles.First(r => r.Id == x).CustomerId != category.CustomerId)))
+                if (roleIds.Any(x => roles.All(r => r.Id != x) || (category.Type == CategoryType.Admin && roles.First(r => r.Id == x).CustomerId != category.CustomerId)))
                 {
                     throw new ApiException(ApiStatusCode.BadRequest, 51027, "Unknown groups or groups of another organization");
                 }
@@ -431,10 +431,10 @@ namespace Storage.Server.Services.Impl.Categories
 
             switch (type)
             {
-                case CategoryType.System:
+                case CategoryType.Admin:
                     customerId = user.CustomerId;
                     break;
-                case CategoryType.Personal:
+                case CategoryType.User:
                     // Personal categories are filtered by the user inside the repository, so no
                     // customer filter is passed.
                     _ = user.Id;
@@ -528,7 +528,7 @@ namespace Storage.Server.Services.Impl.Categories
             // Links to another user's personal categories are not copied; system categories are
             // copied regardless of the caller's assignment rights.
             var categories = _categoryRepository.Get(categoryIds)
-                ?.Where(x => x.Type != CategoryType.Personal || (x.Type == CategoryType.Personal && x.OwnerId == user.Id))?.ToList();
+                ?.Where(x => x.Type != CategoryType.User || (x.Type == CategoryType.User && x.OwnerId == user.Id))?.ToList();
 
             if (categories == null)
             {
@@ -558,7 +558,7 @@ namespace Storage.Server.Services.Impl.Categories
 
             var categories = _categoryRepository.GetForPolicies(customerId) ?? new List<Category>();
 
-            var restrictedCategories = categories.Where(x => x.AssignmentAvailability == CategoryAssignmentAvailability.Restricted).ToList();
+            var restrictedCategories = categories.Where(x => x.AssignmentAvailability == CategoryAssignmentAvailability.Selected).ToList();
 
             // Role grants are read once per restricted category; unrestricted categories get an
             // empty AssignmentRoles list.
@@ -605,8 +605,8 @@ namespace Storage.Server.Services.Impl.Categories
 
                 switch (item.Type)
                 {
-                    case CategoryType.None: throw new ApiException(ApiStatusCode.NotAcceptable, $"User does not have permission to category {item.Id}");
-                    case CategoryType.System:
+                    case CategoryType.System: throw new ApiException(ApiStatusCode.NotAcceptable, $"User does not have permission to category {item.Id}");
+                    case CategoryType.Admin:
                     {
                         if (!_customersService.IsAdmin(user, item.CustomerId))
                         {
@@ -630,7 +630,7 @@ namespace Storage.Server.Services.Impl.Categories
                         userActionDataList.Add(userActionData);
                         break;
                     }
-                    case CategoryType.Personal:
+                    case CategoryType.User:
                     {
                         if (item.OwnerId != user.Id)
                         {

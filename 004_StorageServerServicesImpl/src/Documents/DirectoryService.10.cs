@@ -112,7 +112,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         // the caller's map are skipped. A caller can pass one map across several calls so each
         // owner's permission is fetched once.
         List<long> personalAreaOwnerIds = roots.Values
-            .Where(x => x.Type == DirectoryType.Document && x.OwnerId.HasValue)
+            .Where(x => x.Type == DirectoryType.MyDocument && x.OwnerId.HasValue)
             .Select(x => x.OwnerId.Value)
             .Distinct()
             .ToList()
@@ -134,17 +134,17 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         // areas pass as they are, while personal roots pass only when the owner is recorded as
         // available. A personal root with no owner is always dropped.
         return listId.Where(id => roots.TryGetValue(id, out DocumentDirectory directory) &&
-            (directory.Type != DirectoryType.Document || (directory.OwnerId.HasValue && myDocumentsOwnerAvailability.TryGetValue(directory.OwnerId.Value, out bool isAvailable) && isAvailable))).ToHashSet();
+            (directory.Type != DirectoryType.MyDocument || (directory.OwnerId.HasValue && myDocumentsOwnerAvailability.TryGetValue(directory.OwnerId.Value, out bool isAvailable) && isAvailable))).ToHashSet();
     }
 
     /// <summary>
-    /// Идентификаторы корневых папок (<see cref="DirectoryType.Document"/>), скрытых настройкой отключения доступа к личной папке.
+    /// Идентификаторы корневых папок (<see cref="DirectoryType.MyDocument"/>), скрытых настройкой отключения доступа к личной папке.
     /// </summary>
     public long[] GetUnavailableDirectoryRootIds()
     {
         // Only top-level Document directories (no parent) are candidates, so the result holds root
         // ids only.
-        long[] rootIds = _documentDirectoryRepository.Get(DirectoryType.Document)
+        long[] rootIds = _documentDirectoryRepository.Get(DirectoryType.MyDocument)
             .Where(x => !x.ParentId.HasValue)
             .Select(x => x.Id)
             .Distinct()
@@ -222,11 +222,11 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         ArgumentNullException.ThrowIfNull(ids);
 
         // Проверяем права на каталог, в который перемещаем подкаталог или документ
-        CheckRightsToDirectory(toDirectoryId, user, AccessType.Copy);
+        CheckRightsToDirectory(toDirectoryId, user, AccessType.Write);
         foreach (long dirId in ids)
         {
             // Проверяем права на копируемый объект
-            CheckRightsToDirectory(dirId, user, AccessType.Copy);
+            CheckRightsToDirectory(dirId, user, AccessType.Write);
             // Lock flags are checked per source after the rights check, and a lock blocks the copy
             // even when rights exist.
             CheckRightsLockFlags(user, dirId);
@@ -240,7 +240,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     /// </summary>
     public long DuplicateDirectory(long id, User user)
     {
-        CheckRightsToDirectory(id, user, AccessType.Copy);
+        CheckRightsToDirectory(id, user, AccessType.Write);
 
         DocumentDirectory directory = GetLocalDir(id);
         if (directory == null)
@@ -270,9 +270,9 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         switch (parent.Type)
         {
             case DirectoryType.None:
-            case DirectoryType.Document:
+            case DirectoryType.MyDocument:
             {
-                CheckRightsToDirectory(parent.Id, user, AccessType.Copy);
+                CheckRightsToDirectory(parent.Id, user, AccessType.Write);
 
                 UserMetricsSummary userMetrics = _userQuotaService.GetUserMetrics(user.Id, user.CustomerId);
                 // The quota is enforced only when both the quota size and the used memory are
@@ -312,7 +312,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     private void CheckRightsLockFlags(User user, long id)
     {
         // Any returned lock right means a block on download, copy or print.
-        if (_accessRightsService.GetRights([id], user, EntityTypes.Document, AccessType.SpecRightsLockedForDownloadOrCopy).FastAny())
+        if (_accessRightsService.GetRights([id], user, EntityTypes.Document, AccessType.LockCopy).FastAny())
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, $"User does not have access right to directory {id} Locked for download, copy or print");
         }
@@ -337,7 +337,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         UserTask currentTask = new()
         {
             Status = UserTaskStatus.New,
-            Type = UserTaskType.HierarchyCopy,
+            Type = UserTaskType.CopyDirectory,
             UserId = userId
         };
         // The task is saved first so that its id travels in the message and can be returned for
@@ -403,7 +403,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         UserTask task = _taskRepository.Save(new()
         {
             Status = UserTaskStatus.New,
-            Type = UserTaskType.Archive,
+            Type = UserTaskType.ArchiveDirectory,
             UserId = user?.Id ?? -request.Device?.Id ?? -1,
             DeviceUid = request.Device?.DeviceUid
         });
@@ -443,13 +443,13 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         }
 
         // Проверка наличия прав доступа на папку назначения
-        if (!HasRightsToDirectory(destDirId, user, AccessType.Copy))
+        if (!HasRightsToDirectory(destDirId, user, AccessType.Write))
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, $"User does not have access right to directory {destDirId}");
         }
 
         // Проверка наличия прав доступа на папку назначения
-        const AccessType rights = AccessType.Copy;
+        const AccessType rights = AccessType.Write;
         if (!HasRightsToDirectory(destDirId, user, rights))
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, "User does not have access right to directory");
@@ -458,7 +458,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         UserTask task = _taskRepository.Save(new UserTask
         {
             Status = UserTaskStatus.New,
-            Type = UserTaskType.ArchiveCreation,
+            Type = UserTaskType.CreateArchiveDirectory,
             UserId = user.Id
         });
 
@@ -510,7 +510,6 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         return type switch
         {
             AccessType.None => false,
-            AccessType.Read => false,
             AccessType.Download => false,
             _ => true
         };
@@ -647,7 +646,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         if (directory == null)
         {
             // A missing directory yields Denied rather than an exception.
-            return AccessType.Denied;
+            return AccessType.Deny;
         }
 
         // Company admins and owners get All without any rights lookup.
@@ -665,7 +664,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         AccessRight right = _accessRightsService.GetRightsAsync(new List<long> { directory.Id }, user, EntityTypes.Document).Result.Values
             .OrderByDescending(x => x.Type)
             .FirstOrDefault();
-        return right?.Type ?? AccessType.Denied;
+        return right?.Type ?? AccessType.Deny;
     }
 
     /// <summary>
@@ -680,7 +679,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     {
         ArgumentNullException.ThrowIfNull(owner);
 
-        bool hasRights = HasRightsToDirectory(id, user, AccessType.Copy);
+        bool hasRights = HasRightsToDirectory(id, user, AccessType.Write);
         if (!hasRights)
         {
             return false;
@@ -703,7 +702,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         // Roots are initialised before the lookup, and null is returned when the company has no
         // common root.
         InitRoots();
-        return _commonRoots.TryGetValue(customerId, out DocumentDirectory result) ? result.Map() : null;
+        return _commonRoots.TryGetValue(customerId, out DocumentDirectory result) ? result.Map(null) : null;
     }
 
     /// <summary>

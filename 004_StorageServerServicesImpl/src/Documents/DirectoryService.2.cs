@@ -45,7 +45,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         }
 
         // Для каждого пользователя создаем URL с токеном
-        return _avatarManager.GetAvatarsInfo(userIds, AvatarType.Thumbnail)
+        return _avatarManager.GetAvatarsInfo(userIds, AvatarType.User)
             .GroupBy(x => x.Id)
             .ToDictionary(
                 x => x.Key,
@@ -258,12 +258,12 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
 
         // Common files and special projects are readable by every non-client user of the same
         // customer, without explicit rights.
-        if (directory.Type.HasFlag(DirectoryType.CommonFiles) && directory.CustomerId == user.CustomerId && user.Roles.All(x => x.Type != RoleType.Clients))
+        if (directory.Type.HasFlag(DirectoryType.Common) && directory.CustomerId == user.CustomerId && user.Roles.All(x => x.Type != RoleType.Guest))
         {
             return true;
         }
 
-        if (directory.Type.HasFlag(DirectoryType.SpecialProject) && directory.CustomerId == user.CustomerId && user.Roles.All(x => x.Type != RoleType.Clients))
+        if (directory.Type.HasFlag(DirectoryType.SpecialProject) && directory.CustomerId == user.CustomerId && user.Roles.All(x => x.Type != RoleType.Guest))
         {
             return true;
         }
@@ -336,9 +336,9 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         // check wins; for example a directory flagged Trash and Project ends up as Project. The
         // first four also clear DirectoryIds so the query selects by type rather than by the
         // requested id, while the last five keep the id.
-        if (directories.Any(x => x.Type.HasFlag(DirectoryType.PersonalPhotos)))
+        if (directories.Any(x => x.Type.HasFlag(DirectoryType.Photo)))
         {
-            getDocumentRequest.DirectoryType = DirectoryType.PersonalPhotos;
+            getDocumentRequest.DirectoryType = DirectoryType.Photo;
             getDocumentRequest.DirectoryIds = [];
         }
 
@@ -354,9 +354,9 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
             getDocumentRequest.DirectoryIds = [];
         }
 
-        if (directories.Any(x => x.Type.HasFlag(DirectoryType.Project)))
+        if (directories.Any(x => x.Type.HasFlag(DirectoryType.InProject)))
         {
-            getDocumentRequest.DirectoryType = DirectoryType.Project;
+            getDocumentRequest.DirectoryType = DirectoryType.InProject;
             getDocumentRequest.DirectoryIds = [];
         }
 
@@ -365,14 +365,14 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
             getDocumentRequest.DirectoryType = DirectoryType.Private;
         }
 
-        if (directories.Any(x => x.Type.HasFlag(DirectoryType.CommonFiles)))
+        if (directories.Any(x => x.Type.HasFlag(DirectoryType.Common)))
         {
-            getDocumentRequest.DirectoryType = DirectoryType.CommonFiles;
+            getDocumentRequest.DirectoryType = DirectoryType.Common;
         }
 
-        if (directories.Any(x => x.Type.HasFlag(DirectoryType.Projects)))
+        if (directories.Any(x => x.Type.HasFlag(DirectoryType.InProject)))
         {
-            getDocumentRequest.DirectoryType = DirectoryType.Projects;
+            getDocumentRequest.DirectoryType = DirectoryType.InProject;
         }
 
         if (directories.Any(x => x.Type.HasFlag(DirectoryType.SpecialProject)))

@@ -46,10 +46,10 @@ namespace Storage.Server.Services.Impl.Documents
             // Folders cannot match when folder types are excluded, a content search is requested,
             // the name mask can never match, or an explicit owner list resolves to no owners. In
             // each case an empty list is returned before any storage query.
-            if (!request.FileTypes.AllowsFolders() ||
+            if (!SearchFileTypeMap.AllowsFolders(request.FileTypes) ||
                 !string.IsNullOrWhiteSpace(request.Contents) ||
-                nameMask.Status == DocumentNameMaskStatus.NoResults ||
-                request.Owner == SearchOwnerFilter.UserIds && !ownerIds.FastAny())
+                nameMask.Status == DocumentNameMaskStatus.Invalid ||
+                request.Owner == SearchOwnerFilter.SpecificUser && !ownerIds.FastAny())
             {
                 return new List<DocumentDirectoryDataModel>(0);
             }
@@ -105,7 +105,7 @@ namespace Storage.Server.Services.Impl.Documents
                 AdminScope = GetAdminSearchScope(user),
                 ScopeParentIds = searchScopeIds,
                 ScopeDirectoryIds = computedScopeDirectoryIds,
-                IncludeHidden = request.Type.GetValueOrDefault() == DirectoryType.SharedWithMe ? request.IncludeHidden : true,
+                IncludeHidden = request.Type.GetValueOrDefault() == DirectoryType.SharedAccess ? request.IncludeHidden : true,
                 ExcludedDirectoryTypes = request.ExcludedDirectoryTypes,
                 ExcludedDirectoryRootIds = GetSearchExcludedRootIds(user, request.ExcludedDirectoryRootIds),
                 ReadableRootIds = GetReadableSearchRootIds(user),
@@ -165,7 +165,7 @@ namespace Storage.Server.Services.Impl.Documents
 
                 // Only an External right overrides the mapped access type; any other right leaves
                 // the mapping unchanged.
-                if (rights.TryGetValue(mappedDict.Id, out AccessRight access) && access.Type == AccessType.External)
+                if (rights.TryGetValue(mappedDict.Id, out AccessRight access) && access.Type == AccessType.Guest)
                 {
                     mappedDict.AccessType = access.Type;
                 }
@@ -177,7 +177,7 @@ namespace Storage.Server.Services.Impl.Documents
             if (result.FastAny())
             {
                 Dictionary<DirectoryType, DocumentDirectory> cachedRoots = GetRootDirectories(user);
-                DocumentDirectory sharedWithMe = cachedRoots[DirectoryType.SharedWithMe];
+                DocumentDirectory sharedWithMe = cachedRoots[DirectoryType.SharedAccess];
                 // The virtual SharedWithMe parent is filled before the real parents, and in that
                 // order.
                 FillVirtualParent(result, sharedWithMe, user);
@@ -207,9 +207,9 @@ namespace Storage.Server.Services.Impl.Documents
             var scope = new DocumentSearchScope { DirectoryIds = new List<long>() };
             switch (searchScope)
             {
-                case DocumentDirectorySearchScope.Directory:
-                case DocumentDirectorySearchScope.SubDirectory:
-                case DocumentDirectorySearchScope.DirectoryOnly:
+                case DocumentDirectorySearchScope.CurrentAndChildren:
+                case DocumentDirectorySearchScope.ChildrenOnly:
+                case DocumentDirectorySearchScope.CurrentOnly:
                     if (!directoryId.HasValue)
                     {
                         return new DocumentSearchScope { IsUnbounded = true };
@@ -223,7 +223,7 @@ namespace Storage.Server.Services.Impl.Documents
                     FillDirectoryScope(directoryId.Value, searchScope, scope);
                     break;
 
-                case DocumentDirectorySearchScope.CustomScope:
+                case DocumentDirectorySearchScope.Custom:
                     FillCustomScope(user, customScopes, scope);
                     break;
 
@@ -272,12 +272,12 @@ namespace Storage.Server.Services.Impl.Documents
 
             // SubDirectory excludes the folder itself, DirectoryOnly excludes its children, and
             // Directory includes both.
-            if (searchScope != DocumentDirectorySearchScope.SubDirectory)
+            if (searchScope != DocumentDirectorySearchScope.ChildrenOnly)
             {
                 scope.DirectoryIds.Add(directoryId);
             }
 
-            if (searchScope != DocumentDirectorySearchScope.DirectoryOnly)
+            if (searchScope != DocumentDirectorySearchScope.CurrentOnly)
             {
                 scope.DirectoryIds.AddRange(_directoryHierarchyRepository.GetChildren(directoryId));
             }
@@ -339,14 +339,14 @@ namespace Storage.Server.Services.Impl.Documents
                 computedTypes |= DirectoryType.Favorites;
             }
 
-            if (type.HasFlag(DirectoryType.SharedDocuments))
+            if (type.HasFlag(DirectoryType.Shareds))
             {
-                computedTypes |= DirectoryType.SharedDocuments;
+                computedTypes |= DirectoryType.Shareds;
             }
 
-            if (type.HasFlag(DirectoryType.SharedWithMe))
+            if (type.HasFlag(DirectoryType.SharedAccess))
             {
-                computedTypes |= DirectoryType.SharedWithMe;
+                computedTypes |= DirectoryType.SharedAccess;
             }
 
             if (type.HasFlag(DirectoryType.DocumentsBoard))
@@ -373,7 +373,7 @@ namespace Storage.Server.Services.Impl.Documents
                     .Select(x => x.EntityId));
             }
 
-            if (computedTypes.HasFlag(DirectoryType.SharedWithMe))
+            if (computedTypes.HasFlag(DirectoryType.SharedAccess))
             {
                 List<long> sharedToMeIds = _documentDirectoryRepository.GetSharedToMe(user);
                 // Shared ids are also pushed into the caller's list so their rights can be loaded.
@@ -394,12 +394,12 @@ namespace Storage.Server.Services.Impl.Documents
 
             var expandedIds = new List<long>();
             // The same inclusion rule as FillDirectoryScope is applied to the computed root ids.
-            if (searchScope != DocumentDirectorySearchScope.SubDirectory)
+            if (searchScope != DocumentDirectorySearchScope.ChildrenOnly)
             {
                 expandedIds.AddRange(result);
             }
 
-            if (searchScope != DocumentDirectorySearchScope.DirectoryOnly)
+            if (searchScope != DocumentDirectorySearchScope.CurrentOnly)
             {
                 expandedIds.AddRange(_directoryHierarchyRepository.GetChildren(result));
             }

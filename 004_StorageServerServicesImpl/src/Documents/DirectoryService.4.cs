@@ -56,7 +56,7 @@ namespace Storage.Server.Services.Impl.Documents
                 accessType = CheckDirectoryRights(request, currentDir, accessType);
                 request.Current = currentDir;
 
-                if (currentDir.Type != DirectoryType.Link && accessType != AccessType.AccessDenied)
+                if (currentDir.Type != DirectoryType.Link && accessType != AccessType.Deny)
                 {
                     var docSearchRequest = new DocumentDirectoryRequest
                     {
@@ -250,11 +250,11 @@ namespace Storage.Server.Services.Impl.Documents
 
             // The folder is still returned so the client sees it, but with its contents and counts
             // removed.
-            if (accessType == AccessType.AccessDenied)
+            if (accessType == AccessType.Deny)
             {
                 payload.ForEach(x =>
                 {
-                    x.AccessType = AccessType.AccessDenied;
+                    x.AccessType = AccessType.Deny;
                     x.Documents = Array.Empty<DocumentDataModel>();
                     x.Children = Array.Empty<DocumentDirectoryDataModel>();
                     x.Counters = null;

@@ -43,11 +43,11 @@ namespace Storage.Server.Services.Impl.Documents
         {
             switch (sectionType)
             {
-                case DirectoryType.User:
+                case DirectoryType.MyDocument:
                     return parent.OwnerId == user.Id && IsDirectoryInRoot(parent.Id, root.Id);
                 case DirectoryType.Local:
                     return IsDirectoryInRoot(parent.Id, root.Id);
-                case DirectoryType.Shared:
+                case DirectoryType.SharedByMe:
                     return IsDirectoryInRoot(parent.Id, root.Id)
                            || (parent.OwnerId != user.Id && IsDirectoryInVirtualBranch(parent.Id, virtualRootIds));
                 default:
@@ -147,7 +147,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             foreach (var dir in sharedDirectories.Values)
             {
-                if (dir.Type is FileSystemEntryType.Root or FileSystemEntryType.Special)
+                if (dir.Type is DirectoryType.Root or DirectoryType.Virtual)
                 {
                     continue;
                 }
@@ -179,7 +179,7 @@ namespace Storage.Server.Services.Impl.Documents
             return result;
         }
 
-        private HashSet<long> GetVirtualRootIds(User user, List<DocumentDirectory>? virtualRoots)
+        private HashSet<long> GetVirtualRootIds(User user, List<DocumentDirectory>? virtualRoots = null)
         {
             // A null list means the caller has not computed the virtual roots yet. Passing an
             // empty list skips the lookup and yields an empty set.
@@ -203,14 +203,14 @@ namespace Storage.Server.Services.Impl.Documents
 
             foreach (var dir in list)
             {
-                if (dir is null || dir.Type is FileSystemEntryType.Root or FileSystemEntryType.Special)
+                if (dir is null || dir.Type is DirectoryType.Root or DirectoryType.Virtual)
                 {
                     continue;
                 }
 
                 // The shared section lists only other people's folders, so the user's own folders
                 // are dropped before any rights check.
-                if (sectionType == DirectoryType.Shared && dir.OwnerId == user.Id)
+                if (sectionType == DirectoryType.SharedByMe && dir.OwnerId == user.Id)
                 {
                     continue;
                 }
@@ -241,11 +241,11 @@ namespace Storage.Server.Services.Impl.Documents
         {
             switch (sectionType)
             {
-                case DirectoryType.User:
+                case DirectoryType.MyDocument:
                     return directory.OwnerId == user.Id;
                 case DirectoryType.Local:
                     return true;
-                case DirectoryType.Shared:
+                case DirectoryType.SharedByMe:
                     if (parentIsVisibleTreeNode)
                     {
                         return directory.OwnerId != user.Id;
@@ -274,7 +274,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             // In the shared section, someone else's folder stays visible without an explicit right
             // if it lies under a visible node or a virtual root. Own folders never pass here.
-            if (sectionType == DirectoryType.Shared
+            if (sectionType == DirectoryType.SharedByMe
                 && directory.OwnerId != user.Id
                 && (parentIsVisibleTreeNode || IsDirectoryInVirtualBranch(directory.Id, virtualRootIds)))
             {
@@ -316,7 +316,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             foreach (var child in children)
             {
-                if (child.Type is FileSystemEntryType.Root or FileSystemEntryType.Special)
+                if (child.Type is DirectoryType.Root or DirectoryType.Virtual)
                 {
                     continue;
                 }
@@ -409,7 +409,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             switch (field)
             {
-                case DocumentSortField.DocumentName:
+                case DocumentSortField.Name:
                     return descending
                         ? nodes.OrderByDescendingAlphaNumeric(x => x.Name)
                         : nodes.OrderByAlphaNumeric(x => x.Name);
@@ -444,7 +444,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             switch (sortField)
             {
-                case DocumentSortField.AuthorName:
+                case DocumentSortField.Author:
                     // Distinct ids keep the user lookup to one entry per author.
                     var authorsIds= children.Where(x=>x.AuthorId.HasValue).Select(x => x.AuthorId!.Value).Distinct()
                         .ToList();
@@ -466,7 +466,7 @@ namespace Storage.Server.Services.Impl.Documents
                     };
                     result = SortFoldersByFunc(ownersIds, isDescending, children, ownerFunc);
                     break;
-                case DocumentSortField.Updated:
+                case DocumentSortField.UpdateDate:
                 case DocumentSortField.Created:
                     result = isDescending
                         ? children.OrderByDescending(x => x.Timestamp)
@@ -477,12 +477,12 @@ namespace Storage.Server.Services.Impl.Documents
                         ? children.OrderByDescending(x => x.Id)
                         : children.OrderBy(x => x.Id);
                     break;
-                case DocumentSortField.DocumentName:
+                case DocumentSortField.Name:
                     result = isDescending
                         ? children.OrderByDescendingAlphaNumeric(x => x.Name)
                         : children.OrderByAlphaNumeric(x => x.Name);
                     break;
-                case DocumentSortField.DocType:
+                case DocumentSortField.Type:
                     result = isDescending
                         ? children.OrderByDescending(x => x.Size)
                         : children.OrderBy(x => x.Size);

@@ -115,7 +115,7 @@ namespace Storage.Server.Services.Impl.Documents
         {
             return _prohibitingPolicyCheckAccessService.IsAccessActionAllowed(new CheckAccessActionRequest
             {
-                Module = Modules.Documents,
+                Module = Modules.Disk,
                 Action = 100002,
                 EntityType = entityType,
                 EntityIds = new List<long> { entityId },
@@ -138,7 +138,7 @@ namespace Storage.Server.Services.Impl.Documents
 
                 var directoryType = directory.Type;
                 directory.IsEnabledExternalLinks = false;
-                if (directoryType == DirectoryType.UserRoot || directoryType == DirectoryType.DescriptionFolder || directoryType == DirectoryType.MyDocumentsRoot)
+                if (directoryType == DirectoryType.UserRoot || directoryType == DirectoryType.DescriptionFolder || directoryType == DirectoryType.MyDocument)
                 {
                     SetSettingsForDocuments(directories);
                     return;
@@ -209,8 +209,8 @@ namespace Storage.Server.Services.Impl.Documents
                 case DirectoryType.FamilyFolder:
                     externalLinkRuleDirectory = ExternalLinkRuleDirectory.Family;
                     break;
-                case DirectoryType.SharedDocumentsRoot:
-                    externalLinkRuleDirectory = ExternalLinkRuleDirectory.Shared;
+                case DirectoryType.Shareds:
+                    externalLinkRuleDirectory = ExternalLinkRuleDirectory.Rooms;
                     break;
                 default:
                     externalLinkRuleDirectory = ExternalLinkRuleDirectory.Common;
@@ -234,16 +234,16 @@ namespace Storage.Server.Services.Impl.Documents
             if (request.User == null || !HasRightsToDirectory(directory, request.User, accessType))
             {
                 // A ForbidAll right on the user takes precedence over link access.
-                if (request.User != null && HasRightsToDirectory(directory, request.User, AccessType.ForbidAll))
+                if (request.User != null && HasRightsToDirectory(directory, request.User, AccessType.Deny))
                 {
-                    accessType = AccessType.ForbidAll;
+                    accessType = AccessType.Deny;
                 }
                 else if (request.AccessByLink == null || !HasRightToDirectory(request.AccessByLink, directory.Id, accessType))
                 {
 
-                    if (request.AccessByLink != null && HasRightToDirectory(request.AccessByLink, directory.Id, AccessType.ForbidAll))
+                    if (request.AccessByLink != null && HasRightToDirectory(request.AccessByLink, directory.Id, AccessType.Deny))
                     {
-                        accessType = AccessType.ForbidAll;
+                        accessType = AccessType.Deny;
                     }
                     else
                     {
@@ -315,7 +315,7 @@ namespace Storage.Server.Services.Impl.Documents
                     // mapped with. Only other folders are looked up in access rights.
                     var foldersIds = result
                         .Values
-                        .Where(x => x.OwnerId != currentUser.Id && x.Type != DirectoryType.MyDocumentsRoot)
+                        .Where(x => x.OwnerId != currentUser.Id && x.Type != DirectoryType.MyDocument)
                         .Select(x => x.Id)
                         .ToList();
 

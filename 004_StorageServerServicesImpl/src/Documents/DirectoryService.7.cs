@@ -31,7 +31,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         result[root!.Id] = root.Map(currentUser!);
         switch (root.Type)
         {
-            case DirectoryType.Customer:
+            case DirectoryType.Common:
                 var customerDirs = _documentDirectoryRepository.GetDirectories(getDocumentDirectory);
                 // An admin sees only directories of their own customer; any other user gets the
                 // full list, still filtered by rights below.
@@ -85,7 +85,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                 }
 
                 break;
-            case DirectoryType.SharedToMe:
+            case DirectoryType.SharedAccess:
                 if (request.Id is not null && request.Id != root.Id)
                 {
                     if (request.Current is not null)
@@ -146,7 +146,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                 FillVirtual(result, sharedToMe, roots!, currentUser!);
                 FillVirtualParent(result, root, currentUser!);
                 break;
-            case DirectoryType.Shared:
+            case DirectoryType.SharedByMe:
                 if (request.Id is not null && request.Id != root.Id && request.Current is not null)
                 {
                     result[request.Current.Id] = request.Current.Map(currentUser!);
@@ -170,7 +170,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                 // anything whose parent is also shared appears beneath that parent instead.
                 foreach (var value in dict.Values)
                 {
-                    if (value.Type == DirectoryType.Customer || value.Type == DirectoryType.CustomerBasic)
+                    if (value.Type == DirectoryType.Common || value.Type == DirectoryType.CustomerBasic)
                     {
                         continue;
                     }
@@ -288,7 +288,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
 
         foreach (var value in sharedToMe.Values)
         {
-            if (value.Type == DirectoryType.CustomerBasic || value.Type == DirectoryType.Customer)
+            if (value.Type == DirectoryType.CustomerBasic || value.Type == DirectoryType.Common)
             {
                 continue;
             }
@@ -328,7 +328,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
             SharedByMe = true,
             ExcludedDirectoryTypes =
             [
-                DirectoryType.BasicTrash,
+                DirectoryType.Trash,
                 DirectoryType.GlobalTrash
             ]
         };
@@ -483,7 +483,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
             if (dirDm.OwnerId == currentUser.Id ||
                 dict.ContainsKey((long)dirDm.ParentId) ||
                 virtualDirectory is null ||
-                dirDm.Type == DirectoryType.Basic)
+                dirDm.Type == DirectoryType.Default)
             {
                 continue;
             }
@@ -497,7 +497,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     /// </summary>
     public DocumentDirectory? GetTrashDocumentDirectory(User user)
     {
-        const DirectoryType type = DirectoryType.BasicTrash;
+        const DirectoryType type = DirectoryType.Trash;
         // The cached root set is tried first, then a lookup by type that falls back to the
         // repository.
         if (GetRootDirectories(user, false).TryGetValue(type, out var trash))
@@ -529,13 +529,13 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     /// </summary>
     private static bool NeedCopyPattern(Dictionary<DirectoryType, DocumentDirectory> roots)
     {
-        const DirectoryType currentAttachType = DirectoryType.CurrentAttach;
-        const DirectoryType basicTrashType = DirectoryType.BasicTrash;
+        const DirectoryType currentAttachType = DirectoryType.Mail;
+        const DirectoryType basicTrashType = DirectoryType.Trash;
         const DirectoryType currentAttachTrashType = DirectoryType.CurrentAttachTrash;
         const DirectoryType recentType = DirectoryType.Recent;
-        const DirectoryType sharedToMeType = DirectoryType.SharedToMe;
+        const DirectoryType sharedToMeType = DirectoryType.SharedAccess;
         const DirectoryType internalBasicType = DirectoryType.InternalBasic;
-        const DirectoryType sharedType = DirectoryType.Shared;
+        const DirectoryType sharedType = DirectoryType.SharedByMe;
 
         // Recent is required here but not in the list-based overload below.
         return !roots.ContainsKey(currentAttachType) || !roots.ContainsKey(basicTrashType) || !roots.ContainsKey(sharedToMeType) ||
@@ -551,8 +551,8 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     {
         HashSet<DirectoryType> dirTypes =
         [
-            DirectoryType.CurrentAttach, DirectoryType.BasicTrash, DirectoryType.SharedToMe,
-            DirectoryType.CurrentAttachTrash, DirectoryType.Shared, DirectoryType.InternalBasic
+            DirectoryType.Mail, DirectoryType.Trash, DirectoryType.SharedAccess,
+            DirectoryType.CurrentAttachTrash, DirectoryType.SharedByMe, DirectoryType.InternalBasic
         ];
         
         int count = 0;

@@ -33,6 +33,10 @@ using Mappings;
 using Services.Messages;
 using Services.UserActions;
 using Storage.Server.Common.Exceptions;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Helpers;
+using Storage.Server.Contracts.Messages;
+using Storage.Server.Services.UserActions.Entities;
 using Microsoft.Extensions.Logging;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 
@@ -95,11 +99,11 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         if (contextLink == null)
             return false;
 
-        if (!contextLink.AccessType.HasRights(AccessType.Functions))
+        if (!contextLink.AccessType.HasRights(AccessType.Full))
             return false;
 
-        if (accessType == AccessType.ReadWriteAllAccess)
-            return !contextLink.AccessTypes.Contains(AccessType.MoveCopyItem);
+        if (accessType == AccessType.Full)
+            return !contextLink.AccessTypes.Contains(AccessType.LockCopy);
 
         if (!contextLink.AccessType.HasRights(accessType))
             return false;
@@ -136,7 +140,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     /// breadcrumb paths; roots are added first so chains end at them without further lookups.
     /// Broken chains are either repaired here or queued for restoring.
     /// </summary>
-    private void FillParents(Dictionary<long, DocumentDirectoryDataModel> result, Dictionary<DirectoryType, DocumentDirectory> roots, User currentUser, DocumentDirectory @virtual, long[] ids = null)
+    private void FillParents(Dictionary<long, DocumentDirectoryDataModel> result, Dictionary<DirectoryType, DocumentDirectory> roots, User currentUser, DocumentDirectory @virtual = null, long[] ids = null)
     {
         var parents = new Dictionary<long, DirectoryShortParent>();
         if (!result.FastAny())
@@ -186,7 +190,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                     var doc = GetLocalDir(parent.Id);
                     if (doc != null)
                     {
-                        var ownerId = GetDirectory(DirectoryType.Project, currentUser).Id;
+                        var ownerId = GetDirectory(DirectoryType.InProject, currentUser).Id;
                         if (parentsOfParent.FastAny())
                             ownerId = parentsOfParent.FirstOrDefault();
 
@@ -371,7 +375,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         if (doc.Type != DirectoryType.Default)
             throw new ApiException(ApiStatusCode.NotAcceptable, "Can not rename because folder type is not default");
 
-        if (!HasRightsToDirectory(doc, user, AccessType.ReadWriteAccess, null))
+        if (!HasRightsToDirectory(doc, user, AccessType.Write, null))
             throw new ApiException(ApiStatusCode.NotAcceptable);
 
         var exist = GetExists(doc.ParentId, name);
@@ -386,7 +390,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
             Date = DateTime.UtcNow,
             EntityType = EntityTypes.Directory,
             EntityId = id,
-            Type = UserActionType.RenamedDirectory,
+            Type = UserActionType.RenameDirectory,
             UserId = user.Id,
             CustomerId = user.CustomerId,
             Obj = new DirectoryUserActionJson
@@ -537,7 +541,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
 
         if (parentDocument.Type == DirectoryType.StoragesDirectory)
         {
-            var role = _roleService.GetByCustomerId(directoryDto.CustomerId, RoleType.AllUsers).FirstOrDefault();
+            var role = _roleService.GetByCustomerId(directoryDto.CustomerId, RoleType.All).FirstOrDefault();
             if (role != null)
                 rules.Add(new AccessRight { EntityType = EntityTypes.Directory, HasAccess = true, Kind = AccessRightKind.Role, Type = AccessType.Read, PrincipalId = role.Id });
         }
@@ -545,12 +549,12 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         var entityIds = new List<long> { id };
         if (roleIds.FastAny())
         {
-            _accessRightsService.AddRoles(entityIds, roleIds, EntityTypes.Directory, AccessType.ReadWriteItemAccess, directoryDto.OwnerId);
+            _accessRightsService.AddRoles(entityIds, roleIds, EntityTypes.Directory, AccessType.Write, directoryDto.OwnerId);
         }
 
         if (userIds.FastAny())
         {
-            _accessRightsService.AddUsers(entityIds, userIds, EntityTypes.Directory, AccessType.ReadWriteItemAccess, directoryDto.OwnerId);
+            _accessRightsService.AddUsers(entityIds, userIds, EntityTypes.Directory, AccessType.Write, directoryDto.OwnerId);
         }
 
         if (rules.FastAny())
@@ -564,7 +568,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                     case AccessRightKind.Role:
                         _accessRightsService.AddRoles(entityIds, [right.PrincipalId], right.EntityType, right.Type, directoryDto.OwnerId);
                         break;
-                    case AccessRightKind.Corporate:
+                    case AccessRightKind.User:
                         _accessRightsService.AddUsers(entityIds, [right.PrincipalId], right.EntityType, right.Type, directoryDto.OwnerId);
                         break;
                 }

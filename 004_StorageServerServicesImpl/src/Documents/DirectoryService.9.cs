@@ -22,7 +22,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
     {
         ArgumentNullException.ThrowIfNull(directoryDto);
 
-        var mappedDir = MapDirectory(directoryDto, isLocal: true);
+        var mappedDir = MapDirectory(directoryDto, hasRights: false);
 
         var source = GetLocalDir(directoryDto.Id);
 
@@ -37,7 +37,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
         // conflict.
         if (result != null && result.Id != directoryDto.Id)
         {
-            throw new ApiException(Common.Consts.ApiStatusCode.Conflict,
+            throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.Conflict,
                 $"Directory already exists {directoryDto.Name}; ParentId:{directoryDto.ParentId}");
         }
 
@@ -71,7 +71,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
 
     /// <summary>Get root directories for users</summary>
     /// <param name="user">Current user</param>
-    public Dictionary<DirectoryType, DocumentDirectory> GetRootDirectories(User? user, bool isRecursive)
+    public Dictionary<DirectoryType, DocumentDirectory> GetRootDirectories(User? user, bool isRecursive = false)
     {
         InitRoots();
         if (user == null)
@@ -178,12 +178,12 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
             // CustomerId they have.
             switch (docDir.Type)
             {
-                case DirectoryType.TrashBin:
-                case DirectoryType.Shared:
+                case DirectoryType.Trash:
+                case DirectoryType.SharedByMe:
                 case DirectoryType.Archive:
                 case DirectoryType.Templates:
                 case DirectoryType.GlobalTrash:
-                case DirectoryType.HomeRoot:
+                case DirectoryType.MyDocument:
 
                     if (docDir.CustomerId != user.CustomerId)
                     {
@@ -318,16 +318,16 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
     public DocumentDirectory Save(DocumentDirectory directory)
     {
         if (string.IsNullOrEmpty(directory.Name))
-            throw new ApiException(Common.Consts.ApiStatusCode.BadRequest, "Name can not be null");
+            throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, "Name can not be null");
 
         if (directory.Name.Length > 256)
-            throw new ApiException(Common.Consts.ApiStatusCode.BadRequest, $"Name to long {directory.Name.Length}");
+            throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, $"Name to long {directory.Name.Length}");
 
         // Id 0 marks a folder that is not stored yet. Only new folders are checked for duplicates
         // and get a hierarchy entry.
         var isNew = directory.Id == 0L;
         if (isNew && directory.Type == DirectoryType.GlobalProfile)
-            throw new ApiException(Common.Consts.ApiStatusCode.BadRequest, $"Can not save directory {directory.Type};{directory.AuthorId}");
+            throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, $"Can not save directory {directory.Type};{directory.AuthorId}");
 
         if (isNew && directory.ParentId != null)
         {
@@ -339,7 +339,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
                 });
             if (exists != null)
             {
-                throw new ApiException(Common.Consts.ApiStatusCode.Conflict,
+                throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.Conflict,
                     $"Folder already exists ParentId:{directory.ParentId}, Name:{directory.Name}, id:{exists.Id}");
             }
         }
@@ -356,7 +356,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
         // name conflict.
         if (result?.Id == 0L)
         {
-            throw new ApiException(Common.Consts.ApiStatusCode.Conflict,
+            throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.Conflict,
                 $"Folder already exists ParentId:{directory.ParentId}, Name:{directory.Name}");
         }
 
@@ -510,7 +510,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
         var result = _cacheDirectory[cacheId];
         if (result != null) return result;
         var localDir = GetLocalDir(id);
-        result = localDir?.Map();
+        result = localDir?.Map(null);
         if (result != null)
         {
             // Single folders are cached for only 6 seconds, so edits made elsewhere show up soon.
@@ -552,7 +552,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
                 var cacheId = documentDirectory.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // Results are keyed by the mapped Id. An id the repository does not return is
                 // simply missing from the dictionary.
-                var mapped = documentDirectory?.Map();                
+                var mapped = documentDirectory?.Map(null);                
                 if (mapped != null)
                 {
                     result[mapped.Id] = mapped;
@@ -574,10 +574,10 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
         switch (type)
         {
             case DirectoryType.Favorites:
-            case DirectoryType.Shared:
-            case DirectoryType.TrashBin:
+            case DirectoryType.SharedByMe:
+            case DirectoryType.Trash:
             case DirectoryType.Archive:
-            case DirectoryType.HomeRoot:
+            case DirectoryType.MyDocument:
             case DirectoryType.GlobalTrash:
                 // Per-user root types come from the cached user roots. GlobalProfile and
                 // SharedCustomerTrash come from the per-customer maps filled by InitRoots.
@@ -628,7 +628,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
         }
 
         // A missing right is reported as NotAcceptable, not as a forbidden status.
-        throw new ApiException(Common.Consts.ApiStatusCode.NotAcceptable,
+        throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable,
             $"User {user.Id} does not have access rights to directory {directory.Id}");
     }
     

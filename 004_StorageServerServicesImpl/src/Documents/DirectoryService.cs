@@ -187,8 +187,8 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
             {
                 User = getDocumentRequest.User,
                 DocumentRequest = getDocumentRequest,
-                DocumentInfos = documentInfos.Items,
-                Type = MapDocumentRequestType.Documents
+                DocumentInfos = documentInfos.ToList(),
+                Type = MapDocumentRequestType.Default
             });
         // Sorting applies to the page already returned by the repository. The paging totals come
         // unchanged from the repository result.
@@ -196,9 +196,8 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
 
         return new PagingResult<DocumentDataModel>
         {
-            Items = sortedDocuments.ToList(), TotalCount = documentInfos.PagingSettings.TotalCount,
-            TotalPages = documentInfos.PagingSettings.TotalPages, Page = documentInfos.PagingSettings.Page,
-            Count = documentInfos.PagingSettings.Count,
+            Items = sortedDocuments.ToList(), TotalCount = await _documentRepository.Count(getDocumentRequest),
+            Offset = (int?)getDocumentRequest.Offset,
         };
     }
 
@@ -210,7 +209,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         string? sortField, int? sortOrder)
     {
         IEnumerable<DocumentDataModel> sortedDocuments;
-        var documentSortField = DocumentSortField.None;
+        var documentSortField = DocumentSortField.Id;
         if (Enum.TryParse<DocumentSortField>(sortField, out var docSortField))
             documentSortField = docSortField;
 
@@ -220,7 +219,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
 
         switch (documentSortField)
         {
-            case DocumentSortField.AuthorFullName:
+            case DocumentSortField.Author:
                 var authorIds = items.Where(x => x.AuthorId.HasValue).Select(x => x.AuthorId!.Value).Distinct().ToList();
                 Func<DocumentDataModel, Dictionary<long, User>, User?> userSelector =
                     (documentDataModel, users) =>
@@ -233,7 +232,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                 sortedDocuments = SortDocumentsByFunc(authorIds, sortOrderDesc, items, userSelector);
 
                 break;
-            case DocumentSortField.OwnerFullName:
+            case DocumentSortField.Owner:
                 var ownerIds = items.Where(x => x.OwnerId.HasValue).Select(x => x.OwnerId!.Value).Distinct().ToList();
                 Func<DocumentDataModel, Dictionary<long, User>, User?> userSelector2 =
                     (documentDataModel, users) =>
@@ -417,8 +416,8 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                 // Sharing folders (ShareWithMe, SharingOut, SharingIn) are left out of the
                 // directory rights query.
                 if (directory.OwnerId != user.Id && !mayBeHiddenIds.Contains(directory.Id) &&
-                    directory.Type is not (DirectoryType.ShareWithMe or DirectoryType.SharingOut
-                        or DirectoryType.SharingIn))
+                    directory.Type is not (DirectoryType.SharedAccess or DirectoryType.SharedByMe
+                        or DirectoryType.SharedAccess))
                     mayBeHiddenIds.Add(directory.Id);
             }
 
@@ -510,7 +509,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
 
                 // A CannotView result turns the document into Unknown, so its type is not exposed
                 // to the user.
-                if (accessTypes.Contains(AccessType.CannotView))
+                if (accessTypes.Contains(AccessType.Deny))
                 {
                     document.Type = DocumentType.Unknown;
                 }
@@ -520,7 +519,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                 if (documentRequest != null)
                 {
                     // Every document listed from a MyFolder request is flagged as shared.
-                    if (documentRequest.DirectoryType.GetValueOrDefault() == DirectoryType.MyFolder)
+                    if (documentRequest.DirectoryType.GetValueOrDefault() == DirectoryType.MyDocument)
                     {
                         document.IsShared = true;
                     }

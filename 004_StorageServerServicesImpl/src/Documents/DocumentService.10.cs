@@ -1,10 +1,8 @@
 using System.Data;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Common;
-using Storage.Server.Common.Components;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using Storage.Server.Common.Files;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Dal.Files;
@@ -12,8 +10,6 @@ using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.UserActions;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Services.FileGroups;
-using Storage.Server.Services.AccessRights.Entities;
-using Storage.Server.Services.Documents.Search;
 using Storage.Server.Services.FileGroups.Entities;
 using Service.Registry;
 using Storage.Server.Contracts.Messages;
@@ -24,30 +20,16 @@ using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Contracts.Users;
 using Storage.Server.Common.Helpers;
-using Storage.Server.Services.Files.Documents;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Relations;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
-using Storage.Server.Services.Chat;
 using Storage.Server.Services.Files.Entities;
 using Storage.Server.Dal.Auth.Entities;
-using Storage.Server.Services.Rss.Manager;
-using Storage.Server.Contracts.Misc;
-using Storage.Server.Services.Reducers;
-using Storage.Server.Common.Security;
 using System.Diagnostics;
 using Storage.Server.Services.AccessRights;
-using Storage.Server.Services.AntiVirus;
-using Storage.Server.Services.Folders.FavoriteFolders;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Services.Impl.Mappings;
-using Storage.Server.Services.RelationsAccess;
-using Storage.Server.Services.Impl.General;
-using Storage.Server.Services.Shares;
-using Storage.Server.Services.Marks.GlobalTags;
 
 namespace Storage.Server.Services.Impl.Documents;
 
@@ -62,13 +44,13 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 	private void SaveUnShareUserActions(ShareEntityRequest request, List<long> ids, User user, List<UserActionEntity> roles, List<UserActionEntity> users)
 	{
 		Dictionary<long, UserActionEntity> dictionary = null;
-		UserActionType type = UserActionType.UNKNOWN;
+		UserActionType type = UserActionType.Unknown;
 		Dictionary<long, long?> directoryParents = new Dictionary<long, long?>(0);
 		switch (request.EntityType)
 		{
 		case EntityTypes.Document:
 		{
-			type = UserActionType.UNSHARE_DOCUMENT;
+			type = UserActionType.UnEntityShareDocument;
 			List<DocumentInfo> shortInfoDocuments = _documentRepository.GetShort(ids);
 			dictionary = shortInfoDocuments.Select((DocumentInfo x) => new UserActionEntity(request.EntityType)
 			{
@@ -84,7 +66,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		}
 		case EntityTypes.Directory:
 		{
-			type = UserActionType.UNSHARE_DIRECTORY_CHANGE_USERS_ROLES;
+			type = UserActionType.UnEntityShareDirectory;
 			List<DocumentDirectory> shortInfoDirectories = _documentDirectoryRepository.GetByIds(ids);
 			dictionary = shortInfoDirectories.Select((DocumentDirectory x) => new UserActionEntity(request.EntityType)
 			{
@@ -194,7 +176,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			// HasRightsToDocuments returns the subset of ids the user can still create on. An
 			// event goes out only for documents the user lost that right to, so users who keep
 			// access get nothing.
-			HashSet<long> hashSet = HasRightsToDocuments(item, AccessType.Create, accessChangedDocumentIds).ToHashSet();
+			HashSet<long> hashSet = HasRightsToDocuments(item, AccessType.Write, accessChangedDocumentIds).ToHashSet();
 			foreach (long item2 in accessChangedDocumentIds)
 			{
 				if (hashSet.Contains(item2))
@@ -292,7 +274,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			}
 			throw new ApiException(ApiStatusCode.NotAcceptable, $"Please check your access rights for directory {directoryId}; Uid:{link.Uid}");
 		}
-		if (_directoryService.HasRightsToDirectory(directoryId, user, AccessType.Create) || _directoryService.HasRightsToDirectory(directoryId, user, AccessType.Special))
+		if (_directoryService.HasRightsToDirectory(directoryId, user, AccessType.Write) || _directoryService.HasRightsToDirectory(directoryId, user, AccessType.OnlyUpload))
 		{
 			return true;
 		}
@@ -321,14 +303,14 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		case EntityTypes.Document:
 		{
 			DocumentInfo documentInfo = GetDocuments(new List<long> { link.EntityId }).FirstOrDefault();
-			if (HasRightDocument(link, documentInfo, AccessType.Create) || HasRightDocument(link, documentInfo, AccessType.Special))
+			if (HasRightDocument(link, documentInfo, AccessType.Write) || HasRightDocument(link, documentInfo, AccessType.OnlyUpload))
 			{
 				return true;
 			}
 			break;
 		}
 		case EntityTypes.Directory:
-			if (_directoryService.HasRightToDirectory(link, directoryId, AccessType.Create) || _directoryService.HasRightToDirectory(link, directoryId, AccessType.Special))
+			if (_directoryService.HasRightToDirectory(link, directoryId, AccessType.Write) || _directoryService.HasRightToDirectory(link, directoryId, AccessType.OnlyUpload))
 			{
 				return true;
 			}
@@ -354,7 +336,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		// Naming any role or user as a recipient restricts the file to those recipients.
 		if (roleIds.FastAny() || userIds.FastAny())
 		{
-			modifier = FileAccessModifier.OnlyDesignated;
+			modifier = FileAccessModifier.Private;
 		}
 		DocumentDirectoryDataModel directory = _directoryService.GetDirectory(directoryId);
 		if (directory == null)
@@ -365,7 +347,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		switch (directory.Type)
 		{
 		case DirectoryType.Unknown:
-		case DirectoryType.Recycle:
+		case DirectoryType.Trash:
 		case DirectoryType.Library:
 		case DirectoryType.SearchSavedPartition:
 		case DirectoryType.History:
@@ -388,7 +370,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		if (request.AccessByLink != null)
 		{
 			AccessType accessType = request.AccessByLink!.AccessType;
-			num = ((accessType == AccessType.Special) ? 1 : 0);
+			num = ((accessType == AccessType.OnlyUpload) ? 1 : 0);
 		}
 		else
 		{
@@ -408,7 +390,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				bool flag = false;
 				if (user != null)
 				{
-					flag = HasRightsToDocuments(user, AccessType.Create, new List<long> { documentId.Value }).FastAny();
+					flag = HasRightsToDocuments(user, AccessType.Write, new List<long> { documentId.Value }).FastAny();
 				}
 				if (!flag && CheckUploadRights(directoryId, user, request.AccessByLink))
 				{
@@ -432,7 +414,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				// later failure deletes nothing.
 				case CopyRules.ContinueWithoutChange:
 					SaveExists(result, user, request.Device, skippedDocument, checks, request.ApiContext);
-					(documentDataModel = skippedDocument.Map()).AccessType = AccessType.Create;
+					(documentDataModel = skippedDocument.Map()).AccessType = AccessType.Write;
 					request.Result.Add(documentDataModel);
 					break;
 				case CopyRules.Copy:
@@ -443,7 +425,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 					// This runs after SaveFile on purpose. If it throws, the catch below deletes
 					// the file just stored.
 					EnsureMyDocumentsPermission(directoryId);
-					(documentDataModel = SaveDocument(fileEntity, directoryId, user!, request.Device, roleIds, userIds, request.ApiContext?.Module ?? user?.ApiContext?.Module).Map()).AccessType = AccessType.Create;
+					(documentDataModel = SaveDocument(fileEntity, directoryId, user!, request.Device, roleIds, userIds, request.ApiContext?.Module ?? user?.ApiContext?.Module).Map()).AccessType = AccessType.Write;
 					request.Result.Add(documentDataModel);
 					break;
 				}
@@ -453,7 +435,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				CheckUploadRights(directoryId, user, request.AccessByLink);
 				fileEntity = SaveFile(result, modifier, user!, request.Device, directoryId, checks, request.ApiContext);
 				EnsureMyDocumentsPermission(directoryId);
-				(documentDataModel = (savedDocInfo = SaveDocument(fileEntity, directoryId, user!, request.Device, roleIds, userIds, request.ApiContext?.Module ?? user?.ApiContext?.Module)).Map()).AccessType = AccessType.Create;
+				(documentDataModel = (savedDocInfo = SaveDocument(fileEntity, directoryId, user!, request.Device, roleIds, userIds, request.ApiContext?.Module ?? user?.ApiContext?.Module)).Map()).AccessType = AccessType.Write;
 				request.Result.Add(documentDataModel);
 			}
 			// A Rules value other than the two handled leaves documentDataModel null. The role
@@ -496,7 +478,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			UserActionData uploadAction = new UserActionData
 			{
 				UserId = userId,
-				Type = UserActionType.UPLOAD_FILE,
+				Type = UserActionType.UploadFile,
 				EntityType = EntityTypes.Document,
 				EntityId = (documentId ?? request.Result?.FirstOrDefault()?.Id),
 				CustomerId = user?.CustomerId,
@@ -574,7 +556,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		};
 		DocumentInfo documentInfo2 = Save(new SaveDocumentInfoRequest
 		{
-			AccessType = AccessType.Create,
+			AccessType = AccessType.Write,
 			RoleIds = ((roleIds != null) ? roleIds.ToList() : null),
 			UserIds = ((userIds != null) ? userIds.ToList() : null),
 			Documents = new List<DocumentInfo> { documentInfo },

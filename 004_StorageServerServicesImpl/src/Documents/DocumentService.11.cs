@@ -26,7 +26,6 @@ using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.Dlp;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Files.Entities;
-using Storage.Server.Services.Impl.FilePreview;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
 
@@ -68,7 +67,7 @@ namespace Storage.Server.Services.Impl.Documents
                     User = request.User,
                     Ids = savedIds,
                     UserIds = request.UserIds,
-                    Type = AccessType.CreateChild,
+                    Type = AccessType.Write,
                     RoleIds = request.RoleIds,
                     EntityType = EntityTypes.File
                 });
@@ -81,7 +80,7 @@ namespace Storage.Server.Services.Impl.Documents
                 PublishDocument(doc);
 
                 // This runs after Save because it needs the id the repository just assigned.
-                _documentRepository.LinkVersion(doc.FileId, doc.Id);
+                _documentRepository.LinkVersion(doc.FileId, doc.Id, null);
                 // Documents without an owner pass -1 to the metrics recalculation.
                 RecalcUserMetrics(doc.OwnerId ?? -1);
                 SendRecalcEvent(doc);
@@ -103,7 +102,7 @@ namespace Storage.Server.Services.Impl.Documents
             var entityId = request.EntityId;
             DocumentType type = request.Type;
 
-            if (type != DocumentType.FileLabel && type != DocumentType.DirectoryLabel) {
+            if (type != DocumentType.Label && type != DocumentType.DirectoryLabel) {
                 throw new ApiException(ApiStatusCode.NotAcceptable, "Incorrect type of a label");
             }
 
@@ -118,7 +117,7 @@ namespace Storage.Server.Services.Impl.Documents
                         throw new AccessDeniedException($"Directory not found {entityId}");
                     }
                 }
-                else if (type == DocumentType.FileLabel) {
+                else if (type == DocumentType.Label) {
                     if (!HasRightsToDocuments(user, AccessType.Read, [entityId]).FastAny()) {
                         throw new AccessDeniedException($"User {user.Id} does not have access right to document");
                     }
@@ -148,7 +147,7 @@ namespace Storage.Server.Services.Impl.Documents
             else {
                 // Editing an existing label needs FullAccess on the label itself, and only its
                 // name changes.
-                if (!HasRightsToDocuments(user, AccessType.FullAccess, [request.Id]).FastAny()) {
+                if (!HasRightsToDocuments(user, AccessType.Full, [request.Id]).FastAny()) {
                     throw new AccessDeniedException($"User {user.Id} does not have access right to document");
                 }
 
@@ -177,7 +176,7 @@ namespace Storage.Server.Services.Impl.Documents
                 OwnerId = request.User.Id,
                 DirectoryId = request.DirectoryId,
                 Name = request.Name,
-                Type = DocumentType.WebLabel,
+                Type = DocumentType.LabelExternal,
                 Description = "Link to url"
             } : _documentRepository.GetShortById(request.Id);
 
@@ -197,11 +196,11 @@ namespace Storage.Server.Services.Impl.Documents
                 }
 
                 // The type is checked before the rights check.
-                if (document.Type != DocumentType.WebLabel) {
+                if (document.Type != DocumentType.LabelExternal) {
                     throw new ApiException(ApiStatusCode.NotFound, $"Document {request.Id} is not a web label");
                 }
 
-                if (!HasRightsToDocuments(request.User, AccessType.FullAccess, [request.Id]).FastAny()) {
+                if (!HasRightsToDocuments(request.User, AccessType.Full, [request.Id]).FastAny()) {
                     throw new AccessDeniedException($"User {request.User.Id} does not have access right to document");
                 }
 
@@ -241,7 +240,7 @@ namespace Storage.Server.Services.Impl.Documents
         public List<DocumentInfo> SaveLabel(DocumentInfo doc, User user) {
             // The target directory needs CreateChild rights. Its name also goes into the action
             // log below.
-            DocumentDirectory directory = _directoryService.GetDirectoryHasRights(doc.DirectoryId, user, AccessType.CreateChild);
+            DocumentDirectory directory = _directoryService.GetDirectoryHasRights(doc.DirectoryId, user, AccessType.Write);
 
             if (directory == null) {
                 throw new AccessDeniedException($"User {user.Id} does not have access right to directory");
@@ -268,7 +267,7 @@ namespace Storage.Server.Services.Impl.Documents
             // its directory.
             UserActionData data = new UserActionData {
                 UserId = user.Id,
-                Type = UserActionType.AddDocumentMetadata,
+                Type = UserActionType.DocumentEdit,
                 Date = DateTime.UtcNow,
                 EntityType = EntityTypes.Document,
                 EntityId = savedDoc.Id,
@@ -305,7 +304,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             // The request is published unchanged after the FullAccess check. No task is tracked,
             // so an empty list is returned.
-            if (!HasRightsToDocuments(request.User, AccessType.FullAccess, fileIds).FastAny()) {
+            if (!HasRightsToDocuments(request.User, AccessType.Full, fileIds).FastAny()) {
                 throw new AccessDeniedException($"user {request.User.Id} does not have access right to document");
             }
 
@@ -346,10 +345,10 @@ namespace Storage.Server.Services.Impl.Documents
             // Task statuses not listed in the switch leave this default value.
             var previewStatus = default(FilePreviewStatus);
 
-            if (!FilePreviewService.IsPreviewAvailable(mime, item.Name))
-                return FilePreviewStatus.NotSupportedFormat;
+            if (!Impl.Files.FilePreviewService.IsPreviewAvailable(mime, item.Name))
+                return FilePreviewStatus.NotSuuported;
 
-            var task = _taskRepository.GetTaskByFileId(fileId, UserTaskType.CheckConvertingPreview);
+            var task = _taskRepository.GetTaskByFileId(fileId, UserTaskType.PreviewDocument);
 
             if (task != null) {
                 switch (task.Status) {
@@ -358,8 +357,8 @@ namespace Storage.Server.Services.Impl.Documents
                         break;
 
                     case UserTaskStatus.New:
-                    case UserTaskStatus.Processed:
-                        previewStatus = FilePreviewStatus.InProcess;
+                    case UserTaskStatus.Processing:
+                        previewStatus = FilePreviewStatus.Processing;
                         break;
                 }
             }
@@ -367,7 +366,7 @@ namespace Storage.Server.Services.Impl.Documents
                 // With no task yet, a preview request is published and InProcess is reported at
                 // once. Each call repeats the publish until a task exists.
                 PublishFilePreviewCreateMessage(new List<long> { item.Id }, userId);
-                previewStatus = FilePreviewStatus.InProcess;
+                previewStatus = FilePreviewStatus.Processing;
             }
 
             return previewStatus;
@@ -430,14 +429,14 @@ namespace Storage.Server.Services.Impl.Documents
             foreach (var dir in directories) {
                 // Shared and recycle-bin directories are skipped.
                 switch (dir.Type) {
-                    case DirectoryType.Shared:
-                    case DirectoryType.UserDirectoryRecycleBin:
+                    case DirectoryType.SharedByMe:
+                    case DirectoryType.Trash:
                     case DirectoryType.UserDirectoryRecycleBinNew:
                         break;
                     default:
                         // The loop stops at the first failure and returns false. Directories
                         // deleted before it stay deleted.
-                        if (!DeleteDirectory(dir, user)) {
+                        if (!DeleteDirectory(dir, user, false)) {
                             return false;
                         }
 
@@ -486,13 +485,13 @@ namespace Storage.Server.Services.Impl.Documents
             }
 
             // Rights are checked on the final destination, after the fallback.
-            CheckUploadRights(destId, user);
+            CheckUploadRights(destId, user, null);
 
             // The task is saved before publishing so the message carries it and the caller gets
             // its id. It starts in Processed status.
             var task = _taskRepository.Save(new UserTask {
-                Status = UserTaskStatus.Processed,
-                Type = UserTaskType.UnPackDirectory,
+                Status = UserTaskStatus.Processing,
+                Type = UserTaskType.UnarchivingFile,
                 UserId = user.Id
             });
 
@@ -626,7 +625,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             var document = CheckRightsToDirectory(id, user, AccessType.Read);
 
-            var destDir = _directoryService.GetDirectoryHasRights(toDirectoryId, user, AccessType.CreateChild);
+            var destDir = _directoryService.GetDirectoryHasRights(toDirectoryId, user, AccessType.Write);
 
             var destId = toDirectoryId;
             // Falls back to the source document's directory when the destination is 0, lacks
@@ -637,7 +636,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             // The directory finally chosen is checked again for CreateChild, including the
             // fallback.
-            _directoryService.CheckRightsToDirectory(destId, user, AccessType.CreateChild);
+            _directoryService.CheckRightsToDirectory(destId, user, AccessType.Write);
 
             // A null document ends in the BadRequest below.
             if (document != null) {
@@ -652,7 +651,7 @@ namespace Storage.Server.Services.Impl.Documents
 
                 // As with unpacking, the task is saved before publishing and its id is returned.
                 var task = _taskRepository.Save(new UserTask {
-                    Status = UserTaskStatus.Processed,
+                    Status = UserTaskStatus.Processing,
                     Type = UserTaskType.RecognitionDocument,
                     UserId = user.Id
                 });

@@ -69,7 +69,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
 		internal bool IsNotFullAccess(KeyValuePair<long, AccessRight> x)
 		{
-			return x.Value.Type != AccessType.FULL;
+			return x.Value.Type != AccessType.Full;
 		}
 
 		internal long GetAccessKey(KeyValuePair<long, AccessRight> x)
@@ -213,9 +213,9 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		{
 			// Rights are fetched only after HasRightsToDirectory confirms they exist. A directory
 			// with no rights entry counts as unreadable.
-			if (service._directoryService.HasRightsToDirectory(directory, request.User))
+			if (service._directoryService.HasRightsToDirectory(directory, request.User, AccessType.None))
 			{
-				return service._directoryService.GetRightsToDirectory(directory, request.User).HasRights(AccessType.READ);
+				return service._directoryService.GetRightsToDirectory(directory, request.User).HasRights(AccessType.Read);
 			}
 			return false;
 		}
@@ -242,7 +242,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				ModifiedFrom = modifiedRange.From,
 				ModifiedTo = modifiedRange.To,
 				DocumentOwnerIds = ownerIds?.ToArray(),
-				ExcludedDocumentOwnerIds = ((request.Owner == SearchOwnerFilter.NotIncludedInMy) ? new long[1] { request.User.Id } : null),
+				ExcludedDocumentOwnerIds = ((request.Owner == SearchOwnerFilter.ExceptMe) ? new long[1] { request.User.Id } : null),
 				AccessGivenToUserIds = request.AccessGivenToUserIds?.Distinct().ToArray(),
 				AccessGrantedByUserIds = request.AccessGrantedByUserIds?.Distinct().ToArray(),
 				Ids = contentDocumentIds?.ToArray(),

@@ -17,43 +17,21 @@ using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Notifications;
-using Storage.Server.Contracts.Preview;
-using Storage.Server.Dal.ApiAuthorization;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
-using Storage.Server.Dal.ObjectDatabase;
-using Storage.Server.Dal.Tasks;
 using Storage.Server.Dal.UserActions.Entities;
-using Storage.Server.Dal.VersioningPolicy;
-using Storage.Server.Dal.VersioningPolicy.Entities;
-using Storage.Server.Integrations.SearchServer;
-using Storage.Server.Services.Assemblies;
-using Storage.Server.Services.Calendars.Configs;
-using Storage.Server.Services.Chunks;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
-using Storage.Server.Services.Documents.Entities.Copy;
-using Storage.Server.Services.Documents.Notifications;
 using Storage.Server.Services.Dlp;
-using Storage.Server.Services.FileMetadatas;
 using Storage.Server.Services.Files;
-using Storage.Server.Services.Files.Copy;
 using Storage.Server.Services.Files.Entities;
-using Storage.Server.Services.Legal;
-using Storage.Server.Services.OfflineAccess;
-using Storage.Server.Services.Offline.Entities;
-using Storage.Server.Services.Reminds;
-using Storage.Server.Services.Search.Timers;
-using Storage.Server.Services.Tasks;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using FileInfo = Storage.Server.Dal.Files.Entities.FileEntity;
 using Storage.Server.Services.AccessRights;
-using Storage.Server.Contracts.Preview.Entities;
 using Storage.Server.Contracts.Chat.V2.Contacts;
-using Storage.Server.Services.Profiling;
 using Storage.Server.Services.Impl.Mappings;
 
 
@@ -92,7 +70,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                 InitiatorUserId = initiator?.Id
             };
 
-            _ = _singleRmqBus.Publish(message);
+            _singleRmqBus.Publish(message);
         }
         catch (Exception ex)
         {
@@ -255,7 +233,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                 SkipEnqueue = true,
                 InitiatorUserId = initiator?.Id
             };
-            _ = _singleRmqBus.Publish(message);
+            _singleRmqBus.Publish(message);
             if (_logger.IsEnabled(LogLevel.Debug))
             {
                 _logger.LogDebug(
@@ -416,10 +394,10 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                 // after doc was swapped. A document without a file gets no new record.
                 if (docInfo.FileId > 0)
                 {
-                    var newInfo = _fileService.CopyToDirectory(docInfo.FileId, toDirectoryId, doc.Name);
+                    var newInfo = _fileService.CopyToDirectory(docInfo.FileId, toDirectoryId, doc.Name, null);
                     doc.FileId = newInfo.Id;
                     _documentRepository.Save(new List<DocumentInfo> { doc });
-                    _documentRepository.LinkVersion(doc.FileId, doc.Id);
+                    _documentRepository.LinkVersion(doc.FileId, doc.Id, null);
 
                     PublishFilePreviewCreateMessage(new List<long> {doc.Id}, doc.OwnerId, EntityTypes.Document);
                     SendRecalcDocumentEvent(doc);
@@ -437,7 +415,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
     private void SendRecalcDocumentEvent(DocumentInfo newDocument)
     {
-        _ = _singleRmqBus.Publish(new RecalcDocumentSizeMessage
+        _singleRmqBus.Publish(new RecalcDocumentSizeMessage
         {
             DocumentId = newDocument.Id
         });
@@ -655,10 +633,10 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         document.RevisionId = null;
         // The stream is disposed only when the method ends, after the save has used it.
         SaveExistsIfCurrent(
-            source: source,
+            fileResult: source,
             user: user,
-            sessionContext: null,
-            documentInfo: document,
+            device: null,
+            doc: document,
             expectedCurrentFileId: expectedCurrentFileId);
 
         // Пишем две записи: одна относится к документу, другая — к его родительской директории.
@@ -667,7 +645,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             Date = DateTime.UtcNow,
             EntityType = EntityTypes.Document,
             EntityId = id,
-            Type = UserActionType.DocumentVersionRestored,
+            Type = UserActionType.ChangeDocumentVersion,
             UserId = user.Id,
             CustomerId = user.CustomerId,
             Obj = new DocumentUserActionJson

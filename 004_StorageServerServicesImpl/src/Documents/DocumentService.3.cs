@@ -8,55 +8,30 @@ using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Common.Consts;
-using Storage.Server.Common.Caches;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Helpers;
-using Storage.Server.Common.Permissions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Dal.Updates;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Common;
 using Storage.Server.Dal;
-using Storage.Server.Common.Helpers.RabbitMqMessages;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Settings;
 using Storage.Server.Dal.Entities;
-using Storage.Server.Dal.Search.Entities;
 using Storage.Server.Dal.UserActions;
 using Storage.Server.Services.AccessRights;
-using Storage.Server.Services.BackCompatibility;
-using Storage.Server.Services.Comparers;
-using Storage.Server.Services.DocumentEvents;
-using Storage.Server.Services.Adds;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Encryption;
-using Storage.Server.Services.Encryption.Entities;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Files.Entities;
 using Storage.Server.Services.Impl.AccessRights;
-using Storage.Server.Services.Impl.Contacts.Extensions;
 using Storage.Server.Services.Impl.Encryption;
-using Storage.Server.Services.Impl.Encryption.Helpers;
 using Storage.Server.Services.Impl.Mappings;
-using Storage.Server.Services.Impl.Search.Extensions;
-using Storage.Server.Services.Impl.UserActions.Entities;
-using Storage.Server.Services.Logs.Contracts;
-using Storage.Server.Services.Logs.Entities;
-using Storage.Server.Services.Messages.Entities;
-using Storage.Server.Services.Search;
-using Storage.Server.Services.Search.Entities;
-using Storage.Server.Services.SearchIndexing;
 using SyslogNet.Client.Serialization;
-using SearchTask = Storage.Server.Dal.Search.Entities.SearchTask;
-using Storage.Server.Services.Logs;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
-using Storage.Server.Services.UserActions.Interfaces;
-using Utils = Storage.Server.Common.Utils;
 using System.Transactions;
 using FileStorage.Core;
 using FileStorage.Core.Helpers;
@@ -64,18 +39,7 @@ using FileStorage.Core.Helpers.Images;
 using FileStorage.Core.Models;
 using Microsoft.Extensions.Hosting;
 using Storage.Server.Services.Contacts;
-using Storage.Server.Services.Contacts.Extensions;
-using Storage.Server.Services.DocumentOpeners;
-using Storage.Server.Services.DocumentOpeners.Entities;
-using Storage.Server.Services.Nats;
-using Storage.Server.Services.Nats.Entities;
 using Storage.Server.Services.Notifications;
-using Storage.Server.Services.Nats.Impl;
-using Storage.Server.Services.PrivateUri;
-using Storage.Server.Services.PrivateUri.Entities;
-using Storage.Server.Services.UserConfig;
-using Storage.Server.Services.UserConfig.Entities;
-using Storage.Server.Services.UserConfig.Interfaces;
 
 namespace Storage.Server.Services.Impl.Documents
 {
@@ -89,7 +53,7 @@ namespace Storage.Server.Services.Impl.Documents
         {
             var doc = _documentRepository.GetShort([id]).FirstOrDefault();
             // Changing the type needs Create rights on this document.
-            if (doc != null && HasRightsToDocuments(user, AccessType.Create, [id]).Contains(id))
+            if (doc != null && HasRightsToDocuments(user, AccessType.Write, [id]).Contains(id))
             {
                 _documentRepository.ChangeType(id, type);
                 // Reread after the change so the returned model shows the stored type.
@@ -119,7 +83,7 @@ namespace Storage.Server.Services.Impl.Documents
             if (doc == null)
                 throw new ApiException(ApiStatusCode.NotFound, $"Document not found {id}");
 
-            if (HasRightsToDocuments(user, AccessType.Create, key).FastAny())
+            if (HasRightsToDocuments(user, AccessType.Write, key).FastAny())
             {
                 // The target file must already be one of this document's versions; any other file
                 // id is rejected with BadRequest.
@@ -133,7 +97,7 @@ namespace Storage.Server.Services.Impl.Documents
                             Date = DateTime.UtcNow,
                             EntityType = EntityTypes.Document,
                             EntityId = doc.Id,
-                            Type = UserActionType.ChangeVersion,
+                            Type = UserActionType.ChangeDocumentVersion,
                             UserId = user.Id,
                             CustomerId = user.CustomerId,
                             Obj = new DocumentUserActionJson()
@@ -260,7 +224,7 @@ namespace Storage.Server.Services.Impl.Documents
             var keys = new List<long> { id };
 
             // Renaming needs Create rights on the document.
-            var hasRights = HasRightsToDocuments(user, AccessType.Create, keys);
+            var hasRights = HasRightsToDocuments(user, AccessType.Write, keys);
 
             if (!hasRights.FastAny())
             {
@@ -308,7 +272,7 @@ namespace Storage.Server.Services.Impl.Documents
                     Date = DateTime.UtcNow,
                     EntityType = EntityTypes.Document,
                     EntityId = id,
-                    Type = UserActionType.Rename,
+                    Type = UserActionType.RenameDocument,
                     UserId = user.Id,
                     CustomerId = user.CustomerId,
                     Obj = new DocumentUserActionJson()
@@ -361,7 +325,7 @@ namespace Storage.Server.Services.Impl.Documents
                     new()
                     {
                         UserId = request.User?.Id ?? -1,
-                        Type = UserActionType.GetList,
+                        Type = UserActionType.GetDocuments,
                         EntityType = EntityTypes.Directory,
                         EntityId = request.DirectoryId,
                         Date = DateTime.UtcNow,
@@ -403,7 +367,7 @@ namespace Storage.Server.Services.Impl.Documents
             {
                 User = request.User,
                 DocumentInfos = docs,
-                Type = string.IsNullOrEmpty(request.Like) ? MapDocumentRequestType.Files : MapDocumentRequestType.Searching
+                Type = string.IsNullOrEmpty(request.Like) ? MapDocumentRequestType.Default : MapDocumentRequestType.Search
             });
 
             Filter(models);
@@ -455,7 +419,7 @@ namespace Storage.Server.Services.Impl.Documents
             {
                 new()
                 {
-                    Field = SearchField.Contents,
+                    Field = SearchField.Content,
                     Value = request.Contents,
                     AsPhrase = request.ExactMatch,
                 },
@@ -555,7 +519,7 @@ namespace Storage.Server.Services.Impl.Documents
             ArgumentNullException.ThrowIfNull(doc);
 
             // A banned link grants nothing, even on the document it points at.
-            if (contextLink.AccessType == AccessType.Banned)
+            if (contextLink.AccessType == AccessType.Deny)
                 return false;
 
             var result = false;
@@ -631,7 +595,7 @@ namespace Storage.Server.Services.Impl.Documents
                                 {
                                     EntityType = entityTypes,
                                     HasAccess = true,
-                                    Type = AccessType.FullAccess,
+                                    Type = AccessType.Full,
                                     Id = doc.Id,
                                 };
                             }

@@ -7,34 +7,23 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Enums;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Settings;
-using Storage.Server.Contracts.Settings.DatesTimesSettings;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.CustomerMultitenancy;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Services.AccessRights;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.EnititiesEventsSubscription;
-using Storage.Server.Services.EntityRevisions;
-using Storage.Server.Services.Json;
-using Storage.Server.Services.Shared;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
-using CustomerEntity = Storage.Server.Contracts.CustomerMultitenancy.Entities.Customer;
-using FromTrashToPatternData = Storage.Server.Contracts.Messages.FromTrashToPatternData;
 using User = Storage.Server.Contracts.Models.User;
 using DocumentInfo = Storage.Server.Contracts.Entities.DocumentInfo;
-using Uods.Common.Enums;
-using UserInfo = Storage.Server.Dal.UserActions.Entities.UserInfo;
 
 namespace Storage.Server.Services.Impl.Documents;
 
@@ -165,7 +154,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                     break;
                 }
 
-                if (directory.Type.HasFlag(DirectoryType.GlobalTrashDocuments))
+                if (directory.Type.HasFlag(DirectoryType.GlobalTrash))
                 {
                     // Only a super administrator may see the shared trash. A null user is denied.
                     isUnavailable = user?.IsSuperAdmin() != true;
@@ -204,8 +193,8 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
     {
         // Only the read-like checks may use the cached rights.
         return type != AccessType.Read
-               && type != AccessType.SoftLink
-               && type != AccessType.ReadRevisions;
+               && type != AccessType.Read
+               && type != AccessType.Read;
     }
 
     /// <summary>
@@ -228,7 +217,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         var userTask = _taskRepository.Save(new UserTask()
         {
             Status = UserTaskStatus.Running,
-            Type = UserTaskType.DeleteDirecroty,
+            Type = UserTaskType.DeleteDirectory,
             UserId = user.Id,
         });
 
@@ -293,7 +282,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         var userTask = _taskRepository.Save(new UserTask()
         {
             Status = UserTaskStatus.Running,
-            Type = UserTaskType.DeleteDirecroty,
+            Type = UserTaskType.DeleteDirectory,
             UserId = user.Id,
         });
 
@@ -340,7 +329,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             useTrash = false;
         }
 
-        var globalTrash = _directoryService.GetFolderByType(user, DirectoryType.GlobalTrashDocuments);
+        var globalTrash = _directoryService.GetFolderByType(user, DirectoryType.GlobalTrash);
         if (globalTrash?.Id == directory.ParentId)
         {
             useTrash = false;
@@ -353,7 +342,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             useTrash = true;
             // Once in the shared trash the directory is hidden from everyone except super
             // administrators, so their other subscriptions are removed.
-            _entityVisibilityLossDetector.UnsubscribeNonSuperAdmins(EntityTypes.DocumentDirectory, directory.Id);
+            _entityVisibilityLossDetector.UnsubscribeNonSuperAdmins(EntityTypes.Directory, directory.Id);
         }
 
         if (isFullDelete)
@@ -418,7 +407,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             {
                 Date = DateTime.UtcNow,
                 Description = "Восстановление директории " + user.Login,
-                EntityType = EntityTypes.DocumentDirectory,
+                EntityType = EntityTypes.Directory,
                 EntityId = directory.Id,
                 Type = UserActionType.RestoreDirectory,
                 UserId = user.Id,
@@ -435,7 +424,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             // A second record on the destination directory makes the restore show in its history
             // as well.
             var newActionData = actionData.Clone();
-            newActionData.EntityType = EntityTypes.DocumentDirectory;
+            newActionData.EntityType = EntityTypes.Directory;
             newActionData.EntityId = toDirInner.Id;
             newActionData.IsAdditional = true;
             actionDatas.Add(newActionData);
@@ -450,14 +439,14 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
     /// </summary>
     public bool CheckDirectoryConflict(List<long> ids, long toDirectoryId, User user)
     {
-        _directoryService.CheckRightsToDirectory(toDirectoryId, user, AccessType.Move);
+        _directoryService.CheckRightsToDirectory(toDirectoryId, user, AccessType.Write);
 
         var directories = _documentDirectoryRepository.GetByIds(ids);
         foreach (var directory in directories)
         {
             if (directory != null)
             {
-                _directoryService.CheckRightsToDirectory(directory, user, AccessType.Move, null);
+                _directoryService.CheckRightsToDirectory(directory, user, AccessType.Write, null);
                 var same = _directoryService.GetExists(toDirectoryId, directory.Name);
                 if (same != null)
                 {
@@ -507,9 +496,9 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             var userActionBase = new UserActionData
             {
                 Date = DateTime.UtcNow,
-                EntityType = EntityTypes.DocumentDirectory,
+                EntityType = EntityTypes.Directory,
                 EntityId = directory.Id,
-                Type = UserActionType.Move,
+                Type = UserActionType.MoveDirectory,
                 UserId = user?.Id ?? -1,
                 CustomerId = directory.CustomerId,
             };

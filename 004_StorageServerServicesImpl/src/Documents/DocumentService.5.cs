@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
-using Storage.Server.Common.Converters;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Helpers;
 using Storage.Server.Contracts;
@@ -15,10 +14,6 @@ using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Models.Import;
-using Storage.Server.Contracts.Models.Indexer;
-using Storage.Server.Contracts.Models.Trash;
-using Storage.Server.Contracts.Signals;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
@@ -30,7 +25,6 @@ using Storage.Server.Dal.Settings;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Dal.UserHiddenEntities;
 using Storage.Server.Services.AccessRights;
-using Storage.Server.Services.AccessRights.Entities;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.UserActions;
@@ -62,7 +56,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                 // RootDocument, or when the user is admin of that directory's customer. Every
                 // other directory, including one with no parent, triggers the check, which throws
                 // on failure.
-                if (parentsDictionary[directory.ParentId.Value].Type == DirectoryType.RootDocument ||
+                if (parentsDictionary[directory.ParentId.Value].Type == DirectoryType.MyDocument ||
                     IsAdmin(user, directory.CustomerId))
                 {
                     continue;
@@ -266,7 +260,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             // searched through the directory tree with Like, and the first match is returned.
             switch (directory.Type)
             {
-                case DirectoryType.Basket:
+                case DirectoryType.Trash:
                 case DirectoryType.RestoreDirectory:
                 case DirectoryType.TrashDirectory:
                 case DirectoryType.PatternsDirectory:
@@ -278,7 +272,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                     }).FirstOrDefault()?.Documents?.FirstOrDefault()?.Id;
                     return dirId;
                 default:
-                    _directoryService.CheckRightsToDirectory(directory, user, AccessType.Add);
+                    _directoryService.CheckRightsToDirectory(directory, user, AccessType.Write);
                     break;
             }
         }
@@ -393,7 +387,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         // persisted, and true is still returned.
         try
         {
-            if (moveToTrash && directoryTrash.Type == DirectoryType.RootDocument)
+            if (moveToTrash && directoryTrash.Type == DirectoryType.MyDocument)
             {
                 var ownerIds = _documentRepository.GetOwnerIdsInSubtree(directory.Id);
                 foreach (var ownerId in ownerIds)
@@ -426,9 +420,9 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         {
             // A Basket target is logged as MoveDirToTrash, and any other target as
             // DirChangeParent. A plain delete stays DeleteDirectory.
-            type = directoryTrash.Type == DirectoryType.Basket
-                ? UserActionType.MoveDirToTrash
-                : UserActionType.DirChangeParent;
+            type = directoryTrash.Type == DirectoryType.Trash
+                ? UserActionType.DeleteDirectory
+                : UserActionType.MoveDirectory;
         }
         var action = new UserActionData
         {
@@ -450,7 +444,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
         var actions = new List<UserActionData>(2) { action };
         // User-type directories get a second, additional entry keyed to the parent id.
-        if (directory.Type == DirectoryType.User)
+        if (directory.Type == DirectoryType.MyDocument)
         {
             var additional = action.Clone();
             additional.EntityId = parentId;

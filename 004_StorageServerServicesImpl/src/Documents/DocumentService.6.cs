@@ -6,14 +6,12 @@ using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
-using Storage.Server.Contracts.AccessTypes.OperationsToDocument;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.EnititiesEventsSubscription.Repositories;
 using Storage.Server.Contracts.Exceptions;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
-using Storage.Server.Contracts.Messages.AuthToken;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Entities;
 using Storage.Server.Dal.Favorites;
@@ -25,7 +23,6 @@ using Storage.Server.Dal.UserHiddenEntities;
 using Storage.Server.Services.AccessRights;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
-using Storage.Server.Services.Documents.Enums;
 using Storage.Server.Services.EnititiesEventsSubscription;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.UserActions;
@@ -62,7 +59,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		var docsInfo = _documentRepository.GetShort(docIds).ToList();
 		var originalIds = ids.ToList();
 		var trashDir = _directoryService.GetTrashDocumentDirectory(user);
-		var globalTrashDir = _directoryService.GetFolderByType(user, DirectoryType.GlobalHomeTrash);
+		var globalTrashDir = _directoryService.GetFolderByType(user, DirectoryType.GlobalTrash);
 		var directoryIds = docsInfo.Select(x => x.DirectoryId).Distinct().ToList();
 		var directoryMap = _documentDirectoryRepository.GetByIds(directoryIds).ToDictionary(x => x.Id);
 		var history = new List<UserActionData>();
@@ -74,12 +71,12 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		{
 			var entityType = EntityTypes.Document;
 			var entityTypeFavorite = EntityTypes.Document;
-			var userActionType = UserActionType.DeleteDoc;
+			var userActionType = UserActionType.DeleteDocument;
 			if (docInfo.Type.IsLabel())
 			{
-				entityType = EntityTypes.Label;
-				entityTypeFavorite = EntityTypes.Label;
-				userActionType = UserActionType.DeleteLabel;
+				entityType = EntityTypes.DocumentLabel;
+				entityTypeFavorite = EntityTypes.DocumentLabel;
+				userActionType = UserActionType.DeleteDocumentLabel;
 			}
 
 			// Documents whose directory is not found are skipped without error.
@@ -113,7 +110,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			if (globalTrashDir?.Id == docInfo.DirectoryId)
 			{
 				moveToTrash = false;
-				userActionType = UserActionType.FromSorterToTrash;
+				userActionType = UserActionType.DeleteGlobalTrashDocument;
 			}
 
 			// A document in the personal trash goes on to the global trash when one exists, so
@@ -127,7 +124,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 					// this call, and for TouchTrashDirectory.
 					trashDir = globalTrashDir;
 					moveToTrash = true;
-					userActionType = UserActionType.FromConverterToTrash;
+					userActionType = UserActionType.DeleteTrashDocument;
 					_entityVisibilityLossDetector.UnsubscribeNonSuperAdmins(EntityTypes.Document, docInfo.Id);
 				}
 			}
@@ -163,7 +160,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				// Labels record where they came from so a whole restore can return them there.
 				// Labels coming from the global trash or a sort directory keep their earlier
 				// source.
-				if (docInfo.Type.IsLabel() && sourceDir.Type != DirectoryType.GlobalHomeTrash &&
+				if (docInfo.Type.IsLabel() && sourceDir.Type != DirectoryType.GlobalTrash &&
 					sourceDir.Type != DirectoryType.Sortdir)
 				{
 					docInfo.SourceDirectoryId = docInfo.DirectoryId;
@@ -184,12 +181,12 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				result = true;
 				// Only permanent deletion of a non-label queues a size recalculation for its
 				// directory.
-				if (!remove && docInfo.Type != DocumentType.DocumentLabel && docInfo.Type != DocumentType.EntityLabel)
+				if (!remove && docInfo.Type != DocumentType.Label && docInfo.Type != DocumentType.EntityLabel)
 				{
 					pathsUnchanged.TryAdd(docInfo.DirectoryId, docInfo.DirectoryId);
 				}
 
-				if (docInfo.Type is DocumentType.DocumentLabel or DocumentType.EntityLabel)
+				if (docInfo.Type is DocumentType.Label or DocumentType.EntityLabel)
 				{
 					DeleteDocumentLabel(docInfo);
 				}
@@ -223,7 +220,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
 			// For moved documents, DirectoryId already holds the trash id here, while
 			// DirectoryName is still the source directory's name.
-			if (userActionType == UserActionType.DeleteDoc || userActionType == UserActionType.DeleteLabel)
+			if (userActionType == UserActionType.DeleteDocument || userActionType == UserActionType.DeleteDocumentLabel)
 			{
 				var folderData = actionData.Clone();
 				folderData.EntityType = EntityTypes.Folder;
@@ -303,7 +300,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			.FirstOrDefault();
 		if (document is null) return false;
 
-		if (!HasRightsToDocuments(user, AccessType.UploadNewRedaction, [document.Id]).FastAny())
+		if (!HasRightsToDocuments(user, AccessType.Write, [document.Id]).FastAny())
 		{
 			return false;
 		}
@@ -329,7 +326,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
 		_userActionService.Save(deleted
 			.Where(x => !x.RevisionId.HasValue)
-			.SelectMany(x => DocumentVersionAuditActions.Create(UserActionType.VersionDelete, document, x.FileId, user)).ToList());
+			.SelectMany(x => DocumentVersionAuditActions.Create(UserActionType.DeleteDocumentVersion, document, x.FileId, user)).ToList());
 
 		if (document.OwnerId is not null)
 		{
@@ -385,7 +382,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 	private void DeleteDocumentLabel(DocumentInfo document)
 	{
 		var ids = new[] { document.Id };
-		_favoriteRepository.Remove(ids, document.OwnerId!.Value, EntityTypes.Label);
+		_favoriteRepository.Remove(ids, document.OwnerId!.Value, EntityTypes.DocumentLabel);
 		_documentRepository.Delete(document.Id);
 	}
 
@@ -465,10 +462,10 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		return false;
 	}
 
-	public bool MoveDocument(long[] ids, User user, long? toDirectoryId, UserActionType userActionType = UserActionType.MoveDoc)
+	public bool MoveDocument(long[] ids, User user, long? toDirectoryId, UserActionType userActionType = UserActionType.MoveDocument)
 	{
 		// A restore with no target sends each document back to its own former directory.
-		var whole = userActionType == UserActionType.RestoreDoc && toDirectoryId is null;
+		var whole = userActionType == UserActionType.RestoreDocument && toDirectoryId is null;
 
 		var documents = _documentRepository.GetShort(ids.ToList());
 		// One missing id, or one global-trash document the user cannot see, rejects the whole
@@ -480,7 +477,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			throw new ApiException(ApiStatusCode.NotApplicable, "User does not have access rights to restore documents");
 		}
 
-		if (userActionType == UserActionType.RestoreDoc)
+		if (userActionType == UserActionType.RestoreDocument)
 		{
 			if (toDirectoryId is not null)
 			{
@@ -504,7 +501,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				switch (docInfo.Type)
 				{
 					case DocumentType.EntityText:
-					case DocumentType.Document:
+					case DocumentType.Common:
 						var fileInfo = _fileService.GetFileInfo(docInfo.FileId);
 						if (whole)
 						{
@@ -512,9 +509,9 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 							toDirectoryId = ChangeRestoreDirectory(fileInfo.DirectoryId!.Value, user);
 						}
 
-						var actionFlag = userActionType != UserActionType.DeleteDoc
-							&& userActionType != UserActionType.FromConverterToTrash
-							&& userActionType != UserActionType.FromSorterToTrash;
+						var actionFlag = userActionType != UserActionType.DeleteDocument
+							&& userActionType != UserActionType.DeleteTrashDocument
+							&& userActionType != UserActionType.DeleteGlobalTrashDocument;
 						if (actionFlag)
 						{
 							EnsureFileOperationAllowed(docInfo, user?.ApiContext?.Module);
@@ -523,17 +520,17 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 						// Outside whole mode, the first target that resolves carries over to later
 						// documents.
 						toDirectoryId ??= fileInfo.DirectoryId;
-						toDirectoryId ??= _directoryService.GetDirectory(DirectoryType.User, user)?.Id;
+						toDirectoryId ??= _directoryService.GetDirectory(DirectoryType.MyDocument, user)?.Id;
 						if (toDirectoryId is not null && TryMoveDocument(docInfo, user, toDirectoryId.Value, whole, docName, history, userActionType, fileInfo))
 						{
 							result = true;
 						}
 						break;
 					case DocumentType.EntityLabel:
-					case DocumentType.DocumentLabel:
+					case DocumentType.Label:
 						//Если это тег восстанавливаем родителя
 						var parentId = whole
-							? ChangeRestoreDirectory(docInfo.SourceDirectoryId ?? _directoryService.GetDirectory(DirectoryType.User, user)?.Id ?? 0, user)
+							? ChangeRestoreDirectory(docInfo.SourceDirectoryId ?? _directoryService.GetDirectory(DirectoryType.MyDocument, user)?.Id ?? 0, user)
 							: toDirectoryId ?? docInfo.DirectoryId;
 						if (TryMoveDocument(docInfo, user, parentId, whole, docName, history, userActionType))
 						{

@@ -309,10 +309,10 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             // Enqueue only when a scan is needed and a profile applies. An existing pending or
             // processing record, or a stored result, cancels this below.
             item.ShouldEnqueue = item.NeedScan && item.HasApplicableProfile;
-            var hasActiveProcessing = processings.Any(x => x.Status is FileDlpProcessingStatus.Pending or FileDlpProcessingStatus.Processing);
+            var hasActiveProcessing = processings.Any(x => x.Status is FileDlpProcessingStatus.Pending or FileDlpProcessingStatus.InProgress);
             // A Cancelling record counts as a stored result once Attempts has reached MaxAttempts.
             // Before that it neither enqueues nor counts as active here.
-            var hasStoredCheckResult = processings.Any(x => x.Status is FileDlpProcessingStatus.Allowed or FileDlpProcessingStatus.Blocked or FileDlpProcessingStatus.Cancelled
+            var hasStoredCheckResult = processings.Any(x => x.Status is FileDlpProcessingStatus.Completed or FileDlpProcessingStatus.Blocked or FileDlpProcessingStatus.Cancelled
                 || (x.Status == FileDlpProcessingStatus.Cancelling && !(x.Attempts < x.MaxAttempts)));
 
             if (hasActiveProcessing || hasStoredCheckResult)
@@ -525,7 +525,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                 null,
                 0,
                 null,
-                DlpScanActions.Unknown,
+                DlpScanActions.None,
                 "Элемент батча не задан.");
         }
 
@@ -555,7 +555,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                     null,
                     0,
                     null,
-                    DlpScanActions.Unknown,
+                    DlpScanActions.None,
                     "Элемент батча не задан.")
             };
         }

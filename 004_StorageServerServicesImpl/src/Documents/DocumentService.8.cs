@@ -239,16 +239,16 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         // still accepted.
         if (tmpFileId <= 0)
         {
-            return BuildNotFoundResult(tmpDocumentId, tmpFileId, tmpDirectoryId, DlpScanActions.DownloadFile, "Файл для скачивания не найден.");
+            return BuildNotFoundResult(tmpDocumentId, tmpFileId, tmpDirectoryId, DlpScanActions.Download, "Файл для скачивания не найден.");
         }
 
         var tmpCustomerId = tmpDirectoryId.HasValue ? ResolveCustomerId(tmpDirectoryId.Value) : null;
 
         // With no processing service, or when DLP is not required for downloads in this module,
         // the file skips scanning.
-        if (_fileDlpProcessingService == null || !IsDlpRequiredForAction(DlpScanActions.DownloadFile, tmpModule))
+        if (_fileDlpProcessingService == null || !IsDlpRequiredForAction(DlpScanActions.Download, tmpModule))
         {
-            return BuildBypassedScanResult(tmpDocumentId, tmpFileId, tmpDirectoryId, tmpCustomerId, DlpScanActions.DownloadFile);
+            return BuildBypassedScanResult(tmpDocumentId, tmpFileId, tmpDirectoryId, tmpCustomerId, DlpScanActions.Download);
         }
 
         var tmpNeedScan = CheckFileNeedScan(
@@ -256,21 +256,21 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             tmpFileId,
             tmpDirectoryId,
             tmpCustomerId,
-            DlpScanActions.DownloadFile,
+            DlpScanActions.Download,
             tmpModule);
 
         // The customer for the queued operation is taken from the scan decision first, then the
         // directory, then the user.
         var tmpCustomerIdForOperation = tmpNeedScan.CustomerId ?? tmpCustomerId ?? user?.CustomerId;
-        var tmpAccessDecision = GetDlpScanStatus(tmpNeedScan.DocumentId, tmpNeedScan.FileId, tmpNeedScan.DirectoryId, DlpScanActions.DownloadFile, tmpModule);
+        var tmpAccessDecision = GetDlpScanStatus(tmpNeedScan.DocumentId, tmpNeedScan.FileId, tmpNeedScan.DirectoryId, DlpScanActions.Download, tmpModule);
         var tmpHasExistingOperation = _fileDlpProcessingService.GetByFileAndAction(
             tmpNeedScan.FileId,
-            DlpScanActions.DownloadFile,
+            DlpScanActions.Download,
             tmpNeedScan.DocumentId)?.Count > 0;
 
         var tmpCoreResult = new FileDlpScanCheckResult
         {
-            Action = DlpScanActions.DownloadFile,
+            Action = DlpScanActions.Download,
             DocumentId = tmpNeedScan.DocumentId,
             FileId = tmpNeedScan.FileId,
             DirectoryId = tmpNeedScan.DirectoryId,
@@ -376,13 +376,13 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         List<(DocumentInfo Document, FileDlpScanCheckResult Decision)> tmpDecisions =
             new(tmpDocuments.Count);
 
-        var tmpAction = DlpScanActions.ShareFile;
+        var tmpAction = DlpScanActions.ShareInternal;
 
         foreach (var tmpDocument in tmpDocuments)
         {
             var tmpDecision = CheckFileNeedScan(tmpDocument.Id, tmpDocument.FileId, tmpDocument.DirectoryId,
                 null,
-                DlpScanActions.ShareFile,
+                DlpScanActions.ShareInternal,
                 request.User?.ApiContext?.Module);
             tmpDecisions.Add((tmpDocument, tmpDecision));
         }
@@ -452,7 +452,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                 action: tmpAction,
                 documentId: item.Id,
                 customerId: item.CustomerId,
-                user: request.User);
+                initiator: request.User);
 
             SavePendingShare(item.Id, item.FileId, item.CustomerId, request, tmpAction);
         }

@@ -45,7 +45,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         var accessChangeCorrelationId = CreateAccessChangeCorrelationId();
 
         //проверяем нет ли уже выдан доступ
-        var alreadyExists = new List<AccessRights.AccessRight>();
+        var alreadyExists = new List<Storage.Server.Services.AccessRights.AccessRight>();
         // Collected before any grant so it reflects rights held before this call.
         foreach (var id in request.Ids)
         {
@@ -67,7 +67,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             {
                 foreach (var id in request.Ids)
                 {
-                    if (alreadyExists.Any(IsEqualRights(id, accessType, AccessRightKind.user, userId)))
+                    if (alreadyExists.Any(IsEqualRights(id, accessType, AccessRightKind.User, userId)))
                     {
                         // Only the request list is trimmed; usersIds keeps every resolved user, so
                         // AddUsers still receives principals that already hold this exact type. A
@@ -91,7 +91,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             {
                 foreach (var id in request.Ids)
                 {
-                    if (alreadyExists.Any(IsEqualRights(id, accessType, AccessRightKind.role, roleId)))
+                    if (alreadyExists.Any(IsEqualRights(id, accessType, AccessRightKind.Role, roleId)))
                     {
                         request.RoleIds.Remove(roleId);
                     }
@@ -102,7 +102,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
         // Access changes are published for a grant only when the type does not include Sharing.
         // Revokes always publish.
-        if (!accessType.HasRights(AccessType.Sharing))
+        if (!accessType.HasRights(AccessType.ShareManage))
         {
             PublishDocumentAccessChanges(
                 request.EntityType,
@@ -124,7 +124,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             {
                 case EntityTypes.Document:
                     _documentRepository.MarkHasRights(ids, true);
-                    actionType = UserActionType.ShareDocument;
+                    actionType = UserActionType.EntityShare;
                     var documents = _documentRepository.GetShort(currentIds);
                     actionEntities = documents
                     .Select(x => new UserActionEntity(EntityTypes.Document)
@@ -137,7 +137,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
                 case EntityTypes.Directory:
                     _documentDirectoryRepository.MarkAsHasRights(ids);
-                    actionType = UserActionType.ShareDirectory;
+                    actionType = UserActionType.EntityShareDirectory;
                     var directories = _documentDirectoryRepository.GetByIds(currentIds);
                     actionEntities = directories
                     .Select(x => new UserActionEntity(EntityTypes.Directory)
@@ -234,7 +234,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
     /// Matches only the exact access type. The same principal with a different type on the same
     /// entity does not count as already granted.
     /// </summary>
-    private static Func<AccessRights.AccessRight, bool> IsEqualRights(long id, AccessType type, AccessRightKind kind, long principalId)
+    private static Func<Storage.Server.Services.AccessRights.AccessRight, bool> IsEqualRights(long id, AccessType type, AccessRightKind kind, long principalId)
     {
         return x => x.Id == id
             && x.Kind == kind
@@ -290,6 +290,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             documentId: documentId,
             fileId: fileId,
             directoryId: directoryId,
+            customerId: null,
             action: action,
             module: module);
 
@@ -323,11 +324,11 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             // match no user are ignored.
             if (targetUsers != null && targetUsers.Any(u => initiatorCustomer.HasValue && u.CustomerId != initiatorCustomer.Value))
             {
-                return DlpScanActions.FileShareExtCustomer;
+                return DlpScanActions.ShareGuest;
             }
         }
 
-        return DlpScanActions.FileShare;
+        return DlpScanActions.ShareInternal;
     }
 
     private void SavePendingShare(
@@ -352,7 +353,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             FileId = fileId,
             CustomerId = customerId,
             Action = action,
-            PendingAction = FilePendingActionType.ShareDocument,
+            PendingAction = FilePendingActionType.Share,
             UserId = request.User?.Id,
             RequestJson = requestJson,
             Status = FileSharePendingStatus.Pending,
@@ -392,7 +393,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         {
             case EntityTypes.Document:
                 // One document without Sharing rights fails the whole request.
-                if (HasRightsToDocuments(user, AccessType.Sharing, ids).Count != ids.Count)
+                if (HasRightsToDocuments(user, AccessType.ShareManage, ids).Count != ids.Count)
                 {
                     throw new ApiException(ApiStatusCode.AccessRightsDenied, $"user {user.Id} does not have access right to share document");
                 }
@@ -401,7 +402,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             case EntityTypes.Directory:
                 foreach (var i in request.Ids)
                 {
-                    _directoryService.CheckRightsToDirectory(i, user, AccessType.Sharing);
+                    _directoryService.CheckRightsToDirectory(i, user, AccessType.ShareManage);
                 }
                 break;
         }
@@ -410,7 +411,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         // switch.
         _prohibitingPolicyCheckAccessService.CheckAccessAction(new CheckAccessActionRequest
         {
-            Action = DiskAction.AddPermissions,
+            Action = Storage.Server.Contracts.ProhibitingPolicies.ProhibitionActionTypes.Disk.ShareAccessRule,
             DiskActionRequest = new DiskActionRequest { ShareEntityRequest = request },
             EntityType = request.EntityType,
             EntityIds = request.Ids,
@@ -468,7 +469,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             request.EntityType,
             ids,
             affectedUserIds,
-            DocumentAccessChangeType.Revoke,
+            DocumentAccessChangeType.Revoked,
             CreateAccessChangeCorrelationId());
 
         var user = request.User;
@@ -476,7 +477,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
         // The flags and hidden entries are cleared only when the requesting user ends up with no
         // rights on any of the ids.
-        if (!_accessRightsService.GetRights(ids, user, request.EntityType).Any())
+        if (!_accessRightsService.GetRights(ids, user, request.EntityType, AccessType.None).Any())
         {
             switch (request.EntityType)
             {

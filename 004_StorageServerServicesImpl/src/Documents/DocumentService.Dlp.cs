@@ -90,7 +90,7 @@ public sealed partial class DocumentService
             // through for metadata operations, with an information log. An active scan or Infected
             // status ends in the exception below.
             var shouldLogAllowedFallback = !accessDecision.HasActiveScan
-                                           && status != FileDlpProcessingStatus.NotRequired
+                                           && status != FileDlpProcessingStatus.Skipped
                                            && status != FileDlpProcessingStatus.Infected;
 
             if (shouldLogAllowedFallback)

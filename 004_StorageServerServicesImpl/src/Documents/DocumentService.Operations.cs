@@ -1,3 +1,4 @@
+using ErrorCode = Storage.Server.Services.Documents.ErrorCode;
 using System.Net;
 using System.Net.Security;
 
@@ -11,9 +12,7 @@ using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Enums;
 using Storage.Server.Contracts.Messages;
-using Storage.Server.Contracts.Messages.Anomaly;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Services.Documents;
@@ -32,7 +31,7 @@ public sealed partial class DocumentService
         if (doc == null) return -1;
         // The task is saved first so the message can carry it. Its user falls back to the document
         // owner, then to -1.
-        var task = _taskRepository.Save(new UserTask { Status = UserTaskStatus.New, Type = UserTaskType.Convert, UserId = user?.Id ?? doc.OwnerId ?? -1 });
+        var task = _taskRepository.Save(new UserTask { Status = UserTaskStatus.New, Type = UserTaskType.ConvertDocument, UserId = user?.Id ?? doc.OwnerId ?? -1 });
         _singleRmqBus.Publish(new ConvertDocumentMessage { DocumentId = doc.Id, Type = type, Task = task });
         return task.Id;
     }
@@ -188,24 +187,24 @@ public sealed partial class DocumentService
         // raw code.
         if (!Enum.TryParse(errorCode, true, out ErrorCode errorCodeValue))
         {
-            errorCodeValue = ErrorCode.UnknownError;
+            errorCodeValue = ErrorCode.Unknown;
         }
 
         var errorMessage = errorCodeValue switch
         {
-            ErrorCode.UserCountExceed => "user count exceed",
-            ErrorCode.SignatureExpire => "signature expire",
-            ErrorCode.EncryptSignature => "encrypt signature",
-            ErrorCode.CountFiles => "count files",
-            ErrorCode.Extension => "extension",
-            ErrorCode.UploadLength => "upload length",
-            ErrorCode.DocumentSignature => "document signature",
-            ErrorCode.Convertation => "convertation",
-            ErrorCode.ConvertationTimeout => "convertation timeout",
-            ErrorCode.UnknownError => "unknown error",
+            ErrorCode.VkeyUserCountExceed => "user count exceed",
+            ErrorCode.VkeyKeyExpire => "signature expire",
+            ErrorCode.VkeyEncrypt => "encrypt signature",
+            ErrorCode.UploadCountFiles => "count files",
+            ErrorCode.UploadExtension => "extension",
+            ErrorCode.UploadContentLength => "upload length",
+            ErrorCode.Vkey => "document signature",
+            ErrorCode.Convert => "convertation",
+            ErrorCode.ConvertTimeout => "convertation timeout",
+            ErrorCode.Unknown => "unknown error",
             ErrorCode.Database => "database",
-            ErrorCode.Password => "password",
-            ErrorCode.Download => "download",
+            ErrorCode.ConvertPassword => "password",
+            ErrorCode.ConvertDownload => "download",
             _ => "errorCode = " + errorCode
         };
         // This method always throws and never returns.

@@ -38,7 +38,7 @@ public sealed class DocumentSessionService : IDocumentSessionService
 		StorageContracts.Entities.LinkLifeTimeType.Week,
 		StorageContracts.Entities.LinkLifeTimeType.Month,
 		StorageContracts.Entities.LinkLifeTimeType.Year,
-		StorageContracts.Entities.LinkLifeTimeType.Never,
+		StorageContracts.Entities.LinkLifeTimeType.Unlimited,
 		StorageContracts.Entities.LinkLifeTimeType.ThreeYears,
 		StorageContracts.Entities.LinkLifeTimeType.FiveYears,
 		StorageContracts.Entities.LinkLifeTimeType.TenYears,

@@ -5,8 +5,6 @@ using System.Text.RegularExpressions;
 using System.Globalization;
 using HtmlToOpenXml;
 using Storage.Server.Contracts.Entities.Calendar;
-using Storage.Server.Contracts.Entities.Url;
-using Storage.Server.Contracts.Extensions;
 
 namespace Storage.Server.Services.Impl.Emails;
 
@@ -80,7 +78,7 @@ public static class EmailTools
         CalendarTimeZone? userTimeZone)
     {
         // A null format is replaced by default settings.
-        dateFormat ??= new EmailDateFormat();
+        dateFormat ??= new EmailDateFormat(null, null, null);
         var culture = dateFormat.Culture;
 
         if (isAllDay)

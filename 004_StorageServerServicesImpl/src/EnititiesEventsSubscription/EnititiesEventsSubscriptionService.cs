@@ -232,10 +232,10 @@ public sealed class EnititiesEventsSubscriptionService : IEnititiesEventsSubscri
     {
         var daysCount = System.Numerics.BitOperations.PopCount((uint)days);
 
-        if (type == EntitiesEventsSubsctiptionNotificationPeriods.DAILY && daysCount == 0)
+        if (type == EntitiesEventsSubsctiptionNotificationPeriods.Daily && daysCount == 0)
             throw new ApiException(ApiStatusCode.BadRequest, 51012, "Для ежедневной подписки должен быть выбран хотя бы один день недели.");
 
-        if (type == EntitiesEventsSubsctiptionNotificationPeriods.WEEKLY && daysCount != 1)
+        if (type == EntitiesEventsSubsctiptionNotificationPeriods.Weekly && daysCount != 1)
             throw new ApiException(ApiStatusCode.BadRequest, 51012, "Для еженедельной подписки должен быть выбран ровно один день недели.");
     }
 
@@ -243,52 +243,52 @@ public sealed class EnititiesEventsSubscriptionService : IEnititiesEventsSubscri
     {
         return type switch
         {
-            EntitiesEventsSubsctiptionNotificationPeriods.HOURLY => new EnititiesEventsSubscriptionModel
+            EntitiesEventsSubsctiptionNotificationPeriods.Immediately => new EnititiesEventsSubscriptionModel
             {
                 OwnerId = userId,
                 IsEnabled = true,
                 EnititiesEventsSubscriptionType = type,
-                NotificationChannels = NotificationChannels.INAPP,
+                NotificationChannels = NotificationChannels.Bell,
                 NotificationTime = null,
-                NotificationDays = NotificationDays.NONE,
-                MonthlyNotificationPeriod = MonthlyNotificationPeriods.NONE,
-                Status = SubscriptionNotificationsWindowStatuses.PENDING,
+                NotificationDays = NotificationDays.None,
+                MonthlyNotificationPeriod = MonthlyNotificationPeriods.Unknown,
+                Status = SubscriptionNotificationsWindowStatuses.Open,
                 HandledAt = null
             },
-            EntitiesEventsSubsctiptionNotificationPeriods.DAILY => new EnititiesEventsSubscriptionModel
+            EntitiesEventsSubsctiptionNotificationPeriods.Daily => new EnititiesEventsSubscriptionModel
             {
                 OwnerId = userId,
                 IsEnabled = true,
                 EnititiesEventsSubscriptionType = type,
-                NotificationChannels = NotificationChannels.INAPP | NotificationChannels.EMAIL,
+                NotificationChannels = NotificationChannels.Bell | NotificationChannels.Email,
                 NotificationTime = null,
-                NotificationDays = NotificationDays.MONDAY | NotificationDays.TUESDAY | NotificationDays.WEDNESDAY | NotificationDays.THURSDAY | NotificationDays.FRIDAY,
-                MonthlyNotificationPeriod = MonthlyNotificationPeriods.NONE,
-                Status = SubscriptionNotificationsWindowStatuses.PENDING,
+                NotificationDays = NotificationDays.Monday | NotificationDays.Tuesday | NotificationDays.Wednesday | NotificationDays.Thursday | NotificationDays.Friday,
+                MonthlyNotificationPeriod = MonthlyNotificationPeriods.Unknown,
+                Status = SubscriptionNotificationsWindowStatuses.Open,
                 HandledAt = null
             },
-            EntitiesEventsSubsctiptionNotificationPeriods.WEEKLY => new EnititiesEventsSubscriptionModel
+            EntitiesEventsSubsctiptionNotificationPeriods.Weekly => new EnititiesEventsSubscriptionModel
             {
                 OwnerId = userId,
                 IsEnabled = true,
                 EnititiesEventsSubscriptionType = type,
-                NotificationChannels = NotificationChannels.INAPP | NotificationChannels.EMAIL,
+                NotificationChannels = NotificationChannels.Bell | NotificationChannels.Email,
                 NotificationTime = null,
-                NotificationDays = NotificationDays.MONDAY,
-                MonthlyNotificationPeriod = MonthlyNotificationPeriods.FIRST,
-                Status = SubscriptionNotificationsWindowStatuses.PENDING,
+                NotificationDays = NotificationDays.Monday,
+                MonthlyNotificationPeriod = MonthlyNotificationPeriods.StartMonth,
+                Status = SubscriptionNotificationsWindowStatuses.Open,
                 HandledAt = null
             },
-            EntitiesEventsSubsctiptionNotificationPeriods.MONTHLY => new EnititiesEventsSubscriptionModel
+            EntitiesEventsSubsctiptionNotificationPeriods.Monthly => new EnititiesEventsSubscriptionModel
             {
                 OwnerId = userId,
                 IsEnabled = true,
                 EnititiesEventsSubscriptionType = type,
-                NotificationChannels = NotificationChannels.INAPP | NotificationChannels.EMAIL,
+                NotificationChannels = NotificationChannels.Bell | NotificationChannels.Email,
                 NotificationTime = null,
-                NotificationDays = NotificationDays.NONE,
-                MonthlyNotificationPeriod = MonthlyNotificationPeriods.FIRST,
-                Status = SubscriptionNotificationsWindowStatuses.PENDING,
+                NotificationDays = NotificationDays.None,
+                MonthlyNotificationPeriod = MonthlyNotificationPeriods.StartMonth,
+                Status = SubscriptionNotificationsWindowStatuses.Open,
                 HandledAt = null
             }
         };
@@ -306,7 +306,7 @@ public sealed class EnititiesEventsSubscriptionService : IEnititiesEventsSubscri
             NotificationTime = dto.NotificationTime,
             NotificationDays = dto.NotificationDays,
             MonthlyNotificationPeriod = dto.MonthlyNotificationPeriod,
-            Status = SubscriptionNotificationsWindowStatuses.PENDING,
+            Status = SubscriptionNotificationsWindowStatuses.Open,
             HandledAt = null
         };
     }

@@ -348,7 +348,7 @@ public sealed class EntityEventsNotificationDispatcher : IEntityEventsNotificati
             BuildEmailBody(items!, culture);
         var subject = SubscriptionTexts.Get(_messageSettingsService, culture, report != null ? "Subscription.Report.Subject" : "Subscription.Digest.Subject");
         // targetTime is the batch timestamp, not the scheduled window end.
-        _sender.Send(subscription, owner, UserNotificationType.EntitiesEventsSubscription, new UserNotificationEntitiesEventsSubscriptionParameters
+        _sender.Send(subscription, owner, UserNotificationType.EntitiesEventsSubscriptionDigest, new UserNotificationEntitiesEventsSubscriptionParameters
         {
             SubscriptionId = subscription.Id,
             Period = subscription.EnititiesEventsSubscriptionType,

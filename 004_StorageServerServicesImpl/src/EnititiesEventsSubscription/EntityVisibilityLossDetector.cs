@@ -162,7 +162,7 @@ public sealed class EntityVisibilityLossDetector : IEntityVisibilityLossDetector
             ActionId = 0,
             EntityId = entityId,
             EntityType = entityType,
-            EventType = SubscriptionEntityEventTypes.Loss,
+            EventType = Storage.Server.Contracts.EnititiesEventsSubscription.Consts.DiskEntityEventsConsts.AccessRightsLost,
             CreatedAt = DateTime.UtcNow
         });
         _entityEventRepository.LinkSubscriptions(lossEvent.Id, new long[] { match.SubscriptionId });

@@ -137,7 +137,7 @@ public sealed class SubscriptionEndedNotificationDispatcher : ISubscriptionEnded
         };
         // The links are already removed at this point, so if Send throws, the losses are not
         // retried and the exception is only logged by ProcessBatch.
-        _sender.Send(subscription, owner, UserNotificationType.SubscriptionEnded, parameters, SubscriptionTexts.Get(_messageSettingsService, owner.Culture, "Subscription.Ended.Subject"),
+        _sender.Send(subscription, owner, UserNotificationType.EntitiesEventsSubscriptionEnded, parameters, SubscriptionTexts.Get(_messageSettingsService, owner.Culture, "Subscription.Ended.Subject"),
             body, now);
     }
 

@@ -67,9 +67,9 @@ namespace Storage.Server.Services.Impl.EnititiesEventsSubscription
 		{
 			// Moves are treated like deletions here; any other event type for an unreadable entity
 			// is dropped.
-			return eventType == (int)EntityEventTypes.DocumentDeleted
-				|| eventType == (int)EntityEventTypes.DirectoryDeleted
-				|| eventType == (int)EntityEventTypes.DocumentMoved;
+			return eventType == Storage.Server.Contracts.EnititiesEventsSubscription.Consts.DiskEntityEventsConsts.DocEvents.Deleted
+				|| eventType == Storage.Server.Contracts.EnititiesEventsSubscription.Consts.DiskEntityEventsConsts.DirectoryEvents.DirectoryDeleted
+				|| eventType == Storage.Server.Contracts.EnititiesEventsSubscription.Consts.DiskEntityEventsConsts.DocEvents.Moved;
 		}
 	}
 }

@@ -55,7 +55,7 @@ public sealed class EventCounterProposalService : IEventCounterProposalService
 
         // Guest access is the minimum for proposing; accept and decline below require strictly
         // more than guest.
-        if (interactiveEventAccess.InteractiveEventAccessType < EventAccessType.Guest)
+        if (interactiveEventAccess.InteractiveEventAccessType < Contracts.AccessType.Read)
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, $"User {interactiveUser.Id} does not have rights to edit event {interactiveEventId}");
         }
@@ -76,8 +76,8 @@ public sealed class EventCounterProposalService : IEventCounterProposalService
         {
             EventId = interactiveEventAccess.ModifiedEvent.Id,
             GuestContactId = interactiveEventAccess.Owner.Contact.Id,
-            SourceType = EventSourceType.Local,
-            Status = EventCounterStatus.Pending,
+            SourceType = EventSourceType.InternalParticipant,
+            Status = EventCounterStatus.Proposed,
             ProposedStartDate = request.ProposedStartDate,
             ProposedEndDate = request.ProposedEndDate,
             Comment = request.Comment?.Trim()
@@ -105,8 +105,8 @@ public sealed class EventCounterProposalService : IEventCounterProposalService
         {
             EventId = eventDetail.Id,
             GuestContactId = contactId,
-            SourceType = EventSourceType.Remote,
-            Status = EventCounterStatus.Pending,
+            SourceType = EventSourceType.Email,
+            Status = EventCounterStatus.Proposed,
             ProposedStartDate = request.ProposedStartDate,
             ProposedEndDate = request.ProposedEndDate,
             MessageId = messageId,
@@ -122,7 +122,7 @@ public sealed class EventCounterProposalService : IEventCounterProposalService
         var interactiveEvent = _eventRepository.GetEvent(eventId, session);
         var interactiveEventAccess = _eventService.CreateEventActorSession(interactiveUser, interactiveEvent, session);
 
-        if (interactiveEventAccess.InteractiveEventAccessType <= EventAccessType.Guest)
+        if (interactiveEventAccess.InteractiveEventAccessType <= Contracts.AccessType.Read)
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, $"User {interactiveUser.Id} does not have rights to edit event {eventId}");
         }
@@ -153,7 +153,7 @@ public sealed class EventCounterProposalService : IEventCounterProposalService
         counterProposedEvent.DurationInSeconds = (long)(counter.ProposedEndDate - counter.ProposedStartDate).TotalSeconds;
 
         // Notifies by e-mail only, as the acting user.
-        var modificationSession = _eventService.CreateSession(session, NotifyChannels.Email, interactiveUser);
+        var modificationSession = _eventService.CreateSession(session, NotifyChannels.Email, interactiveUser, EventSourceType.Api);
         _eventService.UpdateMasterEvent(counterProposedEvent, interactiveEventAccess.InteractiveEvent, modificationSession);
 
         var counterProposal = _eventCounterProposalRepository.GetByEvent(eventId, session)
@@ -165,7 +165,7 @@ public sealed class EventCounterProposalService : IEventCounterProposalService
         {
             if (counterProposal.MessageId.HasValue)
             {
-                _eventEmailInviteRepository.SetState(counterProposal.MessageId.Value, (byte)EventMessageState.CounterProposed, session);
+                _eventEmailInviteRepository.SetState(counterProposal.MessageId.Value, (byte)Contracts.Entities.Email.InviteItemStatus.CounterAccepted, session);
             }
         }
 
@@ -180,7 +180,7 @@ public sealed class EventCounterProposalService : IEventCounterProposalService
         var interactiveEvent = _eventRepository.GetEvent(eventId, session);
         var interactiveEventAccess = _eventService.CreateEventActorSession(interactiveUser, interactiveEvent, session);
 
-        if (interactiveEventAccess.InteractiveEventAccessType <= EventAccessType.Guest)
+        if (interactiveEventAccess.InteractiveEventAccessType <= Contracts.AccessType.Read)
         {
             throw new ApiException(ApiStatusCode.NotAcceptable, $"User {interactiveUser.Id} does not have rights to edit event {eventId}");
         }

@@ -29,6 +29,7 @@ using Storage.Server.Services.Events.Entities;
 using Storage.Server.Services.Settings;
 using Storage.Server.Services.Settings.Entities;
 using Storage.Server.Services.Settings.Entities.CustomerSetting;
+using CustomerSetting = Storage.Server.Services.Settings.Entities.CustomerSetting;
 using Storage.Server.Services.Users;
 using Task = System.Threading.Tasks.Task;
 
@@ -783,7 +784,7 @@ namespace Storage.Server.Services.Impl.Events
             {
                 case ExchangePrivacyPolicy.Full:
                     break;
-                case ExchangePrivacyPolicy.HideDetails:
+                case ExchangePrivacyPolicy.MaskSubject:
                     detail.Name = CalendarDataTexts.Busy(culture);
                     detail.Description = null;
                     detail.Place = null;

@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
+using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.FileUploadPolicies;
@@ -165,7 +166,7 @@ namespace Storage.Server.Services.Impl.FileGroups
 
             // The stream is read only when a MIME or signature check is requested; otherwise
             // detection is skipped and the evaluator receives null.
-            FileTypeDetectionResult? detected = (checks & (FileUploadChecks.Mime | FileUploadChecks.MimeSig)) != 0
+            FileTypeDetectionResult? detected = (checks & (FileUploadChecks.MimeCompatibility | FileUploadChecks.ContentSignature)) != 0
                 ? _fileTypeDetector.Detect(stream)
                 : null;
 
@@ -183,15 +184,15 @@ namespace Storage.Server.Services.Impl.FileGroups
             // then UnableDetectType, then whatever the evaluator listed first; OrderByDescending
             // is stable, so among equal ranks the evaluator's order decides.
             var reason = evaluation
-                .OrderByDescending(x => x.Reason == FileGroupValidationReason.MimeMismatch)
-                .ThenByDescending(x => x.Reason == FileGroupValidationReason.UnableDetectType)
+                .OrderByDescending(x => x.Reason == FileGroupValidationReason.MimeTypeMismatch)
+                .ThenByDescending(x => x.Reason == FileGroupValidationReason.FileTypeUndetermined)
                 .First()
                 .Reason;
 
             var message = reason switch
             {
-                FileGroupValidationReason.UnableDetectType => UndeterminedMessage,
-                FileGroupValidationReason.MimeMismatch => MimeMismatchMessage,
+                FileGroupValidationReason.FileTypeUndetermined => UndeterminedMessage,
+                FileGroupValidationReason.MimeTypeMismatch => MimeMismatchMessage,
                 _ => "Тип файла запрещён политикой хранения/квотой."
             };
 
@@ -213,8 +214,8 @@ namespace Storage.Server.Services.Impl.FileGroups
             var directory = ResolveDirectory(request);
             if (directory is not null)
             {
-                var entityType = directory.Type == DirectoryType.File
-                    ? EntityTypes.FileDirectory
+                var entityType = directory.Type == DirectoryType.FileDepot
+                    ? EntityTypes.Directory
                     : EntityTypes.Directory;
                 AddQuota(quotas, _quotaRelationsRepository.GetQuota(entityType, directory.Id));
 
@@ -237,17 +238,17 @@ namespace Storage.Server.Services.Impl.FileGroups
             var roleIds = request.User.Roles?.Select(x => x.Id).Distinct().ToList() ?? new List<long>(0);
             if (roleIds.FastAny())
             {
-                quotas.AddRange(_quotaRelationsRepository.GetQuotaList(EntityTypes.RoleLink, roleIds));
+                quotas.AddRange(_quotaRelationsRepository.GetQuotaList(EntityTypes.Role, roleIds));
             }
 
             // Parent-directory quotas are gathered only for regular directories; a file directory
             // contributes just its own quota.
-            if (directory is not null && directory.Type != DirectoryType.File)
+            if (directory is not null && directory.Type != DirectoryType.FileDepot)
             {
                 var parentIds = _directoryHierarchyRepository.GetParents(directory.Id).Distinct().ToList();
                 if (parentIds.FastAny())
                 {
-                    quotas.AddRange(_quotaRelationsRepository.GetQuotaList(EntityTypes.FileDirectory, parentIds));
+                    quotas.AddRange(_quotaRelationsRepository.GetQuotaList(EntityTypes.Directory, parentIds));
                 }
             }
 
@@ -320,7 +321,7 @@ namespace Storage.Server.Services.Impl.FileGroups
                         UserId = request.User?.Id ?? -1,
                         CustomerId = request.User?.CustomerId ?? directory?.CustomerId,
                         Date = DateTime.UtcNow,
-                        Type = UserActionType.FileGroupViolation,
+                        Type = UserActionType.FileUploadBlocked,
                         EntityType = EntityTypes.FileContent,
                         EntityId = request.DirectoryId,
                         Description = $"Блокировка загрузки файла {fileName}: {result.Reason}",
@@ -393,7 +394,7 @@ namespace Storage.Server.Services.Impl.FileGroups
             return new FileGroupValidationResult
             {
                 IsAllowed = true,
-                Reason = FileGroupValidationReason.Allowed,
+                Reason = FileGroupValidationReason.None,
                 Extension = extension,
                 DetectedMimeType = detectedMimeType
             };

@@ -173,6 +173,9 @@ public sealed class ExternalStorageFactory : IExternalStorageFactory
             SkipSaveLocalStorage = true
         };
         storage.Save(request);
+        // An encrypting storage puts a stream of its own into the request.
+        if (!ReferenceEquals(request.Stream, localStream))
+            await request.Stream.DisposeAsync().ConfigureAwait(false);
 
         file.StorageId = storageId;
         file.ExternalId = externalId;

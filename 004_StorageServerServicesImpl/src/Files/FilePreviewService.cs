@@ -20,7 +20,7 @@ using System.Security.Authentication;
 
 namespace Storage.Server.Services.Impl.Files
 {
-    public class FilePreviewService : IFilePreviewService
+    public partial class FilePreviewService : IFilePreviewService
     {
         #region Fields
 

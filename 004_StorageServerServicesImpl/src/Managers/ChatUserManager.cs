@@ -7,7 +7,6 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Common.Validation;
-using Storage.Server.Constants;
 using Storage.Server.Contracts.Chat.Entities;
 using Storage.Server.Contracts.Chat.Repositories;
 using Storage.Server.Contracts.Chat.V2;
@@ -643,7 +642,7 @@ public sealed class ChatUserManager(
     {
         ArgumentValidation.ThrowIfNullOrEmpty(phone, "request.phone");
 
-        if (string.IsNullOrEmpty(phone.PhoneNormalize()))
+        if (string.IsNullOrEmpty(phone.NormalizePhone()))
         {
             // The phone check reports the "Email not valid" text, and the unnormalized phone is
             // what is sent.

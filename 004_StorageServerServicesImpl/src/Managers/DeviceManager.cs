@@ -33,7 +33,7 @@ public sealed class DeviceManager : IDeviceManager
     {
         ArgumentNullException.ThrowIfNull(device);
         _deviceRepository.Deactivate(device, device.Id);
-        if (device.Status != DeviceStatus.Offline) return;
+        if (device.Status != DeviceStatus.Inactive) return;
         var deviceIds = new[] { device.Id };
         _deviceRepository.UnBlock(deviceIds);
 

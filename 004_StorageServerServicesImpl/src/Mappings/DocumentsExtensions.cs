@@ -96,7 +96,8 @@ namespace Storage.Server.Services.Impl.Mappings
                 Description = data.Name,
                 Date = reDate,
                 FileId = data.Id,
-                Status = data.Status,
+                // The file's storage status carries no processing stage: only a deletion is kept.
+                Status = data.Status == Dal.Files.Entities.FileStatus.Deleted ? DocumentStatus.Deleted : DocumentStatus.Default,
                 Timestamp = reDate,
                 Size = data.Size,
                 TotalSize = data.Size,

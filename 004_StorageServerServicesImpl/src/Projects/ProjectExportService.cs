@@ -8,6 +8,7 @@ using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.FlexibleTables.Entites;
 using Storage.Server.Dal.Projects;
+using Storage.Server.Services.Projects;
 using Storage.Server.Services.Projects.Entities;
 using System;
 using System.Collections.Generic;
@@ -121,7 +122,7 @@ namespace Storage.Server.Services.Impl.Projects
                 SkipSaveLocalStorage = true,
                 Item = new FileEntity
                 {
-                    AccessModifier = AccessModifierTypes.ForAnyone,
+                    AccessModifier = (int)FileAccessModifier.Public,
                     MimeType = mimeType,
                     Name = name,
                     Size = result.Stream.Length,
@@ -134,7 +135,7 @@ namespace Storage.Server.Services.Impl.Projects
                 AccessType = AccessType.Read,
                 EntityId = fileEntity.Id,
                 EntityType = EntityTypes.File,
-                LifeTime = LinkLifeTimeType.OneDownload,
+                LifeTime = LinkLifeTimeType.SingleCall,
                 UserId = user.Id,
                 Version = fileEntity.Id,
                 Uid = Guid.NewGuid().ToString(),
@@ -143,7 +144,7 @@ namespace Storage.Server.Services.Impl.Projects
 
             // The conversion service reads the Word file through this one-download link. The link
             // and the temporary file are deleted right after the call, whatever the result.
-            var convert = _convertFileService.Convert(linkItem: linkItem, nameConvertingFile: result.FileType, nameResultingFile: type, outputFileName: result.ProjectTask.Title);
+            var convert = _convertFileService.Convert(linkItem, result.FileType, type, result.ProjectTask.Title);
             _linkItemRepository.Delete(linkItem.Id);
             _fileService.Delete(new List<long> { fileEntity.Id }, true);
             // When the conversion returns null, the Word stream is returned unchanged, while the
@@ -275,7 +276,7 @@ namespace Storage.Server.Services.Impl.Projects
             if (_projectTaskAttributeRepository == null)
                 return result;
 
-            var values = _projectTaskAttributeRepository.GetByTaskIds(new List<long> { taskId });
+            var values = _projectTaskAttributeRepository.GetByTaskIds(new List<long> { taskId }, new List<long>());
             foreach (var group in values
                 .Where(x => !string.IsNullOrWhiteSpace(x.Value))
                 .GroupBy(x => x.AttributeId)
@@ -291,7 +292,7 @@ namespace Storage.Server.Services.Impl.Projects
                     .Select(x => x.Value)
                     .Distinct()
                     .ToList();
-                result.Add(attribute.Type == ProjectAttributeType.FlexibleTableRef
+                result.Add(attribute.Type == ProjectAttributeType.FlexibleField
                     ? GetCollectionRow(attribute.Name, uniqueValues)
                     : new RowHeadeValueContainer
                     {

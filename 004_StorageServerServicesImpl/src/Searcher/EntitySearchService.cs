@@ -39,18 +39,18 @@ namespace Storage.Server.Services.Impl.Searcher
         public SearchCountResponse[] GetCounters(SearchRequest request)
         {
             var documentTask = System.Threading.Tasks.Task.Factory.StartNew(() => Search(GetRequest(request, EntityTypes.File)));
-            var contactTask = System.Threading.Tasks.Task.Factory.StartNew(() => Search(GetRequest(request, EntityTypes.Contacts)));
+            var contactTask = System.Threading.Tasks.Task.Factory.StartNew(() => Search(GetRequest(request, EntityTypes.Contact)));
             var directoryTask = System.Threading.Tasks.Task.Factory.StartNew(() => Search(GetRequest(request, EntityTypes.Directory)));
-            var chatTask = System.Threading.Tasks.Task.Factory.StartNew(() => Search(GetRequest(request, EntityTypes.Chat)));
+            var chatTask = System.Threading.Tasks.Task.Factory.StartNew(() => Search(GetRequest(request, EntityTypes.Room)));
             
             return new[]
             {
                 new SearchCountResponse{Type=EntityTypes.File, TotalCount = documentTask.Result.TotalCount},
-                new SearchCountResponse{Type= EntityTypes.Contacts, TotalCount = contactTask.Result.TotalCount},
+                new SearchCountResponse{Type= EntityTypes.Contact, TotalCount = contactTask.Result.TotalCount},
                 new SearchCountResponse{Type= EntityTypes.Directory, TotalCount = directoryTask.Result.TotalCount},
                 new SearchCountResponse{Type= EntityTypes.Project, TotalCount = 5},
                 new SearchCountResponse{Type= EntityTypes.Sprint, TotalCount = 5},
-                new SearchCountResponse{Type = EntityTypes.Chat, TotalCount = chatTask.Result.TotalCount}
+                new SearchCountResponse{Type = EntityTypes.Room, TotalCount = chatTask.Result.TotalCount}
             };
         }
 
@@ -86,14 +86,14 @@ namespace Storage.Server.Services.Impl.Searcher
                     response.Items = documents.Skip(request.Offset ?? 0).Take(request.Size ?? 0).Select(x => (object)x).ToList();
                     response.TotalCount = documents.Count;
                     break;
-                case EntityTypes.Chat:
+                case EntityTypes.Room:
                     break;
                 case EntityTypes.Directory:
                     SearchDirectories(request, response);
                     break;
-                case EntityTypes.Task:
+                case EntityTypes.ProjectTask:
                     break;
-                case EntityTypes.Contacts:
+                case EntityTypes.Contact:
                     SearchContacts(request, response);
                     break;
             }

@@ -6,22 +6,9 @@ namespace Storage.Server.Services.Impl.UserActions
     /// Common payload for every user action record, holding the operation context plus optional old
     /// and new values as plain strings; derived classes add the action-specific fields.
     /// </summary>
-    public class UserActionJsonBase
+    /// <remarks>Context, OldValue and NewValue come from the 010 base, so these payloads and the 010 ones share one base.</remarks>
+    public class UserActionJsonBase : Storage.Server.Services.UserActions.Entities.UserActionJsonBase
     {
-        /// <summary>
-        /// Context of operation
-        /// </summary>
-        public ApiContext Context { get; set; }
-
-        /// <summary>
-        /// Old value
-        /// </summary>
-        public string OldValue { get; set; }
-
-        /// <summary>
-        /// Nre value
-        /// </summary>
-        public string NewValue{ get; set; }
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ using SyslogNet.Client.Transport;
 
 namespace Storage.Server.Services.Impl.UserActions;
 
-public sealed class SiemExportService : ISiemExportService
+public sealed partial class SiemExportService : ISiemExportService
 {
     /// <summary>
     /// Settings for batch export. BatchOffset is not used by the methods of this class.

@@ -89,8 +89,10 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         IUserRepository userRepository,
         ILoggerFactory loggerFactory,
         ICustomersService customersService,
-        IMessageSettingsService messageSettingsService)
+        IMessageSettingsService messageSettingsService,
+        Storage.Server.Dal.Files.IDocumentRepository documentRepository)
     {
+        _documentRepository = documentRepository;
         _logger = loggerFactory.CreateLogger<UserActionService>();
         _userActionRepository = userActionRepository;
         _userRepository = userRepository;
@@ -568,7 +570,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         return result;
     }
 
-    private void FillUserData(List<UserActionData> userActionDatas)
+    private Dictionary<long, User> FillUserData(List<UserActionData> userActionDatas)
     {
         var userIds = userActionDatas
             .Where(x => x.UserId > 0)
@@ -590,6 +592,8 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
                 actionData.Name = (user.Name ?? actionData.Name) ?? actionData.UserName;
             }
         }
+
+        return users;
     }
 
 
@@ -619,6 +623,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         return response;
     }
 
+#if USER_ACTION_SERVICE_10_VIEW_LIST // ViewListAsync and GetUserActionRequest are built from UserActionService.cs (fuller: audit customers, Customers filter, monitoring marks)
     public async Task<GetUserActionsPagesResponse> ViewListAsync(BasePagedRequest request, User user,
         CancellationToken cancellationToken)
     {
@@ -681,4 +686,5 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
         return repRequest;
     }
+#endif
 }

@@ -51,7 +51,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			//загрузка с диска
 			case UserActionType.VaultUploadDocument:
 				return GetView<ImpersonationUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.UserName, null, v, EntityTypes.User); },
+					(json, v) => { AddToTitles(json.TargetName, null, v, EntityTypes.User); },
 					culture);
 
 			//описание/теги/артикул и прочие действия без связанных сущностей
@@ -101,8 +101,8 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 					data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
-						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
+						AddToTitles((json.Type == Storage.Server.Dal.Favorites.FavoriteTypes.Directory ? json.Entity?.Name : null), null, v, EntityTypes.Directory);
+						AddToTitles((json.Type != Storage.Server.Dal.Favorites.FavoriteTypes.Directory ? json.Entity?.Name : null), null, v, EntityTypes.Document);
 					}, culture);
 
 			//открытие (отображение) избранного
@@ -115,27 +115,27 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<AddLinkUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
-						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
+						AddToTitles((json.Link?.EntityType == EntityTypes.Directory ? json.Name : null), null, v, EntityTypes.Directory);
+						AddToTitles((json.Link?.EntityType != EntityTypes.Directory ? json.Name : null), null, v, EntityTypes.Document);
 					}, culture);
 
 			case UserActionType.AddCalendarLink:
 				// Calendar links record only the folder, unlike document links, which also carry a
 				// document title.
 				return GetView<AddLinkUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory); }, culture);
 
 			//скачивание	
 			case UserActionType.DownloadDocument:
 				return GetView<DownloadDocumentUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(null, null, v, EntityTypes.Directory);
 
 						// A download link is built only for a positive document id; otherwise the
 						// title is added with no link.
-						string url = json.DocumentId > 0 ? $"stg/document/download/{json.DocumentId}" : null;
-						AddToTitles(json.DocumentName, url, v, EntityTypes.Document);
+						string url = json.Document?.Id > 0 ? $"stg/document/download/{json.Document?.Id}" : null;
+						AddToTitles(json.Document?.Name, url, v, EntityTypes.Document);
 					}, culture);
 
 			//загрузка
@@ -144,7 +144,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 					(json, v) =>
 					{
 						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
-						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
+						AddToTitles(json.Document?.Name, null, v, EntityTypes.Document);
 					}, culture);
 
 			//скачивание по ссылке
@@ -152,7 +152,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DownloadDocumentByLinkUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
+						AddToTitles(json.Document?.Name, null, v, EntityTypes.Document);
 					}, culture);
 
 			//просмотр
@@ -161,7 +161,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DocumentOpenUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(null, null, v, EntityTypes.Directory);
 						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
 					}, culture);
 
@@ -170,7 +170,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DocumentEditUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(null, null, v, EntityTypes.Directory);
 						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
 					}, culture);
 
@@ -194,21 +194,21 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DeleteEventActionJson>(
 					data, view, (json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(json.Event?.Details?.Name, null, v, EntityTypes.Directory);
 					}, culture);
 
 			case UserActionType.GetDocuments:
 				return GetView<GetDocumentsUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(json.Directory?.Name, null, v, EntityTypes.Directory);
 					}, culture);
 
 			case UserActionType.RestoreDirectory:
 				return GetView<RestoreDirectoryUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(json.Directory?.Name, null, v, EntityTypes.Directory);
 					}, culture);
 
 			case UserActionType.Move:
@@ -216,15 +216,15 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<MoveDocumentUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
-						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
+						AddToTitles(json.NewDirectory?.Name, null, v, EntityTypes.Directory);
+						AddToTitles(json.Document?.Name, null, v, EntityTypes.Document);
 					}, culture);
 
 			case UserActionType.EditDirectory:
 				return GetView<DirectoryUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(json.Name, null, v, EntityTypes.Directory);
 					}, culture);
 
 			case UserActionType.RemoveDirectory:
@@ -234,15 +234,15 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DirectoryUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(json.Name, null, v, EntityTypes.Directory);
 					}, culture);
 
 			case UserActionType.DeleteForever:
 				return GetView<DocumentUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
-						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
+						AddToTitles(null, null, v, EntityTypes.Directory);
+						AddToTitles(json.Document?.Name, null, v, EntityTypes.Document);
 					}, culture);
 
 			case UserActionType.DirectoryPropEdit:
@@ -250,7 +250,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DirectoryUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(json.Name, null, v, EntityTypes.Directory);
 					}, culture);
 
 			case UserActionType.ShareDocumentFilesPublicLink:
@@ -259,55 +259,55 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DocumentUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
-						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
+						AddToTitles(null, null, v, EntityTypes.Directory);
+						AddToTitles(json.Document?.Name, null, v, EntityTypes.Document);
 					}, culture);
 
 			//Пользователи
 			case UserActionType.DeleteUser:
 			case UserActionType.WithdrowUserAdmin:
 				return GetView<DeleteUserUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DeletedUserName, null, v, EntityTypes.User); }, culture);
+					(json, v) => { AddToTitles(json.FromUser?.Name, null, v, EntityTypes.User); }, culture);
 
 			case UserActionType.UserSpaceIncrease:
 			case UserActionType.UserSpaceReduce:
 				return GetView<BlockUserUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.UserName, null, v, EntityTypes.User); }, culture);
+					(json, v) => { AddToTitles(json.FromUser?.Name, null, v, EntityTypes.User); }, culture);
 
 			case UserActionType.TransferUserFiles:
 				return GetView<MigrateUserDataUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.UserName, null, v, EntityTypes.User); }, culture);
+					(json, v) => { AddToTitles(json.FromUser?.Name, null, v, EntityTypes.User); }, culture);
 
 			//календарь
 			case UserActionType.EditCalendar:
 				return GetView<DirectoryUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory); }, culture);
 
 			case UserActionType.NewCalendarEvent:
 				return GetView<DocumentUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DocumentName, null, v, EntityTypes.Document); }, culture);
+					(json, v) => { AddToTitles(json.Document?.Name, null, v, EntityTypes.Document); }, culture);
 
 			//календарь -> коллеги
 			case UserActionType.NewCalendar:
 				return GetView<DirectoryUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory); }, culture);
 
 			case UserActionType.EditEvent:
 				return GetView<DocumentUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
-						AddToTitles(json.DocumentName, null, v, EntityTypes.Document);
+						AddToTitles(null, null, v, EntityTypes.Directory);
+						AddToTitles(json.Document?.Name, null, v, EntityTypes.Document);
 					}, culture);
 
 			//создание события календаря
 			case UserActionType.AddEvent:
 				return GetView<AddEventUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Event?.Name, null, v, EntityTypes.Directory); }, culture);
 
 			case UserActionType.DirectoryOpenUid:
 				return GetView<DirectoryOpenUidUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Request?.Name, null, v, EntityTypes.Directory); }, culture);
 
 			case UserActionType.ProjectFlexibleTableLink:
 			case UserActionType.EditProjectFlexibleTableLink:
@@ -317,7 +317,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 					{
 						// The table name is added as a directory title, so it also goes through
 						// root folder localization.
-						AddToTitles(json.Name, null, v, EntityTypes.Directory);
+						AddToTitles(null, null, v, EntityTypes.Directory);
 					}, culture);
 
 			// Unlisted action types return the base view with no titles and no payload parsing.
@@ -457,7 +457,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 			case "доступно для меня":
 			case "available to me":
-				directoryType = DirectoryType.AvailableToMe;
+				directoryType = DirectoryType.Available;
 				return true;
 
 			case "recent":

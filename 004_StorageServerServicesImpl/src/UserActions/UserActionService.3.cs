@@ -291,7 +291,7 @@ namespace Storage.Server.Services.Impl.UserActions
         /// Builds an on-screen entry from the action's JSON. Old and new values are narrowed to
         /// keys whose values actually changed.
         /// </summary>
-        private UserActionViewItem GetView<T>(UserActionData action, UserActionViewItem view, Action<T, UserActionViewItem> fill, string culture) where T : UserActionJsonBase
+        private UserActionViewItem GetView<T>(UserActionData action, UserActionViewItem view, Action<T, UserActionViewItem> fill, string culture) where T : Storage.Server.Services.UserActions.Entities.UserActionJsonBase
         {
             TryParseJson<T>(action.Json, out var json);
 
@@ -346,7 +346,7 @@ namespace Storage.Server.Services.Impl.UserActions
             return view;
         }
 
-        private UserActionExportItem GetView<T>(UserActionData action, UserActionExportItem view, Action<T, UserActionExportItem> fill, string culture) where T : UserActionJsonBase
+        private UserActionExportItem GetView<T>(UserActionData action, UserActionExportItem view, Action<T, UserActionExportItem> fill, string culture) where T : Storage.Server.Services.UserActions.Entities.UserActionJsonBase
         {
             TryParseJson<T>(action.Json, out var json);
             // Browser and OS are left unset when there is no user agent. UAParser's ToString

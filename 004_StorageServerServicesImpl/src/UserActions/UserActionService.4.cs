@@ -231,7 +231,7 @@ namespace Storage.Server.Services.Impl.UserActions
                 return DocumentMonitoringTexts.UserDeleted(culture);
             }
             // Soft-blocked and blocked users share one mark. Null means no mark.
-            return user.Status == UserStatus.Blocked || user.Status == UserStatus.SoftBlocked
+            return user.Status == UserStatus.Blocked || user.Status == UserStatus.BlockedLogin
                 ? DocumentMonitoringTexts.UserBlocked(culture)
                 : null;
         }
@@ -244,7 +244,7 @@ namespace Storage.Server.Services.Impl.UserActions
             {
                 culture = CultureConst.Default;
             }
-            return _userActionRepository.GetActionTypeByCode(culture, typeCode)?.Name;
+            return _userActionRepository.GetActionTypeByCode(typeCode, culture)?.Name;
         }
     }
 }

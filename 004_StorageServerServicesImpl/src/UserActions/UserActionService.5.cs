@@ -17,7 +17,7 @@ namespace Storage.Server.Services.Impl.UserActions
 		/// and fills its placeholders from the action payload. An action kind with no case here
 		/// yields an empty string, not an error.
 		/// </summary>
-		private string GetUserActionDesc<T>(T action, UserActionType type, string? culture = null) where T : UserActionJsonBase
+		private string GetUserActionDesc<T>(T action, UserActionType type, string? culture = null) where T : Storage.Server.Services.UserActions.Entities.UserActionJsonBase
 		{
 			switch (type)
 			{

@@ -75,7 +75,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
     /// </summary>
     private string GetImportUsersTypeName(UserImportMode mode, string culture, string fallback)
     {
-        if (mode == UserImportMode.Undefined)
+        if (mode == UserImportMode.Unknown)
         {
             return fallback;
         }
@@ -209,7 +209,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
         internal void ApplyImportUsersTypeName(ImportUsersUserActionJson json, Storage.Server.Services.UserActions.Entities.UserActionViewItem item)
         {
-            item.TypeName = service.GetImportUsersTypeName(json?.Mode ?? UserImportMode.Undefined, culture, item.TypeName);
+            item.TypeName = service.GetImportUsersTypeName(json?.Mode ?? UserImportMode.Unknown, culture, item.TypeName);
         }
 
         internal void AddDeleteDocumentTitles(DeleteDocumentUserActionJson json, Storage.Server.Services.UserActions.Entities.UserActionViewItem item)
@@ -471,7 +471,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         internal string FormatBlockUser(BlockUserUserActionJson json, string template)
         {
             // The second argument is NewValue, read through the base type.
-            return string.Format(CultureInfo.InvariantCulture, template, json?.FromUser?.Name, ((UserActionJsonBase)json)?.NewValue);
+            return string.Format(CultureInfo.InvariantCulture, template, json?.FromUser?.Name, ((Storage.Server.Services.UserActions.Entities.UserActionJsonBase)json)?.NewValue);
         }
 
         internal string FormatBlockUserTransfer(BlockUserUserActionJson json, string template)

@@ -83,7 +83,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         {
             switch (filterCondition.Type)
             {
-                case FilterType.Customers:
+                case FilterType.Customer:
                     // Values must fit a positive int before the cast; when the user has audit
                     // customers, ids outside that set are dropped.
                     var customerIds = (filterCondition.NumValues ?? [])
@@ -106,10 +106,10 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
                     result.StartDate = filterCondition?.DateRange?.From;
                     result.EndDate = filterCondition?.DateRange?.To;
                     break;
-                case FilterType.UserActionUsers:
+                case FilterType.Users:
                     result.UserIds = filterCondition.NumValues?.ToList();
                     break;
-                case FilterType.ActivityCodeList:
+                case FilterType.KindUserAction:
                     result.TypeCodeIds = filterCondition.NumValues?.ToList();
                     break;
             }

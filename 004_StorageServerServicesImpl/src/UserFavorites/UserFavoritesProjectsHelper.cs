@@ -43,7 +43,7 @@ public sealed class UserFavoritesProjectsHelper(
         var favoriteDtoes = new List<UserProjectsFavoritesDto>();
         foreach (var favorite in favoriteData)
         {
-            switch (favorite.Type)
+            switch ((EntityTypes)favorite.Type)
             {
                 case EntityTypes.Project:
                     favoriteDtoes.Add(new UserProjectsFavoritesDto
@@ -56,7 +56,7 @@ public sealed class UserFavoritesProjectsHelper(
                         Project = favoriteProjects.Projects.FirstOrDefault(p => p.Id == favorite.EntityId)
                     });
                     break;
-                case EntityTypes.ProjectSprint:
+                case EntityTypes.Sprint:
                     favoriteDtoes.Add(new UserProjectsFavoritesDto
                     {
                         Id = favorite.Id,
@@ -125,7 +125,7 @@ public sealed class UserFavoritesProjectsHelper(
 
                 break;
 
-            case EntityTypes.ProjectSprint:
+            case EntityTypes.Sprint:
 
                 try
                 {

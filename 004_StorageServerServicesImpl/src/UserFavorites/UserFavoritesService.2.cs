@@ -132,7 +132,7 @@ public class UserFavoritesService : IUserFavoritesService
         // Newest favourites first; the helper preserves this order.
         var favoriteData = _favoriteRepository.Get(user.Id).Select(DocumentsExtensions.Map).Where(x =>
                 x.Type == (int) EntityTypes.Project ||
-                x.Type == (int) EntityTypes.ProjectSprint)
+                x.Type == (int) EntityTypes.Sprint)
             .OrderByDescending(x => x.Timestamp).ToList();
         var mappedData = _userFavoritesProjectsHelper.MapToFavoriteProjects(user, favoriteData);
         return mappedData;
@@ -160,7 +160,7 @@ public class UserFavoritesService : IUserFavoritesService
                     break;
                 }
             case EntityTypes.Project:
-            case EntityTypes.ProjectSprint:
+            case EntityTypes.Sprint:
                 {
                     hasRights = _userFavoritesProjectsHelper.CheckRights(ids, entityType, user);
                         

@@ -30,7 +30,9 @@ internal sealed class SessionDbCommand : DbCommand
 
     public override UpdateRowSource UpdatedRowSource { get => _inner.UpdatedRowSource; set => _inner.UpdatedRowSource = value; }
 
-    protected override DbConnection DbConnection { get => _connection; set => _connection = value; }
+    // The Npgsql connection itself is shown, so that Dapper sees PostgreSQL and passes a list as one array parameter
+    // (for "= ANY(@ids)"), as it does on a plain connection.
+    protected override DbConnection DbConnection { get => _inner.Connection ?? _connection; set => _connection = value; }
 
     protected override DbParameterCollection DbParameterCollection => _inner.Parameters;
 

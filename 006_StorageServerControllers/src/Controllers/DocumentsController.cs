@@ -229,7 +229,7 @@ namespace Storage.Server.Controllers.Controllers
         [HttpPost]
         [Route("Create")]
         [RequiresResolvedPermission(typeof(MyDocumentsDocumentRequestPermissionResolver), AllowEmpty = true, ApplyToAnonymous = true)]
-        public IActionResult Create([FromBody] CreateDocumentRequest request)
+        public IActionResult Create([FromBody] Services.CreateDocumentRequest request)
         {
             return _documents.Create(request, CurrentUser);
         }

@@ -11,7 +11,7 @@ public interface IGitLabWebhookService
   /// <summary>
   /// Ответ — tuple (Result, Text): результат доставки и текстовый итог.
   /// </summary>
-  (ProjectGitLabDeliveryResult Result, string Text) HandlePush(
+  (ProjectGitLabDeliveryResult Result, string TaskKey) HandlePush(
     GitLabPushWebhook payload,
     ProjectGitLabIntegration integration);
 

@@ -18,6 +18,8 @@ public enum ErrorCode
     UploadExtension = -10,
     UploadContentLength = -9,
     Vkey = -8,
+    /// <summary>Database error (004 DocumentService.Operations of another version; the free value between Vkey and TaskQueue).</summary>
+    Database = -7,
     TaskQueue = -6,
     ConvertPassword = -5,
     ConvertDownload = -4,

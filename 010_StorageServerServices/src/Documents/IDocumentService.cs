@@ -125,7 +125,7 @@ public interface IDocumentService
     /// The action type is logged and defaults to a plain document move.
     /// </summary>
     bool MoveDocument(long[] ids, User user, long? toDirectoryId,
-        UserActionType userActionType = UserActionType.DOCUMENT_MOVE);
+        UserActionType userActionType = UserActionType.MoveDocument);
 
     /// <summary>
     /// Throws on failure instead of returning false.

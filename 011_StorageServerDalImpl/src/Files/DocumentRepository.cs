@@ -20,7 +20,7 @@ namespace Storage.Server.Dal.Impl.Files
     /// Repository for the Documents table and its DocumentVersions links. Each public method opens
     /// its own connection, so calls never share a transaction.
     /// </summary>
-    public sealed class DocumentRepository : RepositoryBase, IDocumentRepository
+    public sealed partial class DocumentRepository : RepositoryBase, IDocumentRepository
     {
         public DocumentRepository():base(ConstsRepositories.StorageServerConnection)
         {
@@ -260,7 +260,7 @@ namespace Storage.Server.Dal.Impl.Files
                         request
                             .SortField)) //Sorting depending on the required sort field.
                 {
-                    case DocumentSortField.UserId:
+                    case DocumentSortField.Owner:
                         // Sorting by owner needs the Users and Contacts joins to reach FullName.
                         // This join text goes into slot {1}.
                         leftJoinFile = " LEFT JOIN [dbo].[Users] [u] with(nolock)  on [u].Id=entity.[OwnerId] " +
@@ -283,7 +283,7 @@ namespace Storage.Server.Dal.Impl.Files
                     case DocumentSortField.Size:
                         orderQueryField = "f.[Size]";
                         break;
-                    case DocumentSortField.Mime:
+                    case DocumentSortField.MimeType:
                         orderQueryField = "f.[MimeType]";
                         break;
                 }
@@ -344,13 +344,13 @@ namespace Storage.Server.Dal.Impl.Files
                         // shared.
                         conditions.Add("entity.[OwnerId] <>@userId");
                         break;
-                    case DirectoryType.ReadHistory:
+                    case DirectoryType.LastDocuments:
 
                         parameters.Add("@DocumentType", (int)EntityTypes.Document);
                         dirConds.Add($"entity.[id] IN (SELECT DISTINCT uf.[EntityId] FROM [dbo].[UserReads] uf with(nolock) WHERE uf.[UserId]=@userId AND uf.[Type]=@DocumentType)");
                         break;
                     //Get shared Directories.
-                    case DirectoryType.RequestAccessRight:
+                    case DirectoryType.Own:
                         // Lists the user's own documents that are exposed to others through a user
                         // right for someone else, a role right, or a shared link with LifeTime 10
                         // or 11.
@@ -384,7 +384,7 @@ namespace Storage.Server.Dal.Impl.Files
 
             // The files join keeps only files whose AccessModifier is at most Hidden. Other files
             // leave Size and MimeType null, but the document row remains.
-            parameters.Add("@accessModifier", FileAccessModifier.Hidden);
+            parameters.Add("@accessModifier", FileAccessModifier.Private);
 
             //if has id (directory).
             if (request.Id != null)
@@ -621,7 +621,7 @@ namespace Storage.Server.Dal.Impl.Files
             }
             if (true)
             {
-                parameters.Add("@accessModifier", FileAccessModifier.Hidden);
+                parameters.Add("@accessModifier", FileAccessModifier.Private);
             }
             if (request.Id != null)
             {
@@ -701,7 +701,7 @@ namespace Storage.Server.Dal.Impl.Files
                 }
                 if (true)
                 {
-                    parameters.Add("@accessModifier", FileAccessModifier.Hidden);
+                    parameters.Add("@accessModifier", FileAccessModifier.Private);
                 }
                 if (request.Id != null)
                 {

@@ -9,5 +9,11 @@ public enum MonthlyNotificationPeriods
 
     StartMonth = 1,
     MiddleMonth = 2,
-    EndMonth = 3
+    EndMonth = 3,
+
+    /// <summary> Names used by EntityEventsNotificationDispatcher (another version): the start, middle and end of the
+    /// month begin on days 1, 11 and 21 </summary>
+    FirstDay = StartMonth,
+    EleventhDay = MiddleMonth,
+    TwentyFirstDay = EndMonth
 }

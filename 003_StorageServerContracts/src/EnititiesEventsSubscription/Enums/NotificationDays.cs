@@ -16,5 +16,8 @@ public enum NotificationDays
     Saturday = 1 << 5,
     Sunday = 1 << 6,
 
-    WorkDays = Monday | Tuesday | Wednesday | Thursday | Friday
+    WorkDays = Monday | Tuesday | Wednesday | Thursday | Friday,
+
+    /// <summary> No day flagged (EntityEventsNotificationDispatcher) </summary>
+    None = 0
 }

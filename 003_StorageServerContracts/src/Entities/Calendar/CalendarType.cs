@@ -20,6 +20,9 @@ namespace Storage.Server.Contracts.Entities.Calendar
         /// </summary>
         ForeignMain = 2,
 
+        /// <summary>Calendar imported from an Exchange server (ExchangeCalendarSyncService, 004); new value, the next free one.</summary>
+        Exchange = 3,
+
         /// <summary>The user's default calendar; the same as Main.</summary>
         Default = Main,
     }

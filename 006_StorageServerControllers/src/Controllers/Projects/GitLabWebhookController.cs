@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Storage.Server.Controllers.Common;
+using Storage.Server.Controllers.Controllers.Projects.Entities;
 using Storage.Server.Controllers.Services;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Services.Projects;

@@ -129,7 +129,7 @@ public sealed class GitLabWebhookService : IGitLabWebhookService
             AuthorId = task.PerformerId ?? -1,
             TaskId = task.Id,
             ProjectId = task.ProjectId,
-            Type = ProjectTaskActivityType.Custom,
+            Type = ProjectTaskActivityType.Webhook,
             Description = _xssProtectionService.Sanitize(description.ToString()),
             Json = JsonConvert.SerializeObject(headCommit)
         };

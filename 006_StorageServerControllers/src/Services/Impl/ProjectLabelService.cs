@@ -416,7 +416,7 @@ public sealed class ProjectLabelService : IProjectLabelService
 
     private void SaveActivityWithoutNotification(List<string> ids, List<string> newIds, long userId, long taskId, long projectId, ProjectTaskActivityType type)
     {
-        var changeItems = new List<ChangeItem> { new ChangeItem(nameof(ProjectTaskEntity.Labels)) { OldValue = ids, NewValue = newIds } };
+        var changeItems = new List<ChangeItem> { new ChangeItem("Labels") { OldValue = ids, NewValue = newIds } };
 
         var activity = new ProjectTaskActivity()
         {

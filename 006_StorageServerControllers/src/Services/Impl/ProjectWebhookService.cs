@@ -69,7 +69,7 @@ public sealed class ProjectWebhookService : IProjectWebhookService
         }
 
         // If no "board:" line was found, this looks up an empty key.
-        var projectTask = _projectTaskRepository.GetByKey(taskUid);
+        var projectTask = _projectTaskRepository.GetByKey(taskUid, null);
 
         // Возможно uid таска указан в message в начале сообщения
         if (projectTask == null)
@@ -83,7 +83,7 @@ public sealed class ProjectWebhookService : IProjectWebhookService
                 taskUid = split[0];
             }
 
-            projectTask = _projectTaskRepository.GetByKey(taskUid);
+            projectTask = _projectTaskRepository.GetByKey(taskUid, null);
         }
 
         if (projectTask == null)
@@ -110,7 +110,7 @@ public sealed class ProjectWebhookService : IProjectWebhookService
             AuthorId = projectTask.PerformerId ?? -1,
             TaskId = projectTask.Id,
             ProjectId = projectTask.ProjectId,
-            Type = ProjectTaskActivityType.Common,
+            Type = ProjectTaskActivityType.Webhook,
             Description = _xssProtectionService.Sanitize(description.ToString()),
             Json = JsonConvert.SerializeObject(commit)
         };

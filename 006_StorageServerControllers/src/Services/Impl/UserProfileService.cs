@@ -21,13 +21,11 @@ using Storage.Server.Controllers.Models.V2.UserProfile;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Emails.Entities;
-using Storage.Server.Dal.Entities.Impl;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.UserQuotas;
 using Storage.Server.Dal.Users;
 using Storage.Server.Services;
 using Storage.Server.Services.Auth;
-using Storage.Server.Services.CacheService;
 using Storage.Server.Services.Customers;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Emails;
@@ -46,8 +44,8 @@ using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserQuotas;
 using Storage.Server.Services.UserQuotas.Entities;
 using Storage.Server.Services.Users;
-using Storage.Server.ServicesIntegration.FileStorages.DockerAgent;
 using System.Net;
+using ErrorCode = Storage.Server.Common.Consts.ErrorCode;
 using System.Text.RegularExpressions;
 
 namespace Storage.Server.Controllers.Services.Impl;
@@ -619,7 +617,7 @@ public sealed class UserProfileService : IUserProfileService
                 throw new ApiException(ApiStatusCode.BadRequest, ErrorCode.EmailDomainNotExist);
             }
 
-            if (checkEmailResult == EmailExistsStatus.Exist)
+            if (checkEmailResult == EmailExistsStatus.Exists)
             {
                 throw new ApiException(ApiStatusCode.BadRequest, ErrorCode.EmailExist);
             }

@@ -314,7 +314,7 @@ internal sealed class UserImportApiService : IUserImportApiService
 						CustomerId = prepared.CustomerId,
 						FirstName = fields[UserImportField.FirstName],
 						Surname = fields[UserImportField.LastName],
-						MiddleName = fields.GetValueOrDefault(UserImportField.MiddleName),
+						MiddleName = fields.GetValueOrDefault(UserImportField.AdditionalName),
 						Position = fields.GetValueOrDefault(UserImportField.Position),
 						Email = fields[UserImportField.Email],
 						Login = login,
@@ -353,7 +353,7 @@ internal sealed class UserImportApiService : IUserImportApiService
 					TotalCount = results.Count,
 					CreatedCount = results.Count,
 					FailedCount = 0,
-					Status = UserImportStatus.Completed,
+					Status = UserImportStatus.Success,
 					Results = results
 				};
 				if (!string.IsNullOrWhiteSpace(request.ImportId))
@@ -887,7 +887,7 @@ internal sealed class UserImportApiService : IUserImportApiService
 				item.Row.RoleIds.Add(
 					rolesByName.TryGetValue(roleName, out var roleId) ? roleId : long.MinValue);
 			}
-			if (item.Fields.TryGetValue(UserImportField.Group, out var groupNames))
+			if (item.Fields.TryGetValue(UserImportField.Groups, out var groupNames))
 			{
 				foreach (var groupName in groupNames.Split(
 					         [',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
@@ -1056,12 +1056,12 @@ internal sealed class UserImportApiService : IUserImportApiService
 			{
 				"имя" or "first_name" => UserImportField.FirstName,
 				"фамилия" or "surname" or "last_name" => UserImportField.LastName,
-				"отчество" => UserImportField.MiddleName,
+				"отчество" => UserImportField.AdditionalName,
 				"e-mail" or "почта" => UserImportField.Email,
 				"логин" => UserImportField.Login,
 				"пароль" => UserImportField.Password,
 				"роль" => UserImportField.Role,
-				"группа" or "группы" or "group" => UserImportField.Group,
+				"группа" or "группы" or "group" => UserImportField.Groups,
 				"должность" => UserImportField.Position,
 				_ => null
 			};

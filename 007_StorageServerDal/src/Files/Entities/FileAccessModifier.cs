@@ -7,5 +7,9 @@ public enum FileAccessModifier
     /// </summary>
     Public = 0,
     Protected = 1,
-    Private = 2
+    Private = 2,
+    /// <summary>Additional file of an existing document (a new version) (004 DocumentService/DirectoryService of another version); a new value.</summary>
+    Additional = 3,
+    /// <summary>File made as a copy of another document's file (004 DocumentService/DirectoryService of another version); a new value.</summary>
+    Copy = 4
 }

@@ -7,5 +7,7 @@ public enum FileStatus
     /// </summary>
     Deleted = -1,
     Temporary = 0,
-    Stored = 1
+    Stored = 1,
+    /// <summary>Stored file that is not changed in place (004 DocumentService/DirectoryService of another version); a new value.</summary>
+    Readonly = 2
 }

@@ -13,5 +13,8 @@ public enum MapDocumentRequestType
     /// <summary>
     /// Поиск
     /// </summary>
-    Search
+    Search,
+
+    /// <summary>Mapping for a directory listing (004 DocumentService/DirectoryService of another version); a new value.</summary>
+    Directories = 2
 }

@@ -8,6 +8,8 @@ namespace Storage.Server.Services.FileGroups.Entities
         None = 0,
         FileTypeNotAllowed = 1,
         MimeTypeMismatch = 2,
-        FileTypeUndetermined = 3
+        FileTypeUndetermined = 3,
+        /// <summary>The file name is empty after normalisation or holds a path (FileGroupValidationService of 004).</summary>
+        ParseError = 4
     }
 }

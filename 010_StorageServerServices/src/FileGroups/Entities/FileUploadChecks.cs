@@ -26,6 +26,8 @@ namespace Storage.Server.Services.FileGroups.Entities
         VersionExpireDaysCheck = 1 << 9,
         QuotaCheck = 1 << 10,
         Content = ContentSignature | MimeCompatibility | ManualMimeList | Undetermined,
-        All = Extension | ContentSignature | MimeCompatibility | ManualMimeList | Undetermined
+        All = Extension | ContentSignature | MimeCompatibility | ManualMimeList | Undetermined,
+        /// <summary>Upload through a link with upload-only access: the nested directory limit is not applied (004 DocumentService/DirectoryService of another version); a new free bit.</summary>
+        IgnoreNestedDirectoryLimit = 1 << 11
     }
 }

@@ -23,6 +23,10 @@ namespace Storage.Server.Services.Projects.Entities
         /// <summary>
         /// Task estimates in story points (GenericViewService shows the story points column by it). No value in the code: the next free number.
         /// </summary>
-        InStoryPoints = 2
+        InStoryPoints = 2,
+        /// <summary>
+        /// Labels on tasks (ProjectLabelService of 006, another version); the next free number.
+        /// </summary>
+        TaskLabels = 3
     }
 }

@@ -27,4 +27,14 @@ public class UserActionJsonBase
     /// Customer of the acting user (EventService writes it with the event actions).
     /// </summary>
     public long? CustomerId { get; set; }
+
+    /// <summary>
+    /// Values before the action, by key (DocumentService writes them; the action log shows the keys that changed).
+    /// </summary>
+    public Dictionary<UserActionJsonValueKeys, List<string>> OldValues { get; set; }
+
+    /// <summary>
+    /// Values after the action, by key.
+    /// </summary>
+    public Dictionary<UserActionJsonValueKeys, List<string>> NewValues { get; set; }
 }

@@ -169,6 +169,18 @@ namespace Storage.Server.Services.UserActions.Entities
         /// <summary>
         /// максимально количество одновременных сессии
         /// </summary>
-        UserSessionMaxConcurrent = 41
+        UserSessionMaxConcurrent = 41,
+        /// <summary>
+        /// Access given to a document when it is shared (UserActionService of 004); a new value.
+        /// </summary>
+        DocumentAccess = 42,
+        /// <summary>
+        /// Recipients of a share (UserActionService of 004); a new value.
+        /// </summary>
+        Recipients = 43,
+        /// <summary>File id (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        FileId = 44,
+        /// <summary>File version id (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        FileVersionId = 45
     }
 }

@@ -10,6 +10,8 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// <summary>Мужской</summary>
     Male,
         /// <summary>Женский</summary>
-        Female
+        Female,
+        /// <summary>Не указано: то же, что None (UserProfileService другой версии)</summary>
+        NotSpecified = None
     }
 }

@@ -55,6 +55,8 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         Site = 15,
 
         /// <summary> Главная: пункт меню, доступный по своей плитке (ModuleUrlDataService); новое значение </summary>
-        Home = 16
+        Home = 16,
+        /// <summary> Chat (004 DocumentService/DirectoryService of another version); a new value. </summary>
+        Chat = 17
     }
 }

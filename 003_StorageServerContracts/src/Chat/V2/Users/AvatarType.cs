@@ -12,6 +12,9 @@ namespace Storage.Server.Contracts.Chat.V2.Users
         User = 1,
 
         /// <summary>Иконка комнаты/отдела</summary>
-        Room = 2
+        Room = 2,
+
+        /// <summary>Иконка пользователя-администратора, сохраняемая вместе с иконкой контакта (UserProfileService другой версии); новое значение</summary>
+        AdminUser = 3
     }
 }

@@ -39,7 +39,14 @@ namespace Storage.Server.Contracts.Chat.V2.Users
         Group = 32,
         /// <summary> Chat user registered for a device (RegistrationManager of another version); a new value </summary>
         Device = 33,
+        /// <summary> Contact made from a discipline template, never merged into a user's contact (ChatUserManager of another version); a new value </summary>
+        DisciplineTemplate = 34,
         /// <summary> Name of LDAP used by files of another version (UserInfoController) </summary>
-        LdapUser = LDAP
+        LdapUser = LDAP,
+        /// <summary> Names used by UserProfileService of another version: an LDAP user (LDAP) and a user of the program's own (User) </summary>
+        Ldap = LDAP,
+        Native = User,
+        /// <summary> A user of the program's own, as UserImportApiService of another version names it: the same as User </summary>
+        Local = User
     }
 }

@@ -12,6 +12,10 @@ public sealed class ExportUserActionsSettings
     public int Port { get; set; }
     public SiemFormat Format { get; set; }
     public bool IsEnabled { get; set; }
+    /// <summary>
+    /// How the events reach Host:Port (the settings model of the API, ExportUserActionsSettingsModel, carries it); Tcp by default.
+    /// </summary>
+    public SiemTransport Transport { get; set; }
 
     public ExportUserActionsSettings Clone() => (ExportUserActionsSettings)MemberwiseClone();
 }

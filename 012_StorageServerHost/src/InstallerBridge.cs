@@ -1,0 +1,479 @@
+// The registrations of 002's CommonContainerInstaller (InstallServicesCommon) and ApiContainerInstaller
+// (RegisterServiceApi), and the services that RepositoryLoad.RegisterRepository (RepositoryLoad.cs) registers,
+// for the types that are in the build. Those three files stay out of 002's build while they name classes that no
+// built file holds (marked "type out of the build" below). When they compile, Program.cs calls
+// builder.InstallServicesCommon(appConfig.EsiaType) and builder.RegisterServiceApi(appConfig.EsiaType) instead,
+// and this file goes.
+
+using Autofac;
+using Bsa.Msa.Autofac;
+using DevGroup.CardDav;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Internal;
+using Service.Registry.Common;
+using Storage.Server.Dal.Auth;
+using Storage.Server.Dal.ProhibitingPolicies.Services;
+using Storage.Server.Common;
+using Storage.Server.Common.Balancers;
+using Storage.Server.Services;
+using Storage.Server.Services.Auth;
+using Storage.Server.Services.Auth.Etd;
+using Storage.Server.Services.Chats;
+using Storage.Server.Contracts.Chat.V2.Contacts;
+using Storage.Server.Contracts.EnititiesEventsSubscription.Services;
+using Storage.Server.Contracts.FileStorages;
+using Storage.Server.Contracts.Models;
+using Storage.Server.Contracts.Projects;
+using Storage.Server.Contracts.Services;
+using Storage.Server.Contracts.V2;
+using Storage.Server.Contracts.V2.Auth;
+using Storage.Server.Dal.Core.Entities;
+using Storage.Server.Dal.Entities;
+using Storage.Server.Dal.Files.Entities;
+using Storage.Server.Dal.Notifications;
+using Storage.Server.Dal.UserQuotas.Entities;
+using Storage.Server.Services.AccessRights;
+using Storage.Server.Services.Categories;
+using Storage.Server.Services.Common;
+using Storage.Server.Services.Contacts;
+using Storage.Server.Services.Customers;
+using Storage.Server.Services.Documents;
+using Storage.Server.Services.Documents.Entities;
+using Storage.Server.Services.Dlp;
+using Storage.Server.Services.EnititiesEventsSubscription;
+using Storage.Server.Services.Encryption;
+using Storage.Server.Services.Emails;
+using Storage.Server.Services.Emails.Entities;
+using Storage.Server.Services.Events;
+using Storage.Server.Services.ExportUsers;
+using Storage.Server.Services.Federation;
+using Storage.Server.Services.FileGroups;
+using Storage.Server.Services.FileStorages;
+using Storage.Server.Services.Files;
+using Storage.Server.Services.FilePreview;
+using Storage.Server.Services.FlexibleTables;
+using Storage.Server.Services.GenericViews;
+using Storage.Server.Services.Groups;
+using Storage.Server.Services.Impl;
+using Storage.Server.Services.Impl.AccessRights;
+using Storage.Server.Services.Impl.ApiEmailServer;
+using Storage.Server.Services.Impl.Auth;
+using Storage.Server.Services.Impl.Auth.Etd;
+using Storage.Server.Services.Impl.Categories;
+using Storage.Server.Services.Impl.Chats;
+using Storage.Server.Services.Impl.Common;
+using Storage.Server.Services.Impl.Confirms;
+using Storage.Server.Services.Impl.Contacts;
+using Storage.Server.Services.Impl.Customers;
+using Storage.Server.Services.Impl.CustomView;
+using Storage.Server.Services.Impl.Dlp;
+using Storage.Server.Services.Impl.Documents;
+using Storage.Server.Services.Impl.EnititiesEventsSubscription;
+using Storage.Server.Services.Impl.Encryption;
+using Storage.Server.Services.Impl.Emails;
+using Storage.Server.Services.Impl.Events;
+using Storage.Server.Services.Impl.Federation;
+using Storage.Server.Services.Impl.FileGroups;
+using Storage.Server.Services.Impl.FileStorages;
+using Storage.Server.Services.Impl.Files;
+using Storage.Server.Services.Impl.FlexibleTables;
+using Storage.Server.Services.Impl.GenericView;
+using Storage.Server.Services.Impl.Groups;
+using Storage.Server.Services.Impl.LDap;
+using Storage.Server.Services.Impl.Locks;
+using Storage.Server.Services.Impl.Managers;
+using Storage.Server.Services.Impl.McpAudit;
+using Storage.Server.Services.Impl.MenuTails;
+using Storage.Server.Services.Impl.Messages;
+using Storage.Server.Services.Impl.Notifications;
+using Storage.Server.Services.Impl.PermissionRoles;
+using Storage.Server.Services.Impl.Profiles;
+using Storage.Server.Services.Impl.Projects;
+using Storage.Server.Services.Impl.Rabbits;
+using Storage.Server.Services.Impl.RecognitionDocument;
+using Storage.Server.Services.Impl.Searcher.Entities;
+using Storage.Server.Services.Impl.ProhibitingPolicies;
+using Storage.Server.Services.Impl.Settings;
+using Storage.Server.Services.Impl.UserAccessExcludes;
+using Storage.Server.Services.Impl.UserActions;
+using Storage.Server.Services.Impl.UserFavorites;
+using Storage.Server.Services.Impl.UserHiddenEntities;
+using Storage.Server.Services.Impl.UserQuotas;
+using Storage.Server.Services.Impl.Users;
+using Storage.Server.Services.Impl.Web;
+using Storage.Server.Services.LDap;
+using Storage.Server.Services.Locks;
+using Storage.Server.Services.MenuTails;
+using Storage.Server.Services.Messages;
+using Storage.Server.Services.Notifications;
+using Storage.Server.Services.McpAudit;
+using Storage.Server.Processing.Services.TasksExport.Helpers.Impl;
+using Storage.Server.Services.Projects;
+using Storage.Server.Services.PermissionRoles;
+using Storage.Server.Services.RecognitionDocument;
+using Storage.Server.Services.SearchServices;
+using Storage.Server.Services.Settings;
+using Storage.Server.Services.Settings.Entities.CustomerSetting;
+using Storage.Server.Services.Users;
+using Storage.Server.Services.CustomViews;
+using Storage.Server.Services.FileGroups.Entities;
+using Storage.Server.Services.RecognitionDocument.Entities;
+using Storage.Server.Services.UserAccessExcludes;
+using Storage.Server.Services.UserFavorites.Helpers;
+using Storage.Server.Services.UserFavorites.Services;
+using Storage.Server.Services.UserHiddenEntities;
+using Storage.Server.Services.UserQuotas;
+using Storage.Server.Services.UserActions;
+using Storage.Server.Services.UserActions.Entities;
+using IAuthTokenService = Storage.Server.Contracts.Services.IAuthTokenService;
+using IUserService = Storage.Server.Services.Users.IUserService;
+using UserService = Storage.Server.Services.Impl.Users.UserService;
+using CalendarListVisibilityService = Storage.Server.Services.Impl.Events.CalendarListVisibilityService;
+using CalendarService = Storage.Server.Services.Impl.Events.CalendarService;
+using CalDavMapperService = Storage.Server.Services.Impl.Events.CalDavMapperService;
+using DavCalendarService = Storage.Server.Services.Impl.Events.DavCalendarService;
+using DevGroup.iCalendar.CalDav.Server;
+using DevGroup.iCalendar.CalDav.Server.Interfaces;
+using Microsoft.AspNetCore.Authentication;
+using ICacheService = Storage.Server.Services.ICache<string, Microsoft.AspNetCore.Authentication.AuthenticationTicket>;
+using Storage.Server.Services.Impl.SearchServices;
+using Storage.Server.Services.Impl.Searcher;
+using Storage.Server.Services.Impl.ServicesHealth;
+using Storage.Server.Services.Impl.SystemMonitoring;
+using Storage.Server.Services.CardDav;
+using Storage.Server.Services.ServicesHealth;
+using Storage.Server.Services.SystemMonitoring;
+using Payments.Services;
+using Service.Registry;
+using Storage.Server.Contracts.Payments;
+using Storage.Server.Dal;
+using Storage.Server.Dal.Import;
+using Storage.Server.Services.Impl.Payments;
+using Autofac;
+using Storage.HostBase;
+
+namespace Storage.Server.Host;
+
+internal static class InstallerBridge
+{
+    public static void RegisterCommon(ContainerBuilder builder, EsiaType esiaType)
+    {
+        builder.RegisterType<Microsoft.Extensions.Internal.SystemClock>().As<Microsoft.Extensions.Internal.ISystemClock>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Auth.OAuth20ServerService>() .As<Storage.Server.Services.Impl.Auth.OAuth20ServerService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Auth.OAuth20ServerSettings>() .As<Storage.Server.Services.Impl.Auth.IOAuth20ServerSettings>().SingleInstance();
+        builder.RegisterType<RabbitMqService>().As<IRabbitMqService>().SingleInstance();
+        builder.RegisterType<ResilientSingleRmqBus>().As<IResilientSingleRmqBus>().SingleInstance();
+        builder.RegisterType<RabbitMqPublishQueueService>().As<IRabbitMqPublishQueueService>().SingleInstance();
+        builder.RegisterType<Cache<string, GetEmailMessageResponse>>() .As<ICache<string, GetEmailMessageResponse>>() .SingleInstance();
+        builder.RegisterType<Cache<string, List<Counters>>>() .As<ICache<string, List<Counters>>>() .SingleInstance();
+        builder.RegisterType<Cache<string, List<DocumentDirectory>>>() .As<ICache<string, List<DocumentDirectory>>>() .SingleInstance();
+        builder.RegisterType<Cache<string, DocumentDirectoryDataModel>>() .As<ICache<string, DocumentDirectoryDataModel>>() .SingleInstance();
+        builder.RegisterType<Cache<long, User>>() .As<ICache<long, User>>() .SingleInstance();
+        builder.RegisterType<Cache<string, MethodCallIteration>>() .As<ICache<string, MethodCallIteration>>() .SingleInstance();
+        builder.RegisterType<Cache<string, byte[]>>() .As<ICache<string, byte[]>>() .SingleInstance();
+        builder.RegisterType<Cache<string, List<DocumentDirectoryDataModel>>>() .As<ICache<string, List<DocumentDirectoryDataModel>>>() .SingleInstance();
+        builder.RegisterType<Cache<string, string>>() .As<ICache<string, string>>() .SingleInstance();
+        builder.RegisterType<Cache<string, UserAccessRight>>() .As<ICache<string, UserAccessRight>>() .SingleInstance();
+        builder.RegisterType<Cache<long, UserMetrics>>() .As<ICache<long, UserMetrics>>() .SingleInstance();
+        builder.RegisterType<Cache<string, CounterContainer<Customer>>>() .As<ICache<string, CounterContainer<Customer>>>() .SingleInstance();
+        builder.RegisterType<Cache<string, CounterContainer>>() .As<ICache<string, CounterContainer>>() .SingleInstance();
+        builder.RegisterType<Cache<string, UserActivity>>() .As<ICache<string, UserActivity>>() .SingleInstance();
+        builder.RegisterType<Cache<string, CustomerSettingDataModel>>() .As<ICache<string, CustomerSettingDataModel>>() .SingleInstance();
+        builder.RegisterType<Cache<string, AdminAddRoleToUser>>() .As<ICache<string, AdminAddRoleToUser>>() .SingleInstance();
+        builder.RegisterType<Cache<string, UserManagerContainer>>() .As<ICache<string, UserManagerContainer>>() .SingleInstance();
+        builder.RegisterType<Cache<string, EventNotification>>() .As<ICache<string, EventNotification>>() .SingleInstance();
+        builder.RegisterType<Cache<string, List<Role>>>() .As<ICache<string, List<Role>>>() .SingleInstance();
+        builder.RegisterType<EmailMessageOutboxService>().As<IEmailMessageOutboxService>().SingleInstance();
+        builder.RegisterType<FederationOutbox>().As<IFederationOutbox>().SingleInstance();
+        builder.RegisterType<FederationChangeNotifier>().As<IFederationChangeNotifier>().SingleInstance();
+        builder.RegisterType<FederationAvatarService>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.AccessPolicies.AccessPoliciesService>() .As<Storage.Server.Dal.AccessPolicies.Services.IAccessPoliciesService>().SingleInstance();
+        builder.RegisterType<PermissionRoleService>().As<IPermissionRoleService>().SingleInstance();
+        builder.RegisterType<RoleService>().As<IRoleService>().SingleInstance();
+        builder.RegisterType<UserDataMigrationTaskCacheService>().As<IUserDataMigrationTaskCacheService>().SingleInstance();
+        builder.RegisterType<ExchangeCalendarSyncService>() .As<IExchangeCalendarSyncService>() .SingleInstance();
+        builder.RegisterType<LicenseService>().As<ILicenseService>().SingleInstance();
+        builder.RegisterType<SecuritySettings>().As<ISecuritySettings>().SingleInstance();
+        builder.RegisterType<DefaultPasswordService>().As<IPasswordService>().SingleInstance();
+        builder.RegisterType<CsCryptoStorageService>().As<ICsCryptoStorageService>().SingleInstance();
+        builder.RegisterType<AuthService>().As<IAuthService>().SingleInstance();
+        builder.RegisterType<ServiceRegistryFactory>().As<IServiceRegistryFactory>().SingleInstance();
+        builder.RegisterType<S3Settings>().As<IS3Settings>().SingleInstance();
+        builder.RegisterType<ConfigKeyProvider>().As<IKeyProvider>().SingleInstance();
+        builder.RegisterType<AesGcmStreamEncryptionService>().As<IStreamEncryptionService>().SingleInstance();
+        builder.RegisterType<DefaultStorageEncryptionPolicy>().As<IStorageEncryptionPolicy>().SingleInstance();
+        builder.RegisterType<MachineKeyService>().As<IMachineKeyService>().SingleInstance();
+        builder.RegisterType<StorageSyncService>().As<IStorageSyncService>().SingleInstance();
+        builder.RegisterType<ExternalStorageFactory>().As<IExternalStorageFactory>().SingleInstance();
+        builder.RegisterType<PersistFileStorageService>().As<IPersistFileStorageService>().SingleInstance();
+        builder.RegisterType<PersistFolderStorageService>().As<IPersistFolderStorageService>().SingleInstance();
+        builder.RegisterType<FolderLocalStorageFactory>().As<IFolderLocalStorageFactory>().SingleInstance();
+        builder.RegisterType<FileLocalStorageFactory>().As<IFileLocalStorageFactory>().SingleInstance();
+        builder.RegisterType<UserActionService>().As<IUserActionService>().SingleInstance();
+        builder.RegisterType<UserAdminAuditService>().As<IUserAdminAuditService>().SingleInstance();
+        builder.RegisterType<AccessRightsService>().As<IAccessRightsService>().SingleInstance();
+        builder.RegisterType<EmailAccessRightsService>().As<IEmailAccessRightsService>().SingleInstance();
+        builder.RegisterType<DocumentSessionService>().As<IDocumentSessionService>().SingleInstance();
+        builder.RegisterType<DocumentMonitoringService>().As<IDocumentMonitoringService>().SingleInstance();
+        builder.RegisterType<DocumentVersionService>().As<IDocumentVersionService>().SingleInstance();
+        builder.RegisterType<DocumentVersionRotationService>().As<IDocumentVersionRotationService>().SingleInstance();
+        builder.RegisterType<FileService>().As<IFileService>().SingleInstance();
+        builder.RegisterType<StorageConfigurationService>().As<IStorageConfigurationService>().SingleInstance();
+        builder.RegisterType<JwtDocumentServerManager>().As<IJwtManager>().SingleInstance();
+        builder.RegisterType<LinkService>().As<ILinkService>().SingleInstance();
+        builder.RegisterType<SharedLinkAccessService>().As<ISharedLinkAccessService>().SingleInstance();
+        builder.RegisterType<DocumentService>().As<IDocumentService>().SingleInstance();
+        builder.RegisterType<ExternalLinkStatisticsService>().As<IExternalLinkStatisticsService>().SingleInstance();
+        builder.RegisterType<DocumentOrchestrationService>().As<IDocumentOrchestrationService>().SingleInstance();
+        builder.RegisterType<FileDownloadOrchestrationService>().As<IFileDownloadOrchestrationService>().SingleInstance();
+        builder.RegisterType<EventService>().As<IEventService>().SingleInstance();
+        builder.RegisterType<FlexibleTableService>().As<IFlexibleTableService>().SingleInstance();
+        builder.RegisterType<GroupService>().As<IGroupService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.FileGroups.FileGroupsService>().As<IFileGroupsService>().SingleInstance();
+        builder.RegisterType<FileUploadPolicyService>().As<IFileUploadPolicyService>().SingleInstance();
+        builder.RegisterType<FileTypeDetector>().As<IFileTypeDetector>().SingleInstance();
+        builder.RegisterType<FileGroupValidationService>().As<IFileGroupValidationService>().SingleInstance();
+        builder.RegisterType<ProfileService>() .As<IProfileService>() .SingleInstance();
+        builder.RegisterType<CalDavMapperService>() .As<ICalDavMapperService>() .SingleInstance();
+        builder.RegisterType<DavCalendarService>() .As<IDavCalendarService>() .As<DevGroup.iCalendar.CalDav.Server.Interfaces.ICalDavRepository>() .SingleInstance();
+        // type out of the build: builder.RegisterType<ShortLinkService>().As<IShortLinkService>().SingleInstance();
+        builder.RegisterType<SharedService>().As<ISharedService>().SingleInstance();
+        builder.RegisterType<CalendarService>() .As<ICalendarService>() .SingleInstance();
+        builder.RegisterType<CalendarListVisibilityService>() .As<ICalendarListVisibilityService>() .SingleInstance();
+        // type out of the build: builder.RegisterType<NotificationService>().As<INotificationService>().SingleInstance();
+        builder.RegisterType<DirectoryService>().As<IDirectoryService>().SingleInstance();
+        builder.RegisterType<DirectoryAccessRightService>().As<IDirectoryAccessRightService>().SingleInstance();
+        builder.RegisterType<DocumentAccessRightService>().As<IDocumentAccessRightService>().SingleInstance();
+        builder.RegisterType<DocumentSearchServiceSettings>().As<Bsa.Search.Core.Rest.ISearchServiceSettings>().SingleInstance();
+        builder.RegisterType<ContactService>().As<Storage.Server.Services.Impl.Contacts.IContactService>().SingleInstance();
+        builder.RegisterType<CustomersService>().As<ICustomersService>().SingleInstance();
+        builder.RegisterType<CustomerTreeService>().As<ICustomerTreeService>().SingleInstance();
+        builder.RegisterType<AdminService>().As<IAdminService>().SingleInstance();
+        builder.RegisterType<CustomerScopeAccessService>().As<ICustomerScopeAccessService>().SingleInstance();
+        builder.RegisterType<UserPositionsService>().As<IUserPositionsService>().SingleInstance();
+        builder.RegisterType<CustomerSettingsService>().As<ICustomerSettingsService>().SingleInstance();
+        builder.RegisterType<DlpSettingsService>().As<IDlpSettingsService>().SingleInstance();
+        builder.RegisterType<EnititiesEventsSubscriptionService>().As<IEnititiesEventsSubscriptionService>().SingleInstance();
+        builder.RegisterType<SubscribedEntitiesInfoService>().As<ISubscribedEntitiesInfoService>().SingleInstance();
+        // type out of the build: builder.RegisterType<EntityEventsFixationService>().As<IEntityEventsFixationService>().SingleInstance();
+        builder.RegisterType<EntityVisibilityLossDetector>().As<IEntityVisibilityLossDetector>().SingleInstance();
+        // type out of the build: builder.RegisterType<EntityEventsReportService>().As<IEntityEventsReportService>().SingleInstance();
+        builder.RegisterType<SubscriptionScheduleCache>().As<ISubscriptionScheduleCache>().SingleInstance();
+        builder.RegisterType<SubscriptionNotificationSender>().As<ISubscriptionNotificationSender>().SingleInstance();
+        builder.RegisterType<EntityEventsNotificationDispatcher>().As<IEntityEventsNotificationDispatcher>().SingleInstance();
+        builder.RegisterType<SubscriptionEndedNotificationDispatcher>().As<ISubscriptionEndedNotificationDispatcher>().SingleInstance();
+        builder.RegisterType<FileDlpProcessingService>().As<IFileDlpProcessingService>().SingleInstance();
+        // type out of the build: builder.RegisterType<FileDlpProcessingExecutor>().As<IFileDlpProcessingExecutor>().SingleInstance();
+        // type out of the build: builder.RegisterType<EventInvitationService>().As<IEventInvitationService>().SingleInstance();
+        builder.RegisterType<EventCounterProposalService>().As<IEventCounterProposalService>().SingleInstance();
+        // type out of the build: builder.RegisterType<Storage.Server.Services.Impl.Notifications.UserEventNotificationsService>().As<Storage.Server.Services.Notifications.IUserEventNotificationsService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Projects.ProjectSettingsService>().As<Storage.Server.Services.Projects.IProjectSettingsService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Projects.ProjectGitLabIntegrationService>().As<Storage.Server.Services.Projects.IProjectGitLabIntegrationService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailFetchService>().As<Storage.Server.Services.Emails.IEmailFetchService>().SingleInstance();
+        // type out of the build: builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageService>().As<Storage.Server.Services.Emails.IEmailMessageService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageSnoozeService>().As<Storage.Server.Services.Emails.IEmailMessageSnoozeService>().SingleInstance();
+        // type out of the build: builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageRevokeService>().As<Storage.Server.Services.Emails.IEmailMessageRevokeService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailReadReceiptService>().As<Storage.Server.Services.Emails.IEmailReadReceiptService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailFolderAclService>().As<Storage.Server.Services.Emails.IEmailFolderAclService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.SmtpConnectionProvider>().As<ISmtpConnectionProvider>() .SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.ImapConnectionProvider>().As<IImapConnectionProvider>() .SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.SaslMechanismProvider>().As<ISaslMechanismProvider>() .SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailSessionPool>().AsSelf() .SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.CreatePathService>() .As<ICreatePathService>() .SingleInstance();
+        builder.RegisterType<SiemExportService>().As<ISiemExportService>().SingleInstance();
+        builder.RegisterType<FilePreviewService>().As<Storage.Server.Services.Files.IFilePreviewService>().SingleInstance();
+        builder.RegisterType<ExpirableEntityService>().As<IExpirableEntityService>().SingleInstance();
+        // type out of the build: builder.RegisterType<BellNotificationsService>().As<IBellNotificationsService>().SingleInstance();
+        // type out of the build: builder.RegisterType<TelegramNotificationService>().As<ITelegramNotificationService>().SingleInstance();
+        builder.RegisterType<XssProtectionService>().As<IXssProtectionService>().SingleInstance();
+        // type out of the build: builder.RegisterType<MimeMessageBuilder>().As<IMimeMessageBuilder>().SingleInstance();
+        builder.RegisterType<UserEmailService>().As<IUserEmailService>().SingleInstance();
+        builder .Register(c => c.Resolve<IConfiguration>().GetSection("EmailFolderDelete").Get<EmailFolderDeleteOptions>() ?? new EmailFolderDeleteOptions()) .AsSelf() .SingleInstance();
+        builder.RegisterType<EmailFolderDeleteScheduler>().AsSelf() .SingleInstance();
+        builder.RegisterType<EmailFolderService>().As<IEmailFolderService>().SingleInstance();
+        builder.RegisterType<EmailService>().As<IEmailService>().SingleInstance();
+        builder.RegisterType<EmailJunkFilterService>().As<IEmailJunkFilterService>().SingleInstance();
+        builder.RegisterType<EmailMessageAttachmentsService>().As<IEmailMessageAttachmentsService>().SingleInstance();
+        builder.RegisterType<CalendarEventNotificationDispatcher>().As<ICalendarEventNotificationDispatcher>().SingleInstance();
+        builder.RegisterType<ProcessRegistryService>().AsSelf().As<Storage.Server.Services.Locks.IProcessRegistryService>().SingleInstance();
+        builder.RegisterType<EmailTasksRegistrationService>().As<IEmailTasksRegistrationService>().SingleInstance();
+        builder .Register(c => c.Resolve<IConfiguration>().GetSection("EmailTasks").Get<EmailTasksOptions>() ?? new EmailTasksOptions()) .AsSelf() .SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailFolderDeleteRecovery>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailTasksCoordinator>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.SmtpServerStatusCache>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailSendItemsLoader>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailSendingVisitor>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailSendResultWriter>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailSendingDependencies>().AsSelf().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.Tasks.EmailTasksService>().As<IEmailTasksService>().SingleInstance();
+        builder.RegisterType<LockService>().As<Storage.Server.Services.Locks.ILockService>().SingleInstance();
+        builder.RegisterType<AvatarUploadService>().As<IAvatarUploadService>().SingleInstance();
+        builder.RegisterType<ImapServiceProvider>().As<IImapServiceProvider>().SingleInstance();
+        builder.RegisterType<EmailMigrationService>().As<IEmailMigrationService>().SingleInstance();
+        builder.RegisterType<EmailCanonicalNameService>().As<IEmailCanonicalNameService>().SingleInstance();
+        builder.RegisterType<ScheduleRefreshEmailFolder>().As<IScheduleRefreshEmailFolder>().SingleInstance();
+        builder.RegisterType<AddressBookService>().As<IAddressBookService>().As<IAddressBookProvider>().SingleInstance();
+        builder.RegisterType<ChatUserManager>().As<IChatUserManager>().SingleInstance();
+        builder.RegisterType<DeviceManager>().As<IDeviceManager>().SingleInstance();
+        builder.RegisterType<EmailBuilder>().As<IEmailBuilder>().SingleInstance();
+        builder.RegisterType<UserService>().As<IUserService>().SingleInstance();
+        builder.RegisterType<AuthTokenService>().As<IAuthTokenService>().SingleInstance();
+        builder.RegisterType<RegistrationManager>().As<IRegistrationManager>().SingleInstance();
+        builder.RegisterType<BalancerSettings>().As<IBalancerSettings>().SingleInstance();
+        builder.RegisterType<BalancerProvider>().As<IBalancerProvider>().SingleInstance();
+        builder.RegisterType<ProjectService>() .As<IProjectService>() .SingleInstance();
+        builder.RegisterType<RequestSourceContext>().As<IRequestSourceContext>().SingleInstance();
+        builder.RegisterType<McpAuditService>().As<IMcpAuditService>().SingleInstance();
+        builder.RegisterType<ProjectAccessRightService>().As<IProjectAccessRightService>().SingleInstance();
+        builder.RegisterType<ProjectSavedFilterService>() .As<IProjectSavedFilterService>() .SingleInstance();
+        builder.RegisterType<ProjectCapacityService>() .As<IProjectCapacityService>() .SingleInstance();
+        builder.RegisterType<UserAbsenceService>() .As<IUserAbsenceService>() .SingleInstance();
+        builder.RegisterType<WorkCalendarService>() .As<IWorkCalendarService>() .SingleInstance();
+        builder.RegisterType<ProjectTaskExportFieldHelper>() .As<IProjectTaskExportFieldHelper>() .SingleInstance();
+        builder.RegisterType<ProjectExportService>() .As<IProjectExportService>() .SingleInstance();
+        builder.RegisterType<ProjectCacheService>() .As<IProjectCacheService>() .SingleInstance();
+        builder.RegisterType<ConvertFileService>() .As<IConvertFileService>() .SingleInstance();
+        builder.RegisterType<ProjectNotificationsService>() .As<IProjectNotificationsService>() .SingleInstance();
+        builder.RegisterType<MessageSettingsService>() .As<IMessageSettingsService>() .SingleInstance();
+        builder.RegisterType<SearchContactsService>() .As<ISearchContactsService>() .SingleInstance();
+        builder.RegisterType<AvatarManager>() .As<Storage.Server.Contracts.V2.Users.IAvatarManager>() .SingleInstance();
+        builder.RegisterType<SearchDocumentService>() .As<ISearchDocumentService>() .SingleInstance();
+        // type out of the build: builder.RegisterType<SearchEmailService>() .As<Storage.Server.Services.Impl.Contacts.ISearchEmailService>() .SingleInstance();
+        builder.RegisterType<IpFilterService>() .As<IIpFilterService>() .SingleInstance();
+        builder.RegisterType<LocalNetworkService>() .As<ILocalNetworkService>() .SingleInstance();
+        builder.RegisterType<ProjectFlexibleTableLinkService>() .As<IProjectFlexibleTableLinkService>() .SingleInstance();
+        builder.RegisterType<GenericViewService>() .As<IGenericViewService>() .SingleInstance();
+        builder.RegisterType<CustomViewService>() .As<ICustomViewService>() .SingleInstance();
+        builder.RegisterType<UserAccessExcludesService>() .As<IUserAccessExcludesService>() .SingleInstance();
+        builder.RegisterType<UserHiddenEntitiesService>() .As<IUserHiddenEntitiesService>() .SingleInstance();
+        builder.RegisterType<CategoryService>().As<Storage.Server.Services.Categories.ICategoryService>().SingleInstance();
+        builder.RegisterType<CategoryLinkService>().As<ICategoryLinkService>().SingleInstance();
+        builder.RegisterType<RecognitionDocumentService>().As<IRecognitionDocumentService>().SingleInstance();
+        builder.RegisterType<EmailServerIntegrationService>().As<IEmailServerIntegrationService>().SingleInstance();
+        builder.RegisterType<EmailGroupServiceProxy>().As<IEmailGroupServiceProxy>().SingleInstance();
+        // type out of the build: builder.RegisterType<SshEmailServerIntegrationService>().As<ISshEmailServerIntegrationService>().SingleInstance();
+        builder.RegisterType<ApiEmailServerIntegrationService>().As<IApiEmailServerIntegrationService>().SingleInstance();
+        builder.RegisterType<EmailServiceProxy>().As<IEmailServiceProxy>().SingleInstance();
+        builder.RegisterType<WebAuthServiceProxy>().As<Storage.Server.Services.Web.IWebAuthServiceProxy>().SingleInstance();
+        builder.RegisterType<MailServerPasswordRulesService>().As<IMailServerPasswordRulesService>().SingleInstance();
+        builder.RegisterType<NovellLdapProviderAuthService>().As<ILdapProviderAuthService>().SingleInstance();
+        // type out of the build: builder.RegisterType<LdapExportService>().As<ILdapExportService>().SingleInstance();
+        // type out of the build: builder.RegisterType<ExportUsersService>().As<IExportUsersService>().SingleInstance();
+        builder.RegisterType<UserFavoritesService>().As<IUserFavoritesService>().SingleInstance();
+        builder.RegisterType<UserFavoritesProjectsHelper>().As<IUserFavoritesProjectsHelper>().SingleInstance();
+        builder.RegisterType<UserFavoritesCleanupHelper>().As<IUserFavoritesCleanupHelper>().SingleInstance();
+        builder.RegisterType<UserSettingsService>().As<IUserSettingsService>().SingleInstance();
+        builder.RegisterType<SettingsService>().As<ISettingsService>().SingleInstance();
+        // type out of the build: builder.RegisterType<DirectoriesRetentionPeriodSettingsService>().As<IDirectoriesRetentionPeriodSettingsService>().SingleInstance();
+        // type out of the build: builder.RegisterType<FileMigrationService>().As<Storage.Server.Contracts.Services.Files.IFileMigrationService>().SingleInstance();
+        builder.RegisterType<UserQuotaService>().As<IUserQuotaService>().SingleInstance();
+        builder.RegisterType<ModuleAccessService>().As<IModuleAccessService>().SingleInstance();
+        builder.RegisterType<RegistrationService>().As<IRegistrationService>().SingleInstance();
+        // type out of the build: builder.RegisterType<EmailNotifyService>().As<IEmailNotifyService>().SingleInstance();
+        builder.RegisterType<EmailDomainsService>().As<IEmailDomainsService>().SingleInstance();
+        builder.RegisterType<ConfirmService>().As<IConfirmService>().SingleInstance();
+        builder.RegisterType<ModuleUrlDataService>().As<IModuleUrlDataService>().SingleInstance();
+        builder.RegisterType<UserPermissionService>().As<IUserPermissionService>().SingleInstance();
+        builder.RegisterType<ExportUserOtherSystemService>().As<IExportUserOtherSystemService>().SingleInstance();
+        builder.RegisterType<CommonSettingsService>().As<ICommonSettingsService>().SingleInstance();
+        builder.RegisterType<QuotaRelationsService>() .As<IQuotaRelationsService>() .SingleInstance();
+        builder.RegisterType<MenuTailsService>() .As<IMenuTailsService>() .SingleInstance();
+        // type out of the build: builder.RegisterType<ProhibitingPoliciesService>() .As<IProhibitingPoliciesService>() .SingleInstance();
+        builder.RegisterType<ProhibitingPolicyCheckAccessService>() .As<IProhibitingPolicyCheckAccessService>() .SingleInstance();
+        // type out of the build: builder.RegisterType<DiskProhibitingPolicyModuleCheckAccessService>() .Keyed<IProhibitingPolicyModuleCheckAccessService>(Modules.Disk) .SingleInstance();
+        builder.RegisterType<ProhibitingPolicyValidationService>() .As<IProhibitingPolicyValidationService>() .SingleInstance();
+        // type out of the build: builder.RegisterType<DiskProhibitingPolicyModuleValidationParamsService>() .Keyed<IProhibitingPolicyModuleValidationParamsService>(Modules.Disk) .SingleInstance();
+        switch (esiaType)
+        {
+            // case EsiaType.gasu (type out of the build):
+            //     builder.RegisterType<GasuAuthService>().As<IAuth20Service>().SingleInstance();
+            // case EsiaType.gos (type out of the build):
+            //     builder.RegisterType<GosAuthService>().As<IAuth20Service>().SingleInstance();
+            case EsiaType.saml2:
+                builder.RegisterType<Saml2Service>().As<IAuth20Service>().SingleInstance();
+                break;
+            case EsiaType.kerberos:
+                builder.RegisterType<Saml2Service>().As<IAuth20Service>().SingleInstance();
+                break;
+            case EsiaType.keycloak:
+                builder.RegisterType<KeyCloakAuthService>().As<IAuth20Service>().SingleInstance();
+                break;
+            // default (type out of the build):
+            //     builder.RegisterType<EtdAuthService>().As<IAuth20Service>().SingleInstance();
+        }
+    }
+
+    public static void RegisterApi(ContainerBuilder builder)
+    {
+        // type out of the build: builder.RegisterType<FederationAdminService>() .As<IFederationAdminService>() .SingleInstance();
+        builder.RegisterType<FederationSsoService>() .As<IFederationSsoService>() .SingleInstance();
+        builder.RegisterType<FederationApiGateway>() .As<IFederationApiGateway>() .SingleInstance();
+        builder.RegisterType<FederationApiClient>() .As<IFederationApiClient>() .SingleInstance();
+        // type out of the build: builder.RegisterType<FederationFeedService>() .As<IFederationFeedService>() .SingleInstance();
+        builder.RegisterType<EmailDraftsService>() .As<IEmailDraftsService>() .SingleInstance();
+        builder.RegisterType<CheckHealthService>() .As<ICheckHealthService>() .SingleInstance();
+        // type out of the build: builder.RegisterType<ShareEmailService>() .As<IShareEmailService>() .SingleInstance();
+        builder.RegisterType<CalDavLocalService>() .As<ICalDavLocalService>() .SingleInstance();
+        builder.RegisterType<CalDavSettings>() .As<ICalDavSettings>() .SingleInstance();
+        builder.RegisterType<CardDavPrincipalProvider>() .As<ICardDavPrincipalProvider>() .SingleInstance();
+        builder.RegisterType<QuotaValidateService>() .As<IQuotaValidateService>() .SingleInstance();
+        builder.RegisterType<CombinedSearchService>() .As<ICombinedSearchService>() .SingleInstance();
+        builder.RegisterType<MemoryContactsIndexingService>() .As<IContactsIndexingService>() .SingleInstance();
+        builder.RegisterType<EntitySearchService>() .As<IEntitySearchService>() .SingleInstance();
+        builder.RegisterType<ProcessRunner>() .As<IProcessRunner>() .SingleInstance();
+        // type out of the build: builder.RegisterType<SystemMonitoringService>() .As<ISystemMonitoringService>() .SingleInstance();
+        builder.RegisterType<SearchIndexMonitoringService>() .As<ISearchIndexMonitoringService>() .SingleInstance();
+        builder.RegisterType<Cache<string, AuthenticationTicket>>() .As<ICacheService>() .SingleInstance();
+    }
+
+    /// <summary>The services that RepositoryLoad.RegisterRepository registers beside the repositories.</summary>
+    public static void RegisterRepositoryLoadServices(ContainerBuilder builder)
+    {
+        builder.RegisterType<PaymentService>().As<IPaymentService>().SingleInstance();
+        builder.RegisterType<EshopPaymentServiceProxy>().As<IPaymentServiceProxy>().SingleInstance();
+        // type out of the build: builder.RegisterType<R7CommonServiceSettings>().As<IR7CommonServiceSettings>().SingleInstance();
+        // type out of the build: builder.RegisterType<R7CommonService>().As<IR7CommonService>().SingleInstance();
+        // type out of the build: builder.RegisterType<EmailSenderService>().As<IEmailSenderService>().SingleInstance();
+        // type out of the build: builder.RegisterType<CsSettingsRepository>().As<ICsSettingsRepository>().SingleInstance();
+        // type out of the build: builder.RegisterType<CommunityServerRepository>().As<ICommunityServerRepository>().SingleInstance();
+    }
+
+    /// <summary>The registrations above whose type is out of the build.</summary>
+    public static readonly string[] RegistrationsOutOfBuild =
+    {
+        "builder.RegisterType<ShortLinkService>().As<IShortLinkService>().SingleInstance();",
+        "builder.RegisterType<NotificationService>().As<INotificationService>().SingleInstance();",
+        "builder.RegisterType<EntityEventsFixationService>().As<IEntityEventsFixationService>().SingleInstance();",
+        "builder.RegisterType<EntityEventsReportService>().As<IEntityEventsReportService>().SingleInstance();",
+        "builder.RegisterType<FileDlpProcessingExecutor>().As<IFileDlpProcessingExecutor>().SingleInstance();",
+        "builder.RegisterType<EventInvitationService>().As<IEventInvitationService>().SingleInstance();",
+        "builder.RegisterType<Storage.Server.Services.Impl.Notifications.UserEventNotificationsService>().As<Storage.Server.Services.Notifications.IUserEventNotificationsService>().SingleInstance();",
+        "builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageService>().As<Storage.Server.Services.Emails.IEmailMessageService>().SingleInstance();",
+        "builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageRevokeService>().As<Storage.Server.Services.Emails.IEmailMessageRevokeService>().SingleInstance();",
+        "builder.RegisterType<BellNotificationsService>().As<IBellNotificationsService>().SingleInstance();",
+        "builder.RegisterType<TelegramNotificationService>().As<ITelegramNotificationService>().SingleInstance();",
+        "builder.RegisterType<MimeMessageBuilder>().As<IMimeMessageBuilder>().SingleInstance();",
+        "builder.RegisterType<SearchEmailService>() .As<Storage.Server.Services.Impl.Contacts.ISearchEmailService>() .SingleInstance();",
+        "builder.RegisterType<SshEmailServerIntegrationService>().As<ISshEmailServerIntegrationService>().SingleInstance();",
+        "builder.RegisterType<LdapExportService>().As<ILdapExportService>().SingleInstance();",
+        "builder.RegisterType<ExportUsersService>().As<IExportUsersService>().SingleInstance();",
+        "builder.RegisterType<DirectoriesRetentionPeriodSettingsService>().As<IDirectoriesRetentionPeriodSettingsService>().SingleInstance();",
+        "builder.RegisterType<FileMigrationService>().As<Storage.Server.Contracts.Services.Files.IFileMigrationService>().SingleInstance();",
+        "builder.RegisterType<EmailNotifyService>().As<IEmailNotifyService>().SingleInstance();",
+        "builder.RegisterType<ProhibitingPoliciesService>() .As<IProhibitingPoliciesService>() .SingleInstance();",
+        "builder.RegisterType<DiskProhibitingPolicyModuleCheckAccessService>() .Keyed<IProhibitingPolicyModuleCheckAccessService>(Modules.Disk) .SingleInstance();",
+        "builder.RegisterType<DiskProhibitingPolicyModuleValidationParamsService>() .Keyed<IProhibitingPolicyModuleValidationParamsService>(Modules.Disk) .SingleInstance();",
+        "builder.RegisterType<GasuAuthService>().As<IAuth20Service>().SingleInstance();",
+        "builder.RegisterType<GosAuthService>().As<IAuth20Service>().SingleInstance();",
+        "builder.RegisterType<EtdAuthService>().As<IAuth20Service>().SingleInstance();",
+        "builder.RegisterType<FederationAdminService>() .As<IFederationAdminService>() .SingleInstance();",
+        "builder.RegisterType<FederationFeedService>() .As<IFederationFeedService>() .SingleInstance();",
+        "builder.RegisterType<ShareEmailService>() .As<IShareEmailService>() .SingleInstance();",
+        "builder.RegisterType<SystemMonitoringService>() .As<ISystemMonitoringService>() .SingleInstance();",
+        "builder.RegisterType<R7CommonServiceSettings>().As<IR7CommonServiceSettings>().SingleInstance();",
+        "builder.RegisterType<R7CommonService>().As<IR7CommonService>().SingleInstance();",
+        "builder.RegisterType<EmailSenderService>().As<IEmailSenderService>().SingleInstance();",
+        "builder.RegisterType<CsSettingsRepository>().As<ICsSettingsRepository>().SingleInstance();",
+        "builder.RegisterType<CommunityServerRepository>().As<ICommunityServerRepository>().SingleInstance();"
+    };
+}

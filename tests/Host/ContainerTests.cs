@@ -1,0 +1,130 @@
+using System.Reflection;
+using Autofac;
+using Autofac.Core;
+using Microsoft.AspNetCore.Mvc.ApplicationParts;
+using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Storage.Server.Tests.Host;
+
+public class ContainerTests : IClassFixture<HostFactory>
+{
+    private readonly HostFactory _factory;
+
+    public ContainerTests(HostFactory factory) => _factory = factory;
+
+    /// <summary>
+    /// Walks what every mapped controller of 006 takes, and what the registered classes behind it take, through the
+    /// program's container: a service that nothing registers while a class of the build implements it is a missing
+    /// registration. (Services whose only class is still out of the build are the parts' open work, listed on failure.)
+    /// Every controller whose whole graph is registered resolves.
+    /// </summary>
+    [Fact]
+    public void EveryMappedControllerHasItsServicesRegistered()
+    {
+        var feature = new ControllerFeature();
+        _factory.Services.GetRequiredService<ApplicationPartManager>().PopulateFeature(feature);
+        var controllers = feature.Controllers.Select(x => x.AsType())
+            .Where(x => x.Assembly.GetName().Name == "Storage.Server.Controllers")
+            .ToList();
+        Assert.NotEmpty(controllers);
+
+        var scope = _factory.Services.GetRequiredService<ILifetimeScope>();
+        var implementations = AppDomain.CurrentDomain.GetAssemblies()
+            .Where(x => !x.IsDynamic && x.GetName().Name!.StartsWith("Storage.", StringComparison.Ordinal))
+            .SelectMany(LoadableTypes)
+            .Where(x => x.IsClass && !x.IsAbstract)
+            .ToList();
+
+        // Registrations that the host makes for 002's installers while they are out of the build, left out because
+        // their class is out of the build too (Storage.Server.Host.InstallerBridge; none once the installers are in).
+        var outOfBuildLines = (typeof(Program).Assembly.GetType("Storage.Server.Host.InstallerBridge")
+            ?.GetField("RegistrationsOutOfBuild")?.GetValue(null) as string[]) ?? Array.Empty<string>();
+
+        var missingRegistrations = new SortedSet<string>();
+        var notInBuild = new SortedDictionary<string, SortedSet<string>>();
+        var resolved = 0;
+        foreach (var controller in controllers)
+        {
+            var unregistered = new HashSet<(Type Service, Type Consumer)>();
+            Walk(scope, controller, new HashSet<Type>(), unregistered);
+            foreach (var (service, consumer) in unregistered)
+            {
+                var implementation = implementations.FirstOrDefault(x => x != consumer && service.IsAssignableFrom(x));
+                var classOutOfBuild = outOfBuildLines.Any(x => x.Contains("<" + service.Name + ">", StringComparison.Ordinal)
+                                                               || x.Contains("." + service.Name + ">", StringComparison.Ordinal));
+                if (implementation != null && !classOutOfBuild)
+                {
+                    missingRegistrations.Add($"{service.FullName} (for {consumer.Name}; built class {implementation.FullName})");
+                    continue;
+                }
+
+                if (!notInBuild.TryGetValue(service.FullName!, out var controllersOfService))
+                {
+                    notInBuild[service.FullName!] = controllersOfService = new SortedSet<string>();
+                }
+
+                controllersOfService.Add(controller.Name);
+            }
+
+            if (unregistered.Count == 0)
+            {
+                using var requestScope = _factory.Services.CreateScope();
+                ActivatorUtilities.CreateInstance(requestScope.ServiceProvider, controller);
+                resolved++;
+            }
+        }
+
+        Assert.True(missingRegistrations.Count == 0,
+            "Services with a built class but no registration:\n" + string.Join("\n", missingRegistrations)
+            + $"\n\n{resolved} of {controllers.Count} controllers resolve; services whose class is out of the build:\n"
+            + string.Join("\n", notInBuild.Select(x => $"{x.Key}: {x.Value.Count} controllers")));
+        Assert.True(resolved > 0);
+    }
+
+    /// <summary>Collects the services that <paramref name="type"/>'s widest constructor takes and nothing registers, recursively.</summary>
+    private static void Walk(ILifetimeScope scope, Type type, HashSet<Type> seen, HashSet<(Type Service, Type Consumer)> unregistered)
+    {
+        if (!seen.Add(type))
+        {
+            return;
+        }
+
+        var constructor = type.GetConstructors().OrderByDescending(x => x.GetParameters().Length).FirstOrDefault();
+        foreach (var parameter in constructor?.GetParameters() ?? Array.Empty<ParameterInfo>())
+        {
+            var service = parameter.ParameterType;
+            if (parameter.HasDefaultValue || service.IsPrimitive || service == typeof(string) || service.IsValueType
+                || (service.IsGenericType && service.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+                || service.FullName?.StartsWith("Autofac.", StringComparison.Ordinal) == true)
+            {
+                continue;
+            }
+
+            if (!scope.ComponentRegistry.TryGetRegistration(new TypedService(service), out var registration))
+            {
+                unregistered.Add((service, type));
+                continue;
+            }
+
+            var implementation = registration.Activator.LimitType;
+            if (implementation.Assembly.GetName().Name!.StartsWith("Storage.", StringComparison.Ordinal))
+            {
+                Walk(scope, implementation, seen, unregistered);
+            }
+        }
+    }
+
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException exception)
+        {
+            return exception.Types.Where(x => x != null)!;
+        }
+    }
+}
