@@ -11,5 +11,7 @@ namespace Storage.Server.Contracts.ServerSettings
 		Common = 3,
         /// <summary>Family folders (004 DocumentService/DirectoryService of another version); a new value.</summary>
         Family = 4,
+        /// <summary>Customer-wide shared folders (004 DocumentService/DirectoryService of another version); a new value.</summary>
+        Shared = 5,
 	}
 }

@@ -210,7 +210,7 @@ namespace Storage.Server.Services.Impl.Documents
                     externalLinkRuleDirectory = ExternalLinkRuleDirectory.Family;
                     break;
                 case DirectoryType.Shareds:
-                    externalLinkRuleDirectory = ExternalLinkRuleDirectory.Rooms;
+                    externalLinkRuleDirectory = ExternalLinkRuleDirectory.Shared;
                     break;
                 default:
                     externalLinkRuleDirectory = ExternalLinkRuleDirectory.Common;

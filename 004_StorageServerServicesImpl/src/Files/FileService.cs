@@ -6,10 +6,13 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Dal;
+using Storage.Server.Dal.Emails;
 using Storage.Server.Dal.Entities;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Services.Documents;
+using Storage.Server.Services.FileGroups;
+using Storage.Server.Services.FileGroups.Entities;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Files.Entities;
 using Storage.Server.Services.FileStorages;
@@ -30,18 +33,24 @@ public sealed class FileService : IFileService
     private readonly IDocumentRepository _documentRepository;
     private readonly IDirectoryService _directoryService;
     private readonly IExternalStorageFactory _externalStorageFactory;
+    private readonly IFileGroupValidationService _fileGroupValidationService;
+    private readonly IEmailAttachmentRepository _emailAttachmentRepository;
     private readonly ILogger<FileService> _logger;
 
     public FileService(IFileRepository fileRepository,
                        IDocumentRepository documentRepository,
                        IDirectoryService directoryService,
                        IExternalStorageFactory externalStorageFactory,
+                       IFileGroupValidationService fileGroupValidationService,
+                       IEmailAttachmentRepository emailAttachmentRepository,
                        ILogger<FileService> logger)
     {
         _fileRepository = fileRepository;
         _documentRepository = documentRepository;
         _directoryService = directoryService;
         _externalStorageFactory = externalStorageFactory;
+        _fileGroupValidationService = fileGroupValidationService;
+        _emailAttachmentRepository = emailAttachmentRepository;
         _logger = logger;
     }
 
@@ -226,7 +235,8 @@ public sealed class FileService : IFileService
 
     /// <summary>
     /// Writes the row (a new id when it has none), then the content into the storage asked for (the
-    /// user's storage, else the default one), and keeps the id the storage returns as ExternalId.
+    /// user's storage, else the default one), and keeps the id the storage returns as ExternalId. The checks
+    /// asked for (request.Checks) go to the file group validation first.
     /// </summary>
     public FileEntity Save(SaveFileServiceRequest request)
     {
@@ -234,6 +244,24 @@ public sealed class FileService : IFileService
         ArgumentNullException.ThrowIfNull(request.Item);
 
         var item = request.Item;
+        // The file group rules (extension, signature, mime) asked for by the caller, before anything is written.
+        if (request.Checks.HasAnyCheck())
+        {
+            var validation = _fileGroupValidationService.ValidateUpload(new ValidateFileNameRequest
+            {
+                User = request.User,
+                DirectoryId = item.DirectoryId,
+                FileName = item.Name,
+                Checks = request.Checks,
+                ApiContext = request.ApiContext
+            }, item.Name, request.Stream);
+            if (!validation.IsAllowed)
+                throw new ApiException(ApiStatusCode.NotAcceptable, validation.Message ?? $"File {item.Name} is not allowed");
+
+            if (request.Stream is { CanSeek: true })
+                request.Stream.Position = 0;
+        }
+
         var storageId = request.StorageId ?? item.StorageId;
         var storage = storageId.HasValue
             ? _externalStorageFactory.GetAsync(storageId).GetAwaiter().GetResult()
@@ -294,7 +322,7 @@ public sealed class FileService : IFileService
         };
     }
 
-    /// <summary>Removes the rows and then their content from the storages.</summary>
+    /// <summary>Removes the rows (and, when asked, the e-mail attachments that point at them) and then their content.</summary>
     public void Delete(List<long> fileIds, bool deleteEmailAttachments = true, ISessionContext sessionContext = null)
     {
         if (!fileIds.FastAny())
@@ -303,6 +331,9 @@ public sealed class FileService : IFileService
         var entities = _fileRepository.GetByIds(fileIds);
         foreach (var entity in entities)
         {
+            if (deleteEmailAttachments)
+                _emailAttachmentRepository.DeleteByFileId(entity.Id);
+
             if (_fileRepository.Delete(entity.Id, sessionContext))
                 DeleteContent(entity);
         }
