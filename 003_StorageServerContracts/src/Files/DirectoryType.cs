@@ -216,6 +216,10 @@ namespace Storage.Server.Contracts.Files
         /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
         TrashDirectory = -43,
         /// <summary>Folder type of another version (004 DocumentService/DirectoryService); this version has no such folder: a distinct negative value that no folder carries.</summary>
-        SharedCustomerTrash = -44
+        SharedCustomerTrash = -44,
+        /// <summary>Folder type of another version (004 ProhibitingPoliciesService: folder of chat video messages); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        VideoMessages = -45,
+        /// <summary>The user's documents as 004 ProhibitingPoliciesService and 006 DocumentDirectoryController name them: the same as MyDocument.</summary>
+        Documents = MyDocument
     }
 }

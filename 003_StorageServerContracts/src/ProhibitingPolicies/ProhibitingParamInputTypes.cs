@@ -10,6 +10,8 @@ namespace Storage.Server.Contracts.ProhibitingPolicies
 		Radio = 2,
 		Text = 3,
 		Number = 4,
-		Toggle = 5
+		Toggle = 5,
+		/// <summary>A list of check boxes, as 004 ProhibitingPoliciesService names the input of a list parameter: the same as Checkbox.</summary>
+		Checklist = Checkbox
 	}
 }

@@ -34,6 +34,7 @@ using Storage.Server.Services.FilePreview;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Impl.AccessRights;
 using Storage.Server.Services.Impl.Users;
+using Storage.Server.Services.Impl.Files;
 using Storage.Server.Services.Projects;
 using Storage.Server.Services.Users;
 using System.IO.Compression;

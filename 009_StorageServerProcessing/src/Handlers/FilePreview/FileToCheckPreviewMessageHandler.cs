@@ -164,7 +164,7 @@ public sealed class FileToCheckPreviewMessageHandler : IMessageHandler<FileToChe
             return;
         }
 
-        if (!Services.Impl.FilePreview.FilePreviewService.IsPreviewAvailable(file.Item2.MimeType, file.Item2.Name))
+        if (!Storage.Server.Services.Impl.Files.FilePreviewService.IsPreviewAvailable(file.Item2.MimeType, file.Item2.Name))
         {
             _logger.LogWarning("File {Item2Id} has unsupported format for generating preview.", file.Item2.Id);
             return;
