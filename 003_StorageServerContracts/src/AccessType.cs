@@ -110,5 +110,8 @@ namespace Storage.Server.Contracts
 
         /// <summary>Read access as ProjectController of another version names it: the same as Read.</summary>
         Reader = Read,
+
+        /// <summary>Access to a folder through WebDAV only (006 WebDavRepository of another version, tried after Read); a new free bit.</summary>
+        WebDavAccess = 1 << 30,
     }
 }

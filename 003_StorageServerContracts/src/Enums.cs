@@ -78,6 +78,13 @@ namespace Storage.Server.Contracts
         DocVault = 65,
         /// <summary>Global entity, only rights from the access-rights service (004 DocumentService/DirectoryService of another version); a new value.</summary>
         Global = 66,
+        /// <summary> Entity types of the e-mail notifications of another version (EmailNotifyService.SendEventNotification, UserEventNotificationsService of 004); new values, no aliases since the hash takes the name </summary>
+        CalendarEvent = 67,
+        CalendarEventProposalDate = 68,
+        Comment = 69,
+        UserEventNotification = 70,
+        ContactCard = 71,
+        TimesheetRecord = 72,
 
         // Other names of the same entity types used by the PostgreSQL repositories.
         /// <summary> "No entity type" as the access policies and user access excludes name it </summary>

@@ -93,6 +93,7 @@ using Storage.Server.Services.Impl.Rabbits;
 using Storage.Server.Services.Impl.RecognitionDocument;
 using Storage.Server.Services.Impl.Searcher.Entities;
 using Storage.Server.Services.Impl.ProhibitingPolicies;
+using Storage.Server.Services.Impl.ProhibitingPolicies.ModuleValidators.Disk;
 using Storage.Server.Services.Impl.Settings;
 using Storage.Server.Services.Impl.UserAccessExcludes;
 using Storage.Server.Services.Impl.UserActions;
@@ -132,6 +133,7 @@ using CalendarListVisibilityService = Storage.Server.Services.Impl.Events.Calend
 using CalendarService = Storage.Server.Services.Impl.Events.CalendarService;
 using CalDavMapperService = Storage.Server.Services.Impl.Events.CalDavMapperService;
 using DavCalendarService = Storage.Server.Services.Impl.Events.DavCalendarService;
+using TelegramNotificationService = Storage.Server.Services.Impl.Notifications.TelegramNotificationService;
 using DevGroup.iCalendar.CalDav.Server;
 using DevGroup.iCalendar.CalDav.Server.Interfaces;
 using Microsoft.AspNetCore.Authentication;
@@ -240,7 +242,7 @@ internal static class InstallerBridge
         builder.RegisterType<SharedService>().As<ISharedService>().SingleInstance();
         builder.RegisterType<CalendarService>() .As<ICalendarService>() .SingleInstance();
         builder.RegisterType<CalendarListVisibilityService>() .As<ICalendarListVisibilityService>() .SingleInstance();
-        // type out of the build: builder.RegisterType<NotificationService>().As<INotificationService>().SingleInstance();
+        builder.RegisterType<NotificationService>().As<INotificationService>().SingleInstance();
         builder.RegisterType<DirectoryService>().As<IDirectoryService>().SingleInstance();
         builder.RegisterType<DirectoryAccessRightService>().As<IDirectoryAccessRightService>().SingleInstance();
         builder.RegisterType<DocumentAccessRightService>().As<IDocumentAccessRightService>().SingleInstance();
@@ -266,11 +268,11 @@ internal static class InstallerBridge
         // type out of the build: builder.RegisterType<FileDlpProcessingExecutor>().As<IFileDlpProcessingExecutor>().SingleInstance();
         // type out of the build: builder.RegisterType<EventInvitationService>().As<IEventInvitationService>().SingleInstance();
         builder.RegisterType<EventCounterProposalService>().As<IEventCounterProposalService>().SingleInstance();
-        // type out of the build: builder.RegisterType<Storage.Server.Services.Impl.Notifications.UserEventNotificationsService>().As<Storage.Server.Services.Notifications.IUserEventNotificationsService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Notifications.UserEventNotificationsService>().As<Storage.Server.Services.Notifications.IUserEventNotificationsService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Projects.ProjectSettingsService>().As<Storage.Server.Services.Projects.IProjectSettingsService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Projects.ProjectGitLabIntegrationService>().As<Storage.Server.Services.Projects.IProjectGitLabIntegrationService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailFetchService>().As<Storage.Server.Services.Emails.IEmailFetchService>().SingleInstance();
-        // type out of the build: builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageService>().As<Storage.Server.Services.Emails.IEmailMessageService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageService>().As<Storage.Server.Services.Emails.IEmailMessageService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageSnoozeService>().As<Storage.Server.Services.Emails.IEmailMessageSnoozeService>().SingleInstance();
         // type out of the build: builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageRevokeService>().As<Storage.Server.Services.Emails.IEmailMessageRevokeService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailReadReceiptService>().As<Storage.Server.Services.Emails.IEmailReadReceiptService>().SingleInstance();
@@ -283,10 +285,10 @@ internal static class InstallerBridge
         builder.RegisterType<SiemExportService>().As<ISiemExportService>().SingleInstance();
         builder.RegisterType<FilePreviewService>().As<Storage.Server.Services.Files.IFilePreviewService>().SingleInstance();
         builder.RegisterType<ExpirableEntityService>().As<IExpirableEntityService>().SingleInstance();
-        // type out of the build: builder.RegisterType<BellNotificationsService>().As<IBellNotificationsService>().SingleInstance();
-        // type out of the build: builder.RegisterType<TelegramNotificationService>().As<ITelegramNotificationService>().SingleInstance();
+        builder.RegisterType<BellNotificationsService>().As<IBellNotificationsService>().SingleInstance();
+        builder.RegisterType<TelegramNotificationService>().As<ITelegramNotificationService>().SingleInstance();
         builder.RegisterType<XssProtectionService>().As<IXssProtectionService>().SingleInstance();
-        // type out of the build: builder.RegisterType<MimeMessageBuilder>().As<IMimeMessageBuilder>().SingleInstance();
+        builder.RegisterType<MimeMessageBuilder>().As<IMimeMessageBuilder>().SingleInstance();
         builder.RegisterType<UserEmailService>().As<IUserEmailService>().SingleInstance();
         builder .Register(c => c.Resolve<IConfiguration>().GetSection("EmailFolderDelete").Get<EmailFolderDeleteOptions>() ?? new EmailFolderDeleteOptions()) .AsSelf() .SingleInstance();
         builder.RegisterType<EmailFolderDeleteScheduler>().AsSelf() .SingleInstance();
@@ -338,7 +340,7 @@ internal static class InstallerBridge
         builder.RegisterType<SearchContactsService>() .As<ISearchContactsService>() .SingleInstance();
         builder.RegisterType<AvatarManager>() .As<Storage.Server.Contracts.V2.Users.IAvatarManager>() .SingleInstance();
         builder.RegisterType<SearchDocumentService>() .As<ISearchDocumentService>() .SingleInstance();
-        // type out of the build: builder.RegisterType<SearchEmailService>() .As<Storage.Server.Services.Impl.Contacts.ISearchEmailService>() .SingleInstance();
+        builder.RegisterType<SearchEmailService>() .As<Storage.Server.Services.Impl.Contacts.ISearchEmailService>() .SingleInstance();
         builder.RegisterType<IpFilterService>() .As<IIpFilterService>() .SingleInstance();
         builder.RegisterType<LocalNetworkService>() .As<ILocalNetworkService>() .SingleInstance();
         builder.RegisterType<ProjectFlexibleTableLinkService>() .As<IProjectFlexibleTableLinkService>() .SingleInstance();
@@ -369,7 +371,7 @@ internal static class InstallerBridge
         builder.RegisterType<UserQuotaService>().As<IUserQuotaService>().SingleInstance();
         builder.RegisterType<ModuleAccessService>().As<IModuleAccessService>().SingleInstance();
         builder.RegisterType<RegistrationService>().As<IRegistrationService>().SingleInstance();
-        // type out of the build: builder.RegisterType<EmailNotifyService>().As<IEmailNotifyService>().SingleInstance();
+        builder.RegisterType<EmailNotifyService>().As<IEmailNotifyService>().SingleInstance();
         builder.RegisterType<EmailDomainsService>().As<IEmailDomainsService>().SingleInstance();
         builder.RegisterType<ConfirmService>().As<IConfirmService>().SingleInstance();
         builder.RegisterType<ModuleUrlDataService>().As<IModuleUrlDataService>().SingleInstance();
@@ -378,17 +380,19 @@ internal static class InstallerBridge
         builder.RegisterType<CommonSettingsService>().As<ICommonSettingsService>().SingleInstance();
         builder.RegisterType<QuotaRelationsService>() .As<IQuotaRelationsService>() .SingleInstance();
         builder.RegisterType<MenuTailsService>() .As<IMenuTailsService>() .SingleInstance();
-        // type out of the build: builder.RegisterType<ProhibitingPoliciesService>() .As<IProhibitingPoliciesService>() .SingleInstance();
+        builder.RegisterType<ProhibitingPoliciesService>() .As<IProhibitingPoliciesService>() .SingleInstance();
         builder.RegisterType<ProhibitingPolicyCheckAccessService>() .As<IProhibitingPolicyCheckAccessService>() .SingleInstance();
-        // type out of the build: builder.RegisterType<DiskProhibitingPolicyModuleCheckAccessService>() .Keyed<IProhibitingPolicyModuleCheckAccessService>(Modules.Disk) .SingleInstance();
+        builder.RegisterType<DiskProhibitingPolicyModuleCheckAccessService>() .Keyed<IProhibitingPolicyModuleCheckAccessService>(Modules.Disk) .SingleInstance();
         builder.RegisterType<ProhibitingPolicyValidationService>() .As<IProhibitingPolicyValidationService>() .SingleInstance();
-        // type out of the build: builder.RegisterType<DiskProhibitingPolicyModuleValidationParamsService>() .Keyed<IProhibitingPolicyModuleValidationParamsService>(Modules.Disk) .SingleInstance();
+        builder.RegisterType<DiskProhibitingPolicyModuleValidationParamsService>() .Keyed<IProhibitingPolicyModuleValidationParamsService>(Modules.Disk) .SingleInstance();
         switch (esiaType)
         {
-            // case EsiaType.gasu (type out of the build):
-            //     builder.RegisterType<GasuAuthService>().As<IAuth20Service>().SingleInstance();
-            // case EsiaType.gos (type out of the build):
-            //     builder.RegisterType<GosAuthService>().As<IAuth20Service>().SingleInstance();
+            case EsiaType.gasu:
+                builder.RegisterType<GasuAuthService>().As<IAuth20Service>().SingleInstance();
+                break;
+            case EsiaType.gos:
+                builder.RegisterType<GosAuthService>().As<IAuth20Service>().SingleInstance();
+                break;
             case EsiaType.saml2:
                 builder.RegisterType<Saml2Service>().As<IAuth20Service>().SingleInstance();
                 break;
@@ -398,21 +402,22 @@ internal static class InstallerBridge
             case EsiaType.keycloak:
                 builder.RegisterType<KeyCloakAuthService>().As<IAuth20Service>().SingleInstance();
                 break;
-            // default (type out of the build):
-            //     builder.RegisterType<EtdAuthService>().As<IAuth20Service>().SingleInstance();
+            default:
+                builder.RegisterType<EtdAuthService>().As<IAuth20Service>().SingleInstance();
+                break;
         }
     }
 
     public static void RegisterApi(ContainerBuilder builder)
     {
-        // type out of the build: builder.RegisterType<FederationAdminService>() .As<IFederationAdminService>() .SingleInstance();
+        builder.RegisterType<FederationAdminService>() .As<IFederationAdminService>() .SingleInstance();
         builder.RegisterType<FederationSsoService>() .As<IFederationSsoService>() .SingleInstance();
         builder.RegisterType<FederationApiGateway>() .As<IFederationApiGateway>() .SingleInstance();
         builder.RegisterType<FederationApiClient>() .As<IFederationApiClient>() .SingleInstance();
-        // type out of the build: builder.RegisterType<FederationFeedService>() .As<IFederationFeedService>() .SingleInstance();
+        builder.RegisterType<FederationFeedService>() .As<IFederationFeedService>() .SingleInstance();
         builder.RegisterType<EmailDraftsService>() .As<IEmailDraftsService>() .SingleInstance();
         builder.RegisterType<CheckHealthService>() .As<ICheckHealthService>() .SingleInstance();
-        // type out of the build: builder.RegisterType<ShareEmailService>() .As<IShareEmailService>() .SingleInstance();
+        builder.RegisterType<ShareEmailService>() .As<IShareEmailService>() .SingleInstance();
         builder.RegisterType<CalDavLocalService>() .As<ICalDavLocalService>() .SingleInstance();
         builder.RegisterType<CalDavSettings>() .As<ICalDavSettings>() .SingleInstance();
         builder.RegisterType<CardDavPrincipalProvider>() .As<ICardDavPrincipalProvider>() .SingleInstance();
@@ -442,33 +447,16 @@ internal static class InstallerBridge
     public static readonly string[] RegistrationsOutOfBuild =
     {
         "builder.RegisterType<ShortLinkService>().As<IShortLinkService>().SingleInstance();",
-        "builder.RegisterType<NotificationService>().As<INotificationService>().SingleInstance();",
         "builder.RegisterType<EntityEventsFixationService>().As<IEntityEventsFixationService>().SingleInstance();",
         "builder.RegisterType<EntityEventsReportService>().As<IEntityEventsReportService>().SingleInstance();",
         "builder.RegisterType<FileDlpProcessingExecutor>().As<IFileDlpProcessingExecutor>().SingleInstance();",
         "builder.RegisterType<EventInvitationService>().As<IEventInvitationService>().SingleInstance();",
-        "builder.RegisterType<Storage.Server.Services.Impl.Notifications.UserEventNotificationsService>().As<Storage.Server.Services.Notifications.IUserEventNotificationsService>().SingleInstance();",
-        "builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageService>().As<Storage.Server.Services.Emails.IEmailMessageService>().SingleInstance();",
         "builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageRevokeService>().As<Storage.Server.Services.Emails.IEmailMessageRevokeService>().SingleInstance();",
-        "builder.RegisterType<BellNotificationsService>().As<IBellNotificationsService>().SingleInstance();",
-        "builder.RegisterType<TelegramNotificationService>().As<ITelegramNotificationService>().SingleInstance();",
-        "builder.RegisterType<MimeMessageBuilder>().As<IMimeMessageBuilder>().SingleInstance();",
-        "builder.RegisterType<SearchEmailService>() .As<Storage.Server.Services.Impl.Contacts.ISearchEmailService>() .SingleInstance();",
         "builder.RegisterType<SshEmailServerIntegrationService>().As<ISshEmailServerIntegrationService>().SingleInstance();",
         "builder.RegisterType<LdapExportService>().As<ILdapExportService>().SingleInstance();",
         "builder.RegisterType<ExportUsersService>().As<IExportUsersService>().SingleInstance();",
         "builder.RegisterType<DirectoriesRetentionPeriodSettingsService>().As<IDirectoriesRetentionPeriodSettingsService>().SingleInstance();",
         "builder.RegisterType<FileMigrationService>().As<Storage.Server.Contracts.Services.Files.IFileMigrationService>().SingleInstance();",
-        "builder.RegisterType<EmailNotifyService>().As<IEmailNotifyService>().SingleInstance();",
-        "builder.RegisterType<ProhibitingPoliciesService>() .As<IProhibitingPoliciesService>() .SingleInstance();",
-        "builder.RegisterType<DiskProhibitingPolicyModuleCheckAccessService>() .Keyed<IProhibitingPolicyModuleCheckAccessService>(Modules.Disk) .SingleInstance();",
-        "builder.RegisterType<DiskProhibitingPolicyModuleValidationParamsService>() .Keyed<IProhibitingPolicyModuleValidationParamsService>(Modules.Disk) .SingleInstance();",
-        "builder.RegisterType<GasuAuthService>().As<IAuth20Service>().SingleInstance();",
-        "builder.RegisterType<GosAuthService>().As<IAuth20Service>().SingleInstance();",
-        "builder.RegisterType<EtdAuthService>().As<IAuth20Service>().SingleInstance();",
-        "builder.RegisterType<FederationAdminService>() .As<IFederationAdminService>() .SingleInstance();",
-        "builder.RegisterType<FederationFeedService>() .As<IFederationFeedService>() .SingleInstance();",
-        "builder.RegisterType<ShareEmailService>() .As<IShareEmailService>() .SingleInstance();",
         "builder.RegisterType<SystemMonitoringService>() .As<ISystemMonitoringService>() .SingleInstance();",
         "builder.RegisterType<R7CommonServiceSettings>().As<IR7CommonServiceSettings>().SingleInstance();",
         "builder.RegisterType<R7CommonService>().As<IR7CommonService>().SingleInstance();",

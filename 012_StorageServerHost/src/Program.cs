@@ -18,6 +18,7 @@ using Storage.Server.Controllers.Services.Impl;
 using Storage.Server.Controllers.Services.UserImport;
 using Storage.Server.Host;
 using Storage.Server.Services;
+using Storage.Server.Services.Impl.Federation;
 using Storage.Server.Services.Impl.Locks;
 using Storage.Server.Services.UserActions;
 
@@ -71,6 +72,10 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         .OnlyIf(r => r.IsRegistered(new TypedService(typeof(ProcessRegistryService))));
     container.RegisterType<UserActionServiceHost>().As<IHostedService>().SingleInstance()
         .OnlyIf(r => r.IsRegistered(new TypedService(typeof(IUserActionService))));
+    // Federation replication (pull from the partner servers), which no installer registers: one instance for the
+    // hosted loop and the 009 sync handler.
+    container.RegisterType<FederationReplicationService>().AsSelf().SingleInstance();
+    container.RegisterType<FederationReplicationServiceHost>().As<IHostedService>().SingleInstance();
 
     // The bus handlers of 009 and of the chat server (008), resolved per message.
     container.RegisterAssemblyTypes(Assembly.Load("Storage.Server.Processing"), typeof(TcpChatServer).Assembly)
@@ -83,7 +88,9 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
                     && t.Name.EndsWith("Service", StringComparison.Ordinal) && t != typeof(LocalAuthenticationServiceProxy)
                     && t != typeof(DocumentPartialUploadService))
         .AsImplementedInterfaces().AsSelf().InstancePerLifetimeScope();
-    container.RegisterType<DocumentPartialUploadService>().As<IDocumentPartialUploadService>().SingleInstance();
+    container.RegisterType<DocumentPartialUploadService>().AsSelf().As<IDocumentPartialUploadService>().SingleInstance();
+    // The WebDAV store of the WebDAV service (and its lock store).
+    container.RegisterType<WebDavRepository>().As<IWebDavRepository>().InstancePerLifetimeScope();
     container.RegisterUserImport();
     // The OIDC controller's sign-in proxy, under its own interface only (it wraps the ILocalAuthenticationService it
     // also implements).
@@ -116,6 +123,10 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterType<TcpChatServer>().AsSelf().SingleInstance();
     container.RegisterType<WsClientRegistry>().As<IWsClientRegistry>().SingleInstance();
     container.RegisterType<WsMessageProcessingService>().As<IWsMessageProcessingService>().SingleInstance();
+    // The document sync of the WebSocket side (DocumentSyncService, once it is in 008's build).
+    container.RegisterAssemblyTypes(typeof(TcpChatServer).Assembly)
+        .Where(t => typeof(IDocumentSyncService).IsAssignableFrom(t) && !t.IsAbstract)
+        .As<IDocumentSyncService>().SingleInstance();
 });
 
 // Sign-in: the 006 handler on the "BasicAuthentication" scheme.

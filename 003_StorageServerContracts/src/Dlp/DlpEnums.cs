@@ -47,7 +47,9 @@ namespace Storage.Server.Contracts.Dlp
         /// <summary>Applying a required approval (004 DocumentService/DirectoryService of another version); a new free bit.</summary>
         ApproveRequiredApply = 1 << 7,
         /// <summary>No action given; the same as None (FileDlpProcessingStartMessageHandler scans it as Scan).</summary>
-        Default = None
+        Default = None,
+        /// <summary>Copy of a document, scanned for the organisation of the user who copies (006 LocalDocumentsService of another version); a new free bit.</summary>
+        DocumentCopy = 1 << 8
     }
 
     /// <summary>

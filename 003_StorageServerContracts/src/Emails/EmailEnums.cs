@@ -34,6 +34,9 @@ namespace Storage.Server.Contracts.Emails
         /// <summary>Message sent directly by the server administrator (EmailServerController); value not in the other version.</summary>
         DirectSend = 8,
 
+        /// <summary> Counter proposal of an event time (EmailNotifyService of 004, another version); the next free number </summary>
+        EventCounter = 9,
+
         /// <summary> Names of another version (004 Tasks): a stored MIME message; the same as Message </summary>
         MIME = Message,
         /// <summary> A new message; the same as Message </summary>

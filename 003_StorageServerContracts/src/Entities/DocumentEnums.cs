@@ -17,7 +17,11 @@ namespace Storage.Server.Contracts.Entities
         /// <summary>Text of another entity (004 DocumentService/DirectoryService of another version); a new value.</summary>
         EntityText = 7,
         /// <summary>Type hidden from the user (004 DocumentService/DirectoryService of another version); a new value.</summary>
-        Unknown = -1
+        Unknown = -1,
+        /// <summary>Label of an application (006 LocalDocumentService of another version: copied as a label, never downloaded); a new value.</summary>
+        App = 8,
+        /// <summary>Label of a page (006 LocalDocumentService of another version: copied as a label, never downloaded); a new value.</summary>
+        PageLabel = 9
     }
 
     public enum DocumentKind

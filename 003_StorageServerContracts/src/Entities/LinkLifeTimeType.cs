@@ -51,6 +51,24 @@ namespace Storage.Server.Contracts.Entities
         SixMonths = 25,
 
         /// <summary>A link that lives as long as its entity (ProjectController of another version): the same as Unlimited.</summary>
-        EntityLifeTime = Unlimited
+        EntityLifeTime = Unlimited,
+
+        /// <summary>A link to a document that may be an older one than its target: the download checks the user's rights to the document (006 LocalDocumentService of another version); a new value.</summary>
+        NotLastVersionOfDocument = 26,
+
+        /// <summary>A link to a previous version file of a document (its Version holds the file id) (006 LocalDocumentService of another version); a new value.</summary>
+        PreviousVersionFile = 27,
+
+        /// <summary>Editor key link of a document opened by its id (006 LocalDocumentsService of another version); a new value.</summary>
+        GetKeyOne = 28,
+
+        /// <summary>Editor key link made from a folder or one-time link for one of its documents (006 LocalDocumentsService of another version); a new value.</summary>
+        GetKeyFour = 29,
+
+        /// <summary>Link to an editor version file, valid four hours (006 LocalDocumentsService of another version); a new value.</summary>
+        GetKeyFive = 30,
+
+        /// <summary>A link that opens its document in the editor once, through a new key link (006 LocalDocumentsService of another version); a new value.</summary>
+        OneTimeOpenFile = 31
     }
 }

@@ -220,6 +220,18 @@ namespace Storage.Server.Contracts.Files
         /// <summary>Folder type of another version (004 ProhibitingPoliciesService: folder of chat video messages); this version has no such folder: a distinct negative value that no folder carries.</summary>
         VideoMessages = -45,
         /// <summary>The user's documents as 004 ProhibitingPoliciesService and 006 DocumentDirectoryController name them: the same as MyDocument.</summary>
-        Documents = MyDocument
+        Documents = MyDocument,
+        /// <summary>Folder type of another version (006 LocalDocumentService: no copies into or out of it, no new files in it); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Screenshots = -46,
+        /// <summary>Folder type of another version (006 LocalDocumentService: files attached to project comments, no copies or new files in it); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        ProjectComments = -47,
+        /// <summary>Section of another version (006 DocumentDirectoryController: a section root opened by its type); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Incoming = -48,
+        /// <summary>Section of another version (006 DocumentDirectoryController: a section root opened by its type); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Outgoing = -49,
+        /// <summary>Section of another version (006 DocumentDirectoryController: a section root opened by its type); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Shortcut = -50,
+        /// <summary>Folder type of another version (006 DocumentDirectoryController: the one type besides a plain folder that AddSubDirectory may create); a distinct negative value.</summary>
+        Secure = -51
     }
 }

@@ -23,7 +23,10 @@ namespace Storage.Server.Contracts.Notifications
         Manual = User,
 
         /// <summary> Taken from the settings; the same as CalendarSettings </summary>
-        FromSettings = CalendarSettings
+        FromSettings = CalendarSettings,
+
+        /// <summary> Made from the calendar settings template (UserEventNotificationsService of 004, another version); the same as CalendarSettings </summary>
+        CalendarSettingsTemplate = CalendarSettings
     }
 
     /// <summary>
@@ -41,7 +44,10 @@ namespace Storage.Server.Contracts.Notifications
         Day = 2,
 
         /// <summary> Неделя </summary>
-        Weeks = 3
+        Weeks = 3,
+
+        /// <summary> Name of another version (UserEventNotificationsService of 004); the same as Minute </summary>
+        Minutes = Minute
     }
 
     /// <summary> Статус реферальной уведомленя </summary>
@@ -54,6 +60,13 @@ namespace Storage.Server.Contracts.Notifications
         InProgress = 1,
 
         /// <summary> Завершено </summary>
-        Completed = 2
+        Completed = 2,
+
+        /// <summary> Names of another version (EmailNotifyService, UserEventNotificationsService of 004): waiting to be picked up (status 0), a send task made, no occurrence left </summary>
+        Waiting = Registered,
+        Pending = Registered,
+        Scheduled = InProgress,
+        Sent = InProgress,
+        Expired = Completed
     }
 }

@@ -983,8 +983,8 @@ namespace Storage.Server.Services.Impl.Emails
                 {
                     EventIds = new List<long> { notification.EventId },
                     User = user,
-                    StartDate = notification.NotifyAt.AddDays(-ReminderLookbehindDays),
-                    EndDate = scheduledAt.AddDays(days)
+                    StartDate = notification.NotifyAt.Value.AddDays(-ReminderLookbehindDays),
+                    EndDate = scheduledAt.Value.AddDays(days)
                 });
 
                 if (UserEventNotificationOccurrences.FindNext(events, notification) != null)

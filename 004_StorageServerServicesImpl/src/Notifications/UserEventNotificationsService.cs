@@ -11,9 +11,7 @@ using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities.Calendar;
 using Storage.Server.Contracts.Events;
-using Storage.Server.Contracts.Extensions;
 using Storage.Server.Contracts.Helpers;
-using Storage.Server.Contracts.Internal.Integration;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Notifications;
 using Storage.Server.Dal;
@@ -202,8 +200,8 @@ public sealed class UserEventNotificationsService : IUserEventNotificationsServi
             EntityType = entityType,
             EntityId = notification.Id,
             Key = key,
-            Date = notification.NotifyAt,
-            Hash = DiffEntitiesExtensions.GetEntityHash(notification.Id, entityType, key)
+            Date = notification.NotifyAt.Value,
+            Hash = notification.Id.GetEntityHash(entityType, key)
         };
 
         return _eventNotificationRepository.SaveReminderTask(reminderTask);
@@ -340,7 +338,7 @@ public sealed class UserEventNotificationsService : IUserEventNotificationsServi
         // participants, receives reminders. The requesting user is excluded because that user's
         // reminders were handled above.
         var accessRights = _accessRightsRepository.Get(EntityTypes.Calendar, request.Event.CalendarId)
-            .Where(ar => ar.Type >= AccessRightType.View).ToList();
+            .Where(ar => ar.Type >= AccessType.View).ToList();
         var users = new List<User>();
         if (accessRights.FastAny())
         {

@@ -22,7 +22,7 @@ namespace Storage.Server.Services.Impl.ProhibitingPolicies
 {
     new ProhibitingPolicyModule
     {
-        Module = Modules.Files,
+        Module = Modules.Disk,
         Actions = new List<ModuleAction>
         {
             new ModuleAction
@@ -41,7 +41,7 @@ namespace Storage.Server.Services.Impl.ProhibitingPolicies
                                 InputType = ProhibitingParamInputTypes.Checklist,
                                 Value = new List<AccessType>
                                 {
-                                    AccessType.Downloading
+                                    AccessType.Download
                                 }
                             },
                             new ModuleActionEntityParam
@@ -51,7 +51,7 @@ namespace Storage.Server.Services.Impl.ProhibitingPolicies
                                 Value = new List<DirectoryType>
                                 {
                                     DirectoryType.Documents,
-                                    DirectoryType.Gallery,
+                                    DirectoryType.Photo,
                                     DirectoryType.VideoMessages
                                 }
                             }
@@ -205,7 +205,7 @@ namespace Storage.Server.Services.Impl.ProhibitingPolicies
                 // Category ownership is checked against the customer the policy has after the
                 // update, not the one it had before.
                 ValidateCategoryMembers(members, upsertResult.CustomerId);
-                UpdateMembersByType(policy.Id, members, EntityTypes.Group);
+                UpdateMembersByType(policy.Id, members, EntityTypes.Role);
                 UpdateMembersByType(policy.Id, members, EntityTypes.User);
                 UpdateMembersByType(policy.Id, members, EntityTypes.Category);
                 // The members cache is cleared once, after all three types are written.
@@ -594,7 +594,7 @@ namespace Storage.Server.Services.Impl.ProhibitingPolicies
                     continue;
                 }
 
-                if (category.Type == CategoryType.Customer && category.CustomerId != customerId)
+                if (category.Type == CategoryType.Admin && category.CustomerId != customerId)
                 {
                     errors.Add($"Category {categoryId} belongs to another customer");
                 }

@@ -25,12 +25,13 @@ using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Common;
 using Storage.Server.Common.Helpers;
 using DocumentRequest = Storage.Server.Services.Documents.Entities.DocumentRequest;
 using Storage.Server.Contracts.Dlp;
 using LinkService = Storage.Server.Services.AccessRights.ILinkService;
-using CacheService = Storage.Server.Services.ICache<string, List<Storage.Server.Services.Documents.Entities.DocumentDirectoryDataModel>>;
+using CacheService = Storage.Server.Services.ICache<string, System.Collections.Generic.List<Storage.Server.Services.Documents.Entities.DocumentDirectoryDataModel>>;
 using CacheDeleteService = Storage.Server.Services.ICache<string, string>;
 
 namespace Storage.Server.Controllers.Controllers
@@ -111,7 +112,7 @@ namespace Storage.Server.Controllers.Controllers
             var hasCreationDateFilter = creationDateRange.From != null;
             // The name mask is parsed before any service call so that a malformed mask fails the
             // whole request with 400 and no search runs.
-            if (mask.Status == DocumentNameMaskStatus.Error)
+            if (mask.Status == DocumentNameMaskStatus.Invalid)
                 throw new ApiException(ApiStatusCode.BadRequest, mask.Error);
 
             var directoryRequest = new DocumentDirectoryRequest
@@ -222,7 +223,7 @@ namespace Storage.Server.Controllers.Controllers
                 foreach (DirectoryType documentType in Enum.GetValues<DirectoryType>())
                 {
                     if (documentType != DirectoryType.None &&
-                        documentType != DirectoryType.All &&
+                        documentType != DirectoryType.Unknown &&
                         type.HasFlag(documentType) &&
                         !list.Contains(documentType))
                     {
@@ -309,7 +310,7 @@ namespace Storage.Server.Controllers.Controllers
             // directory replaces any id passed in. Other types are ignored.
             if (type != null && user != null)
             {
-                if (type ==  DirectoryType.MyDocument || type == DirectoryType.Trash || type == DirectoryType.Template || type == DirectoryType.Incoming || type == DirectoryType.Outgoing || type == DirectoryType.Shared || type == DirectoryType.Shortcut || type == DirectoryType.Favorite)
+                if (type ==  DirectoryType.MyDocument || type == DirectoryType.Trash || type == DirectoryType.Templates || type == DirectoryType.Incoming || type == DirectoryType.Outgoing || type == DirectoryType.Shared || type == DirectoryType.Shortcut || type == DirectoryType.Favorite)
                 {
                     var dir = _directoryService.GetDirectory(type.Value, user);
                     if (dir != null)
@@ -347,7 +348,7 @@ namespace Storage.Server.Controllers.Controllers
                     new UserActionData
                     {
                         UserId = user?.Id ?? -1,
-                        Type = UserActionType.OpenDirByUID,
+                        Type = UserActionType.DirectoryOpenUid,
                         Date = DateTime.UtcNow,
                         EntityId = request.AccessByLink?.EntityId,
                         CustomerId = user?.CustomerId,
@@ -598,7 +599,7 @@ namespace Storage.Server.Controllers.Controllers
                 EntityType = EntityTypes.Directory,
                 Type = request.AccessType.Value,
                 RoleIds = request.ToRoleIds,
-                Notify = request.Notify || (int)request.AccessType.Value > (int)AccessType.Special,
+                Notify = request.Notify || (int)request.AccessType.Value > (int)AccessType.None,
                 Recursive = request.Recursive ?? true,
                 ApiContext = GetApiContext()
             };
@@ -682,7 +683,7 @@ namespace Storage.Server.Controllers.Controllers
             var directory = _directoryService.GetDirectory(id);
             // The action is logged before the directory is marked read, and the log still runs
             // when the directory is not found, with an empty name.
-            _actionService.LogUserActions(CurrentIdentity.User.Id, UserActionType.ViewDirectory, new { id }, "Директория '" + directory?.Name + "' помечена как прочитанная", EntityTypes.Directory, id);
+            _actionService.LogUserActions(CurrentIdentity.User.Id, UserActionType.MarkAsReadDirectory, new { id }, "Директория '" + directory?.Name + "' помечена как прочитанная", EntityTypes.Directory, id);
             _directoryService.MarkDirectoryAsRead(id, CurrentIdentity.User, DateTime.UtcNow);
             return Ok(true);
         }
@@ -798,7 +799,7 @@ namespace Storage.Server.Controllers.Controllers
             {
                 destId = id;
             }
-            var taskId = _directoryService.CreateArchiveDirectory(id, CurrentUser, destId);
+            var taskId = _directoryService.CreateArchiveDirectory(id, CurrentUser, destId, null, null);
             return Ok(new UserTaskResponseModel { TaskId = taskId });
         }
 
@@ -932,7 +933,7 @@ namespace Storage.Server.Controllers.Controllers
             var userAction = new UserActionData
             {
                 UserId = CurrentUser?.Id ?? -1,
-                Type = UserActionType.CreateDir,
+                Type = UserActionType.AddDirectory,
                 Date = DateTime.UtcNow,
                 EntityType = EntityTypes.Directory,
                 EntityId = addSubDirectory.Id,
@@ -955,7 +956,7 @@ namespace Storage.Server.Controllers.Controllers
         [HttpGet, Route("GenerateLink")]
         [RequiresResolvedPermission(typeof(MyDocumentsDirectoryIdPermissionResolver), AllowEmpty = true)]
         public IActionResult GenerateLink(long id,
-            LinkLifeTimeType lifeTime = LinkLifeTimeType.Small,
+            LinkLifeTimeType lifeTime = LinkLifeTimeType.SingleCall,
             AccessType accessType = AccessType.None)
         {
             var link = _linkService.CreateLink(new LinkItem { EntityId = id, LifeTime = lifeTime, AccessType = accessType, EntityType = EntityTypes.Directory }, CurrentUser, null, GetApiContext());
@@ -968,7 +969,7 @@ namespace Storage.Server.Controllers.Controllers
         public List<DocumentDirectoryDataModel> GetSubDirectory(long id)
         {
             var directory = _directoryService.GetDirectory(id);
-            _actionService.LogUserActions(CurrentIdentity.User.Id, UserActionType.ReadDirs, new { id }, "Получение поддиректорий для '" + directory?.Name + "'");
+            _actionService.LogUserActions(CurrentIdentity.User.Id, UserActionType.GetSubDirectories, new { id }, "Получение поддиректорий для '" + directory?.Name + "'");
             return _documentService.GetSubDirectory(new DocumentDirectoryRequest
                                                         {
                                                             Id = id,
@@ -1131,7 +1132,7 @@ namespace Storage.Server.Controllers.Controllers
         public IActionResult HasWritable(long id)
         {
             var directory = _directoryService.GetDirectory(id);
-            _actionService.LogUserActions(CurrentIdentity.User.Id, UserActionType.HasRightWrite, new { id }, "Проверка прав доступа на запись в директорию '" + directory?.Name + "'", EntityTypes.Directory, id);
+            _actionService.LogUserActions(CurrentIdentity.User.Id, UserActionType.CheckDirectoryRights, new { id }, "Проверка прав доступа на запись в директорию '" + directory?.Name + "'", EntityTypes.Directory, id);
             // Directory write rights are needed first; after that the result is the caller's right
             // to the "arm" application.
             if(!_accessRightsService.HasRights(id, CurrentIdentity.User, EntityTypes.Directory, AccessType.Write))

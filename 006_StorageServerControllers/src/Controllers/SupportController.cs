@@ -113,9 +113,9 @@ namespace Storage.Server.Controllers.Controllers
             }
             var file = request.File;
             var isAnonymous = CurrentUser == null;
-            var fileAccessModifier = isAnonymous || request.FileAccessModifier != FileAccessModifier.PersonalPrivateDocument
-                ? FileAccessModifier.PersonalDocument
-                : FileAccessModifier.PersonalPrivateDocument;
+            var fileAccessModifier = isAnonymous || request.FileAccessModifier != FileAccessModifier.Private
+                ? FileAccessModifier.Public
+                : FileAccessModifier.Private;
             var currentUser = CurrentUser ?? new User {Id = AnonymousOwnerId};
 
             if (file == null)

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using Microsoft.AspNetCore.Http;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Files;
 
 /// <summary>
@@ -18,10 +20,12 @@ public static class DocumentUploadHelpers
     public const string DirectoryTypeHeader = "DirectoryType";
     public const string DocumentIdHeader = "DocumentId";
     public const string NameHeader = "Name";
+    public const string RoleIdsHeader = "RoleIds";
+    public const string UserIdsHeader = "UserIds";
 
     /// <summary>
     /// Builds the upload info from the headers: "Directories" (ids separated by commas) or
-    /// "DirectoryId", "DirectoryType" (name or number), "DocumentId" and "Name" (URL-encoded when it
+    /// "DirectoryId", "DirectoryType" (name or number), "DocumentId", "RoleIds" and "UserIds" (ids to share with) and "Name" (URL-encoded when it
     /// holds '%'). Missing or unreadable headers leave their field unset.
     /// </summary>
     public static DocumentUploadInfo ParseHeader(HttpRequest request)
@@ -53,6 +57,18 @@ public static class DocumentUploadHelpers
             info.DocumentId = documentId;
         }
 
+        var roleIds = ParseIds(headers[RoleIdsHeader].ToString());
+        if (roleIds.Count > 0)
+        {
+            info.RoleIds = roleIds.ToArray();
+        }
+
+        var userIds = ParseIds(headers[UserIdsHeader].ToString());
+        if (userIds.Count > 0)
+        {
+            info.UserIds = userIds.ToArray();
+        }
+
         var name = headers[NameHeader].ToString();
         if (!string.IsNullOrWhiteSpace(name))
         {
@@ -60,6 +76,21 @@ public static class DocumentUploadHelpers
         }
 
         return info;
+    }
+
+    /// <summary>
+    /// Checks a multipart upload: at least one file must come, and the upload info must name the
+    /// target directory (see <see cref="DocumentUploadInfo.Validate"/>). Returns that directory.
+    /// </summary>
+    public static long Validate(this IFormFileCollection files, DocumentUploadInfo info)
+    {
+        ArgumentNullException.ThrowIfNull(info);
+        if (files == null || files.Count == 0)
+        {
+            throw new ApiException(ApiStatusCode.BadRequest, "No files to upload");
+        }
+
+        return info.Validate();
     }
 
     private static List<long> ParseIds(string value)

@@ -33,6 +33,12 @@ public sealed class DocumentUploadInfo
 
     public ApiContext ApiContext { get; set; }
 
+    /// <summary>Roles the uploaded document is shared with.</summary>
+    public long[] RoleIds { get; set; }
+
+    /// <summary>Users the uploaded document is shared with.</summary>
+    public long[] UserIds { get; set; }
+
     /// <summary>
     /// The directory the file goes to: the first of <see cref="Directories"/>. Without one the
     /// upload is refused with BadRequest.

@@ -72,6 +72,29 @@ public static class MultipartRequestHelper
         return null;
     }
 
+    /// <summary>
+    /// Reads the first file section like <see cref="Multipart"/> and hands its content and
+    /// description to <paramref name="handler"/>; the content stream is closed afterwards.
+    /// Returns the file description, or null (with a model error) when the request holds no file.
+    /// </summary>
+    public static FileResult MultipartSecond(this HttpRequest request, ModelStateDictionary modelState, Action<Stream, FileResult> handler)
+    {
+        ArgumentNullException.ThrowIfNull(handler);
+
+        var file = request.Multipart(modelState);
+        if (file == null)
+        {
+            return null;
+        }
+
+        using (var stream = file.Stream)
+        {
+            handler(stream, file);
+        }
+
+        return file;
+    }
+
     private static Stream CopyToSeekable(Stream body)
     {
         var memory = new MemoryStream();

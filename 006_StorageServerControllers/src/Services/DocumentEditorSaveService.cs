@@ -6,7 +6,6 @@ using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Extensions;
 using Storage.Server.Dal.Files;
 using Storage.Server.Services.AccessRights;
 using Storage.Server.Controllers.Services.Entities;
@@ -118,9 +117,9 @@ public sealed class DocumentEditorSaveService : IDocumentEditorSaveService
         // passes the link's version to the upload call.
         var result = request.Content != null
             ? _localDocumentService.UploadContent(request.Content, link.EntityId, authorUser,
-                null, true, active, published: false, link: writeLink, expectedVersion: link.Version, context: request.Context)
+                null, true, active, accessLink: writeLink, expectedCurrentFileId: link.Version, context: request.Context)
             : _localDocumentService.Upload(request.ContentUrl, link.EntityId, authorUser,
-                null, true, active, published: false, link: writeLink, expectedVersion: link.Version, context: request.Context);
+                null, true, active, accessLink: writeLink, expectedCurrentFileId: link.Version, context: request.Context);
 
         var savedFile = result.FirstOrDefault();
 
@@ -130,8 +129,8 @@ public sealed class DocumentEditorSaveService : IDocumentEditorSaveService
         {
             try
             {
-                _localDocumentService.SaveVersionChanges(changesUrl: request.ChangesUrl,
-                    documentId: link.EntityId, versionId: savedFile.FileId, user: authorUser);
+                _localDocumentService.SaveVersionChanges(url: request.ChangesUrl,
+                    documentId: link.EntityId, versionFileId: savedFile.FileId, user: authorUser);
             }
             catch (Exception ex)
             {

@@ -10,6 +10,7 @@ using Storage.Server.Services.Projects.Entities;
 using System.Collections.Generic;
 using System.Threading;
 using Storage.Server.Contracts.Projects;
+using Storage.Server.Services.Projects.Entities;
 
 namespace Storage.Server.Controllers.Services
 {

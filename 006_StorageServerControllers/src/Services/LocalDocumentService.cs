@@ -197,7 +197,7 @@ namespace Storage.Server.Controllers.Services
                 return false;
             }
 
-            return user.ApiContext?.Module == Modules.Files;
+            return user.ApiContext?.Module == Modules.Disk;
         }
 
         public long GetOldLink(long id, Contracts.Models.User user)
@@ -215,12 +215,12 @@ namespace Storage.Server.Controllers.Services
         {
             ArgumentNullException.ThrowIfNull(user, nameof(user));
 
-            if (!_sharedService.HasRights(EntityTypes.Doc, entityId, user, AccessType.Read))
+            if (!_sharedService.HasRights(EntityTypes.Document, entityId, user, AccessType.Read))
             {
                 throw new ApiException(ApiStatusCode.NotAcceptable, $"User {user.Id} does not have access rights to document {entityId}");
             }
 
-            var accessRights = _sharedService.CheckAccessRightResponse(EntityTypes.Doc, entityId, user);
+            var accessRights = _sharedService.CheckAccessRightResponse(EntityTypes.Document, entityId, user);
 
             var ids = new List<long>();
 
@@ -231,7 +231,7 @@ namespace Storage.Server.Controllers.Services
 
             if (accessRights.UserAccessRights.FastAny())
             {
-                ids.AddRange(accessRights.UserAccessRights.Where(u => u.Type > UserAccessType.None).Select(x => x.PrincipalId));
+                ids.AddRange(accessRights.UserAccessRights.Where(u => u.Type > AccessType.None).Select(x => x.PrincipalId));
             }
 
             if (accessRights.RoleAccessRights.FastAny())
@@ -255,7 +255,7 @@ namespace Storage.Server.Controllers.Services
                 foreach (var item in _userService.GetByIds(ids, false))
                 {
                     item.ApiContext = user.ApiContext; // пробрасывем контекст запроса для того, чтобы в маппинге понимали, что за устройство просит маппинг
-                    users.Add(_userService.Map(item, MappingUserFlags.Avatar | MappingUserFlags.CustomerInfo, availableCustomers));
+                    users.Add(_userService.Map(item, MappingUserFlags.Default, availableCustomers));
                 }
 
                 return users;
@@ -337,7 +337,7 @@ namespace Storage.Server.Controllers.Services
 
             var uploadDlpStatus = IsDiskModule(user) && _fileDlpProcessingService != null
                 ? (DlpUploadStatus)_fileDlpProcessingService.GetUploadStatus(saved.Id, customerId)
-                : DlpUploadStatus.NotRequired;
+                : DlpUploadStatus.None;
 
             var result = new FileEntityExt
             {
@@ -442,7 +442,7 @@ namespace Storage.Server.Controllers.Services
             var document = _documentService.GetDocuments(request).FirstOrDefault();
 
             document.ThrowAccessRights();
-            document.IsExcludedByUser = _userAccessExcludesService.HasExcludes(document.Id, EntityTypes.Doc, user);
+            document.IsExcludedByUser = _userAccessExcludesService.HasExcludes(document.Id, EntityTypes.Document, user);
             return document;
         }
 
@@ -472,13 +472,13 @@ namespace Storage.Server.Controllers.Services
             {
                 if (doNotCheckRights)
                 {
-                    _readRepository.Add(id, user.Id, EntityTypes.Doc);
+                    _readRepository.Add(id, user.Id, EntityTypes.Document);
 
                 }
                 else
                 {
                     CheckAccessToFile(id, user, null, AccessType.None);
-                    _readRepository.Add(id, user.Id, EntityTypes.Doc);
+                    _readRepository.Add(id, user.Id, EntityTypes.Document);
                 }
                 return true;
             }
@@ -498,7 +498,7 @@ namespace Storage.Server.Controllers.Services
             var actions = new List<UserActionData>();
             foreach (var sourceDocumentId in request.Ids)
             {
-                var doc = CheckAccessToFile(sourceDocumentId, request.User, null, AccessType.Copy);
+                var doc = CheckAccessToFile(sourceDocumentId, request.User, null, AccessType.Write);
                 EnsureFileOperationAllowed(doc, request.User);
                 var sourceDocName = doc.Name;
                 var sourceParentDirId = doc.DirectoryId;
@@ -547,7 +547,7 @@ namespace Storage.Server.Controllers.Services
                     CheckDirectory(otherDirectory);
                 }
 
-                if (!_directoryService.HasRightsToDirectory(otherDirectory.Id, request.User, AccessType.Copy))
+                if (!_directoryService.HasRightsToDirectory(otherDirectory.Id, request.User, AccessType.Write))
                 {
                     throw new ApiException(ApiStatusCode.NotAcceptable, $"Access deny to directory {otherDirectory.Id}");
                 }
@@ -556,12 +556,12 @@ namespace Storage.Server.Controllers.Services
 
                 switch (doc.Type)
                 {
-                    case DocumentType.Doc:
+                    case DocumentType.Common:
                         doc.Hash = string.Empty;
                         var cloneNew = _fileService.CopyToDirectory(fileId, doc.DirectoryId, name, request.User);
                         doc = _documentService.SaveDocument(cloneNew, doc.DirectoryId, request.User, null, null, null, request.User?.ApiContext?.Module ?? request.ApiContext?.Module);
                         items.Add(doc.Map());
-                        _categoryService.CopyCategories(sourceDocumentId, doc.Id, EntityTypes.Doc, request.User); // копируем категории
+                        _categoryService.CopyCategories(sourceDocumentId, doc.Id, EntityTypes.Document, request.User); // копируем категории
                         atLeastOneDocumentCopied = true;
                         break;
                     case DocumentType.Label:
@@ -597,7 +597,7 @@ namespace Storage.Server.Controllers.Services
                 Date = DateTime.UtcNow,
                 UserId = request.User.Id,
                 EntityId = sourceDocumentId,
-                EntityType = EntityTypes.Doc,
+                EntityType = EntityTypes.Document,
                 Type = UserActionType.CopyDocument,
                 CustomerId = request.User.CustomerId,
                 Obj = new DocumentUserActionJson
@@ -660,12 +660,12 @@ namespace Storage.Server.Controllers.Services
             CheckAccessToFile(id, user, null, AccessType.None);
             if (status == 1)
             {
-                _favoriteRepository.Add(new long[] { id }, user.Id, EntityTypes.Doc);
+                _favoriteRepository.Add(new long[] { id }, user.Id, EntityTypes.Document);
             }
 
             if (status == 0)
             {
-                _favoriteRepository.Remove(new long[] { id }, user.Id, EntityTypes.Doc);
+                _favoriteRepository.Remove(new long[] { id }, user.Id, EntityTypes.Document);
             }
 
             return true;
@@ -747,7 +747,7 @@ namespace Storage.Server.Controllers.Services
                 }
             }
 
-            if (link.EntityType == EntityTypes.Offline)
+            if (link.EntityType == EntityTypes.OfflineDocument)
             {
                 if (!document.OfflineFileId.HasValue)
                 {
@@ -800,8 +800,8 @@ namespace Storage.Server.Controllers.Services
                 new()
                 {
                     UserId = user?.Id ?? link.UserId,
-                    Type = UserActionType.DocumentDownloaded,
-                    EntityType = EntityTypes.Doc,
+                    Type = UserActionType.DownloadDocumentByLink,
+                    EntityType = EntityTypes.Document,
                     EntityId = document.Id,
                     Date = DateTime.UtcNow,
                     CustomerId = user?.CustomerId,
@@ -928,7 +928,7 @@ namespace Storage.Server.Controllers.Services
             {
                 var dirId = request.DirectoryId.Value;
                 var accessTypes = _directoryService.GetDirectoryHasRights(dirId, user, AccessType.None)
-                                  ?? _directoryService.GetDirectoryHasRights(dirId, user, AccessType.Upload);
+                                  ?? _directoryService.GetDirectoryHasRights(dirId, user, AccessType.OnlyUpload);
                 if (accessTypes == null)
                 {
                     throw new ApiException(
@@ -978,7 +978,7 @@ namespace Storage.Server.Controllers.Services
                 }
 
                 string base64 = null;
-                var status = FilePreviewStatus.NoPreview;
+                var status = FilePreviewStatus.NotAvailable;
 
                 if (doc.PreviewFileId == null)
                 {
@@ -988,7 +988,7 @@ namespace Storage.Server.Controllers.Services
                 {
                     var bytes = await _documentService.GetFilePreview(doc.PreviewFileId.Value, user).ConfigureAwait(false);
                     base64 = System.Convert.ToBase64String(bytes);
-                    status = FilePreviewStatus.ReadyForOperation;
+                    status = FilePreviewStatus.Success;
                 }
 
                 list.Add(new FilePreviewResponse()
@@ -1248,8 +1248,8 @@ namespace Storage.Server.Controllers.Services
                 new UserActionData
                 {
                     UserId = user?.Id ?? -1,
-                    Type = UserActionType.LoadDocument,
-                    EntityType = EntityTypes.Doc,
+                    Type = UserActionType.DownloadDocument,
+                    EntityType = EntityTypes.Document,
                     Date = DateTime.UtcNow,
                     EntityId = doc.Id,
                     CustomerId = user?.CustomerId,
@@ -1347,7 +1347,7 @@ namespace Storage.Server.Controllers.Services
                         FileName = safeName,
                         Checks = FileUploadChecksExtensions.WithTargetDirectoryQuotaOnly(
                             FileUploadChecks.All,
-                            accessLink != null && accessLink.AccessType == AccessType.Upload),
+                            accessLink != null && accessLink.AccessType == AccessType.OnlyUpload),
                         ApiContext = context
                     });
                 }
@@ -1359,7 +1359,7 @@ namespace Storage.Server.Controllers.Services
 
                 if (user != null)
                 {
-                    _readRepository.Add(id, user.Id, EntityTypes.Doc);
+                    _readRepository.Add(id, user.Id, EntityTypes.Document);
                 }
 
                 var currentDocument = _documentRepository.GetShort([id]).FirstOrDefault();
@@ -1377,7 +1377,7 @@ namespace Storage.Server.Controllers.Services
                 using (var fileStream = new MemoryStream(content))
                 {
                     fileStream.Position = 0;
-                    var modifier = FileAccessModifier.OnlyMy;
+                    var modifier = FileAccessModifier.Private;
                     var file = new FileResult
                     {
                         File = new FileDataModel
@@ -1408,9 +1408,9 @@ namespace Storage.Server.Controllers.Services
                             ? FileUploadChecks.None
                             : FileUploadChecks.All;
 
-                        if (accessLink != null && accessLink.AccessType == AccessType.Upload)
+                        if (accessLink != null && accessLink.AccessType == AccessType.OnlyUpload)
                         {
-                            uploadChecks = FileUploadChecks.Quotas;
+                            uploadChecks = FileUploadChecks.TargetDirectoryQuotaOnly;
                         }
 
                         _documentService.SaveExists(file, user, device, doc, uploadChecks, context);
@@ -1424,7 +1424,7 @@ namespace Storage.Server.Controllers.Services
                             doc,
                             expectedCurrentFileId.Value,
                             !skipFileGroupValidation,
-                            accessLink != null && accessLink.AccessType == AccessType.Upload,
+                            accessLink != null && accessLink.AccessType == AccessType.OnlyUpload,
                             context);
                     }
 
@@ -1478,8 +1478,8 @@ namespace Storage.Server.Controllers.Services
                     MimeType = "application/zip",
                     Description = $"Пакет изменений версии {versionFileId}",
                     OwnerId = user.Id,
-                    AccessModifier = (int)FileAccessModifier.OnlyMy,
-                    Status = FileStatus.Locking,
+                    AccessModifier = (int)FileAccessModifier.Private,
+                    Status = FileStatus.Stored,
                     DirectoryId = doc.DirectoryId
                 },
                 Stream = stream,
@@ -1526,7 +1526,7 @@ namespace Storage.Server.Controllers.Services
             }
 
             var hasCurrentRights = _documentService
-                .HasRightsToDocuments(user, AccessType.Copy, new List<long> { document.Id })
+                .HasRightsToDocuments(user, AccessType.Write, new List<long> { document.Id })
                 .Contains(document.Id);
             if (!hasCurrentRights)
             {
@@ -1552,8 +1552,8 @@ namespace Storage.Server.Controllers.Services
         {
             var currentLink = GetCurrentWriteLink(accessLink);
             if (currentLink != null &&
-                currentLink.AccessType.HasRights(AccessType.Copy) &&
-                _documentService.HasRightDocument(currentLink, document, AccessType.Copy))
+                currentLink.AccessType.HasRights(AccessType.Write) &&
+                _documentService.HasRightDocument(currentLink, document, AccessType.Write))
             {
                 return;
             }
@@ -1571,8 +1571,8 @@ namespace Storage.Server.Controllers.Services
                 return null;
             }
 
-            _linkService.GetLink(accessLink.Uid, AccessType.Copy);
-            return _linkService.GetLink(accessLink.Uid, AccessType.Copy);
+            _linkService.GetLink(accessLink.Uid, AccessType.Write);
+            return _linkService.GetLink(accessLink.Uid, AccessType.Write);
         }
 
         public byte[] GetBytes(string url)
@@ -1660,7 +1660,7 @@ namespace Storage.Server.Controllers.Services
                 FileName = fileName,
                 Checks = FileUploadChecksExtensions.WithTargetDirectoryQuotaOnly(
                     FileUploadChecks.All,
-                    request.AccessByLink != null && request.AccessByLink.AccessType == AccessType.Upload),
+                    request.AccessByLink != null && request.AccessByLink.AccessType == AccessType.OnlyUpload),
                 ApiContext = context
             });
 
@@ -1690,7 +1690,7 @@ namespace Storage.Server.Controllers.Services
             }
 
             var ownerId = user == null ? request.AccessByLink?.UserId ?? -1 : user.Id;
-            var modifier = FileAccessModifier.OnlyMy;
+            var modifier = FileAccessModifier.Private;
 
             using (var fileStream = GetEmptyDocs(fileName)) // MemoryStream
             {
@@ -1737,7 +1737,7 @@ namespace Storage.Server.Controllers.Services
                             UserId = ownerId,
                             Type = UserActionType.AddDocument,
                             Date = DateTime.UtcNow,
-                            EntityType = EntityTypes.Doc,
+                            EntityType = EntityTypes.Document,
                             EntityId = document.Id,
                             CustomerId = user?.CustomerId,
                             Obj = new AddDocumentUserActionJson
@@ -1839,7 +1839,7 @@ namespace Storage.Server.Controllers.Services
         {
             ArgumentNullException.ThrowIfNull(file, nameof(file));
 
-            var mod = FileAccessModifier.OnlyMy;
+            var mod = FileAccessModifier.Private;
 
             var fileResult = GetFileResult(file, mod, user);
             return Upload(fileResult, user, docHeaderInfo);
@@ -1918,14 +1918,14 @@ namespace Storage.Server.Controllers.Services
         {
             if (accessByLink != null)
             {
-                return accessByLink.AccessType == AccessType.Upload
+                return accessByLink.AccessType == AccessType.OnlyUpload
                     ? CopyRules.Rename
                     : requestedRule;
             }
 
             if (user != null &&
-                !_directoryService.HasRightsToDirectory(directoryId, user, AccessType.Copy) &&
-                _directoryService.HasRightsToDirectory(directoryId, user, AccessType.Upload))
+                !_directoryService.HasRightsToDirectory(directoryId, user, AccessType.Write) &&
+                _directoryService.HasRightsToDirectory(directoryId, user, AccessType.OnlyUpload))
             {
                 return CopyRules.Rename;
             }
@@ -1957,7 +1957,7 @@ namespace Storage.Server.Controllers.Services
                     docHeaderInfo.Directories = docHeaderInfo.AccessByLink.EntityId.ToItemArray();
                 }
 
-                if (docHeaderInfo.Directories == null && docHeaderInfo.AccessByLink.EntityType == EntityTypes.Doc)
+                if (docHeaderInfo.Directories == null && docHeaderInfo.AccessByLink.EntityType == EntityTypes.Document)
                 {
                     var doc = _documentService.GetDocuments([docHeaderInfo.AccessByLink.EntityId]).FirstOrDefault();
                     if (doc == null)
@@ -2002,7 +2002,7 @@ namespace Storage.Server.Controllers.Services
                 FileName = docHeaderInfo.Name,
                 Checks = FileUploadChecksExtensions.WithTargetDirectoryQuotaOnly(
                     FileUploadChecks.All,
-                    docHeaderInfo.AccessByLink != null && docHeaderInfo.AccessByLink.AccessType == AccessType.Upload),
+                    docHeaderInfo.AccessByLink != null && docHeaderInfo.AccessByLink.AccessType == AccessType.OnlyUpload),
                 ApiContext = docHeaderInfo.ApiContext
             });
 
@@ -2011,7 +2011,7 @@ namespace Storage.Server.Controllers.Services
                 User = user,
                 Directory = dir,
                 Size = size,
-                UseOnlyTargetDirectoryQuota = docHeaderInfo.AccessByLink != null && docHeaderInfo.AccessByLink.AccessType == AccessType.Upload
+                UseOnlyTargetDirectoryQuota = docHeaderInfo.AccessByLink != null && docHeaderInfo.AccessByLink.AccessType == AccessType.OnlyUpload
             });
 
             if (!check.Success)
@@ -2057,22 +2057,22 @@ namespace Storage.Server.Controllers.Services
                 return false;
             }
 
-            if (docHeaderInfo.AccessByLink.AccessType == AccessType.Upload)
+            if (docHeaderInfo.AccessByLink.AccessType == AccessType.OnlyUpload)
             {
                 return true;
             }
 
-            if (docHeaderInfo.AccessByLink.AccessType >= AccessType.Copy)
+            if (docHeaderInfo.AccessByLink.AccessType >= AccessType.Write)
             {
                 return true;
             }
 
-            if (_directoryService.HasRightToDirectory(docHeaderInfo.AccessByLink, dirId, AccessType.Copy))
+            if (_directoryService.HasRightToDirectory(docHeaderInfo.AccessByLink, dirId, AccessType.Write))
             {
                 return true;
             }
 
-            if (_directoryService.HasRightToDirectory(docHeaderInfo.AccessByLink, dirId, AccessType.Upload))
+            if (_directoryService.HasRightToDirectory(docHeaderInfo.AccessByLink, dirId, AccessType.OnlyUpload))
             {
                 return true;
             }
@@ -2087,22 +2087,22 @@ namespace Storage.Server.Controllers.Services
                 return false;
             }
 
-            if (docHeaderInfo.AccessByLink.AccessType == AccessType.Upload)
+            if (docHeaderInfo.AccessByLink.AccessType == AccessType.OnlyUpload)
             {
                 return true;
             }
 
-            if (docHeaderInfo.AccessByLink.AccessType >= AccessType.Copy)
+            if (docHeaderInfo.AccessByLink.AccessType >= AccessType.Write)
             {
                 return true;
             }
 
-            if (_documentService.HasRightDocument(docHeaderInfo.AccessByLink, document, AccessType.Copy))
+            if (_documentService.HasRightDocument(docHeaderInfo.AccessByLink, document, AccessType.Write))
             {
                 return true;
             }
 
-            if (_documentService.HasRightDocument(docHeaderInfo.AccessByLink, document, AccessType.Upload))
+            if (_documentService.HasRightDocument(docHeaderInfo.AccessByLink, document, AccessType.OnlyUpload))
             {
                 return true;
             }
@@ -2114,7 +2114,7 @@ namespace Storage.Server.Controllers.Services
         {
             var result = new List<DocumentDataModel>();
             var directoryId = files.Validate(docHeaderInfo);
-            CheckAccessToDirectory(directoryId, AccessType.Copy, user);
+            CheckAccessToDirectory(directoryId, AccessType.Write, user);
 
             foreach (var file in files)
             {
@@ -2227,7 +2227,7 @@ namespace Storage.Server.Controllers.Services
                     Size = file.Length,
                     Description = fileName,
                     AccessModifier = modifier,
-                    Status = FileStatus.Locking
+                    Status = FileStatus.Stored
                 },
                 Stream = file.OpenReadStream()
             };

@@ -5,6 +5,8 @@ using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Models.Documents;
 using Storage.Server.Controllers.Services;
+using Storage.Server.Controllers.Services.Entities;
+using Storage.Server.Contracts.Files;
 using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Services.Contacts;
@@ -90,7 +92,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
         [Route("Download")]
         public IActionResult Download(long id)
         {
-            return _localDocumentService.Download(id, CurrentIdentity.User);
+            return _localDocumentService.Download(new DocumentDownloadRequest { Id = id, User = CurrentIdentity.User });
         }
 
         [HttpPost]
@@ -154,7 +156,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
             {
                 case MediaType.Photo:
                     {
-                        result = _documentDirectoryRepository.Get(new GetDocumentDirectory
+                        result = _documentDirectoryRepository.GetDirectories(new GetDocumentDirectory
                         {
                             Type = DirectoryType.Photo,
                             User = CurrentIdentity.User
@@ -164,7 +166,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                     }
                 case MediaType.Video:
                     {
-                        result = _documentDirectoryRepository.Get(new GetDocumentDirectory
+                        result = _documentDirectoryRepository.GetDirectories(new GetDocumentDirectory
                         {
                             Type = DirectoryType.Video,
                             User = CurrentIdentity.User
@@ -174,7 +176,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                     }
                 case MediaType.Audio:
                     {
-                        result = _documentDirectoryRepository.Get(new GetDocumentDirectory
+                        result = _documentDirectoryRepository.GetDirectories(new GetDocumentDirectory
                         {
                             Type = DirectoryType.Audio,
                             User = CurrentIdentity.User

@@ -77,7 +77,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                         {
                             PolicyId = createdPolicy.Id,
                             EntityId = roleId,
-                            EntityType = Contracts.EntityTypes.RoleUser
+                            EntityType = Contracts.EntityTypes.Role
                         })
                     );
                 }
@@ -101,7 +101,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                         {
                             PolicyId = createdPolicy.Id,
                             EntityId = userId,
-                            EntityType = Contracts.EntityTypes.ProhibitionCategory
+                            EntityType = Contracts.EntityTypes.Category
                         })
                     );
                 }
@@ -110,12 +110,12 @@ namespace Storage.Server.Controllers.Controllers.V2
 
                 // The audit entry is written in both branches; only the response shape differs,
                 // with members included when any were added.
-                SaveUserAction(createdPolicy, UserActionType.AddProhibitionPolicy);
+                SaveUserAction(createdPolicy, UserActionType.CreateProhibitingPolicy);
 
                 return Ok(ProhibitingPolicyWithMembers.Map(createdPolicy, newMembers));
             }
 
-            SaveUserAction(createdPolicy, UserActionType.AddProhibitionPolicy);
+            SaveUserAction(createdPolicy, UserActionType.CreateProhibitingPolicy);
 
             return Ok(ProhibitingPolicyDto.Map(createdPolicy));
         }
@@ -171,7 +171,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                     {
                         PolicyId = id,
                         EntityId = roleId,
-                        EntityType = Contracts.EntityTypes.RoleUser
+                        EntityType = Contracts.EntityTypes.Role
                     })
                 );
             }
@@ -195,7 +195,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                     {
                         PolicyId = id,
                         EntityId = userId,
-                        EntityType = Contracts.EntityTypes.ProhibitionCategory
+                        EntityType = Contracts.EntityTypes.Category
                     })
                 );
             }
@@ -208,14 +208,14 @@ namespace Storage.Server.Controllers.Controllers.V2
             {
                 var membersToDelete = _prohibitingPoliciesService
                     .GetMembers(id)
-                    .Where(member => member.EntityType == Contracts.EntityTypes.ProhibitionCategory)
+                    .Where(member => member.EntityType == Contracts.EntityTypes.Category)
                     .Select(member => member.EntityId)
                     .ToList();
                 if (membersToDelete.Count != 0)
-                    _prohibitingPoliciesService.DeleteMembers(id, membersToDelete, Contracts.EntityTypes.ProhibitionCategory);
+                    _prohibitingPoliciesService.DeleteMembers(id, membersToDelete, Contracts.EntityTypes.Category);
             }
 
-            SaveUserAction(editedPolicy, UserActionType.EditProhibitionPolicy);
+            SaveUserAction(editedPolicy, UserActionType.UpdateProhibitingPolicy);
 
             // Members are re-read after the update and the category clear, so the response shows
             // the stored state, not only what was sent.
@@ -234,7 +234,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 
             _prohibitingPoliciesService.DeletePolicy(id);
 
-            SaveUserAction(policy, UserActionType.DeleteProhibitionPolicy);
+            SaveUserAction(policy, UserActionType.DeleteProhibitingPolicy);
 
             return NoContent();
         }
@@ -249,7 +249,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                 new()
                 {
                     Date = DateTime.UtcNow,
-                    EntityType = Contracts.EntityTypes.EmptyEntityType,
+                    EntityType = Contracts.EntityTypes.Unknown,
                     EntityId = policy.Id,
                     Type = type,
                     UserId = user.Id,
@@ -329,7 +329,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 
             // Without an entity type the id alone does not identify a member, because role, user
             // and category ids can share values.
-            if (entityType == Contracts.EntityTypes.EmptyEntityType)
+            if (entityType == Contracts.EntityTypes.Unknown)
             {
                 throw new ApiException(
                     ApiStatusCode.BadRequest,
@@ -398,7 +398,7 @@ namespace Storage.Server.Controllers.Controllers.V2
 
             // Both the entity type and the action type are required; 0 counts as missing for the
             // action.
-            if (entityType == Contracts.EntityTypes.EmptyEntityType || actionType == 0)
+            if (entityType == Contracts.EntityTypes.Unknown || actionType == 0)
             {
                 throw new ApiException(
                     ApiStatusCode.BadRequest,

@@ -35,6 +35,7 @@ using Storage.Server.Services.Contacts;
 using Storage.Server.Services.Documents.Entities;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Files.Entities;
+using FileResult = Storage.Server.Services.Files.Entities.FileResult;
 using Storage.Server.Services.FileGroups.Entities;
 using Storage.Server.Services.AccessRights;
 using Storage.Server.Services.Documents;
@@ -240,7 +241,7 @@ namespace Storage.Server.Controllers.Services.Impl
             var currentUser = CurrentIdentity.User;
             var listAccess = _documentService.HasRightsToDocuments(currentUser, AccessType.None, new List<long> { id });
             if (!listAccess.FastAny())
-                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Contracts.Errors.Document.NoRights, "NoRights");
+                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Common.Consts.MessagesCode.NoRights, "NoRights");
 
             var result = _documentService.GetMainVersions(id, fileId, offset, count);
             return Ok(result);
@@ -291,7 +292,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
             if (!_directoryService.HasRightsToDirectory(request.DirectoryId, currentUser, AccessType.Write))
             {
-                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Contracts.Errors.Document.NoRights, "NoRights");
+                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Common.Consts.MessagesCode.NoRights, "NoRights");
             }
 
             var forbidden = _localDocumentService.GetForbiddenUploadExtensions(currentUser, request.DirectoryId, request.FileNames);
@@ -380,7 +381,7 @@ namespace Storage.Server.Controllers.Services.Impl
             }
 
             int? customerId;
-            if (request.Action == DlpScanActions.FileDownload)
+            if (request.Action == DlpScanActions.Download)
             {
                 var downloadResult = _documentService.GetFileDownloadScanStatus(request, currentUser);
                 return Ok(downloadResult);
@@ -464,7 +465,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 EntityType = Storage.Server.Contracts.EntityTypes.Document,
                 Type = request.AccessType.Value,
                 RoleIds = request.ToRoleIds,
-                Notify = request.Notify || (int)request.AccessType.Value > (int)AccessType.System,
+                Notify = request.Notify || (int)request.AccessType.Value > (int)AccessType.None,
                 ApiContext = GetApiContext(),
                 Recursive = request.Recursive.GetValueOrDefault()
             };
@@ -597,7 +598,7 @@ namespace Storage.Server.Controllers.Services.Impl
             return Ok(result);
         }
 
-        public IActionResult Create([FromBody] CreateDocumentRequest request, User currentUser = null)
+        public IActionResult Create([FromBody] Services.CreateDocumentRequest request, User currentUser = null)
         {
             if (request?.DirectoryId == null)
             {
@@ -789,7 +790,7 @@ namespace Storage.Server.Controllers.Services.Impl
             var user = currentUser;
             var listAccess = _documentService.HasRightsToDocuments(user, AccessType.None, new List<long> { id });
             if (!listAccess.Contains(id))
-                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Contracts.Errors.Document.NoRights, "NoRights");
+                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Common.Consts.MessagesCode.NoRights, "NoRights");
 
             DocumentServerUrlGuard.EnsureAllowed(url, GetDocumentServerUrl());
 
@@ -797,7 +798,7 @@ namespace Storage.Server.Controllers.Services.Impl
             if (document == null)
                 throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotFound, $"Document not  found {id}");
             if (!_directoryService.HasRightsToDirectory(document.DirectoryId, user, AccessType.Write))
-                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Contracts.Errors.Document.NoRights, "NoRights");
+                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Common.Consts.MessagesCode.NoRights, "NoRights");
 
             var fileBytes = _localDocumentService.GetBytes(url);
             var memoryStream = new MemoryStream(fileBytes);
@@ -1197,7 +1198,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
             if (id != null)
             {
-                var result = _localDocumentService.Upload(url, id.Value, currentUser);
+                var result = _localDocumentService.Upload(url, id.Value, currentUser, null);
                 return Ok(result);
             }
 
@@ -1423,8 +1424,8 @@ namespace Storage.Server.Controllers.Services.Impl
 
         private IActionResult GetEditRightsById(long id, User currentUser, EditorType editorType, long? fileId = null)
         {
-            var accessType = _documentService.GetMaxRightsDocuments(currentUser, id);
-            if (!accessType.HasValue || accessType.Value == AccessType.System)
+            var accessType = _documentService.GetMaxRightsDocuments(currentUser, id, EntityTypes.Document);
+            if (!accessType.HasValue || accessType.Value == AccessType.None)
             {
                 throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, $"User {currentUser.Id} does not have access to doc {id}");
             }
@@ -1646,7 +1647,7 @@ namespace Storage.Server.Controllers.Services.Impl
             }
 
             var participants = _documentEditorSaveService
-                .ResolveAuthors(disconnectedUserIds)
+                .ResolveAuthors(null, disconnectedUserIds)
                 .MonitoringAuthors
                 .Select(x => x.ParticipantKey)
                 .Where(x => !string.IsNullOrWhiteSpace(x))
@@ -1663,11 +1664,11 @@ namespace Storage.Server.Controllers.Services.Impl
         public IActionResult History(long id, int count, int offset, User currentUser = null)
         {
             if (_documentService.GetDocuments(new List<long> { id }).FirstOrDefault() == null)
-                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, (int)Storage.Server.Contracts.Errors.Document.NotFoundAll, "NotFoundAll");
+                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, (int)Storage.Server.Common.Consts.MessagesCode.NotFoundAll, "NotFoundAll");
 
             var listAccess = _documentService.HasRightsToDocuments(currentUser, AccessType.None, new List<long> { id });
             if (!listAccess.Contains(id))
-                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Contracts.Errors.Document.NoRights, "NoRights");
+                throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotAcceptable, (int)Storage.Server.Common.Consts.MessagesCode.NoRights, "NoRights");
 
             var result = _actionService.HistoryViewList(id, currentUser, Storage.Server.Contracts.EntityTypes.Document, count, offset);
             return Ok(result);

@@ -22,6 +22,7 @@ using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Models.Links;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
+using Storage.Server.Dal.Dlp;
 using Storage.Server.Dal.Dlp.Entities;
 using Storage.Server.Dal.Entities;
 using Storage.Server.Dal.Files;
@@ -38,6 +39,7 @@ using Storage.Server.Services.Emails;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Files.Entities;
 using Storage.Server.Services.Projects;
+using Storage.Server.Services.Projects.Entities;
 
 namespace Storage.Server.Controllers.Services.Impl;
 

@@ -30,6 +30,7 @@ using Storage.Server.Services.Impl.Mappings;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
 using Storage.Server.Services.Files.Entities;
+using FileResult = Storage.Server.Services.Files.Entities.FileResult;
 
 namespace Storage.Server.Controllers.Services.Impl;
 
@@ -117,7 +118,7 @@ public sealed class WebDavRepository : IWebDavRepository
 			if (destinationDirectory is null)
 				throw new ApiException(ApiStatusCode.Conflict, "Directory not found " + pathTo);
 
-			var rules = overwrite ? CopyRules.Default : CopyRules.Rename;
+			var rules = overwrite ? CopyRules.Overwrite : CopyRules.Rename;
 			var source = GetLastElement(pathFrom, user);
 			if (!source.Found)
 				return false;
@@ -185,7 +186,7 @@ public sealed class WebDavRepository : IWebDavRepository
 			var existingId = _documentService.GetIdByName(directory.Id, fileName, localUser, true);
 			var file = new FileDataModel
 			{
-				AccessModifier = FileAccessModifier.User,
+				AccessModifier = FileAccessModifier.Private,
 				MimeType = FileMimeType.GetMimeType(fileName),
 				Name = fileName,
 				Size = stream.Length,
@@ -312,7 +313,7 @@ public sealed class WebDavRepository : IWebDavRepository
 				if (isDocument)
 					_documentService.MoveDocumentExceptionThrow(new[] { source.Document!.Id }, localUser, destinationDirectory.Id);
 				else
-					_documentService.MoveDirectory(new List<long> { source.Directory!.Id }, destinationDirectory.Id, localUser, CopyRules.Default);
+					_documentService.MoveDirectory(new List<long> { source.Directory!.Id }, destinationDirectory.Id, localUser, CopyRules.Overwrite);
 			}
 		}
 		finally
@@ -388,7 +389,7 @@ public sealed class WebDavRepository : IWebDavRepository
 		// The owner needs no rights check. Any other user must hold CreateDocWrite on the parent,
 		// and the check is expected to throw otherwise.
 		if (parent.OwnerId != localUser.Id)
-			_directoryService.CheckRightsToDirectory(parent, localUser, AccessType.CreateDocWrite);
+			_directoryService.CheckRightsToDirectory(parent, localUser, AccessType.Write);
 
 		try
 		{
@@ -469,13 +470,13 @@ public sealed class WebDavRepository : IWebDavRepository
 			if (found.Found)
 				if (found.Document is null)
 					FillDirectoryItem(result, found.Directory!, localUser, depth);
-				else if (found.Document.Type == DocumentType.Document)
+				else if (found.Document.Type == DocumentType.Label)
 				{
 					var document = _documentService.GetDocuments(new List<long> { found.Document.FileId }).FirstOrDefault();
 					if (document is not null)
 						result.Document = MapDocument(document.Map());
 				}
-				else if (found.Document.Type == DocumentType.Directory)
+				else if (found.Document.Type == DocumentType.DirectoryLabel)
 				{
 					var directory = _directoryService.GetLocalDir(found.Document.FileId);
 					if (directory is not null)
@@ -557,13 +558,13 @@ public sealed class WebDavRepository : IWebDavRepository
 	{
 		var localUser = GetUser(user);
 		var found = GetLastElement(path, user);
-		if (!found.Found || found.Document is null || found.Document.Type == DocumentType.Directory)
+		if (!found.Found || found.Document is null || found.Document.Type == DocumentType.DirectoryLabel)
 			return null;
 
 		var document = found.Document;
 		// As in GetWebDavItem, a Document-type entry is followed through FileId to the document
 		// that holds the data.
-		if (document.Type == DocumentType.Document)
+		if (document.Type == DocumentType.Label)
 		{
 			document = _documentService.GetDocuments(new List<long> { document.FileId }).FirstOrDefault()?.Map();
 			if (document is null) return null;
@@ -671,7 +672,7 @@ public sealed class WebDavRepository : IWebDavRepository
 
 		// A document of type Directory points to a real directory through FileId, which is
 		// resolved here.
-		var documents = model.Documents?.Where(x => x.Type == DocumentType.Directory).ToList()
+		var documents = model.Documents?.Where(x => x.Type == DocumentType.DirectoryLabel).ToList()
 		                ?? new List<DocumentDataModel>(0);
 		var linkedDirectory = documents.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.Ordinal))
 		                      ?? documents.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
