@@ -238,7 +238,7 @@ internal static class InstallerBridge
         builder.RegisterType<ProfileService>() .As<IProfileService>() .SingleInstance();
         builder.RegisterType<CalDavMapperService>() .As<ICalDavMapperService>() .SingleInstance();
         builder.RegisterType<DavCalendarService>() .As<IDavCalendarService>() .As<DevGroup.iCalendar.CalDav.Server.Interfaces.ICalDavRepository>() .SingleInstance();
-        // type out of the build: builder.RegisterType<ShortLinkService>().As<IShortLinkService>().SingleInstance();
+        builder.RegisterType<ShortLinkService>().As<IShortLinkService>().SingleInstance();
         builder.RegisterType<SharedService>().As<ISharedService>().SingleInstance();
         builder.RegisterType<CalendarService>() .As<ICalendarService>() .SingleInstance();
         builder.RegisterType<CalendarListVisibilityService>() .As<ICalendarListVisibilityService>() .SingleInstance();
@@ -266,7 +266,7 @@ internal static class InstallerBridge
         builder.RegisterType<SubscriptionEndedNotificationDispatcher>().As<ISubscriptionEndedNotificationDispatcher>().SingleInstance();
         builder.RegisterType<FileDlpProcessingService>().As<IFileDlpProcessingService>().SingleInstance();
         // type out of the build: builder.RegisterType<FileDlpProcessingExecutor>().As<IFileDlpProcessingExecutor>().SingleInstance();
-        // type out of the build: builder.RegisterType<EventInvitationService>().As<IEventInvitationService>().SingleInstance();
+        builder.RegisterType<EventInvitationService>().As<IEventInvitationService>().SingleInstance();
         builder.RegisterType<EventCounterProposalService>().As<IEventCounterProposalService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Notifications.UserEventNotificationsService>().As<Storage.Server.Services.Notifications.IUserEventNotificationsService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Projects.ProjectSettingsService>().As<Storage.Server.Services.Projects.IProjectSettingsService>().SingleInstance();
@@ -274,7 +274,7 @@ internal static class InstallerBridge
         builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailFetchService>().As<Storage.Server.Services.Emails.IEmailFetchService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageService>().As<Storage.Server.Services.Emails.IEmailMessageService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageSnoozeService>().As<Storage.Server.Services.Emails.IEmailMessageSnoozeService>().SingleInstance();
-        // type out of the build: builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageRevokeService>().As<Storage.Server.Services.Emails.IEmailMessageRevokeService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageRevokeService>().As<Storage.Server.Services.Emails.IEmailMessageRevokeService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailReadReceiptService>().As<Storage.Server.Services.Emails.IEmailReadReceiptService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailFolderAclService>().As<Storage.Server.Services.Emails.IEmailFolderAclService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Emails.SmtpConnectionProvider>().As<ISmtpConnectionProvider>() .SingleInstance();
@@ -446,12 +446,9 @@ internal static class InstallerBridge
     /// <summary>The registrations above whose type is out of the build.</summary>
     public static readonly string[] RegistrationsOutOfBuild =
     {
-        "builder.RegisterType<ShortLinkService>().As<IShortLinkService>().SingleInstance();",
         "builder.RegisterType<EntityEventsFixationService>().As<IEntityEventsFixationService>().SingleInstance();",
         "builder.RegisterType<EntityEventsReportService>().As<IEntityEventsReportService>().SingleInstance();",
         "builder.RegisterType<FileDlpProcessingExecutor>().As<IFileDlpProcessingExecutor>().SingleInstance();",
-        "builder.RegisterType<EventInvitationService>().As<IEventInvitationService>().SingleInstance();",
-        "builder.RegisterType<Storage.Server.Services.Impl.Emails.EmailMessageRevokeService>().As<Storage.Server.Services.Emails.IEmailMessageRevokeService>().SingleInstance();",
         "builder.RegisterType<SshEmailServerIntegrationService>().As<ISshEmailServerIntegrationService>().SingleInstance();",
         "builder.RegisterType<LdapExportService>().As<ILdapExportService>().SingleInstance();",
         "builder.RegisterType<ExportUsersService>().As<IExportUsersService>().SingleInstance();",

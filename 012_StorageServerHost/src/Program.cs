@@ -89,7 +89,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
                     && t != typeof(DocumentPartialUploadService))
         .AsImplementedInterfaces().AsSelf().InstancePerLifetimeScope();
     container.RegisterType<DocumentPartialUploadService>().AsSelf().As<IDocumentPartialUploadService>().SingleInstance();
-    // The WebDAV store of the WebDAV service (and its lock store).
+    // The WebDAV store of the WebDAV service (its name ends in Repository, so the scan above leaves it out).
     container.RegisterType<WebDavRepository>().As<IWebDavRepository>().InstancePerLifetimeScope();
     container.RegisterUserImport();
     // The OIDC controller's sign-in proxy, under its own interface only (it wraps the ILocalAuthenticationService it
