@@ -19,7 +19,7 @@ namespace Storage.Server.Services.Impl.Emails;
 /// через консоль linux, перехожу по ssh на сервер и выполняю скрипт.
 /// Дальше сервер работает полностью автоматически.
 /// </summary>
-public sealed class SshEmailServerIntegrationService : ISshEmailServerIntegrationService, IEmailServerIntegrationService
+public sealed partial class SshEmailServerIntegrationService : ISshEmailServerIntegrationService, IEmailServerIntegrationService
 {
     private readonly IEmailServerRepository _emailServerRepository;
     private readonly IEmailDomainsRepository _emailDomainsRepository;
@@ -90,7 +90,7 @@ public sealed class SshEmailServerIntegrationService : ISshEmailServerIntegratio
             case EmailExistsStatus.Exists:
                 throw new ApiException(ApiStatusCode.BadRequest, 54015, "Check exists errors");
 
-            case EmailExistsStatus.NotServer:
+            case EmailExistsStatus.Invalid:
                 throw new ApiException(ApiStatusCode.BadRequest, 54016, "Check exists errors");
 
             default:
@@ -139,7 +139,7 @@ public sealed class SshEmailServerIntegrationService : ISshEmailServerIntegratio
         var privateKeyFiles = new[] { keyFileUser };
 
         var userLogin = info.Ssh.User!;
-        var port = info.Ssh.Port!.Value;
+        var port = info.Ssh.Port;
         var server = info.Ssh.Server!;
 
         // The empty-password method is listed first and the key method second; SSH.NET tries the
@@ -281,7 +281,7 @@ public sealed class SshEmailServerIntegrationService : ISshEmailServerIntegratio
 
     public EmailServerIntegrationType GetIntegrationType(Storage.Server.Dal.Emails.Entities.UserEmail email)
     {
-        return EmailServerIntegrationType.SshEmailServer;
+        return EmailServerIntegrationType.Ssh;
     }
 
     public IEnumerable<string> GetAllDomains(int count, int offset, string? query, long serverId, int customerId)
@@ -352,9 +352,9 @@ public sealed class SshEmailServerIntegrationService : ISshEmailServerIntegratio
     public EmailExistsStatus CheckEmailExists(UserEmail userEmail)
     {
         ArgumentNullException.ThrowIfNull(userEmail);
-        // A server without SSH settings reports NoExists instead of throwing, so accounts without
+        // A server without SSH settings reports NotExists instead of throwing, so accounts without
         // integration are treated as free.
-        if (!HasIntegrationSetup(userEmail)) return EmailExistsStatus.NoExists;
+        if (!HasIntegrationSetup(userEmail)) return EmailExistsStatus.NotExists;
         if (!StringHelper.IsValidateEmailIntegration(userEmail.Email))
             throw new ApiException(ApiStatusCode.BadRequest, 52007, "Invalid email for " + userEmail.Email);
 
@@ -387,12 +387,12 @@ public sealed class SshEmailServerIntegrationService : ISshEmailServerIntegratio
             // Order matters: "не существует в базе" contains "существует в базе", so the negative
             // phrase must be tested first or every missing mailbox would read as Exists.
             return answer?.Contains("не существует в базе") == true
-                ? EmailExistsStatus.NoExists
+                ? EmailExistsStatus.NotExists
                 : answer?.Contains("существует в базе") == true
                     ? EmailExistsStatus.Exists
                     : answer?.Contains("указан не верно") == true
-                        ? EmailExistsStatus.NotServer
-                        : EmailExistsStatus.Unknown;
+                        ? EmailExistsStatus.Invalid
+                        : EmailExistsStatus.None;
         }
 
         // A failed check script throws rather than returning Unknown, so callers cannot mistake a
