@@ -353,13 +353,13 @@ internal static class InstallerBridge
         builder.RegisterType<RecognitionDocumentService>().As<IRecognitionDocumentService>().SingleInstance();
         builder.RegisterType<EmailServerIntegrationService>().As<IEmailServerIntegrationService>().SingleInstance();
         builder.RegisterType<EmailGroupServiceProxy>().As<IEmailGroupServiceProxy>().SingleInstance();
-        // type out of the build: builder.RegisterType<SshEmailServerIntegrationService>().As<ISshEmailServerIntegrationService>().SingleInstance();
+        builder.RegisterType<SshEmailServerIntegrationService>().As<ISshEmailServerIntegrationService>().SingleInstance();
         builder.RegisterType<ApiEmailServerIntegrationService>().As<IApiEmailServerIntegrationService>().SingleInstance();
         builder.RegisterType<EmailServiceProxy>().As<IEmailServiceProxy>().SingleInstance();
         builder.RegisterType<WebAuthServiceProxy>().As<Storage.Server.Services.Web.IWebAuthServiceProxy>().SingleInstance();
         builder.RegisterType<MailServerPasswordRulesService>().As<IMailServerPasswordRulesService>().SingleInstance();
         builder.RegisterType<NovellLdapProviderAuthService>().As<ILdapProviderAuthService>().SingleInstance();
-        // type out of the build: builder.RegisterType<LdapExportService>().As<ILdapExportService>().SingleInstance();
+        builder.RegisterType<LdapExportService>().As<ILdapExportService>().SingleInstance();
         // type out of the build: builder.RegisterType<ExportUsersService>().As<IExportUsersService>().SingleInstance();
         builder.RegisterType<UserFavoritesService>().As<IUserFavoritesService>().SingleInstance();
         builder.RegisterType<UserFavoritesProjectsHelper>().As<IUserFavoritesProjectsHelper>().SingleInstance();
@@ -449,8 +449,6 @@ internal static class InstallerBridge
         "builder.RegisterType<EntityEventsFixationService>().As<IEntityEventsFixationService>().SingleInstance();",
         "builder.RegisterType<EntityEventsReportService>().As<IEntityEventsReportService>().SingleInstance();",
         "builder.RegisterType<FileDlpProcessingExecutor>().As<IFileDlpProcessingExecutor>().SingleInstance();",
-        "builder.RegisterType<SshEmailServerIntegrationService>().As<ISshEmailServerIntegrationService>().SingleInstance();",
-        "builder.RegisterType<LdapExportService>().As<ILdapExportService>().SingleInstance();",
         "builder.RegisterType<ExportUsersService>().As<IExportUsersService>().SingleInstance();",
         "builder.RegisterType<DirectoriesRetentionPeriodSettingsService>().As<IDirectoriesRetentionPeriodSettingsService>().SingleInstance();",
         "builder.RegisterType<FileMigrationService>().As<Storage.Server.Contracts.Services.Files.IFileMigrationService>().SingleInstance();",

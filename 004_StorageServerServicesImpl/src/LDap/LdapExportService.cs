@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Extensions.Logging;
+using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
@@ -152,8 +153,8 @@ public sealed class LdapExportService : ILdapExportService
         {
             // Only an empty, non-null change list counts as unchanged.
             outcome = changes is { Count: 0 }
-                ? LdapUserExportOutcome.UnchangedExisting
-                : LdapUserExportOutcome.UpdatedExisting;
+                ? LdapUserExportOutcome.Unchanged
+                : LdapUserExportOutcome.Updated;
         }
 
         return new LdapUserExportResult
@@ -279,7 +280,7 @@ public sealed class LdapExportService : ILdapExportService
             link.EmailServer = server;
             link.Login = dataUser.Login;
             var status = _emailServerIntegrationService.CheckEmailExists(link);
-            if (status == EmailExistsStatus.NotValidDomain)
+            if (status == EmailExistsStatus.Invalid)
             {
                 _logger.LogError("Invalid email by server {Email}", email);
                 return;
@@ -499,7 +500,7 @@ public sealed class LdapExportService : ILdapExportService
     {
         var roles = _roleRepository.GetByUserIds(new List<long> { user.Id }, customerId);
         var externalRoles = roles
-            .Where(x => x.Type == RoleType.Common && x.Origin == ItemOrigin.External)
+            .Where(x => x.Type == RoleType.User && x.Origin == ItemOrigin.Ldap)
             .ToList();
         var ignoreUids = new List<long>();
         // Incoming groups that already exist as roles are marked with the directory origin and
@@ -574,7 +575,7 @@ public sealed class LdapExportService : ILdapExportService
 
         //delete another tenant roles
         foreach (var anotherCustomerRoles in roles.Where(x =>
-                     x is { Type: RoleType.CommonTenant } &&
+                     x is { Type: RoleType.All } &&
                      x.CustomerId != user.Customer.Id))
         {
             _roleRepository.DeleteUserRole(user.Id, anotherCustomerRoles.Id);

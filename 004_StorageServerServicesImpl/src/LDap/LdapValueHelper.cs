@@ -9,7 +9,7 @@ namespace Storage.Server.Services.Impl.LDap;
 /// Conversions of LDAP values: filter escaping, objectGUID and objectSid to text, the account
 /// "blocked" flag, values for the log and the check of group settings.
 /// </summary>
-public static class LdapValueHelper
+public static partial class LdapValueHelper
 {
     /// <summary>
     /// Values of longer attributes are cut to this many characters in the log.
