@@ -1,9 +1,8 @@
-// The registrations of 002's CommonContainerInstaller (InstallServicesCommon) and ApiContainerInstaller
-// (RegisterServiceApi), and the services that RepositoryLoad.RegisterRepository (RepositoryLoad.cs) registers,
-// for the types that are in the build. Those three files stay out of 002's build while they name classes that no
-// built file holds (marked "type out of the build" below). When they compile, Program.cs calls
-// builder.InstallServicesCommon(appConfig.EsiaType) and builder.RegisterServiceApi(appConfig.EsiaType) instead,
-// and this file goes.
+// The registrations of 002's CommonContainerInstaller (InstallServicesCommon), and the services that
+// RepositoryLoad.RegisterRepository (RepositoryLoad.cs) registers, for the types that are in the build. Those two
+// files stay out of 002's build while they name classes that no built file holds (marked "type out of the build"
+// below). When they compile, Program.cs calls builder.InstallServicesCommon(appConfig.EsiaType) instead, and this
+// file goes. (ApiContainerInstaller compiles: Program.cs calls its RegisterServiceApi.)
 
 using Autofac;
 using Bsa.Msa.Autofac;
@@ -257,9 +256,9 @@ internal static class InstallerBridge
         builder.RegisterType<DlpSettingsService>().As<IDlpSettingsService>().SingleInstance();
         builder.RegisterType<EnititiesEventsSubscriptionService>().As<IEnititiesEventsSubscriptionService>().SingleInstance();
         builder.RegisterType<SubscribedEntitiesInfoService>().As<ISubscribedEntitiesInfoService>().SingleInstance();
-        // type out of the build: builder.RegisterType<EntityEventsFixationService>().As<IEntityEventsFixationService>().SingleInstance();
+        builder.RegisterType<EntityEventsFixationService>().As<IEntityEventsFixationService>().SingleInstance();
         builder.RegisterType<EntityVisibilityLossDetector>().As<IEntityVisibilityLossDetector>().SingleInstance();
-        // type out of the build: builder.RegisterType<EntityEventsReportService>().As<IEntityEventsReportService>().SingleInstance();
+        builder.RegisterType<EntityEventsReportService>().As<IEntityEventsReportService>().SingleInstance();
         builder.RegisterType<SubscriptionScheduleCache>().As<ISubscriptionScheduleCache>().SingleInstance();
         builder.RegisterType<SubscriptionNotificationSender>().As<ISubscriptionNotificationSender>().SingleInstance();
         builder.RegisterType<EntityEventsNotificationDispatcher>().As<IEntityEventsNotificationDispatcher>().SingleInstance();
@@ -366,8 +365,8 @@ internal static class InstallerBridge
         builder.RegisterType<UserFavoritesCleanupHelper>().As<IUserFavoritesCleanupHelper>().SingleInstance();
         builder.RegisterType<UserSettingsService>().As<IUserSettingsService>().SingleInstance();
         builder.RegisterType<SettingsService>().As<ISettingsService>().SingleInstance();
-        // type out of the build: builder.RegisterType<DirectoriesRetentionPeriodSettingsService>().As<IDirectoriesRetentionPeriodSettingsService>().SingleInstance();
-        // type out of the build: builder.RegisterType<FileMigrationService>().As<Storage.Server.Contracts.Services.Files.IFileMigrationService>().SingleInstance();
+        builder.RegisterType<DirectoriesRetentionPeriodSettingsService>().As<IDirectoriesRetentionPeriodSettingsService>().SingleInstance();
+        builder.RegisterType<Storage.Server.Processing.Services.Files.FileMigrationService>().As<Storage.Server.Contracts.Services.Files.IFileMigrationService>().SingleInstance();
         builder.RegisterType<UserQuotaService>().As<IUserQuotaService>().SingleInstance();
         builder.RegisterType<ModuleAccessService>().As<IModuleAccessService>().SingleInstance();
         builder.RegisterType<RegistrationService>().As<IRegistrationService>().SingleInstance();
@@ -408,29 +407,6 @@ internal static class InstallerBridge
         }
     }
 
-    public static void RegisterApi(ContainerBuilder builder)
-    {
-        builder.RegisterType<FederationAdminService>() .As<IFederationAdminService>() .SingleInstance();
-        builder.RegisterType<FederationSsoService>() .As<IFederationSsoService>() .SingleInstance();
-        builder.RegisterType<FederationApiGateway>() .As<IFederationApiGateway>() .SingleInstance();
-        builder.RegisterType<FederationApiClient>() .As<IFederationApiClient>() .SingleInstance();
-        builder.RegisterType<FederationFeedService>() .As<IFederationFeedService>() .SingleInstance();
-        builder.RegisterType<EmailDraftsService>() .As<IEmailDraftsService>() .SingleInstance();
-        builder.RegisterType<CheckHealthService>() .As<ICheckHealthService>() .SingleInstance();
-        builder.RegisterType<ShareEmailService>() .As<IShareEmailService>() .SingleInstance();
-        builder.RegisterType<CalDavLocalService>() .As<ICalDavLocalService>() .SingleInstance();
-        builder.RegisterType<CalDavSettings>() .As<ICalDavSettings>() .SingleInstance();
-        builder.RegisterType<CardDavPrincipalProvider>() .As<ICardDavPrincipalProvider>() .SingleInstance();
-        builder.RegisterType<QuotaValidateService>() .As<IQuotaValidateService>() .SingleInstance();
-        builder.RegisterType<CombinedSearchService>() .As<ICombinedSearchService>() .SingleInstance();
-        builder.RegisterType<MemoryContactsIndexingService>() .As<IContactsIndexingService>() .SingleInstance();
-        builder.RegisterType<EntitySearchService>() .As<IEntitySearchService>() .SingleInstance();
-        builder.RegisterType<ProcessRunner>() .As<IProcessRunner>() .SingleInstance();
-        // type out of the build: builder.RegisterType<SystemMonitoringService>() .As<ISystemMonitoringService>() .SingleInstance();
-        builder.RegisterType<SearchIndexMonitoringService>() .As<ISearchIndexMonitoringService>() .SingleInstance();
-        builder.RegisterType<Cache<string, AuthenticationTicket>>() .As<ICacheService>() .SingleInstance();
-    }
-
     /// <summary>The services that RepositoryLoad.RegisterRepository registers beside the repositories.</summary>
     public static void RegisterRepositoryLoadServices(ContainerBuilder builder)
     {
@@ -446,13 +422,8 @@ internal static class InstallerBridge
     /// <summary>The registrations above whose type is out of the build.</summary>
     public static readonly string[] RegistrationsOutOfBuild =
     {
-        "builder.RegisterType<EntityEventsFixationService>().As<IEntityEventsFixationService>().SingleInstance();",
-        "builder.RegisterType<EntityEventsReportService>().As<IEntityEventsReportService>().SingleInstance();",
         "builder.RegisterType<FileDlpProcessingExecutor>().As<IFileDlpProcessingExecutor>().SingleInstance();",
         "builder.RegisterType<ExportUsersService>().As<IExportUsersService>().SingleInstance();",
-        "builder.RegisterType<DirectoriesRetentionPeriodSettingsService>().As<IDirectoriesRetentionPeriodSettingsService>().SingleInstance();",
-        "builder.RegisterType<FileMigrationService>().As<Storage.Server.Contracts.Services.Files.IFileMigrationService>().SingleInstance();",
-        "builder.RegisterType<SystemMonitoringService>() .As<ISystemMonitoringService>() .SingleInstance();",
         "builder.RegisterType<R7CommonServiceSettings>().As<IR7CommonServiceSettings>().SingleInstance();",
         "builder.RegisterType<R7CommonService>().As<IR7CommonService>().SingleInstance();",
         "builder.RegisterType<EmailSenderService>().As<IEmailSenderService>().SingleInstance();",

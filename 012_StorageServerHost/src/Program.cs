@@ -59,7 +59,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     // The services of 002's installers (CommonContainerInstaller, ApiContainerInstaller): the registrations
     // whose types are in the build, until both installers compile and are called here instead.
     InstallerBridge.RegisterCommon(container, appConfig.EsiaType);
-    InstallerBridge.RegisterApi(container);
+    container.RegisterServiceApi(appConfig.EsiaType);
 
     // The file storage folder (FileStorage:RootDirectory) of the program's configuration.
     container.Register(c => new FileStorageSettings(c.Resolve<IConfiguration>())).AsSelf().SingleInstance();

@@ -80,18 +80,18 @@ public sealed class EntityEventsFixationService : IEntityEventsFixationService
 		{
 			// Редактирование документа
 			case UserActionType.EditDocument:
-				FixateSelfAndAncestors(action, entityId, EntityTypes.DOCUMENT, 102, 203,
+				FixateSelfAndAncestors(action, entityId, EntityTypes.Document, 102, 203,
 					GetDocumentAncestors(entityId));
 				break;
 			// Изменение свойств документа
 			case UserActionType.EditDocumentWithJson:
-			case UserActionType.EditFileName:
-				FixateSelfAndAncestors(action, entityId, EntityTypes.DOCUMENT, 101, 202,
+			case UserActionType.RenameDocument:
+				FixateSelfAndAncestors(action, entityId, EntityTypes.Document, 101, 202,
 					GetDocumentAncestors(entityId));
 				break;
 			// Редактирование папки
 			case UserActionType.EditDirectory:
-				FixateSelfAndAncestors(action, entityId, EntityTypes.DIRECTORY, 201, 206,
+				FixateSelfAndAncestors(action, entityId, EntityTypes.Directory, 201, 206,
 					_directoryHierarchyRepository.GetParents(entityId));
 				break;
 			// Добавление документа и замена файла относятся только к папкам документа
@@ -100,14 +100,14 @@ public sealed class EntityEventsFixationService : IEntityEventsFixationService
 				FixateAncestorsOnly(action, GetDocumentAncestors(entityId), 204);
 				break;
 			// Добавление папки — для родительских папок
-			case UserActionType.SaveDirectory:
+			case UserActionType.AddDirectory:
 				FixateAncestorsOnly(action, _directoryHierarchyRepository.GetParents(entityId), 205);
 				break;
 			// Удаление / восстановление документа и удаление файла
-			case UserActionType.RemoveDocument:
+			case UserActionType.DeleteDocument:
 			case UserActionType.RestoreDocument:
 			case UserActionType.RemoveFile:
-				FixateSelfAndAncestors(action, entityId, EntityTypes.DOCUMENT, 104, 209,
+				FixateSelfAndAncestors(action, entityId, EntityTypes.Document, 104, 209,
 					GetDeletedEntityAncestors(action, entityId, isDocument: true));
 				break;
 			// Удаление / восстановление папки
@@ -116,7 +116,7 @@ public sealed class EntityEventsFixationService : IEntityEventsFixationService
 			case UserActionType.EditDirectoryRestriction:
 				// Removal, restoration and restriction changes of a folder all share one pair of
 				// event types, and the ancestor type is the same one used for removed documents.
-				FixateSelfAndAncestors(action, entityId, EntityTypes.DIRECTORY, 211, 209,
+				FixateSelfAndAncestors(action, entityId, EntityTypes.Directory, 211, 209,
 					GetDeletedEntityAncestors(action, entityId, isDocument: false));
 				break;
 			// Перемещение документа между папками
@@ -153,7 +153,7 @@ public sealed class EntityEventsFixationService : IEntityEventsFixationService
 
 		// One event is created for all matching folder subscriptions together, and only when at
 		// least one exists, so no event record is written without subscriptions.
-		var ancestorSubscribedEntities = _subscribedEntitiesRepository.GetSubscribedEntities(ancestorDirectoryIds, EntityTypes.DIRECTORY);
+		var ancestorSubscribedEntities = _subscribedEntitiesRepository.GetSubscribedEntities(ancestorDirectoryIds, EntityTypes.Directory);
 		if (ancestorSubscribedEntities.Count == 0)
 		{
 			return;

@@ -70,7 +70,7 @@ public sealed class EntityEventsReportService : IEntityEventsReportService
 
         try
         {
-            var inbox = _directoryService.GetFolderByType(owner, DirectoryType.Inbox);
+            var inbox = _directoryService.GetFolderByType(owner, DirectoryType.MyDocument);
             if (inbox == null)
             {
                 _logger.LogError("Не удалось создать отчёт по подписке: у пользователя {UserId} не найдена папка «Мои документы».", owner.Id);
@@ -103,21 +103,21 @@ public sealed class EntityEventsReportService : IEntityEventsReportService
                     Size = content.Length,
                     OwnerId = owner.Id,
                     Description = Text(culture, "Subscription.Report.Description"),
-                    AccessModifier = FileAccessModifier.View
+                    AccessModifier = FileAccessModifier.Private
                 },
                 Stream = content
             };
 
             // The upload checks are switched off because the content is generated here rather than
             // supplied by the user.
-            var entityFile = _documentService.SaveFile(file, FileAccessModifier.View, owner, null, inbox.Id, FileUploadChecks.None, null);
+            var entityFile = _documentService.SaveFile(file, FileAccessModifier.Private, owner, null, inbox.Id, FileUploadChecks.None, null);
             var document = _documentService.SaveDocument(entityFile, inbox.Id, owner, null, null, null, null);
 
             return new EntityEventsReport
             {
                 DocumentId = document.Id,
                 Name = document.Name,
-                Url = UserActions.UserActionsHelper.GetDocumentUrl(_messageSettingsService, document.Id)
+                Url = Storage.Server.Services.UserActions.UserActionsHelper.GetDocumentUrl(_messageSettingsService, document.Id)
             };
         }
         catch (Exception e)
@@ -183,8 +183,8 @@ public sealed class EntityEventsReportService : IEntityEventsReportService
         }
 
         return entityType != EntityTypes.Folder
-            ? UserActions.UserActionsHelper.GetDocumentUrl(_messageSettingsService, entityId)
-            : UserActions.UserActionsHelper.GetFolderUrl(_messageSettingsService, entityId);
+            ? Storage.Server.Services.UserActions.UserActionsHelper.GetDocumentUrl(_messageSettingsService, entityId)
+            : Storage.Server.Services.UserActions.UserActionsHelper.GetFolderUrl(_messageSettingsService, entityId);
     }
 
     /// <summary>Подбирает свободное имя отчёта в папке: если имя занято, берёт суффикс «(N)», как браузер при скачивании.</summary>

@@ -53,8 +53,8 @@ namespace Storage.Server.Services.Impl.Settings
 
             return new CustomerClearDirectorySettingsView
             {
-                ClearGlobalTrashSettings = CreateView(settings.FirstOrDefault(s => s.DirectoryType == DirectoryType.Trash)),
-                ClearUserTrashSettings = CreateView(settings.FirstOrDefault(s => s.DirectoryType == DirectoryType.UserTrash))
+                ClearGlobalTrashSettings = CreateView(settings.FirstOrDefault(s => s.DirectoryType == DirectoryType.GlobalTrash)),
+                ClearUserTrashSettings = CreateView(settings.FirstOrDefault(s => s.DirectoryType == DirectoryType.Trash))
             };
         }
 
@@ -96,14 +96,14 @@ namespace Storage.Server.Services.Impl.Settings
             {
                 // If the organization has no trash folder, the rule is stored against folder id 0,
                 // and its view then carries no overlapping-rule lookup.
-                var orgDirectory = _documentDirectoryRepository.GetOrganizationDirectory(customerId, DirectoryType.Trash);
+                var orgDirectory = _documentDirectoryRepository.GetOrganizationDirectory(customerId, DirectoryType.GlobalTrash);
 
                 var clearGlobalTrashSetting = new DirectoryRetentionPeriodSetting
                 {
                     OwnerId = customerId,
                     OwnerType = Contracts.EntityTypes.Customer,
                     DirectoryId = orgDirectory?.Id ?? 0,
-                    DirectoryType = DirectoryType.Trash,
+                    DirectoryType = DirectoryType.GlobalTrash,
                     RetentionPeriod = request.ClearGlobalTrashSettings.RetentionPeriod,
                     NotificationPeriod = request.ClearGlobalTrashSettings.NotificationPeriod
                 };
@@ -120,7 +120,7 @@ namespace Storage.Server.Services.Impl.Settings
                     OwnerId = customerId,
                     OwnerType = Contracts.EntityTypes.Customer,
                     DirectoryId = 0,
-                    DirectoryType = DirectoryType.UserTrash,
+                    DirectoryType = DirectoryType.Trash,
                     RetentionPeriod = request.ClearUserTrashSettings.RetentionPeriod,
                     NotificationPeriod = request.ClearUserTrashSettings.NotificationPeriod
                 };
@@ -167,7 +167,7 @@ namespace Storage.Server.Services.Impl.Settings
 
             return new UserClearDirectorySettingsView
             {
-                ClearTrashSettings = CreateView(settings.FirstOrDefault(s => s.DirectoryType == DirectoryType.UserTrash)),
+                ClearTrashSettings = CreateView(settings.FirstOrDefault(s => s.DirectoryType == DirectoryType.Trash)),
                 CleanSelectedDirectoriesSettings = settings
                     .Where(s => s.DirectoryType == DirectoryType.None)
                     .Select(CreateView)
@@ -189,14 +189,14 @@ namespace Storage.Server.Services.Impl.Settings
 
             if (request.ClearTrashSettings != null)
             {
-                var userTrash = _documentDirectoryRepository.GetUserDirectory(userId, DirectoryType.UserTrash);
+                var userTrash = _documentDirectoryRepository.GetUserDirectory(userId, DirectoryType.Trash);
 
                 var clearTrashSettings = new DirectoryRetentionPeriodSetting
                 {
                     OwnerId = userId,
                     OwnerType = Contracts.EntityTypes.User,
                     DirectoryId = userTrash?.Id ?? 0,
-                    DirectoryType = DirectoryType.UserTrash,
+                    DirectoryType = DirectoryType.Trash,
                     RetentionPeriod = request.ClearTrashSettings.RetentionPeriod,
                     NotificationPeriod = request.ClearTrashSettings.NotificationPeriod
                 };

@@ -260,7 +260,7 @@ namespace Storage.Server.Services.Impl.SystemMonitoring
             {
                 Unit = "process:" + installed,
                 IsLoaded = true,
-                State = SystemServiceState.Stopped,
+                State = SystemServiceState.Inactive,
                 SubState = "dead"
             } );
         }
@@ -307,7 +307,7 @@ namespace Storage.Server.Services.Impl.SystemMonitoring
                 ToList();
 
             var best = found.FirstOrDefault( x => x.State == SystemServiceState.Active && x.SubState == "running" ) ??
-                found.FirstOrDefault( x => x.State == SystemServiceState.Activating ) ??
+                found.FirstOrDefault( x => x.State == SystemServiceState.Changing ) ??
                 found.FirstOrDefault();
 
             if ( best == null )
@@ -438,7 +438,7 @@ namespace Storage.Server.Services.Impl.SystemMonitoring
             if ( usedPercent >= CriticalPercent )
                 return DiskUsageLevel.Critical;
 
-            return usedPercent >= WarningPercent ? DiskUsageLevel.Warning : DiskUsageLevel.Ok;
+            return usedPercent >= WarningPercent ? DiskUsageLevel.Warning : DiskUsageLevel.Normal;
         }
 
         public static IReadOnlyDictionary< string, string > GetRolePaths( SystemOsFamily family )

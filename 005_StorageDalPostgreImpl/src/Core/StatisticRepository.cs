@@ -48,7 +48,7 @@ public sealed class StatisticRepository : RepositoryBase, IStatisticRepository
       {
         // One row per user: the row count gives unique users and the summed token counts give
         // total sign-ins. For example, rows (5,3) and (9,2) give 2 unique users and 5 sign-ins.
-        var todayData = cn.Query<Tuple<int, long>>(query, p).ToList();
+        var todayData = cn.Query<Tuple<long, long>>(query, p).ToList();
 
         // With no rows the counts keep their default values.
         if (todayData.FastAny())
@@ -69,7 +69,7 @@ public sealed class StatisticRepository : RepositoryBase, IStatisticRepository
         // day.
         query = string.Format(CultureInfo.InvariantCulture,"SELECT  \"UserId\" \"Item1\", count(\"Id\") as \"Item2\"  FROM public.\"AccessTokens\"  {0} GROUP BY \"UserId\"", $" WHERE \"Timestamp\" >= @startDate");
 
-        todayData = cn.Query<Tuple<int, long>>(query, new { startDate = DateTime.UtcNow.Date }).ToList(); ;// Today's users
+        todayData = cn.Query<Tuple<long, long>>(query, new { startDate = DateTime.UtcNow.Date }).ToList(); ;// Today's users
 
         if (todayData.FastAny())
         {

@@ -766,5 +766,13 @@ public enum UserActionType
     VaultUploadDocument = 5328,
     /// <summary>Named by 004 UserActionService (MapActionToView, GetUserActionDesc, MapExport, history lists); a new value.</summary>
     WithdrowUserAdmin = 5329,
+    /// <summary>Named by 004 EntityEventsFixationService (change of a document's properties, of another version); a new value.</summary>
+    EditDocumentWithJson = 5330,
+    /// <summary>Named by 004 EntityEventsFixationService (removal of a document's file, of another version); a new value.</summary>
+    RemoveFile = 5331,
+    /// <summary>Named by 004 EntityEventsFixationService (replacement of a document's file, of another version); a new value.</summary>
+    ReplaceFile = 5332,
+    /// <summary>Named by 004 EntityEventsFixationService (change of a folder's restrictions, of another version); a new value.</summary>
+    EditDirectoryRestriction = 5333,
 
 }

@@ -292,7 +292,7 @@ namespace Storage.Server.Processing.Services.Files
             copy.DirectoryId = source.DirectoryId.Value;
 #pragma warning disable CS0612
             // Set for the duration of the save and read-back only; reset once the hash matches.
-            copy.IsFsHttpOperation = folderStorage is PersistFolderStorageServiceHttp;
+            copy.IsFsHttpOperation = folderStorage is PersistFolderStorageService;
 #pragma warning restore CS0612
             folderStorage.Save(copyRequest);
 

@@ -13,5 +13,9 @@ namespace Storage.Server.Services.SystemMonitoring.Entities
         public long AvailableBytes { get; set; }
         public double UsedPercent { get; set; }
         public DiskUsageLevel Level { get; set; }
+        /// <summary>
+        /// Roles of the server whose data lies on this disk (application, database, rabbitmq, logs, temp), set by 004 SystemMonitoringService.
+        /// </summary>
+        public System.Collections.Generic.List<string> Roles { get; set; } = new System.Collections.Generic.List<string>();
     }
 }

@@ -11,6 +11,10 @@ namespace Storage.Server.Services.SystemMonitoring.Entities
         Astra,
         Alt,
         RedOs,
-        Windows
+        Windows,
+        /// <summary>Red Hat family (RHEL, CentOS, Rocky ...), named by 004 SystemMonitoringService (PostgreSQL data under /var/lib/pgsql); next value, 7.</summary>
+        RedHat,
+        /// <summary>SUSE Linux, named by 004 SystemMonitoringService (PostgreSQL data under /var/lib/pgsql); next value, 8.</summary>
+        SuseLinux
     }
 }

@@ -1,0 +1,161 @@
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Storage.Server.Contracts;
+using Storage.Server.Contracts.Models;
+using Storage.Server.Contracts.Notifications;
+using Storage.Server.Dal.UserActions.Entities;
+using Storage.Server.Services.Common;
+using Storage.Server.Services.UserActions;
+using Storage.Server.Services.UserActions.Entities;
+using Storage.Server.Tests.Host;
+using Xunit;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// One signed-in request per job of /work/shared/JOBS.md, through the host to the real services and repositories
+/// on PostgreSQL; each answer is checked against what the request (and its user) put in.
+/// </summary>
+public class RouteJobsTests : IClassFixture<HostFactory>
+{
+    private readonly HostFactory _factory;
+
+    public RouteJobsTests(HostFactory factory) => _factory = factory;
+
+    private static JToken Parse((int Status, string Body) response)
+    {
+        Assert.True(response.Status == 200, response.Status + " " + response.Body);
+        return JToken.Parse(response.Body);
+    }
+
+    /// <summary>Job 4: the first calendar list of a user creates and answers the user's main calendar.</summary>
+    [Fact]
+    public async Task CalendarsListCreatesTheMainCalendarOfTheUser()
+    {
+        var client = new SignedInClient(_factory);
+        var calendar = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars")));
+        Assert.Equal(client.Name, (string)calendar["name"]);
+        Assert.Equal(client.UserId, (long)calendar["ownerId"]);
+        Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars")));
+    }
+
+    /// <summary>Job 8: a created project is owned by its creator and given a key; a script in its name is not stored.</summary>
+    [Fact]
+    public async Task CreatedProjectIsOwnedByItsCreator()
+    {
+        var client = new SignedInClient(_factory);
+        var name = "Project " + client.Name;
+        var project = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Project",
+            "{\"name\":\"" + name + "<script>alert(1)</script>\"}"));
+        Assert.StartsWith(name, (string)project["name"]);
+        Assert.DoesNotContain("<script", (string)project["name"]);
+        Assert.Equal(client.UserId, (long)project["ownerId"]);
+        Assert.False(string.IsNullOrEmpty((string)project["key"]));
+    }
+
+    /// <summary>Job 9: the signed-in user's card comes from its user and contact rows.</summary>
+    [Fact]
+    public async Task CurrentUserAnswersItsOwnUserAndContact()
+    {
+        var client = new SignedInClient(_factory);
+        var user = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/User"));
+        Assert.Equal(client.UserId, (long)user["id"]);
+        Assert.Equal(client.Name, (string)user["login"]);
+        Assert.Equal(client.Name + "@example.test", (string)user["email"]);
+    }
+
+    /// <summary>Job 11: a saved group belongs to the caller's customer and is listed by its entity type.</summary>
+    [Fact]
+    public async Task SavedGroupIsListedByItsType()
+    {
+        var client = new SignedInClient(_factory);
+        var name = "Group " + client.Name;
+        var group = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Groups", "{\"name\":\"" + name + "\",\"entityType\":1}"));
+        Assert.Equal(client.UserId, (long)group["ownerId"]);
+        Assert.Equal(1, (int)group["customerId"]);
+
+        var list = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Groups?type=1&like=" + Uri.EscapeDataString(name)));
+        Assert.Equal((long)group["id"], (long)Assert.Single(list)["id"]);
+    }
+
+    /// <summary>Job 14: a user switches a notification kind off and reads it back; another user's settings are refused.</summary>
+    [Fact]
+    public async Task NotificationSettingsAreSavedForTheUserOnly()
+    {
+        var client = new SignedInClient(_factory);
+        var type = (int)UserNotificationType.DocumentComment;
+        var save = await client.SendAsync(HttpMethod.Post, "/api/v1/Notifications/settings",
+            "{\"userId\":" + client.UserId + ",\"items\":[{\"type\":" + type + ",\"isEnabled\":false}]}");
+        Assert.True(save.Status == 200, save.Body);
+
+        var settings = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Notifications/settings?userId=" + client.UserId));
+        Assert.False((bool)settings["items"].Single(i => (int)i["type"] == type)["isEnabled"]);
+
+        var other = new SignedInClient(_factory);
+        Assert.Equal(406, (await client.SendAsync(HttpMethod.Get, "/api/v1/Notifications/settings?userId=" + other.UserId)).Status);
+    }
+
+    /// <summary>Job 5: an address saved to the user's e-mail address book is found by a pattern of it.</summary>
+    [Fact]
+    public async Task SavedAddressIsFoundInTheUsersAddressBook()
+    {
+        var client = new SignedInClient(_factory);
+        var address = "ann-" + client.Name + "@example.test";
+        var saved = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/EmailAddressBook/Save", "{\"address\":\"" + address + "\"}"));
+        Assert.Equal(client.UserId, (long)saved["ownerId"]);
+
+        var found = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/EmailAddressBook?like=" + Uri.EscapeDataString("%" + client.Name + "%")));
+        Assert.Equal(address, (string)Assert.Single(found)["address"]);
+    }
+
+    /// <summary>Job 10: an administrator lists the roles it holds; a user without rights is refused.</summary>
+    [Fact]
+    public async Task AdministratorListsItsRolesAndPlainUserIsRefused()
+    {
+        var admin = new SignedInClient(_factory, RoleType.Admin);
+        var roles = Parse(await admin.SendAsync(HttpMethod.Get, "/api/v1/Role"));
+        Assert.Contains(roles.Children(), r => (int)r["type"] == (int)RoleType.Admin && (int)r["customerId"] == 1);
+
+        var plain = new SignedInClient(_factory);
+        Assert.Equal(406, (await plain.SendAsync(HttpMethod.Get, "/api/v1/Role")).Status);
+    }
+
+    /// <summary>Job 12: a quota added by a super user is read back by its id; a zero size is refused by the controller.</summary>
+    [Fact]
+    public async Task AddedQuotaIsReadBackAndZeroSizeIsRefused()
+    {
+        var client = new SignedInClient(_factory, RoleType.SuperUser);
+        var name = "Quota " + client.Name[^8..];
+        var quota = Parse(await client.SendAsync(HttpMethod.Post, "/api/v2/UserQuotas", "{\"name\":\"" + name + "\",\"size\":1048576,\"customerId\":1}"));
+        var read = Parse(await client.SendAsync(HttpMethod.Get, "/api/v2/UserQuotas?id=" + (long)quota["id"]));
+        Assert.Equal(name, (string)read["name"]);
+        Assert.Equal(1048576L, (long)read["size"]);
+
+        var zero = await client.SendAsync(HttpMethod.Post, "/api/v2/UserQuotas", "{\"name\":\"" + name + "\",\"size\":0,\"customerId\":1}");
+        Assert.Equal(400, zero.Status);
+    }
+
+    /// <summary>Job 15: an action the host's audit service records for a user is listed to a super user filtering by that user.</summary>
+    [Fact]
+    public async Task RecordedActionIsListedByItsUser()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var actor = new SignedInClient(_factory);
+        await _factory.Services.GetRequiredService<IUserActionService>().SaveAsync(new List<UserActionData>
+        {
+            new() { UserId = actor.UserId, UserName = actor.Name, Type = UserActionType.EditDirectory, EntityType = EntityTypes.Directory, Date = DateTime.UtcNow,
+                  Obj = new DirectoryUserActionJson { Name = "folder-" + actor.Name } },
+        });
+
+        var body = "{\"count\":10,\"filterConditions\":[{\"type\":" + (int)FilterType.Users + ",\"numValues\":[" + actor.UserId + "]}]}";
+        JToken list = null;
+        for (var i = 0; i < 60 && (list == null || (int)list["totalCount"] == 0); i++)
+        {
+            await Task.Delay(250);
+            list = Parse(await admin.SendAsync(HttpMethod.Post, "/api/v2/UserActions/list", body));
+        }
+        var item = Assert.Single(list["items"]);
+        Assert.Equal(actor.UserId, (long)item["userId"]);
+        Assert.Contains(item["titles"], t => (string)t["title"] == "folder-" + actor.Name);
+    }
+}

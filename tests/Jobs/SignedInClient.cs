@@ -1,0 +1,62 @@
+using System.Text;
+using Dapper;
+using Storage.Server.Contracts.Models;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
+using Storage.Server.Tests.Host;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>A new active user of customer 1 with a contact row, as a registered user has, and a live token.</summary>
+public sealed class SignedInClient
+{
+    public long UserId { get; }
+    public string Token { get; }
+    public string Name { get; }
+    private readonly HttpClient _client;
+
+    public SignedInClient(Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactory<Program> factory, RoleType? role = null)
+    {
+        Token = Guid.NewGuid().ToString();
+        Name = "job-test-" + Token[..8];
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            var contactId = connection.ExecuteScalar<long>(
+                @"INSERT INTO public.""Contacts"" (""FullName"", ""FirstName"", ""Email"", ""Login"", ""Type"", ""Uid"")
+                  VALUES (:name, :name, :email, :name, 0, :uid) RETURNING ""Id""",
+                new { name = Name, email = Name + "@example.test", uid = Guid.NewGuid() });
+            UserId = connection.ExecuteScalar<long>(
+                @"INSERT INTO public.""Users"" (""CustomerId"", ""Uid"", ""Status"", ""Name"", ""Login"", ""Type"", ""ContactId"")
+                  VALUES (1, :uid, :status, :name, :name, 0, :contactId) RETURNING ""Id""",
+                new { uid = Guid.NewGuid(), status = (int)UserStatus.Active, name = Name, contactId });
+            connection.Execute(
+                @"INSERT INTO public.""AccessTokens"" (""UserId"", ""Token"", ""Status"", ""ApplicationId"", ""ExpiredAt"", ""Source"")
+                  VALUES (:userId, :token, :status, 1, :expiredAt, 0)",
+                new { userId = UserId, token = Token, status = (int)AccessTokenStatus.Active, expiredAt = DateTime.UtcNow.AddHours(1) });
+            if (role != null)
+            {
+                connection.Execute(
+                    @"INSERT INTO public.""Roles"" (""CustomerId"", ""Type"", ""Name"")
+                      SELECT 1, :type, :name WHERE NOT EXISTS (SELECT 1 FROM public.""Roles"" WHERE ""CustomerId"" = 1 AND ""Type"" = :type)",
+                    new { type = (int)role, name = role.ToString() });
+                connection.Execute(
+                    @"INSERT INTO public.""RoleUserRelations"" (""UserId"", ""RoleId"")
+                      SELECT :userId, ""Id"" FROM public.""Roles"" WHERE ""CustomerId"" = 1 AND ""Type"" = :type ORDER BY ""Id"" LIMIT 1",
+                    new { userId = UserId, type = (int)role });
+            }
+        }
+        _client = factory.CreateClient();
+    }
+
+    public async Task<(int Status, string Body)> SendAsync(HttpMethod method, string url, string json = null)
+    {
+        using var request = new HttpRequestMessage(method, url);
+        if (json != null)
+        {
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        }
+        request.Headers.TryAddWithoutValidation("Authorization", Token);
+        using var response = await _client.SendAsync(request);
+        return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+}
