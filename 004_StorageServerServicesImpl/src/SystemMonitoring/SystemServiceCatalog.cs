@@ -56,8 +56,8 @@ public static class SystemServiceCatalog
         new Definition
         {
             Key = "application",
-            Units = new[] { "r7-office-storage", "storage-server" },
-            SupervisorPrograms = new[] { "r7-office-storage", "storage-server" },
+            Units = new[] { "storage-server" },
+            SupervisorPrograms = new[] { "storage-server" },
             ProcessAssemblies = new[] { "Storage.Server.Host.dll" }
         },
         new Definition
