@@ -17,6 +17,8 @@ using Storage.Server.Services.Emails.Entities;
 using Storage.Server.Services.Impl.Emails;
 using Xunit;
 
+using static Storage.Server.Tests.Email.LocalMailboxes;
+
 namespace Storage.Server.Tests.Email;
 
 /// <summary>
@@ -121,38 +123,5 @@ public sealed class MimeMessageBuilderMailTests
         Assert.Equal(bob.Email, receivedEvent.Organizer.Email, ignoreCase: true);
         Assert.Equal(alice.Email, receivedEvent.Attendees.Single().Email, ignoreCase: true);
         Assert.Equal("come", receivedInvitation.TextBody.Trim());
-    }
-
-    private static UserEmail Mailbox(string user, string password, EmailLoginType loginType) => new()
-    {
-        Id = 1,
-        Email = user + "@storage.local",
-        Password = password,
-        EmailServer = new EmailServer
-        {
-            Name = "local",
-            SmtpServer = "127.0.0.1",
-            SmtpPort = 25,
-            SmtpLoginType = loginType,
-            ImapServer = "127.0.0.1",
-            ImapPort = 143,
-            ImapLoginType = loginType
-        }
-    };
-
-    /// <summary>Passwords of these mailboxes are stored as they are, so decrypting gives them back.</summary>
-    private sealed class StoredAsIsCrypto : ICsCryptoStorageService
-    {
-        public string Encrypt(string value) => value;
-        public string Decrypt(string value) => value;
-        public string EncryptCookie(int tenant, Guid userid, string forwarded) => throw new NotSupportedException();
-        public DecryptCookieResponse DecryptCookie(string cookie) => throw new NotSupportedException();
-    }
-
-    private sealed class CheckedCertificates : ISecuritySettings
-    {
-        public bool CanAccessProfile => true;
-        public bool CanLikeSearch => true;
-        public bool SwitchOffCheckSslCert => false;
     }
 }
