@@ -113,5 +113,8 @@ namespace Storage.Server.Contracts
 
         /// <summary>Access to a folder through WebDAV only (006 WebDavRepository of another version, tried after Read); a new free bit.</summary>
         WebDavAccess = 1 << 30,
+
+        /// <summary>Sending a notification or change to the others who have the document open (008 DocumentSyncService.SendNotify/Changed; opening needs Read): the same as Read, as the editor's document chat is open to read-only links too (010 JwtDocumentServerManager.GetPermission).</summary>
+        Notify = Read,
     }
 }

@@ -85,6 +85,12 @@ namespace Storage.Server.Contracts
         UserEventNotification = 70,
         ContactCard = 71,
         TimesheetRecord = 72,
+        /// <summary>A sign-in link: opening it signs the link's owner in (006 LinkController, another version); a new value.</summary>
+        AuthorizeLink = 73,
+        /// <summary>A short link whose target is served like a document (006 LinkController, another version); a new value.</summary>
+        ShortLink = 74,
+        /// <summary>A document template, linked and scanned like a document (006 LocalLinkService, another version); a new value.</summary>
+        DocumentTemplate = 75,
 
         // Other names of the same entity types used by the PostgreSQL repositories.
         /// <summary> "No entity type" as the access policies and user access excludes name it </summary>

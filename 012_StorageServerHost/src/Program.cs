@@ -28,6 +28,9 @@ builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
 var appConfig = builder.Configuration.GetSection(nameof(AppConfig)).Get<AppConfig>() ?? new AppConfig();
 builder.Services.AddSingleton(appConfig);
 
+// The OAuth 2.0 / OIDC signing pair in the OAuth20:CertPath/KeyPath folder (made on the first start).
+OAuthSigningCertificate.Ensure(builder.Configuration);
+
 // The _Auth cookie is AES-GCM over the token record, keyed from this secret.
 TokenResponseExtension.CookieSecret = builder.Configuration["AppConfig:CookieSecret"];
 
@@ -37,32 +40,22 @@ var dialogsOptions = builder.Configuration.GetSection("DialogsService").Get<R7.D
 
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 {
-    // The bus (in-process stand-in of Bsa.Msa), as CommonContainerInstaller.InstallRabbit installs it; a second
-    // call from the installer adds nothing.
-    AutofacContainerInstaller.InstallServices(container);
-
-    // Repositories, as RepositoryLoad.RegisterRepository does it for the database type of the settings.
-    switch (appConfig.DbType)
+    // 002's installers. RepositoryLoad (the one in the build) registers the PostgreSQL repositories only (the SQL
+    // Server branch, RepositoryLoad.2.cs, is out of the build).
+    if (appConfig.DbType != DbType.postgre)
     {
-        case DbType.postgre:
-            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-            container.RegisterRepositoryPs();
-            container.SettingsLoadPs();
-            container.ChatServiceRepositoryPs();
-            InstallerBridge.RegisterRepositoryLoadServices(container);
-            break;
-        default:
-            // RepositoryLoadMsSql (RepositoryLoad.2.cs) is out of the build.
-            throw new NotSupportedException($"AppConfig:DbType {appConfig.DbType} has no repositories in this build; use postgre.");
+        throw new NotSupportedException($"AppConfig:DbType {appConfig.DbType} has no repositories in this build; use postgre.");
     }
 
-    // The services of 002's installers (CommonContainerInstaller, ApiContainerInstaller): the registrations
-    // whose types are in the build, until both installers compile and are called here instead.
-    InstallerBridge.RegisterCommon(container, appConfig.EsiaType);
+    // The bus (in-process stand-in of Bsa.Msa), RepositoryLoad.RegisterRepository (repositories, settings, the
+    // payment, licence and e-mail services, the chat repositories) and the services, sign-in by EsiaType included.
+    container.InstallServicesCommon(appConfig.EsiaType);
     container.RegisterServiceApi(appConfig.EsiaType);
 
     // The file storage folder (FileStorage:RootDirectory) of the program's configuration.
     container.Register(c => new FileStorageSettings(c.Resolve<IConfiguration>())).AsSelf().SingleInstance();
+    // The storages made without settings (FileLocalStorageFactory, PersistFileStorageService) read the same configuration.
+    FileStorageSettings.Configure(builder.Configuration);
 
     // This process is the processing process that the process registry and the locks report.
     container.RegisterInstance(new ProcessInfoParams(ProcessType.Processing)).SingleInstance();
@@ -72,6 +65,17 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         .OnlyIf(r => r.IsRegistered(new TypedService(typeof(ProcessRegistryService))));
     container.RegisterType<UserActionServiceHost>().As<IHostedService>().SingleInstance()
         .OnlyIf(r => r.IsRegistered(new TypedService(typeof(IUserActionService))));
+    // The e-mail task executor (inbox fetch, folder sync, sending), which must be started before requests reach it.
+    container.RegisterType<EmailTasksServiceHost>().As<IHostedService>().SingleInstance()
+        .OnlyIf(r => r.IsRegistered(new TypedService(typeof(Storage.Server.Services.Emails.IEmailTasksService))));
+    // The send-time queue of the e-mail outbox (delayed and scheduled sends), which no installer registers; its
+    // worker thread starts with the first use (the plan-send handler).
+    container.RegisterType<Storage.Server.Services.Impl.Emails.EmailTimeSentService>()
+        .As<Storage.Server.Services.Emails.IEmailTimeSentService>().SingleInstance()
+        .IfNotRegistered(typeof(Storage.Server.Services.Emails.IEmailTimeSentService));
+    // The worker that hands the post-upload messages of DocumentService (size recalculation, indexing, metrics),
+    // queued in IRabbitMqPublishQueueService, on to the bus.
+    container.RegisterType<Storage.Server.Services.Impl.Rabbits.RabbitMqPublishQueueWorker>().As<IHostedService>().SingleInstance();
     // Federation replication (pull from the partner servers), which no installer registers: one instance for the
     // hosted loop and the 009 sync handler.
     container.RegisterType<FederationReplicationService>().AsSelf().SingleInstance();
@@ -105,6 +109,9 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         .As<ICache<string, Storage.Server.Controllers.Models.Settings.DeviceSettingsResponse>>()
         .SingleInstance();
 
+    // The write side of the CardDAV server (PUT/DELETE of cards), over the address book service.
+    container.RegisterType<AddressBookCardWriter>().As<DevGroup.CardDav.IAddressBookCardWriter>().InstancePerLifetimeScope();
+
     // The dialogs service (stand-in stubs/R7.Dialogs.Service, in process) behind the Dialog* controllers.
     container.RegisterInstance(dialogsOptions).SingleInstance();
     container.RegisterType<R7.Dialogs.Service.Services.DialogsStore>().SingleInstance();
@@ -123,10 +130,8 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterType<TcpChatServer>().AsSelf().SingleInstance();
     container.RegisterType<WsClientRegistry>().As<IWsClientRegistry>().SingleInstance();
     container.RegisterType<WsMessageProcessingService>().As<IWsMessageProcessingService>().SingleInstance();
-    // The document sync of the WebSocket side (DocumentSyncService, once it is in 008's build).
-    container.RegisterAssemblyTypes(typeof(TcpChatServer).Assembly)
-        .Where(t => typeof(IDocumentSyncService).IsAssignableFrom(t) && !t.IsAbstract)
-        .As<IDocumentSyncService>().SingleInstance();
+    // The document sync of the WebSocket side: one list of open documents for every connection.
+    container.RegisterType<DocumentSyncService>().As<IDocumentSyncService>().SingleInstance();
 });
 
 // Sign-in: the 006 handler on the "BasicAuthentication" scheme.
@@ -159,6 +164,9 @@ builder.Services.AddAuthorization();
 
 builder.Services.AddControllers(o =>
     {
+        // Directory.Build.props turns nullable annotations on: without this, MVC would take every non-nullable
+        // string/list property of the request models as [Required] and refuse requests that omit them.
+        o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
         o.Filters.Add<CrossSiteRequestFilter>();
         o.Filters.Add<PermissionAuthorizationFilter>();
         o.Filters.Add<ResolvedPermissionAuthorizationFilter>();
@@ -179,15 +187,17 @@ if (signInProblem != null)
 }
 
 app.UseMiddleware<ErrorHandlingMiddleware>();
-app.UseMiddleware<RequestLoggingMiddleware>();
+// The chat's WebSocket side (008) is branched off before the request log: that log holds each response body in memory
+// until the request ends (for a socket, until it closes), so the 101 answer flushed through Response.Body would wait too.
 app.UseWebSockets();
+app.Map(new PathString("/ws"), chat => chat.Run(ChatWebSocketEndpoint.HandleAsync));
+app.UseMiddleware<RequestLoggingMiddleware>();
 app.UseRouting();
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseMiddleware<FederationProxyMiddleware>();
 app.UseMiddleware<ProhibitingPolicyVisibilityMiddleware>();
 app.MapControllers();
-app.Map("/ws", ChatWebSocketEndpoint.HandleAsync);
 
 // The TCP chat server blocks in Start(): it runs on a thread of its own from the start and stops with the host.
 // A chat server that cannot start (port taken, a service missing) is logged and leaves the web side running.

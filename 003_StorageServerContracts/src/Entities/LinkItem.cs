@@ -75,5 +75,14 @@ public enum LinkUrlType
     /// <summary>
     /// Короткий адрес
     /// </summary>
-    Short
+    Short,
+
+    /// <summary>Both addresses, the standard one and the short alias (006 LocalLinkService); 3 as StandardAndShort of the other LinkUrlType copy.</summary>
+    StandardAndShort = 3,
+
+    /// <summary>Default address kind of a link request (006 EditLinkRequest, GenerateLinkRequest), which LocalLinkService only accepts as Standard, Short or StandardAndShort: the same as Standard.</summary>
+    OpenTarget = Standard,
+
+    /// <summary>Default address kind of a pending external link (010 ExternalLinkPendingRequest; 006 LocalLinkService always sets it from the request): the same as Standard.</summary>
+    File = Standard
 }

@@ -69,6 +69,18 @@ namespace Storage.Server.Contracts.Entities
         GetKeyFive = 30,
 
         /// <summary>A link that opens its document in the editor once, through a new key link (006 LocalDocumentsService of another version); a new value.</summary>
-        OneTimeOpenFile = 31
+        OneTimeOpenFile = 31,
+
+        /// <summary>An external link: no lifetime check for anonymous callers, the kind GetByIds lists (006 LocalLinkService of another version); a new value.</summary>
+        External = 32,
+
+        /// <summary>An internal link that never opens anonymously (006 LocalLinkService of another version); a new value.</summary>
+        InternalOnly = 33,
+
+        /// <summary>A link open to anyone: CheckRights answers true without a signed-in user (006 LinkController of another version); a new value.</summary>
+        RevocationKey = 34,
+
+        /// <summary>A download link that needs a signed-in user: Info refuses it anonymously (006 LinkController of another version); a new value.</summary>
+        AuthDownload = 35
     }
 }

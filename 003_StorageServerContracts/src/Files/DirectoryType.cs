@@ -232,6 +232,10 @@ namespace Storage.Server.Contracts.Files
         /// <summary>Section of another version (006 DocumentDirectoryController: a section root opened by its type); this version has no such folder: a distinct negative value that no folder carries.</summary>
         Shortcut = -50,
         /// <summary>Folder type of another version (006 DocumentDirectoryController: the one type besides a plain folder that AddSubDirectory may create); a distinct negative value.</summary>
-        Secure = -51
+        Secure = -51,
+        /// <summary>Folder type of another version (009 MigrateUserDataMessageHandler: a department documents recycle bin, not migrated); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        DepartmentDocumentsRecycle = -52,
+        /// <summary>Folder type of another version (009 MigrateUserDataMessageHandler: a rule root, not migrated); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        RuleRoot = -53
     }
 }

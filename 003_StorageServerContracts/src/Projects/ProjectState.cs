@@ -46,12 +46,12 @@ namespace Storage.Server.Contracts.Projects
         /// <summary>The state a restore gives the project and the marked children (005 ProjectRepository.UpdateState): live again.</summary>
         Restore = Active,
 
-        /// <summary>Names of another version used by the ProjectService pieces (004 Projects). Archived, Undefined and Opened
-        /// name existing values; the others (project, sprint and task states of that version) are new values 1001-1020,
+        /// <summary>Names of another version used by the ProjectService pieces (004 Projects). Archived, Undefined, Opened
+        /// and Current name existing values (Opened and Current the live state Active, as 005 restores it); the others (project, sprint and task states of that version) are new values 1001-1020,
         /// outside the bits above, since ProjectService keeps them apart in its switches.</summary>
         Archived = Archive,
         Undefined = Unknown,
-        Opened = Open,
+        Opened = Active,
         Created = 1001,
         FromArchived = 1002,
         ChildFromArchived = 1003,
@@ -64,7 +64,8 @@ namespace Storage.Server.Contracts.Projects
         Blocked = 1010,
         SoftDelete = 1011,
         Inactive = 1012,
-        Current = 1013,
+        /// <summary>The state ProjectService gives a new project or sprint; the live state that the project list reads as Opened.</summary>
+        Current = Active,
         Planned = 1014,
         NoStart = 1015,
         Start = 1016,

@@ -46,6 +46,11 @@ namespace Storage.Server.Contracts.UserTasks
 		/// <summary>Cancelled by the program, not by the user (UserDataMigrationService of another version); a new value below Canceled.</summary>
 		CancelledBySystem = -3,
 		/// <summary>The task's entity was not found (004 DocumentService/DirectoryService of another version); a new value.</summary>
-		NotFoundEntity = 7
+		NotFoundEntity = 7,
+		/// <summary>The same as Canceled (009 MigrateUserDataMessageHandler of another version).</summary>
+		Cancelled = Canceled,
+		/// <summary>The same as Start: the data migration task taken into work, so that a second delivery resumes it
+		/// (009 MigrateUserDataMessageHandler of another version; the services set Working/Running before they publish).</summary>
+		InitialEnqueue = Start
 	}
 }

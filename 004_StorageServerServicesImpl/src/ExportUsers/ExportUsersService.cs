@@ -143,7 +143,7 @@ public sealed class ExportUsersService : IExportUsersService
 
         FillRoot(dictionary, userExportData);
 
-        var localFolders = _directoryService.GetRootDirectories(user);
+        var localFolders = _directoryService.GetRootDirectories(user, false);
         // A user with fewer than 5 root directories gets the standard pattern copied in, so that
         // MyDocument and the other typed roots exist.
         if (localFolders.Count < 5)
@@ -342,7 +342,7 @@ public sealed class ExportUsersService : IExportUsersService
         var userExportData = request.User;
 
         var user = ExportUser(userExportData, request.customerId);
-        var rootDictionary = _directoryService.GetRootDirectories(user);
+        var rootDictionary = _directoryService.GetRootDirectories(user, false);
         userExportData.RootDictionary = rootDictionary;
         userExportData.User = user;
         ExportFolders(request);
@@ -454,7 +454,7 @@ public sealed class ExportUsersService : IExportUsersService
                 Email = userExportData.Email,
                 Login = login,
                 Name = contact.GetFullName(),
-                Type = UserType.None,
+                Type = UserType.User,
                 PasswordHash = passwordHash,
                 CustomerId = customerId,
                 Status = userExportData.Status,
@@ -484,7 +484,7 @@ public sealed class ExportUsersService : IExportUsersService
         }
 
         // Checked again because an existing user may lack some root directories.
-        var directories = _directoryService.GetRootDirectories(user);
+        var directories = _directoryService.GetRootDirectories(user, false);
         if (directories.Count < 5)
         {
             _directoryService.CopyPattern(user);
@@ -532,7 +532,7 @@ public sealed class ExportUsersService : IExportUsersService
                             additions.AdditionalPhoneNumber = value;
                             contact.PhoneNumbers.Add(new ContactPhoneEntity
                             {
-                                PhoneType = ContactPhoneTypeEnum.Mobile,
+                                PhoneType = ContactPhoneTypeEnum.MobilePhone,
                                 PhoneNumber = value
                             });
                             break;
@@ -711,20 +711,20 @@ public sealed class ExportUsersService : IExportUsersService
             return foundRole;
         }
 
-        var roleType = RoleType.None;
+        var roleType = RoleType.Custom;
         // Admin and Visitor map to their role types. Everyone and all other roles get
-        // RoleType.None.
+        // RoleType.Custom.
         if (exportedRole == ExportedRoleConstants.Admin)
         {
             roleType = RoleType.Admin;
         }
         else if (exportedRole == ExportedRoleConstants.Everyone)
         {
-            roleType = RoleType.None;
+            roleType = RoleType.Custom;
         }
         else if (exportedRole == ExportedRoleConstants.Visitor)
         {
-            roleType = RoleType.Visitor;
+            roleType = RoleType.Guest;
         }
 
         var role = new Role
@@ -807,7 +807,7 @@ public sealed class ExportUsersService : IExportUsersService
         {
             if (f.ParentId == 0)
             {
-                user.RootDictionary ??= _directoryService.GetRootDirectories(user.User);
+                user.RootDictionary ??= _directoryService.GetRootDirectories(user.User, false);
                 var localFolders = user.RootDictionary;
                 var dType = MapDirectoryType(f, localFolders);
 
@@ -861,7 +861,7 @@ public sealed class ExportUsersService : IExportUsersService
                 dType = DirectoryType.MyDocument;
                 break;
             case 6:
-                dType = DirectoryType.Group;
+                dType = DirectoryType.SharedAccess;
                 break;
             case 10:
                 dType = DirectoryType.Favorites;
@@ -873,7 +873,7 @@ public sealed class ExportUsersService : IExportUsersService
                 dType = DirectoryType.Public;
                 break;
             case 1:
-                dType = DirectoryType.Corporate;
+                dType = DirectoryType.Common;
                 break;
             case 3:
                 dType = DirectoryType.Trash;
@@ -919,7 +919,7 @@ public sealed class ExportUsersService : IExportUsersService
                             EntityType = (int)EntityTypes.Folder,
                             OwnerId = user.User.Id,
                             PrincipalId = user.User.Id,
-                            Type = AccessType.FullAccess
+                            Type = AccessType.Full
                         }
                     });
                 }
@@ -1125,7 +1125,7 @@ public sealed class ExportUsersService : IExportUsersService
         {
             if (role.CustomerId != null)
             {
-                var roledb = _roleService.GetByCustomerId(role.CustomerId.Value, RoleType.Commune)
+                var roledb = _roleService.GetByCustomerId(role.CustomerId.Value, RoleType.All)
                     .FirstOrDefault();
                 if (roledb != null)
                 {
@@ -1138,7 +1138,7 @@ public sealed class ExportUsersService : IExportUsersService
         {
             if (role.CustomerId != null)
             {
-                var roledb = _roleService.GetByCustomerId(role.CustomerId.Value, RoleType.Visitor)
+                var roledb = _roleService.GetByCustomerId(role.CustomerId.Value, RoleType.Guest)
                     .FirstOrDefault();
                 if (roledb != null)
                 {
@@ -1246,7 +1246,7 @@ public sealed class ExportUsersService : IExportUsersService
 
     private static bool CanExportRole(Role role, ExportedFileRight exportedFileRight)
     {
-        return role.Type != RoleType.Commune;
+        return role.Type != RoleType.All;
     }
 
     /// <summary>
@@ -1263,16 +1263,16 @@ public sealed class ExportUsersService : IExportUsersService
                 accessType = AccessType.None;
                 break;
             case FileShare.Restrict:
-                accessType = AccessType.FullAccess;
+                accessType = AccessType.Full;
                 break;
             case FileShare.Read:
-                accessType = AccessType.ReadRight;
+                accessType = AccessType.Read;
                 break;
             case FileShare.ReviewVersion:
-                accessType = AccessType.WriteRight;
+                accessType = AccessType.Write;
                 break;
             case FileShare.Deny:
-                accessType = AccessType.OnlyMe;
+                accessType = AccessType.Deny;
                 break;
         }
 
@@ -1465,7 +1465,7 @@ public sealed class ExportUsersService : IExportUsersService
         var fileName = Path.Combine(dirName, $"v{fileExportData.Version}", newFile);
         if (File.Exists(fileName))
         {
-            var access = FileAccessModifier.Restricted;
+            var access = FileAccessModifier.Private;
             if (_logger.IsEnabled(LogLevel.Information))
             {
                 _logger.LogInformation("File found {FileName}", fileName);
@@ -1487,7 +1487,7 @@ public sealed class ExportUsersService : IExportUsersService
                     DirectoryId = documentDirectory.Id,
                     Name = title,
                     OwnerId = ownerId,
-                    Status = FileStatus.Available,
+                    Status = FileStatus.Stored,
                     MimeType = mimeType,
                     Size = fileStream.Length
                 };
@@ -1509,7 +1509,7 @@ public sealed class ExportUsersService : IExportUsersService
                                 Description = fileExportData.Comment,
                                 Name = title,
                                 OwnerId = ownerId,
-                                Status = FileStatus.Available,
+                                Status = FileStatus.Stored,
                                 MimeType = mimeType,
                                 Size = fileStream.Length
                             },

@@ -31,7 +31,7 @@ using Storage.Server.Services.UserActions.Entities;
 
 namespace Storage.Server.Services.Impl.LDap;
 
-public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
+public sealed partial class NovellLdapProviderAuthService : ILdapProviderAuthService
 {
     private static readonly string[] AllUserAttributes = ["*"];
     // Поиск без атрибутов ("1.1") — только проверка наличия записи.

@@ -27,7 +27,7 @@ internal static class CurrentUserHelper
     /// This overload turns a missing user, or one deleted since sign-in, into a NotAcceptable error
     /// with code 51006.
     /// </summary>
-    public static User GetActualCurrentUser(User currentUser, IUserRepository userRepository)
+    public static User GetActualCurrentUser(this User currentUser, IUserRepository userRepository)
     {
         if (currentUser == null)
         {

@@ -85,7 +85,7 @@ namespace Storage.Server.Controllers.Controllers
         [AllowAnonymous]
         [HttpGet]
         [Route("")]
-        public IActionResult GetLink([FromQuery] GetLinkRequest request)
+        public IActionResult GetLink([FromQuery] Storage.Server.Controllers.Models.Links.GetLinkRequest request)
         {
             ArgumentNullException.ThrowIfNull(request);
             return GetLinkInternal(request);
@@ -94,18 +94,18 @@ namespace Storage.Server.Controllers.Controllers
         [AllowAnonymous]
         [HttpGet]
         [Route("ds")]
-        public IActionResult GetLinkDs([FromQuery] GetLinkRequest request)
+        public IActionResult GetLinkDs([FromQuery] Storage.Server.Controllers.Models.Links.GetLinkRequest request)
         {
             return GetLinkInternal(request, true);
         }
 
-        private IActionResult GetLinkInternal(GetLinkRequest request, bool isDs = false)
+        private IActionResult GetLinkInternal(Storage.Server.Controllers.Models.Links.GetLinkRequest request, bool isDs = false)
         {
             var user = CurrentUser;
             var accessScope = _sharedLinkAccessService.ResolveAccessScope(request.Uid);
             var link = accessScope?.Link;
             if (link == null) return NotFound("Link not found");
-            if (link.LifeTime == LinkLifeTimeType.OneTimeAuthDownload)
+            if (link.LifeTime == LinkLifeTimeType.DsSingleCall)
             {
                 if (!isDs)
                     throw new ApiException(ApiStatusCode.BadRequest,

@@ -67,13 +67,13 @@ namespace Storage.Server.Controllers.Controllers
         {
             if (request is null)
             {
-                throw new ApiException(ApiStatusCode.BadRequest, (int)CommonErrors.EmptyParameter, "EmptyParameter");
+                throw new ApiException(ApiStatusCode.BadRequest, ApiError.EmptyParameter, "EmptyParameter");
             }
 
             var currentUser = GetActualCurrentUser();
             if (!HasQuotaAccess(currentUser, request.CustomerId))
             {
-                throw new ApiException(ApiStatusCode.NoEnoughRights, (int)AuthErrors.NoRights, "NoRights");
+                throw new ApiException(ApiStatusCode.NoEnoughRights, ApiError.NoRights, "NoRights");
             }
 
             return Ok(_relationsService.GetList(request, currentUser));
@@ -90,7 +90,7 @@ namespace Storage.Server.Controllers.Controllers
             var currentUser = GetActualCurrentUser();
             if (!HasQuotaAccess(currentUser, customerId))
             {
-                throw new ApiException(ApiStatusCode.NoEnoughRights, (int)AuthErrors.NoRights, "NoRights");
+                throw new ApiException(ApiStatusCode.NoEnoughRights, ApiError.NoRights, "NoRights");
             }
 
             var filters = new ConcurrentBag<DefaultUserFilter>();
@@ -100,20 +100,20 @@ namespace Storage.Server.Controllers.Controllers
                     Task.Factory.StartNew(() =>
                     {
                         var filter = new DefaultUserFilter { Type = FilterType.Users };
-                        filter.Items = _userHistoryFiltersService.GetUsersFilter(customerIds, count, 0).ToList();
-                        filter.TotalCount = _userHistoryFiltersService.GetUsersFilterCount(customerIds);
+                        filter.Items = _userHistoryFiltersService.GetUsersFilter(customerIds, count, 0, null).ToList();
+                        filter.TotalCount = _userHistoryFiltersService.GetUsersFilterCount(customerIds, null);
                         filters.Add(filter);
                     }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default),
                     Task.Factory.StartNew(() =>
                     {
-                        var filter = new DefaultUserFilter { Type = FilterType.Quotas };
-                        filter.Items = _userFiltersService.GetQuotaFilterAsync(customerIds, count, 0, culture: currentUser.Culture).Result.ToList();
-                        filter.TotalCount = _userFiltersService.GetQuotaFilterCountAsync(customerIds: customerIds).Result;
+                        var filter = new DefaultUserFilter { Type = FilterType.QuotaFilter };
+                        filter.Items = _userFiltersService.GetQuotaFilterAsync(customerIds, count, 0, null, currentUser.Culture).Result.ToList();
+                        filter.TotalCount = _userFiltersService.GetQuotaFilterCountAsync(null, customerIds).Result;
                         filters.Add(filter);
                     }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default),
                     Task.Factory.StartNew(() =>
                     {
-                        var filter = new DefaultUserFilter { Type = FilterType.EntityTypes };
+                        var filter = new DefaultUserFilter { Type = FilterType.EntityTypesFilter };
                         filter.Items = _entityTypes;
                         filter.TotalCount = _entityTypes.Count;
                         filters.Add(filter);
@@ -133,20 +133,20 @@ namespace Storage.Server.Controllers.Controllers
         {
             if (request == null)
             {
-                throw new ApiException(ApiStatusCode.BadRequest, (int)CommonErrors.EmptyParameter, "EmptyParameter");
+                throw new ApiException(ApiStatusCode.BadRequest, ApiError.EmptyParameter, "EmptyParameter");
             }
 
             var currentUser = GetActualCurrentUser();
             if (!request.CustomerId.HasValue || !HasQuotaAccess(currentUser, request.CustomerId.Value))
             {
-                throw new ApiException(ApiStatusCode.NoEnoughRights, (int)AuthErrors.NoRights, "NoRights");
+                throw new ApiException(ApiStatusCode.NoEnoughRights, ApiError.NoRights, "NoRights");
             }
 
             var result = new ProfileFiltersResponse();
             var customerIds = new List<int> { request.CustomerId.Value };
             switch (request.Type)
             {
-                case FilterType.Quotas:
+                case FilterType.QuotaFilter:
                     result.FilterItems = _userFiltersService.GetQuotaFilterAsync(customerIds, request.Count, request.Offset, request.Query, currentUser.Culture).Result.ToList();
                     result.TotalCount = _userFiltersService.GetQuotaFilterCountAsync(request.Query, customerIds).Result;
                     break;
@@ -170,13 +170,13 @@ namespace Storage.Server.Controllers.Controllers
         {
             if (request is null)
             {
-                throw new ApiException(ApiStatusCode.BadRequest, (int)CommonErrors.EmptyParameter, "EmptyParameter");
+                throw new ApiException(ApiStatusCode.BadRequest, ApiError.EmptyParameter, "EmptyParameter");
             }
 
             var currentUser = GetActualCurrentUser();
             if (!HasQuotaAccess(currentUser, request.CustomerId))
             {
-                throw new ApiException(ApiStatusCode.NoEnoughRights, (int)AuthErrors.NoRights, "NoRights");
+                throw new ApiException(ApiStatusCode.NoEnoughRights, ApiError.NoRights, "NoRights");
             }
 
             _relationsService.Add(request, currentUser);
@@ -193,13 +193,13 @@ namespace Storage.Server.Controllers.Controllers
         {
             if (request is null)
             {
-                throw new ApiException(ApiStatusCode.BadRequest, (int)CommonErrors.EmptyParameter, "EmptyParameter");
+                throw new ApiException(ApiStatusCode.BadRequest, ApiError.EmptyParameter, "EmptyParameter");
             }
 
             var currentUser = GetActualCurrentUser();
             if (!HasQuotaAccess(currentUser, request.CustomerId))
             {
-                throw new ApiException(ApiStatusCode.NoEnoughRights, (int)AuthErrors.NoRights, "NoRights");
+                throw new ApiException(ApiStatusCode.NoEnoughRights, ApiError.NoRights, "NoRights");
             }
 
             _relationsService.Update(request, currentUser);

@@ -50,6 +50,12 @@ public interface ICommunityServerRepository
     /// </summary>
     List<ExportEmailMessageInfo> GetEmailMessageInfo(string userId, int lastId = 0);
 
+    /// <summary>
+    /// The mail message that the earlier server holds for the address under the given uid and MD5
+    /// of its content (read state and removal), or null when it holds none.
+    /// </summary>
+    ExportEmailMessageInfo GetEmailMessageInfo(string email, string uid, string md5);
+
     List<ExportCalendar> GetCalendars(string userId);
 
     /// <summary>

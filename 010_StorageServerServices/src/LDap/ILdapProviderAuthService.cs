@@ -15,6 +15,10 @@ public interface ILdapProviderAuthService
     List<AdminAddRoleToUser> GetAllRoles(LdapSettingsModel settings, bool isLoadMembers, int customerId, DateTime? changeDate);
     void CheckGroups(LdapSettingsModel settings);
     /// <summary>
+    /// Members of the group at dn, read from the group's member attribute; null when no entry is found there.
+    /// </summary>
+    AdminAddRoleToUser GetRoleMembers(LdapSettingsModel settings, string dn);
+    /// <summary>
     /// The caller owns the returned reader and must dispose it.
     /// </summary>
     ILdapGroupReader OpenGroupReader(LdapSettingsModel settings);

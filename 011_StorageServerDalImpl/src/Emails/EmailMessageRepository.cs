@@ -13,7 +13,7 @@ using Storage.Server.Dal.Emails.Entities;
 
 namespace Storage.Server.Dal.Impl.Emails
 {
-    public sealed class EmailMessageRepository : RepositoryBase, IEmailMessageRepository
+    public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessageRepository
     {
         private readonly IEmailAddressBookRepository _addressBookRepository;
 

@@ -18,7 +18,7 @@ using System.Runtime;
 
 namespace Storage.Server.Dal.Impl.Events
 {
-    public sealed class EventRepository : RepositoryBase, IEventRepository
+    public sealed partial class EventRepository : RepositoryBase, IEventRepository
     {
 		private readonly IEventRecurringRepository _eventRecurringRepository;
 
@@ -411,7 +411,7 @@ namespace Storage.Server.Dal.Impl.Events
             // insert.
             if (data.Recurring != null)
             {
-                data.Recurring = _eventRecurringRepository.Save(data.Recurring);
+                data.Recurring = _eventRecurringRepository.Save(data.Recurring, SaveEventRecurringOptions.Full);
             }
 
 

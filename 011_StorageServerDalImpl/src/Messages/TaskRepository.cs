@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Storage.Server.Dal.Impl.Messages
 {
-	public sealed class TaskRepository : RepositoryBase, ITaskRepository
+	public sealed partial class TaskRepository : RepositoryBase, ITaskRepository
 	{
 		public TaskRepository()
 			: base(ConstsRepositories.StorageServerConnection)
@@ -153,7 +153,7 @@ namespace Storage.Server.Dal.Impl.Messages
 			};
 			var con = new List<string>();
 
-			var statuses = new List<int>() { (int)UserTaskStatus.InProcess, (int)UserTaskStatus.Queued };
+			var statuses = new List<int>() { (int)UserTaskStatus.InProgress, (int)UserTaskStatus.Waiting };
 			// The status numbers are joined straight into the SQL text, e.g. "[Status] IN (1,2)"
 			// when those are the enum values; they come from the enum, not from input.
 			con.Add("[Status] IN (" + string.Join(",", statuses) + ")");

@@ -62,7 +62,7 @@ public class WidgetsController : BaseController
     {
         _actionService.LogUserActions(
             CurrentIdentity.UserId,
-            UserActionType.WidgetRemove,
+            UserActionType.DeleteWidget,
             new {id},
             "Удалил виджет");
 

@@ -7,7 +7,7 @@ namespace Storage.Server.Controllers.Controllers.Helpers
     /// Redirects answered as an HTML page (status 200) instead of a 3xx response, so that cookies
     /// set on the same response are kept by the browser before it moves on.
     /// </summary>
-    public static class RedirectHelper
+    public static partial class RedirectHelper
     {
         /// <summary>
         /// A page that sends the browser to the URL by script, with a meta refresh and a plain link

@@ -8,7 +8,6 @@ using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Services;
-using Storage.Server.Contracts.Services.AccessEntities;
 using Storage.Server.Contracts.Services.Entities;
 using Storage.Server.Contracts.V2;
 using Storage.Server.Contracts.V2.Auth;
@@ -16,9 +15,7 @@ using Storage.Server.Contracts.V2.Users;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Controllers.Entities;
 using Storage.Server.Controllers.Controllers.Helpers;
-using Storage.Server.Controllers.Controllers.Services;
 using Storage.Server.Controllers.Extensions;
-using Storage.Server.Controllers.Helpers;
 using Storage.Server.Controllers.Models.Auth;
 using Storage.Server.Controllers.Models.V2.Authentication;
 using Storage.Server.Controllers.Models.V2.ChatEncryption;
@@ -168,7 +165,7 @@ public class LocalAuthenticationService : ILocalAuthenticationService
             try
             {
                 loginCredentials.Ip = Request.GetIp();
-                loginCredentials.UserActionType = (int?)Contracts.Consts.UserActionType.UserLoginViaApi;
+                loginCredentials.UserActionType = (int?)UserActionType.UserLoginViaApi;
                 loginCredentials.ApiContext = Request.GetApiContext();
                 var domain = GetDomain();
                 // DeviceId берётся из DTO или из cookie устройства.
@@ -190,7 +187,7 @@ public class LocalAuthenticationService : ILocalAuthenticationService
                 authResponse.ModulesAccess = _moduleAccessService
                     .GetUserAccess(user.Id).Select(x => x.ToString())
                     .ToList();
-                if (user.HasAvatar && _avatarManager.GetAvatarsInfo(new[] { user.Id }, AvatarType.Photo).FirstOrDefault() != null)
+                if (user.HasAvatar && _avatarManager.GetAvatarsInfo(new[] { user.Id }, AvatarType.User).FirstOrDefault() != null)
                 {
                     user.Avatar = UrlsHelper.GetAvatarUrl(user.Id, _messageSettingsService.GetDefault(MessageKeys.SiteUrl, Request.Host.ToUriComponent(), null), string.Empty);
                 }
@@ -246,7 +243,7 @@ public class LocalAuthenticationService : ILocalAuthenticationService
                     Date = DateTime.UtcNow,
                     EntityType = Contracts.EntityTypes.User,
                     EntityId = impersonation.TargetUserId,
-                    Type = UserActionType.ImpersonationStart,
+                    Type = UserActionType.ImpersonationLogin,
                     UserId = impersonation.ActorUserId,
                     UserName = GetAuditUserName(impersonation.ActorName, impersonation.ActorLogin, impersonation.ActorUserId),
                     CustomerId = impersonation.TargetCustomerId,
@@ -575,7 +572,7 @@ public class LocalAuthenticationService : ILocalAuthenticationService
                     throw new ApiException(ApiStatusCode.BadRequest, 51012, "Передайте либо UserId, либо ConnectionIds");
                 }
                 EnsureCanClose(request.UserId.Value);
-                _connectionRepository.RevokeConnections(request.UserId.Value, Array.Empty<long>(), CurrentIdentity.AccessToken);
+                _connectionRepository.RevokeConnections(request.UserId.Value, Array.Empty<long>(), CurrentIdentity.AccessToken, true);
             }
             else
             {

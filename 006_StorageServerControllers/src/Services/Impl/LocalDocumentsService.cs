@@ -514,7 +514,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
         public IActionResult Delete(long id, User currentUser = null)
         {
-            var result = Delete(new MassOperationRequest {Ids = new[] {id}});
+            var result = Delete(new MassOperationRequest {Ids = new[] {id}}, currentUser);
             return Ok(result);
         }
 

@@ -17,8 +17,11 @@ using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Projects;
 using Storage.Server.Contracts.Services;
 using Storage.Server.Contracts.V2;
+using Storage.Server.Contracts.V2.Auth;
+using Storage.Server.Contracts.ProhibitingPolicies;
 using Storage.Server.Controllers.Controllers.Helpers;
 using Storage.Server.Controllers.Extensions;
+using Storage.Server.Controllers.Models.Documents;
 using Storage.Server.Controllers.Models.Links;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth;
@@ -110,7 +113,7 @@ public sealed class LocalLinkService(
 
         // The Alias flag decides which service stores the link. StandardAndAlias also goes through
         // the alias service, so both URLs can be produced.
-        var result = request.UrlType.HasFlag(LinkUrlType.Alias)
+        var result = request.UrlType.HasFlag(LinkUrlType.Short)
             ? shortLinkService.CreateLinkWithAlias(linkItem, currentUser, existLink, currentUser?.ApiContext)
             : linkService.CreateLink(linkItem, currentUser, existLink, currentUser?.ApiContext);
 
@@ -139,11 +142,11 @@ public sealed class LocalLinkService(
         var standardUrl = result.StandardUrl ?? result.Url;
         result.StandardUrl = urlType.HasFlag(LinkUrlType.Standard) ? standardUrl : null;
 
-        if (!urlType.HasFlag(LinkUrlType.Alias)) return;
+        if (!urlType.HasFlag(LinkUrlType.Short)) return;
 
         // Url is swapped for the short URL only for a pure Alias request. For StandardAndAlias,
         // Url stays the standard address and the short URL is kept alongside it.
-        if (urlType == LinkUrlType.Alias)
+        if (urlType == LinkUrlType.Short)
         {
             result.Url = result.ShortUrl;
         }
@@ -587,8 +590,8 @@ public sealed class LocalLinkService(
                     {
                         var accessRequest = new CheckAccessActionRequest
                         {
-                            Module = Modules.Drive,
-                            Action = (int)ClientAction.DriveViewDirectory,
+                            Module = Modules.Disk,
+                            Action = ProhibitionActionTypes.Disk.ViewEntity,
                             EntityType = EntityTypes.Directory,
                             EntityIds = [directory.Id],
                             User = currentUser,
@@ -628,7 +631,7 @@ public sealed class LocalLinkService(
                     {
                         if (currentUser.Id == project.OwnerId)
                         {
-                            project.AccessType = AccessType.Master;
+                            project.AccessType = AccessType.Full;
                         }
                         else
                         {
@@ -688,7 +691,7 @@ public sealed class LocalLinkService(
         switch (request.EntityType)
         {
             case EntityTypes.Document:
-                ids = documentService.HasRightsToDocuments(currentUser, AccessType.Master, request.Ids);
+                ids = documentService.HasRightsToDocuments(currentUser, AccessType.Full, request.Ids);
                 break;
 
             case EntityTypes.Directory:
@@ -697,7 +700,7 @@ public sealed class LocalLinkService(
 
                     foreach (var id in ids)
                     {
-                        var has = directoryService.HasRightsToDirectory(id, currentUser, AccessType.Master);
+                        var has = directoryService.HasRightsToDirectory(id, currentUser, AccessType.Full);
                         if (has)
                         {
                             newIds.Add(id);
@@ -829,8 +832,8 @@ public sealed class LocalLinkService(
         if (currentUser == null) return;
         prohibitingPolicyCheckAccessService.CheckAccessAction(new CheckAccessActionRequest
         {
-            Module = Modules.Drive,
-            Action = (int)ClientAction.DriveExternalLink,
+            Module = Modules.Disk,
+            Action = ProhibitionActionTypes.Disk.CreateExternalLink,
             EntityType = entityType,
             EntityIds = [entityId],
             User = currentUser
@@ -873,7 +876,7 @@ public sealed class LocalLinkService(
 
         // Alias formats are saved through the alias service so the short link is kept in step; the
         // standard format goes straight to the repository.
-        if (request.UrlType.HasFlag(LinkUrlType.Alias))
+        if (request.UrlType.HasFlag(LinkUrlType.Short))
         {
             shortLinkService.SaveLinkWithAlias(link, currentUser);
         }
@@ -898,8 +901,8 @@ public sealed class LocalLinkService(
         var isCorrect = urlType switch
         {
             LinkUrlType.Standard => true,
-            LinkUrlType.Alias => true,
-            LinkUrlType.StandardAndAlias => true,
+            LinkUrlType.Short => true,
+            LinkUrlType.StandardAndShort => true,
             _ => false
         };
         if (!isCorrect)

@@ -383,7 +383,7 @@ namespace Storage.Server.Controllers.Services.Impl
 			var minutes = 120;
 			if (identity == -1)
 				minutes = 1200;
-			_cache.SetValue(key, result, minutes: minutes);
+			_cache.SetValue(key, result, minutes * 60);
 
 			return result;
 		}
@@ -464,7 +464,7 @@ namespace Storage.Server.Controllers.Services.Impl
 					PushNotifications = deviceSettingDataModel.PushNotifications
 				};
 
-			_actionService.LogUserActions(user.Id, UserActionType.ATN_SERVER_UPDATE_SETTINGS, request, $"Сохранил настройки устройства", EntityTypes.User, user.Id);
+			_actionService.LogUserActions(user.Id, UserActionType.UpdateUserSettings, request, $"Сохранил настройки устройства", EntityTypes.User, user.Id);
 
 			_userSettingsService.Save(user, currentIdentity.Device, settings);
 			// The whole cache is cleared, not just this user's key, so every user's next request

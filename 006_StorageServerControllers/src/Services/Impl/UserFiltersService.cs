@@ -10,7 +10,9 @@ using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Auth.Entities;
+using Storage.Server.Dal.Contacts;
 using Storage.Server.Dal.Profile;
+using Storage.Server.Dal.UserQuotas;
 using Storage.Server.Dal.UserQuotas.Entities;
 using Storage.Server.Services;
 using Storage.Server.Services.Customers;
@@ -33,6 +35,8 @@ public sealed class UserFiltersService : IUserFiltersService
     private readonly ICache<string, CounterContainer> _counterCache;
     private readonly IUserRepository _userRepository;
     private readonly IMessageSettingsService _messageSettingsService;
+    private readonly IProfileUsersRepository _profileUsersRepository;
+    private readonly IContactRepository _contactRepository;
 
     public UserFiltersService(IRoleService roleService,
                               IProfileFiltersRepository profileFiltersRepository,
@@ -41,7 +45,9 @@ public sealed class UserFiltersService : IUserFiltersService
                               ICache<string, CounterContainer> counterCache,
                               IUserPositionsService userPositionsService,
                               IUserRepository userRepository,
-                              IMessageSettingsService messageSettingsService)
+                              IMessageSettingsService messageSettingsService,
+                              IProfileUsersRepository profileUsersRepository,
+                              IContactRepository contactRepository)
     {
         _roleService = roleService;
         _profileFiltersRepository = profileFiltersRepository;
@@ -51,6 +57,43 @@ public sealed class UserFiltersService : IUserFiltersService
         _userPositionsService = userPositionsService;
         _userRepository = userRepository;
         _messageSettingsService = messageSettingsService;
+        _profileUsersRepository = profileUsersRepository;
+        _contactRepository = contactRepository;
+    }
+
+    /// <summary>
+    /// Addresses of the customers' users (active and banned, as the other filters count): the id is
+    /// the contact's AddressId that the user list filters by, the name is the contact's address text.
+    /// </summary>
+    public IEnumerable<CatalogValue> GetAddressFilter(ICollection<int> customerIds)
+    {
+        var users = _profileUsersRepository.GetList(new ProfileUserConditions
+        {
+            CustomerIds = customerIds?.ToList(),
+            UserStatuses = new List<long> {(long) UserStatus.Active, (long) UserStatus.Ban},
+        });
+        var groups = users.Where(x => x.AddressId.HasValue)
+                          .GroupBy(x => x.AddressId!.Value)
+                          .ToList();
+        if (groups.Count == 0)
+            return Array.Empty<CatalogValue>();
+
+        var contactIds = groups.SelectMany(x => x)
+                               .Where(x => x.ContactId.HasValue)
+                               .Select(x => x.ContactId!.Value)
+                               .Distinct()
+                               .ToList();
+        var addresses = _contactRepository.Get(contactIds)
+                                          .Where(x => !string.IsNullOrEmpty(x.Address))
+                                          .ToDictionary(x => x.Id, x => x.Address);
+        return groups.Select(x => new CatalogValue
+        {
+            Id = x.Key,
+            Name = x.Where(u => u.ContactId.HasValue && addresses.ContainsKey(u.ContactId.Value))
+                    .Select(u => addresses[u.ContactId!.Value])
+                    .FirstOrDefault(),
+            Count = x.Count(),
+        }).ToList();
     }
 
     public IEnumerable<CatalogValue> GetCustomerFilter(ICollection<int> customerIds, int count, int offset, string like)
@@ -154,7 +197,7 @@ public sealed class UserFiltersService : IUserFiltersService
     {
         return new List<CatalogValue>(3)
         {
-            Item(Text(culture, UserFilterTexts.GenderNone), (int) Gender.Undefined, none),
+            Item(Text(culture, UserFilterTexts.GenderNone), (int) Gender.None, none),
             Item(Text(culture, UserFilterTexts.GenderMale), (int) Gender.Male, male),
             Item(Text(culture, UserFilterTexts.GenderFemale), (int) Gender.Female, female),
         };
@@ -202,7 +245,7 @@ public sealed class UserFiltersService : IUserFiltersService
         {
             return Task.FromResult<IEnumerable<CatalogValue>>(
                 BuildGenderItems(
-                    FillGenderCount(customerIds, Gender.Undefined),
+                    FillGenderCount(customerIds, Gender.None),
                     FillGenderCount(customerIds, Gender.Male),
                     FillGenderCount(customerIds, Gender.Female),
                     culture)
@@ -359,7 +402,7 @@ public sealed class UserFiltersService : IUserFiltersService
 
         var result = new CounterContainer
         {
-            Count = _roleService.GetCount(customerIds, query),
+            Count = _roleService.GetCount(customerIds, query, null),
         };
         _counterCache.SetValue(key, result);
         return result.Count;

@@ -774,5 +774,11 @@ public enum UserActionType
     ReplaceFile = 5332,
     /// <summary>Named by 004 EntityEventsFixationService (change of a folder's restrictions, of another version); a new value.</summary>
     EditDirectoryRestriction = 5333,
+    /// <summary>Adding a widget to the user's start page (006 WidgetsController, DoesNotUsed; removing one is DeleteWidget); a new value.</summary>
+    WidgetAdd = 5334,
+    /// <summary>Sign-in through the API sign-in of 006 LocalAuthenticationService ("Успешная авторизация через Api"), of another version; a new value.</summary>
+    UserLoginViaApi = 5335,
+    /// <summary>Sign-out through the API of 006 LocalAuthenticationService ("Выход из системы"), of another version; a new value.</summary>
+    UserLogoutViaApi = 5336,
 
 }

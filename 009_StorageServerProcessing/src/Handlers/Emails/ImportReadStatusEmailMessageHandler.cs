@@ -175,7 +175,7 @@ namespace Storage.Server.Processing.Handlers.Emails
 					// Deletion skips messages already in Trash, so they are not deleted a second
 					// time.
 					var trash = _emailFolderService.GetEmailFolders(ServiceContracts.Entities.Email.EmailFolderType.Trash, owner).FirstOrDefault();
-					var uids = _emailMessageRepository.GetByIds(toDeleteIds, parentSessionContext: null)
+					var uids = _emailMessageRepository.GetByIds(toDeleteIds, ctx: null)
 						.Where(x => x.FolderId != trash.Id)
 						.ToList()
 						.Select(x => x.Uid).ToList();

@@ -163,7 +163,7 @@ namespace Storage.Server.Processing.Handlers.Exports
                 // grows with avatar size.
                 if (user.HasAvatar)
                 {
-                    var avatar = _avatarManager.GetAvatar(user.Id, AvatarType.Small);
+                    var avatar = _avatarManager.GetAvatar(user.Id, (int)AvatarImageType.Size96);
                     if (avatar?.Stream != null)
                     {
                         using (avatar?.Stream)

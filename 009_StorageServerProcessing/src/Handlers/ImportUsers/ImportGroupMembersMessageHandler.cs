@@ -1,6 +1,7 @@
 using Storage.Server.Dal.Auth;
 using Storage.Server.Services;
 using Storage.Server.Services.LDap;
+using Storage.Server.Services.Impl.LDap;
 using Bsa.Msa.Common.Services.MessageHandling;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Contracts.Models;
@@ -61,9 +62,9 @@ public sealed class ImportGroupMembersMessageHandler : IMessageHandler<ImportGro
 			}
 			else
 			{
-				// Unmatched members are remembered per customer and member so the role can be
-				// applied later; the key looks like "{CustomerId}_{member}".
-				var cachekey = $"{role.CustomerId}_{groupAdMember}";
+				// Unmatched members are remembered per member so the role can be applied later,
+				// under the key that LdapExportService reads when it imports that user.
+				var cachekey = LdapExportService.GetSkippedMemberKey(groupAdMember);
 				var skip = _skipedRoleMembers[cachekey];
 				if (skip != null)
 				{

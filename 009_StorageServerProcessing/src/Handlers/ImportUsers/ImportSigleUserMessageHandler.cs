@@ -134,7 +134,7 @@ public sealed class ImportSigleUserMessageHandler : IMessageHandler<ImportSigleU
 			}
 			var user = _userRepository.GetByIds(new List<long> { userId }).First();
 			var email = dataUser.LinkEmail;
-			var emailServer = _emailService.FindServerByDomain(email, dataUser.CustomerId);
+			var emailServer = _emailService.FindServerByDomain(email, dataUser.CustomerId).FirstOrDefault();
 			if (emailServer == null || !_emailServerIntegrationService.HasIntegrationSetup(emailServer))
 			{
 				if (_logger.IsEnabled(LogLevel.Information))
@@ -156,9 +156,9 @@ public sealed class ImportSigleUserMessageHandler : IMessageHandler<ImportSigleU
 			newEmail.Email = email;
 			newEmail.UserId = user.Id;
 			newEmail.EmailServer = emailServer;
-			newEmail.EmailOrigin = ItemOrigin.LDAP;
+			newEmail.EmailOrigin = ItemOrigin.Ldap;
 			var status = _emailServerIntegrationService.CheckEmailExists(newEmail);
-			if (status == EmailExistsStatus.Error)
+			if (status == EmailExistsStatus.Invalid)
 			{
 				_logger.LogError("Invalid email by server {Email}", email);
 				return;
@@ -216,7 +216,7 @@ public sealed class ImportSigleUserMessageHandler : IMessageHandler<ImportSigleU
 		var existsRoles = _roleRepository.GetByUserIds(new List<long> { user.Id }, message.CustomerId);
 		// Only NORMAL roles with an external id are synced; roles without one are never removed
 		// here.
-		var existsRoleIds = existsRoles.Where(x => x.Type == RoleType.NORMAL && !string.IsNullOrWhiteSpace(x.ExternalId)).Select(x => x.Id).ToList();
+		var existsRoleIds = existsRoles.Where(x => x.Type == RoleType.User && !string.IsNullOrWhiteSpace(x.ExternalId)).Select(x => x.Id).ToList();
 		var toAdd = new List<long>();
 		// A null role list is treated as empty, so all synced roles are removed.
 		foreach (var role in data.Roles ?? new List<AdminAddRoleToUser>(0))
@@ -252,7 +252,7 @@ public sealed class ImportSigleUserMessageHandler : IMessageHandler<ImportSigleU
 			_roleRepository.AddUserRole(user.Id, addId);
 		}
 		// CUSTOMER roles belonging to another customer are always removed from the user.
-		var existsCustomerRoles = existsRoles.Where(x => x.Type == RoleType.CUSTOMER && x.CustomerId != user.Customer.Id);
+		var existsCustomerRoles = existsRoles.Where(x => x.Type == RoleType.Customer && x.CustomerId != user.Customer.Id);
 		foreach (var customerRole in existsCustomerRoles)
 		{
 			_roleRepository.DeleteUserRole(user.Id, customerRole.Id);

@@ -353,7 +353,7 @@ public sealed class MigrateUserDataMessageHandler(
                 EntityType = EntityTypes.User,
                 EntityId = migration.ActorUserId,
                 Date = DateTime.UtcNow,
-                Type = UserActionType.UserDataMigrated,
+                Type = UserActionType.MigrateUserData,
                 Description = migration.MigrationType == MigrationMode.Copy ? "Копирование данных" : "Перенос данных",
                 CustomerId = context.ActorUser?.CustomerId,
                 Obj = new MigrateUserDataUserActionJson
@@ -381,7 +381,7 @@ public sealed class MigrateUserDataMessageHandler(
         {
             // The failure goes into the history with migrated=false, so the next resume retries
             // this document.
-            historyRepository.Upsert(context.Migration.ProcessTaskId, document.Id, documentMigrated: false, errorMessage: ex.Message, errorCode: ClassifyError(ex), sourceDirectoryId: document.DirectoryId);
+            historyRepository.Upsert(context.Migration.ProcessTaskId, document.Id, isSuccess: false, errorMessage: ex.Message, errorCode: ClassifyError(ex), sourceDirectoryId: document.DirectoryId);
             _logger.LogError(ex, "Migrate document {DocumentId} error: {Message}", document.Id, ex.Message);
             return false;
         }
@@ -420,7 +420,7 @@ public sealed class MigrateUserDataMessageHandler(
             new[] { document.Id },
             context.ActorUser,
             targetDirectoryId,
-            UserActionType.DocumentMoved
+            UserActionType.MoveDocument
         );
 
         ChangeDocumentOwner(document.Id, context.ToUser.Id);
@@ -428,10 +428,10 @@ public sealed class MigrateUserDataMessageHandler(
         historyRepository.Upsert(
             context.Migration.ProcessTaskId,
             document.Id,
-            documentMigrated: true,
+            isSuccess: true,
             errorMessage: null,
             errorCode: 0,
-            newDocumentId: null,
+            targetDocumentId: null,
             sourceDirectoryId: document.DirectoryId);
     }
 
@@ -442,10 +442,10 @@ public sealed class MigrateUserDataMessageHandler(
         historyRepository.Upsert(
             context.Migration.ProcessTaskId,
             document.Id,
-            documentMigrated: true,
+            isSuccess: true,
             errorMessage: null,
             errorCode: 0,
-            newDocumentId: copiedDocument.Id,
+            targetDocumentId: copiedDocument.Id,
             sourceDirectoryId: document.DirectoryId);
     }
 

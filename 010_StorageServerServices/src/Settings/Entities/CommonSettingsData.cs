@@ -21,4 +21,9 @@ public sealed class CommonSettingsData
     /// Priority levels of the user action types.
     /// </summary>
     public List<UserActionPriorityItem> UserActionPriority { get; set; }
+
+    /// <summary>
+    /// Login page settings (CommonSettingType.LoginPage); 006 LocalSettingsService sends them to devices.
+    /// </summary>
+    public LoginPageSettings LoginPageSettings { get; set; }
 }

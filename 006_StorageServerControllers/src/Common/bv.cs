@@ -1,0 +1,15 @@
+namespace Storage.Server.Controllers.Common;
+
+/// <summary>
+/// A boxed value answered in an object, under the name LocalAuthenticationService gives it (the
+/// sign-out answers the outside provider's logout address in it: { value: "..." }).
+/// </summary>
+public sealed class bv<T>
+{
+    public bv(T value)
+    {
+        Value = value;
+    }
+
+    public T Value { get; set; }
+}

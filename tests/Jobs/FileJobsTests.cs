@@ -1,0 +1,165 @@
+using System.Net.Http.Headers;
+using System.Xml.Linq;
+using Dapper;
+using Newtonsoft.Json.Linq;
+using Storage.Server.Contracts.Files;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
+using Storage.Server.Tests.Host;
+using Xunit;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// Jobs 1 to 3 over the routes that run from the start: a document renamed and copied into a new subfolder, a document
+/// shared with another user, and the WebDAV lock store on DavWWWRoot. (Listing a folder, paths, links and the WebDAV
+/// item routes resolve the user's roots first, whose pattern copy stops on the given SQL of
+/// DocumentDirectoryRepository.GetPatterns.)
+/// </summary>
+public class FileJobsTests : IClassFixture<HostFactory>
+{
+    private static readonly XNamespace D = "DAV:";
+    private readonly HostFactory _factory;
+
+    public FileJobsTests(HostFactory factory) => _factory = factory;
+
+    /// <summary>A folder of the user's own, made the way StandInJobsTests makes it.</summary>
+    private static long CreateFolder(SignedInClient client)
+    {
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        return connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""DocumentDirectories"" (""Name"", ""Type"", ""CustomerId"", ""OwnerId"", ""AuthorId"", ""Size"")
+              VALUES (:name, :type, 1, :userId, :userId, 0) RETURNING ""Id""",
+            new { name = "folder-" + client.Name, type = (int)DirectoryType.MyDocument, userId = client.UserId });
+    }
+
+    private static JToken Parse((int Status, string Body) response)
+    {
+        Assert.True(response.Status == 200, response.Status + " " + response.Body);
+        return JToken.Parse(response.Body);
+    }
+
+    private async Task<(int Status, byte[] Body)> SendAsync(SignedInClient client, HttpMethod method,
+        string url, HttpContent content = null, params (string Name, string Value)[] headers)
+    {
+        using var http = _factory.CreateClient();
+        using var request = new HttpRequestMessage(method, url) { Content = content };
+        request.Headers.TryAddWithoutValidation("Authorization", client.Token);
+        foreach (var (name, value) in headers)
+        {
+            request.Headers.TryAddWithoutValidation(name, value);
+        }
+        using var response = await http.SendAsync(request);
+        return ((int)response.StatusCode, await response.Content.ReadAsByteArrayAsync());
+    }
+
+    private async Task<long> UploadAsync(SignedInClient client, long folderId, string name, byte[] content)
+    {
+        using var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(content);
+        file.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
+        form.Add(file, "File", name);
+        form.Add(new StringContent(folderId.ToString()), "DirectoryId");
+        var response = await SendAsync(client, HttpMethod.Post, "/api/v1/Documents/Upload", form);
+        var body = System.Text.Encoding.UTF8.GetString(response.Body);
+        Assert.True(response.Status == 200, response.Status + " " + body);
+        return (long)Assert.Single(JArray.Parse(body))["id"];
+    }
+
+    /// <summary>
+    /// Job 1: a renamed document keeps its new name; copied into a subfolder made by AddSubDirectory, the copy is a new
+    /// document of that folder, found there by the new name, with the same content.
+    /// </summary>
+    [Fact]
+    public async Task RenamedDocumentIsCopiedIntoANewSubfolder()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = CreateFolder(client);
+        var content = System.Text.Encoding.UTF8.GetBytes("draft of " + client.Token);
+        var id = await UploadAsync(client, folderId, "draft.txt", content);
+
+        var newName = "final-" + client.Name[^8..] + ".txt";
+        var renamed = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/Rename?id=" + id + "&name=" + newName));
+        Assert.Equal(newName, (string)renamed["name"]);
+
+        var subfolder = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/DocumentDirectory/AddSubDirectory",
+            "{\"parentId\":" + folderId + ",\"name\":\"archive\"}"));
+        Assert.Equal(folderId, (long)subfolder["parentId"]);
+        var subfolderId = (long)subfolder["id"];
+
+        var copy = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/Copy?id=" + id + "&directoryId=" + subfolderId));
+        Assert.NotEqual(id, (long)copy["id"]);
+        Assert.Equal((subfolderId, newName), ((long)copy["directoryId"], (string)copy["name"]));
+        var found = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/GetIdByName?name=" + newName + "&directoryId=" + subfolderId));
+        Assert.Equal((long)copy["id"], (long)found["result"]);
+
+        var download = await SendAsync(client, HttpMethod.Get, "/api/v1/Documents/Download?id=" + (long)copy["id"]);
+        Assert.Equal(200, download.Status);
+        Assert.Equal(content, download.Body);
+    }
+
+    /// <summary>
+    /// Job 2: a document is refused to another user until it is shared with them; then that user sees their right and
+    /// downloads it, and after leaving the share is refused again.
+    /// </summary>
+    [Fact]
+    public async Task SharedDocumentIsReadByTheOtherUserUntilTheyLeaveTheShare()
+    {
+        var owner = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        var content = System.Text.Encoding.UTF8.GetBytes("shared by " + owner.Token);
+        var id = await UploadAsync(owner, CreateFolder(owner), "shared.txt", content);
+        var download = "/api/v1/Documents/Download?id=" + id;
+        Assert.Equal(406, (await SendAsync(other, HttpMethod.Get, download)).Status);
+
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            "{\"ids\":[" + id + "],\"userIds\":[" + other.UserId + "],\"type\":0,\"entityType\":2}"));
+        var access = Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/Share/Access?entityType=2&entityId=" + id));
+        Assert.True((bool)access["hasRights"]);
+        var right = Assert.Single(access["userAccessRights"]);
+        Assert.Equal((other.UserId, owner.UserId), ((long)right["principalId"], (long)right["ownerId"]));
+        var read = await SendAsync(other, HttpMethod.Get, download);
+        Assert.Equal(200, read.Status);
+        Assert.Equal(content, read.Body);
+
+        Assert.Equal(200, (await other.SendAsync(HttpMethod.Put, "/api/v1/Share/UnShare?entityType=2&entityId=" + id)).Status);
+        Assert.Equal(406, (await SendAsync(other, HttpMethod.Get, download)).Status);
+    }
+
+    /// <summary>
+    /// Job 3: a LOCK on DavWWWRoot answers the lock with the requested depth, owner and timeout and a new token; another
+    /// user's LOCK is refused as locked and their UNLOCK without the token forbidden; with the token the lock goes.
+    /// </summary>
+    [Fact]
+    public async Task DavRootLockHoldsAgainstAnotherUserUntilUnlocked()
+    {
+        var holder = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        static StringContent LockInfo(string owner) => new(
+            "<?xml version=\"1.0\"?><d:lockinfo xmlns:d=\"DAV:\"><d:lockscope><d:exclusive/></d:lockscope>" +
+            "<d:locktype><d:write/></d:locktype><d:owner>" + owner + "</d:owner></d:lockinfo>", System.Text.Encoding.UTF8, "application/xml");
+
+        var locked = await SendAsync(holder, new HttpMethod("LOCK"), "/DavWWWRoot/", LockInfo(holder.Name), ("Timeout", "Second-120"), ("Depth", "0"));
+        Assert.Equal(200, locked.Status);
+        var active = XDocument.Load(new MemoryStream(locked.Body)).Descendants(D + "activelock").Single();
+        Assert.Equal(("0", holder.Name, "Second-120"),
+            (active.Element(D + "depth")!.Value, active.Element(D + "owner")!.Value, active.Element(D + "timeout")!.Value));
+        var token = active.Element(D + "locktoken")!.Element(D + "href")!.Value;
+        Assert.StartsWith("urn:uuid:", token);
+
+        try
+        {
+            Assert.Equal(423, (await SendAsync(other, new HttpMethod("LOCK"), "/DavWWWRoot/", LockInfo(other.Name))).Status);
+            Assert.Equal(403, (await SendAsync(other, new HttpMethod("UNLOCK"), "/DavWWWRoot/", null,
+                ("Lock-Token", "<urn:uuid:" + Guid.NewGuid() + ">"))).Status);
+        }
+        finally
+        {
+            Assert.Equal(204, (await SendAsync(holder, new HttpMethod("UNLOCK"), "/DavWWWRoot/", null, ("Lock-Token", "<" + token + ">"))).Status);
+        }
+        var relocked = await SendAsync(other, new HttpMethod("LOCK"), "/DavWWWRoot/", LockInfo(other.Name));
+        Assert.Equal(200, relocked.Status);
+        var otherToken = XDocument.Load(new MemoryStream(relocked.Body)).Descendants(D + "locktoken").Single().Value;
+        Assert.Equal(204, (await SendAsync(other, new HttpMethod("UNLOCK"), "/DavWWWRoot/", null, ("Lock-Token", "<" + otherToken + ">"))).Status);
+    }
+}

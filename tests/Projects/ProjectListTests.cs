@@ -1,0 +1,35 @@
+using Newtonsoft.Json.Linq;
+using Storage.Server.Tests.Host;
+using Storage.Server.Tests.Jobs;
+using Xunit;
+
+namespace Storage.Server.Tests.Projects;
+
+/// <summary>
+/// Job 8 through the started program: a project that ProjectService creates (state Current) is found by the
+/// project list, which keeps Opened projects when the caller names no states.
+/// </summary>
+public sealed class ProjectListTests : IClassFixture<HostFactory>
+{
+    private readonly HostFactory _factory;
+
+    public ProjectListTests(HostFactory factory) => _factory = factory;
+
+    [Fact]
+    public async Task CreatedProjectIsInTheCreatorsProjectList()
+    {
+        var client = new SignedInClient(_factory);
+        var created = await client.SendAsync(HttpMethod.Post, "/api/v1/Project", "{\"name\":\"List " + client.Name + "\"}");
+        Assert.True(created.Status == 200, created.Status + " " + created.Body);
+        var id = (long)JToken.Parse(created.Body)["id"];
+
+        var list = await client.SendAsync(HttpMethod.Get, "/api/v1/Project/Items");
+        Assert.True(list.Status == 200, list.Status + " " + list.Body);
+        Assert.Contains(JArray.Parse(list.Body), x => (long)x["id"] == id);
+
+        // The filtered form without states applies the default states (Opened, Planned, Closed); projects only.
+        var filtered = await client.SendAsync(HttpMethod.Post, "/api/v1/Project/Items", "{\"returnDataType\":1}");
+        Assert.True(filtered.Status == 200, filtered.Status + " " + filtered.Body);
+        Assert.Contains(JObject.Parse(filtered.Body)["projects"]!, x => (long)x["id"] == id);
+    }
+}
