@@ -1691,8 +1691,6 @@ CREATE TABLE IF NOT EXISTS public."LockStat" (
     "NextAllowedAt" timestamp
 );
 
-CREATE UNIQUE INDEX IF NOT EXISTS "ux_lockstat_entitytype_entityid" ON public."LockStat" ("EntityType", "EntityId");
-
 CREATE UNIQUE INDEX IF NOT EXISTS "ux_lockstat_entitytype_entityid_aspect" ON public."LockStat" ("EntityType", "EntityId", "Aspect");
 
 CREATE TABLE IF NOT EXISTS public."McpActionLog" (

@@ -37,11 +37,6 @@ public class ContainerTests : IClassFixture<HostFactory>
             .Where(x => x.IsClass && !x.IsAbstract)
             .ToList();
 
-        // Registrations that the host makes for 002's installers while they are out of the build, left out because
-        // their class is out of the build too (Storage.Server.Host.InstallerBridge; none once the installers are in).
-        var outOfBuildLines = (typeof(Program).Assembly.GetType("Storage.Server.Host.InstallerBridge")
-            ?.GetField("RegistrationsOutOfBuild")?.GetValue(null) as string[]) ?? Array.Empty<string>();
-
         var missingRegistrations = new SortedSet<string>();
         var notInBuild = new SortedDictionary<string, SortedSet<string>>();
         var resolved = 0;
@@ -52,9 +47,7 @@ public class ContainerTests : IClassFixture<HostFactory>
             foreach (var (service, consumer) in unregistered)
             {
                 var implementation = implementations.FirstOrDefault(x => x != consumer && service.IsAssignableFrom(x));
-                var classOutOfBuild = outOfBuildLines.Any(x => x.Contains("<" + service.Name + ">", StringComparison.Ordinal)
-                                                               || x.Contains("." + service.Name + ">", StringComparison.Ordinal));
-                if (implementation != null && !classOutOfBuild)
+                if (implementation != null)
                 {
                     missingRegistrations.Add($"{service.FullName} (for {consumer.Name}; built class {implementation.FullName})");
                     continue;
