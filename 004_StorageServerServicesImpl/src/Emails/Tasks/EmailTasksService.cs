@@ -235,7 +235,7 @@ public sealed class EmailTasksService : IDisposable, IEmailTasksService
         }
         finally
         {
-            _cts.Dispose();
+            _cts?.Dispose();
             _cts = null;
         }
     }
