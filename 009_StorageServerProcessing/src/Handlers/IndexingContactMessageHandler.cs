@@ -31,10 +31,10 @@ public sealed class IndexingContactMessageHandler : IMessageHandler<IndexingCont
     public IndexingContactMessageHandler(IContactsIndexingService contactsIndexingService, ILoggerFactory factory)
     {
         _isStart = true;
-        _thread = new Thread(Process);
-        _thread.Start();
         _contactsIndexingService = contactsIndexingService;
         _logger = factory.CreateLogger<IndexingContactMessageHandler>();
+        _thread = new Thread(Process);
+        _thread.Start();
     }
 
     public void Handle(IndexingContactMessage message)

@@ -1,0 +1,369 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Dapper;
+using MailKit.Net.Imap;
+using MailKit.Security;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json.Linq;
+using Storage.Server.Contracts.Models;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
+using Xunit;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// The program as it starts, beside the payment provider stand-in (stubs/EShop.PaymentProvider, run on a free port that
+/// Payments:EShopUrl names, as scripts/start.sh does on 5091) and an export data folder, with the e-mail outbox's cancel window and the inbox
+/// fetch interval shortened so that a sent message comes back within the test.
+/// </summary>
+public sealed class MoreRouteJobsFactory : WebApplicationFactory<Program>
+{
+    private readonly object _sync = new();
+    private Process _paymentStandIn;
+
+    public string PaymentStandInUrl { get; }
+
+    /// <summary>The earlier server's data for the export (CommunityServer:DataFolder), written by the tests.</summary>
+    public string CommunityServerDataFolder { get; } = Directory.CreateTempSubdirectory("cs-export-").FullName;
+
+    public MoreRouteJobsFactory()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        PaymentStandInUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+    }
+
+    /// <summary>Starts the payment stand-in (built on first use) and waits until it answers.</summary>
+    public void EnsurePaymentStandIn()
+    {
+        lock (_sync)
+        {
+            if (_paymentStandIn != null)
+            {
+                return;
+            }
+
+            var project = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile())!, "..", "..", "stubs", "EShop.PaymentProvider"));
+            var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in new[] { "run", "--project", project, "-c", "Release", "--no-launch-profile",
+                         "--artifacts-path", Path.Combine(AppContext.BaseDirectory, "eshop-stand-in"), "--", "--Urls", PaymentStandInUrl })
+            {
+                start.ArgumentList.Add(argument);
+            }
+            _paymentStandIn = Process.Start(start)!;
+            _paymentStandIn.OutputDataReceived += (_, _) => { };
+            _paymentStandIn.ErrorDataReceived += (_, _) => { };
+            _paymentStandIn.BeginOutputReadLine();
+            _paymentStandIn.BeginErrorReadLine();
+
+            using var http = new HttpClient();
+            for (var i = 0; i < 240; i++)
+            {
+                try
+                {
+                    http.GetAsync(PaymentStandInUrl + "/orders/none").GetAwaiter().GetResult();
+                    return;
+                }
+                catch (HttpRequestException) when (!_paymentStandIn.HasExited)
+                {
+                    Thread.Sleep(500);
+                }
+            }
+            throw new InvalidOperationException("The payment stand-in did not answer on " + PaymentStandInUrl);
+        }
+    }
+
+    private static string SourceFile([CallerFilePath] string path = "") => path;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["ChatServer:Port"] = "0",
+            ["Payments:EShopUrl"] = PaymentStandInUrl,
+            ["EmailMessageOutboxService:CancellableDelaySeconds"] = "1",
+            ["EmailTasks:FetchMinIntervalSeconds"] = "1",
+            ["CommunityServer:DataFolder"] = CommunityServerDataFolder,
+        }));
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        if (disposing && _paymentStandIn is { HasExited: false })
+        {
+            _paymentStandIn.Kill(entireProcessTree: true);
+            _paymentStandIn.WaitForExit(10000);
+        }
+        _paymentStandIn?.Dispose();
+        _paymentStandIn = null;
+        if (Directory.Exists(CommunityServerDataFolder))
+        {
+            Directory.Delete(CommunityServerDataFolder, true);
+        }
+    }
+}
+
+/// <summary>
+/// Jobs 6, 7, 13, 16 and 17 of /work/shared/JOBS.md: one signed-in request chain each, through the host to the real
+/// controllers, services and repositories on PostgreSQL, the local mail servers and the stand-ins.
+/// </summary>
+public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
+{
+    private readonly MoreRouteJobsFactory _factory;
+
+    public MoreRouteJobsTests(MoreRouteJobsFactory factory) => _factory = factory;
+
+    private static JToken Parse((int Status, string Body) response)
+    {
+        Assert.True(response.Status == 200, response.Status + " " + response.Body);
+        return JToken.Parse(response.Body);
+    }
+
+    private static string Json(object value) => Newtonsoft.Json.JsonConvert.SerializeObject(value);
+
+    /// <summary>
+    /// Job 6: a user links the local mailbox alice@storage.local (a wrong password is refused by the IMAP check), sends a
+    /// message to it, and finds it in the mailbox's inbox: out through the outbox and SMTP (postfix), back through the
+    /// inbox fetch over IMAP (dovecot).
+    /// </summary>
+    [Fact]
+    public async Task MessageSentFromALinkedMailboxIsListedInItsInbox()
+    {
+        // The special folders a mail client would have made (the program saves a new message as a draft first).
+        using (var imap = new ImapClient())
+        {
+            await imap.ConnectAsync("127.0.0.1", 143, SecureSocketOptions.None);
+            await imap.AuthenticateAsync("alice", "alice-password");
+            var root = imap.GetFolder(imap.PersonalNamespaces[0]);
+            var names = (await root.GetSubfoldersAsync()).Select(f => f.Name).ToList();
+            foreach (var name in new[] { "Drafts", "Sent" }.Where(n => !names.Contains(n)))
+            {
+                await root.CreateAsync(name, true);
+            }
+            await imap.DisconnectAsync(true);
+        }
+
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var server = Parse(await admin.SendAsync(HttpMethod.Post, "/api/v1/EmailServer/Save", Json(new
+        {
+            name = "local " + admin.Name, customerId = 1, domains = "storage.local",
+            imapServer = "127.0.0.1", imapPort = 143, imapConnectionType = 0, imapLoginType = 0,
+            smtpServer = "127.0.0.1", smtpPort = 25, smtpConnectionType = 0, smtpLoginType = 0,
+            integration = new { type = 0 },
+        })));
+
+        var user = new SignedInClient(_factory);
+        object Link(string password) => new
+        {
+            userId = user.UserId, email = "alice@storage.local", password, emailServer = new { id = (long)server["id"] },
+        };
+        Assert.Equal(400, (await user.SendAsync(HttpMethod.Post, "/api/v1/Email/SaveExistsUserEmail", Json(Link("not-alice-password")))).Status);
+        var mailbox = Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/SaveExistsUserEmail", Json(Link("alice-password"))));
+        Assert.Equal(user.UserId, (long)mailbox["userId"]);
+
+        // The user's only mailbox: the answer's id is 0, since the given insert SQL selects the row of id 0 after it.
+        var folders = Parse(await user.SendAsync(HttpMethod.Get, "/api/v1/Email/Folders"));
+        var inbox = folders.Single(f => (int)f["type"] == 1);
+
+        var subject = "route job " + user.Name + " " + Guid.NewGuid().ToString("N")[..8];
+        var sent = Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/Send", Json(new
+        {
+            subject, body = "sent by " + user.Name, fromAddress = "alice@storage.local", to = new[] { "alice@storage.local" },
+        })));
+        Assert.Equal(user.UserId, (long)sent["ownerId"]);
+
+        // sortOrder=0 asks the newest first (the ascending default stops on the given SQL, ORDER BY … EVBERA).
+        JToken received = null;
+        for (var i = 0; i < 120 && received == null; i++)
+        {
+            await Task.Delay(500);
+            var list = Parse(await user.SendAsync(HttpMethod.Get,
+                $"/api/v1/Email/Messages?folderId={(long)inbox["id"]}&size=10&sortOrder=0&withoutHtmlBody=true"));
+            received = list["items"].FirstOrDefault(m => (string)m["subject"] == subject);
+        }
+        Assert.NotNull(received);
+        Assert.Equal("alice@storage.local", (string)received["fromAddress"]);
+        Assert.Equal("sent by " + user.Name, ((string)received["body"]).Trim());
+        Assert.Equal(user.UserId, (long)received["ownerId"]);
+    }
+
+    /// <summary>
+    /// Job 7: a user opens a dialog with another user and posts to it; the other member reads the message back, a user
+    /// who is no member is refused.
+    /// </summary>
+    [Fact]
+    public async Task DialogMessageIsReadByTheOtherMemberOnly()
+    {
+        var author = new SignedInClient(_factory);
+        var member = new SignedInClient(_factory);
+        var chat = Parse(await author.SendAsync(HttpMethod.Post, "/api/v1/dialogs/chats",
+            Json(new { title = "Dialog " + author.Name, memberIds = new[] { member.UserId } })));
+        Assert.Equal(author.UserId, (long)chat["ownerId"]);
+        Assert.Equal(2, (int)chat["membersCount"]);
+
+        var text = "hello from " + author.Name;
+        var posted = Parse(await author.SendAsync(HttpMethod.Post, $"/api/v1/dialogs/chats/{(long)chat["id"]}/messages", Json(new { text })));
+
+        var read = Parse(await member.SendAsync(HttpMethod.Get, $"/api/v1/dialogs/chats/{(long)chat["id"]}/messages"));
+        var message = Assert.Single(read["items"]);
+        Assert.Equal((long)posted["id"], (long)message["id"]);
+        Assert.Equal(text, (string)message["text"]);
+        Assert.Equal(author.UserId, (long)message["senderId"]);
+        Assert.Equal(author.Name, (string)message["senderName"]);
+
+        var stranger = new SignedInClient(_factory);
+        Assert.Equal(403, (await stranger.SendAsync(HttpMethod.Get, $"/api/v1/dialogs/chats/{(long)chat["id"]}/messages")).Status);
+    }
+
+    /// <summary>
+    /// Job 13: the OIDC discovery document names the token endpoint; a client registered by a super user gets a code for
+    /// a signed-in user, refuses a wrong secret, and trades the code for tokens whose id token and user info name that user.
+    /// </summary>
+    [Fact]
+    public async Task AuthorizationCodeIsTradedForTokensOfTheSignedInUser()
+    {
+        using var anonymous = _factory.CreateClient();
+        var discovery = JObject.Parse(await anonymous.GetStringAsync("/.well-known/openid-configuration"));
+        Assert.Equal((string)discovery["issuer"] + "/v2/OAuth20/token", (string)discovery["token_endpoint"]);
+        Assert.Contains("RS256", discovery["id_token_signing_alg_values_supported"].Values<string>());
+
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var clientId = "client-" + admin.Name;
+        var secret = "secret-" + admin.Token;
+        const string redirect = "https://app.example.test/callback";
+        Parse(await admin.SendAsync(HttpMethod.Post, "/api/v1/OAuthClients", Json(new
+        {
+            name = "App " + admin.Name, clientId, clientSecret = secret, validRedirectUris = new[] { redirect },
+            allowedScopes = new[] { "openid", "email" },
+        })));
+
+        var user = new SignedInClient(_factory);
+        var authorize = await user.SendAsync(HttpMethod.Get,
+            $"/api/v1/OAuth20/authorize?client_id={clientId}&redirect_uri={Uri.EscapeDataString(redirect)}&response_type=code&scope=openid%20email&state=s1&nonce=n-{user.Name}");
+        Assert.Equal(200, authorize.Status);
+        var code = Regex.Match(authorize.Body, @"code=([^&""]+)").Groups[1].Value;
+        Assert.NotEmpty(code);
+
+        async Task<(int Status, JObject Body)> TokenAsync(string clientSecret)
+        {
+            using var response = await anonymous.PostAsync("/api/v2/OAuth20/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "authorization_code", ["client_id"] = clientId, ["client_secret"] = clientSecret,
+                ["code"] = code, ["redirect_uri"] = redirect,
+            }));
+            return ((int)response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
+        }
+
+        var refused = await TokenAsync("wrong-secret");
+        Assert.Equal(400, refused.Status);
+        Assert.Equal("invalid_grant", (string)refused.Body["error"]);
+
+        var tokens = await TokenAsync(secret);
+        Assert.True(tokens.Status == 200, tokens.Body.ToString());
+        var idToken = tokens.Body["id_token"].ToString().Split('.')[1];
+        var claims = JObject.Parse(System.Text.Encoding.UTF8.GetString(
+            Convert.FromBase64String(idToken.Replace('-', '+').Replace('_', '/').PadRight(idToken.Length + (4 - idToken.Length % 4) % 4, '='))));
+        Assert.Equal(clientId, (string)claims["aud"]);
+        Assert.Equal("n-" + user.Name, (string)claims["nonce"]);
+        Assert.Equal(user.Name + "@example.test", (string)claims["email"]);
+
+        using var userInfo = new HttpRequestMessage(HttpMethod.Get, "/api/v1/oidc/userinfo");
+        userInfo.Headers.TryAddWithoutValidation("Authorization", "Bearer " + tokens.Body["access_token"]);
+        using var info = await anonymous.SendAsync(userInfo);
+        Assert.Equal(user.Name + "@example.test", (string)JObject.Parse(await info.Content.ReadAsStringAsync())["email"]);
+    }
+
+    /// <summary>
+    /// Job 16: an order for a tariff is priced from the tariff and the quantity for the caller's own customer (not the one
+    /// the request names), placed with the payment provider stand-in, and stays unpaid there and in the program; another
+    /// customer's user does not see it.
+    /// </summary>
+    [Fact]
+    public async Task NewOrderIsPricedForTheCallersCustomerAndStaysUnpaid()
+    {
+        _factory.EnsurePaymentStandIn();
+        var user = new SignedInClient(_factory);
+        int customerId, tariffId;
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            customerId = connection.ExecuteScalar<int>(
+                @"INSERT INTO public.""Customers"" (""Title"", ""Alias"", ""Status"", ""OwnerId"", ""Uid"")
+                  VALUES (:name, :name, 1, :userId, :uid) RETURNING ""Id""", new { name = "Tenant " + user.Name, userId = user.UserId, uid = Guid.NewGuid() });
+            connection.Execute(@"UPDATE public.""Users"" SET ""CustomerId"" = :customerId WHERE ""Id"" = :userId", new { customerId, userId = user.UserId });
+            // 500 a licence a month plus 10 a GB of its 20 GB (DiskSpace is in MB).
+            tariffId = connection.ExecuteScalar<int>(
+                @"INSERT INTO public.""Tariffs"" (""Name"", ""Price"", ""Type"", ""Period"", ""IsEnabled"", ""DiskSpace"", ""DiskSpacePrice"", ""Discount"", ""PeriodType"")
+                  VALUES (:name, 500, 0, 1, 1, 20480, 10, 0, 0) RETURNING ""Id""", new { name = "Tariff " + user.Name });
+        }
+
+        var order = Parse(await user.SendAsync(HttpMethod.Post, "/api/Payment/create", Json(new { tariffId, quantity = 3, userId = 1 })));
+        Assert.Equal(customerId, (int)order["userId"]);
+        Assert.Equal((500 + 10 * 20) * 3, (double)order["amount"]);
+        Assert.Equal(0, (int)order["status"]); // PaymentStatus.Pending
+        Assert.StartsWith(_factory.PaymentStandInUrl + "/pay/", (string)order["url"]);
+
+        using (var http = new HttpClient())
+        {
+            var placed = JObject.Parse(await http.GetStringAsync(_factory.PaymentStandInUrl + "/orders/" + (string)order["externalId"]));
+            Assert.Equal((string)order["orderId"], (string)placed["orderId"]);
+            Assert.Equal(1, (int)placed["paymentState"]); // IsNotPaid
+        }
+
+        var stored = Parse(await user.SendAsync(HttpMethod.Get, "/api/Payment?id=" + (long)order["id"]));
+        Assert.Equal(0, (int)stored["status"]);
+        Assert.Equal((string)order["externalId"], (string)stored["externalId"]);
+
+        var other = new SignedInClient(_factory);
+        Assert.Equal(404, (await other.SendAsync(HttpMethod.Get, "/api/Payment?id=" + (long)order["id"])).Status);
+    }
+
+    /// <summary>
+    /// Job 17: an export of one user of the earlier server (its data read from CommunityServer:DataFolder) is registered
+    /// as a task of the caller, run on the bus, and brings the user in; without a user nothing starts, and a user without
+    /// the right to create users is refused.
+    /// </summary>
+    [Fact]
+    public async Task ExportOfOneEarlierServerUserBringsItIn()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var suffix = admin.Token[..8];
+        var login = "cs" + suffix;
+        await File.WriteAllTextAsync(Path.Combine(_factory.CommunityServerDataFolder, "users.json"), Json(new[]
+        {
+            new
+            {
+                externalId = "cs-" + suffix, login, name = "Carla Export", firstName = "Carla", lastName = "Export" + suffix,
+                email = login + "@example.test", createdOn = DateTime.UtcNow, modifiedOn = DateTime.UtcNow, tenant = 1, status = 1,
+            },
+        }));
+
+        var task = Parse(await admin.SendAsync(HttpMethod.Get, "/api/v1/ExportFromCs/StartCalendarSingleUser?userId=cs-" + suffix));
+        Assert.Equal(admin.UserId, (long)task["ownerId"]);
+        Assert.Equal(9, (int)task["type"]); // UserTaskType.StartExportFromCs
+
+        (int Status, string Name, int CustomerId) imported = default;
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            for (var i = 0; i < 120 && imported.Status != 3; i++)
+            {
+                await Task.Delay(250);
+                imported = connection.QuerySingle<(int, string, int)>(
+                    @"SELECT t.""Status"", u.""Name"", COALESCE(u.""CustomerId"", 0) FROM public.""Tasks"" t
+                      LEFT JOIN public.""Users"" u ON u.""Login"" = :login WHERE t.""Id"" = :id", new { login, id = (long)task["id"] });
+            }
+        }
+        Assert.Equal(3, imported.Status); // UserTaskStatus.Done
+        Assert.Contains("Export" + suffix, imported.Name);
+        Assert.Equal(1, imported.CustomerId);
+
+        Assert.Equal("false", (await admin.SendAsync(HttpMethod.Get, "/api/v1/ExportFromCs/StartCalendarSingleUser")).Body);
+        var plain = new SignedInClient(_factory);
+        Assert.Equal(406, (await plain.SendAsync(HttpMethod.Get, "/api/v1/ExportFromCs/StartCalendarSingleUser?userId=cs-" + suffix)).Status);
+    }
+}
