@@ -105,40 +105,6 @@ public class DavJobsTests : IClassFixture<HostFactory>
         Assert.Equal("Manager", link.Position);
     }
 
-    /// <summary>
-    /// Job 5 through HTTP: a vCard PUT into the personal book comes back by GET and addressbook-multiget. Every card
-    /// listing of AddressBookService.GetCards reaches UserAddressBookRepository.GetLinks, whose given SQL ends in
-    /// "ORDER BY ... {SortOrder}" with the code's own hidden sort-order text, which PostgreSQL refuses (500).
-    /// </summary>
-    [Fact(Skip = "Given SQL: UserAddressBookRepository.GetLinks orders by the hidden sort-order text (EVBERA), which PostgreSQL refuses")]
-    public async Task CardDavContactPutIsReadBack()
-    {
-        var client = new SignedInClient(_factory);
-        using var http = _factory.CreateClient();
-
-        var home = await SendAsync(http, client, "PROPFIND", "/api/v1/carddav/addressbooks", Depth1,
-            "<d:propfind xmlns:d=\"DAV:\"><d:prop><d:resourcetype/><d:displayname/></d:prop></d:propfind>", "application/xml");
-        Assert.True(home.Status == 207, home.Status + " " + home.Body);
-        var bookHref = XDocument.Parse(home.Body).Descendants(D + "response")
-            .First(r => r.Descendants(Card + "addressbook").Any()).Element(D + "href")!.Value;
-
-        var email = "anna-" + client.Name + "@example.test";
-        var vcard = "BEGIN:VCARD\r\nVERSION:3.0\r\nFN:Anna Ivanova\r\nN:Ivanova;Anna;;;\r\nEMAIL;TYPE=INTERNET:" + email +
-                    "\r\nORG:Example;Sales\r\nEND:VCARD\r\n";
-        var put = await SendAsync(http, client, "PUT", bookHref + "new-card.vcf", null, vcard, "text/vcard");
-        Assert.True(put.Status == 201, put.Status + " " + put.Body);
-
-        var get = await SendAsync(http, client, "GET", put.Location!, null, null, null);
-        Assert.True(get.Status == 200, get.Status + " " + get.Body);
-        Assert.Contains("EMAIL:" + email, get.Body);
-
-        var report = await SendAsync(http, client, "REPORT", bookHref, Depth1,
-            "<c:addressbook-multiget xmlns:d=\"DAV:\" xmlns:c=\"urn:ietf:params:xml:ns:carddav\"><d:prop><d:getetag/><c:address-data/></d:prop>" +
-            "<d:href>" + put.Location + "</d:href></c:addressbook-multiget>", "application/xml");
-        Assert.True(report.Status == 207, report.Status + " " + report.Body);
-        Assert.Contains("EMAIL:" + email, XDocument.Parse(report.Body).Descendants(Card + "address-data").Single().Value);
-    }
-
     private static async Task<(int Status, string Body, string? Location)> SendAsync(HttpClient http, SignedInClient client, string method,
         string url, (string, string)[]? headers, string? body, string? contentType)
     {

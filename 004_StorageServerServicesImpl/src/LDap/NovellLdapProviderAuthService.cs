@@ -384,7 +384,8 @@ public sealed partial class NovellLdapProviderAuthService : ILdapProviderAuthSer
                 result = new AddAdminUserRequest
                 {
                     UserType = UserType.LDAP,
-                    UserStatus = UserStatus.Active
+                    UserStatus = UserStatus.Active,
+                    CustomerId = customer.Id
                 };
 
                 ApplyPhoneMappingOptions(result, settings.Mapping);

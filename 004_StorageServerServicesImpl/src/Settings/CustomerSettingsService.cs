@@ -217,7 +217,9 @@ public sealed class CustomerSettingsService : ICustomerSettingsService, IDisposa
                 UseLowLetter = true
             },
             LocalNetworks = new Dictionary<string, string>(),
-            QuotaRules = Contracts.UserQuotas.QuotaRules.None
+            QuotaRules = Contracts.UserQuotas.QuotaRules.None,
+            // Token lifetime in minutes: one day, the lifetime AuthService gives a token when a customer has no settings.
+            SessionDuration = 24 * 60
         };
     }
 
