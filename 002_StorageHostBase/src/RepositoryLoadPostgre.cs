@@ -38,6 +38,11 @@ public static class RepositoryLoadPostgre
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.UserInterestsRepository>().As<Storage.Server.Contracts.Chat.Repositories.IUserInterestsRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.UserSubscriptionRepository>().As<Storage.Server.Contracts.Chat.Repositories.IUserSubscriptionRepository>().SingleInstance();
 		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.SubscriptionFeedRepository>().As<Storage.Server.Contracts.Chat.Repositories.ISubscriptionFeedRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.SubscriptionRepository>().As<Storage.Server.Contracts.Chat.Repositories.ISubscriptionRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.PinnedChatsRepository>().As<Storage.Server.Contracts.Chat.Repositories.IPinnedChatsRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatUserRelationsRepository>().As<Storage.Server.Contracts.Chat.Repositories.IChatUserRelationsRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatRepository>().As<Storage.Server.Contracts.Chat.Repositories.IChatRepository>().SingleInstance();
+		builder.RegisterType<Storage.Dal.Postgre.Impl.Chats.ChatUserRecommendationRepository>().As<Storage.Server.Contracts.Chat.Repositories.IChatUserRecommendationRepository>().SingleInstance();
 	}
 
 	/// <summary>

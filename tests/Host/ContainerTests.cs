@@ -17,8 +17,7 @@ public class ContainerTests : IClassFixture<HostFactory>
     /// <summary>
     /// Walks what every mapped controller of 006 takes, and what the registered classes behind it take, through the
     /// program's container: a service that nothing registers while a class of the build implements it is a missing
-    /// registration. (Services whose only class is still out of the build are the parts' open work, listed on failure.)
-    /// Every controller whose whole graph is registered resolves.
+    /// registration, and so is one whose class is out of the build. Every controller resolves.
     /// </summary>
     [Fact]
     public void EveryMappedControllerHasItsServicesRegistered()
@@ -69,11 +68,11 @@ public class ContainerTests : IClassFixture<HostFactory>
             }
         }
 
-        Assert.True(missingRegistrations.Count == 0,
+        Assert.True(missingRegistrations.Count == 0 && notInBuild.Count == 0,
             "Services with a built class but no registration:\n" + string.Join("\n", missingRegistrations)
             + $"\n\n{resolved} of {controllers.Count} controllers resolve; services whose class is out of the build:\n"
             + string.Join("\n", notInBuild.Select(x => $"{x.Key}: {x.Value.Count} controllers")));
-        Assert.True(resolved > 0);
+        Assert.Equal(controllers.Count, resolved);
     }
 
     /// <summary>Collects the services that <paramref name="type"/>'s widest constructor takes and nothing registers, recursively.</summary>

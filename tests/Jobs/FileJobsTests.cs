@@ -23,16 +23,6 @@ public class FileJobsTests : IClassFixture<HostFactory>
 
     public FileJobsTests(HostFactory factory) => _factory = factory;
 
-    /// <summary>A folder of the user's own, made the way StandInJobsTests makes it.</summary>
-    private static long CreateFolder(SignedInClient client)
-    {
-        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
-        return connection.ExecuteScalar<long>(
-            @"INSERT INTO public.""DocumentDirectories"" (""Name"", ""Type"", ""CustomerId"", ""OwnerId"", ""AuthorId"", ""Size"")
-              VALUES (:name, :type, 1, :userId, :userId, 0) RETURNING ""Id""",
-            new { name = "folder-" + client.Name, type = (int)DirectoryType.MyDocument, userId = client.UserId });
-    }
-
     private static JToken Parse((int Status, string Body) response)
     {
         Assert.True(response.Status == 200, response.Status + " " + response.Body);
@@ -74,7 +64,7 @@ public class FileJobsTests : IClassFixture<HostFactory>
     public async Task RenamedDocumentIsCopiedIntoANewSubfolder()
     {
         var client = new SignedInClient(_factory);
-        var folderId = CreateFolder(client);
+        var folderId = client.CreateFolder();
         var content = System.Text.Encoding.UTF8.GetBytes("draft of " + client.Token);
         var id = await UploadAsync(client, folderId, "draft.txt", content);
 
@@ -108,7 +98,7 @@ public class FileJobsTests : IClassFixture<HostFactory>
         var owner = new SignedInClient(_factory);
         var other = new SignedInClient(_factory);
         var content = System.Text.Encoding.UTF8.GetBytes("shared by " + owner.Token);
-        var id = await UploadAsync(owner, CreateFolder(owner), "shared.txt", content);
+        var id = await UploadAsync(owner, owner.CreateFolder(), "shared.txt", content);
         var download = "/api/v1/Documents/Download?id=" + id;
         Assert.Equal(406, (await SendAsync(other, HttpMethod.Get, download)).Status);
 

@@ -1,5 +1,6 @@
 using System.Text;
 using Dapper;
+using Storage.Server.Contracts.Files;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
 using Storage.Server.Tests.Dal;
@@ -46,6 +47,16 @@ public sealed class SignedInClient
             }
         }
         _client = factory.CreateClient();
+    }
+
+    /// <summary>A folder of the user's own (roots are copied from patterns, so the test makes one directly).</summary>
+    public long CreateFolder()
+    {
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        return connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""DocumentDirectories"" (""Name"", ""Type"", ""CustomerId"", ""OwnerId"", ""AuthorId"", ""Size"")
+              VALUES (:name, :type, 1, :userId, :userId, 0) RETURNING ""Id""",
+            new { name = "folder-" + Name, type = (int)DirectoryType.MyDocument, userId = UserId });
     }
 
     public async Task<(int Status, string Body)> SendAsync(HttpMethod method, string url, string json = null)

@@ -30,16 +30,6 @@ public class StandInJobsTests : IClassFixture<HostFactory>
 
     public StandInJobsTests(HostFactory factory) => _factory = factory;
 
-    /// <summary>A folder of the user's own, made the way RecalcBusTests makes folders (roots are copied from patterns).</summary>
-    private static long CreateFolder(SignedInClient client)
-    {
-        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
-        return connection.ExecuteScalar<long>(
-            @"INSERT INTO public.""DocumentDirectories"" (""Name"", ""Type"", ""CustomerId"", ""OwnerId"", ""AuthorId"", ""Size"")
-              VALUES (:name, :type, 1, :userId, :userId, 0) RETURNING ""Id""",
-            new { name = "folder-" + client.Name, type = (int)DirectoryType.MyDocument, userId = client.UserId });
-    }
-
     private async Task<JToken> UploadAsync(SignedInClient client, long folderId, string name, byte[] content)
     {
         using var http = _factory.CreateClient();
@@ -77,7 +67,7 @@ public class StandInJobsTests : IClassFixture<HostFactory>
     {
         var client = new SignedInClient(_factory);
         var content = System.Text.Encoding.UTF8.GetBytes("stored through the stand-in " + client.Token);
-        var document = await UploadAsync(client, CreateFolder(client), "stored.txt", content);
+        var document = await UploadAsync(client, client.CreateFolder(), "stored.txt", content);
         Assert.Equal(client.UserId, (long)document["ownerId"]);
         Assert.Equal(content.Length, (long)document["size"]);
 
@@ -107,7 +97,7 @@ public class StandInJobsTests : IClassFixture<HostFactory>
     public async Task UploadQueuesTheSizeRecalculationThatTheHandlersWrite()
     {
         var client = new SignedInClient(_factory);
-        var folderId = CreateFolder(client);
+        var folderId = client.CreateFolder();
         var document = await UploadAsync(client, folderId, "eight-kib.txt", new byte[8192]);
 
         var sizes = await PollAsync(

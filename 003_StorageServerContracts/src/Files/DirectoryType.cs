@@ -236,6 +236,14 @@ namespace Storage.Server.Contracts.Files
         /// <summary>Folder type of another version (009 MigrateUserDataMessageHandler: a department documents recycle bin, not migrated); this version has no such folder: a distinct negative value that no folder carries.</summary>
         DepartmentDocumentsRecycle = -52,
         /// <summary>Folder type of another version (009 MigrateUserDataMessageHandler: a rule root, not migrated); this version has no such folder: a distinct negative value that no folder carries.</summary>
-        RuleRoot = -53
+        RuleRoot = -53,
+        /// <summary>Folder type of another version (009 CsvExportDataFromCsToCdCommand: the root that folders of type 10 of the imported system go to); this version has no such folder: a distinct negative value that no folder carries. Recently created documents.</summary>
+        RecentCreated = -54,
+        /// <summary>Folder type of another version (009 CsvExportDataFromCsToCdCommand: the root that folders of type 1 of the imported system go to); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Users = -55,
+        /// <summary>Folder type of another version (009 CsvExportDataFromCsToCdCommand: the root that folders of type 3 of the imported system go to); this version has no such folder: a distinct negative value that no folder carries. The user's signatures.</summary>
+        MySigns = -56,
+        /// <summary>Folder type of another version (009 CsvExportDataFromCsToCdCommand: the root that folders of type 12 of the imported system go to); this version has no such folder: a distinct negative value that no folder carries.</summary>
+        Content = -57
     }
 }

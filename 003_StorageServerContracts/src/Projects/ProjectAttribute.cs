@@ -44,7 +44,12 @@ namespace Storage.Server.Contracts.Projects
         /// <summary>
         /// File attribute (GenericViewService leaves it out of view columns). No value in the code: the next free power of two, 64.
         /// </summary>
-        File = 64
+        File = 64,
+
+        /// <summary>
+        /// System (predefined) attribute of another version: 009 ImportProjectByJsonMessageHandler does not import it. A new value, the next free power of two, 128.
+        /// </summary>
+        Predefined = 128
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using Storage.Server.Common;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Abstractions;
-using Storage.Server.Contracts.Attachments;
 using Storage.Server.Contracts.V2;
 
 namespace Storage.Server.Services.Impl.Attachments

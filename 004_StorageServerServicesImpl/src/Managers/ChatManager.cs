@@ -9,7 +9,7 @@ using Storage.Server.Contracts.Chat.V2;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
-using Storage.Server.Contracts.Traits;
+using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Services.Chats;
 using Storage.Server.Services.Chats.Entities;
 
@@ -75,7 +75,7 @@ namespace Storage.Server.Services.Impl.Managers
             }
             
             // Members are loaded before RoomMap so the per-user mapping can see them.
-            chat.Members = _chatMemberRepository.Get(chat.GroupUid).Data;
+            chat.Members = _chatMemberRepository.Get(chat.GroupUid).Data.ToList();
             RoomMap(chat, userId);
             // A room found by a link whose InviteLink is empty after mapping counts as disabled,
             // and null is returned.
@@ -91,7 +91,7 @@ namespace Storage.Server.Services.Impl.Managers
             
             // Falls back to a fixed base URL when no site URL setting exists.
             var siteUrl = _messageSettingsService.Get(MessageKeys.SiteUrl) ?? "http://api.example";
-            room.Photo = $"{siteUrl}/api/v2/Chat/GetAvatar?id={room.Id}&numPhoto=0&type={(int)PhotoType.Chat.Big}";
+            room.Photo = $"{siteUrl}/api/v2/Chat/GetAvatar?id={room.Id}&numPhoto=0&type={(int)AvatarType.Room}";
             room.FileRoom(userId);
         }
 
@@ -157,8 +157,8 @@ namespace Storage.Server.Services.Impl.Managers
                 GroupUid = chat.GroupUid,
                 MemberUsers = checkedUsers,
                 UserId = chat.OwnerId,
-                State = ChatMemberStates.Add,
-                PushMessageSettingName = PushMessageSettings.AddToChat,
+                State = ChatMemberStates.ApprovedByUser,
+                PushMessageSettingName = PushMessageSettings.JoinFromLink,
                 CurrentUser = user
             });
             return chat;

@@ -102,7 +102,7 @@ public class ChatMemberManager : IChatMemberManager
         if(request.IsCheckSettings)
         {
             var settings = room.ChatSetting;
-            if (!settings.HasFlag(ChatSettings.AnyUserCanInvite) && room.OwnerId != userId)
+            if (!settings.HasFlag(ChatSettings.AllowInviteAllMembers) && room.OwnerId != userId)
             {
                 var isAdminRequest = roomMembers.FastAny(x => x.UserId == userId && x.IsAdmin);
                 if (!isAdminRequest)
@@ -121,7 +121,7 @@ public class ChatMemberManager : IChatMemberManager
                 var entity = user.MapChatMember(room);
 
                 entity.State = room.OwnerId == user.Id
-                    ? (int)ChatMemberStates.Created
+                    ? (int)ChatMemberStates.ApprovedByAdmin
                     : (int)request.State;
 
                 saveList.Add(entity);
@@ -141,7 +141,7 @@ public class ChatMemberManager : IChatMemberManager
             });
         }
 
-        room.Members = _chatMemberRepository.Get(room.GroupUid)?.Data;
+        room.Members = _chatMemberRepository.Get(room.GroupUid)?.Data?.ToList();
 
         if (request.IsSendPush)
         {
@@ -190,7 +190,7 @@ public class ChatMemberManager : IChatMemberManager
 
         if (!request.Room.Members.FastAny() && !string.IsNullOrEmpty(request.Room.GroupUid))
         {
-            request.Room.Members = _chatMemberRepository.Get(request.Room.GroupUid)?.Data;
+            request.Room.Members = _chatMemberRepository.Get(request.Room.GroupUid)?.Data?.ToList();
         }
 
         if (string.IsNullOrEmpty(request.Room.Title) && request.Room.Members.FastAny())
@@ -214,7 +214,7 @@ public class ChatMemberManager : IChatMemberManager
             PerformedActionUserId = performedActionUser,
             RoomUid = roomUid,
             roomOldTitle = oldTitle,
-            NotificationType = SystemGroupNotificationType.RoomTitleChanged
+            NotificationType = SystemGroupNotificationType.UserChangedGroupName
         });
     }
 
@@ -244,31 +244,31 @@ public class ChatMemberManager : IChatMemberManager
                         PerformedActionUserId = request.Sender.Id,
                         AffectedUserIds = request.Users.Select(a => a.Id).ToList(),
                         RoomUid = request.Room.GroupUid,
-                        NotificationType = SystemGroupNotificationType.MembersAdded
+                        NotificationType = SystemGroupNotificationType.UserAddedUserToGroup
                     });
                 }
                 break;
 
-            case PushMessageSettings.UserJoined:
+            case PushMessageSettings.Join:
                 {
                     _rabbitMqService.Send(new SystemGroupNotificationMessage
                     {
                         PerformedActionUserId = request.Sender.Id,
                         AffectedUserIds = request.Users.Select(a => a.Id).ToList(),
                         RoomUid = request.Room.GroupUid,
-                        NotificationType = SystemGroupNotificationType.MembersAdded
+                        NotificationType = SystemGroupNotificationType.UserAddedUserToGroup
                     });
                 }
                 break;
 
-            case PushMessageSettings.UserDeleted:
+            case PushMessageSettings.Delete:
                 {
                     _rabbitMqService.Send(new SystemGroupNotificationMessage
                     {
                         PerformedActionUserId = request.Sender.Id,
                         AffectedUserIds = request.Users.Select(a => a.Id).ToList(),
                         RoomUid = request.Room.GroupUid,
-                        NotificationType = SystemGroupNotificationType.MembersRemoved
+                        NotificationType = SystemGroupNotificationType.UserDeletedUserFromGroup
                     });
                 }
                 break;
@@ -280,7 +280,7 @@ public class ChatMemberManager : IChatMemberManager
                         PerformedActionUserId = request.Sender.Id,
                         AffectedUserIds = request.Users.Select(a => a.Id).ToList(),
                         RoomUid = request.Room.GroupUid,
-                        NotificationType = SystemGroupNotificationType.MembersAdded
+                        NotificationType = SystemGroupNotificationType.UserAddedUserToGroup
                     });
                 }
                 break;
@@ -307,13 +307,13 @@ public class ChatMemberManager : IChatMemberManager
                 }
                 break;
 
-            case PushMessageSettings.RoomRenamed:
+            case PushMessageSettings.NameChange:
                 {
                     _rabbitMqService.Send(new SystemGroupNotificationMessage
                     {
                         PerformedActionUserId = request.Sender.Id,
                         RoomUid = request.Room.GroupUid,
-                        NotificationType = SystemGroupNotificationType.RoomTitleChanged
+                        NotificationType = SystemGroupNotificationType.UserChangedGroupName
                     });
                 }
                 break;
@@ -408,7 +408,7 @@ public class ChatMemberManager : IChatMemberManager
             return;
         }
 
-        room.Members = _chatMemberRepository.Get(request.GroupUid).Data;
+        room.Members = _chatMemberRepository.Get(request.GroupUid).Data?.ToList();
 
         if (usersId.Any(x => !string.Equals(x, request.CurrentUser.Jid))
             && room.OwnerId != userId
@@ -456,7 +456,7 @@ public class ChatMemberManager : IChatMemberManager
         {
             PerformedActionUserId = subject.Id,
             RoomUid = roomInfo.GroupUid,
-            NotificationType = SystemGroupNotificationType.MembersRemoved,
+            NotificationType = SystemGroupNotificationType.UserDeletedUserFromGroup,
             AffectedUserIds = deletedMemberIds
         });
     }
@@ -633,18 +633,18 @@ public class ChatMemberManager : IChatMemberManager
 
         switch (state)
         {
-            case ChatMemberStates.None:
             case ChatMemberStates.Invited:
+            case ChatMemberStates.RequestToAdd:
                 InternalSetInvited(data);
                 break;
 
-            case ChatMemberStates.Removed:
-            case ChatMemberStates.Rejected:
+            case ChatMemberStates.RejectedByAdmin:
+            case ChatMemberStates.RejectedByUser:
                 InternalSetRejected(data);
                 break;
 
-            case ChatMemberStates.Created:
-            case ChatMemberStates.Joined:
+            case ChatMemberStates.ApprovedByAdmin:
+            case ChatMemberStates.ApprovedByUser:
                 InternalSetApprove(data);
                 {
                     SendChatPush(new SendChatPushRequest
@@ -666,20 +666,20 @@ public class ChatMemberManager : IChatMemberManager
     {
         switch ((ChatMemberStates)data.UserMember.State)
         {
-            case ChatMemberStates.Rejected:
+            case ChatMemberStates.RejectedByUser:
                 if (data.CurrentUserId != data.UserMember.UserId)
                 {
                     throw new AccessDeniedException("Forbidden");
                 }
-                _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.Invited);
+                _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.RequestToAdd);
                 break;
 
-            case ChatMemberStates.Removed:
+            case ChatMemberStates.RejectedByAdmin:
                 if (!data.CurrentUserIsAdmin)
                 {
                     throw new AccessDeniedException("Forbidden");
                 }
-                _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.None);
+                _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.Invited);
                 break;
             default:
                 break;
@@ -690,22 +690,6 @@ public class ChatMemberManager : IChatMemberManager
     {
         switch ((ChatMemberStates)data.UserMember.State)
         {
-            case ChatMemberStates.None:
-                if (!data.CurrentUserIsAdmin && data.CurrentUserId != data.UserMember.UserId)
-                {
-                    throw new AccessDeniedException("Forbidden");
-                }
-
-                if (data.CurrentUserId == data.UserMember.UserId)
-                {
-                    _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.Rejected);
-                }
-                else
-                {
-                    _chatMemberRepository.DeleteMember(data.UserMember.GroupUid, data.UserMember.Jid);
-                }
-                break;
-
             case ChatMemberStates.Invited:
                 if (!data.CurrentUserIsAdmin && data.CurrentUserId != data.UserMember.UserId)
                 {
@@ -714,11 +698,27 @@ public class ChatMemberManager : IChatMemberManager
 
                 if (data.CurrentUserId == data.UserMember.UserId)
                 {
+                    _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.RejectedByUser);
+                }
+                else
+                {
+                    _chatMemberRepository.DeleteMember(data.UserMember.GroupUid, data.UserMember.Jid);
+                }
+                break;
+
+            case ChatMemberStates.RequestToAdd:
+                if (!data.CurrentUserIsAdmin && data.CurrentUserId != data.UserMember.UserId)
+                {
+                    throw new AccessDeniedException("Forbidden");
+                }
+
+                if (data.CurrentUserId == data.UserMember.UserId)
+                {
                     _chatMemberRepository.DeleteMember(data.UserMember.GroupUid, data.UserMember.Jid);
                 }
                 else
                 {
-                    _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.Removed);
+                    _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.RejectedByAdmin);
                 }
                 break;
 
@@ -732,22 +732,22 @@ public class ChatMemberManager : IChatMemberManager
     {
         switch ((ChatMemberStates)data.UserMember.State)
         {
-            case ChatMemberStates.None:
-            case ChatMemberStates.Rejected:
+            case ChatMemberStates.Invited:
+            case ChatMemberStates.RejectedByUser:
                 if (data.CurrentUserId != data.UserMember.UserId)
                 {
                     throw new AccessDeniedException("Forbidden");
                 }
 
-                _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.Joined);
+                _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.ApprovedByUser);
                 break;
-            case ChatMemberStates.Invited:
-            case ChatMemberStates.Removed:
+            case ChatMemberStates.RequestToAdd:
+            case ChatMemberStates.RejectedByAdmin:
                 if (!data.CurrentUserIsAdmin)
                 {
                     throw new AccessDeniedException("Forbidden");
                 }
-                _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.Created);
+                _chatMemberRepository.UpdateState(data.UserMember, ChatMemberStates.ApprovedByAdmin);
 
                 break;
 

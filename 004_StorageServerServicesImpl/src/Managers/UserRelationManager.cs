@@ -50,13 +50,13 @@ namespace Storage.Server.Services.Impl.Managers
             switch (request.State)
             {
                 // try to invite
-                case ChatUserRelationState.OutgoingRequestAwaiting:
+                case ChatUserRelationState.Invited:
                     // A new invite is skipped when the owner has already rejected the other user's
                     // incoming request. It is also skipped when the contact has no user.
                     if (slave != null 
-                        && userRelation?.State != ChatUserRelationState.IncomingRequestReject)
+                        && userRelation?.State != ChatUserRelationState.NoRelationDisableInvite)
                     {
-                        resultState = ChatUserRelationState.OutgoingRequestAwaiting;
+                        resultState = ChatUserRelationState.Invited;
                         Invite(owner, slave);
                     }
 
@@ -78,8 +78,8 @@ namespace Storage.Server.Services.Impl.Managers
                 // request, or a reinvite. Any other state leaves both rows unchanged.
                 case ChatUserRelationState.Approved:
                     if (resultState.HasValue 
-                        && (resultState == ChatUserRelationState.OutgoingRequestReject ||
-                            resultState == ChatUserRelationState.IncomingRequestAwaiting ||
+                        && (resultState == ChatUserRelationState.Rejected ||
+                            resultState == ChatUserRelationState.WaitInviteApprove ||
                             resultState == ChatUserRelationState.Reinvite))
                     {
                         resultState = ChatUserRelationState.Approved;
@@ -101,18 +101,18 @@ namespace Storage.Server.Services.Impl.Managers
 
                     break;
                 // delete
-                case ChatUserRelationState.Delete:
+                case ChatUserRelationState.Deleted:
                     // A delete with no existing row writes nothing and returns NoState, and no
                     // recommendation messages are published.
                     if (userRelation == null)
                     {
-                        return ChatUserRelationState.NoState;
+                        return ChatUserRelationState.Imported;
                     }
 
                     // The row is kept but disabled, not removed. The mirror row is reset to
                     // NoState.
-                    resultState = ChatUserRelationState.Delete;
-                    userRelation.State = ChatUserRelationState.Delete;
+                    resultState = ChatUserRelationState.Deleted;
+                    userRelation.State = ChatUserRelationState.Deleted;
                     userRelation.Enable = false;
                     _relationsRepository.Update(userRelation);
 
@@ -121,20 +121,20 @@ namespace Storage.Server.Services.Impl.Managers
                         _relationsRepository.UpdateState(
                             slave.Id,
                             owner.ContactId.Value,
-                            ChatUserRelationState.NoState);
+                            ChatUserRelationState.Imported);
                     }
                     break;
                 // reject
-                case ChatUserRelationState.IncomingRequestReject:
+                case ChatUserRelationState.NoRelationDisableInvite:
                 // Both reject requests are treated the same: the owner's row always ends as
                 // OutgoingRequestReject and the mirror row as IncomingRequestReject.
-                case ChatUserRelationState.OutgoingRequestReject:
-                    resultState = ChatUserRelationState.OutgoingRequestReject;
-                    _relationsRepository.UpdateState(owner.Id, request.RelationContactId, ChatUserRelationState.OutgoingRequestReject);
+                case ChatUserRelationState.Rejected:
+                    resultState = ChatUserRelationState.Rejected;
+                    _relationsRepository.UpdateState(owner.Id, request.RelationContactId, ChatUserRelationState.Rejected);
 
                     if (slave != null)
                     {
-                        _relationsRepository.UpdateState(slave.Id, owner.ContactId.Value, ChatUserRelationState.IncomingRequestReject);
+                        _relationsRepository.UpdateState(slave.Id, owner.ContactId.Value, ChatUserRelationState.NoRelationDisableInvite);
                     }
                     break;
             }
@@ -164,7 +164,7 @@ namespace Storage.Server.Services.Impl.Managers
                         Name = slave.Name,
                         UserId = slave.Id,
                         ContactId = slave.ContactId.Value,
-                        State = ChatUserRelationState.OutgoingRequestAwaiting
+                        State = ChatUserRelationState.Invited
                     },
                     new ChatUserRelation
                     {
@@ -173,7 +173,7 @@ namespace Storage.Server.Services.Impl.Managers
                         Name = owner.Name,
                         UserId = owner.Id,
                         ContactId = owner.ContactId.Value,
-                        State = ChatUserRelationState.IncomingRequestAwaiting
+                        State = ChatUserRelationState.WaitInviteApprove
                     }
                 });
 
@@ -198,8 +198,8 @@ namespace Storage.Server.Services.Impl.Managers
                     request.ImportedUserIds,
                     new List<ChatUserRelationState>
                     {
-                        ChatUserRelationState.NoState,
-                        ChatUserRelationState.OutgoingRequestAwaiting,
+                        ChatUserRelationState.Imported,
+                        ChatUserRelationState.Invited,
                         ChatUserRelationState.Approved,
                         ChatUserRelationState.IncomingRequestApproved,
                         ChatUserRelationState.OutgoingRequestApproved

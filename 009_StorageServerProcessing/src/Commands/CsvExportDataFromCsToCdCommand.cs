@@ -119,7 +119,7 @@ public sealed class CsvExportDataFromCsToCdCommand : ICommand
                     Email = user.email,
                     Login = user.username,
                     Name = contact.GetFullName(),
-                    Type = UserType.Employee,
+                    Type = UserType.User,
                     PasswordHash = _passwordService.GetHash(Guid.NewGuid().ToString(), guid),
                     CustomerId = _customerId,
                     Status = UserStatus.Active
@@ -141,7 +141,7 @@ public sealed class CsvExportDataFromCsToCdCommand : ICommand
 
             // Root directories are attached for every user, new or existing, so folder mapping can
             // find them.
-            var rootDict = _directoryService.GetRootDirectories(item);
+            var rootDict = _directoryService.GetRootDirectories(item, false);
             user.RootDictionary = rootDict;
             user.User = item;
         }
@@ -164,7 +164,7 @@ public sealed class CsvExportDataFromCsToCdCommand : ICommand
                 continue;
             }
 
-            userExportData.RootDictionary ??= _directoryService.GetRootDirectories(userExportData.User);
+            userExportData.RootDictionary ??= _directoryService.GetRootDirectories(userExportData.User, false);
             var rootDict = userExportData.RootDictionary;
             switch (folderExportData.folder_type)
             {
@@ -183,7 +183,7 @@ public sealed class CsvExportDataFromCsToCdCommand : ICommand
 
                 case 6:
                 {
-                    folderExportData.Folder = rootDict[DirectoryType.SharedWithMe];
+                    folderExportData.Folder = rootDict[DirectoryType.Shared];
                     continue;
                 }
 
@@ -342,7 +342,7 @@ public sealed class CsvExportDataFromCsToCdCommand : ICommand
             DirectoryId = documentDirectory.Id,
             Name = fileName,
             OwnerId = user.User.Id,
-            Status = FileStatus.Active,
+            Status = FileStatus.Stored,
             MimeType = mimeType,
             Size = f1.Length
         };
@@ -360,7 +360,7 @@ public sealed class CsvExportDataFromCsToCdCommand : ICommand
                         Description = fileExportData.comment,
                         Name = fileName,
                         OwnerId = user.User.Id,
-                        Status = FileStatus.Active,
+                        Status = FileStatus.Stored,
                         MimeType = mimeType,
                         Size = f1.Length
                     },

@@ -48,13 +48,13 @@ public sealed class RecognitionDocumentCheckingCommand : ICommand
         {
             try
             {
-                // Tasks without task data, outside the Recognition stage, or without a tracking id
+                // Tasks without task data, outside the Processing (recognition) stage, or without a tracking id
                 // are skipped and not saved.
                 if (userTask.Json == null) continue;
                 var data = JsonConvert.DeserializeObject<RecognitionDocumentTaskData>(userTask.Json);
 
                 if (data == null) continue;
-                if (data.RecognitionStage != RecognitionStage.Recognition) continue;
+                if (data.RecognitionStage != RecognitionStage.Processing) continue;
                 if (!data.TaskTrackId.HasValue) continue;
 
                 // Blocks on the async status call because Execute is synchronous.
@@ -70,20 +70,20 @@ public sealed class RecognitionDocumentCheckingCommand : ICommand
                     userTask.Status = UserTaskStatus.InProgress;
                     switch (res.Status)
                     {
-                        case RecognitionDocumentTaskStatus.InProgress:
+                        case TaskTrackStatus.Processing:
                             userTask.Percent = res.Progress;
                             break;
-                        case RecognitionDocumentTaskStatus.Succeeded:
+                        case TaskTrackStatus.Completed:
                             // Held at 99 rather than 100 because the processing stage still has to
                             // run after recognition.
                             userTask.Percent = 99;
-                            data.RecognitionStage = RecognitionStage.Processing;
+                            data.RecognitionStage = RecognitionStage.ResultPending;
                             data.ResultFile = res.ResultFile;
                             // Data is serialized back only here, since this is the only case that
                             // changes the stage or result file.
                             userTask.Json = JsonConvert.SerializeObject(data);
                             break;
-                        case RecognitionDocumentTaskStatus.Error:
+                        case TaskTrackStatus.Error:
                             userTask.Message = res.Message;
                             userTask.Status = UserTaskStatus.Error;
                             break;
@@ -95,8 +95,8 @@ public sealed class RecognitionDocumentCheckingCommand : ICommand
                 _taskRepository.Save(userTask);
 
                 // Only reached in the same run that switched the stage, because tasks already in
-                // Processing are skipped above.
-                if (data.RecognitionStage == RecognitionStage.Processing)
+                // ResultPending are skipped above.
+                if (data.RecognitionStage == RecognitionStage.ResultPending)
                 {
                     _singleRmqBus.Publish(new RecognitionDocumentProcessingMessage
                     {

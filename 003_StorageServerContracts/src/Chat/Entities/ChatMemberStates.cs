@@ -10,6 +10,10 @@ namespace Storage.Server.Contracts.Chat.Entities
         Invited = 0,
         RequestToAdd = 1,
         ApprovedByAdmin = 2,
-        ApprovedByUser = 3
+        ApprovedByUser = 3,
+        /// <summary>Another version's state of a member added to a chat he was invited to before he registered (009 AddDefaultUserRelationMessageHandler); new value.</summary>
+        Inactive = 4,
+        /// <summary>Another version's state of members that a room's creator or a member adds (006 ChatController Create/Invite); new value.</summary>
+        Active = 5
     }
 }

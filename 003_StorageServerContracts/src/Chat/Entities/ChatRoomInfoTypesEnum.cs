@@ -18,6 +18,8 @@ namespace Storage.Server.Contracts.Chat.Entities
         BroadCast,
         VideoCall,
         VideoGroupCall,
-        VideoBroadCast
+        VideoBroadCast,
+        /// <summary>Room of system notifications between two members; from another version's 006 ChatController.Create (checked like a personal room); new value.</summary>
+        Notifications = 13
     }
 }

@@ -15,6 +15,22 @@ namespace Storage.Server.Contracts.Chat.Entities
         NameAdd,
         NameChange,
         AvatarAdd,
-        AvatarChange
+        AvatarChange,
+        /// <summary>Delete of another version's DeleteChatMemberMessageHandler (009 Handlers/Old): members leave with no push or system message; new value.</summary>
+        SilentDelete = 10,
+        /// <summary>Invite of another version's AddDefaultUserRelationMessageHandler (009 Handlers/Old): a newly registered user joins the chats he was invited to before; new value.</summary>
+        Chats = 11,
+        /// <summary>Users added to a group by a member, announced as UserAddedUserToGroup; from another version's ChatMemberManager.SendChatPush (004 Managers); new value.</summary>
+        UserAdded = 12,
+        /// <summary>A member's joining approved (ChatMemberManager.UpdateState), announced as UserAddedUserToGroup; new value.</summary>
+        MemberApproved = 13,
+        /// <summary>A user left the group, announced as MembersExited; from another version's ChatMemberManager.SendChatPush (004 Managers); new value.</summary>
+        UserLeft = 14,
+        /// <summary>Members unblocked, announced as MembersUnlocked; from another version's ChatMemberManager.SendChatPush (004 Managers); new value.</summary>
+        UserUnlock = 15,
+        /// <summary>A group approved, announced as GroupCreated; from another version's ChatMemberManager.SendChatPush (004 Managers); new value.</summary>
+        RoomApproved = 16,
+        /// <summary>A channel created, announced as ChannelCreated; from another version's ChatMemberManager.SendChatPush (004 Managers); new value.</summary>
+        RoomCreated = 17
     }
 }

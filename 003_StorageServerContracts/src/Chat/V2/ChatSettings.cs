@@ -8,6 +8,8 @@ namespace Storage.Server.Contracts.Chat.V2
     [Flags]
     public enum ChatSettings
     {
+        /// <summary>No setting (006 ChatController.GetChatSetting of another version combines flags from it); zero, no bit.</summary>
+        None = 0,
         EnableLink = 1,
         AllowInviteAllMembers = 1 << 1
     }

@@ -9,6 +9,14 @@ namespace Storage.Server.Contracts.V2.Calls
         Call,
         VideoCall,
         GroupCall,
-        VideoGroupCall
+        VideoGroupCall,
+        /// <summary>Instant (ad hoc) call; another version's call types, mapped one to one by 010 Chats/CallRoomExtensions (ChatCallsManager, CallsController); new value.</summary>
+        Instant = 5,
+        /// <summary>Call in a lasting room (CallChatTypes.Rag); another version's call types, mapped one to one by 010 Chats/CallRoomExtensions (ChatCallsManager, CallsController); new value.</summary>
+        Residue = 6,
+        /// <summary>Instant audio call; another version's call types, mapped one to one by 010 Chats/CallRoomExtensions (ChatCallsManager, CallsController); new value.</summary>
+        InstantAudio = 7,
+        /// <summary>Audio call in a lasting room (CallChatTypes.RagAudio); another version's call types, mapped one to one by 010 Chats/CallRoomExtensions (ChatCallsManager, CallsController); new value.</summary>
+        ResidueAudio = 8
     }
 }

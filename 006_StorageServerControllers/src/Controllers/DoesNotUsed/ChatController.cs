@@ -102,7 +102,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                 State = ChatRoomInviteStateEnum.New
             };
             
-            if (type is ChatRoomInfoTypesEnum.P2P or ChatRoomInfoTypesEnum.Notifications)
+            if (type is ChatRoomInfoTypesEnum.Person or ChatRoomInfoTypesEnum.Notifications)
             {
                 if (members == null)
                 {
@@ -175,7 +175,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
         private static ChatSettings GetChatSetting(IRoomSettings request)
         {
             return (request.IsAllowInviteAllMembers ? ChatSettings.AllowInviteAllMembers : ChatSettings.None)
-                   | (request.IsEnableLink ? ChatSettings.AllowGenerateLink : ChatSettings.None);
+                   | (request.IsEnableLink ? ChatSettings.EnableLink : ChatSettings.None);
         }
 
         [HttpPost]
@@ -231,7 +231,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
             { 
                 var request1 = new SendChatPushRequest
                 {
-                    Setting =  string.IsNullOrEmpty(room.Title) ? PushMessageSettings.NewGroup : PushMessageSettings.GroupNameChanged,
+                    Setting =  string.IsNullOrEmpty(room.Title) ? PushMessageSettings.NameAdd : PushMessageSettings.NameChange,
                     Room = room,
                     Sender = CurrentUser,
                     Users = new List<User> {CurrentUser}
@@ -282,7 +282,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
             var response = new ChatRoomMemberResponse
             {
                 Items = members.Data,
-                TotalCount = members.TotalCount,
+                TotalCount = (int)members.TotalCount,
                 Offset = offset,
                 Type = roomEntity.Type,
                 Title = roomEntity.Title,
@@ -310,8 +310,8 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
         [Route("UserInfo")]
         public IActionResult UserInfo()
         {
-            var notApproves = _confirmRequestsRepository.Get(CurrentUser.Id);
-            var customer = _customerRepository.Get(CurrentUser.CustomerId);
+            var notApproves = _confirmRequestsRepository.GetByUserId(CurrentUser.Id);
+            var customer = _customerRepository.GetById(CurrentUser.CustomerId);
             var user = UserExtensions.MapShort(CurrentUser, notApproves, customer);
             
             return Ok(user);
@@ -353,7 +353,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                 var avatar = new PersistAvatarEntity
                 {
                     Id = chatRoom.Id,
-                    Type = AvatarType.ChatRoom
+                    Type = AvatarType.Room
                 };
                 avatars.Add(avatar);
                 var message = new PersistAvatarImageMessage
@@ -377,7 +377,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                     return BadRequest("Unknown image format");
                 }
                 ms.Position = 0;
-                message.FileStorageId = _persistFileStorageService.Save(avatar.ExtId, ms);
+                message.FileStorageId = _persistFileStorageService.Save(new PersistStorageRequest { ExternalId = avatar.ExtId, Stream = ms });
                 _rabbitMqService.Publish(message);
                 return Ok(new IdResponse<long>(avatar.Id));
             }
@@ -484,13 +484,13 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                 throw new AccessDeniedException("Forbidden");
             }
             var roomModel = _chatRoomRepository.Get(room);
-            if (roomModel?.ChatSetting.HasFlag(ChatSettings.AllowGenerateLink) != true)
+            if (roomModel?.ChatSetting.HasFlag(ChatSettings.EnableLink) != true)
             {
                 throw new AccessDeniedException("Forbidden");
             }
 
             roomModel.InviteLink = _chatRoomRepository.GenerateLink(room);
-            roomModel.Members = _chatMemberRepository.Get(room).Data;
+            roomModel.Members = _chatMemberRepository.Get(room).Data.ToList();
 
             return Ok(roomModel);
         }

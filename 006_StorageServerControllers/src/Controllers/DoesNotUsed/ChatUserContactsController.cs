@@ -46,7 +46,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                 ChatUserRelationState.Follow,
                 ChatUserRelationState.ApprovedByContact,
                 ChatUserRelationState.Approved
-                , ChatUserRelationState.BlockedFull
+                , ChatUserRelationState.Blocked
                 , ChatUserRelationState.BlockedByContact
                 , ChatUserRelationState.BlockedMobile
             };

@@ -237,7 +237,7 @@ namespace Storage.Server.Controllers.Services.Impl
                         user = _userService.GetByIds(new List<long> { email.UserId }).FirstOrDefault();
                     }
 
-                    model.Settings.Smtp = new EmailSettingsModel();
+                    model.Settings.Smtp = new ContractSettings.EmailSettingsModel();
                     if (user != null)
                     {
                         model.Settings.Smtp.User = new CatalogValue
@@ -299,7 +299,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 new UserActionData
                 {
                     Date = DateTime.UtcNow,
-                    Type = UserActionType.SessionDurationChanged,
+                    Type = UserActionType.ChangeTokenDuration,
                     UserId = user.Id,
                     EntityId = settings.CustomerId,
                     EntityType = EntityTypes.Customer,
@@ -356,7 +356,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 new UserActionData
                 {
                     Date = DateTime.UtcNow,
-                    Type = UserActionType.UserSessionsSettingsChanged,
+                    Type = UserActionType.ChangeUserSessionSettings,
                     UserId = user.Id,
                     EntityId = settings.CustomerId,
                     EntityType = EntityTypes.Customer,
@@ -369,12 +369,12 @@ namespace Storage.Server.Controllers.Services.Impl
                         OldValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                         {
                             {
-                                UserActionJsonValueKeys.UserSessionIsEnabled, ([oldSettings != null
+                                UserActionJsonValueKeys.UserSessionEnabled, ([oldSettings != null
                                     ? oldSettings.IsEnabled.ToString()
                                     : false.ToString()])
                             },
                             {
-                                UserActionJsonValueKeys.UserSessionTimeout,
+                                UserActionJsonValueKeys.UserSessionAbsoluteTimeout,
                                 [oldSettings?.AbsoluteTimeout.ToString() ?? 0.ToString()]
                             },
                             {
@@ -385,12 +385,12 @@ namespace Storage.Server.Controllers.Services.Impl
                         NewValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                         {
                             {
-                                UserActionJsonValueKeys.UserSessionIsEnabled, ([currentSettings.Sessions != null
+                                UserActionJsonValueKeys.UserSessionEnabled, ([currentSettings.Sessions != null
                                     ? currentSettings.Sessions.IsEnabled.ToString()
                                     : false.ToString()])
                             },
                             {
-                                UserActionJsonValueKeys.UserSessionTimeout,
+                                UserActionJsonValueKeys.UserSessionAbsoluteTimeout,
                                 ([currentSettings.Sessions?.AbsoluteTimeout.ToString() ?? 0.ToString()])
                             },
                             {
@@ -496,7 +496,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 new()
                 {
                     Date = DateTime.UtcNow,
-                    Type = UserActionType.LdapSettingsChanged,
+                    Type = UserActionType.ChangeLdapSettings,
                     UserId = user.Id,
                     EntityId = user.Id,
                     EntityType = EntityTypes.Customer,
@@ -508,138 +508,138 @@ namespace Storage.Server.Controllers.Services.Impl
                         OldValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                         {
                             { UserActionJsonValueKeys.IsLdapEnabled, ([oldSettings.Enabled.ToString()]) },
-                            { UserActionJsonValueKeys.LoginLdap, ([oldSettings.Login]) },
-                            { UserActionJsonValueKeys.ServerLdap, ([oldSettings.Server]) },
-                            { UserActionJsonValueKeys.PortLdap, ([oldSettings.Port.ToString()]) },
-                            { UserActionJsonValueKeys.DNLdap, ([oldSettings.DN]) },
-                            { UserActionJsonValueKeys.UseSslLdap, ([oldSettings.UseSsl.ToString()]) },
-                            { UserActionJsonValueKeys.UserFilterLdap, ([oldSettings.UserFilter]) },
-                            { UserActionJsonValueKeys.AccounterFilterLdap, ([oldSettings.AccountFilter ?? string.Empty]) },
-                            { UserActionJsonValueKeys.GroupDnLdap, ([oldSettings.GroupDn ?? string.Empty]) },
-                            { UserActionJsonValueKeys.GroupEnabledLdap, ([oldSettings.GroupEnabled.ToString()]) },
-                            { UserActionJsonValueKeys.GroupFilterLdap, ([oldSettings.GroupFilter ?? string.Empty]) },
+                            { UserActionJsonValueKeys.Login, ([oldSettings.Login]) },
+                            { UserActionJsonValueKeys.Server, ([oldSettings.Server]) },
+                            { UserActionJsonValueKeys.Port, ([oldSettings.Port.ToString()]) },
+                            { UserActionJsonValueKeys.DN, ([oldSettings.DN]) },
+                            { UserActionJsonValueKeys.UseSsl, ([oldSettings.UseSsl.ToString()]) },
+                            { UserActionJsonValueKeys.UserFilter, ([oldSettings.UserFilter]) },
+                            { UserActionJsonValueKeys.AccountFilter, ([oldSettings.AccountFilter ?? string.Empty]) },
+                            { UserActionJsonValueKeys.GroupDn, ([oldSettings.GroupDn ?? string.Empty]) },
+                            { UserActionJsonValueKeys.GroupEnabled, ([oldSettings.GroupEnabled.ToString()]) },
+                            { UserActionJsonValueKeys.GroupFilter, ([oldSettings.GroupFilter ?? string.Empty]) },
                             { UserActionJsonValueKeys.ReferralFollowing, ([oldSettings.ReferralFollowing.ToString()]) },
-                            { UserActionJsonValueKeys.BirthDateMappingLdap, ([oldSettings.Mapping?.BirthDate ?? string.Empty]) },
-                            { UserActionJsonValueKeys.EmailMappingLdap, ([oldSettings.Mapping?.Email ?? string.Empty]) },
-                            { UserActionJsonValueKeys.FirstNameMappingLdap, ([oldSettings.Mapping?.FirstName ?? string.Empty]) },
-                            { UserActionJsonValueKeys.LoginMappingLdap, ([oldSettings.Mapping?.Login ?? string.Empty]) },
-                            { UserActionJsonValueKeys.PhoneMappingLdap, ([oldSettings.Mapping?.Phone ?? string.Empty]) },
-                            { UserActionJsonValueKeys.PrincipalNameLdap, ([oldSettings.Mapping?.PrincipalName ?? string.Empty]) },
-                            { UserActionJsonValueKeys.SecondNameMappingLdap, ([oldSettings.Mapping?.SecondName ?? string.Empty]) },
-                            { UserActionJsonValueKeys.CityMappingLdap, ([oldSettings.Mapping?.City ?? string.Empty]) },
-                            { UserActionJsonValueKeys.OrganizationMappingLdap,
+                            { UserActionJsonValueKeys.LdapMappingBirthDate, ([oldSettings.Mapping?.BirthDate ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapMappingEmail, ([oldSettings.Mapping?.Email ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapMappingFirstName, ([oldSettings.Mapping?.FirstName ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapMappingLogin, ([oldSettings.Mapping?.Login ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapMappingPhone, ([oldSettings.Mapping?.Phone ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapMappingPrincipalName, ([oldSettings.Mapping?.PrincipalName ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapMappingSecondName, ([oldSettings.Mapping?.SecondName ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapMappingCity, ([oldSettings.Mapping?.City ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapMappingOrganization,
                                 ([oldSettings.Mapping?.Organization ?? string.Empty]) },
-                            { UserActionJsonValueKeys.PositionMappingLdap,
+                            { UserActionJsonValueKeys.LdapMappingPosition,
                                 ([oldSettings.Mapping?.Position ?? string.Empty]) },
-                            { UserActionJsonValueKeys.IsDeletedMappingLdap,
+                            { UserActionJsonValueKeys.LdapMappingIsDeleted,
                                 ([oldSettings.Mapping?.IsDeleted ?? string.Empty]) },
-                            { UserActionJsonValueKeys.MiddleNameMappingLdap,
+                            { UserActionJsonValueKeys.LdapMappingMiddleName,
                                 ([oldSettings.Mapping?.MiddleName ?? string.Empty]) },
-                            { UserActionJsonValueKeys.TeamNumberMappingLdap,
+                            { UserActionJsonValueKeys.LdapMappingTeamNumber,
                                 ([oldSettings.Mapping?.TeamNumber ?? string.Empty]) },
-                            { UserActionJsonValueKeys.LinkEmailMappingLdap,
+                            { UserActionJsonValueKeys.LdapMappingLinkEmail,
                                 ([oldSettings.Mapping?.LinkEmail ?? string.Empty]) },
-                            { UserActionJsonValueKeys.SidGroupMappingLdap, ([oldSettings.GroupMapping?.Uid ?? string.Empty]) },
-                            { UserActionJsonValueKeys.NameGroupMappingLdap, ([oldSettings.GroupMapping?.Name ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapGroupMappingUid, ([oldSettings.GroupMapping?.Uid ?? string.Empty]) },
+                            { UserActionJsonValueKeys.LdapGroupMappingName, ([oldSettings.GroupMapping?.Name ?? string.Empty]) },
                             {
-                                UserActionJsonValueKeys.DescriptionGroupMappingLdap,
+                                UserActionJsonValueKeys.LdapGroupMappingDescription,
                                 ([oldSettings.GroupMapping?.Description ?? string.Empty])
                             },
-                            { UserActionJsonValueKeys.GroupMemberMappingLdap, ([oldSettings.GroupMapping?.Member ?? string.Empty]) }
+                            { UserActionJsonValueKeys.LdapGroupMappingMember, ([oldSettings.GroupMapping?.Member ?? string.Empty]) }
                         },
                         NewValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                         {
                             { UserActionJsonValueKeys.IsLdapEnabled, ([newSettings.Enabled.ToString()]) },
-                            { UserActionJsonValueKeys.LoginLdap, ([newSettings.Login]) },
-                            { UserActionJsonValueKeys.ServerLdap, ([newSettings.Server]) },
-                            { UserActionJsonValueKeys.PortLdap, ([newSettings.Port.ToString()]) },
-                            { UserActionJsonValueKeys.DNLdap, ([newSettings.DN]) },
-                            { UserActionJsonValueKeys.UseSslLdap, ([newSettings.UseSsl.ToString()]) },
-                            { UserActionJsonValueKeys.UserFilterLdap, ([newSettings.UserFilter ?? string.Empty]) },
+                            { UserActionJsonValueKeys.Login, ([newSettings.Login]) },
+                            { UserActionJsonValueKeys.Server, ([newSettings.Server]) },
+                            { UserActionJsonValueKeys.Port, ([newSettings.Port.ToString()]) },
+                            { UserActionJsonValueKeys.DN, ([newSettings.DN]) },
+                            { UserActionJsonValueKeys.UseSsl, ([newSettings.UseSsl.ToString()]) },
+                            { UserActionJsonValueKeys.UserFilter, ([newSettings.UserFilter ?? string.Empty]) },
                             {
-                                UserActionJsonValueKeys.AccounterFilterLdap,
+                                UserActionJsonValueKeys.AccountFilter,
                                 ([newSettings.AccountFilter ?? string.Empty])
                             },
-                            { UserActionJsonValueKeys.GroupDnLdap, ([newSettings.GroupDn ?? string.Empty]) },
+                            { UserActionJsonValueKeys.GroupDn, ([newSettings.GroupDn ?? string.Empty]) },
                             {
-                                UserActionJsonValueKeys.GroupEnabledLdap,
+                                UserActionJsonValueKeys.GroupEnabled,
                                 ([newSettings.GroupEnabled.ToString()])
                             },
-                            { UserActionJsonValueKeys.GroupFilterLdap, ([newSettings.GroupFilter ?? string.Empty]) },
+                            { UserActionJsonValueKeys.GroupFilter, ([newSettings.GroupFilter ?? string.Empty]) },
                             {
                                 UserActionJsonValueKeys.ReferralFollowing,
                                 ([newSettings.ReferralFollowing.ToString()])
                             },
                             {
-                                UserActionJsonValueKeys.BirthDateMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingBirthDate,
                                 ([newSettings.Mapping?.BirthDate ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.EmailMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingEmail,
                                 ([newSettings.Mapping?.Email ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.FirstNameMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingFirstName,
                                 ([newSettings.Mapping?.FirstName ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.LoginMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingLogin,
                                 ([newSettings.Mapping?.Login ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.PhoneMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingPhone,
                                 ([newSettings.Mapping?.Phone ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.PrincipalNameLdap,
+                                UserActionJsonValueKeys.LdapMappingPrincipalName,
                                 ([newSettings.Mapping?.PrincipalName ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.SecondNameMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingSecondName,
                                 ([newSettings.Mapping?.SecondName ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.CityMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingCity,
                                 ([newSettings.Mapping?.City ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.OrganizationMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingOrganization,
                                 ([newSettings.Mapping?.Organization ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.PositionMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingPosition,
                                 ([newSettings.Mapping?.Position ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.IsDeletedMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingIsDeleted,
                                 ([newSettings.Mapping?.IsDeleted ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.MiddleNameMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingMiddleName,
                                 ([newSettings.Mapping?.MiddleName ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.TeamNumberMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingTeamNumber,
                                 ([newSettings.Mapping?.TeamNumber ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.LinkEmailMappingLdap,
+                                UserActionJsonValueKeys.LdapMappingLinkEmail,
                                 ([newSettings.Mapping?.LinkEmail ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.SidGroupMappingLdap,
+                                UserActionJsonValueKeys.LdapGroupMappingUid,
                                 ([newSettings.GroupMapping?.Uid ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.NameGroupMappingLdap,
+                                UserActionJsonValueKeys.LdapGroupMappingName,
                                 ([newSettings.GroupMapping?.Name ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.DescriptionGroupMappingLdap,
+                                UserActionJsonValueKeys.LdapGroupMappingDescription,
                                 ([newSettings.GroupMapping?.Description ?? string.Empty])
                             },
                             {
-                                UserActionJsonValueKeys.GroupMemberMappingLdap,
+                                UserActionJsonValueKeys.LdapGroupMappingMember,
                                 ([newSettings.GroupMapping?.Member ?? string.Empty])
                             }
                         }
@@ -853,7 +853,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 NotificationSettings(settings, customerModel, model);
                 PasswordSettings(settings, model);
                 ExternalLinkSettings(settings, model);
-                model.Settings.QuotaRules = settings.QuotaRules ?? QuotaRules.Default;
+                model.Settings.QuotaRules = settings.QuotaRules ?? QuotaRules.None;
                 model.Settings.TimeZone = settings.TimeZoneId.HasValue
                     ? _calendarService.GetTimeZonesById(settings.TimeZoneId.Value)
                     : _calendarService.GetUtcTimeZone();
@@ -871,7 +871,7 @@ namespace Storage.Server.Controllers.Services.Impl
                     IsEnabled = settings.ExportUserActionsSettings?.IsEnabled ?? false,
                     Host = settings.ExportUserActionsSettings?.Host ?? string.Empty,
                     Port = settings.ExportUserActionsSettings?.Port ?? 0,
-                    Format = settings.ExportUserActionsSettings?.Format ?? SiemFormat.Cef,
+                    Format = settings.ExportUserActionsSettings?.Format ?? SiemFormat.CEF,
                     Transport = settings.ExportUserActionsSettings?.Transport ?? SiemTransport.Tcp
                 };
 
@@ -1215,7 +1215,7 @@ namespace Storage.Server.Controllers.Services.Impl
             var userActionIdListAllow = new UserActionData
             {
                 Date = DateTime.UtcNow,
-                Type = UserActionType.SetNetworkListForUserBox,
+                Type = UserActionType.UserIpWhiteList,
                 UserId = currentUser.Id,
                 EntityType = EntityTypes.Customer,
                 EntityId = settings.CustomerId,
@@ -1227,7 +1227,7 @@ namespace Storage.Server.Controllers.Services.Impl
                     OldValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                     {
                         { UserActionJsonValueKeys.IpIsAllowed, [old.Enabled.ToString()] },
-                        { UserActionJsonValueKeys.AddressValue, old.IpAddresses }
+                        { UserActionJsonValueKeys.IpList, old.IpAddresses }
                     },
                     NewValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                     {
@@ -1235,7 +1235,7 @@ namespace Storage.Server.Controllers.Services.Impl
                             UserActionJsonValueKeys.IpIsAllowed,
                             [currentSettings.UserIp.Enabled.ToString()]
                         },
-                        { UserActionJsonValueKeys.AddressValue, currentSettings.UserIp.IpAddresses }
+                        { UserActionJsonValueKeys.IpList, currentSettings.UserIp.IpAddresses }
                     }
                 })
             };
@@ -1299,7 +1299,7 @@ namespace Storage.Server.Controllers.Services.Impl
             var userActionIdListAdmin = new UserActionData
             {
                 Date = DateTime.UtcNow,
-                Type = UserActionType.SetNetworkListForAdminBox,
+                Type = UserActionType.AdminIpWhiteList,
                 UserId = currentUser.Id,
                 EntityId = settings.CustomerId,
                 EntityType = EntityTypes.Customer,
@@ -1311,7 +1311,7 @@ namespace Storage.Server.Controllers.Services.Impl
                     OldValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                     {
                         { UserActionJsonValueKeys.IpIsAllowed, [old.Enabled.ToString()] },
-                        { UserActionJsonValueKeys.AddressValue, old.IpAddresses }
+                        { UserActionJsonValueKeys.IpList, old.IpAddresses }
                     },
                     NewValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                     {
@@ -1319,7 +1319,7 @@ namespace Storage.Server.Controllers.Services.Impl
                             UserActionJsonValueKeys.IpIsAllowed,
                             [currentSettings.AdminIp.Enabled.ToString()]
                         },
-                        { UserActionJsonValueKeys.AddressValue, currentSettings.AdminIp.IpAddresses }
+                        { UserActionJsonValueKeys.IpList, currentSettings.AdminIp.IpAddresses }
                     }
                 })
             };
@@ -1349,7 +1349,7 @@ namespace Storage.Server.Controllers.Services.Impl
             var userActionPassEnterChanged = new UserActionData
             {
                 Date = DateTime.UtcNow,
-                Type = UserActionType.PassEnterCountChanged,
+                Type = UserActionType.PasswordEnterCount,
                 UserId = currentUser.Id,
                 EntityType = EntityTypes.Customer,
                 CustomerId = currentUser.CustomerId,
@@ -1360,12 +1360,12 @@ namespace Storage.Server.Controllers.Services.Impl
                     OldValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                     {
                         { UserActionJsonValueKeys.PassEnterIsEnabled, ([old.Enabled.ToString()]) },
-                        { UserActionJsonValueKeys.PassEnterCount, ([old.Count.ToString()]) }
+                        { UserActionJsonValueKeys.PasswordEnterCount, ([old.Count.ToString()]) }
                     },
                     NewValues = new Dictionary<UserActionJsonValueKeys, List<string>>
                     {
                         { UserActionJsonValueKeys.PassEnterIsEnabled, ([passwordEnterSettings.Enabled.ToString()]) },
-                        { UserActionJsonValueKeys.PassEnterCount, ([passwordEnterSettings.Count.ToString()]) }
+                        { UserActionJsonValueKeys.PasswordEnterCount, ([passwordEnterSettings.Count.ToString()]) }
                     }
                 })
             };
@@ -1552,7 +1552,7 @@ namespace Storage.Server.Controllers.Services.Impl
             };
 
             _userActionService.ChangeExportScheduleStatus(settings.CustomerId,
-                exportSettings.IsEnabled ? ActionExportStatus.Pending : ActionExportStatus.Disabled);
+                exportSettings.IsEnabled ? ActionExportStatus.Enabled : ActionExportStatus.Disabled);
         }
 
         private static readonly TimeSpan SiemConnectTimeout = TimeSpan.FromSeconds(5);

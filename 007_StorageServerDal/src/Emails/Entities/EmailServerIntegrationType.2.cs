@@ -14,5 +14,7 @@ public enum EmailServerIntegrationType
     /// <summary> GeniusLab mail server (004 EmailService.7: needs an empty login); the next free value </summary>
     GeniusLab = 5,
     /// <summary> Yandex mail (004 EmailService.7: needs an empty login); the next free value </summary>
-    YandexMail = 6
+    YandexMail = 6,
+    /// <summary> OnlyOffice mail server, given the customer's LDAP settings when they change (006 LocalCustomerService); the next free value </summary>
+    OnlyOffice = 7
 }

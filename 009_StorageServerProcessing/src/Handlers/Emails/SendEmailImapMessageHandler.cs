@@ -19,7 +19,7 @@ namespace Storage.Server.Processing.Handlers.Emails
 
         /// <summary>
         /// Errors are logged and swallowed, so a failed IMAP send is not retried by the bus. The
-        /// third argument to SendImap is always true here.
+        /// third argument to EnqueueSend (immediately) is always true here.
         /// </summary>
         public void Handle(SendEmailImapMessage message)
         {
@@ -27,7 +27,7 @@ namespace Storage.Server.Processing.Handlers.Emails
             {
                 
                 _logger.LogDebug($"SendEmailImapMessageHandler send message {message.Message.Id}");
-                _emailService.SendImap(message.Message, message.User, true);
+                _emailService.EnqueueSend(message.Message, message.User, true);
                 _logger.LogDebug($"SendEmailImapMessageHandler message was sent {message.Message.Id}");
             }
             catch (Exception error)

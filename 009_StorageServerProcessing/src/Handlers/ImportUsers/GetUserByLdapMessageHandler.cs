@@ -1,5 +1,6 @@
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.Extensions.Logging;
+using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.UserTasks;
@@ -53,7 +54,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
         }
 
         //пользователи выгружены в первый раз - у нас нет текущих активных пользователей
-        var isFirstLoadForCustomer = !_userService.Get(new() { Type = Contracts.Chat.V2.Users.UserType.User, Offset = 0, Count = 1, CustomerIds = new List<int> { message.Customer.Id }, Statuses = new() { UserStatus.Approved } })
+        var isFirstLoadForCustomer = !_userService.Get(new UserListConditions { Type = Contracts.Chat.V2.Users.UserType.User, Offset = 0, Count = 1, CustomerIds = new List<int> { message.Customer.Id }, Statuses = new() { UserStatus.Active } })
             .FastAny();
 
         try
@@ -71,7 +72,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
             List<Contracts.Chat.V2.Contacts.AdminAddRoleToUser>? exportedRoles = null;
             try
             {
-                exportedRoles = _ldapProviderAuthService.GetAllRoles(message.Settings, customerId: message.Customer.Id);
+                exportedRoles = _ldapProviderAuthService.GetAllRoles(message.Settings, isLoadMembers: false, customerId: message.Customer.Id, changeDate: null);
                 foreach (var role in exportedRoles)
                 {
                     TryExportRole(role, message.Customer.Id, counters, resultItems, message.TaskId);
@@ -85,7 +86,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
                 AddCounter(counters, "groupsFailed");
                 if (message.TaskId.HasValue)
                 {
-                    resultItems.Add(LdapSyncResultWriter.Error(message.TaskId.Value, message.Customer.Id, LdapSyncObjectType.Group, message.Settings.Server, LdapSyncStage.Scanning, e.Message));
+                    resultItems.Add(LdapSyncResultWriter.Error(message.TaskId.Value, message.Customer.Id, LdapSyncObjectType.Group, message.Settings.Server, LdapSyncStage.ReadingGroups, e.Message));
                 }
             }
 
@@ -98,7 +99,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
                 {
                     LdapSyncProgress.AddCounters(_taskRepository, message.TaskId.Value, counters, logger: _logger);
                 }
-                LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.ScanningUsers, _logger);
+                LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.SearchingUsers, _logger);
             }
             #endregion
 
@@ -129,7 +130,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
                     }
                     totalUsers.AddRange(users);
                 }
-            }, changeDate: message.ChangeDate);
+            }, batchSize: 50, changeDate: message.ChangeDate);
             if (_logger.IsEnabled(LogLevel.Information))
             {
                 _logger.LogInformation("Ldap sync CustomerId: {CustomerId} DN: {SettingsDn} Filter: {SettingsUserFilter} Get users from AD: {TotalUsersCount}", message.Customer.Id, message.Settings.DN, message.Settings.UserFilter, totalUsers.Count);
@@ -137,7 +138,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
             if (message.TaskId.HasValue)
             {
                 LdapSyncProgress.Report(_taskRepository, message.TaskId.Value, total: totalUsers.Count, logger: _logger);
-                LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.Applying, _logger);
+                LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.SavingUsers, _logger);
             }
 
             // The null-conditional is there for safety, but message.Customer has already been
@@ -156,7 +157,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
             {
                 if (message.TaskId.HasValue)
                 {
-                    LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.RolesApplied, _logger);
+                    LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.UpdatingGroupMembers, _logger);
                 }
                 foreach (var r in exportedRoles)
                 {
@@ -172,7 +173,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
             {
                 if (message.TaskId.HasValue)
                 {
-                    LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.Deactivation, _logger);
+                    LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.BlockingAbsentUsers, _logger);
                 }
                 BanNotSyncedUsers(message, totalUsers);
             }
@@ -181,7 +182,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
             {
                 // The stage goes back to Applying once this handler finishes, because the queued
                 // per-user imports are still running.
-                LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.Applying, _logger);
+                LdapSyncProgress.SetStage(_taskRepository, message.TaskId.Value, LdapSyncStage.SavingUsers, _logger);
             }
         }
         catch (Exception e)
@@ -210,7 +211,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
             AddCounter(counters, "groupsFailed");
             if (taskId.HasValue)
             {
-                results.Add(LdapSyncResultWriter.Error(taskId.Value, customerId, LdapSyncObjectType.Group, r.Name ?? r.Uid, LdapSyncStage.Scanning, e.Message));
+                results.Add(LdapSyncResultWriter.Error(taskId.Value, customerId, LdapSyncObjectType.Group, r.Name ?? r.Uid, LdapSyncStage.ReadingGroups, e.Message));
             }
         }
     }
@@ -243,12 +244,12 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
 
         if (существующаяРоль == null)
         {
-            var role = new Role { CustomerId = customerId, ExternalId = r.Uid, Name = r.Name, Type = RoleType.Public, Origin = ItemOrigin.Ldap };
+            var role = new Role { CustomerId = customerId, ExternalId = r.Uid, Name = r.Name, Type = RoleType.User, Origin = ItemOrigin.Ldap };
             _roleService.Add(role);
             counter = "groupsCreated";
             if (taskId.HasValue)
             {
-                results.Add(LdapSyncResultWriter.Change(taskId.Value, customerId, LdapSyncObjectType.Group, r.Name, LdapSyncAction.Create, LdapSyncStage.Scanning));
+                results.Add(LdapSyncResultWriter.Change(taskId.Value, customerId, LdapSyncObjectType.Group, r.Name, LdapSyncAction.Created, LdapSyncStage.ReadingGroups));
             }
             if (_logger.IsEnabled(LogLevel.Information))
             {
@@ -263,7 +264,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
             counter = "groupsRenamed";
             if (taskId.HasValue)
             {
-                results.Add(LdapSyncResultWriter.Change(taskId.Value, customerId, LdapSyncObjectType.Group, r.Name, LdapSyncAction.Update, LdapSyncStage.Scanning,
+                results.Add(LdapSyncResultWriter.Change(taskId.Value, customerId, LdapSyncObjectType.Group, r.Name, LdapSyncAction.Renamed, LdapSyncStage.ReadingGroups,
                     [new LdapSyncAttributeChange { Attribute = "name", Old = oldName, New = r.Name }]));
             }
             if (_logger.IsEnabled(LogLevel.Information))
@@ -346,7 +347,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
                 {
                     totalUsers.AddRange(users);
                 }
-            });
+            }, 50, null);
 
             // Full-read count minus incremental-read count. For example, 500 in the directory and
             // 20 changed gives 480, which is counted as unchanged users.
@@ -362,7 +363,7 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
         List<User> users = new();
         while (true)
         {
-            var pageUsers = _userService.Get(new() { Type = Contracts.Chat.V2.Users.UserType.User, Offset = offset, Count = size, CustomerIds = new List<int> { message.Customer.Id }, Statuses = new() { UserStatus.Approved } }).ToList();
+            var pageUsers = _userService.Get(new UserListConditions { Type = Contracts.Chat.V2.Users.UserType.User, Offset = offset, Count = size, CustomerIds = new List<int> { message.Customer.Id }, Statuses = new() { UserStatus.Active } }).ToList();
             pageUsers = _userService.GetByIds(pageUsers.Select(x => x.Id).ToList(), false);
 
             users.AddRange(pageUsers);
@@ -411,13 +412,13 @@ public sealed class GetUserByLdapMessageHandler : IMessageHandler<GetUserByLdapM
                         _logger.LogInformation("BanNotSyncedUser for CustomerId: {CustomerId} userId:{UserId};Login:{UserLogin} ExternalId:{ContactExternalId}", message.Customer.Id, user.Id, user.Login, user.Contact.ExternalId);
                     }
 
-                    _userService.ChangeStatus(user.Id, UserStatus.LdapDeleted);
+                    _userService.ChangeStatus(user.Id, UserStatus.Blocked);
                     banned++;
                     if (message.TaskId.HasValue)
                     {
                         // Falls back to Login when FullName is blank.
                         var userName = string.IsNullOrWhiteSpace(user.Contact.FullName) ? user.Login : user.Contact.FullName;
-                        deactivationResults.Add(LdapSyncResultWriter.Change(message.TaskId.Value, message.Customer.Id, LdapSyncObjectType.User, userName, LdapSyncAction.Delete, LdapSyncStage.Deactivation));
+                        deactivationResults.Add(LdapSyncResultWriter.Change(message.TaskId.Value, message.Customer.Id, LdapSyncObjectType.User, userName, LdapSyncAction.Blocked, LdapSyncStage.BlockingAbsentUsers));
                     }
                 }
             }

@@ -80,7 +80,7 @@ public sealed class AddDefaultUserRelationMessageHandler : IMessageHandler<NewUs
                 Name = defaultUser.Name,
                 OwnerId = id,
                 UserId = defaultUser.Id,
-                State = ChatUserRelationState.Default
+                State = ChatUserRelationState.Imported
             };
 
             chatUserRelations.Add(relation);
@@ -99,7 +99,7 @@ public sealed class AddDefaultUserRelationMessageHandler : IMessageHandler<NewUs
             return;
         }
 
-        var allInviteUsers = _userRepository.GetByContactId(chatInvites.Select(x => x.ContactId))
+        var allInviteUsers = _userRepository.GetByContactId(chatInvites.Select(x => x.ContactId).ToList())
             .ToList();
 
         // Invites are grouped by owner and group, so each group gets one Invite call per inviting
@@ -107,7 +107,7 @@ public sealed class AddDefaultUserRelationMessageHandler : IMessageHandler<NewUs
         var inviteUsersGroup = chatInvites.GroupBy(x => new {x.OwnerUserId, x.GroupUid})
             .ToList();
 
-        var ownerUsers = _userRepository.Get(chatInvites.Select(x => x.OwnerUserId).ToList())
+        var ownerUsers = _userRepository.GetByIds(chatInvites.Select(x => x.OwnerUserId).ToList())
             .ToList();
 
         // Groups run in parallel, so the repositories and the member manager must tolerate calls

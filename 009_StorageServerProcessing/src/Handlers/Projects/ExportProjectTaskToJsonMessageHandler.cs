@@ -195,7 +195,7 @@ public sealed class ExportProjectTaskToJsonMessageHandler : IMessageHandler<Expo
 
         // A sub-project with its own statuses overrides the inherited ones; the main project loads
         // them above either way.
-        if (project.Flags == ProjectFlags.SelfStatuses)
+        if (project.Flags == ProjectFlags.UseCustomStatus)
         {
             projectStatuses = _projectService.GetStatusTypes(new ProjectEntityStatusesRequest
             {
@@ -253,7 +253,7 @@ public sealed class ExportProjectTaskToJsonMessageHandler : IMessageHandler<Expo
     {
         var sprintStatuses = TaskStatuses;
         var sprintTree = new SprintTree { OldId = sprint.Id, Sprint = sprint };
-        if (sprint.Flags == ProjectFlags.SelfStatuses)
+        if (sprint.Flags == ProjectFlags.UseCustomStatus)
         {
             sprintStatuses = _projectService.GetStatusTypes(new ProjectEntityStatusesRequest
             {
@@ -277,7 +277,7 @@ public sealed class ExportProjectTaskToJsonMessageHandler : IMessageHandler<Expo
                 task.Attachments = taskAttachments[task.Id].ToList();
                 task.HasAttachments = task.Attachments.Count > 0;
                 // File-typed attribute values are dropped from the task.
-                task.Attributes = task.Attributes?.Where(a => a.ValueType != ProjectAttributeValueType.File).ToList();
+                task.Attributes = task.Attributes?.Where(a => a.Type != ProjectAttributeType.File).ToList();
 
                 SaveFileByAttachments(task.Attachments, rootPath);
 
@@ -290,7 +290,7 @@ public sealed class ExportProjectTaskToJsonMessageHandler : IMessageHandler<Expo
                         TaskId = task.Id,
                         Types = new List<int>
                         {
-                            (int) ProjectTaskActivityType.Standard
+                            (int) ProjectTaskActivityType.Comment
                         },
                         User = user
                     }).ToList();
@@ -350,7 +350,7 @@ public sealed class ExportProjectTaskToJsonMessageHandler : IMessageHandler<Expo
 
     private List<ProjectAttributeLink> GetAttributeLinks(long projectId)
     {
-        var attrs = _projectTaskAttributeRepository.Get(projectId) ?? [];
+        var attrs = _projectTaskAttributeRepository.Get(projectId, null) ?? [];
 
         foreach (var attr in attrs)
         {

@@ -482,7 +482,7 @@ namespace Storage.Server.Processing.Handlers.Projects
             // numberInUse is true when the key exists anywhere on this server. A task is reused
             // only if that key is found inside the same root project.
             var numberInUse = !string.IsNullOrEmpty(project.Key) &&
-                              _projectTaskRepository.GetByKey(project.Key) != null;
+                              _projectTaskRepository.GetByKey(project.Key, user) != null;
 
             var findTask = numberInUse
                 ? _projectTaskRepository.GetByKeyInRoot(project.Key, context.RootProjectId)
@@ -580,7 +580,7 @@ namespace Storage.Server.Processing.Handlers.Projects
             {
                 TaskId = task.NewId!.Value,
                 User = user,
-                Types = [(int)ProjectTaskActivityTypes.Comment]
+                Types = [(int)ProjectTaskActivityType.Comment]
             }).ToList();
 
             foreach (var act in task.Activities)
@@ -648,7 +648,7 @@ namespace Storage.Server.Processing.Handlers.Projects
 
             foreach (var taskId in context.TaskIdsWithLinks)
             {
-                var task = _projectTaskRepository.GetById(taskId);
+                var task = _projectTaskRepository.GetById(taskId, context.User);
                 var description = ProjectAttachmentLinks.Replace(task?.Description, context.AttachmentIds);
                 if (task != null && description != task.Description)
                 {
@@ -712,7 +712,7 @@ namespace Storage.Server.Processing.Handlers.Projects
                     {
                         var fileItem = new FileEntity
                         {
-                            AccessModifier = (int)FileAccessModifiers.OnlyPersons,
+                            AccessModifier = (int)FileAccessModifier.Private,
                             Name = attachment.Name,
                             MimeType = FileMimeType.GetMimeType(attachment.Name),
                             Size = fileStream.Length,
@@ -823,7 +823,7 @@ namespace Storage.Server.Processing.Handlers.Projects
             {
                 // Array-valued and predefined attributes are not imported. Task values that point
                 // to them find no mapping and are skipped further down.
-                if (link.ValueType == ProjectAttributeValueType.ArrayValues)
+                if (link.ValueType == ProjectAttributeValueType.Array)
                 {
                     continue;
                 }
@@ -844,7 +844,7 @@ namespace Storage.Server.Processing.Handlers.Projects
                     link.Id = 0;
                     link.AttributeId = 0;
                     link.ProjectId = projectNewId;
-                    link.Type ??= ProjectAttributeType.Custom;
+                    link.Type ??= ProjectAttributeType.Text;
 
                     if (link.Values != null)
                     {
@@ -931,7 +931,7 @@ namespace Storage.Server.Processing.Handlers.Projects
             var existing = _projectTaskAttributeRepository.GetByTaskId(taskId) ?? [];
             foreach (var value in attributes)
             {
-                if (value.ValueType == ProjectAttributeValueType.ArrayValues)
+                if (value.ValueType == ProjectAttributeValueType.Array)
                 {
                     continue;
                 }

@@ -100,7 +100,7 @@ namespace Storage.Server.Processing.Handlers.RecognitionDocument
 
                 // Only a task in RecognitionStarted is processed, so a duplicate or late message
                 // for a task in another stage is skipped without an error.
-                if (data.RecognitionStage != RecognitionStage.RecognitionStarted)
+                if (data.RecognitionStage != RecognitionStage.ResultPending)
                 {
                     _logger.LogWarning("Recognition result processing skipped. TaskId: {TaskId}, Stage: {Stage}",
                         task.Id, data.RecognitionStage);
@@ -109,7 +109,7 @@ namespace Storage.Server.Processing.Handlers.RecognitionDocument
 
                 // The stage is saved as ResultProcessing before the slow download. A repeated
                 // message then fails the check above and cannot save the result twice.
-                data.RecognitionStage = RecognitionStage.ResultProcessing;
+                data.RecognitionStage = RecognitionStage.SavingResult;
                 task.Json = JsonConvert.SerializeObject(data);
                 _taskRepository.Save(task);
 
@@ -150,7 +150,7 @@ namespace Storage.Server.Processing.Handlers.RecognitionDocument
                     OwnerId = message.Task.UserId
                 };
 
-                var request = new Services.Files.SaveFileServiceRequest
+                var request = new SaveFileServiceRequest
                 {
                     SkipSaveLocalStorage = true,
                     Item = item,

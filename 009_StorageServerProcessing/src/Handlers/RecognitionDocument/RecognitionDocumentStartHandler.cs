@@ -91,7 +91,7 @@ namespace Storage.Server.Processing.Handlers.RecognitionDocument
                 if (document == null)
                     throw new Exception("Document not found");
 
-                if (document.Type != DocumentType.File)
+                if (document.Type != DocumentType.Common)
                     throw new Exception("Incorrect document type");
 
                 // Only PDF sources are sent to recognition.
@@ -118,7 +118,7 @@ namespace Storage.Server.Processing.Handlers.RecognitionDocument
                     DocumentId = message.DocumentId,
                     FileName =
                         $"{Path.GetFileNameWithoutExtension(document.Name)}.{message.Type.Split(".").LastOrDefault()}",
-                    RecognitionStage = RecognitionStage.ProcessingStarted
+                    RecognitionStage = RecognitionStage.Processing
                 };
                 task.Json = JsonConvert.SerializeObject(taskData);
 

@@ -92,7 +92,7 @@ namespace Storage.Server.Services.Chats.Impl
                             GroupUid = groupUid,
                             CallUid = callUid,
                             SubjectId = contextUser.Id,
-                            ActionType = ActionType.ChatCallActionTypeLeave,
+                            ActionType = ActionType.Leaved,
                             ObjectId = contextUser.Id,
                             Time = DateTime.UtcNow
                         });
@@ -126,7 +126,7 @@ namespace Storage.Server.Services.Chats.Impl
             }
 
             var participantsToRemove = room.Participants.Where(p => membersToRemove.Contains(p.UserJid)).ToList();
-            var userIdsByJid = _userRepository.GetByJids(participantsToRemove.Select(p => p.UserJid))
+            var userIdsByJid = _userRepository.GetByJids(participantsToRemove.Select(p => p.UserJid).ToList())
                 .ToDictionary(u => u.Jid, u => u.Id);
 
             foreach (var participant in participantsToRemove)
@@ -138,7 +138,7 @@ namespace Storage.Server.Services.Chats.Impl
                     GroupUid = groupUid,
                     CallUid = callUid,
                     SubjectId = contextUser.Id,
-                    ActionType = ActionType.ChatCallActionTypeKick,
+                    ActionType = ActionType.Removed,
                     ObjectId = userIdsByJid[participant.UserJid],
                     Time = DateTime.UtcNow
                 });
@@ -175,7 +175,7 @@ namespace Storage.Server.Services.Chats.Impl
                 GroupUid = groupUid,
                 CallUid = callUid,
                 SubjectId = contextUser.Id,
-                ActionType = ActionType.ChatCallActionTypeLeave,
+                ActionType = ActionType.Leaved,
                 ObjectId = contextUser.Id,
                 Time = DateTime.UtcNow
             });
@@ -209,7 +209,7 @@ namespace Storage.Server.Services.Chats.Impl
             foreach (var room in calls.Data)
             {
                 var memberIds = _callsHistoryRepository.GetCallMembers(room.ChatCallId);
-                var members = _userRepository.Get(memberIds).ToList();
+                var members = _userRepository.GetByIds(memberIds).ToList();
 
                 result.Add(new CallInfo
                 {
@@ -263,7 +263,7 @@ namespace Storage.Server.Services.Chats.Impl
             foreach (var room in calls.Data)
             {
                 var memberIds = _callsHistoryRepository.GetCallMembers(room.ChatCallId);
-                var members = _userRepository.Get(memberIds).ToList();
+                var members = _userRepository.GetByIds(memberIds).ToList();
 
                 data.Add(new CallInfo
                 {
@@ -312,7 +312,7 @@ namespace Storage.Server.Services.Chats.Impl
                         GroupUid = groupUid,
                         CallUid = callUid,
                         SubjectId = 72L,
-                        ActionType = ActionType.ChatCallActionTypeKick,
+                        ActionType = ActionType.Removed,
                         ObjectId = user.Id,
                         Time = DateTime.UtcNow
                     });
@@ -325,7 +325,7 @@ namespace Storage.Server.Services.Chats.Impl
 
         private void RemoveAllUsers(User contextUser, string groupUid, string callUid, CallRoom room)
         {
-            foreach (var user in _userRepository.GetByJids(room.Participants.Select(p => p.UserJid)))
+            foreach (var user in _userRepository.GetByJids(room.Participants.Select(p => p.UserJid).ToList()))
             {
                 _callsHistoryRepository.Save(new ChatCallActionEntity
                 {
@@ -333,7 +333,7 @@ namespace Storage.Server.Services.Chats.Impl
                     GroupUid = groupUid,
                     CallUid = callUid,
                     SubjectId = contextUser.Id,
-                    ActionType = ActionType.ChatCallActionTypeKick,
+                    ActionType = ActionType.Removed,
                     ObjectId = user.Id,
                     Time = DateTime.UtcNow
                 });
@@ -365,7 +365,7 @@ namespace Storage.Server.Services.Chats.Impl
                     GroupUid = room.RoomUid,
                     CallUid = room.CallUid,
                     SubjectId = user.Id,
-                    ActionType = ActionType.ChatCallActionTypeJoin,
+                    ActionType = ActionType.Entered,
                     ObjectId = user.Id,
                     Time = DateTime.UtcNow
                 });
@@ -385,7 +385,7 @@ namespace Storage.Server.Services.Chats.Impl
                 GroupUid = room.RoomUid,
                 CallUid = room.CallUid,
                 SubjectId = user.Id,
-                ActionType = ActionType.ChatCallActionTypeJoin,
+                ActionType = ActionType.Entered,
                 ObjectId = user.Id,
                 Time = DateTime.UtcNow
             });
@@ -411,7 +411,7 @@ namespace Storage.Server.Services.Chats.Impl
         {
             _callsRepository.StartCall(CallRoomExtensions.ToCallEntity(room));
 
-            foreach (var user in _userRepository.GetByJids(room.Participants.Select(p => p.UserJid)))
+            foreach (var user in _userRepository.GetByJids(room.Participants.Select(p => p.UserJid).ToList()))
             {
                 if (user.Id == room.InitiatorId)
                 {
@@ -421,7 +421,7 @@ namespace Storage.Server.Services.Chats.Impl
                         GroupUid = room.RoomUid,
                         CallUid = room.CallUid,
                         SubjectId = user.Id,
-                        ActionType = ActionType.ChatCallActionTypeStart,
+                        ActionType = ActionType.Created,
                         ObjectId = user.Id,
                         Time = DateTime.UtcNow
                     });
@@ -434,7 +434,7 @@ namespace Storage.Server.Services.Chats.Impl
                         GroupUid = room.RoomUid,
                         CallUid = room.CallUid,
                         SubjectId = room.InitiatorId,
-                        ActionType = ActionType.ChatCallActionTypeInvite,
+                        ActionType = ActionType.Invited,
                         ObjectId = user.Id,
                         Time = DateTime.UtcNow
                     });

@@ -181,6 +181,14 @@ namespace Storage.Server.Services.UserActions.Entities
         /// <summary>File id (004 DocumentService/DirectoryService of another version); a new value.</summary>
         FileId = 44,
         /// <summary>File version id (004 DocumentService/DirectoryService of another version); a new value.</summary>
-        FileVersionId = 45
+        FileVersionId = 45,
+        /// <summary>Whether LDAP is switched on for the customer (006 LocalCustomerService, LDAP settings); a new value.</summary>
+        IsLdapEnabled = 46,
+        /// <summary>Session (token) duration in minutes (006 LocalCustomerService; TokenDuration is in ms); a new value.</summary>
+        SessionDuration = 47,
+        /// <summary>Whether the limit on wrong password attempts is on (006 LocalCustomerService); a new value.</summary>
+        PassEnterIsEnabled = 48,
+        /// <summary>Whether the IP address restriction is on (006 LocalCustomerService, user/admin IP lists); a new value.</summary>
+        IpIsAllowed = 49
     }
 }

@@ -41,6 +41,24 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// Negative values mark relations that are ended or refused. Rejected and Blocked are
         /// separate codes even though their summaries are identical.
         /// </summary>
-        NoRelationDisableInvite = -4
+        NoRelationDisableInvite = -4,
+        /// <summary>Another version's relation of a chat owner to a member he added, who may message him (009 AddUserMemberMessageHandler); new value.</summary>
+        HavePosMessageSending = 7,
+        /// <summary>Another version's relation of a member added to a chat to its owner, without pushes (009 AddUserMemberMessageHandler); new value.</summary>
+        NotSendingPushMessages = 8,
+        /// <summary>Mirror row of a contact who approved my invite, kept apart from Approved so each side can tell who approved; from another version's UserRelationManager (004 Managers); new value.</summary>
+        IncomingRequestApproved = 9,
+        /// <summary>Listed with the approved states by another version's UserRelationManager (004 Managers) (GetUsersApprovedByContactList); new value.</summary>
+        OutgoingRequestApproved = 10,
+        /// <summary>Invite sent again: set on the other user's row; from another version's UserRelationManager (004 Managers); new value.</summary>
+        Reinvite = 11,
+        /// <summary>Following a contact; a state that another version's 006 ChatUserContactsController.UpdateRelationState accepts; new value.</summary>
+        Follow = 12,
+        /// <summary>Approved by the contact; a state that another version's 006 ChatUserContactsController.UpdateRelationState accepts; new value.</summary>
+        ApprovedByContact = 13,
+        /// <summary>Blocked by the contact (negative: a refused relation); a state that another version's 006 ChatUserContactsController.UpdateRelationState accepts; new value.</summary>
+        BlockedByContact = -5,
+        /// <summary>Blocked on mobile (negative: a refused relation); a state that another version's 006 ChatUserContactsController.UpdateRelationState accepts; new value.</summary>
+        BlockedMobile = -6
     }
 }

@@ -57,6 +57,9 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// <summary> Главная: пункт меню, доступный по своей плитке (ModuleUrlDataService); новое значение </summary>
         Home = 16,
         /// <summary> Chat (004 DocumentService/DirectoryService of another version); a new value. </summary>
-        Chat = 17
+        Chat = 17,
+
+        /// <summary> External gateway: module of a recognition result saved by 009 RecognitionDocumentProcessingMessageHandler of another version when the user has no API context; a new value. </summary>
+        ExternalGateway = 18
     }
 }
