@@ -2,6 +2,7 @@ using System;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts.Notifications;
 using Storage.Server.Dal.Notifications.Entities;
+using NotificationState = Storage.Server.Dal.Notifications.Entities.NotificationState;
 
 namespace Storage.Server.Controllers.Models
 {
