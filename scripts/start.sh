@@ -7,5 +7,11 @@ here=$(cd "$(dirname "$0")/.." && pwd)
 "$here/scripts/ldap-setup.sh"
 # The payment provider stand-in (stubs/EShop.PaymentProvider) answers on Payments:EShopUrl; every order stays unpaid.
 (cd "$here/stubs/EShop.PaymentProvider" && dotnet run -c Release >/tmp/eshop-stand-in.log 2>&1 &)
+# The document server stand-in (stubs/DocumentServer) answers on DocumentServerUrl (default http://localhost:8085): conversions, health check.
+(cd "$here/stubs/DocumentServer" && dotnet run -c Release >/tmp/document-server-stand-in.log 2>&1 &)
+# The Telegram Bot API stand-in (stubs/Telegram.BotApi) answers on Telegram:BaseUrl; sent messages: GET /sent.
+(cd "$here/stubs/Telegram.BotApi" && dotnet run -c Release >/tmp/telegram-stand-in.log 2>&1 &)
+# The antivirus/DLP scanner stand-in (stubs/IcapScanner): ICAP on 127.0.0.1:1344; blocks the EICAR test file.
+(cd "$here/stubs/IcapScanner" && dotnet run -c Release >/tmp/icap-stand-in.log 2>&1 &)
 cd "$here/012_StorageServerHost"
 exec dotnet run -c Release

@@ -45,24 +45,7 @@ public sealed class SsoSettingsService : ISsoSettingsService
             : configuration.SigningCertificatePassword;
 
         var json = ToJson(configuration);
-        var saved = active == null
-            ? _repository.Insert(new AuthConfiguration
-            {
-                Type = AuthConfigurationType.Saml2,
-                Json = json,
-                PfxPassword = password,
-                IsActive = true
-            })
-            : _repository.Update(new AuthConfiguration
-            {
-                Id = active.Id,
-                Type = AuthConfigurationType.Saml2,
-                Json = json,
-                Pfx = active.Pfx,
-                PfxPassword = password,
-                IsActive = true
-            });
-        _repository.DeactivateAllExcept(AuthConfigurationType.Saml2, saved.Id);
+        var saved = Store(active, json, active?.Pfx, password);
 
         _logger.LogInformation("SAML settings saved. ConfigurationId={Id};UserId={UserId};CustomerId={CustomerId}",
             saved.Id, operationContext.UserId, operationContext.CustomerId);
@@ -115,28 +98,27 @@ public sealed class SsoSettingsService : ISsoSettingsService
         configuration[nameof(SamlConfiguration.SigningCertificateFile)] = originalFileName;
         var json = configuration.ToString(Formatting.None);
 
-        var saved = active == null
-            ? _repository.Insert(new AuthConfiguration
-            {
-                Type = AuthConfigurationType.Saml2,
-                Json = json,
-                Pfx = pfx,
-                PfxPassword = password,
-                IsActive = true
-            })
-            : _repository.Update(new AuthConfiguration
-            {
-                Id = active.Id,
-                Type = AuthConfigurationType.Saml2,
-                Json = json,
-                Pfx = pfx,
-                PfxPassword = password,
-                IsActive = true
-            });
-        _repository.DeactivateAllExcept(AuthConfigurationType.Saml2, saved.Id);
+        var saved = Store(active, json, pfx, password);
 
         _logger.LogInformation("SAML signing certificate uploaded. ConfigurationId={Id};File={File};UserId={UserId};CustomerId={CustomerId}",
             saved.Id, originalFileName, operationContext.UserId, operationContext.CustomerId);
+    }
+
+    /// <summary>Writes the active SAML row (a new one when none exists) and deactivates the others.</summary>
+    private AuthConfiguration Store(AuthConfiguration active, string json, byte[] pfx, string password)
+    {
+        var item = new AuthConfiguration
+        {
+            Id = active?.Id ?? 0,
+            Type = AuthConfigurationType.Saml2,
+            Json = json,
+            Pfx = pfx,
+            PfxPassword = password,
+            IsActive = true
+        };
+        var saved = active == null ? _repository.Insert(item) : _repository.Update(item);
+        _repository.DeactivateAllExcept(AuthConfigurationType.Saml2, saved.Id);
+        return saved;
     }
 
     private static string ToJson(SamlConfiguration configuration)
