@@ -1,4 +1,4 @@
-// Stand-in for the outside document server (ONLYOFFICE Document Server; not available here): its converter, cut
+// Stand-in for the outside document server (not available here): its converter, cut
 // down to what can be done plainly. Sources read as text: txt, md, markdown, csv, xml, json (UTF-8), html, htm (tags
 // dropped, paragraphs kept) and docx, docm, dotx (paragraph text through the Open XML SDK). Their text is written as
 // pdf (PdfPig, A4 pages, DejaVu Sans when the system has it, else Helvetica with "?" for what it can't show), docx

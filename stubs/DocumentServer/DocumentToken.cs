@@ -1,4 +1,4 @@
-// Stand-in for the outside document server (ONLYOFFICE Document Server; not available here): the check of the JWT
+// Stand-in for the outside document server (not available here): the check of the JWT
 // that the program signs with its files.docservice.secret (HS256, the JWT package's JwtEncoder). An empty secret is
 // a valid HMAC key, so with both sides unset the token is still checked, with the empty key.
 

@@ -1,4 +1,4 @@
-// Stand-in for the outside document editor and converter server (ONLYOFFICE Document Server; not available here): an
+// Stand-in for the outside document editor and converter server (not available here): an
 // HTTP server on this machine answering the calls the program makes to its DocumentServerUrl setting
 // (MessageKeys.DocumentServerUrl, default http://localhost:8085, where this listens unless "Urls" says otherwise):
 //   POST /ConvertService.ashx  conversion. The program sends {"async","filetype","key","outputtype","title","url",...}
