@@ -174,7 +174,7 @@ builder.Services.AddControllers(o =>
         o.Filters.Add<MyDocumentsRootResultFilter>();
     })
     .AddApplicationPart(controllersAssembly)
-    .AddNewtonsoftJson();
+    .AddNewtonsoftJson(o => o.SerializerSettings.Converters.Add(new TelegramUpdateJsonConverter()));
 
 var app = builder.Build();
 
