@@ -1,7 +1,7 @@
 // Stand-in for the Telegram Bot API server (api.telegram.org, not available here): an HTTP server on this machine
 // that answers /bot{token}/{method} in the Bot API's envelope ({"ok":true,"result":…} or
 // {"ok":false,"error_code":…,"description":…}) for the methods the project calls through the Telegram.Bot package
-// (sendMessage, getWebhookInfo, setWebhook) and getMe. Any well-formed token is a bot (its id is the part before
+// (sendMessage, getWebhookInfo, setWebhook). Any well-formed token is a bot (its id is the part before
 // ':'); sent messages are kept in memory and listed by GET /sent. POST /updates/{token} {"chat_id":…,"text":…}
 // plays a user writing to the bot: the update goes to the bot's webhook with its secret token, as Telegram does.
 // Plain http webhooks on this machine are accepted. Listens on "Urls" (default http://localhost:5092).
@@ -50,9 +50,6 @@ app.MapMethods("/bot{token}/{method}", ["GET", "POST"], async (string token, str
     app.Logger.LogInformation("bot {BotId} {Method} {Parameters}", botId, method, parameters);
     switch (method.ToLowerInvariant())
     {
-        case "getme":
-            return Ok(bot.Me);
-
         case "sendmessage":
         {
             var chatId = parameters.GetString("chat_id");
