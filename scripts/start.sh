@@ -13,5 +13,7 @@ here=$(cd "$(dirname "$0")/.." && pwd)
 (cd "$here/stubs/Telegram.BotApi" && dotnet run -c Release >/tmp/telegram-stand-in.log 2>&1 &)
 # The antivirus/DLP scanner stand-in (stubs/IcapScanner): ICAP on 127.0.0.1:1344; blocks the EICAR test file.
 (cd "$here/stubs/IcapScanner" && dotnet run -c Release >/tmp/icap-stand-in.log 2>&1 &)
+# The licence server stand-in (stubs/LicenseServer) answers on space.license.url (http://localhost:5093); it refuses every call.
+(cd "$here/stubs/LicenseServer" && dotnet run -c Release >/tmp/license-server-stand-in.log 2>&1 &)
 cd "$here/012_StorageServerHost"
 exec dotnet run -c Release

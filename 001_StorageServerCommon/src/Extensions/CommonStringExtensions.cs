@@ -20,5 +20,16 @@ namespace Storage.Server.Common.Extensions
 
             return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
         }
+
+        /// <summary>
+        /// The UTF-8 text of a base64 string (licence files carry their JSON this way); null for null.
+        /// </summary>
+        public static string FromBase64(this string value)
+        {
+            if (value == null)
+                return null;
+
+            return Encoding.UTF8.GetString(Convert.FromBase64String(value));
+        }
     }
 }

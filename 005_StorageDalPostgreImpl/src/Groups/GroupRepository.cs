@@ -226,6 +226,23 @@ namespace Storage.Dal.Postgre.Impl.Groups
         }
 
         /// <summary>
+        /// Every group of the customer; the Groups table keeps no type besides the entity type, so that is the TypeId
+        /// the caller filters by.
+        /// </summary>
+        public List<GroupEntity> Get(long customerId)
+        {
+            const string sql = "SELECT g.\"Color\",g.\"Id\",g.\"OwnerId\",g.\"Name\",g.\"EntityType\",g.\"EntityType\" AS \"TypeId\"," +
+                               "g.\"CustomerId\",g.\"ParentId\",g.\"CreatedAt\",g.\"ChangedAt\",g.\"Uid\" " +
+                               "FROM public.\"Groups\" as g WHERE g.\"CustomerId\"=:customerId";
+            using var context = GetConnection();
+            return context.Query<GroupEntity>(
+                    sql,
+                    new { customerId },
+                    commandType: CommandType.Text)
+                .ToList();
+        }
+
+        /// <summary>
         /// The user id is a long formatted straight into the SQL; the empty DynamicParameters only
         /// satisfies the Query signature.
         /// </summary>

@@ -197,7 +197,7 @@ namespace Storage.Server.Controllers.Controllers
             var tenantQuota = _tenantQuotaRepository.GetByTenantId(currentUser.CustomerId);
             var tariff = _paymentTariffRepository.GetById(tenantQuota.TariffId);
             var paidLicense = _licenseRepository.GetByUserId(currentUser.Id, request.productType);
-            if (tariff.Type == Contracts.Payments.PaymentTariffType.None && paidLicense == null)
+            if (tariff.Type == Contracts.Payments.Entities.PaymentTariffType.None && paidLicense == null)
             {
                 throw new ApiException(ApiStatusCode.BadRequest, 59003, $"Your tariff is not support this method TariffId:{tenantQuota.TariffId};TenantId:{tenantQuota.TenantId}");
             }

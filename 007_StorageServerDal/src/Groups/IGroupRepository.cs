@@ -23,6 +23,11 @@ public interface IGroupRepository
 
     List<GroupEntity> Get(GroupRequest request);
 
+    /// <summary>
+    /// The groups of a customer, whoever owns them.
+    /// </summary>
+    List<GroupEntity> Get(long customerId);
+
     List<GroupEntity> GetByOwnerId(long userId);
 
     List<Counters> GetCount(GroupRequest request);

@@ -15,6 +15,10 @@ namespace Storage.Server.Contracts.Payments.Entities
 		/// <summary>Custom tariff priced per unit (PaymentService of another version); the next power of two</summary>
 		Custom = 32,
 		/// <summary>Misspelt name of Custom used by PaymentService</summary>
-		Custome = Custom
+		Custome = Custom,
+		/// <summary>Starting tariff given to a customer for a month on a first visit (TariffController); the next power of two</summary>
+		Start = 64,
+		/// <summary>Tariff that carries no desktop licences (LicensesController refuses activation on it); apart from every other code</summary>
+		None = -2
 	}
 }

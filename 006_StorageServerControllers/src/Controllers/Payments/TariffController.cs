@@ -23,6 +23,7 @@ using System.Text.Json;
 using static System.Net.Mime.MediaTypeNames;
 using System.Net.Sockets;
 using Storage.Server.Controllers.Controllers.Payments.Entities;
+using TenantQuotaState = Storage.Server.Contracts.Payments.Repositories.TenantQuotaState;
 
 namespace Storage.Server.Controllers.Controllers.Payments;
 
@@ -75,7 +76,7 @@ public class TariffController(ILogger<TenantController> logger,
 			// empty 200. Usage is only reported on a later call.
 			if (tenantTariff == null)
 			{
-                var tariff = _paymentTariffRepository.GetAll().FirstOrDefault(x => x.Type == TariffType.Start);
+                var tariff = _paymentTariffRepository.GetAll().FirstOrDefault(x => x.Type == PaymentTariffType.Start);
                 if (tariff is not null)
                 {
 					var customer = _customersService.GetById(customerId);
@@ -87,7 +88,7 @@ public class TariffController(ILogger<TenantController> logger,
 						ActiveUsers = count,
 						MaxFileSize = 100,
 						MaxTotalSize = count * tariff!.DiskSpace,
-						Visible = TenantQuotaState.Active,
+						Visible = TenantQuotaState.Visible,
 						TenantId = customer.Id,
 						Price = (double)tariff.Price,
 						TotalPrice = 0,
@@ -132,7 +133,7 @@ public class TariffController(ILogger<TenantController> logger,
 					},
 					Id = tenantTariff.TariffId,
 					Name = tariff?.Name ?? "Облачный офис",
-					Status = tenantTariff.Stamp > DateTime.UtcNow ? UserTariffStatus.Active : UserTariffStatus.Inactive,
+					Status = tenantTariff.Stamp > DateTime.UtcNow ? UserTariffStatus.Enabled : UserTariffStatus.Disabled,
 					DiskCounter = new UserTariffCounter
 					{
 						PossibleAmount = tenantTariff.MaxTotalSize,
