@@ -5,7 +5,7 @@ using Microsoft.Extensions.Configuration;
 namespace Storage.Server.Tests.Host;
 
 /// <summary>The program as it starts, with the TCP chat server on a free port so that tests run beside a started program.</summary>
-public sealed class HostFactory : WebApplicationFactory<Program>
+public class HostFactory : WebApplicationFactory<Program>
 {
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string>

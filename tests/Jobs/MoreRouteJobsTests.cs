@@ -50,37 +50,9 @@ public sealed class MoreRouteJobsFactory : WebApplicationFactory<Program>
                 return;
             }
 
-            var project = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile())!, "..", "..", "stubs", "EShop.PaymentProvider"));
-            var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in new[] { "run", "--project", project, "-c", "Release", "--no-launch-profile",
-                         "--artifacts-path", Path.Combine(AppContext.BaseDirectory, "eshop-stand-in"), "--", "--Urls", PaymentStandInUrl })
-            {
-                start.ArgumentList.Add(argument);
-            }
-            _paymentStandIn = Process.Start(start)!;
-            _paymentStandIn.OutputDataReceived += (_, _) => { };
-            _paymentStandIn.ErrorDataReceived += (_, _) => { };
-            _paymentStandIn.BeginOutputReadLine();
-            _paymentStandIn.BeginErrorReadLine();
-
-            using var http = new HttpClient();
-            for (var i = 0; i < 240; i++)
-            {
-                try
-                {
-                    http.GetAsync(PaymentStandInUrl + "/orders/none").GetAwaiter().GetResult();
-                    return;
-                }
-                catch (HttpRequestException) when (!_paymentStandIn.HasExited)
-                {
-                    Thread.Sleep(500);
-                }
-            }
-            throw new InvalidOperationException("The payment stand-in did not answer on " + PaymentStandInUrl);
+            _paymentStandIn = StandInProcess.Start("EShop.PaymentProvider", PaymentStandInUrl, "/orders/none");
         }
     }
-
-    private static string SourceFile([CallerFilePath] string path = "") => path;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string>
