@@ -452,7 +452,8 @@ public static class CommonContainerInstaller
             .As<ICreatePathService>()
             .SingleInstance();
         builder.RegisterType<SiemExportService>().As<ISiemExportService>().SingleInstance();
-        builder.RegisterType<FilePreviewService>().As<Storage.Server.Services.Files.IFilePreviewService>().SingleInstance();
+        builder.RegisterType<FilePreviewService>().As<Storage.Server.Services.Files.IFilePreviewService>()
+            .As<Storage.Server.Services.FilePreview.IFilePreviewService>().SingleInstance();
         builder.RegisterType<ExpirableEntityService>().As<IExpirableEntityService>().SingleInstance();
         builder.RegisterType<BellNotificationsService>().As<IBellNotificationsService>().SingleInstance();
         builder.RegisterType<TelegramNotificationService>().As<ITelegramNotificationService>().SingleInstance();

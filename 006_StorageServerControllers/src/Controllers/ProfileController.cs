@@ -119,10 +119,11 @@ namespace Storage.Server.Controllers.Controllers
             try
             {
                 stream.Position = 0;
-                // Decoding into a Bitmap is the only content check: bytes System.Drawing cannot
-                // read are rejected before anything is stored or published. The bitmap is disposed
-                // at once, since only a successful decode matters.
-                using (var _ = new System.Drawing.Bitmap(stream)) { }
+                // Decoding into a bitmap is the only content check: bytes the decoder cannot read
+                // are rejected before anything is stored or published. The bitmap is disposed at
+                // once, since only a successful decode matters. (SkiaSharp, as AvatarUploadService
+                // decodes: System.Drawing throws PlatformNotSupportedException off Windows.)
+                using (var _ = SkiaSharp.SKBitmap.Decode(stream.ToArray()) ?? throw new FormatException()) { }
             }
             catch (Exception)
             {

@@ -58,11 +58,11 @@ public sealed class PersistAvatarImageMessageHandler : IMessageHandler<PersistAv
             // informational logs are filtered out.
             _logger.LogWarning("Start FileStorageId:{MessageFileStorageId};Entities:{EntitiesCount};{MessageContentLength};{Name}", message.FileStorageId, message.Entities?.Count, message.ContentLength, _persistFileStorageService.GetType().Name);
             var storage = _persistFileStorageService;
-            // The storage key is the SHA-1 hash of the Original entity's ExtId; First throws when
-            // no Original entity is present, and the catch below then marks the task Error.
+            // The storage key is the id the publisher's save returned for the file it stored under
+            // the first entity's ExtId (a new id when that is empty).
             var request = new PersistStorageRequest
             {
-                ExternalId = StringHelper.GetSha1Hash(message.Entities.First(e => e.Type == AvatarType.Original).ExtId)
+                ExternalId = message.FileStorageId
             };
 
             using var stream = storage.GetStream(request);

@@ -152,6 +152,7 @@ public sealed class FilePreviewGenerateMessageHandler : IMessageHandler<FilePrev
         switch (message.EntityType)
         {
             case EntityTypes.File:
+            case EntityTypes.Document:
                 _documentRepository.ChangePreviewFileId(fileId, entityId);
                 break;
             case EntityTypes.ProjectAttachment:

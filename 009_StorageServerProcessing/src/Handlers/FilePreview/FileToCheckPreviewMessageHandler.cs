@@ -58,6 +58,7 @@ public sealed class FileToCheckPreviewMessageHandler : IMessageHandler<FileToChe
             switch (message.EntityType)
             {
                 case EntityTypes.File:
+                case EntityTypes.Document:
                     foreach (var entityId in message.EntityIds)
                     {
                         var document = _documentRepository.GetShortById(entityId);
@@ -91,8 +92,8 @@ public sealed class FileToCheckPreviewMessageHandler : IMessageHandler<FileToChe
                             continue;
                         }
 
-                        // For File entities the entity id is the document id, and the file id
-                        // comes from the document.
+                        // For File and Document entities the entity id is the document id, and the
+                        // file id comes from the document.
                         CreateGeneratePreviewFileTask(fileId: fileId, entityId: entityId, entityType: message.EntityType,
                             userId: message.UserId, height: message.Height, width: message.Width);
                     }
