@@ -416,9 +416,11 @@ public sealed class LocalProfileService : ILocalProfileService
                 (int) LocalizationCode.ExternalStorageNotConfigured,
                 "Default storage is not initialized");
 
-        persistFileStorageService.SaveByInternalId(new PersistStorageRequest
+        // Saved the way the other avatar publishers save (under the first entity's ExtId, a new id when
+        // it is empty); the handler reads the file back by the id the save returns.
+        var savedId = persistFileStorageService.Save(new PersistStorageRequest
         {
-            FileId = fileId,
+            ExternalId = fileId,
             Stream = memoryStream
         });
 
@@ -428,8 +430,8 @@ public sealed class LocalProfileService : ILocalProfileService
                 (int) LocalizationCode.EmptyParameter,
                 "Default storage is not initialized");
         }
-        message.FileStorageId = persistFileStorageService.StorageId.ToString();
-        using (persistFileStorageService.GetStream(new PersistStorageRequest {FileId = fileId}))
+        message.FileStorageId = savedId;
+        using (persistFileStorageService.GetStream(new PersistStorageRequest {ExternalId = savedId}))
         {
         }
 
