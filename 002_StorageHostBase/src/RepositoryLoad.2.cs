@@ -2,7 +2,6 @@ using System;
 using Autofac;
 using Payments.Services;
 using Storage.Server.Contracts.Payments;
-using Storage.Server.Services.Impl.Filters;
 using Storage.Server.Dal.Impl.Core;
 using Storage.Server.Dal.Export.CommunityServer;
 using Storage.Server.Dal.Impl.Calendars;
@@ -22,14 +21,10 @@ using Storage.Server.Processing;
 using Storage.Server.Services;
 using Storage.Server.Services.Impl.Payments;
 using Storage.Server.Services.Impl.UserActions;
-using Storage.Server.Services.Impl.UserActivities;
 using Storage.Server.Services.UserActions;
-using Storage.Server.Services.UserActivities;
-using Storage.Server.Dal.Impl.SearchModels;
 using Bsa.Search.Core.Rest;
 using Storage.Dal.Postgre.Impl;
 using Microsoft.Extensions.Hosting;
-using Storage.Dal.Projects;
 using Storage.Server.Dal.Addresses;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Avatars;
@@ -52,7 +47,6 @@ using Storage.Server.Dal.Impl.Core;
 using Storage.Server.Dal.Impl.CustomViews;
 using Storage.Server.Dal.Impl.Emails;
 using Storage.Server.Dal.Impl.Events;
-using Storage.Server.Dal.Impl.Export.CommunityServer;
 using Storage.Server.Dal.Impl.Favorites;
 using Storage.Server.Dal.Impl.Files;
 using Storage.Server.Dal.Impl.Geo;
@@ -78,7 +72,6 @@ using Storage.Server.Dal.Profile;
 using Storage.Server.Dal.Projects;
 using Storage.Server.Dal.Reactions;
 using Storage.Server.Dal.Reads;
-using Storage.Server.Dal.Search;
 using Storage.Server.Dal.Settings;
 using Storage.Server.Dal.UserAccessExcludes;
 using Storage.Server.Dal.UserActions;
@@ -86,7 +79,6 @@ using Storage.Server.Dal.UserQuotas;
 using Storage.Server.Dal.Users;
 using Storage.Server.Contracts.Chat.Repositories;
 using Storage.Server.Contracts.UserTasks;
-using Storage.Server.Common.EventBus.RabbitMq;
 using Storage.Server.Dal.Impl.Chats;
 using Storage.Server.Services.Impl.Common;
 
@@ -122,6 +114,8 @@ namespace Storage.HostBase
 
             if (IsMs)
             {
+                // The chat repositories that 011 lacks stay on 005 (see RegisterRepository).
+                builder.ChatServiceRepositoryPs();
                 builder.ChatServiceRepositoryMs();
             }
             else
@@ -155,6 +149,7 @@ namespace Storage.HostBase
         {
             if (IsMs)
             {
+                builder.SettingsLoadPs();
                 builder.SettingsLoadMs();
             }
             else
@@ -181,6 +176,11 @@ namespace Storage.HostBase
 
             if (IsMs)
             {
+                // 011 holds SQL Server classes for part of the repositories only: the PostgreSQL ones of 005 are
+                // registered first for the rest (they need their PostgreSQL connection when called), and the 011
+                // registrations after them are the ones that resolve.
+                AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+                builder.RegisterRepositoryPs();
                 builder.RegisterRepositoryMs();
             }
             else

@@ -40,12 +40,9 @@ var dialogsOptions = builder.Configuration.GetSection("DialogsService").Get<R7.D
 
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 {
-    // 002's installers. RepositoryLoad (the one in the build) registers the PostgreSQL repositories only (the SQL
-    // Server branch, RepositoryLoad.2.cs, is out of the build).
-    if (appConfig.DbType != DbType.postgre)
-    {
-        throw new NotSupportedException($"AppConfig:DbType {appConfig.DbType} has no repositories in this build; use postgre.");
-    }
+    // 002's installers. RepositoryLoad registers the SQL Server repositories of 011 (mssql) or the PostgreSQL ones of
+    // 005 (postgre), by IsMs.
+    RepositoryLoad.IsMs = appConfig.DbType == DbType.mssql;
 
     // The bus (in-process stand-in of Bsa.Msa), RepositoryLoad.RegisterRepository (repositories, settings, the
     // payment, licence and e-mail services, the chat repositories) and the services, sign-in by EsiaType included.
