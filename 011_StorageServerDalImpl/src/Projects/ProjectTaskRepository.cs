@@ -415,7 +415,8 @@ namespace Storage.Server.Dal.Impl.Projects
 				}
 			}
 
-			query = $@"{selectString} {join} {condition} ORDER BY {string.Join(",", orderByFields)}{page}";
+			var orderBy = string.Join(",", orderByFields);
+			query = $@"{selectString} {join} {condition} ORDER BY {orderBy}{page}";
 			return p;
 		}
 
@@ -718,7 +719,7 @@ namespace Storage.Server.Dal.Impl.Projects
 			}
 
 			p.Add(parameterName, convertedValue);
-			return field + sqlOperator + "@" + parameterName;
+			return field + sqlOperator + '@' + parameterName;
 		}
 
 		/// <summary>
@@ -969,9 +970,10 @@ namespace Storage.Server.Dal.Impl.Projects
 		{
 			ArgumentNullException.ThrowIfNull(request);
 
-			var condition = $@" [ProjectId] IS NULL {(request.Ids.FastAny() ? @" OR [ProjectId] IN (SELECT [Id] FROM @ProjectIds)" : string.Empty)} {(request.IsDeleted ? string.Empty : @" AND [IsDeleted] = 0 ")} ";
+			var projects = request.Ids.FastAny() ? @" OR [ProjectId] IN (SELECT [Id] FROM @ProjectIds)" : string.Empty;
+			var notDeleted = request.IsDeleted ? string.Empty : @" AND [IsDeleted] = 0";
 			using var connection = GetConnection();
-			return connection.Query<ProjectTaskType>($@"{SelectDistinctTypes} WHERE {condition}", new { ProjectIds = request.Ids.ToLongIds(x => x) }).ToList();
+			return connection.Query<ProjectTaskType>($@"{SelectDistinctTypes} WHERE [ProjectId] IS NULL{projects}{notDeleted}", new { ProjectIds = request.Ids.ToLongIds(x => x) }).ToList();
 		}
 
 		public List<ProjectTaskType> GetTypesByIds(ProjectIdsRequest request)
@@ -982,8 +984,9 @@ namespace Storage.Server.Dal.Impl.Projects
 				return new List<ProjectTaskType>(0);
 			}
 
+			var notDeleted = request.IsDeleted ? string.Empty : @" AND [IsDeleted] = 0";
 			using var connection = GetConnection();
-			return connection.Query<ProjectTaskType>($@"{SelectTypes} WHERE [Id] IN (SELECT [Id] FROM @Ids) {(request.IsDeleted ? string.Empty : @" AND [IsDeleted] = 0 ")}", new { Ids = request.Ids.ToLongIds(x => x) }).ToList();
+			return connection.Query<ProjectTaskType>($@"{SelectTypes} WHERE [Id] IN (SELECT [Id] FROM @Ids){notDeleted}", new { Ids = request.Ids.ToLongIds(x => x) }).ToList();
 		}
 
 		/// <summary>
