@@ -127,6 +127,18 @@ namespace Storage.Server.Dal.Impl.Groups
 			return connection.Query<GroupEntity>(Select + " " + SqlHelper.GetWhere(cond), p).ToList();
 		}
 
+		/// <summary>
+		/// Every group of the customer; the entity type is the TypeId the caller filters by (as in 005).
+		/// </summary>
+		public List<GroupEntity> Get(long customerId)
+		{
+			using var connection = GetConnection();
+			return connection.Query<GroupEntity>(
+				@"SELECT g.[Color], g.[Id], g.[OwnerId], g.[Name], g.[EntityType], g.[EntityType] AS [TypeId], g.[CustomerId], g.[ParentId], g.[CreatedAt], g.[ChangedAt], g.[Uid]
+				  FROM [dbo].[Groups] g with(nolock) WHERE g.[CustomerId] = @CustomerId",
+				new { CustomerId = customerId }).ToList();
+		}
+
 		public List<GroupEntity> GetByOwnerId(long userId)
 		{
 			using var connection = GetConnection();
