@@ -2,7 +2,6 @@ using Autofac;
 using Bsa.Msa.Autofac;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Dapper;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Storage.Dal.Postgre.Impl;
@@ -35,7 +34,8 @@ public sealed class FolderDeleteSchedulingTests : IDisposable
     public FolderDeleteSchedulingTests()
     {
         var builder = new ContainerBuilder();
-        builder.RegisterInstance<IConfiguration>(new ConfigurationBuilder().Build());
+        // No IConfiguration of its own: the bus installer would hand it to the whole process (MsaConfiguration), whose
+        // settings the hosts of test classes running beside this one read.
         builder.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>));
         AutofacContainerInstaller.InstallServices(builder);

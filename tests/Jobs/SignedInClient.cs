@@ -16,6 +16,30 @@ public sealed class SignedInClient
     public string Name { get; }
     private readonly HttpClient _client;
 
+    /// <summary>
+    /// The administrator and super user roles of customer 1, made once before the first host is built (HostFactory):
+    /// a host reads all roles once (RoleService) and does not see a role row added behind it for 45 s, and two test
+    /// classes adding it at once would make it twice.
+    /// </summary>
+    public static void EnsureRoles() => _ = Roles.Value;
+
+    private static readonly Lazy<bool> Roles = new(() =>
+    {
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        foreach (var role in new[] { RoleType.Admin, RoleType.SuperUser })
+        {
+            InsertRole(connection, role);
+        }
+
+        return true;
+    });
+
+    private static void InsertRole(System.Data.IDbConnection connection, RoleType role) =>
+        connection.Execute(
+            @"INSERT INTO public.""Roles"" (""CustomerId"", ""Type"", ""Name"")
+              SELECT 1, :type, :name WHERE NOT EXISTS (SELECT 1 FROM public.""Roles"" WHERE ""CustomerId"" = 1 AND ""Type"" = :type)",
+            new { type = (int)role, name = role.ToString() });
+
     public SignedInClient(Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactory<Program> factory, RoleType? role = null)
     {
         Token = Guid.NewGuid().ToString();
@@ -36,10 +60,8 @@ public sealed class SignedInClient
                 new { userId = UserId, token = Token, status = (int)AccessTokenStatus.Active, expiredAt = DateTime.UtcNow.AddHours(1) });
             if (role != null)
             {
-                connection.Execute(
-                    @"INSERT INTO public.""Roles"" (""CustomerId"", ""Type"", ""Name"")
-                      SELECT 1, :type, :name WHERE NOT EXISTS (SELECT 1 FROM public.""Roles"" WHERE ""CustomerId"" = 1 AND ""Type"" = :type)",
-                    new { type = (int)role, name = role.ToString() });
+                EnsureRoles();
+                InsertRole(connection, role.Value);
                 connection.Execute(
                     @"INSERT INTO public.""RoleUserRelations"" (""UserId"", ""RoleId"")
                       SELECT :userId, ""Id"" FROM public.""Roles"" WHERE ""CustomerId"" = 1 AND ""Type"" = :type ORDER BY ""Id"" LIMIT 1",

@@ -4,7 +4,6 @@ using Bsa.Msa.Common.Services.MessageHandling;
 using Bsa.Msa.RabbitMq.Core;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Dapper;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
@@ -39,7 +38,8 @@ public class BellNotificationBusTests
     private static IContainer BuildContainer()
     {
         var builder = new ContainerBuilder();
-        builder.RegisterInstance<IConfiguration>(new ConfigurationBuilder().Build());
+        // No IConfiguration of its own: the bus installer would hand it to the whole process (MsaConfiguration), whose
+        // settings the hosts of test classes running beside this one read.
         builder.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>));
         // The PostgreSQL repositories the host's way, on the test database.

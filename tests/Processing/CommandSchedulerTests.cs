@@ -26,7 +26,8 @@ public class CommandSchedulerTests
             ["services:0:commands:0:attributes:queuesToDelete"] = "old.first, ,old.second",
         }).Build();
         var builder = new ContainerBuilder();
-        builder.RegisterInstance<IConfiguration>(configuration);
+        // The configuration is not registered: the bus installer would hand it to the whole process (MsaConfiguration), whose
+        // settings the hosts of test classes running beside this one read.
         builder.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
         AutofacContainerInstaller.InstallServices(builder);
         using var container = builder.Build();
