@@ -32,8 +32,9 @@ postconf -e "myhostname = mail.$domain" "mydomain = $domain" "myorigin = $domain
 # postfix copies these into its chroot when it starts.
 if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1; else postfix start >/dev/null 2>&1; fi
 
-# dovecot: plain IMAP on the loopback, system users (PAM), mail in ~/Maildir.
-cat > /etc/dovecot/conf.d/99-storage.conf <<CONF
+# dovecot: plain IMAP on the loopback, system users (PAM), mail in ~/Maildir; every mailbox has its special folders
+# (made and subscribed on first use, with their special-use flags), as a mail server gives them.
+cat > /etc/dovecot/conf.d/99-storage.conf <<'CONF'
 # Written by scripts/mail-setup.sh: local IMAP for the storage server's e-mail jobs and tests.
 listen = 127.0.0.1
 protocols = imap
@@ -42,6 +43,24 @@ disable_plaintext_auth = no
 auth_mechanisms = plain login
 auth_username_format = %n
 mail_location = maildir:~/Maildir
+namespace inbox {
+  mailbox Drafts {
+    auto = subscribe
+    special_use = \Drafts
+  }
+  mailbox Sent {
+    auto = subscribe
+    special_use = \Sent
+  }
+  mailbox Trash {
+    auto = subscribe
+    special_use = \Trash
+  }
+  mailbox Junk {
+    auto = subscribe
+    special_use = \Junk
+  }
+}
 CONF
 if pgrep -x dovecot >/dev/null; then doveadm reload; else /usr/sbin/dovecot; fi
 

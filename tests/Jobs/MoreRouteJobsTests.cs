@@ -4,8 +4,6 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Dapper;
-using MailKit.Net.Imap;
-using MailKit.Security;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -130,25 +128,11 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
     /// <summary>
     /// Job 6: a user links the local mailbox alice@storage.local (a wrong password is refused by the IMAP check), sends a
     /// message to it, and finds it in the mailbox's inbox: out through the outbox and SMTP (postfix), back through the
-    /// inbox fetch over IMAP (dovecot).
+    /// inbox fetch over IMAP (dovecot, which gives the mailbox its Drafts and Sent: scripts/mail-setup.sh).
     /// </summary>
     [Fact]
     public async Task MessageSentFromALinkedMailboxIsListedInItsInbox()
     {
-        // The special folders a mail client would have made (the program saves a new message as a draft first).
-        using (var imap = new ImapClient())
-        {
-            await imap.ConnectAsync("127.0.0.1", 143, SecureSocketOptions.None);
-            await imap.AuthenticateAsync("alice", "alice-password");
-            var root = imap.GetFolder(imap.PersonalNamespaces[0]);
-            var names = (await root.GetSubfoldersAsync()).Select(f => f.Name).ToList();
-            foreach (var name in new[] { "Drafts", "Sent" }.Where(n => !names.Contains(n)))
-            {
-                await root.CreateAsync(name, true);
-            }
-            await imap.DisconnectAsync(true);
-        }
-
         var admin = new SignedInClient(_factory, RoleType.SuperUser);
         var server = Parse(await admin.SendAsync(HttpMethod.Post, "/api/v1/EmailServer/Save", Json(new
         {
