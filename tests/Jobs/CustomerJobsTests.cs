@@ -38,4 +38,21 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
         var refused = await plain.SendAsync(HttpMethod.Post, "/api/v2/Customer/settings", body);
         Assert.Equal(406, refused.Status);
     }
+
+    /// <summary>
+    /// Job 11: the anonymous company registration, let on by the CanRegisterCustomer setting (sql/018), refuses a
+    /// company without a name with RegistrationService's EmptyCustomerName.
+    /// </summary>
+    [Fact]
+    public async Task RegistrationOfACompanyWithoutNameIsRefused()
+    {
+        using var client = _factory.CreateClient();
+        var owner = new { email = "owner-" + Guid.NewGuid().ToString("N")[..8] + "@example.test", password = "Owner-pass1" };
+        using var response = await client.PostAsync("/api/v2/Customer/Register", new StringContent(
+            Newtonsoft.Json.JsonConvert.SerializeObject(new { company = " ", owner }), System.Text.Encoding.UTF8, "application/json"));
+        var error = JToken.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal(400, (int)response.StatusCode);
+        Assert.Equal(51018, (int)error["AppErrorCode"]);
+        Assert.Equal("EmptyCustomerName", (string)error["Message"]);
+    }
 }

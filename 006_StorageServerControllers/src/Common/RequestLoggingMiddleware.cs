@@ -108,7 +108,8 @@ public class RequestLoggingMiddleware
       try
       {
         // The copy back to the original stream happens here in finally, so the client still gets
-        // the response when the next middleware throws.
+        // the response when the next middleware throws; the original stream is put back for the
+        // error answer that ErrorHandlingMiddleware writes then.
         if (isEnabled)
         {
           var responseBody = "file";
@@ -143,6 +144,8 @@ public class RequestLoggingMiddleware
             newResponseBody.Seek(0, SeekOrigin.Begin);
             await newResponseBody.CopyToAsync(originalResponseBody).ConfigureAwait(false);
           }
+
+          context.Response.Body = originalResponseBody;
 
           var path = contextRequest?.Path.Value;
 
