@@ -523,11 +523,13 @@ public static class CommonContainerInstaller
         EmailServerIntegrations(builder);
 
         builder.RegisterType<ChatUserManager>().As<IChatUserManager>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Common.LocalLogger>().As<Storage.Server.Contracts.ILocalLogger>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Chats.PinnedChatsService>().As<IPinnedChatsService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Managers.SubscriptionManager>().As<ISubscriptionManager>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Managers.ChatManager>().As<IChatManager>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Managers.ChatMemberManager>().As<IChatMemberManager>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Managers.UserRelationManager>().As<IUserRelationManager>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Managers.ContactManager>().As<Storage.Server.Contracts.V2.IContactManager>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Chats.Impl.ChatCallsManager>().As<IChatCallsManager>().SingleInstance();
         builder.RegisterType<DeviceManager>().As<IDeviceManager>().SingleInstance();
         builder.RegisterType<EmailBuilder>().As<IEmailBuilder>().SingleInstance();

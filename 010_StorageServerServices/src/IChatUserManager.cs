@@ -34,5 +34,10 @@ namespace Storage.Server.Services
         void ConfirmUpdateUserProfileFromContact(long userId, bool approve);
 
         void ChangeAdditionalEmail(string email, User user);
+
+        /// <summary>
+        /// Imported contacts that hold the user in their own lists become approved by the contact list.
+        /// </summary>
+        void SetApprovedByContactList(User user);
     }
 }

@@ -201,6 +201,28 @@ namespace Storage.Server.Services.Impl.Contacts
             return [.. contacts.Select(x => x.MapShortContact(_securitySettings.CanAccessProfile))];
         }
 
+        /// <inheritdoc />
+        public List<ShortContact> FindRecommended(long contactId, string indexName)
+        {
+            var contact = _contactRepository.Get(contactId);
+            if (string.IsNullOrWhiteSpace(contact?.Company))
+            {
+                return [];
+            }
+
+            // The company is searched as one phrase in the "Company" field of the index.
+            var ids = GetIds(GetDocumentRequest($"\"{contact.Company}\"", "Company", indexName))
+                .Where(x => x != contactId)
+                .Distinct()
+                .ToList();
+            if (!ids.FastAny())
+            {
+                return [];
+            }
+
+            return [.. _contactRepository.Get(ids).Select(x => x.MapShortContact(_securitySettings.CanAccessProfile))];
+        }
+
         /// <summary>
         /// Возвращает ID
         /// </summary>

@@ -22,6 +22,7 @@ using Storage.Server.Dal.Addresses;
 using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Events;
 using Storage.Server.Services.Auth;
+using Storage.Server.Services.Chats;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Emails.Entities;
 using Storage.Server.Services.Impl.Contacts;
@@ -45,7 +46,9 @@ public sealed class ChatUserManager(
     ILogger<ChatUserManager> logger,
     IEmailNotifyService emailNotifyService,
     IUserAddressBookRepository userAddressBookRepository,
-    IEventRepository eventRepository)
+    IEventRepository eventRepository,
+    IChatUserRelationsRepository relationsRepository,
+    IUserRelationManager userRelationManager)
     : IChatUserManager
 {
     private readonly IUserRepository _userRepository = userRepository;
@@ -581,6 +584,26 @@ public sealed class ChatUserManager(
     public User? GetByLogin(string login)
     {
         return _userRepository.Get(login);
+    }
+
+    /// <summary>
+    /// Контакты пользователя из импортированного списка, у которых он сам есть в контактах, становятся подтвержденными через контакт лист
+    /// </summary>
+    public void SetApprovedByContactList(User user)
+    {
+        var relations = relationsRepository.Get(user.Id)
+            .Where(x => x.UserId.HasValue && x.State == ChatUserRelationState.Imported)
+            .ToList();
+        var approvedUserIds = userRelationManager.GetUsersApprovedByContactList(new GetApprovedByContactListRequest
+        {
+            OwnerUser = user,
+            ImportedUserIds = relations.Select(x => x.UserId).ToList()
+        });
+        var contactIds = relations.Where(x => approvedUserIds.Contains(x.UserId!.Value)).Select(x => x.ContactId).ToList();
+        if (contactIds.FastAny())
+        {
+            relationsRepository.UpdateState(user.Id, contactIds, ChatUserRelationState.ApprovedByContactList);
+        }
     }
 
     /// <summary>

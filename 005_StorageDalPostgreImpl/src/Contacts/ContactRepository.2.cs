@@ -104,10 +104,11 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
 
     public List<Contact> GetUsersByPhones(List<string> phones)
     {
-        // Duplicate phones are dropped before they are sent as a table-valued parameter of type
-        // "ListOfStrings". The query matches the phone text exactly, with no normalization here.
-        var ids = phones.Select(x => new { Id = x }).Distinct().ToDataTable().AsTableValuedParameter("public.\"ListOfStrings\"");
-        var query = SelectQuery + $"""
+        // Duplicate phones are dropped before they are sent as an array that the statement reads as the
+        // table "ids" (PostgreSQL has no table-valued parameters). The query matches the phone text exactly,
+        // with no normalization here.
+        var ids = phones.Distinct().ToArray();
+        var query = """WITH ids AS (SELECT unnest(@ids) AS "Id") """ + SelectQuery + $"""
              where c."PhoneNumber" IN (SELECT "Id" FROM ids)
              AND c."State" <> @deleted
              """;

@@ -15,5 +15,10 @@ using Storage.Server.Services.SearchServices.Enitites;
          List<ShortContact> Search(SearchContactsServiceRequest request);
          List<Contact> SearchContactData(SearchContactsServiceRequest request);
          ContactDetails GetUser(long id);
+
+         /// <summary>
+         /// Contacts of the named index who work in the company of the given contact, the contact itself left out.
+         /// </summary>
+         List<ShortContact> FindRecommended(long contactId, string indexName);
      }
  }

@@ -209,7 +209,7 @@ namespace Storage.Server.Processing.Handlers.Old
             var isEnabled = user != null;
             if (!isEnabled)
                 isEnabled = IsValidPhoneNumber(contactData.PhoneNumber)
-                            || contactData.PhoneNumbers.Any(x => IsValidPhoneNumber(x.PhoneNumber));
+                            || contactData.PhoneNumbers?.Any(x => IsValidPhoneNumber(x.PhoneNumber)) == true;
 
             return isEnabled;
         }

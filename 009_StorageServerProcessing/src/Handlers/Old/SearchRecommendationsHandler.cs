@@ -74,7 +74,7 @@ namespace Storage.Server.Processing.Handlers.Old
 
             // Recommendations already stored for this owner are loaded once and reused by every
             // Filter pass, so a contact is never suggested twice across runs.
-            var old = _chatUserRecommendationRepository.Get(new GetPagingRecommendation { OwnerId = userId }).Data;
+            var old = _chatUserRecommendationRepository.Get(new GetPagingRecommendation { OwnerId = userId }).Data.ToList();
             // Filtering runs after each source so the thresholds below count only usable
             // candidates: ones with a user, a name, not the owner, and not already recommended,
             // excluded or related.
@@ -243,7 +243,7 @@ namespace Storage.Server.Processing.Handlers.Old
                 return;
             }
 
-            var users = _userRepository.Get(userIds).ToList();
+            var users = _userRepository.GetByIds(userIds).ToList();
             if (!users.FastAny())
             {
                 return;

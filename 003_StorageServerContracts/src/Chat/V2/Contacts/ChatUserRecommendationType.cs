@@ -21,6 +21,12 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// </summary>
         Department,
         Company,
-        System
+        System,
+        /// <summary>Name of ContactList used by another version's 009 TryFindUserRecommendationMessageHandler (found by the phones of the imported contact list)</summary>
+        FromPhone = ContactList,
+        /// <summary>Name of FriendsOf used by another version's 009 TryFindUserRecommendationMessageHandler (found in the relations of the user's contacts)</summary>
+        FromRelation = FriendsOf,
+        /// <summary>Name of Company used by another version's 009 TryFindUserRecommendationMessageHandler (found in the company's contact index)</summary>
+        Search = Company
     }
 }

@@ -59,6 +59,18 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// <summary>Blocked by the contact (negative: a refused relation); a state that another version's 006 ChatUserContactsController.UpdateRelationState accepts; new value.</summary>
         BlockedByContact = -5,
         /// <summary>Blocked on mobile (negative: a refused relation); a state that another version's 006 ChatUserContactsController.UpdateRelationState accepts; new value.</summary>
-        BlockedMobile = -6
+        BlockedMobile = -6,
+        /// <summary>Name of Imported used by another version's 009 ImportContactMessageHandler (a contact taken from the imported list)</summary>
+        None = Imported,
+        /// <summary>Name of ApprovedByContactList used by another version's 009 ImportContactMessageHandler (both users hold each other in their contact lists)</summary>
+        SyncContacts = ApprovedByContactList,
+        /// <summary>Name of Approved used by another version's 009 TryFindUserRecommendationMessageHandler (a confirmed contact)</summary>
+        Confirmed = Approved,
+        /// <summary>Contact held by one side only; a state another version's 009 ImportContactMessageHandler reads; new value.</summary>
+        IsOneWayContact = 14,
+        /// <summary>Contact met in a chat; a state another version's 009 ImportContactMessageHandler reads; new value.</summary>
+        PassedChat = 15,
+        /// <summary>Contact met in a call; a state another version's 009 ImportContactMessageHandler reads; new value.</summary>
+        PassedCall = 16
     }
 }

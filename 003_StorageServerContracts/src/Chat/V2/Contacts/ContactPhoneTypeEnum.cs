@@ -23,6 +23,11 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// <summary>
         ///  Местный телефон
         /// </summary>
-        Local = 4
+        Local = 4,
+
+        /// <summary>
+        /// Телефон без уточнения вида (009 ImportContactMessageHandler of another version); new value
+        /// </summary>
+        Phone = 5
     }
 }

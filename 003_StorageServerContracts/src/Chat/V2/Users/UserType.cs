@@ -47,6 +47,8 @@ namespace Storage.Server.Contracts.Chat.V2.Users
         Ldap = LDAP,
         Native = User,
         /// <summary> A user of the program's own, as UserImportApiService of another version names it: the same as User </summary>
-        Local = User
+        Local = User,
+        /// <summary> A person's contact, as another version's 009 ImportContactMessageHandler names the contacts it makes: the same as Contact </summary>
+        Person = Contact
     }
 }

@@ -1,0 +1,91 @@
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Storage.Server.Contracts.V2;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
+using Storage.Server.Tests.Host;
+using Xunit;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// Chat contacts: the contact import of ChatUserContactsController (ImportContactMessage → ImportContactMessageHandler →
+/// TryFindUserRecommendationMessage → TryFindUserRecommendationMessageHandler) and the routes of ChatContactsController.
+/// </summary>
+public class ChatContactsJobsTests : IClassFixture<HostFactory>
+{
+    private readonly HostFactory _factory;
+
+    public ChatContactsJobsTests(HostFactory factory) => _factory = factory;
+
+    /// <summary>
+    /// A signed-in user whose contact is active, as the contact of a registered user is, and not one of the contacts
+    /// that the setting ExcludeContactIds (default "321,313") keeps out of recommendations.
+    /// </summary>
+    private SignedInClient User()
+    {
+        var excluded = _factory.Services.GetRequiredService<IContactManager>().GetContactIdsFromSettings("ExcludeContactIds", false);
+        var user = new SignedInClient(_factory);
+        while (excluded.Contains(ContactId(user)))
+            user = new SignedInClient(_factory);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        connection.Execute(@"UPDATE public.""Contacts"" SET ""State"" = 1 WHERE ""Id"" = (SELECT ""ContactId"" FROM public.""Users"" WHERE ""Id"" = :id)",
+            new { id = user.UserId });
+        return user;
+    }
+
+    private static long ContactId(SignedInClient user) =>
+        Scalar<long>(@"SELECT ""ContactId"" FROM public.""Users"" WHERE ""Id"" = :id", new { id = user.UserId });
+
+    private static T Scalar<T>(string sql, object args)
+    {
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        return connection.ExecuteScalar<T>(sql, args);
+    }
+
+    /// <summary>The value of the query once it is the expected one (what a handler writes), or the last one read.</summary>
+    private static async Task<T> WaitFor<T>(T expected, string sql, object args)
+    {
+        var value = Scalar<T>(sql, args);
+        for (var i = 0; i < 120 && !Equals(value, expected); i++)
+        {
+            await Task.Delay(250);
+            value = Scalar<T>(sql, args);
+        }
+        return value;
+    }
+
+    /// <summary>State of the owner's relation to the contact, once the import handler has written it.</summary>
+    private static Task<int?> RelationState(SignedInClient owner, SignedInClient other, int expected) =>
+        WaitFor<int?>(expected, @"SELECT ""State"" FROM public.""ChatUserRelations"" WHERE ""OwnerId"" = :o AND ""ContactId"" = :c",
+            new { o = owner.UserId, c = ContactId(other) });
+
+    private static Task<(int, string)> Import(SignedInClient owner, SignedInClient other) =>
+        owner.SendAsync(HttpMethod.Post, "/api/v2/ChatUserContacts/Import",
+            $"{{\"Contacts\":[{{\"Name\":\"{other.Name}\",\"Email\":\"{other.Name}@example.test\"}}]}}");
+
+    /// <summary>
+    /// C imports B, then B imports C (both now hold each other: SyncContacts), then A imports B: the recommendation
+    /// handler finds C among the confirmed relations of A's contact B and stores it for A.
+    /// </summary>
+    [Fact]
+    public async Task ImportedContactsBecomeRelationsAndTheirConfirmedContactIsRecommended()
+    {
+        var a = User();
+        var b = User();
+        var c = User();
+
+        Assert.Equal((200, "true"), await Import(c, b));
+        Assert.Equal(0, await RelationState(c, b, 0));
+        Assert.Equal((200, "true"), await Import(b, c));
+        Assert.Equal(6, await RelationState(b, c, 6));
+        Assert.Equal(6, await RelationState(c, b, 6));
+
+        Assert.Equal((200, "true"), await Import(a, b));
+        Assert.Equal(0, await RelationState(a, b, 0));
+        var type = await WaitFor<int?>(2, 
+            @"SELECT ""Type"" FROM public.""ChatUserRecommendations"" WHERE ""OwnerId"" = :o AND ""ContactId"" = :c AND ""Enable""",
+            new { o = a.UserId, c = ContactId(c) });
+        Assert.Equal(2, type); // FriendsOf (FromRelation)
+    }
+}
