@@ -16,6 +16,8 @@ namespace Storage.Server.Common
         NotificationSignInAnEmail = 3,
 
         /// <summary>Notice of an action in the document editor (a comment or mention).</summary>
-        DocumentServerActionMessage = 4
+        DocumentServerActionMessage = 4,
+        /// <summary>Invitation sent to a contact (MessageSettingsTypeEnum.EmailInvite of the earlier handlers, the same texts).</summary>
+        EmailInvite = 5
     }
 }

@@ -529,6 +529,7 @@ public static class CommonContainerInstaller
         builder.RegisterType<Storage.Server.Services.Impl.Managers.ChatManager>().As<IChatManager>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Managers.ChatMemberManager>().As<IChatMemberManager>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Managers.UserRelationManager>().As<IUserRelationManager>().SingleInstance();
+        builder.RegisterType<Storage.Server.Services.Impl.Contacts.ContactAccessService>().As<Storage.Server.Services.Contacts.IContactAccessService>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Impl.Managers.ContactManager>().As<Storage.Server.Contracts.V2.IContactManager>().SingleInstance();
         builder.RegisterType<Storage.Server.Services.Chats.Impl.ChatCallsManager>().As<IChatCallsManager>().SingleInstance();
         builder.RegisterType<DeviceManager>().As<IDeviceManager>().SingleInstance();

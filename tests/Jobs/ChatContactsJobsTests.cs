@@ -1,4 +1,7 @@
+using Bsa.Search.Core.Rest;
+using Bsa.Search.Core.Rest.Entities;
 using Dapper;
+using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Storage.Server.Contracts.V2;
 using Storage.Server.Dal;
@@ -87,5 +90,60 @@ public class ChatContactsJobsTests : IClassFixture<HostFactory>
             @"SELECT ""Type"" FROM public.""ChatUserRecommendations"" WHERE ""OwnerId"" = :o AND ""ContactId"" = :c AND ""Enable""",
             new { o = a.UserId, c = ContactId(c) });
         Assert.Equal(2, type); // FriendsOf (FromRelation)
+    }
+
+    private static long? Id(JToken item) => ((JObject)item).GetValue("id", StringComparison.OrdinalIgnoreCase)?.Value<long>();
+
+    /// <summary>
+    /// ChatContactsController: the search finds B's contact in the contact index (filled here the way the search
+    /// server's index holds contacts: id and displayname); an invitation reaches InviteContactsMessageHandler, which
+    /// stores A's relation to B as Invited; a recommendation is listed, then removed; once A's
+    /// relation hides B's e-mail for all, B's contact is answered without it.
+    /// </summary>
+    [Fact]
+    public async Task ChatContactRoutesSearchInviteRecommendAndHide()
+    {
+        var a = User();
+        var b = User();
+        long contactB = ContactId(b);
+        var word = "Zed" + Guid.NewGuid().ToString("N")[..10];
+        Scalar<int>(@"UPDATE public.""Contacts"" SET ""FullName"" = :word WHERE ""Id"" = :contactB", new { word, contactB });
+        new SearchService().Indexing(new IndexingDocumentBulkRequest
+        {
+            IndexName = "Users",
+            Items = [new IndexDocumentData { Id = contactB.ToString(), Overwrite = true, Fields = [new IndexFieldData { Name = "displayname", Value = word }] }]
+        });
+
+        var (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/Search?query=" + word);
+        Assert.Equal(200, status);
+        Assert.Contains(JArray.Parse(body), x => Id(x) == contactB);
+
+        Assert.Equal((200, "true"), await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/InviteContact?id=" + contactB));
+        Assert.Equal(1, await RelationState(a, b, 1)); // Invited
+
+        Scalar<int>(@"INSERT INTO public.""ChatUserRecommendations"" (""OwnerId"", ""ContactId"", ""Name"", ""UserId"", ""Type"")
+            VALUES (:o, :c, :word, :u, 5)", new { o = a.UserId, c = contactB, word, u = b.UserId });
+        (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/Recommended");
+        Assert.Contains(JArray.Parse(body), x => Id(x) == contactB);
+        Assert.Equal(200, (await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/RemoveRecommended?id=" + contactB)).Item1);
+        (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/Recommended");
+        Assert.DoesNotContain(JArray.Parse(body), x => Id(x) == contactB);
+
+        (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/GetContact?id=" + contactB);
+        Assert.Contains(b.Name + "@example.test", body);
+        Scalar<int>(@"UPDATE public.""ChatUserRelations"" SET ""HideEmail"" = 2 WHERE ""OwnerId"" = :o AND ""ContactId"" = :c",
+            new { o = a.UserId, c = contactB });
+        (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/GetContact?id=" + contactB);
+        Assert.Equal(200, status);
+        Assert.DoesNotContain("@example.test", body);
+    }
+
+    /// <summary>InviteContacts answers false when no invitation (no body, or no ids) is given.</summary>
+    [Fact]
+    public async Task InviteContactsWithoutIdsAnswersFalse()
+    {
+        var a = User();
+        Assert.Equal((200, "false"), await a.SendAsync(HttpMethod.Post, "/api/v2/ChatContacts/InviteContacts"));
+        Assert.Equal((200, "false"), await a.SendAsync(HttpMethod.Post, "/api/v2/ChatContacts/InviteContacts", "{}"));
     }
 }

@@ -137,7 +137,7 @@ public class ContactAccessService : IContactAccessService
         var recomendations = _recommendationRepository.Get(new Contracts.Chat.Repositories.GetPagingRecommendation
         {
             OwnerId = currentUser.Id
-        }).Data;
+        }).Data.ToList();
 
         return CheckPermissions(details, relations, recomendations, currentUser)
             .ToList();

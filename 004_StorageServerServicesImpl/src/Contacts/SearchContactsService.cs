@@ -3,6 +3,9 @@ using Bsa.Search.Core.Rest.Entities;
 using Microsoft.Extensions.Logging;
 using Service.Registry.Common;
 using Storage.Server.Common;
+using Storage.Server.Common.Extensions;
+using Storage.Server.Contracts.Chat.Repositories;
+using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Helpers;
@@ -30,6 +33,8 @@ namespace Storage.Server.Services.Impl.Contacts
         private readonly IServiceRegistryFactory _serviceRegistryFactory;
         private readonly ISecuritySettings _securitySettings;
         private readonly IAvatarManager _avatarManager;
+        private readonly IChatUserRelationsRepository _relationsRepository;
+        private readonly IChatUserRecommendationRepository _recommendationRepository;
         /// <summary>
         /// Splits a query on runs of whitespace into terms.
         /// </summary>
@@ -46,8 +51,11 @@ namespace Storage.Server.Services.Impl.Contacts
 
         #region ctor
 
-        public SearchContactsService(IContactRepository contactRepository, IServiceRegistryFactory serviceRegistryFactory, ISecuritySettings securitySettings, ILoggerFactory loggerFactory, IAvatarManager avatarManager)
+        public SearchContactsService(IContactRepository contactRepository, IServiceRegistryFactory serviceRegistryFactory, ISecuritySettings securitySettings, ILoggerFactory loggerFactory, IAvatarManager avatarManager,
+            IChatUserRelationsRepository relationsRepository, IChatUserRecommendationRepository recommendationRepository)
         {
+            _relationsRepository = relationsRepository;
+            _recommendationRepository = recommendationRepository;
             _logger = loggerFactory.CreateLogger<SearchContactsService>();
             _contactRepository = contactRepository;
             _serviceRegistryFactory = serviceRegistryFactory;
@@ -223,6 +231,103 @@ namespace Storage.Server.Services.Impl.Contacts
             return [.. _contactRepository.Get(ids).Select(x => x.MapShortContact(_securitySettings.CanAccessProfile))];
         }
 
+        /// <inheritdoc />
+        public List<ShortContact> Get(long userId)
+        {
+            return Map(_relationsRepository.Get(userId));
+        }
+
+        /// <inheritdoc />
+        public List<ShortContact> Get(long userId, ChatUserRelationState state)
+        {
+            return Map(_relationsRepository.Get(userId).Where(x => x.State == state).ToList());
+        }
+
+        /// <summary>
+        /// The contacts of the relations, under the name and with the state the owner gave them.
+        /// </summary>
+        private List<ShortContact> Map(List<ChatUserRelation> relations)
+        {
+            if (!relations.FastAny())
+            {
+                return [];
+            }
+
+            var contacts = _contactRepository.Get(relations.Select(x => x.ContactId).ToList()).ToDictionary(x => x.Id);
+            var result = new List<ShortContact>(relations.Count);
+            foreach (var relation in relations.Where(x => contacts.ContainsKey(x.ContactId)))
+            {
+                var contact = contacts[relation.ContactId].MapShortContact(_securitySettings.CanAccessProfile);
+                contact.Name = relation.Name ?? contact.Name;
+                contact.State = (int)relation.State;
+                contact.StateDate = relation.Timestamp;
+                contact.HoldTo = relation.HoldTo;
+                result.Add(contact);
+            }
+
+            return result;
+        }
+
+        /// <inheritdoc />
+        public EnumerablePaging<ShortContact> GetRecommended(RecommendationRequest request)
+        {
+            ArgumentNullException.ThrowIfNull(request);
+            var page = _recommendationRepository.Get(new GetPagingRecommendation { OwnerId = request.OwnerId, Paging = request });
+            return new EnumerablePaging<ShortContact>
+            {
+                TotalCount = page.TotalCount,
+                Data = page.Data.Select(x => new ShortContact
+                {
+                    Id = x.ContactId,
+                    Name = x.Name,
+                    UserId = x.UserId,
+                    Jid = x.Jid,
+                    Type = (UserType)x.Type,
+                    Company = x.Company,
+                    Position = x.Position,
+                    Email = x.Email,
+                    IsRecommend = true
+                }).ToList()
+            };
+        }
+
+        /// <inheritdoc />
+        public void RemoveRecommended(long contactId, long userId)
+        {
+            _recommendationRepository.SwitchOff(userId, contactId);
+        }
+
+        /// <inheritdoc />
+        public bool InviteContact(InviteContactRequest request)
+        {
+            var owner = request?.OwnerContact;
+            var invite = request?.InviteContact;
+            if (owner?.UserId == null || invite == null)
+            {
+                return false;
+            }
+
+            var relation = _relationsRepository.Get(owner.UserId.Value, invite.Id);
+            // A refused, blocked or deleted relation takes no invitation; a relation already past the
+            // invitation keeps its state.
+            if (relation != null && relation.State < ChatUserRelationState.Imported)
+            {
+                return false;
+            }
+
+            _relationsRepository.Save([new ChatUserRelation
+            {
+                OwnerId = owner.UserId.Value,
+                ContactId = invite.Id,
+                Name = relation?.Name ?? invite.Name,
+                UserId = invite.UserId,
+                Enable = true,
+                State = relation != null && relation.State > ChatUserRelationState.Invited ? relation.State : ChatUserRelationState.Invited,
+                HoldTo = relation?.HoldTo
+            }]);
+            return true;
+        }
+
         /// <summary>
         /// Возвращает ID
         /// </summary>
@@ -257,7 +362,7 @@ namespace Storage.Server.Services.Impl.Contacts
             return ids;
         }
 
-        private ContactDetails GetContactByEmailOrPhone(string text)
+        public ContactDetails GetContactByEmailOrPhone(string text)
         {
             // The text is looked up as a phone number first and as an email only if that finds
             // nothing.
@@ -300,7 +405,7 @@ namespace Storage.Server.Services.Impl.Contacts
             }
         }
 
-        private ContactDetails GetUser(string jid)
+        public ContactDetails GetUser(string jid)
         {
             var contactEntity = _contactRepository.GetByJid(jid);
 

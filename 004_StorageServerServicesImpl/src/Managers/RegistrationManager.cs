@@ -59,6 +59,7 @@ public sealed class RegistrationManager : IRegistrationManager
     private readonly IEmailBuilder _emailBuilder;
     private readonly IConfirmRequestsRepository _confirmRequestsRepository;
     private readonly ICodesRepository _codesRepository;
+    private readonly IChatUserRelationsRepository _relationsRepository;
 
     private const int MaxCheckCodeAttempts = 5;
     private const int MaxCheckCodeAttemptsPerLogin = 20;
@@ -79,8 +80,10 @@ public sealed class RegistrationManager : IRegistrationManager
                                ILoggerFactory loggerFactory,
                                IConfirmRequestsRepository confirmRequestsRepository,
                                ICustomerSettingsService customerSettingsService,
-                               ICustomersService customersService)
+                               ICustomersService customersService,
+                               IChatUserRelationsRepository relationsRepository)
     {
+        _relationsRepository = relationsRepository;
         ArgumentNullException.ThrowIfNull(loggerFactory);
 
         _userService = userService;
@@ -101,6 +104,33 @@ public sealed class RegistrationManager : IRegistrationManager
         _trimChars = new[] { ' ', '\u00A0', '\t' };
         _customerSettingsService = customerSettingsService;
         _customersService = customersService;
+    }
+
+    public bool UpdateContactList(UpdateContactListRequest request, string token)
+    {
+        var user = _userManager.GetByToken(token);
+        if (user == null || request?.ContactList == null)
+        {
+            return false;
+        }
+
+        // The contacts of the list that the user has no relation to yet become his contacts; the
+        // stored relations keep their names and states.
+        var stored = _relationsRepository.Get(user.Id).Select(x => x.ContactId).ToHashSet();
+        var contactIds = request.ContactList.Where(x => x != null && x.Id > 0 && !stored.Contains(x.Id) && x.Id != user.ContactId)
+            .Select(x => x.Id).Distinct().ToList();
+        var users = _userRepository.GetByContactId(contactIds).Where(x => x.ContactId.HasValue).ToDictionary(x => x.ContactId.Value);
+        _relationsRepository.Save(request.ContactList.Where(x => contactIds.Contains(x.Id)).GroupBy(x => x.Id).Select(x => x.First())
+            .Select(x => new ChatUserRelation
+            {
+                OwnerId = user.Id,
+                ContactId = x.Id,
+                Name = x.Name,
+                UserId = users.TryGetValue(x.Id, out var contactUser) ? contactUser.Id : null,
+                Enable = true,
+                State = ChatUserRelationState.Imported
+            }).ToList());
+        return true;
     }
 
     public string Register(ContactQr contact)

@@ -17,7 +17,8 @@ public sealed class ChatUserRecommendationRepository(IConnectionProvider connect
     : RepositoryBase(connectionProvider, ConstsRepositories.StorageServerConnection), IChatUserRecommendationRepository
 {
     private const string Fields = @"cur.""Id"", cur.""OwnerId"", cur.""ContactId"", cur.""Name"", cur.""Enable"", cur.""Type"" AS ""RecommendationType"",
-        cur.""UserId"", cur.""Timestamp"", c.""Jid"", c.""Type"", c.""Company"" ";
+        cur.""UserId"", cur.""Timestamp"", c.""Jid"", c.""Type"", c.""Company"",
+        cur.""HideEmail"", cur.""HidePhone"", cur.""HideJobPosition"", cur.""HideManager"" ";
 
     private const string OrderByName = @" ORDER BY CASE WHEN ascii(cur.""Name"") BETWEEN ascii('А') AND ascii('я') THEN ascii(cur.""Name"") ELSE ascii(cur.""Name"") + 1000 END";
 

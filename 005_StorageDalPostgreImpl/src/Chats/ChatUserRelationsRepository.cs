@@ -17,7 +17,8 @@ public sealed class ChatUserRelationsRepository(IConnectionProvider connectionPr
     : RepositoryBase(connectionProvider, ConstsRepositories.StorageServerConnection), IChatUserRelationsRepository
 {
     private const string SelectQuery = @"SELECT cur.""Id"", cur.""OwnerId"", cur.""ContactId"", cur.""Name"", cur.""Enable"", cur.""State"", cur.""UserId"",
-        cur.""Json"", cur.""Timestamp"", cur.""HoldTo"", c.""Jid""
+        cur.""Json"", cur.""Timestamp"", cur.""HoldTo"", c.""Jid"",
+        cur.""HideEmail"", cur.""HidePhone"", cur.""HideJobPosition"", cur.""HideManager""
         FROM public.""ChatUserRelations"" cur JOIN public.""Contacts"" c ON c.""Id"" = cur.""ContactId"" ";
 
     private const string OrderByName = @" ORDER BY CASE WHEN ascii(cur.""Name"") BETWEEN ascii('А') AND ascii('я') THEN ascii(cur.""Name"") ELSE ascii(cur.""Name"") + 1000 END";

@@ -11,6 +11,11 @@ namespace Storage.Server.Services.Auth
     public interface IRegistrationManager
     {
         /// <summary>
+        /// Контакты списка становятся контактами пользователя, которому принадлежит токен; false, если токен ничей
+        /// </summary>
+        bool UpdateContactList(UpdateContactListRequest request, string token);
+
+        /// <summary>
         /// Регистрирует пользователя по коду подтверждения и запросу
         /// </summary>
         /// <param name="request"></param>

@@ -14,6 +14,8 @@ namespace Storage.Server.Contracts.Chat.Entities
         /// <summary>Another version's state of a member added to a chat he was invited to before he registered (009 AddDefaultUserRelationMessageHandler); new value.</summary>
         Inactive = 4,
         /// <summary>Another version's state of members that a room's creator or a member adds (006 ChatController Create/Invite); new value.</summary>
-        Active = 5
+        Active = 5,
+        /// <summary>Member who made the chat together with its owner (009 InviteContactsMessageHandler of another version); new value</summary>
+        Creator = 6
     }
 }

@@ -31,6 +31,10 @@ namespace Storage.Server.Contracts.Chat.Entities
         /// <summary>A group approved, announced as GroupCreated; from another version's ChatMemberManager.SendChatPush (004 Managers); new value.</summary>
         RoomApproved = 16,
         /// <summary>A channel created, announced as ChannelCreated; from another version's ChatMemberManager.SendChatPush (004 Managers); new value.</summary>
-        RoomCreated = 17
+        RoomCreated = 17,
+        /// <summary>Push of a mention, sent to a contact invited by another user (009 InviteContactsMessageHandler of another version); new value</summary>
+        Mention = 18,
+        /// <summary>Ordinary push setting of members added together (009 InviteContactsMessageHandler of another version); new value</summary>
+        Common = 19
     }
 }

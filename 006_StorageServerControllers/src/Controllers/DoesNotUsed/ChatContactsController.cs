@@ -108,7 +108,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
         [Route("GetContact")]
         public IActionResult GetContact(long id)
         {
-            var forResponse = _contactsService.GetContact(id);
+            var forResponse = _contactsService.GetUser(id);
             return Ok(_contactAccessService.CheckPermissions(forResponse, CurrentUser));
         }
 
@@ -202,7 +202,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
             })
             {
                 OwnerId = CurrentUser.Id
-            }).Data;
+            }).Data.ToList();
 
             return Ok(_contactAccessService.CheckPermissions(forResponse, CurrentUser));
         }

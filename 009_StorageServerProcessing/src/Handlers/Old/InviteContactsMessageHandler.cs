@@ -18,6 +18,7 @@ using Storage.Server.Dal.Contacts;
 using Storage.Server.Services.Chats;
 using Storage.Server.Services.Chats.Entities;
 using Storage.Server.Services.Emails;
+using Storage.Server.Services.Emails.Entities;
 using Storage.Server.Services.Impl;
 using Storage.Server.Services.SearchServices;
 using Storage.Server.Services.SearchServices.Enitites;
@@ -62,7 +63,7 @@ namespace Storage.Server.Processing.Handlers.Old
         {
             // A contact is banned only when it has no linked user and either has no e-mail or its
             // external id holds "@"; a contact with a linked user is never banned.
-            if (string.IsNullOrEmpty(contact.Email?.ToLower()) || contact.ExternalId.Contains("@"))
+            if (string.IsNullOrEmpty(contact.Email?.ToLower()) || contact.ExternalId?.Contains("@") == true)
             {
                 return !contact.UserId.HasValue;
             }
@@ -171,7 +172,7 @@ namespace Storage.Server.Processing.Handlers.Old
             {
                 var emailMessage = _emailBuilder.GetMessage(new GetMessageEntity
                 {
-                    Type = MessageSettingsTypeEnum.EmailInvite,
+                    Type = MessageSettingsType.EmailInvite,
                     Email = email,
                     Param = new object[] { ownerUser.Name }
                 });
@@ -188,7 +189,7 @@ namespace Storage.Server.Processing.Handlers.Old
 
         private string GetPersonalGroup(User inviteUser, User ownerUser)
         {
-            var types = new List<string> { ChatRoomInfoTypesEnum.personal.ToString() };
+            var types = new List<string> { ChatRoomInfoTypesEnum.Person.ToString() };
             var inviteGroup = _chatRoomRepository.GetByUserId(new ChatGetByUserIdRequest { UserId = inviteUser.Id, GroupType = types })?.Data;
             var senderGroup = _chatRoomRepository.GetByUserId(new ChatGetByUserIdRequest { UserId = ownerUser.Id, GroupType = types })?.Data;
             // A shared chat is one whose GroupUid appears in both users' personal chat lists; the
@@ -206,7 +207,7 @@ namespace Storage.Server.Processing.Handlers.Old
             var chatRoomInfo = new ChatRoomInfo
             {
                 GroupUid = groupUid,
-                Type = ChatRoomInfoTypesEnum.personal,
+                Type = ChatRoomInfoTypesEnum.Person,
                 IsEnabled = true,
                 OwnerId = ownerUser.Id,
                 Created = DateTime.UtcNow,

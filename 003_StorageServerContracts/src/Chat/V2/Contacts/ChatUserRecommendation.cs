@@ -25,6 +25,12 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         public string PhoneNumbers { get; set; }
         public string Department { get; set; }
 
+        /// <summary> Видимость полей контакта (004 ContactAccessService) </summary>
+        public HideStatus HideEmail { get; set; }
+        public HideStatus HidePhone { get; set; }
+        public HideStatus HideJobPosition { get; set; }
+        public HideStatus HideManager { get; set; }
+
         /// <summary>
         /// Two recommendations are equal when ContactId and OwnerId match, whatever their Id or
         /// other fields. For example, (ContactId 5, OwnerId 7) equals any other record with those

@@ -22,6 +22,12 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         public DateTime? Timestamp { get; set; }
         public DateTime? HoldTo { get; set; }
 
+        /// <summary> Видимость полей контакта (004 ContactAccessService) </summary>
+        public HideStatus HideEmail { get; set; }
+        public HideStatus HidePhone { get; set; }
+        public HideStatus HideJobPosition { get; set; }
+        public HideStatus HideManager { get; set; }
+
 
         /// <summary>
         /// Equality looks only at ContactId and OwnerId, so a set or dictionary keeps one relation

@@ -38,6 +38,27 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         public IEnumerable<string> PhoneNumbers { get; set; }
         public List<ContactPhoneEntity> PhoneNumbers2 { get; set; }
 
+        /// <summary> The job position is Position. </summary>
+        string IHideContact.JobPosition { get => Position; set => Position = value; }
+
+        /// <summary> The phone is PhoneNumber; set to null, it clears the other phones too. </summary>
+        string IHideContact.Phone
+        {
+            get => PhoneNumber;
+            set
+            {
+                PhoneNumber = value;
+                if (value == null)
+                {
+                    PhoneNumbers = null;
+                    PhoneNumbers2 = null;
+                }
+            }
+        }
+
+        /// <summary> Contact data carry no manager: there is nothing to show or hide. </summary>
+        string IHideContact.Manager { get => null; set { } }
+
         public string ExternalId { get; set; }
         public string JsonHash { get; set; }
 

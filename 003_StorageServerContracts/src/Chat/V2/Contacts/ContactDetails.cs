@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Storage.Server.Contracts.Chat.V2.Users;
 
 namespace Storage.Server.Contracts.Chat.V2.Contacts
@@ -37,6 +38,27 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         public bool HiddenProfile { get; set; }
         public DateTime? Timestamp { get; set; }
         public DateTime? CreatedAt { get; set; }
+
+        /// <summary> The job position is Position. </summary>
+        string IHideContact.JobPosition { get => Position; set => Position = value; }
+
+        /// <summary> The first of the phones; set to null, it clears every phone (as Hide does). </summary>
+        string IHideContact.Phone
+        {
+            get => LocalPhone ?? MobilePhone?.FirstOrDefault() ?? WorkPhone?.FirstOrDefault();
+            set
+            {
+                if (value == null)
+                {
+                    MobilePhone = new List<string>();
+                    WorkPhone = new List<string>();
+                    LocalPhone = null;
+                }
+            }
+        }
+
+        /// <summary> Contact details carry no manager: there is nothing to show or hide. </summary>
+        string IHideContact.Manager { get => null; set { } }
 
         /// <summary>
         /// MobilePhone and WorkPhone are given one shared empty list. Adding to one of them also

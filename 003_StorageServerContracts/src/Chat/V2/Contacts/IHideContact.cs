@@ -18,6 +18,11 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// settings.
         /// </summary>
         UserAccessTypes UserAccessType { get; set; }
+        /// <summary> E-mail, телефон, должность и руководитель: поля, которые скрывает 004 ContactAccessService </summary>
+        string Email { get; set; }
+        string Phone { get; set; }
+        string JobPosition { get; set; }
+        string Manager { get; set; }
         /// <summary> Метод для скрытия контакта </summary>
         void Hide();
 

@@ -71,5 +71,11 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         public bool HiddenProfile { get; set; }
         public string Position { get; set; }
         public int CustomerId { get; set; }
+
+        /// <summary> The job position is Position. </summary>
+        string IHideContact.JobPosition { get => Position; set => Position = value; }
+        /// <summary> A short contact carries no phone and no manager: there is nothing to show or hide. </summary>
+        string IHideContact.Phone { get => null; set { } }
+        string IHideContact.Manager { get => null; set { } }
     }
 }

@@ -49,6 +49,8 @@ namespace Storage.Server.Contracts.Chat.V2.Users
         /// <summary> A user of the program's own, as UserImportApiService of another version names it: the same as User </summary>
         Local = User,
         /// <summary> A person's contact, as another version's 009 ImportContactMessageHandler names the contacts it makes: the same as Contact </summary>
-        Person = Contact
+        Person = Contact,
+        /// <summary> Test contact, the one kind that 009 InviteContactsMessageHandler of another version e-mails: the same as TestUser </summary>
+        Rennovex = TestUser
     }
 }
