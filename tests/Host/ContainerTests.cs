@@ -35,7 +35,7 @@ public class ContainerTests : IClassFixture<HostFactory>
     [InlineData("mssql")]
     public void EveryMappedControllerHasItsServicesRegistered(string dbType)
     {
-        using var msSql = dbType == "mssql" ? new MsSqlHostFactory() : null;
+        var msSql = dbType == "mssql" ? new MsSqlHostFactory() : null; // never started, so never stopped (a stop of an unstarted host throws)
         WebApplicationFactory<Program> factory = msSql ?? (WebApplicationFactory<Program>)_factory;
         var feature = new ControllerFeature();
         factory.Services.GetRequiredService<ApplicationPartManager>().PopulateFeature(feature);

@@ -1,0 +1,149 @@
+using Bsa.Search.Core.Rest;
+using Bsa.Search.Core.Rest.Entities;
+using Dapper;
+using Newtonsoft.Json.Linq;
+using Microsoft.Extensions.DependencyInjection;
+using Storage.Server.Contracts.V2;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
+using Storage.Server.Tests.Host;
+using Xunit;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// Chat contacts: the contact import of ChatUserContactsController (ImportContactMessage → ImportContactMessageHandler →
+/// TryFindUserRecommendationMessage → TryFindUserRecommendationMessageHandler) and the routes of ChatContactsController.
+/// </summary>
+public class ChatContactsJobsTests : IClassFixture<HostFactory>
+{
+    private readonly HostFactory _factory;
+
+    public ChatContactsJobsTests(HostFactory factory) => _factory = factory;
+
+    /// <summary>
+    /// A signed-in user whose contact is active, as the contact of a registered user is, and not one of the contacts
+    /// that the setting ExcludeContactIds (default "321,313") keeps out of recommendations.
+    /// </summary>
+    private SignedInClient User()
+    {
+        var excluded = _factory.Services.GetRequiredService<IContactManager>().GetContactIdsFromSettings("ExcludeContactIds", false);
+        var user = new SignedInClient(_factory);
+        while (excluded.Contains(ContactId(user)))
+            user = new SignedInClient(_factory);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        connection.Execute(@"UPDATE public.""Contacts"" SET ""State"" = 1 WHERE ""Id"" = (SELECT ""ContactId"" FROM public.""Users"" WHERE ""Id"" = :id)",
+            new { id = user.UserId });
+        return user;
+    }
+
+    private static long ContactId(SignedInClient user) =>
+        Scalar<long>(@"SELECT ""ContactId"" FROM public.""Users"" WHERE ""Id"" = :id", new { id = user.UserId });
+
+    private static T Scalar<T>(string sql, object args)
+    {
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        return connection.ExecuteScalar<T>(sql, args);
+    }
+
+    /// <summary>The value of the query once it is the expected one (what a handler writes), or the last one read.</summary>
+    private static async Task<T> WaitFor<T>(T expected, string sql, object args)
+    {
+        var value = Scalar<T>(sql, args);
+        for (var i = 0; i < 120 && !Equals(value, expected); i++)
+        {
+            await Task.Delay(250);
+            value = Scalar<T>(sql, args);
+        }
+        return value;
+    }
+
+    /// <summary>State of the owner's relation to the contact, once the import handler has written it.</summary>
+    private static Task<int?> RelationState(SignedInClient owner, SignedInClient other, int expected) =>
+        WaitFor<int?>(expected, @"SELECT ""State"" FROM public.""ChatUserRelations"" WHERE ""OwnerId"" = :o AND ""ContactId"" = :c",
+            new { o = owner.UserId, c = ContactId(other) });
+
+    private static Task<(int, string)> Import(SignedInClient owner, SignedInClient other) =>
+        owner.SendAsync(HttpMethod.Post, "/api/v2/ChatUserContacts/Import",
+            $"{{\"Contacts\":[{{\"Name\":\"{other.Name}\",\"Email\":\"{other.Name}@example.test\"}}]}}");
+
+    /// <summary>
+    /// C imports B, then B imports C (both now hold each other: SyncContacts), then A imports B: the recommendation
+    /// handler finds C among the confirmed relations of A's contact B and stores it for A.
+    /// </summary>
+    [Fact]
+    public async Task ImportedContactsBecomeRelationsAndTheirConfirmedContactIsRecommended()
+    {
+        var a = User();
+        var b = User();
+        var c = User();
+
+        Assert.Equal((200, "true"), await Import(c, b));
+        Assert.Equal(0, await RelationState(c, b, 0));
+        Assert.Equal((200, "true"), await Import(b, c));
+        Assert.Equal(6, await RelationState(b, c, 6));
+        Assert.Equal(6, await RelationState(c, b, 6));
+
+        Assert.Equal((200, "true"), await Import(a, b));
+        Assert.Equal(0, await RelationState(a, b, 0));
+        var type = await WaitFor<int?>(2, 
+            @"SELECT ""Type"" FROM public.""ChatUserRecommendations"" WHERE ""OwnerId"" = :o AND ""ContactId"" = :c AND ""Enable""",
+            new { o = a.UserId, c = ContactId(c) });
+        Assert.Equal(2, type); // FriendsOf (FromRelation)
+    }
+
+    private static long? Id(JToken item) => ((JObject)item).GetValue("id", StringComparison.OrdinalIgnoreCase)?.Value<long>();
+
+    /// <summary>
+    /// ChatContactsController: the search finds B's contact in the contact index (filled here the way the search
+    /// server's index holds contacts: id and displayname); an invitation reaches InviteContactsMessageHandler, which
+    /// stores A's relation to B as Invited; a recommendation is listed, then removed; once A's
+    /// relation hides B's e-mail for all, B's contact is answered without it.
+    /// </summary>
+    [Fact]
+    public async Task ChatContactRoutesSearchInviteRecommendAndHide()
+    {
+        var a = User();
+        var b = User();
+        long contactB = ContactId(b);
+        var word = "Zed" + Guid.NewGuid().ToString("N")[..10];
+        Scalar<int>(@"UPDATE public.""Contacts"" SET ""FullName"" = :word WHERE ""Id"" = :contactB", new { word, contactB });
+        new SearchService().Indexing(new IndexingDocumentBulkRequest
+        {
+            IndexName = "Users",
+            Items = [new IndexDocumentData { Id = contactB.ToString(), Overwrite = true, Fields = [new IndexFieldData { Name = "displayname", Value = word }] }]
+        });
+
+        var (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/Search?query=" + word);
+        Assert.Equal(200, status);
+        Assert.Contains(JArray.Parse(body), x => Id(x) == contactB);
+
+        Assert.Equal((200, "true"), await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/InviteContact?id=" + contactB));
+        Assert.Equal(1, await RelationState(a, b, 1)); // Invited
+
+        Scalar<int>(@"INSERT INTO public.""ChatUserRecommendations"" (""OwnerId"", ""ContactId"", ""Name"", ""UserId"", ""Type"")
+            VALUES (:o, :c, :word, :u, 5)", new { o = a.UserId, c = contactB, word, u = b.UserId });
+        (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/Recommended");
+        Assert.Contains(JArray.Parse(body), x => Id(x) == contactB);
+        Assert.Equal(200, (await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/RemoveRecommended?id=" + contactB)).Item1);
+        (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/Recommended");
+        Assert.DoesNotContain(JArray.Parse(body), x => Id(x) == contactB);
+
+        (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/GetContact?id=" + contactB);
+        Assert.Contains(b.Name + "@example.test", body);
+        Scalar<int>(@"UPDATE public.""ChatUserRelations"" SET ""HideEmail"" = 2 WHERE ""OwnerId"" = :o AND ""ContactId"" = :c",
+            new { o = a.UserId, c = contactB });
+        (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/GetContact?id=" + contactB);
+        Assert.Equal(200, status);
+        Assert.DoesNotContain("@example.test", body);
+    }
+
+    /// <summary>InviteContacts answers false when no invitation (no body, or no ids) is given.</summary>
+    [Fact]
+    public async Task InviteContactsWithoutIdsAnswersFalse()
+    {
+        var a = User();
+        Assert.Equal((200, "false"), await a.SendAsync(HttpMethod.Post, "/api/v2/ChatContacts/InviteContacts"));
+        Assert.Equal((200, "false"), await a.SendAsync(HttpMethod.Post, "/api/v2/ChatContacts/InviteContacts", "{}"));
+    }
+}
