@@ -1,3 +1,4 @@
+using Dapper;
 using Microsoft.Extensions.Configuration;
 using Storage.Dal.Postgre.Impl;
 using Storage.Server.Dal;
@@ -16,4 +17,17 @@ public static class Database
             ["ConnectionStrings:" + ConstsRepositories.StorageServerUserActions] = ConnectionString,
         })
         .Build());
+
+    /// <summary>
+    /// Customer 1, whom the tests' users belong to: a fresh database has no customer, and the first test to make one
+    /// would otherwise take id 1. The identity then goes on after it.
+    /// </summary>
+    static Database()
+    {
+        using var connection = Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        connection.Execute(
+            @"INSERT INTO public.""Customers"" (""Id"", ""Title"", ""Company"", ""Status"", ""Uid"")
+              VALUES (1, 'Tests', 'Tests', 1, gen_random_uuid()) ON CONFLICT (""Id"") DO NOTHING;
+              SELECT setval(pg_get_serial_sequence('public.""Customers""', 'Id'), (SELECT max(""Id"") FROM public.""Customers""));");
+    }
 }
