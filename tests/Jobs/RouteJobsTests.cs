@@ -108,6 +108,17 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal(address, (string)Assert.Single(found)["address"]);
     }
 
+    /// <summary>Job 11: a user's first subscription list makes one default subscription per period, once.</summary>
+    [Fact]
+    public async Task FirstSubscriptionListMakesOneDefaultPerPeriod()
+    {
+        var client = new SignedInClient(_factory);
+        var first = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/EntitiesEventsSubscriptions"));
+        Assert.Equal(new[] { 1, 2, 4, 8 }, first.Select(x => (int)x["enititiesEventsSubscriptionType"]));
+        var again = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/EntitiesEventsSubscriptions"));
+        Assert.Equal(first.Select(x => (long)x["id"]), again.Select(x => (long)x["id"]));
+    }
+
     /// <summary>Job 10: an administrator lists the roles it holds; a user without rights is refused.</summary>
     [Fact]
     public async Task AdministratorListsItsRolesAndPlainUserIsRefused()

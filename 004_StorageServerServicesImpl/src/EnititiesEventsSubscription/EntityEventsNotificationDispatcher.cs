@@ -138,7 +138,7 @@ public sealed class EntityEventsNotificationDispatcher : IEntityEventsNotificati
                 // but the window still moves forward.
                 if (access != null && access.Events != null && access.Events.Count > 0)
                 {
-                    if (period == EntitiesEventsSubsctiptionNotificationPeriods.Immediate)
+                    if (period == EntitiesEventsSubsctiptionNotificationPeriods.Immediately)
                     {
                         // Immediate mail is built from the digest list. Other periods send a link
                         // to a report built for the same range.
@@ -168,7 +168,7 @@ public sealed class EntityEventsNotificationDispatcher : IEntityEventsNotificati
     private static bool TryGetWindowEnd(EnititiesEventsSubscriptionModel subscription, EntitiesEventsSubsctiptionNotificationPeriods period,
         DateTime now, UsersEntitiesEventsSubscriptionSetting orgSettings, int utcOffsetMinutes, out DateTime windowEnd)
     {
-        if (period == EntitiesEventsSubsctiptionNotificationPeriods.Immediate)
+        if (period == EntitiesEventsSubsctiptionNotificationPeriods.Immediately)
         {
             // For Immediate the window always ends at the moment the batch began, even when false
             // is returned.
@@ -243,8 +243,8 @@ public sealed class EntityEventsNotificationDispatcher : IEntityEventsNotificati
     {
         switch (period)
         {
-            case EntitiesEventsSubsctiptionNotificationPeriods.WorkingDays:
-            case EntitiesEventsSubsctiptionNotificationPeriods.WeekendDays:
+            case EntitiesEventsSubsctiptionNotificationPeriods.Daily:
+            case EntitiesEventsSubsctiptionNotificationPeriods.Weekly:
                 return GetLatestFlaggedDayLocal(subscription.NotificationDays, localNow, time);
 
             case EntitiesEventsSubsctiptionNotificationPeriods.Monthly:
@@ -305,10 +305,10 @@ public sealed class EntityEventsNotificationDispatcher : IEntityEventsNotificati
     /// </summary>
     private static bool IsPeriodAllowed(UsersEntitiesEventsSubscriptionSetting? orgSettings, EntitiesEventsSubsctiptionNotificationPeriods period)
     {
-        // Missing org settings count as None, which allows every period.
-        var allowed = orgSettings?.AllowedSubscriptionPeriods ?? EntitiesEventsSubsctiptionNotificationPeriods.None;
+        // Missing org settings count as 0, which allows every period.
+        var allowed = orgSettings?.AllowedSubscriptionPeriods ?? default;
         // HasFlag is true when every bit of period is set in allowed.
-        return allowed == EntitiesEventsSubsctiptionNotificationPeriods.None || allowed.HasFlag(period);
+        return allowed == default || allowed.HasFlag(period);
     }
 
     private static bool IsTodayInNotificationDays(NotificationDays days, DayOfWeek dayOfWeek)

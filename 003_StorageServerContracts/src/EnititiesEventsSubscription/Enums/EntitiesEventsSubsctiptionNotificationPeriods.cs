@@ -15,14 +15,5 @@ public enum EntitiesEventsSubsctiptionNotificationPeriods
 
     Weekly = 1 << 2,
 
-    Monthly = 1 << 3,
-
-    /// <summary> No period: as allowed periods of an organisation it allows every period (EntityEventsNotificationDispatcher) </summary>
-    None = 0,
-
-    /// <summary> Names used by EntityEventsNotificationDispatcher (another version): Immediately; Daily and Weekly,
-    /// both sent on the days flagged in NotificationDays </summary>
-    Immediate = Immediately,
-    WorkingDays = Daily,
-    WeekendDays = Weekly
+    Monthly = 1 << 3
 }

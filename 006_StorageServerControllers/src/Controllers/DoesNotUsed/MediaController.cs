@@ -60,7 +60,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
             return _localDocumentService.Get(id, CurrentIdentity.User);
         }
 
-        [HttpGet]
+        [HttpGet("Search")]
         public IEnumerable<DocumentDataModel> Search(string text, long? directoryId = null, SearchField field = SearchField.Default)
         {
             return _localDocumentService.Search(text, CurrentIdentity.User, directoryId, field);

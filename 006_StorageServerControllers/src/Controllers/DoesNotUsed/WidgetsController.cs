@@ -16,7 +16,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed;
 /// </summary>
 [Obsolete("Delete", error: true)]
 [Authorize]
-[Route("api/v1/[controller]")]
+[Route("api/v1/[controller]/[action]")]
 public class WidgetsController : BaseController
 {
     private readonly IWidgetRepository _widgetRepository;
