@@ -32,4 +32,23 @@ public sealed class ProjectListTests : IClassFixture<HostFactory>
         Assert.True(filtered.Status == 200, filtered.Status + " " + filtered.Body);
         Assert.Contains(JObject.Parse(filtered.Body)["projects"]!, x => (long)x["id"] == id);
     }
+
+    /// <summary>The tasks of a new project are numbered from 1 on its key (sql/021: its task counter starts at 0).</summary>
+    [Fact]
+    public async Task TasksOfANewProjectGetNumberedKeys()
+    {
+        var client = new SignedInClient(_factory);
+        var project = JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/Project", "{\"name\":\"Keys " + client.Name + "\",\"taskStatuses\":[{\"name\":\"Open\",\"type\":2,\"order\":1}]}")).Body);
+        var sprint = JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/Project/SaveSprint",
+            "{\"name\":\"S1\",\"projectId\":" + (long)project["id"] + "}")).Body);
+        var keys = new List<string>();
+        for (var i = 0; i < 2; i++)
+        {
+            var task = await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask",
+                "{\"title\":\"Task\",\"projectId\":" + (long)project["id"] + ",\"sprintId\":" + (long)sprint["id"] + "}");
+            Assert.True(task.Status == 200, task.Status + " " + task.Body);
+            keys.Add((string)JToken.Parse(task.Body)["key"]);
+        }
+        Assert.Equal(new[] { project["key"] + "-1", project["key"] + "-2" }, keys);
+    }
 }
