@@ -51,4 +51,27 @@ public sealed class ProjectListTests : IClassFixture<HostFactory>
         }
         Assert.Equal(new[] { project["key"] + "-1", project["key"] + "-2" }, keys);
     }
+
+    /// <summary>A GitLab push naming a task is delivered to it, and the delivery list tells when it came (sql/021).</summary>
+    [Fact]
+    public async Task GitLabPushIsListedWithItsTime()
+    {
+        var client = new SignedInClient(_factory);
+        var project = JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/Project", "{\"name\":\"Git " + client.Name + "\"}")).Body);
+        var integration = JToken.Parse((await client.SendAsync(HttpMethod.Put, "/api/v1/ProjectGitLabIntegration",
+            "{\"projectId\":" + (long)project["id"] + ",\"isEnabled\":true,\"repositoryPath\":\"grp/" + client.Name + "\"}")).Body);
+        using var push = new HttpRequestMessage(HttpMethod.Post, (string)integration["webhookPath"])
+        {
+            Content = new StringContent("{\"ref\":\"refs/heads/main\",\"project\":{\"path_with_namespace\":\"grp/" + client.Name
+                + "\"},\"commits\":[{\"id\":\"c1\",\"message\":\"NONE-1 fix\"}]}"),
+        };
+        push.Headers.Add("X-Gitlab-Event", "Push Hook");
+        push.Headers.Add("X-Gitlab-Token", (string)integration["secret"]);
+        Assert.Equal(200, (int)(await _factory.CreateClient().SendAsync(push)).StatusCode);
+
+        var deliveries = await client.SendAsync(HttpMethod.Get, "/api/v1/ProjectGitLabIntegration/Deliveries?projectId=" + (long)project["id"]);
+        var delivery = Assert.Single(JArray.Parse(deliveries.Body));
+        Assert.Equal("NONE-1", (string)delivery["taskKey"]);
+        Assert.InRange((DateTime)delivery["received"], DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(5));
+    }
 }
