@@ -152,4 +152,24 @@ public class FileJobsTests : IClassFixture<HostFactory>
         var otherToken = XDocument.Load(new MemoryStream(relocked.Body)).Descendants(D + "locktoken").Single().Value;
         Assert.Equal(204, (await SendAsync(other, new HttpMethod("UNLOCK"), "/DavWWWRoot/", null, ("Lock-Token", "<" + otherToken + ">"))).Status);
     }
+    /// <summary>
+    /// Job 1: an upload policy is updated with the version it was read with, which the update raises by one; an update
+    /// with the old version is refused as a conflict.
+    /// </summary>
+    [Fact]
+    public async Task UploadPolicyIsUpdatedOnlyWithItsCurrentVersion()
+    {
+        var admin = new SignedInClient(_factory, Storage.Server.Contracts.Models.RoleType.SuperUser);
+        string Body(string name, long version) =>
+            "{\"customerId\":1,\"name\":\"" + name + admin.Name + "\",\"mode\":0,\"extensions\":[\".exe\"],\"version\":" + version + "}";
+        var created = Parse(await admin.SendAsync(HttpMethod.Post, "/api/v2/FileUploadPolicies", Body("policy-", 0)));
+        var url = "/api/v2/FileUploadPolicies/" + (long)created["id"];
+        var version = (long)created["version"];
+
+        var updated = Parse(await admin.SendAsync(HttpMethod.Put, url, Body("renamed-", version)));
+        Assert.Equal(("renamed-" + admin.Name, version + 1), ((string)updated["name"], (long)updated["version"]));
+        var stale = await admin.SendAsync(HttpMethod.Put, url, Body("again-", version));
+        Assert.Equal(400, stale.Status);
+        Assert.Contains("PolicyVersionConflict", stale.Body);
+    }
 }

@@ -1,0 +1,8 @@
+-- Upload policies: FileUploadPolicyRepository.SaveAsync inserts without "Version" and updates only the row whose
+-- "Version" equals the caller's copy, raising it by one; NULL matches no copy and NULL + 1 stays NULL, so a policy could
+-- never be updated (always "PolicyVersionConflict"). Versions start at 0, as FileUploadPolicy.Version reads a new row.
+-- The policy's "CreatedAt" (read by p.*) had no column; it and "UpdatedAt" take the time the row is written.
+ALTER TABLE public."FileUploadPolicies" ALTER COLUMN "Version" SET DEFAULT 0;
+UPDATE public."FileUploadPolicies" SET "Version" = 0 WHERE "Version" IS NULL;
+ALTER TABLE public."FileUploadPolicies" ADD COLUMN IF NOT EXISTS "CreatedAt" timestamp DEFAULT timezone('utc', now());
+ALTER TABLE public."FileUploadPolicies" ALTER COLUMN "UpdatedAt" SET DEFAULT timezone('utc', now());
