@@ -6,3 +6,9 @@ ALTER TABLE public."FileUploadPolicies" ALTER COLUMN "Version" SET DEFAULT 0;
 UPDATE public."FileUploadPolicies" SET "Version" = 0 WHERE "Version" IS NULL;
 ALTER TABLE public."FileUploadPolicies" ADD COLUMN IF NOT EXISTS "CreatedAt" timestamp DEFAULT timezone('utc', now());
 ALTER TABLE public."FileUploadPolicies" ALTER COLUMN "UpdatedAt" SET DEFAULT timezone('utc', now());
+
+-- The application "arm" that DocumentDirectoryController.HasWritable looks up (ApplicationRepository.Find("arm")) and
+-- expects to exist: a user with write rights to the folder may upload when they have a right to this application.
+INSERT INTO public."Applications" ("Name", "Key")
+SELECT 'arm', 'arm'
+WHERE NOT EXISTS (SELECT 1 FROM public."Applications" WHERE "Key" = 'arm');

@@ -172,4 +172,27 @@ public class FileJobsTests : IClassFixture<HostFactory>
         Assert.Equal(400, stale.Status);
         Assert.Contains("PolicyVersionConflict", stale.Body);
     }
+
+    /// <summary>
+    /// Job 1: HasWritable answers for a user with write rights to a shared folder from their right to the "arm"
+    /// application.
+    /// </summary>
+    [Fact]
+    public async Task SharedFolderIsWritableForAUserWithTheApplicationRight()
+    {
+        var owner = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        var folderId = owner.CreateFolder();
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            "{\"ids\":[" + folderId + "],\"userIds\":[" + other.UserId + "],\"type\":4,\"entityType\":3}"));
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(
+                @"INSERT INTO public.""UserAccessRights"" (""UserId"", ""EntityId"", ""EntityType"", ""Type"", ""OwnerId"")
+                  SELECT :userId, ""Id"", 16, 0, :userId FROM public.""Applications"" WHERE ""Key"" = 'arm'",
+                new { userId = other.UserId });
+        }
+
+        Assert.True((bool)Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory?id=" + folderId)));
+    }
 }
