@@ -12,3 +12,9 @@ ALTER TABLE public."FileUploadPolicies" ALTER COLUMN "UpdatedAt" SET DEFAULT tim
 INSERT INTO public."Applications" ("Name", "Key")
 SELECT 'arm', 'arm'
 WHERE NOT EXISTS (SELECT 1 FROM public."Applications" WHERE "Key" = 'arm');
+
+-- Document versions: DocumentVersionRepository.SetName renames only the version whose "MetadataRevision" equals the
+-- caller's copy and raises it by one; the versions are inserted without it, and NULL matched no copy, so no version
+-- could be named. Revisions start at 0, as DocumentVersion.MetadataRevision reads a new version.
+ALTER TABLE public."DocumentVersions" ALTER COLUMN "MetadataRevision" SET DEFAULT 0;
+UPDATE public."DocumentVersions" SET "MetadataRevision" = 0 WHERE "MetadataRevision" IS NULL;

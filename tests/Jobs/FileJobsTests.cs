@@ -195,4 +195,19 @@ public class FileJobsTests : IClassFixture<HostFactory>
 
         Assert.True((bool)Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory?id=" + folderId)));
     }
+    /// <summary>
+    /// Job 1: a version named through the v2 versions route keeps the name, its metadata revision raised by one.
+    /// </summary>
+    [Fact]
+    public async Task DocumentVersionIsNamed()
+    {
+        var client = new SignedInClient(_factory);
+        var id = await UploadAsync(client, client.CreateFolder(), "named.txt", System.Text.Encoding.UTF8.GetBytes(client.Token));
+        var versions = "/api/v2/documents/" + id + "/versions";
+        var fileId = (long)Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, versions))["items"])["fileId"];
+
+        Parse(await client.SendAsync(HttpMethod.Patch, versions + "/" + fileId, "{\"name\":\"first draft\",\"expectedMetadataRevision\":0}"));
+        var named = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, versions))["items"]);
+        Assert.Equal(("first draft", 1), ((string)named["name"], (int)named["metadataRevision"]));
+    }
 }
