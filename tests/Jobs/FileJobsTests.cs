@@ -196,7 +196,8 @@ public class FileJobsTests : IClassFixture<HostFactory>
         Assert.True((bool)Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory?id=" + folderId)));
     }
     /// <summary>
-    /// Job 1: a version named through the v2 versions route keeps the name, its metadata revision raised by one.
+    /// Job 1: a version named through the v2 versions route keeps the name, its metadata revision raised by one; a name
+    /// sent with the old revision is refused as changed meanwhile.
     /// </summary>
     [Fact]
     public async Task DocumentVersionIsNamed()
@@ -209,5 +210,8 @@ public class FileJobsTests : IClassFixture<HostFactory>
         Parse(await client.SendAsync(HttpMethod.Patch, versions + "/" + fileId, "{\"name\":\"first draft\",\"expectedMetadataRevision\":0}"));
         var named = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, versions))["items"]);
         Assert.Equal(("first draft", 1), ((string)named["name"], (int)named["metadataRevision"]));
+        var stale = await client.SendAsync(HttpMethod.Patch, versions + "/" + fileId, "{\"name\":\"late\",\"expectedMetadataRevision\":0}");
+        Assert.Equal(409, stale.Status);
+        Assert.Contains("53005", stale.Body);
     }
 }

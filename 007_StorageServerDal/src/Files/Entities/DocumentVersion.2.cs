@@ -23,8 +23,9 @@ public enum DocumentVersionNameStatus
     RevisionConflict = 2,
     DuplicateName = 3,
     RepeatedRequest = 4,
-    /// <summary>A write collision; the same as RevisionConflict.</summary>
-    Conflict = RevisionConflict,
+    /// <summary>A write that broke a unique key (the repository's 23505), which the service answers with the version as
+    /// a concurrent request left it; a value of its own, apart from RevisionConflict (a stale revision, answered 53005).</summary>
+    Conflict = 5,
     /// <summary>Another writer changed the version first; the same as RevisionConflict.</summary>
     UpdatedExternally = RevisionConflict,
     /// <summary>The same request id replayed; the same as RepeatedRequest.</summary>
