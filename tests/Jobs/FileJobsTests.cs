@@ -152,4 +152,66 @@ public class FileJobsTests : IClassFixture<HostFactory>
         var otherToken = XDocument.Load(new MemoryStream(relocked.Body)).Descendants(D + "locktoken").Single().Value;
         Assert.Equal(204, (await SendAsync(other, new HttpMethod("UNLOCK"), "/DavWWWRoot/", null, ("Lock-Token", "<" + otherToken + ">"))).Status);
     }
+    /// <summary>
+    /// Job 1: an upload policy is updated with the version it was read with, which the update raises by one; an update
+    /// with the old version is refused as a conflict.
+    /// </summary>
+    [Fact]
+    public async Task UploadPolicyIsUpdatedOnlyWithItsCurrentVersion()
+    {
+        var admin = new SignedInClient(_factory, Storage.Server.Contracts.Models.RoleType.SuperUser);
+        string Body(string name, long version) =>
+            "{\"customerId\":1,\"name\":\"" + name + admin.Name + "\",\"mode\":0,\"extensions\":[\".exe\"],\"version\":" + version + "}";
+        var created = Parse(await admin.SendAsync(HttpMethod.Post, "/api/v2/FileUploadPolicies", Body("policy-", 0)));
+        var url = "/api/v2/FileUploadPolicies/" + (long)created["id"];
+        var version = (long)created["version"];
+
+        var updated = Parse(await admin.SendAsync(HttpMethod.Put, url, Body("renamed-", version)));
+        Assert.Equal(("renamed-" + admin.Name, version + 1), ((string)updated["name"], (long)updated["version"]));
+        var stale = await admin.SendAsync(HttpMethod.Put, url, Body("again-", version));
+        Assert.Equal(400, stale.Status);
+        Assert.Contains("PolicyVersionConflict", stale.Body);
+    }
+
+    /// <summary>
+    /// Job 1: HasWritable answers for a user with write rights to a shared folder from their right to the "arm"
+    /// application.
+    /// </summary>
+    [Fact]
+    public async Task SharedFolderIsWritableForAUserWithTheApplicationRight()
+    {
+        var owner = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        var folderId = owner.CreateFolder();
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            "{\"ids\":[" + folderId + "],\"userIds\":[" + other.UserId + "],\"type\":4,\"entityType\":3}"));
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(
+                @"INSERT INTO public.""UserAccessRights"" (""UserId"", ""EntityId"", ""EntityType"", ""Type"", ""OwnerId"")
+                  SELECT :userId, ""Id"", 16, 0, :userId FROM public.""Applications"" WHERE ""Key"" = 'arm'",
+                new { userId = other.UserId });
+        }
+
+        Assert.True((bool)Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory?id=" + folderId)));
+    }
+    /// <summary>
+    /// Job 1: a version named through the v2 versions route keeps the name, its metadata revision raised by one; a name
+    /// sent with the old revision is refused as changed meanwhile.
+    /// </summary>
+    [Fact]
+    public async Task DocumentVersionIsNamed()
+    {
+        var client = new SignedInClient(_factory);
+        var id = await UploadAsync(client, client.CreateFolder(), "named.txt", System.Text.Encoding.UTF8.GetBytes(client.Token));
+        var versions = "/api/v2/documents/" + id + "/versions";
+        var fileId = (long)Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, versions))["items"])["fileId"];
+
+        Parse(await client.SendAsync(HttpMethod.Patch, versions + "/" + fileId, "{\"name\":\"first draft\",\"expectedMetadataRevision\":0}"));
+        var named = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, versions))["items"]);
+        Assert.Equal(("first draft", 1), ((string)named["name"], (int)named["metadataRevision"]));
+        var stale = await client.SendAsync(HttpMethod.Patch, versions + "/" + fileId, "{\"name\":\"late\",\"expectedMetadataRevision\":0}");
+        Assert.Equal(409, stale.Status);
+        Assert.Contains("53005", stale.Body);
+    }
 }
