@@ -39,6 +39,18 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars")));
     }
 
+    /// <summary>Job 4: a saved event is read back with its place.</summary>
+    [Fact]
+    public async Task SavedEventIsReadBackWithItsPlace()
+    {
+        var client = new SignedInClient(_factory);
+        var calendarId = (long)Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+        var saved = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events/Save", "{\"name\":\"Meeting\",\"place\":\"Room 5\",\"calendarId\":" +
+            calendarId + ",\"startDate\":\"2031-03-04T09:00:00Z\",\"endDate\":\"2031-03-04T10:00:00Z\"}"));
+        var read = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Events?id=" + (long)saved["id"]));
+        Assert.Equal("Room 5", (string)read["place"]);
+    }
+
     /// <summary>Job 8: a created project is owned by its creator and given a key; a script in its name is not stored.</summary>
     [Fact]
     public async Task CreatedProjectIsOwnedByItsCreator()

@@ -497,6 +497,7 @@ public sealed class EventRepository : RepositoryBase, IEventRepository
       Name = x.Name,
       Type = x.Type,
       Address = x.Address,
+      Place = x.Place,
       GeoId = x.GeoId,
       IsFree = x.IsFree,
       DurationInSeconds = x.DurationInSeconds,

@@ -48,6 +48,8 @@ public sealed class EventInternal
 
     public string? Address { get; set; }
 
+    public string? Place { get; set; }
+
     public long? GeoId { get; set; }
 
     public DateTime LastModificationDate { get; set; }
