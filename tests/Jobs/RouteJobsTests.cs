@@ -1,12 +1,15 @@
+using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Notifications;
+using Storage.Server.Dal;
 using Storage.Server.Dal.UserActions.Entities;
 using Storage.Server.Services.Common;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
 
@@ -49,6 +52,26 @@ public class RouteJobsTests : IClassFixture<HostFactory>
             calendarId + ",\"startDate\":\"2031-03-04T09:00:00Z\",\"endDate\":\"2031-03-04T10:00:00Z\"}"));
         var read = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Events?id=" + (long)saved["id"]));
         Assert.Equal("Room 5", (string)read["place"]);
+    }
+
+    /// <summary>Job 4: an invited user (its contact active) is listed among the event's participants, by its contact.</summary>
+    [Fact]
+    public async Task InvitedUserIsListedAmongTheEventsParticipants()
+    {
+        var organizer = new SignedInClient(_factory);
+        var guest = new SignedInClient(_factory);
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(@"UPDATE public.""Contacts"" SET ""State"" = 1 WHERE ""Id"" = (SELECT ""ContactId"" FROM public.""Users"" WHERE ""Id"" = :id)", new { id = guest.UserId });
+        }
+        var guestContactId = (long)Parse(await guest.SendAsync(HttpMethod.Get, "/api/v1/User"))["contactId"];
+        var calendarId = (long)Parse(await organizer.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+        var saved = Parse(await organizer.SendAsync(HttpMethod.Post, "/api/v1/Events/Save", "{\"name\":\"Review\",\"calendarId\":" + calendarId +
+            ",\"startDate\":\"2031-03-09T09:00:00Z\",\"endDate\":\"2031-03-09T10:00:00Z\",\"participants\":[{\"contactId\":" + guestContactId + "}]}"));
+        var read = Parse(await organizer.SendAsync(HttpMethod.Get, "/api/v1/Events?id=" + (long)saved["id"]));
+        var participant = Assert.Single(read["participants"]);
+        Assert.Equal(guestContactId, (long)participant["contactId"]);
+        Assert.Equal(guest.Name, (string)participant["name"]);
     }
 
     /// <summary>Job 8: a created project is owned by its creator and given a key; a script in its name is not stored.</summary>

@@ -86,9 +86,10 @@ namespace Storage.Server.Services.Impl.Mappings
                 result.Participants = new List<ParticipantModel>();
                 foreach (EventParticipant participant in oDetails.Participants)
                 {
-                    // Entity types other than user and role are ignored.
+                    // Entity types other than contact, user and role are ignored.
                     switch (participant.EntityType)
                     {
+                        case EntityTypes.Contact:
                         case EntityTypes.User:
 
                             // When no access type is set, the first user participant who is not
