@@ -1,12 +1,17 @@
+using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.Notifications;
+using Storage.Server.Dal;
+using Storage.Server.Dal.Federation;
 using Storage.Server.Dal.UserActions.Entities;
+using Storage.Server.Services.Federation;
 using Storage.Server.Services.Common;
 using Storage.Server.Services.UserActions;
 using Storage.Server.Services.UserActions.Entities;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
 
@@ -168,5 +173,39 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         var item = Assert.Single(list["items"]);
         Assert.Equal(actor.UserId, (long)item["userId"]);
         Assert.Contains(item["titles"], t => (string)t["title"] == "folder-" + actor.Name);
+    }
+
+    /// <summary>Job 11: a feedback with attached files is read back with its file ids by a super user.</summary>
+    [Fact]
+    public async Task FeedbackIsListedWithItsFileIds()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        long[] files;
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            files = connection.Query<long>(@"INSERT INTO public.""Files"" (""OwnerId"", ""Name"") VALUES (:owner, 'a'), (:owner, 'b') RETURNING ""Id""",
+                new { owner = admin.UserId }).ToArray();
+        }
+        Parse(await admin.SendAsync(HttpMethod.Post, "/api/v1/Support/Feedback",
+            "{\"subject\":\"" + admin.Name + "\",\"text\":\"t\",\"fileIds\":[" + string.Join(",", files) + "]}"));
+        var list = Parse(await admin.SendAsync(HttpMethod.Get, "/api/v1/Support/Feedback"));
+        Assert.Equal(files, list.Single(x => (string)x["title"] == admin.Name)["fileIds"]!.Select(x => (long)x).Order());
+    }
+
+    /// <summary>Job 13: a change journaled for a user is fed to a peer server with the time it was journaled.</summary>
+    [Fact]
+    public async Task JournaledChangeIsFedWithItsTime()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var key = "key-" + admin.Name;
+        Parse(await admin.SendAsync(HttpMethod.Post, "/api/v1/Federation/Servers?customerId=1",
+            "{\"name\":\"" + admin.Name + "\",\"endpoint\":\"http://localhost:5999\",\"serviceKey\":\"" + key + "\",\"state\":1}"));
+        await _factory.Services.GetRequiredService<IFederationOutbox>().RecordUserChangeAsync(admin.UserId, FederationChangeAction.Update, false);
+
+        using var request = new HttpRequestMessage(HttpMethod.Get, "/api/federation/changes?sinceId=0&limit=100000");
+        request.Headers.Add("X-Federation-Key", key);
+        using var response = await _factory.CreateClient().SendAsync(request);
+        var change = JObject.Parse(await response.Content.ReadAsStringAsync())["items"]!.Last(x => (long)x["entityId"] == admin.UserId && (int)x["entityType"] == 1);
+        Assert.InRange((DateTime)change["occurredAt"], DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(5));
     }
 }

@@ -53,7 +53,13 @@ namespace Storage.Dal.Postgre.Impl.Settings
 
 			using (var dapperConnection = GetConnection())
 			{
-				var items = dapperConnection.Query<Feedback>(query).ToList();
+				// FileIds holds the comma-joined text that Save writes, so it is split back into ids.
+				var items = dapperConnection.Query(query).Select(x => new Feedback
+				{
+					Id = x.Id, Title = x.Title, UserId = x.UserId, Message = x.Message, ContactName = x.ContactName, Contact = x.Contact,
+					Ip = x.Ip, Rating = x.Rating, Version = x.Version, Type = x.Type, From = x.From,
+					FileIds = ((string)x.FileIds)?.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).ToArray(),
+				}).ToList();
 				return items;
 
 			}
