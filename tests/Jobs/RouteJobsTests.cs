@@ -208,4 +208,16 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         var change = JObject.Parse(await response.Content.ReadAsStringAsync())["items"]!.Last(x => (long)x["entityId"] == admin.UserId && (int)x["entityType"] == 1);
         Assert.InRange((DateTime)change["occurredAt"], DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(5));
     }
+
+    /// <summary>Job 10: a prohibition named by its entity and action types is removed from its policy.</summary>
+    [Fact]
+    public async Task ProhibitionIsRemovedFromItsPolicy()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var policy = Parse(await admin.SendAsync(HttpMethod.Post, "/api/v2/ProhibitingPolicies",
+            "{\"name\":\"" + admin.Name + "\",\"customerId\":1,\"prohibitingPolicyRules\":[{\"module\":3,\"actionType\":100003,\"entityType\":1}]}"));
+        Assert.Single(policy["prohibitingPolicyRules"]!);
+        var edited = Parse(await admin.SendAsync(HttpMethod.Delete, "/api/v2/ProhibitingPolicies/" + policy["id"] + "/prohibitions?entityType=1&actionType=100003"));
+        Assert.Empty(edited["prohibitingPolicyRules"]!);
+    }
 }

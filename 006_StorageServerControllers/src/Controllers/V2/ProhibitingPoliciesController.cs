@@ -406,11 +406,12 @@ namespace Storage.Server.Controllers.Controllers.V2
                     "Unknown entity or action type");
             }
 
-            // The rule to delete is matched by policy, entity type and action type only; Module
-            // and RuleParams are left unset.
+            // The rule to delete is named by entity type and action type; its module, which the
+            // repository also matches, is taken from the policy's rule of those types.
             _prohibitingPoliciesService.DeleteProhibition(new ProhibitingPolicyRule
             {
                 PolicyId = policyId,
+                Module = policy.Prohibitions?.FirstOrDefault(x => x.EntityType == entityType && x.ActionType == actionType)?.Module ?? default,
                 EntityType = entityType,
                 ActionType = actionType
             });
