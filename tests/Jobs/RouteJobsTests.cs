@@ -232,6 +232,8 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         var key = "key-" + admin.Name;
         Parse(await admin.SendAsync(HttpMethod.Post, "/api/v1/Federation/Servers?customerId=1",
             "{\"name\":\"" + admin.Name + "\",\"endpoint\":\"http://localhost:5999\",\"serviceKey\":\"" + key + "\",\"state\":1}"));
+        // The journal is written once this server has its own card, which the first save of it makes.
+        Assert.Equal(200, (await admin.SendAsync(HttpMethod.Put, "/api/v1/Federation/Self?customerId=1", "{}")).Status);
         await _factory.Services.GetRequiredService<IFederationOutbox>().RecordUserChangeAsync(admin.UserId, FederationChangeAction.Update, false);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, "/api/federation/changes?sinceId=0&limit=100000");
