@@ -156,6 +156,21 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal(first.Select(x => (long)x["id"]), again.Select(x => (long)x["id"]));
     }
 
+    /// <summary>Job 9: a user given the mail module by an administrator is listed among its users until taken off.</summary>
+    [Fact]
+    public async Task UserGivenAModuleIsListedUntilTakenOff()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var user = new SignedInClient(_factory);
+        var body = "{\"module\":1,\"ids\":[" + user.UserId + "]}";
+        Assert.Contains((long)user.UserId, Parse(await admin.SendAsync(HttpMethod.Post, "/api/v2/ModuleAccess/users", body))["items"]!.Select(x => (long)x["id"]));
+        var listed = Parse(await admin.SendAsync(HttpMethod.Get, "/api/v2/ModuleAccess/users?module=1"))["items"]!;
+        Assert.Contains(user.UserId, listed.Select(x => (long)x["id"]));
+        Assert.Equal(200, (await admin.SendAsync(HttpMethod.Delete, "/api/v2/ModuleAccess/users", body)).Status);
+        listed = Parse(await admin.SendAsync(HttpMethod.Get, "/api/v2/ModuleAccess/users?module=1"))["items"]!;
+        Assert.DoesNotContain(user.UserId, listed.Select(x => (long)x["id"]));
+    }
+
     /// <summary>Job 10: an administrator lists the roles it holds; a user without rights is refused.</summary>
     [Fact]
     public async Task AdministratorListsItsRolesAndPlainUserIsRefused()
