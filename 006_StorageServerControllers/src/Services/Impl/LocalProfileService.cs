@@ -884,7 +884,7 @@ public sealed class LocalProfileService : ILocalProfileService
         {
             UserId = currentUser.Id,
             Type = UserTaskType.UserDataMigration,
-            Status = UserTaskStatus.Pending
+            Status = UserTaskStatus.Running
         });
 
         _bus.Publish(new MigrateUserDataBatchMessage

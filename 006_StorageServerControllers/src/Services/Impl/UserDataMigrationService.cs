@@ -72,7 +72,7 @@ namespace Storage.Server.Controllers.Services.Impl
             {
                 UserId = currentUser.Id,
                 Type = UserTaskType.MigrateUsersBatch,
-                Status = UserTaskStatus.Created,
+                Status = UserTaskStatus.Running,
                 Json = JsonConvert.SerializeObject(new MigrateUsersBatchTaskData
                 {
                     ActorUserId = currentUser.Id,
