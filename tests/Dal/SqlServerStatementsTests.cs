@@ -7,7 +7,7 @@ namespace Storage.Server.Tests.Dal;
 /// <summary>
 /// The T-SQL of the part 011 repositories written from their PostgreSQL counterparts parses (no SQL Server runs here).
 /// Each verbatim string of those files is a statement, a condition, or a clause put after a query; holes of
-/// interpolation are left empty, or 0 where a value stands. A parse may stop only on the given sort text EVBERA.
+/// interpolation are left empty, or 0 where a value stands.
 /// </summary>
 public class SqlServerStatementsTests
 {
@@ -61,7 +61,7 @@ public class SqlServerStatementsTests
                  })
         {
             parser.Parse(new StringReader(text), out var errors);
-            if (errors.Count == 0 || text.Substring(Math.Min(errors[0].Offset, text.Length)).StartsWith("EVBERA", StringComparison.Ordinal))
+            if (errors.Count == 0)
             {
                 return true;
             }

@@ -11,10 +11,8 @@ using Xunit;
 namespace Storage.Server.Tests.Jobs;
 
 /// <summary>
-/// Jobs 1 to 3 over the routes that run from the start: a document renamed and copied into a new subfolder, a document
-/// shared with another user, and the WebDAV lock store on DavWWWRoot. (Listing a folder, paths, links and the WebDAV
-/// item routes resolve the user's roots first, whose pattern copy stops on the given SQL of
-/// DocumentDirectoryRepository.GetPatterns.)
+/// Jobs 1 to 3 over the routes that run from the start: a folder listed with its document, a document renamed and
+/// copied into a new subfolder, a document shared with another user, and the WebDAV lock store on DavWWWRoot.
 /// </summary>
 public class FileJobsTests : IClassFixture<HostFactory>
 {
@@ -54,6 +52,20 @@ public class FileJobsTests : IClassFixture<HostFactory>
         var body = System.Text.Encoding.UTF8.GetString(response.Body);
         Assert.True(response.Status == 200, response.Status + " " + body);
         return (long)Assert.Single(JArray.Parse(body))["id"];
+    }
+
+    /// <summary>Job 1: a folder is listed with the document uploaded into it.</summary>
+    [Fact]
+    public async Task FolderIsListedWithTheDocumentUploadedIntoIt()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder();
+        var id = await UploadAsync(client, folderId, "listed.txt", System.Text.Encoding.UTF8.GetBytes("listed"));
+
+        var folder = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?id=" + folderId)));
+        Assert.Equal(folderId, (long)folder["id"]);
+        var document = Assert.Single(folder["documents"]);
+        Assert.Equal((id, "listed.txt", 6L), ((long)document["id"], (string)document["name"], (long)document["size"]));
     }
 
     /// <summary>

@@ -69,19 +69,21 @@ public class LdapJobsTests : IClassFixture<HostFactory>
         try
         {
             var client = _factory.CreateClient();
-            async Task<(HttpStatusCode Status, string Body)> GetUser(string password, string login = null)
+            async Task<(HttpStatusCode Status, string Body)> GetUser(string password)
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/User");
                 request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes((login ?? dn) + ":" + password)));
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(dn + ":" + password)));
                 using var response = await client.SendAsync(request).WaitAsync(TimeSpan.FromSeconds(60));
                 return (response.StatusCode, await response.Content.ReadAsStringAsync());
             }
 
-            // The first sign-in registers the directory user (in the customer whose LDAP is on). Registration then
-            // copies the folder pattern, which stops on given SQL (DocumentDirectoryRepository.GetPatterns, EVBERA), so
-            // that answer is not checked here; the user row is written before that step.
-            await GetUser(uid + "-password");
+            // The first sign-in registers the directory user (in the customer whose LDAP is on) and answers as them.
+            var signedIn = await GetUser(uid + "-password");
+            Assert.True(signedIn.Status == HttpStatusCode.OK, signedIn.Status + " " + signedIn.Body);
+            var user = JToken.Parse(signedIn.Body);
+            Assert.Equal(uid, (string)user["login"]);
+            Assert.Equal(uid + "@storage.local", (string)user["email"]);
             using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
             {
                 var row = connection.QuerySingle<(int CustomerId, int Type, string Email)>(
@@ -91,14 +93,6 @@ public class LdapJobsTests : IClassFixture<HostFactory>
                 Assert.Equal((int)Storage.Server.Contracts.Chat.V2.Users.UserType.LDAP, row.Type);
                 Assert.Equal(uid + "@storage.local", row.Email);
             }
-
-            // A failed Basic answer is remembered by its header for 30 s (LocalAuthentificationService.BasicFailedCacheSeconds);
-            // the same DN in capitals is another header, and the program lowercases logins.
-            var signedIn = await GetUser(uid + "-password", dn.ToUpperInvariant());
-            Assert.True(signedIn.Status == HttpStatusCode.OK, signedIn.Status + " " + signedIn.Body);
-            var user = JToken.Parse(signedIn.Body);
-            Assert.Equal(uid, (string)user["login"]);
-            Assert.Equal(uid + "@storage.local", (string)user["email"]);
 
             Assert.Equal(HttpStatusCode.Unauthorized, (await GetUser("wrong-password")).Status);
         }

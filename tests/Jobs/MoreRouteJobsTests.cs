@@ -134,13 +134,12 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
         })));
         Assert.Equal(user.UserId, (long)sent["ownerId"]);
 
-        // sortOrder=0 asks the newest first (the ascending default stops on the given SQL, ORDER BY … EVBERA).
         JToken received = null;
         for (var i = 0; i < 120 && received == null; i++)
         {
             await Task.Delay(500);
             var list = Parse(await user.SendAsync(HttpMethod.Get,
-                $"/api/v1/Email/Messages?folderId={(long)inbox["id"]}&size=10&sortOrder=0&withoutHtmlBody=true"));
+                $"/api/v1/Email/Messages?folderId={(long)inbox["id"]}&size=500&withoutHtmlBody=true"));
             received = list["items"].FirstOrDefault(m => (string)m["subject"] == subject);
         }
         Assert.NotNull(received);

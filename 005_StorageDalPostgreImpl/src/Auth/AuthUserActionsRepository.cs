@@ -78,7 +78,7 @@ public class AuthUserActionsRepository : RepositoryBase, IAuthUserActionsReposit
 		string value2 = "SELECT aa.\"AuthActionType\",aa.\"UserId\",aa.\"Os\",aa.\"Browser\",aa.\"DeviceType\",aa.\"Ip\",aa.\"Date\", c.\"FullName\" as Name FROM public.\"AuthUserActions\" aa JOIN public.\"Users\" u ON u.\"Id\" = aa.\"UserId\" JOIN public.\"Contacts\" c ON c.\"Id\" = u.\"ContactId\" ";
 		// Count and Offset are formatted straight into the SQL as numbers; only dateFrom, dateTo
 		// and like go as parameters.
-		string sql = value2 + $"{SqlHelper.GetWhere(conditions, " AND ")} ORDER BY {text} {((request.SortDirection == SortMode.DESC) ? "DESC" : "EVBERA")} LIMIT {request.Count} OFFSET {request.Offset}";
+		string sql = value2 + $"{SqlHelper.GetWhere(conditions, " AND ")} ORDER BY {text} {((request.SortDirection == SortMode.DESC) ? "DESC" : "")} LIMIT {request.Count} OFFSET {request.Offset}";
 		using IDbConnection cnn = GetConnection();
 		// Every parameter is always sent even when its condition is absent; unused ones are simply
 		// ignored by the query.

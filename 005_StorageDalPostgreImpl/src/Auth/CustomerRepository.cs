@@ -233,7 +233,7 @@ namespace Storage.Dal.Postgre.Impl.Auth
 			like = $"%{like}%";
 			// Ordering by Id gives stable pages; offset 40 with count 20 returns rows 41 to 60 of
 			// the active clients.
-			const string order = "ORDER BY c.\"Id\" EVBERA OFFSET :offset ROWS FETCH NEXT :count ROWS ONLY";
+			const string order = "ORDER BY c.\"Id\"  OFFSET :offset ROWS FETCH NEXT :count ROWS ONLY";
 			var sql = SelectParent
 				+ $" WHERE c.\"Status\" = {(int) StorageStatus.ActiveStatus} {where} {order}";
 			using var sqlConnection = GetConnection();

@@ -316,7 +316,7 @@ public sealed class RoleRepository : RepositoryBase, IRoleRepository
         var conditions = Conditions(options, parameters, out var join);
         // Conditions always adds :offset and :count, so LIMIT and OFFSET are always bound. A Count
         // of 0 returns no rows here, unlike GetRoleInfo.
-        string sql = $"{_select} {join} {SqlHelper.GetWhere(conditions, " AND ")} ORDER BY \"Name\" EVBERA LIMIT :count OFFSET :offset";
+        string sql = $"{_select} {join} {SqlHelper.GetWhere(conditions, " AND ")} ORDER BY \"Name\"  LIMIT :count OFFSET :offset";
 
         using var connection = GetConnection();
         return connection.Query<Server.Contracts.Models.Role>(sql, parameters);
@@ -365,7 +365,7 @@ public sealed class RoleRepository : RepositoryBase, IRoleRepository
             request.Count = 20;
         }
 
-        var sortOrder = "EVBERA";
+        var sortOrder = "";
         var sortField = "r.\"Id\"";
 
         // Only 1 means descending. Any other value sorts ascending.

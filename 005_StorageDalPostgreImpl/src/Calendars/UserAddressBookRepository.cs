@@ -300,9 +300,8 @@ public sealed class UserAddressBookRepository : RepositoryBase, IUserAddressBook
 					break;
 			}
 
-			// SortOrder is written into the SQL as its string form, so it is expected to be an EVBERA
-			// or DESC value.
-			order = $"ORDER BY {sortField} {request.SortOrder}";
+			// SortOrder Desc is written into the SQL as DESC; any other value sorts ascending.
+			order = $"ORDER BY {sortField} {(request.SortOrder == SortMode.Desc ? "DESC" : "")}";
 		}
 
 		// для обрезки результатов

@@ -103,7 +103,7 @@ namespace Storage.Dal.Postgre.Impl.Categories
 				JOIN folder_chain fc ON fc.""Id"" = cel.""EntityId""
 				WHERE cel.""EntityType"" = :DirectoryType
 					AND NOT EXISTS (SELECT 1 FROM direct_categories d WHERE d.""Id"" = c.""Id"")
-				ORDER BY c.""Id"", fc.""Depth"" EVBERA
+				ORDER BY c.""Id"", fc.""Depth"" 
 			),
 			all_categories AS (
 				SELECT ""Id"", ""Name"", ""Description"", ""Color"", ""Type"", ""SourceFolderId"", ""SourceOrder"" FROM direct_categories

@@ -43,7 +43,7 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
         // result.
         if (size != null)
         {
-            where += $"""ORDER BY c."Id" EVBERA LIMIT {size}""";
+            where += $"""ORDER BY c."Id"  LIMIT {size}""";
         }
 
         if (offset != null)
@@ -352,7 +352,7 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
                     break;
             }
 
-            orderDirection = $"ORDER BY {fieldName} {request.SortOrder.GetValueOrDefault()}";
+            orderDirection = $"ORDER BY {fieldName} {(request.SortOrder == SortMode.Desc ? "DESC" : "")}";
         }
 
         var offset = request.Offset;

@@ -47,7 +47,7 @@ public sealed class EntityLifetimeRepository : RepositoryBase, IEntityLifetimeRe
     /// </summary>
     public List<EntityLifetime> GetExpired(DateTime dateTime, long lastId, int limit)
     {
-        var sql = @"SELECT ""Id"",""EntityType"",""EntityId"",""ExpirationDate"",""Timestamp"" FROM public.""EntityLifetimes"" WHERE ""ExpirationDate"" <= :dateTime AND ""Id"" > :lastId ORDER BY ""Id"" EVBERA LIMIT :limit";
+        var sql = @"SELECT ""Id"",""EntityType"",""EntityId"",""ExpirationDate"",""Timestamp"" FROM public.""EntityLifetimes"" WHERE ""ExpirationDate"" <= :dateTime AND ""Id"" > :lastId ORDER BY ""Id""  LIMIT :limit";
         var param = new { dateTime, lastId, limit };
         using (var connection = GetConnection())
         {

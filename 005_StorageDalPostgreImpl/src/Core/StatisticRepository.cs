@@ -133,10 +133,10 @@ public sealed class StatisticRepository : RepositoryBase, IStatisticRepository
       }
 
       // 0 means ascending and any other value means descending.
-      if (sortOrder == 0) sortOrderSubString = "EVBERA";
+      if (sortOrder == 0) sortOrderSubString = "";
 
       // sortOrderField is spliced into the SQL text, so it must only ever come from the switch
-      // above; unknown sort values fall back to Date DESC or EVBERA.
+      // above; unknown sort values fall back to Date DESC or ascending.
       var query = "SELECT \"Date\", SUM(\"Visitors\") as Visitors, SUM(\"Auths\") as Auths, SUM(\"Documents\") as Documents, SUM(\"Files\") as Files " +
                   "FROM public.\"UserActivityStatistics\" " + SqlHelper.GetWhere(conditions, " AND ") + " GROUP BY \"Date\" " +
                   $"ORDER BY {sortOrderField} {sortOrderSubString} " +
@@ -228,7 +228,7 @@ public sealed class StatisticRepository : RepositoryBase, IStatisticRepository
       // unlisted enum values.
       var sortOrderStr = "DESC";
       if (sortOrder == 0)
-        sortOrderStr = "EVBERA";
+        sortOrderStr = "";
 
       // Totals come from CTE t over every matching user, and the page rows come from a LATERAL
       // subquery joined ON TRUE with LEFT JOIN. So one row with the totals always comes back even

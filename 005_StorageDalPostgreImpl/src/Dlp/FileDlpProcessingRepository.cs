@@ -233,7 +233,7 @@ public sealed class FileDlpProcessingRepository(IConnectionProvider connectionPr
                     )
                   AND p.""Attempts"" < p.""MaxAttempts""
                   AND COALESCE(f.""IsLocal"", FALSE) = FALSE
-                ORDER BY p.""UpdatedAtUtc"" EVBERA, p.""Id"" EVBERA
+                ORDER BY p.""UpdatedAtUtc"" , p.""Id"" 
                 LIMIT :limit
                 FOR UPDATE SKIP LOCKED
             )

@@ -65,7 +65,7 @@ public sealed class EmailBackgroundTaskRepository : RepositoryBase, IEmailBackgr
                        "NextRunAtUtc", "Payload", "LastError"
                 FROM public."EmailBackgroundTasks"
                 WHERE "UserEmailId" = @userEmailId AND "Status" = @status
-                ORDER BY "Id" EVBERA
+                ORDER BY "Id" 
                 LIMIT @limit
                 """,
                 new { userEmailId, status = (int)BackgroundTaskStatus.WaitToRun, limit }).ToList();
@@ -89,7 +89,7 @@ public sealed class EmailBackgroundTaskRepository : RepositoryBase, IEmailBackgr
                 FROM public."EmailBackgroundTasks"
                 WHERE "Status" = @status
                   AND ("NextRunAtUtc" IS NULL OR "NextRunAtUtc" <= @utcNow)
-                ORDER BY "Id" EVBERA
+                ORDER BY "Id" 
                 LIMIT @limit
                 """,
                 new { status = (int)BackgroundTaskStatus.WaitToRun, utcNow, limit }).ToList();

@@ -709,7 +709,7 @@ public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessa
 
         // Deletes at most batchSize messages of one folder version in Deleting status, lowest Id
         // first. Callers repeat until zero rows are returned.
-        const string sql = @"DELETE FROM public.""EmailMessages"" WHERE ""Id"" IN (SELECT ""Id"" FROM public.""EmailMessages""   WHERE ""FolderId"" = :folderId      AND ""FolderVersion"" = :folderVersion      AND ""Status"" = :status    ORDER BY ""Id"" evbera    LIMIT :batchSize);";
+        const string sql = @"DELETE FROM public.""EmailMessages"" WHERE ""Id"" IN (SELECT ""Id"" FROM public.""EmailMessages""   WHERE ""FolderId"" = :folderId      AND ""FolderVersion"" = :folderVersion      AND ""Status"" = :status    ORDER BY ""Id""     LIMIT :batchSize);";
         using var connection = GetConnection();
         return connection.Execute(sql, new
         {
@@ -883,7 +883,7 @@ public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessa
     /// <inheritdoc />
     public List<EmailMessage> GetThread(long userEmailId, string threadId, ISessionContext? ctx = null)
     {
-        const string query = @"SELECT em.""HasThreadAttachments"", em.""MessageId"", em.""IsDeleted"", em.""Id"", em.""Subject"", em.""From"", em.""FromAccount"", em.""FromAddress"", em.""FromDisplayName"", em.""To"", em.""Cc"", em.""Bcc"", em.""Body"", em.""HtmlBody"", em.""FolderId"", em.""OwnerId"", em.""Uid"", em.""WasSent"", em.""WasRead"", em.""Date"", em.""HasAttachments"", em.""Important"", em.""Size"", em.""ParentId"", em.""HasChildren"", em.""Labels"", em.""ThreadId"", em.""Timestamp"", ei.""Method"" AS ""Method"", ei.""State"" AS ""InviteStatus"", em.""ReplyToId"", em.""ReplyTo"", em.""AutoSubmitted"", em.""IsDispositionNotificationTo"", em.""IsReturnReceiptTo"", em.""MdnSent"" FROM public.""EmailMessages"" em LEFT JOIN public.""EventEmailInvite"" ei ON ei.""MessageId"" = em.""Id""  WHERE em.""FolderId"" in (select ""Id"" from ""EmailFolders"" where ""UserEmailId""=:userEmailId) AND em.""ThreadId""=:threadId ORDER BY  em.""Date"" EVBERA";
+        const string query = @"SELECT em.""HasThreadAttachments"", em.""MessageId"", em.""IsDeleted"", em.""Id"", em.""Subject"", em.""From"", em.""FromAccount"", em.""FromAddress"", em.""FromDisplayName"", em.""To"", em.""Cc"", em.""Bcc"", em.""Body"", em.""HtmlBody"", em.""FolderId"", em.""OwnerId"", em.""Uid"", em.""WasSent"", em.""WasRead"", em.""Date"", em.""HasAttachments"", em.""Important"", em.""Size"", em.""ParentId"", em.""HasChildren"", em.""Labels"", em.""ThreadId"", em.""Timestamp"", ei.""Method"" AS ""Method"", ei.""State"" AS ""InviteStatus"", em.""ReplyToId"", em.""ReplyTo"", em.""AutoSubmitted"", em.""IsDispositionNotificationTo"", em.""IsReturnReceiptTo"", em.""MdnSent"" FROM public.""EmailMessages"" em LEFT JOIN public.""EventEmailInvite"" ei ON ei.""MessageId"" = em.""Id""  WHERE em.""FolderId"" in (select ""Id"" from ""EmailFolders"" where ""UserEmailId""=:userEmailId) AND em.""ThreadId""=:threadId ORDER BY  em.""Date"" ";
         using IDbConnection connection = GetConnection(ctx);
         var items = connection.Query<EmailMessageData>(query, new { threadId, userEmailId }, buffered: true).ToList();
         return MapMessages(connection, items);
@@ -895,7 +895,7 @@ public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessa
         if (!threadIds.FastAny())
             return new List<EmailMessage>();
 
-        const string query = @"SELECT em.""HasThreadAttachments"", em.""MessageId"", em.""IsDeleted"", em.""Id"", em.""Subject"", em.""From"", em.""FromAccount"", em.""FromAddress"", em.""FromDisplayName"", em.""To"", em.""Cc"", em.""Bcc"", em.""Body"", em.""HtmlBody"", em.""FolderId"", em.""OwnerId"", em.""Uid"", em.""WasSent"", em.""WasRead"", em.""Date"", em.""HasAttachments"", em.""Important"", em.""Size"", em.""ParentId"", em.""HasChildren"", em.""Labels"", em.""ThreadId"", em.""Timestamp"", ei.""Method"" AS ""Method"", ei.""State"" AS ""InviteStatus"", em.""ReplyToId"", em.""ReplyTo"", em.""AutoSubmitted"", em.""IsDispositionNotificationTo"", em.""IsReturnReceiptTo"", em.""MdnSent"" FROM public.""EmailMessages"" em LEFT JOIN public.""EventEmailInvite"" ei ON ei.""MessageId"" = em.""Id""  WHERE em.""FolderId"" in (select ""Id"" from ""EmailFolders"" where ""UserEmailId"" = ANY(:userEmailIds)) AND em.""ThreadId"" = ANY(:threadIds) ORDER BY  em.""Date"" EVBERA";
+        const string query = @"SELECT em.""HasThreadAttachments"", em.""MessageId"", em.""IsDeleted"", em.""Id"", em.""Subject"", em.""From"", em.""FromAccount"", em.""FromAddress"", em.""FromDisplayName"", em.""To"", em.""Cc"", em.""Bcc"", em.""Body"", em.""HtmlBody"", em.""FolderId"", em.""OwnerId"", em.""Uid"", em.""WasSent"", em.""WasRead"", em.""Date"", em.""HasAttachments"", em.""Important"", em.""Size"", em.""ParentId"", em.""HasChildren"", em.""Labels"", em.""ThreadId"", em.""Timestamp"", ei.""Method"" AS ""Method"", ei.""State"" AS ""InviteStatus"", em.""ReplyToId"", em.""ReplyTo"", em.""AutoSubmitted"", em.""IsDispositionNotificationTo"", em.""IsReturnReceiptTo"", em.""MdnSent"" FROM public.""EmailMessages"" em LEFT JOIN public.""EventEmailInvite"" ei ON ei.""MessageId"" = em.""Id""  WHERE em.""FolderId"" in (select ""Id"" from ""EmailFolders"" where ""UserEmailId"" = ANY(:userEmailIds)) AND em.""ThreadId"" = ANY(:threadIds) ORDER BY  em.""Date"" ";
         var arrayParams = new { userEmailIds = (userEmailIds ?? new List<long>()).ToArray(), threadIds = threadIds.ToArray() };
         using IDbConnection connection = GetConnection();
         var items = connection.Query<EmailMessageData>(query, arrayParams, buffered: true).ToList();
@@ -1026,7 +1026,7 @@ public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessa
         var conditions = GetCondition(request, p);
 
         string table = "em";
-        string sortOrder = request.SortOrder == SortMode.Evbera ? "EVBERA" : "DESC";
+        string sortOrder = request.SortOrder == SortMode.Evbera ? "" : "DESC";
         // A Size or Offset of zero or less means no limit or no offset.
         string take = request.Size > 0
             ? $" LIMIT({request.Size}) "
@@ -1170,7 +1170,7 @@ public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessa
     {
         // Keyset paging: pass the last Id of the previous page as lastId. Rows come back in
         // ascending Id order.
-        string sql = $@"SELECT em.""Id"" FROM public.""EmailMessages"" AS em WHERE em.""Id"">{lastId} and em.""Status"" = {(int)status} and em.""FolderId"" = {folderId} and em.""FolderVersion"" = {folderVersion} order by em.""Id"" evbera limit {limit} ";
+        string sql = $@"SELECT em.""Id"" FROM public.""EmailMessages"" AS em WHERE em.""Id"">{lastId} and em.""Status"" = {(int)status} and em.""FolderId"" = {folderId} and em.""FolderVersion"" = {folderVersion} order by em.""Id""  limit {limit} ";
         using var connection = GetConnection(ctx);
         return (await connection.QueryAsync<long>(sql).ConfigureAwait(false))
             .ToList();
@@ -1179,7 +1179,7 @@ public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessa
     /// <inheritdoc />
     public async Task<List<EmailMessageUidLink>> GetUidLinksAsync(EmailMessageStatus status, long lastId, long folderId, int folderVersion, int limit, ISessionContext ctx)
     {
-        string sql = $@"SELECT em.""Id"", ""Uid"" FROM public.""EmailMessages"" AS em WHERE em.""Id"">{lastId} and em.""Status"" = {(int)status} and em.""FolderId"" = {folderId} and em.""FolderVersion"" = {folderVersion} order by em.""Id"" evbera limit {limit} ";
+        string sql = $@"SELECT em.""Id"", ""Uid"" FROM public.""EmailMessages"" AS em WHERE em.""Id"">{lastId} and em.""Status"" = {(int)status} and em.""FolderId"" = {folderId} and em.""FolderVersion"" = {folderVersion} order by em.""Id""  limit {limit} ";
         using var connection = GetConnection(ctx);
         return (await connection.QueryAsync<EmailMessageUidLink>(sql).ConfigureAwait(false))
             .ToList();

@@ -223,7 +223,7 @@ public class EmailMessageSendItemsRepository : RepositoryBase, IEmailMessageSend
         }
         // Only the two fixed literals are ever placed into the SQL text, so sortOrder cannot
         // inject anything.
-        var orderBy = sortOrder == SortMode.Evbera ? """order by "StatusTimestamp" evbera""" : """order by "StatusTimestamp" desc""";
+        var orderBy = sortOrder == SortMode.Evbera ? """order by "StatusTimestamp" """ : """order by "StatusTimestamp" desc""";
         var sql = $"select {SelectFields} from public.\"EmailMessageSendItems\" where \"UserEmailId\"=:userEmailId and \"Status\"=:status {orderBy} offset :offset limit :size";
 
         using var db = GetConnection(ctx);

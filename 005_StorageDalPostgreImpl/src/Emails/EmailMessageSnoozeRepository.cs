@@ -73,7 +73,7 @@ public sealed class EmailMessageSnoozeRepository(IConnectionProvider connectionP
             """
             SELECT "MessageId","OriginalFolderId","SnoozeUntilUtc","Timestamp" FROM public."EmailMessageSnoozes"
             WHERE "SnoozeUntilUtc" <= :nowUtc AND ("SnoozeUntilUtc", "MessageId") > (:lastTime, :lastId)
-            ORDER BY "SnoozeUntilUtc" EVBERA, "MessageId" EVBERA
+            ORDER BY "SnoozeUntilUtc" , "MessageId" 
             LIMIT :limit
             """;
 

@@ -168,7 +168,7 @@ namespace Storage.Dal.Postgre.Impl.EnititiesEventsSubscription
                   AND ""IsEnabled"" = TRUE
                   AND (""Status"" = :open
                        OR (""Status"" = :inProgress AND ""ClaimedAt"" < :leaseExpiredBefore))
-                ORDER BY ""HandledAt"" EVBERA NULLS FIRST
+                ORDER BY ""HandledAt""  NULLS FIRST
                 LIMIT :batchSize
                 FOR UPDATE SKIP LOCKED
             )

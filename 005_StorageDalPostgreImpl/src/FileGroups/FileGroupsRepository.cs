@@ -77,13 +77,13 @@ public sealed class FileGroupsRepository : RepositoryBase, IFileGroupsRepository
         if (customerIds.FastAny())
         {
             const string sqlWithCustomer = """
-                SELECT "Id", "CustomerId", "Name", "IsSystem", "CreatedAt", "CreatedBy", "UpdatedAt", "UpdatedBy", "IsDeleted", "IncludeFilesMask", "ExcludeFilesMask", "MimeTypeCheck" FROM public."FileGroups" WHERE "IsDeleted" = FALSE AND ("CustomerId" IS NULL OR "CustomerId" = ANY(:customerIds)) ORDER BY "IsSystem" DESC, "Name" EVBERA
+                SELECT "Id", "CustomerId", "Name", "IsSystem", "CreatedAt", "CreatedBy", "UpdatedAt", "UpdatedBy", "IsDeleted", "IncludeFilesMask", "ExcludeFilesMask", "MimeTypeCheck" FROM public."FileGroups" WHERE "IsDeleted" = FALSE AND ("CustomerId" IS NULL OR "CustomerId" = ANY(:customerIds)) ORDER BY "IsSystem" DESC, "Name" 
                 """;
             // Npgsql binds the list as a PostgreSQL array, so ANY compares against every element.
             return connection.Query<FileGroup>(sqlWithCustomer, new { customerIds }, commandType: CommandType.Text);
         }
         const string sqlNoCustomer = """
-            SELECT "Id", "CustomerId", "Name", "IsSystem", "CreatedAt", "CreatedBy", "UpdatedAt", "UpdatedBy", "IsDeleted", "IncludeFilesMask", "ExcludeFilesMask", "MimeTypeCheck" FROM public."FileGroups" WHERE "IsDeleted" = FALSE AND "CustomerId" IS NULL ORDER BY "IsSystem" DESC, "Name" EVBERA
+            SELECT "Id", "CustomerId", "Name", "IsSystem", "CreatedAt", "CreatedBy", "UpdatedAt", "UpdatedBy", "IsDeleted", "IncludeFilesMask", "ExcludeFilesMask", "MimeTypeCheck" FROM public."FileGroups" WHERE "IsDeleted" = FALSE AND "CustomerId" IS NULL ORDER BY "IsSystem" DESC, "Name" 
             """;
         return connection.Query<FileGroup>(sqlNoCustomer, commandType: CommandType.Text);
     }

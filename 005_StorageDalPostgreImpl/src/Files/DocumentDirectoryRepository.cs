@@ -433,7 +433,7 @@ select ""Id"", ""Hash"" from ins;";
 			          $@" AND ""Type"" IN ({(int)DirectoryType.Folder},{(int)DirectoryType.UserRoot}
 			                               ,{(int)DirectoryType.Personal},{(int)DirectoryType.Root}
 			                               ,{(int)DirectoryType.Trash},{(int)DirectoryType.GlobalTrash}) " +
-			          @" ORDER BY ""Id"" EVBERA LIMIT :count";
+			          @" ORDER BY ""Id""  LIMIT :count";
 
 			using (var context = GetConnection())
 			{
@@ -468,7 +468,7 @@ select ""Id"", ""Hash"" from ins;";
 			var p = new DynamicParameters();
 
 			var sql =
-				@"SELECT ""Id"" ,""Name"" ,""Description"" ,""ParentId"" ,""Order"" ,""Type""  ,""IconId""  FROM public.""DirectoryPatterns"" AS entity  ORDER By ""Order"" evbera";
+				@"SELECT ""Id"" ,""Name"" ,""Description"" ,""ParentId"" ,""Order"" ,""Type""  ,""IconId""  FROM public.""DirectoryPatterns"" AS entity  ORDER By ""Order"" ";
 			return context.Query<DocumentDirectory>(sql, p).ToList();
 		}
 
@@ -626,7 +626,7 @@ select ""Id"", ""Hash"" from ins;";
 			var sort = string.Empty;
 			if (request.SortByCreationDate)
 			{
-				sort = "entity.\"Date\" EVBERA, entity.\"Id\" EVBERA";
+				sort = "entity.\"Date\" , entity.\"Id\" ";
 			}
 			else
 			{

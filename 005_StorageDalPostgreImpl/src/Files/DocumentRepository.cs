@@ -236,18 +236,18 @@ namespace Storage.Dal.Postgre.Impl.Files
 			var group1=request.CreatedFrom.HasValue && string.IsNullOrEmpty(request.SortField) &&  !request.SortOrder.HasValue;
 			if (group1)
 			{
-				groupBy = "entity.\"Date\" EVBERA, entity.\"Id\"";
+				groupBy = "entity.\"Date\" , entity.\"Id\"";
 			}
 
 			if (group1 )
 			{
-				order = "EVBERA";
+				order = "";
 			}
 
 			// A sort order of 0 means ascending; any other value keeps the default direction.
 			if (request.SortOrder != null && request.SortOrder.Value == 0)
 			{
-				order = "EVBERA";
+				order = "";
 			}
 
 			var join = string.Empty;
@@ -1119,7 +1119,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 			var sql =
 				"SELECT doc.\"Id\", doc.\"OwnerId\" " +
 				" FROM public.\"Documents\" AS doc " +
-				" ORDER BY doc.\"Id\" EVBERA " +
+				" ORDER BY doc.\"Id\"  " +
 				$"{limit}" +
 				" ;";
 

@@ -102,7 +102,7 @@ public static class ExternalLinkStatisticsConditionsBuilder
     internal static string GetSortOrder(SortMode sortMode)
     {
         // Any mode other than Ascending sorts in descending order.
-        return sortMode == SortMode.Ascending ? "EVBERA" : "DESC";
+        return sortMode == SortMode.Ascending ? "" : "DESC";
     }
 
     private static void AddCustomerCondition(List<string> conditions, ICollection<int>? allowedCustomerIds)

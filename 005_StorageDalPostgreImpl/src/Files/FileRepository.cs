@@ -70,7 +70,7 @@ public sealed class FileRepository : RepositoryBase, IFileRepository
         var order = "DESC";
         // Only SortOrder 0 sorts ascending; null and every other value sort descending.
         if (options.SortOrder is not null && options.SortOrder == 0)
-            order = "EVBERA";
+            order = "";
 
         var joins = string.Empty;
         var field = "f.\"Id\"";
@@ -429,7 +429,7 @@ public sealed class FileRepository : RepositoryBase, IFileRepository
     {
         var query = $@"SELECT ""Id"" FROM public.""Files"" " +
                     $@"WHERE ""StorageId"" IS NULL AND ""Id"" > {lastId} " +
-                    $@"ORDER BY ""Id"" EVBERA " +
+                    $@"ORDER BY ""Id""  " +
                     $@"LIMIT {limit}";
 
         using var connection = GetConnection();
@@ -441,7 +441,7 @@ public sealed class FileRepository : RepositoryBase, IFileRepository
     {
         var query = $@"SELECT ""Id"" FROM public.""Files"" " +
                     $@"WHERE ""StorageId"" = {storageId} " +
-                    $@"ORDER BY ""Id"" EVBERA ";
+                    $@"ORDER BY ""Id""  ";
 
         // Without a limit, every file Id in the storage is returned.
         if (limit.HasValue)

@@ -349,7 +349,7 @@ public sealed class LinkItemRepository : RepositoryBase, ILinkItemRepository
     {
         // When several enabled links share a hash, the oldest by Id is chosen, so Save keeps
         // reusing the same row.
-        var sql = $"{SelectWithEnabled} WHERE \"Hash\"=:hash AND (sle.\"IsEnabled\" IS NULL OR sle.\"IsEnabled\" = true) ORDER BY doc.\"Id\" EVBERA LIMIT 1;";
+        var sql = $"{SelectWithEnabled} WHERE \"Hash\"=:hash AND (sle.\"IsEnabled\" IS NULL OR sle.\"IsEnabled\" = true) ORDER BY doc.\"Id\"  LIMIT 1;";
 
         using var connection = GetConnection();
 

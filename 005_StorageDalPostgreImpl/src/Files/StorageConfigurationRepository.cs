@@ -166,7 +166,7 @@ public sealed class StorageConfigurationRepository
     public IEnumerable<StorageConfiguration> GetAll(StorageConfigurationRequest request)
     {
         // Any sort mode other than Evbera or Desc is replaced with Evbera on the caller's request
-        // object, which keeps the text placed after ORDER BY to those two values.
+        // object; Desc is written after ORDER BY as DESC, Evbera as nothing (ascending).
         if (request != null && request.SortMode is not (Storage.Server.Contracts.SortMode.Evbera or Storage.Server.Contracts.SortMode.Desc))
         {
             request.SortMode = Storage.Server.Contracts.SortMode.Evbera;
@@ -179,7 +179,7 @@ public sealed class StorageConfigurationRepository
         string where = String.Empty;
         // The sort direction is written into the SQL text instead of being bound, since a
         // direction keyword cannot be a parameter.
-        string orderBy = $""" ORDER BY "Name" {request?.SortMode}""";
+        string orderBy = $""" ORDER BY "Name" {(request?.SortMode == Storage.Server.Contracts.SortMode.Desc ? "DESC" : "")}""";
         string limitOffset = String.Empty;
         var queryParams = new
         {

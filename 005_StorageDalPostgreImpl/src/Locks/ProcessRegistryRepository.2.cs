@@ -192,7 +192,7 @@ public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistry
 				transaction = con.BeginTransaction(IsolationLevel.ReadCommitted);
 				// The lowest Id among live type-1 processes with a heartbeat in the last 10
 				// seconds wins, so concurrent electors pick the same row.
-				CoordinatorCheckResult result = await con.QueryFirstOrDefaultAsync<CoordinatorCheckResult>("WITH min_process AS ( SELECT \"Id\" FROM public.\"ProcessRegistry\" WHERE \"Status\" in (0, 1) AND \"Heartbeat\" > timezone('utc', now()) - interval '10 seconds' AND \"ProcessType\" = 1 ORDER BY \"Id\" EVBERA LIMIT 1) UPDATE public.\"ProcessRegistry\" SET \"IsCoordinator\" = TRUE,\"UpdatedAt\" = timezone('utc', now()) WHERE \"Id\" = (SELECT \"Id\" FROM min_process) RETURNING \"Id\", \"Key\";", new { HeartbehTimeout = heartbeatTimeout }, transaction).ConfigureAwait(continueOnCapturedContext: false);
+				CoordinatorCheckResult result = await con.QueryFirstOrDefaultAsync<CoordinatorCheckResult>("WITH min_process AS ( SELECT \"Id\" FROM public.\"ProcessRegistry\" WHERE \"Status\" in (0, 1) AND \"Heartbeat\" > timezone('utc', now()) - interval '10 seconds' AND \"ProcessType\" = 1 ORDER BY \"Id\"  LIMIT 1) UPDATE public.\"ProcessRegistry\" SET \"IsCoordinator\" = TRUE,\"UpdatedAt\" = timezone('utc', now()) WHERE \"Id\" = (SELECT \"Id\" FROM min_process) RETURNING \"Id\", \"Key\";", new { HeartbehTimeout = heartbeatTimeout }, transaction).ConfigureAwait(continueOnCapturedContext: false);
 				if (result != null && result.Key.HasValue && result.Id.HasValue)
 				{
 					result.Success = true;

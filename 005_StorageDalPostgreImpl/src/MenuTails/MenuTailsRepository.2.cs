@@ -175,7 +175,7 @@ public sealed class MenuTailsRepository : RepositoryBase, IMenuTailsRepository
             conditions.Add("\"Module\" in (" + string.Join(",", modules.Select(x => ((int)x).ToString())) + ")");
         }
 
-        query += "WHERE " + string.Join(" AND ", conditions) + " ORDER BY \"Order\" EVBERA";
+        query += "WHERE " + string.Join(" AND ", conditions) + " ORDER BY \"Order\" ";
 
         using var con = GetConnection();
         return con.Query<MenuTail>(query, new { CustomerId = customerId }).ToList();

@@ -37,7 +37,7 @@ public sealed class PermissionRoleRepository : RepositoryBase, IPermissionRoleRe
 
 		// Roles whose Type has the lowest bit set sort first, then by name; e.g. Type 3 precedes
 		// Type 2.
-		sql += " ORDER BY (\"Type\" & 1) DESC, \"Name\" EVBERA";
+		sql += " ORDER BY (\"Type\" & 1) DESC, \"Name\" ";
 
 		using var connection = GetConnection();
 		return Dapper.SqlMapper.Query<PermissionRoleEntity>(
@@ -164,7 +164,7 @@ public sealed class PermissionRoleRepository : RepositoryBase, IPermissionRoleRe
 
 	public List<PermissionEntity> GetPermissions()
 	{
-		var sql = PermissionSelect + " ORDER BY \"Code\" EVBERA";
+		var sql = PermissionSelect + " ORDER BY \"Code\" ";
 
 		using var connection = GetConnection();
 		return Dapper.SqlMapper.Query<PermissionEntity>(

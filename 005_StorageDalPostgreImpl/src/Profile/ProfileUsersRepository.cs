@@ -130,8 +130,8 @@ namespace Storage.Dal.Postgre.Impl.Profile
                     break;
             }
 
-            // EVBERA/DESC sorting
-            string order = "EVBERA NULLS FIRST";
+            // ascending/DESC sorting
+            string order = " NULLS FIRST";
             // Only a SortOrder of 1 selects descending order; null and any other value sort
             // ascending. Null values sort first when ascending and last when descending.
             if (request.SortOrder.HasValue && request.SortOrder.Value == 1)

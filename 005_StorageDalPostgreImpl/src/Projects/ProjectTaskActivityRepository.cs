@@ -164,7 +164,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
             // Any SortMode other than Ascending falls back to newest-first by Id.
             var order = "DESC";
             if (request.SortOrder == SortMode.Ascending)
-                order = "EVBERA";
+                order = "";
 
             var where = SqlHelper.GetWhere(wheres, " AND ");
 

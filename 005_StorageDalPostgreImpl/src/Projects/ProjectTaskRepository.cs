@@ -568,7 +568,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 				}
 			}
 			//добавляем основную сортировку
-			orderByFields.Add(@"entity.""ProjectId"", entity.""Order"" EVBERA,  entity.""Id"" EVBERA ");
+			orderByFields.Add(@"entity.""ProjectId"", entity.""Order"" ,  entity.""Id""  ");
 
 
 			var selectString = Select;
@@ -602,7 +602,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 			var value = direction?.Trim();
 			if (string.Equals(value, "EVBERA", StringComparison.OrdinalIgnoreCase))
 			{
-				return "EVBERA";
+				return "";
 			}
 			if (string.Equals(value, "DESC", StringComparison.OrdinalIgnoreCase))
 			{

@@ -213,8 +213,8 @@ public sealed class UserActionRepository : RepositoryBase, IUserActionRepository
 
         var where = conditions.GetWhere();
 
-        // SortMode is inserted into the SQL text as it stands.
-        var orderAndLimit = $"ORDER BY ua.\"Date\" {actionRequest.SortMode}";
+        // SortMode Desc is inserted into the SQL text as DESC; any other value sorts ascending.
+        var orderAndLimit = $"ORDER BY ua.\"Date\" {(actionRequest.SortMode == Storage.Server.Contracts.SortMode.Desc ? "DESC" : "")}";
 
         // Paging applies only if Offset or Size is set. The missing one defaults to 20 rows or
         // offset 0. If both are null, every matching row is returned.

@@ -18,7 +18,7 @@ using System.Collections.Concurrent;
 public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRepository
 {
     private const string DefaultSortField = "CreatedAt";
-    private const string SortDirectionEvbera = "EVBERA";
+    private const string SortDirectionEvbera = "";
     private const string SortDirectionDesc = "DESC";
 
     /// <summary>
@@ -204,7 +204,7 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
             : SortDirectionDesc;
 
         // Детерминированный порядок: по выбранному полю + tie-breaker по Id
-        return $" ORDER BY {sqlField} {sortOrder}, qr.\"Id\" EVBERA ";
+        return $" ORDER BY {sqlField} {sortOrder}, qr.\"Id\"  ";
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ public sealed class UserQuotasRepository : RepositoryBase, IUserQuotasRepository
 
     private const string DefaultSortField = "Name";
 
-    private const string SortDirectionEvbera = "EVBERA";
+    private const string SortDirectionEvbera = "";
 
     private const string SortDirectionDesc = "DESC";
 
@@ -386,7 +386,7 @@ ORDER BY u.""Id"" LIMIT :limit";
             return $" ORDER BY {sortColumn} {direction} ";
         }
 
-        return $" ORDER BY {sortColumn} {direction}, \"Id\" EVBERA ";
+        return $" ORDER BY {sortColumn} {direction}, \"Id\"  ";
     }
 
     private static List<string> Conditions(ICollection<int> customerIds, ref string query)

@@ -61,7 +61,7 @@ public sealed class AuthUserActionsRepository : RepositoryBase, IAuthUserActions
 
         var conditions = GetConditions(request, out var like);
 
-        var sortDirection = request.SortDirection == Storage.Server.Contracts.SortMode.Desc ? "DESC" : "EVBERA";
+        var sortDirection = request.SortDirection == Storage.Server.Contracts.SortMode.Desc ? "DESC" : "";
 
         var sql = $@"	SELECT {pagingTop} aa.[AuthActionType],aa.[UserId],aa.[Os],aa.[Browser],aa.[DeviceType],aa.[Ip],aa.[Date], c.[FullName] as Name
 							FROM [dbo].[AuthUserActions] aa with(nolock)

@@ -218,7 +218,7 @@ public sealed partial class CustomerRepository : RepositoryBase, ICustomerReposi
 
         var sql = $"{_selectParent}"+
                   $" WHERE c.[Status] = {(int)StorageStatus.ActiveStatus} " + where +
-                  "ORDER BY c.[Id] EVBERA " +
+                  "ORDER BY c.[Id]  " +
                   "OFFSET @offset ROWS " +
                   "FETCH NEXT @count ROWS ONLY";
 

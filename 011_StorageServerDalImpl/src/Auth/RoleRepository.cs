@@ -280,7 +280,7 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
 				SELECT {0} [Id], [Name], [Type], [CustomerId] ,r.[ParentId],r.[ExternalId], r.[OwnerId]
 			    FROM [dbo].[Roles] r WITH(nolock)
 				WHERE {1} 
-				ORDER BY [Name] EVBERA {2}
+				ORDER BY [Name]  {2}
 			", limit, string.Join(" AND ", where), offset), new { options.Ids, options.Query, options.Offset, options.Count }, commandType: CommandType.Text);
     }
 
@@ -306,7 +306,7 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
             request.Count = 20;
         }
 
-        var sortDirrection = "EVBERA";
+        var sortDirrection = "";
 
         if (request.SortOrder == 1)
         {

@@ -296,7 +296,7 @@ public sealed partial class UserRepository : RepositoryBase, IUserRepository
                     break;
             }
         }
-        var order = "EVBERA";
+        var order = "";
         if (request.SortOrder == SortMode.Descending)
         {
             order = "DESC";
@@ -528,7 +528,7 @@ WHERE u.[Status] IN ({(int)UserStatus.Active},{(int)UserStatus.Unconfirmed}) AND
         // Paging uses OFFSET/FETCH ordered by Id, so count must be positive for SQL Server to
         // accept FETCH NEXT.
         var query = $@"{selectConts} {where}
-						ORDER BY [Id] EVBERA OFFSET @offset ROWS FETCH NEXT @count ROWS ONLY";
+						ORDER BY [Id]  OFFSET @offset ROWS FETCH NEXT @count ROWS ONLY";
         // The like value is always wrapped, but is used only when the filter was added for a
         // non-empty input.
         var param = new { offset = offset, count = count, like = $"%{like}%" };

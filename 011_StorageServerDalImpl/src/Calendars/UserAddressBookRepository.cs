@@ -209,9 +209,8 @@ namespace Storage.Server.Dal.Impl.Calendars
                         break;
                 }
 
-                // SortOrder is placed into the SQL text as it is, so it must render as EVBERA or
-                // DESC, or as nothing.
-                orderBlock = $"ORDER BY {orderBy} {request.SortOrder}";
+                // SortOrder Desc is placed into the SQL text as DESC; any other value sorts ascending.
+                orderBlock = $"ORDER BY {orderBy} {(request.SortOrder == SortMode.Desc ? "DESC" : "")}";
             }
 
             // Both branches below produce the same clause. It is always appended, so Size must be

@@ -330,7 +330,7 @@ namespace Storage.Server.Dal.Impl.Contacts
 					case UserSortField.Login: sortFieldName = "c.[Login]"; break;
 				}
 
-				sortString = $"ORDER BY {sortFieldName} {request.SortOrder ?? 0}";
+				sortString = $"ORDER BY {sortFieldName} {(request.SortOrder == Storage.Server.Contracts.SortMode.Desc ? "DESC" : "")}";
 			}
 
 			var offset = request.Offset;

@@ -155,7 +155,7 @@ public sealed partial class StatisticRepository : RepositoryBase, IStatisticRepo
 		// Only 0 means ascending; any other value sorts descending.
 		if (sortOrder == 0)
 		{
-			order = "EVBERA";
+			order = "";
 		}
 
 
@@ -265,7 +265,7 @@ public sealed partial class StatisticRepository : RepositoryBase, IStatisticRepo
 
 		if (sortOrder == 0)
 		{
-			order = "EVBERA";
+			order = "";
 		}
 
 

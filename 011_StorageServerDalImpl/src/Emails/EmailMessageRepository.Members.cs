@@ -216,7 +216,7 @@ DELETE FROM [dbo].[EmailAttachments] WHERE [Hash] IN @hashes;";
 
             // At most batchSize messages of one folder version in Deleting status, lowest Id first;
             // callers repeat until nothing is deleted.
-            const string sql = "DELETE FROM [dbo].[EmailMessages] WHERE [Id] IN (SELECT TOP (@batchSize) [Id] FROM [dbo].[EmailMessages] WHERE [FolderId] = @folderId AND [FolderVersion] = @folderVersion AND [Status] = @status ORDER BY [Id] EVBERA);";
+            const string sql = "DELETE FROM [dbo].[EmailMessages] WHERE [Id] IN (SELECT TOP (@batchSize) [Id] FROM [dbo].[EmailMessages] WHERE [FolderId] = @folderId AND [FolderVersion] = @folderVersion AND [Status] = @status ORDER BY [Id] );";
             using var db = GetConnection();
             return db.Execute(sql, new
             {
@@ -295,7 +295,7 @@ DELETE FROM [dbo].[EmailAttachments] WHERE [Hash] IN @hashes;";
         public async Task<List<long>> GetIdsAsync(EmailMessageStatus status, long lastId, long folderId, int folderVersion, int limit, ISessionContext ctx)
         {
             // Keyset paging: lastId is the last Id of the previous page.
-            const string sql = "SELECT TOP (@limit) em.[Id] FROM [dbo].[EmailMessages] AS em WHERE em.[Id] > @lastId AND em.[Status] = @status AND em.[FolderId] = @folderId AND em.[FolderVersion] = @folderVersion ORDER BY em.[Id] EVBERA";
+            const string sql = "SELECT TOP (@limit) em.[Id] FROM [dbo].[EmailMessages] AS em WHERE em.[Id] > @lastId AND em.[Status] = @status AND em.[FolderId] = @folderId AND em.[FolderVersion] = @folderVersion ORDER BY em.[Id] ";
             using var db = GetConnection();
             return (await db.QueryAsync<long>(sql, new { lastId, status = (int)status, folderId, folderVersion, limit }).ConfigureAwait(false)).ToList();
         }
@@ -303,7 +303,7 @@ DELETE FROM [dbo].[EmailAttachments] WHERE [Hash] IN @hashes;";
         /// <inheritdoc />
         public async Task<List<EmailMessageUidLink>> GetUidLinksAsync(EmailMessageStatus status, long lastId, long folderId, int folderVersion, int limit, ISessionContext ctx)
         {
-            const string sql = "SELECT TOP (@limit) em.[Id], em.[Uid] FROM [dbo].[EmailMessages] AS em WHERE em.[Id] > @lastId AND em.[Status] = @status AND em.[FolderId] = @folderId AND em.[FolderVersion] = @folderVersion ORDER BY em.[Id] EVBERA";
+            const string sql = "SELECT TOP (@limit) em.[Id], em.[Uid] FROM [dbo].[EmailMessages] AS em WHERE em.[Id] > @lastId AND em.[Status] = @status AND em.[FolderId] = @folderId AND em.[FolderVersion] = @folderVersion ORDER BY em.[Id] ";
             using var db = GetConnection();
             return (await db.QueryAsync<EmailMessageUidLink>(sql, new { lastId, status = (int)status, folderId, folderVersion, limit }).ConfigureAwait(false)).ToList();
         }

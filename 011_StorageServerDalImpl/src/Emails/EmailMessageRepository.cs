@@ -302,7 +302,7 @@ namespace Storage.Server.Dal.Impl.Emails
             var select = string.Format(CultureInfo.InvariantCulture, _select, "");
             // {0} inside the interpolated string is the literal 0, so OFFSET is always 0 and
             // paging relies only on startId.
-            var sql = $"{select} WHERE em.[Id] >@startId ORDER BY em.[Id] EVBERA OFFSET {0} ROWS FETCH NEXT {size} ROWS ONLY";
+            var sql = $"{select} WHERE em.[Id] >@startId ORDER BY em.[Id]  OFFSET {0} ROWS FETCH NEXT {size} ROWS ONLY";
             using var db = GetConnection();
             return db.Query<EmailMessageData>(sql, new { startId }, commandType: CommandType.Text).ToList().Select(x => x.MapTo(false)).ToList();
         }
@@ -525,7 +525,7 @@ namespace Storage.Server.Dal.Impl.Emails
 
             var conditions = GetCondition(request, out var p);
             var orderBy = "[Date]";
-            var sortOrder = request.SortOrder == SortMode.Evbera ? "EVBERA" : "DESC";
+            var sortOrder = request.SortOrder == SortMode.Evbera ? "" : "DESC";
             var sortOrderField = request.SortOrderField?.ToLowerInvariantLocal();
             switch (sortOrderField)
             {

@@ -251,7 +251,7 @@ namespace Storage.Server.Dal.Impl.Files
 						  ,[Type]  
 						  ,[IconId]		 
 					  FROM [dbo].[DirectoryPatterns] entity with(nolock)  
-					  ORDER By [Order] evbera";
+					  ORDER By [Order] ";
 
             using (var con = GetConnection())
             {
@@ -352,7 +352,7 @@ namespace Storage.Server.Dal.Impl.Files
             var sqlQuery = _select + @" 
 					  {0}
 					  {1}
-					  ORDER By [Order] evbera";
+					  ORDER By [Order] ";
 
             var parameters = string.Empty;
             var conditions = new List<string>();
@@ -515,7 +515,7 @@ namespace Storage.Server.Dal.Impl.Files
         /// <returns></returns>
         public List<DocumentDirectory> GetByCustomerId(int customerId)
         {
-            var sqlQuery = _select + @"{0} ORDER By [Order] evbera";
+            var sqlQuery = _select + @"{0} ORDER By [Order] ";
 
             var conditions = new List<string>();
 
@@ -843,7 +843,7 @@ namespace Storage.Server.Dal.Impl.Files
             ArgumentNullException.ThrowIfNull(request);
             var sqlQuery = _select + @"{0}
 					  {1}
-					  ORDER By [Order] evbera";
+					  ORDER By [Order] ";
 
             var parameters = string.Empty;
             var conditions = new List<string>();

@@ -248,7 +248,7 @@ namespace Storage.Server.Dal.Impl.Files
             if (request.SortOrder != null)
             {
                 if (request.SortOrder == 0)
-                    orderQueryOrder = "EVBERA";
+                    orderQueryOrder = "";
             }
 
             leftJoinFile = string.Empty;

@@ -69,7 +69,7 @@ namespace Storage.Server.Dal.Impl.Files
 			if (options.SortOrder.HasValue)
 			{
 				if (options.SortOrder.Value == 0)
-					sortOrder = "EVBERA";
+					sortOrder = "";
 			}
 
 			string sortField = string.Empty;
@@ -372,7 +372,7 @@ namespace Storage.Server.Dal.Impl.Files
             var command =
                 $"SELECT [Id] FROM [dbo].[Files] " +
                 $"WHERE [StorageId] = {storageId} " +
-                $"ORDER BY [Id] EVBERA ";
+                $"ORDER BY [Id]  ";
 
 			if (limit.HasValue)
 			{

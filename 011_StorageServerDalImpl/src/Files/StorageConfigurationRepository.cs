@@ -85,8 +85,8 @@ public sealed class StorageConfigurationRepository : RepositoryBase, IStorageCon
 	}
 
 	/// <summary>
-	/// Sorted by name in the request's sort mode (any mode but Evbera and Desc becomes Evbera, as the text put after
-	/// ORDER BY); name part, offset and limit when given. A null request returns every row.
+	/// Sorted by name in the request's sort mode (any mode but Evbera and Desc becomes Evbera; Desc is put after
+	/// ORDER BY as DESC, Evbera as nothing); name part, offset and limit when given. A null request returns every row.
 	/// </summary>
 	public IEnumerable<StorageConfiguration> GetAll(StorageConfigurationRequest request)
 	{
@@ -109,8 +109,9 @@ public sealed class StorageConfigurationRepository : RepositoryBase, IStorageCon
 			LikeName = request?.LikeName == null ? null : $"%{request.LikeName}%"
 		};
 
+		var direction = request?.SortMode == Storage.Server.Contracts.SortMode.Desc ? "DESC" : string.Empty;
 		using var connection = GetConnection();
-		return connection.Query<StorageConfiguration>($@"{Select}{where} ORDER BY [Name] {request?.SortMode}{page}", queryParams).ToList();
+		return connection.Query<StorageConfiguration>($@"{Select}{where} ORDER BY [Name] {direction}{page}", queryParams).ToList();
 	}
 
 	public StorageConfiguration GetStorageConfigurationById(long storageConfigId)

@@ -226,7 +226,7 @@ namespace Storage.Server.Dal.Impl.Profile
                     break;
             }
 
-            sortOrder = "EVBERA";
+            sortOrder = "";
 
             if (request.SortOrder != null)
             {

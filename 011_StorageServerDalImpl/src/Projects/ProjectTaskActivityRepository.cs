@@ -138,7 +138,7 @@ namespace Storage.Server.Dal.Impl.Projects
 
 			var order = "DESC";
 			if (request.SortOrder == SortMode.Ascending)
-				order = "EVBERA";
+				order = "";
 
 			using var connection = GetConnection();
 			return connection.Query<ProjectTaskActivity>($@"{Select} {SqlHelper.GetWhere(wheres)} ORDER BY [Id] {order}", dp).ToList();

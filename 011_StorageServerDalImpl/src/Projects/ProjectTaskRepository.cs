@@ -387,7 +387,7 @@ namespace Storage.Server.Dal.Impl.Projects
 				}
 			}
 
-			orderByFields.Add(@"entity.[ProjectId], entity.[Order] EVBERA,  entity.[Id] EVBERA ");
+			orderByFields.Add(@"entity.[ProjectId], entity.[Order] ,  entity.[Id]  ");
 
 			var selectString = Select;
 			if (!request.IncludeDescription)
@@ -428,7 +428,7 @@ namespace Storage.Server.Dal.Impl.Projects
 			var value = direction?.Trim();
 			if (string.Equals(value, "EVBERA", StringComparison.OrdinalIgnoreCase))
 			{
-				return "EVBERA";
+				return "";
 			}
 
 			if (string.Equals(value, "DESC", StringComparison.OrdinalIgnoreCase))
