@@ -1,3 +1,6 @@
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Tests.Host;
@@ -54,5 +57,71 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
         Assert.Equal(400, (int)response.StatusCode);
         Assert.Equal(51018, (int)error["AppErrorCode"]);
         Assert.Equal("EmptyCustomerName", (string)error["Message"]);
+    }
+    /// <summary>A company registered the README's way with a unique name and owner e-mail; answers the owner's e-mail.</summary>
+    private async Task<(string Email, int CustomerId)> RegisterAsync(HttpClient client)
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var email = "owner-" + tag + "@example.test";
+        using var response = await client.PostAsync("/api/v2/Customer/Register", new StringContent(JsonConvert.SerializeObject(new
+        {
+            company = "Bakery " + tag,
+            owner = new { email, password = OwnerPassword, firstName = "Olga", surname = "Owner" }
+        }), Encoding.UTF8, "application/json"));
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == System.Net.HttpStatusCode.OK, (int)response.StatusCode + " " + body);
+        return (email, (int)JToken.Parse(body)["id"]);
+    }
+
+    private const string OwnerPassword = "Owner-pass1";
+
+    private static async Task<(int Status, JToken Body)> SendAsync(HttpClient client, HttpMethod method, string url,
+        AuthenticationHeaderValue auth, string json = null)
+    {
+        using var request = new HttpRequestMessage(method, url) { Headers = { Authorization = auth } };
+        if (json != null)
+        {
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        }
+        using var response = await client.SendAsync(request);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + body);
+        return ((int)response.StatusCode, JToken.Parse(body));
+    }
+
+    private static AuthenticationHeaderValue Basic(string email) =>
+        new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + OwnerPassword)));
+
+    /// <summary>
+    /// Job 11 and 13: a company registered on the anonymous route gets its owner (the Admin role linked to the shipped
+    /// system permission role, sql/024); the owner signs in with Basic at once and reads GET /api/v1/User with that
+    /// role, makes a confidential OAuth client that allows the password grant, and signs in with grant_type=password.
+    /// </summary>
+    [Fact]
+    public async Task RegisteredOwnerSignsInWithBasicAndThePasswordGrant()
+    {
+        using var client = _factory.CreateClient();
+        var (email, customerId) = await RegisterAsync(client);
+
+        var (_, user) = await SendAsync(client, HttpMethod.Get, "/api/v1/User", Basic(email));
+        Assert.Equal(email, (string)user["email"]);
+        var role = Assert.Single(user["roles"]);
+        Assert.Equal((int)RoleType.Admin, (int)role["type"]);
+        Assert.Equal(customerId, (int)role["customerId"]);
+        Assert.NotNull((long?)role["permissionRoleId"]);
+
+        var clientId = "owner-client-" + Guid.NewGuid().ToString("N")[..8];
+        var (_, oauthClient) = await SendAsync(client, HttpMethod.Post, "/api/v1/OAuthClients", Basic(email),
+            JsonConvert.SerializeObject(new { name = clientId, clientId, clientType = 0, allowPasswordGrant = true }));
+        using var tokenResponse = await client.PostAsync("/api/v2/OAuth20/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "password", ["client_id"] = clientId, ["client_secret"] = (string)oauthClient["clientSecret"],
+            ["user_name"] = email, ["password"] = OwnerPassword
+        }));
+        var token = JToken.Parse(await tokenResponse.Content.ReadAsStringAsync());
+        Assert.True(tokenResponse.IsSuccessStatusCode, token.ToString());
+        var (_, byToken) = await SendAsync(client, HttpMethod.Get, "/api/v1/User",
+            new AuthenticationHeaderValue("Bearer", (string)token["access_token"]));
+        Assert.Equal((long)user["id"], (long)byToken["id"]);
     }
 }

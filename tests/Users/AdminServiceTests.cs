@@ -15,7 +15,7 @@ namespace Storage.Server.Tests.Users;
 public class AdminServiceTests
 {
     [Fact]
-    public void AdminRightsFollowRoleTypesCustomerTreeAndSystemCustomerPermissionRoles()
+    public void AdminRightsFollowRoleTypesCustomerTreeAndSystemAdminPermissionRoles()
     {
         var customers = new CustomerRepository(Database.Provider);
         var parent = customers.Add(new Customer { Title = "parent-" + Guid.NewGuid().ToString("N"), Company = "test" });
@@ -27,12 +27,17 @@ public class AdminServiceTests
         var systemAdmin = permissionRoles.Add(new PermissionRoleEntity
         {
             Name = "sys-" + Guid.NewGuid().ToString("N"), Description = "", CreatedAt = now, UpdatedAt = now,
-            Type = PermissionRoleType.System | PermissionRoleType.Customer
+            Type = PermissionRoleType.System | PermissionRoleType.Admin
         });
         var systemOnly = permissionRoles.Add(new PermissionRoleEntity
         {
             Name = "sys-only-" + Guid.NewGuid().ToString("N"), Description = "", CreatedAt = now, UpdatedAt = now,
             Type = PermissionRoleType.System
+        });
+        var systemCustomer = permissionRoles.Add(new PermissionRoleEntity
+        {
+            Name = "sys-customer-" + Guid.NewGuid().ToString("N"), Description = "", CreatedAt = now, UpdatedAt = now,
+            Type = PermissionRoleType.System | PermissionRoleType.Customer
         });
 
         var tree = new CustomerTreeService(NullLoggerFactory.Instance, customers, new SystemClock());
@@ -49,12 +54,15 @@ public class AdminServiceTests
         Assert.True(service.IsAdmin(parentAdmin, child.Id));
         Assert.False(service.IsAdmin(parentAdmin, other.Id));
 
-        // A permission role needs both the System and the Customer flag, and counts for its own customer only.
+        // A permission role needs both the System and the Admin flag, and counts for its own customer only; the
+        // all-users role's System | Customer makes no administrator.
         Assert.True(service.IsAdmin(new[] { new Role { Id = 5, CustomerId = child.Id, PermissionRoleId = systemAdmin.Id } }, child.Id));
         Assert.False(service.IsAdmin(new[] { new Role { Id = 6, CustomerId = parent.Id, PermissionRoleId = systemAdmin.Id } }, child.Id));
         Assert.False(service.IsAdmin(new[] { new Role { Id = 7, CustomerId = child.Id, PermissionRoleId = systemOnly.Id } }, child.Id));
+        Assert.False(service.IsAdmin(new[] { new Role { Id = 8, CustomerId = child.Id, PermissionRoleId = systemCustomer.Id } }, child.Id));
 
         permissionRoles.Delete(systemAdmin.Id);
         permissionRoles.Delete(systemOnly.Id);
+        permissionRoles.Delete(systemCustomer.Id);
     }
 }

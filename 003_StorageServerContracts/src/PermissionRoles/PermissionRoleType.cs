@@ -22,7 +22,7 @@ namespace Storage.Server.Contracts.PermissionRoles
         Unknown = None,
         /// <summary>A role made by hand through PermissionRoleService: an ordinary role of no special type.</summary>
         Manual = None,
-        /// <summary>A customer's role (System | Customer is a customer's system administrator in AdminService); a new flag.</summary>
+        /// <summary>A customer's role (System | Customer is the permission role of a customer's all-users role in RoleService); a new flag.</summary>
         Customer = 16,
         /// <summary>Full access to the global customer zone (CustomerScopeAccessService); a new flag.</summary>
         GlobalCustomerZoneFullAccess = 32,

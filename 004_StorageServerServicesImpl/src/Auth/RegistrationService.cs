@@ -379,7 +379,10 @@ public sealed class RegistrationService : IRegistrationService
         var roles = _roleService.GetByCustomer(new List<int> { customerResult.Id });
         var adminRoles = roles.Where(x => x.Type == RoleType.Admin).Select(x => x.Id).ToList();
         if (adminRoles.FastAny())
+        {
             _roleRepository.AddUserRole(user.Id, adminRoles);
+            _roleService.ResetUserCache(user.Id);
+        }
 
         var tariff = _paymentTariffRepository.GetAll().FirstOrDefault(x => x.Id > 0 && x.Type == PaymentTariffType.Free);
 

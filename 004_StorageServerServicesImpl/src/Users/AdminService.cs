@@ -143,8 +143,9 @@ public sealed class AdminService : IAdminService, IDisposable
 
     private static bool IsSystemAdminPermissionRole(long permissionRoleId, Dictionary<long, PermissionRoleType> permissionRoleTypes)
     {
-        // Both flags must be set; a type with only Customer or only System does not count.
-        const PermissionRoleType systemAdmin = PermissionRoleType.Customer | PermissionRoleType.System;
+        // Both flags must be set; a type with only Admin or only System does not count. System | Admin is the permission
+        // role RoleService gives a customer's Admin role (System | Customer is the customer's all-users role).
+        const PermissionRoleType systemAdmin = PermissionRoleType.Admin | PermissionRoleType.System;
         return permissionRoleTypes.TryGetValue(permissionRoleId, out var permissionRoleType) && (permissionRoleType & systemAdmin) == systemAdmin;
     }
 
