@@ -124,4 +124,19 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
             new AuthenticationHeaderValue("Bearer", (string)token["access_token"]));
         Assert.Equal((long)user["id"], (long)byToken["id"]);
     }
+
+    /// <summary>
+    /// Job 9: the v1 profile list of a registered owner holds the users of the owner's customer only (the controller
+    /// set the customer under a name the repository does not read, and every customer's users were listed).
+    /// </summary>
+    [Fact]
+    public async Task OwnersProfileListV1HoldsItsCustomerOnly()
+    {
+        using var client = _factory.CreateClient();
+        var (email, _) = await RegisterAsync(client);
+
+        var (_, list) = await SendAsync(client, HttpMethod.Post, "/api/v1/Profile/Users", Basic(email), "{\"count\":10,\"offset\":0}");
+        Assert.Equal(1, (int)list["totalCount"]);
+        Assert.Equal(email, (string)Assert.Single(list["users"])["email"]);
+    }
 }

@@ -326,7 +326,7 @@ namespace Storage.Server.Controllers.Controllers
             var filters = request.Filters;
             var conditions = new ProfileUserConditions
             {
-                CustomerId = CurrentUser.CustomerId,
+                CustomerIds = new List<int> { CurrentUser.CustomerId },
                 Count = request.Count,
                 Offset = request.Offset,
                 SortOrder = request.SortOrder,
