@@ -139,4 +139,16 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
         Assert.Equal(1, (int)list["totalCount"]);
         Assert.Equal(email, (string)Assert.Single(list["users"])["email"]);
     }
+
+    /// <summary>
+    /// Job 11: Settings/setssl reads every module address it rewrites; with them shipped (sql/025) a super user's call
+    /// answers 200 instead of stopping on the first unset one (value=false leaves http addresses as they are).
+    /// </summary>
+    [Fact]
+    public async Task SetSslFindsEveryModuleAddress()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var answer = await admin.SendAsync(HttpMethod.Get, "/api/v1/Settings/setssl?value=false");
+        Assert.True(answer.Status == 200, answer.Status + " " + answer.Body);
+    }
 }
