@@ -80,8 +80,12 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 
     // The bus handlers of 009 and of the chat server (008), resolved per message.
     container.RegisterAssemblyTypes(Assembly.Load("Storage.Server.Processing"), typeof(TcpChatServer).Assembly)
+        .Where(t => t != typeof(Storage.Server.Processing.Handlers.IndexingContactMessageHandler))
         .AsClosedTypesOf(typeof(IMessageHandler<>))
         .InstancePerDependency();
+    // The contact indexing handler indexes small batches on a thread of its own that its Dispose stops: one instance.
+    container.RegisterType<Storage.Server.Processing.Handlers.IndexingContactMessageHandler>()
+        .As<IMessageHandler<Storage.Server.Contracts.Messages.IndexingContactMessage>>().SingleInstance();
 
     // The 006 web layer: its services, the partial upload store, the permission resolvers.
     container.RegisterAssemblyTypes(controllersAssembly)

@@ -112,8 +112,7 @@ public class StandInJobsTests : IClassFixture<HostFactory>
     /// <summary>
     /// Search over the stand-in (Bsa.Search): a contact saved through the host's ContactService is indexed in the
     /// in-process contacts index (MemoryContactsIndexingService, as 002's ApiContainerInstaller registers it), a word of
-    /// its name finds it there and through ContactService.Search, another word finds nothing. (The reindex route,
-    /// ReindexController → bus → ReindexContactMessageHandler, stops on the given SQL of ContactRepository.GetAll.)
+    /// its name finds it there and through ContactService.Search, another word finds nothing.
     /// </summary>
     [Fact]
     public void SavedContactIsFoundThroughTheSearchIndex()
@@ -133,5 +132,33 @@ public class StandInJobsTests : IClassFixture<HostFactory>
         Assert.Equal(saved.Id, Assert.Single(index.Search("searchable " + word[..9])));
         Assert.Empty(index.Search("Nomatch" + suffix));
         Assert.Equal(saved.Id, Assert.Single(contacts.Search(new ContactSearchRequest { Query = word })).Id);
+    }
+
+    /// <summary>
+    /// The contact reindex: ReindexController publishes the message, ReindexContactMessageHandler empties the index
+    /// and pages through ContactRepository.GetAll into the indexing handler, so a contact renamed in the database
+    /// alone is found under its new name, and no longer under the old one.
+    /// </summary>
+    [Fact]
+    public async Task ContactReindexReadsTheContactsOfTheDatabase()
+    {
+        var index = _factory.Services.GetRequiredService<IContactsIndexingService>();
+        _factory.Services.GetRequiredService<IContactService>();
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var (before, after) = ("Reindexed" + Guid.NewGuid().ToString("N")[..10], "Renamed" + Guid.NewGuid().ToString("N")[..10]);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var id = connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""Contacts"" (""FullName"", ""FirstName"", ""Login"", ""Type"", ""State"", ""Uid"")
+              VALUES (:before, :before, :before, 0, :state, :uid) RETURNING ""Id""",
+            new { before, state = ContactStateConstants.Active, uid = Guid.NewGuid() });
+
+        Assert.Equal(200, (await admin.SendAsync(HttpMethod.Get, "/api/v1/Reindex/Contact")).Status);
+        Assert.Equal(id, Assert.Single(await PollAsync(_ => index.Search(before), ids => ids.Count > 0)));
+
+        connection.Execute(@"UPDATE public.""Contacts"" SET ""FullName"" = :after, ""FirstName"" = :after, ""Login"" = :after WHERE ""Id"" = :id", new { after, id });
+        Assert.Empty(index.Search(after));
+        Assert.Equal(200, (await admin.SendAsync(HttpMethod.Get, "/api/v1/Reindex/Contact")).Status);
+        Assert.Equal(id, Assert.Single(await PollAsync(_ => index.Search(after), ids => ids.Count > 0)));
+        Assert.Empty(index.Search(before));
     }
 }
