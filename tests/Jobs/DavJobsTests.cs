@@ -26,14 +26,15 @@ public class DavJobsTests : IClassFixture<HostFactory>
     public DavJobsTests(HostFactory factory) => _factory = factory;
 
     /// <summary>
-    /// Job 4: a calendar made by MKCALENDAR is listed in the calendar home; an event PUT into it comes back whole by
-    /// calendar-multiget and is listed by the calendar's GET.
+    /// Job 4: a calendar made by MKCALENDAR for a user who has a main calendar is listed in the calendar home beside
+    /// it; an event PUT into it comes back whole by calendar-multiget and is listed by the calendar's GET.
     /// </summary>
     [Fact]
     public async Task CalDavEventPutIsReadBack()
     {
         var client = new SignedInClient(_factory);
         using var http = _factory.CreateClient();
+        var main = (string)Newtonsoft.Json.Linq.JArray.Parse((await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars")).Body).Single()["uid"];
 
         var calendarId = Guid.NewGuid().ToString();
         var made = await SendAsync(http, client, "MKCALENDAR", "/api/v1/caldav/" + calendarId, null,
@@ -43,8 +44,10 @@ public class DavJobsTests : IClassFixture<HostFactory>
         var home = await SendAsync(http, client, "PROPFIND", "/api/v1/caldav/calendars/", Depth1,
             "<d:propfind xmlns:d=\"DAV:\"><d:prop><d:resourcetype/><d:displayname/></d:prop></d:propfind>", "application/xml");
         Assert.True(home.Status == 207, home.Status + " " + home.Body);
-        var calendar = XDocument.Parse(home.Body).Descendants(D + "response").Single(r => r.Descendants(C + "calendar").Any());
-        Assert.Equal("/api/v1/caldav/" + calendarId + "/", calendar.Element(D + "href")!.Value);
+        var calendars = XDocument.Parse(home.Body).Descendants(D + "response").Where(r => r.Descendants(C + "calendar").Any()).ToList();
+        Assert.Equal(2, calendars.Count);
+        Assert.Contains(calendars, r => r.Element(D + "href")!.Value == "/api/v1/caldav/" + main + "/");
+        var calendar = calendars.Single(r => r.Element(D + "href")!.Value == "/api/v1/caldav/" + calendarId + "/");
         Assert.Equal("Team " + client.Name, calendar.Descendants(D + "displayname").Single().Value);
 
         var uid = Guid.NewGuid().ToString();

@@ -162,7 +162,8 @@ public sealed class DavCalendarService
         var calendar = _calendarService.Save(new Storage.Server.Contracts.Entities.Calendar.Calendar
         {
             Uid = id,
-            Name = name
+            Name = name,
+            Type = CalendarType.User
         }, u, context);
         var item = MapItem(calendar);
         SetAccessRights(u, calendar, item);
