@@ -2,7 +2,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Xml.Linq;
 using DevGroup.CardDav;
-using DevGroup.CardDav.Model.VCard;
 using Microsoft.Extensions.DependencyInjection;
 using Storage.Server.Dal.Addresses.Entities;
 using Storage.Server.Services.Emails;
@@ -76,8 +75,9 @@ public class DavJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
-    /// Job 5: a vCard that the CardDAV server hands to its write side for the user's personal book is stored as a link
-    /// of that book to a contact made from the card, read back through the address book service.
+    /// Job 5: a vCard PUT into the user's personal book is stored as a link of that book to a contact made from the card,
+    /// read back through the address book service; PROPFIND lists it, addressbook-multiget and addressbook-query
+    /// answer it, and GET answers the card.
     /// </summary>
     [Fact]
     public async Task CardDavCardIsStoredInThePersonalBook()
@@ -94,9 +94,12 @@ public class DavJobsTests : IClassFixture<HostFactory>
             .OfType<UserAddressBook>().Single(b => b.OwnerId == client.UserId && b.Type == UserAddressBookType.Private);
 
         var email = "anna-" + client.Name + "@example.test";
-        var card = VCardDocument.ParseSingle("BEGIN:VCARD\r\nVERSION:3.0\r\nFN:Anna Ivanova\r\nN:Ivanova;Anna;;;\r\nEMAIL;TYPE=INTERNET:" + email +
-                                             "\r\nTEL;TYPE=CELL:+79000000000\r\nORG:Example;Sales\r\nTITLE:Manager\r\nEND:VCARD\r\n");
-        var uid = services.GetRequiredService<IAddressBookCardWriter>().SaveCard(book, "new-card", card, principal);
+        var bookHref = "/api/v1/carddav/addressbooks/" + book.Id;
+        var put = await SendAsync(http, client, "PUT", bookHref + "/new-card.vcf", null,
+            "BEGIN:VCARD\r\nVERSION:3.0\r\nFN:Anna Ivanova\r\nN:Ivanova;Anna;;;\r\nEMAIL;TYPE=INTERNET:" + email +
+            "\r\nTEL;TYPE=CELL:+79000000000\r\nORG:Example;Sales\r\nTITLE:Manager\r\nEND:VCARD\r\n", "text/vcard");
+        Assert.True(put.Status == 201, put.Status + " " + put.Body);
+        var uid = put.Location![(bookHref.Length + 1)..^".vcf".Length];
 
         var user = ((Storage.Server.Services.CardDav.CardDavPrincipal)principal).User;
         var link = services.GetRequiredService<IAddressBookService>().GetLinkById(long.Parse(uid), user);
@@ -106,6 +109,21 @@ public class DavJobsTests : IClassFixture<HostFactory>
         Assert.Equal("Example", link.Company);
         Assert.Equal("Sales", link.Department);
         Assert.Equal("Manager", link.Position);
+
+        var listed = await SendAsync(http, client, "PROPFIND", bookHref, Depth1, null, null);
+        Assert.Contains("<d:href>" + put.Location + "</d:href>", listed.Body);
+        var multiget = await SendAsync(http, client, "REPORT", bookHref, Depth1,
+            "<c:addressbook-multiget xmlns:d=\"DAV:\" xmlns:c=\"urn:ietf:params:xml:ns:carddav\"><d:prop><c:address-data/></d:prop>" +
+            "<d:href>" + put.Location + "</d:href></c:addressbook-multiget>", "application/xml");
+        Assert.Contains("EMAIL:" + email, XDocument.Parse(multiget.Body).Descendants(Card + "address-data").Single().Value);
+        var query = await SendAsync(http, client, "REPORT", bookHref, Depth1,
+            "<c:addressbook-query xmlns:d=\"DAV:\" xmlns:c=\"urn:ietf:params:xml:ns:carddav\"><d:prop><d:getetag/></d:prop><c:filter>" +
+            "<c:prop-filter name=\"EMAIL\"><c:text-match match-type=\"equals\">" + email + "</c:text-match></c:prop-filter></c:filter></c:addressbook-query>",
+            "application/xml");
+        Assert.Equal(put.Location, XDocument.Parse(query.Body).Descendants(D + "href").Single().Value);
+        var card = await SendAsync(http, client, "GET", put.Location, null, null, null);
+        Assert.True(card.Status == 200, card.Status + " " + card.Body);
+        Assert.Contains("EMAIL:" + email, card.Body);
     }
 
     private static async Task<(int Status, string Body, string? Location)> SendAsync(HttpClient http, SignedInClient client, string method,
