@@ -98,9 +98,10 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
     private static string Json(object value) => Newtonsoft.Json.JsonConvert.SerializeObject(value);
 
     /// <summary>
-    /// Job 6: a user links the local mailbox alice@storage.local (a wrong password is refused by the IMAP check), sends a
-    /// message to it, and finds it in the mailbox's inbox: out through the outbox and SMTP (postfix), back through the
-    /// inbox fetch over IMAP (dovecot, which gives the mailbox its Drafts and Sent: scripts/mail-setup.sh).
+    /// Job 6: a user links the local mailbox alice@storage.local (a wrong password is refused by the IMAP check; the
+    /// answer gives the new mailbox's id, which its folders carry), sends a message to it, and finds it in the mailbox's
+    /// inbox listed in both orders: out through the outbox and SMTP (postfix), back through the inbox fetch over IMAP
+    /// (dovecot, which gives the mailbox its Drafts and Sent: scripts/mail-setup.sh).
     /// </summary>
     [Fact]
     public async Task MessageSentFromALinkedMailboxIsListedInItsInbox()
@@ -123,9 +124,9 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
         var mailbox = Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/SaveExistsUserEmail", Json(Link("alice-password"))));
         Assert.Equal(user.UserId, (long)mailbox["userId"]);
 
-        // The user's only mailbox: the answer's id is 0, since the given insert SQL selects the row of id 0 after it.
         var folders = Parse(await user.SendAsync(HttpMethod.Get, "/api/v1/Email/Folders"));
         var inbox = folders.Single(f => (int)f["type"] == 1);
+        Assert.Equal((long)mailbox["id"], (long)inbox["userEmailId"]);
 
         var subject = "route job " + user.Name + " " + Guid.NewGuid().ToString("N")[..8];
         var sent = Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/Send", Json(new
@@ -134,15 +135,21 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
         })));
         Assert.Equal(user.UserId, (long)sent["ownerId"]);
 
-        JToken received = null;
+        // sortOrder=0 lists the newest first, 1 (the default) the oldest first: the message is among the last ten either way.
+        JToken received = null, list = null;
         for (var i = 0; i < 120 && received == null; i++)
         {
             await Task.Delay(500);
-            var list = Parse(await user.SendAsync(HttpMethod.Get,
-                $"/api/v1/Email/Messages?folderId={(long)inbox["id"]}&size=500&withoutHtmlBody=true"));
+            list = Parse(await user.SendAsync(HttpMethod.Get,
+                $"/api/v1/Email/Messages?folderId={(long)inbox["id"]}&size=10&sortOrder=0&withoutHtmlBody=true"));
             received = list["items"].FirstOrDefault(m => (string)m["subject"] == subject);
         }
         Assert.NotNull(received);
+        var oldestFirst = Parse(await user.SendAsync(HttpMethod.Get,
+            $"/api/v1/Email/Messages?folderId={(long)inbox["id"]}&offset={Math.Max(0, (int)list["count"] - 10)}&size=20&sortOrder=1&withoutHtmlBody=true"));
+        Assert.Contains(oldestFirst["items"], m => (string)m["subject"] == subject);
+        Assert.Equal(list["items"].Select(m => (DateTime)m["date"]).OrderByDescending(d => d), list["items"].Select(m => (DateTime)m["date"]));
+        Assert.Equal(oldestFirst["items"].Select(m => (DateTime)m["date"]).OrderBy(d => d), oldestFirst["items"].Select(m => (DateTime)m["date"]));
         Assert.Equal("alice@storage.local", (string)received["fromAddress"]);
         Assert.Equal("sent by " + user.Name, ((string)received["body"]).Trim());
         Assert.Equal(user.UserId, (long)received["ownerId"]);

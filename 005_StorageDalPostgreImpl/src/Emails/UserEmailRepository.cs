@@ -193,12 +193,12 @@ namespace Storage.Dal.Postgre.Impl.Emails
             using (var connection = GetConnection())
             {
                 // The INSERT runs only when no row has this Id yet, so the same statement does not
-                // create a duplicate. The trailing SELECT supplies the scalar that ExecuteScalar
-                // reads.
+                // create a duplicate. Its RETURNING supplies the scalar that ExecuteScalar reads (the
+                // new row's id).
                 string query =
                     " INSERT INTO public.\"UserEmails\"  (\"Login\" ,\"Email\" ,\"Password\",\"UserId\",\"ImapServer\",\"ImapConnectionType\",\"ImapPort\",\"SmtpServer\",\"SmtpPort\",\"SmtpConnectionType\",\"PopServer\",\"PopPort\",\"PopConnectionType\",\"ServerId\",\"Type\",\"ParentId\",\"EmailOrigin\") " +
                         " SELECT :Login,:Email,:Password,:UserId,:ImapServer,:ImapConnectionType,:ImapPort,:SmtpServer,:SmtpPort,:SmtpConnectionType,:PopServer,:PopPort,:PopConnectionType,:ServerId,:Type,:ParentId,:EmailOrigin WHERE NOT EXISTS(SELECT \"Id\" FROM public.\"UserEmails\" AS c " +
-                        " WHERE c.\"Id\"=:Id); SELECT \"Id\" FROM public.\"UserEmails\" AS c  " +
+                        " WHERE c.\"Id\"=:Id) RETURNING \"Id\"; SELECT \"Id\" FROM public.\"UserEmails\" AS c  " +
                         " WHERE c.\"Id\"=:Id";
                 // A positive Id switches to an UPDATE of every column. That update also clears the
                 // IMAP auth failure count, block flag and error, so saving an account unblocks it.
