@@ -138,6 +138,29 @@ public class ChatContactsJobsTests : IClassFixture<HostFactory>
         Assert.DoesNotContain("@example.test", body);
     }
 
+    /// <summary>
+    /// An invitation with a groupUid (InviteContact, InviteContacts) stores each contact's pending chat invitation once
+    /// (ChatInviteRepository.Save reads its rows as arrays on PostgreSQL).
+    /// </summary>
+    [Fact]
+    public async Task InvitationsWithAGroupAreStoredAsChatInvitesOnce()
+    {
+        var a = User();
+        var b = User();
+        var c = User();
+        var group = "group-" + Guid.NewGuid().ToString("N");
+        Task<long> Invites(long contact) => WaitFor(1L,
+            @"SELECT COUNT(*) FROM public.""ChatInvites"" WHERE ""GroupUid"" = :group AND ""ContactId"" = :contact AND ""OwnerUserId"" = :owner",
+            new { group, contact, owner = a.UserId });
+
+        Assert.Equal((200, "true"), await a.SendAsync(HttpMethod.Get, $"/api/v2/ChatContacts/InviteContact?id={ContactId(b)}&groupUid={group}"));
+        Assert.Equal(1L, await Invites(ContactId(b)));
+        Assert.Equal((200, "true"), await a.SendAsync(HttpMethod.Post,
+            $"/api/v2/ChatContacts/InviteContacts?ids={ContactId(b)}&ids={ContactId(c)}&groupUid={group}"));
+        Assert.Equal(1L, await Invites(ContactId(c)));
+        Assert.Equal(1L, await Invites(ContactId(b)));
+    }
+
     /// <summary>InviteContacts answers false when no invitation (no body, or no ids) is given.</summary>
     [Fact]
     public async Task InviteContactsWithoutIdsAnswersFalse()

@@ -34,27 +34,22 @@ public class ChatInviteRepository(IConnectionProvider connectionProvider)
     public void Save(List<ChatInviteEntity> request)
     {
         if (request == null) return;
-        var idsTableParameter =
-            request.Select(x => new
-                {
-                    groupUid = x.GroupUid,
-                    contactId = x.ContactId,
-                    ownerUserId = x.OwnerUserId
-                })
-                .ToDataTable()
-                .AsTableValuedParameter($"public.\"{ConstsDatabase.Tables.CHAT_INVITE_TYPE}\"");
-
+        // PostgreSQL has no table-valued parameters: the rows go in as arrays, read as the table IdsTable.
         var parameters = new
         {
-            IdsTable = idsTableParameter
+            GroupUids = request.Select(x => x.GroupUid).ToArray(),
+            ContactIds = request.Select(x => x.ContactId).ToArray(),
+            OwnerUserIds = request.Select(x => x.OwnerUserId).ToArray()
         };
 
         // DISTINCT removes repeats in the batch, and NOT EXISTS skips pairs already stored.
         // OwnerUserId does not take part in the match, so the owner of an existing pair is kept.
-        const string query = $"INSERT INTO public.{ConstsDatabase.Tables.CHAT_INVITE} " +
+        const string query = "WITH IdsTable AS (SELECT * FROM unnest(:GroupUids, :ContactIds, :OwnerUserIds)" +
+                             " AS r(\"GroupUid\", \"ContactId\", \"OwnerUserId\")) " +
+                             $"INSERT INTO public.{ConstsDatabase.Tables.CHAT_INVITE} " +
                              " (\"GroupUid\", \"ContactId\", \"OwnerUserId\" ) " +
                              " SELECT DISTINCT t.\"GroupUid\", t.\"ContactId\", t.\"OwnerUserId\" " +
-                             " FROM :IdsTable AS t " +
+                             " FROM IdsTable AS t " +
                              " WHERE NOT EXISTS (SELECT \"GroupUid\" " + $"FROM public.{ConstsDatabase.Tables.CHAT_INVITE} AS i " +
                              "  WHERE i.\"GroupUid\" = t.\"GroupUid\" " +
                              "     AND i.\"ContactId\" = t.\"ContactId\" ) ";
