@@ -4,6 +4,9 @@ using Dapper;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Dal;
+using Storage.Server.Dal.Files;
+using Storage.Server.Dal.Files.Entities;
+using Microsoft.Extensions.DependencyInjection;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
@@ -66,6 +69,19 @@ public class FileJobsTests : IClassFixture<HostFactory>
         Assert.Equal(folderId, (long)folder["id"]);
         var document = Assert.Single(folder["documents"]);
         Assert.Equal((id, "listed.txt", 6L), ((long)document["id"], (string)document["name"], (long)document["size"]));
+    }
+
+    /// <summary>The document counters of a folder, asked for one owner (DocumentRepository.GetCountGroup), count their documents.</summary>
+    [Fact]
+    public async Task FolderCountersOfAnOwnerCountTheirDocuments()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder();
+        await UploadAsync(client, folderId, "counted.txt", System.Text.Encoding.UTF8.GetBytes("counted"));
+
+        var counters = _factory.Services.GetRequiredService<IDocumentRepository>()
+            .GetCountGroup(new GetDocument { DirectoryIds = [folderId], OwnerId = client.UserId });
+        Assert.Equal((folderId, 1L), (Assert.Single(counters).Id, counters[0].TotalCount));
     }
 
     /// <summary>

@@ -145,23 +145,21 @@ public class ChatEncryptionRepository(IConnectionProvider connectionProvider)
 
     public Dictionary<string, List<PublicKeyEntity>> GetPublicKeys(string[] jids)
     {
-        // Blank jids are skipped, and duplicates left after normalization are removed before the
-        // table parameter is built.
-        var jidsTableParameter = 
-            jids.Where(x => !string.IsNullOrEmpty(x))
-                .Select(x => new { id = x.NormalizeJid() })
-                .Distinct()
-                .ToDataTable()
-                .AsTableValuedParameter($"public.\"{ConstsDatabase.Tables.LIST_OF_STRINGS}\"");
-
+        // Blank jids are skipped, and duplicates left after normalization are removed before they
+        // are sent as an array that the statement reads as the table jidsTable (PostgreSQL has no
+        // table-valued parameters).
         var parameters = new
         {
-            jidsTable = jidsTableParameter,
+            jids = jids.Where(x => !string.IsNullOrEmpty(x))
+                .Select(x => x.NormalizeJid())
+                .Distinct()
+                .ToArray(),
         };
 
-        const string query = @$"SELECT ps.""Jid"", ps.""PublicKey"", ps.""PublicKeyUuid"", ps.""DeviceId""" +
+        const string query = "WITH jidsTable AS (SELECT unnest(:jids) AS \"id\") " +
+                             @$"SELECT ps.""Jid"", ps.""PublicKey"", ps.""PublicKeyUuid"", ps.""DeviceId""" +
                              $@"FROM public.""{ConstsDatabase.Tables.PUBLICKEYSTORAGE}"" AS ps 
-                            INNER JOIN :jidsTable j on j.""id"" = ps.""Jid"" and ps.""DateTime""=(SELECT MAX(s.""DateTime"") FROM public.""{ConstsDatabase
+                            INNER JOIN jidsTable j on j.""id"" = ps.""Jid"" and ps.""DateTime""=(SELECT MAX(s.""DateTime"") FROM public.""{ConstsDatabase
                                 .Tables.PUBLICKEYSTORAGE}"" AS s 
                             where s.""Jid""= ps.""Jid"" AND s.""DeviceId"" = ps.""DeviceId"" ) " +
                                 $@"  WHERE EXISTS(SELECT d.""Id"" FROM public.""{ConstsDatabase.Tables.DEVICES}""  AS d " +
@@ -231,7 +229,7 @@ public class ChatEncryptionRepository(IConnectionProvider connectionProvider)
         ArgumentValidation.ThrowIfNullOrWhiteSpace(publicKeyUuid, nameof(publicKeyUuid));
 
         const string query = "select t.\"Jid\",t.\"DeviceId\",t.\"PublicKey\", t.\"PublicKeyUuid\",t.\"DateTime\" " +
-                             $"FROM public.\"{ConstsDatabase.Tables.PUBLICKEYSTORAGE}\" where \"Jid\" = :jid and \"PublicKeyUUID\" = :publicKeyUuid";
+                             $"FROM public.\"{ConstsDatabase.Tables.PUBLICKEYSTORAGE}\" t where \"Jid\" = :jid and \"PublicKeyUUID\" = :publicKeyUuid";
 
         var parameters = new { jid = jid.NormalizeJid(), publicKeyUuid };
         using var connection = GetConnection();

@@ -1683,12 +1683,11 @@ namespace Storage.Dal.Postgre.Impl.Files
 				condition.Add("d.\"Id\" IN (" + string.Join(",", request.DirectoryIds) + ")");
 			}
 
-			// With an owner, the query refers to alias f, which this query does not define.
 			if (request.OwnerId.HasValue)
 			{
 				parameters.Add(":ownerId",
 					request.OwnerId);
-				condition.Add("f.\"OwnerId\" = :ownerId");
+				condition.Add("entity.\"OwnerId\" = :ownerId");
 			}
 			else
 			{
