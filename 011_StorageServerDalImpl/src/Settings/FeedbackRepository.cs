@@ -70,7 +70,13 @@ namespace Storage.Server.Dal.Impl.Settings
 
             using var conn = this.GetConnection();
 
-            return conn.Query<Feedback>(sql, commandType: CommandType.Text).ToList();
+            // FileIds holds the comma-joined text that Save writes, so it is split back into ids.
+            return conn.Query(sql, commandType: CommandType.Text).Select(x => new Feedback
+            {
+                Id = x.Id, Title = x.Title, UserId = x.UserId, Message = x.Message, ContactName = x.ContactName, Contact = x.Contact,
+                Ip = x.Ip, Rating = x.Rating, Version = x.Version, Type = x.Type,
+                FileIds = ((string)x.FileIds)?.Split(',', System.StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).ToArray(),
+            }).ToList();
         }     
     }
 }
