@@ -52,6 +52,36 @@ public sealed class ProjectListTests : IClassFixture<HostFactory>
         Assert.Equal(new[] { project["key"] + "-1", project["key"] + "-2" }, keys);
     }
 
+    /// <summary>
+    /// A project's task list answers its tasks; a task copied into it brings its comment along
+    /// (ProjectTaskActivityRepository.GetByRequest); a sprint deleted twice (marked, then removed) takes its task along.
+    /// </summary>
+    [Fact]
+    public async Task TasksAreListedCopiedWithCommentsAndGoWithTheirSprint()
+    {
+        var client = new SignedInClient(_factory);
+        var project = (long)JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/Project", "{\"name\":\"Copy " + client.Name + "\",\"taskStatuses\":[{\"name\":\"Open\",\"type\":2,\"order\":1}]}")).Body)["id"];
+        async Task<long> Sprint() => (long)JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/Project/SaveSprint", "{\"name\":\"S\",\"projectId\":" + project + "}")).Body)["id"];
+        async Task<long> NewTask(long sprint) => (long)JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask", "{\"title\":\"Task\",\"projectId\":" + project + ",\"sprintId\":" + sprint + "}")).Body)["id"];
+        async Task<JArray> Tasks() => JArray.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Items", "{\"projectIds\":[" + project + "]}")).Body);
+        var kept = await Sprint();
+        var task = await NewTask(kept);
+        Assert.Equal(200, (await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Activity", "{\"taskId\":" + task + ",\"projectId\":" + project + ",\"type\":1,\"description\":\"Note\"}")).Status);
+
+        var copy = await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Copy", "{\"ids\":[" + task + "],\"toProjectId\":" + project + ",\"toSprintId\":" + kept + ",\"title\":\"Copied\"}");
+        Assert.True(copy.Status == 200, copy.Status + " " + copy.Body);
+        var copied = (long)Assert.Single(await Tasks(), x => (string)x["title"] == "Copied")["id"];
+        var activities = await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Activities", "{\"taskId\":" + copied + "}");
+        Assert.Contains(JArray.Parse(activities.Body), x => (int)x["type"] == 1 && (string)x["description"] == "Note");
+
+        var deleted = await Sprint();
+        var gone = await NewTask(deleted);
+        Assert.Contains(await Tasks(), x => (long)x["id"] == gone);
+        for (var i = 0; i < 2; i++)
+            Assert.Equal(200, (await client.SendAsync(HttpMethod.Delete, "/api/v1/Project/Sprint?id=" + deleted)).Status);
+        Assert.Equal(new[] { task, copied }, (await Tasks()).Select(x => (long)x["id"]).Order());
+    }
+
     /// <summary>A GitLab push naming a task is delivered to it, and the delivery list tells when it came (sql/021).</summary>
     [Fact]
     public async Task GitLabPushIsListedWithItsTime()
