@@ -333,9 +333,10 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         Dal.Files.Entities.GetDocument getDocumentRequest)
     {
         // Later checks overwrite DirectoryType, so when several flags match, the last matching
-        // check wins; for example a directory flagged Trash and Project ends up as Project. The
-        // first four also clear DirectoryIds so the query selects by type rather than by the
-        // requested id, while the last five keep the id.
+        // check wins; for example a directory flagged Trash and Project ends up as Project. Photo,
+        // PrivateEditing and InProject also clear DirectoryIds so the query selects by type rather
+        // than by the requested id; the trash keeps its id (no query selects documents by the
+        // Trash type, so without it the trash listed every document of the user), as do the last five.
         if (directories.Any(x => x.Type.HasFlag(DirectoryType.Photo)))
         {
             getDocumentRequest.DirectoryType = DirectoryType.Photo;
@@ -345,7 +346,6 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         if (directories.Any(x => x.Type.HasFlag(DirectoryType.Trash)))
         {
             getDocumentRequest.DirectoryType = DirectoryType.Trash;
-            getDocumentRequest.DirectoryIds = [];
         }
 
         if (directories.Any(x => x.Type.HasFlag(DirectoryType.PrivateEditing)))

@@ -299,9 +299,9 @@ namespace Storage.Server.Services.Impl.Documents
                 return new List<DocumentFolderTreeNodeDataModel>(0);
             }
 
-            // Asking for the Root section's own root is treated like asking for no parent, so the
+            // Asking for the Shared section's own root is treated like asking for no parent, so the
             // virtual top-level folders are listed.
-            var isRootRequest = request.SectionType == DirectoryType.Root && requestedParentId.HasValue && root.Id == requestedParentId.Value;
+            var isRootRequest = request.SectionType == DirectoryType.Shared && requestedParentId.HasValue && root.Id == requestedParentId.Value;
             DocumentDirectory requestedParent = null;
             HashSet<long> virtualRootIds = null;
             List<DocumentDirectory> children = new List<DocumentDirectory>();
@@ -310,7 +310,7 @@ namespace Storage.Server.Services.Impl.Documents
             {
                 // Virtual root ids are loaded for the user here because the parent check needs
                 // them before children exist.
-                virtualRootIds = request.SectionType == DirectoryType.Root ? GetVirtualRootIds(request.User) : null;
+                virtualRootIds = request.SectionType == DirectoryType.Shared ? GetVirtualRootIds(request.User) : null;
                 requestedParent = GetValidatedTreeParent(requestedParentId.Value, root, request.SectionType, request.User, virtualRootIds);
                 children = GetTreeChildren(requestedParent);
             }
@@ -319,7 +319,7 @@ namespace Storage.Server.Services.Impl.Documents
                 children = GetRootTreeChildren(root, request.SectionType, request.User);
             }
 
-            if (request.SectionType == DirectoryType.Root && virtualRootIds == null)
+            if (request.SectionType == DirectoryType.Shared && virtualRootIds == null)
             {
                 // Otherwise they are worked out from the top-level children just loaded.
                 virtualRootIds = GetVirtualRootIds(request.User, children);
@@ -478,9 +478,9 @@ namespace Storage.Server.Services.Impl.Documents
 
                 if (requestedParentId.HasValue == false)
                 {
-                    // In the Root section a path ends at the virtual top-level folder it passes
+                    // In the Shared section a path ends at the virtual top-level folder it passes
                     // through, which is also included.
-                    if (sectionType == DirectoryType.Root && virtualRootIds.Contains(current.Id))
+                    if (sectionType == DirectoryType.Shared && virtualRootIds.Contains(current.Id))
                     {
                         path.Add(current.Id);
                         path.Reverse();
@@ -488,14 +488,14 @@ namespace Storage.Server.Services.Impl.Documents
                     }
 
                     // In other sections the path ends at the direct child of the section root.
-                    if (sectionType != DirectoryType.Root && current.ParentId == root.Id)
+                    if (sectionType != DirectoryType.Shared && current.ParentId == root.Id)
                     {
                         path.Add(current.Id);
                         path.Reverse();
                         return path;
                     }
 
-                    if (sectionType != DirectoryType.Root && current.Id == root.Id)
+                    if (sectionType != DirectoryType.Shared && current.Id == root.Id)
                     {
                         path.Reverse();
                         return path;
@@ -518,18 +518,18 @@ namespace Storage.Server.Services.Impl.Documents
 
         private DocumentDirectoryDataModel GetTreeRootDirectory(DirectoryType sectionType, User user)
         {
-            // Only the Root, Private and Trash sections have a folder tree; any other type is
-            // rejected.
+            // Only the sections the tree filters serve (MyDocument, Local, Shared: DirectoryService.5.cs) have a
+            // folder tree; any other type is rejected.
             return sectionType switch
             {
-                DirectoryType.Root or DirectoryType.Private or DirectoryType.Trash => GetDirectory(sectionType, user),
+                DirectoryType.MyDocument or DirectoryType.Local or DirectoryType.Shared => GetDirectory(sectionType, user),
                 _ => throw new ApiException(ApiStatusCode.ValidationError, $"Unsupported folder tree section {sectionType}")
             };
         }
 
         private List<DocumentDirectory> GetRootTreeChildren(DocumentDirectoryDataModel root, DirectoryType sectionType, User user)
         {
-            if (sectionType == DirectoryType.Root)
+            if (sectionType == DirectoryType.Shared)
             {
                 return GetVirtualRootTreeChildren(user);
             }

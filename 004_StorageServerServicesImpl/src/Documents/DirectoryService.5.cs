@@ -47,7 +47,7 @@ namespace Storage.Server.Services.Impl.Documents
                     return parent.OwnerId == user.Id && IsDirectoryInRoot(parent.Id, root.Id);
                 case DirectoryType.Local:
                     return IsDirectoryInRoot(parent.Id, root.Id);
-                case DirectoryType.SharedByMe:
+                case DirectoryType.Shared:
                     return IsDirectoryInRoot(parent.Id, root.Id)
                            || (parent.OwnerId != user.Id && IsDirectoryInVirtualBranch(parent.Id, virtualRootIds));
                 default:
@@ -210,7 +210,7 @@ namespace Storage.Server.Services.Impl.Documents
 
                 // The shared section lists only other people's folders, so the user's own folders
                 // are dropped before any rights check.
-                if (sectionType == DirectoryType.SharedByMe && dir.OwnerId == user.Id)
+                if (sectionType == DirectoryType.Shared && dir.OwnerId == user.Id)
                 {
                     continue;
                 }
@@ -245,7 +245,7 @@ namespace Storage.Server.Services.Impl.Documents
                     return directory.OwnerId == user.Id;
                 case DirectoryType.Local:
                     return true;
-                case DirectoryType.SharedByMe:
+                case DirectoryType.Shared:
                     if (parentIsVisibleTreeNode)
                     {
                         return directory.OwnerId != user.Id;
@@ -274,7 +274,7 @@ namespace Storage.Server.Services.Impl.Documents
 
             // In the shared section, someone else's folder stays visible without an explicit right
             // if it lies under a visible node or a virtual root. Own folders never pass here.
-            if (sectionType == DirectoryType.SharedByMe
+            if (sectionType == DirectoryType.Shared
                 && directory.OwnerId != user.Id
                 && (parentIsVisibleTreeNode || IsDirectoryInVirtualBranch(directory.Id, virtualRootIds)))
             {

@@ -86,8 +86,9 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
         // "root_42_True".
         var cacheKey = $"root_{user.Id}_{isRecursive}";
         var userRoots = _cacheRoot[cacheKey];
+        // A cached list is keyed as below: the first root of a type wins (two roots may share a type).
         if(userRoots!=null) 
-            return userRoots.ToDictionary(x=>x.Type);
+            return userRoots.GroupBy(x=>x.Type).ToDictionary(x=>x.Key, x=>x.First());
         
         if (_roots!.TryGetValue(user.Id, out var rootsFromCache))
         {

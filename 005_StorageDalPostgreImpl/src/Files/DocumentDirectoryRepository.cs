@@ -817,8 +817,8 @@ select ""Id"", ""Hash"" from ins;";
 							             AND uhe.""EntityId"" = entity.""Id"")"
 							: "false";
 
-						// Role ids are placed straight into IN(). An empty role list produces
-						// "IN()", which PostgreSQL rejects.
+						// Role ids are placed straight into IN(); a user with no role gets
+						// IN(NULL), which matches no row ("IN()" is refused by PostgreSQL).
 						var roles = string.Join(",", request.User.Roles.Select(x => x.Id));
 						p.Add(":entityType", (int)EntityTypes.Folder);
 
@@ -833,7 +833,7 @@ select ""Id"", ""Hash"" from ins;";
 							"ra AS (                             -- права ролей пользователя\n" +
 							"    SELECT DISTINCT \"EntityId\"\n" +
 							"    FROM public.\"RoleAccessRights\"\n" +
-							$"    WHERE \"RoleId\" IN({roles})\n" +
+							$"    WHERE \"RoleId\" IN({(roles.Length > 0 ? roles : "NULL")})\n" +
 							"      AND \"EntityType\" = :entityType\n" +
 							"      AND \"Type\" >= -4096\n" +
 							"),\n" +

@@ -514,8 +514,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
         public IActionResult Delete(long id, User currentUser = null)
         {
-            var result = Delete(new MassOperationRequest {Ids = new[] {id}}, currentUser);
-            return Ok(result);
+            return Delete(new MassOperationRequest {Ids = new[] {id}}, currentUser);
         }
 
         public IActionResult Delete([FromBody] MassOperationRequest request, User currentUser = null)
