@@ -25,8 +25,9 @@ namespace Storage.Server.Contracts.Entities
         /// <summary> The same as OneHour </summary>
         Hour = OneHour,
 
-        /// <summary> The same as Unlimited </summary>
-        Permanent = Unlimited,
+        /// <summary> A lifetime of another version that the repositories of 005/011 count as expired once read (CheckLink),
+        /// as they do NearDelete; a value of its own (as Unlimited it made every unlimited link expire on its first read) </summary>
+        Permanent = 36,
 
         /// <summary> Marked for deletion; the next free number after DsSingleCall </summary>
         NearDelete = 16,
@@ -65,8 +66,10 @@ namespace Storage.Server.Contracts.Entities
         /// <summary>Editor key link made from a folder or one-time link for one of its documents (006 LocalDocumentsService of another version); a new value.</summary>
         GetKeyFour = 29,
 
-        /// <summary>Link to an editor version file, valid four hours (006 LocalDocumentsService of another version); a new value.</summary>
-        GetKeyFive = 30,
+        /// <summary>Link to an editor version file, valid four hours (006 LocalDocumentsService of another version): the same as
+        /// PreviousVersionFile, the link whose Version file the download serves (as a value of its own the editor history
+        /// links served the current file).</summary>
+        GetKeyFive = PreviousVersionFile,
 
         /// <summary>A link that opens its document in the editor once, through a new key link (006 LocalDocumentsService of another version); a new value.</summary>
         OneTimeOpenFile = 31,

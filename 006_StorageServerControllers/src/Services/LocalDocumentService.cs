@@ -1900,7 +1900,8 @@ namespace Storage.Server.Controllers.Services
                 DirectoryId = dirId,
                 Result = result,
                 DocumentId = docHeaderInfo.DocumentId,
-                Rules = ResolveUploadConflictRule(dirId, user, docHeaderInfo.AccessByLink, CopyRules.Copy),
+                // A document named by the caller (a new version, a WebDAV PUT over a file) takes the new content.
+                Rules = ResolveUploadConflictRule(dirId, user, docHeaderInfo.AccessByLink, docHeaderInfo.DocumentId != null ? CopyRules.ContinueWithoutChange : CopyRules.Copy),
                 RoleIds = docHeaderInfo?.RoleIds,
                 UserIds = docHeaderInfo?.UserIds,
                 AccessByLink = docHeaderInfo.AccessByLink,

@@ -1,0 +1,151 @@
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Storage.Server.Tests.Host;
+using Xunit;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// Jobs 1 to 3 that stand on the root folders a new user gets from the shipped patterns (sql/027): the trash, the
+/// folder tree of each section, the WebDAV root, and the links of a document opened signed out.
+/// </summary>
+public class FileRouteJobsTests : IClassFixture<HostFactory>
+{
+    private readonly HostFactory _factory;
+
+    public FileRouteJobsTests(HostFactory factory) => _factory = factory;
+
+    private static JToken Parse((int Status, string Body) response)
+    {
+        Assert.True(response.Status == 200, response.Status + " " + response.Body);
+        return JToken.Parse(response.Body);
+    }
+
+    private async Task<(int Status, string Body)> SendAsync(SignedInClient client, HttpMethod method, string url,
+        HttpContent content = null, string depth = null)
+    {
+        using var http = _factory.CreateClient();
+        using var request = new HttpRequestMessage(method, url) { Content = content };
+        if (client != null)
+        {
+            request.Headers.TryAddWithoutValidation("Authorization", client.Token);
+        }
+        if (depth != null)
+        {
+            request.Headers.TryAddWithoutValidation("Depth", depth);
+        }
+        using var response = await http.SendAsync(request);
+        return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
+    private async Task<long> UploadAsync(SignedInClient client, long folderId, string name, string content)
+    {
+        using var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(Encoding.UTF8.GetBytes(content));
+        file.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
+        form.Add(file, "File", name);
+        form.Add(new StringContent(folderId.ToString()), "DirectoryId");
+        return (long)Assert.Single(Parse(await SendAsync(client, HttpMethod.Post, "/api/v1/Documents/Upload", form)))["id"];
+    }
+
+    private static async Task<long> MyDocumentsAsync(SignedInClient client) =>
+        (long)Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?type=MyDocument")))["id"];
+
+    /// <summary>
+    /// Job 1: a deleted document goes to the user's trash, which lists it alone; restored, it is back in its folder;
+    /// deleted twice, it is gone for good.
+    /// </summary>
+    [Fact]
+    public async Task DeletedDocumentIsRestoredFromTheTrashThenDeletedForGood()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder();
+        var kept = await UploadAsync(client, folderId, "kept.txt", "kept");
+        var id = await UploadAsync(client, folderId, "trashed.txt", "trashed");
+        async Task<long[]> Listed(string query) =>
+            Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?" + query)))["documents"]
+                .Select(x => (long)x["id"]).OrderBy(x => x).ToArray();
+
+        Assert.Equal((200, "true"), await client.SendAsync(HttpMethod.Delete, "/api/v1/Documents?id=" + id));
+        Assert.Equal(new[] { id }, await Listed("type=Trash"));
+        Assert.Equal(new[] { kept }, await Listed("id=" + folderId));
+
+        Assert.True((bool)Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Documents/Restore", "{\"ids\":[" + id + "]}")));
+        Assert.Equal(new[] { kept, id }, await Listed("id=" + folderId));
+
+        var delete = "{\"ids\":[" + id + "],\"ignoreCache\":true}";
+        Assert.True((bool)Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Documents/Delete", delete)));
+        Assert.True((bool)Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Documents/Delete", delete)));
+        Assert.Empty(await Listed("type=Trash"));
+        Assert.Equal(new[] { kept }, await Listed("id=" + folderId));
+    }
+
+    /// <summary>
+    /// Job 1: the folder tree of the My documents section lists the user's subfolder, that of the Shared section a
+    /// folder another user shared; a section the tree does not serve is refused.
+    /// </summary>
+    [Fact]
+    public async Task FolderTreeListsEachSection()
+    {
+        var owner = new SignedInClient(_factory);
+        var reader = new SignedInClient(_factory);
+        var shared = owner.CreateFolder();
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            "{\"ids\":[" + shared + "],\"userIds\":[" + reader.UserId + "],\"type\":0,\"entityType\":3}"));
+        var child = (long)Parse(await reader.SendAsync(HttpMethod.Post, "/api/v1/DocumentDirectory/AddSubDirectory",
+            "{\"parentId\":" + await MyDocumentsAsync(reader) + ",\"name\":\"tree-child\"}"))["id"];
+
+        var mine = Assert.Single(Parse(await reader.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Tree")));
+        Assert.Equal((child.ToString(), "tree-child"), ((string)mine["id"], (string)mine["name"]));
+        var theirs = Parse(await reader.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Tree?sectionType=Shared"));
+        Assert.Equal(shared.ToString(), (string)Assert.Single(theirs)["id"]);
+        Assert.Equal(400, (await reader.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Tree?sectionType=Trash")).Status);
+    }
+
+    /// <summary>
+    /// Job 3: the WebDAV root lists the user's root folders; a PUT over a file of My documents gives the document
+    /// its new content as a new version, and the editor history serves each version through its link signed out.
+    /// </summary>
+    [Fact]
+    public async Task WebDavPutOverAFileAddsAVersionThatTheEditorHistoryServes()
+    {
+        var client = new SignedInClient(_factory);
+        var root = await SendAsync(client, new HttpMethod("PROPFIND"), "/DavWWWRoot/", depth: "1");
+        Assert.Equal(207, root.Status);
+        Assert.Contains("<d:href>/DavWWWRoot/My%20documents/</d:href>", root.Body);
+
+        var path = "/DavWWWRoot/My%20documents/dav-" + client.Name + ".txt";
+        foreach (var (text, status) in new[] { ("first", 201), ("second", 204), ("third", 204) })
+        {
+            Assert.Equal(status, (await SendAsync(client, HttpMethod.Put, path, new StringContent(text))).Status);
+        }
+        Assert.Equal((200, "third"), await SendAsync(client, HttpMethod.Get, path));
+
+        var document = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?type=MyDocument")))["documents"].Single();
+        var id = (long)document["id"];
+        // Versions of the same minute are thinned to one per ten seconds (DocumentVersionRotationPolicy): two at least.
+        Assert.True(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/Versions?id=" + id)).Count() >= 2);
+        var data = Parse(await client.SendAsync(HttpMethod.Get,
+            "/api/v1/Documents/EditorHistoryData?id=" + id + "&versionId=" + (long)document["fileId"]));
+        static string Link(JToken url) => "/api/v1/Link?uid=" + System.Web.HttpUtility.ParseQueryString(new Uri((string)url).Query)["uid"];
+        Assert.Equal((200, "third"), await SendAsync(null, HttpMethod.Get, Link(data["url"])));
+        Assert.Equal((200, "second"), await SendAsync(null, HttpMethod.Get, Link(data["previous"]["url"])));
+    }
+
+    /// <summary>Job 2: a link generated for outside readers opens signed out, again and again.</summary>
+    [Fact]
+    public async Task UnlimitedLinkOpensSignedOut()
+    {
+        var client = new SignedInClient(_factory);
+        var id = await UploadAsync(client, client.CreateFolder(), "linked.txt", "linked " + client.Token);
+        var uid = (string)Parse(await client.SendAsync(HttpMethod.Get,
+            "/api/v1/Link/Generate?id=" + id + "&type=Document&lifeTime=Unlimited&accessType=Read"))["uid"];
+
+        Assert.Equal((200, "true"), await client.SendAsync(HttpMethod.Get, "/api/v1/Link/CheckRights?uid=" + uid));
+        for (var i = 0; i < 2; i++)
+        {
+            Assert.Equal((200, "linked " + client.Token), await SendAsync(null, HttpMethod.Get, "/api/v1/Link?uid=" + uid));
+        }
+    }
+}
