@@ -242,7 +242,8 @@ namespace Storage.Server.Services.Impl.Documents
             }
             else if (entityType == EntityTypes.Document || entityType == EntityTypes.File)
             {
-                var document = _documentService.GetDocuments(new List<long> { entityId }).FirstOrDefault();
+                var documentId = entityType == EntityTypes.File ? _documentRepository.GetDocumentIdByFileId(entityId) : entityId;
+                var document = documentId == null ? null : _documentService.GetDocuments(new List<long> { documentId.Value }).FirstOrDefault();
 
                 if (document != null)
                 {
@@ -432,7 +433,9 @@ namespace Storage.Server.Services.Impl.Documents
                     break;
                 case EntityTypes.Document:
                 case EntityTypes.File:
-                    var document = _documentService.GetDocuments(new List<long> { link.EntityId }).FirstOrDefault();
+                    // A file link (preview, conversion) names a file: the document that holds it stands for it.
+                    var documentId = link.EntityType == EntityTypes.File ? _documentRepository.GetDocumentIdByFileId(link.EntityId) : link.EntityId;
+                    var document = documentId == null ? null : _documentService.GetDocuments(new List<long> { documentId.Value }).FirstOrDefault();
 
                     if (document == null)
                     {

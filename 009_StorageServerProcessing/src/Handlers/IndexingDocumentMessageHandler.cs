@@ -147,7 +147,9 @@ public sealed class IndexingDocumentMessageHandler : IMessageHandler<IndexingDoc
                     ExpirationDate = DateTime.UtcNow.AddMinutes(10),
                 });
 
-                var url = _messageSettingsService.GetDefault(MessageKeys.ApiUrlInternal, MessageKeys.ApiUrlDefault) +
+                // The program's own address as LinkService reads it: the internal API address, else SiteUrl.
+                var url = _messageSettingsService.GetDefault(MessageKeys.ApiUrlInternal,
+                              _messageSettingsService.GetDefault(MessageKeys.SiteUrl, MessageKeys.ApiUrlDefault)) +
                           "/api/v1/Link?uid=" + link.VersionUid;
 
                 // Async is false, so the returned URI is expected to point at a finished result
