@@ -133,19 +133,26 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal((200, "second"), await SendAsync(null, HttpMethod.Get, Link(data["previous"]["url"])));
     }
 
-    /// <summary>Job 2: a link generated for outside readers opens signed out, again and again.</summary>
+    /// <summary>
+    /// Job 2: a link generated for outside readers opens signed out, again and again: a document's gives its content,
+    /// a folder's lists the folder with its document.
+    /// </summary>
     [Fact]
-    public async Task UnlimitedLinkOpensSignedOut()
+    public async Task UnlimitedLinksForReadersOpenSignedOut()
     {
         var client = new SignedInClient(_factory);
-        var id = await UploadAsync(client, client.CreateFolder(), "linked.txt", "linked " + client.Token);
-        var uid = (string)Parse(await client.SendAsync(HttpMethod.Get,
-            "/api/v1/Link/Generate?id=" + id + "&type=Document&lifeTime=Unlimited&accessType=Read"))["uid"];
+        var folderId = client.CreateFolder();
+        var id = await UploadAsync(client, folderId, "linked.txt", "linked " + client.Token);
+        async Task<string> Generate(long entityId, string type) => (string)Parse(await client.SendAsync(HttpMethod.Get,
+            "/api/v1/Link/Generate?id=" + entityId + "&type=" + type + "&lifeTime=Unlimited&accessType=Read"))["uid"];
+        var uid = await Generate(id, "Document");
 
         Assert.Equal((200, "true"), await client.SendAsync(HttpMethod.Get, "/api/v1/Link/CheckRights?uid=" + uid));
         for (var i = 0; i < 2; i++)
         {
             Assert.Equal((200, "linked " + client.Token), await SendAsync(null, HttpMethod.Get, "/api/v1/Link?uid=" + uid));
         }
+        var folder = Assert.Single(Parse(await SendAsync(null, HttpMethod.Get, "/api/v1/Link?uid=" + await Generate(folderId, "Directory"))));
+        Assert.Equal((folderId, id), ((long)folder["id"], (long)Assert.Single(folder["documents"])["id"]));
     }
 }

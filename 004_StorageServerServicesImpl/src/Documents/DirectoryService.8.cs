@@ -90,8 +90,9 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     }
 
     /// <summary>
-    /// Link-based access check. The link must carry Functions rights; ReadWriteAllAccess is refused
-    /// when the link allows MoveCopyItem. Otherwise a vault link matches only its own id, and a
+    /// Link-based access check. The link must carry a right to read at least (Functions of another
+    /// version; as Full only a full-rights link opened a folder, never one for readers); Full is refused
+    /// when the link allows LockCopy. Otherwise a vault link matches only its own id, and a
     /// directory link matches itself and any of its descendants.
     /// </summary>
     public bool HasRightToDirectory(LinkItem contextLink, long id, AccessType accessType)
@@ -99,7 +100,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         if (contextLink == null)
             return false;
 
-        if (!contextLink.AccessType.HasRights(AccessType.Full))
+        if (!contextLink.AccessType.HasRights(AccessType.Read))
             return false;
 
         if (accessType == AccessType.Full)
