@@ -105,7 +105,8 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
 
     /// <summary>
     /// Job 3: the WebDAV root lists the user's root folders; a PUT over a file of My documents gives the document
-    /// its new content as a new version, and the editor history serves each version through its link signed out.
+    /// its new content as a new version, listed with its size and type, and the editor history serves each version
+    /// through its link signed out.
     /// </summary>
     [Fact]
     public async Task WebDavPutOverAFileAddsAVersionThatTheEditorHistoryServes()
@@ -124,6 +125,7 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
 
         var document = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?type=MyDocument")))["documents"].Single();
         var id = (long)document["id"];
+        Assert.Equal((5L, "text/plain"), ((long)document["size"], (string)document["mimeType"]));
         // Versions of the same minute are thinned to one per ten seconds (DocumentVersionRotationPolicy): two at least.
         Assert.True(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/Versions?id=" + id)).Count() >= 2);
         var data = Parse(await client.SendAsync(HttpMethod.Get,
