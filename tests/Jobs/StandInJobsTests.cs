@@ -19,11 +19,17 @@ using Xunit;
 
 namespace Storage.Server.Tests.Jobs;
 
+[CollectionDefinition(nameof(StandInJobsTests), DisableParallelization = true)]
+public class StandInJobsTestsCollection;
+
 /// <summary>
 /// The program's paths through the stand-ins of stubs/: an upload stores its content through the FileStorage stand-in
 /// and is read back, the messages it queues reach the 009 handlers over the in-process bus (Bsa.Msa), and a contact
 /// saved through the host's ContactService is found in the contacts index of the search stand-in (Bsa.Search).
+/// Alone: the indexing handler's buffer of small contact batches is static, so with other hosts running beside this
+/// one, their handler threads could take the last page of a reindex into their own in-memory indexes.
 /// </summary>
+[Collection(nameof(StandInJobsTests))]
 public class StandInJobsTests : IClassFixture<HostFactory>
 {
     private readonly HostFactory _factory;
