@@ -205,8 +205,7 @@ public sealed class RoleService(
 
     public IEnumerable<Role> GetByCustomerId(int customerId, RoleType type)
     {
-        // The type argument is ignored; only Customer roles are returned.
-        return All.Values.ToList().Where(x => x.CustomerId == customerId && x.Type == RoleType.Customer).ToList();
+        return All.Values.ToList().Where(x => x.CustomerId == customerId && x.Type == type).ToList();
     }
 
     public Role GetRole(long roleId)
