@@ -162,13 +162,14 @@ namespace Storage.Server.Controllers.Controllers
             var user = request.User;
 
             var data = new CheckCodeRequest();
+            data.CustomerId = CurrentUser.CustomerId;
             data.FirstName = user.FirstName;
             data.Surname = user.Surname;
             data.MiddleName = user.MiddleName;
             data.Email = user.Email;
             data.Phone = user.PhoneNumber;
             data.UrlServerName = GetServerUrl();
-            data.Password = request.Password;
+            data.UserPassword = request.Password;
 
             var created = _registrationManager.AddUser(data, CurrentUser);
             var model = _userRepository.Get(created.Id, null);

@@ -161,6 +161,7 @@ public sealed class LocalProfileService : ILocalProfileService
         var info = new AddAdminUserRequest
         {
             CustomerId = (int) request.GeneralInformation.Customer.Id,
+            Password = request.Password,
             FirstName = request.GeneralInformation.FirstName,
             Surname = request.GeneralInformation.Surname,
             MiddleName = request.GeneralInformation.MiddleName,
