@@ -219,6 +219,7 @@ namespace Storage.Server.Services.Documents
                     || link.AccessType.HasFlag(AccessType.RealReview)
                     || link.AccessType.HasFlag(AccessType.Review)
                     || link.AccessType.HasFlag(AccessType.RealWrite)
+                    || link.AccessType.HasFlag(AccessType.Full)
                     ))
             {
                 mode = "edit";
@@ -511,8 +512,8 @@ namespace Storage.Server.Services.Documents
             Dictionary<string, object> permissions;
 
             // The first matching branch wins. ViewApplySignOnly beats every other flag, and
-            // Modify, Reviewer, RealReview and RealWrite are checked before Write. Write|Modify
-            // therefore gets full edit rights. The branches return different key sets, and some
+            // Modify, Reviewer, RealReview, RealWrite and Full (the owner's right) are checked
+            // before Write. Write|Modify therefore gets full edit rights. The branches return different key sets, and some
             // have no "review" key at all.
             if (link.AccessType.HasFlag(AccessType.ViewApplySignOnly))
             {
@@ -532,7 +533,8 @@ namespace Storage.Server.Services.Documents
             else if (link.AccessType.HasFlag(AccessType.Modify)
                 || link.AccessType.HasFlag(AccessType.Reviewer)
                 || link.AccessType.HasFlag(AccessType.RealReview)
-                || link.AccessType.HasFlag(AccessType.RealWrite))
+                || link.AccessType.HasFlag(AccessType.RealWrite)
+                || link.AccessType.HasFlag(AccessType.Full))
             {
                 permissions = new()
                 {
