@@ -46,9 +46,9 @@ public static partial class SqlHelper
 			return conditions;
 		}
 
-		// For files and folders a Type equal to DeletedRight is excluded. For other entity types
+		// For documents and folders a Type equal to DeletedRight is excluded. For other entity types
 		// it still matches.
-		string typeCompare = entityTypes == EntityTypes.File ||
+		string typeCompare = entityTypes == EntityTypes.Document ||
 		                     entityTypes == EntityTypes.Folder
 			? ">"
 			: ">=";

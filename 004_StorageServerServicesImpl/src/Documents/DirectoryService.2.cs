@@ -334,12 +334,18 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     {
         // Later checks overwrite DirectoryType, so when several flags match, the last matching
         // check wins; for example a directory flagged Trash and Project ends up as Project. Photo,
-        // PrivateEditing and InProject also clear DirectoryIds so the query selects by type rather
-        // than by the requested id; the trash keeps its id (no query selects documents by the
+        // Shared (the documents shared with the user), PrivateEditing and InProject also clear
+        // DirectoryIds so the query selects by type rather than by the requested id; the trash keeps its id (no query selects documents by the
         // Trash type, so without it the trash listed every document of the user), as do the last five.
         if (directories.Any(x => x.Type.HasFlag(DirectoryType.Photo)))
         {
             getDocumentRequest.DirectoryType = DirectoryType.Photo;
+            getDocumentRequest.DirectoryIds = [];
+        }
+
+        if (directories.Any(x => x.Type.HasFlag(DirectoryType.Shared)))
+        {
+            getDocumentRequest.DirectoryType = DirectoryType.Shared;
             getDocumentRequest.DirectoryIds = [];
         }
 

@@ -366,7 +366,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 			// :type and :userId are always bound, because many fragments and the outer joins rely
 			// on them. :userId is NULL when there is no user, which then matches nothing.
 			p.Add(":type",
-				(int)EntityTypes.File);
+				(int)EntityTypes.Document);
 			p.Add(":userId", request.User?.Id);
 			if (request.Ids?.Length > 0)
 			{
@@ -600,7 +600,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 
 				var readCondition = SqlHelper.GetConditionAccessRightsExists(
 					request,
-					EntityTypes.File,
+					EntityTypes.Document,
 					"entity.\"Id\"", request.RequireReadAccess);
 				var directoryReadCondition =
 					SqlHelper.GetConditionAccessRightsExists(
