@@ -45,4 +45,29 @@ public class ChatEncryptionJobsTests : IClassFixture<HostFactory>
         var stored = _factory.Services.GetRequiredService<IChatEncryptionRepository>().GetPublicKey(jid, client.Name + "-old");
         Assert.Equal(("old", client.Name + "-on"), (stored.PublicKey, stored.DeviceId));
     }
+
+    /// <summary>
+    /// A session key registered for the user's public key (RegisterSymKeys, its rows going to PostgreSQL as arrays) is
+    /// answered by its uuid (GetSymKey) and as the user's active key for that public key (GetActiveSymKey).
+    /// </summary>
+    [Fact]
+    public async Task SessionKeyRegisteredForAPublicKeyIsReadBack()
+    {
+        var client = new SignedInClient(_factory);
+        var jid = client.Name + "@keys.test";
+        var publicKeyUuid = Guid.NewGuid();
+        var (status, body) = await client.SendAsync(HttpMethod.Post, "/api/v2/ChatEncryption/RegisterSymKeys",
+            $"{{\"Jid\":\"{jid}\",\"SymKeys\":[{{\"PublicKeyUuid\":\"{publicKeyUuid}\",\"SymKeyValue\":\"sym-{client.Name}\"}}]}}");
+        Assert.True(status == 200, status + " " + body);
+        var symKeyUuid = (string)JObject.Parse(body)["symKeyUuid"];
+
+        foreach (var route in new[] { "GetSymKey", "GetActiveSymKey" })
+        {
+            (status, body) = await client.SendAsync(HttpMethod.Post, "/api/v2/ChatEncryption/" + route,
+                $"{{\"Jid\":\"{jid}\",\"PublicKeyUuid\":\"{publicKeyUuid}\",\"SymKeyUuid\":\"{symKeyUuid}\"}}");
+            Assert.True(status == 200, route + " " + status + " " + body);
+            var key = JObject.Parse(body);
+            Assert.Equal((symKeyUuid, "sym-" + client.Name, jid), ((string)key["symKeyUuid"], (string)key["symKeyValue"], (string)key["jid"]));
+        }
+    }
 }

@@ -52,7 +52,7 @@ public class ChatEncryptionRepository(IConnectionProvider connectionProvider)
         const string query = "SELECT \"Jid\", \"PublicKeyUUID\", \"SymKeyUUID\", \"SymKeyValue\", \"DateTime\" " +
                              "FROM public.\"SessionKeyStorage\" " +
                              "WHERE " +
-                             " \"Jid\" = Jid AND \"PublicKeyUUID\" = :PublicKeyUUID AND \"DateTime\" > :ExpirationDate " +
+                             " \"Jid\" = :Jid AND \"PublicKeyUUID\" = :PublicKeyUUID AND \"DateTime\" > :ExpirationDate " +
                              "ORDER BY \"DateTime\" DESC " +
                              "LIMIT 1";
 
@@ -123,20 +123,22 @@ public class ChatEncryptionRepository(IConnectionProvider connectionProvider)
             KeyUuid = Guid.NewGuid().ToString(),
             RegisterDate = DateTime.UtcNow
         };
-        var symKeysTableParameter = items
-            .ToDataTable()
-            .AsTableValuedParameter($"public.\"{ConstsDatabase.Tables.ENTITY_SESSION_KEY_STORAGE}\"");
-
+        // PostgreSQL has no table-valued parameters: the rows go in as arrays, read as the table
+        // EntitySessionKeyStorage.
         var parameters = new
         {
-            symKeysTable = symKeysTableParameter,
-            keyUuid = row.KeyUuid,
-            registerDate = row.RegisterDate
+            Jids = items.Select(x => x.Jid).ToArray(),
+            PublicKeyUuids = items.Select(x => x.PublicKeyUuid).ToArray(),
+            SymKeyValues = items.Select(x => x.SymKeyValue).ToArray(),
+            SymKeyUUID = row.KeyUuid,
+            DateTime = row.RegisterDate
         };
-        var query = "INSERT INTO public.\"SessionKeyStorage\"" +
+        var query = $"WITH {ConstsDatabase.Tables.ENTITY_SESSION_KEY_STORAGE} AS (SELECT * FROM unnest(:Jids, :PublicKeyUuids, :SymKeyValues)" +
+                    " AS r(Jid, PublicKeyUuid, SymKeyValue)) " +
+                    "INSERT INTO public.\"SessionKeyStorage\"" +
                     "(\"Jid\",\"PublicKeyUUID\",\"SymKeyUUID\",\"SymKeyValue\",\"DateTime\")" +
-                    $"SELECT :Jid, :PublicKeyUuid, :SymKeyUUID, :SymKeyValue, :DateTime " +
-                    $"FROM :{ConstsDatabase.Tables.ENTITY_SESSION_KEY_STORAGE} ";
+                    $"SELECT Jid, PublicKeyUuid, :SymKeyUUID, SymKeyValue, :DateTime " +
+                    $"FROM {ConstsDatabase.Tables.ENTITY_SESSION_KEY_STORAGE} ";
         using var connection = GetConnection();
         connection.Execute(query, parameters);
 
