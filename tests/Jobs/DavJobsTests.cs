@@ -75,6 +75,30 @@ public class DavJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 4: the calendar's GET exports an event PUT into a calendar made by MKCALENDAR whole, as REPORT answers it.
+    /// </summary>
+    [Fact]
+    public async Task CalDavCalendarExportHasWholeEvents()
+    {
+        var client = new SignedInClient(_factory);
+        using var http = _factory.CreateClient();
+        await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars");
+        var calendar = "/api/v1/caldav/" + Guid.NewGuid();
+        Assert.Equal(201, (await SendAsync(http, client, "MKCALENDAR", calendar, null, null, null)).Status);
+        var put = await SendAsync(http, client, "PUT", calendar + "/apples.ics", null, "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//tests//EN\r\n" +
+            "BEGIN:VEVENT\r\nUID:apples\r\nDTSTART:20260105T090000Z\r\nDTEND:20260105T100000Z\r\nSUMMARY:Pick apples\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n",
+            "text/calendar");
+        Assert.True(put.Status == 201, put.Status + " " + put.Body);
+
+        var export = await SendAsync(http, client, "GET", calendar, null, null, null);
+        Assert.True(export.Status == 200, export.Status + " " + export.Body);
+        foreach (var line in new[] { "UID:apples", "SUMMARY:Pick apples", "DTSTART:20260105T090000Z", "DTEND:20260105T100000Z" })
+        {
+            Assert.Contains(line, export.Body);
+        }
+    }
+
+    /// <summary>
     /// Job 5: a vCard PUT into the user's personal book is stored as a link of that book to a contact made from the card,
     /// read back through the address book service; PROPFIND lists it, addressbook-multiget and addressbook-query
     /// answer it, and GET answers the card.

@@ -104,7 +104,8 @@ public sealed class DavCalendarService
         {
             if (obj != null)
             {
-                foundCalendarDav.Events.Add((EventDav)obj);
+                // GetObjects answers each uid with its change mark only; the events are read whole by uid, as REPORT does.
+                foundCalendarDav.Events.AddRange(GetObjectByUid(id, obj.UID, davUserInfo).OfType<EventDav>());
             }
         }
 
