@@ -575,7 +575,7 @@ public sealed class WebDavRepository : IWebDavRepository
 			return _localDocumentService.Download(new DocumentDownloadRequest
 			{
 				Id = document.Id,
-				FileId = document.Id,
+				FileId = document.FileId,
 				CancellationToken = CancellationToken.None,
 				User = localUser
 			});
