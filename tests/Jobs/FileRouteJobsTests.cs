@@ -1,6 +1,9 @@
 using System.Net.Http.Headers;
 using System.Text;
+using Dapper;
 using Newtonsoft.Json.Linq;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
 
@@ -115,6 +118,14 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         var root = await SendAsync(client, new HttpMethod("PROPFIND"), "/DavWWWRoot/", depth: "1");
         Assert.Equal(207, root.Status);
         Assert.Contains("<d:href>/DavWWWRoot/My%20documents/</d:href>", root.Body);
+
+        // LinkService reads a link whose version equals its document's id as the document's current file, so the file
+        // ids are first moved well past the document ids: no version of this document takes the document's id.
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(@"SELECT setval(pg_get_serial_sequence('public.""Files""', 'Id'), GREATEST(
+                nextval(pg_get_serial_sequence('public.""Files""', 'Id')), nextval(pg_get_serial_sequence('public.""Documents""', 'Id')) + 1000))");
+        }
 
         var path = "/DavWWWRoot/My%20documents/dav-" + client.Name + ".txt";
         foreach (var (text, status) in new[] { ("first", 201), ("second", 204), ("third", 204) })

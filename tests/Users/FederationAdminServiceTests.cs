@@ -13,6 +13,14 @@ using Xunit;
 
 namespace Storage.Server.Tests.Users;
 
+[CollectionDefinition(nameof(FederationAdminServiceTests), DisableParallelization = true)]
+public class FederationAdminServiceTestsCollection;
+
+/// <summary>
+/// Alone: the replication service of a test host running beside it could read the peer before it is disabled and mark
+/// it Unreachable after, which lets it in again.
+/// </summary>
+[Collection(nameof(FederationAdminServiceTests))]
 public class FederationAdminServiceTests
 {
     [Fact]
