@@ -1,8 +1,11 @@
 using System.Net.Http.Headers;
 using System.Text;
+using Dapper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts.Models;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
 
@@ -89,8 +92,38 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
         return ((int)response.StatusCode, JToken.Parse(body));
     }
 
-    private static AuthenticationHeaderValue Basic(string email) =>
-        new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + OwnerPassword)));
+    private static AuthenticationHeaderValue Basic(string email, string password = OwnerPassword) =>
+        new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + password)));
+
+    /// <summary>
+    /// Job 9: the owner of a registered company adds a user with a password (POST /api/v2/Profile/Add); the call answers
+    /// 200 (the confirmation mail's templates ship in sql/028) and the new user signs in with that password, which
+    /// LocalProfileService hands on to RegistrationService instead of a random one.
+    /// </summary>
+    [Fact]
+    public async Task OwnerAddsUserWhoSignsInWithThePasswordGiven()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, customerId) = await RegisterAsync(client);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var quotaId = connection.ExecuteScalar<long>(
+            @"SELECT ""Id"" FROM public.""UserQuotas"" WHERE ""CustomerId"" = :customerId AND ""IsDefault"" LIMIT 1", new { customerId });
+
+        var email = "uma-" + Guid.NewGuid().ToString("N")[..8] + "@example.test";
+        await SendAsync(client, HttpMethod.Post, "/api/v2/Profile/Add", Basic(owner), JsonConvert.SerializeObject(new
+        {
+            password = "Uma-pass12",
+            generalInformation = new
+            {
+                firstName = "Uma", surname = "User", email, login = email, customer = new { id = customerId }, roles = Array.Empty<object>(), status = 1
+            },
+            dataStorageQuota = new { id = quotaId }
+        }));
+
+        var (_, user) = await SendAsync(client, HttpMethod.Get, "/api/v1/User", Basic(email, "Uma-pass12"));
+        Assert.Equal(email, (string)user["email"]);
+        Assert.Equal(customerId, (int)Assert.Single(user["roles"])["customerId"]);
+    }
 
     /// <summary>
     /// Job 11 and 13: a company registered on the anonymous route gets its owner (the Admin role linked to the shipped

@@ -118,7 +118,7 @@ public class FileJobsTests : IClassFixture<HostFactory>
 
     /// <summary>
     /// Job 2: a document is refused to another user until it is shared with them; then that user sees their right and
-    /// downloads it, and after leaving the share is refused again.
+    /// downloads it and finds it in "Shared with me", and after leaving the share is refused again.
     /// </summary>
     [Fact]
     public async Task SharedDocumentIsReadByTheOtherUserUntilTheyLeaveTheShare()
@@ -139,6 +139,10 @@ public class FileJobsTests : IClassFixture<HostFactory>
         var read = await SendAsync(other, HttpMethod.Get, download);
         Assert.Equal(200, read.Status);
         Assert.Equal(content, read.Body);
+        // "Shared with me" lists the document.
+        var sharedId = (long)Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get")).Single(x => (int)x["type"] == 8)["id"];
+        var shared = Assert.Single(Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?id=" + sharedId)));
+        Assert.Equal(new[] { id }, shared["documents"].Select(x => (long)x["id"]).ToArray());
 
         Assert.Equal(200, (await other.SendAsync(HttpMethod.Put, "/api/v1/Share/UnShare?entityType=2&entityId=" + id)).Status);
         Assert.Equal(406, (await SendAsync(other, HttpMethod.Get, download)).Status);
@@ -241,5 +245,30 @@ public class FileJobsTests : IClassFixture<HostFactory>
         var stale = await client.SendAsync(HttpMethod.Patch, versions + "/" + fileId, "{\"name\":\"late\",\"expectedMetadataRevision\":0}");
         Assert.Equal(409, stale.Status);
         Assert.Contains("53005", stale.Body);
+    }
+
+    /// <summary>
+    /// Job 1: the editor configuration (Documents/EditRights) opens the owner (Full) and a writer in edit mode, the owner
+    /// with editing allowed, and a commenter in view mode.
+    /// </summary>
+    [Fact]
+    public async Task OwnerAndWriterOpenTheEditorInEditModeACommenterViews()
+    {
+        var owner = new SignedInClient(_factory);
+        var writer = new SignedInClient(_factory);
+        var commenter = new SignedInClient(_factory);
+        var id = await UploadAsync(owner, owner.CreateFolder(), "note.txt", System.Text.Encoding.UTF8.GetBytes("note"));
+        foreach (var (user, type) in new[] { (writer, 4), (commenter, 1) })
+        {
+            Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+                "{\"ids\":[" + id + "],\"userIds\":[" + user.UserId + "],\"type\":" + type + ",\"entityType\":2}"));
+        }
+        async Task<JToken> Payload(SignedInClient user) =>
+            Parse(await user.SendAsync(HttpMethod.Get, "/api/v1/Documents/EditRights?id=" + id))["link"]["payload"];
+
+        var own = await Payload(owner);
+        Assert.Equal(("edit", true), ((string)own["editorConfig"]["mode"], (bool)own["document"]["permissions"]["edit"]));
+        Assert.Equal("edit", (string)(await Payload(writer))["editorConfig"]["mode"]);
+        Assert.Equal("view", (string)(await Payload(commenter))["editorConfig"]["mode"]);
     }
 }

@@ -335,8 +335,9 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         // Later checks overwrite DirectoryType, so when several flags match, the last matching
         // check wins; for example a directory flagged Trash and Project ends up as Project. Photo,
         // Shared (the documents shared with the user), PrivateEditing and InProject also clear
-        // DirectoryIds so the query selects by type rather than by the requested id; the trash keeps its id (no query selects documents by the
-        // Trash type, so without it the trash listed every document of the user), as do the last five.
+        // DirectoryIds so the query selects by type rather than by the requested id; the trash
+        // keeps its id (no query selects documents by the Trash type, so without it the trash
+        // listed every document of the user), as do the last five.
         if (directories.Any(x => x.Type.HasFlag(DirectoryType.Photo)))
         {
             getDocumentRequest.DirectoryType = DirectoryType.Photo;
