@@ -106,15 +106,7 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
     [Fact]
     public async Task MessageSentFromALinkedMailboxIsListedInItsInbox()
     {
-        var admin = new SignedInClient(_factory, RoleType.SuperUser);
-        var server = Parse(await admin.SendAsync(HttpMethod.Post, "/api/v1/EmailServer/Save", Json(new
-        {
-            name = "local " + admin.Name, customerId = 1, domains = "storage.local",
-            imapServer = "127.0.0.1", imapPort = 143, imapConnectionType = 0, imapLoginType = 0,
-            smtpServer = "127.0.0.1", smtpPort = 25, smtpConnectionType = 0, smtpLoginType = 0,
-            integration = new { type = 0 },
-        })));
-
+        var server = await SaveLocalEmailServer();
         var user = new SignedInClient(_factory);
         object Link(string password) => new
         {
@@ -153,6 +145,53 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
         Assert.Equal("alice@storage.local", (string)received["fromAddress"]);
         Assert.Equal("sent by " + user.Name, ((string)received["body"]).Trim());
         Assert.Equal(user.UserId, (long)received["ownerId"]);
+    }
+
+    /// <summary>
+    /// Job 6: a message sent right after linking the mailbox bob@storage.local, before any folder is listed, goes out (the
+    /// send makes the Drafts and Outbox it needs) and reaches alice's IMAP inbox.
+    /// </summary>
+    [Fact]
+    public async Task MessageSentRightAfterLinkingArrives()
+    {
+        var server = await SaveLocalEmailServer();
+        var user = new SignedInClient(_factory);
+        Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/SaveExistsUserEmail", Json(new
+        {
+            userId = user.UserId, email = "bob@storage.local", password = "bob-password", emailServer = new { id = (long)server["id"] },
+        })));
+
+        var subject = "first send " + user.Name + " " + Guid.NewGuid().ToString("N")[..8];
+        Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/Send", Json(new
+        {
+            subject, body = "x", fromAddress = "bob@storage.local", to = new[] { "alice@storage.local" },
+        })));
+
+        using var imap = new MailKit.Net.Imap.ImapClient();
+        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+        await imap.AuthenticateAsync("alice", "alice-password");
+        await imap.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
+        var found = 0;
+        for (var i = 0; i < 60 && found == 0; i++)
+        {
+            await Task.Delay(500);
+            await imap.NoOpAsync();
+            found = (await imap.Inbox.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject))).Count;
+        }
+        Assert.Equal(1, found);
+    }
+
+    /// <summary>The local postfix and dovecot as a mail server of customer 1, saved by a super user.</summary>
+    private async Task<JToken> SaveLocalEmailServer()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        return Parse(await admin.SendAsync(HttpMethod.Post, "/api/v1/EmailServer/Save", Json(new
+        {
+            name = "local " + admin.Name, customerId = 1, domains = "storage.local",
+            imapServer = "127.0.0.1", imapPort = 143, imapConnectionType = 0, imapLoginType = 0,
+            smtpServer = "127.0.0.1", smtpPort = 25, smtpConnectionType = 0, smtpLoginType = 0,
+            integration = new { type = 0 },
+        })));
     }
 
     /// <summary>

@@ -927,11 +927,10 @@ namespace Storage.Server.Services.Impl.Emails
 			if (folderType == EmailFolderType.Outbox)
 			{
 				var value = folders.FirstOrDefault(x => x.Type == folderType);
-				// When Outbox or Drafts is missing, it is created, but the method still returns
-				// the null found before. A caller gets the folder only on the next call.
+				// When Outbox or Drafts is missing, it is created and returned.
 				if (value == null)
 				{
-					AddEmailFolder(userEmailId, sessionContext, folders, folderType, "Исходящие");
+					value = AddEmailFolder(userEmailId, sessionContext, folders, folderType, "Исходящие");
 				}
 
 				return value;
@@ -942,7 +941,7 @@ namespace Storage.Server.Services.Impl.Emails
 				var value = folders.FirstOrDefault(x => x.Type == folderType);
 				if (value == null)
 				{
-					AddEmailFolder(userEmailId, sessionContext, folders, folderType, "Drafts");
+					value = AddEmailFolder(userEmailId, sessionContext, folders, folderType, "Drafts");
 				}
 
 				return value;
