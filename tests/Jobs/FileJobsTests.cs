@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
 
 namespace Storage.Server.Tests.Jobs;
 
@@ -23,12 +24,6 @@ public class FileJobsTests : IClassFixture<HostFactory>
     private readonly HostFactory _factory;
 
     public FileJobsTests(HostFactory factory) => _factory = factory;
-
-    private static JToken Parse((int Status, string Body) response)
-    {
-        Assert.True(response.Status == 200, response.Status + " " + response.Body);
-        return JToken.Parse(response.Body);
-    }
 
     private async Task<(int Status, byte[] Body)> SendAsync(SignedInClient client, HttpMethod method,
         string url, HttpContent content = null, params (string Name, string Value)[] headers)

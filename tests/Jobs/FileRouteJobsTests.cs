@@ -6,6 +6,7 @@ using Storage.Server.Dal;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
 
 namespace Storage.Server.Tests.Jobs;
 
@@ -18,12 +19,6 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
     private readonly HostFactory _factory;
 
     public FileRouteJobsTests(HostFactory factory) => _factory = factory;
-
-    private static JToken Parse((int Status, string Body) response)
-    {
-        Assert.True(response.Status == 200, response.Status + " " + response.Body);
-        return JToken.Parse(response.Body);
-    }
 
     private async Task<(int Status, string Body)> SendAsync(SignedInClient client, HttpMethod method, string url,
         HttpContent content = null, string depth = null)

@@ -12,6 +12,7 @@ using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
 using Storage.Server.Tests.Dal;
 using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
 
 namespace Storage.Server.Tests.Jobs;
 
@@ -88,12 +89,6 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
     private readonly MoreRouteJobsFactory _factory;
 
     public MoreRouteJobsTests(MoreRouteJobsFactory factory) => _factory = factory;
-
-    private static JToken Parse((int Status, string Body) response)
-    {
-        Assert.True(response.Status == 200, response.Status + " " + response.Body);
-        return JToken.Parse(response.Body);
-    }
 
     private static string Json(object value) => Newtonsoft.Json.JsonConvert.SerializeObject(value);
 

@@ -14,6 +14,7 @@ using Storage.Server.Services.UserActions.Entities;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
 
 namespace Storage.Server.Tests.Jobs;
 
@@ -26,12 +27,6 @@ public class RouteJobsTests : IClassFixture<HostFactory>
     private readonly HostFactory _factory;
 
     public RouteJobsTests(HostFactory factory) => _factory = factory;
-
-    private static JToken Parse((int Status, string Body) response)
-    {
-        Assert.True(response.Status == 200, response.Status + " " + response.Body);
-        return JToken.Parse(response.Body);
-    }
 
     /// <summary>Job 4: the first calendar list of a user creates and answers the user's main calendar.</summary>
     [Fact]

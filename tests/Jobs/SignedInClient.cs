@@ -92,4 +92,11 @@ public sealed class SignedInClient
         using var response = await _client.SendAsync(request);
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
     }
+
+    /// <summary>The body of a response that must be 200, as JSON.</summary>
+    public static Newtonsoft.Json.Linq.JToken Parse((int Status, string Body) response)
+    {
+        Xunit.Assert.True(response.Status == 200, response.Status + " " + response.Body);
+        return Newtonsoft.Json.Linq.JToken.Parse(response.Body);
+    }
 }
