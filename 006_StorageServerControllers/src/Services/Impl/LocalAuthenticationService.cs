@@ -167,6 +167,7 @@ public class LocalAuthenticationService : ILocalAuthenticationService
                 loginCredentials.Ip = Request.GetIp();
                 loginCredentials.UserActionType = (int?)UserActionType.UserLoginViaApi;
                 loginCredentials.ApiContext = Request.GetApiContext();
+                loginCredentials.ApiContext.TokenSource = AccessTokenSource.Standard;
                 var domain = GetDomain();
                 // DeviceId берётся из DTO или из cookie устройства.
                 if (string.IsNullOrEmpty(loginCredentials.DeviceId))
