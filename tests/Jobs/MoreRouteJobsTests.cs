@@ -81,7 +81,7 @@ public sealed class MoreRouteJobsFactory : WebApplicationFactory<Program>
 }
 
 /// <summary>
-/// Jobs 6, 7, 13, 16 and 17 of /work/shared/JOBS.md: one signed-in request chain each, through the host to the real
+/// Jobs 4, 6, 7, 13, 16 and 17 of /work/shared/JOBS.md: one signed-in request chain each, through the host to the real
 /// controllers, services and repositories on PostgreSQL, the local mail servers and the stand-ins.
 /// </summary>
 public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
@@ -172,6 +172,48 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
             await Task.Delay(500);
             await imap.NoOpAsync();
             found = (await imap.Inbox.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject))).Count;
+        }
+        Assert.Equal(1, found);
+    }
+
+    /// <summary>
+    /// Job 4: an event whose only participant is a guest (the organizer not listed among them) sends the guest his
+    /// invitation from the organizer's linked mailbox; it reaches bob's IMAP inbox at the guest's bob+tag address.
+    /// </summary>
+    [Fact]
+    public async Task GuestOfAnEventWithoutTheOrganizerListedGetsTheInvitation()
+    {
+        var server = await SaveLocalEmailServer();
+        var organizer = new SignedInClient(_factory);
+        var guest = new SignedInClient(_factory);
+        var address = "bob+" + guest.Name + "@storage.local";
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(@"UPDATE public.""Contacts"" SET ""State"" = 1, ""Email"" = :address WHERE ""Id"" = (SELECT ""ContactId"" FROM public.""Users"" WHERE ""Id"" = :id)",
+                new { id = guest.UserId, address });
+        }
+        Parse(await organizer.SendAsync(HttpMethod.Post, "/api/v1/Email/SaveExistsUserEmail", Json(new
+        {
+            userId = organizer.UserId, email = "alice@storage.local", password = "alice-password", emailServer = new { id = (long)server["id"] },
+        })));
+        var guestContactId = (long)Parse(await guest.SendAsync(HttpMethod.Get, "/api/v1/User"))["contactId"];
+        var calendarId = (long)Parse(await organizer.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+        Parse(await organizer.SendAsync(HttpMethod.Post, "/api/v1/Events/Save", Json(new
+        {
+            name = "Plant garlic", place = "Bed 3", calendarId, startDate = "2031-01-10T09:00:00Z", endDate = "2031-01-10T10:00:00Z",
+            participants = new[] { new { contactId = guestContactId } },
+        })));
+
+        using var imap = new MailKit.Net.Imap.ImapClient();
+        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+        await imap.AuthenticateAsync("bob", "bob-password");
+        await imap.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
+        var found = 0;
+        for (var i = 0; i < 60 && found == 0; i++)
+        {
+            await Task.Delay(500);
+            await imap.NoOpAsync();
+            found = (await imap.Inbox.SearchAsync(MailKit.Search.SearchQuery.ToContains(address).And(MailKit.Search.SearchQuery.BodyContains("Plant garlic")))).Count;
         }
         Assert.Equal(1, found);
     }

@@ -396,6 +396,7 @@ public sealed partial class EventService : IEventService
                 };
                 request.EventData.Attendees = [organizerAttending];
             }
+            request.EventData.Attendees ??= [];
 
             using var session = CreateSession(sessionContext, NotifyChannels.All, calendarOwner, EventSourceType.Api);
             CreateMasterEvent(request.EventData, session);
