@@ -702,8 +702,8 @@ public sealed class ChatUserManager(
             Value = password
         });
 
-        // The link is built from server; a null server gives a relative path starting with "/api".
-        return $"{server}/api/v2/Confirm/Password?code=" + hashChangePhone;
+        // The link is built from server (ApiUrl, which ends in "/api"); a null server gives a relative path starting with "/v2".
+        return $"{server}/v2/Confirm/Password?code=" + hashChangePhone;
     }
 
     private static string GetPassword()
