@@ -21,13 +21,21 @@ for u in alice bob; do
   [ -d "/home/$u/Maildir" ] || install -d -o "$u" -g "$u" -m 700 "/home/$u/Maildir" "/home/$u/Maildir/cur" "/home/$u/Maildir/new" "/home/$u/Maildir/tmp"
 done
 
-# postfix: local delivery for the domain on the loopback only, no relaying elsewhere.
+# postfix: local delivery for the domain on the loopback only, no relaying elsewhere. It offers STARTTLS, as a mail
+# server does, with a certificate for localhost that this machine trusts: the bus's SendEmailMessageHandler sends
+# through .NET's SmtpClient with SSL always on (EmailConfiguration.EnableSsl) and fails on a server without it.
 echo "$domain" > /etc/mailname
+if [ ! -f /usr/local/share/ca-certificates/storage-smtp.crt ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
+    -keyout /etc/postfix/storage-smtp.key -out /usr/local/share/ca-certificates/storage-smtp.crt 2>/dev/null
+  update-ca-certificates >/dev/null
+fi
 postconf -e "myhostname = mail.$domain" "mydomain = $domain" "myorigin = $domain" \
   "mydestination = $domain, localhost, localhost.localdomain, mail.$domain" \
   "inet_interfaces = loopback-only" "inet_protocols = ipv4" "mynetworks = 127.0.0.0/8" \
   "home_mailbox = Maildir/" "mailbox_command =" "relayhost =" "smtputf8_enable = no" \
-  "smtpd_tls_security_level = none" "compatibility_level = 3.6"
+  "smtpd_tls_security_level = may" \
+  "smtpd_tls_cert_file = /usr/local/share/ca-certificates/storage-smtp.crt" "smtpd_tls_key_file = /etc/postfix/storage-smtp.key" "compatibility_level = 3.6"
 [ -f /etc/aliases.db ] || newaliases
 # postfix copies these into its chroot when it starts.
 if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1; else postfix start >/dev/null 2>&1; fi
