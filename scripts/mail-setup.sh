@@ -7,6 +7,8 @@ set -euo pipefail
 domain=storage.local
 need=()
 command -v postfix >/dev/null || need+=(postfix)
+command -v openssl >/dev/null || need+=(openssl)
+command -v update-ca-certificates >/dev/null || need+=(ca-certificates)
 [ -x /usr/sbin/dovecot ] || need+=(dovecot-imapd)
 if [ ${#need[@]} -gt 0 ]; then
   echo "postfix postfix/main_mailer_type select Internet Site" | debconf-set-selections

@@ -1,13 +1,23 @@
+using System.Net.Http.Headers;
 using System.Text;
+using System.Text.RegularExpressions;
+using Dapper;
+using MailKit.Net.Imap;
+using MailKit.Search;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
 
 namespace Storage.Server.Tests.Jobs;
 
-/// <summary>Issue 51 through the started program: the sign-in routes of the v2 AuthController, as a registered owner.</summary>
+/// <summary>
+/// Issue 51 through the started program: the sign-in routes of the v2 AuthController and the password link of the v2
+/// ConfirmController, as the owner of a company registered the README's way.
+/// </summary>
 public class AuthJobsTests : IClassFixture<HostFactory>
 {
     private readonly HostFactory _factory;
@@ -52,13 +62,68 @@ public class AuthJobsTests : IClassFixture<HostFactory>
         Assert.Equal(401, (await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Login", null, new { login = email, password = OwnerPassword })).Status);
     }
 
+    /// <summary>
+    /// An owner whose address is a local mailbox (bob+tag) asks for a new password (Auth/Forgot); the mail with the
+    /// link (sql/030) reaches the mailbox, the link opened signed out answers the Changed text and mails the new
+    /// password, with which the owner signs in; the same link again answers the CodeNotFound text.
+    /// </summary>
+    [Fact]
+    public async Task ForgotLinkFromTheMailSetsTheMailedPassword()
+    {
+        using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var (email, _) = await RegisterAsync(client, "bob+{0}@storage.local");
+        var (status, body) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Forgot", null, new { login = email });
+        Assert.True(status == 200, status + " " + body);
+
+        using var imap = new ImapClient();
+        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+        await imap.AuthenticateAsync("bob", "bob-password");
+        await imap.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
+        var link = Regex.Match(await WaitForMail(imap, email, "Password reset"), @"http\S+code=[0-9A-F]+").Value;
+        var path = new Uri(link).PathAndQuery;
+        Assert.Equal("Your password is changed.", await client.GetStringAsync(path));
+
+        var password = Regex.Match(await WaitForMail(imap, email, "Your new password"), "password: ([0-9a-f]{16})").Groups[1].Value;
+        using var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/User")
+        {
+            Headers = { Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + password))) }
+        };
+        using var signedIn = await client.SendAsync(request);
+        Assert.Equal(200, (int)signedIn.StatusCode);
+        Assert.Equal("The password reset code is not valid or has already been used.", await client.GetStringAsync(path));
+    }
+
+    /// <summary>
+    /// The code that Auth/SendCode stores for a free address is taken by Auth/CheckCode, which registers the user: it was
+    /// refused as "Bad code confirm phone" while a new code's CheckCodes."Attempts" was NULL (sql/031_check_codes_attempts).
+    /// </summary>
+    [Fact]
+    public async Task CodeSentForAFreeAddressRegistersTheUser()
+    {
+        using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var deviceId = Guid.NewGuid().ToString("N")[..8];
+        var email = "alice+code-" + deviceId + "@storage.local";
+        var sent = SignedInClient.Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/SendCode", null, new { email, deviceId }));
+        Assert.Equal("SendCode_EmailSend", (string)sent["response"]["value"]);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var code = connection.ExecuteScalar<string>(@"SELECT ""Code"" FROM public.""CheckCodes"" WHERE ""DeviceUid"" = :deviceId", new { deviceId });
+
+        var registered = SignedInClient.Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/CheckCode", null,
+            new { email, deviceId, code, userPassword = "Code-pass12" }));
+        Assert.Equal("NewUser", (string)registered["response"]["value"]["state"]);
+        Assert.Equal(email, (string)registered["response"]["value"]["user"]["email"]);
+    }
+
     private const string OwnerPassword = "Owner-pass1";
 
-    /// <summary>A company registered the README's way with a unique name and owner e-mail; answers the owner's e-mail and id.</summary>
-    private static async Task<(string Email, long OwnerId)> RegisterAsync(HttpClient client)
+    /// <summary>
+    /// A company registered the README's way with a unique name and owner e-mail (the address's form, {0} the tag);
+    /// answers the owner's e-mail and id.
+    /// </summary>
+    private static async Task<(string Email, long OwnerId)> RegisterAsync(HttpClient client, string address = "owner-{0}@example.test")
     {
         var tag = Guid.NewGuid().ToString("N")[..8];
-        var email = "owner-" + tag + "@example.test";
+        var email = string.Format(address, tag);
         var (status, body) = await SendAsync(client, HttpMethod.Post, "/api/v2/Customer/Register", null, new
         {
             company = "Bakery " + tag,
@@ -84,5 +149,22 @@ public class AuthJobsTests : IClassFixture<HostFactory>
         }
         using var response = await client.SendAsync(request);
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>The text of the mail to that address with that subject in bob's inbox, waited for up to 30 s.</summary>
+    private static async Task<string> WaitForMail(ImapClient imap, string to, string subject)
+    {
+        var query = SearchQuery.ToContains(to).And(SearchQuery.SubjectContains(subject));
+        for (var i = 0; i < 60; i++)
+        {
+            await imap.NoOpAsync();
+            var found = await imap.Inbox.SearchAsync(query);
+            if (found.Count > 0)
+            {
+                return (await imap.Inbox.GetMessageAsync(found[0])).TextBody;
+            }
+            await Task.Delay(500);
+        }
+        throw new TimeoutException("no mail '" + subject + "' to " + to);
     }
 }
