@@ -102,7 +102,7 @@ public class AuthJobsTests : IClassFixture<HostFactory>
     {
         using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
         var deviceId = Guid.NewGuid().ToString("N")[..8];
-        var email = "alice+code-" + deviceId + "@storage.local";
+        var email = "bob+code-" + deviceId + "@storage.local";
         var sent = SignedInClient.Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/SendCode", null, new { email, deviceId }));
         Assert.Equal("SendCode_EmailSend", (string)sent["response"]["value"]);
         using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);

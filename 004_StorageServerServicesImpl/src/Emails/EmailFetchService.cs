@@ -927,6 +927,13 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
                 items |= StatusItems.HighestModSeq;
             }
 
+            // STATUS of the folder the session has selected answers the session's last view of it, so a NOOP
+            // brings that view up to date first.
+            if (imapFolder.IsOpen)
+            {
+                client.NoOp();
+            }
+
             imapFolder.Status(items);
             return new EmailFolderSyncState
             {
