@@ -10,6 +10,26 @@ namespace Storage.Server.Tests.Email;
 /// <summary>The local mailboxes that scripts/mail-setup.sh creates, and what the mail providers need around them.</summary>
 internal static class LocalMailboxes
 {
+    /// <summary>The first message of the local user's inbox that the query finds, waited for up to 30 s; null when none came.</summary>
+    public static async Task<MimeKit.MimeMessage> WaitForMailAsync(string user, MailKit.Search.SearchQuery query)
+    {
+        using var imap = new MailKit.Net.Imap.ImapClient();
+        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+        await imap.AuthenticateAsync(user, user + "-password");
+        await imap.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
+        for (var i = 0; i < 60; i++)
+        {
+            await imap.NoOpAsync();
+            var found = await imap.Inbox.SearchAsync(query);
+            if (found.Count > 0)
+            {
+                return await imap.Inbox.GetMessageAsync(found[0]);
+            }
+            await Task.Delay(500);
+        }
+        return null;
+    }
+
     public static UserEmail Mailbox(string user, string password, EmailLoginType loginType) => new()
     {
         Id = 1,

@@ -2,13 +2,13 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
 using Dapper;
-using MailKit.Net.Imap;
 using MailKit.Search;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Dal;
 using Storage.Server.Tests.Dal;
+using Storage.Server.Tests.Email;
 using Storage.Server.Tests.Host;
 using Xunit;
 
@@ -75,15 +75,11 @@ public class AuthJobsTests : IClassFixture<HostFactory>
         var (status, body) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Forgot", null, new { login = email });
         Assert.True(status == 200, status + " " + body);
 
-        using var imap = new ImapClient();
-        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
-        await imap.AuthenticateAsync("bob", "bob-password");
-        await imap.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
-        var link = Regex.Match(await WaitForMail(imap, email, "Password reset"), @"http\S+code=[0-9A-F]+").Value;
+        var link = Regex.Match(await MailText(email, "Password reset"), @"http\S+code=[0-9A-F]+").Value;
         var path = new Uri(link).PathAndQuery;
         Assert.Equal("Your password is changed.", await client.GetStringAsync(path));
 
-        var password = Regex.Match(await WaitForMail(imap, email, "Your new password"), "password: ([0-9a-f]{16})").Groups[1].Value;
+        var password = Regex.Match(await MailText(email, "Your new password"), "password: ([0-9a-f]{16})").Groups[1].Value;
         using var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/User")
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + password))) }
@@ -151,20 +147,8 @@ public class AuthJobsTests : IClassFixture<HostFactory>
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
-    /// <summary>The text of the mail to that address with that subject in bob's inbox, waited for up to 30 s.</summary>
-    private static async Task<string> WaitForMail(ImapClient imap, string to, string subject)
-    {
-        var query = SearchQuery.ToContains(to).And(SearchQuery.SubjectContains(subject));
-        for (var i = 0; i < 60; i++)
-        {
-            await imap.NoOpAsync();
-            var found = await imap.Inbox.SearchAsync(query);
-            if (found.Count > 0)
-            {
-                return (await imap.Inbox.GetMessageAsync(found[0])).TextBody;
-            }
-            await Task.Delay(500);
-        }
-        throw new TimeoutException("no mail '" + subject + "' to " + to);
-    }
+    /// <summary>The text of the mail to that address with that subject in bob's inbox.</summary>
+    private static async Task<string> MailText(string to, string subject) =>
+        (await LocalMailboxes.WaitForMailAsync("bob", SearchQuery.ToContains(to).And(SearchQuery.SubjectContains(subject))))?.TextBody
+        ?? throw new TimeoutException("no mail '" + subject + "' to " + to);
 }

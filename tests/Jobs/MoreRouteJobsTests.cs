@@ -11,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal;
 using Storage.Server.Tests.Dal;
+using Storage.Server.Tests.Email;
 using Xunit;
 using static Storage.Server.Tests.Jobs.SignedInClient;
 
@@ -162,18 +163,7 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
             subject, body = "x", fromAddress = "bob@storage.local", to = new[] { "alice@storage.local" },
         })));
 
-        using var imap = new MailKit.Net.Imap.ImapClient();
-        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
-        await imap.AuthenticateAsync("alice", "alice-password");
-        await imap.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
-        var found = 0;
-        for (var i = 0; i < 60 && found == 0; i++)
-        {
-            await Task.Delay(500);
-            await imap.NoOpAsync();
-            found = (await imap.Inbox.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject))).Count;
-        }
-        Assert.Equal(1, found);
+        Assert.NotNull(await LocalMailboxes.WaitForMailAsync("alice", MailKit.Search.SearchQuery.SubjectContains(subject)));
     }
 
     /// <summary>
@@ -204,18 +194,8 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
             participants = new[] { new { contactId = guestContactId } },
         })));
 
-        using var imap = new MailKit.Net.Imap.ImapClient();
-        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
-        await imap.AuthenticateAsync("bob", "bob-password");
-        await imap.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
-        var found = 0;
-        for (var i = 0; i < 60 && found == 0; i++)
-        {
-            await Task.Delay(500);
-            await imap.NoOpAsync();
-            found = (await imap.Inbox.SearchAsync(MailKit.Search.SearchQuery.ToContains(address).And(MailKit.Search.SearchQuery.BodyContains("Plant garlic")))).Count;
-        }
-        Assert.Equal(1, found);
+        Assert.NotNull(await LocalMailboxes.WaitForMailAsync("bob",
+            MailKit.Search.SearchQuery.ToContains(address).And(MailKit.Search.SearchQuery.BodyContains("Plant garlic"))));
     }
 
     /// <summary>The local postfix and dovecot as a mail server of customer 1, saved by a super user.</summary>
