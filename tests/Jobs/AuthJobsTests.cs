@@ -11,6 +11,7 @@ using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Email;
 using Storage.Server.Tests.Host;
 using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
 
 namespace Storage.Server.Tests.Jobs;
 
@@ -32,7 +33,7 @@ public class AuthJobsTests : IClassFixture<HostFactory>
     public async Task OwnerSignsInAndTheTokenSignsTheNextRequestIn()
     {
         using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
-        var (email, _) = await RegisterAsync(client);
+        var (email, _, _) = await RegisterCompanyAsync(client);
 
         var (status, body) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Login", null, new { login = email, password = OwnerPassword });
         Assert.True(status == 200, status + " " + body);
@@ -51,7 +52,7 @@ public class AuthJobsTests : IClassFixture<HostFactory>
     public async Task ChangedPasswordSignsInAndTheOldOneIsRefused()
     {
         using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
-        var (email, ownerId) = await RegisterAsync(client);
+        var (email, ownerId, _) = await RegisterCompanyAsync(client);
         var (_, login) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Login", null, new { login = email, password = OwnerPassword });
 
         var (status, body) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/ChangePassword", Token(login),
@@ -71,7 +72,7 @@ public class AuthJobsTests : IClassFixture<HostFactory>
     public async Task ForgotLinkFromTheMailSetsTheMailedPassword()
     {
         using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
-        var (email, _) = await RegisterAsync(client, "bob+{0}@storage.local");
+        var (email, _, _) = await RegisterCompanyAsync(client, "bob+{0}@storage.local");
         var (status, body) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Forgot", null, new { login = email });
         Assert.True(status == 200, status + " " + body);
 
@@ -99,34 +100,15 @@ public class AuthJobsTests : IClassFixture<HostFactory>
         using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
         var deviceId = Guid.NewGuid().ToString("N")[..8];
         var email = "bob+code-" + deviceId + "@storage.local";
-        var sent = SignedInClient.Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/SendCode", null, new { email, deviceId }));
+        var sent = Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/SendCode", null, new { email, deviceId }));
         Assert.Equal("SendCode_EmailSend", (string)sent["response"]["value"]);
         using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
         var code = connection.ExecuteScalar<string>(@"SELECT ""Code"" FROM public.""CheckCodes"" WHERE ""DeviceUid"" = :deviceId", new { deviceId });
 
-        var registered = SignedInClient.Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/CheckCode", null,
+        var registered = Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/CheckCode", null,
             new { email, deviceId, code, userPassword = "Code-pass12" }));
         Assert.Equal("NewUser", (string)registered["response"]["value"]["state"]);
         Assert.Equal(email, (string)registered["response"]["value"]["user"]["email"]);
-    }
-
-    private const string OwnerPassword = "Owner-pass1";
-
-    /// <summary>
-    /// A company registered the README's way with a unique name and owner e-mail (the address's form, {0} the tag);
-    /// answers the owner's e-mail and id.
-    /// </summary>
-    private static async Task<(string Email, long OwnerId)> RegisterAsync(HttpClient client, string address = "owner-{0}@example.test")
-    {
-        var tag = Guid.NewGuid().ToString("N")[..8];
-        var email = string.Format(address, tag);
-        var (status, body) = await SendAsync(client, HttpMethod.Post, "/api/v2/Customer/Register", null, new
-        {
-            company = "Bakery " + tag,
-            owner = new { email, password = OwnerPassword, firstName = "Olga", surname = "Owner" }
-        });
-        Assert.True(status == 200, status + " " + body);
-        return (email, (long)JToken.Parse(body)["owner"]["id"]);
     }
 
     /// <summary>The access token of a Login answer.</summary>

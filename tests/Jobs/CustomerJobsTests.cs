@@ -8,6 +8,7 @@ using Storage.Server.Dal;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
 
 namespace Storage.Server.Tests.Jobs;
 
@@ -61,22 +62,6 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
         Assert.Equal(51018, (int)error["AppErrorCode"]);
         Assert.Equal("EmptyCustomerName", (string)error["Message"]);
     }
-    /// <summary>A company registered the README's way with a unique name and owner e-mail; answers the owner's e-mail.</summary>
-    private async Task<(string Email, int CustomerId)> RegisterAsync(HttpClient client)
-    {
-        var tag = Guid.NewGuid().ToString("N")[..8];
-        var email = "owner-" + tag + "@example.test";
-        using var response = await client.PostAsync("/api/v2/Customer/Register", new StringContent(JsonConvert.SerializeObject(new
-        {
-            company = "Bakery " + tag,
-            owner = new { email, password = OwnerPassword, firstName = "Olga", surname = "Owner" }
-        }), Encoding.UTF8, "application/json"));
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == System.Net.HttpStatusCode.OK, (int)response.StatusCode + " " + body);
-        return (email, (int)JToken.Parse(body)["id"]);
-    }
-
-    private const string OwnerPassword = "Owner-pass1";
 
     private static async Task<(int Status, JToken Body)> SendAsync(HttpClient client, HttpMethod method, string url,
         AuthenticationHeaderValue auth, string json = null)
@@ -104,7 +89,7 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
     public async Task OwnerAddsUserWhoSignsInWithThePasswordGiven()
     {
         using var client = _factory.CreateClient();
-        var (owner, customerId) = await RegisterAsync(client);
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
         using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
         var quotaId = connection.ExecuteScalar<long>(
             @"SELECT ""Id"" FROM public.""UserQuotas"" WHERE ""CustomerId"" = :customerId AND ""IsDefault"" LIMIT 1", new { customerId });
@@ -134,7 +119,7 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
     public async Task RegisteredOwnerSignsInWithBasicAndThePasswordGrant()
     {
         using var client = _factory.CreateClient();
-        var (email, customerId) = await RegisterAsync(client);
+        var (email, _, customerId) = await RegisterCompanyAsync(client);
 
         var (_, user) = await SendAsync(client, HttpMethod.Get, "/api/v1/User", Basic(email));
         Assert.Equal(email, (string)user["email"]);
@@ -166,7 +151,7 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
     public async Task OwnersProfileListV1HoldsItsCustomerOnly()
     {
         using var client = _factory.CreateClient();
-        var (email, _) = await RegisterAsync(client);
+        var (email, _, _) = await RegisterCompanyAsync(client);
 
         var (_, list) = await SendAsync(client, HttpMethod.Post, "/api/v1/Profile/Users", Basic(email), "{\"count\":10,\"offset\":0}");
         Assert.Equal(1, (int)list["totalCount"]);

@@ -93,6 +93,27 @@ public sealed class SignedInClient
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>The password of the owners that RegisterCompanyAsync registers.</summary>
+    public const string OwnerPassword = "Owner-pass1";
+
+    /// <summary>
+    /// A company registered the README's way with a unique name and owner e-mail (the address's form, {0} a unique tag);
+    /// answers the owner's e-mail and id and the customer's id.
+    /// </summary>
+    public static async Task<(string Email, long OwnerId, int CustomerId)> RegisterCompanyAsync(HttpClient client,
+        string address = "owner-{0}@example.test")
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var email = string.Format(address, tag);
+        using var response = await client.PostAsync("/api/v2/Customer/Register", new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new
+        {
+            company = "Bakery " + tag,
+            owner = new { email, password = OwnerPassword, firstName = "Olga", surname = "Owner" }
+        }), Encoding.UTF8, "application/json"));
+        var customer = Parse(((int)response.StatusCode, await response.Content.ReadAsStringAsync()));
+        return (email, (long)customer["owner"]["id"], (int)customer["id"]);
+    }
+
     /// <summary>The body of a response that must be 200, as JSON.</summary>
     public static Newtonsoft.Json.Linq.JToken Parse((int Status, string Body) response)
     {
