@@ -1,0 +1,68 @@
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Storage.Server.Tests.Host;
+using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// Issue 57, the rows that sql/033 and sql/034 ship, through the started program as the owner of a company registered
+/// the README's way (Basic sign-in).
+/// </summary>
+public class TimeZoneTariffJobsTests : IClassFixture<HostFactory>
+{
+    private readonly HostFactory _factory;
+
+    public TimeZoneTariffJobsTests(HostFactory factory) => _factory = factory;
+
+    private async Task<HttpClient> OwnerAsync()
+    {
+        var client = _factory.CreateClient();
+        var (email, _, _) = await RegisterCompanyAsync(client);
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + OwnerPassword)));
+        return client;
+    }
+
+    private static StringContent Json(object body) => new(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+
+    private static async Task<JToken> ParseAsync(HttpResponseMessage response) =>
+        Parse(((int)response.StatusCode, await response.Content.ReadAsStringAsync()));
+
+    /// <summary>
+    /// GET /api/v1/Timezone lists the IANA zones, Etc/UTC among them, with their standard offset and summer mark; a zone
+    /// the owner saves through POST /api/v1/Settings reads back from GET /api/v1/Settings (an unknown id was dropped).
+    /// </summary>
+    [Fact]
+    public async Task TimeZonesAreListedAndTheOwnersZoneReadsBack()
+    {
+        using var client = await OwnerAsync();
+        var zones = (JArray)await ParseAsync(await client.GetAsync("/api/v1/Timezone"));
+        Assert.Contains(zones, z => (string)z["name"] == "Etc/UTC" && (int)z["utcOffsetMinutes"] == 0);
+        var berlin = Assert.Single(zones, z => (string)z["name"] == "Europe/Berlin");
+        Assert.Equal(60, (int)berlin["utcOffsetMinutes"]);
+        Assert.True((bool)berlin["hasSummerOffset"]);
+
+        Assert.True((bool)await ParseAsync(await client.PostAsync("/api/v1/Settings", Json(new { timezone = new { id = (long)berlin["id"] } }))));
+        var settings = await ParseAsync(await client.GetAsync("/api/v1/Settings"));
+        Assert.Equal((long)berlin["id"], (long)settings["timezone"]["id"]);
+        Assert.Equal("Europe/Berlin", (string)settings["timezone"]["name"]);
+    }
+
+    /// <summary>
+    /// GET /api/Tariff lists the shipped tariff, and POST /api/Payment/calc prices a payment on it for the caller's
+    /// customer: 300 a licence, 2 licences (it answered 500 "Tariff not found").
+    /// </summary>
+    [Fact]
+    public async Task ShippedTariffIsListedAndAPaymentIsPricedOnIt()
+    {
+        using var client = await OwnerAsync();
+        var tariff = Assert.Single((JArray)await ParseAsync(await client.GetAsync("/api/Tariff")), t => (string)t["name"] == "Cloud office");
+
+        var order = await ParseAsync(await client.PostAsync("/api/Payment/calc", Json(new { tariffId = (int)tariff["id"], quantity = 2 })));
+        Assert.Equal(600, (double)order["amount"]);
+        Assert.Equal((int)tariff["id"], (int)order["type"]);
+    }
+}
