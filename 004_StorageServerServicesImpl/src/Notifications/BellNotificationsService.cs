@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Reflection;
+using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -64,6 +65,7 @@ public sealed class BellNotificationsService : IBellNotificationsService
     private readonly IContactRepository _contactRepository;
     private readonly IUserSettingsRepository _userSettingsRepository;
     private readonly IMessageSettingsService _messageSettingsService;
+    private readonly ISingleRmqBus _bus;
     private readonly ILogger _logger;
 
     public BellNotificationsService(INotificationRepository notificationRepository,
@@ -77,6 +79,7 @@ public sealed class BellNotificationsService : IBellNotificationsService
         IContactRepository contactRepository,
         IUserSettingsRepository userSettingsRepository,
         IMessageSettingsService messageSettingsService,
+        ISingleRmqBus bus,
         ILoggerFactory loggerFactory)
     {
         _notificationRepository = notificationRepository;
@@ -90,6 +93,7 @@ public sealed class BellNotificationsService : IBellNotificationsService
         _contactRepository = contactRepository;
         _userSettingsRepository = userSettingsRepository;
         _messageSettingsService = messageSettingsService;
+        _bus = bus;
         _logger = loggerFactory.CreateLogger<BellNotificationsService>();
     }
 
@@ -620,6 +624,26 @@ public sealed class BellNotificationsService : IBellNotificationsService
             UserId = x,
             ViewSource = NotificationSource.Site
         }).ToList());
+        PublishTelegram(info, userIds);
+    }
+
+    /// <summary>
+    /// One Telegram message for each user a notification was saved for; ITelegramNotificationService sends it only to
+    /// a user with a linked chat.
+    /// </summary>
+    private void PublishTelegram(NotificationInfo info, ICollection<long> userIds)
+    {
+        var notification = new EventNotification
+        {
+            EntityId = info.NotificationId,
+            Key = info.Type.ToString(),
+            Date = info.Date,
+            Params = JObject.Parse(info.Json!).Properties().Where(x => x.Value is JValue).Select(x => KeyValuePair.Create(x.Name, x.Value.ToString())).ToList()
+        };
+        foreach (var user in _userRepository.GetByIdsWithoutRoles(userIds))
+        {
+            _bus.Publish(new SendTelegramNotificationMessage { CustomerId = user.CustomerId, UserId = user.Id, Notification = notification, Lang = user.Culture });
+        }
     }
 
     private void SaveEventReaction(SendEventNotificationMessage request)
@@ -646,10 +670,13 @@ public sealed class BellNotificationsService : IBellNotificationsService
         info.SourceUserName = request.ReactionAttendeeName;
 
         // Recorded once per reaction, so a redelivered message adds nothing.
-        _notificationRepository.SaveReaction(info,
+        if (_notificationRepository.SaveReaction(info,
             new UserNotificationTarget { UserId = organizerUserId.Value, ViewSource = NotificationSource.Site },
             request.ReactionId,
-            request.ReactionEventId.Value);
+            request.ReactionEventId.Value) != null)
+        {
+            PublishTelegram(info, [organizerUserId.Value]);
+        }
     }
 
     private long? GetParticipantUserId(EntityTypes entityType, long entityId)
