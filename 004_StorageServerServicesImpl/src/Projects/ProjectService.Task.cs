@@ -683,7 +683,7 @@ public partial class ProjectService
         value.Type = attribute.Type;
 
         var saved = _projectTaskAttributeRepository.Save(value);
-        _projectTaskRepository.Touch(new List<long> { value.TaskId });
+        _projectTaskRepository.UpdateHasAttribute(value.TaskId, true);
         // Password attribute values are masked in the action log; the stored value is not
         // affected.
         var logVal = attribute.ValueType == ProjectAttributeValueType.Secure ? "***" : value.Value;

@@ -461,6 +461,8 @@ public sealed partial class ProjectService
             var values = _projectTaskAttributeRepository.GetByTaskId(oldTaskId);
             foreach (var item in values)
             {
+                // A zero id makes Save insert the copy's value (with the source's id it rewrote the source's value).
+                item.Id = 0;
                 item.TaskId = projectTask.Id;
                 _projectTaskAttributeRepository.Save(item);
             }

@@ -80,6 +80,8 @@ public interface IProjectTaskRepository
 
 	void UpdateHasLink(long id, bool has);
 
+	void UpdateHasAttribute(long id, bool has);
+
 	void UpdateProject(long sprintId, long projectId);
 	
 	IEnumerable<ProjectTask> GetByRequest(GetProjectTaskRequest request);

@@ -281,6 +281,12 @@ namespace Storage.Server.Dal.Impl.Projects
 			connection.Execute(@"UPDATE [dbo].[ProjectTasks] SET [HasLinks] = @HasLinks, [Updated] = GETUTCDATE() WHERE [Id] = @Id", new { Id = id, HasLinks = has });
 		}
 
+		public void UpdateHasAttribute(long id, bool has)
+		{
+			using var connection = GetConnection();
+			connection.Execute(@"UPDATE [dbo].[ProjectTasks] SET [HasAttributes] = @HasAttributes, [Updated] = GETUTCDATE() WHERE [Id] = @Id", new { Id = id, HasAttributes = has });
+		}
+
 		/// <summary>
 		/// Moves the sprint's tasks, with their activities and links, to the project.
 		/// </summary>
