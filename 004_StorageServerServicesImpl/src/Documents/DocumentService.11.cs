@@ -434,9 +434,10 @@ namespace Storage.Server.Services.Impl.Documents
                     case DirectoryType.UserDirectoryRecycleBinNew:
                         break;
                     default:
-                        // The loop stops at the first failure and returns false. Directories
-                        // deleted before it stay deleted.
-                        if (!DeleteDirectory(dir, user, false)) {
+                        // Deleted for good by their owner, built-in (pattern) folders too. The loop
+                        // stops at the first failure and returns false. Directories deleted before
+                        // it stay deleted.
+                        if (!DeleteDirectory(dir, deleteUser, null, false)) {
                             return false;
                         }
 
