@@ -114,6 +114,21 @@ public sealed class SignedInClient
         return (email, (long)customer["owner"]["id"], (int)customer["id"]);
     }
 
+    /// <summary>A request signed in with Basic, as an owner that RegisterCompanyAsync registers or a user he added.</summary>
+    public static async Task<(int Status, string Body)> SendBasicAsync(HttpClient client, HttpMethod method, string url,
+        string email, string password = OwnerPassword, string json = null)
+    {
+        using var request = new HttpRequestMessage(method, url);
+        if (json != null)
+        {
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        }
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + password)));
+        using var response = await client.SendAsync(request);
+        return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
     /// <summary>The body of a response that must be 200, as JSON.</summary>
     public static Newtonsoft.Json.Linq.JToken Parse((int Status, string Body) response)
     {

@@ -1,0 +1,165 @@
+using Dapper;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Storage.Server.Controllers.Models.V2.Profile;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
+using Storage.Server.Tests.Host;
+using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// The Telegram Bot API stand-in (stubs/Telegram.BotApi) on the address of Telegram:BaseUrl, as scripts/start.sh runs it;
+/// started only when nothing answers there (a started program's stand-in is used as it is).
+/// </summary>
+public sealed class TelegramBotApiFixture : IDisposable
+{
+    public const string Url = "http://localhost:5092";
+    private readonly System.Diagnostics.Process _process;
+
+    public TelegramBotApiFixture()
+    {
+        if (!StandInProcess.Answers(Url + "/sent"))
+        {
+            _process = StandInProcess.Start("Telegram.BotApi", Url, "/sent");
+        }
+    }
+
+    public void Dispose()
+    {
+        if (_process is { HasExited: false })
+        {
+            _process.Kill(entireProcessTree: true);
+            _process.WaitForExit(10000);
+        }
+        _process?.Dispose();
+    }
+}
+
+/// <summary>
+/// Parts that nothing called: a bell notification goes out to the user's linked Telegram chat, a saved attribute value
+/// marks its task (and the task's copy carries it), and a user deleted by the owner ends deleted.
+/// </summary>
+public class UncalledPartsJobsTests : IClassFixture<HostFactory>, IClassFixture<TelegramBotApiFixture>
+{
+    private readonly HostFactory _factory;
+
+    public UncalledPartsJobsTests(HostFactory factory, TelegramBotApiFixture _) => _factory = factory;
+
+    /// <summary>A user that the owner adds with POST /api/v2/Profile/Add; answers his e-mail and id.</summary>
+    private static async Task<(string Email, long Id)> AddUserAsync(HttpClient client, string owner, int customerId, string password)
+    {
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var quotaId = connection.ExecuteScalar<long>(
+            @"SELECT ""Id"" FROM public.""UserQuotas"" WHERE ""CustomerId"" = :customerId AND ""IsDefault"" LIMIT 1", new { customerId });
+        var email = "mel-" + Guid.NewGuid().ToString("N")[..8] + "@example.test";
+        var user = Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v2/Profile/Add", owner, json: JsonConvert.SerializeObject(new
+        {
+            password,
+            generalInformation = new
+            {
+                firstName = "Mel", surname = "User", email, login = email, customer = new { id = customerId }, roles = Array.Empty<object>(), status = 1
+            },
+            dataStorageQuota = new { id = quotaId }
+        })));
+        return (email, (long)user["userId"]);
+    }
+
+    private static async Task<T> PollAsync<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var value = await read();
+        for (var i = 0; i < 120 && !done(value); i++)
+        {
+            await Task.Delay(250);
+            value = await read();
+        }
+        return value;
+    }
+
+    /// <summary>
+    /// The company's bot is set and mel links his chat with a start code; a project shared with him reaches his bell
+    /// and, published by BellNotificationsService as SendTelegramNotificationMessage, the Bot API stand-in's /sent.
+    /// </summary>
+    [Fact]
+    public async Task ShareSavedForTheBellIsSentToTheLinkedTelegramChat()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
+        var (mel, melId) = await AddUserAsync(client, owner, customerId, "Mel-pass12");
+        var botToken = Random.Shared.Next(1, int.MaxValue) + ":bakery-bot";
+        Assert.Equal(200, (await SendBasicAsync(client, HttpMethod.Put, "/api/v1/telegramsettings/" + customerId, owner,
+            json: JsonConvert.SerializeObject(new { isEnabled = true, botToken }))).Status);
+        var chatId = Random.Shared.NextInt64(1_000_000, long.MaxValue);
+        var code = (string)Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v1/telegramusers/" + melId + "/code", mel, "Mel-pass12"))["code"];
+        Assert.Equal(200, (await SendBasicAsync(client, HttpMethod.Post, "/api/v1/telegramusers/" + melId + "/confirm", mel, "Mel-pass12",
+            JsonConvert.SerializeObject(new { chatId, code }))).Status);
+
+        var name = "Rye " + code[..8];
+        var project = Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v1/Project", owner, json: JsonConvert.SerializeObject(new { name })));
+        Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v1/Share", owner,
+            json: "{\"ids\":[" + (long)project["id"] + "],\"userIds\":[" + melId + "],\"type\":0,\"entityType\":38}"));
+
+        using var standIn = new HttpClient();
+        var sent = await PollAsync(async () => JArray.Parse(await standIn.GetStringAsync(TelegramBotApiFixture.Url + "/sent?chat_id=" + chatId)),
+            x => x.Count > 0);
+        Assert.Contains(name, (string)Assert.Single(sent)["text"]);
+        Assert.Equal(long.Parse(botToken.Split(':')[0]), (long)sent[0]["bot_id"]);
+    }
+
+    /// <summary>
+    /// A value saved with POST /api/v1/ProjectTask/Attribute marks its task (hasAttributes), and ProjectTask/Copy, which
+    /// copies values only of a marked task, gives the copy the value.
+    /// </summary>
+    [Fact]
+    public async Task TaskWithAnAttributeValueIsMarkedAndItsCopyCarriesTheValue()
+    {
+        var client = new SignedInClient(_factory);
+        var project = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Project",
+            "{\"name\":\"Attributes " + client.Name + "\",\"taskStatuses\":[{\"name\":\"Open\",\"type\":2,\"order\":1}]}"));
+        var sprint = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Project/SaveSprint", "{\"name\":\"S1\",\"projectId\":" + project["id"] + "}"));
+        var attribute = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectAttributes",
+            "{\"projectId\":" + project["id"] + ",\"name\":\"Flour " + client.Name + "\",\"valueType\":3}"));
+        var task = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask",
+            "{\"title\":\"Bake\",\"projectId\":" + project["id"] + ",\"sprintId\":" + sprint["id"] + "}"));
+        Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Attribute",
+            "{\"taskId\":" + task["id"] + ",\"attributeId\":" + attribute["attributeId"] + ",\"value\":\"rye\"}"));
+
+        Assert.True((bool)Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/ProjectTask?id=" + task["id"]))["hasAttributes"]);
+        Assert.Equal(200, (await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Copy",
+            "{\"ids\":[" + task["id"] + "],\"toProjectId\":" + project["id"] + ",\"toSprintId\":" + sprint["id"] + ",\"title\":\"Bake copy\"}")).Status);
+        var copyId = (long)((JArray)Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Items", "{\"projectIds\":[" + project["id"] + "]}")))
+            .Single(x => (string)x["title"] == "Bake copy")["id"];
+        var copy = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/ProjectTask?id=" + copyId));
+        Assert.True((bool)copy["hasAttributes"]);
+        Assert.Equal("rye", (string)Assert.Single(copy["attributes"])["value"]);
+    }
+
+    /// <summary>
+    /// A user the owner added and then deletes (POST /api/v2/Profile/SafeDeleteUsers) ends deleted: the delete task
+    /// succeeds past his built-in folders (each from a pattern), he is no longer active and can no longer sign in.
+    /// </summary>
+    [Fact]
+    public async Task UserDeletedByTheOwnerEndsDeleted()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
+        var (ned, nedId) = await AddUserAsync(client, owner, customerId, "Ned-pass12");
+        // His root folders are copied from the patterns on first use.
+        Assert.Contains(Parse(await SendBasicAsync(client, HttpMethod.Get, "/api/v1/DocumentDirectory/Get", ned, "Ned-pass12")), x => (int)x["type"] == 16);
+
+        var tasks = Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v2/Profile/SafeDeleteUsers", owner,
+            json: "{\"users\":[{\"userId\":" + nedId + ",\"transferUserId\":[]}]}"))["taskIds"].ToString(Formatting.None);
+        var result = await PollAsync(async () => Assert.Single(Parse(await SendBasicAsync(client, HttpMethod.Post,
+                "/api/v2/Profile/SafeDeleteUsersStatus", owner, json: "{\"taskIds\":" + tasks + "}"))["results"]),
+            x => (int)x["status"] != (int)SafeUserOperationStatus.None);
+        Assert.Equal((int)SafeUserOperationStatus.Success, (int)result["status"]);
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            Assert.Equal((int)Storage.Server.Contracts.Models.UserStatus.Deleted,
+                connection.ExecuteScalar<int>(@"SELECT ""Status"" FROM public.""Users"" WHERE ""Id"" = :nedId", new { nedId }));
+        }
+        Assert.Equal(401, (await SendBasicAsync(client, HttpMethod.Get, "/api/v1/User", ned, "Ned-pass12")).Status);
+    }
+}
