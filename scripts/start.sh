@@ -5,6 +5,8 @@ here=$(cd "$(dirname "$0")/.." && pwd)
 "$here/scripts/db-setup.sh"
 "$here/scripts/mail-setup.sh"
 "$here/scripts/ldap-setup.sh"
+# The stand-ins listen on their own addresses: a Urls given in the environment is the host's alone.
+urls=${Urls-}; unset Urls
 # The payment provider stand-in (stubs/EShop.PaymentProvider) answers on Payments:EShopUrl; every order stays unpaid.
 (cd "$here/stubs/EShop.PaymentProvider" && dotnet run -c Release >/tmp/eshop-stand-in.log 2>&1 &)
 # The document server stand-in (stubs/DocumentServer) answers on DocumentServerUrl (default http://localhost:8085): conversions, health check.
@@ -16,4 +18,5 @@ here=$(cd "$(dirname "$0")/.." && pwd)
 # The licence server stand-in (stubs/LicenseServer) answers on space.license.url (http://localhost:5093); it refuses every call.
 (cd "$here/stubs/LicenseServer" && dotnet run -c Release >/tmp/license-server-stand-in.log 2>&1 &)
 cd "$here/012_StorageServerHost"
+[ -z "$urls" ] || export Urls="$urls"
 exec dotnet run -c Release
