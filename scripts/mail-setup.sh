@@ -10,6 +10,9 @@ command -v postfix >/dev/null || need+=(postfix)
 command -v openssl >/dev/null || need+=(openssl)
 command -v update-ca-certificates >/dev/null || need+=(ca-certificates)
 [ -x /usr/sbin/dovecot ] || need+=(dovecot-imapd)
+command -v tesseract >/dev/null || need+=(tesseract-ocr)  # OCR of the recognition stand-in (stubs/RecognitionServer)
+tesseract --list-langs 2>/dev/null | grep -x eng >/dev/null || need+=(tesseract-ocr-eng)  # its English data
+command -v pdftotext >/dev/null || need+=(poppler-utils)  # pdftotext and pdftoppm for the recognition stand-in
 if [ ${#need[@]} -gt 0 ]; then
   echo "postfix postfix/main_mailer_type select Internet Site" | debconf-set-selections
   echo "postfix postfix/mailname string $domain" | debconf-set-selections

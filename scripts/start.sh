@@ -17,6 +17,8 @@ urls=${Urls-}; unset Urls
 (cd "$here/stubs/IcapScanner" && dotnet run -c Release >/tmp/icap-stand-in.log 2>&1 &)
 # The licence server stand-in (stubs/LicenseServer) answers on space.license.url (http://localhost:5093); it refuses every call.
 (cd "$here/stubs/LicenseServer" && dotnet run -c Release >/tmp/license-server-stand-in.log 2>&1 &)
+# The recognition (OCR) server stand-in (stubs/RecognitionServer) answers on TrackTrackUrl (http://localhost:5095): PDF to DOCX/XLSX.
+(cd "$here/stubs/RecognitionServer" && dotnet run -c Release >/tmp/recognition-server-stand-in.log 2>&1 &)
 cd "$here/012_StorageServerHost"
 [ -z "$urls" ] || export Urls="$urls"
 exec dotnet run -c Release
