@@ -665,9 +665,12 @@ namespace Storage.Server.Services.Impl.Emails
                 throw new ApiException(ApiStatusCode.NotAcceptable, ManageEmailRules.InvalidEmail, $"User does not has right to email {request.Id}");
             }
             
-            // The server-side rename happens first, so a failing integration call leaves the
-            // stored address unchanged.
-            _emailServerIntegrationService.ChangeEmail(userEmail.Email, request.NewEmail, userEmail);
+            // The server-side rename happens first, so a failing integration call (an exception or a
+            // false result) leaves the stored address unchanged.
+            if (!_emailServerIntegrationService.ChangeEmail(userEmail.Email, request.NewEmail, userEmail))
+            {
+                throw new ApiException(ApiStatusCode.BadRequest, ManageEmailRules.EmailSshAuthError, "ChangeEmail");
+            }
             
             userEmail.Email = request.NewEmail;
             _userEmailRepository.Save(userEmail);
