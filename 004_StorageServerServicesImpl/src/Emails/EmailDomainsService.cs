@@ -69,7 +69,7 @@ namespace Storage.Server.Services.Impl.Emails
             domain = domain.ToLowerInvariantLocal();
             // Domains are stored lowercased, so the lookup uses the lowercased name; a domain the
             // customer already has is rejected even when check is false.
-            if (_emailDomainsRepository.GetByDomain(domain, server.CustomerId) != null)
+            if (_emailDomainsRepository.GetByDomain(domain, server.CustomerId).Count > 0)
                 return CheckDomainStatus.Exists;
             var status = CheckDomainStatus.None;
             if (check)
