@@ -2,7 +2,8 @@
 # Local mail servers for the e-mail jobs and tests: Debian's postfix (SMTP, port 25) and dovecot (IMAP, port 143),
 # installed when absent and started without systemd. Mailboxes are local system users with known passwords
 # (see README, "Mail servers"): alice@storage.local / alice-password, bob@storage.local / bob-password.
-# Mail for @storage.local is delivered to ~/Maildir, which dovecot serves. Safe to run again.
+# Mail for @storage.local is delivered to ~/Maildir, which dovecot serves. The company mail server's SSH side (sshd on
+# 127.0.0.1:2222 and the scripts at /script) stands in for the e-mail integration over SSH. Safe to run again.
 set -euo pipefail
 domain=storage.local
 need=()
@@ -10,6 +11,8 @@ command -v postfix >/dev/null || need+=(postfix)
 command -v openssl >/dev/null || need+=(openssl)
 command -v update-ca-certificates >/dev/null || need+=(ca-certificates)
 [ -x /usr/sbin/dovecot ] || need+=(dovecot-imapd)
+[ -x /usr/sbin/sshd ] || need+=(openssh-server)
+command -v dig >/dev/null || need+=(dnsutils)
 if [ ${#need[@]} -gt 0 ]; then
   echo "postfix postfix/main_mailer_type select Internet Site" | debconf-set-selections
   echo "postfix postfix/mailname string $domain" | debconf-set-selections
@@ -72,12 +75,72 @@ namespace inbox {
   }
 }
 CONF
+# SMTP AUTH, as a mail server offers it: postfix asks dovecot's SASL (PLAIN, LOGIN against the mailboxes above), so a
+# wrong sign-in is refused (the health check's made-up one among them, within its 3 s: no failure delays), while local
+# delivery from 127.0.0.1 (mynetworks) goes out without one. The listener has a file of its own; postfix is switched
+# once it is there.
+cat > /etc/pam.d/dovecot <<'CONF'
+#%PAM-1.0
+# Written by scripts/mail-setup.sh: the mailboxes' passwords (system users), without pam_unix's failure delay, so that a
+# refused sign-in over IMAP or SMTP AUTH is answered at once.
+auth	required	pam_unix.so nullok nodelay
+@include common-account
+@include common-session
+CONF
+cat > /etc/dovecot/conf.d/99-storage-sasl.conf <<'CONF'
+# Written by scripts/mail-setup.sh: dovecot's SASL for postfix's SMTP AUTH.
+auth_failure_delay = 0
+service auth {
+  unix_listener /var/spool/postfix/private/auth {
+    mode = 0660
+    user = postfix
+    group = postfix
+  }
+}
+CONF
 if pgrep -x dovecot >/dev/null; then doveadm reload; else /usr/sbin/dovecot; fi
 
-# Wait until both answer.
+# postfix's SMTP AUTH through dovecot's listener, once dovecot has made it.
+for _ in $(seq 1 30); do [ -S /var/spool/postfix/private/auth ] && break; sleep 1; done
+postconf -e "smtpd_sasl_auth_enable = yes" "smtpd_sasl_type = dovecot" "smtpd_sasl_path = private/auth" \
+  "smtpd_relay_restrictions = permit_mynetworks, permit_sasl_authenticated, reject_unauth_destination"
+postfix reload >/dev/null 2>&1
+
+# The company mail server's SSH side (the e-mail integration over SSH, 004 SshEmailServerIntegrationService): sshd on
+# 127.0.0.1:2222 without systemd, key sign-in only, root taking the key made here once (PEM RSA, which SSH.NET's
+# PrivateKeyFile reads: base64 of /var/lib/storage-mail-ssh/id_rsa is the integration's privateKeyBase64), and the
+# stand-in scripts of stubs/MailServerScripts at /script, where the integration runs them.
+here=$(cd "$(dirname "$0")/.." && pwd)
+ssh_dir=/var/lib/storage-mail-ssh
+install -d -m 700 "$ssh_dir"
+install -d -m 755 /script
+[ -f "$ssh_dir/id_rsa" ] || ssh-keygen -q -m PEM -t rsa -b 3072 -N '' -C storage-mail-integration -f "$ssh_dir/id_rsa"
+[ -f "$ssh_dir/ssh_host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N '' -f "$ssh_dir/ssh_host_ed25519_key"
+install -m 600 "$ssh_dir/id_rsa.pub" "$ssh_dir/authorized_keys"
+install -m 755 "$here"/stubs/MailServerScripts/*.sh /script/
+cat > "$ssh_dir/sshd_config" <<CONF
+# Written by scripts/mail-setup.sh: SSH of the company mail server for the e-mail integration.
+ListenAddress 127.0.0.1:2222
+HostKey $ssh_dir/ssh_host_ed25519_key
+PidFile /run/storage-mail-sshd.pid
+AuthorizedKeysFile $ssh_dir/authorized_keys
+PermitRootLogin prohibit-password
+AuthenticationMethods publickey
+PasswordAuthentication no
+KbdInteractiveAuthentication no
+UsePAM no
+CONF
+install -d -m 755 /run/sshd
+if [ -f /run/storage-mail-sshd.pid ] && kill -0 "$(cat /run/storage-mail-sshd.pid)" 2>/dev/null; then
+  kill -HUP "$(cat /run/storage-mail-sshd.pid)"
+else
+  /usr/sbin/sshd -f "$ssh_dir/sshd_config"
+fi
+
+# Wait until all three answer.
 for _ in $(seq 1 30); do
-  (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null && exit 0
+  (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null && (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null && exit 0
   sleep 1
 done
-echo "mail-setup: IMAP (143) or SMTP (25) does not answer" >&2
+echo "mail-setup: IMAP (143), SMTP (25) or SSH (2222) does not answer" >&2
 exit 1

@@ -1,0 +1,79 @@
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json;
+using Storage.Server.Tests.Host;
+using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>
+/// Issue 55 through the started program: the company mail server's integration over SSH, on the SSH side that
+/// scripts/mail-setup.sh gives this machine (sshd on 127.0.0.1:2222 taking the key it makes, the stand-in scripts of
+/// stubs/MailServerScripts at /script), as the owner of a company registered the README's way. Each run makes mailboxes
+/// of its own (system users named jobtest-…).
+/// </summary>
+public class MailServerIntegrationJobsTests : IClassFixture<HostFactory>
+{
+    /// <summary>The key that scripts/mail-setup.sh makes and authorises for root on its sshd.</summary>
+    private const string SshKeyFile = "/var/lib/storage-mail-ssh/id_rsa";
+
+    private readonly HostFactory _factory;
+
+    public MailServerIntegrationJobsTests(HostFactory factory) => _factory = factory;
+
+    /// <summary>
+    /// A mailbox made through Email/SaveEmail on a server integrated over SSH (create_user.sh run over SSH) is a local
+    /// mailbox that signs in over IMAP with the password given.
+    /// </summary>
+    [Fact]
+    public async Task MailboxMadeOnAnSshIntegratedServerSignsInOverImap()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
+        var server = Parse(await SendAsync(client, owner, HttpMethod.Post, "/api/v1/EmailServer/Save", LocalServer(customerId, new
+        {
+            ssh = new { server = "127.0.0.1", port = 2222, user = "root", privateKeyBase64 = Convert.ToBase64String(await File.ReadAllBytesAsync(SshKeyFile)) },
+        })));
+
+        var (email, password) = NewMailbox();
+        Parse(await SendAsync(client, owner, HttpMethod.Post, "/api/v1/Email/SaveEmail", new { email, password, emailServer = new { id = (long)server["id"] } }));
+
+        await SignInOverImapAsync(email, password);
+    }
+
+    /// <summary>The local postfix and dovecot as the company's mail server for storage.local, with its integration.</summary>
+    private static object LocalServer(int customerId, object integration) => new
+    {
+        name = "company mail", customerId, domains = "storage.local",
+        imapServer = "127.0.0.1", imapPort = 143, imapConnectionType = 0, imapLoginType = 1,
+        smtpServer = "127.0.0.1", smtpPort = 25, smtpConnectionType = 0, smtpLoginType = 1,
+        integration,
+    };
+
+    private static (string Email, string Password) NewMailbox()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        return ("jobtest-" + tag + "@storage.local", "Mailbox-" + tag[..4] + "1");
+    }
+
+    private static async Task SignInOverImapAsync(string email, string password)
+    {
+        using var imap = new MailKit.Net.Imap.ImapClient();
+        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+        await imap.AuthenticateAsync(email.Split('@')[0], password);
+        Assert.True(imap.IsAuthenticated);
+    }
+
+    private static async Task<(int Status, string Body)> SendAsync(HttpClient client, string owner, HttpMethod method, string url, object json = null)
+    {
+        using var request = new HttpRequestMessage(method, url);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(owner + ":" + OwnerPassword)));
+        if (json != null)
+        {
+            request.Content = new StringContent(JsonConvert.SerializeObject(json), Encoding.UTF8, "application/json");
+        }
+        using var response = await client.SendAsync(request);
+        return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+}
