@@ -15,5 +15,7 @@ here=$(cd "$(dirname "$0")/.." && pwd)
 (cd "$here/stubs/IcapScanner" && dotnet run -c Release >/tmp/icap-stand-in.log 2>&1 &)
 # The licence server stand-in (stubs/LicenseServer) answers on space.license.url (http://localhost:5093); it refuses every call.
 (cd "$here/stubs/LicenseServer" && dotnet run -c Release >/tmp/license-server-stand-in.log 2>&1 &)
+# The company mail server's admin API stand-in (stubs/MailServerApi) answers on http://localhost:5094 (login admin, password mail-admin-password).
+(cd "$here/stubs/MailServerApi" && dotnet run -c Release >/tmp/mail-server-api-stand-in.log 2>&1 &)
 cd "$here/012_StorageServerHost"
 exec dotnet run -c Release

@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Storage.Server.Tests.Host;
 using Xunit;
 using static Storage.Server.Tests.Jobs.SignedInClient;
@@ -8,10 +9,10 @@ using static Storage.Server.Tests.Jobs.SignedInClient;
 namespace Storage.Server.Tests.Jobs;
 
 /// <summary>
-/// Issue 55 through the started program: the company mail server's integration over SSH, on the SSH side that
+/// Issues 55 and 56 through the started program: the company mail server's integration over SSH, on the SSH side that
 /// scripts/mail-setup.sh gives this machine (sshd on 127.0.0.1:2222 taking the key it makes, the stand-in scripts of
-/// stubs/MailServerScripts at /script), as the owner of a company registered the README's way. Each run makes mailboxes
-/// of its own (system users named jobtest-…).
+/// stubs/MailServerScripts at /script), and over its admin API (the stand-in stubs/MailServerApi, on a free port), as the
+/// owner of a company registered the README's way. Each run makes mailboxes of its own (system users named jobtest-…).
 /// </summary>
 public class MailServerIntegrationJobsTests : IClassFixture<HostFactory>
 {
@@ -40,6 +41,49 @@ public class MailServerIntegrationJobsTests : IClassFixture<HostFactory>
         Parse(await SendAsync(client, owner, HttpMethod.Post, "/api/v1/Email/SaveEmail", new { email, password, emailServer = new { id = (long)server["id"] } }));
 
         await SignInOverImapAsync(email, password);
+    }
+
+    /// <summary>
+    /// A mailbox made through Email/SaveEmail on a server integrated over the admin API (the stand-in makes it with
+    /// create_user.sh) signs in over IMAP; linked, its canonical name is added, listed and deleted on the stand-in. The
+    /// server is of integration type 3, the one EmailCanonicalNameService answers for, which its Api settings hand to
+    /// the API integration.
+    /// </summary>
+    [Fact]
+    public async Task MailboxMadeOnAnApiIntegratedServerSignsInOverImapAndKeepsItsCanonicalNames()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var standIn = StandInProcess.Start("MailServerApi", url, "/api/v1/Domain/All");
+        try
+        {
+            using var client = _factory.CreateClient();
+            var (owner, ownerId, customerId) = await RegisterCompanyAsync(client);
+            var server = Parse(await SendAsync(client, owner, HttpMethod.Post, "/api/v1/EmailServer/Save", LocalServer(customerId, new
+            {
+                type = 3, api = new { host = url, login = "admin", password = "mail-admin-password" },
+            })));
+
+            var (email, password) = NewMailbox();
+            Parse(await SendAsync(client, owner, HttpMethod.Post, "/api/v1/Email/SaveEmail", new { email, password, emailServer = new { id = (long)server["id"] } }));
+            await SignInOverImapAsync(email, password);
+
+            var mailbox = Parse(await SendAsync(client, owner, HttpMethod.Post, "/api/v1/Email/SaveExistsUserEmail",
+                new { userId = ownerId, email, password, emailServer = new { id = (long)server["id"] } }));
+            var canonicalName = new { emailId = (long)mailbox["id"], canonicalName = "alias-" + email };
+            Assert.Equal(200, (await SendAsync(client, owner, HttpMethod.Post, "/api/v1/EmailCanonicalName", canonicalName)).Status);
+            Assert.Equal(new[] { canonicalName.canonicalName },
+                Parse(await SendAsync(client, owner, HttpMethod.Get, "/api/v1/EmailCanonicalName?emailId=" + canonicalName.emailId))["names"].Values<string>());
+            Assert.Equal(200, (await SendAsync(client, owner, HttpMethod.Delete, "/api/v1/EmailCanonicalName", canonicalName)).Status);
+            Assert.Empty(Parse(await SendAsync(client, owner, HttpMethod.Get, "/api/v1/EmailCanonicalName?emailId=" + canonicalName.emailId))["names"]);
+        }
+        finally
+        {
+            standIn.Kill(entireProcessTree: true);
+            standIn.WaitForExit(10000);
+        }
     }
 
     /// <summary>The local postfix and dovecot as the company's mail server for storage.local, with its integration.</summary>
