@@ -85,7 +85,7 @@ public sealed class AccessPoliciesService : IAccessPoliciesService
     }
 
     /// <summary>
-    /// Member replacement is per entity type. Folder or User members are replaced only when the
+    /// Member replacement is per entity type. Role or User members are replaced only when the
     /// request contains at least one of that type, and the other type is left untouched.
     /// </summary>
     public AccessPolicy UpdatePolicy(AccessPolicy policy, ICollection<AccessPolicyMember> members)
@@ -97,7 +97,7 @@ public sealed class AccessPoliciesService : IAccessPoliciesService
             ValidateMembers(members);
             // Uses policy.Id from the request, so the policy must be non-null and already
             // validated by the UpdatePolicy call above.
-            UpdateMembersByType(policy.Id, members, EntityTypes.Folder);
+            UpdateMembersByType(policy.Id, members, EntityTypes.Role);
             UpdateMembersByType(policy.Id, members, EntityTypes.User);
         }
 
