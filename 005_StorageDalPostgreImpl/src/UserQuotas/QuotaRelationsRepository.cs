@@ -106,7 +106,7 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
                  qr."EntityId",
                    CASE
                    WHEN qr."EntityType" = {(int)EntityTypes.Role} THEN r."Name"
-                   WHEN qr."EntityType" = {(int)EntityTypes.Document} THEN dd."Name"
+                   WHEN qr."EntityType" = {(int)EntityTypes.Directory} THEN dd."Name"
                    WHEN qr."EntityType" = {(int)EntityTypes.RoomMember} THEN rm."Name"
                    WHEN qr."EntityType" = {(int)EntityTypes.User} THEN u."Name"
                 END AS EntityName,
@@ -114,19 +114,19 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
                  uq."Id" AS QuotaId,
                  uq."Size" AS QuotaSize,
                  CASE
-                   WHEN qr."EntityType" = {(int)EntityTypes.Document} THEN dd."OwnerId"
+                   WHEN qr."EntityType" = {(int)EntityTypes.Directory} THEN dd."OwnerId"
                    WHEN qr."EntityType" = {(int)EntityTypes.RoomMember} THEN rm."OwnerId"
                    WHEN qr."EntityType" = {(int)EntityTypes.User} THEN u."Id"
                 END AS OwnerId,
                 CASE
-                   WHEN qr."EntityType" = {(int)EntityTypes.Document} THEN du."Name"
+                   WHEN qr."EntityType" = {(int)EntityTypes.Directory} THEN du."Name"
                    WHEN qr."EntityType" = {(int)EntityTypes.RoomMember} THEN ru."Name"
                    WHEN qr."EntityType" = {(int)EntityTypes.User} THEN u."Name"
                END AS OwnerName
                  FROM public."QuotaEntityRelations" qr 
                  JOIN public."UserQuotas" uq ON uq."Id" = qr."QuotaId"
                  LEFT JOIN public."Roles" r ON r."Id"=qr."EntityId"  AND qr."EntityType" = {(int)EntityTypes.Role}
-                 LEFT JOIN public."DocumentDirectories" dd ON dd."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.Document}
+                 LEFT JOIN public."DocumentDirectories" dd ON dd."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.Directory}
                  LEFT JOIN public."DocumentDirectories" rm ON rm."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.RoomMember}
                  LEFT JOIN public."Users" u ON u."Id" = qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.User}
                  LEFT JOIN public."Users" du ON du."Id" = dd."OwnerId" Left JOIN public."Users" ru ON ru."Id" = rm."OwnerId"
@@ -150,7 +150,7 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
               FROM public."QuotaEntityRelations" qr 
               JOIN public."UserQuotas" uq ON uq."Id" = qr."QuotaId"
               LEFT JOIN public."Roles" r ON r."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.Role}
-              LEFT JOIN public."DocumentDirectories" dd ON dd."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.Document}
+              LEFT JOIN public."DocumentDirectories" dd ON dd."Id"=qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.Directory}
               LEFT JOIN public."Users" u ON u."Id" = qr."EntityId" AND qr."EntityType" = {(int)EntityTypes.User}
         """;
         IList<string> conditions = GetConditions(request);
@@ -176,7 +176,7 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
             conditions.Add("(dd.\"Name\" ilike :query OR r.\"Name\" ilike :query OR u.\"Name\" ilike :query OR uq.\"Name\" ilike :query)");
         }
         if (request.CustomerIds.FastAny()) conditions.Add($"uq.\"CustomerId\" IN ({request.CustomerIds.ToInJoin(x => x.ToString(System.Globalization.CultureInfo.InvariantCulture))})");
-        // A user filter matches documents the user owns or a direct user link. The same id list is
+        // A user filter matches folders the user owns or a direct user link. The same id list is
         // written into both IN clauses.
         if (request.UserIds.FastAny()) conditions.Add($"(dd.\"OwnerId\" IN ({request.UserIds.ToInJoin(x => x.ToString(System.Globalization.CultureInfo.InvariantCulture))}) OR u.\"Id\" IN ({request.UserIds.ToInJoin(x => x.ToString(System.Globalization.CultureInfo.InvariantCulture))}))");
 
