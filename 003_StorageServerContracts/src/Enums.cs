@@ -2,7 +2,7 @@ namespace Storage.Server.Contracts
 {
     /// <summary>
     /// Each member has an explicit number, so renumbering changes every stored or transmitted code.
-    /// 10, 12, 13 and 20 to 29 are unassigned.
+    /// 10, 12, 13, 20 to 29 and 59 are unassigned.
     /// </summary>
     public enum EntityTypes
     {
@@ -36,6 +36,8 @@ namespace Storage.Server.Contracts
         EmailFolder = 31,
         EmailMessage = 32,
         EmailAttachment = 33,
+        /// <summary>An e-mail attachment, as the link, favourites and shared-link services of 004 name it: the same as EmailAttachment.</summary>
+        Attachment = EmailAttachment,
         Role = 34,
         EventParticipant = 35,
         AddressBook = 36,
@@ -62,8 +64,6 @@ namespace Storage.Server.Contracts
         Category = 57,
         /// <summary> A flagged sprint used as a custom task list: its statuses are keyed by its own id (ProjectService, another version); a new value </summary>
         TaskCustomList = 58,
-        /// <summary>A file attached to an entity, addressed by its file id (used by the link and favourites services of 004).</summary>
-        Attachment = 59,
         /// <summary>A user's avatar, reached by a link (LinkService of 004).</summary>
         UserAvatar = 60,
         /// <summary>A document of a project, reached by a link (LinkService of 004).</summary>
