@@ -31,8 +31,8 @@ public class GenericViewController : BaseController
             return BadRequest("type  can not be 0");
         }
 
-        // A single id becomes a one-item list; no id passes null instead of an empty list.
-        var result = _genericViewService.GetForUser(CurrentUser, type, id != null ? new List<long> { id.Value } : null, view);
+        // A single id becomes a one-item list; no id passes an empty list.
+        var result = _genericViewService.GetForUser(CurrentUser, type, id != null ? new List<long> { id.Value } : new List<long>(), view);
         return Ok(result);
     }
 
