@@ -88,8 +88,8 @@ namespace Storage.Dal.Postgre.Impl.CustomViews
             if (item.Id == 0)
             {
                 sql = decreaseOrders + """
-                                            INSERT INTO public."CustomViews" ("Hash" ,"Type" ,"EntityId","EntityType" ,"OwnerId" ,"Value" , "Name", "IconId", "Order", "IsDefault")
-                                            SELECT :Hash,:Type,:EntityId,:EntityType,:OwnerId,:Value,:Name,:IconId,:Order, :IsDefault RETURNING "Id"; 
+                                            INSERT INTO public."CustomViews" ("Hash" ,"Type" ,"EntityId","EntityType" ,"OwnerId" ,"Value" , "Name", "IconId", "Order", "IsDefault", "IsPrivate")
+                                            SELECT :Hash,:Type,:EntityId,:EntityType,:OwnerId,:Value,:Name,:IconId,:Order, :IsDefault, :IsPrivate RETURNING "Id"; 
                       """;
 
                 // Both statements travel in one batch, and ExecuteScalar reads the first column of

@@ -51,9 +51,9 @@ public sealed partial class CustomViewRepository
                                     FROM [dbo].[CustomViewOrders] cvo
                                     INNER JOIN [dbo].[CustomViews] cv ON cvo.[CustomViewId] = cv.[Id]
                                     WHERE cvo.[Order] = @Order AND cvo.[UserId] = @OwnerId AND cv.[EntityId] = @EntityId AND cv.[EntityType] = @EntityType;
-                                    INSERT INTO [dbo].[CustomViews] ([Hash],[Type],[EntityId],[EntityType],[OwnerId],[Value],[Name],[IconId],[Order],[IsDefault])
+                                    INSERT INTO [dbo].[CustomViews] ([Hash],[Type],[EntityId],[EntityType],[OwnerId],[Value],[Name],[IconId],[Order],[IsDefault],[IsPrivate])
                                     OUTPUT INSERTED.[Id]
-                                    VALUES (@Hash,@Type,@EntityId,@EntityType,@OwnerId,@Value,@Name,@IconId,@Order,@IsDefault);";
+                                    VALUES (@Hash,@Type,@EntityId,@EntityType,@OwnerId,@Value,@Name,@IconId,@Order,@IsDefault,@IsPrivate);";
 
             var id = connection.ExecuteScalar<long>(insert, param);
             item.Id = id;
