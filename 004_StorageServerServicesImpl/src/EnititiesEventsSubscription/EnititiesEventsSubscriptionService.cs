@@ -217,7 +217,7 @@ public sealed class EnititiesEventsSubscriptionService : IEnititiesEventsSubscri
     {
         var readableKeys = new HashSet<(long EntityId, EntityTypes EntityType)>();
         foreach (var groupedByType in keys
-            .Where(key => key.EntityType is EntityTypes.File or EntityTypes.Directory)
+            .Where(key => key.EntityType is EntityTypes.Document or EntityTypes.Directory)
             .GroupBy(key => key.EntityType))
         {
             var ids = groupedByType.Select(key => key.EntityId).ToList();

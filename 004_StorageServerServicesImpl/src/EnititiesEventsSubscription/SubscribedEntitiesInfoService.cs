@@ -42,7 +42,7 @@ public sealed class SubscribedEntitiesInfoService : ISubscribedEntitiesInfoServi
             return new List<SubscribedEntityInfoDto>();
         }
         var fileIds = keys
-            .Where(key => key.EntityType == EntityTypes.File)
+            .Where(key => key.EntityType == EntityTypes.Document)
             .Select(key => key.EntityId)
             .ToList();
         var folderIds = keys
@@ -63,7 +63,7 @@ public sealed class SubscribedEntitiesInfoService : ISubscribedEntitiesInfoServi
                     return new SubscribedEntityInfoDto
                     {
                         EntityId = document.Id,
-                        EntityType = EntityTypes.File,
+                        EntityType = EntityTypes.Document,
                         Name = document.Name,
                         MimeType = document.MimeType,
                         Size = document.Size,

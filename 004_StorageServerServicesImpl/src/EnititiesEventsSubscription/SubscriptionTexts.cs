@@ -150,11 +150,11 @@ namespace Storage.Server.Services.Impl.EnititiesEventsSubscription
 		/// </summary>
 		public static string DeletedEntityName(IMessageSettingsService messageSettingsService, string culture, EntityTypes entityType)
 		{
-			// Unlike EntityLabel, types other than File and Directory fall back to the generic
+			// Unlike EntityLabel, types other than Document and Directory fall back to the generic
 			// "deleted object" text.
 			string key = entityType switch
 			{
-				EntityTypes.File => DeletedFile,
+				EntityTypes.Document => DeletedFile,
 				EntityTypes.Directory => DeletedFolder,
 				_ => DeletedObject,
 			};
