@@ -1,4 +1,5 @@
 using FileStorage.Core.Helpers;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
@@ -14,6 +15,7 @@ using Storage.Server.Services.MenuTails.Entities;
 
 namespace Storage.Server.Controllers.Controllers.V2;
 
+[Authorize]
 [Route("api/v2/[controller]")]
 public class MenuTailsController(
     IMenuTailsService menuTailsService,
