@@ -8,7 +8,10 @@ using Storage.Server.Tests.Host;
 
 namespace Storage.Server.Tests.Jobs;
 
-/// <summary>A new active user of customer 1 with a contact row, as a registered user has, and a live token.</summary>
+/// <summary>
+/// A new active user of customer 1 with a contact row, as a registered user has, and a live token; or the owner of a
+/// registered company (RegisterOwnerAsync).
+/// </summary>
 public sealed class SignedInClient
 {
     public long UserId { get; }
@@ -69,6 +72,26 @@ public sealed class SignedInClient
             }
         }
         _client = factory.CreateClient();
+    }
+
+    private SignedInClient(Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactory<Program> factory, long userId, string email)
+    {
+        UserId = userId;
+        Name = email;
+        Token = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + OwnerPassword));
+        _client = factory.CreateClient();
+    }
+
+    /// <summary>
+    /// The owner of a company registered by RegisterCompanyAsync, whose requests are signed in with Basic (his e-mail and
+    /// password, sent as Token); answers him and the customer's id.
+    /// </summary>
+    public static async Task<(SignedInClient Owner, int CustomerId)> RegisterOwnerAsync(
+        Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactory<Program> factory)
+    {
+        using var client = factory.CreateClient();
+        var (email, ownerId, customerId) = await RegisterCompanyAsync(client);
+        return (new SignedInClient(factory, ownerId, email), customerId);
     }
 
     /// <summary>A folder of the user's own (roots are copied from patterns, so the test makes one directly).</summary>
