@@ -407,7 +407,7 @@ namespace Storage.Server.Services.Impl.Events
                     availableCalendars.Add(calendar.Id, calendar);
                 }
 
-                var calendarAccessRights = _accessRightsService.GetRights(availableCalendars.Keys.ToList(), user, EntityTypes.Calendar, AccessType.None);
+                var calendarAccessRights = _accessRightsService.GetRights(availableCalendars.Keys.ToList(), user, EntityTypes.Calendar, AccessType.Deny);
                 var defaultMailboxCache = new List<(long OwnerId, long? MailboxId)>();
                 var calendars = new List<CalendarModel>();
                 foreach (var calendar in availableCalendars.Values)
@@ -423,9 +423,10 @@ namespace Storage.Server.Services.Impl.Events
                             accessType = acc.Type;
                     }
 
-                    // Calendars for which the user holds no right are left out. Owners always get
-                    // Owner, and calendars without a rights entry default to Read.
-                    if (accessType == AccessType.None)
+                    // Rights are read from Deny, the lowest, up, and a calendar whose right is Deny
+                    // is left out. Owners always get Owner, and calendars without a rights entry
+                    // default to Read.
+                    if (accessType == AccessType.Deny)
                         continue;
                     
                     // Calendars stored without a Uid get one assigned and persisted here, so their
