@@ -46,8 +46,9 @@ namespace Storage.Server.Contracts.Projects
         /// <summary>The state a restore gives the project and the marked children (005 ProjectRepository.UpdateState): live again.</summary>
         Restore = Active,
 
-        /// <summary>Names of another version used by the ProjectService pieces (004 Projects). Archived, Undefined, Opened
-        /// and Current name existing values (Opened and Current the live state Active, as 005 restores it); the others (project, sprint and task states of that version) are new values 1001-1020,
+        /// <summary>Names of another version used by the ProjectService pieces (004 Projects). Archived, Undefined, Opened,
+        /// Current and ReadyToDo name existing values (Opened, Current and ReadyToDo the live state Active, as 005 restores it
+        /// and stores tasks); the others (project, sprint and task states of that version) are new values 1001-1020,
         /// outside the bits above, since ProjectService keeps them apart in its switches.</summary>
         Archived = Archive,
         Undefined = Unknown,
@@ -56,7 +57,7 @@ namespace Storage.Server.Contracts.Projects
         FromArchived = 1002,
         ChildFromArchived = 1003,
         FromDeleted = 1004,
-        ReadyToDo = 1005,
+        ReadyToDo = Active,
         Overdue = 1006,
         Failed = 1007,
         InProgressPendingDeletion = 1008,

@@ -128,8 +128,9 @@ namespace Storage.Server.Services.Impl.Projects
                 isMovedToNewProject = true;
 
                 // The sprint's new state follows the target project: InProgress or Overdue gives
-                // Overdue, Completed or Failed gives Failed, ReadyToDo keeps ReadyToDo; any other
-                // project state leaves State null and the sprint state unchanged.
+                // Overdue, Completed or Failed gives Failed, ReadyToDo (Active, a live project)
+                // gives ReadyToDo; any other project state leaves State null and the sprint state
+                // unchanged.
                 if (newProject.State == ProjectState.InProgress
                     || newProject.State == ProjectState.Overdue)
                 {
@@ -453,8 +454,8 @@ namespace Storage.Server.Services.Impl.Projects
 
         private async Task<IEnumerable<ProjectTask>> GetChildrenAsync(GetProjectTaskRequest request)
         {
-            // With no states given, children default to ReadyToDo, Overdue and InProgress. The
-            // request object is changed in place.
+            // With no states given, children default to ReadyToDo (Active, the state tasks are
+            // stored in), Overdue and InProgress. The request object is changed in place.
             if (!request.States.FastAny())
             {
                 request.States = new List<ProjectState>
