@@ -35,21 +35,31 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
     private readonly CancellationTokenSource _forceStop = new();
     private Task? _processingTask;
 
+    // The lists name the actions as this version writes them: a document made (another version's CreateDocument)
+    // is AddDocument, UploadFile or CopyDocument, its change (EditDocument) DocumentEdit, RenameDocument or
+    // MoveDocument, its recovery RestoreDocument; a folder made (CreateFolder) AddDirectory or CopyDirectory, its
+    // change (EditFolder) RenameDirectory or MoveDirectory, its deletion DeleteDirectory.
     private readonly List<int> _documentHistoryTypeActions = new List<int>
     {
-        (int)UserActionType.CreateDocument,
-        (int)UserActionType.EditDocument,
+        (int)UserActionType.AddDocument,
+        (int)UserActionType.UploadFile,
+        (int)UserActionType.CopyDocument,
+        (int)UserActionType.DocumentEdit,
+        (int)UserActionType.RenameDocument,
+        (int)UserActionType.MoveDocument,
         (int)UserActionType.EditDocumentCard,
         (int)UserActionType.EditDocumentCardJson,
         (int)UserActionType.EditDocumentCardIos,
         (int)UserActionType.DeleteDocument,
-        (int)UserActionType.RecoverDocument,
+        (int)UserActionType.RestoreDocument,
         (int)UserActionType.DocumentExportExceltoPdf,
         (int)UserActionType.DocumentExportToPdf,
         (int)UserActionType.DocumentExportToZip,
         (int)UserActionType.EditDocumentNotes,
-        (int)UserActionType.CreateFolder,
-        (int)UserActionType.EditFolder,
+        (int)UserActionType.AddDirectory,
+        (int)UserActionType.CopyDirectory,
+        (int)UserActionType.RenameDirectory,
+        (int)UserActionType.MoveDirectory,
         (int)UserActionType.EditFolderCardJson,
         (int)UserActionType.EditFolderCardIos,
         (int)UserActionType.UpdateDocumentByCurlJson,
@@ -62,7 +72,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
     private readonly List<int> _directoryHistoryTypeActions = new List<int>()
     {
-        (int)UserActionType.DeleteFolder,
+        (int)UserActionType.DeleteDirectory,
         (int)UserActionType.EditFolderUserTemplateGroups,
         (int)UserActionType.EditFolderUserTemplates,
         (int)UserActionType.EditFolderNotes,
