@@ -142,8 +142,8 @@ namespace Storage.Dal.Postgre.Impl.Files
 		}
 
 		/// <summary>
-		/// Returns the documents with this user's favourite and read markers for files; an empty id
-		/// list returns an empty list without a query.
+		/// Returns the documents with this user's favourite and read markers for documents; an empty
+		/// id list returns an empty list without a query.
 		/// </summary>
 		public List<DocumentInfo> GetUserReads(long userId, IEnumerable<long> ids)
 		{
@@ -195,7 +195,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 				var documents = connection.Query<DocumentInfo>(
 					sql, new
 					{
-						type = (int)EntityTypes.File,
+						type = (int)EntityTypes.Document,
 						userId
 					}).ToList();
 				return documents;
@@ -390,7 +390,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 				{
 					case DirectoryType.Favorites:
 						p.Add("DocumentType",
-							(int)EntityTypes.File);
+							(int)EntityTypes.Document);
 						directories.Add(
 							"entity.\"Id\" IN (SELECT uf.\"EntityId\" FROM public.\"UserFavorites\" AS uf " +
 							" WHERE uf.\"UserId\"=:userId AND uf.\"Type\"=:DocumentType)");
@@ -418,7 +418,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 					case DirectoryType.Recent:
 						p.Add(
 							"DocumentType",
-							(int)EntityTypes.File);
+							(int)EntityTypes.Document);
 						directories.Add(
 							"entity.\"Id\" IN (SELECT DISTINCT uf.\"EntityId\" " +
 							"FROM public.\"UserReads\" " +
@@ -439,7 +439,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 			{
 				p.Add(
 					":documentEntityType",
-					(int)EntityTypes.File);
+					(int)EntityTypes.Document);
 				if (request.ComputedScopeTypes.HasFlag(DirectoryType.Favorites))
 				{
 					directories.Add(
@@ -838,7 +838,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 				return;
 			}
 
-			p.Add(":documentEntityType", (int)EntityTypes.File);
+			p.Add(":documentEntityType", (int)EntityTypes.Document);
 			p.Add(":denyAccessType", (int)AccessType.Deny);
 			p.Add(":maxAccessRight", (int)AccessType.ShareManage);
 
