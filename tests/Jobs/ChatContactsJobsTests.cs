@@ -1,10 +1,10 @@
-using Bsa.Search.Core.Rest;
-using Bsa.Search.Core.Rest.Entities;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.DependencyInjection;
+using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.V2;
 using Storage.Server.Dal;
+using Storage.Server.Services.Impl.Searcher;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
@@ -95,8 +95,8 @@ public class ChatContactsJobsTests : IClassFixture<HostFactory>
     private static long? Id(JToken item) => ((JObject)item).GetValue("id", StringComparison.OrdinalIgnoreCase)?.Value<long>();
 
     /// <summary>
-    /// ChatContactsController: the search finds B's contact in the contact index (filled here the way the search
-    /// server's index holds contacts: id and displayname); an invitation reaches InviteContactsMessageHandler, which
+    /// ChatContactsController: the search finds B's contact in the contact index (its new name indexed through the
+    /// host's IContactsIndexingService, as a saved contact is); an invitation reaches InviteContactsMessageHandler, which
     /// stores A's relation to B as Invited; a recommendation is listed, then removed; once A's
     /// relation hides B's e-mail for all, B's contact is answered without it.
     /// </summary>
@@ -108,11 +108,7 @@ public class ChatContactsJobsTests : IClassFixture<HostFactory>
         long contactB = ContactId(b);
         var word = "Zed" + Guid.NewGuid().ToString("N")[..10];
         Scalar<int>(@"UPDATE public.""Contacts"" SET ""FullName"" = :word WHERE ""Id"" = :contactB", new { word, contactB });
-        new SearchService().Indexing(new IndexingDocumentBulkRequest
-        {
-            IndexName = "Users",
-            Items = [new IndexDocumentData { Id = contactB.ToString(), Overwrite = true, Fields = [new IndexFieldData { Name = "displayname", Value = word }] }]
-        });
+        _factory.Services.GetRequiredService<IContactsIndexingService>().Index([new Contact { Id = contactB, FullName = word }]);
 
         var (status, body) = await a.SendAsync(HttpMethod.Get, "/api/v2/ChatContacts/Search?query=" + word);
         Assert.Equal(200, status);

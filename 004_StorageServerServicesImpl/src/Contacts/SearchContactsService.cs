@@ -13,6 +13,7 @@ using Storage.Server.Contracts.Services;
 using Storage.Server.Contracts.V2.Users;
 using Storage.Server.Dal.Contacts;
 using Storage.Server.Services.Impl.Common;
+using Storage.Server.Services.Impl.Searcher;
 using Storage.Server.Services.SearchServices;
 using Storage.Server.Services.SearchServices.Enitites;
 using System;
@@ -35,6 +36,7 @@ namespace Storage.Server.Services.Impl.Contacts
         private readonly IAvatarManager _avatarManager;
         private readonly IChatUserRelationsRepository _relationsRepository;
         private readonly IChatUserRecommendationRepository _recommendationRepository;
+        private readonly IContactsIndexingService _contactsIndexingService;
         /// <summary>
         /// Splits a query on runs of whitespace into terms.
         /// </summary>
@@ -52,8 +54,9 @@ namespace Storage.Server.Services.Impl.Contacts
         #region ctor
 
         public SearchContactsService(IContactRepository contactRepository, IServiceRegistryFactory serviceRegistryFactory, ISecuritySettings securitySettings, ILoggerFactory loggerFactory, IAvatarManager avatarManager,
-            IChatUserRelationsRepository relationsRepository, IChatUserRecommendationRepository recommendationRepository)
+            IChatUserRelationsRepository relationsRepository, IChatUserRecommendationRepository recommendationRepository, IContactsIndexingService contactsIndexingService)
         {
+            _contactsIndexingService = contactsIndexingService;
             _relationsRepository = relationsRepository;
             _recommendationRepository = recommendationRepository;
             _logger = loggerFactory.CreateLogger<SearchContactsService>();
@@ -147,9 +150,8 @@ namespace Storage.Server.Services.Impl.Contacts
         {
             ArgumentNullException.ThrowIfNull(request);
 
-            var indexName = IndexSettings.GetIndexName(request.CurrentUserType);
-            var docR = GetDocumentRequest(request.Query, indexName);
-            var ids = GetIds(docR);
+            // The query is searched in the index that contacts are indexed into (IContactsIndexingService).
+            var ids = _contactsIndexingService.Search(request.Query);
 
             if (!string.IsNullOrWhiteSpace(request.Department))
             {
