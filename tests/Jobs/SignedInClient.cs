@@ -93,6 +93,18 @@ public sealed class SignedInClient
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>A text file uploaded into the folder (POST /api/v1/Documents/Upload); answers the new document's id.</summary>
+    public async Task<long> UploadAsync(long folderId, string name, string text)
+    {
+        using var form = new MultipartFormDataContent();
+        form.Add(new StringContent(text, Encoding.UTF8, "text/plain"), "File", name);
+        form.Add(new StringContent(folderId.ToString()), "DirectoryId");
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/Documents/Upload") { Content = form };
+        request.Headers.TryAddWithoutValidation("Authorization", Token);
+        using var response = await _client.SendAsync(request);
+        return (long)Xunit.Assert.Single(Parse(((int)response.StatusCode, await response.Content.ReadAsStringAsync())))["id"];
+    }
+
     /// <summary>The password of the owners that RegisterCompanyAsync registers.</summary>
     public const string OwnerPassword = "Owner-pass1";
 
