@@ -10,6 +10,7 @@ command -v postfix >/dev/null || need+=(postfix)
 command -v openssl >/dev/null || need+=(openssl)
 command -v update-ca-certificates >/dev/null || need+=(ca-certificates)
 [ -x /usr/sbin/dovecot ] || need+=(dovecot-imapd)
+command -v readpst >/dev/null || need+=(pst-utils)
 if [ ${#need[@]} -gt 0 ]; then
   echo "postfix postfix/main_mailer_type select Internet Site" | debconf-set-selections
   echo "postfix postfix/mailname string $domain" | debconf-set-selections

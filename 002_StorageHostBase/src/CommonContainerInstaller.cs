@@ -475,6 +475,7 @@ public static class CommonContainerInstaller
              .SingleInstance();
 
         builder.RegisterType<EmailFolderService>().As<IEmailFolderService>().SingleInstance();
+        builder.RegisterType<PstArchiveService>().As<IPstArchiveService>().SingleInstance();
         builder.RegisterType<EmailService>().As<IEmailService>().SingleInstance();
         builder.RegisterType<EmailJunkFilterService>().As<IEmailJunkFilterService>().SingleInstance();
         builder.RegisterType<EmailMessageAttachmentsService>().As<IEmailMessageAttachmentsService>().SingleInstance();
