@@ -16,6 +16,7 @@ tesseract --list-langs 2>/dev/null | grep -x eng >/dev/null || need+=(tesseract-
 command -v pdftotext >/dev/null || need+=(poppler-utils)  # pdftotext and pdftoppm for the recognition stand-in
 [ -x /usr/sbin/sshd ] || need+=(openssh-server)
 command -v dig >/dev/null || need+=(dnsutils)
+command -v readpst >/dev/null || need+=(pst-utils)
 if [ ${#need[@]} -gt 0 ]; then
   echo "postfix postfix/main_mailer_type select Internet Site" | debconf-set-selections
   echo "postfix postfix/mailname string $domain" | debconf-set-selections
