@@ -109,15 +109,6 @@ public class MailServerIntegrationJobsTests : IClassFixture<HostFactory>
         Assert.True(imap.IsAuthenticated);
     }
 
-    private static async Task<(int Status, string Body)> SendAsync(HttpClient client, string owner, HttpMethod method, string url, object json = null)
-    {
-        using var request = new HttpRequestMessage(method, url);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(owner + ":" + OwnerPassword)));
-        if (json != null)
-        {
-            request.Content = new StringContent(JsonConvert.SerializeObject(json), Encoding.UTF8, "application/json");
-        }
-        using var response = await client.SendAsync(request);
-        return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
-    }
+    private static Task<(int Status, string Body)> SendAsync(HttpClient client, string owner, HttpMethod method, string url, object json = null) =>
+        SendBasicAsync(client, method, url, owner, json: json == null ? null : JsonConvert.SerializeObject(json));
 }

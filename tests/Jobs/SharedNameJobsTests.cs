@@ -115,32 +115,9 @@ public class SharedNameJobsTests : IClassFixture<HostFactory>
         using var http = _factory.CreateClient();
         var (owner, _, customerId) = await RegisterCompanyAsync(http);
         var surname = "Digger" + Guid.NewGuid().ToString("N")[..8];
-        var email = "mel-" + surname.ToLowerInvariant() + "@example.test";
-        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
-        var quotaId = connection.ExecuteScalar<long>(
-            @"SELECT ""Id"" FROM public.""UserQuotas"" WHERE ""CustomerId"" = :customerId AND ""IsDefault"" LIMIT 1", new { customerId });
-        await BasicAsync(http, owner, HttpMethod.Post, "/api/v2/Profile/Add", JsonConvert.SerializeObject(new
-        {
-            password = "Mel-pass12",
-            generalInformation = new
-            {
-                firstName = "Mel", surname, email, login = email, customer = new { id = customerId }, roles = Array.Empty<object>(), status = 1
-            },
-            dataStorageQuota = new { id = quotaId }
-        }));
+        await AddUserAsync(http, owner, customerId, "Mel-pass12", surname);
 
-        var found = await BasicAsync(http, owner, HttpMethod.Get, "/api/v2/Search/SearchContacts?query=" + surname);
+        var found = Parse(await SendBasicAsync(http, HttpMethod.Get, "/api/v2/Search/SearchContacts?query=" + surname, owner));
         Assert.Equal(surname + " Mel", (string)Assert.Single(found)["FullName"]);
-    }
-
-    private static async Task<JToken> BasicAsync(HttpClient http, string email, HttpMethod method, string url, string json = null)
-    {
-        using var request = new HttpRequestMessage(method, url)
-        {
-            Headers = { Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + OwnerPassword))) },
-            Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json")
-        };
-        using var response = await http.SendAsync(request);
-        return Parse(((int)response.StatusCode, await response.Content.ReadAsStringAsync()));
     }
 }

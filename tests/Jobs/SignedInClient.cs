@@ -164,6 +164,26 @@ public sealed class SignedInClient
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>A user that the owner of a registered company adds with POST /api/v2/Profile/Add; answers his e-mail and id.</summary>
+    public static async Task<(string Email, long Id)> AddUserAsync(HttpClient client, string owner, int customerId, string password,
+        string surname = "User")
+    {
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var quotaId = connection.ExecuteScalar<long>(
+            @"SELECT ""Id"" FROM public.""UserQuotas"" WHERE ""CustomerId"" = :customerId AND ""IsDefault"" LIMIT 1", new { customerId });
+        var email = "mel-" + Guid.NewGuid().ToString("N")[..8] + "@example.test";
+        var user = Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v2/Profile/Add", owner, json: Newtonsoft.Json.JsonConvert.SerializeObject(new
+        {
+            password,
+            generalInformation = new
+            {
+                firstName = "Mel", surname, email, login = email, customer = new { id = customerId }, roles = Array.Empty<object>(), status = 1
+            },
+            dataStorageQuota = new { id = quotaId }
+        })));
+        return (email, (long)user["userId"]);
+    }
+
     /// <summary>The body of a response that must be 200, as JSON.</summary>
     public static Newtonsoft.Json.Linq.JToken Parse((int Status, string Body) response)
     {

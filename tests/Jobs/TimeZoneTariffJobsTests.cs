@@ -1,5 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Tests.Host;
 using Xunit;
@@ -17,19 +15,7 @@ public class TimeZoneTariffJobsTests : IClassFixture<HostFactory>
 
     public TimeZoneTariffJobsTests(HostFactory factory) => _factory = factory;
 
-    private async Task<HttpClient> OwnerAsync()
-    {
-        var client = _factory.CreateClient();
-        var (email, _, _) = await RegisterCompanyAsync(client);
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":" + OwnerPassword)));
-        return client;
-    }
-
-    private static StringContent Json(object body) => new(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> ParseAsync(HttpResponseMessage response) =>
-        Parse(((int)response.StatusCode, await response.Content.ReadAsStringAsync()));
+    private static string Json(object body) => Newtonsoft.Json.JsonConvert.SerializeObject(body);
 
     /// <summary>
     /// GET /api/v1/Timezone lists the IANA zones, Etc/UTC among them, with their standard offset and summer mark; a zone
@@ -38,15 +24,15 @@ public class TimeZoneTariffJobsTests : IClassFixture<HostFactory>
     [Fact]
     public async Task TimeZonesAreListedAndTheOwnersZoneReadsBack()
     {
-        using var client = await OwnerAsync();
-        var zones = (JArray)await ParseAsync(await client.GetAsync("/api/v1/Timezone"));
+        var (owner, _) = await RegisterOwnerAsync(_factory);
+        var zones = (JArray)Parse(await owner.SendAsync(HttpMethod.Get, "/api/v1/Timezone"));
         Assert.Contains(zones, z => (string)z["name"] == "Etc/UTC" && (int)z["utcOffsetMinutes"] == 0);
         var berlin = Assert.Single(zones, z => (string)z["name"] == "Europe/Berlin");
         Assert.Equal(60, (int)berlin["utcOffsetMinutes"]);
         Assert.True((bool)berlin["hasSummerOffset"]);
 
-        Assert.True((bool)await ParseAsync(await client.PostAsync("/api/v1/Settings", Json(new { timezone = new { id = (long)berlin["id"] } }))));
-        var settings = await ParseAsync(await client.GetAsync("/api/v1/Settings"));
+        Assert.True((bool)Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Settings", Json(new { timezone = new { id = (long)berlin["id"] } }))));
+        var settings = Parse(await owner.SendAsync(HttpMethod.Get, "/api/v1/Settings"));
         Assert.Equal((long)berlin["id"], (long)settings["timezone"]["id"]);
         Assert.Equal("Europe/Berlin", (string)settings["timezone"]["name"]);
     }
@@ -58,10 +44,10 @@ public class TimeZoneTariffJobsTests : IClassFixture<HostFactory>
     [Fact]
     public async Task ShippedTariffIsListedAndAPaymentIsPricedOnIt()
     {
-        using var client = await OwnerAsync();
-        var tariff = Assert.Single((JArray)await ParseAsync(await client.GetAsync("/api/Tariff")), t => (string)t["name"] == "Cloud office");
+        var (owner, _) = await RegisterOwnerAsync(_factory);
+        var tariff = Assert.Single((JArray)Parse(await owner.SendAsync(HttpMethod.Get, "/api/Tariff")), t => (string)t["name"] == "Cloud office");
 
-        var order = await ParseAsync(await client.PostAsync("/api/Payment/calc", Json(new { tariffId = (int)tariff["id"], quantity = 2 })));
+        var order = Parse(await owner.SendAsync(HttpMethod.Post, "/api/Payment/calc", Json(new { tariffId = (int)tariff["id"], quantity = 2 })));
         Assert.Equal(600, (double)order["amount"]);
         Assert.Equal((int)tariff["id"], (int)order["type"]);
     }

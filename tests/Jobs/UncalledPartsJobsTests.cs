@@ -48,25 +48,6 @@ public class UncalledPartsJobsTests : IClassFixture<HostFactory>, IClassFixture<
 
     public UncalledPartsJobsTests(HostFactory factory, TelegramBotApiFixture _) => _factory = factory;
 
-    /// <summary>A user that the owner adds with POST /api/v2/Profile/Add; answers his e-mail and id.</summary>
-    private static async Task<(string Email, long Id)> AddUserAsync(HttpClient client, string owner, int customerId, string password)
-    {
-        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
-        var quotaId = connection.ExecuteScalar<long>(
-            @"SELECT ""Id"" FROM public.""UserQuotas"" WHERE ""CustomerId"" = :customerId AND ""IsDefault"" LIMIT 1", new { customerId });
-        var email = "mel-" + Guid.NewGuid().ToString("N")[..8] + "@example.test";
-        var user = Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v2/Profile/Add", owner, json: JsonConvert.SerializeObject(new
-        {
-            password,
-            generalInformation = new
-            {
-                firstName = "Mel", surname = "User", email, login = email, customer = new { id = customerId }, roles = Array.Empty<object>(), status = 1
-            },
-            dataStorageQuota = new { id = quotaId }
-        })));
-        return (email, (long)user["userId"]);
-    }
-
     private static async Task<T> PollAsync<T>(Func<Task<T>> read, Func<T, bool> done)
     {
         var value = await read();
