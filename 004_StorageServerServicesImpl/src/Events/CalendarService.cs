@@ -569,7 +569,8 @@ namespace Storage.Server.Services.Impl.Events
             if (_freeBusyForAll && calendar.IsPrivate == false)
                 return AccessType.Read;
 
-            return AccessType.None;
+            // No access: Deny, below Read (None is Read).
+            return AccessType.Deny;
         }
 
         private Dictionary<long, Contracts.Events.EventDetail> CollectBaseEvents(IEnumerable<Contracts.Events.EventDetail> events, ISessionContext dbContext)
