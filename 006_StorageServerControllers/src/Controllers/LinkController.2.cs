@@ -113,7 +113,8 @@ namespace Storage.Server.Controllers.Controllers
             }
             else
             {
-                if (isDs)
+                // A Day link is the document server's too: LinkService.GetMapLink sends it to /ds.
+                if (isDs && link.LifeTime != LinkLifeTimeType.Day)
                     throw new ApiException(ApiStatusCode.BadRequest,
                         $"Can not call LinkId={link.Id} is not DS {link.LifeTime}");
             }
