@@ -461,7 +461,7 @@ namespace Storage.Server.Services.Impl.Emails
 
             var settings = GetWebHostSettings(userEmail);
 
-            _emailServiceProxy.ChangeEmailAsync(new ChangeEmailRequest { Email = email, NewEmail = newEmail }, settings);
+            _emailServiceProxy.ChangeEmailAsync(new ChangeEmailRequest { Email = email, NewEmail = newEmail }, settings).GetAwaiter().GetResult();
             return true;
         }
 
@@ -762,7 +762,7 @@ namespace Storage.Server.Services.Impl.Emails
                 _emailServiceProxy.AddCanonicalName(new AddCanonicalNameRequest { OriginalEmail = canonicalName,
                                                                                   RewriteTo = userEmail.Email,
                                                                                   // только регулярное выражение по почте
-                                                                                  Type = 2 }, settings);
+                                                                                  Type = 2 }, settings).GetAwaiter().GetResult();
             }
             catch (ApiException exception)
             {
