@@ -80,7 +80,8 @@ namespace inbox {
 }
 CONF
 # SMTP AUTH, as a mail server offers it: postfix asks dovecot's SASL (PLAIN, LOGIN against the mailboxes above), so a
-# wrong sign-in is refused (the health check's made-up one among them, within its 3 s: no failure delays), while local
+# wrong sign-in is refused (the health check's made-up one among them, within its 3 s: no failure delays, and no
+# authentication penalty, which anvil would add for each refusal from one address up to 15 s), while local
 # delivery from 127.0.0.1 (mynetworks) goes out without one. The listener has a file of its own; postfix is switched
 # once it is there.
 cat > /etc/pam.d/dovecot <<'CONF'
@@ -94,6 +95,11 @@ CONF
 cat > /etc/dovecot/conf.d/99-storage-sasl.conf <<'CONF'
 # Written by scripts/mail-setup.sh: dovecot's SASL for postfix's SMTP AUTH.
 auth_failure_delay = 0
+service anvil {
+  unix_listener anvil-auth-penalty {
+    mode = 0
+  }
+}
 service auth {
   unix_listener /var/spool/postfix/private/auth {
     mode = 0660
