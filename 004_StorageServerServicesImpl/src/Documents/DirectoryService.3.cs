@@ -339,6 +339,11 @@ namespace Storage.Server.Services.Impl.Documents
                 computedTypes |= DirectoryType.Favorites;
             }
 
+            if (type.HasFlag(DirectoryType.Recent))
+            {
+                computedTypes |= DirectoryType.Recent;
+            }
+
             if (type.HasFlag(DirectoryType.Shareds))
             {
                 computedTypes |= DirectoryType.Shareds;

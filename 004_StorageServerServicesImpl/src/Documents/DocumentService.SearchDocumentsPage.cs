@@ -30,17 +30,27 @@ public sealed partial class DocumentService
         var directoryAccessMap = new Dictionary<long, bool>();
         var scopeDirectoryIds = new List<long>();
 
-        GetDocument CreateRepositoryRequest() =>
-            new()
-            {
-                DirectoryIds = scopeDirectoryIds.ToArray(),
-                User = request.User,
-                SortField = request.SortField,
-                SortOrder = request.SortOrder,
-                IncludeHidden = request.IncludeHidden,
-                ExcludedDirectoryTypes = request.ExcludedDirectoryTypes,
-                ExcludedDirectoryRootIds = request.ExcludedDirectoryRootIds
-            };
+        // The request's filters go on to every repository request through SearchClosure.CreateGetDocument: the scope's
+        // folders join the folder's below, its computed types (Favorites, Recent) go as they are; rights are read as before.
+        var filters = new SearchClosure
+        {
+            request = request,
+            scope = _directoryService.ResolveSearchScope(request.User, request.DirectoryId, request.SearchScope, request.CustomScopesDirectory, directoryAccessMap),
+            excludedRootIds = request.ExcludedDirectoryRootIds,
+            nameMask = DocumentNameMask.Parse(request.Name),
+            createdRange = new SearchDateRange(request.CreationDate, request.CreationDateFrom, request.CreationDateTo),
+            modifiedRange = new SearchDateRange(request.ModificationDate, request.ModificationDateFrom, request.ModificationDateTo),
+            ownerIds = request.Owner.GetIncludedOwnerIds(request.User.Id, request.OwnerIds)
+        };
+        scopeDirectoryIds.AddRange(filters.scope.DirectoryIds);
+
+        GetDocument CreateRepositoryRequest()
+        {
+            var filtered = filters.CreateGetDocument();
+            filtered.RequireReadAccess = false;
+            filtered.DirectoryIds = scopeDirectoryIds.ToArray();
+            return filtered;
+        }
 
         if (request.DirectoryId.HasValue)
         {
