@@ -572,7 +572,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 				condition.Add(
 					$"NOT EXISTS (SELECT 1 FROM public.\"UserAccessExcludes\" uae " +
 					$"WHERE uae.\"EntityId\" = entity.\"Id\" AND uae.\"UserId\" = :userId " +
-					$"AND uae.\"EntityType\" = {(int)EntityTypes.File})");
+					$"AND uae.\"EntityType\" = {(int)EntityTypes.Document})");
 
 				// Non-admins, and admins asking for read access, see their own documents as one of
 				// the rights alternatives.
@@ -921,7 +921,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 			p.Add(
 				":hiddenCategoryIds",
 				hiddenCategoryIds.ToList());
-			p.Add(":hiddenDocumentEntityType", (int)EntityTypes.File);
+			p.Add(":hiddenDocumentEntityType", (int)EntityTypes.Document);
 			p.Add(":hiddenDirectoryEntityType", (int)EntityTypes.Directory);
 			condition.Add(
 				"NOT EXISTS (SELECT 1 FROM public.\"CategoryEntityLinks\" hcel " +
@@ -969,7 +969,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 			p.Add(
 				":categoryUserId",
 				request.User?.Id ?? 0);
-			p.Add(":categoryDocumentEntityType", (int)EntityTypes.File);
+			p.Add(":categoryDocumentEntityType", (int)EntityTypes.Document);
 			p.Add(":categoryDirectoryEntityType", (int)EntityTypes.Directory);
 			condition.Add(
 				"(SELECT COUNT(DISTINCT cel.\"CategoryId\") " +
@@ -1741,7 +1741,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 			return
 				"AND NOT EXISTS (SELECT 1 FROM public.\"UserAccessExcludes\" uae " +
 				"WHERE uae.\"EntityId\" = " + alias + ".\"Id\" AND uae.\"UserId\" = :excludedUserId " +
-				$"AND uae.\"EntityType\" = {(int)EntityTypes.File})";
+				$"AND uae.\"EntityType\" = {(int)EntityTypes.Document})";
 		}
 
 		public async Task<long> Count(GetDocument request)
