@@ -92,12 +92,14 @@ public class SharedNameJobsTests : IClassFixture<HostFactory>
         Assert.Contains(123, await History("/api/v1/DocumentDirectory/History?id=" + folder));
     }
 
-    /// <summary>Job 1: a document marked favourite and read shows both marks, and is found in the Favourites scope.</summary>
+    /// <summary>Job 1: a document marked favourite and read shows both marks, and is found in the Favourites scope (another is not).</summary>
     [Fact]
     public async Task FavouriteAndReadMarksShowOnTheDocumentAndInFavourites()
     {
         var client = new SignedInClient(_factory);
-        var id = await client.UploadAsync(client.CreateFolder(), "liked.txt", "liked");
+        var folder = client.CreateFolder();
+        var id = await client.UploadAsync(folder, "liked.txt", "liked");
+        await client.UploadAsync(folder, "other.txt", "other");
         Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/Favorite?id=" + id + "&status=1"));
         Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/Read?id=" + id));
 
