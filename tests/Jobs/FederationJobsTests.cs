@@ -1,0 +1,42 @@
+using Newtonsoft.Json.Linq;
+using Storage.Server.Tests.Host;
+using Xunit;
+using static Storage.Server.Tests.Jobs.SignedInClient;
+
+namespace Storage.Server.Tests.Jobs;
+
+/// <summary>Job 13: federation, as the owner of a registered company sets it up, through the program.</summary>
+public class FederationJobsTests : IClassFixture<HostFactory>
+{
+    private readonly HostFactory _factory;
+
+    public FederationJobsTests(HostFactory factory) => _factory = factory;
+
+    /// <summary>
+    /// A user changed again is fed to the company's peer server with a higher version than his change before, so the
+    /// peer, which applies only a higher version, takes it (the versions started NULL and stayed so).
+    /// </summary>
+    [Fact]
+    public async Task ChangedUserIsFedWithAHigherVersion()
+    {
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var key = "key-" + Guid.NewGuid().ToString("N");
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Federation/Servers?customerId=" + customerId,
+            "{\"name\":\"peer\",\"endpoint\":\"https://localhost:5999\",\"serviceKey\":\"" + key + "\",\"state\":0}"));
+        Assert.Equal(200, (await owner.SendAsync(HttpMethod.Put, "/api/v1/Federation/Self?customerId=" + customerId, "{}")).Status);
+
+        async Task<long> RenameAndReadVersionAsync(string firstName)
+        {
+            Assert.Equal(200, (await owner.SendAsync(HttpMethod.Post, "/api/v1/Profile/Update",
+                "{\"firstName\":\"" + firstName + "\",\"surname\":\"Owner\"}")).Status);
+            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/federation/changes?sinceId=0&limit=1000");
+            request.Headers.Add("X-Federation-Key", key);
+            using var response = await _factory.CreateClient().SendAsync(request);
+            var feed = Parse(((int)response.StatusCode, await response.Content.ReadAsStringAsync()));
+            return (long)feed["items"]!.Last(x => (long)x["entityId"] == owner.UserId && (int)x["entityType"] == 1)["version"];
+        }
+
+        var before = await RenameAndReadVersionAsync("Olga");
+        Assert.True(await RenameAndReadVersionAsync("Olya") > before);
+    }
+}
