@@ -9,12 +9,12 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Chat.V2.Users;
 using Storage.Server.Contracts.V2.Users;
-using Storage.Server.Dal.Auth;
 using Storage.Server.Dal.Avatars;
 using Storage.Server.Dal.Contacts;
 using Storage.Server.Services.Chats;
 using Storage.Server.Services.FileStorages;
 using Storage.Server.Services.Impl.FileStorages;
+using Storage.Server.Services.Users;
 
 namespace Storage.Server.Services.Impl.Chats;
 
@@ -31,18 +31,18 @@ public sealed class AvatarUploadService : IAvatarUploadService
 
     private readonly IExternalStorageFactory _storageFactory;
     private readonly IAvatarsRepository _avatarsRepository;
-    private readonly IUserRepository _userRepository;
+    private readonly IUserService _userService;
     private readonly IContactRepository _contactRepository;
     private readonly IAvatarManager _avatarManager;
     private readonly ILogger<AvatarUploadService> _logger;
 
     public AvatarUploadService(IExternalStorageFactory storageFactory, IAvatarsRepository avatarsRepository,
-        IUserRepository userRepository, IContactRepository contactRepository, IAvatarManager avatarManager,
+        IUserService userService, IContactRepository contactRepository, IAvatarManager avatarManager,
         ILogger<AvatarUploadService> logger)
     {
         _storageFactory = storageFactory;
         _avatarsRepository = avatarsRepository;
-        _userRepository = userRepository;
+        _userService = userService;
         _contactRepository = contactRepository;
         _avatarManager = avatarManager;
         _logger = logger;
@@ -170,7 +170,7 @@ public sealed class AvatarUploadService : IAvatarUploadService
         switch (entity.Type)
         {
             case AvatarType.User:
-                _userRepository.UpdateAvatar(entity.Id, avatarId);
+                _userService.UpdateAvatar(entity.Id, avatarId);
                 break;
             case AvatarType.Contact:
                 _contactRepository.UpdateAvatar(entity.Id, avatarId);
