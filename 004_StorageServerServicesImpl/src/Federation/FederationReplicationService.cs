@@ -13,8 +13,8 @@ namespace Storage.Server.Services.Impl.Federation;
 /// <summary>
 /// Приём данных с партнёрских серверов федерации (pull).
 ///
-/// Фоновый цикл (<see cref="ExecuteAsync"/>, его запускает хост) по интервалу сервера (PollSeconds) забирает
-/// ленту изменений каждого партнёра от курсора репликации и применяет снимки сущностей к локальной БД.
+/// Фоновый цикл (<see cref="ExecuteAsync"/>, его запускает хост) по интервалу собственной карточки заказчика
+/// (PollSeconds) забирает ленту изменений каждого партнёра от курсора репликации и применяет снимки сущностей к локальной БД.
 /// Ручной запуск (<see cref="SyncCustomerAsync"/>, задание «Синхронизировать» филиалов заказчика) проходит по
 /// серверам заказчика с отчётом о прогрессе. Когда курсора ещё нет, журнал партнёра уже обрезан дальше курсора,
 /// сменился входящий скоуп или запрошена полная синхронизация, сервер восстанавливается по снимку.
@@ -66,8 +66,9 @@ public sealed class FederationReplicationService
 	}
 
 	/// <summary>
-	/// Фоновый цикл до отмены <paramref name="stoppingToken"/>: каждый неотключённый партнёр опрашивается раз в свой
-	/// интервал. Сервер, занятый другим держателем или ждущий ручного запуска, пропускается до следующего интервала.
+	/// Фоновый цикл до отмены <paramref name="stoppingToken"/>: каждый неотключённый партнёр опрашивается раз в
+	/// интервал собственной карточки своего заказчика. Сервер, занятый другим держателем или ждущий ручного запуска,
+	/// пропускается до следующего интервала.
 	/// </summary>
 	public async Task ExecuteAsync(CancellationToken stoppingToken)
 	{
@@ -91,7 +92,9 @@ public sealed class FederationReplicationService
 						continue;
 					}
 
-					_nextPollAt[server.Id] = now.AddSeconds(server.PollSeconds is > 0 ? server.PollSeconds.Value : DefaultPollSeconds);
+					// The interval set on the own card of the partner's customer (PUT Federation/Self).
+					var self = servers.FirstOrDefault(x => x.IsSelf && x.LinkedCustomerId == server.LinkedCustomerId);
+					_nextPollAt[server.Id] = now.AddSeconds(self?.PollSeconds is > 0 ? self.PollSeconds.Value : DefaultPollSeconds);
 					await PollServerAsync(server, stoppingToken).ConfigureAwait(false);
 				}
 
