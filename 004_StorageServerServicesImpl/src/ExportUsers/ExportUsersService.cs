@@ -248,7 +248,7 @@ public sealed class ExportUsersService : IExportUsersService
                         OwnerId = usarId,
                         AuthorId = userExportData.User.Id,
                         ParentId = parentDirectory.Id,
-                        Type = DirectoryType.Unknown
+                        Type = DirectoryType.None
                     });
                     if (!allParentIsFound)
                     {
@@ -904,7 +904,7 @@ public sealed class ExportUsersService : IExportUsersService
                     Name = f.Title,
                     OwnerId = user.User.Id,
                     ParentId = parentDirectory.Id,
-                    Type = DirectoryType.Unknown
+                    Type = DirectoryType.None
                 });
             }
             else if (v.ParentId != parentDirectory.Id)
@@ -971,8 +971,8 @@ public sealed class ExportUsersService : IExportUsersService
     /// <summary>
     /// Copies the source rights of one folder onto its target. Subjects are resolved as a role
     /// first and a user second. A user who is the exported user is skipped. MyDocument targets get
-    /// no direct entry. Unknown and Common targets also pass role rights to their Unknown entries
-    /// in the hierarchy. Unknown targets pass user rights to every entry in the hierarchy.
+    /// no direct entry. None and Common targets also pass role rights to their None entries
+    /// in the hierarchy. None targets pass user rights to every entry in the hierarchy.
     /// </summary>
     public void ExportFolderRights(UserExportData user, FolderExportData folderExportData)
     {
@@ -1012,11 +1012,11 @@ public sealed class ExportUsersService : IExportUsersService
                     AddRoleForDir(user, id, role, roleAccessRights, accessType);
                 }
 
-                if (directoryFolder.Type is DirectoryType.Unknown or DirectoryType.Common)
+                if (directoryFolder.Type is DirectoryType.None or DirectoryType.Common)
                 {
                     foreach (var directory in ids)
                     {
-                        if (directory.Type == DirectoryType.Unknown)
+                        if (directory.Type == DirectoryType.None)
                         {
                             directory.HasRights = true;
                             AddRoleForDir(user, directory.Id, role, roleAccessRights, accessType);
@@ -1032,7 +1032,7 @@ public sealed class ExportUsersService : IExportUsersService
                     AddUserToDir(user, id, userRight, userAccessRights, accessType);
                 }
 
-                if (directoryFolder.Type == DirectoryType.Unknown)
+                if (directoryFolder.Type == DirectoryType.None)
                 {
                     foreach (var directory in ids)
                     {
