@@ -1164,8 +1164,8 @@ public sealed class ExportUsersService : IExportUsersService
         var rights = _communityServerRepository.GetFileRights(fileExportData.Id, 2);
         if (rights.FastAny())
         {
-            _roleAccessRightsRepository.Delete(EntityTypes.File, new[] { doc.Id });
-            _userAccessRightsRepository.Delete(EntityTypes.File, new[] { doc.Id });
+            _roleAccessRightsRepository.Delete(EntityTypes.Document, new[] { doc.Id });
+            _userAccessRightsRepository.Delete(EntityTypes.Document, new[] { doc.Id });
         }
 
         var roleAccessRights = new Dictionary<string, RoleAccessRight>(rights.Count);
@@ -1191,7 +1191,7 @@ public sealed class ExportUsersService : IExportUsersService
                     var roleAccessRight = new RoleAccessRight
                     {
                         EntityId = doc.Id,
-                        EntityType = (int)EntityTypes.File,
+                        EntityType = (int)EntityTypes.Document,
                         Type = accessType,
                         OwnerId = user.User.Id,
                         PrincipalId = role.Id
@@ -1213,7 +1213,7 @@ public sealed class ExportUsersService : IExportUsersService
                     var userAccessRight = new UserAccessRight
                     {
                         EntityId = doc.Id,
-                        EntityType = (int)EntityTypes.File,
+                        EntityType = (int)EntityTypes.Document,
                         Type = accessType,
                         OwnerId = user.User.Id,
                         PrincipalId = userRight.Id
