@@ -180,9 +180,9 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
                 return;
             }
 
-            // userFilter is true when no CsUserId is given. So sharing rights are granted only for
-            // a single-user run, and only for calendars exported earlier in this same run.
-            if (!message.OnlyFiles && !userFilter)
+            // userFilter is true when no CsUserId is given. So sharing rights are granted only in
+            // the run that exports every user, and only for calendars exported earlier in this run.
+            if (!message.OnlyFiles && userFilter)
             {
                 CalendarRigths(users, userDict, calendars);
             }
