@@ -55,6 +55,7 @@ public sealed class ExportUsersService : IExportUsersService
     private readonly IExportedDocumentRepository _exportedDocumentRepository;
     private readonly IDocumentService _documentService;
     private readonly IFileService _fileService;
+    private readonly ICsCryptoStorageService _cryptoStorageService;
 
     public ExportUsersService(
         IAccessRightsService accessRightsService,
@@ -76,7 +77,8 @@ public sealed class ExportUsersService : IExportUsersService
         IEmailServerRepository emailServerRepository,
         IExportedDocumentRepository exportedDocumentRepository,
         IDocumentService documentService,
-        IFileService fileService)
+        IFileService fileService,
+        ICsCryptoStorageService cryptoStorageService)
     {
         _accessRightsService = accessRightsService;
         _roleService = roleService;
@@ -98,6 +100,7 @@ public sealed class ExportUsersService : IExportUsersService
         _exportedDocumentRepository = exportedDocumentRepository;
         _documentService = documentService;
         _fileService = fileService;
+        _cryptoStorageService = cryptoStorageService;
     }
 
     /// <summary>
@@ -619,7 +622,7 @@ public sealed class ExportUsersService : IExportUsersService
             {
                 Email = mail.Address,
                 UserId = user.Id,
-                Password = mail.Password,
+                Password = _cryptoStorageService.Encrypt(mail.Password),
                 EmailServer = emailServer2
             };
             _emailRepository.Save(userEmail);
