@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Bsa.Msa.Common.Services.MessageHandling;
+using Bsa.Msa.Common.Settings;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Contracts.Entities.Email;
@@ -38,7 +39,8 @@ public sealed class EmailStatusExportDataFromCsMessageHandler : IMessageHandler<
         IEmailMessageRepository emailMessageRepository,
         ILoggerFactory loggerFactory,
         ISingleRmqBus bus,
-        IEmailMessageService emailMessageService)
+        IEmailMessageService emailMessageService,
+        ISettings settings)
     {
         _communityServerRepository = communityServerRepository;
         _emailService = emailService;
@@ -47,6 +49,7 @@ public sealed class EmailStatusExportDataFromCsMessageHandler : IMessageHandler<
         _emailMessageRepository = emailMessageRepository;
         _emailMessageService = emailMessageService;
         _logger = loggerFactory.CreateLogger<EmailStatusExportDataFromCsMessageHandler>();
+        _customerId = MessageHandlerSettingsHelper.GetAttIntValue(settings, "customer", 1);
     }
 
 
