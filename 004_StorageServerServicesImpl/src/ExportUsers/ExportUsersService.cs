@@ -748,7 +748,7 @@ public sealed class ExportUsersService : IExportUsersService
             // processed.
             _roleRepository.Save(role);
             var parentRole = SaveRole(exportedRoles, customerId, eRole, roles);
-            role.ParentId = parentRole.ParentId;
+            role.ParentId = parentRole.Id;
         }
 
         _roleRepository.Save(role);
