@@ -608,7 +608,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         // query per directory.
         if (elseItems.FastAny())
         {
-            List<long> hasRightsList = _accessRightsService.HasRights(elseItems.Select(x => x.Id).ToList(), user, EntityTypes.Document, type);
+            List<long> hasRightsList = _accessRightsService.HasRights(elseItems.Select(x => x.Id).ToList(), user, EntityTypes.Directory, type);
             foreach (DocumentDirectory directory in elseItems)
             {
                 if (hasRightsList.Contains(directory.Id))
