@@ -55,6 +55,7 @@ public sealed class ExportUsersService : IExportUsersService
     private readonly IExportedDocumentRepository _exportedDocumentRepository;
     private readonly IDocumentService _documentService;
     private readonly IFileService _fileService;
+    private readonly ICsCryptoStorageService _cryptoStorageService;
 
     public ExportUsersService(
         IAccessRightsService accessRightsService,
@@ -76,7 +77,8 @@ public sealed class ExportUsersService : IExportUsersService
         IEmailServerRepository emailServerRepository,
         IExportedDocumentRepository exportedDocumentRepository,
         IDocumentService documentService,
-        IFileService fileService)
+        IFileService fileService,
+        ICsCryptoStorageService cryptoStorageService)
     {
         _accessRightsService = accessRightsService;
         _roleService = roleService;
@@ -98,6 +100,7 @@ public sealed class ExportUsersService : IExportUsersService
         _exportedDocumentRepository = exportedDocumentRepository;
         _documentService = documentService;
         _fileService = fileService;
+        _cryptoStorageService = cryptoStorageService;
     }
 
     /// <summary>
@@ -248,7 +251,7 @@ public sealed class ExportUsersService : IExportUsersService
                         OwnerId = usarId,
                         AuthorId = userExportData.User.Id,
                         ParentId = parentDirectory.Id,
-                        Type = DirectoryType.Unknown
+                        Type = DirectoryType.None
                     });
                     if (!allParentIsFound)
                     {
@@ -619,7 +622,7 @@ public sealed class ExportUsersService : IExportUsersService
             {
                 Email = mail.Address,
                 UserId = user.Id,
-                Password = mail.Password,
+                Password = _cryptoStorageService.Encrypt(mail.Password),
                 EmailServer = emailServer2
             };
             _emailRepository.Save(userEmail);
@@ -745,7 +748,7 @@ public sealed class ExportUsersService : IExportUsersService
             // processed.
             _roleRepository.Save(role);
             var parentRole = SaveRole(exportedRoles, customerId, eRole, roles);
-            role.ParentId = parentRole.ParentId;
+            role.ParentId = parentRole.Id;
         }
 
         _roleRepository.Save(role);
@@ -904,7 +907,7 @@ public sealed class ExportUsersService : IExportUsersService
                     Name = f.Title,
                     OwnerId = user.User.Id,
                     ParentId = parentDirectory.Id,
-                    Type = DirectoryType.Unknown
+                    Type = DirectoryType.None
                 });
             }
             else if (v.ParentId != parentDirectory.Id)
@@ -971,8 +974,8 @@ public sealed class ExportUsersService : IExportUsersService
     /// <summary>
     /// Copies the source rights of one folder onto its target. Subjects are resolved as a role
     /// first and a user second. A user who is the exported user is skipped. MyDocument targets get
-    /// no direct entry. Unknown and Common targets also pass role rights to their Unknown entries
-    /// in the hierarchy. Unknown targets pass user rights to every entry in the hierarchy.
+    /// no direct entry. None and Common targets also pass role rights to their None entries
+    /// in the hierarchy. None targets pass user rights to every entry in the hierarchy.
     /// </summary>
     public void ExportFolderRights(UserExportData user, FolderExportData folderExportData)
     {
@@ -1012,11 +1015,11 @@ public sealed class ExportUsersService : IExportUsersService
                     AddRoleForDir(user, id, role, roleAccessRights, accessType);
                 }
 
-                if (directoryFolder.Type is DirectoryType.Unknown or DirectoryType.Common)
+                if (directoryFolder.Type is DirectoryType.None or DirectoryType.Common)
                 {
                     foreach (var directory in ids)
                     {
-                        if (directory.Type == DirectoryType.Unknown)
+                        if (directory.Type == DirectoryType.None)
                         {
                             directory.HasRights = true;
                             AddRoleForDir(user, directory.Id, role, roleAccessRights, accessType);
@@ -1032,7 +1035,7 @@ public sealed class ExportUsersService : IExportUsersService
                     AddUserToDir(user, id, userRight, userAccessRights, accessType);
                 }
 
-                if (directoryFolder.Type == DirectoryType.Unknown)
+                if (directoryFolder.Type == DirectoryType.None)
                 {
                     foreach (var directory in ids)
                     {
@@ -1164,8 +1167,8 @@ public sealed class ExportUsersService : IExportUsersService
         var rights = _communityServerRepository.GetFileRights(fileExportData.Id, 2);
         if (rights.FastAny())
         {
-            _roleAccessRightsRepository.Delete(EntityTypes.File, new[] { doc.Id });
-            _userAccessRightsRepository.Delete(EntityTypes.File, new[] { doc.Id });
+            _roleAccessRightsRepository.Delete(EntityTypes.Document, new[] { doc.Id });
+            _userAccessRightsRepository.Delete(EntityTypes.Document, new[] { doc.Id });
         }
 
         var roleAccessRights = new Dictionary<string, RoleAccessRight>(rights.Count);
@@ -1191,7 +1194,7 @@ public sealed class ExportUsersService : IExportUsersService
                     var roleAccessRight = new RoleAccessRight
                     {
                         EntityId = doc.Id,
-                        EntityType = (int)EntityTypes.File,
+                        EntityType = (int)EntityTypes.Document,
                         Type = accessType,
                         OwnerId = user.User.Id,
                         PrincipalId = role.Id
@@ -1213,7 +1216,7 @@ public sealed class ExportUsersService : IExportUsersService
                     var userAccessRight = new UserAccessRight
                     {
                         EntityId = doc.Id,
-                        EntityType = (int)EntityTypes.File,
+                        EntityType = (int)EntityTypes.Document,
                         Type = accessType,
                         OwnerId = user.User.Id,
                         PrincipalId = userRight.Id
