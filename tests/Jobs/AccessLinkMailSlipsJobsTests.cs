@@ -80,10 +80,7 @@ public class AccessLinkMailSlipsJobsTests : IClassFixture<HostFactory>
     [Fact]
     public async Task RefusalsOfTheMailServersApiReachTheCaller()
     {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var url = StandInProcess.FreeUrl();
         using var standIn = StandInProcess.Start("MailServerApi", url, "/api/v1/Domain/All");
         try
         {

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Dapper;
@@ -34,10 +32,7 @@ public sealed class MoreRouteJobsFactory : WebApplicationFactory<Program>
 
     public MoreRouteJobsFactory()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        PaymentStandInUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        PaymentStandInUrl = StandInProcess.FreeUrl();
     }
 
     /// <summary>Starts the payment stand-in (built on first use) and waits until it answers.</summary>

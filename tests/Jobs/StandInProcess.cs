@@ -36,6 +36,16 @@ public static class StandInProcess
         throw new InvalidOperationException("The stand-in " + project + " did not answer on " + url);
     }
 
+    /// <summary>An address on this machine whose port nothing listens on now, for a stand-in of a test's own.</summary>
+    public static string FreeUrl()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return url;
+    }
+
     public static bool Answers(string url)
     {
         using var http = new HttpClient();
