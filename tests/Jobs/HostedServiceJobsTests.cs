@@ -24,13 +24,19 @@ public class HostedServiceJobsTests
         using var partner = new TcpListener(IPAddress.Loopback, 0);
         partner.Start();
         var endpoint = "http://127.0.0.1:" + ((IPEndPoint)partner.LocalEndpoint).Port;
-        long serverId;
+        long serverId, selfId;
         using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
         {
-            serverId = connection.ExecuteScalar<long>(
-                @"INSERT INTO public.""FederationServers"" (""Uid"", ""Name"", ""Endpoint"", ""LinkedCustomerId"", ""PollSeconds"", ""IsSelf"", ""State"")
-                  VALUES (:uid, :name, :endpoint, 1, 1, false, :state) RETURNING ""Id""",
-                new { uid = Guid.NewGuid(), name = "partner-" + Guid.NewGuid().ToString("N")[..8], endpoint, state = (int)FederationServerState.Active });
+            // A company of its own whose own card polls each second: the program with the key then polls again at once
+            // when another started program held the partner.
+            var customerId = connection.ExecuteScalar<int>(
+                @"INSERT INTO public.""Customers"" (""Title"", ""Company"", ""Status"", ""Uid"") VALUES ('Partner', 'Partner', 1, gen_random_uuid()) RETURNING ""Id""");
+            const string insert = @"INSERT INTO public.""FederationServers"" (""Uid"", ""Name"", ""Endpoint"", ""LinkedCustomerId"", ""PollSeconds"", ""IsSelf"", ""State"")
+                  VALUES (gen_random_uuid(), :name, :endpoint, :customerId, 1, :isSelf, :state) RETURNING ""Id""";
+            var state = (int)FederationServerState.Active;
+            selfId = connection.ExecuteScalar<long>(insert, new { name = "self", endpoint = "http://localhost:5080", customerId, isSelf = true, state });
+            serverId = connection.ExecuteScalar<long>(insert,
+                new { name = "partner-" + Guid.NewGuid().ToString("N")[..8], endpoint, customerId, isSelf = false, state });
         }
 
         try
@@ -63,7 +69,7 @@ public class HostedServiceJobsTests
         finally
         {
             using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
-            connection.Execute(@"DELETE FROM public.""FederationServers"" WHERE ""Id"" = :serverId", new { serverId });
+            connection.Execute(@"DELETE FROM public.""FederationServers"" WHERE ""Id"" IN (:serverId, :selfId)", new { serverId, selfId });
         }
     }
 }
