@@ -31,10 +31,14 @@ public sealed partial class DocumentService
         var scopeDirectoryIds = new List<long>();
 
         // The request's filters go on to every repository request through SearchClosure.CreateGetDocument: the scope's
-        // folders join the folder's below, its computed types (Favorites, Recent) go as they are; rights are read as before.
+        // folders join the folder's below, its computed types (Favorites, Recent) go as they are; rights are read as the
+        // closure asks: read access, the admin's customers as the folder search has them, and the special folders (the
+        // internal documents root, as the folder search's readable root, and the system module folder) the user may read.
         var filters = new SearchClosure
         {
             request = request,
+            service = this,
+            adminScope = _directoryService.GetAdminSearchScope(request.User),
             scope = _directoryService.ResolveSearchScope(request.User, request.DirectoryId, request.SearchScope, request.CustomScopesDirectory, directoryAccessMap),
             excludedRootIds = request.ExcludedDirectoryRootIds,
             nameMask = DocumentNameMask.Parse(request.Name),
@@ -42,12 +46,16 @@ public sealed partial class DocumentService
             modifiedRange = new SearchDateRange(request.ModificationDate, request.ModificationDateFrom, request.ModificationDateTo),
             ownerIds = request.Owner.GetIncludedOwnerIds(request.User.Id, request.OwnerIds)
         };
+        filters.readableSpecialDirectoryIds = new[] { DirectoryType.InternalDocuments, DirectoryType.SYSTEM_MODULE_DIRECTORY }
+            .SelectMany(filters.GetSpecialDirectories)
+            .Where(filters.CanReadDirectory)
+            .Select(x => x.Id)
+            .ToArray();
         scopeDirectoryIds.AddRange(filters.scope.DirectoryIds);
 
         GetDocument CreateRepositoryRequest()
         {
             var filtered = filters.CreateGetDocument();
-            filtered.RequireReadAccess = false;
             filtered.DirectoryIds = scopeDirectoryIds.ToArray();
             return filtered;
         }
