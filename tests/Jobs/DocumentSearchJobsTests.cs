@@ -6,7 +6,8 @@ namespace Storage.Server.Tests.Jobs;
 
 /// <summary>
 /// Job 1 through the started program: the document search (GET api/v1/DocumentDirectory/Search) applies its filters to
-/// the documents, and reads a document's categories and exclusions under the type they are stored with.
+/// the documents, reads a document's categories and exclusions under the type they are stored with, and reads rights for
+/// a member of a group (a role of type User) as for anyone.
 /// </summary>
 public class DocumentSearchJobsTests : IClassFixture<HostFactory>
 {
@@ -17,6 +18,52 @@ public class DocumentSearchJobsTests : IClassFixture<HostFactory>
     private static async Task<long[]> FoundAsync(SignedInClient client, string query) =>
         Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Search?" + query))["documents"]["items"]
             .Select(x => (long)x["id"]).ToArray();
+
+    private static async Task<long> MyDocumentsAsync(SignedInClient client) =>
+        (long)Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get")).Single(x => (int)x["type"] == 16)["id"];
+
+    /// <summary>
+    /// The owner of a registered company, who makes the group Garden staff (api/v2/roles, type User) and adds a user in it
+    /// (api/v2/Profile/Add), in the company's administrator role too when asked; answers the owner and the user.
+    /// </summary>
+    private async Task<(SignedInClient Owner, SignedInClient Member)> AddGroupMemberAsync(bool administrator)
+    {
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var group = (long)Parse(await owner.SendAsync(HttpMethod.Post, "/api/v2/roles",
+            "{\"name\":\"Garden staff\",\"type\":0,\"customer\":{\"id\":" + customerId + "}}"))["id"];
+        var roles = Parse(await owner.SendAsync(HttpMethod.Get, "/api/v1/User"))["roles"]
+            .Where(x => administrator && (int)x["type"] == 1).Select(x => (long)x["id"]).Append(group)
+            .Select(x => (object)new { id = x }).ToArray();
+        using var client = _factory.CreateClient();
+        var (email, id) = await AddUserAsync(client, owner.Name, customerId, OwnerPassword, roles: roles);
+        return (owner, new SignedInClient(_factory, id, email));
+    }
+
+    /// <summary>An administrator who is in a group lists his company's documents, not another company's.</summary>
+    [Fact]
+    public async Task AdministratorInAGroupFindsOnlyHisCompanysDocuments()
+    {
+        var (other, _) = await RegisterOwnerAsync(_factory);
+        await other.UploadAsync(await MyDocumentsAsync(other), "foreign.txt", "foreign");
+        var (owner, administrator) = await AddGroupMemberAsync(true);
+        var own = await owner.UploadAsync(await MyDocumentsAsync(owner), "own.txt", "own");
+
+        Assert.Equal(new[] { own }, await FoundAsync(administrator, ""));
+    }
+
+    /// <summary>A member of a group lists the document shared with him, not another of the owner's.</summary>
+    [Fact]
+    public async Task GroupMemberFindsTheDocumentSharedWithHim()
+    {
+        var (owner, member) = await AddGroupMemberAsync(false);
+        var root = await MyDocumentsAsync(owner);
+        var shared = await owner.UploadAsync(root, "seed-list.txt", "seeds");
+        await owner.UploadAsync(root, "diary.txt", "diary");
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            "{\"ids\":[" + shared + "],\"userIds\":[" + member.UserId + "],\"type\":2,\"entityType\":2}"));
+
+        Assert.Equal(new[] { shared }, await FoundAsync(member, ""));
+    }
 
     /// <summary>Of two documents, the Recent scope lists the read one and a name mask the one it matches.</summary>
     [Fact]

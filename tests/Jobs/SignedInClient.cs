@@ -74,7 +74,8 @@ public sealed class SignedInClient
         _client = factory.CreateClient();
     }
 
-    private SignedInClient(Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactory<Program> factory, long userId, string email)
+    /// <summary>A user signed in with Basic, his e-mail and the owners' password (RegisterOwnerAsync, AddUserAsync).</summary>
+    public SignedInClient(Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactory<Program> factory, long userId, string email)
     {
         UserId = userId;
         Name = email;
@@ -164,9 +165,12 @@ public sealed class SignedInClient
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
-    /// <summary>A user that the owner of a registered company adds with POST /api/v2/Profile/Add; answers his e-mail and id.</summary>
+    /// <summary>
+    /// A user that the owner of a registered company adds with POST /api/v2/Profile/Add, in the roles given ({id}); answers
+    /// his e-mail and id.
+    /// </summary>
     public static async Task<(string Email, long Id)> AddUserAsync(HttpClient client, string owner, int customerId, string password,
-        string surname = "User")
+        string surname = "User", object[] roles = null)
     {
         using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
         var quotaId = connection.ExecuteScalar<long>(
@@ -177,7 +181,7 @@ public sealed class SignedInClient
             password,
             generalInformation = new
             {
-                firstName = "Mel", surname, email, login = email, customer = new { id = customerId }, roles = Array.Empty<object>(), status = 1
+                firstName = "Mel", surname, email, login = email, customer = new { id = customerId }, roles = roles ?? Array.Empty<object>(), status = 1
             },
             dataStorageQuota = new { id = quotaId }
         })));
