@@ -87,9 +87,8 @@ public class DocumentSearchJobsTests : IClassFixture<HostFactory>
     public async Task HiddenCategoryAndExclusionLeaveTheSearch()
     {
         var (owner, customerId) = await RegisterOwnerAsync(_factory);
-        var root = Parse(await owner.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get")).Single(x => (int)x["type"] == 16);
         var folder = (long)Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/DocumentDirectory/AddSubDirectory",
-            "{\"parentId\":" + root["id"] + ",\"name\":\"Search\"}"))["id"];
+            "{\"parentId\":" + await MyDocumentsAsync(owner) + ",\"name\":\"Search\"}"))["id"];
         var secret = await owner.UploadAsync(folder, "secret.txt", "secret");
         var excluded = await owner.UploadAsync(folder, "excluded.txt", "excluded");
         var kept = await owner.UploadAsync(folder, "kept.txt", "kept");
