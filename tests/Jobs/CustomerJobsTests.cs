@@ -111,6 +111,46 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 9: the owner imports two users from a CSV file into his group (api/v1/users/import: file/preview, then
+    /// confirm with the column mapping), one naming it in the groups column with a blank role cell, the other in the role
+    /// column with a blank groups cell; a blank cell reads as null, which the name lookup refused with 500.
+    /// </summary>
+    [Fact]
+    public async Task OwnerImportsUsersFromCsvWithBlankRoleOrGroupsCells()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
+        var (_, group) = await SendAsync(client, HttpMethod.Post, "/api/v2/roles", Basic(owner),
+            "{\"name\":\"Garden staff\",\"type\":0,\"customer\":{\"id\":" + customerId + "}}");
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var csv = "first_name,last_name,e-mail,пароль,роль,группы\n" +
+                  $"Rowan,Tree,rowan-{tag}@example.test,Rowan-pass1,,Garden staff\nIvy,Green,ivy-{tag}@example.test,Ivy-pass11,Garden staff,\n";
+        using var form = new MultipartFormDataContent
+        {
+            { new StringContent(customerId.ToString()), "CustomerId" },
+            { new StringContent(csv, Encoding.UTF8, "text/csv"), "File", "users.csv" }
+        };
+        using var preview = new HttpRequestMessage(HttpMethod.Post, "/api/v1/users/import/file/preview")
+        {
+            Headers = { Authorization = Basic(owner) }, Content = form
+        };
+        using var response = await client.SendAsync(preview);
+        var importId = (string)JToken.Parse(await response.Content.ReadAsStringAsync())["importId"];
+
+        var fields = new[] { "firstName", "lastName", "email", "password", "role", "groups" };
+        var (_, result) = await SendAsync(client, HttpMethod.Post, "/api/v1/users/import/confirm", Basic(owner),
+            JsonConvert.SerializeObject(new
+            {
+                importId, customerId, mode = "file",
+                settings = new { columnSeparator = "comma", textQualifier = "doubleQuote", encoding = "utf-8", firstRowContainsHeaders = true },
+                mapping = fields.Select((field, index) => new { sourceColumnIndex = index, targetFieldCode = field })
+            }));
+
+        Assert.Equal(2, (int)result["createdCount"]);
+        Assert.All(result["results"], row => Assert.Contains((long)group["id"], row["roles"].Select(x => (long)x["id"])));
+    }
+
+    /// <summary>
     /// Job 11 and 13: a company registered on the anonymous route gets its owner (the Admin role linked to the shipped
     /// system permission role, sql/024); the owner signs in with Basic at once and reads GET /api/v1/User with that
     /// role, makes a confidential OAuth client that allows the password grant, and signs in with grant_type=password.

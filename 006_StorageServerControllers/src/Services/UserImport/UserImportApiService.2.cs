@@ -882,12 +882,12 @@ internal sealed class UserImportApiService : IUserImportApiService
 			// The row is changed in place, so the resolved ids are also used later when users are
 			// created.
 			item.Row.RoleIds = [];
-			if (item.Fields.TryGetValue(UserImportField.Role, out var roleName))
+			if (item.Fields.TryGetValue(UserImportField.Role, out var roleName) && roleName != null)
 			{
 				item.Row.RoleIds.Add(
 					rolesByName.TryGetValue(roleName, out var roleId) ? roleId : long.MinValue);
 			}
-			if (item.Fields.TryGetValue(UserImportField.Groups, out var groupNames))
+			if (item.Fields.TryGetValue(UserImportField.Groups, out var groupNames) && groupNames != null)
 			{
 				foreach (var groupName in groupNames.Split(
 					         [',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
