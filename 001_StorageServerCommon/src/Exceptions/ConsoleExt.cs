@@ -21,10 +21,11 @@ public static class ConsoleExt
             StartInfo = psi
         };
         process.Start();
-        // Stdout is read to the end before WaitForExit, so the child never stalls on a full output
-        // pipe while this thread waits for it to exit.
-        var output = process.StandardOutput.ReadToEnd();
+        // Stdout and stderr are drained together before WaitForExit, so the child never stalls on a
+        // full pipe while this thread waits for it to exit.
+        var outputTask = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEnd();
+        var output = outputTask.GetAwaiter().GetResult();
         process.WaitForExit();
 
         if (process.ExitCode != 0)
