@@ -679,7 +679,7 @@ public static partial class FileMimeType
             }
         },
         {
-            "text/tab-separated-separated-values", new MimeGroup
+            "text/tab-separated-values", new MimeGroup
             {
                 DefaultExtension = ".tsv",
                 AllExtensions = new List<string> { ".tsv" }
@@ -1851,7 +1851,7 @@ public static partial class FileMimeType
             "image/svg", new MimeGroup
             {
                 DefaultExtension = ".svg",
-                AllExtensions = new List<string> { ".svg" }
+                AllExtensions = new List<string>()
             }
         },
         {
@@ -2058,10 +2058,9 @@ public static partial class FileMimeType
             foreach (var ext in mime.Value.AllExtensions)
             {
                 // The indexer is used instead of Add because some extensions appear in more than
-                // one group. ".xml" is under both text/xml and application/xml, and ".svg" is
-                // under image/svg+xml and image/svg. Add would throw on the second one. With the
-                // indexer, the group enumerated later overwrites the earlier one for that
-                // extension.
+                // one group. ".xml" is under both text/xml and application/xml. Add would throw
+                // on the second one. With the indexer, the group enumerated later overwrites the
+                // earlier one for that extension.
                 Mappings[ext] = mime.Key;
             }
         }
@@ -2167,7 +2166,7 @@ public static partial class FileMimeType
             case "EFBBBF3B46726965":
                 return TextCsv;
             case "504B030414000600":
-                return "text/xlsx";
+                return "application/zip";
             case "FFD8FFE000104A46":
                 return ImageJpeg;
             // This 7-byte label can match only when the whole stream is 7 bytes long. For any
@@ -2342,7 +2341,8 @@ public static partial class FileMimeType
 
 
     /// <summary>
-    /// Decides by the text after the last dot only; content and content type are not checked.
+    /// Decides by the text after the last dot, once trailing dots and spaces are trimmed; content
+    /// and content type are not checked.
     /// "setup.EXE" is refused. "setup.exe.zip" is allowed, because only ".zip" is checked. "run"
     /// has no dot, is checked as ".run" and allowed.
     /// </summary>
@@ -2354,7 +2354,7 @@ public static partial class FileMimeType
             return true;
         }
 
-        var extension = fileName.Split('.').LastOrDefault();
+        var extension = fileName.TrimEnd('.', ' ').Split('.').LastOrDefault();
 
         if (extension == null)
         {

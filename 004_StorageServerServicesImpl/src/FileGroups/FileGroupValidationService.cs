@@ -361,7 +361,7 @@ namespace Storage.Server.Services.Impl.FileGroups
                 return string.Empty;
             }
 
-            var extension = Path.GetExtension(fileName);
+            var extension = Path.GetExtension(fileName.TrimEnd('.', ' '));
             return extension is null
                 ? null
                 : FileMimeType.ToLowerInvariantLocal(extension.Trim());
