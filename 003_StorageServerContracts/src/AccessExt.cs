@@ -106,6 +106,13 @@ namespace Storage.Server.Contracts
         }
       }
 
+      // FreeBusy and CanDownload hold negative values, so their bits must not be read as higher rights.
+      if ((accessType is AccessType.FreeBusy or AccessType.CanDownload)
+          && (accessLevel is AccessType.Write or AccessType.Delete or AccessType.FullInternal or AccessType.Full))
+      {
+        return false;
+      }
+
       // Ladder: a higher right implies the lower ones. For example, Write satisfies Read and
       // Delete, and Full satisfies everything listed.
       switch (accessLevel)
