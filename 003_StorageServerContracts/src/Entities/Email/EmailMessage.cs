@@ -152,6 +152,8 @@ public sealed class EmailMessage
             SendErrorText = SendErrorText,
             SmtpError = SmtpError,
             ImapError = ImapError,
+            SmtpStatus = SmtpStatus,
+            ImapStatus = ImapStatus,
             FolderVersion = FolderVersion,
             Status = Status
         };
