@@ -66,7 +66,7 @@ public sealed class EventRecurring : IEquatable<EventRecurring>
     }
 
     /// <summary>
-    /// Id and DayNumber are left out of the comparison, so two rules differing only in DayNumber
+    /// Id is left out of the comparison, so two rules differing only in Id
     /// compare equal. GetHashCode is not overridden, so these objects should not be used as
     /// dictionary keys expecting this equality.
     /// </summary>
@@ -78,6 +78,7 @@ public sealed class EventRecurring : IEquatable<EventRecurring>
         return StartDate.Equals(other.StartDate) && EndDate.Equals(other.EndDate) &&
                Interval.Equals(other.Interval) && Hours.Equals(other.Hours) && Minutes.Equals(other.Minutes) &&
                Seconds.Equals(other.Seconds) && MonthNumber.Equals(other.MonthNumber) &&
-               WeekNumber.Equals(other.WeekNumber) && Count.Equals(other.Count) && DayOfWeek.Equals(other.DayOfWeek);
+               WeekNumber.Equals(other.WeekNumber) && Count.Equals(other.Count) && DayOfWeek.Equals(other.DayOfWeek) &&
+               DayNumber.Equals(other.DayNumber);
     }
 }
