@@ -211,8 +211,8 @@ public sealed class AccessRightsService : IAccessRightsService, IDisposable
 		var loadAll = request.LoadAll;
 		var sessionContext = request.Context;
 
-		// An empty dictionary comes back here only when there are no ids and also no user.
-		if (!entityIds.FastAny() && user == null)
+		// An empty dictionary comes back here whenever there is no user.
+		if (user == null)
 		{
 			return new Dictionary<long, AccessRight>(0);
 		}
