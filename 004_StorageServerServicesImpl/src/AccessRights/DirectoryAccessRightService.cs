@@ -122,7 +122,7 @@ public sealed class DirectoryAccessRightService : IDirectoryAccessRightService
         }
 
         // Разрешаем admin просматривать комнаты своего customer даже с системной "общей" ролью
-        if (isAdmin && type == AccessType.Full && !IsForeignRoom(directory, parentDirectory, user))
+        if (isAdmin && IsViewAccess(type) && !IsForeignRoom(directory, parentDirectory, user) && IsInsideRoom(directory, parentDirectory))
         {
             return true;
         }
