@@ -922,13 +922,14 @@ public sealed class RoleService(
 
     /// <summary>
     /// Rights are removed and the snapshot is rebuilt before federation is notified, so receivers
-    /// see the final state. User role caches are not cleared.
+    /// see the final state. User role caches are cleared as well.
     /// </summary>
     public void Delete(long id)
     {
         _roleRepository.Delete(new[] { id });
         _roleAccessRightsRepository.Delete(EntityTypes.Role, new[] { id });
         Init(true);
+        ResetRoleAssignmentCaches();
         _federationChangeNotifier.RoleDeleted(id);
     }
 
@@ -954,6 +955,7 @@ public sealed class RoleService(
     {
         _roleRepository.DeleteByCustomer(customerId);
         Init(true);
+        ResetRoleAssignmentCaches();
     }
 
     private void UpdateInternal(Role role)
