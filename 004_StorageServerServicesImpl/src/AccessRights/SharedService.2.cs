@@ -772,10 +772,10 @@ namespace Storage.Server.Services.Impl.AccessRights
                     break;
                 
                 case EntityTypes.Calendar:
-                    // This assumes currentUser is not null, because its Values are read right
-                    // away.
-                    var calendars = _calendarService.GetAvailableCalendars(currentUser).Values.Where(c => c.Id == entityId).ToList();
-                    if (calendars.FastAny())
+                    // With no current user, or no calendars returned, only stored rights are
+                    // reported.
+                    var calendars = currentUser == null ? null : _calendarService.GetAvailableCalendars(currentUser)?.Values.Where(c => c.Id == entityId).ToList();
+                    if (calendars != null && calendars.FastAny())
                     {
                         foreach (var calendar in calendars)
                         {
@@ -1024,7 +1024,7 @@ namespace Storage.Server.Services.Impl.AccessRights
                 // ahead.
                 var projectOwner = _userService.Get(project.OwnerId);
 
-                if (projectOwner != null)
+                if (projectOwner != null && flexibleTableIdsWithUserAccess != null)
                 {
                     foreach (var flexibleTableId in flexibleTableIdsWithUserAccess)
                     {

@@ -737,9 +737,8 @@ public sealed class SharedService : ISharedService
                                         }));
                 break;
             case EntityTypes.Calendar:
-                // A null currentUser is passed straight to GetAvailableCalendars, unlike the
-                // checks guarded against null above.
-                var calendarIds = _calendarService
+                // With no current user, as in the checks above, only stored rights are reported.
+                var calendarIds = currentUser == null ? null : _calendarService
                     .GetAvailableCalendars(currentUser)
                     .Values
                     .Where(c => c.Id == entityId)
