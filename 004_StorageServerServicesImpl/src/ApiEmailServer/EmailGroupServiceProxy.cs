@@ -28,11 +28,11 @@ public sealed class EmailGroupServiceProxy: ServiceProxyBase,IEmailGroupServiceP
         Get<EmailServerGroup>(currentUser, $"api/v1/Groups/Get?id={id}");
 
     /// <summary>
-    /// The external id goes into the query string unescaped, so reserved characters in it change
-    /// the request.
+    /// The external id is escaped before it goes into the query string, so reserved characters in it
+    /// stay part of the value.
     /// </summary>
     public EmailServerGroup GetByExternalId(string externalId, WebHostInfo currentUser) =>
-        Get<EmailServerGroup>(currentUser, $"api/v1/Groups/Get?externalId={externalId}");
+        Get<EmailServerGroup>(currentUser, $"api/v1/Groups/Get?externalId={Uri.EscapeDataString(externalId ?? string.Empty)}");
 
     /// <summary>
     /// A null reply becomes an empty sequence, so callers never get null.
