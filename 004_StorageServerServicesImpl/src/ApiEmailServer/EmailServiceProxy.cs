@@ -41,7 +41,7 @@ public sealed class EmailServiceProxy: ServiceProxyBase,IEmailServiceProxy
         => Delete(hostInfo, $"api/v1/Email?id={id}");
 
     public MailUser GetByEmail(string email, WebHostInfo hostInfo) =>
-        Get<MailUser>(hostInfo, $"api/v1/Email?name={email}");
+        Get<MailUser>(hostInfo, $"api/v1/Email?name={Uri.EscapeDataString(email ?? string.Empty)}");
     
     public LdapServer SaveLdapServer(LdapServerWithConfigsRequest request, WebHostInfo hostInfo) =>
         Post<LdapServer>(hostInfo, "api/v1/LdapServer/with-configs", request);
@@ -86,7 +86,7 @@ public sealed class EmailServiceProxy: ServiceProxyBase,IEmailServiceProxy
     /// </summary>
     public Task DeleteAsync(string email, WebHostInfo hostInfo)
     {
-        Delete(hostInfo, $"api/v1/Email?email={email}");
+        Delete(hostInfo, $"api/v1/Email?email={Uri.EscapeDataString(email ?? string.Empty)}");
         return Task.CompletedTask;
     }
 
@@ -97,7 +97,7 @@ public sealed class EmailServiceProxy: ServiceProxyBase,IEmailServiceProxy
     /// <param name="hostInfo">host </param>
     /// <returns>result is the email be exists or not</returns>
     public Task<bool> IsExistsAsync(string email, WebHostInfo hostInfo)
-        => Task.FromResult(Get<ResponseExists>(hostInfo, $"api/v1/Email/IsExists?email={email}")?.IsExists ?? false);
+        => Task.FromResult(Get<ResponseExists>(hostInfo, $"api/v1/Email/IsExists?email={Uri.EscapeDataString(email ?? string.Empty)}")?.IsExists ?? false);
 
     public async Task<MailForwarding> AddAliasAsync(MailForwarding forwarding, WebHostInfo hostInfo)
     {
@@ -106,7 +106,7 @@ public sealed class EmailServiceProxy: ServiceProxyBase,IEmailServiceProxy
 
     public Task DeleteAliasAsync(string alias, WebHostInfo hostInfo)
     {
-        Delete(hostInfo, $"api/v1/Email/Alias?alias={alias}");
+        Delete(hostInfo, $"api/v1/Email/Alias?alias={Uri.EscapeDataString(alias ?? string.Empty)}");
         return Task.CompletedTask;
     }
     
@@ -126,7 +126,7 @@ public sealed class EmailServiceProxy: ServiceProxyBase,IEmailServiceProxy
         => await PostAsync<ChangeEmailRequest>(hostInfo, "api/v1/Email/ChangeEmail", request).ConfigureAwait(false);
 
     public List<ApiCanonicalName> GetCanonicalNames(string email, WebHostInfo hostInfo) =>
-        Get<List<ApiCanonicalName>>(hostInfo, $"api/v1/CanonicalName/GetByRewriteTo?rewriteTo={email}");
+        Get<List<ApiCanonicalName>>(hostInfo, $"api/v1/CanonicalName/GetByRewriteTo?rewriteTo={Uri.EscapeDataString(email ?? string.Empty)}");
 
     public async Task<ApiCanonicalName> AddCanonicalName(AddCanonicalNameRequest request, WebHostInfo hostInfo)
         => await PostAsync<ApiCanonicalName>(hostInfo, "api/v1/CanonicalName", request).ConfigureAwait(false);
