@@ -21,16 +21,16 @@ public sealed class MailForwardingServiceProxy:ServiceProxyBase,IMailForwardingS
         => Post<MailForwarding>(hostInfo, "api/v1/MailForwarding", item);
 
     public void DeleteBySource(string email, WebHostInfo hostInfo)
-        => Delete(hostInfo, $"api/v1/MailForwarding?source={email}");
+        => Delete(hostInfo, $"api/v1/MailForwarding?source={Uri.EscapeDataString(email)}");
 
     public void Delete(long id, WebHostInfo hostInfo)
         => Delete(hostInfo, $"api/v1/MailForwarding?id={id}");
 
     /// <summary>
-    /// Both renames are sent as HTTP DELETE with the values unescaped in the query.
+    /// Both renames are sent as HTTP DELETE with the values escaped in the query.
     /// </summary>
     public void ChangeAlias(string alias, string newAlias, WebHostInfo hostInfo)
-        => Delete(hostInfo, $"api/v1/MailForwarding/ChangeAlias?alias={alias}&newAlias={newAlias}");
+        => Delete(hostInfo, $"api/v1/MailForwarding/ChangeAlias?alias={Uri.EscapeDataString(alias)}&newAlias={Uri.EscapeDataString(newAlias)}");
     public void ChangeDest(string dest, string newDest, WebHostInfo hostInfo)
-        => Delete(hostInfo, $"api/v1/MailForwarding/ChangeDest?dest={dest}&newDest={newDest}");
+        => Delete(hostInfo, $"api/v1/MailForwarding/ChangeDest?dest={Uri.EscapeDataString(dest)}&newDest={Uri.EscapeDataString(newDest)}");
 }
