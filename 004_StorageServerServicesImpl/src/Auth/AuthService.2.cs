@@ -362,10 +362,14 @@ public sealed class AuthService : IAuthService
         }
 
         // Callers may disable another user's token only when the caller is an admin for the
-        // caller's own customer; the "WithoutCheckRights" path skips this check entirely.
-        if (!allowOtherUserToken && !_adminService.IsAdmin(user, user.CustomerId) && accessToken.UserId != user.Id)
+        // token owner's customer; the "WithoutCheckRights" path skips this check entirely.
+        if (!allowOtherUserToken && accessToken.UserId != user.Id)
         {
-            throw new ApiException(ApiStatusCode.AccessDeniedToResource);
+            var owner = _userRepository.Get(accessToken.UserId);
+            if (owner is null || !_adminService.IsAdmin(user, owner.CustomerId))
+            {
+                throw new ApiException(ApiStatusCode.AccessDeniedToResource);
+            }
         }
 
         accessToken.Status = AccessTokenStatus.Disabled;
