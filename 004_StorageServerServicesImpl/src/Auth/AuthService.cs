@@ -158,7 +158,7 @@ public sealed class AuthService : IAuthService
             throw new InvalidLoginOrPasswordException(user);
         }
             
-        if (user.Status == Models.UserStatus.Disabled)
+        if (user.Status is Models.UserStatus.Blocked or Models.UserStatus.Disabled)
         {
             string msg = "Пользователь отключён";
             LogUserActions(user, UserActionType.AuthError, msg, new { User = user });
@@ -556,11 +556,15 @@ public sealed class AuthService : IAuthService
             return;
         }
 
-        // Without the bypass, only an admin of the user's customer or the token's owner may
+        // Without the bypass, only an admin of the token owner's customer or the token's owner may
         // disable it.
-        if (!allowOtherUserToken && !_adminService.IsAdmin(user, user.CustomerId) && token.UserId != user.Id)
+        if (!allowOtherUserToken && token.UserId != user.Id)
         {
-            throw new ApiException(ApiStatusCode.NotAcceptable);
+            Models.User tokenOwner = _userRepository.Get(token.UserId, null);
+            if (tokenOwner == null || !_adminService.IsAdmin(user, tokenOwner.CustomerId))
+            {
+                throw new ApiException(ApiStatusCode.NotAcceptable);
+            }
         }
 
         if (token.CanManageAsSession)
