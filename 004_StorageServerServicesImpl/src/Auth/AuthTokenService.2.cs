@@ -556,7 +556,10 @@ namespace Storage.Server.Services.Impl.Auth
                 user = _userRepository.GetByEmail(credentials.Login);
 
             if (user == null && credentials.Login.IsPhone())
+            {
                 credentials.Login = credentials.Login.PhoneNormalize();
+                user = _userRepository.Get(credentials.Login);
+            }
 
             return user;
         }
@@ -614,7 +617,7 @@ namespace Storage.Server.Services.Impl.Auth
             var device = _deviceRepository.GetByUid(credentials.DeviceId, user.Id);
 
             if (!string.Equals(user.PasswordHash, passwordHash, StringComparison.Ordinal) &&
-                !string.Equals(user.PasswordHash, clientHash, StringComparison.Ordinal) &&
+                (!string.IsNullOrEmpty(credentials.PasswordHash) || !string.Equals(user.PasswordHash, clientHash, StringComparison.Ordinal)) &&
                 !string.Equals(user.PasswordHash, newPasswordHash, StringComparison.Ordinal))
             {
                 // Хэш для учетных записей, созданных до внедрения нового механизма хэширования

@@ -743,16 +743,19 @@ namespace Storage.Server.Services.Impl.Auth
 
         private User GetUser(ILoginCredentials credentials)
         {
-            // Lookup order is exact login, then email. A phone login is normalized only when no
-            // user was found, and that normalized login is what later counters and directory calls
-            // see.
+            // Lookup order is exact login, then email. A phone login is normalized and looked up
+            // again only when no user was found, and that normalized login is what later counters
+            // and directory calls see.
             var user = _userRepository.Get(credentials.Login);
             if (user == null)
                 _userRepository.Get(credentials.Login.ToLowerInvariantLocal());
             if (user == null)
                 user = _userRepository.GetByEmail(credentials.Login);
             if (user == null && credentials.Login.IsPhone())
+            {
                 credentials.Login = credentials.Login.NormalizePhone();
+                user = _userRepository.Get(credentials.Login);
+            }
             return user;
         }
 
