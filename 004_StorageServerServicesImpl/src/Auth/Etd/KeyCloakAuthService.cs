@@ -166,10 +166,10 @@ namespace Storage.Server.Services.Impl.Auth.Etd
             var userInfo =
                 JsonConvert.DeserializeObject<EtdUserInfo>(
                     WebRequestHelper.PerformRequest(
-                        $"{keyCloakUrl}/auth/realms/{GetSettings().Realm}/protocol/{GetSettings().Protocol}/userinfo",
+                        $"{keyCloakUrl}/realms/{GetSettings().Realm}/protocol/{GetSettings().Protocol}/userinfo",
                         "",
                         "GET", "",
-                        new Dictionary<string, string> { { "Authorization", $"Bearer {oauthToken}" } }, 300)
+                        new Dictionary<string, string> { { "Authorization", $"Bearer {oauthToken}" } }, 300000)
                 );
             // A null here means the response body deserialized to nothing, for example the literal
             // "null".
@@ -325,7 +325,7 @@ namespace Storage.Server.Services.Impl.Auth.Etd
             var redirectSite = _messageSettingsService.GetDefault(MessageKeys.SiteUrl, MessageKeys.SiteUrlDefault);
             var redirectUrl = GetRedirectUrl(redirectSite);
             var etdSettings = GetSettings();
-            var clientId = 1;
+            var clientId = System.Web.HttpUtility.UrlEncode(etdSettings.ClientId);
             var scope = "openid";
             var oauthUrl =
                 $"{etdSettings.KeyCloakUrl}/realms/{etdSettings.Realm}/protocol/{etdSettings.Protocol}/auth?response_type=code&client_id={clientId}&scope={scope}&redirect_uri={System.Web.HttpUtility.UrlEncode(redirectUrl)}" +
@@ -387,7 +387,7 @@ namespace Storage.Server.Services.Impl.Auth.Etd
             var serviceAccount = GetSettings().ClientSecret;
             var serviceAccount2 = GetSettings().ClientId;
             var url =
-                $"{keyCloakUrl}/auth/realms/{GetSettings().Realm}/protocol/{GetSettings().Protocol}/token";
+                $"{keyCloakUrl}/realms/{GetSettings().Realm}/protocol/{GetSettings().Protocol}/token";
             
             // Every value is URL-encoded because the body is sent as
             // application/x-www-form-urlencoded.
