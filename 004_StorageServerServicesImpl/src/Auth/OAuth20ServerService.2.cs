@@ -337,14 +337,15 @@ namespace Storage.Server.Services.Impl.Auth
 
                   Payload payload;
 
+                  var decoder = JwtDecoder;
+
                   try
                   {
-                        // Only SignatureVerificationException is caught here; other decode errors,
-                        // such as an expired token rejected by the validator, propagate to the
-                        // caller.
-                        payload = JwtDecoder.DecodeToObject<Payload>(refreshToken);
+                        // Any decode error, such as a bad signature, an expired token rejected by
+                        // the validator or a malformed token, is reported as invalid_grant.
+                        payload = decoder.DecodeToObject<Payload>(refreshToken);
                   }
-                  catch (SignatureVerificationException)
+                  catch (Exception)
                   {
                         outError = new
                         {
@@ -396,7 +397,7 @@ namespace Storage.Server.Services.Impl.Auth
                   // token with no stored record is rejected.
                   var oldToken = _accessTokenRepository.GetByRefreshToken(refreshToken);
 
-                  if (oldToken == null)
+                  if (oldToken == null || oldToken.Status == AccessTokenStatus.Deprecated)
                   {
                         outError = new
                         {

@@ -305,7 +305,7 @@ namespace Storage.Server.Services.Impl.Auth
                 // retention window.
                 payload = DecodePayload<Payload>(refreshToken);
             }
-            catch (SignatureVerificationException)
+            catch (Exception)
             {
                 outError = new { error = "invalid_grant" };
                 return false;
