@@ -210,12 +210,16 @@ public sealed class RegistrationService : IRegistrationService
                               };
             contact.FullName = contact.GetFullName();
 
+            var password = string.IsNullOrEmpty(request.Password) ? Guid.NewGuid().ToString() : request.Password;
+            if (!string.IsNullOrEmpty(request.Password) && string.IsNullOrEmpty(request.LoginLdap))
+                PasswordHelper.EnsurePasswordForCustomer(request.Password, customer.Id, _customerSettingsService, _messageSettingsService);
+
             var user = new User
                        {
                            CustomerId = customer.Id,
                            Login = login,
                            Email = request.Email,
-                           PasswordHash = _passwordService.GetHashDefault(request.Password, externalId),
+                           PasswordHash = _passwordService.GetHashDefault(password, externalId),
                            Name = contact.FullName,
                            Type = request.UserType,
                            Status = request.IsBlocked ? UserStatus.Blocked : request.UserStatus,
