@@ -333,6 +333,11 @@ namespace Storage.Server.Services.Impl.Categories
                 throw new ApiException(ApiStatusCode.NotAcceptable, $"User does not have permission to change assignment rights of category {id}");
             }
 
+            if (category.Type == CategoryType.User)
+            {
+                throw new ApiException(ApiStatusCode.NotAcceptable, "Personal category has no assignment rights");
+            }
+
             if (!Enum.IsDefined(request.AssignmentAvailability))
             {
                 throw new ApiException(ApiStatusCode.BadRequest, 51027, "Unknown assignment availability");
@@ -382,8 +387,7 @@ namespace Storage.Server.Services.Impl.Categories
             }
 
             // Rereads the rights through GetRights, which repeats the read permission check and
-            // rejects personal categories; a personal category therefore saves successfully and
-            // then throws here.
+            // rejects personal categories; personal categories are refused above before any write.
             return GetRights(category.Id, user);
         }
 
