@@ -45,11 +45,10 @@ namespace Storage.Server.Services.Impl.Contacts
         private List<ISearchService> _searchServices;
         private bool _isReadyCall;
         /// <summary>
-        /// Match.Groups is looked up by the names "email" and "phone" below, but this pattern
-        /// declares no named groups, so both lookups fail and GetDocumentRequest never takes the
-        /// Email or PhoneNumber branch.
+        /// Detects a query that is wholly an email or a phone number; the named groups "email"
+        /// and "phone" select the Email or PhoneNumber branch in GetDocumentRequest.
         /// </summary>
-        private readonly Regex _regexTypeDetection = new("('email'\b[\\w\\d@\\.]+\b)|('phone'\b[\\+\\d-\\s]+\b)");
+        private readonly Regex _regexTypeDetection = new("^\\s*(?:(?'email'[\\w\\d\\.]+@[\\w\\d\\.]+)|(?'phone'\\+?\\d[\\d-\\s]*))\\s*$");
 
         #region ctor
 
