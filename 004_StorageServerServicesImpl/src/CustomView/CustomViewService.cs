@@ -412,6 +412,10 @@ namespace Storage.Server.Services.Impl.CustomView
 				}
 			}
 
+			if (value is not null) {
+				value.DisplayedFields ??= new Dictionary<string, GenericFieldView>();
+			}
+
 			if (projectId != null) {
 				UpdateValueByProjectSettings(projectId.Value, value?.DisplayedFields);
 			}
@@ -436,15 +440,14 @@ namespace Storage.Server.Services.Impl.CustomView
 					var projParent = _projectRepository.GetByIds(distinctParentId)?.FirstOrDefault(x => !x.ParentId.HasValue);
 
 					project = projParent;
+					projectId = project.Id;
 				}
-
-				projectId = project.Id;
 			} else {
 				return;
 			}
 
 			var hasTagsField = _projectSettingsService.IsEnabledFeature(projectId, ProjectFeatures.Labels);
-			if (!values.FastAny()) {
+			if (values is null) {
 				values = new Dictionary<string, GenericFieldView>();
 			}
 

@@ -197,7 +197,7 @@ public sealed class GenericViewService : IGenericViewService
         long? entityId,
         EntityTypes entityType)
     {
-        var values = JsonConvert.DeserializeObject<Dictionary<string, GenericFieldView>>(json);
+        var values = JsonConvert.DeserializeObject<Dictionary<string, GenericFieldView>>(json) ?? new Dictionary<string, GenericFieldView>();
         if (entityType == EntityTypes.Sprint && entityId.HasValue)
         {
             // A sprint view takes its settings from the sprint's root project, or from its own
@@ -239,9 +239,6 @@ public sealed class GenericViewService : IGenericViewService
 
         //обновим visibility тегов
         var tagsEnabled = _projectSettingsService.IsEnabledFeature(entityId, ProjectFeatures.Labels);
-        // This fresh dictionary exists only inside this method, so keys added to it are never seen
-        // by the caller.
-        if (!values.FastAny()) values = new Dictionary<string, GenericFieldView>(); //таким образом новая конфигурация добавить тэг
         if (!values.ContainsKey("tags"))
         {
             // A missing tags column is appended with Order equal to the current count and hidden
