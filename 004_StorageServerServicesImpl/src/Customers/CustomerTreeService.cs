@@ -153,6 +153,7 @@ public sealed class CustomerTreeService : ICustomerTreeService
     /// <inheritdoc />
     public Customer GetRoot(int customerId)
     {
+        InvalidateCache();
         return _roots.TryGetValue(customerId, out var root) ? root : null;
     }
 
