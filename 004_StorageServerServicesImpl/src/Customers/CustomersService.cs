@@ -668,7 +668,7 @@ public sealed class CustomersService : ICustomersService
     /// </summary>
     public IEnumerable<int> SuccessCustomers(ICollection<Role> roles)
     {
-        if (roles.Any(x => x.Type == RoleType.SuperAdministrator))
+        if (roles != null && roles.Any(x => x.Type == RoleType.SuperAdministrator))
         {
             return new List<int>(0);
         }
