@@ -62,8 +62,14 @@ namespace Storage.Server.Services.Impl.DbWorkers
 
 		protected override void ProcessTask(AwaitableDbTask<T, TK> task, ISessionContext context)
 		{
-			task.Item = _funcLoad(task.Key, context);
-			task.WaitHandle.Release();
+			try
+			{
+				task.Item = _funcLoad(task.Key, context);
+			}
+			finally
+			{
+				task.WaitHandle.Release();
+			}
 		}
 	}
 
@@ -104,8 +110,8 @@ namespace Storage.Server.Services.Impl.DbWorkers
 		{
 			_sessionProvider = sessionProvider;
 			_logger = loggerFactory.CreateLogger(GetType());
-			// Capacity 64; TryWrite returns false rather than waiting when the channel is full or
-			// completed, so the result of TryWrite is the only sign a task was not queued.
+			// Capacity 64; a write waits while the channel is full and throws once it is completed,
+			// so a task is never dropped without a sign.
 			_tasks = Channel.CreateBounded<AwaitableDbTask<T, TK>>(new BoundedChannelOptions(64)
 			{
 				FullMode = BoundedChannelFullMode.Wait,
@@ -124,14 +130,14 @@ namespace Storage.Server.Services.Impl.DbWorkers
 			// ProcessTask releases it after storing Item; the semaphore is never released by the
 			// caller.
 			task.WaitHandle.WaitOne();
-			_tasks.Writer.TryWrite(task);
+			_tasks.Writer.WriteAsync(task).AsTask().GetAwaiter().GetResult();
 			task.WaitHandle.WaitOne();
 		}
 
 		protected void Enqueue(AwaitableDbTask<T, TK> task)
 		{
 			ArgumentNullException.ThrowIfNull(task);
-			_tasks.Writer.TryWrite(task);
+			_tasks.Writer.WriteAsync(task).AsTask().GetAwaiter().GetResult();
 		}
 
 		private async Task WorkAsync(CancellationToken ct)
