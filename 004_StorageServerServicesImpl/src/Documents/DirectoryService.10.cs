@@ -60,8 +60,8 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
             return new HashSet<long>(0);
         }
         
-        string key = user.Id.ToString(CultureInfo.InvariantCulture);
-        // Results are cached per user id only, so the permission code is not part of the key.
+        string key = user.Id.ToString(CultureInfo.InvariantCulture) + ":" + permissionCode;
+        // Results are cached per user id and permission code.
         HashSet<long> cacheResult = _cachePermissions[key];
         
         if (cacheResult != null)
