@@ -258,7 +258,8 @@ namespace Storage.Server.Services.Impl.Documents
 
                     // The count comes first, so an empty file list returns without fetching or
                     // resolving the Files root.
-                    if (_fileRepository.Count(options) == 0) return result;
+                    result.TotalCount = _fileRepository.Count(options);
+                    if (result.TotalCount == 0) return result;
 
                     var files = _fileRepository.Get(options);
                     // File items are mapped against the user's own Files root. Without that root
