@@ -146,12 +146,12 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
             // A directory the user cannot read is shown only through its nearest readable ancestor
             // or the trash root; if that fallback is missing or private, the directory gets no
             // path entry at all.
-            if (current.Parent is null || current.Parent.Type.HasFlag(DirectoryType.Private))
+            if (path.Parent is null || path.Parent.Type.HasFlag(DirectoryType.Private))
             {
                 continue;
             }
 
-            paths[directoryId] = current.Parent;
+            paths[directoryId] = path.Parent;
         }
 
         return paths;
