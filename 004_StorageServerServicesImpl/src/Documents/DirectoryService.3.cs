@@ -369,8 +369,7 @@ namespace Storage.Server.Services.Impl.Documents
             List<long> loadRightIds)
         {
             var result = new List<long>();
-            // SharedDocuments can be set in the computed types, but no branch here adds ids for
-            // it.
+            // SharedDocuments and DocumentsBoard both add the ids of folders shared by the user.
             if (computedTypes.HasFlag(DirectoryType.Favorites))
             {
                 result.AddRange(_userFavoriteRepository
@@ -386,7 +385,8 @@ namespace Storage.Server.Services.Impl.Documents
                 result.AddRange(sharedToMeIds);
             }
 
-            if (computedTypes.HasFlag(DirectoryType.DocumentsBoard))
+            if (computedTypes.HasFlag(DirectoryType.DocumentsBoard) ||
+                computedTypes.HasFlag(DirectoryType.Shareds))
             {
                 result.AddRange(_documentDirectoryRepository.GetSharedByMe(user));
             }
