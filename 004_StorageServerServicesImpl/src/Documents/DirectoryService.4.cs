@@ -109,9 +109,10 @@ namespace Storage.Server.Services.Impl.Documents
             if (tree.FastAny() && currentDir is { Type: not DirectoryType.Link and not DirectoryType.ExtensionLink })
             {
                 var dirIds = tree.Keys.ToArray();
-                // The key is built from the tree's ids in key order, e.g. ids 4, 9, 12 give
-                // "4_9_12"; the same set of folders gives the same key.
-                var cacheKey = string.Join("_", dirIds);
+                // The key is built from the user id, the directory type and the tree's ids in key
+                // order, e.g. ids 4, 9, 12 end in "4_9_12"; the same user, type and folders give
+                // the same key.
+                var cacheKey = $"{user?.Id}_{currentDir.Type}_" + string.Join("_", dirIds);
                 var filterRequest = new GetDocument
                 {
                     DirectoryIds = dirIds,
