@@ -434,6 +434,7 @@ namespace Storage.Server.Services.Impl.Documents
             // is cached and reused until the entry expires.
             if (sharedToMe != null)
                 return FilterUnavailableDirectories(sharedToMe)
+                    .Distinct()
                     .ToDictionary(x => x.Id);
 
             sharedToMe = _documentDirectoryRepository.Get(new GetDocumentDirectory
