@@ -116,8 +116,8 @@ public sealed partial class DirectoryService : IDirectoryService
             return false;
         }
 
-        // The link must carry WebAccessess.All rights before any narrower check is made.
-        if (!contextLink.AccessType.HasRights(WebAccessess.All))
+        // A System request requires the link to carry WebAccessess.All rights.
+        if (accessType == WebAccessess.System && !contextLink.AccessType.HasRights(WebAccessess.All))
         {
             return false;
         }
