@@ -438,7 +438,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         {
             // Cached lists are filtered again on every read, so access lost after caching is still
             // respected.
-            return FilterUnavailableDirectories(directories).ToDictionary(x => x.Id);
+            return FilterUnavailableDirectories(directories).Distinct().ToDictionary(x => x.Id);
         }
         
         var request = new GetDocumentDirectory { SharedToMe = true, User = currentUser, IncludeHidden = includeHidden };
