@@ -89,7 +89,7 @@ public sealed partial class DirectoryService : IDirectoryService
             
         var newDir = Save(documentDirectory);
         var id = newDir.Id;
-        AddHierarchy(directoryDto.ParentId, id);
+        // Save has already added the hierarchy rows for the new folder.
 
         if (dirParent.Type == DirectoryType.Common)
         {
@@ -224,12 +224,15 @@ public sealed partial class DirectoryService : IDirectoryService
         var roots = _cacheRoot[key];
         if (roots != null)
         {
-            return roots.ToDictionary(x => x.Type);
+            return roots.GroupBy(x => x.Type).ToDictionary(g => g.Key, g => g.First());
         }
 
-        if (_roots.TryGetValue(user.Id, out var r))
+        lock (_syncRoot)
         {
-            roots = r;
+            if (_roots.TryGetValue(user.Id, out var r))
+            {
+                roots = r;
+            }
         }
         
         // The repository is read when nothing was preloaded or the pattern still has to be copied.
@@ -253,7 +256,10 @@ public sealed partial class DirectoryService : IDirectoryService
             // entry expires.
             if (roots.Count > 2)
             {
-                _roots[user.Id] = roots;
+                lock (_syncRoot)
+                {
+                    _roots[user.Id] = roots;
+                }
             }
         }
 
@@ -414,8 +420,8 @@ public sealed partial class DirectoryService : IDirectoryService
         }
         documentDirectory.Name = name;
                             
-        var description = string.IsInterned(documentDirectory.Description);
-        if (string.IsNullOrEmpty(description))
+        var description = documentDirectory.Description == null ? null : string.IsInterned(documentDirectory.Description);
+        if (string.IsNullOrEmpty(description) && documentDirectory.Description != null)
         {
             description = string.Intern(documentDirectory.Description);
         }
@@ -466,9 +472,9 @@ public sealed partial class DirectoryService : IDirectoryService
         }
         _logger.LogInformation("Save directory id:{ResultId};{DirectoryType}", documentDirectory?.Id, documentDirectory?.Type);
 
-        if (isNew)
+        if (isNew && documentDirectory != null)
         {
-            AddHierarchy(directory.ParentId, directory.Id);
+            AddHierarchy(directory.ParentId, documentDirectory.Id);
         }
         return documentDirectory;
     }

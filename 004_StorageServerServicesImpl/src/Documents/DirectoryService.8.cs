@@ -536,9 +536,7 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         var directory = MapDirectory(directoryDto, hasRights);
         var dir = Save(directory);
         var id = dir.Id;
-
-        // Hierarchy rows are written after saving because they need the new id.
-        AddHierarchy(directoryDto.ParentId, id);
+        // Save has already added the hierarchy rows for the new folder.
 
         if (parentDocument.Type == DirectoryType.StoragesDirectory)
         {
