@@ -471,7 +471,7 @@ namespace Storage.Server.Services.Impl.Documents
 			}
 			// Admins also get access to directories, or children of directories, whose type
 			// carries any of these flags, but only inside their own customer.
-			if (IsAdmin(user, directory.CustomerId) && (directory.Type.HasFlag(DirectoryType.Muted | DirectoryType.Shared | DirectoryType.DeleteMark | DirectoryType.Buh) || (parentDirectory != null && parentDirectory.Type.HasFlag(DirectoryType.Muted | DirectoryType.Shared | DirectoryType.DeleteMark | DirectoryType.Buh))) && directory.CustomerId == user.CustomerId)
+			if (IsAdmin(user, directory.CustomerId) && ((directory.Type & (DirectoryType.Muted | DirectoryType.Shared | DirectoryType.DeleteMark | DirectoryType.Buh)) != 0 || (parentDirectory != null && (parentDirectory.Type & (DirectoryType.Muted | DirectoryType.Shared | DirectoryType.DeleteMark | DirectoryType.Buh)) != 0)) && directory.CustomerId == user.CustomerId)
 			{
 				return true;
 			}
