@@ -251,10 +251,10 @@ public sealed partial class DirectoryService : IDirectoryService
                     return new Dictionary<DirectoryType, DocumentDirectory>(0);
                 }
             }
-            // Only lists with more than two roots go into the preloaded per-user map. Shorter
-            // lists are cached under the key only and are read from the repository again once that
-            // entry expires.
-            if (roots.Count > 2)
+            // Only flat lists with more than two roots go into the preloaded per-user map, which
+            // ignores the recursion flag. Other lists are cached under the key only and are read
+            // from the repository again once that entry expires.
+            if (!isRecursive && roots.Count > 2)
             {
                 lock (_syncRoot)
                 {

@@ -90,9 +90,12 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
         if(userRoots!=null) 
             return userRoots.GroupBy(x=>x.Type).ToDictionary(x=>x.Key, x=>x.First());
         
-        if (_roots!.TryGetValue(user.Id, out var rootsFromCache))
+        lock (_syncRoot)
         {
-            userRoots = rootsFromCache;
+            if (_roots!.TryGetValue(user.Id, out var rootsFromCache))
+            {
+                userRoots = rootsFromCache;
+            }
         }
 
         // A cached entry is thrown away and reloaded from the repository when NeedCopyPattern says
@@ -114,11 +117,14 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
                 }
             }
 
-            // Only lists with more than two roots are kept in _roots. Smaller lists are loaded
-            // again on the next miss of the 600-second cache.
-            if (userRoots.Count > 2)
+            // Only flat lists with more than two roots are kept in _roots, which ignores the
+            // recursion flag. Other lists are loaded again on the next miss of the 600-second cache.
+            if (!isRecursive && userRoots.Count > 2)
             {
-                _roots[user.Id] = userRoots;
+                lock (_syncRoot)
+                {
+                    _roots[user.Id] = userRoots;
+                }
             }
         }
 
@@ -306,7 +312,7 @@ public sealed partial class DirectoryService:IDirectoryService, IDisposable
         
         documentDirectory.Name = internedName;
 
-        var internedDescription = string.IsInterned(documentDirectory.Description);
+        var internedDescription = string.IsInterned(documentDirectory.Description ?? string.Empty);
         if (string.IsNullOrEmpty(internedDescription))
         {
             internedDescription = string.Intern(documentDirectory.Description ?? string.Empty);
