@@ -551,7 +551,7 @@ namespace Storage.Server.Services.Impl.Documents
                 bytes = previewCached;
             }
             else {
-                var stream = _fileService.GetByRequest(new FileRequest {
+                await using var stream = _fileService.GetByRequest(new FileRequest {
                     Id = fileId,
                     User = user
                 }).Stream;
