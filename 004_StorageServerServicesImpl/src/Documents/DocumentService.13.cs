@@ -243,6 +243,7 @@ public sealed partial class DocumentService : IDocumentService
 			long? ownerId = doc.OwnerId;
 			fileDataModel.OwnerId = ownerId.GetValueOrDefault(-1L);
 		}
+		fileResult.File.Id = 0L;
 		FileEntity fileEntity = SaveFile(fileResult, FileAccessModifier.Private, user, device, doc.DirectoryId, applyFileGroupValidation);
 		DateTime utcNow = DateTime.UtcNow;
 		bool committed;
@@ -687,8 +688,8 @@ public sealed partial class DocumentService : IDocumentService
 	{
 		ArgumentNullException.ThrowIfNull(fileResult, "fileResult");
 		FileDataModel file = fileResult.File;
-		string name = file.Name;
-		file.Name = WebUtility.HtmlDecode(name);
+		string name = WebUtility.HtmlDecode(file.Name);
+		file.Name = name;
 		// A caller-set positive owner wins over the user. Without a user, a device owns the file
 		// under its negated id, e.g. device 7 gives owner -7.
 		if (user != null && file.OwnerId <= 0)

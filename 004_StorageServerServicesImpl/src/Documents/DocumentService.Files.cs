@@ -23,10 +23,9 @@ public sealed partial class DocumentService
 
         FileDataModel file = fileResult.File;
 
-        var name = file.Name;
-        // Only file.Name is decoded. name keeps the raw value used for MIME guessing, the length
-        // check and the entity.
-        file.Name = WebUtility.HtmlDecode(name);
+        // The decoded name is used for MIME guessing, the length check and the entity.
+        var name = WebUtility.HtmlDecode(file.Name);
+        file.Name = name;
 
         // A user fills in the owner only when none is set. With no user, a device always sets the
         // owner to its negated id, so device 7 gives owner -7.
