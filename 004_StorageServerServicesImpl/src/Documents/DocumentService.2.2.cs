@@ -344,7 +344,7 @@ namespace Storage.Server.Services.Impl.Documents
                         // A missing stream becomes an empty MemoryStream and is stored back on
                         // doc. Rewinding to 0 makes the save read the whole content even if the
                         // stream was read before.
-                        var fileStream = doc?.Stream ?? new MemoryStream();
+                        using var fileStream = doc?.Stream ?? new MemoryStream();
                         if (doc.Stream == null)
                         {
                             doc.Stream = fileStream;
