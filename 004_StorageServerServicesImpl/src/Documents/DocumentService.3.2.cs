@@ -434,8 +434,9 @@ public sealed partial class DocumentService : IDocumentService
 
                 externalSearchOffset += 200;
             }
+
+            totalCount += matchedExternalCount;
         }
-        totalCount = filteredDocs.Count;
 
         var docs = _directoryService.MapDocumentDataModels(request.User, filteredDocs);
 

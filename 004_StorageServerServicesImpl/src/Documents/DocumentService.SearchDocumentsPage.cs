@@ -184,8 +184,9 @@ public sealed partial class DocumentService
 
                 externalSearchOffset += 200;
             }
+
+            totalCount += matchedExternalCount;
         }
-        totalCount = filteredDocs.Count;
 
         var docs = _directoryService.MapDocumentDataModels(new MapDocumentRequest
         {
