@@ -107,6 +107,7 @@ namespace Storage.Server.Services.Impl.Documents
             var documentIds = HasRightsToDocuments(user, AccessType.Write, ids.Distinct().ToList());
             var documents = _documentRepository.GetShort(documentIds.ToList());
             var success = false;
+            var requestedDirectoryId = toDirectoryId;
             var userActions = new List<UserActionData>();
             foreach (var document in documents)
             {
@@ -119,8 +120,9 @@ namespace Storage.Server.Services.Impl.Documents
                 if (userActionType != UserActionType.Delete && userActionType != UserActionType.Undelete && userActionType != UserActionType.DeleteForever)
                     EnsureFileOperationAllowed(document, user?.ApiContext?.Module);
 
-                // toDirectoryId is a single variable that is not reset per document. With a null
-                // argument, every document goes to the directory resolved for the first one.
+                // toDirectoryId is reset per document. With a null argument, each document goes
+                // to the directory resolved for its own file.
+                toDirectoryId = requestedDirectoryId;
                 if (toDirectoryId == null)
                     toDirectoryId = file.DirectoryId;
 
@@ -151,8 +153,8 @@ namespace Storage.Server.Services.Impl.Documents
                                 foreach (var version in versions)
                                 {
                                     // Versions with no size have no stored file to move and are
-                                    // skipped.
-                                    if (version.Size <= 0) continue;
+                                    // skipped, as are files without a source directory.
+                                    if (version.Size <= 0 || docFileDirId == null) continue;
                                     _fileService.Move(docFileDirId.Value, toDirectoryId.Value, version.FileId);
                                 }
 

@@ -491,10 +491,12 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
 		var result = false;
 		var history = new List<UserActionData>();
+		var requestedDirectoryId = toDirectoryId;
 		try
 		{
 			foreach (var docInfo in documents)
 			{
+				toDirectoryId = requestedDirectoryId;
 				var docName = docInfo.Name;
 				// Clearing Hash drops the suffix added when the document was trashed.
 				docInfo.Hash = string.Empty;
@@ -517,8 +519,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 							EnsureFileOperationAllowed(docInfo, user?.ApiContext?.Module);
 						}
 
-						// Outside whole mode, the first target that resolves carries over to later
-						// documents.
+						// Outside whole mode, a missing target is resolved for each document anew.
 						toDirectoryId ??= fileInfo.DirectoryId;
 						toDirectoryId ??= _directoryService.GetDirectory(DirectoryType.MyDocument, user)?.Id;
 						if (toDirectoryId is not null && TryMoveDocument(docInfo, user, toDirectoryId.Value, whole, docName, history, userActionType, fileInfo))
