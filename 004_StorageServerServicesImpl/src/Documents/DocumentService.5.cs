@@ -168,7 +168,6 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                     _logger.LogInformation("Delete documents in directory {DirectoryId}; {Join}", directory.Id, string.Join(",", ids));
                 }
                 DeleteDocument(ids, user, false);
-                DeleteDocument(ids, user, false);
                 if (docRequest.Size == documents.Count)
                 {
                     documents = _documentRepository.GetDocuments(docRequest).Result.ToList();
