@@ -553,8 +553,9 @@ namespace Storage.Server.Services.Impl.Documents
 
             // Проверяемые файлы нельзя открывать до окончания проверки: шаринг для них выполняем асинхронно.
             var deferredCandidates = scans
-                .Where(item => item.Scan.NeedScan && item.Scan.ShouldEnqueue)
+                .Where(item => item.Scan.NeedScan)
                 .Select(item => (
+                    item.Scan.ShouldEnqueue,
                     item.Document.Id,
                     item.Document.FileId,
                     item.Scan.CustomerId,
@@ -589,11 +590,17 @@ namespace Storage.Server.Services.Impl.Documents
                 ShareEntity(nonBlockingShareRequest);
             }
 
-            // For each deferred document, the task is recorded, the scan is requested and the
-            // pending share is saved. Deferred in the result is true as soon as one document is
-            // held.
+            // For each deferred document, the task is recorded and the scan is requested unless one
+            // is already running, and the pending share is saved. Deferred in the result is true as
+            // soon as one document is held.
             foreach (var candidate in deferredCandidates)
             {
+                if (!candidate.ShouldEnqueue)
+                {
+                    SavePendingShare(candidate.Id, candidate.FileId, candidate.CustomerId, request, action);
+                    continue;
+                }
+
                 _fileDlpProcessingService?.Enqueue(
                     candidate.FileId,
                     candidate.CustomerId,
