@@ -392,7 +392,8 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				{
 					flag = HasRightsToDocuments(user, AccessType.Write, new List<long> { documentId.Value }).FastAny();
 				}
-				if (!flag && CheckUploadRights(directoryId, user, request.AccessByLink))
+				skippedDocument = _documentRepository.GetShort(new List<long> { documentId!.Value }).FirstOrDefault();
+				if (!flag && CheckUploadRights(skippedDocument?.DirectoryId ?? directoryId, user, request.AccessByLink))
 				{
 					flag = true;
 				}
@@ -400,7 +401,6 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				{
 					throw new ApiException(ApiStatusCode.NotAcceptable, $"Please check your access rights for directory {directoryId} or document {documentId}");
 				}
-				skippedDocument = _documentRepository.GetShort(new List<long> { documentId!.Value }).FirstOrDefault();
 				if (skippedDocument == null)
 				{
 					throw new ApiException(ApiStatusCode.NotFound, $"Document not found {documentId}");

@@ -490,9 +490,11 @@ public sealed partial class DocumentService : IDocumentService
                     hasRight = HasRightsToDocuments(user, AccessType.Upload, [documentId.Value]).FastAny();
                 }
 
+                exitstDoc = _documentRepository.GetShort([documentId.Value]).FirstOrDefault();
+
                 // CheckUploadRights throws when no rights are found, so a refusal here surfaces as
                 // its exception.
-                if (!hasRight && CheckUploadRights(directoryId, user, request.AccessByLink))
+                if (!hasRight && CheckUploadRights(exitstDoc?.DirectoryId ?? directoryId, user, request.AccessByLink))
                 {
                     hasRight = true;
                 }
@@ -504,7 +506,6 @@ public sealed partial class DocumentService : IDocumentService
                         $"Please check your access rights for directory {directoryId} or document {documentId}");
                 }
 
-                exitstDoc = _documentRepository.GetShort([documentId.Value]).FirstOrDefault();
                 if (exitstDoc == null)
                 {
                     throw new ApiException(ApiStatusCode.NotFound, $"Document not found {documentId}");
@@ -594,7 +595,7 @@ public sealed partial class DocumentService : IDocumentService
                     Type = UserActionType.DocumentUploaded,
 
                     EntityType = EntityTypes.Document,
-                    EntityId = documentId,
+                    EntityId = documentId ?? addedDoc?.Id,
 
                     CustomerId = user?.CustomerId,
                     Date = DateTime.UtcNow,
