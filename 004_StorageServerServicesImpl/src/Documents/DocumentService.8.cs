@@ -69,6 +69,11 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                 }
             }
 
+            if (tmpResult.Documents != null)
+            {
+                tmpDocuments.InsertRange(0, tmpResult.Documents);
+            }
+
             tmpResult.Documents = tmpDocuments;
         }
 
@@ -415,11 +420,12 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                     item.Decision.Action, item.Document.DirectoryId))
                 .ToList();
 
-        // Documents that need no scan are shared now, through a copy of the request limited to
-        // their ids.
+        // Documents that need no scan, or whose stored check already allows them, are shared now,
+        // through a copy of the request limited to their ids.
         List<long> tmpReadyDocumentIds =
             tmpDecisions
-                .Where(item => !item.Decision.NeedScan)
+                .Where(item => !item.Decision.NeedScan
+                    || !item.Decision.ShouldEnqueue && !item.Decision.HasActiveScan && item.Decision.IsAllowed)
                 .Select(item => item.Document.Id)
                 .ToList();
 
@@ -457,10 +463,20 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             SavePendingShare(item.Id, item.FileId, item.CustomerId, request, tmpAction);
         }
 
-        // Deferred is true only when at least one document was queued for a scan.
+        // Documents whose scan is already running are saved to be shared once their check
+        // finishes.
+        var tmpNotQueued = tmpDecisions
+            .Where(item => item.Decision.NeedScan && !item.Decision.ShouldEnqueue && item.Decision.HasActiveScan)
+            .ToList();
+        foreach (var item in tmpNotQueued)
+        {
+            SavePendingShare(item.Document.Id, item.Document.FileId, item.Decision.CustomerId, request, tmpAction);
+        }
+
+        // Deferred is true when at least one document's share was saved to wait for a scan.
         return new DocumentShareDlpResult
         {
-            Deferred = tmpScanItems.Count > 0,
+            Deferred = tmpScanItems.Count > 0 || tmpNotQueued.Count > 0,
             NeedScan = tmpNeedScan,
             HasApplicableProfile = tmpHasApplicableProfile,
             Reason = tmpReason
