@@ -59,6 +59,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		var docsInfo = _documentRepository.GetShort(docIds).ToList();
 		var originalIds = ids.ToList();
 		var trashDir = _directoryService.GetTrashDocumentDirectory(user);
+		var userTrashDir = trashDir;
 		var globalTrashDir = _directoryService.GetFolderByType(user, DirectoryType.GlobalTrash);
 		var directoryIds = docsInfo.Select(x => x.DirectoryId).Distinct().ToList();
 		var directoryMap = _documentDirectoryRepository.GetByIds(directoryIds).ToDictionary(x => x.Id);
@@ -69,6 +70,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 
 		foreach (var docInfo in docsInfo)
 		{
+			trashDir = userTrashDir;
 			var entityType = EntityTypes.Document;
 			var entityTypeFavorite = EntityTypes.Document;
 			var userActionType = UserActionType.DeleteDocument;
@@ -120,8 +122,8 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				//Если удаляешь документ из глобального конвертера или сортировщика
 				if (globalTrashDir is not null)
 				{
-					// From here on trashDir holds the global trash for every later document in
-					// this call, and for TouchTrashDirectory.
+					// For this document trashDir holds the global trash; the next one starts from
+					// the user's trash again.
 					trashDir = globalTrashDir;
 					moveToTrash = true;
 					userActionType = UserActionType.DeleteTrashDocument;

@@ -71,7 +71,6 @@ partial class DocumentService
                         string.Join( ",", idsDocs ) );
                 }
                 DeleteDocument( idsDocs, user );
-                DeleteDocument( idsDocs, user );
 
                 // A full page means more documents may remain, so the same options are queried
                 // again instead of advancing an offset. This relies on processed documents no
@@ -374,6 +373,7 @@ partial class DocumentService
         var idsList = ids.ToList();
         //директория в которую надо перемещать документы
         DocumentDirectory toChange = _directoryService.GetTrashDocumentDirectory(user);
+        DocumentDirectory trashDirectory = toChange;
         DocumentDirectory? protocolDirectory = _directoryService.GetFolderByType( user, DirectoryType.ProjectProtocols );
 
         var availableDocuments = list.Select( x => x.DirectoryId ).Distinct().ToList();
@@ -383,6 +383,7 @@ partial class DocumentService
         var directoryIds = new Dictionary<long, long>();
 
         foreach( var document in list ) {
+            toChange = trashDirectory;
             var entityType = EntityTypes.Document;
             var thirdEntityType = EntityTypes.Document;
             var action = UserActionType.FileDeleted;
