@@ -154,8 +154,8 @@ public sealed partial class DocumentService
                 }
             }
 
-            // Reaching the third attempt ends in a timeout WebException.
-            if (attempt == attemptCount)
+            // Using up all attempts without a response ends in a timeout WebException.
+            if (attempt == attemptCount && webResponse == null)
             {
                 throw new WebException("Timeout", WebExceptionStatus.Timeout);
             }
