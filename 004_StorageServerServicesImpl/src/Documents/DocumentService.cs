@@ -261,10 +261,15 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         var module = user?.ApiContext?.Module;
         EnsureFileOperationAllowed(doc, module, false);
 
+        // As in SaveExists, the incoming id must not reach the entity SaveFile stores.
+        fileResult.File.Id = 0;
+
         if (user == null && fileResult.File.OwnerId == 0)
         {
             fileResult.File.OwnerId = doc.OwnerId ?? -1;
         }
+
+        EnsureMyDocumentsPermission(doc.DirectoryId); //проверяем может ли пользователь работать с файловым хранилищем где создается документ
 
         // The candidate file is stored first and becomes the document's version only if the commit
         // below succeeds.
