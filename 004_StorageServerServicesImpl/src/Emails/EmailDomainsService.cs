@@ -225,7 +225,10 @@ namespace Storage.Server.Services.Impl.Emails
             if (_emailServerIntegrationService.TryGetMXRecords(server.Domains, new UserEmail() {EmailServer = new EmailServer(){Id = serverId}}, out var recs))
                 domainInfo.Records.AddRange(recs.Select(x => new EmailDomainRecord(){Type = DnsRecordType.MX, Value = x, Priority = 0, Record = DnsRecord.MX}));
             else
+            {
+                _ = _emailServerIntegrationService.DeleteDomain(domain, userMailbox);
                 throw new ApiException(ApiStatusCode.BadRequest, 54007, "NotExistsMxRecords");
+            }
             // The database row is written only after DKIM and MX records are both resolved, so a
             // failure above leaves no stored domain.
             emailDomain.Json = JsonConvert.SerializeObject(domainInfo);
@@ -249,9 +252,9 @@ namespace Storage.Server.Services.Impl.Emails
 
         public ICollection<EmailServer> GetEmailServer(string domain, int customerId)
         {
-            // Results are cached by domain only, so the customerId of the first caller decides
-            // which servers are cached for everyone for that domain.
-            var serv = _serverCache[domain];
+            // Results are cached per domain and customerId, so each customer gets its own servers.
+            var cacheKey = domain + ":" + customerId;
+            var serv = _serverCache[cacheKey];
             if (serv != null)
                 return serv;
             var dbDomain = _emailDomainsRepository.GetByDomain(domain, customerId);
@@ -269,7 +272,7 @@ namespace Storage.Server.Services.Impl.Emails
             // the database on every call.
             if (servers.FastAny())
             {
-                _serverCache.SetValue(domain, servers);
+                _serverCache.SetValue(cacheKey, servers);
             }
 
             return servers;
