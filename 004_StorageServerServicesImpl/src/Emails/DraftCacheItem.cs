@@ -15,8 +15,6 @@ internal sealed class DraftCacheItem
         Message = message;
         User = user;
         AddingTime = addingTime;
-        // Both times start out equal, so the entry is not persisted until it is edited after being
-        // added.
         ModifyingTime = addingTime;
     }
 

@@ -429,9 +429,9 @@ public sealed class EmailDraftsService : IEmailDraftsService, IDisposable
     private bool IsReadyToPersist(DraftCacheItem item, DateTime utcNow)
     {
         DateTime border = utcNow.AddSeconds(-_draftsCacheTimeout);
-        // Only entries changed after they were added are persisted, because the first save already
-        // stored the state at insertion. Unchanged entries stay cached.
-        return item.AddingTime < item.ModifyingTime && item.ModifyingTime < border;
+        // Every entry left unedited for longer than the timeout is persisted and removed, because
+        // an entry added for an existing message may not have been stored at insertion.
+        return item.ModifyingTime < border;
     }
 
     private void Job(object state)

@@ -149,11 +149,9 @@ namespace Storage.Server.Services.Impl.Emails
 
                 foreach (var draft in _draftsCache)
                 {
-                    // An entry that was only added and never modified is not flushed, because that
-                    // state was already saved. A flush needs a modification older than the
-                    // timeout.
-                    if (draft.Value.AddingTime < draft.Value.ModifyingTime
-                        && draft.Value.ModifyingTime < tooOldTime)
+                    // An entry is flushed once left unedited for longer than the timeout, because
+                    // an entry added for an existing message may not have been saved.
+                    if (draft.Value.ModifyingTime < tooOldTime)
                     {
                         _localLogger.Debug("remove draft from cache");
                         // This removes entries while enumerating the same dictionary.
