@@ -150,6 +150,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
     private void FetchFolder(IReadOnlyCollection<long> folderIds, User? user, bool isApi)
     {
         ArgumentNullException.ThrowIfNull(user);
+        User requester = user;
 
         ImapClient? imapClient = null;
         try
@@ -165,7 +166,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
 
                 try
                 {
-                    EmailFolder? folder = _emailFolderService.CheckRights(folderId, user);
+                    EmailFolder? folder = _emailFolderService.CheckRights(folderId, requester);
                     if (folder == null)
                     {
                         _logger.LogWarning("Folder not found {FolderId}", folderId);
@@ -661,9 +662,8 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
 
             #endregion Refresh Local Cache
 
-            // Deletions run after RefreshMessageLocal, so a failed batch there does not also lose
-            // the removal of stale rows. An exception that escapes earlier skips this loop
-            // entirely.
+            // Deletions run after RefreshMessageLocal. An exception that escapes earlier,
+            // including a failed batch there, skips this loop entirely.
             foreach (ShortEmailMessage message in deleteFromStorage)
             {
                 _emailMessageRepository.Delete(message.Id);
@@ -680,7 +680,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
         catch (ImapCommandException ex)
         {
             // A folder missing on the server is removed locally. The error is then logged and
-            // swallowed rather than rethrown, so the caller carries on with the next folder.
+            // rethrown, so the caller does not record the folder as synced.
             if (ex.ResponseText.Contains("Mailbox doesn't exist"))
             {
                 _emailFolderService.Delete(folder);
@@ -690,6 +690,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
 
             _logger.LogError(ex, "userId:{UserId};folderId:{FolderId};folder:{FolderName};Message:{EMessage};ResponseText:{EResponseText};Response:{ImapCommandResponse}",
                 user.Id, folder.Id, folder.Name, ex.Message, ex.ResponseText, ex.Response);
+            throw;
         }
         catch (Exception error)
         {
@@ -1187,6 +1188,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
                     _logger.LogError(
                         exception, "Feed email messages error Id:{UserId};Email:{UserEmail};{EMessage}", user!.Id,
                         user.Email, exception.Message);
+                    throw;
                 }
             });
 
