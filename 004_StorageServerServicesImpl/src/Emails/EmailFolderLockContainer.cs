@@ -29,24 +29,28 @@ public sealed class EmailFolderLockContainer
             return;
         }
 
-        lock (collection)
+        lock (_lock)
         {
+            collection = GetOrAdd(key);
+
             if (collection.IsBusy)
             {
                 return;
             }
 
             collection.IsBusy = true;
+        }
 
-            try
-            {
-                action.Invoke();
-                // The key's entry is removed only when the action succeeds. A later caller then
-                // gets a new item with its own lock, which can overlap a caller still holding the
-                // old one.
-                Release(key);
-            }
-            finally
+        try
+        {
+            action.Invoke();
+            // The key's entry is removed only when the action succeeds. The busy state and the
+            // entry change only under _lock, so a later caller never overlaps the running one.
+            Release(key);
+        }
+        finally
+        {
+            lock (_lock)
             {
                 collection.IsBusy = false;
             }
@@ -57,10 +61,13 @@ public sealed class EmailFolderLockContainer
     {
         EmailFolderLockItem? collection = null;
 
-        // The dictionary is read here without _lock while other threads may write it under _lock.
-        if (_collections.TryGetValue(key, out var current))
+        // The dictionary is read here under _lock, as other threads write it under _lock.
+        lock (_lock)
         {
-            collection = current;
+            if (_collections.TryGetValue(key, out var current))
+            {
+                collection = current;
+            }
         }
 
         // DCL
