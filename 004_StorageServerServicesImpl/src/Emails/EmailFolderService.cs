@@ -1348,6 +1348,11 @@ namespace Storage.Server.Services.Impl.Emails
 			using var client = _imapServiceProvider.GetClient(GetUserEmail(user, folderFrom));
 			var imapFolderFrom = GetImapFolder(user, folderFrom, client);
 			var imapFolderTo = GetImapFolder(user, folderTo, client);
+			if (imapFolderFrom == null || imapFolderTo == null)
+			{
+				throw new ApiException(ExceptionStatus.EmailFolderNotFound,
+					$"Email folder not found {folderFrom.Id};{folderTo.Id}");
+			}
 
 			var result = action(imapFolderFrom, imapFolderTo);
 
@@ -1431,11 +1436,19 @@ namespace Storage.Server.Services.Impl.Emails
 					$"User {user.Id} does not have the rights to move the folder {movingId}");
 			}
 
+			if (movingId == toId || FillChildren(movingId, _emailFolderRepository.GetByEmailId(moving.UserEmailId, session))
+				    .Any(x => x.Id == toId))
+			{
+				throw new ApiException(ExceptionStatus.BadRequest,
+					$"The {movingId} folder can not be moved into itself or its subfolder {toId}");
+			}
+
 			// The server is changed first. If the IMAP move throws, the local parent stays
 			// unchanged.
 			if (userEmail.IsImap())
 			{
 				MoveImapFolder(user, userEmail, moving, target, session);
+				moving = _emailFolderRepository.GetById(movingId, session) ?? moving;
 			}
 
 			moving.ParentId = toId;
@@ -1633,6 +1646,9 @@ namespace Storage.Server.Services.Impl.Emails
 
 				imfFolderMoving.Rename(imfFolderTarget, imfFolderMoving.Name);
 			}
+
+			// refresh user folders
+			SyncImapFolders(user, email, client, session);
 		}
 
 		private void DeleteImapFolder(UserEmail email, EmailFolder folder)
@@ -1809,16 +1825,16 @@ namespace Storage.Server.Services.Impl.Emails
 			else
 			{
 				var changed = 0;
-				// Name and path compare without case. A case-only rename on the server does not
-				// update the row.
-				if (!node.LocalFolder.Name.Equals(node.ImapFolder.Name, StringComparison.OrdinalIgnoreCase))
+				// Name and path compare with case, so a case-only rename on the server updates
+				// the row.
+				if (!node.LocalFolder.Name.Equals(node.ImapFolder.Name, StringComparison.Ordinal))
 				{
 					changed = 1;
 					node.LocalFolder.Name = node.ImapFolder.Name;
 				}
 
 				if (string.IsNullOrEmpty(node.LocalFolder.Path) ||
-					!node.LocalFolder.Path.Equals(node.ImapFolder.FullName, StringComparison.OrdinalIgnoreCase))
+					!node.LocalFolder.Path.Equals(node.ImapFolder.FullName, StringComparison.Ordinal))
 				{
 					changed |= 2;
 					node.LocalFolder.Path = node.ImapFolder.FullName;
