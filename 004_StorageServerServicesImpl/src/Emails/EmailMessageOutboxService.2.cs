@@ -3,6 +3,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Internal;
 using Microsoft.Extensions.Logging;
 using MimeKit;
+using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Messages;
@@ -188,7 +189,7 @@ public sealed class EmailMessageOutboxService : IEmailMessageOutboxService
         {
             using (var session = _sessionProvider.Get())
             {
-                var folderId = _emailFolderService.GetFolder(message.FolderId, user).UserEmailId;
+                var folderId = _emailFolderService.GetFolder(message.FolderId, user, AccessType.Write).UserEmailId;
                 var folderType = type == PlanSendEmailType.ScheduleSend ? EmailFolderType.ScheduleOutbox : EmailFolderType.Outbox;
                 var folder = _emailFolderService.GetSpecialFolder(folderId, folderType, session);
 

@@ -418,9 +418,9 @@ public sealed class EmailMessageOutboxService : IEmailMessageOutboxService
             if (_emailMessageSendItemsRepository.GetByEmailMessageId(messageId, transaction) != null)
                 throw new ApiException(ApiStatusCode.Conflict, "Письмо уже передано на отправку.");
 
-            // AccessType.None is passed here, so this lookup is used to find the mailbox, not to
-            // check write access.
-            var userEmailId = _emailFolderService.GetFolder(message.FolderId, user, AccessType.None).UserEmailId;
+            // AccessType.Write is passed here, so this lookup finds the mailbox and checks write
+            // access.
+            var userEmailId = _emailFolderService.GetFolder(message.FolderId, user, AccessType.Write).UserEmailId;
             var targetFolderType = type == PlanSendEmailType.ScheduledSend
                 ? EmailFolderType.ScheduledToSend
                 : EmailFolderType.Outbox;
