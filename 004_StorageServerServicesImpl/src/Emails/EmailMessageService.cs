@@ -1071,7 +1071,7 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
 
         var items = _emailMessageRepository
                     .GetByIds(ids)
-                    .Where( emailMessage => HasRights( user, emailMessage ) )
+                    .Where( emailMessage => ignoreUser || HasRights( user, emailMessage ) )
                     .ToList();
 
         if( !items.FastAny() )
@@ -1727,8 +1727,8 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
 
     private static EmailMessageAttachment GetZipEmailMessageAttachment( MemoryStream memoryStream, MimeMessage message, UniqueId uniqueId )
     {
-        // leaveOpen is true so the returned memory stream survives disposal of the archive. Still,
-        // Position is reset inside the using block, before the archive writes its central
+        // leaveOpen is true so the returned memory stream survives disposal of the archive.
+        // Position is reset after the using block, once the archive has written its central
         // directory on dispose.
         using( var l = new ZipArchive( memoryStream, ZipArchiveMode.Create, true ) )
         {
@@ -1748,16 +1748,16 @@ public sealed class EmailMessageService: IEmailMessageService, IDisposable
                     ms.CopyTo( f );
                 }
             }
-
-            memoryStream.Position = 0;
-
-            return new EmailMessageAttachment
-            {
-                Stream = memoryStream,
-                FileName = $"{uniqueId}.zip",
-                MimeType = "application/zip"
-            };
         }
+
+        memoryStream.Position = 0;
+
+        return new EmailMessageAttachment
+        {
+            Stream = memoryStream,
+            FileName = $"{uniqueId}.zip",
+            MimeType = "application/zip"
+        };
     }
 
     private void Publish( List<EmailMessage> emailMessages )
