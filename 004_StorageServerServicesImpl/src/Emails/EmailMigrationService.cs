@@ -59,7 +59,14 @@ public sealed class EmailMigrationService : IEmailMigrationService
             foreach (var folder in GetSubfolders(sourceRoot))
             {
                 if (IsInbox(folder))
+                {
+                    foreach (var inboxChild in GetSubfolders(folder))
+                    {
+                        MigrateFolder(inboxChild, destinationClient.Inbox);
+                    }
+
                     continue;
+                }
                 
                 MigrateFolder(folder, destinationRoot);
             }
@@ -276,11 +283,6 @@ public sealed class EmailMigrationService : IEmailMigrationService
         foreach (var child in folder.GetSubfolders(false))
         {
             yield return child;
-
-            foreach (var nested in GetSubfolders(child))
-            {
-                yield return nested;
-            }
         }
     }
 
