@@ -188,7 +188,7 @@ public sealed class EmailNotifyService : IEmailNotifyService
                                .Replace("@eventimage", EmailTemplatesHelper.EmailLogo(_messageSettingsService))
                                .ToString();
 
-                    var mimeMessage = _mimeMessageBuilder.Create(subject, html, null, new MailboxAddress(null, sendUser.Email), new List<MailboxAddress> { new MailboxAddress(null, user.Email) });
+                    var mimeMessage = _mimeMessageBuilder.Create(subject, null, html, new MailboxAddress(null, sendUser.Email), new List<MailboxAddress> { new MailboxAddress(null, email) });
                     _emailMessageOutboxService.EnqueueSmtpSend(mimeMessage, new EnqueueSmtpSendRequest { EmailId = sendUser.Id, CustomerId = user.CustomerId, Type = EmailMessageSendType.TmpEmail });
                 }
             }
@@ -499,6 +499,11 @@ public sealed class EmailNotifyService : IEmailNotifyService
         message = stringBuilder.ToString();
 
         var sendUser = GetSendUser(user.CustomerId);
+
+        if (sendUser is null)
+        {
+            throw new ApiException(ApiStatusCode.InternalError, $"Notification email is not set for customer {user.CustomerId}");
+        }
 
         notification.Status = _userEventNotificationsService.UpdateRecurring(userEvents, notification)
             ? UserEventNotificationStatus.Sent
