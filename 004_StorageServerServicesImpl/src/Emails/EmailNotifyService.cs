@@ -305,7 +305,7 @@ namespace Storage.Server.Services.Impl.Emails
                             .Replace("@eventimage", EmailTemplatesHelper.EmailLogo(_messageSettingsService))
                             .ToString();
 
-                        var mimeMessage = _mimeMessageBuilder.Create(subject, message, null, new MailboxAddress(null, sendUser.Email),
+                        var mimeMessage = _mimeMessageBuilder.Create(subject, null, message, new MailboxAddress(null, sendUser.Email),
                             new List<MailboxAddress> { new MailboxAddress(null, userEmail) });
                         _emailMessageOutboxService.EnqueueSmtpSend(mimeMessage, new EnqueueSmtpSendRequest
                         {
@@ -890,6 +890,34 @@ namespace Storage.Server.Services.Impl.Emails
             // The message is fully built before the transaction opens, so template and sender
             // lookups are not done while the rows are locked.
             var sendUser = GetSendUser(user.CustomerId);
+
+            if (sendUser == null)
+            {
+                // Without a notification sender the task is closed as skipped, so it is not
+                // picked up again.
+                using var skipTransaction = _transactionalSessionProvider.BeginTransaction(
+                    ConstsRepositories.StorageServerConnection, IsolationLevel.ReadCommitted);
+
+                var skippedState = LockReminderState(eventNotification, notification, eventData, skipTransaction);
+                if (skippedState != null)
+                {
+                    skippedState.Status = _userEventNotificationsService.UpdateRecurring(events, skippedState)
+                        ? UserEventNotificationStatus.Waiting
+                        : UserEventNotificationStatus.Expired;
+
+                    _userEventNotificationsRepository.Update(skippedState);
+
+                    _eventNotificationRepository.UpdateStatus(
+                        eventNotification.Id, EventNotificationStatus.FinalSmtpSendSkipped);
+
+                    skipTransaction.Commit();
+
+                    LogReminderSkipped(eventNotification, notification,
+                        "не настроен отправитель уведомлений");
+                }
+
+                return;
+            }
 
             var mimeMessage = _mimeMessageBuilder.Create(subject, null, message, new MailboxAddress(user.Name, user.Email), new List<MailboxAddress>
             {
