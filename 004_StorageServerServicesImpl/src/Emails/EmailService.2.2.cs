@@ -198,7 +198,7 @@ public sealed partial class EmailService : IEmailService
 			case EmailField.To:
 			{
 				// A list field matches when any one of its addresses matches. A null Cc or Bcc
-				// leaves the previous value in place.
+				// does not match.
 				foreach (string to in mailMessage.To)
 				{
 					isMatchCondition = IsMatchCondition(condition, to, user);
@@ -210,6 +210,7 @@ public sealed partial class EmailService : IEmailService
 				break;
 			}
 			case EmailField.CC:
+				isMatchCondition = false;
 				if (mailMessage.Cc != null)
 				{
 					foreach (string cc in mailMessage.Cc)
@@ -223,6 +224,7 @@ public sealed partial class EmailService : IEmailService
 				}
 				break;
 			case EmailField.BCC:
+				isMatchCondition = false;
 				if (mailMessage.Bcc != null)
 				{
 					foreach (string bcc in mailMessage.Bcc)
@@ -365,6 +367,7 @@ public sealed partial class EmailService : IEmailService
         // Validation runs only after the mailbox is resolved, because folder checks compare
         // folders against that mailbox id.
         ValidateFilter(user, item, userEmailSettings.UserEmailId);
+        userEmailSettings.Json = JsonConvert.SerializeObject(item);
         Storage.Server.Dal.Emails.Entities.UserEmailSettings userEmailSettings2 = _userEmailSettingsRepository.Save(userEmailSettings);
         item.Id = userEmailSettings2.Id;
         return item;

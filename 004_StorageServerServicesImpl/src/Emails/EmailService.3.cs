@@ -196,6 +196,7 @@ public sealed partial class EmailService : IEmailService
                     break;
                 case EmailField.Cc:
 
+                    isMatch = false;
                     if (mailMessage.Cc != null)
                         foreach (var ccRecipient in mailMessage.Cc)
                         {
@@ -208,6 +209,7 @@ public sealed partial class EmailService : IEmailService
                     break;
                 case EmailField.Bcc:
 
+                    isMatch = false;
                     if (mailMessage.Bcc != null)
                         foreach (var bccRecipient in mailMessage.Bcc)
                         {
