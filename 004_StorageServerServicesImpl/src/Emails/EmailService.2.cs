@@ -397,10 +397,10 @@ namespace Storage.Server.Services.Impl.Emails
                         if (!string.IsNullOrEmpty(message.ReplyTo))
                         {
                             // Each comma-separated Reply-To part is used as given, untrimmed. A
-                            // repeated part makes Dictionary.Add throw.
+                            // repeated part is kept only once.
                             foreach (var singleReplyToItem in message.ReplyTo.Split(",").ToList())
                             {
-                                autoReplyAddresses.Add(singleReplyToItem, singleReplyToItem);
+                                autoReplyAddresses.TryAdd(singleReplyToItem, singleReplyToItem);
                             }
                         }
                         else
@@ -535,7 +535,7 @@ namespace Storage.Server.Services.Impl.Emails
                 var anyoneSentItem = allExistAutoActions.FirstOrDefault(e
                     => e.HashCode == itemHash.Item1 &&
                        e.ActionType == actionType &&
-                       e.ToSend == toSend);
+                       e.ToSend == toSend.Trim().ToLowerInvariantLocal());
                 if (anyoneSentItem == null)
                 {
                     result.Add((itemHash.Item1, itemHash.Item2));
