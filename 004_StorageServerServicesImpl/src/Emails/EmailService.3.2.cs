@@ -383,12 +383,14 @@ namespace Storage.Server.Services.Impl.Emails
             {
                 // Only the successful opening of the client matters here. The client object is not
                 // kept.
-                _imapServiceProvider.GetNewImapClient(new OpenImapRequest
+                using (_imapServiceProvider.GetNewImapClient(new OpenImapRequest
                 {
                     Email = email,
                     Decrypt = decryptPassword,
                     Timeout = 20_000,
-                });
+                }))
+                {
+                }
             }
             catch (AuthenticationException exception)
             {
