@@ -345,9 +345,9 @@ namespace Storage.Server.Services.Impl.Emails
             }).ToList();
             if (data.Count > 0)
             {
-                // As in the local move, only the folder and version are written. A new UID from
-                // the map is set on the entity but is not in the saved mask.
-                _emailMessageRepository.SaveData(data, EmailMessageDataItems.FolderId | EmailMessageDataItems.FolderVersion);
+                // Besides the folder and version, the UID is written, so a new UID from the map
+                // is stored with the moved row.
+                _emailMessageRepository.SaveData(data, EmailMessageDataItems.FolderId | EmailMessageDataItems.FolderVersion | EmailMessageDataItems.Uid);
             }
 
             return messages.Count;
