@@ -68,7 +68,7 @@ namespace Storage.Server.Services.Impl.Emails
             {
                 // The client is opened only to prove the credentials. SkipAuthTracking keeps this
                 // probe out of failure tracking, and the timeout is 20000 ms.
-                _imapServiceProvider.GetNewImapClient(new OpenImapRequest
+                using var client = _imapServiceProvider.GetNewImapClient(new OpenImapRequest
                 {
                     Email = email, Decrypt = decryptPassword, Timeout = 20000, SkipAuthTracking = true
                 });
