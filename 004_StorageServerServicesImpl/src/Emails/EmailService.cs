@@ -183,7 +183,7 @@ namespace Storage.Server.Services.Impl.Emails
 	        if (searchContext != null)
 	        {
 		        hashFilter =
-			        $"{searchContext.Query}_{searchContext.Body}_{searchContext.CompareType}_{searchContext.EndDate}_{searchContext.From}_{searchContext.StartDate}_{searchContext.Subject}_{request.Offset}_{request.Size}_{searchContext.HasAttachments}";
+			        $"{searchContext.Query}_{searchContext.Body}_{searchContext.CompareType}_{searchContext.EndDate}_{searchContext.From}_{searchContext.To}_{searchContext.StartDate}_{searchContext.Subject}_{request.Offset}_{request.Size}_{searchContext.HasAttachments}";
 		        if (searchContext.FolderIds != null && searchContext.FolderIds.Count > 0)
 		        {
 			        // Restricting the search to explicit folders gives a fresh GUID as the filter
