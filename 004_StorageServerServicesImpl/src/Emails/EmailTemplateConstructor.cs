@@ -171,11 +171,11 @@ namespace Storage.Server.Services.Impl.Emails
                                 .AppendLine(eventBreakTemplate);
             }
 
-            var body = resultContent.Replace("{{eventname}}", model.Name)
+            var body = resultContent.Replace("{{eventname}}", System.Net.WebUtility.HtmlEncode(model.Name))
                                     .ReplaceDateRange("{{eventtime}}", model.StartDate.Value, model.EndDate.Value, 
                                         model.StartTimeZoneOffset, model.EndTimeZoneOffset, model.IsAllDay.GetValueOrDefault())
                                     .Replace("{{description}}", model.Description)
-                                    .Replace("{{place}}", model.Address)
+                                    .Replace("{{place}}", System.Net.WebUtility.HtmlEncode(model.Address))
                                     .Replace("{{members}}", string.Join("<br>", guests))
                                     .ToString();
 
@@ -230,14 +230,14 @@ namespace Storage.Server.Services.Impl.Emails
             {
                 resultContent.AppendLine(eventHeaderTemplate)
                 .AppendLine(eventBreakTemplate)
-                .Replace("{{eventname}}", model.Name);
+                .Replace("{{eventname}}", System.Net.WebUtility.HtmlEncode(model.Name));
             }
             else
             {
                 resultContent.AppendLine(eventOldNewHeaderTemplate)
                 .AppendLine(eventBreakTemplate)
-                .Replace("{{oldeventname}}", parameters.FirstOrDefault(x => x.Key == EventNotificationParameters.OriginalEventName).Value)
-                .Replace("{{eventname}}", model.Name);
+                .Replace("{{oldeventname}}", System.Net.WebUtility.HtmlEncode(parameters.FirstOrDefault(x => x.Key == EventNotificationParameters.OriginalEventName).Value))
+                .Replace("{{eventname}}", System.Net.WebUtility.HtmlEncode(model.Name));
             }
 
             var oldStartTimeStr = parameters.FirstOrDefault(x => x.Key == EventNotificationParameters.OriginalEventStartDate);
@@ -268,20 +268,20 @@ namespace Storage.Server.Services.Impl.Emails
             {
                 resultContent.AppendLine(eventOldNewPlaceTemplate)
                                 .AppendLine(eventBreakTemplate)
-                                .Replace("{{oldplace}}", oldAddress.Value)
-                                .Replace("{{place}}", model.Address);
+                                .Replace("{{oldplace}}", System.Net.WebUtility.HtmlEncode(oldAddress.Value))
+                                .Replace("{{place}}", System.Net.WebUtility.HtmlEncode(model.Address));
             }
             else if (!string.IsNullOrEmpty(model.Address))
             {
                 resultContent.AppendLine(eventPlaceTemplate)
                             .AppendLine(eventBreakTemplate)
-                            .Replace("{{place}}", model.Address);
+                            .Replace("{{place}}", System.Net.WebUtility.HtmlEncode(model.Address));
             }
             else
             {
                 resultContent.AppendLine(eventOldPlaceTemplate)
                             .AppendLine(eventBreakTemplate)
-                            .Replace("{{oldplace}}", oldAddress.Value);
+                            .Replace("{{oldplace}}", System.Net.WebUtility.HtmlEncode(oldAddress.Value));
             }
 
             var guests = new List<string>();
@@ -312,7 +312,7 @@ namespace Storage.Server.Services.Impl.Emails
             {
                 resultContent.AppendLine(eventOldDescriptionTemplate)
                                 .AppendLine(eventBreakTemplate)
-                                .Replace("{{olddescription}}", oldDescription.Value);
+                                .Replace("{{description}}", oldDescription.Value);
                 resultContent.AppendLine(eventOldDescriptionTemplate)
                                 .AppendLine(eventBreakTemplate)
                                 .Replace("{{description}}", string.Empty);
