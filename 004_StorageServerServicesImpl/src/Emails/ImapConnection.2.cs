@@ -130,7 +130,8 @@ public sealed class ImapConnection : IImapConnection
         // Если же не нашли, то ищем по имени папки.
         if (res == null)
         {
-            res = list.FirstOrDefault(x => names.Contains(x.Name.ToUpperInvariant()));
+            res = list.FirstOrDefault(x => names.Contains(x.Name.ToUpperInvariant()))
+                ?? list.FirstOrDefault(x => names.Any(n => x.Name.ToUpperInvariant().StartsWith(n, StringComparison.Ordinal)));
         }
 
         return res;
