@@ -124,7 +124,8 @@ public sealed class ImapConnection : IImapConnection
             result = list.FirstOrDefault(x => x.Attributes.HasFlag(attributes));
         }
 
-        result ??= list.FirstOrDefault(x => names.Contains(x.Name.ToUpperInvariant()));
+        result ??= list.FirstOrDefault(x => names.Contains(x.Name.ToUpperInvariant()))
+            ?? list.FirstOrDefault(x => names.Any(n => x.Name.ToUpperInvariant().StartsWith(n, StringComparison.Ordinal)));
         return result;
     }
 }
