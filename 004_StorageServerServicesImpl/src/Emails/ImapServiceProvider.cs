@@ -196,7 +196,6 @@ namespace Storage.Server.Services.Impl.Emails {
 				foreach (var folder in imapFolders) {
 					if (folder.UidValidity > 0) {
 						dbFoldersByUidValidity.Remove(folder.UidValidity);
-						continue;
 					}
 
 					if (!Storage.Server.Common.StringHelper.IsNullOrEmpty(folder.FullName)) {
@@ -295,23 +294,30 @@ namespace Storage.Server.Services.Impl.Emails {
 				var path = EmailFolderExt.MapEmailFolder(email, folder);
 				if (folder.ParentFolder != null) {
 					if (folder.ParentFolder.Attributes.HasFlag(FolderAttributes.NonExistent)) {
-						folder.Delete();
 						if (_logger.IsEnabled(LogLevel.Information)) {
-							_logger.LogInformation("Parent folder has been deleted child:{FolderFullName};Parent:{FolderParentFolder}", folder.FullName, folder.ParentFolder);
+							_logger.LogInformation("Parent folder does not exist child:{FolderFullName};Parent:{FolderParentFolder}", folder.FullName, folder.ParentFolder);
 						}
-
-						return default;
 					}
-
-					var parentFolder = AddOrUpdate(email, folder.ParentFolder, dbFoldersByUidValidity, dbFoldersByPath);
-					path.ParentId = parentFolder?.Id;
+					else {
+						var parentFolder = AddOrUpdate(email, folder.ParentFolder, dbFoldersByUidValidity, dbFoldersByPath);
+						path.ParentId = parentFolder?.Id;
+					}
 				}
 
 				_emailFolderRepository.Save(path);
+				if (folder.UidValidity > 0) {
+					dbFoldersByUidValidity[folder.UidValidity] = path;
+				}
+
+				if (!string.IsNullOrEmpty(folder.FullName)) {
+					dbFoldersByPath[folder.FullName] = path;
+				}
+
 				return path;
 			}
 
-			if (folder.ParentFolder != null && childFolder.ParentId == null) {
+			if (folder.ParentFolder != null && childFolder.ParentId == null
+				&& !folder.ParentFolder.Attributes.HasFlag(FolderAttributes.NonExistent)) {
 				var parentFolder = AddOrUpdate(email, folder.ParentFolder, dbFoldersByUidValidity, dbFoldersByPath);
 				childFolder.ParentId = parentFolder?.Id;
 				_emailFolderRepository.Save(childFolder);
