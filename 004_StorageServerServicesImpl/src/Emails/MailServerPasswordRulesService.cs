@@ -45,7 +45,7 @@ public sealed class MailServerPasswordRulesService : IMailServerPasswordRulesSer
 	}
 
 	private static string BuildSshValidationRegex() {
-		var escapedSpecials = Regex.Escape(AllowedSpecialCharacters);
+		var escapedSpecials = Regex.Escape(AllowedSpecialCharacters).Replace("]", "\\]");
 		return
 			$"^(?=\\S{{{MinPasswordLength},{MaxPasswordLength}}}$)(?=.*\\p{{Lu}})(?=.*\\p{{Ll}})(?=.*\\p{{Nd}})[\\p{{Lu}}\\p{{Ll}}\\p{{Nd}}{escapedSpecials}]+$";
 	}
