@@ -70,10 +70,16 @@ public sealed class EmailSendingSession : IDisposable
     {
         // Folders are closed before the IMAP connection is disposed, since closing a folder needs
         // the connection still open. Close(true) expunges messages flagged as deleted.
-        Drafts?.Close(true);
-        Sent?.Close(true);
-        Imap?.Dispose();
-        Smtp?.Dispose();
+        try
+        {
+            Drafts?.Close(true);
+            Sent?.Close(true);
+        }
+        finally
+        {
+            Imap?.Dispose();
+            Smtp?.Dispose();
+        }
     }
 
     /// <summary>
