@@ -210,7 +210,8 @@ namespace Storage.Server.Services.Impl.Emails.Sending
             var folder = session.EmailFolders.FirstOrDefault(f => f.Id == data.ReplyToMessage.FolderId);
             if (folder != null)
             {
-                var imapFolder = session.Imap.GetFolder(folder.Path, ct);
+                var imapFolder = session.Imap != null && session.Imap.Status == EmailProtocolConnectionStatus.Ok
+                    ? session.Imap.GetFolder(folder.Path, ct) : null;
                 if (imapFolder != null)
                 {
                     if (!imapFolder.IsOpen)
@@ -347,6 +348,13 @@ namespace Storage.Server.Services.Impl.Emails.Sending
                     if (_logger.IsEnabled(LogLevel.Trace))
                         _logger.LogTrace("Item {ItemId} is reply to {ReplyToMessageId}", item.Item.Id, item.ReplyToMessage.Id);
                     (item.References ??= new List<string>()).Add(item.ReplyToMessage.MessageId);
+                    if (_session.Imap == null)
+                    {
+                        _session.Imap = await _imapConnectionProvider
+                        .GetImapConnectionAsync(_session.UserEmailHolder.Email, _session.Sasl.ImapSaslMechanism, token)
+                        .ConfigureAwait(false);
+                        _session.UserEmailHolder.SetImapSendStatus(_session.Imap.Status, Now(), _session.Imap.StatusError);
+                    }
                     await AddReferences(item, _session, token).ConfigureAwait(false);
                 }
             }
@@ -379,7 +387,8 @@ namespace Storage.Server.Services.Impl.Emails.Sending
         {
             if (session.Imap.Status == EmailProtocolConnectionStatus.Ok)
             {
-                // Folders are opened once per session read-write and kept open for later items.
+                // Folders are fetched once per session; only one folder stays selected, so Drafts
+                // is reopened read-write before a move.
                 if (session.Drafts == null)
                 {
                     session.Drafts = await session.Imap.GetSpecialFolderAsync(SpecialUseFolder.Drafts, ct).ConfigureAwait(false);
@@ -395,6 +404,8 @@ namespace Storage.Server.Services.Impl.Emails.Sending
                 {
                     try
                     {
+                        if (!session.Drafts.IsOpen)
+                            await session.Drafts.OpenAsync(FolderAccess.ReadWrite, ct).ConfigureAwait(false);
                         var resultUid = await session.Drafts.MoveToAsync(new UniqueId((uint)item.Item.DraftsUid), session.Sent, ct).ConfigureAwait(false);
                         // A null result means the server gave no new UID, so the code falls back
                         // to appending.
