@@ -42,6 +42,7 @@ public sealed class EmailSendingWorker : IDisposable
     private readonly Action<string, ServerStatus> _setSmtpServerConnectionStatus;
     private readonly IMimeMessageBuilder _mimeMessageBuilder;
     private EmailSession _session;
+    private readonly object _sync = new();
 
     public EmailSendingWorker(int id, Channel<PostingTask> posting, EmailSessionPool sessionPool, ISystemClock clock, Microsoft.Extensions.Configuration.IConfiguration configuration, ILogger logger, Action<string, ServerStatus> setSmtpServerConnectionStatus, IMimeMessageBuilder mimeMessageBuilder, IEmailMessageSendItemsRepository sendItemsRepository)
     {
@@ -92,6 +93,8 @@ public sealed class EmailSendingWorker : IDisposable
     public async Task<bool> TryAddTaskAsync(EmailMessageSendData item, long customerId, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(item, nameof(item));
+        lock (_sync)
+        {
         if (IsIdle.WaitOne(0) || _session == null)
             return false;
         // The item is accepted only when customerId is positive and either the customer or the
@@ -109,16 +112,30 @@ public sealed class EmailSendingWorker : IDisposable
                 _logger.LogTrace("Item {Item} added to worker {Worker}, userEmailId:{UserEmailId}, customerId:{CustomerId}", item.Item.Id, Id, item.Item.UserEmailId, customerId);
             return true;
         }
+        }
 
         using var timeoutCts = new CancellationTokenSource(AddTaskTimeoutMilliseconds);
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
 
         try
         {
-            await _sending.Writer.WriteAsync(item, linkedCts.Token).ConfigureAwait(false);
-            if (_logger.IsEnabled(LogLevel.Trace))
-                _logger.LogTrace("Item {Item} added to worker {Worker}, userEmailId:{UserEmailId}, customerId:{CustomerId}", item.Item.Id, Id, item.Item.UserEmailId, customerId);
-            return true;
+            while (await _sending.Writer.WaitToWriteAsync(linkedCts.Token).ConfigureAwait(false))
+            {
+                lock (_sync)
+                {
+                    if (IsIdle.WaitOne(0) || _session == null)
+                        return false;
+                    if (_session.CustomerId != customerId && _session.UserEmailId != item.Item.UserEmailId)
+                        return false;
+                    if (_sending.Writer.TryWrite(item))
+                    {
+                        if (_logger.IsEnabled(LogLevel.Trace))
+                            _logger.LogTrace("Item {Item} added to worker {Worker}, userEmailId:{UserEmailId}, customerId:{CustomerId}", item.Item.Id, Id, item.Item.UserEmailId, customerId);
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
         catch (OperationCanceledException)
         {
@@ -181,6 +198,8 @@ public sealed class EmailSendingWorker : IDisposable
 
                 // The session is released only when nothing is left queued. Items added during
                 // processing keep using the same session.
+                lock (_sync)
+                {
                 if (reader.Count == 0)
                 {
                     if (_session != null)
@@ -191,6 +210,7 @@ public sealed class EmailSendingWorker : IDisposable
                         _session = null;
                     }
                     IsIdle.Set();
+                }
                 }
             }
         }
@@ -214,7 +234,7 @@ public sealed class EmailSendingWorker : IDisposable
             data.MimeMessage.References.Add(data.ReplyToMessage.MessageId);
         }
         var folder = session.EmailFolders.FirstOrDefault(f => f.Id == data.ReplyToMessage.FolderId);
-        if (folder != null && session.Imap.GetFolder(folder.Path, ct) is IMailFolder imapFolder)
+        if (folder != null && session.Imap?.Status == EmailProtocolConnectionStatus.Connected && session.Imap.GetFolder(folder.Path, ct) is IMailFolder imapFolder)
         {
             if (!imapFolder.IsOpen)
                 await imapFolder.OpenAsync(FolderAccess.ReadOnly, ct).ConfigureAwait(false);
@@ -351,6 +371,7 @@ public sealed class EmailSendingWorker : IDisposable
                     _logger.LogTrace("Item {ItemId} is reply to {ReplyToMessageId}", item.Item.Id, item.ReplyToMessage.Id);
                 item.References ??= new();
                 item.References.Add(item.ReplyToMessage.MessageId);
+                await _sessionPool.EnsureConnectionsAsync(_session, EmailSessionConnections.Imap, token).ConfigureAwait(false);
                 await AddReferences(item, _session, token).ConfigureAwait(false);
             }
         }
