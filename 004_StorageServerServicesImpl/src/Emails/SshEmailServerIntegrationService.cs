@@ -173,17 +173,17 @@ public sealed partial class SshEmailServerIntegrationService : ISshEmailServerIn
         var answer = result.Result;
         if(_logger.IsEnabled(LogLevel.Information))
             _logger.LogInformation("{ResultResult}", answer);
-        // The script's own duplicate message is matched exactly, so a trailing newline or changed
-        // wording makes it count as success unless something was written to stderr.
-        if (answer == "Почтовый ящик уже существует")
+        // The script's own duplicate message is matched after trimming surrounding whitespace, so a
+        // trailing newline still counts as failure.
+        if (answer?.Trim() == "Почтовый ящик уже существует")
         {
             _logger.LogError("Email ssh command:{Email}:{ResultResult}", email, answer);
             return false;
         }
 
-        // Any stderr output counts as failure, even when the exit status is zero; the exit status
-        // itself is never looked at here.
-        if (!string.IsNullOrEmpty(result.Error))
+        // Any stderr output counts as failure, even when the exit status is zero; a non-zero exit
+        // status counts as failure too.
+        if (result.ExitStatus != 0 || !string.IsNullOrEmpty(result.Error))
         {
             _logger.LogError("Email ssh command:{Email};{ResultError}", email, result.Error);
             return false;
