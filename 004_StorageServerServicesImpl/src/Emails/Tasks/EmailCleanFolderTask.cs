@@ -274,10 +274,10 @@ namespace Storage.Server.Services.Impl.Emails.Tasks
 
 		// ================= Общие методы =================
 
-		private Task<bool> HasMessagesAsync()
+		private async Task<bool> HasMessagesAsync()
 		{
 			using var ctx = _sessionProvider.Get(null);
-			return _emailMessageRepository.ExistsUndeleted(_folderId, _folderVersion, ctx);
+			return await _emailMessageRepository.ExistsUndeleted(_folderId, _folderVersion, ctx).ConfigureAwait(false);
 		}
 
 		private Task<List<EmailMessageUidLink>> GetLocalDeletedAsync(ISessionContext ctx)
