@@ -222,9 +222,11 @@ public sealed class EmailSendResultWriter
         {
             // Если письмо находится в папке запланированных - переместим его в исходящие.
             if (item.EmailMessage.FolderId == item.SheduledFolderId)
+            {
                 messageData.FolderId = item.OutboxFolderId;
 
-            _emailMessageRepository.SaveData([messageData], EmailMessageDataItems.FolderId, ctx);
+                _emailMessageRepository.SaveData([messageData], EmailMessageDataItems.FolderId, ctx);
+            }
         }
     }
 
