@@ -18,6 +18,7 @@ namespace Storage.Server.Services.Impl.Emails.Tasks
 	{
 		private readonly EmailTaskDependencies _dependencies;
 		private IEmailMailboxFetchSession _session;
+		private MailKit.Net.Imap.ImapClient _client;
 		private Queue<EmailFolder> _folders;
 		private bool _loaded;
 
@@ -25,7 +26,7 @@ namespace Storage.Server.Services.Impl.Emails.Tasks
 		protected abstract bool CloseOnSuspend { get; }
 
 		/// <summary>Сессия приложения, которой принадлежит задача.</summary>
-		public EmailSession Session { get; }
+		public EmailSession Session { get; set; }
 
 		protected EmailMailboxSyncTask(EmailTaskType type, long userEmailId, EmailTaskDependencies dependencies, EmailSession session)
 			: base(type, userEmailId)
@@ -45,9 +46,18 @@ namespace Storage.Server.Services.Impl.Emails.Tasks
 
 		private void LoadCore()
 		{
-			// Load may be called more than once; only the first call does any work.
+			// Load runs on every quantum; after the first call it only moves the fetch session onto
+			// the IMAP client of the current session when that client has changed, keeping the
+			// folders still queued.
 			if (_loaded)
 			{
+				var client = Session?.Imap?.Client;
+				if (_session != null && client != _client)
+				{
+					_ = Complete();
+					_session = client == null ? null : _dependencies.FetchService.OpenMailboxSession(UserEmailId, client);
+					_client = client;
+				}
 				return;
 			}
 			_loaded = true;
@@ -70,6 +80,7 @@ namespace Storage.Server.Services.Impl.Emails.Tasks
 					return;
 				}
 				_session = _dependencies.FetchService.OpenMailboxSession(UserEmailId, imap.Client);
+				_client = imap.Client;
 				if (_session == null)
 				{
 					_dependencies.Logger?.LogWarning("Email {Type} task: mailbox {UserEmailId} can not be opened for sync (mailbox not found or not IMAP)", Type, UserEmailId);

@@ -271,6 +271,10 @@ namespace Storage.Server.Services.Impl.Emails.Tasks
 			if (syncTask == null)
 				return false;
 	
+			// The session is reassigned on every quantum because a resumed sync may carry a
+			// session from an earlier quantum that has since been released.
+			if (syncTask is EmailMailboxSyncTask mailboxSyncTask)
+				mailboxSyncTask.Session = session;
 			slot.CurrentSyncTask = syncTask;
 
 			var step = Stopwatch.StartNew();
