@@ -56,8 +56,8 @@ internal sealed class StorageEncryptionConfig
             return Disabled();
         }
 
-        // Any exception, including invalid base64 in a single key, turns the whole storage into
-        // the disabled config and drops all its keys.
+        // Any exception, including invalid base64 in a single key, is reported as an invalid
+        // configuration instead of falling back to the disabled config.
         try
         {
             var root = JToken.Parse(configuration.Json);
@@ -103,9 +103,9 @@ internal sealed class StorageEncryptionConfig
                 keys: keys);
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            return Disabled();
+            throw new InvalidOperationException("Storage encryption configuration is invalid.", ex);
         }
 
     }
