@@ -485,19 +485,14 @@ public sealed class CalDavMapperService : ICalDavMapperService
             
             var byDays = new List<string>();
             
-            // The week number is written as its own BYDAY entry, e.g. 2 with Tuesday gives "2" and
-            // "TU", while -1 gives "-1" and "-TU"; this does not repeat the combined form the
-            // reader parses.
-            if (recurring.WeekNumber.HasValue)
-            {
-                byDays.Add(recurring.WeekNumber.Value.ToString(CultureInfo.InvariantCulture));
-            }
+            // The week number is written in front of each day code, e.g. 2 with Tuesday gives "2TU"
+            // and -1 with Friday gives "-1FR", the combined form the reader parses.
             
             var prefix = "";
 
-            if (recurring.WeekNumber is < 0)
+            if (recurring.WeekNumber.HasValue)
             {
-                prefix = "-";
+                prefix = recurring.WeekNumber.Value.ToString(CultureInfo.InvariantCulture);
             }
                 
             if (recurring.DayOfWeek != null)
