@@ -534,7 +534,7 @@ public sealed class CalendarEventNotificationDispatcher : ICalendarEventNotifica
 		var userTimeZone = _userSettingsService.GetTimeZone(actionContext.Owner);
 		var organizerName = actionContext.Owner.Contact.FullName;
 		var eventDetail = actionContext.EventDetail;
-		var attendees = actionContext.Contacts.Select(x => new MailboxAddress(x.FullName, x.Email)).ToList().Select(x => x.Address).ToList();
+		var attendees = actionContext.Contacts.Select(x => TryCreateMailboxAddress(x.Email, x.FullName, out var m) ? m.Address : null).Where(x => x != null).ToList();
 		var change = EmailTools.FormatEmailDateRange(
 			eventDetail.StartDate,
 			EventTools.GetEventEndDateUtc(eventDetail.StartDate, eventDetail.DurationInSeconds, eventDetail.IsAllDay ?? false),
@@ -924,8 +924,8 @@ public sealed class CalendarEventNotificationDispatcher : ICalendarEventNotifica
 				EndDateWithoutTime = isAllDay,
 				Organizer = new ContactDav
 				{
-					Name = senderFullName,
-					Email = !string.IsNullOrWhiteSpace(senderEmail.Email) ? senderEmail.Email : fromMailbox.Address,
+					Name = !string.IsNullOrWhiteSpace(owner?.Contact?.Email) ? owner.Contact.FullName : senderFullName,
+					Email = !string.IsNullOrWhiteSpace(owner?.Contact?.Email) ? owner.Contact.Email : !string.IsNullOrWhiteSpace(senderEmail.Email) ? senderEmail.Email : fromMailbox.Address,
 				},
 				Sequence = eventDetail.Sequence,
 				Attendees = cancelledAttendees,
@@ -1510,7 +1510,8 @@ public sealed class CalendarEventNotificationDispatcher : ICalendarEventNotifica
 			var contactDetail = _contactRepository.Get(participant.EntityId, session);
 			if (contactDetail != null)
 			{
-				accessMailPermission.Add(new MailboxAddress(contactDetail.FullName, contactDetail.Email));
+				if (TryCreateMailboxAddress(contactDetail.Email, contactDetail.FullName, out var permissionMailbox))
+					accessMailPermission.Add(permissionMailbox);
 
 				if (contactDatum != null)
 					switch (contactDatum.Type)
