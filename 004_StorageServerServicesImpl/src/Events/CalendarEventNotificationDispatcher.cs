@@ -1710,7 +1710,7 @@ namespace Storage.Server.Services.Impl.Events
 						LifeTime = LinkLifeTimeType.Week,
 						AccessType = AccessType.View,
 						EntityType = EntityTypes.File,
-						ExpirationDate = DateTime.UtcNow.AddDays(1)
+						ExpirationDate = DateTime.UtcNow.AddDays(7)
 					};
 					_linkItemRepository.Save(linkItem);
 
@@ -2098,8 +2098,8 @@ namespace Storage.Server.Services.Impl.Events
 					EndDateWithoutTime = eventIsAllDay,
 					Organizer = new ContactDav
 					{
-						Name = senderName,
-						Email = !string.IsNullOrWhiteSpace(senderEmail.Email) ? senderEmail.Email : from.Address
+						Name = !string.IsNullOrWhiteSpace(user?.Contact?.Email) ? user.Contact.FullName : senderName,
+						Email = !string.IsNullOrWhiteSpace(user?.Contact?.Email) ? user.Contact.Email : !string.IsNullOrWhiteSpace(senderEmail.Email) ? senderEmail.Email : from.Address
 					},
 					Sequence = eventDetail.Sequence,
 					Attendees = calendarAttendees
@@ -2705,7 +2705,8 @@ namespace Storage.Server.Services.Impl.Events
 				// Participants whose contact cannot be loaded are left out of the attendee list.
 				if (contact != null)
 				{
-					calendarAttendees.Add(new MailboxAddress(contact.FullName, contact.Email));
+					if (TryCreateMailboxAddress(contact.Email, contact.FullName, out var calendarAttendee))
+						calendarAttendees.Add(calendarAttendee);
 
 					if (attending != null)
 						partStat =attending.Type switch 
