@@ -353,18 +353,10 @@ public sealed class DavCalendarService
 
             var days = new List<string>();
 
-            if (eventRecurring.WeekNumber.HasValue)
-            {
-                days.Add(eventRecurring.WeekNumber.Value.ToString());
-            }
-
             var prefix = "";
             if (eventRecurring.WeekNumber.HasValue)
             {
-                if (eventRecurring.WeekNumber.Value < 0)
-                {
-                    prefix = "-";
-                }
+                prefix = eventRecurring.WeekNumber.Value.ToString(CultureInfo.InvariantCulture);
             }
             if (eventRecurring.DayOfWeek != null)
             {
