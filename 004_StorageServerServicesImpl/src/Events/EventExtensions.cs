@@ -30,7 +30,7 @@ public static class EventExtensions
         ArgumentNullException.ThrowIfNull(data);
 
         return recurring.EndDate.HasValue
-               && recurring.EndDate.Value.Date <= data.EndDate!.Value.Date
+               && (data.EndDate is null || recurring.EndDate.Value.Date <= data.EndDate.Value.Date)
                && recurring.StartDate.HasValue
                && recurring.StartDate.Value.Date == data.StartDate!.Value.Date;
     }
@@ -504,6 +504,7 @@ public static class EventExtensions
                 }
 
                 currentDate = level;
+                dayNumber = 0;
 
                 SearchWeekDays(item, result, endDateTime, sDate, recurringDay, currentIncreasement,
                     recurringDayOfWeek, level, maxCount, ref count, ref currentDate, ref dayNumber);
@@ -602,6 +603,13 @@ public static class EventExtensions
 
                 if (day == dayNumber)
                 {
+                    if (currentDate.Date < SetCurrentDate(item, item.Recurring.StartDate!.Value).Date)
+                    {
+                        dayNumber = 0;
+
+                        break;
+                    }
+
                     //event created
                     if (count >= maxCount)
                     {
@@ -692,6 +700,11 @@ public static class EventExtensions
             for (var i = 0; i < 7; i++)
             {
                 var day = currentDate.AddDays(i);
+
+                if (day < SetCurrentDate(item, recurring.StartDate!.Value))
+                {
+                    continue;
+                }
 
                 if (day.DayOfWeek.Is(recurringDayOfWeek))
                 {
@@ -1116,18 +1129,11 @@ public static class EventExtensions
             }
 
             var days = new List<string>();
-            if (recurring.WeekNumber != null)
-            {
-                days.Add(recurring.WeekNumber.Value.ToString(CultureInfo.InvariantCulture));
-            }
 
             var tmpWeekNumber = "";
             if (recurring.WeekNumber != null)
             {
-                if (recurring.WeekNumber < 0)
-                {
-                    tmpWeekNumber = "-";
-                }
+                tmpWeekNumber = recurring.WeekNumber.Value.ToString(CultureInfo.InvariantCulture);
             }
 
             if (recurring.DayOfWeek.HasValue)
