@@ -48,8 +48,7 @@ public sealed partial class EventService : IEventService
 
         foreach (var eventDetail in events)
         {
-            // Skipped events are only left out of link resolution and exception lookup; the second
-            // loop still walks every event from the repository.
+            // Skipped events are left out of link resolution, exception lookup and the result.
             if (checkRights && !HasRights(eventDetail, request.User!, AccessType.Full))
                 continue;
 
@@ -86,6 +85,9 @@ public sealed partial class EventService : IEventService
 
         foreach (var item in events)
         {
+            if (checkRights && !HasRights(item, request.User!, AccessType.Full))
+                continue;
+
             // Without an owner contact id there is no participant to resolve, so access falls back
             // to Restricted.
             var accessTypeValue = ownerContactId > 0 ? GetParticipantAccessType(item, ownerContactId) : AccessType.FreeBusy;
