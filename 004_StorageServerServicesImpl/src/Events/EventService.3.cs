@@ -251,6 +251,14 @@ public sealed partial class EventService : IEventService
                 throw new ApiException(ApiStatusCode.NotAcceptable, $"User {request.User.Id} does not have access rights to event {request.Event.Details.Id}");
             }
 
+            if (request.SaveType == EventSaveType.Copy
+                && (HasRights(request.Event.Details.Id, request.User) == false
+                    || (calendar.OwnerId != request.User.Id
+                        && _calendarService.HasRightsCalendar(calendar.Id, request.User, AccessType.Edit) == false)))
+            {
+                throw new ApiException(ApiStatusCode.NotAcceptable, $"User {request.User.Id} does not have access rights to event {request.Event.Details.Id}");
+            }
+
             if (request.SaveType == EventSaveType.Move)
             {
                 Move(model, request.Event.Details, request.Event.Details.DurationInSeconds, session);
@@ -508,7 +516,7 @@ public sealed partial class EventService : IEventService
                     }
                 }
 
-                if (request.EventData.Participants.Exists(p => p.EntityId == participantTag))
+                if (request.EventData.Participants?.Exists(p => p.EntityId == participantTag) == true)
                 {
                     participantUser = request.CurrentUser;
                 }
@@ -649,7 +657,7 @@ public sealed partial class EventService : IEventService
 
     /// <summary>
     /// Rights are checked in order: event owner, calendar owner, listed participant (only when the
-    /// level asked for is at least View, and only with a participant type set), and finally
+    /// level asked for is at least View and below Edit, and only with a participant type set), and finally
     /// calendar-level rights. A missing calendar throws and does not return false.
     /// </summary>
     private bool HasRights(EventDetail @event, User user, AccessType accessType)
@@ -675,7 +683,7 @@ public sealed partial class EventService : IEventService
             return true;
         }
 
-        if (@event.HasParticipant && accessType >= AccessType.View)
+        if (@event.HasParticipant && accessType >= AccessType.View && accessType < AccessType.Edit)
         {
             var participants = _eventRepository.GetParticipants(@event.Id).Any(x => x.EntityType == EntityTypes.Contact && x.EntityId == user.ContactId);
             if (participants)
