@@ -31,11 +31,12 @@ public sealed partial class EventService : IEventService
         ArgumentNullException.ThrowIfNull(request);
 
         using var session = _sessionProvider.Get();
-        // ToDictionary throws if two requested contacts share a UserId. Contacts without a user
-        // are dropped here and never get calendar-based results.
+        // When two requested contacts share a UserId, the first one is kept. Contacts without a
+        // user are dropped here and never get calendar-based results.
         var contactsMap = _contactRepository.Get(request.ContactIds, session)
             .Where(contact => contact.UserId.HasValue)
-            .ToDictionary(contact => contact.UserId!.Value, contact => contact.Id);
+            .GroupBy(contact => contact.UserId!.Value)
+            .ToDictionary(group => group.Key, group => group.First().Id);
 
         var users = _userService.GetByIds(contactsMap.Keys.ToList());
         var usersById = users

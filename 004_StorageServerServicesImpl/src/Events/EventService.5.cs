@@ -46,7 +46,8 @@ public sealed partial class EventService : IEventService
         // their participant records.
         var usersByContactIds = _contactRepository.Get(request.ContactIds, dbContext)
             .Where(contact => contact.UserId.HasValue)
-            .ToDictionary(contact => contact.UserId!.Value, contact => contact.Id);
+            .GroupBy(contact => contact.UserId!.Value)
+            .ToDictionary(group => group.Key, group => group.First().Id);
         var users = _userService.GetByIds(usersByContactIds.Keys.ToList());
 
         var usersById = users
