@@ -491,10 +491,9 @@ public sealed partial class EventService : IEventService
         {
             foreach (EventParticipant participant in newEventDetail.Participants)
             {
-                // A match only counts against original entries of type Contact. Any new
-                // participant whose EntityId has no Contact entry in the original list is treated
-                // as added.
-                if (originalParticipants.FirstOrDefault(x => x.EntityId == participant.EntityId && x.EntityType == EntityTypes.Contact) is null)
+                // A match needs an original entry with the same EntityId and EntityType. Any new
+                // participant that has no such entry in the original list is treated as added.
+                if (originalParticipants.FirstOrDefault(x => x.EntityId == participant.EntityId && x.EntityType == participant.EntityType) is null)
                 {
                     string participantKey = GetParticipantKey(participant);
                     // The key set stops a participant that appears twice from being added and
@@ -515,7 +514,7 @@ public sealed partial class EventService : IEventService
                 continue;
             }
 
-            if (newEventDetail.Participants?.FirstOrDefault(x => x.EntityId == item.EntityId && x.EntityType == EntityTypes.Contact) is not { } _)
+            if (newEventDetail.Participants?.FirstOrDefault(x => x.EntityId == item.EntityId && x.EntityType == item.EntityType) is not { } _)
             {
                 removedParticipants.Add(item);
                 // Nulling the slot instead of removing it keeps the indexes of the loop stable, so
