@@ -71,15 +71,15 @@ public sealed partial class EventService : IEventService
         if (recurrence.CalendarId == 0)
             recurrence.CalendarId = session.MainCalendar.Id;
 
-        // Unlike the web path, master and both participant lists must be non-null here, or Select
-        // throws before the master null check further down.
-        var oldIds = master.Participants.Select(p => p.EntityId).ToHashSet();
+        // Unlike the web path, both participant lists must be non-null here, or Select throws; a
+        // missing master counts as having no participants.
+        var oldIds = master?.Participants.Select(p => p.EntityId).ToHashSet() ?? new HashSet<long>();
         var newIds = recurrence.Participants.Select(p => p.EntityId).ToHashSet();
         var ctx = new CreateEventDetailContext
         {
             Participants = recurrence.Participants.Where(p => oldIds.Contains(p.EntityId)).ToList(),
             AddParticipants = recurrence.Participants.Where(p => !oldIds.Contains(p.EntityId)).ToList(),
-            RemovedParticipants = master.Participants.Where(p => !newIds.Contains(p.EntityId)).ToList(),
+            RemovedParticipants = master?.Participants.Where(p => !newIds.Contains(p.EntityId)).ToList() ?? new List<EventParticipant>(),
             Master = master,
             Recurrence = recurrence,
             IsRecurring = true
