@@ -279,6 +279,7 @@ namespace Storage.Server.Services.Impl.Events
             };
             var loadSet = BuildPropertySet(settings);
             var exchangeIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var windowComplete = true;
 
             var pageStart = start;
             do
@@ -316,6 +317,18 @@ namespace Storage.Server.Services.Impl.Events
 
                 var latest = result.Items.Max(i => i.Start);
                 var nextStart = latest.AddMilliseconds(1);
+                if (result.MoreAvailable)
+                {
+                    if (latest > pageStart)
+                    {
+                        nextStart = latest;
+                    }
+                    else
+                    {
+                        windowComplete = false;
+                    }
+                }
+
                 if (nextStart <= pageStart)
                 {
                     break;
@@ -325,7 +338,16 @@ namespace Storage.Server.Services.Impl.Events
             }
             while (pageStart < end);
 
-            ReconcileDeletedEvents(user, calendar, start, end, exchangeIds, dbContext, cancellationToken);
+            if (windowComplete)
+            {
+                ReconcileDeletedEvents(user, calendar, start, end, exchangeIds, dbContext, cancellationToken);
+            }
+            else
+            {
+                _logger.LogWarning(
+                    "Skip reconciliation of removed Exchange events for user {UserId} because not all appointments in the window could be read.",
+                    user.Id);
+            }
         }
 
         private bool TryAcquireCustomerLock(int customerId)
