@@ -145,9 +145,9 @@ namespace Storage.Server.Services.Impl.Events
                             }
 
                             // A fifth weekday that the month lacks is skipped for that month.
-                            if (DateTime.DaysInMonth(startTime.Year, startTime.Month) >= dayOfMonth)
+                            if (dayOfMonth >= 1 && DateTime.DaysInMonth(startTime.Year, startTime.Month) >= dayOfMonth)
                             {
-                                startTime = new DateTime(startTime.Year, startTime.Month, dayOfMonth, 0, 0, 0, DateTimeKind.Utc);
+                                startTime = new DateTime(startTime.Year, startTime.Month, dayOfMonth, hour, minute, 0, DateTimeKind.Utc);
                                 if (startTime > maxEnd)
                                     break;
                                 if (startTime >= startDate)
@@ -216,9 +216,9 @@ namespace Storage.Server.Services.Impl.Events
                         else
                         {
                             fexit = false;
-                            // AddMonths from the original start keeps the time of day and the day
-                            // of month, which fits here since daysInMonth >= day.
-                            startTime = startDateLocal.AddMonths(interval * ix2);
+                            // The configured day of month with the original time of day, which
+                            // fits here since daysInMonth >= day.
+                            startTime = new DateTime(nextDate.Year, nextDate.Month, day, hour, minute, 0, DateTimeKind.Utc);
                         }
                     }
 
@@ -243,7 +243,7 @@ namespace Storage.Server.Services.Impl.Events
                     }
                     else
                     {
-                        startTime = detail.StartDate;
+                        startTime = DateTime.SpecifyKind(startDateLocal, DateTimeKind.Unspecified);
                     }
 
                     var dayOfWeek = 0;
@@ -252,9 +252,9 @@ namespace Storage.Server.Services.Impl.Events
                         dayOfWeek = IndexDayOfWeek((DaysOfWeek)detail.Recurring.DayOfWeek);
                     }
 
-                    // A DayOfWeek that maps to 0 (Sunday) or to -1 (not a single day) falls
+                    // A missing DayOfWeek, or one that maps to -1 (not a single day), falls
                     // through to the fixed-date branch below.
-                    if (dayOfWeek != 0)
+                    if (detail.Recurring.DayOfWeek != null && dayOfWeek >= 0)
                     {
                         var ix = startTime.Year;
                         
@@ -297,7 +297,7 @@ namespace Storage.Server.Services.Impl.Events
                             if (day < 0)
                             {
                                 var year = startDateLocal.Year + interval * ++ix;
-                                var m = startDateLocal.Month;
+                                var m = month;
                                 var daysInMonth = DateTime.DaysInMonth(year, m);
                                 // Example: day -1 for February gives day 29 in leap years and day
                                 // 28 otherwise.
