@@ -135,10 +135,10 @@ namespace Storage.Server.Services.Impl.Events
 
 							// A 5th weekday does not exist in every month; such months are skipped
 							// without counting.
-							var cond = DateTime.DaysInMonth(start.Year, start.Month) >= day;
+							var cond = day >= 1 && DateTime.DaysInMonth(start.Year, start.Month) >= day;
 							if (cond)
 							{
-								start = new DateTime(start.Year, start.Month, day, 0, 0, 0, DateTimeKind.Utc);
+								start = new DateTime(start.Year, start.Month, day, hour, minute, 0, DateTimeKind.Utc);
 								if (start > stop)
 									break;
 								if (start >= startDate)
@@ -186,7 +186,7 @@ namespace Storage.Server.Services.Impl.Events
 							else
 							{
 								skip = false;
-								start = eventStartDate.AddMonths(interval * monthCounter);
+								start = new DateTime(month.Year, month.Month, allDays, hour, minute, 0, DateTimeKind.Utc);
 							}
 								
 						}
@@ -204,13 +204,13 @@ namespace Storage.Server.Services.Impl.Events
 							start = new DateTime(start.Year + 1, detail.Recurring.MonthNumber.Value, 01, 00, 00, 00, DateTimeKind.Utc);
 					}
 					else
-						start = detail.StartDate;
+						start = DateTime.SpecifyKind(eventStartDate, DateTimeKind.Unspecified);
 
 					var weekDay1 = 0;
 					if (detail.Recurring.DayOfWeek != null)
 						weekDay1 = IndexDayOfWeek(detail.Recurring.DayOfWeek.Value);
 
-					if (weekDay1 != 0)
+					if (detail.Recurring.DayOfWeek != null && weekDay1 >= 0)
 					{
 						var year = start.Year;
 						while (includeEnd && start <= stop || start < stop)
