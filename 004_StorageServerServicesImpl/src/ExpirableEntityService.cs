@@ -42,5 +42,5 @@ public sealed class ExpirableEntityService : IExpirableEntityService
 	}
 
 	private readonly ILogger _logger;
-	private readonly Dictionary<EntityTypes, IEntityLifetimeStrategy> _expiredEntityProcessStrategies;
+	private readonly Dictionary<EntityTypes, IEntityLifetimeStrategy> _expiredEntityProcessStrategies = new Dictionary<EntityTypes, IEntityLifetimeStrategy>();
 }
