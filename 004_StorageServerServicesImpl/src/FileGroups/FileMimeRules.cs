@@ -95,6 +95,7 @@ internal static class FileMimeRules
     {
         expectedMime = NormalizeMime(expectedMime);
         actualMime = NormalizeMime(actualMime);
+        extension = extension.ToLowerInvariant();
 
         // These early checks accept the detected container or text type whatever was expected, so
         // an .xlsx read as application/zip or a .json read as text/plain passes even if the
