@@ -42,7 +42,7 @@ namespace Storage.Server.Services.Impl.FileStorages
 		/// <summary>
 		/// Null when the inner service does not implement ICommonPersistStorageService.
 		/// </summary>
-		public long? StorageId => ((ICommonPersistStorageService)_inner)?.StorageId;
+		public long? StorageId => (_inner as ICommonPersistStorageService)?.StorageId;
 
 		#region SyncFileAsync
 
