@@ -60,13 +60,22 @@ public sealed class PersistFolderStorageService : IPersistFolderStorageService
                 var list = _pool!.Where(IsExpire);
                 foreach (var item in list)
                 {
+                    var claimed = false;
                     try
                     {
-                        if (IsExpire(item))
+                        lock (_sync)
+                        {
+                            if (IsExpire(item) && !item.IsBusy)
+                            {
+                                item.IsBusy = true;
+                                claimed = true;
+                            }
+                        }
+
+                        if (claimed)
                         {
                             // Marks the connection busy so GetConnection skips it during the ping;
                             // the finally block frees it even if the ping throws.
-                            item.IsBusy = true;
                             var service = item.Service;
                             {
                                 item.CallCount = 0;
@@ -79,7 +88,10 @@ public sealed class PersistFolderStorageService : IPersistFolderStorageService
                     }
                     finally
                     {
-                        item.IsBusy = false;
+                        if (claimed)
+                        {
+                            item.IsBusy = false;
+                        }
                     }
                 }
 
@@ -242,7 +254,9 @@ public sealed class PersistFolderStorageService : IPersistFolderStorageService
         if (stream != null)
         {
             stream.Position = 0;
-            var result = Save(request.CloneToDirectory());
+            var moveRequest = request.CloneToDirectory();
+            moveRequest.Stream = stream;
+            var result = Save(moveRequest);
             // Deleted only after Save returns, so a failed save leaves the source in place.
             Delete(request.DirectoryId, request.FileId, request.StorageName);
             return result;
@@ -291,6 +305,10 @@ public sealed class PersistFolderStorageService : IPersistFolderStorageService
     public byte[] Get(long directoryId, long fileId, string? storageName = null)
     {
         var stream = GetStream(directoryId, fileId, storageName);
+        if (stream == null)
+        {
+            return null!;
+        }
 
         // Copies into a MemoryStream unless the stream already is one; the original is rewound
         // afterwards.
