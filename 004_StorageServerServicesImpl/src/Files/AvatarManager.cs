@@ -214,7 +214,10 @@ public sealed class AvatarManager : IAvatarManager
             // Copies the bytes once for the cache, then hands back a rewound MemoryStream in place
             // of the source stream.
             var stream = new MemoryStream();
-            result.Stream.CopyTo(stream);
+            using (sourceStream)
+            {
+                result.Stream.CopyTo(stream);
+            }
             _cacheAvatars.SetValue(key!, stream.ToArray(), 120);
             stream.Position = 0;
             result.Stream = stream;
