@@ -49,10 +49,10 @@ public sealed class ConvertFileService : IConvertFileService
 
             using (var httpClient = new HttpClient(handler))
             {
-                // Blocks on the async calls; the status code is not checked, so an error response
-                // body is returned as if it were the converted file.
+                // Blocks on the async calls; a non-success status code throws instead of returning
+                // the response body as the converted file.
                 fileBytes = httpClient.GetAsync(convertedUri)
-                    .Result.Content.ReadAsByteArrayAsync().Result;
+                    .Result.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync().Result;
             }
         }
 
