@@ -181,6 +181,7 @@ namespace Storage.Server.Services.Impl.Files
                 }
             }
 
+            outputStream.Position = 0;
             return outputStream;
         }
 
