@@ -8,7 +8,7 @@ namespace Storage.Server.Services.Impl.Helpers.EVBERA.FederatedLogin.Helpers
 {
     public class RequestHelper
     {
-        public static string PerformRequest(string uri, string contentType = "", string method = "GET", string body = "", Dictionary<string, string> headers = null, int timeout = 300)
+        public static string PerformRequest(string uri, string contentType = "", string method = "GET", string body = "", Dictionary<string, string> headers = null, int timeout = 300 * 1000)
         {
             if (string.IsNullOrEmpty(uri))
             {
