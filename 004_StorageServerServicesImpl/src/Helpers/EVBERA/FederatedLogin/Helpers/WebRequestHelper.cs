@@ -8,7 +8,7 @@ using System.Text;
 
 public static class WebRequestHelper
 {
-    public static string PerformRequest(string uri, string contentType = "", string method = "GET", string body = "", Dictionary<string, string> headers = null, int timeout = 300)
+    public static string PerformRequest(string uri, string contentType = "", string method = "GET", string body = "", Dictionary<string, string> headers = null, int timeout = 300000)
     {
         if (string.IsNullOrEmpty(uri))
         {
@@ -17,7 +17,7 @@ public static class WebRequestHelper
 
         var request = WebRequest.Create(uri);
         request.Method = method;
-        // WebRequest.Timeout is in milliseconds, so the default 300 is 0.3 seconds.
+        // WebRequest.Timeout is in milliseconds, so the default 300000 is 300 seconds.
         request.Timeout = timeout;
         byte[] data;
         if (headers != null)
