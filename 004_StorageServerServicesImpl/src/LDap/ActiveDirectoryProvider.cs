@@ -17,7 +17,7 @@ namespace Storage.Server.Services.Impl.LDap
         {
             using (var pc = new PrincipalContext(ContextType.Domain, Settings.EndPoint))
             {
-                var res = pc.ValidateCredentials(user, password);
+                var res = !string.IsNullOrEmpty(password) && pc.ValidateCredentials(user, password);
                 if (res)
                 {
                     using (var de = new DirectoryEntry($"LDAP://{Settings.EndPoint}", Settings.User, Settings.Password))
@@ -58,14 +58,16 @@ namespace Storage.Server.Services.Impl.LDap
                         searcher.FindOne();
 
                         // incase there are more than we expect its best to use a FindAll
-                        var collection = searcher.FindAll();
-                        if (collection.Count > 0)
+                        using (var collection = searcher.FindAll())
                         {
-                            foreach (SearchResult s in collection)
+                            if (collection.Count > 0)
                             {
-                                result.Add(MapToContact(s.GetDirectoryEntry()));
+                                foreach (SearchResult s in collection)
+                                {
+                                    result.Add(MapToContact(s.GetDirectoryEntry()));
+                                }
+                                return result;
                             }
-                            return result;
                         }
                 }
             }
