@@ -136,8 +136,8 @@ public static partial class LdapValueHelper
 
     /// <summary>
     /// Reads the "blocked" flag of an account. A userAccountControl number is blocked when it has
-    /// ACCOUNTDISABLE (2) or DONT_EXPIRE_PASSWORD (65536) set; otherwise "true"/"false" and "1"
-    /// are read. Returns false (and the user stays as is) for an empty or unreadable value.
+    /// ACCOUNTDISABLE (2) set; otherwise "true"/"false" and "1" are read. Returns false (and the
+    /// user stays as is) for an empty or unreadable value.
     /// </summary>
     public static bool TryParseBlocked(string input, out bool isBlocked)
     {
@@ -151,7 +151,7 @@ public static partial class LdapValueHelper
         {
             //2	ACCOUNTDISABLE
             //65536	DONT_EXPIRE_PASSWORD
-            if ((userAccountControl & 65538) > 0)
+            if ((userAccountControl & 2) > 0)
             {
                 isBlocked = true;
                 return true;

@@ -109,7 +109,7 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
         }
         else
         {
-            filter = $"({settings.GroupMapping.UserMemberField}={uid})";
+            filter = $"({settings.GroupMapping.UserMemberField}={EscapeLdapFilterValue(uid)})";
             filterDN = settings.GroupDn;
         }
 
@@ -255,7 +255,8 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
             }
 
             var searchResults =
-                connection.Search(settings.DN, LdapConnection.SearchScopeSub, fltr, AdFields(settings.Mapping).ToArray(),
+                connection.Search(settings.DN, LdapConnection.SearchScopeSub, fltr,
+                    AdFields(settings.Mapping).Concat(settings.Mapping != null ? GetUIdsFields(settings) : SidFields.ToList()).Distinct().ToArray(),
                     false, (LdapSearchConstraints)null);
             if (_logger.IsEnabled(LogLevel.Information))
             {
@@ -417,7 +418,7 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
                 }
             }, 1, curPage, 1, connection, null, 1, ref cntRead, ref data, true);
 
-        return false;
+        return true;
     }
 
     public AddLdapUser GetUser(LdapSettingsModel settings, int customerId, string uId)
@@ -1711,7 +1712,7 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
                 {
                     var f = fs[0];
                     var to = fs[1];
-                    if (m.FromName == f)
+                    if (name == f)
                     {
                         if (attribute.StringValue != null && attribute.StringValue == to)
                         {
@@ -1734,7 +1735,7 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
                 {
                     var f = fs[0];
                     var to = fs[1];
-                    if (m.FromName == f)
+                    if (name == f)
                     {
                         if (attribute.StringValue != null && attribute.StringValue == to)
                         {
@@ -1972,7 +1973,7 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
         {
             //2	ACCOUNTDISABLE
             //65536	DONT_EXPIRE_PASSWORD
-            if ((userAccountControl & 65538) > 0)
+            if ((userAccountControl & 2) > 0)
             {
                 isBlocked = true;
                 return true;
@@ -2075,9 +2076,11 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
             var entry = new LdapEntry(settings.DN, attributeSet);
             connection.Add(entry);
         }
-        catch (Exception)
+        catch (Exception e)
         {
-            return;
+            _logger.LogError(e, "DN:{SettingsDn};Server:{SettingsServer};{EMessage}", settings.DN, settings.Server, e.Message);
+
+            throw;
         }
     }
 
@@ -2108,7 +2111,7 @@ public sealed class NovellLdapProviderAuthService : ILdapProviderAuthService
         var searchResults =
             connection.Search(settings.DN, LdapConnection.SearchScopeSub, fltr, fields.ToArray(),
                 false, constraints);
-        if (searchResults.HasMore())
+        while (searchResults.HasMore())
         {
             var nextEntry = searchResults.Next();
             var attrSet = nextEntry.GetAttributeSet();

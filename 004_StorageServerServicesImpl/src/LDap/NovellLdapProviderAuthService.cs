@@ -2623,8 +2623,8 @@ public sealed partial class NovellLdapProviderAuthService : ILdapProviderAuthSer
     }
 
     /// <summary>
-    /// Finds entries whose manager attribute equals dn within the user filter, and returns the id
-    /// of the first entry found.
+    /// Finds entries whose manager attribute equals dn within the user filter, and returns the ids
+    /// of all entries found.
     /// </summary>
     public AddUserManager GetSubordinatesByDn(LdapSettingsModel settings, string dn)
     {
@@ -2666,7 +2666,7 @@ public sealed partial class NovellLdapProviderAuthService : ILdapProviderAuthSer
                 false,
                 constraints);
 
-            if (searchResults.HasMore())
+            while (searchResults.HasMore())
             {
                 LdapEntry info = searchResults.Next();
 
