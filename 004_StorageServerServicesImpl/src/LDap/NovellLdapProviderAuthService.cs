@@ -509,7 +509,7 @@ public sealed partial class NovellLdapProviderAuthService : ILdapProviderAuthSer
                     $"for example {validSample.Dn}");
             }
 
-            return false;
+            return true;
         }
     }
 
@@ -2616,8 +2616,11 @@ public sealed partial class NovellLdapProviderAuthService : ILdapProviderAuthSer
 
                 connection.Add(entry);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _logger.LogError(e, "DN:{SettingsDn};Server:{SettingsServer};{EMessage}", settings.DN, settings.Server, e.Message);
+
+                throw;
             }
         }
     }
