@@ -49,8 +49,20 @@ public sealed partial class ProcessRegistryService : IProcessRegistryService
         var ctx = _sessionProvider.Get();
         try
         {
-            Registration(ctx);
-            await CheckCoordinator(ctx).ConfigureAwait(false);
+            var registered = false;
+            try
+            {
+                Registration(ctx);
+                registered = true;
+                await CheckCoordinator(ctx).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                // Startup errors are retried on the following ticks with a fresh session.
+                _logger.LogCritical(ex, "Unhandled exception");
+                ctx?.Dispose();
+                ctx = null;
+            }
 
             // The heartbeat runs every 5 s. Coordinator checks and heartbeat expiry happen at most
             // every 20 s, and cleanup at most every 12 h, measured against local wall-clock time.
@@ -61,6 +73,11 @@ public sealed partial class ProcessRegistryService : IProcessRegistryService
                 {
                     // A session disposed after a failure is recreated on the next tick.
                     ctx ??= _sessionProvider.Get();
+                    if (!registered)
+                    {
+                        Registration(ctx);
+                        registered = true;
+                    }
                     // A failed heartbeat means this process's row is gone, so it registers again
                     // under a new key and subscribers are told.
                     if (!await _repository.HeartbeatAsync(_processInfo, ctx).ConfigureAwait(false))
