@@ -130,7 +130,11 @@ public class ChatMemberManager : IChatMemberManager
 
         _chatMemberRepository.Save(saveList);
 
-        var users = request.MemberUsers.Select(x => x.Jid).ToList();
+        var addedUsers = request.MemberUsers
+            .Where(user => !userRelations.FastAny(x => x.ContactId == user.ContactId && x.State < 0))
+            .ToList();
+
+        var users = addedUsers.Select(x => x.Jid).ToList();
 
         if (room.Type == ChatRoomInfoTypesEnum.Group || room.Type == ChatRoomInfoTypesEnum.Channel)
         {
@@ -154,7 +158,7 @@ public class ChatMemberManager : IChatMemberManager
                     Setting = request.PushMessageSettingName.Value,
                     Room = room,
                     Sender = request.CurrentUser,
-                    Users = request.MemberUsers
+                    Users = addedUsers
                 });
             }
         }
