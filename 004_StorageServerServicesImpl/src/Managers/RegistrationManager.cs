@@ -372,7 +372,7 @@ public sealed class RegistrationManager : IRegistrationManager
         if (userByEmail == null)
         {
             userByEmail = _userRepository.Get(request.Login);
-            request.Login = email;
+            if (string.IsNullOrEmpty(request.Login)) request.Login = email;
         }
 
         if (userByEmail == null)
@@ -423,16 +423,12 @@ public sealed class RegistrationManager : IRegistrationManager
             {
                 request.Login = email;
             }
-            CreateNewUser(MapAddUserRequest(request), response, request.Login);
+            CreateNewUser(MapAddUserRequest(request), response, phone);
             return response;
         }
 
         var device = _deviceRepository.GetByUid(request.DeviceId, userByEmail.Id);
-        if (device == null)
-        {
-            device = AddDeviceInfo(request, userByEmail);
-        }
-        else
+        if (device != null)
         {
             var app = request.Application;
             device.Type = app.GetAppType();
