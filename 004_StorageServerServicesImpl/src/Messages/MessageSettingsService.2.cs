@@ -75,42 +75,50 @@ namespace Storage.Server.Services.Impl.Messages
 
 
 
-			var all = _messageSettingsRepository
-				.GetAll().ToArray();
-
-			// Rows in the default culture are also copied into the default container, so
-			// default-language text answers lookups with no language.
-			foreach (var item in all
-				.Where(x => !string.IsNullOrWhiteSpace(x.Lang)))
+			try
 			{
-				var lang = item.Lang;
-				var lc = GetContainerInit(lang);
-				var key = item.Key;
-				lc[key] = item;
-				if (IsDefault(lang))
+				var all = _messageSettingsRepository
+					.GetAll().ToArray();
+
+				// Rows in the default culture are also copied into the default container, so
+				// default-language text answers lookups with no language.
+				foreach (var item in all
+					.Where(x => !string.IsNullOrWhiteSpace(x.Lang)))
 				{
-					GetContainerInit(string.Empty)[key] = item;
+					var lang = item.Lang;
+					var lc = GetContainerInit(lang);
+					var key = item.Key;
+					lc[key] = item;
+					if (IsDefault(lang))
+					{
+						GetContainerInit(string.Empty)[key] = item;
+					}
+				}
+
+				foreach (var item in all.Where(x => !string.IsNullOrWhiteSpace(x.Host)))
+				{
+					var host = item.Host;
+					GetHostContainerInit(host)[item.Key] = item;
+				}
+
+				// Rows with no language and no host are applied last, so they overwrite
+				// default-culture copies with the same key.
+				foreach (var item in all.Where(x => string.IsNullOrWhiteSpace(x.Lang) && string.IsNullOrWhiteSpace(x.Host)))
+				{
+					var lang = item.Lang;
+					var lc = GetContainerInit(lang);
+					lc[item.Key] = item;
 				}
 			}
-
-			foreach (var item in all.Where(x => !string.IsNullOrWhiteSpace(x.Host)))
+			catch
 			{
-				var host = item.Host;
-				GetHostContainerInit(host)[item.Key] = item;
-			}
-
-			// Rows with no language and no host are applied last, so they overwrite
-			// default-culture copies with the same key.
-			foreach (var item in all.Where(x => string.IsNullOrWhiteSpace(x.Lang) && string.IsNullOrWhiteSpace(x.Host)))
-			{
-				var lang = item.Lang;
-				var lc = GetContainerInit(lang);
-				lc[item.Key] = item;
+				// Allow a later Init call to load again.
+				_isInitStart = false;
+				throw;
 			}
 
 			_isInit = true;
-			// Flags are set only on success; if the repository throws, _isInitStart stays true and
-			// later Init calls return at once.
+			// _isInit is set only on success; on failure _isInitStart is reset so Init can run again.
 			_isInitStart = false;
 		}
 
@@ -127,28 +135,34 @@ namespace Storage.Server.Services.Impl.Messages
 				return _default;
 			}
 
-			if (_dictLangSettings.TryGetValue(lang, out var container))
+			lock (_dictLangSettings)
 			{
-				return container;
+				if (_dictLangSettings.TryGetValue(lang, out var container))
+				{
+					return container;
+				}
+
+
+				var lc = new MessageSettingsContainer();
+				_dictLangSettings[lang] = lc;
+				return lc;
 			}
-
-
-			var lc = new MessageSettingsContainer();
-			_dictLangSettings[lang] = lc;
-			return lc;
 		}
 
 		private MessageSettingsContainer GetHostContainerInit(string host)
 		{
-			if (_dictHostSettings.TryGetValue(host, out var container))
+			lock (_dictHostSettings)
 			{
-				return container;
+				if (_dictHostSettings.TryGetValue(host, out var container))
+				{
+					return container;
+				}
+
+
+				var lc = new MessageSettingsContainer();
+				_dictHostSettings[host] = lc;
+				return lc;
 			}
-
-
-			var lc = new MessageSettingsContainer();
-			_dictHostSettings[host] = lc;
-			return lc;
 		}
 
 		private MessageSettingsContainer GetContainer(string lang)
