@@ -125,22 +125,28 @@ public sealed class MessageSettingsService : IMessageSettingsService, IDisposabl
         if (string.IsNullOrEmpty(lang))
             return _default;
 
-        if (_dictLangSettings.TryGetValue(lang, out MessageSettingsContainer? messageSettingsContainer))
-            return messageSettingsContainer;
+        lock (_dictLangSettings)
+        {
+            if (_dictLangSettings.TryGetValue(lang, out MessageSettingsContainer? messageSettingsContainer))
+                return messageSettingsContainer;
 
-        messageSettingsContainer = new MessageSettingsContainer();
-        _dictLangSettings[lang] = messageSettingsContainer;
-        return messageSettingsContainer;
+            messageSettingsContainer = new MessageSettingsContainer();
+            _dictLangSettings[lang] = messageSettingsContainer;
+            return messageSettingsContainer;
+        }
     }
 
     private MessageSettingsContainer GetHostContainerInit(string host)
     {
-        if (_dictHostSettings.TryGetValue(host, out MessageSettingsContainer? messageSettingsContainer))
-            return messageSettingsContainer;
+        lock (_dictHostSettings)
+        {
+            if (_dictHostSettings.TryGetValue(host, out MessageSettingsContainer? messageSettingsContainer))
+                return messageSettingsContainer;
 
-        messageSettingsContainer = new MessageSettingsContainer();
-        _dictHostSettings[host] = messageSettingsContainer;
-        return messageSettingsContainer;
+            messageSettingsContainer = new MessageSettingsContainer();
+            _dictHostSettings[host] = messageSettingsContainer;
+            return messageSettingsContainer;
+        }
     }
 
     private MessageSettingsContainer GetContainer(string? lang)
