@@ -287,7 +287,7 @@ namespace Storage.Server.Services.Impl.Notifications
             // Users with an access right of type 0 or higher on the event's calendar share the
             // event and get reminders too.
             var accessRights = _accessRightsRepository
-                .Get(EntityTypes.Event, request.Event.CalendarId)
+                .Get(EntityTypes.Calendar, request.Event.CalendarId)
                 .Where(ar => ar.Type >= 0)
                 .ToList();
             var usersToProcess = new List<User>();
@@ -406,7 +406,7 @@ namespace Storage.Server.Services.Impl.Notifications
             }
             else
             {
-                var fullDayEvent = (notification.NotifyAt + notification.AllDayInterval).Value;
+                var fullDayEvent = (notification.NotifyAt - notification.AllDayInterval.Value).Date + notification.IntervalType.ToTimeSpan(notification.IntervalCount);
                 // A twelve-hour margin is used for all-day occurrences, so the current day is not
                 // picked again.
                 var e = events.FirstOrDefault(e => e.StartDate > fullDayEvent.AddHours(12));
