@@ -54,15 +54,9 @@ public sealed class ProjectExportService : IProjectExportService
     public ExportResult ExportPdf(ExportProjectTaskToPdfMessage message) {
         var word = ExportToWord(message);
         var rawName = word.Name;
-        // The MIME type is taken from the .docx name and is set on both the stored file and the
-        // returned result, so the result keeps the Word MIME type even when the name ends in .pdf.
+        // The MIME type is taken from the .docx name and is set on the stored file.
         var mimeType = FileMimeType.GetMimeType(rawName);
         var outputType = "pdf";
-        // The result is renamed before conversion, so a failed conversion still returns a ".pdf"
-        // name over the original Word stream.
-        word.Name = $"{word.ProjectTask.Key}.{outputType}";
-        word.OutputType = outputType;
-        word.MimeType = mimeType;
         var user = message.Request.User;
 
         var fileEntity = new FileEntity
@@ -106,11 +100,13 @@ public sealed class ProjectExportService : IProjectExportService
             item.Id
         }, true);
 
-        // A null result from the converter keeps the Word stream, so the caller receives Word
-        // bytes under the PDF name.
+        // A null result from the converter keeps the Word stream, name and MIME type.
         if (resultByteArray != null)
         {
             word.Stream = new MemoryStream(resultByteArray);
+            word.Name = $"{word.ProjectTask.Key}.{outputType}";
+            word.OutputType = outputType;
+            word.MimeType = FileMimeType.GetMimeType(word.Name);
         }
 
         return word;
