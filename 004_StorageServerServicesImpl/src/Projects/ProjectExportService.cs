@@ -108,12 +108,12 @@ namespace Storage.Server.Services.Impl.Projects
             var result = ExportToWord(message);
             var name = result.Name;
             // The MIME type is taken from the ".docx" name before the name is switched to ".pdf".
-            // The stored temporary file and the returned result both carry this type.
+            // The stored temporary file carries this type, and the returned result gets the PDF type.
             var mimeType = name.GetMimeType();
             var type = "pdf";
             result.Name = result.ProjectTask.Key + "." + type;
             result.OutputType = type;
-            result.MimeType = mimeType;
+            result.MimeType = result.Name.GetMimeType();
             var user = message.Request.User;
             // The file is stored with local storage skipped and access for anyone. It exists only
             // for the duration of the conversion below.
@@ -147,11 +147,17 @@ namespace Storage.Server.Services.Impl.Projects
             var convert = _convertFileService.Convert(linkItem, result.FileType, type, result.ProjectTask.Title);
             _linkItemRepository.Delete(linkItem.Id);
             _fileService.Delete(new List<long> { fileEntity.Id }, true);
-            // When the conversion returns null, the Word stream is returned unchanged, while the
-            // name, output type and MIME type still describe the result as a PDF.
+            // When the conversion returns null, the Word stream is returned with its Word name,
+            // output type and MIME type.
             if (convert != null)
             {
                 result.Stream = new MemoryStream(convert);
+            }
+            else
+            {
+                result.Name = name;
+                result.OutputType = result.FileType;
+                result.MimeType = mimeType;
             }
             return result;
         }
