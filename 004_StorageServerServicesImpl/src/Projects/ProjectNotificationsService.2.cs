@@ -71,7 +71,7 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
             context.ProjectAttachments ??
             _attachmentRepository.GetByEntity([context.Task.Id], EntityTypes.ProjectTask);
         List<EmailMessage> messages = [];
-        var value = context.Value ?? string.Empty;
+        var value = WebUtility.HtmlEncode(context.Value ?? string.Empty);
         var name = context.Task.Title;
 
         var sender = new EmailMessageAddress(context.Sender.Email) { Name = context.Sender.Name };
