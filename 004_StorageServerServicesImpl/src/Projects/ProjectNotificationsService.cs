@@ -503,7 +503,7 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
                             {
                                 FileName = attachment.FileName,
                                 IsAttachment = true,
-                                Content = new MimeContent(attachment.Stream, ContentEncoding.Default)
+                                Content = new MimeContent(new MemoryStream(((MemoryStream)attachment.Stream).ToArray()), ContentEncoding.Default)
                             };
                             builder.Attachments.Add(attach);
                         }
