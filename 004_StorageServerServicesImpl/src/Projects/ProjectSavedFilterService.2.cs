@@ -91,6 +91,8 @@ public sealed class ProjectSavedFilterService : IProjectSavedFilterService
         // The name must be unique among the owner's filters, not the editor's, and this filter's
         // own id is excluded so it can keep its name.
         EnsureUniqueName(entity.OwnerId, name, id);
+        if (entity.OwnerId != user.Id && request.Visibility != ProjectSavedFilterVisibility.AllProjectUsers)
+            throw new ApiException(ApiStatusCode.Permission, 51006, $"User cannot change visibility of saved filter {id}");
         Fill(entity, request, name);
         _repository.Update(entity);
         return Get(id, user);

@@ -140,6 +140,12 @@ namespace Storage.Server.Services.Impl.Projects
             // filter itself is excluded so keeping the same name passes.
             EnsureUniqueName(current.OwnerId, name, id);
 
+            if (current.OwnerId != user.Id && request.Visibility != ProjectSavedFilterVisibility.Project)
+            {
+                throw new ApiException(ApiStatusCode.IllegalOperation, (int)ApiCustomStatusCode.SavedFilterForbidden,
+                                       $"User cannot change visibility of saved filter {id}");
+            }
+
             Fill(current, request, name);
             _repository.Update(current);
 
