@@ -40,7 +40,7 @@ namespace Storage.Server.Services.Impl.Projects
             if (link == null)
                 throw new ApiException(ApiStatusCode.NotFound, $"Link id not found {id}");
 
-            CheckRights(user, link.ProjectId, AccessType.None);
+            CheckRights(user, link.ProjectId, AccessType.Write);
 
             var from = _projectTaskRepository.GetById(link.FromId, user);
             if (from == null)
@@ -353,7 +353,7 @@ namespace Storage.Server.Services.Impl.Projects
                         // remaining attachments and the exported document still reach the archive.
                         try
                         {
-                            var stream = att.Stream;
+                            using var stream = att.Stream;
                             using (var attStream = archive.CreateEntry(att.Filename).Open())
                             {
                                 stream.CopyTo(attStream);
@@ -368,6 +368,7 @@ namespace Storage.Server.Services.Impl.Projects
 
                 memoryStream.Position = 0;
                 exportResult.Name = exportResult.ProjectTask.Key + ".zip";
+                exportResult.Stream.Dispose();
                 exportResult.Stream = memoryStream;
             }
 

@@ -214,7 +214,7 @@ namespace Storage.Server.Services.Impl.Projects
 					{
 						try
 						{
-							var attachmentAttachmentStream = pair.Stream;
+							using var attachmentAttachmentStream = pair.Stream;
 
 							using (var attachmentEntryStream = zipArchive.CreateEntry(pair.Filename).Open())
 							{
@@ -231,6 +231,7 @@ namespace Storage.Server.Services.Impl.Projects
 				resultStream.Position = 0;
 
 				exportResult.Name   = $"{exportResult.ProjectTask.Key}.zip";
+				exportResult.Stream.Dispose();
 				exportResult.Stream = resultStream;
 			}
 
