@@ -103,7 +103,7 @@ public sealed partial class ProjectService
                 idsToDelete = idsToDelete.Except(item.Values.Select(x => x.Id)).ToList();
             }
 
-            foreach (var linkValue in item.Values)
+            foreach (var linkValue in item.Values ?? new List<ProjectAttributeLinkValue>())
             {
                 // update values in tasks
                 if (options.ContainsKey(linkValue.Id))
