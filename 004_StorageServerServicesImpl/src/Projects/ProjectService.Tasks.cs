@@ -320,7 +320,7 @@ public sealed partial class ProjectService
                 // The parent is looked up with the real user, unlike the null-user fetch above.
                 // The copy stays under its parent only when that parent already sits in the target
                 // sprint; otherwise it becomes a root task there.
-                var parentSprintId = _projectTaskRepository.GetById(item.ParentId.Value, user).SprintId;
+                var parentSprintId = _projectTaskRepository.GetById(item.ParentId.Value, user)?.SprintId;
                 if (parentSprintId != request.ToSprintId)
                 {
                     // This mutates the fetched entity. CopyTaskInternal then saves it with this
@@ -528,7 +528,7 @@ public sealed partial class ProjectService
             {
                 var oldActId = act.Id;
                 //Копируем комменты
-                act.ProjectId = act.ProjectId;
+                act.ProjectId = projectTask.ProjectId;
                 act.Id = 0;
                 act.TaskId = projectTask.Id;
                 // The parent link is dropped because old parent activity ids would point into the
