@@ -158,7 +158,7 @@ namespace Storage.Server.Services.Impl.Projects
             // project.
             if (sprint.Flags == ProjectFlags.Default && isMovedToNewProject)
             {
-                CheckAndUpdateSprintStatuses(sprint.Id, sprint.Flags, user.Id, newProjectId.Value, newProjectId);
+                CheckAndUpdateSprintStatuses(sprint.Id, sprint.Flags, user.Id, parentId, newProjectId);
             }
             
             ClearCache(user);
