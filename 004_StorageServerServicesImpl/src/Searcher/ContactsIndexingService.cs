@@ -222,9 +222,9 @@ namespace Storage.Server.Services.Impl.Searcher
                     }
                 }
 
-                // With an empty server list both counts are zero, so the flag becomes true and the
-                // registry is never queried again.
-                if (errors == _searchServices.Count)
+                // An empty server list leaves the flag false, so the registry is queried again on
+                // the next call.
+                if (_searchServices.Count > 0 && errors == _searchServices.Count)
                     _isReadyCall = true;
             }
         }
