@@ -81,9 +81,9 @@ namespace Storage.Server.Services.Impl.Searcher
             {
                 case EntityTypes.File:
                     var documents = _documentService.SearchDocuments(new DocumentRequest{ User = request.User, Like = request.Query });
-                    // With no Size given, file search takes zero items, unlike directories and
-                    // contacts which default to 20; TotalCount still reports every match.
-                    response.Items = documents.Skip(request.Offset ?? 0).Take(request.Size ?? 0).Select(x => (object)x).ToList();
+                    // With no Size given, file search takes 20 items, like directories and
+                    // contacts; TotalCount still reports every match.
+                    response.Items = documents.Skip(request.Offset ?? 0).Take(request.Size ?? 20).Select(x => (object)x).ToList();
                     response.TotalCount = documents.Count;
                     break;
                 case EntityTypes.Room:
