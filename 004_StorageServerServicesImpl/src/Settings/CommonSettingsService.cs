@@ -88,15 +88,15 @@ namespace Storage.Server.Services.Impl.Settings
                 switch (container.Type)
                 {
                     case CommonSettingType.Commands:
-                        // Holds the same instance that SwitchTeamAccess mutates, so read IsEnabled
+                        // TeamSettings is the instance that SwitchTeamAccess mutates, so read IsEnabled
                         // from it before that call; reading it afterwards would always match the
                         // new value.
-                        var old = settings.TeamSettings;
+                        var old = settings.TeamSettings.IsEnabled;
                         SwitchTeamAccess(container, settings);
                         // Compares against the team settings as stored before this call; the
                         // export message is published only when access goes from disabled to
                         // enabled, not on repeated saves with access already on.
-                        if (!old.IsEnabled && container.Data.TeamSettings.IsEnabled) // передаем данные о юзерах только при первом включении тимспейса
+                        if (!old && container.Data.TeamSettings.IsEnabled) // передаем данные о юзерах только при первом включении тимспейса
                             _bus.Publish(new StartExportUserOtherSystemMessage());
                         PersistSettings(settings);
                         break;
