@@ -53,7 +53,7 @@ namespace Storage.Server.Services.Impl.Settings
             result.DeviceSettings = GetDeviceSettingData(device);
 
             var customerSettings = _customerSettingsService.Get(user.CustomerId);
-            result.Support = customerSettings.Support;
+            result.Support = customerSettings?.Support;
 
             if (!string.IsNullOrEmpty(userSettingData?.Json))
             {
@@ -73,7 +73,7 @@ namespace Storage.Server.Services.Impl.Settings
             {
                 // A user with no stored preferences gets the organization's tabs and no personal
                 // time zone.
-                result.Tabs = customerSettings.Tabs;
+                result.Tabs = customerSettings?.Tabs;
                 result.ShowFolderStructureOnNavigation = false;
             }
 
@@ -205,7 +205,7 @@ namespace Storage.Server.Services.Impl.Settings
             var usersTimezone = Get(user).Timezone;
             if (usersTimezone == null)
             {
-                var orgTimeZoneId = _customerSettingsService.Get(user.CustomerId).TimeZoneId;
+                var orgTimeZoneId = _customerSettingsService.Get(user.CustomerId)?.TimeZoneId;
                 return orgTimeZoneId == null ? null : orgTimeZoneId;
             }
 
