@@ -24,7 +24,7 @@ namespace Storage.Server.Services.Impl.Sync
                     RequestUri = new Uri(requestUrl),
                     Method = HttpMethod.Get
                 };
-                request.Headers.Add("Content-Type", "application/json; charset=utf-8");
+                request.Headers.TryAddWithoutValidation("Content-Type", "application/json; charset=utf-8");
 
                 var response = httpClient.SendAsync(request).Result;
                 var value = response.Content.ReadAsStringAsync().Result;
@@ -47,7 +47,7 @@ namespace Storage.Server.Services.Impl.Sync
                     Method = HttpMethod.Get
                 };
 
-                request.Headers.Add("Content-Type", "application/json; charset=utf-8");
+                request.Headers.TryAddWithoutValidation("Content-Type", "application/json; charset=utf-8");
                 request.Headers.Add("Authorization", token);
 
                 var response = httpClient.SendAsync(request).Result;
@@ -70,7 +70,7 @@ namespace Storage.Server.Services.Impl.Sync
                     RequestUri = new Uri(requestUrl),
                     Method = HttpMethod.Get
                 };
-                request.Headers.Add("Content-Type", "application/json; charset=utf-8");
+                request.Headers.TryAddWithoutValidation("Content-Type", "application/json; charset=utf-8");
                 request.Headers.Add("Authorization", token);
 
                 var response = httpClient.SendAsync(request).Result;
@@ -101,7 +101,7 @@ namespace Storage.Server.Services.Impl.Sync
                     Method = HttpMethod.Get
                 };
 
-                request.Headers.Add("Content-Type", "application/json; charset=utf-8");
+                request.Headers.TryAddWithoutValidation("Content-Type", "application/json; charset=utf-8");
                 request.Headers.Add("Authorization", token);
 
                 var response = httpClient.SendAsync(request).Result;
