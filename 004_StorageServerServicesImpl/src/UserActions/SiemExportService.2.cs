@@ -90,7 +90,7 @@ namespace Storage.Server.Services.Impl.UserActions
 
             return 
                 //Тип формата LEEF – первая запись
-                $"LEEF: {version}|{vendor}|{product}|{productVersion}|{eventId}|severity={severity} " +
+                $"LEEF:{version}|{vendor}|{product}|{productVersion}|{eventId}|x20|severity={severity} " +
                 GetExtension(data, json);
         }
         
@@ -121,26 +121,35 @@ namespace Storage.Server.Services.Impl.UserActions
         }
 
         /// <summary>
-        /// Values are inserted as is, so spaces or '=' in user name or description are not escaped;
+        /// Backslashes, '=' and line breaks in user name, description and type name are escaped;
         /// a missing JSON context leaves src empty.
         /// </summary>
         private static string GetExtension(UserActionData data, UserActionJsonBase json)
         {
-            string typeName = data.TypeName; //Название + Идентификатор (UserActionData.TypeName
+            string typeName = EscapeValue(data.TypeName); //Название + Идентификатор (UserActionData.TypeName
             string severity = data.Level.ToString(CultureInfo.InvariantCulture); //Уровень важности (UserActionData.Level)
             string? ip = json?.Context?.Ip; //IP-адрес выполнения операции
             string userId =
                 data.UserId.ToString(CultureInfo
                     .InvariantCulture); //Идентификатор пользователя (UserActionData.UserId)
 
-            string userName = data.UserName; //N Имя пользователя (UserActionData.UserName)
-            string description = data.Description; //Описание (UserActionData.Description)
+            string userName = EscapeValue(data.UserName); //N Имя пользователя (UserActionData.UserName)
+            string description = EscapeValue(data.Description); //Описание (UserActionData.Description)
             string date = data.Date.ToUnixTime()
                 .ToString(CultureInfo
                     .InvariantCulture); //Unix-время, в котором произошло событие (UserActionData.Date)
 
             return
                 $"src={ip} userid={userId} username={userName} msg={description} devtime={date} type={typeName}";
+        }
+
+        private static string? EscapeValue(string? value)
+        {
+            return value?
+                .Replace("\\", "\\\\")
+                .Replace("=", "\\=")
+                .Replace("\r", "\\r")
+                .Replace("\n", "\\n");
         }
 
 
