@@ -136,7 +136,11 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         var request = new UserActionRequest
         {
             EntityIds = [id],
-            Culture = user.Culture
+            Culture = user.Culture,
+            // A zero count or offset means none was given, so a request without them still gets
+            // the whole history.
+            Size = count > 0 ? count : null,
+            Offset = offset > 0 ? offset : null
         };
 
         switch (type)
