@@ -711,9 +711,9 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 					}),
 					UserActionJsonTypes.AddDirectory or UserActionJsonTypes.MoveDirectory => ResolveSingleJsonData<DirectoryUserActionJson>(item, culture, (json, view) =>
 					{
-						UserActionService.AddToTitles(json?.Name, UserActionsHelper.GetDocumentUrl(_messageSettingsService,
+						UserActionService.AddToTitles(json?.Name, UserActionsHelper.GetFolderUrl(_messageSettingsService,
 							json?.DirectoryId),
-							view, EntityTypes.Document);
+							view, EntityTypes.Folder, culture);
 
 						// Parent and target folder titles are added only when their ids are
 						// present.
@@ -1365,7 +1365,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			? UserActionsHelper.GetDefaultActionComment(item.JsonType, options: new() { Culture = CultureInfo.InvariantCulture.ToString() })
 			: item.Comment;
 
-		view.Comment = json?.Comment ?? "";
+		view.Comment = string.IsNullOrEmpty(view.Comment) ? json?.Comment ?? "" : view.Comment;
 
 		return view;
 	}
