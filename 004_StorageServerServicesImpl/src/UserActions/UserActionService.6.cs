@@ -282,7 +282,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         {
             UserActionService.AddToTitles(
                 json?.Document?.Name,
-                Storage.Server.Services.UserActions.UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json.Document.Id),
+                Storage.Server.Services.UserActions.UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id),
                 view, EntityTypes.File, null);
         }
     }
@@ -309,7 +309,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         internal void SetAddLinkObjectId(AddLinkUserActionJson json, UserActionExportItem item)
         {
             item.ObjectId = json?.Link?.EntityId.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-            item.Page = json?.LinkDataModel.Url;
+            item.Page = json?.LinkDataModel?.Url;
         }
 
         internal string GetCollaboratorUserName(DocumentCollaborationParticipantJson x)
@@ -460,7 +460,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
         internal string FormatDeleteUser(DeleteUserUserActionJson json, string template)
         {
-            return string.Format(CultureInfo.InvariantCulture, template, json?.FromUser.Name);
+            return string.Format(CultureInfo.InvariantCulture, template, json?.FromUser?.Name);
         }
 
         internal string FormatDeleteUserTransfer(DeleteUserUserActionJson json, string template)
