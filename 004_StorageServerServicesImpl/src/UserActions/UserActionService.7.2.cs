@@ -122,7 +122,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
                         if (json?.ToDirectoryId != null)
                         {
-                            AddToTitles(json?.ToDirectoryName, UserActionsHelper.GetDocumentUrl(_messageSettingsService, json?.ToDirectoryId),
+                            AddToTitles(json?.ToDirectoryName, UserActionsHelper.GetFolderUrl(_messageSettingsService, json?.ToDirectoryId),
                                 view, EntityTypes.Directory, culture);
                         }
                         break;
@@ -169,7 +169,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
                         if (!string.IsNullOrWhiteSpace(json?.NewName))
                         {
-                            AddToTitles(json?.Directory?.Name ?? json?.Name,
+                            AddToTitles(json?.NewName,
                                 UserActionsHelper.GetFolderUrl(_messageSettingsService, json?.Directory?.Id ?? json.DirectoryId), view, EntityTypes.Directory, culture);
                         }
 
