@@ -569,12 +569,12 @@ namespace Storage.Server.Services.Impl.UserActions
                             );
                         }
 
-                        // When a new name is present, a second title is added for the same
-                        // directory, using the same name and link as the first.
+                        // When a new name is present, it is added as a second title with the
+                        // same link as the first.
                         if (!string.IsNullOrWhiteSpace(deleteDirectoryJson?.NewName))
                         {
                             AddToTitles(
-                                deleteDirectoryJson?.Directory?.Name ?? deleteDirectoryJson?.Name,
+                                deleteDirectoryJson?.NewName,
                                 UserActionsHelper.GetFolderUrl(
                                     _messageSettingsService,
                                     deleteDirectoryJson?.Directory?.Id ?? deleteDirectoryJson.DirectoryId
@@ -737,12 +737,12 @@ namespace Storage.Server.Services.Impl.UserActions
                             EntityTypes.Documents
                         );
                         // The target directory is shown only when it has an id, and its link is
-                        // built with the document url builder.
+                        // built with the folder url builder.
                         if (renameDocumentJson?.ToDirectoryId != null)
                         {
                             AddToTitles(
                                 renameDocumentJson?.ToDirectoryName,
-                                UserActionsHelper.GetDocumentUrl(
+                                UserActionsHelper.GetFolderUrl(
                                     _messageSettingsService,
                                     renameDocumentJson?.ToDirectoryId
                                 ),
@@ -997,6 +997,7 @@ namespace Storage.Server.Services.Impl.UserActions
                     culture = Translations.GetCultureName(lang);
                 }
                 var exportItem = new UserActionExportItem();
+                item.ConvertTo(exportItem);
 
                 // Unknown numbers map to Unknown. Unknown matches no case below, so its export row
                 // keeps its initial values.
