@@ -89,26 +89,25 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal string FormatDirectoryWithParent(DirectoryUserActionJson json, string template)
 		{
-			// The cast is checked, so any other DirectoryUserActionJson subtype throws here; only
-			// a delete record or null reaches the name lookup, and a missing nested name falls
-			// back to Name.
-			string name = ((DeleteDirectoryUserActionJson)json)?.Directory?.Name ?? json?.Name;
+			// The cast is a safe one, so any other DirectoryUserActionJson subtype uses Name; a
+			// delete record's nested name is preferred, and a missing nested name falls back to
+			// Name.
+			string name = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
 			// A null parent is passed as an empty string before localizing.
 			return string.Format(CultureInfo.InvariantCulture, template, UserActionService.LocalizeDirectoryName(name, culture), UserActionService.LocalizeDirectoryName(json?.ParentName ?? string.Empty, culture));
 		}
 
 		internal string FormatDirectory(DirectoryUserActionJson json, string template)
 		{
-			// Same cast as above: a non-delete directory record throws an invalid cast instead of
-			// using Name.
-			string name = ((DeleteDirectoryUserActionJson)json)?.Directory?.Name ?? json?.Name;
+			// Same cast as above: a non-delete directory record uses Name.
+			string name = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
 			return string.Format(CultureInfo.InvariantCulture, template, UserActionService.LocalizeDirectoryName(name, culture));
 		}
 
 		internal string FormatRenameDirectory(DirectoryUserActionJson json, string template)
 		{
 			// Same cast as above; the new name is argument {1} of the template.
-			string name = ((DeleteDirectoryUserActionJson)json)?.Directory?.Name ?? json?.Name;
+			string name = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
 			return string.Format(CultureInfo.InvariantCulture, template, UserActionService.LocalizeDirectoryName(name, culture), UserActionService.LocalizeDirectoryName(json?.NewName, culture));
 		}
 
