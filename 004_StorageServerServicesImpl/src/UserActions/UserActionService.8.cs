@@ -407,10 +407,8 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal void FillAssignCategory(AssignCategoryUserActionJson json, UserActionExportItem item)
 		{
-			// Unlike the other fillers, json is dereferenced here before any null check, so a null
-			// json throws instead of yielding an empty ObjectId; the later json?.EntityId guards
-			// come too late to matter.
-			item.ObjectId = json.CategoryId.ToString(CultureInfo.InvariantCulture);
+			// A null json yields an empty ObjectId, as in the other fillers.
+			item.ObjectId = json?.CategoryId.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			// Page depends on EntityType already set on item before this call: Document links to
 			// the document page, Folder to the folder page, any other type gets an empty Page.
 			item.Page = ((item != null && item.EntityType == EntityTypes.Document) ? UserActionsHelper.GetDocumentUrl(blu._messageSettingsService, json?.EntityId) : ((item != null && item.EntityType == EntityTypes.Folder) ? UserActionsHelper.GetFolderUrl(blu._messageSettingsService, json?.EntityId) : string.Empty));
