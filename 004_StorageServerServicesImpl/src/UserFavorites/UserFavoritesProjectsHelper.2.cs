@@ -42,11 +42,11 @@ public sealed class UserFavoritesProjectsHelper : IUserFavoritesProjectsHelper
             return new List<UserProjectsFavoritesDto>(0);
         }
         // Blocks on the async call; the request asks for a flat list filtered by the
-        // AwaitingApproval state, so a favourite whose project or sprint is absent from that
+        // Active state, so a favourite whose project or sprint is absent from that
         // result gets a null Project or Sprint rather than being dropped.
         var projects = _projectService.GetProjectsAsync(user, new GetProjectTaskRequest()
         {
-            States = new List<ProjectState> { ProjectState.AwaitingApproval }, 
+            States = new List<ProjectState> { ProjectState.Active }, 
             ReturnDataType = ProjectReturnDataType.Flat
         }).Result;
         var projectFavorites = new List<UserProjectsFavoritesDto>();
