@@ -656,7 +656,7 @@ namespace Storage.Server.Services.Impl.UserQuotas
                 // The megabyte limit is shifted to bytes in long before it is compared. For
                 // example, 10 becomes 10485760.
                 var maxSize = (long)quota.MaxTotalSize << 20;
-                if (metricsCustomer.UsedMemory > maxSize)
+                if (1024 * metricsCustomer.UsedMemory > maxSize)
                 {
                     message = $"Check customer quota for {user.CustomerId}. MaxSize:{maxSize}, UsedSpace:{metricsCustomer.UsedMemory}";
                     return false;
