@@ -45,6 +45,26 @@ public class AuthJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// An owner whose login is a phone number, stored normalized (79XXXXXXXXX), signs in with POST /api/v2/Auth/Login
+    /// writing it as "+7 (9XX) XXX-XX-XX": the lookup normalized the number without looking it up again and answered 401.
+    /// </summary>
+    [Fact]
+    public async Task PhoneLoginWrittenWithBracketsAndDashesSignsIn()
+    {
+        using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var (_, ownerId, _) = await RegisterCompanyAsync(client);
+        var digits = Random.Shared.NextInt64(100_000_000, 1_000_000_000).ToString();
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(@"UPDATE public.""Users"" SET ""Login"" = :login WHERE ""Id"" = :ownerId", new { login = "79" + digits, ownerId });
+        }
+
+        var phone = $"+7 (9{digits[..2]}) {digits[2..5]}-{digits[5..7]}-{digits[7..]}";
+        var (status, body) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Login", null, new { login = phone, password = OwnerPassword });
+        Assert.True(status == 200, status + " " + body);
+    }
+
+    /// <summary>
     /// POST /api/v2/Auth/ChangePassword with a matching confirmation: the owner then signs in with the new password
     /// only, the old one is refused with 401.
     /// </summary>
