@@ -39,11 +39,11 @@ public class FileJobsTests : IClassFixture<HostFactory>
         return ((int)response.StatusCode, await response.Content.ReadAsByteArrayAsync());
     }
 
-    private async Task<long> UploadAsync(SignedInClient client, long folderId, string name, byte[] content)
+    private async Task<long> UploadAsync(SignedInClient client, long folderId, string name, byte[] content, string type = "text/plain")
     {
         using var form = new MultipartFormDataContent();
         var file = new ByteArrayContent(content);
-        file.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
+        file.Headers.ContentType = new MediaTypeHeaderValue(type);
         form.Add(file, "File", name);
         form.Add(new StringContent(folderId.ToString()), "DirectoryId");
         var response = await SendAsync(client, HttpMethod.Post, "/api/v1/Documents/Upload", form);
@@ -64,6 +64,22 @@ public class FileJobsTests : IClassFixture<HostFactory>
         Assert.Equal(folderId, (long)folder["id"]);
         var document = Assert.Single(folder["documents"]);
         Assert.Equal((id, "listed.txt", 6L), ((long)document["id"], (string)document["name"], (long)document["size"]));
+    }
+
+    /// <summary>
+    /// Job 1: an .svg uploaded as application/octet-stream is listed as image/svg+xml, the type browsers draw; the name
+    /// was typed image/svg, a group read later that took .svg over.
+    /// </summary>
+    [Fact]
+    public async Task SvgUploadedWithoutATypeIsListedAsSvgXml()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder();
+        await UploadAsync(client, folderId, "logo.svg", System.Text.Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\"/>"),
+            "application/octet-stream");
+
+        var folder = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?id=" + folderId)));
+        Assert.Equal("image/svg+xml", (string)Assert.Single(folder["documents"])["mimeType"]);
     }
 
     /// <summary>The document counters of a folder, asked for one owner (DocumentRepository.GetCountGroup), count their documents.</summary>
