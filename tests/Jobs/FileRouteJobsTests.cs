@@ -80,6 +80,32 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 1: a cleared folder (DocumentDirectory/Clear, run as a task) sends its document to the user's trash, which
+    /// lists it; the folder is left empty.
+    /// </summary>
+    [Fact]
+    public async Task ClearedFolderSendsItsDocumentToTheTrash()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder();
+        var id = await UploadAsync(client, folderId, "cleared.txt", "cleared");
+        var taskId = (long)Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Clear?id=" + folderId))["taskId"];
+        var status = 0;
+        for (var i = 0; i < 60 && status != 3; i++)
+        {
+            await Task.Delay(250);
+            status = (int)Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/UserTask?id=" + taskId))["status"];
+        }
+        Assert.Equal(3, status);
+
+        async Task<long[]> Listed(string query) =>
+            Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?" + query)))["documents"]
+                .Select(x => (long)x["id"]).ToArray();
+        Assert.Equal(new[] { id }, await Listed("type=Trash"));
+        Assert.Empty(await Listed("id=" + folderId));
+    }
+
+    /// <summary>
     /// Job 1: the folder tree of the My documents section lists the user's subfolder, that of the Shared section a
     /// folder another user shared; a section the tree does not serve is refused.
     /// </summary>
