@@ -239,6 +239,23 @@ public class FileJobsTests : IClassFixture<HostFactory>
         Assert.True((bool)Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory?id=" + folderId)));
     }
     /// <summary>
+    /// Job 1: a batch DLP check (Documents/DlpCheckBatch) given a document and a folder answers for the listed document
+    /// as well as for the folder's.
+    /// </summary>
+    [Fact]
+    public async Task BatchDlpCheckAnswersForListedDocumentAndFolderDocument()
+    {
+        var client = new SignedInClient(_factory);
+        var listed = await UploadAsync(client, client.CreateFolder(), "listed.txt", System.Text.Encoding.UTF8.GetBytes("listed"));
+        var folderId = client.CreateFolder();
+        var inFolder = await UploadAsync(client, folderId, "in-folder.txt", System.Text.Encoding.UTF8.GetBytes("in folder"));
+
+        var result = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Documents/DlpCheckBatch",
+            "{\"action\":2,\"documentIds\":[" + listed + "],\"directoryIds\":[" + folderId + "]}"));
+        Assert.Equal(new[] { listed, inFolder }, result["items"].Select(x => (long)x["documentId"]).OrderBy(x => x).ToArray());
+    }
+
+    /// <summary>
     /// Job 1: a version named through the v2 versions route keeps the name, its metadata revision raised by one; a name
     /// sent with the old revision is refused as changed meanwhile.
     /// </summary>
