@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Dapper;
+using MailKit;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -159,6 +160,64 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
         })));
 
         Assert.NotNull(await LocalMailboxes.WaitForMailAsync("alice", MailKit.Search.SearchQuery.SubjectContains(subject)));
+    }
+
+    /// <summary>
+    /// Job 6: a message with two attachments that reaches the linked mailbox alice@storage.local is downloaded with all its
+    /// attachments at once (Email/Attachments without a file name): the zip opens and holds both files. The message is
+    /// removed from the mailbox after.
+    /// </summary>
+    [Fact]
+    public async Task AllAttachmentsOfAReceivedMessageComeAsOneZip()
+    {
+        var server = await SaveLocalEmailServer();
+        var user = new SignedInClient(_factory);
+        Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/SaveExistsUserEmail", Json(new
+        {
+            userId = user.UserId, email = "alice@storage.local", password = "alice-password", emailServer = new { id = (long)server["id"] },
+        })));
+        var inbox = Parse(await user.SendAsync(HttpMethod.Get, "/api/v1/Email/Folders")).Single(f => (int)f["type"] == 1);
+
+        var subject = "zip " + user.Name;
+        var body = new MimeKit.BodyBuilder { TextBody = "two files" };
+        body.Attachments.Add("a.txt", System.Text.Encoding.UTF8.GetBytes("first"));
+        body.Attachments.Add("b.txt", System.Text.Encoding.UTF8.GetBytes("second"));
+        var mail = new MimeKit.MimeMessage(new[] { MimeKit.MailboxAddress.Parse("bob@storage.local") },
+            new[] { MimeKit.MailboxAddress.Parse("alice@storage.local") }, subject, body.ToMessageBody());
+        using var imap = new MailKit.Net.Imap.ImapClient();
+        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+        await imap.AuthenticateAsync("alice", "alice-password");
+        await imap.Inbox.OpenAsync(FolderAccess.ReadWrite);
+        var uid = await imap.Inbox.AppendAsync(mail);
+        try
+        {
+            JToken received = null;
+            for (var i = 0; i < 120 && received == null; i++)
+            {
+                await Task.Delay(500);
+                received = Parse(await user.SendAsync(HttpMethod.Get,
+                        $"/api/v1/Email/Messages?folderId={(long)inbox["id"]}&size=10&sortOrder=0&withoutHtmlBody=true"))["items"]
+                    .FirstOrDefault(m => (string)m["subject"] == subject);
+            }
+            Assert.NotNull(received);
+
+            using var client = _factory.CreateClient();
+            using var request = new HttpRequestMessage(HttpMethod.Get,
+                $"/api/v1/Email/Attachments?externalId=0&id={(long)received["id"]}&folderId={(long)inbox["id"]}&fileName=");
+            request.Headers.TryAddWithoutValidation("Authorization", user.Token);
+            using var response = await client.SendAsync(request);
+            using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
+            Assert.Equal(new[] { "a.txt:first", "b.txt:second" },
+                zip.Entries.OrderBy(e => e.Name).Select(e => e.Name + ":" + new StreamReader(e.Open()).ReadToEnd()));
+        }
+        finally
+        {
+            if (uid != null)
+            {
+                await imap.Inbox.AddFlagsAsync(uid.Value, MessageFlags.Deleted, true);
+                await imap.Inbox.ExpungeAsync(new[] { uid.Value });
+            }
+        }
     }
 
     /// <summary>
