@@ -83,6 +83,21 @@ public class MailServerIntegrationJobsTests : IClassFixture<HostFactory>
         }
     }
 
+    /// <summary>
+    /// The password rules that EmailServer/passwordrules hands the client for a company's mail server take an ordinary
+    /// password that meets them.
+    /// </summary>
+    [Fact]
+    public async Task PasswordRulesOfAMailServerTakeAPasswordThatMeetsThem()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
+        var server = Parse(await SendAsync(client, owner, HttpMethod.Post, "/api/v1/EmailServer/Save", LocalServer(customerId, new { type = 0 })));
+
+        var rules = Parse(await SendAsync(client, owner, HttpMethod.Get, "/api/v1/EmailServer/passwordrules?serverId=" + (long)server["id"]));
+        Assert.Matches((string)rules["sshRules"]["regex"], "Mailbox1");
+    }
+
     /// <summary>The local postfix and dovecot as the company's mail server for storage.local, with its integration.</summary>
     private static object LocalServer(int customerId, object integration) => new
     {
