@@ -99,6 +99,37 @@ public class DavJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 4: the occurrences of a monthly event on the second Tuesday at 09:00 are listed at 09:00 on the second
+    /// Tuesdays, not at midnight.
+    /// </summary>
+    [Fact]
+    public async Task MonthlyWeekdayOccurrencesKeepTheirTimeOfDay()
+    {
+        var client = new SignedInClient(_factory);
+        var starts = await PutAndListAsync(client, "RRULE:FREQ=MONTHLY;COUNT=3;BYDAY=2TU", "20260113T090000Z", "2026-01-01T00:00:00Z");
+        Assert.Equal(new[] { new DateTime(2026, 1, 13, 9, 0, 0), new DateTime(2026, 2, 10, 9, 0, 0), new DateTime(2026, 3, 10, 9, 0, 0) }, starts);
+    }
+
+    /// <summary>
+    /// PUTs a one-hour event with the given rule into the user's main calendar through CalDAV and lists its
+    /// occurrences from <paramref name="from"/> to April 2026 through the events list, as UTC starts.
+    /// </summary>
+    private async Task<List<DateTime>> PutAndListAsync(SignedInClient client, string rule, string start, string from)
+    {
+        using var http = _factory.CreateClient();
+        var main = Newtonsoft.Json.Linq.JArray.Parse((await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars")).Body).Single();
+        var uid = Guid.NewGuid().ToString();
+        var put = await SendAsync(http, client, "PUT", "/api/v1/caldav/" + main["uid"] + "/" + uid + ".ics", null,
+            "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//tests//EN\r\nBEGIN:VEVENT\r\nUID:" + uid + "\r\nDTSTART:" + start +
+            "\r\nDTEND:" + start.Replace("T09", "T10") + "\r\n" + rule + "\r\nSUMMARY:Review\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n", "text/calendar");
+        Assert.True(put.Status == 201, put.Status + " " + put.Body);
+
+        var list = SignedInClient.Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events",
+            "{\"startDate\":\"" + from + "\",\"endDate\":\"2026-04-01T00:00:00Z\",\"calendarIds\":[" + (long)main["id"] + "]}"));
+        return list.Select(x => ((DateTime)x["startDate"]!).ToUniversalTime()).ToList();
+    }
+
+    /// <summary>
     /// Job 5: a vCard PUT into the user's personal book is stored as a link of that book to a contact made from the card,
     /// read back through the address book service; PROPFIND lists it, addressbook-multiget and addressbook-query
     /// answer it, and GET answers the card.
