@@ -111,6 +111,17 @@ public class DavJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 4: a monthly event on day 15 whose first meeting is on the 10th is listed on the 15th of the later months.
+    /// </summary>
+    [Fact]
+    public async Task MonthlyDayOccurrencesFallOnTheRulesDay()
+    {
+        var client = new SignedInClient(_factory);
+        var starts = await PutAndListAsync(client, "RRULE:FREQ=MONTHLY;COUNT=3;BYMONTHDAY=15", "20260110T090000Z", "2026-02-01T00:00:00Z");
+        Assert.Equal(new[] { new DateTime(2026, 2, 15, 9, 0, 0), new DateTime(2026, 3, 15, 9, 0, 0) }, starts);
+    }
+
+    /// <summary>
     /// PUTs a one-hour event with the given rule into the user's main calendar through CalDAV and lists its
     /// occurrences from <paramref name="from"/> to April 2026 through the events list, as UTC starts.
     /// </summary>
