@@ -82,6 +82,28 @@ public sealed class ProjectListTests : IClassFixture<HostFactory>
         Assert.Equal(new[] { task, copied }, (await Tasks()).Select(x => (long)x["id"]).Order());
     }
 
+    /// <summary>A comment of a task copied into a sprint of another project belongs to that project, as the copy does.</summary>
+    [Fact]
+    public async Task CommentOfATaskCopiedToAnotherProjectBelongsToThatProject()
+    {
+        var client = new SignedInClient(_factory);
+        async Task<(long Project, long Sprint)> ProjectWithSprint(string name)
+        {
+            var project = (long)JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/Project", "{\"name\":\"" + name + " " + client.Name + "\",\"taskStatuses\":[{\"name\":\"Open\",\"type\":2,\"order\":1}]}")).Body)["id"];
+            return (project, (long)JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/Project/SaveSprint", "{\"name\":\"S\",\"projectId\":" + project + "}")).Body)["id"]);
+        }
+        var (from, fromSprint) = await ProjectWithSprint("From");
+        var (to, toSprint) = await ProjectWithSprint("To");
+        var task = (long)JToken.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask", "{\"title\":\"Task\",\"projectId\":" + from + ",\"sprintId\":" + fromSprint + "}")).Body)["id"];
+        Assert.Equal(200, (await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Activity", "{\"taskId\":" + task + ",\"projectId\":" + from + ",\"type\":1,\"description\":\"Note\"}")).Status);
+
+        var copy = await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Copy", "{\"ids\":[" + task + "],\"toProjectId\":" + to + ",\"toSprintId\":" + toSprint + "}");
+        Assert.True(copy.Status == 200, copy.Status + " " + copy.Body);
+        var copied = (long)Assert.Single(JArray.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Items", "{\"projectIds\":[" + to + "]}")).Body))["id"];
+        var activities = JArray.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Activities", "{\"taskId\":" + copied + "}")).Body);
+        Assert.Equal(to, (long)Assert.Single(activities, x => (int)x["type"] == 1 && (string)x["description"] == "Note")["projectId"]);
+    }
+
     /// <summary>A GitLab push naming a task is delivered to it, and the delivery list tells when it came (sql/021).</summary>
     [Fact]
     public async Task GitLabPushIsListedWithItsTime()
