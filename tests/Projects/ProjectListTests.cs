@@ -104,6 +104,26 @@ public sealed class ProjectListTests : IClassFixture<HostFactory>
         Assert.Equal(to, (long)Assert.Single(activities, x => (int)x["type"] == 1 && (string)x["description"] == "Note")["projectId"]);
     }
 
+    /// <summary>
+    /// A user who may edit a shared saved filter of a project shared with him for writing, but does not own it, can not
+    /// make it private: the filter stays shared and he still reads it.
+    /// </summary>
+    [Fact]
+    public async Task SharedSavedFilterStaysSharedWhenAnEditorAsksForPrivate()
+    {
+        var owner = new SignedInClient(_factory);
+        var editor = new SignedInClient(_factory);
+        var project = (long)SignedInClient.Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Project", "{\"name\":\"Filter " + owner.Name + "\"}"))["id"];
+        SignedInClient.Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            "{\"ids\":[" + project + "],\"userIds\":[" + editor.UserId + "],\"type\":4,\"entityType\":38}"));
+        string Body(int visibility) => "{\"name\":\"Mine\",\"query\":\"bug\",\"projectIds\":[" + project + "],\"visibility\":" + visibility + "}";
+        var url = "/api/v1/ProjectSavedFilters/" + (long)SignedInClient.Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/ProjectSavedFilters", Body(1)))["id"];
+        Assert.True((bool)SignedInClient.Parse(await editor.SendAsync(HttpMethod.Get, url))["canEdit"]);
+
+        await editor.SendAsync(HttpMethod.Put, url, Body(0));
+        Assert.Equal(1, (int)SignedInClient.Parse(await editor.SendAsync(HttpMethod.Get, url))["visibility"]);
+    }
+
     /// <summary>A GitLab push naming a task is delivered to it, and the delivery list tells when it came (sql/021).</summary>
     [Fact]
     public async Task GitLabPushIsListedWithItsTime()
