@@ -92,6 +92,24 @@ public class SharedNameJobsTests : IClassFixture<HostFactory>
         Assert.Contains(123, await History("/api/v1/DocumentDirectory/History?id=" + folder));
     }
 
+    /// <summary>Job 1: a document's history is paged by count and offset, while the total counts every action.</summary>
+    [Fact]
+    public async Task DocumentHistoryIsPagedByCountAndOffset()
+    {
+        var client = new SignedInClient(_factory);
+        var id = await client.UploadAsync(client.CreateFolder(), "draft.txt", "draft");
+        Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/Rename?id=" + id + "&name=final.txt"));
+
+        // The actions are written by the user-action queue, after the answers.
+        JToken page = null;
+        for (var i = 0; i < 40 && (int?)page?["totalCount"] != 2; i++, await Task.Delay(250))
+        {
+            page = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Documents/History?id=" + id + "&count=1&offset=1"));
+        }
+        Assert.Equal(2, (int)page["totalCount"]);
+        Assert.Single(page["items"]);
+    }
+
     /// <summary>Job 1: a document marked favourite and read shows both marks, and is found in the Favourites scope (another is not).</summary>
     [Fact]
     public async Task FavouriteAndReadMarksShowOnTheDocumentAndInFavourites()
