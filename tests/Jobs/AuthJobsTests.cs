@@ -131,6 +131,22 @@ public class AuthJobsTests : IClassFixture<HostFactory>
         Assert.Equal(email, (string)registered["response"]["value"]["user"]["email"]);
     }
 
+    /// <summary>
+    /// POST /api/v2/Auth/AddUser by the owner with a chosen login registers the user under that login, not his e-mail.
+    /// </summary>
+    [Fact]
+    public async Task UserAddedWithAChosenLoginKeepsIt()
+    {
+        using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var (email, _, _) = await RegisterCompanyAsync(client);
+        var (_, login) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Login", null, new { login = email, password = OwnerPassword });
+        var chosen = "kim-" + Guid.NewGuid().ToString("N")[..8];
+
+        var added = Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/AddUser", Token(login),
+            new { login = chosen, email = chosen + "@example.test", userPassword = "Kim-pass12" }));
+        Assert.Equal(chosen, (string)added["response"]["value"]["login"]);
+    }
+
     /// <summary>The access token of a Login answer.</summary>
     private static string Token(string login) => (string)JToken.Parse(login)["response"]["value"]["tokens"]["authToken"];
 
