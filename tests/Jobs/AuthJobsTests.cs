@@ -131,6 +131,22 @@ public class AuthJobsTests : IClassFixture<HostFactory>
         Assert.Equal(email, (string)registered["response"]["value"]["user"]["email"]);
     }
 
+    /// <summary>A user that Auth/CheckCode registers by e-mail alone has no phone number (his login is not taken for one).</summary>
+    [Fact]
+    public async Task UserRegisteredByCodeForAnAddressHasNoPhone()
+    {
+        using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var deviceId = Guid.NewGuid().ToString("N")[..8];
+        var email = "bob+phone-" + deviceId + "@storage.local";
+        Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/SendCode", null, new { email, deviceId }));
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var code = connection.ExecuteScalar<string>(@"SELECT ""Code"" FROM public.""CheckCodes"" WHERE ""DeviceUid"" = :deviceId", new { deviceId });
+
+        var registered = Parse(await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/CheckCode", null,
+            new { email, deviceId, code, userPassword = "Code-pass12" }));
+        Assert.Null((string)registered["response"]["value"]["user"]["phoneNumber"]);
+    }
+
     /// <summary>
     /// POST /api/v2/Auth/AddUser by the owner with a chosen login registers the user under that login, not his e-mail.
     /// </summary>
