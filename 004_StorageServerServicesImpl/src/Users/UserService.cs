@@ -686,6 +686,10 @@ namespace Storage.Server.Services.Impl.Users
             {
                 us = user;
             }
+            if (us == null)
+            {
+                throw new InvalidOperationException("User was not saved");
+            }
             long userId = us.Id;
             contact.UserId = userId;
             ResetCache(userId);
