@@ -134,8 +134,8 @@ namespace Storage.Dal.Postgre.Impl.Auth
 
                 sql = "INSERT INTO public.\"Realms\" (\"Id\", \"Name\") VALUES (:RealmId, :Title);" +
                       "INSERT INTO public.\"Customers\"(\"Title\", \"Company\"," +
-                      "\"ParentId\", \"Status\",\"IsParentSettings\",\"Alias\",\"OwnerId\",\"Domain\"" +
-                      ") VALUES(:title, :company,:parentId, :status, :isParentSettings,:Alias,:OwnerId,:Domain)  RETURNING \"Id\"";
+                      "\"ParentId\", \"Status\",\"IsParentSettings\",\"Alias\",\"OwnerId\",\"Domain\",\"RealmId\"" +
+                      ") VALUES(:title, :company,:parentId, :status, :isParentSettings,:Alias,:OwnerId,:Domain,:RealmId)  RETURNING \"Id\"";
             }
             else
             {
@@ -267,7 +267,7 @@ namespace Storage.Dal.Postgre.Impl.Auth
 
             // language=postgresql
             var sql = $"{SelectParent} " +
-                      $" WHERE c.\"Status\" = {Convert.ToInt32(Status.Active)} {likeWhere} ORDER BY c.\"Id\" EVBERA OFFSET :offset ROWS FETCH NEXT :count ROWS ONLY";
+                      $" WHERE c.\"Status\" = {Convert.ToInt32(Status.Active)} {likeWhere} ORDER BY c.\"Id\" OFFSET :offset ROWS FETCH NEXT :count ROWS ONLY";
             using (var connection = GetConnection())
             {
                 return connection.Query<Customer>(sql, new { count, offset, like = like_ });

@@ -129,15 +129,15 @@ namespace Storage.Dal.Postgre.Impl.Auth
 			ArgumentNullException.ThrowIfNull(customer);
 			string sql;
 			// Only a top-level client with no realm gets a new realm, and the Realms row is
-			// inserted in the same command before the Customers row. The Customers insert does not
-			// write RealmId or AuthType, so those parameters are bound but unused by the SQL.
+			// inserted in the same command before the Customers row, which is linked to it through
+			// RealmId. AuthType is not written, so that parameter is bound but unused by the SQL.
 			if(customer is {ParentId: null, RealmId: null})
 			{
 				// The Guid is set on the passed object before the insert, so it stays set even if
 				// the command then fails.
 				customer.RealmId = Guid.NewGuid();
 				sql = "INSERT INTO public.\"Realms\" (\"Id\", \"Name\") VALUES (:RealmId, :Title);" +
-					"INSERT INTO public.\"Customers\"(\"Title\", \"Company\",\"ParentId\", \"Status\",\"IsParentSettings\",\"Alias\",\"OwnerId\",\"Domain\") VALUES(:title, :company,:parentId, :status, :isParentSettings,:Alias,:OwnerId,:Domain) RETURNING \"Id\"";
+					"INSERT INTO public.\"Customers\"(\"Title\", \"Company\",\"ParentId\", \"Status\",\"IsParentSettings\",\"Alias\",\"OwnerId\",\"Domain\",\"RealmId\") VALUES(:title, :company,:parentId, :status, :isParentSettings,:Alias,:OwnerId,:Domain,:RealmId) RETURNING \"Id\"";
 			}
 			else
 			{
