@@ -211,7 +211,7 @@ public class AvatarsRepository : RepositoryBase, IAvatarsRepository
                            "  INNER JOIN public.\"ChatAvatarRelations\"  car   " +
                            " ON car.\"AvatarId\"=ca.\"Id\"" +
                            " WHERE car.\"EntityId\"  IN (" + string.Join(",", ids) + ") " +
-                           " and car.\"Type\"= :Type ORDER BY ca.\"Id\" DESC LIMIT(1)";
+                           " and car.\"Type\"= :Type ORDER BY ca.\"Id\" DESC";
 
             return c.Query<AvatarEntity>(query, new { Type = (int)avatarType });
         }
