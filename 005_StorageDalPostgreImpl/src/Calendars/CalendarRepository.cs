@@ -49,9 +49,9 @@ namespace Storage.Dal.Postgre.Impl.Calendars
         public void Delete(long id)
         {
             using var connection = GetConnection();
-            // Type 0 calendars are kept by the first statement, but the second still deletes
-            // EventDetails for the id whatever its type.
-            connection.Execute(@"DELETE FROM public.""Calendars"" WHERE ""Id"" = :id AND ""Type"" <> 0;DELETE FROM public.""EventDetails"" WHERE ""CalendarId"" = :id", new {id});
+            // Type 0 calendars are kept by the first statement, and the second then keeps
+            // their EventDetails as well.
+            connection.Execute(@"DELETE FROM public.""Calendars"" WHERE ""Id"" = :id AND ""Type"" <> 0;DELETE FROM public.""EventDetails"" WHERE ""CalendarId"" = :id AND NOT EXISTS(SELECT 1 FROM public.""Calendars"" c WHERE c.""Id"" = :id AND c.""Type"" = 0)", new {id});
         }
 
         public Calendar Get(long id, ISessionContext context = null)
