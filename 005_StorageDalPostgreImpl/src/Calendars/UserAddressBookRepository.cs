@@ -20,7 +20,7 @@ public sealed class UserAddressBookRepository : RepositoryBase, IUserAddressBook
 	/// </summary>
 	const string SelectLinks =
 		"""
-		SELECT  coalesce(ua."BirthDate",c."BirthDate") as "BirthDate",ua."LocalPhone",coalesce(ua."FirstName",c."FirstName") as "FirstName" ,coalesce(ua."MiddleName",c."MiddleName") as "MiddleName", coalesce(ua."Surname",c."Surname") as "Surname", coalesce(ua."Company",c."Company") as "Company",coalesce(ua."Department",c."Department") as "Department",coalesce(ua."Name",c."FullName") as "Name",coalesce(ua."Email",c."Email") as "Email",coalesce(ua."Address",c."Address") as "Address",ua."PhoneNumbers" ,ua."About" ,ua."Position" ,ua."Id",ua."AddressBookId",ua."ContactId",ua."Name",ua."OwnerId",ua."Timestamp",ua."CreatedAt" FROM public."UserAddressBookLinks" ua  INNER JOIN  public."Contacts" AS c ON c."Id"=ua."ContactId"
+		SELECT  coalesce(ua."BirthDate",c."BirthDate") as "BirthDate",ua."LocalPhone",coalesce(ua."FirstName",c."FirstName") as "FirstName" ,coalesce(ua."MiddleName",c."MiddleName") as "MiddleName", coalesce(ua."Surname",c."Surname") as "Surname", coalesce(ua."Company",c."Company") as "Company",coalesce(ua."Department",c."Department") as "Department",coalesce(ua."Name",c."FullName") as "Name",coalesce(ua."Email",c."Email") as "Email",coalesce(ua."Address",c."Address") as "Address",ua."PhoneNumbers" ,ua."About" ,ua."Position" ,ua."Id",ua."AddressBookId",ua."ContactId",ua."OwnerId",ua."Timestamp",ua."CreatedAt" FROM public."UserAddressBookLinks" ua  INNER JOIN  public."Contacts" AS c ON c."Id"=ua."ContactId"
 		""";
 
 	const string SelectAddressBooks = """SELECT "Id", "Color", "Name", "OwnerId", "Type", "Uid", "Timestamp", "ChangedAt" FROM public."UserAddressBooks" entity """;
@@ -338,7 +338,7 @@ public sealed class UserAddressBookRepository : RepositoryBase, IUserAddressBook
 
 		var query =
 			$"""
-			SELECT  coalesce(ua."BirthDate",c."BirthDate") as "BirthDate",ua."LocalPhone",coalesce(ua."FirstName",c."FirstName") as "FirstName" ,coalesce(ua."MiddleName",c."MiddleName") as "MiddleName", coalesce(ua."Surname",c."Surname") as "Surname", coalesce(ua."Company",c."Company") as "Company",coalesce(ua."Department",c."Department") as "Department",coalesce(ua."Name",c."FullName") as "Name",coalesce(ua."Email",c."Email") as "Email",coalesce(ua."Address",c."Address") as "Address",ua."PhoneNumbers" ,ua."About" ,ua."Position" ,ua."Id",ua."AddressBookId",ua."ContactId",ua."Name",ua."OwnerId",ua."Timestamp",ua."CreatedAt" FROM public."UserAddressBookLinks" ua  INNER JOIN  public."Contacts" AS c ON c."Id"=ua."ContactId" WHERE ua."Id" IN({string.Join(",", ids)})
+			SELECT  coalesce(ua."BirthDate",c."BirthDate") as "BirthDate",ua."LocalPhone",coalesce(ua."FirstName",c."FirstName") as "FirstName" ,coalesce(ua."MiddleName",c."MiddleName") as "MiddleName", coalesce(ua."Surname",c."Surname") as "Surname", coalesce(ua."Company",c."Company") as "Company",coalesce(ua."Department",c."Department") as "Department",coalesce(ua."Name",c."FullName") as "Name",coalesce(ua."Email",c."Email") as "Email",coalesce(ua."Address",c."Address") as "Address",ua."PhoneNumbers" ,ua."About" ,ua."Position" ,ua."Id",ua."AddressBookId",ua."ContactId",ua."OwnerId",ua."Timestamp",ua."CreatedAt" FROM public."UserAddressBookLinks" ua  INNER JOIN  public."Contacts" AS c ON c."Id"=ua."ContactId" WHERE ua."Id" IN({string.Join(",", ids)})
 			""";
 
 		using var c = GetConnection();
