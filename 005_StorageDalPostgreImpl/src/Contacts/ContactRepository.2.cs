@@ -419,10 +419,10 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
         var query = $"""
                     UPDATE public."Users" SET "ContactId" = @id WHERE "ContactId" = @from;
 
-                    DELETE rec 
+                    DELETE
                     FROM public."ChatUserRecommendations" rec 
-                    WHERE "ContactId"= from 
-                    AND EXISTS(SELECT "Id" FROM public."ChatUserRecommendations" r WHERE r."ContactId" = @id AND rec."OwnerId" = r."OwnerId")
+                    WHERE rec."ContactId" = @from 
+                    AND EXISTS(SELECT "Id" FROM public."ChatUserRecommendations" r WHERE r."ContactId" = @id AND rec."OwnerId" = r."OwnerId");
 
 
                     UPDATE public."ChatUserRecommendations"
@@ -449,17 +449,14 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
                     SET "ContactId" = @id
                     WHERE "ContactId" = @from; 
 
-                    DECLARE @phone TABLE ("Phone" NVARCHAR(25), "Jid" VARCHAR(255)); 
-
-                    DELETE public."Contacts"    
-                    OUTPUT 
-                     deleted."PhoneNumber", deleted."Jid" INTO @phone 
-                    WHERE "Id" = @from  
-
+                    WITH removed AS (
+                    DELETE FROM public."Contacts"
+                    WHERE "Id" = @from
+                    RETURNING "PhoneNumber", "Jid")
                     UPDATE public."Contacts"
-                    SET "PhoneNumber" = (SELECT TOP 1 "Phone" FROM @phone),  
-                    "Jid" = (SELECT TOP 1 "Jid" FROM @phone) 
-                    WHERE "Id" = @id 
+                    SET "PhoneNumber" = (SELECT "PhoneNumber" FROM removed LIMIT 1),
+                    "Jid" = (SELECT "Jid" FROM removed LIMIT 1)
+                    WHERE "Id" = @id;
                     """;
         connect.Execute(query, new { id, from = deleteId }, commandType: CommandType.Text);
     }
