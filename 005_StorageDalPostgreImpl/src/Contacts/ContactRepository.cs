@@ -486,25 +486,24 @@ public sealed class ContactRepository : RepositoryBase, IContactRepository
         using IDbConnection conn = GetConnection();
         conn.Execute(
             "UPDATE public.\"Users\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from ;" +
-            "DELETE rec " +
+            "DELETE " +
             " FROM public.\"ChatUserRecommendations\" rec " +
-            "  WHERE \"ContactId\"= from AND " +
+            "  WHERE \"ContactId\"= @from AND " +
             "EXISTS(SELECT \"Id\" FROM public.\"ChatUserRecommendations\" r " +
-            " WHERE r.\"ContactId\" = @id AND rec.\"OwnerId\" = r.\"OwnerId\")  " +
+            " WHERE r.\"ContactId\" = @id AND rec.\"OwnerId\" = r.\"OwnerId\");  " +
             "UPDATE public.\"ChatUserRecommendations\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from;   " +
             "UPDATE public.\"ChatContactPhones\" SET \"ChatContactId\" = @id WHERE \"ChatContactId\" = @from;   " +
             "UPDATE public.\"ChatGeolocation\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from;  " +
             "UPDATE public.\"ChatUserRelations\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from; " +
             "UPDATE public.\"ChatContactEmails\" SET \"ChatContactId\" = @id WHERE \"ChatContactId\" = @from;  " +
             "UPDATE public.\"ChatContactLocations\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from;  " +
-            "DECLARE @phone TABLE (\"Phone\" NVARCHAR(25), \"Jid\" VARCHAR(255));  " +
-            "DELETE public.\"Contacts\" " +
-            "    OUTPUT " +
-            " deleted.\"PhoneNumber\", deleted.\"Jid\" INTO @phone " +
+            "WITH removed AS (  " +
+            "DELETE FROM public.\"Contacts\" " +
             " WHERE \"Id\" = @from " +
+            " RETURNING \"PhoneNumber\", \"Jid\") " +
             "   " +
-            "UPDATE public.\"Contacts\" SET \"PhoneNumber\" = (SELECT TOP 1 \"Phone\" FROM @phone),  " +
-            " \"Jid\" = (SELECT TOP 1 \"Jid\" FROM @phone) " +
+            "UPDATE public.\"Contacts\" SET \"PhoneNumber\" = (SELECT \"PhoneNumber\" FROM removed LIMIT 1),  " +
+            " \"Jid\" = (SELECT \"Jid\" FROM removed LIMIT 1) " +
             " WHERE \"Id\" = @id ",
         new { id = id, from = deleteId}, commandType: CommandType.Text);
     }
