@@ -83,12 +83,32 @@ public sealed class StatisticRepository : RepositoryBase, IStatisticRepository
 
     public List<UserStatistics> GetUser(DateTime? startDate, DateTime? endDate, long? userId)
     {
+      var conditions = new List<string>();
+      var p = new DynamicParameters();
+      if (startDate.HasValue)
+      {
+        p.Add("startDate", startDate);
+        conditions.Add("\"Timestamp\" >= :startDate");
+      }
+
+      if (endDate.HasValue)
+      {
+        p.Add("endDate", endDate);
+        conditions.Add("\"Timestamp\" < :endDate");
+      }
+
+      if (userId.HasValue)
+      {
+        p.Add("userId", userId);
+        conditions.Add("\"OwnerId\" = :userId");
+      }
+
       using (var cn = GetConnection())
       {
-        // Ignores all three arguments and covers every file. The size is in KiB from integer
-        // division, so for example 3000 bytes gives 2.
-        var query = "SELECT SUM(\"Size\")/1024 as \"Size\",Count(\"Id\") as \"Count\", \"OwnerId\", \"MimeType\"  FROM public.\"Files\"  GROUP BY \"OwnerId\",\"MimeType\"  order by SUM(\"Size\") desc";
-        return cn.Query<UserStatistics>(query).ToList();
+        // Filters files by the given date range and owner when they are set. The size is in KiB
+        // from integer division, so for example 3000 bytes gives 2.
+        var query = "SELECT SUM(\"Size\")/1024 as \"Size\",Count(\"Id\") as \"Count\", \"OwnerId\", \"MimeType\"  FROM public.\"Files\"  " + SqlHelper.GetWhere(conditions, " AND ") + " GROUP BY \"OwnerId\",\"MimeType\"  order by SUM(\"Size\") desc";
+        return cn.Query<UserStatistics>(query, p).ToList();
       }
     }
 
