@@ -63,7 +63,7 @@ public class DepartmentsRepository : RepositoryBase, IDepartmentsRepository
         using var conn = GetConnection();
 
         return conn.QueryFirstOrDefault<string>(
-            @"SELECT u.""Name"" FROM public.""Departments"" d LEFT JOIN public.""Users"" u ON u.""Id"" = d.""MainUserId"" WHERE u.""Id"" = @userId LIMIT 1",
+            @"SELECT u.""Name"" FROM public.""Departments"" d LEFT JOIN public.""Users"" u ON u.""Id"" = d.""MainUserId"" WHERE d.""Id"" = @userId LIMIT 1",
             new { userId = id }
         );
     }
