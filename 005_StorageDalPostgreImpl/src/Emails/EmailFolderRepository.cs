@@ -55,12 +55,12 @@ namespace Storage.Dal.Postgre.Impl.Emails
                 // folder changes it, for example "7_Inbox" versus "7_Inbox_12".
                 var newHash = item.ParentId.HasValue ? $"{item.OwnerId}_{item.Name}_{item.ParentId}".ComputeMd5String() : $"{item.OwnerId}_{item.Name}".ComputeMd5String();
                 // Id 0 marks a new folder. The insert only runs when no folder with the same hash
-                // exists for the mailbox, and the existing row's Id is returned instead.
+                // exists for the mailbox in a visible state, and the existing row's Id is returned instead.
                 // ExecuteScalar reads the first result, so it takes the Id from the trailing
                 // SELECT.
                 if (item.Id == 0)
                 {
-                    item.Id = conn.ExecuteScalar<long>(@" INSERT INTO public.""EmailFolders""  (""Name"",""Hash"",""OwnerId"",""ParentId"",""Type"",""UserEmailId"",""UidValidity"",""UidNext"",""Status"",""Path"",""Order"") SELECT :Name,:hash,:OwnerId,:ParentId,:Type,:UserEmailId,:UidValidity,:UidNext,:Status,:Path,:Order WHERE NOT EXISTS(SELECT ""Id"" FROM public.""EmailFolders"" AS c  WHERE c.""Hash""=:hash AND ""UserEmailId""=:UserEmailId); SELECT ""Id"" FROM public.""EmailFolders"" AS c  WHERE c.""Hash""=:hash AND ""UserEmailId""=:UserEmailId", new { hash = newHash, item.Name, item.Id, Description = item.Description, item.OwnerId, item.ParentId, item.Type, item.Order, item.UserEmailId, item.UidValidity, item.UidNext, item.Status, item.Path });
+                    item.Id = conn.ExecuteScalar<long>(@" INSERT INTO public.""EmailFolders""  (""Name"",""Hash"",""OwnerId"",""ParentId"",""Type"",""UserEmailId"",""UidValidity"",""UidNext"",""Status"",""Path"",""Order"") SELECT :Name,:hash,:OwnerId,:ParentId,:Type,:UserEmailId,:UidValidity,:UidNext,:Status,:Path,:Order WHERE NOT EXISTS(SELECT ""Id"" FROM public.""EmailFolders"" AS c  WHERE c.""Hash""=:hash AND ""UserEmailId""=:UserEmailId AND " + VisibleStatusCondition + @"); SELECT ""Id"" FROM public.""EmailFolders"" AS c  WHERE c.""Hash""=:hash AND ""UserEmailId""=:UserEmailId AND " + VisibleStatusCondition, new { hash = newHash, item.Name, item.Id, Description = item.Description, item.OwnerId, item.ParentId, item.Type, item.Order, item.UserEmailId, item.UidValidity, item.UidNext, item.Status, item.Path });
                 }
                 else
                 {
