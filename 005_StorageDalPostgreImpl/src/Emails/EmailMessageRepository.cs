@@ -1773,8 +1773,8 @@ CREATE TEMPORARY TABLE tmp_insert_attachments
                 throw;
             }
 
-            // Unlike the single-item Save, this insert has no hash or conflict check. Every copied
-            // row becomes a new attachment row.
+            // Unlike the single-item Save, this insert has no conflict check. A copied row is skipped
+            // only when its message already has an attachment with the same Hash.
             conn.Execute(@"
 insert into public.""EmailAttachments""(
 	""Hash"",
@@ -1797,7 +1797,8 @@ select
 	a.""Size"",
 	a.""Cid"",
 	a.""IsBodyPart""
-from tmp_insert_attachments a;");
+from tmp_insert_attachments a
+where not exists (select 1 from public.""EmailAttachments"" e where e.""MessageId"" = a.""MessageId"" and e.""Hash"" = a.""Hash"");");
             if (updateList.Count > 0)
             {
                 // Dapper runs this update once per item in updateList.

@@ -1565,7 +1565,8 @@ namespace Storage.Dal.Postgre.Impl.Emails
 							 "	a.\"Size\",\n" +
 							 "	a.\"Cid\",\n" +
 							 "	a.\"IsBodyPart\"\n" +
-							 "from tmp_insert_attachments a;");
+							 "from tmp_insert_attachments a\n" +
+							 "where not exists (select 1 from public.\"EmailAttachments\" e where e.\"MessageId\" = a.\"MessageId\" and e.\"Hash\" = a.\"Hash\");");
 
 				if (toUpdateItems.Count > 0)
 				{
