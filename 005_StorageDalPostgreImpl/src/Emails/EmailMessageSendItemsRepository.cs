@@ -16,7 +16,7 @@ public class EmailMessageSendItemsRepository : RepositoryBase, IEmailMessageSend
     private const int BatchSize = 100;
 
     private const string SelectFields =
-        "\"Id\",\"Timestamp\",\"UserEmailId\",\"CustomerId\",\"NeedImapSave\",\"Message\",\"EmailMessageId\",\"EventId\",\"ParticipantIds\",\"Type\",\"Status\",\"SmtpStatus\",\"SmtpStatusTimestamp\",\"ImapStatus\",\"ImapStatusTimestamp\",\"SmtpTryCount\",\"ImapTryCount\",\"LastSmtpError\",\"LastImapError\",\"StatusTimestamp\"";
+        "\"Id\",\"Timestamp\",\"UserEmailId\",\"CustomerId\",\"NeedImapSave\",\"Message\",\"EmailMessageId\",\"ReplyToId\",\"EventId\",\"ParticipantIds\",\"Type\",\"Status\",\"SmtpStatus\",\"SmtpStatusTimestamp\",\"ImapStatus\",\"ImapStatusTimestamp\",\"SmtpTryCount\",\"ImapTryCount\",\"LastSmtpError\",\"LastImapError\",\"StatusTimestamp\"";
 
     private const string Select = "select \"Id\",\"StatusTimestamp\",\"Timestamp\",\"UserEmailId\",\"CustomerId\",\"NeedImapSave\",\"Message\",\"EmailMessageId\",\"ReplyToId\",\"EventId\",\"ParticipantIds\",\"Type\",\"Status\",\"SmtpStatus\",\"SmtpStatusTimestamp\",\"ImapStatus\",\"ImapStatusTimestamp\",\"SmtpTryCount\",\"ImapTryCount\",\"LastSmtpError\",\"LastImapError\" from public.\"EmailMessageSendItems\"";
 
