@@ -145,7 +145,7 @@ public sealed class EmailServerRepository(IConnectionProvider connectionProvider
 
         using (var db = GetConnection())
             return db.QueryFirstOrDefault<EmailServer>(
-                "SELECT  \"Id\" ,\"ImapServer\" ,\"ImapPort\"  ,\"SmtpServer\" ,\"SmtpPort\" ,\"PopServer\" ,\"PopPort\" ,\"Timestamp\"  ,\"CustomerId\",\"SmtpConnectionType\",\"PopConnectionType\",\"ImapConnectionType\",\"Json\",\"Name\",\"Domains\" FROM public.\"EmailServers\" WHERE \"Domains\"=:domain AND \"CustomerId\" = :customerId LIMIT 1",
+                "SELECT  \"Id\" ,\"ImapLoginType\",\"SmtpLoginType\",\"ImapServer\" ,\"ImapPort\"  ,\"SmtpServer\" ,\"SmtpPort\" ,\"PopServer\" ,\"PopPort\" ,\"Timestamp\"  ,\"CustomerId\",\"SmtpConnectionType\",\"PopConnectionType\",\"ImapConnectionType\",\"Json\",\"Name\",\"Domains\" FROM public.\"EmailServers\" WHERE \"Domains\"=:domain AND \"CustomerId\" = :customerId LIMIT 1",
                 new { domain, customerId });
     }
 }
