@@ -121,7 +121,7 @@ public sealed class UserEmailRepository : RepositoryBase,
         using IDbConnection dbConnection = GetConnection();
 
         string sql =
-            " INSERT INTO public.\"UserEmails\"  (\"Login\" ,\"Email\" ,\"Password\",\"UserId\",\"ImapServer\",\"ImapConnectionType\",\"ImapPort\",\"SmtpServer\",\"SmtpPort\",\"SmtpConnectionType\",\"PopServer\",\"PopPort\",\"PopConnectionType\",\"ServerId\",\"Type\",\"ParentId\",\"EmailOrigin\") SELECT :Login,:Email,:Password,:UserId,:ImapServer,:ImapConnectionType,:ImapPort,:SmtpServer,:SmtpPort,:SmtpConnectionType,:PopServer,:PopPort,:PopConnectionType,:ServerId,:Type,:ParentId,:EmailOrigin WHERE NOT EXISTS(SELECT \"Id\" FROM public.\"UserEmails\" AS c  WHERE c.\"Id\"=:Id); SELECT \"Id\" FROM public.\"UserEmails\" AS c   WHERE c.\"Id\"=:Id";
+            " INSERT INTO public.\"UserEmails\"  (\"Login\" ,\"Email\" ,\"Password\",\"UserId\",\"ImapServer\",\"ImapConnectionType\",\"ImapPort\",\"SmtpServer\",\"SmtpPort\",\"SmtpConnectionType\",\"PopServer\",\"PopPort\",\"PopConnectionType\",\"ServerId\",\"Type\",\"ParentId\",\"EmailOrigin\") SELECT :Login,:Email,:Password,:UserId,:ImapServer,:ImapConnectionType,:ImapPort,:SmtpServer,:SmtpPort,:SmtpConnectionType,:PopServer,:PopPort,:PopConnectionType,:ServerId,:Type,:ParentId,:EmailOrigin WHERE NOT EXISTS(SELECT \"Id\" FROM public.\"UserEmails\" AS c  WHERE c.\"Id\"=:Id) RETURNING \"Id\"";
         // A positive Id selects the UPDATE, which also writes the per-protocol status and error
         // columns; otherwise the INSERT text is used, and it leaves the status columns and the
         // timestamp to the table.
@@ -129,13 +129,14 @@ public sealed class UserEmailRepository : RepositoryBase,
             sql =
                 "UPDATE public.\"UserEmails\"  SET \"Login\"=:Login ,\"Email\"=:Email ,\"Password\"=:Password,\"UserId\"=:UserId,\"ImapServer\"=:ImapServer,\"ImapConnectionType\"=:ImapConnectionType, \"ImapPort\"=:ImapPort,\"SmtpServer\"=:SmtpServer,\"SmtpPort\"=:SmtpPort,\"SmtpConnectionType\"=:SmtpConnectionType,\"PopServer\"=:PopServer,\"PopPort\"=:PopPort,\"PopConnectionType\"=:PopConnectionType,\"ServerId\"=:ServerId,\"Type\"=:Type,\"ParentId\"=:ParentId,\"SmtpStatus\"=:SmtpStatus,\"SmtpStatusTimestamp\"=:SmtpStatusTimestamp,\"SmtpError\"=:SmtpError,\"ImapSendStatus\"=:ImapSendStatus,\"ImapSendStatusTimestamp\"=:ImapSendStatusTimestamp,\"ImapSendError\"=:ImapSendError,\"ImapSyncStatus\"=:ImapSyncStatus,\"ImapSyncStatusTimestamp\"=:ImapSyncStatusTimestamp,\"ImapSyncError\"=:ImapSyncError,\"PopStatus\"=:PopStatus,\"PopStatusTimestamp\"=:PopStatusTimestamp,\"PopError\"=:PopError WHERE \"Id\"=:Id; SELECT :Id ";
 
-        // Without an EmailServer, only the identity, owner, type and parent values are bound, so
-        // neither statement gets server, port or status values from this object.
+        // Without an EmailServer, the server and port values are bound as nulls, while the
+        // status values still come from this object.
         var parameters = item.EmailServer == null // default server
             ? new
             {
                 item.Email, item.Login, item.Id, item.Password, item.UserId,
-                item.Type, item.ParentId, item.EmailOrigin
+                ServerId = (long?)null, SmtpServer = (string?)null, SmtpConnectionType = (int?)null, SmtpPort = (int?)null, ImapServer = (string?)null, ImapPort = (int?)null, ImapConnectionType = (int?)null, PopConnectionType = (int?)null, PopPort = (int?)null, PopServer = (string?)null,
+                item.Type, item.ParentId, item.EmailOrigin, item.SmtpStatus, item.SmtpStatusTimestamp, item.SmtpError, item.ImapSendStatus, item.ImapSendStatusTimestamp, item.ImapSendError, item.ImapSyncStatus, item.ImapSyncStatusTimestamp, item.ImapSyncError, item.PopStatus, item.PopStatusTimestamp, item.PopError
             }
             : (object)new
             {

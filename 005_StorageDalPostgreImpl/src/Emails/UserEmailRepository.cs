@@ -216,8 +216,8 @@ namespace Storage.Dal.Postgre.Impl.Emails
                             "WHERE \"Id\"=:Id; SELECT :Id ";
                 }
 
-                // Without an EmailServer, only identity and type fields are bound. With one, the
-                // server settings are flattened into parameters, and its Id is bound as ServerId.
+                // Without an EmailServer, the server settings and ServerId are bound as nulls. With
+                // one, they are flattened into parameters, and its Id is bound as ServerId.
                 object parameters = email.EmailServer == null ? new
                 {
                     email.Email,
@@ -225,9 +225,31 @@ namespace Storage.Dal.Postgre.Impl.Emails
                     email.Login,
                     email.Password,
                     email.UserId,
+                    SmtpServer = (string)null,
+                    SmtpConnectionType = (int?)null,
+                    SmtpPort = (int?)null,
+                    ImapServer = (string)null,
+                    ImapPort = (int?)null,
+                    ImapConnectionType = (int?)null,
+                    PopConnectionType = (int?)null,
+                    PopPort = (int?)null,
+                    PopServer = (string)null,
+                    ServerId = (long?)null,
                     email.Type,
                     email.ParentId,
-                    email.EmailOrigin
+                    email.EmailOrigin,
+                    email.SmtpStatus,
+                    email.SmtpStatusTimestamp,
+                    email.SmtpError,
+                    email.ImapSendStatus,
+                    email.ImapSendStatusTimestamp,
+                    email.ImapSendError,
+                    email.ImapSyncStatus,
+                    email.ImapSyncStatusTimestamp,
+                    email.ImapSyncError,
+                    email.PopStatus,
+                    email.PopStatusTimestamp,
+                    email.PopError
                 } : new
                 {
                     email.Email,
