@@ -21,9 +21,9 @@ public sealed class UserEmailSettingsRepository : RepositoryBase,
 
         // The statement inserts a row only when the (UserId, UserEmailId) pair is missing, then
         // always sets Json on that pair, so a repeat call just replaces the JSON. The returned Id
-        // is picked by UserId alone.
+        // is picked by the (UserId, UserEmailId) pair.
         string sql =
-            " INSERT INTO public.\"UserEmailSettings\"  (\"Json\" ,\"UserId\",\"UserEmailId\") SELECT :Json,:UserId,:UserEmailId WHERE NOT EXISTS(SELECT \"Id\" FROM public.\"UserEmailSettings\" AS c  WHERE c.\"UserId\"=:UserId AND c.\"UserEmailId\"=:UserEmailId); UPDATE public.\"UserEmailSettings\"  SET \"Json\"=:Json  WHERE \"UserId\"=:UserId AND \"UserEmailId\"=:UserEmailId;  SELECT \"Id\" FROM public.\"UserEmailSettings\" AS c   WHERE c.\"UserId\"=:UserId;";
+            " INSERT INTO public.\"UserEmailSettings\"  (\"Json\" ,\"UserId\",\"UserEmailId\") SELECT :Json,:UserId,:UserEmailId WHERE NOT EXISTS(SELECT \"Id\" FROM public.\"UserEmailSettings\" AS c  WHERE c.\"UserId\"=:UserId AND c.\"UserEmailId\"=:UserEmailId); UPDATE public.\"UserEmailSettings\"  SET \"Json\"=:Json  WHERE \"UserId\"=:UserId AND \"UserEmailId\"=:UserEmailId;  SELECT \"Id\" FROM public.\"UserEmailSettings\" AS c   WHERE c.\"UserId\"=:UserId AND c.\"UserEmailId\"=:UserEmailId;";
 
         // The item is bound directly, so its property names must match the :Json, :UserId and
         // :UserEmailId placeholders.
