@@ -89,15 +89,14 @@ public sealed class EventCategoryRepository : RepositoryBase, IEventCategoryRepo
     }
 
     /// <summary>
-    /// Resets the category on events to 0 even when the delete matched nothing, so events pointing
-    /// to another user's category id are also cleared.
+    /// Resets the category on events to 0 only when the category belongs to the given user.
     /// </summary>
     public void Delete(long categoryId, long userId)
     {
         const string query =
-            @"DELETE FROM public.""EventCategories"" WHERE ""Id""=:id AND ""UserId""=:userId;
-UPDATE public.""EventDetails"" SET ""CategoryId""=0 WHERE ""CategoryId""=:id;
-UPDATE public.""EventCustomization"" SET ""CategoryId""=0 WHERE ""CategoryId""=:id;
+            @"UPDATE public.""EventDetails"" SET ""CategoryId""=0 WHERE ""CategoryId""=:id AND EXISTS(SELECT 1 FROM public.""EventCategories"" WHERE ""Id""=:id AND ""UserId""=:userId);
+UPDATE public.""EventCustomization"" SET ""CategoryId""=0 WHERE ""CategoryId""=:id AND EXISTS(SELECT 1 FROM public.""EventCategories"" WHERE ""Id""=:id AND ""UserId""=:userId);
+DELETE FROM public.""EventCategories"" WHERE ""Id""=:id AND ""UserId""=:userId;
 ";
         var param = new { id = categoryId, userId = userId };
         using var con = GetConnection();
