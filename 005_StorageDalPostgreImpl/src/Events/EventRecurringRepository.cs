@@ -21,11 +21,11 @@ public sealed class EventRecurringRepository : RepositoryBase, IEventRecurringRe
 	/// <inheritdoc />
 	public EventRecurring? Get(long eventId, ISessionContext? sessionContext = null)
 	{
-		// eventId is matched against the rule's own "Id"; Id and Count-related fields that are not
+		// eventId is matched against the rule's own "Id"; fields that are not
 		// selected keep their defaults.
 		using var connection = GetConnection(sessionContext);
 		return connection.QueryFirstOrDefault<EventRecurring>(
-			" SELECT \"StartDate\",\"EndDate\" " +
+			" SELECT \"Id\",\"StartDate\",\"EndDate\" " +
 			",\"Interval\" " +
 			",\"Hours\",\"Minutes\",\"Seconds\" " +
 			",\"DayNumber\" " +
