@@ -39,10 +39,10 @@ namespace Storage.Dal.Postgre.Impl.Federation
         public async Task<FederationServerEntity?> GetSelfAsync(
             CancellationToken cancellationToken = default)
         {
-            // Without ORDER BY, which self row returns is not fixed when more than one exists.
+            // The node-scoped self row (null LinkedCustomerId) is preferred, then the lowest Id.
             // QuerySingleOrDefault returns null when there is none.
             const string sql = "SELECT " + ColumnList + " FROM public.\"FederationServers\" " +
-                               "WHERE \"IsSelf\" = true LIMIT 1;";
+                               "WHERE \"IsSelf\" = true ORDER BY \"LinkedCustomerId\" NULLS FIRST, \"Id\" LIMIT 1;";
             using var cn = await GetConnectionAsync(cancellationToken).ConfigureAwait(false);
             return await cn.QuerySingleOrDefaultAsync<FederationServerEntity>(
                 new CommandDefinition(sql, cancellationToken: cancellationToken)).ConfigureAwait(false);
