@@ -542,7 +542,7 @@ select ""Id"", ""Hash"" from ins;");
 			{
 				if (request.SharedToMe)
 				{
-					string roleIds = string.Join(",", request.User.Roles.Select(x => x.Id));
+					string roleIds = request.User.Roles.Any() ? string.Join(",", request.User.Roles.Select(x => x.Id)) : "NULL";
 					p.Add(":entityType", 3);
 					where.Add("entity.\"Id\" IN \r\n\t(SELECT DISTINCT ua.\"EntityId\" FROM public.\"UserAccessRights\" AS ua \r\n\t WHERE ua.\"UserId\" = :OwnerId AND ua.\"EntityType\"=:entityType  AND ua.\"Type\">=-4096  \r\n\t AND NOT EXISTS (SELECT 1 FROM public.\"UserAccessExcludes\" AS uae WHERE uae.\"EntityId\" = ua.\"EntityId\" AND uae.\"UserId\" = :OwnerId AND uae.\"EntityType\" = :entityType)UNION SELECT DISTINCT ra.\"EntityId\" FROM public.\"RoleAccessRights\" AS ra  WHERE ra.\"RoleId\" IN(" + roleIds + ") AND ra.\"EntityType\"=:entityType AND ra.\"Type\">=-4096 AND NOT EXISTS (SELECT 1 FROM public.\"UserAccessExcludes\" AS uae3 WHERE uae3.\"EntityId\" = ra.\"EntityId\" AND uae3.\"UserId\" = :OwnerId AND uae3.\"EntityType\" = :entityType)) AND (entity.\"ParentId\" IS NULL \r\n\t OR  (NOT EXISTS(SELECT ra2.\"EntityId\"    FROM public.\"RoleAccessRights\" AS ra2    WHERE ra2.\"EntityId\"=entity.\"ParentId\"    AND ra2.\"RoleId\" IN(" + roleIds + ")   AND ra2.\"EntityType\"=:entityType   AND ra2.\"Type\">=-4096)\r\n\tAND  NOT EXISTS(SELECT ua2.\"EntityId\"    FROM public.\"UserAccessRights\" AS ua2    WHERE ua2.\"EntityId\"=entity.\"ParentId\"    AND ua2.\"UserId\"=:OwnerId   AND ua2.\"EntityType\"=:entityType   AND ua2.\"Type\">=-4096)))");
 					if (!request.IncludeHidden)
