@@ -774,7 +774,7 @@ public sealed class DocumentRepository(IConnectionProvider connectionProvider)
 		if (request.OwnerId != null)
 		{
 			p.Add(":ownerId", request.OwnerId);
-			conditions.Add("f.\"OwnerId\" = :ownerId");
+			conditions.Add("entity.\"OwnerId\" = :ownerId");
 		}
 		else
 		{
@@ -798,7 +798,7 @@ public sealed class DocumentRepository(IConnectionProvider connectionProvider)
 
 		using (var connection = GetConnection())
 		{
-			var sql = string.Format(CultureInfo.InvariantCulture, "SELECT COUNT(entity.\"Id\") as TotalCount,d.\"Id\", COUNT(entity2.\"Id\") "
+			var sql = string.Format(CultureInfo.InvariantCulture, "SELECT COUNT(DISTINCT entity.\"Id\") as TotalCount,d.\"Id\", COUNT(DISTINCT entity2.\"Id\") "
 			                                                      + "FROM public.\"DocumentDirectories\" AS d "
 			                                                      + " LEFT JOIN public.\"Documents\" AS entity "
 			                                                      + " ON entity.\"DirectoryId\" = d.\"Id\" "

@@ -1657,8 +1657,8 @@ namespace Storage.Dal.Postgre.Impl.Files
 				: string.Empty;
 
 			var sqlQuery =
-				"SELECT COUNT(entity.\"Id\") as TotalCount,d.\"Id\"," +
-				" COUNT(entity2.\"Id\") as \"ReadCount\" " +
+				"SELECT COUNT(DISTINCT entity.\"Id\") as TotalCount,d.\"Id\"," +
+				" COUNT(DISTINCT entity2.\"Id\") as \"ReadCount\" " +
 				" FROM public.\"DocumentDirectories\" AS d " +
 				" " +
 				"LEFT JOIN public.\"Documents\" AS entity " +
