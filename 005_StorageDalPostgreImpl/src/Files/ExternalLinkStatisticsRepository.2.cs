@@ -308,8 +308,8 @@ COALESCE(file."Timestamp", doc."Date", docdir."Date") AS "ModifiedDate",
 			var (where, parameters) = ExternalLinkStatisticsConditionsBuilder.Build(request, customerIds);
 
 			where.Add(isExists
-				? "sl.\"Password\" IS NOT NULL"
-				: "sl.\"Password\" IS NULL");
+				? "(sl.\"Password\" IS NOT NULL AND sl.\"Password\" <> '')"
+				: "(sl.\"Password\" IS NULL OR sl.\"Password\" = '')");
 
 			var sql = "SELECT COUNT(*) as Value " +
 				$"{FromTables}" +

@@ -275,7 +275,9 @@ public sealed class ExternalLinkStatisticsRepository
 
         var (conditions, parameters) = ExternalLinkStatisticsConditionsBuilder.Build(request, allowedCustomerIds);
 
-        conditions.Add(isExists ? "sl.\"Password\" IS NOT NULL" : "sl.\"Password\" IS NULL");
+        conditions.Add(isExists
+            ? "(sl.\"Password\" IS NOT NULL AND sl.\"Password\" <> '')"
+            : "(sl.\"Password\" IS NULL OR sl.\"Password\" = '')");
 
         var sql = "SELECT COUNT(*) as Value " + FromTables +
                   SqlHelper.GetWhere(conditions, " AND ") + " ORDER BY Value DESC";
