@@ -42,6 +42,9 @@ public sealed class FileRepository : RepositoryBase, IFileRepository
     /// <param name="userId">Id юзера</param>
     public void UpdateOwners(List<long> ids, long userId)
     {
+        if (ids is { Count: 0 })
+            return;
+
         var query = $@"UPDATE public.""Files"" SET ""OwnerId""=:userId
 	  WHERE ""Id"" IN ({string.Join(",", ids)});";
         var param = new { userId };
@@ -112,7 +115,7 @@ public sealed class FileRepository : RepositoryBase, IFileRepository
         var where = SqlHelper.GetWhere(conditions, " AND ");
         
         var query = $@"SELECT  f.""Id"" ,f.""Name"" ,f.""Status"" ,f.""MimeType"" ,f.""Json"" ,f.""Size"" ,f.""Description"" ,f.""OwnerId"" ," +
-                    $@"f.""ExternalId"" ,f.""Timestamp"",f.""AccessModifier"",f.""DirectoryId"",f.""IsEncrypted"",f.""IsLocal"" " +
+                    $@"f.""ExternalId"" ,f.""Timestamp"",f.""AccessModifier"",f.""DirectoryId"",f.""StorageId"",f.""IsEncrypted"",f.""IsLocal"" " +
                     $@"FROM public.""Files"" as f  {joins} {where} ORDER BY {field} {order} {limit}";
 
         using var connection = await GetConnectionAsync().ConfigureAwait(false);
@@ -140,6 +143,7 @@ public sealed class FileRepository : RepositoryBase, IFileRepository
 				  ,f.""Timestamp""
 				  ,f.""AccessModifier""
 				  ,f.""DirectoryId""
+				  ,f.""StorageId""
 				  ,f.""IsEncrypted""
 				  ,f.""IsLocal""
 			FROM public.""Files"" f
@@ -173,13 +177,13 @@ public sealed class FileRepository : RepositoryBase, IFileRepository
         if (options.Ids is not null && options.Ids.Count > 0)
         {
             var ids = string.Join(",", options.Ids);
-            conditions.Add($@"""Id"" IN ({ids})");
+            conditions.Add($@"f.""Id"" IN ({ids})");
         }
 
         if (!string.IsNullOrWhiteSpace(options.Query))
         {
             param.Add(":query", $"%{options.Query}%");
-            conditions.Add(@"(""Name"" LIKE :query OR ""Description"" LIKE :query)");
+            conditions.Add(@"(f.""Name"" LIKE :query OR f.""Description"" LIKE :query)");
         }
         
         return conditions;
@@ -194,7 +198,7 @@ public sealed class FileRepository : RepositoryBase, IFileRepository
 
         var where = SqlHelper.GetWhere(conditions, " AND ");
 
-        var query = @$"SELECT COUNT(""F"".""Id"") FROM public.""Files"" AS ""F""  {where}";
+        var query = @$"SELECT COUNT(f.""Id"") FROM public.""Files"" AS f  {where}";
 
         const CommandType type = CommandType.Text;
         using var connection = await GetConnectionAsync().ConfigureAwait(false);
