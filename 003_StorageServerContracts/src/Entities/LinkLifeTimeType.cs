@@ -25,8 +25,8 @@ namespace Storage.Server.Contracts.Entities
         /// <summary> The same as OneHour </summary>
         Hour = OneHour,
 
-        /// <summary> A lifetime of another version that the repositories of 005/011 count as expired once read (CheckLink),
-        /// as they do NearDelete; a value of its own (as Unlimited it made every unlimited link expire on its first read) </summary>
+        /// <summary> A lifetime of another version that never expires by lifetime (CheckLink of 005/011);
+        /// a value of its own (as Unlimited it made every unlimited link expire on its first read) </summary>
         Permanent = 36,
 
         /// <summary> Marked for deletion; the next free number after DsSingleCall </summary>

@@ -160,8 +160,9 @@ public sealed class LinkItemRepository : RepositoryBase, ILinkItemRepository
         {
             switch (item.LifeTime)
             {
-                // Permanent and NearDelete are treated as expired as soon as they are read.
+                // Permanent never expires by lifetime; NearDelete is treated as expired as soon as it is read.
                 case LinkLifeTimeType.Permanent:
+                    break;
                 case LinkLifeTimeType.NearDelete:
                     expired = true;
                     break;

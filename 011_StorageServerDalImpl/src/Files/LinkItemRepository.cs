@@ -178,6 +178,7 @@ namespace Storage.Server.Dal.Impl.Files
             switch (item.LifeTime)
             {
                 case LinkLifeTimeType.Permanent:
+                    break;
                 case LinkLifeTimeType.NearDelete:
                     expired = true;
                     break;
