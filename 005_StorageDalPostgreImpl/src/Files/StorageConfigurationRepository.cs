@@ -269,9 +269,13 @@ public sealed class StorageConfigurationRepository
     /// </summary>
     public bool Delete(long storageConfigId)
     {
-        // This throws NullReferenceException when no row has the Id, because the lookup returns
-        // null.
+        // The lookup returns null when no row has the Id; nothing is deleted then and the result
+        // is false.
         StorageConfiguration storageConfig = GetStorageConfigurationById(storageConfigId);
+        if (storageConfig == null)
+        {
+            return false;
+        }
         if (storageConfig.Name == "default")
         {
             throw new ApiException(ApiStatusCode.BusinessLogicError, "Default storage can not be deleted.");
