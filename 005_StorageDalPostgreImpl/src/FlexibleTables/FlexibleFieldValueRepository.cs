@@ -18,6 +18,8 @@ namespace Storage.Dal.Postgre.Impl.FlexibleTables
 
         public List<FlexibleFieldValue> GetByIds(List<long> entityIds)
         {
+            if (entityIds.Count == 0)
+                return new List<FlexibleFieldValue>();
             string query = @"SELECT ""Id"",""TableId"",""FieldId"",""EntityId"",""Value"" FROM public.""FlexibleFieldString"" WHERE ""EntityId"" IN (" + string.Join(",", entityIds) + ");";
             using var cn = GetConnection();
             var res = cn.Query<FlexibleFieldValue>(query, commandType: CommandType.Text).ToList();
