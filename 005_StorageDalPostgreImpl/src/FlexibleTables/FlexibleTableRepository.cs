@@ -89,8 +89,8 @@ namespace Storage.Dal.Postgre.Impl.FlexibleTables
             // rights never duplicate a table in the result.
             var usersAccessJoin = $@"LEFT JOIN LATERAL (
             SELECT 1 as has_access
-            FROM public.""UserAccessRights"" uar
-            JOIN public.""ProjectFlexibleTableLinks"" link ON link.""ProjectId"" = uar.""EntityId""
+            FROM public.""ProjectFlexibleTableLinks"" link
+            LEFT JOIN public.""UserAccessRights"" uar ON link.""ProjectId"" = uar.""EntityId"" AND uar.""UserId"" = :UserId AND uar.""EntityType"" = {(int) EntityTypes.Project}
             LEFT JOIN public.""Projects"" p ON p.""Id"" = link.""ProjectId""
             where link.""TableId"" = ft.""Id"" AND (p.""OwnerId"" = :UserId OR uar.""EntityId"" IS NOT NULL)
             LIMIT 1
