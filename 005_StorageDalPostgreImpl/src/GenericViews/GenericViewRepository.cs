@@ -41,6 +41,10 @@ namespace Storage.Dal.Postgre.Impl.GenericViews
             if (item.Id == 0)
             {
                 item.Id = cn.ExecuteScalar<long>(@"INSERT INTO public.""GenericViews"" (""Hash"" ,""Type"" ,""EntityId"" ,""OwnerId"" ,""Value"" ,""EntityType"")  SELECT :Hash,:Type,:EntityId,:OwnerId,:Value ,:EntityType WHERE NOT EXISTS(SELECT ""EntityId"" FROM public.""GenericViews"" gv where gv.""Hash""=:Hash) RETURNING ""Id"";", param, commandType: CommandType.Text);
+                if (item.Id == 0)
+                {
+                    item.Id = cn.ExecuteScalar<long>(@"UPDATE public.""GenericViews"" SET ""Value""=:Value WHERE ""Hash""=:Hash RETURNING ""Id"";", param, commandType: CommandType.Text);
+                }
             }
             else
             {
