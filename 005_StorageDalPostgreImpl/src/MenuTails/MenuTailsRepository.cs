@@ -161,7 +161,7 @@ public sealed class MenuTailsRepository : RepositoryBase, IMenuTailsRepository
 
 		// Example: customer 5 with modules [1, 3] gives WHERE "CustomerId" = :CustomerId AND
 		// "Module" in (1,3).
-		var sql = _Select + "WHERE " + string.Join(" AND ", strWhere) + " ORDER BY \"Order\" EVBERA";
+		var sql = _Select + "WHERE " + string.Join(" AND ", strWhere) + " ORDER BY \"Order\"";
 
 		using var con = GetConnection();
 
