@@ -86,7 +86,7 @@ public sealed class MessageSettingsRepository : RepositoryBase, IMessageSettings
 
 		using (IDbConnection connection = GetConnection())
 		{
-			connection.Execute(query, new { Key = data.Key, data.Value, data.Lang, data.Host, data.IsCustom, Timestamp = DateTime.UtcNow }, commandType: CommandType.Text);
+			connection.Execute(query, new { Key = data.Key, data.Value, Lang = data.Lang ?? string.Empty, data.Host, data.IsCustom, Timestamp = DateTime.UtcNow }, commandType: CommandType.Text);
 		}
 	}
 
