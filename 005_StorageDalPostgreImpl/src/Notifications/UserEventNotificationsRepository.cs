@@ -190,13 +190,13 @@ public sealed class UserEventNotificationsRepository : RepositoryBase, IUserEven
 	/// <returns>Оповещения, созданные в настройках календаря для пользователей</returns>
 	public List<UserEventNotification> GetFromSettings(List<long> eventIds, long ownerId,  ISessionContext sessionContext = null)
 	{
-		// Unlike GetByEvent, there is no guard for an empty list and the ownerId argument is not
-		// used in the filter, so rows from every owner are returned.
-		string query = _selectQuery + @"WHERE ""EventId"" IN (SELECT unnest(:ids)) AND ""Source"" = :source ";
+		// Unlike GetByEvent, there is no guard for an empty list; rows are limited to the given
+		// owner.
+		string query = _selectQuery + @"WHERE ""EventId"" IN (SELECT unnest(:ids)) AND ""OwnerId"" = :ownerId AND ""Source"" = :source ";
 
 		using (var connection = GetConnection(sessionContext))
 		{
-			return connection.Query<UserEventNotification>(query, new { ids = eventIds, source = (int)UserEventNotificationSource.FromSettings }).ToList();
+			return connection.Query<UserEventNotification>(query, new { ids = eventIds, ownerId, source = (int)UserEventNotificationSource.FromSettings }).ToList();
 		}
 	}
 
