@@ -45,7 +45,7 @@ namespace Storage.Dal.Postgre.Impl.Profile
 				// Wraps the text in % so ILIKE matches it anywhere, case-insensitively; "ann"
 				// becomes "%ann%".
 				query = "%" + request.Query + "%";
-				conditions.Add(@"(u.""Login"" ILIKE :query OR u.""Name"" ILIKE :query OR u.""Login"" ILIKE :query OR u.""ContactId"" IN (SELECT ""Id"" FROM public.""Contacts"" c WHERE c.""FullName"" ILIKE :query OR c.""Email"" ILIKE :query OR c.""PhoneNumber"" ILIKE :query))");
+				conditions.Add(@"(u.""Login"" ILIKE :query OR u.""Name"" ILIKE :query OR u.""Login"" ILIKE :query OR u.""ContactId"" IN (SELECT ""Id"" FROM public.""Contacts"" c WHERE c.""FullName"" ILIKE :query OR c.""Email"" ILIKE :query OR c.""PhoneNumber"" ILIKE :query) OR u.""Id"" IN (SELECT ""UserId"" FROM public.""UserEmails"" WHERE ""Email"" ilike :query ))");
 			}
 			// The count joins quotas through um."QuotaId" while GetList joins them through
 			// qr."QuotaId", and it has no Customers join, so counts may differ from the list.
@@ -165,7 +165,7 @@ namespace Storage.Dal.Postgre.Impl.Profile
 					break;
 				case ProfileSortField.CustomerName:
 					// Only the unsearched query keeps the "ct" alias in scope; inside "a" the
-					// select list shows no Title column.
+					// Title column comes from the select list.
 					orderFileld = string.IsNullOrWhiteSpace(request.Query) ? @"ct.""Title""" : @"a.""Title""";
 					break;
 			}
@@ -181,7 +181,7 @@ namespace Storage.Dal.Postgre.Impl.Profile
 				}
 			}
 
-			string sqlUser = $@"SELECT u.""Id"", u.""CustomerId"", u.""ContactId"", u.""Login"", u.""Name"", u.""LoginDate"", c.""FirstName"", c.""Surname"", c.""MiddleName"", c.""Email"", u.""Type"", c.""Json"", u.""Status"", c.""FullName"",c.""BirthDate"", c.""PhoneNumber"", c.""AddressId"" , u.""Timestamp"" as DateOfCreate, q.""Name"" as QuotaName, q.""Size"" as QuotaSize,um.""UsedMemory"",c.""IsConfirmed"", u.""PhotoId"" 
+			string sqlUser = $@"SELECT u.""Id"", u.""CustomerId"", u.""ContactId"", u.""Login"", u.""Name"", u.""LoginDate"", c.""FirstName"", c.""Surname"", c.""MiddleName"", c.""Email"", u.""Type"", c.""Json"", u.""Status"", c.""FullName"",c.""BirthDate"", c.""PhoneNumber"", c.""AddressId"" , u.""Timestamp"" as DateOfCreate, q.""Name"" as QuotaName, q.""Size"" as QuotaSize,um.""UsedMemory"",c.""IsConfirmed"", u.""PhotoId"", ct.""Title"" 
 			FROM public.""Users"" u 
 			INNER JOIN public.""Contacts"" c ON c.""Id""= u.""ContactId""  
 			INNER JOIN public.""Customers"" ct ON ct.""Id"" = u.""CustomerId""  
