@@ -100,10 +100,10 @@ public sealed class ProjectFlexibleTableLinkRepository : RepositoryBase, IProjec
         ArgumentNullException.ThrowIfNull(item, nameof(item));
         string whereUpdate = @"WHERE ""Id""= :Id";
         string insert = @"INSERT INTO public.""ProjectFlexibleTableLinks"" (""ProjectId"",""TableId"",""OwnerId"",""AccessType"", ""Order"") SELECT :ProjectId, :TableId, :OwnerId, :AccessType, :Order RETURNING ""Id"";";
-        // OwnerId and Order are not written by the update; Order is used only by the shift step
+        // OwnerId is not written by the update; Order is written by it after the shift step
         // before it.
         string update = @$"UPDATE public.""ProjectFlexibleTableLinks"" " +
-            @$"SET ""ProjectId""= :ProjectId, ""TableId""= :TableId, ""AccessType""= :AccessType  {whereUpdate} " +
+            @$"SET ""ProjectId""= :ProjectId, ""TableId""= :TableId, ""AccessType""= :AccessType, ""Order""= :Order  {whereUpdate} " +
             @$"RETURNING ""Id"";";
         var obj = new { item.Id, item.ProjectId, item.TableId, item.OwnerId, AccessType = (int)item.AccessType, item.Order };
         using (System.Data.IDbConnection c = GetConnection())
@@ -118,7 +118,7 @@ public sealed class ProjectFlexibleTableLinkRepository : RepositoryBase, IProjec
             else
             {
                 // The shift also moves this link itself if its current order is at or after Order,
-                // and its order is not reset afterwards.
+                // and the update then sets its order to Order.
                 c.Execute(@"UPDATE public.""ProjectFlexibleTableLinks"" SET ""Order"" = ""Order"" + 1 where ""ProjectId"" = :ProjectId and ""Order"" >= :Order; " + update, obj, commandType: System.Data.CommandType.Text);
             }
         }
@@ -127,14 +127,14 @@ public sealed class ProjectFlexibleTableLinkRepository : RepositoryBase, IProjec
 
     /// <summary>
     /// Opens a gap at order in the project, then assigns that order by table id. The second
-    /// statement matches the table id in every project.
+    /// statement matches the table id within that project.
     /// </summary>
     public void UpdateOrder(long projectId, long tableId, long order)
     {
         var obj = new { TableId = tableId, ProjectId = projectId, Order = order };
         using (System.Data.IDbConnection c = GetConnection())
         {
-            c.Execute(@"UPDATE public.""ProjectFlexibleTableLinks"" SET ""Order"" = ""Order"" + 1 where ""ProjectId"" = :ProjectId and ""Order"" >= :Order; UPDATE public.""ProjectFlexibleTableLinks"" set ""Order"" = :Order WHERE ""TableId""=:TableId;", obj);
+            c.Execute(@"UPDATE public.""ProjectFlexibleTableLinks"" SET ""Order"" = ""Order"" + 1 where ""ProjectId"" = :ProjectId and ""Order"" >= :Order; UPDATE public.""ProjectFlexibleTableLinks"" set ""Order"" = :Order WHERE ""TableId""=:TableId and ""ProjectId"" = :ProjectId;", obj);
         }
     }
 
