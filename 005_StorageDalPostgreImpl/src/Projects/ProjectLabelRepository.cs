@@ -30,8 +30,13 @@ public sealed class ProjectLabelRepository : RepositoryBase, IProjectLabelReposi
 
 	public ICollection<ProjectLabelEntity> GetByIds(ICollection<long> ids)
 	{
-		// Ids are joined straight into the SQL text. An empty collection yields "IN ()", which the
-		// database rejects.
+		// Ids are joined straight into the SQL text. An empty collection returns early, so no
+		// empty IN list is built.
+		if (!ids.FastAny())
+		{
+			return new List<ProjectLabelEntity>(0);
+		}
+
 		var sql = Select + @" WHERE ""Id"" IN (" + string.Join(",", ids) + ")";
 		using var conn = GetConnection();
 		return conn.Query<ProjectLabelEntity>(sql, buffered: true, commandType: CommandType.Text).ToList();
@@ -197,7 +202,12 @@ public sealed class ProjectLabelRepository : RepositoryBase, IProjectLabelReposi
 
 	public List<ProjectLabelEntity> GetByProject(long projectId, ICollection<long> labelIds)
 	{
-		// There is no empty check here, so an empty labelIds builds "IN ()" and the query fails.
+		// Returning early avoids building an empty IN list.
+		if (!labelIds.FastAny())
+		{
+			return new List<ProjectLabelEntity>(0);
+		}
+
 		var where = SqlHelper.GetWhere(new List<string> { @"""Id"" IN (" + string.Join(",", labelIds) + ")", @"""ProjectId"" = :projectId" }, " AND ");
 		var sql = @"SELECT ""Id"",""ProjectId"",""Color"",""Name"",""OwnerId"",""Order"" FROM public.""ProjectLabels"" " + where;
 		using var conn = GetConnection();
