@@ -373,6 +373,8 @@ public sealed class ProjectRepository : RepositoryBase, IProjectRepository
 	public List<ProjectStatusType> GetStatusTypes(ICollection<long> entityIds, EntityTypes entityType,
 		bool isDeleted = false, bool isDefault = false, int? type = default)
 	{
+		if (!entityIds.FastAny()) return new List<ProjectStatusType>();
+
 		var entityIdsStr = string.Join(",", entityIds);
 		var whereRaw = new List<string>();
 		whereRaw.Add($@"""EntityId"" in ({entityIdsStr})");
