@@ -72,7 +72,8 @@ namespace Storage.Dal.Postgre.Impl.Projects
                 item.TaskId,
                 item.ProjectId,
                 item.OwnerId,
-                item.UserId
+                item.UserId,
+                Timestamp = DateTime.UtcNow
             };
 
             using var conn = GetConnection();
