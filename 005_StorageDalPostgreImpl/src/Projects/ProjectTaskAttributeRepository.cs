@@ -221,7 +221,9 @@ public sealed class ProjectTaskAttributeRepository : RepositoryBase, IProjectTas
                     "INSERT INTO public.\"ProjectAttributeLinks\"(\"ProjectId\",\"AttributeId\",\"Values\",\"ImageId\",\"Order\") " +
                     " SELECT :ProjectId,:AttributeId,:Values,:ImageId,:Order " +
                     " where NOT EXISTS(SELECT \"Id\" FROM public.\"ProjectAttributeLinks\" " +
-                    " WHERE \"ProjectId\"=:ProjectId AND \"AttributeId\"=:AttributeId) RETURNING \"Id\"; ",
+                    " WHERE \"ProjectId\"=:ProjectId AND \"AttributeId\"=:AttributeId); " +
+                    "SELECT \"Id\" FROM public.\"ProjectAttributeLinks\" " +
+                    " WHERE \"ProjectId\"=:ProjectId AND \"AttributeId\"=:AttributeId; ",
                     p);
             }
             else
@@ -269,9 +271,9 @@ public sealed class ProjectTaskAttributeRepository : RepositoryBase, IProjectTas
 
     public List<ProjectTaskAttributeValue> GetTaskAttributeValuesByAttributeId(long attributeId)
     {
-        // SELECT * over a three-table join. Columns that share a name, such as Id, come from more
-        // than one table, and Dapper maps them by name onto the result.
-        var sql = $"SELECT * FROM public.\"ProjectTaskAttributeValues\" pav" +
+        // Explicit columns over a three-table join, so names such as Id come from one table only
+        // before Dapper maps them by name onto the result.
+        var sql = $"SELECT pav.\"Id\",pav.\"Value\",pav.\"AttributeId\",pav.\"TaskId\",pa.\"Name\",pa.\"ValueType\",pa.\"Type\" FROM public.\"ProjectTaskAttributeValues\" pav" +
                   $" INNER JOIN public.\"ProjectAttributes\" pa ON pa.\"Id\"=pav.\"AttributeId\" " +
                   $" LEFT JOIN public.\"FlexibleTables\" ft ON pa.\"Type\" = {(int)ProjectAttributeType.FlexibleField} AND ft.\"Id\"::text = pa.\"Name\" " +
                   $" WHERE (pa.\"Type\" != {(int)ProjectAttributeType.FlexibleField} OR (pa.\"Type\" = {(int)ProjectAttributeType.FlexibleField} " + 
