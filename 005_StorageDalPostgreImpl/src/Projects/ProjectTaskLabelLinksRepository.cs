@@ -140,11 +140,11 @@ public sealed class ProjectTaskLabelLinksRepository(
         var where = SqlHelper.GetWhere([@$"""LabelId"" IN ("+string.Join(",",labelIds)+")", $@"""EntityType"" = {(int)type}"], " AND ");
         // Finds every task carrying at least one of the given labels, then returns all labels of
         // those tasks, not only the matching ones. For example, labels [5] with a task linked to 3
-        // and 5 yields {task: [3, 5]}. The outer query does not filter by EntityType, so the
-        // aggregated labels cover links of every type for that EntityId.
+        // and 5 yields {task: [3, 5]}. The outer query also filters by EntityType, so the
+        // aggregated labels cover only links of the requested type for that EntityId.
         var fullQuery = $@"SELECT ""EntityId"", ARRAY_AGG(""LabelId"" ORDER BY ""LabelId"") AS ""LabelIds"" " +
                         $@"FROM public.""ProjectTaskLabelLinks"" " +
-                        $@"where ""EntityId"" in ( " +
+                        $@"where ""EntityType"" = {(int)type} and ""EntityId"" in ( " +
                         $@"select distinct ""EntityId"" from public.""ProjectTaskLabelLinks"" {where}) " +
                         $@"GROUP BY ""EntityId"";";
 
