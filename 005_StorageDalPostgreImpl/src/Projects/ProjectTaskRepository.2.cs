@@ -641,7 +641,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
                     case "tag":
                         {
                             field = "ptl.\"LabelId\"";
-                            join = $"left join public.\"ProjectTaskLabelLinks\" ptl on ptl.\"EntityId\" = entity.\"Id\" and ptl.\"EntityType\" = {(int)EntityTypes.ProjectTask}";
+                            join = $"{join} left join public.\"ProjectTaskLabelLinks\" ptl on ptl.\"EntityId\" = entity.\"Id\" and ptl.\"EntityType\" = {(int)EntityTypes.ProjectTask}";
                             break;
                         }
                     case "performer":
@@ -667,7 +667,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
             if (request.IncludeHasChildrenExecute.GetValueOrDefault())
             {
                 var hasChildsSubQuery =
-                    " EXISTS (SELECT 1 FROM public.\"ProjectTasks\" c  "+where.Replace("entity.","c.") +" AND c.\"ParentId\" = entity.\"Id\") AS \"HasChildren\" ";
+                    " EXISTS (SELECT 1 FROM public.\"ProjectTasks\" c  "+(string.IsNullOrWhiteSpace(where) ? " WHERE TRUE" : where.Replace("entity.","c.")) +" AND c.\"ParentId\" = entity.\"Id\") AS \"HasChildren\" ";
                 query1 = query1.Replace("entity.\"HasChildren\"", hasChildsSubQuery);
             }
             var query2 = request.Size > 0 ? $" LIMIT({request.Size}) " : string.Empty;
@@ -956,7 +956,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
                         }
                         case "readid":
                         {
-                            condition.Add(GetFieldCondition(additionalTaskFilter, @"entity.""ReadId"""));
+                            condition.Add(GetFieldCondition(additionalTaskFilter, @"ur.""Id"""));
                             break;
                         }
                         case "deleteuserid":
@@ -1204,7 +1204,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
         public List<ProjectTaskType> GetTypes(ProjectIdsRequest request)
         {
             ArgumentNullException.ThrowIfNull(request, nameof(request));
-            var condition = $@"""ProjectId"" IS NULL {(request.Ids.FastAny() ? @" OR ""ProjectId"" IN(SELECT unnest(:projectIds))" : string.Empty)} {(request.IsDeleted ? string.Empty : $@" AND ""IsDeleted"" = {request.IsDeleted}")} ";
+            var condition = $@"(""ProjectId"" IS NULL {(request.Ids.FastAny() ? @" OR ""ProjectId"" IN(SELECT unnest(:projectIds))" : string.Empty)}) {(request.IsDeleted ? string.Empty : $@" AND ""IsDeleted"" = {request.IsDeleted}")} ";
             var sql = SelectDistinctTypes + " WHERE " + condition + " ;";
             using (var connection = GetConnection())
             {

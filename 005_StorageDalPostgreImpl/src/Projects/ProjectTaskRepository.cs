@@ -209,6 +209,7 @@ namespace Storage.Dal.Postgre.Impl.Projects
 				case ProjectState.Open:
 				case ProjectState.Open2:
 					defaultState = ProjectState.Open2;
+					idsQuery += updateHasChildrenQuery;
 					break;
 				case ProjectState.Error:
 					defaultState = ProjectState.Error2;
@@ -499,8 +500,8 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 						break;
 					case "performer":
 						groupFieldName = "ptup.\"UserId\"";
-						// Only one extra join is kept. A later group, subgroup or sort choice
-						// replaces an earlier one.
+						// A later group, subgroup or performer sort choice replaces an earlier
+						// join. The tag sort join is added alongside it.
 						join = PerformerTaskUserJoin;
 						break;
 				}
@@ -554,7 +555,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 						break;
 					case "tag":
 						sortFieldName = "ptl.\"LabelId\"";
-						join = $"left join public.\"ProjectTaskLabelLinks\" ptl on ptl.\"EntityId\" = entity.\"Id\" and ptl.\"EntityType\" = {(int)EntityTypes.ProjectTask}";
+						join = $"{join} left join public.\"ProjectTaskLabelLinks\" ptl on ptl.\"EntityId\" = entity.\"Id\" and ptl.\"EntityType\" = {(int)EntityTypes.ProjectTask}";
 						break;
 					case "performer":
 						sortFieldName = "ptup.\"UserId\"";
@@ -586,7 +587,8 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 				// the outer query. The filters are reused by renaming the entity alias to c. Every
 				// "entity." in the condition is renamed, including those inside the filter
 				// subqueries.
-				var replaceVal = existsQuery + condition.Replace("entity.", "c.") + " AND c.\"ParentId\" = entity.\"Id\") AS \"HasChildren\" ";
+				var childCondition = string.IsNullOrWhiteSpace(condition) ? " WHERE TRUE" : condition.Replace("entity.", "c.");
+				var replaceVal = existsQuery + childCondition + " AND c.\"ParentId\" = entity.\"Id\") AS \"HasChildren\" ";
 				selectString = selectString.Replace("entity.\"HasChildren\"", replaceVal);
 			}
 			// Size and Offset apply only when positive. Zero or null returns all rows from the
@@ -837,7 +839,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 					"hasattributes" => GetFieldCondition(additionalTaskFilter, "entity.\"HasAttributes\"", TaskFilterValueKind.Bool, p, parameterName),
 					"hasattachments" => GetFieldCondition(additionalTaskFilter, "entity.\"HasAttachments\"", TaskFilterValueKind.Bool, p, parameterName),
 					"haschildren" => GetFieldCondition(additionalTaskFilter, "entity.\"HasChildren\"", TaskFilterValueKind.Bool, p, parameterName),
-					"readid" => GetFieldCondition(additionalTaskFilter, "entity.\"ReadId\"", TaskFilterValueKind.Number, p, parameterName),
+					"readid" => GetFieldCondition(additionalTaskFilter, "ur.\"Id\"", TaskFilterValueKind.Number, p, parameterName),
 					"deleteuserid" => GetFieldCondition(additionalTaskFilter, "entity.\"DeleteUserId\"", TaskFilterValueKind.Number, p, parameterName),
 					"performerid" => GetFieldCondition(additionalTaskFilter, "entity.\"PerformerId\"", TaskFilterValueKind.Number, p, parameterName),
 					"performerroleid" => GetFieldCondition(additionalTaskFilter, "entity.\"PerformerRoleId\"", TaskFilterValueKind.Number, p, parameterName),
@@ -1185,7 +1187,7 @@ WHERE ""Id"" = :Id AND ""Description"" = :OldDescription;";
 
 			// Default types are always included. The IsDeleted condition is added only when
 			// deleted types are not requested.
-			var condition = $@" ""ProjectId"" IS NULL {(request.Ids.FastAny() ? " OR \"ProjectId\" IN(SELECT unnest(:projectIds))" : string.Empty)} {(request.IsDeleted ? string.Empty : $" AND \"IsDeleted\" = {request.IsDeleted} ")} ";
+			var condition = $@" (""ProjectId"" IS NULL {(request.Ids.FastAny() ? " OR \"ProjectId\" IN(SELECT unnest(:projectIds))" : string.Empty)}) {(request.IsDeleted ? string.Empty : $" AND \"IsDeleted\" = {request.IsDeleted} ")} ";
 			var query = $@"{SelectDistinctTypes} WHERE {condition};";
 			using var conn = GetConnection();
 			return conn.Query<ProjectTaskType>(query, new { projectIds = request.Ids.ToArray() }).ToList();
