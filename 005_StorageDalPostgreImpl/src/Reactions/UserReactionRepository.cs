@@ -30,6 +30,7 @@ namespace Storage.Dal.Postgre.Impl.Reactions
                 throw new System.ArgumentNullException(nameof(ids));
             }
 
+            var previousTypes = new HashSet<int>();
             using (var connection = GetConnection())
             {
                 foreach (var id in ids)
@@ -54,6 +55,9 @@ namespace Storage.Dal.Postgre.Impl.Reactions
                         "    WHERE not Exists(SELECT \"Id\" FROM public.\"UserReactions\" uf " +
                         " WHERE uf.\"EntityId\"=:EntityId AND uf.\"EntityType\"=:EntityType AND uf.\"UserId\"=:UserId); " +
                         "UPDATE public.\"UserReactions\" SET \"Type\"=:Type WHERE \"EntityId\"=:EntityId AND \"EntityType\"=:EntityType AND \"UserId\"=:UserId;";
+                    previousTypes.UnionWith(connection.Query<int>(
+                        "SELECT \"Type\" FROM public.\"UserReactions\" WHERE \"EntityId\"=:EntityId AND \"EntityType\"=:EntityType AND \"UserId\"=:UserId;",
+                        request).Where(t => t != type));
                     // Each entity is its own statement on the shared connection, with no
                     // transaction. A failure partway leaves the earlier entities written and the
                     // counters not refreshed.
@@ -61,6 +65,10 @@ namespace Storage.Dal.Postgre.Impl.Reactions
                 }
             }
             UpdateMetrics(ids, entityType, type);
+            foreach (var previousType in previousTypes)
+            {
+                UpdateMetrics(ids, entityType, previousType);
+            }
         }
 
         /// <summary>
@@ -75,13 +83,12 @@ namespace Storage.Dal.Postgre.Impl.Reactions
             }
             foreach (var id in ids)
             { 
-                // Stays 1 until a grouped count for the requested type is found. It is not reset
-                // between groups, so a value found earlier carries into later ones.
-                var countValue = 1;
                 var entityIds = new List<long>() {id}; 
                 // Counts are grouped by type, so an entity with two reaction types yields two
                 // rows, and the loop below writes once per row.
                 var counts = CalcMetrics(entityIds, entityType);
+                // The recounted total for the requested type, or 0 when it has no reactions.
+                var countValue = counts.Where(c => c.Type == type).Sum(c => c.Count);
                 // If the entity has no reactions, for example after a removal, there are no rows
                 // and no counter is written.
                 foreach (var cc in counts)
@@ -90,17 +97,17 @@ namespace Storage.Dal.Postgre.Impl.Reactions
                     {
                         countValue = cc.Count;
                     }
-                    // Inserts a counter of 1 only when none exists for this entity, entity type
-                    // and type. An existing counter is left as is.
+                    // Inserts the recounted value only when no counter exists for this entity,
+                    // entity type and type, then sets the counter to that value.
                     var sql=
                         "INSERT INTO public.\"UserReactionMetrics\"(\"EntityId\",\"EntityType\",\"Type\",\"Count\") " +
-                        "SELECT :EntityId, :EntityType,:Type,1 " +
+                        "SELECT :EntityId, :EntityType,:Type,:count " +
                         " WHERE not Exists(SELECT uf.\"EntityId\" FROM public.\"UserReactionMetrics\" uf  " +
-                        "  WHERE uf.\"EntityId\"=:EntityId AND uf.\"EntityType\"=:EntityType AND uf.\"Type\"=:Type);";
-                    // A count above 1 switches to an update that sets the exact recounted value.
-                    // With a count of 3 the counter becomes 3, while a count of 1 only inserts a
-                    // missing row.
-                    if (countValue > 1)
+                        "  WHERE uf.\"EntityId\"=:EntityId AND uf.\"EntityType\"=:EntityType AND uf.\"Type\"=:Type); " +
+                        "UPDATE public.\"UserReactionMetrics\" SET \"Count\"=:count WHERE \"EntityId\"=:EntityId AND \"EntityType\"=:EntityType AND \"Type\"=:Type;";
+                    // A count of 0 switches to an update only, so an existing counter drops to 0
+                    // and no new row is inserted.
+                    if (countValue == 0)
                     {
                         sql =
                             "UPDATE public.\"UserReactionMetrics\" SET \"Count\"=:count WHERE \"EntityId\"=:EntityId AND " +
