@@ -148,7 +148,7 @@ namespace Storage.Dal.Postgre.Impl
         private static List<string> GetConditionRightsIds(this User user, EntityTypes entityTypes, string field = "entity.\"Id\"")
         {
             // Same access paths as GetConditionRightsExists but expressed as IN lists, and with no
-            // admin shortcut, ownership path or exclusion check.
+            // admin shortcut or ownership path.
             var condition = new List<string>();
             if (user != null)
             {
@@ -161,7 +161,7 @@ namespace Storage.Dal.Postgre.Impl
                     condition.Add($"entity.\"Id\" IN (" +
                         $"SELECT rar.\"EntityId\" " +
                         $"FROM public.\"RoleAccessRights\" AS rar " +
-                        $" WHERE rar.\"EntityId\"={field} AND rar.\"EntityType\"={(int)entityTypes} AND rar.\"RoleId\" IN ({roleIds}) AND rar.\"Type\">{-4096}" +
+                        $" WHERE rar.\"EntityId\"={field} AND rar.\"EntityType\"={(int)entityTypes} AND rar.\"RoleId\" IN ({roleIds}) AND rar.\"Type\">{-4096} AND NOT EXISTS (SELECT 1 FROM public.\"UserAccessExcludes\" uae WHERE uae.\"EntityId\" = rar.\"EntityId\" AND uae.\"UserId\" = {user.Id} AND uae.\"EntityType\" = {(int)entityTypes})" +
                         $")");
 
 
@@ -170,7 +170,7 @@ namespace Storage.Dal.Postgre.Impl
                 condition.Add($"entity.\"Id\" IN (" +
                         $"SELECT uar.\"EntityId\" " +
                         $"FROM public.\"UserAccessRights\" AS  uar " +
-                        $" WHERE uar.\"EntityId\"={field} AND uar.\"EntityType\"={(int)entityTypes} AND uar.\"UserId\"={user.Id} AND uar.\"Type\">{-4096}" +
+                        $" WHERE uar.\"EntityId\"={field} AND uar.\"EntityType\"={(int)entityTypes} AND uar.\"UserId\"={user.Id} AND uar.\"Type\">{-4096} AND NOT EXISTS (SELECT 1 FROM public.\"UserAccessExcludes\" uae WHERE uae.\"EntityId\" = uar.\"EntityId\" AND uae.\"UserId\" = {user.Id} AND uae.\"EntityType\" = {(int)entityTypes})" +
                         $")");
 
 
