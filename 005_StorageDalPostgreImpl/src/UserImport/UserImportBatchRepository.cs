@@ -87,11 +87,14 @@ SELECT (SELECT (data->>'QuotaId')::bigint FROM payload),""Id"",:userEntityType F
 			UserRow[] rows = users.Select((user, index) => new UserRow(index, user)).ToArray();
 			string json = JsonSerializer.Serialize(rows);
 			using IDbConnection db = GetConnection();
-			// One round trip inserts every contact and user. No explicit transaction is opened
-			// here, so the following setup command commits separately.
-			List<InsertedUser> inserted = db.Query<InsertedUser>(InsertUsersSql, new { json }).ToList();
-			// A count mismatch means some rows were dropped or duplicated by the value joins. Ids
-			// may already have been written to the database at this point.
+			if(db.State != ConnectionState.Open)
+				db.Open();
+			using IDbTransaction transaction = db.BeginTransaction();
+			// One round trip inserts every contact and user. The insert and the following setup
+			// command share one transaction and commit together.
+			List<InsertedUser> inserted = db.Query<InsertedUser>(InsertUsersSql, new { json }, transaction).ToList();
+			// A count mismatch means some rows were dropped or duplicated by the value joins. The
+			// uncommitted transaction is rolled back when it is disposed.
 			if(inserted.Count != rows.Length)
 				throw new InvalidOperationException("Не удалось пакетно создать всех пользователей импорта.");
 
@@ -110,12 +113,13 @@ SELECT (SELECT (data->>'QuotaId')::bigint FROM payload),""Id"",:userEntityType F
 			// shared folders and for the owner id.
 			int customerId = users.First().CustomerId;
 			List<DirectoryPattern> patterns = db.Query<DirectoryPattern>(
-				"SELECT \"Id\",\"Name\",\"Description\",\"Order\",\"Type\",\"IconId\" FROM public.\"DirectoryPatterns\" ORDER BY \"Order\"").ToList();
+				"SELECT \"Id\",\"Name\",\"Description\",\"Order\",\"Type\",\"IconId\" FROM public.\"DirectoryPatterns\" ORDER BY \"Order\"",
+				transaction: transaction).ToList();
 			// Shared folders for a customer are owned by the negated customer id. For example,
 			// customer 42 maps to owner -42.
 			HashSet<int> existingSharedTypes = db.Query<int>(
 				"SELECT \"Type\" FROM public.\"DocumentDirectories\" WHERE \"CustomerId\"=:customerId AND \"OwnerId\"=:ownerId",
-				new { customerId, ownerId = -customerId }).ToHashSet();
+				new { customerId, ownerId = -customerId }, transaction).ToHashSet();
 			// This must run after the ids are assigned above, because the folder rows use user.Id
 			// as author and owner.
 			IReadOnlyCollection<DirectoryRow> directories = CreateDirectories(users, patterns, customerId, existingSharedTypes);
@@ -131,7 +135,8 @@ SELECT (SELECT (data->>'QuotaId')::bigint FROM payload),""Id"",:userEntityType F
 			{
 				json = JsonSerializer.Serialize(setup),
 				userEntityType = 5
-			});
+			}, transaction);
+			transaction.Commit();
 			return users;
 		}
 
