@@ -138,7 +138,7 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
         using IDbConnection connection = GetConnection();
         
         return connection.Query<QuotaEntityRelationExtended>(
-            queryBase + " WHERE " + string.Join(" AND ", conditions) + orderBy + " LIMIT :size OFFSET :offset ", new { request.Query, request.Size, request.Offset }, commandType: CommandType.Text);
+            queryBase + (conditions.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : string.Empty) + orderBy + " LIMIT :size OFFSET :offset ", new { request.Query, request.Size, request.Offset }, commandType: CommandType.Text);
     }
 
     public int GetListCount(QuotaRelationsListRequest request)
@@ -156,7 +156,7 @@ public sealed class QuotaRelationsRepository : RepositoryBase, IQuotaRelationsRe
         IList<string> conditions = GetConditions(request);
         using IDbConnection connection = GetConnection();
         
-        return connection.ExecuteScalar<int>(queryBase + " WHERE " + string.Join(" AND ", conditions), new { request.Query, request.Size, request.Offset }, commandType: CommandType.Text);
+        return connection.ExecuteScalar<int>(queryBase + (conditions.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : string.Empty), new { request.Query, request.Size, request.Offset }, commandType: CommandType.Text);
     }
 
     /// <summary>
