@@ -405,6 +405,11 @@ namespace Storage.Dal.Postgre.Impl.UserQuotas
 
         public IEnumerable<long> GetUsersWithLargeQuota(ICollection<long> userIds, long size)
         {
+            if (!userIds.FastAny())
+            {
+                return new List<long>();
+            }
+
             // The inner join leaves out users without a quota. Only quotas strictly larger than
             // size match.
             var sql = @" SELECT um.""UserId"" FROM public.""UserMetrics"" um   JOIN public.""UserQuotas"" uq ON uq.""Id"" = um.""QuotaId""  WHERE um.""UserId"" IN (" + userIds.ToInJoin(x => x.ToString(CultureInfo.InvariantCulture)) + @") AND uq.""Size"" > :size  ";

@@ -307,7 +307,7 @@ AND u.""Id"" > :afterUserId AND (
         JOIN public.""QuotaEntityRelations"" r ON r.""EntityType"" = :roleType
             AND r.""EntityId"" = ur.""RoleId"" AND r.""QuotaId"" = :quotaId
         WHERE ur.""UserId"" = u.""Id"")
-    OR (q.""IsDefault"" AND NOT EXISTS (SELECT 1 FROM public.""UserMetrics"" m
+    OR (q.""IsDefault"" AND q.""CustomerId"" = u.""CustomerId"" AND NOT EXISTS (SELECT 1 FROM public.""UserMetrics"" m
         WHERE m.""UserId"" = u.""Id"" AND m.""QuotaId"" IS NOT NULL)
         AND NOT EXISTS (SELECT 1 FROM public.""QuotaEntityRelations"" r
             WHERE r.""EntityType"" = :userType AND r.""EntityId"" = u.""Id"")
@@ -565,6 +565,11 @@ WHERE u.""Id"" = ANY(:userIds)";
 
     public IEnumerable<long> GetUsersWithLargeQuota(ICollection<long> userIds, long size)
     {
+        if (!userIds.FastAny())
+        {
+            return new List<long>();
+        }
+
         // Only users with an assigned quota larger than size are returned; users with no quota are
         // left out by the inner join.
         string query =
