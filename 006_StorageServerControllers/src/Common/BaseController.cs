@@ -76,7 +76,7 @@ public class BaseController : ControllerBase
             if (string.IsNullOrWhiteSpace(uidOfDevice))
             {
                 uidOfDevice = Guid.NewGuid().ToString();
-                uidOfDevice = AddDeviceUid(uidOfDevice);
+                uidOfDevice = AddDeviceUid(Request.Host.Host);
             }
         }
 

@@ -153,7 +153,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 if (string.IsNullOrWhiteSpace(deviceUid))
                 {
                     deviceUid = Guid.NewGuid().ToString();
-                    deviceUid = AddDeviceUid(deviceUid);
+                    deviceUid = AddDeviceUid(Request.Host.Host);
                 }
             }
             return deviceUid;
