@@ -70,7 +70,7 @@ public class BaseController2 : Controller
             if (string.IsNullOrWhiteSpace(uidOfDevice))
             {
                 uidOfDevice = Guid.NewGuid().ToString();
-                uidOfDevice = AddDeviceUid(uidOfDevice);
+                uidOfDevice = AddDeviceUid(Request.Host.Host);
             }
         }
 
