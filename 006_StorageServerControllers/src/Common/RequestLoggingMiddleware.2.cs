@@ -95,8 +95,8 @@ namespace Storage.Server.Controllers.Common
                     if (isEnabled)
                     {
                         var responseBody = "file";
-                        // For multipart responses the buffered body is never copied back to the
-                        // original stream, and only "file" is logged.
+                        // For multipart responses the buffered body is copied back to the original
+                        // stream unread, and only "file" is logged.
                         if (context.Response.ContentType == null || !context.Response.ContentType.Contains("multipart"))
                         {
                             if (newResponseBody.CanSeek)
@@ -119,6 +119,11 @@ namespace Storage.Server.Controllers.Common
                             if (newResponseBody.CanSeek)
                                 newResponseBody.Seek(0, SeekOrigin.Begin);
 
+                            await newResponseBody.CopyToAsync(originalResponseBody).ConfigureAwait(false);
+                        }
+                        else
+                        {
+                            newResponseBody.Seek(0, SeekOrigin.Begin);
                             await newResponseBody.CopyToAsync(originalResponseBody).ConfigureAwait(false);
                         }
 
@@ -219,6 +224,10 @@ namespace Storage.Server.Controllers.Common
                     headerValue = "Basic encrypted";
                 }
                 else if (key.ToLowerInvariantLocal() == "authorization")
+                {
+                    headerValue = "encrypted";
+                }
+                else if (key.ToLowerInvariantLocal() == "cookie")
                 {
                     headerValue = "encrypted";
                 }
