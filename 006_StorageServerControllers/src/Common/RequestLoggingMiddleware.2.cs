@@ -172,6 +172,11 @@ namespace Storage.Server.Controllers.Common
                         e.Message,
                         e.StackTrace);
                 }
+
+                if (originalResponseBody != null)
+                {
+                    context.Response.Body = originalResponseBody;
+                }
             }
         }
 

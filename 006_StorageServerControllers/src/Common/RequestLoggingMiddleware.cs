@@ -180,6 +180,11 @@ public class RequestLoggingMiddleware
         var path = contextRequest?.Path.Value;
         _logger.LogError(ex, "Request:{ContextRequestMethod} {PathValue};Message:{EMessage};StackTrace:{EStackTrace}", contextRequest.Method, path, ex.Message, ex.StackTrace);
       }
+
+      if (originalResponseBody != null)
+      {
+        context.Response.Body = originalResponseBody;
+      }
     }
   }
 
@@ -310,6 +315,7 @@ public class RequestLoggingMiddleware
     if (string.IsNullOrEmpty(value)) return value;
 
     var sep = value.IndexOf(' ');
+    if (sep <= 0) return "***";
     var scheme = sep > 0 ? value.Substring(0, sep) : value;
     return scheme + " ***";
   }
