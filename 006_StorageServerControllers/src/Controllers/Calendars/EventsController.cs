@@ -285,6 +285,11 @@ public class EventsController : BaseController
                 return NotFound();
             }
 
+            if (_eventService.CreateEventActorSession(CurrentUser, @event, sessionContext).InteractiveEventAccessType < Storage.Server.Contracts.AccessType.Read)
+            {
+                return NotFound();
+            }
+
             var viewModel = new EventCounterProposalViewModel
             {
                 EventId = @event.Id,
