@@ -758,7 +758,7 @@ namespace Storage.Server.Controllers.Controllers
             var user = CurrentUser;
             if (!_directoryService.HasRightsToDirectory(dir.Id, user, AccessType.Download))
                 return StatusCode(StatusCodes.Status406NotAcceptable);
-            var parentId = dir.ParentId.Value;
+            var parentId = dir.ParentId ?? 0;
             var directory = _directoryService.UpdateDirectory(new DocumentDirectoryDto()
             {
                 Id = request.Id,

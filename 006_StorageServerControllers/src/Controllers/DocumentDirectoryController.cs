@@ -765,9 +765,9 @@ namespace Storage.Server.Controllers.Controllers
             {
                 return StatusCode(406);
             }
-            // Assumes the directory has a parent; the parent is carried over unchanged so Update
-            // never moves a directory.
-            var parentId = directory.ParentId.Value;
+            // The parent is carried over unchanged so Update never moves a directory; a root
+            // directory has no parent and is passed as 0.
+            var parentId = directory.ParentId ?? 0;
 
             var dir = _directoryService.UpdateDirectory(new DocumentDirectoryDto
                                                       {
