@@ -638,7 +638,7 @@ namespace Storage.Server.Controllers.Controllers
             var user = CurrentIdentity.User;
             request.User = user;
             if (request.Id == null)
-                request.Id = request.Ids.FirstOrDefault();
+                request.Id = request.Ids?.FirstOrDefault();
             request.ApiContext = GetApiContext();
             var documents = _directoryService.GetDocuments(request);
 

@@ -664,7 +664,7 @@ namespace Storage.Server.Controllers.Controllers
             // Id unset.
             if (!request.Id.HasValue)
             {
-                request.Id = request.Ids.FirstOrDefault();
+                request.Id = request.Ids?.FirstOrDefault();
             }
 
             request.ApiContext = GetApiContext();
@@ -775,7 +775,7 @@ namespace Storage.Server.Controllers.Controllers
                                                           CustomerId = user.CustomerId,
                                                           Name = request.Name ?? directory.Name,
                                                           Description = request.Description ?? directory.Description,
-                                                          IconId = request.IconId != null ? request.IconId : request.IconId,
+                                                          IconId = request.IconId != null ? request.IconId : directory.IconId,
                                                           Color = request.Color,
                                                           Order = directory.Order,
                                                           RoleIds = request.RoleIds,
@@ -868,8 +868,8 @@ namespace Storage.Server.Controllers.Controllers
                 SharedLinkPasswordGuard.EnsureSharedLinkAccess(this, request.Uid);
                 linkItem = _linkService.GetLink(request.Uid);
                 // With no explicit parent, a directory link makes its target the parent. A uid
-                // that resolves to no link fails here.
-                if (dirParent == null && linkItem.EntityType == EntityTypes.Directory)
+                // that resolves to no link leaves the parent unset.
+                if (dirParent == null && linkItem?.EntityType == EntityTypes.Directory)
                 {
                     dirParent = _directoryService.GetDirectory(linkItem.EntityId);
                 }
@@ -1169,7 +1169,7 @@ namespace Storage.Server.Controllers.Controllers
         /// </summary>
         [Route("Path")]
         [HttpGet]
-        [RequiresResolvedPermission(typeof(MyDocumentsDocumentIdPermissionResolver), AllowEmpty = true)]
+        [RequiresResolvedPermission(typeof(MyDocumentsDirectoryIdPermissionResolver), AllowEmpty = true)]
         public IActionResult GetDirectoryPath(long id)
         {
             // Zero passes this check; only negative ids are refused.
