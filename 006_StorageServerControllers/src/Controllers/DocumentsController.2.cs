@@ -620,7 +620,7 @@ public class DocumentsController : BaseController2
     {
         var request = new Controllers.Entities.MassOperationRequest { Ids = [id] };
         var result = Delete(request);
-        return Ok(result);
+        return result;
     }
 
     /// <summary>
