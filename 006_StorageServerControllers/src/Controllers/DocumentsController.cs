@@ -83,6 +83,7 @@ namespace Storage.Server.Controllers.Controllers
 
         [HttpGet]
         [Route("EditorHistory")]
+        [RequiresResolvedPermission(typeof(MyDocumentsDocumentIdPermissionResolver), AllowEmpty = true)]
         public IActionResult GetEditorHistory(long id, int offset = 0, int count = 100)
         {
             return _documents.GetEditorHistory(id, offset, count);
@@ -90,6 +91,7 @@ namespace Storage.Server.Controllers.Controllers
 
         [HttpGet]
         [Route("EditorHistoryData")]
+        [RequiresResolvedPermission(typeof(MyDocumentsDocumentIdPermissionResolver), AllowEmpty = true)]
         public IActionResult GetEditorHistoryData(long id, long versionId)
         {
             return _documents.GetEditorHistoryData(id, versionId);
@@ -104,6 +106,7 @@ namespace Storage.Server.Controllers.Controllers
 
         [HttpPost]
         [Route("RestoreVersion")]
+        [RequiresResolvedPermission(typeof(MyDocumentsDocumentRequestPermissionResolver), AllowEmpty = true)]
         public IActionResult RestoreVersion([FromBody] RestoreDocumentVersionRequest request)
         {
             return _documents.RestoreVersion(request);
