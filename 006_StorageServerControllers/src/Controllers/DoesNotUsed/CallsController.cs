@@ -73,7 +73,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
 
         [HttpPost]
         [Route("stop")]
-        public void StopCalls(CallDeleteMembersRequest request)
+        public void StopCalls([FromBody] CallDeleteMembersRequest request)
         {
             if (string.IsNullOrEmpty(request?.GroupUid)) throw new ArgumentNullException(nameof(request.GroupUid));
             if (string.IsNullOrEmpty(request?.CallUid)) throw new ArgumentNullException(nameof(request.CallUid));
