@@ -159,7 +159,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
             _chatMemberManager.Invite(new ChatMemberInvite
             {
                 UserId = roomEntity.OwnerId,
-                MemberUsers = _chatMemberManager.GetUsersWithCheck(request.Members),
+                MemberUsers = _chatMemberManager.GetUsersWithCheck(members),
                 GroupUid = request.GroupUid,
                 // new room
                 IsCheckSettings = false,
@@ -346,6 +346,10 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
             if (chatRoom == null)
             {
                 throw new InvalidOperationException("room not found");
+            }
+            if (chatRoom.OwnerId != CurrentUser.Id && !_chatMemberRepository.IsAdmin(room, CurrentUser.Id))
+            {
+                throw new AccessDeniedException("Forbidden");
             }
             foreach (var file in files)
             {
