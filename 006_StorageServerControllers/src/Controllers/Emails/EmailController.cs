@@ -605,7 +605,7 @@ namespace Storage.Server.Controllers.Controllers.Emails
 		[HttpDelete, Route("Clear")]
 		public IActionResult Clear(long folderId)
 		{
-			_emailService.ClearFolderAsync(folderId, CurrentUser).GetAwaiter();
+			_emailService.ClearFolderAsync(folderId, CurrentUser).GetAwaiter().GetResult();
 			return Ok();
 		}
 
