@@ -105,7 +105,10 @@ public class EmailDomainController : BaseController
     [RequiresPermission("filials.mail_servers.management")]
     public IActionResult Get([FromQuery] string domain, int customerId, int serverId, bool isCheck = false)
     {
-        if (!_customersService.IsAdmin(CurrentUser.Roles, customerId))
+        var linkServer = _emailServerRepository.Get(serverId);
+        if (!_customersService.IsAdmin(CurrentUser.Roles, customerId) ||
+            linkServer == null ||
+            !_customersService.IsAdmin(CurrentUser.Roles, linkServer.CustomerId))
         {
             return StatusCode(406);
         }
@@ -123,7 +126,10 @@ public class EmailDomainController : BaseController
     {
         ArgumentNullException.ThrowIfNull(info, nameof(info));
 
-        if (!_customersService.IsAdmin(CurrentUser.Roles, info.CustomerId))
+        var addServer = _emailServerRepository.Get(info.ServerId);
+        if (!_customersService.IsAdmin(CurrentUser.Roles, info.CustomerId) ||
+            addServer == null ||
+            !_customersService.IsAdmin(CurrentUser.Roles, addServer.CustomerId))
         {
             return StatusCode(406);
         }
