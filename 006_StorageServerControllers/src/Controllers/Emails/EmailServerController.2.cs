@@ -256,6 +256,14 @@ namespace Storage.Server.Controllers.Controllers.Emails
             // The scope check runs before any lookup, so a caller without access never learns
             // whether the customer exists.
             EnsureMailServersManagementAccess(item.CustomerId);
+            if (item.Id > 0)
+            {
+                var storedServer = _emailServerRepository.Get(item.Id);
+                if (storedServer != null)
+                {
+                    EnsureMailServersManagementAccess(storedServer.CustomerId);
+                }
+            }
 
             var customer = _customersService.GetById(item.CustomerId);
             if (customer == null)
@@ -598,7 +606,7 @@ namespace Storage.Server.Controllers.Controllers.Emails
             {
                 // Domains is a comma-separated list. For example, "a.com, b.com,," gives "a.com"
                 // and "b.com", because empty entries are dropped and the rest are trimmed.
-                response.Domains.AddRange(server.Domains.Split(new []{","}, StringSplitOptions.RemoveEmptyEntries)
+                response.Domains.AddRange((server.Domains ?? string.Empty).Split(new []{","}, StringSplitOptions.RemoveEmptyEntries)
                     .Select(x=>new DomainShortInfo
                 {
                     ServerId = server.Id,
