@@ -176,7 +176,7 @@ namespace Storage.Server.Controllers.Controllers.Emails
         /// <summary>
         /// Сохранение настроек инстранции
         /// </summary>
-        [HttpPost, Route("Save")]
+        [HttpPost, Route("Save"), RequiresPermission("filials.mail_servers.management")]
         public IActionResult Save([FromBody] EmailServer item)
         {
             if(item == null)
