@@ -61,6 +61,11 @@ namespace Storage.Server.Controllers.Controllers
         [Route("StartSingleUser")]
         public bool StartSingleUser(string userId, bool onlyFiles = false)
         {
+            if (string.IsNullOrEmpty(userId))
+            {
+                return false;
+            }
+
             var task = SaveTask();
 
             _simpleBus.Publish(new ExportDataFromCsMessage
