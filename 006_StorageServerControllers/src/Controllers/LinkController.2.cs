@@ -247,7 +247,7 @@ namespace Storage.Server.Controllers.Controllers
         [Authorize]
         [HttpGet]
         [Route("All")]
-        public IActionResult GetAll([FromRoute] GetAllLinksRequest request)
+        public IActionResult GetAll([FromQuery] GetAllLinksRequest request)
         {
             ArgumentNullException.ThrowIfNull(request);
 
