@@ -128,6 +128,8 @@ public class OAuth20Controller : BaseControllerV2
         if (!string.IsNullOrEmpty(authToken))
         {
             var result = _service.Auth(deviceUid, authToken, apiContext);
+            if (result?.Token == null)
+                return BadRequest("Invalid token");
             result.Token.Type = type;
             var jwtToken = result.Token.Encrypt();
             Response.AddAuthCookieUi(result.Token, jwtToken, "." + result.Domain);

@@ -169,6 +169,8 @@ namespace Storage.Server.Controllers.Controllers
             if (!string.IsNullOrEmpty(authToken))
             {
                 var result = _service.Auth(deviceUid, authToken, apiContext);
+                if (result?.Token == null)
+                    return BadRequest("Invalid token");
                 result.Token.Type = type;
                 var prevValue = result.Token.Encrypt();
                 Response.AddAuthCookieUi(result.Token, prevValue, "."+result.Domain);
