@@ -231,7 +231,7 @@ namespace Storage.Server.Controllers.Controllers
                 UserId = CurrentUser.Id
             });
 
-            if (!IsRedirectUriValid(redirect_uri, client.ValidRedirectUris()))
+            if (!IsRedirectUriValid(redirect_uri, client.ValidRedirectUris(), client.ClientType == AuthClientType.Legacy))
             {
                 return BadRequest("Wrong redirect_uri " + redirect_uri);
             }
@@ -244,10 +244,10 @@ namespace Storage.Server.Controllers.Controllers
             };
         }
 
-        private static bool IsRedirectUriValid(string incomingUri, ICollection<string> registeredUris)
+        private static bool IsRedirectUriValid(string incomingUri, ICollection<string> registeredUris, bool allowAnyWhenEmpty)
         {
             if (!registeredUris.FastAny( null))
-                return true;
+                return allowAnyWhenEmpty;
 
             return registeredUris.Any(uri =>
             {
