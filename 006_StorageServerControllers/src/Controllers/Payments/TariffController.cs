@@ -57,7 +57,7 @@ public class TariffController(ILogger<TenantController> logger,
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "{ExMessage}", ex.Message);
-			return BadRequest(ex);
+			return BadRequest();
 		}
 	}
 
@@ -151,7 +151,7 @@ public class TariffController(ILogger<TenantController> logger,
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "{ExMessage}", ex.Message);
-			return BadRequest(ex);
+			return BadRequest();
 		}
 	}
 }
