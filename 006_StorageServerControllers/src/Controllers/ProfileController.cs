@@ -340,9 +340,9 @@ namespace Storage.Server.Controllers.Controllers
                 conditions.Statuses = filters?.Active?.Select(x => (UserStatus)x).ToList();
                 conditions.Roles = filters?.Roles;
                 conditions.Departments = filters?.Department;
-                // The e-mail filter applies only when exactly two values are sent, and then only
-                // the first value is used. Any other count gives null, meaning no e-mail filter.
-                conditions.EmailActivated = filters?.Email?.FastAny() == true && filters.Email.Count == 2 ? (int)filters.Email.First() : null;
+                // The e-mail filter applies only when exactly one value is sent. Any other count
+                // gives null, meaning no e-mail filter.
+                conditions.EmailActivated = filters?.Email?.FastAny() == true && filters.Email.Count == 1 ? (int)filters.Email.First() : null;
             }
 
             // The list and the total run on the same conditions, so TotalCount matches the
