@@ -234,13 +234,13 @@ public class ProjectTaskController : BaseController2
 	public IActionResult DeleteTypes([FromBody] ProjectMassRequest request, long? id = null)
 	{
 		// A query id is deleted before the body is checked, so a request with an id but no body
-		// still deletes that type and then returns BadRequest.
+		// still deletes that type and returns Ok.
 		if (id != null)
 			_projectService.DeleteTypes(new List<long> { id.Value }, CurrentUser);
 
 		if (request?.Ids == null)
 		{
-			return BadRequest();
+			return id != null ? Ok() : BadRequest();
 		}
 
 		_projectService.DeleteTypes(request.Ids, CurrentUser);
