@@ -105,6 +105,7 @@ namespace Storage.Server.Controllers.Controllers
             // A missing body is treated as an empty request, which means no filters and the
             // default paging.
             request ??= new GetRoleListRequest();
+            this.EnsureCanReadRoleList(request.ByAccess);
             var customerIds = new List<int>();
             if (request.CustomerId.HasValue)
             {
