@@ -151,7 +151,7 @@ namespace Storage.Server.Controllers.Controllers
 
             if (changedFields.Contains(nameof(UpdateStorageConfigurationDto.Type)) ||
                 changedFields.Contains(nameof(UpdateStorageConfigurationDto.FsConfigurationSettings)) ||
-                changedFields.Contains(nameof(UpdateStorageConfigurationDto.FsConfigurationSettings)))
+                changedFields.Contains(nameof(UpdateStorageConfigurationDto.S3ConfigurationSettings)))
             {
                 if (oldStorageConfiguration.HaveFiles)
                 {
