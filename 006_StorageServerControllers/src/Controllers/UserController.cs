@@ -186,7 +186,7 @@ namespace Storage.Server.Controllers.Controllers
             {
                 throw new ApiException(ApiStatusCode.Status406NotAcceptable, ErrorCode.SuperAdminRemovalOrStatusChange, "NoRights");
             }
-            if (user.CustomerId == CurrentUser.CustomerId)
+            if (_customersService.IsAdmin(CurrentUser.Roles, user.CustomerId))
             {
                 _userService.ChangeStatus(user.Id, status);
                 // Запись в журнал действий администратора
@@ -277,6 +277,10 @@ namespace Storage.Server.Controllers.Controllers
                 if (user == null)
                 {
                     return BadRequest($"User not found {userId}");
+                }
+                if (!CurrentUser.IsSuperAdmin() && !_customersService.IsAdmin(CurrentUser.Roles, user.CustomerId))
+                {
+                    throw new ApiException(ApiStatusCode.Status406NotAcceptable, ErrorCode.NoRights, "NoRights");
                 }
 
                 var roleIds = _roleService.GetByUser(user, false).Select(x => x.Id).Append(role.Id).Distinct().ToList();
