@@ -158,6 +158,7 @@ public class
         // A positive id means an update, and it must belong to the current user; an id of zero or
         // less saves a new task without a check.
         CheckRights(taskId, CurrentUser);
+        task.OwnerId = CurrentUser.Id;
         var newTask = _taskRepository.Save(task);
         return Ok(newTask);
     }
