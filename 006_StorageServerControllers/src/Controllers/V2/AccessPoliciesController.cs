@@ -35,17 +35,17 @@ public class AccessPoliciesController : BaseControllerV2
 
         // A request with no roles and no users gets the plain policy DTO. Any member gets the
         // policy-with-members shape, so clients see two response shapes from this endpoint.
-        if ( request.Roles.Count > 0 || request.Users.Count > 0 )
+        if ( ( request.Roles != null && request.Roles.Count > 0 ) || ( request.Users != null && request.Users.Count > 0 ) )
         {
             var members = new List<AccessPolicyMember>();
 
-            if ( request.Roles.Count > 0 )
+            if ( request.Roles != null && request.Roles.Count > 0 )
                 members.AddRange( request.Roles.Select( roleId => new AccessPolicyMember
                 {
                     PolicyId = createdPolicy.Id, EntityId = roleId, EntityType = EntityTypes.Role
                 } ) );
 
-            if ( request.Users.Count > 0 )
+            if ( request.Users != null && request.Users.Count > 0 )
                 members.AddRange( request.Users.Select( userId => new AccessPolicyMember
                 {
                     PolicyId = createdPolicy.Id, EntityId = userId, EntityType = EntityTypes.User
