@@ -65,10 +65,10 @@ public class MenuTailsController : BaseControllerV2
             request.TitleLocals = new Dictionary<string, string>();
 
         if (!string.IsNullOrWhiteSpace(request.TitleRu))
-            request.TitleLocals.Add(CultureConst.Ru, request.TitleRu);
+            request.TitleLocals[CultureConst.Ru] = request.TitleRu;
 
         if (!string.IsNullOrWhiteSpace(request.TitleEn))
-            request.TitleLocals.Add(CultureConst.En, request.TitleEn);
+            request.TitleLocals[CultureConst.En] = request.TitleEn;
 
         if (request.TitleLocals.FastAny() == false)
             throw new ApiException(ApiStatusCode.BadRequest, (int)ErrorCode.TailIdMustBeFilled, "Title must be filled.");
