@@ -50,7 +50,6 @@ namespace Storage.Server.Controllers.Controllers.V2
             ValueLengthLimit = int.MaxValue,
             MultipartBodyLengthLimit = 10485760L)]
         [RequestSizeLimit(10485760L)]
-        [DisableRequestSizeLimit]
         [Route("UploadAvatar")]
         [Authorize]
         public async Task<IActionResult> UploadAvatar([FromForm] FileModel file)
