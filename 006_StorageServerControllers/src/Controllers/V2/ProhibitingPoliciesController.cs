@@ -64,13 +64,12 @@ namespace Storage.Server.Controllers.Controllers.V2
             var createdPolicy = _prohibitingPoliciesService.AddPolicy(addingPolicy);
 
 
-            // Roles and Users are dereferenced without a null check here, unlike Categories and
-            // unlike UpdatePolicy, so the create path expects both lists to be present in the
-            // body.
-            if (request.Roles.Count != 0 || request.Users.Count != 0 || request.Categories?.Count > 0)
+            // Roles, Users and Categories may each be absent from the body; a missing list is
+            // treated the same as an empty one.
+            if (request.Roles?.Count > 0 || request.Users?.Count > 0 || request.Categories?.Count > 0)
             {
                 var newMembers = new List<ProhibitingPolicyMember>();
-                if (request.Roles.Count != 0)
+                if (request.Roles?.Count > 0)
                 {
                     newMembers.AddRange(
                         request.Roles.Select(roleId => new ProhibitingPolicyMember
@@ -82,7 +81,7 @@ namespace Storage.Server.Controllers.Controllers.V2
                     );
                 }
 
-                if (request.Users.Count != 0)
+                if (request.Users?.Count > 0)
                 {
                     newMembers.AddRange(
                         request.Users.Select(userId => new ProhibitingPolicyMember
