@@ -158,6 +158,11 @@ public sealed class LocalProfileService : ILocalProfileService
             throw new ApiException(ApiStatusCode.Bad, "request.GeneralInformation.Customer");
         }
 
+        if (!_customerScopeAccessService.HasAccess(currentUser, (int) request.GeneralInformation.Customer.Id))
+        {
+            throw new ApiException(ApiStatusCode.Restrict, (int) LocalizationCode.NoRights, "NoRights");
+        }
+
         var info = new AddAdminUserRequest
         {
             CustomerId = (int) request.GeneralInformation.Customer.Id,
@@ -816,7 +821,7 @@ public sealed class LocalProfileService : ILocalProfileService
 
 
         var userIds = request.Users.Select(x => x.UserId).ToList();
-        userIds.AddRange(request.Users.SelectMany(x => x.TransferUserId));
+        userIds.AddRange(request.Users.Where(x => x.TransferUserId != null).SelectMany(x => x.TransferUserId));
         userIds = userIds.Distinct().ToList();
 
         var users = _userService.GetByIds(userIds, false);
@@ -919,7 +924,7 @@ public sealed class LocalProfileService : ILocalProfileService
         var apiContext = currentUser.ApiContext;
 
         var userIds = request.Users.Select(x => x.UserId).ToList();
-        userIds.AddRange(request.Users.SelectMany(x => x.TransferUserId));
+        userIds.AddRange(request.Users.Where(x => x.TransferUserId != null).SelectMany(x => x.TransferUserId));
         userIds = userIds.Distinct().ToList();
 
         var users = _userService.GetByIds(userIds, false);

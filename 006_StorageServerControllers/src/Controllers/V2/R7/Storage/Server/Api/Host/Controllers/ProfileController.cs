@@ -397,6 +397,10 @@ namespace Storage.Server.Controllers.Controllers.V2.R7.Storage.Server.Api.Host.C
 
             var addAdminUserRequest = new AddAdminUserRequest();
             addAdminUserRequest.CustomerId = (int)request.GeneralInformation.Customer.Id;
+            if (!CurrentUser.IsSuperAdmin() && !_customersService.IsAdmin(CurrentUser.Roles, addAdminUserRequest.CustomerId))
+            {
+                return StatusCode(406);
+            }
             addAdminUserRequest.FirstName = request?.GeneralInformation?.FirstName;
             addAdminUserRequest.Surname = request?.GeneralInformation?.Surname;
             addAdminUserRequest.MiddleName = request?.GeneralInformation?.MiddleName;
@@ -412,7 +416,7 @@ namespace Storage.Server.Controllers.Controllers.V2.R7.Storage.Server.Api.Host.C
             addAdminUserRequest.Login = request.GeneralInformation.Login;
             addAdminUserRequest.UserType = request.GeneralInformation.UserType;
             addAdminUserRequest.UserStatus = request.GeneralInformation.Status;
-            addAdminUserRequest.AdditionalPhoneNumber = request.AdditionalInformation.PhoneNumber;
+            addAdminUserRequest.AdditionalPhoneNumber = request.AdditionalInformation?.PhoneNumber;
             addAdminUserRequest.ExternalId = request.GeneralInformation.Login;
 
             User user = null;
@@ -552,12 +556,15 @@ namespace Storage.Server.Controllers.Controllers.V2.R7.Storage.Server.Api.Host.C
                 return BadRequest();
             }
 
-            var roles = _roleService.UpdateRoles(request.Roles.Select(x => x.Id), user, CurrentUser);
-            request.Roles = roles.Select(x => new CatalogValue
+            if (request.Roles != null)
             {
-                Id = x.Id,
-                Name = x.Name
-            }).ToList();
+                var roles = _roleService.UpdateRoles(request.Roles.Select(x => x.Id), user, CurrentUser);
+                request.Roles = roles.Select(x => new CatalogValue
+                {
+                    Id = x.Id,
+                    Name = x.Name
+                }).ToList();
+            }
 
 
             _rabbitMqService.Publish(new UpdateProfileMessage {NewProfile = newProfile, User = user});
@@ -721,7 +728,7 @@ namespace Storage.Server.Controllers.Controllers.V2.R7.Storage.Server.Api.Host.C
             }
 
             var ids = request.Users.Select(x => x.UserId).ToList();
-            ids.AddRange(request.Users.SelectMany(x => x.TransferUserId));
+            ids.AddRange(request.Users.Where(x => x.TransferUserId != null).SelectMany(x => x.TransferUserId));
 
             ids = ids.Distinct().ToList();
 
