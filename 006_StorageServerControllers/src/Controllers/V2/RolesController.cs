@@ -145,9 +145,9 @@ namespace Storage.Server.Controllers.Controllers.V2
             }
 
             // MapToModel throws InternalError for any role whose customer is missing from this
-            // dictionary. That includes a role without a customer, which is looked up under key 0.
-            // Customers are fetched one call per role.
-            var customers = roles.Where(x => x.Entity.CustomerId.HasValue).Select(x => _customersService.GetById(x.Entity.CustomerId!.Value)).Where(x => x != null).Distinct()
+            // dictionary. A role without a customer is mapped with an empty customer name.
+            // Customers are fetched one call per distinct customer id.
+            var customers = roles.Where(x => x.Entity.CustomerId.HasValue).Select(x => x.Entity.CustomerId!.Value).Distinct().Select(x => _customersService.GetById(x)).Where(x => x != null)
                 .ToDictionary(x => x!.Id, x => x);
             var users = _userRepository.GetByIds(roles.Where(x => x.Entity.OwnerId.HasValue).Select(x => x.Entity.OwnerId!.Value).Distinct().ToList()).ToDictionary(x => x.Id, x => x);
             // Parent roles are loaded one at a time, after the ids are de-duplicated. A parent
@@ -260,9 +260,15 @@ namespace Storage.Server.Controllers.Controllers.V2
             }
             // Department and Space roles accept only a new permission role. Every other field in
             // the request is ignored, the old values are kept, and the quota relation is left
-            // untouched. The checks below do not run for these types.
+            // untouched. The checks below do not run for these types; only super admins may
+            // update Space roles.
             if (oldRole.Type == RoleType.Department || oldRole.Type == RoleType.Space)
             {
+                if (oldRole.Type == RoleType.Space && !currentUser.IsSuperAdmin())
+                {
+                    throw new ApiException(ApiStatusCode.NotAcceptable, (int)ApiPermissionErrorCode.NoRights, nameof(ApiPermissionErrorCode.NoRights));
+                }
+
                 var systemRoleUpdate = MapPermissionRoleUpdate(oldRole, role.PermissionRole);
                 PermissionRoleBindingGuard.EnsureCanBind(currentUser, systemRoleUpdate.PermissionRoleId, oldRole.PermissionRoleId, _permissionRoleRepository);
                 _roleService.Update(systemRoleUpdate);
@@ -603,8 +609,9 @@ namespace Storage.Server.Controllers.Controllers.V2
                 users.TryGetValue(entity.OwnerId.Value, out owner);
             }
 
-            // A customer must be present, as noted in Search.
-            if (!customers.TryGetValue(entity.CustomerId.GetValueOrDefault(), out var customer))
+            // A role with a customer must find it, as noted in Search.
+            Customer customer = null;
+            if (entity.CustomerId.HasValue && !customers.TryGetValue(entity.CustomerId.Value, out customer))
             {
                 throw new ApiException(ApiStatusCode.InternalError, $"Not found customer {entity.CustomerId.GetValueOrDefault()}");
             }
