@@ -210,7 +210,7 @@ namespace Storage.Server.Controllers.Controllers.V2 {
                 AllowPrivilegedChanges = true
             };
             // Status copied by the mapper is overwritten here only for non-self edits. For self
-            // edits the profile still carries the request's status from MapUpdateProfile.
+            // edits the profile keeps the stored status from MapUpdateProfile.
             if (hasPermissionChanges) {
                 if (hasStatusChanges)
                     profileData.NewProfile.Status = request.GeneralInformation.Status;
@@ -375,7 +375,7 @@ namespace Storage.Server.Controllers.Controllers.V2 {
                 PostIndex = additionalInformation?.PostIndex ?? contactAdditional?.PostIndex,
                 Country = additionalInformation?.Country ?? contactAdditional?.Country,
                 Login = generalInformation?.Login ?? contact?.Login,
-                Status = generalInformation?.Status ?? currentUser.Status,
+                Status = currentUser.Status,
                 CustomerId = (int?)generalInformation?.Customer?.Id ?? currentUser.CustomerId,
                 Address = addressInfo?.Name ?? contact?.Address
             };
