@@ -69,6 +69,8 @@ public sealed class MaskedResponseFieldsFilter : IAsyncResultFilter
 
         if (context.Result is ObjectResult { Value: not null } objResult)
         {
+            if (objResult.Value is IEnumerable sequence and not string and not ICollection)
+                objResult.Value = MaterializeSequence(sequence);
             var currentUser = CurrentUserHelper.GetActualCurrentUser(context, _userRepository);
             var visited = new HashSet<object>(ReferenceEqualityComparer.Instance);
             var permissionCache = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
@@ -76,6 +78,18 @@ public sealed class MaskedResponseFieldsFilter : IAsyncResultFilter
         }
 
         await next().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Enumerates a deferred sequence once into a list of the same element type.
+    /// </summary>
+    private static object MaterializeSequence(IEnumerable sequence)
+    {
+        var elementType = GetEnumerableElementType(sequence.GetType()) ?? typeof(object);
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType))!;
+        foreach (var item in sequence)
+            list.Add(item);
+        return list;
     }
 
     /// <summary>
@@ -206,8 +220,8 @@ public sealed class MaskedResponseFieldsFilter : IAsyncResultFilter
             return false;
         }
 
-        // Id takes priority. UserId is consulted only when the type has no public Id property.
-        var idProperty = owner.GetType().GetProperty("Id") ?? owner.GetType().GetProperty("UserId");
+        // UserId takes priority. Id is consulted only when the type has no public UserId property.
+        var idProperty = owner.GetType().GetProperty("UserId") ?? owner.GetType().GetProperty("Id");
         if (idProperty == null || !idProperty.CanRead)
         {
             return false;
