@@ -108,6 +108,12 @@ public class WebDavResult : ActionResult
                     // is written here.
                     action(context);
                 }
+                else if (Content is Action<ControllerContext> controllerAction)
+                {
+                    // The delegate writes the response itself; bytes stays empty, so nothing more
+                    // is written here.
+                    controllerAction(context as ControllerContext ?? new ControllerContext(context));
+                }
             }
 
             if (bytes.Length > 0)
