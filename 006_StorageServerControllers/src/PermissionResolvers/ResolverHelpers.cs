@@ -258,7 +258,7 @@ namespace Storage.Server.Controllers.PermissionResolvers
                 HasFilialChanges(request, user),
                 request.GeneralInformation != null && request.GeneralInformation.Status != user.Status,
                 isAdminOperation && HasRolesChanges(request, user),
-                isAdminOperation && HasPositionsChanges(request, user),
+                HasPositionsChanges(request, user),
                 isAdminOperation && HasQuotaChanges(request, user),
                 hasMailRemove || hasMailUpdate);
 
