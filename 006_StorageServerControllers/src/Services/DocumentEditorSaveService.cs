@@ -245,6 +245,19 @@ public sealed class DocumentEditorSaveService : IDocumentEditorSaveService
             return GetAnonymousWriteLink(link.EntityId, authors.AnonymousLinkIds, key);
         }
 
+        if (authors.Users.Count == 0)
+        {
+            // With no resolved author the link itself must grant write access.
+            if (!TryGetLinkWriteAccess(link, out var unknownWriteLink))
+            {
+                _logger.LogWarning("Сохранение версии из редактора запрещено: автор не определён. DocumentId={DocumentId}; Key={Key}",
+                    link.EntityId, key);
+                throw new AccessDeniedException($"unknown author does not have write access right to document {link.EntityId}");
+            }
+
+            return unknownWriteLink;
+        }
+
         return writeLink;
     }
 
