@@ -159,7 +159,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 device = new Device
                 {
                     Type = requestOsType.GetAppType(),
-                    UserId = userInfo.Id,
+                    UserId = user.Id,
                     DeviceUid = deviceUid,
                     Status = DeviceStatus.Requested,
                     PasswordHash = Guid.NewGuid().ToString(),
