@@ -755,8 +755,9 @@ public class LocalAuthenticationService : ILocalAuthenticationService
                 var domain = GetDomain();
                 Response.AddDeviceCookie(Request, $".{domain}", deviceId, true);
             }
-            // Если с одного устройства запрошено больше 5 писем, до истечения времени кэша возвращается ошибка.
+            // Если с одного устройства или на один адрес запрошено больше 5 писем, до истечения времени кэша возвращается ошибка.
             CheckIter(deviceId);
+            CheckIter("email:" + request.Email.Trim().ToLowerInvariant());
             var user = _userRepository.GetByEmail(request.Email);
             if (user == null)
             {
