@@ -272,7 +272,7 @@ public sealed class LocalAuthentificationService : ILocalAuthentificationService
             var data = Convert.FromBase64String(token.Replace("Basic ", ""));
             var usernamePassword =
                 System.Text.Encoding.UTF8.GetString(data)
-                    .Split(":");
+                    .Split(':', 2);
             if (usernamePassword.Length == 2)
             {
                 var password = usernamePassword[1];
@@ -427,6 +427,13 @@ public sealed class LocalAuthentificationService : ILocalAuthentificationService
         if (user == null)
         {
             authenticateResult = GetFailResult("Invalid Authorization Header");
+            return false;
+        }
+
+        if (!CanAccessByModule(user.Id, httpRequest))
+        {
+            _logger.LogError("User has not access to module {UserId}", user.Id);
+            authenticateResult = GetFailResult("User has not access to module ");
             return false;
         }
 
