@@ -631,6 +631,13 @@ namespace Storage.Server.Controllers.Services.Impl
                 return false;
             }
 
+            if (!CanAccessByModule(user.Id, httpRequest))
+            {
+                _logger.LogError("User has not access to module {UserId}", user.Id);
+                authenticateResult = GetFailResult("User has not access to module ");
+                return false;
+            }
+
             if (!_ipFilterService.CheckIp(user, ip))
             {
                 _logger.LogError("IP blocked IP: {Ip} User: {UserId}", ip, user.Id);
@@ -694,8 +701,29 @@ namespace Storage.Server.Controllers.Services.Impl
             {
                 AuthenticationTicket cachedTicket = _cache[token];
                 User cachedFederationUser = _tokenUserCache[token];
-                if (cachedTicket != null && cachedFederationUser != null)
+                if (cachedTicket != null && cachedFederationUser != null &&
+                    !IsCachedSessionTokenExpired(((cachedTicket.Principal as LocalClaimsPrincipal)?.CurrentIdentity as UserIdentity)?.AccessToken))
                 {
+                    AuthenticateResult cachedBlockedResult = GetBlockedUserResult(cachedFederationUser);
+                    if (cachedBlockedResult != null)
+                    {
+                        result = cachedBlockedResult;
+                        return true;
+                    }
+
+                    if (!CanAccessByModule(cachedFederationUser.Id, request))
+                    {
+                        result = AuthenticateResult.Fail("user has not access to module ");
+                        return true;
+                    }
+
+                    if (!_ipFilterService.CheckIp(cachedFederationUser, ip))
+                    {
+                        _logger.LogError("IP blocked IP: {Ip} User: {UserId}", ip, cachedFederationUser.Id);
+                        result = GetFailResult($"Blocked IP: {ip} User: {cachedFederationUser.Id}");
+                        return true;
+                    }
+
                     context.Items["User"] = cachedFederationUser;
                     result = AuthenticateResult.Success(cachedTicket);
                     return true;
