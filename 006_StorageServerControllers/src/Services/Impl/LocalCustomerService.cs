@@ -1205,7 +1205,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 allIps.Add(ip);
             }
 
-            var old = currentSettings.UserIp;
+            var old = currentSettings.UserIp ?? _customerSettingsService.GetDefaultPackSettings().UserIp;
             currentSettings.UserIp = new CustomerSettingEntities.IpSettingsModel
             {
                 Enabled = ipSettings.Enabled,
@@ -1289,7 +1289,7 @@ namespace Storage.Server.Controllers.Services.Impl
                 allIps.Add(ip);
             }
 
-            var old = currentSettings.AdminIp;
+            var old = currentSettings.AdminIp ?? _customerSettingsService.GetDefaultPackSettings().AdminIp;
             currentSettings.AdminIp = new CustomerSettingEntities.IpSettingsModel
             {
                 Enabled = ipSettings.Enabled,
@@ -1338,7 +1338,7 @@ namespace Storage.Server.Controllers.Services.Impl
             ApiContext apiContext)
         {
             var passwordEnterSettings = settings.Settings.PassEnterCount;
-            var old = currentSettings.PassEnterCount;
+            var old = currentSettings.PassEnterCount ?? _customerSettingsService.GetDefaultPackSettings().PassEnterCount;
 
             currentSettings.PassEnterCount = new CustomerSettingEntities.PassEnterCountModel
             {
