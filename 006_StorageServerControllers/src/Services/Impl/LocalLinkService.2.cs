@@ -256,6 +256,16 @@ namespace Storage.Server.Controllers.Services.Impl
       // just waits and nothing is queued twice.
       if (checkResult.HasActiveScan)
       {
+        var activeDocumentId = checkResult.DocumentId ?? request.Id;
+        var activePending = _fileSharePendingRepository?.GetByDocumentAndAction(
+          documentId: activeDocumentId,
+          fileId: checkResult.FileId,
+          action: DlpScanActions.CreateExternalLink,
+          status: FileSharePendingStatus.Pending,
+          pendingAction: FilePendingActionType.CreateExternalLink)?.FirstOrDefault(x => x.UserId == currentUser?.Id);
+        SavePendingExternalLink(activeDocumentId, checkResult.FileId, checkResult.CustomerId, request, currentUser,
+          linkLifeTimeType, accessType, expirationDate, activePending);
+
         return new LinkDataModel
                {
                    IsPendingDlp = true,
@@ -600,7 +610,7 @@ namespace Storage.Server.Controllers.Services.Impl
                    };
         }
 
-        if (request.Download)
+        if (!request.Download)
         {
           result.FileDownloadName = null;
         }
@@ -788,7 +798,18 @@ namespace Storage.Server.Controllers.Services.Impl
       {
         return new
                {
-                   link,
+                   link = new
+                          {
+                              link.EntityId,
+                              link.UserId,
+                              link.LifeTime,
+                              link.Id,
+                              link.Version,
+                              link.AccessType,
+                              link.EntityType,
+                              link.VersionUid,
+                              HasPassword = !string.IsNullOrEmpty(link.Password)
+                          },
                    linkDataModel
                };
       }
@@ -871,8 +892,8 @@ namespace Storage.Server.Controllers.Services.Impl
     }
 
     /// <summary>
-    /// Throws NotAcceptable when the user cannot reach the linked item. Folders are only checked by
-    /// loading their tree, and unlisted types are not checked.
+    /// Throws NotAcceptable when the user cannot reach the linked item. Folders are checked by
+    /// loading their tree for the user, and unlisted types are not checked.
     /// </summary>
     public void CheckLinkRightsByType(string uid, User currentUser, LinkItem link)
     {
@@ -932,7 +953,8 @@ namespace Storage.Server.Controllers.Services.Impl
           {
             _directoryService.GetDirectoryTree(new DocumentDirectoryRequest
                                                {
-                                                   Id = link.EntityId
+                                                   Id = link.EntityId,
+                                                   User = currentUser
                                                });
           }
           break;

@@ -170,9 +170,15 @@ public sealed class LocalLinkService(
             : policyResult.Message;
 
         // The order of these checks matters. A scan already in progress wins even over a denying
-        // policy, so the caller sees "pending", not an error.
+        // policy, so the caller sees "pending", not an error; the request is saved for that scan.
         if (policyResult.HasActiveScan)
         {
+            var activeDocumentId = policyResult.DocumentId ?? request.Id;
+            SavePendingExternalLink(activeDocumentId, policyResult.FileId, policyResult.CustomerId,
+                request, currentUser, linkLifeTimeType, accessType, expirationDate,
+                fileSharePendingRepository?.GetByDocumentAndAction(
+                    activeDocumentId, policyResult.FileId, DlpScanActions.ExternalLink,
+                    FileSharePendingStatus.Pending, FilePendingActionType.ExternalLink)?.FirstOrDefault(t => t.UserId == currentUser?.Id));
             return new LinkDataModel { IsPendingDlp = true, UrlType = request.UrlType, DlpMessage = resultMessage };
         }
         if (!policyResult.IsAllowed)
