@@ -305,12 +305,12 @@ namespace Storage.Server.Controllers.Services.Impl
         pendingAction: FilePendingActionType.CreateExternalLink)
         ?? new List<FileSharePendingEntity>();
 
-      // A request already waiting for this document and file is overwritten with the latest
-      // parameters instead of adding a second record. No new scan is queued.
+      // A request of this user already waiting for this document and file is overwritten with the
+      // latest parameters (another user's request gets a record of its own). No new scan is queued.
       if (existingPending.Count > 0)
       {
         SavePendingExternalLink(documentId, checkResult.FileId, checkResult.CustomerId, request, currentUser,
-          linkLifeTimeType, accessType, expirationDate, existingPending.First());
+          linkLifeTimeType, accessType, expirationDate, existingPending.FirstOrDefault(x => x.UserId == currentUser?.Id));
 
         return new LinkDataModel
                {

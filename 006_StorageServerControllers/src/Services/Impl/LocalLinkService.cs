@@ -204,13 +204,14 @@ public sealed class LocalLinkService(
         var pendingTasks = fileSharePendingRepository?.GetByDocumentAndAction(
             documentId, policyResult.FileId, DlpScanActions.ExternalLink,
             FileSharePendingStatus.Pending, FilePendingActionType.ExternalLink) ?? [];
-        // When a pending task already exists for this document, file and action, its stored
-        // request is overwritten with this one and no new scan is queued, so repeated clicks do
-        // not start duplicate scans.
+        // When a pending task already exists for this document, file and action, this user's
+        // stored request is overwritten (or a new one is added for another user) and no new scan
+        // is queued, so repeated clicks do not start duplicate scans.
         if (pendingTasks.Count > 0)
         {
             SavePendingExternalLink(documentId, policyResult.FileId, policyResult.CustomerId,
-                request, currentUser, linkLifeTimeType, accessType, expirationDate, pendingTasks.First());
+                request, currentUser, linkLifeTimeType, accessType, expirationDate,
+                pendingTasks.FirstOrDefault(t => t.UserId == currentUser?.Id));
             return new LinkDataModel { IsPendingDlp = true, UrlType = request.UrlType, DlpMessage = resultMessage };
         }
 
@@ -444,9 +445,9 @@ public sealed class LocalLinkService(
                 };
             }
 
-            // Here the name is cleared when Download is set, which is the reverse of the file and
-            // project attachment streams.
-            if (request.Download)
+            // Here the name is cleared when Download is not set, as in the file and project
+            // attachment streams.
+            if (!request.Download)
             {
                 result.FileDownloadName = null;
             }
@@ -658,7 +659,7 @@ public sealed class LocalLinkService(
         }
 
         // Known entities return a trimmed link with a password flag instead of the password. Other
-        // entity types return the full link record.
+        // entity types return the same trimmed link without an entity.
         if (entity != null)
         {
             return new
@@ -674,7 +675,17 @@ public sealed class LocalLinkService(
                 LinkInfo = linkResponse
             };
         }
-        return new { Link = link, LinkInfo = linkResponse };
+        return new
+        {
+            Link = new
+            {
+                link.EntityId, link.UserId, link.LifeTime, link.Id, link.Version, link.AccessType, link.EntityType, link.VersionUid,
+                IsHasPass = !string.IsNullOrEmpty(link.Password),
+                Jwt = jwt,
+                Payload = payload
+            },
+            LinkInfo = linkResponse
+        };
     }
 
     /// <inheritdoc />
@@ -792,9 +803,9 @@ public sealed class LocalLinkService(
 
                 break;
 
-            // Directory access is checked only through the tree lookup.
+            // Directory access is checked through the tree lookup, for the caller.
             case EntityTypes.Directory:
-                directoryService.GetDirectoryTree(new DocumentDirectoryRequest { Id = link.EntityId });
+                directoryService.GetDirectoryTree(new DocumentDirectoryRequest { Id = link.EntityId, User = currentUser });
                 break;
         }
     }
