@@ -676,6 +676,7 @@ public sealed class LocalProfileService : ILocalProfileService
             throw new ApiException(ApiStatusCode.Bad, "Email not valid");
         }
 
+        var profileUser = currentUser;
         if (request.Id > 0 && currentUser.Id != request.Id)
         {
             device = null;
@@ -684,6 +685,9 @@ public sealed class LocalProfileService : ILocalProfileService
             {
                 throw new ApiException(ApiStatusCode.Restrict, (int) LocalizationCode.NoRights, "NoRights");
             }
+
+            profileUser = _userService.Get(request.Id, false)
+                ?? throw new ApiException(ApiStatusCode.NotFound, "User not found");
         }
 
         var request2 = MapUpdateProfile(request);
@@ -691,7 +695,7 @@ public sealed class LocalProfileService : ILocalProfileService
         var updateResult = _userManager.UpdateProfile(new UpdateProfileData
         {
             NewProfile = request2,
-            User = currentUser,
+            User = profileUser,
             Device = device,
             UrlServerName = GetServerUrl(context.Request),
             IsCheckPassword = true
@@ -702,15 +706,18 @@ public sealed class LocalProfileService : ILocalProfileService
             throw new ApiException(ApiStatusCode.Bad, "Profile does not updated");
         }
 
-        var roles = _roleService.UpdateRoles(
-            [.. request.Roles.Select(x => x.Id)], currentUser, currentUser);
+        if (request.Roles != null)
+        {
+            var roles = _roleService.UpdateRoles(
+                [.. request.Roles.Select(x => x.Id)], profileUser, currentUser);
 
-        request.Roles = roles.Select(x => new CatalogValue { Id = x.Id, Name = x.Name }).ToList();
+            request.Roles = roles.Select(x => new CatalogValue { Id = x.Id, Name = x.Name }).ToList();
+        }
 
         _rabbitMqService.Publish(new UpdateProfileMessage
         {
             NewProfile = request2,
-            User = currentUser,
+            User = profileUser,
         });
     }
 
@@ -941,7 +948,7 @@ public sealed class LocalProfileService : ILocalProfileService
             throw new ApiException(ApiStatusCode.Restrict, (int) LocalizationCode.SkipDeleteOrBlockCurrentUser, "NoRights");
         }
 
-        if (blockUsers.Any(x => !_customersService.IsAdmin(currentUser.Roles, x.CustomerId)))
+        if (users.Any(x => !_customersService.IsAdmin(currentUser.Roles, x.CustomerId)))
         {
             throw new ApiException(ApiStatusCode.Restrict, (int) LocalizationCode.NoRights, "NoRights");
         }
