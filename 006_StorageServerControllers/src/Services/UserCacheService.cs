@@ -27,8 +27,8 @@ namespace Storage.Server.Controllers.Services
 
         public void Clear(long userId)
         {
-            // The device cache is keyed by the user id as a string.
-            _cacheDevices.SetValue(userId.ToString(), null);
+            // The device cache is keyed by the user id and the host, so it is cleared whole.
+            _cacheDevices.Clear();
             _cacheUser.SetValue(userId, null);
         }
 

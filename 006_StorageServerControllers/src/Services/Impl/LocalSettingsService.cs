@@ -261,18 +261,24 @@ namespace Storage.Server.Controllers.Services.Impl
 		{
 			var user = currentIdentity?.User;
 			var identity = user?.Id ?? -1;
-			var key = identity.ToString();
+			var key = $"{identity}:{host}";
 
-			// The cache key is the user id, or "-1" for anonymous callers. Every anonymous caller
-			// therefore shares one entry, whatever host it came from.
+			// The cache key is the user id, or "-1" for anonymous callers, together with the host.
+			// Anonymous callers from the same host therefore share one entry.
 			var cachedSettings = _cache[key];
 			if (cachedSettings != null)
 			{
-				// Customer link and folder-structure options and the login page are copied onto
-				// the cached entry on every hit, so their changes show up without waiting for the
-				// entry to expire.
+				// Customer link and folder-structure options, the device's notification settings
+				// and the login page are copied onto the cached entry on every hit, so their
+				// changes show up without waiting for the entry to expire.
 				if (user != null)
 				{
+					var deviceSettings = _userSettingsService.Get(user, currentIdentity.Device).DeviceSettings;
+					cachedSettings.DeviceSettings = new DeviceSettingDataModel
+					{
+						SoundNotifications = deviceSettings.SoundNotifications,
+						PushNotifications = deviceSettings.PushNotifications
+					};
 					var customerSettings = _customerSettingsService.Get(user.CustomerId);
 					cachedSettings.ExternalLinkSettings = customerSettings.ExternalLinksSettings;
 					cachedSettings.ShowFolderStructureOnNavigation = customerSettings.ShowFolderStructureOnNavigation;
@@ -378,7 +384,7 @@ namespace Storage.Server.Controllers.Services.Impl
 				result.ShowFolderStructureOnNavigation = customerSettings.ShowFolderStructureOnNavigation;
 			}
 
-			// Entries for signed-in users live 120 minutes. The shared anonymous entry lives 1200
+			// Entries for signed-in users live 120 minutes. Anonymous entries live 1200
 			// minutes.
 			var minutes = 120;
 			if (identity == -1)

@@ -831,7 +831,7 @@ namespace Storage.Server.Controllers.Services.Impl
 			}
 
 			// Обнулим кэш девайсов
-			_settingsCache[user.Id.ToString()] = null;
+			_settingsCache.Clear();
 		}
 
 		#region HandlePositionUpdate
