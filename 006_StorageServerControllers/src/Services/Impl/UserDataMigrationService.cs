@@ -107,6 +107,9 @@ namespace Storage.Server.Controllers.Services.Impl
                 throw new ApiException(ApiStatusCode.BadRequest, ERROR_CODES.EmptyParameter, "Empty parameter");
             }
 
+            var batchMigrations = _userDataMigrationsRepository.GetByBatchTaskId(request.BatchTaskId).ToList();
+            EnsureUsersAccess(currentUser, batchMigrations.Select(x => x.FromUserId).Concat(batchMigrations.Select(x => x.ToUserId)));
+
             return BuildBatchStatus(request.BatchTaskId);
         }
 
@@ -121,6 +124,7 @@ namespace Storage.Server.Controllers.Services.Impl
 
             var migration = _userDataMigrationsRepository.GetByTaskId(request.TaskId)
                 ?? throw new ApiException(ApiStatusCode.NotFound, ERROR_CODES.ObjectNotFound, "Object not found");
+            EnsureUsersAccess(currentUser, new[] { migration.FromUserId, migration.ToUserId });
             var task = _taskCacheService.GetTask(request.TaskId);
             var completedFiles = _userDataFileMigrationHistoryRepository.CountByProcessId(request.TaskId, isSuccess: true);
             var errorFiles = _userDataFileMigrationHistoryRepository.CountByProcessId(request.TaskId, isSuccess: false);
@@ -173,6 +177,8 @@ namespace Storage.Server.Controllers.Services.Impl
             {
                 throw new ApiException(ApiStatusCode.NotFound, ERROR_CODES.ObjectNotFound, "Object not found");
             }
+
+            EnsureUsersAccess(currentUser, new[] { migration.FromUserId, migration.ToUserId });
 
             var limit = request.Limit > 0 ? request.Limit : 50;
             var totalCount = _userDataFileMigrationHistoryRepository.CountReport(request.TaskId, request.OnlyErrors);
@@ -235,6 +241,10 @@ namespace Storage.Server.Controllers.Services.Impl
                 throw new ApiException(ApiStatusCode.NotFound, ERROR_CODES.ObjectNotFound, "Object not found");
             }
 
+            var migration = _userDataMigrationsRepository.GetByTaskId(request.TaskId)
+                ?? throw new ApiException(ApiStatusCode.NotFound, ERROR_CODES.ObjectNotFound, "Object not found");
+            EnsureUsersAccess(currentUser, new[] { migration.FromUserId, migration.ToUserId });
+
             CancelPair(request.TaskId, request.Rollback);
         }
 
@@ -254,6 +264,8 @@ namespace Storage.Server.Controllers.Services.Impl
             {
                 throw new ApiException(ApiStatusCode.NotFound, ERROR_CODES.ObjectNotFound, "Object not found");
             }
+
+            EnsureUsersAccess(currentUser, migrations.Select(x => x.FromUserId).Concat(migrations.Select(x => x.ToUserId)));
 
             foreach (var migration in migrations)
             {
@@ -281,6 +293,20 @@ namespace Storage.Server.Controllers.Services.Impl
             }
         }
 
+        private void EnsureUsersAccess(User currentUser, IEnumerable<long> userIds)
+        {
+            var ids = userIds.Distinct().ToList();
+            if (ids.Count == 0)
+            {
+                return;
+            }
+
+            if (_userService.GetByIds(ids).Any(x => !_customerScopeAccessService.HasAccess(currentUser, x.CustomerId)))
+            {
+                throw new ApiException(ApiStatusCode.NotAcceptable, ERROR_CODES.NoRights, "No rights");
+            }
+        }
+
         private static bool IsTerminalStatus(UserTaskStatus status) =>
             status is UserTaskStatus.CancelledByUser or UserTaskStatus.CancelledBySystem
                    or UserTaskStatus.Finish or UserTaskStatus.Error;
@@ -296,6 +322,9 @@ namespace Storage.Server.Controllers.Services.Impl
 
             var migration = _taskCacheService.GetMigration(request.TaskId)
                 ?? throw new ApiException(ApiStatusCode.NotFound, ERROR_CODES.ObjectNotFound, "Not found");
+            var migrationRecord = _userDataMigrationsRepository.GetByTaskId(request.TaskId)
+                ?? throw new ApiException(ApiStatusCode.NotFound, ERROR_CODES.ObjectNotFound, "Not found");
+            EnsureUsersAccess(currentUser, new[] { migrationRecord.FromUserId, migrationRecord.ToUserId });
 
             var task = _taskCacheService.GetTask(request.TaskId);
             if (task.Status == UserTaskStatus.Finish)
