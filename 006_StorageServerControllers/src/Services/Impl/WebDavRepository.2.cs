@@ -171,9 +171,8 @@ namespace Storage.Server.Controllers.Services.Impl
                     Name = elementTo.Name
                 };
                 _localDocumentService.Copy(request);
-                // A document copy returns false just as a failed lookup does; only a directory
-                // copy returns true.
-                return false;
+                // A document copy returns true, as a directory copy does.
+                return true;
             }
 
             if (directoryFrom == null)
@@ -352,8 +351,7 @@ namespace Storage.Server.Controllers.Services.Impl
                     }
 
                     // A name that is not a directory only matters as the last segment; a missing
-                    // intermediate segment leaves currentDirectory null, so later segments are
-                    // looked up from the root again.
+                    // intermediate segment ends the lookup with Found left false.
                     if (isLast)
                     {
                         // A last segment that is neither a directory nor under a found directory
@@ -384,7 +382,7 @@ namespace Storage.Server.Controllers.Services.Impl
                     }
                     else
                     {
-                        currentDirectory = currentDir;
+                        return davFoundItem;
                     }
                 }
             }
