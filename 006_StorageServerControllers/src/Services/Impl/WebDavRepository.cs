@@ -179,6 +179,13 @@ public sealed class WebDavRepository : IWebDavRepository
 		// The position is reset before Length is read into Size and before upload, so a stream
 		// that was already read is sent from its start.
 		if (stream.CanSeek) stream.Position = 0;
+		else
+		{
+			var buffer = new MemoryStream();
+			stream.CopyTo(buffer);
+			buffer.Position = 0;
+			stream = buffer;
+		}
 
 		try
 		{
