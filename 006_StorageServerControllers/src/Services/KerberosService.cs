@@ -67,11 +67,15 @@ namespace Storage.Server.Controllers.Services
             _fileName = configuration.GetSection("keyTabFile")?.Value ?? string.Empty;
             var validationAction = configuration.GetSection("keyTabValidation")?.Value;
 
-            // If keyTabValidation is absent or does not parse as a ValidationActions name, the
-            // field keeps the enum's default value.
+            // If keyTabValidation is absent or does not parse as a ValidationActions name, all
+            // validation actions are applied.
             if (validationAction != null && Enum.TryParse(typeof(ValidationActions), validationAction, out var validationObject))
             {
                 _validationActions = (ValidationActions) validationObject;
+            }
+            else
+            {
+                _validationActions = ValidationActions.All;
             }
         }
 
