@@ -359,11 +359,11 @@ namespace Storage.Server.Controllers.Services
         {
             var dReq = new Storage.Server.Services.Documents.Entities.DocumentRequest { User = user, Ids = new List<long> { id }, NeedCheckRights = true };
             var doc = _documentService.GetDocuments(dReq).FirstOrDefault();
+            doc.ThrowAccessRights();
 
             // Чтение "исключений", если документ в доступе нескольких пользователей
             doc.IsExcludedByUser = _userAccessExcludesService.HasExcludes(doc.Id, EntityTypes.Document, user);
 
-            doc.ThrowAccessRights();
             return doc;
         }
 
@@ -598,9 +598,10 @@ namespace Storage.Server.Controllers.Services
                 throw new ApiException(ApiStatusCode.NotFound, $"Document not found {link.Uid}");
             }
 
-            if (link.LifeTime == LinkLifeTimeType.FileStorage)
+            if (link.LifeTime == LinkLifeTimeType.FileStorage
+                && !_documentService.HasRightsToDocuments(user, AccessType.Read, new List<long> { link.EntityId }).Contains(link.EntityId))
             {
-                _documentService.HasRightsToDocuments(user, AccessType.Read, new List<long> { link.EntityId });
+                throw new ApiException(ApiStatusCode.AccessDeny, "You do not have access to file");
             }
 
             var fileId = doc.FileId;
@@ -785,6 +786,7 @@ namespace Storage.Server.Controllers.Services
             if (request.DirectoryId.HasValue)
             {
                 directories.Add(request.DirectoryId.Value);
+                directories.AddRange(documents?.Select(x => x.DirectoryId).Where(x => x != request.DirectoryId.Value).Distinct() ?? Enumerable.Empty<long>());
             }
             else
             {
