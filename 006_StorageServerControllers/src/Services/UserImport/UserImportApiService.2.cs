@@ -951,9 +951,9 @@ internal sealed class UserImportApiService : IUserImportApiService
 			Fields = active
 				.Where(x => !session.IsConfirmed
 				            || x.TargetFieldCode != UserImportField.Password
-				            || row.Values[x.SourceColumnIndex] != null)
+				            || row.Values.ElementAtOrDefault(x.SourceColumnIndex) != null)
 				.ToDictionary(x => x.TargetFieldCode!.Value,
-					x => row.Values[x.SourceColumnIndex])
+					x => row.Values.ElementAtOrDefault(x.SourceColumnIndex))
 		}).ToList();
 	}
 
