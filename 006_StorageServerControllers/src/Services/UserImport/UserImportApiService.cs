@@ -866,7 +866,7 @@ internal sealed class UserImportApiService : IUserImportApiService
             SourceRowNumber = row.SourceRowNumber,
             Fields = active.ToDictionary(
                 x => x.TargetFieldCode!.Value,
-                x => row.Values[x.SourceColumnIndex],
+                x => row.Values.ElementAtOrDefault(x.SourceColumnIndex) ?? string.Empty,
                 comparer: null)
         })];
     }
