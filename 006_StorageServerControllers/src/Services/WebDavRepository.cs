@@ -136,7 +136,7 @@ namespace Storage.Server.Controllers.Services
                 return false;
             }
 
-            if (dirInfo == null)
+            if (dirInfo == null || !foundedFile.Found)
             {
                 throw new ApiException(ApiStatusCode.NotFound, $"Directory not found {pathFrom}");
             }
@@ -235,7 +235,7 @@ namespace Storage.Server.Controllers.Services
                 _documentService.DeleteDocument(new[] { isFileId.Value }, user);
                 return;
             }
-            if (fInfo.Directory == null)
+            if (fInfo.Directory == null || !fInfo.Found)
             {
                 throw new ApiException(ApiStatusCode.NotFound, $"Directory not found {path}");
             }
@@ -280,8 +280,8 @@ namespace Storage.Server.Controllers.Services
                         }
                         continue;
                     }
-                    // When a middle segment is missing, dir becomes null, so later segments are
-                    // looked up from the root again instead of failing.
+                    // When a middle segment is missing, the lookup stops and nothing is reported
+                    // as found.
                     if (isLast)
                     {
                         if (dir != null)
@@ -299,8 +299,7 @@ namespace Storage.Server.Controllers.Services
                     }
                     else
                     {
-                        // directory is null at this point, so dir is reset to null.
-                        dir = directory;
+                        return fInfo;
                     }
                 }
             }
