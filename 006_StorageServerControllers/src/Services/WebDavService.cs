@@ -92,8 +92,7 @@ public sealed class WebDavService : IWebDavService
             var status = new XElement(ns + "propstat", elementProp);
             var href = new XElement(ns + "href", path);
 
-            multiStatus.Add(href);
-            multiStatus.Add(status);
+            multiStatus.Add(new XElement(ns + "response", href, status));
         }
         else
         {
@@ -215,8 +214,8 @@ public sealed class WebDavService : IWebDavService
         // If clint is Word@macOS, the url from path may contain percent encoding.
         // No need to decode the url from Windows client http request, but Apple need.
         // Remove percent encoded strings for all client types.
-        pathFrom = HttpUtility.UrlDecode(pathFrom);
-        pathTo = HttpUtility.UrlDecode(pathTo);
+        pathFrom = HttpUtility.UrlDecode(pathFrom?.Replace("+", "%2B"));
+        pathTo = HttpUtility.UrlDecode(pathTo?.Replace("+", "%2B"));
         
         var directory = GetLastElement(pathTo, user).Directory;
 
