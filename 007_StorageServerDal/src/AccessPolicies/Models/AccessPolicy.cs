@@ -23,7 +23,7 @@ namespace Storage.Server.Dal.AccessPolicies.Models
         /// </summary>
         public AccessPolicyRules? AccessPolicyRules
         {
-            get => JsonConvert.DeserializeObject<AccessPolicyRules>(AccessPolicyRulesJson!);
+            get => AccessPolicyRulesJson == null ? null : JsonConvert.DeserializeObject<AccessPolicyRules>(AccessPolicyRulesJson);
             set => AccessPolicyRulesJson = JsonConvert.SerializeObject(value);
         }
     }
