@@ -118,11 +118,12 @@ public sealed class StorageConfigurationDto
                 var s3StorageSettings = storageConfigurationDto.S3ConfigurationSettings;
                 var s3Settings = S3ConfigurationSettings;
 
-                // Only Bucket, SystemName and Url are compared. A change to Key or Secret alone is
-                // not reported.
+                // Bucket, SystemName, Url, Key and Secret are compared.
                 if (s3StorageSettings?.Bucket == s3Settings?.Bucket &&
                     s3StorageSettings?.SystemName == s3Settings?.SystemName &&
-                    s3StorageSettings?.Url == s3Settings?.Url)
+                    s3StorageSettings?.Url == s3Settings?.Url &&
+                    s3StorageSettings?.Key == s3Settings?.Key &&
+                    s3StorageSettings?.Secret == s3Settings?.Secret)
                 {
                     break;
                 }
