@@ -230,7 +230,13 @@ public sealed class DocumentSyncService : IDocumentSyncService
         long documentId)
     {
         var webSocketContainers = new List<WebSocketContainer>();
-        foreach (var item in list)
+        List<WebSocketContainer> snapshot;
+        lock (_sync)
+        {
+            snapshot = list.ToList();
+        }
+
+        foreach (var item in snapshot)
         {
             var currentUser = item.User;
             var fromUser = container?.User;
@@ -272,20 +278,26 @@ public sealed class DocumentSyncService : IDocumentSyncService
             }
         }
 
-        if (webSocketContainers.Count != list.Count)
+        if (webSocketContainers.Count != snapshot.Count)
         {
             _logger.LogWarning("Connection changed from:{ListCount}; to:{ConnectedCount}",
-                list.Count, webSocketContainers.Count);
+                snapshot.Count, webSocketContainers.Count);
             lock (_sync)
             {
-                _openDocuments[documentId] = webSocketContainers;
+                if (_openDocuments.TryGetValue(documentId, out var current))
+                {
+                    current.RemoveAll(x => snapshot.Contains(x) && !webSocketContainers.Contains(x));
+                }
             }
         }
     }
 
-    private static List<UserShortDocumentNotification> MapToList(List<WebSocketContainer> list)
+    private List<UserShortDocumentNotification> MapToList(List<WebSocketContainer> list)
     {
-        return list.Select(Map).ToList();
+        lock (_sync)
+        {
+            return list.Select(Map).ToList();
+        }
     }
 
     private static UserShortDocumentNotification Map(WebSocketContainer x)
