@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using System.Net.Sockets;
 using System.Threading;
@@ -48,29 +49,28 @@ namespace Storage.Server.ChatServer
 
         private void GetMessage()
         {
-            // Spins while the socket is not connected; the loop only ends when Stop clears the run
-            // flag.
+            // Spins while the socket is not connected; the loop ends when Stop clears the run
+            // flag or the server closes the connection.
+            JsonTextReader reader = null;
             while (_isRun)
             {
                 if (_clientSocket.Connected)
                 {
                     try
                     {
-                        var networkStream = _clientSocket.GetStream();
-                        var bytes = new byte[_clientSocket.ReceiveBufferSize];
-                        // The read count is ignored, so the whole buffer is decoded; trailing zero
-                        // bytes follow the JSON text.
-                        networkStream.Read(bytes, 0, _clientSocket.ReceiveBufferSize);
-
-                        // A leading zero byte is treated as "nothing received" and the loop waits
-                        // half a second before reading again.
-                        if (bytes[0] == 0)
+                        if (reader == null)
                         {
-                            Thread.Sleep(500);
-                            continue;
+                            reader = new JsonTextReader(new StreamReader(_clientSocket.GetStream(), Encoding.UTF8)) {SupportMultipleContent = true};
                         }
 
-                        var message = JsonConvert.DeserializeObject<CommonChatMessage>(Encoding.UTF8.GetString(bytes));
+                        // Each reply is read as one whole JSON value however its bytes arrive; the end
+                        // of the stream means the server closed the connection.
+                        if (!reader.Read())
+                        {
+                            break;
+                        }
+
+                        var message = JsonSerializer.CreateDefault().Deserialize<CommonChatMessage>(reader);
                         if (message != null)
                         {
                             switch (message.Type)
