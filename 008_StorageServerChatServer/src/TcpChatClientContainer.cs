@@ -52,7 +52,14 @@ public sealed class TcpChatClientContainer
 
                 var networkStream = client.GetStream();
                 var bytes = new byte[client.ReceiveBufferSize];
-                networkStream.Read(bytes, 0, client.ReceiveBufferSize);
+                var read = networkStream.Read(bytes, 0, client.ReceiveBufferSize);
+                if (read == 0)
+                {
+                    _isRun = false;
+                    break;
+                }
+
+                Array.Resize(ref bytes, read);
 
                 // Only non-empty reads go to the processing service; a zero first byte counts as
                 // no message.

@@ -35,7 +35,7 @@ public sealed class MessageProcessingService : IMessageProcessingService
         ChatRequestMessage? request;
         try
         {
-            // Connections read into a fixed buffer, so the text is followed by zero bytes.
+            // Any trailing zero bytes are trimmed before the text is parsed.
             var text = Encoding.UTF8.GetString(bytes).TrimEnd('\0');
             request = JsonConvert.DeserializeObject<ChatRequestMessage>(text);
             if (from == null && request != null && string.IsNullOrEmpty(request.Auth?.Token))
