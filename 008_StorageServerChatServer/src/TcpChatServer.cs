@@ -99,8 +99,8 @@ public sealed class TcpChatServer : IDisposable
             // No container is passed because the sender is not registered yet.
             var result = _messageProcessingService.Process(bytes, default);
 
-            // An Ok result is answered and the socket is left open but not registered.
-            if (result.Status == ResponseStatus.Ok)
+            // An Ok result without a token is answered and the socket is left open but not registered.
+            if (result.Status == ResponseStatus.Ok && string.IsNullOrEmpty(result.Token))
             {
                 networkStream.Write(result.Bytes, 0, result.Bytes.Length);
                 return;
@@ -167,6 +167,7 @@ public sealed class TcpChatServer : IDisposable
 
     public void Dispose()
     {
+        _isRun = false;
         _clientRegistry?.Dispose();
         _serverSocket?.Stop();
     }
