@@ -29,8 +29,8 @@ public sealed class WsChatClientContainer : IDisposable
         Obj = obj;
         _messageProcessingService = messageProcessingService;
         _logger = logger;
-        // The dictionary is not thread safe. It is changed under _sync in StartClient and
-        // RemoveClient, but also without any lock in SendSyncLast and Ping.
+        // The dictionary is not thread safe. It is changed under _sync in StartClient,
+        // RemoveClient, SendSyncLast and Ping.
         Clients = new Dictionary<WebSocketContainer, Task>();
     }
 
@@ -76,14 +76,16 @@ public sealed class WsChatClientContainer : IDisposable
             Task task = new(() => { Process(client); });
             Clients[client] = task;
 
-            // Each added connection starts another SendSyncLast loop. All of these loops compete
-            // for _lastMessage, so each update is delivered by whichever loop takes it first.
-            _sendTask = new Task(SendSyncLast);
+            // A single SendSyncLast loop serves all connections; a new one is created only when
+            // none is running.
+            if (_sendTask == null || _sendTask.IsCompleted)
+                _sendTask = new Task(SendSyncLast);
             // _isRun is set before the reader task starts; Process exits at once while it is
             // false.
             _isRun = true;
             task.Start();
-            _sendTask.Start();
+            if (_sendTask.Status == TaskStatus.Created)
+                _sendTask.Start();
         }
     }
 
@@ -263,7 +265,14 @@ public sealed class WsChatClientContainer : IDisposable
                     foreach (byte[] t in messages)
                     {
                         var clientContainer = webSocket.Key;
-                        Send(clientContainer.WebSocket, clientContainer.MessageType, t);
+                        try
+                        {
+                            Send(clientContainer.WebSocket, clientContainer.MessageType, t);
+                        }
+                        catch (Exception e)
+                        {
+                            _logger.LogError(e, "{ExMessage}", e.Message);
+                        }
                     }
                 });
 
@@ -319,12 +328,15 @@ public sealed class WsChatClientContainer : IDisposable
                     }
                 });
 
-                foreach (WebSocketContainer client in remove)
+                lock (_sync)
                 {
-                    // Only connections that are no longer open are dropped; a failed send on an
-                    // open socket keeps the client.
-                    if (client.WebSocket.State != System.Net.WebSockets.WebSocketState.Open)
-                        Clients.Remove(client);
+                    foreach (WebSocketContainer client in remove)
+                    {
+                        // Only connections that are no longer open are dropped; a failed send on an
+                        // open socket keeps the client.
+                        if (client.WebSocket.State != System.Net.WebSockets.WebSocketState.Open)
+                            Clients.Remove(client);
+                    }
                 }
             }
             catch (Exception e)
@@ -388,10 +400,13 @@ public sealed class WsChatClientContainer : IDisposable
                 });
         }
 
-        foreach (WebSocketContainer client in remove)
+        lock (_sync)
         {
-            if (client.WebSocket.State != System.Net.WebSockets.WebSocketState.Open)
-                Clients.Remove(client);
+            foreach (WebSocketContainer client in remove)
+            {
+                if (client.WebSocket.State != System.Net.WebSockets.WebSocketState.Open)
+                    Clients.Remove(client);
+            }
         }
 
         return timestamp;
@@ -406,9 +421,8 @@ public sealed class WsChatClientContainer : IDisposable
         lock (clientClient)
         {
             ArraySegment<byte>? buffer = new ArraySegment<byte>(message, 0, message.Length);
-            // Fire and forget: the task is not awaited, so the lock is released before the send
-            // completes.
-            clientClient.SendAsync(buffer.Value, messageType, true, CancellationToken.None);
+            // The send is waited for, so the lock is held until the send completes.
+            clientClient.SendAsync(buffer.Value, messageType, true, CancellationToken.None).Wait();
         }
     }
 
@@ -439,11 +453,11 @@ public sealed class WsChatClientContainer : IDisposable
     public void Dispose()
     {
         _isRun = false;
-        _sendTask?.Dispose();
+        SaveDispose(_sendTask);
         foreach (KeyValuePair<WebSocketContainer, Task> item in Clients)
             try
             {
-                item.Value?.Dispose();
+                SaveDispose(item.Value);
                 item.Key.Dispose();
             }
             catch (Exception e)
