@@ -76,7 +76,7 @@ public sealed class BackFileStorageCommand : ICommand
                 {
                     // Only folders with a dash in the name are removed, which the yyyy-MM-dd names
                     // always have; other folders in the backup directory are kept.
-                    if (toDir.Contains('-'))
+                    if (Path.GetFileName(toDir).Contains('-'))
                     {
                         Directory.Delete(toDir, true);
                     }
