@@ -116,11 +116,12 @@ public sealed class CsvExportEmailsCommand : ICommand
         info.MoveTo(nameProcessed, true);
 
         var headers = new Dictionary<int, string>();
+        var separator = items.Length > 0 && items[0].Contains(';') ? ';' : ',';
         for (var i = 0; i < items.Length; i++)
         {
-            // Both ';' and ',' split fields here, so a value that contains either character is cut
-            // into extra columns.
-            var array = items[i].Split(new[] { ';', ',' });
+            // The header line picks the separator: ';' if it holds one, else ','. A value that
+            // contains that separator is cut into extra columns.
+            var array = items[i].Split(separator);
 
             if (i == 0)
             {
