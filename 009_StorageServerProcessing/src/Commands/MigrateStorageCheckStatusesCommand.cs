@@ -69,6 +69,7 @@ public sealed class MigrateStorageCheckStatusesCommand : ICommand
                 var migrateFileCommand = JsonConvert.DeserializeObject<MigrateFileMessage>(fileTask.Json);
                 
                 var (stream, file) = _fileService.Get(migrateFileCommand.FileId);
+                using var fileStream = stream;
 
                 if (stream != null && file != null)
                 {
