@@ -76,9 +76,9 @@ public class PrepareAddressesToLoadCommand : ICommand
           var groupedAddresses = new Dictionary<long, AddressObjType>();
 
           // Contains matching means "77/AS_ADDR_OBJ" also matches entries such as
-          // "77/AS_ADDR_OBJ_PARAMS", so the first matching entry in archive order is the one read.
+          // "77/AS_ADDR_OBJ_PARAMS", so the parameters and division entries are excluded.
           // First throws if the region has no such entry.
-          var entries = zip.Entries.First(x => x.FullName.Contains($"{region}/AS_ADDR_OBJ"));
+          var entries = zip.Entries.First(x => x.FullName.Contains($"{region}/AS_ADDR_OBJ") && !x.FullName.Contains($"{region}/AS_ADDR_OBJ_PARAMS") && !x.FullName.Contains($"{region}/AS_ADDR_OBJ_DIVISION"));
           List<AddressElement> addressElements; 
           
           using (var file = entries.Open())
@@ -95,9 +95,9 @@ public class PrepareAddressesToLoadCommand : ICommand
           CsvExport(Path.Combine(_savePath, $"Address{region}.csv"), addressElements, x => $"{x?.Level};{x?.TypeId.ToString() ?? string.Empty};{x.IsActual};{x.IsActive};{x.ParentId};{x.ObjectId};{x.Name};{x.PostIndex};");
 
 
-          // Same prefix caveat as above: "AS_HOUSES" also matches "AS_HOUSES_PARAMS", so archive
-          // order decides which entry is taken.
-          entries = zip.Entries.First(x => x.FullName.Contains($"{region}/AS_HOUSES"));
+          // Same prefix caveat as above: "AS_HOUSES" also matches "AS_HOUSES_PARAMS", so that
+          // entry is excluded.
+          entries = zip.Entries.First(x => x.FullName.Contains($"{region}/AS_HOUSES") && !x.FullName.Contains($"{region}/AS_HOUSES_PARAMS"));
 
           var postIndexes = ParsePostIndexes(zip, region);
 
