@@ -148,8 +148,12 @@ namespace Storage.Server.Processing.Commands
             // convert NotificationPeriod to exact datetime
             if (setting.NotificationPeriod == ClearDirectoryNotifyPeriods.Disabled)
             {
-                // With notifications disabled nothing is published at all, including the delete
-                // message below.
+                // With notifications disabled only the delete message is published.
+                _singleRmqBus.Publish(new DeleteSpecifiedDocumentsDirectoriesMessage
+                {
+                    DirectoryId = directoryId,
+                    ExpirationDate = dateTimeUntilExpiration
+                });
                 return;
             }
 
