@@ -35,10 +35,11 @@ namespace Storage.Server.Processing.Commands
 			int skip = 0;
 
 			List<long> ids;
+			List<long> pending = new List<long>();
 			do
 			{
-				// Skip advances by a full page each time; if recounts finish and clear null sizes
-				// while this runs, the offset moves past directories that have not been read yet.
+				// Skip advances by a full page each time; messages are published only after all pages
+				// are read, so recounts triggered here cannot shrink the set while the offset moves.
 				ids = _documentDirectoryRepository.GetAllNullSize( take, skip);
 
 				if (ids.FastAny())
@@ -46,15 +47,17 @@ namespace Storage.Server.Processing.Commands
 					if (_logger.IsEnabled(LogLevel.Information))
 						_logger.LogInformation("{IdsCount} directories with null Size. Send to recalculate", ids.Count);
 
-					foreach (long id in ids)
-					{
-						_bus.Publish(new RecalcDirectorySizeMessage { DirectoryId = id });
-					}
+					pending.AddRange(ids);
 				}
 
 				skip += take;
 			}
 			while (ids.FastAny());
+
+			foreach (long id in pending)
+			{
+				_bus.Publish(new RecalcDirectorySizeMessage { DirectoryId = id });
+			}
 		}
 
         public void Dispose()
