@@ -13,7 +13,7 @@ public class PersistHouseMessageHandler(IUploadAddressRepository uploadAddressRe
     : IMessageHandler<PersistHouseMessage>
 {
     /// <summary>
-    /// Exceptions from saving houses are logged and swallowed, so a failed batch is not reported
+    /// Exceptions from saving houses are logged and rethrown, so a failed batch is reported
     /// back to the message handler pipeline.
     /// </summary>
     public void Handle(PersistHouseMessage message)
@@ -25,6 +25,7 @@ public class PersistHouseMessageHandler(IUploadAddressRepository uploadAddressRe
         catch (Exception e)
         {
             logger.LogError(e, e.Message);
+            throw;
         }
     }
 }

@@ -11,7 +11,7 @@ public class PersistRoomMessageHandler(IUploadAddressRepository uploadAddressRep
     : IMessageHandler<PersistRoomMessage>
 {
     /// <summary>
-    /// Unlike the house handler, exceptions from saving rooms propagate to the caller.
+    /// Exceptions from saving rooms propagate to the caller.
     /// </summary>
     public void Handle(PersistRoomMessage message)
     {
