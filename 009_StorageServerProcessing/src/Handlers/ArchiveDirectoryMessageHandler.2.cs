@@ -462,9 +462,9 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
                     Process(subDir, user, accessLink, current, null, null);
                 }
 
-                // Documents are copied in parallel; the name clash loop below is not atomic across
-                // threads, so two documents with the same name can race, and CreateNew then throws
-                // instead of overwriting.
+                // Documents are copied in parallel; picking a free name and creating the file are
+                // done under a lock, so two documents with the same name get different suffixes.
+                var nameLock = new object();
                 Parallel.ForEach(docs, documentInfo =>
                 {
                     if (_logger.IsEnabled(LogLevel.Information))
@@ -475,19 +475,26 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
                     var fileResult = _fileService.Get(documentInfo);
                     if (fileResult != null)
                     {
+                        using var sourceStream = fileResult.Stream;
                         var docName = ReplaceInvalidChars(documentInfo.Name);
 
                         var fileName = Path.Combine(current, docName);
 
                         var i = 0;
-                        while (File.Exists(fileName))
+                        FileStream stream;
+                        lock (nameLock)
                         {
-                            // Clashes get a numbered suffix, for example "report",
-                            // "report-Copy-1", "report-Copy-2".
-                            fileName = Path.Combine(current, $"{docName}-Copy-{++i}");
+                            while (File.Exists(fileName))
+                            {
+                                // Clashes get a numbered suffix, for example "report",
+                                // "report-Copy-1", "report-Copy-2".
+                                fileName = Path.Combine(current, $"{docName}-Copy-{++i}");
+                            }
+
+                            stream = new FileStream(fileName, FileMode.CreateNew);
                         }
 
-                        using (var stream = new FileStream(fileName, FileMode.CreateNew))
+                        using (stream)
                         {
                             // A document with no stream still yields an empty file in the archive.
                             if (fileResult.Stream != null)
