@@ -447,7 +447,13 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
             
             // Each level gets its own folder under its parent, so the zip mirrors the tree; an
             // empty name produces no extra level.
-            var current = Path.Combine(rootPath, ReplaceInvalidChars(directory.Name));
+            var currentName = ReplaceInvalidChars(directory.Name);
+            if (currentName is "." or "..")
+            {
+                currentName = currentName.Replace('.', '_');
+            }
+
+            var current = Path.Combine(rootPath, currentName);
             if (!Directory.Exists(current))
             {
                 Directory.CreateDirectory(current);

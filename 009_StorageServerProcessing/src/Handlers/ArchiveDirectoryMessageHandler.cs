@@ -361,7 +361,13 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 					subDirs.Count, directory.Id, rootPath);
 			}
 
-			var current = Path.Combine(rootPath, ReplaceInvalidChars(directory.Name));
+			var currentName = ReplaceInvalidChars(directory.Name);
+			if (currentName is "." or "..")
+			{
+				currentName = currentName.Replace('.', '_');
+			}
+
+			var current = Path.Combine(rootPath, currentName);
 			if (!Directory.Exists(current))
 			{
 				Directory.CreateDirectory(current);
@@ -376,9 +382,9 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 					Process(documentDirectory, user, accessLink, current, null, null);
 				}
 
-				// Documents are written in parallel. The exists-then-CreateNew naming can race
-				// when two documents share a name; CreateNew then throws instead of overwriting,
-				// which fails the whole archive.
+				// Documents are written in parallel. The exists-then-CreateNew naming is done under
+				// a lock, so two documents that share a name get distinct files.
+				var nameLock = new object();
 				Parallel.ForEach(files, documentInfo =>
 				{
 					if (_logger.IsEnabled(LogLevel.Information))
@@ -389,18 +395,25 @@ public sealed class ArchiveDirectoryMessageHandler : IMessageHandler<ArchiveDire
 					var document = _fileService.Get(documentInfo);
 					if (document != null)
 					{
+						using var documentStream = document.Stream;
 						var fileName  = ReplaceInvalidChars(documentInfo.Name);
 						var filenPath = Path.Combine(current, fileName);
 						var i         = 0;
-						while (File.Exists(filenPath))
+						FileStream fs;
+						lock (nameLock)
 						{
-							// Duplicates get a suffix after the full name, extension included,
-							// e.g. "a.pdf-Copy-1".
-							filenPath = Path.Combine(current, $"{fileName}-Copy-{++i}");
+							while (File.Exists(filenPath))
+							{
+								// Duplicates get a suffix after the full name, extension included,
+								// e.g. "a.pdf-Copy-1".
+								filenPath = Path.Combine(current, $"{fileName}-Copy-{++i}");
+							}
+
+							fs = new FileStream(filenPath, FileMode.CreateNew);
 						}
 
 						// A document without a stream still leaves an empty file in the archive.
-						using (var fs = new FileStream(filenPath, FileMode.CreateNew))
+						using (fs)
 						{
 							if (document.Stream != null)
 							{

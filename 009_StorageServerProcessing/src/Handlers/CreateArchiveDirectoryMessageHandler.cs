@@ -538,7 +538,13 @@ namespace Storage.Server.Processing.Handlers
                 // Every level gets its own folder named after the directory. This holds for the
                 // root too, so the zip always has a single top-level folder. A name that is empty
                 // after cleaning gives the parent path itself.
-                string parentFolder = Path.Combine(rootPath, ReplaceInvalidChars(directory.Name).TruncateFileName(200));
+                string parentName = ReplaceInvalidChars(directory.Name).TruncateFileName(200);
+                if (parentName is "." or "..")
+                {
+                    parentName = parentName.Replace('.', '_');
+                }
+
+                string parentFolder = Path.Combine(rootPath, parentName);
 
                 if (!Directory.Exists(parentFolder))
                 {
@@ -560,6 +566,7 @@ namespace Storage.Server.Processing.Handlers
                     // Documents are copied in parallel, while subdirectories are handled one after
                     // another before this. Any exception from a worker comes out as an
                     // AggregateException and is caught and logged below.
+                    var nameLock = new object();
                     Parallel.ForEach(documents, documentInfo =>
                     {
                         if (_logger.IsEnabled(LogLevel.Information))
@@ -576,15 +583,20 @@ namespace Storage.Server.Processing.Handlers
                             // Two documents whose cleaned and truncated names match end up as
                             // "name-Copy-1", "name-Copy-2" and so on. The suffix goes after the
                             // extension, so "a.pdf" becomes "a.pdf-Copy-1".
-                            while (File.Exists(path))
+                            FileStream fileStream;
+                            // The free name is picked and the file created under a lock, so two
+                            // threads never choose the same name.
+                            lock (nameLock)
                             {
-                                path = Path.Combine(parentFolder, $"{documentName}-Copy-{++index}");
+                                while (File.Exists(path))
+                                {
+                                    path = Path.Combine(parentFolder, $"{documentName}-Copy-{++index}");
+                                }
+
+                                fileStream = new FileStream(path, FileMode.CreateNew);
                             }
 
-                            // CreateNew throws if the path already exists. The File.Exists loop
-                            // runs inside Parallel.ForEach, so two threads can choose the same
-                            // free name, and the loser throws here, which fails the whole archive.
-                            using (var fileStream = new FileStream(path, FileMode.CreateNew))
+                            using (fileStream)
                             {
                                 // A FileResult with no stream still leaves an empty file in the
                                 // archive under the document's name.
