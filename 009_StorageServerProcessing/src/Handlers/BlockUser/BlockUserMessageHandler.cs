@@ -103,7 +103,7 @@ public class BlockUserMessageHandler :
             {
                 UserId = message.ActorUserId,
                 EntityType = EntityTypes.User,
-                EntityId = message.ActorUserId,
+                EntityId = message.BlockUserId,
                 Date = DateTime.UtcNow,
                 Type = message.TransferUserId != null ? UserActionType.BlockUserWithTransfer : UserActionType.BlockUser,
                 Description = "Блокировка пользователя",
