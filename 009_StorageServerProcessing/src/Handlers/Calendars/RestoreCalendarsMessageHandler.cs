@@ -89,6 +89,7 @@ public sealed class RestoreCalendarsMessageHandler : IMessageHandler<RestoreCale
             eventDetail.Id = 0;
             ev.Id = 0;
             ev.SingleId = 0;
+            eventDetail.ExternalId = uid;
             eventDetail.CalendarId = message.ToCalendarId;
             eventDetail.Participants = participants;
 
@@ -120,6 +121,7 @@ public sealed class RestoreCalendarsMessageHandler : IMessageHandler<RestoreCale
 
             eventDetail.Id = 0;
             eventDetail.Recurring.Id = 0;
+            eventDetail.ExternalId = uid;
             eventDetail.CalendarId = message.ToCalendarId;
             eventDetail.Participants = participants;
 
