@@ -183,8 +183,8 @@ namespace Storage.Server.Processing.Handlers
                         File.WriteAllText(script, sb.ToString(), Encoding.UTF8);
 
                         // docbuilder runs the script file named as its argument. Only stderr is
-                        // redirected, and it is read after exit; the first non-empty line counts
-                        // as a failure.
+                        // redirected, and it is read to the end before waiting for exit; the first
+                        // non-empty line counts as a failure.
                         using (var process = System.Diagnostics.Process.Start(new ProcessStartInfo
                         {
                             CreateNoWindow = false,
@@ -195,10 +195,11 @@ namespace Storage.Server.Processing.Handlers
                             RedirectStandardError = true
                         }))
                         {
+                            var errText = process?.StandardError?.ReadToEnd();
                             process?.WaitForExit();
-                            if (process?.StandardError != null)
+                            if (errText != null)
                             {
-                                var err = process.StandardError.ReadLine();
+                                var err = new StringReader(errText).ReadLine();
                                 if (!string.IsNullOrWhiteSpace(err))
                                     throw new InvalidOperationException(err);
                             }
