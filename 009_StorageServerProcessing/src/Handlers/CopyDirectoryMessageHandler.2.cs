@@ -92,7 +92,7 @@ public sealed class CopyDirectoryMessageHandler : IMessageHandler<CopyDirectoryM
             // GetOrAdd gave no folder.
             CopyDirectory(directory, message.ToDirectoryId, message.Task, message, out var toDirectory);
 
-            if (message.User != null)
+            if (message.User != null && toDirectory != null)
             {
                 var primaryActionData = new UserActionData
                 {
