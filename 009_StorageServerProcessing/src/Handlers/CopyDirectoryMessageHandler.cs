@@ -91,7 +91,7 @@ public sealed class CopyDirectoryMessageHandler: IMessageHandler<CopyDirectoryMe
 				fromDirectory.Id, message.ToDirectoryId, message.User?.Id.ToString() ?? "empty");
 
 			CopyDirectory(fromDirectory, message.ToDirectoryId, message.Task, message, out var resultDirectory);
-			if (message.User != null)
+			if (message.User != null && resultDirectory != null)
 			{
 				var actionBase = new UserActionData
 				{
