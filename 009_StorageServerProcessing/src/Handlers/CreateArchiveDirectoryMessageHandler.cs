@@ -577,6 +577,7 @@ namespace Storage.Server.Processing.Handlers
                         FileResult file = _fileService.Get(documentInfo);
                         if (file is not null)
                         {
+                            using var sourceStream = file.Stream;
                             string documentName = ReplaceInvalidChars(documentInfo.Name).TruncateFileName(200);
                             string path = Path.Combine(parentFolder, documentName);
                             var index = 0;
