@@ -48,16 +48,18 @@ namespace Storage.Server.Processing.Handlers.Emails
 		{
 			ArgumentNullException.ThrowIfNull(message);
 
-			// Attachments are looked up by the user's id, not by the mailbox id used for folders
-			// below.
-			var fileIds = _emailMessageRepository.GetAttachments(message.User.Id)
+			// Attachments are looked up through the messages in the folders of this mailbox only.
+			var folders = _emailFolderRepository.GetByEmailId(message.Id);
+			var messageIds = folders.FastAny()
+				? _emailMessageRepository.GetIds(new GetEmailMessageRequest { FolderIds = folders.Select(x => x.Id).ToList() })
+				: new List<long>();
+			var fileIds = _emailMessageRepository.GetEmailMessageAttachments(messageIds)
 				.Where(a => a.FileId.HasValue)
 				.Select(x => x.FileId!.Value).ToList();
 			// Files are deleted before the folders, so if a folder delete throws, the files are
 			// already gone.
 			_fileService.Delete(fileIds);
 
-			var folders = _emailFolderRepository.GetByEmailId(message.Id);
 			// Folders are deleted one at a time, so a failure partway leaves the earlier ones
 			// deleted.
 			foreach (var folder in folders)
