@@ -33,8 +33,8 @@ namespace Storage.Server.Processing.Handlers.Emails
 
         #region -- Methods --
         /// <summary>
-        /// Returns false only on the first call for an EmailId within the cache lifetime, and marks
-        /// the id at the same time. Later calls return true until the entry expires.
+        /// Returns true only on the first call for an EmailId within the cache lifetime, and marks
+        /// the id at the same time. Later calls return false until the entry expires.
         /// </summary>
         private bool CanCall(RefreshEmailFoldersMessage message)
         {
@@ -42,7 +42,7 @@ namespace Storage.Server.Processing.Handlers.Emails
             // callers cannot both see the id as new.
             if (_userMailBox.IsExists(message.EmailId))
             {
-                return true;
+                return false;
             }
 
             lock (_lock)
@@ -50,10 +50,10 @@ namespace Storage.Server.Processing.Handlers.Emails
                 if (!_userMailBox.IsExists(message.EmailId))
                 {
                     _userMailBox.SetValue(message.EmailId, message.EmailId.ToString(CultureInfo.InvariantCulture), 60);
-                    return false;
+                    return true;
                 }
 
-                return true;
+                return false;
             }
         }
         #endregion
@@ -92,7 +92,7 @@ namespace Storage.Server.Processing.Handlers.Emails
             ArgumentNullException.ThrowIfNull(message);
 
             _logger.LogInformation("Start email Folders");
-            // A fetch by EmailId happens only when CanCall returns true. On the first sighting of
+            // A fetch by EmailId happens only when CanCall returns true. On repeat sightings of
             // an id, the message falls through to the per-user branch instead.
             if (message.EmailId > 0 && CanCall(message))
             {
