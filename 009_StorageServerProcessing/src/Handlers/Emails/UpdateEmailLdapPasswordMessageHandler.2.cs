@@ -67,7 +67,7 @@ namespace Storage.Server.Processing.Handlers.Emails
                                 emailServerIntegrationSettings
                                     = JsonConvert.DeserializeObject<EmailServerIntegrationSettings>(userEmail.EmailServer
                                                                                                                  .Json);
-                                integrationMap.Add(serverId.Value, emailServerIntegrationSettings);
+                                integrationMap[serverId.Value] = emailServerIntegrationSettings;
                             }
                         
                             // Only servers whose integration Api is set with HasLdapAuth lead to a
