@@ -123,6 +123,7 @@ public sealed class FilePreviewGenerateMessageHandler : IMessageHandler<FilePrev
         file.Item2.DirectoryId = default;
         // Previews are detached from any directory and readable by any authenticated user.
         file.Item2.AccessModifier = (int)FileAccessModifier.Protected;
+        var ownerId = file.Item2.OwnerId;
         file.Item2.OwnerId = -1;
 
         var fileInfo = _fileService.Save(new SaveFileServiceRequest
@@ -160,8 +161,8 @@ public sealed class FilePreviewGenerateMessageHandler : IMessageHandler<FilePrev
                 break;
         }
         
-        // Metrics are recalculated for the OwnerId as it stands after the reassignment above.
-        _singleRmqBus.Publish(new CalcUserMetricsDocumentMessage {UserId = file.Item2.OwnerId});
+        // Metrics are recalculated for the original owner of the file.
+        _singleRmqBus.Publish(new CalcUserMetricsDocumentMessage {UserId = ownerId});
 
         if (_logger.IsEnabled(LogLevel.Information))
         {
