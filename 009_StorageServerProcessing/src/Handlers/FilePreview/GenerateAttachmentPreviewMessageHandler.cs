@@ -106,6 +106,11 @@ public sealed class GenerateAttachmentPreviewMessageHandler : IMessageHandler<Ge
                 foreach (var attachment in attachments)
                 {
                     var result = GetStreamAndFileInfo(attachment, mimeMessage);
+                    if (result == null)
+                    {
+                        _logger.LogWarning("Attachment MIME part not found for attachment={AttachmentId}", attachment.Id);
+                        continue;
+                    }
                     var fileEntity = result.Item2;
                     var originalStream = result.Item1;
 
@@ -116,6 +121,7 @@ public sealed class GenerateAttachmentPreviewMessageHandler : IMessageHandler<Ge
                     {
                         _fileService.Save(new SaveFileServiceRequest {Item = fileEntity, Stream = originalStream});
                         createdFiles.Add(fileEntity.Id);
+                        originalStream.Position = 0;
                     }
                     
                     // Email attachment previews always use a fixed 230 by 130 size, whatever the
