@@ -46,8 +46,8 @@ public sealed class ImportDataWithFilesFromCsToCdHandler : IMessageHandler<Impor
 					return;
 				}
 
-				// The id is cached before the export runs and stays cached if the export throws,
-				// so a redelivered message is skipped until the entry expires.
+				// The id is cached before the export runs. A failed export removes it below, so a
+				// redelivered message runs again.
 				_cache[externalId] = message.userInfo;
 			}
 			var userInfo = UserExportData.MapUser(message.userInfo);
@@ -71,6 +71,10 @@ public sealed class ImportDataWithFilesFromCsToCdHandler : IMessageHandler<Impor
 		}
 		catch (Exception exception)
 		{
+			lock (_locker)
+			{
+				_cache.Delete(externalId);
+			}
 			_logger.LogError(exception, "Export {UserInfoExternalId} user error, {ExMessage}", externalId, exception.Message);
 			throw;
 		}

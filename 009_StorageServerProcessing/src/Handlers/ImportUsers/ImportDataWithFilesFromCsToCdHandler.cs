@@ -52,9 +52,8 @@ public sealed class ImportDataWithFilesFromCsToCdHandler : IMessageHandler<Impor
                     return;
                 }
 
-                // The user is marked as exported before the export runs. If the export throws, the
-                // entry stays in the cache, so a redelivered message for that user is skipped as
-                // already exported.
+                // The user is marked before the export runs, so a concurrent message for the same
+                // user is skipped. A failed export removes the mark below so a redelivery runs again.
                 _cache[externalId] = message.userInfo;
             }
 
@@ -80,6 +79,10 @@ public sealed class ImportDataWithFilesFromCsToCdHandler : IMessageHandler<Impor
         }
         catch (Exception e)
         {
+            lock (_locker)
+            {
+                _cache.Delete(externalId);
+            }
             _logger.LogError(e, "Export {UserInfoExternalId} user error, {ExMessage}", externalId, e.Message);
             // The exception is rethrown so the message-handling layer sees the failure.
             throw;
