@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Security.Cryptography;
 using Bsa.Msa.Common.Services.MessageHandling;
 using FileStorage.Contracts.Rest.Impl;
 using Microsoft.Extensions.Logging;
@@ -149,9 +150,9 @@ public sealed class ImportSigleUserMessageHandler : IMessageHandler<ImportSigleU
 			}
 
 			var newEmail = new UserEmail();
-			// Takes the first 7 characters of a hash of a new Guid and appends a fixed suffix,
+			// Builds a password from cryptographically random bytes and appends a fixed suffix,
 			// likely to meet a password policy.
-			var pass = global::FileStorage.Contracts.Rest.Impl.FileStorage.StringHelper.GetSha1Hash(Guid.NewGuid().ToString())[..7] + "Fa1@";
+			var pass = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)) + "Fa1@";
 			newEmail.Password = pass;
 			newEmail.Email = email;
 			newEmail.UserId = user.Id;
