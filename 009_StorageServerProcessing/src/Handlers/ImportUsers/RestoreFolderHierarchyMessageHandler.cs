@@ -56,14 +56,13 @@ public sealed class RestoreFolderHierarchyMessageHandler
             ProcessSingleDirectory(message.DirectoryId.Value);
 
 
-        // If the list is empty, all roots are restored, even when a single DirectoryId was already
-        // processed above.
+        // If the list is empty and no single DirectoryId was given, all roots are restored.
         if (message.DirectoryIds.FastAny())
         foreach (var directoryId in message.DirectoryIds)
         {
             ProcessSingleDirectory(directoryId);
         }
-        else
+        else if (message.DirectoryId is null)
         {
             // Roots are restored in parallel. Each root gets its own id list seeded with the root
             // id, so no list is shared between threads.
