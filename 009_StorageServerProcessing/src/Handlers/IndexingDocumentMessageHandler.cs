@@ -185,9 +185,11 @@ public sealed class IndexingDocumentMessageHandler : IMessageHandler<IndexingDoc
 
                     using (var httpClient = new HttpClient(httpClientHandler))
                     {
-                        // This blocks on the async calls because Handle is synchronous. The HTTP
-                        // status is not checked, so an error body would be indexed as text.
-                        bytes = httpClient.GetAsync(convertedUrl).Result.Content.ReadAsByteArrayAsync().Result;
+                        // This blocks on the async calls because Handle is synchronous. A non-success
+                        // HTTP status throws, so an error body is never indexed as text.
+                        using var response = httpClient.GetAsync(convertedUrl).Result;
+                        response.EnsureSuccessStatusCode();
+                        bytes = response.Content.ReadAsByteArrayAsync().Result;
                     }
 
                     if (_logger.IsEnabled(LogLevel.Information))
