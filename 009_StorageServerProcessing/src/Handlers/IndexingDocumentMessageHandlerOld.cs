@@ -97,6 +97,7 @@ namespace Storage.Server.Processing.Handlers
                 }
 
                 var file = _fileService.GetByDocumentId(message.DocumentId);
+                using (file?.Stream)
                 if (file?.Stream != null)
                 {
                     var ext = file.File.MimeType.GetExtension();
@@ -146,9 +147,10 @@ namespace Storage.Server.Processing.Handlers
                                     _logger.LogInformation($"Try convert file {info.Name};{info.Id};{sb};{info.FileId}");
                                     using (var docbuilder = System.Diagnostics.Process.Start(startInfo))
                                     {
-                                        // Waits at most 5 minutes; the process is not killed if it
+                                        // Waits at most 5 minutes; the process is killed if it
                                         // runs longer.
-                                        docbuilder.WaitForExit(1000 * 60 * 5); // 5minutes
+                                        if (!docbuilder.WaitForExit(1000 * 60 * 5)) // 5minutes
+                                            docbuilder.Kill();
                                     }
 
                                     // The text file may appear after the process ends, so polling
