@@ -82,10 +82,10 @@ public sealed class MoveDirectoryMessageHandler : IMessageHandler<MoveDirectoryM
         for (int i = 0; i < sourceDirs.Count; i++)
         {
             var sourceDir = sourceDirs[i];
-            // When a source is the target itself, the method returns. The remaining sources are
-            // not moved, and the target's size recalculation is not published.
+            // When a source is the target itself, it is skipped and the remaining sources are
+            // still moved.
             if (sourceDir.Id == message.ToDirectoryId)
-                return;
+                continue;
             
             var toDir = _directoryService.GetDirectory(message.ToDirectoryId);
             if (toDir.Type == Storage.Server.Contracts.Files.DirectoryType.ExternalUser)
