@@ -77,16 +77,19 @@ public sealed class AddUserMemberMessageHandler : IMessageHandler<AddUserMemberM
                 State = Contracts.Chat.V2.Contacts.ChatUserRelationState.HavePosMessageSending
             });
 
-            // Throws if the owner has no ContactId; this is checked only for members.
-            newUserRelations.Add(new Contracts.Chat.V2.Contacts.ChatUserRelation
+            // An owner with no ContactId gets no relation on the member's side.
+            if (currentUser.ContactId.HasValue)
             {
-                Name = currentUser.Name,
-                UserId = currentUser.Id,
-                Enable = true,
-                OwnerId = memberUser.Id,
-                ContactId = currentUser.ContactId.Value,
-                State = Contracts.Chat.V2.Contacts.ChatUserRelationState.NotSendingPushMessages
-            });
+                newUserRelations.Add(new Contracts.Chat.V2.Contacts.ChatUserRelation
+                {
+                    Name = currentUser.Name,
+                    UserId = currentUser.Id,
+                    Enable = true,
+                    OwnerId = memberUser.Id,
+                    ContactId = currentUser.ContactId.Value,
+                    State = Contracts.Chat.V2.Contacts.ChatUserRelationState.NotSendingPushMessages
+                });
+            }
 
             // A member added as a contact is no longer recommended to the owner.
             _chatUserRecommendationRepository.SwitchOff(message.OwnerId, memberUser.ContactId.GetValueOrDefault());
