@@ -294,7 +294,8 @@ namespace Storage.Server.Processing.Handlers.Old
                 var year = contact.BirthYear ?? 1901;
                 if (year == 0)
                     year = 1901;
-                contactData.BirthDate = new DateTime(year, mounth, day);
+                if (mounth >= 1 && mounth <= 12 && day >= 1 && day <= DateTime.DaysInMonth(year, mounth))
+                    contactData.BirthDate = new DateTime(year, mounth, day);
             }
 
             if (contactData.BirthDate.HasValue)
@@ -302,12 +303,12 @@ namespace Storage.Server.Processing.Handlers.Old
                 var year = contactData.BirthDate?.Year ?? 0;
                 if (year < 1900)
                 {
-                    contactData.BirthDate = year <= year % 100
+                    contactData.BirthDate = year % 100 <= DateTime.Now.Year % 100
                         ? contactData.BirthDate = contactData.BirthDate.Value.AddYears(2000 - Math.Abs(year / 100) * 100)
                         : contactData.BirthDate = contactData.BirthDate.Value.AddYears(1900 - Math.Abs(year / 100) * 100);
                 }
 
-                if (year > DateTime.Now.Year)
+                if (contactData.BirthDate?.Year > DateTime.Now.Year)
                     contactData.BirthDate = null;
             }
         }
