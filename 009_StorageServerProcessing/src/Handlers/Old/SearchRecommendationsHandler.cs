@@ -249,7 +249,7 @@ namespace Storage.Server.Processing.Handlers.Old
                 return;
             }
 
-            result.AddRange(users.Select(user => Map(ownerId, user, type)));
+            result.AddRange(users.Where(user => user.ContactId != null).Select(user => Map(ownerId, user, type)));
         }
 
         private void FindRecommendationInIndexCompany(long ownerId, string indexName, long contactId,
