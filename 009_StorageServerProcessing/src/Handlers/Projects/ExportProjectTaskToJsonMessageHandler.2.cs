@@ -323,9 +323,11 @@ namespace Storage.Server.Processing.Handlers.Projects
                     }
                 }
 
-                // Only top-level tasks go into the sprint; nested ones are reachable through
-                // Childs.
-                tree.Tasks = taskTrees.Where(t => t.ParentId == null).ToList();
+                // Only top-level tasks and tasks whose parent is not in this sprint go into the
+                // sprint; nested ones are reachable through Childs. The latter are exported as
+                // root tasks, so the import does not look for a parent it never saves.
+                tree.Tasks = taskTrees.Where(t => t.ParentId == null || taskTrees.All(p => p.OldId != t.ParentId)).ToList();
+                tree.Tasks.ForEach(t => t.Task.ParentId = null);
             }
             
             return tree;

@@ -246,8 +246,8 @@ public sealed class ExportProjectTaskToJsonMessageHandler : IMessageHandler<Expo
 
     /// <summary>
     /// Builds one sprint's task tree. Tasks are flattened into taskTree first, then linked to their
-    /// parents, and only root tasks (no ParentId) are kept on the sprint; children stay reachable
-    /// through Childs.
+    /// parents, and only root tasks (no parent in this sprint) are kept on the sprint; children stay
+    /// reachable through Childs.
     /// </summary>
     private SprintTree GetSprintTree(SprintModel sprint, List<ProjectTaskModel> tasks, List<ProjectTaskLink> taskLinks, User user, List<ProjectStatusType> TaskStatuses, string rootPath, ExportData data)
     {
@@ -320,9 +320,10 @@ public sealed class ExportProjectTaskToJsonMessageHandler : IMessageHandler<Expo
                     task.Childs = childs;
                 }
             }
-            // A task whose ParentId points at a task outside this sprint is not a root and has no
-            // parent in this list, so it is left out of the tree.
-            sprintTree.Tasks = taskTree.Where(t => !t.ParentId.HasValue).ToList();
+            // A task whose ParentId points at a task outside this sprint has no parent in this
+            // list, so it is kept as a root task, with its parent cleared for the import.
+            sprintTree.Tasks = taskTree.Where(t => !t.ParentId.HasValue || taskTree.All(p => p.OldId != t.ParentId)).ToList();
+            sprintTree.Tasks.ForEach(t => t.Task.ParentId = null);
 
         }
 
