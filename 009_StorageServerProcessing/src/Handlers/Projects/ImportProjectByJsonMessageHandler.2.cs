@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using Bsa.Msa.Common.Services.MessageHandling;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
@@ -199,7 +200,7 @@ public sealed class ImportProjectByJsonMessageHandler : IMessageHandler<ImportPr
                 {
                     foreach (var type in child.Types)
                     {
-                        var t = projectTree.Statuses.FirstOrDefault(x => x.OldId == type.OldId);
+                        var t = projectTree.Types.FirstOrDefault(x => x.OldId == type.OldId);
                         if (t != null)
                         {
                             if (t.NewId.HasValue)
@@ -521,6 +522,7 @@ public sealed class ImportProjectByJsonMessageHandler : IMessageHandler<ImportPr
         public List<TaskType> Types { get; set; }
         public List<TaskStatus> Statuses { get; set; }
 
+        [JsonConstructor]
         internal ProjectTree()
         {
             Sprints = new List<SprintTree>();
@@ -538,6 +540,7 @@ public sealed class ImportProjectByJsonMessageHandler : IMessageHandler<ImportPr
         public List<TaskTree> Tasks { get; set; }
         public List<TaskStatus> Statuses { get; set; }
 
+        [JsonConstructor]
         internal SprintTree()
         {
             Tasks = new List<TaskTree>();
@@ -557,6 +560,7 @@ public sealed class ImportProjectByJsonMessageHandler : IMessageHandler<ImportPr
         public List<ProjectTaskActivityModel> Activities { get; set; }
         public List<TaskTree> Childs { get; set; }
 
+        [JsonConstructor]
         internal TaskTree()
         {
             Activities = new List<ProjectTaskActivityModel>();

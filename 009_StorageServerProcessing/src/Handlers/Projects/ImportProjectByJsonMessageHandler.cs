@@ -331,13 +331,13 @@ namespace Storage.Server.Processing.Handlers.Projects
                     {
                         foreach (var type in child.Types)
                         {
-                            var findStatus = projectTree.Statuses.FirstOrDefault(x => x.OldId == type.OldId);
-                            if (findStatus != null)
+                            var findType = projectTree.Types.FirstOrDefault(x => x.OldId == type.OldId);
+                            if (findType != null)
                             {
-                                if (findStatus.NewId.HasValue)
+                                if (findType.NewId.HasValue)
                                 {
-                                    type.NewId = findStatus.NewId;
-                                    type.Type.Id = findStatus.NewId.Value;
+                                    type.NewId = findType.NewId;
+                                    type.Type.Id = findType.NewId.Value;
                                 }
                             }
                         }
