@@ -490,6 +490,7 @@ namespace Storage.Server.Processing.Handlers.Projects
             if (findTask is { State: ProjectState.Active } && !_whateverSave)
             {
                 task.NewId = findTask.Id;
+                project.ProjectId = findTask.ProjectId;
                 // A reused task whose description has not changed may still hold old attachment
                 // ids. It is queued so those ids are rewritten later.
                 if (findTask.Description == project.Description)
@@ -999,7 +1000,8 @@ namespace Storage.Server.Processing.Handlers.Projects
 
                         link.Id = 0;
                         // The link takes the task's ProjectId. For a task that was newly saved,
-                        // this was set to the new project id before saving.
+                        // this was set to the new project id before saving; for a reused task, to
+                        // the project it already belongs to.
                         link.ProjectId = task.Task.ProjectId;
                         link.FromId = task.NewId.Value;
                         link.ToId = findTask.NewId.Value;
