@@ -79,12 +79,12 @@ public sealed class MigrateUserDataMessageHandler(
 
     /// <summary>
     /// The first run marks the task InitialEnqueue and skips nothing; a later run that finds that
-    /// status skips every document the history already records as migrated, which lets a resumed
-    /// task avoid moving or copying them twice.
+    /// status or Error skips every document the history already records as migrated, which lets a
+    /// resumed task avoid moving or copying them twice.
     /// </summary>
     private HashSet<long> ResolveSkipSet(UserTask task, UserDataMigrationModel migration)
     {
-        if (task.Status == UserTaskStatus.InitialEnqueue)
+        if (task.Status is UserTaskStatus.InitialEnqueue or UserTaskStatus.Error)
         {
             return [.. historyRepository.GetSuccessfulDocumentIds(migration.ProcessTaskId)];
         }
@@ -188,6 +188,11 @@ public sealed class MigrateUserDataMessageHandler(
 
         var hasErrors = MigratePlan(context, plan);
 
+        if (context.Task.Status == UserTaskStatus.Cancelled)
+        {
+            return;
+        }
+
         CompleteTask(context, hasErrors);
     }
 
@@ -200,7 +205,7 @@ public sealed class MigrateUserDataMessageHandler(
         var hasErrors = false;
 
         // A failed document does not stop the loop; only cancellation ends it early, and in that
-        // case CompleteTask still runs afterwards.
+        // case CompleteTask does not run afterwards.
         foreach (var item in plan)
         {
             var (shouldContinue, bytesProcessed, hasItemError) = TryMigratePlanItem(context, item);
