@@ -90,6 +90,7 @@ public sealed class FileMigrationService : IFileMigrationService
             // the same file; the target configuration is resolved before the null check, so an
             // unknown storage id fails here and is caught below.
             var (stream, file) = _fileService.Get(fileId);
+            using var sourceStream = stream;
             var storageConfigurationDto = _storageConfigurationService.GetStorageConfigurationById(targetStorageId);
 
             // Only the stream is checked; the file entity is used further down without its own
