@@ -17,9 +17,9 @@ namespace Storage.Server.Processing.Services.PushServices
                 .AddJsonFile("pushsettings.json", optional: true,
                     reloadOnChange: true);
             var configuration = builder.Build();
-            // The result of this call is discarded, so IsOnlyProduction keeps its default of
+            // A missing or unparsable value leaves IsOnlyProduction at its default of
             // false.
-            configuration.GetSection("IsOnlyProduction");
+            IsOnlyProduction = bool.TryParse(configuration.GetSection("IsOnlyProduction").Value, out var isOnlyProduction) && isOnlyProduction;
             PushCertsDirectoryPath = configuration.GetSection("PushCertsDirectoryPath").Value;
             GcmAuthorizationKey = configuration.GetSection("GcmAuthorizationKey").Value;
             GcmUrl = configuration.GetSection("GcmUrl").Value;
