@@ -77,6 +77,7 @@ namespace Storage.Server.Processing.Services.TasksExport.Helpers.Impl
                         new ProjectIdsRequest { Ids = [item.TypeId] })?.FirstOrDefault()?.Name);
                     break;
                 case "name":
+                case "title":
                     result = GetValue(item.Title);
                     break;
                 case "duedate":
@@ -117,6 +118,7 @@ namespace Storage.Server.Processing.Services.TasksExport.Helpers.Impl
                     result = $"{item.Id}";
                     break;
                 case "code":
+                case "key":
                     result = item.Key ?? "";
                     break;
                 case "url":
@@ -555,19 +557,17 @@ namespace Storage.Server.Processing.Services.TasksExport.Helpers.Impl
         }
 
         /// <summary>
-        /// Time of day is dropped first and the zone offset is then added to midnight, so a
-        /// positive offset never changes the printed day, while a negative one moves it to the
-        /// previous day: an offset of -60 minutes turns midnight into 23:00 the day before. With no
-        /// zone the offset is 0.
+        /// The zone offset is added first and the time of day is then dropped, so the printed day
+        /// is the date in that zone. With no zone the offset is 0.
         /// </summary>
         private static string GetValue(DateTime? item, CalendarTimeZone zone = null)
         {
-            return item != null ? item.Value.Date.AddMinutes(zone?.UtcOffsetMinutes ?? 0).ToString("yyyy-MM-dd") : string.Empty;
+            return item != null ? item.Value.AddMinutes(zone?.UtcOffsetMinutes ?? 0).Date.ToString("yyyy-MM-dd") : string.Empty;
         }
 
         private static string GetValue(DateTime? item, string separator, CalendarTimeZone zone = null)
         {
-            return item != null ? item.Value.Date.AddMinutes(zone?.UtcOffsetMinutes ?? 0).ToString("yyyy-MM-dd") : separator;
+            return item != null ? item.Value.AddMinutes(zone?.UtcOffsetMinutes ?? 0).Date.ToString("yyyy-MM-dd") : separator;
         }
 
         /// <summary>
