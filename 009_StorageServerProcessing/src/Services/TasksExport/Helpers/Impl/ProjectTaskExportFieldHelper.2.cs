@@ -192,7 +192,7 @@ namespace Storage.Server.Processing.Services.TasksExport.Helpers.Impl
                     // Any field name not matched above is treated as a custom attribute id. A
                     // non-numeric name, or no attribute with a non-empty value, leaves the result
                     // empty. If several attributes share the id, the last one wins, and the value
-                    // is quoted without escaping.
+                    // is quoted with inner quotes turned into apostrophes.
                     if (item.Attributes != null)
                     {
                         foreach (var val in item.Attributes)
@@ -201,7 +201,7 @@ namespace Storage.Server.Processing.Services.TasksExport.Helpers.Impl
                                 long.TryParse(fieldName, out var id) &&
                                 val.AttributeId == id && !string.IsNullOrEmpty(val.Value))
                             {
-                                result = "\"" + val.Value + "\"";
+                                result = "\"" + val.Value.Replace("\"", "'") + "\"";
                             }
                         }
                     }

@@ -190,9 +190,9 @@ public sealed class ProjectTaskExportFieldHelper(
                             !string.IsNullOrEmpty(attribute.Value))
                         {
                             // Custom attribute values are wrapped in quotes to match GetValue for
-                            // strings, but inner quotes are not replaced here. If several
+                            // strings, with inner quotes turned into apostrophes. If several
                             // attributes share the id, the last non-empty value wins.
-                            resultString =  $"\"{attribute.Value}\"";
+                            resultString =  $"\"{attribute.Value.Replace("\"", "'")}\"";
                         }
                     }
                 }
@@ -511,15 +511,14 @@ public sealed class ProjectTaskExportFieldHelper(
     }
 
     /// <summary>
-    /// The time of day is dropped before the offset is added, so any non-zero offset yields the
-    /// start of the day plus that offset. A negative offset therefore prints the day before, e.g.
-    /// 2024-03-05 with -60 minutes prints 2024-03-04.
+    /// The offset is added to the full time before the date is taken, so the printed day is the
+    /// day in the given zone.
     /// </summary>
     private static string GetValue(DateTime? item, CalendarTimeZone? zone = null)
     {
         if (item != null)
         {
-            return $"{item.Value.Date.AddMinutes(zone?.UtcOffsetMinutes ?? 0):yyyy-MM-dd}";
+            return $"{item.Value.AddMinutes(zone?.UtcOffsetMinutes ?? 0):yyyy-MM-dd}";
         }
 
         return string.Empty;
