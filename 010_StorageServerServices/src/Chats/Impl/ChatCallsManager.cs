@@ -78,6 +78,7 @@ namespace Storage.Server.Services.Chats.Impl
                 if (room.InitiatorId == contextUser.Id)
                 {
                     RemoveAllUsers(contextUser, groupUid, callUid, room);
+                    return;
                 }
                 else
                 {
@@ -123,6 +124,7 @@ namespace Storage.Server.Services.Chats.Impl
             if (membersToRemove.Contains(room.InitiatorJid))
             {
                 RemoveAllUsers(contextUser, groupUid, callUid, room);
+                return;
             }
 
             var participantsToRemove = room.Participants.Where(p => membersToRemove.Contains(p.UserJid)).ToList();
@@ -159,6 +161,7 @@ namespace Storage.Server.Services.Chats.Impl
             if (contextUser.Jid == room.InitiatorJid)
             {
                 RemoveAllUsers(contextUser, groupUid, callUid, room);
+                return;
             }
 
             var participant = room.Participants.FirstOrDefault(p => p.UserJid == contextUser.Jid);
@@ -340,6 +343,7 @@ namespace Storage.Server.Services.Chats.Impl
             }
 
             _callsRepository.EndCall(GetCallRoomKey(groupUid, callUid));
+            _callRooms.TryRemove(GetCallRoomKey(groupUid, callUid), out _);
         }
 
         public void Join(CallRoom room, User user)
@@ -485,7 +489,10 @@ namespace Storage.Server.Services.Chats.Impl
 
             foreach (var expiredRoom in expiredRooms)
             {
-                _callRooms.TryRemove(GetCallRoomKey(expiredRoom), out _);
+                if (_callRooms.TryRemove(GetCallRoomKey(expiredRoom), out _))
+                {
+                    _callsRepository.EndCall(GetCallRoomKey(expiredRoom));
+                }
             }
         }
     }
