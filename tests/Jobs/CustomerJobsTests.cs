@@ -209,4 +209,28 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
         var answer = await admin.SendAsync(HttpMethod.Get, "/api/v1/Settings/setssl?value=false");
         Assert.True(answer.Status == 200, answer.Status + " " + answer.Body);
     }
+
+    /// <summary>
+    /// Job 11: the owner of a registered company saves its time zone and culture (POST /api/v2/Customer/settings); the
+    /// company keeps the alias that its registration gave it (the customer read back for the save had no Alias or
+    /// Domain, and the update wrote them as null).
+    /// </summary>
+    [Fact]
+    public async Task TimeZoneAndCultureSettingKeepsTheCompanyAlias()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        const string aliasSql = @"SELECT ""Alias"" FROM public.""Customers"" WHERE ""Id"" = :customerId";
+        var alias = connection.ExecuteScalar<string>(aliasSql, new { customerId });
+        Assert.False(string.IsNullOrEmpty(alias));
+        var zoneId = connection.ExecuteScalar<long>(@"SELECT ""Id"" FROM public.""TimeZones"" WHERE ""Name"" = 'Europe/Berlin' AND ""Version"" = 1");
+
+        await SendAsync(client, HttpMethod.Post, "/api/v2/Customer/settings", Basic(owner), JsonConvert.SerializeObject(new
+        {
+            customerId, type = 9, settings = new { timeZone = new { id = zoneId }, culture = "en-US" }
+        }));
+
+        Assert.Equal(alias, connection.ExecuteScalar<string>(aliasSql, new { customerId }));
+    }
 }
