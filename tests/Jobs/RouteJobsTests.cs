@@ -71,6 +71,27 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal(guest.Name, (string)participant["name"]);
     }
 
+    /// <summary>
+    /// Job 4: another user deleting the id of a user's event category (DELETE /api/v1/Events/Categories) deletes nothing,
+    /// and the user's event keeps its category (the events of that id lost it all the same).
+    /// </summary>
+    [Fact]
+    public async Task OtherUsersCategoryDeleteLeavesTheEventsCategory()
+    {
+        var client = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        var category = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events/Categories", "{\"name\":\"Garden\",\"color\":\"#00aa00\"}"));
+        var categoryId = (int)category["id"];
+        var calendarId = (long)Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+        var saved = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events/Save", "{\"name\":\"Planting\",\"categoryId\":" + categoryId +
+            ",\"calendarId\":" + calendarId + ",\"startDate\":\"2031-04-02T09:00:00Z\",\"endDate\":\"2031-04-02T10:00:00Z\"}"));
+
+        Assert.Equal(200, (await other.SendAsync(HttpMethod.Delete, "/api/v1/Events/Categories?id=" + categoryId)).Status);
+
+        var read = Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Events?id=" + (long)saved["id"]));
+        Assert.Equal(categoryId, (int)read["categoryId"]);
+    }
+
     /// <summary>Job 8: a created project is owned by its creator and given a key; a script in its name is not stored.</summary>
     [Fact]
     public async Task CreatedProjectIsOwnedByItsCreator()
