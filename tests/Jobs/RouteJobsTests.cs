@@ -92,6 +92,23 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal(categoryId, (int)read["categoryId"]);
     }
 
+    /// <summary>
+    /// Job 6: a user saves a gateway mailbox, which names no mail server (POST /api/v1/Email/SaveEmail, type 2); it is
+    /// stored as the user's, with the new row's id (the save sent server and status placeholders it did not bind, and
+    /// PostgreSQL refused the statement).
+    /// </summary>
+    [Fact]
+    public async Task GatewayMailboxWithoutServerIsSaved()
+    {
+        var client = new SignedInClient(_factory);
+        var address = "gateway-" + client.Name + "@example.test";
+        var saved = Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Email/SaveEmail", "{\"email\":\"" + address + "\",\"type\":2}"));
+
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        Assert.Equal(client.UserId, connection.ExecuteScalar<long>(
+            @"SELECT ""UserId"" FROM public.""UserEmails"" WHERE ""Id"" = :id AND ""Email"" = :address", new { id = (long)saved["id"], address }));
+    }
+
     /// <summary>Job 8: a created project is owned by its creator and given a key; a script in its name is not stored.</summary>
     [Fact]
     public async Task CreatedProjectIsOwnedByItsCreator()
