@@ -302,4 +302,17 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         var edited = Parse(await admin.SendAsync(HttpMethod.Delete, "/api/v2/ProhibitingPolicies/" + policy["id"] + "/prohibitions?entityType=1&actionType=100003"));
         Assert.Empty(edited["prohibitingPolicyRules"]!);
     }
+
+    /// <summary>Job 9: a user who changes his reaction to a folder is counted under the new reaction type only.</summary>
+    [Fact]
+    public async Task ChangedReactionIsCountedUnderItsNewTypeOnly()
+    {
+        var client = new SignedInClient(_factory);
+        var url = "/api/v1/UserReaction?entityType=3&entityId=" + client.CreateFolder();
+        Assert.Equal(200, (await client.SendAsync(HttpMethod.Put, url + "&type=1")).Status);
+        Assert.Equal(200, (await client.SendAsync(HttpMethod.Put, url + "&type=2")).Status);
+        var count = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, url)));
+        Assert.Equal((2, 1L), ((int)count["type"], (long)count["count"]));
+    }
+
 }
