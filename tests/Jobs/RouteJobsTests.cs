@@ -315,4 +315,18 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal((2, 1L), ((int)count["type"], (long)count["count"]));
     }
 
+    /// <summary>Job 11: a folder's view setting saved a second time is read back with the second value.</summary>
+    [Fact]
+    public async Task ResavedViewSettingIsReadBackWithItsNewValue()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder();
+        foreach (var column in new[] { "name", "size" })
+        {
+            Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/GenericView",
+                "{\"entityType\":3,\"entityId\":" + folderId + ",\"value\":{\"sort\":\"" + column + "\"}}"));
+        }
+        var view = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/GenericView?type=3&id=" + folderId)));
+        Assert.Equal("size", (string)view["value"]["sort"]);
+    }
 }
