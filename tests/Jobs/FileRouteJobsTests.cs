@@ -189,4 +189,18 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         var folder = Assert.Single(Parse(await SendAsync(null, HttpMethod.Get, "/api/v1/Link?uid=" + await Generate(folderId, "Directory"))));
         Assert.Equal((folderId, id), ((long)folder["id"], (long)Assert.Single(folder["documents"])["id"]));
     }
+
+    /// <summary>Job 2: a permanent link to a document (the kind an e-mail's inline picture gets) opens again after its first read.</summary>
+    [Fact]
+    public async Task PermanentLinkOpensAgainAfterItsFirstRead()
+    {
+        var client = new SignedInClient(_factory);
+        var id = await UploadAsync(client, client.CreateFolder(), "inline.txt", "inline " + client.Token);
+        var uid = (string)Parse(await client.SendAsync(HttpMethod.Get,
+            "/api/v1/Link/Generate?id=" + id + "&type=Document&lifeTime=Permanent&accessType=Read"))["uid"];
+        for (var i = 0; i < 2; i++)
+        {
+            Assert.Equal((200, "inline " + client.Token), await SendAsync(null, HttpMethod.Get, "/api/v1/Link?uid=" + uid));
+        }
+    }
 }
