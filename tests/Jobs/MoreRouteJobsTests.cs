@@ -252,6 +252,51 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
             MailKit.Search.SearchQuery.ToContains(address).And(MailKit.Search.SearchQuery.BodyContains("Plant garlic"))));
     }
 
+    /// <summary>
+    /// Job 6: a user with two mailboxes, each with a message with an attachment, deletes one (Email/DeleteUserEmail): the
+    /// deleted mailbox's folder and attachment file are removed on the bus, the attachment file of his other mailbox stays.
+    /// </summary>
+    [Fact]
+    public async Task DeletedMailboxRemovesOnlyItsOwnAttachmentFiles()
+    {
+        var user = new SignedInClient(_factory);
+        (long Mailbox, long Folder, long File) AddMailbox(System.Data.IDbConnection connection, string email)
+        {
+            var mailbox = connection.ExecuteScalar<long>(
+                @"INSERT INTO public.""UserEmails"" (""Email"", ""Login"", ""UserId"") VALUES (:email, :email, :userId) RETURNING ""Id""",
+                new { email, userId = user.UserId });
+            var folder = connection.ExecuteScalar<long>(
+                @"INSERT INTO public.""EmailFolders"" (""Name"", ""OwnerId"", ""Type"", ""UserEmailId"", ""Status"", ""Path"", ""Version"")
+                  VALUES ('Inbox', :userId, 1, :mailbox, 0, 'Inbox', 1) RETURNING ""Id""", new { userId = user.UserId, mailbox });
+            var message = connection.ExecuteScalar<long>(
+                @"INSERT INTO public.""EmailMessages"" (""FolderId"", ""OwnerId"", ""Subject"", ""HasAttachments"")
+                  VALUES (:folder, :userId, 'with a file', true) RETURNING ""Id""", new { folder, userId = user.UserId });
+            var file = connection.ExecuteScalar<long>(
+                @"INSERT INTO public.""Files"" (""OwnerId"", ""Name"") VALUES (:userId, 'a.txt') RETURNING ""Id""", new { userId = user.UserId });
+            connection.Execute(
+                @"INSERT INTO public.""EmailAttachments"" (""FileId"", ""MessageId"", ""OwnerId"", ""FileName"")
+                  VALUES (:file, :message, :userId, 'a.txt')", new { file, message, userId = user.UserId });
+            return (mailbox, folder, file);
+        }
+
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var deleted = AddMailbox(connection, "first-" + user.Name + "@example.test");
+        var kept = AddMailbox(connection, "second-" + user.Name + "@example.test");
+
+        Assert.Equal(200, (await user.SendAsync(HttpMethod.Delete, "/api/v1/Email/DeleteUserEmail?emailId=" + deleted.Mailbox)).Status);
+        long Count(string table, long id) =>
+            connection.ExecuteScalar<long>(@"SELECT COUNT(*) FROM public.""" + table + @""" WHERE ""Id"" = :id", new { id });
+        for (var i = 0; i < 120 && Count("EmailFolders", deleted.Folder) != 0; i++)
+        {
+            await Task.Delay(250);
+        }
+
+        Assert.Equal(0, Count("EmailFolders", deleted.Folder));
+        Assert.Equal(0, Count("Files", deleted.File));
+        Assert.Equal(1, Count("EmailFolders", kept.Folder));
+        Assert.Equal(1, Count("Files", kept.File));
+    }
+
     /// <summary>The local postfix and dovecot as a mail server of customer 1, saved by a super user.</summary>
     private async Task<JToken> SaveLocalEmailServer()
     {
