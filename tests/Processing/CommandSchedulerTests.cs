@@ -49,6 +49,47 @@ public class CommandSchedulerTests
         Assert.False(scheduler.Run(typeof(DeleteOldQueryCommand), new CommandSettings(typeof(DeleteOldQueryCommand).FullName)));
     }
 
+    /// <summary>
+    /// BackFileStorageCommand run by the scheduler copies the file store into today's dated folder under the backup
+    /// directory and removes the older dated copy there, while a folder of the backup directory whose own name has no
+    /// dash stays.
+    /// </summary>
+    [Fact]
+    public void BackFileStorageCommandReplacesTheDatedCopyAndKeepsOtherFolders()
+    {
+        var source = Directory.CreateTempSubdirectory("file-store-").FullName;
+        var backup = Directory.CreateTempSubdirectory("file-backup-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(source, "a.txt"), "first");
+            Directory.CreateDirectory(Path.Combine(backup, "2020-01-01"));
+            Directory.CreateDirectory(Path.Combine(backup, "keep"));
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["services:0:name"] = "Processing",
+                ["services:0:commands:0:type"] = "BackFileStorageCommand",
+                ["services:0:commands:0:interval"] = "1.00:00:00",
+                ["services:0:commands:0:attributes:directory"] = source,
+                ["services:0:commands:0:attributes:toDirectory"] = backup,
+            }).Build();
+            var builder = new ContainerBuilder();
+            builder.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
+            AutofacContainerInstaller.InstallServices(builder);
+            using var container = builder.Build();
+            var settings = new ServicesSettings(configuration).GetCommands().Single(x => x.IsFor(typeof(BackFileStorageCommand)));
+
+            Assert.True(container.Resolve<CommandScheduler>().Run(typeof(BackFileStorageCommand), settings));
+            Assert.Equal("first", File.ReadAllText(Path.Combine(backup, DateTime.UtcNow.ToString("yyyy-MM-dd"), "a.txt")));
+            Assert.False(Directory.Exists(Path.Combine(backup, "2020-01-01")));
+            Assert.True(Directory.Exists(Path.Combine(backup, "keep")));
+        }
+        finally
+        {
+            Directory.Delete(source, true);
+            Directory.Delete(backup, true);
+        }
+    }
+
     public sealed class CommandProbe
     {
         public string Queue { get; set; }
