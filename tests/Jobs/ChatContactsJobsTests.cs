@@ -92,6 +92,28 @@ public class ChatContactsJobsTests : IClassFixture<HostFactory>
         Assert.Equal(2, type); // FriendsOf (FromRelation)
     }
 
+    /// <summary>
+    /// New contacts (each with its own ExternalId, as a phone's address book gives) imported with partial birth dates:
+    /// one born on 29 February with no year (the import's default year 1901 has no such day), one born in '85. Both
+    /// become relations of the owner, and the second is stored as born in 1985, not 2085.
+    /// </summary>
+    [Fact]
+    public async Task ImportedContactsWithPartialBirthDatesAreSaved()
+    {
+        var owner = User();
+        var leap = "leap" + Guid.NewGuid().ToString("N")[..10];
+        var born85 = "born" + Guid.NewGuid().ToString("N")[..10];
+        Assert.Equal((200, "true"), await owner.SendAsync(HttpMethod.Post, "/api/v2/ChatUserContacts/Import",
+            $"{{\"Contacts\":[{{\"ExternalId\":\"{leap}\",\"Name\":\"{leap}\",\"Email\":\"{leap}@example.test\",\"BirthDay\":29,\"BirthMounth\":2}}," +
+            $"{{\"ExternalId\":\"{born85}\",\"Name\":\"{born85}\",\"Email\":\"{born85}@example.test\",\"BirthDay\":3,\"BirthMounth\":4,\"BirthYear\":85}}]}}"));
+
+        const string relations = @"SELECT COUNT(*) FROM public.""ChatUserRelations"" WHERE ""OwnerId"" = :o AND ""Name"" IN (:leap, :born85)";
+        Assert.Equal(2L, await WaitFor(2L, relations, new { o = owner.UserId, leap, born85 }));
+        Assert.Equal(new DateTime(1985, 4, 3), Scalar<DateTime?>(
+            @"SELECT c.""BirthDate"" FROM public.""ChatUserRelations"" r JOIN public.""Contacts"" c ON c.""Id"" = r.""ContactId""
+              WHERE r.""OwnerId"" = :o AND r.""Name"" = :born85", new { o = owner.UserId, born85 }));
+    }
+
     private static long? Id(JToken item) => ((JObject)item).GetValue("id", StringComparison.OrdinalIgnoreCase)?.Value<long>();
 
     /// <summary>
