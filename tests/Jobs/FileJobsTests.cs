@@ -299,4 +299,17 @@ public class FileJobsTests : IClassFixture<HostFactory>
         Assert.Equal("edit", (string)(await Payload(writer))["editorConfig"]["mode"]);
         Assert.Equal("view", (string)(await Payload(commenter))["editorConfig"]["mode"]);
     }
+
+    /// <summary>Job 1: a folder renamed through DocumentDirectory/Update keeps the icon it was made with.</summary>
+    [Fact]
+    public async Task RenamedFolderKeepsItsIcon()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = (long)Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/DocumentDirectory/AddSubDirectory",
+            "{\"parentId\":" + client.CreateFolder() + ",\"name\":\"iconic\",\"iconId\":7}"))["id"];
+
+        var renamed = Parse(await client.SendAsync(HttpMethod.Put, "/api/v1/DocumentDirectory/Update",
+            "{\"id\":" + folderId + ",\"name\":\"renamed\"}"));
+        Assert.Equal(("renamed", 7L), ((string)renamed["name"], (long?)renamed["iconId"]));
+    }
 }
