@@ -312,4 +312,16 @@ public class FileJobsTests : IClassFixture<HostFactory>
             "{\"id\":" + folderId + ",\"name\":\"renamed\"}"));
         Assert.Equal(("renamed", 7L), ((string)renamed["name"], (long?)renamed["iconId"]));
     }
+
+    /// <summary>Job 1: a folder with no parent, a root the user owns, takes a new colour through DocumentDirectory/Update.</summary>
+    [Fact]
+    public async Task RootFolderIsUpdated()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder();
+
+        var updated = Parse(await client.SendAsync(HttpMethod.Put, "/api/v1/DocumentDirectory/Update",
+            "{\"id\":" + folderId + ",\"color\":\"#00ff00\"}"));
+        Assert.Equal((folderId, "#00ff00"), ((long)updated["id"], (string)updated["color"]));
+    }
 }
