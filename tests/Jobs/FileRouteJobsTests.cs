@@ -203,4 +203,25 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
             Assert.Equal((200, "inline " + client.Token), await SendAsync(null, HttpMethod.Get, "/api/v1/Link?uid=" + uid));
         }
     }
+
+    /// <summary>
+    /// Job 2: the user's links (Link/All) are listed page by page and by entity type, as the query asks.
+    /// </summary>
+    [Fact]
+    public async Task UserLinksAreListedByPageAndType()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder();
+        var id = await UploadAsync(client, folderId, "listed.txt", "listed");
+        foreach (var (entityId, type) in new[] { (id, "Document"), (folderId, "Directory") })
+        {
+            Parse(await client.SendAsync(HttpMethod.Get,
+                "/api/v1/Link/Generate?id=" + entityId + "&type=" + type + "&lifeTime=Unlimited&accessType=Read"));
+        }
+
+        Assert.True(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Link/All")).Count() >= 2);
+        Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Link/All?count=1")));
+        var folderLink = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Link/All?type=Directory")));
+        Assert.Equal(folderId, (long)folderLink["entityId"]);
+    }
 }
