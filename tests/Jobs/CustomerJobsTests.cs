@@ -199,6 +199,27 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 9: a registered owner renames himself through POST /api/v2/UserInfo/Update without sending a status; the new
+    /// first name is saved and he stays active and signed in (a self edit took the request's status, 0, and disabled him).
+    /// </summary>
+    [Fact]
+    public async Task OwnerRenamingHimselfThroughUserInfoStaysActive()
+    {
+        using var client = _factory.CreateClient();
+        var (email, ownerId, _) = await RegisterCompanyAsync(client);
+
+        var update = await SendBasicAsync(client, HttpMethod.Post, "/api/v2/UserInfo/Update", email,
+            json: JsonConvert.SerializeObject(new { userId = ownerId, generalInformation = new { firstName = "Olia" } }));
+        Assert.True(update.Status == 200, update.Status + " " + update.Body);
+
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        Assert.Equal(((int)UserStatus.Active, "Olia"), connection.QuerySingle<(int, string)>(
+            @"SELECT u.""Status"", c.""FirstName"" FROM public.""Users"" u JOIN public.""Contacts"" c ON c.""Id"" = u.""ContactId"" WHERE u.""Id"" = :ownerId",
+            new { ownerId }));
+        await SendAsync(client, HttpMethod.Get, "/api/v1/User", Basic(email));
+    }
+
+    /// <summary>
     /// Job 11: Settings/setssl reads every module address it rewrites; with them shipped (sql/025) a super user's call
     /// answers 200 instead of stopping on the first unset one (value=false leaves http addresses as they are).
     /// </summary>
