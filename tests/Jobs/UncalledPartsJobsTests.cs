@@ -143,4 +143,20 @@ public class UncalledPartsJobsTests : IClassFixture<HostFactory>, IClassFixture<
         }
         Assert.Equal(401, (await SendBasicAsync(client, HttpMethod.Get, "/api/v1/User", ned, "Ned-pass12")).Status);
     }
+
+    /// <summary>
+    /// The owner deletes a user without naming anyone to take his files (no transferUserId in the request); the call
+    /// answers the delete task (the missing list was walked all the same, and the call failed with 500 before any task).
+    /// </summary>
+    [Fact]
+    public async Task UserDeletedWithoutTransferTargetGetsADeleteTask()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
+        var (_, ivoId) = await AddUserAsync(client, owner, customerId, "Ivo-pass12");
+
+        var tasks = Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v2/Profile/SafeDeleteUsers", owner,
+            json: "{\"users\":[{\"userId\":" + ivoId + "}]}"))["taskIds"];
+        Assert.Single(tasks);
+    }
 }
