@@ -56,6 +56,22 @@ public class OrganisationSlipsJobsTests : IClassFixture<HostFactory>
         Assert.Equal(new[] { owner.UserId }, members.Where(x => (int)x["entityType"] == 5).Select(x => (long)x["entityId"]));
     }
 
+    /// <summary>
+    /// Job 10: an access policy made with a role and no users (users sent as null) is answered with its role member (the
+    /// null list was counted after the policy was stored, and the call failed with 500).
+    /// </summary>
+    [Fact]
+    public async Task AccessPolicyWithARoleAndNullUsersIsMade()
+    {
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var admins = RoleId(customerId, 1);
+        var policy = Parse(await owner.SendAsync(HttpMethod.Post, "/api/v2/AccessPolicies",
+            Json(new { name = "Office", customerId, roles = new[] { admins }, users = (long[])null })));
+
+        var members = Parse(await owner.SendAsync(HttpMethod.Get, $"/api/v2/AccessPolicies/{(long)policy["id"]}/members"));
+        Assert.Equal(admins, (long)Assert.Single(members)["entityId"]);
+    }
+
     /// <summary>Job 12: a folder given a quota is listed with its name and owner (the list joined folders as documents).</summary>
     [Fact]
     public async Task FolderQuotaRelationIsListedWithNameAndOwner()
