@@ -224,4 +224,20 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         var folderLink = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Link/All?type=Directory")));
         Assert.Equal(folderId, (long)folderLink["entityId"]);
     }
+
+    /// <summary>
+    /// Job 2: the rights check of a folder's link (GET /api/v1/Link/CheckRights) reads the folder's tree for the caller:
+    /// it answers true to the folder's owner and refuses a user who has no right to the folder.
+    /// </summary>
+    [Fact]
+    public async Task FolderLinkRightsCheckPassesForTheOwnerOnly()
+    {
+        var owner = new SignedInClient(_factory);
+        var folderId = owner.CreateFolder();
+        var uid = (string)Parse(await owner.SendAsync(HttpMethod.Get,
+            "/api/v1/Link/Generate?id=" + folderId + "&type=Directory&lifeTime=Unlimited&accessType=Read"))["uid"];
+
+        Assert.Equal((200, "true"), await owner.SendAsync(HttpMethod.Get, "/api/v1/Link/CheckRights?uid=" + uid));
+        Assert.NotEqual(200, (await new SignedInClient(_factory).SendAsync(HttpMethod.Get, "/api/v1/Link/CheckRights?uid=" + uid)).Status);
+    }
 }
