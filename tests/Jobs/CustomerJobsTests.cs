@@ -63,6 +63,27 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
         Assert.Equal("EmptyCustomerName", (string)error["Message"]);
     }
 
+    /// <summary>
+    /// Job 9: the owner of a registered company edits the profile of a user he added (POST /api/v2/Profile/Update with
+    /// the user's id and no roles): the user's contact takes the new first name and the owner's own contact keeps his.
+    /// </summary>
+    [Fact]
+    public async Task OwnerEditsTheProfileOfAUserHeAdded()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, ownerId, customerId) = await RegisterCompanyAsync(client);
+        var (_, userId) = await AddUserAsync(client, owner, customerId, "Vic-pass12");
+
+        await SendAsync(client, HttpMethod.Post, "/api/v2/Profile/Update", Basic(owner),
+            JsonConvert.SerializeObject(new { id = userId, firstName = "Renamed", surname = "User" }));
+
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        string FirstName(long id) => connection.ExecuteScalar<string>(
+            @"SELECT c.""FirstName"" FROM public.""Users"" u JOIN public.""Contacts"" c ON c.""Id"" = u.""ContactId"" WHERE u.""Id"" = :id", new { id });
+        Assert.Equal("Renamed", FirstName(userId));
+        Assert.NotEqual("Renamed", FirstName(ownerId));
+    }
+
     private static async Task<(int Status, JToken Body)> SendAsync(HttpClient client, HttpMethod method, string url,
         AuthenticationHeaderValue auth, string json = null)
     {
