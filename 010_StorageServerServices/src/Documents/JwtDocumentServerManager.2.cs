@@ -530,7 +530,7 @@ public sealed class JwtDocumentServerManager : IJwtManager
         // unless NoDownload adds it.
         if (link.AccessType.HasFlag(AccessType.NoCopy))
         {
-            permissions["print"] = false;
+            permissions["copy"] = false;
         }
 
         if (link.AccessType.HasFlag(AccessType.NoPrint))

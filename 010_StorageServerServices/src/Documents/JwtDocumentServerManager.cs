@@ -591,7 +591,7 @@ namespace Storage.Server.Services.Documents
             }
             if (link.AccessType.HasFlag(AccessType.PreventApplyingSignature))
             {
-                permissions["print"] = false;
+                permissions["copy"] = false;
             }
             if (link.AccessType.HasFlag(AccessType.PreventSaving))
             {
