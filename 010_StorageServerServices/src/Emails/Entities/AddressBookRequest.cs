@@ -123,6 +123,7 @@ namespace Storage.Server.Services.Emails.Entities
             // Each one is carried over only if it was already set on this model before the call.
             return new AddressBookRequestData
             {
+                Timestamp = Timestamp,
                 Ids = Ids,
                 CustomerIds = CustomerIds,
                 AllCustomerIds = AllCustomerIds,
