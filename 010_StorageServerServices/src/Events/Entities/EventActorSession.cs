@@ -39,9 +39,9 @@ public sealed record EventActorSession
         OriginalEventAccessType = originalEventAccessType;
         // The user counts as a delegate whenever they are not the calendar owner.
         InteractiveUserIsDelegate = InteractiveUser.Id != owner.Id;
-        // A link has a positive OriginalId that differs from the original event's Id; an
+        // A link has a positive OriginalId that points at the original event's Id; an
         // OriginalId of 0 never counts as a link.
-        InteractiveEventIsLink = interactiveEvent.OriginalId > 0 && originalEvent.Id != interactiveEvent.OriginalId;
+        InteractiveEventIsLink = interactiveEvent.OriginalId > 0 && originalEvent.Id == interactiveEvent.OriginalId;
     }
 
     public User InteractiveUser { get; init; }
