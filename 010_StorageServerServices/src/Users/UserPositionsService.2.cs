@@ -111,30 +111,30 @@ public sealed class UserPositionsService : IUserPositionsService
                 if (!force && _positions != null)
                     return;
                 
-                // New dictionaries are built and assigned straight to the fields, so a reader
-                // running at the same time may see them while they are only partly filled.
-                _positions = new Dictionary<long, List<UserPositionItem>>();
-                _supervizors = new Dictionary<long, SupervizorConainer>();
+                // New dictionaries are built in locals and assigned to the fields only once they
+                // are complete, so a reader never sees them while they are only partly filled.
+                var positions = new Dictionary<long, List<UserPositionItem>>();
+                var supervizors = new Dictionary<long, SupervizorConainer>();
                 
                 foreach (var position in _userPositionsRepository.AllPositions())
                 {
-                    if (_positions.ContainsKey(position.UserId))
+                    if (positions.ContainsKey(position.UserId))
                     {
-                        _positions[position.UserId].Add(position);
+                        positions[position.UserId].Add(position);
                     }
                     else
                     {
-                        _positions.Add(position.UserId, new List<UserPositionItem>() { position });
+                        positions.Add(position.UserId, new List<UserPositionItem>() { position });
                     }
 
                     if (position.ParentUserId != null)
                     {
                         var key = position.ParentUserId.Value;
-                        if (!_supervizors.ContainsKey(key))
+                        if (!supervizors.ContainsKey(key))
                         {
                             // Name and CustomerId are taken from the first position found for this
                             // supervisor. Later positions only raise Count.
-                            _supervizors.Add(key, new SupervizorConainer()
+                            supervizors.Add(key, new SupervizorConainer()
                             {
                                 Id = key,
                                 Name = position.ParentUserIdName,
@@ -144,11 +144,13 @@ public sealed class UserPositionsService : IUserPositionsService
                         }
                         else
                         {
-                            _supervizors[key].Count++;
+                            supervizors[key].Count++;
                         }
                     }
                 }
                 
+                _supervizors = supervizors;
+                _positions = positions;
                 _lastDate = DateTime.UtcNow;
             }
         }
@@ -304,9 +306,9 @@ public sealed class UserPositionsService : IUserPositionsService
             superVizors = superVizors.Where(x => x.CustomerId != null && customerIds.Contains(x.CustomerId.Value)).ToList();
        
         // Matching ignores case through invariant upper-casing. A supervisor with a null Name
-        // would throw here.
+        // does not match.
         if (!String.IsNullOrEmpty(like))
-            superVizors = superVizors.Where(x => x.Name.ToUpperInvariant().Contains(like.ToUpperInvariant(), StringComparison.Ordinal)).ToList();
+            superVizors = superVizors.Where(x => x.Name != null && x.Name.ToUpperInvariant().Contains(like.ToUpperInvariant(), StringComparison.Ordinal)).ToList();
         
         // The order is the dictionary's enumeration order, so pages have no defined sort.
         return superVizors.Skip(offset).Take(count);
@@ -324,7 +326,7 @@ public sealed class UserPositionsService : IUserPositionsService
             superVizors = superVizors.Where(x => x.CustomerId != null && customerIds.Contains(x.CustomerId.Value)).ToList();
        
         if (!String.IsNullOrEmpty(like))
-            superVizors = superVizors.Where(x => x.Name.ToUpperInvariant().Contains(like.ToUpperInvariant(), StringComparison.Ordinal)).ToList();
+            superVizors = superVizors.Where(x => x.Name != null && x.Name.ToUpperInvariant().Contains(like.ToUpperInvariant(), StringComparison.Ordinal)).ToList();
         // This uses the same filters as GetSupervizors without paging, so the two must be kept in
         // step.
         return superVizors.Count;
