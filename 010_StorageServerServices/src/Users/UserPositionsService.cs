@@ -122,40 +122,42 @@ public sealed class UserPositionsService : IUserPositionsService
                 if (!force && _positions != null)
                     return;
 
-                // New dictionaries are built in place, so a reader outside the lock may see them
-                // half filled.
-                _positions = new();
-                _supervizors = new();
+                // New dictionaries are built aside and published only when complete, so readers
+                // outside the lock never see them half filled.
+                var positions = new Dictionary<long, List<UserPositionItem>>();
+                var supervizors = new Dictionary<long, SupervizorConainer>();
 
                 foreach (var item in _userPositionsRepository.AllPositions())
                 {
-                    if (_positions.ContainsKey(item.UserId))
+                    if (positions.ContainsKey(item.UserId))
                     {
-                        _positions[item.UserId].Add(item);
+                        positions[item.UserId].Add(item);
                     }
                     else
                     {
-                        _positions.Add(item.UserId, new() { item });
+                        positions.Add(item.UserId, new() { item });
                     }
 
                     if (item.ParentUserId.HasValue)
                     {
                         var uId = item.ParentUserId.Value;
 
-                        if (!_supervizors.ContainsKey(uId))
+                        if (!supervizors.ContainsKey(uId))
                         {
-                            _supervizors.Add(
+                            supervizors.Add(
                                 uId,
                                 new SupervizorConainer() { Id = uId, Name = item.ParentUserIdName, CustomerId = item.CustomerId, Count = 1 }
                             );
                         }
                         else
                         {
-                            _supervizors[uId].Count += 1;
+                            supervizors[uId].Count += 1;
                         }
                     }
                 }
 
+                _positions = positions;
+                _supervizors = supervizors;
                 _lastDate = DateTime.UtcNow;
             }
         }
@@ -326,9 +328,9 @@ public sealed class UserPositionsService : IUserPositionsService
 
         if (!string.IsNullOrEmpty(like))
         {
-            // Name matching ignores case; a supervisor with a null name makes this throw.
+            // Name matching ignores case; a supervisor with a null name does not match.
             items = items
-                .Where(x => x.Name.ToUpperInvariant().Contains(like.ToUpperInvariant(), StringComparison.Ordinal))
+                .Where(x => x.Name != null && x.Name.ToUpperInvariant().Contains(like.ToUpperInvariant(), StringComparison.Ordinal))
                 .ToList();
         }
 
@@ -356,7 +358,7 @@ public sealed class UserPositionsService : IUserPositionsService
         if (!string.IsNullOrEmpty(like))
         {
             items = items
-                .Where(x => x.Name.ToUpperInvariant().Contains(like.ToUpperInvariant(), StringComparison.Ordinal))
+                .Where(x => x.Name != null && x.Name.ToUpperInvariant().Contains(like.ToUpperInvariant(), StringComparison.Ordinal))
                 .ToList();
         }
 
