@@ -75,7 +75,7 @@ public class AuthUserActionsRepository : RepositoryBase, IAuthUserActionsReposit
 		}
 		string text = value;
 		List<string> conditions = GetConditions(request);
-		string value2 = "SELECT aa.\"AuthActionType\",aa.\"UserId\",aa.\"Os\",aa.\"Browser\",aa.\"DeviceType\",aa.\"Ip\",aa.\"Date\", c.\"FullName\" as Name FROM public.\"AuthUserActions\" aa JOIN public.\"Users\" u ON u.\"Id\" = aa.\"UserId\" JOIN public.\"Contacts\" c ON c.\"Id\" = u.\"ContactId\" ";
+		string value2 = "SELECT aa.\"AuthActionType\",aa.\"UserId\",aa.\"Os\",aa.\"Browser\",aa.\"DeviceType\",aa.\"Ip\",aa.\"Date\", c.\"FullName\" as Name FROM public.\"AuthUserActions\" aa LEFT JOIN public.\"Users\" u ON u.\"Id\" = aa.\"UserId\" LEFT JOIN public.\"Contacts\" c ON c.\"Id\" = u.\"ContactId\" ";
 		// Count and Offset are formatted straight into the SQL as numbers; only dateFrom, dateTo
 		// and like go as parameters.
 		string sql = value2 + $"{SqlHelper.GetWhere(conditions, " AND ")} ORDER BY {text} {((request.SortDirection == SortMode.DESC) ? "DESC" : "")} LIMIT {request.Count} OFFSET {request.Offset}";
@@ -95,8 +95,9 @@ public class AuthUserActionsRepository : RepositoryBase, IAuthUserActionsReposit
 		ArgumentNullException.ThrowIfNull(request, "request");
 		List<string> conditions = GetConditions(request);
 		// Uses the same joins and conditions as GetList so the total matches the paged rows;
-		// actions whose user or contact row is missing are left out of both.
-		string sql = "SELECT Count(*)\tFROM public.\"AuthUserActions\" aa  JOIN public.\"Users\" u ON u.\"Id\" = aa.\"UserId\"  JOIN public.\"Contacts\" c ON c.\"Id\" = u.\"ContactId\" " + SqlHelper.GetWhere(conditions, " AND ");
+		// actions whose user or contact row is missing are kept in both, unless a customer filter
+		// leaves out those without a user.
+		string sql = "SELECT Count(*)\tFROM public.\"AuthUserActions\" aa  LEFT JOIN public.\"Users\" u ON u.\"Id\" = aa.\"UserId\"  LEFT JOIN public.\"Contacts\" c ON c.\"Id\" = u.\"ContactId\" " + SqlHelper.GetWhere(conditions, " AND ");
 		using IDbConnection dbConnection = GetConnection();
 		return dbConnection.QuerySingle<int>(sql, new
 		{

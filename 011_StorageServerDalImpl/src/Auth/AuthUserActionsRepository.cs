@@ -65,8 +65,8 @@ public sealed class AuthUserActionsRepository : RepositoryBase, IAuthUserActions
 
         var sql = $@"	SELECT {pagingTop} aa.[AuthActionType],aa.[UserId],aa.[Os],aa.[Browser],aa.[DeviceType],aa.[Ip],aa.[Date], c.[FullName] as Name
 							FROM [dbo].[AuthUserActions] aa with(nolock)
-							JOIN [dbo].[Users] u with(nolock) ON u.Id = aa.UserId 
-							JOIN [dbo].[Contacts] c with(nolock) ON c.Id = u.ContactId
+							LEFT JOIN [dbo].[Users] u with(nolock) ON u.Id = aa.UserId 
+							LEFT JOIN [dbo].[Contacts] c with(nolock) ON c.Id = u.ContactId
 							{SqlHelper.GetWhere(conditions, " AND ")}
 							ORDER BY {sortField} {sortDirection} {pagingBottom}";
 
@@ -89,8 +89,8 @@ public sealed class AuthUserActionsRepository : RepositoryBase, IAuthUserActions
 
         string sql = @"	SELECT Count(*) 
 							FROM [dbo].[AuthUserActions] aa with(nolock)
-							JOIN [dbo].[Users] u with(nolock) ON u.Id = aa.UserId
-							JOIN [dbo].[Contacts] c with(nolock) ON c.Id = u.ContactId
+							LEFT JOIN [dbo].[Users] u with(nolock) ON u.Id = aa.UserId
+							LEFT JOIN [dbo].[Contacts] c with(nolock) ON c.Id = u.ContactId
 							" + SqlHelper.GetWhere(conditions, " AND ");
 
         using var conn = GetConnection();
