@@ -125,7 +125,7 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
 
         if (role.Id > 0)
         {
-            sql = @"UPDATE [dbo].[Roles] SET [Name]=@Name,[Type]=@Type,[CustomerId]=CustomerId,[ParentId]=@ParentId,[ExternalId]=@ExternalId, [OwnerId]=@OwnerId  WHERE [Id]=@id";
+            sql = @"UPDATE [dbo].[Roles] SET [Name]=@Name,[Type]=@Type,[CustomerId]=@CustomerId,[ParentId]=@ParentId,[ExternalId]=@ExternalId, [OwnerId]=@OwnerId  WHERE [Id]=@id";
         }
 
         using var c = GetConnection();
