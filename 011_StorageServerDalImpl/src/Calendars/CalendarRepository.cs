@@ -93,7 +93,7 @@ namespace Storage.Server.Dal.Impl.Calendars
 		public void Delete(long id)
 		{
 			const string sql = @"DELETE FROM [dbo].[Calendars] WHERE [Id]=@id AND [Type]<>0;
-							DELETE FROM [dbo].[EventDetails] WHERE [CalendarId]=@id;";
+							DELETE FROM [dbo].[EventDetails] WHERE [CalendarId]=@id AND NOT EXISTS(SELECT top 1 1 FROM [dbo].[Calendars] as c WHERE c.[Id]=@id);";
 			using var connection = GetConnection();
 			connection.Execute(sql, new{id}, commandType: CommandType.Text);
 		}
