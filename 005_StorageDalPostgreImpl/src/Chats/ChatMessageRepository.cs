@@ -78,7 +78,7 @@ namespace Storage.Dal.Postgre.Impl.Chats
             }
             // The inner joins leave out any message that lacks a content row, a sending user or
             // that user's contact.
-            string sql = $@"SELECT cm.""FromId"",  cm.""RoomId"",   cm.""Status"",  cm.""Date"",  cm.""IsEncrypt"",  cm.""Type"", cmc.""Text"",  c.""Jid"" as ""FromJid"" FROM public.""ChatMessages"" AS cm    INNER JOIN public.""ChatMessageContents"" AS  cmc  ON cmc.""ChatMessageId""=cm.""Id""  INNER JOIN public.""Users"" AS u  ON u.""Id""=cm.""FromId""  INNER JOIN public.""Contacts"" AS c  ON c.""Id""=u.""ContactId"" " +
+            string sql = $@"SELECT cm.""Id"", cm.""ExternalId"", cm.""FromId"",  cm.""RoomId"",   cm.""Status"",  cm.""Date"",  cm.""IsEncrypt"",  cm.""Type"", cmc.""Text"",  c.""Jid"" as ""FromJid"" FROM public.""ChatMessages"" AS cm    INNER JOIN public.""ChatMessageContents"" AS  cmc  ON cmc.""ChatMessageId""=cm.""Id""  INNER JOIN public.""Users"" AS u  ON u.""Id""=cm.""FromId""  INNER JOIN public.""Contacts"" AS c  ON c.""Id""=u.""ContactId"" " +
  $" {SqlHelper.GetWhere(requestWhere, " AND ")}" +
  $" {sortRequest}" +
  $" LIMIT {take}";
@@ -90,8 +90,8 @@ namespace Storage.Dal.Postgre.Impl.Chats
         public void UpdateStatus(long id, ChatMessageStatus status, string text)
         {
             using IDbConnection dbConnection = this.GetConnection();
-            // Only Status is updated, and the text argument is never written.
-            dbConnection.Execute(@"UPDATE public.""ChatMessages"" SET ""Status""= :status WHERE ""Id""=:Id; ", new { Id = id, status = status });
+            // A null text leaves the stored text as it is.
+            dbConnection.Execute(@"UPDATE public.""ChatMessages"" SET ""Status""= :status WHERE ""Id""=:Id; UPDATE public.""ChatMessageContents"" SET ""Text""=COALESCE(:text, ""Text"") WHERE ""ChatMessageId""=:Id; ", new { Id = id, status = status, text = text });
         }
 
        

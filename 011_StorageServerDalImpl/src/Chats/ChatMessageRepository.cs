@@ -112,13 +112,14 @@ public sealed class ChatMessageRepository : RepositoryBase, IChatMessageReposito
         {
             if (request.Offset.Value > 0)
             {
-                order = $"{order} {request.Offset.Value}";
+                order = $"{order} OFFSET {request.Offset.Value} ROWS FETCH NEXT {request.Count ?? 20} ROWS ONLY";
+                top = string.Empty;
             }
         }
 
         // The inner joins leave out any message that has no content row, no sender user or no
         // contact. FromJid is taken from the sender's contact.
-        string query = $@"SELECT {top} cm.[FromId], 
+        string query = $@"SELECT {top} cm.[Id], cm.[ExternalId], cm.[FromId], 
             cm.[RoomId], 
             cm.[Status], 
             cm.[Date], 
@@ -140,10 +141,12 @@ public sealed class ChatMessageRepository : RepositoryBase, IChatMessageReposito
         var query = $@"UPDATE [dbo].[ChatMessages]
              SET [Status]= @status
              WHERE [Id]=@Id;
+             IF @text IS NOT NULL
+                 UPDATE [dbo].[ChatMessageContents] SET [Text]=@text WHERE [ChatMessageId]=@Id;
 			";
 
         using var connection = GetConnection();
 
-        connection.ExecuteScalar<long>(query, new { id, status }, commandType: CommandType.Text);
+        connection.ExecuteScalar<long>(query, new { id, status, text }, commandType: CommandType.Text);
     }
 }
