@@ -170,6 +170,11 @@ public sealed class ChatRepository(IConnectionProvider connectionProvider, IUser
         foreach (var item in newContacts)
         {
             var normlizedContact = userRepository.GetByJids(new List<string> { item.NormalizeJid() }).FirstOrDefault();
+            // A jid with no matching user record is skipped.
+            if (normlizedContact == null)
+            {
+                continue;
+            }
 
             var member = new ChatMember
             {

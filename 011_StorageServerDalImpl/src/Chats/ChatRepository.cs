@@ -206,6 +206,11 @@ namespace Storage.Server.Dal.Impl.Chats
             foreach (var item in newContacts)
             {
                 var normlizedContact = _userRepository.GetByJids(new List<string> { item.NormalizeJid() }).FirstOrDefault();
+                // A jid with no matching user record is skipped.
+                if (normlizedContact == null)
+                {
+                    continue;
+                }
                
                 var member = new ChatMember
                 {
