@@ -189,15 +189,17 @@ public sealed class ChatRoomRepository(IConnectionProvider connectionProvider, I
     }
 
     /// <summary>
-    /// Deletes the owner's room and all its members.
+    /// Deletes the owner's room and, only when it was deleted, all its members.
     /// </summary>
     public void Delete(string groupUid, long ownerId)
     {
+        int deleted;
         using (var conn = GetConnection())
         {
-            conn.Execute(@"DELETE FROM public.""Chats"" WHERE ""OwnerId"" = :ownerId AND ""GroupUid"" = :groupUid", new { groupUid, ownerId });
+            deleted = conn.Execute(@"DELETE FROM public.""Chats"" WHERE ""OwnerId"" = :ownerId AND ""GroupUid"" = :groupUid", new { groupUid, ownerId });
         }
-        chatMemberRepository.Delete(groupUid);
+        if (deleted > 0)
+            chatMemberRepository.Delete(groupUid);
     }
 
     public bool IsMember(string groupUid, long userId)

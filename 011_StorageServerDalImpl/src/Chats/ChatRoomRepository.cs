@@ -373,19 +373,21 @@ namespace Storage.Server.Dal.Impl.Chats
 
         /// <summary>
         /// The room row is removed only when the owner matches. Members are then removed by group
-        /// uid whether or not a row was deleted.
+        /// uid only when a row was deleted.
         /// </summary>
         public void Delete(string groupUid, long ownerId)
         {
             string sqlQuery =
                 "DELETE  FROM [dbo].[Chats] WHERE [OwnerId]=@ownerId AND [GroupUid]=@groupUid";
 
+            int deleted;
             using (var conn = GetConnection())
             {
-                conn.Execute(sqlQuery, new { groupUid, ownerId }, commandType: CommandType.Text, commandTimeout: 300);
+                deleted = conn.Execute(sqlQuery, new { groupUid, ownerId }, commandType: CommandType.Text, commandTimeout: 300);
             }
 
-            _chatMemberRepository.Delete(groupUid);
+            if (deleted > 0)
+                _chatMemberRepository.Delete(groupUid);
         }
 
         public bool IsMember(string groupUid, long userId)
