@@ -409,7 +409,7 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
 
     /// <summary>
     /// Moves every reference from deleteId to id, then removes the deleteId row and copies its
-    /// PhoneNumber and Jid onto the kept contact. A recommendation for the removed contact is
+    /// PhoneNumber and Jid, where set, onto the kept contact. A recommendation for the removed contact is
     /// dropped when the same owner already has one for the kept contact, so the move creates no
     /// duplicate per owner. The removed row is physically deleted here, not soft-deleted.
     /// </summary>
@@ -454,8 +454,8 @@ public sealed class ContactRepository(IConnectionProvider connectionProvider) : 
                     WHERE "Id" = @from
                     RETURNING "PhoneNumber", "Jid")
                     UPDATE public."Contacts"
-                    SET "PhoneNumber" = (SELECT "PhoneNumber" FROM removed LIMIT 1),
-                    "Jid" = (SELECT "Jid" FROM removed LIMIT 1)
+                    SET "PhoneNumber" = COALESCE((SELECT "PhoneNumber" FROM removed LIMIT 1), "PhoneNumber"),
+                    "Jid" = COALESCE((SELECT "Jid" FROM removed LIMIT 1), "Jid")
                     WHERE "Id" = @id;
                     """;
         connect.Execute(query, new { id, from = deleteId }, commandType: CommandType.Text);

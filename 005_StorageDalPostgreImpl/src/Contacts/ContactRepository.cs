@@ -477,8 +477,8 @@ public sealed class ContactRepository : RepositoryBase, IContactRepository
 
     /// <summary>
     /// Moves users, recommendations, phones, e-mails, locations, geolocation and relations from
-    /// deleteId to id, then removes the deleteId contact and copies its phone number and Jid onto
-    /// id. Recommendations are dropped first where the same owner already has one for id, so the
+    /// deleteId to id, then removes the deleteId contact and copies its phone number and Jid, where
+    /// set, onto id. Recommendations are dropped first where the same owner already has one for id, so the
     /// move creates no duplicates.
     /// </summary>
     public void Union(long id, long deleteId)
@@ -502,8 +502,8 @@ public sealed class ContactRepository : RepositoryBase, IContactRepository
             " WHERE \"Id\" = @from " +
             " RETURNING \"PhoneNumber\", \"Jid\") " +
             "   " +
-            "UPDATE public.\"Contacts\" SET \"PhoneNumber\" = (SELECT \"PhoneNumber\" FROM removed LIMIT 1),  " +
-            " \"Jid\" = (SELECT \"Jid\" FROM removed LIMIT 1) " +
+            "UPDATE public.\"Contacts\" SET \"PhoneNumber\" = COALESCE((SELECT \"PhoneNumber\" FROM removed LIMIT 1), \"PhoneNumber\"),  " +
+            " \"Jid\" = COALESCE((SELECT \"Jid\" FROM removed LIMIT 1), \"Jid\") " +
             " WHERE \"Id\" = @id ",
         new { id = id, from = deleteId}, commandType: CommandType.Text);
     }

@@ -37,6 +37,10 @@ namespace Storage.Server.Dal.Impl.Contacts
 		public List<Contact> GetAll(long? offset = null, int? size = null)
 		{
 			string postQuery = string.Empty;
+			if (offset.HasValue || size.HasValue)
+			{
+				postQuery = $"ORDER BY c.[Id] OFFSET {offset ?? 0} ROWS" + (size.HasValue ? $" FETCH NEXT {size.Value} ROWS ONLY" : string.Empty);
+			}
 
 			string query = SelectQuery + "\n\t\t\t\twhere c.[State] <> @deleted " + postQuery + " ";
 
@@ -314,10 +318,10 @@ namespace Storage.Server.Dal.Impl.Contacts
 
 
 			string sortFieldName = "c.[FullName]";
-			string sortString = string.Empty;
+			string sortString = "ORDER BY c.[Id]";
 
-			// An unrecognised sort field keeps the FullName default. With no sort field, no ORDER
-			// BY is emitted.
+			// An unrecognised sort field keeps the FullName default. With no sort field, rows are
+			// ordered by Id.
 			if (request.SortOrderField.HasValue)
 			{
 				switch (request.SortOrderField.Value)
@@ -431,8 +435,8 @@ namespace Storage.Server.Dal.Impl.Contacts
 							 OUTPUT  deleted.[PhoneNumber], deleted.[Jid] INTO @phone
 							 WHERE [Id] = @from 
 
-							 UPDATE [dbo].[Contacts] SET [PhoneNumber] = (SELECT TOP 1 [Phone] FROM @phone), 
-														 [Jid] = (SELECT TOP 1 [Jid] FROM @phone)
+							 UPDATE [dbo].[Contacts] SET [PhoneNumber] = COALESCE((SELECT TOP 1 [Phone] FROM @phone), [PhoneNumber]), 
+														 [Jid] = COALESCE((SELECT TOP 1 [Jid] FROM @phone), [Jid])
 							 WHERE [Id] = @id
 							 ";
 
