@@ -30,9 +30,9 @@ public sealed partial class ApplicationRepository : RepositoryBase, IApplication
 
 	public Application? Find(string key, long? customerId = null)
 	{
-		// A cached entry is returned even when customerId differs from the one used to load it;
-		// the filter only applies on a cache miss.
-		if (_dictionary.TryGetValue(key, out var val))
+		// A cached entry is returned only when no customerId is given or it matches the entry's owner;
+		// otherwise the database is queried with the filter.
+		if (_dictionary.TryGetValue(key, out var val) && (customerId == null || val.CustomerId == customerId))
 		{
 			return val;
 		}
