@@ -30,8 +30,8 @@ public sealed class EmailAddressBookRepository:RepositoryBase, IEmailAddressBook
                     (""Address"",""Hash"",""OwnerId"")
                     SELECT :Address,:Hash,:OwnerId 
                     WHERE NOT EXISTS(SELECT ""Id"" FROM public.""EmailAddressBook"" AS c
-                        WHERE c.""Hash""=:hash)
-                    RETURNING ""Id"";";
+                        WHERE c.""Hash""=:hash);
+                    SELECT ""Id"" FROM public.""EmailAddressBook"" WHERE ""Hash""=:hash ORDER BY ""Id"" LIMIT 1;";
             
             foreach (var i in items)
             {
@@ -39,8 +39,8 @@ public sealed class EmailAddressBookRepository:RepositoryBase, IEmailAddressBook
                     continue;
                 
                 i.Hash = i.CalcHash();
-                // When the hash already exists, the WHERE NOT EXISTS yields no row, so
-                // ExecuteScalar returns the default and Id becomes 0.
+                // When the hash already exists, the insert is skipped and the trailing SELECT
+                // gives the existing row's Id.
                 i.Id = connection.ExecuteScalar<long>(insertSql ,new {hash=i.Hash,i.Address,i.Id,i.OwnerId},commandType:CommandType.Text);
             }
         }

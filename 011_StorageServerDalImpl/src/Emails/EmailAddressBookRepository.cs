@@ -22,15 +22,15 @@ public sealed class EmailAddressBookRepository : RepositoryBase,
     ArgumentNullException.ThrowIfNull(items, nameof(items));
     var sql = " INSERT INTO [dbo].[EmailAddressBook]  ([Address],[Hash],[OwnerId])" +
       " SELECT @Address,@Hash,@OwnerId WHERE NOT EXISTS(SELECT [Id] FROM [dbo].[EmailAddressBook] AS c " +
-      " WHERE c.[Hash]=@hash);select @@IDENTITY";
+      " WHERE c.[Hash]=@hash);SELECT TOP 1 [Id] FROM [dbo].[EmailAddressBook] WHERE [Hash]=@hash ORDER BY [Id]";
 
     using (var connection = GetConnection())
     {
       foreach (var item in items)
       {
         var hash = item.CalcHash();
-        // The id comes from the trailing select, so a skipped duplicate sets Id from whatever
-        // identity that scalar yields, not from the existing row.
+        // The id comes from the trailing select, so a skipped duplicate sets Id from the
+        // existing row with the same hash.
         item.Id = connection.ExecuteScalar<long>(sql, new { hash, item.Address, item.Id, item.OwnerId }, null, null,
             CommandType.Text);
       }
