@@ -41,7 +41,7 @@ public sealed partial class EmailFolderRepository : RepositoryBase, IEmailFolder
       var hash = item.ParentId.HasValue ? $"{item.OwnerId}_{item.Name}_{item.ParentId}".ComputeMd5String() : $"{item.UserEmailId}_{item.Name}".ComputeMd5String();
       sql = " INSERT INTO [dbo].[EmailFolders]  ([Name],[Hash],[OwnerId],[ParentId],[Type],[UserEmailId],[UidValidity],[UidNext]) " +
               " SELECT @Name,@Hash,@OwnerId, @ParentId, @Type,@UserEmailId,@UidValidity,@UidNext WHERE NOT EXISTS(SELECT [Id] FROM [dbo].[EmailFolders] AS c " +
-              " WHERE c.[Hash]=@hash);select @@IDENTITY";
+              " WHERE c.[Hash]=@hash);SELECT TOP 1 [Id] FROM [dbo].[EmailFolders] WHERE [Hash]=@hash";
 
       if (item.Id > 0)
       {
@@ -163,7 +163,7 @@ public sealed partial class EmailFolderRepository : RepositoryBase, IEmailFolder
   public void SetFoldersOrder(long[] folderIds, int[] orders)
   {
     using var connection = GetConnection();
-    var sql = @"UPDATE [dbo].[EmailFolders] AS ef SET [Order] = ord.new_order FROM unnest(:folderIds, :orders) AS ord(id, new_order) WHERE ef.[Id] = ord.id;";
-    connection.Execute(sql, new { folderIds, orders });
+    var sql = @"UPDATE [dbo].[EmailFolders] SET [Order] = @order WHERE [Id] = @id;";
+    connection.Execute(sql, folderIds.Zip(orders, (id, order) => new { id, order }));
   }
 }

@@ -110,8 +110,8 @@ public sealed class EmailLabelRepository : RepositoryBase, IEmailLabelRepository
   public void SetLabelsOrder(long[] ids, int[] orders)
   {
     using var connection = GetConnection();
-    var sql = @"UPDATE [dbo].[EmailLabels] AS ef SET [Order] = ord.new_order FROM unnest(@ids, @orders) AS ord(id, new_order) WHERE ef.[Id] = ord.id;";
-    connection.Execute(sql, new { ids, orders });
+    var sql = @"UPDATE [dbo].[EmailLabels] SET [Order] = @order WHERE [Id] = @id;";
+    connection.Execute(sql, ids.Zip(orders, (id, order) => new { id, order }));
   }
 
 }
