@@ -57,8 +57,8 @@ public sealed class EmailLabelRepository : RepositoryBase, IEmailLabelRepository
                 ",:Order" +
                 " " +
                 "WHERE NOT EXISTS(SELECT \"Id\" FROM public.\"EmailLabels\" AS c " +
-                " WHERE c.\"Hash\"=:hash) " +
-                "RETURNING \"Id\";";
+                " WHERE c.\"Hash\"=:hash); " +
+                "SELECT \"Id\" FROM public.\"EmailLabels\" WHERE \"Hash\"=:hash ORDER BY \"Id\" LIMIT 1;";
 
             // An update only touches a row owned by the given OwnerId, yet still returns the
             // supplied Id even if no row matched.
@@ -70,8 +70,8 @@ public sealed class EmailLabelRepository : RepositoryBase, IEmailLabelRepository
                       "WHERE \"Id\"=:Id AND \"OwnerId\"=:OwnerId; SELECT :Id;";
             }
 
-            // When the insert is skipped as a duplicate, RETURNING yields no row and the Id
-            // becomes 0.
+            // When the insert is skipped as a duplicate, the trailing SELECT gives the existing
+            // label's Id.
             l.Id = connection.ExecuteScalar<long>(sql, new { hash, l.Name, l.Id, l.OwnerId, l.Color, l.Order });
         }
 

@@ -29,7 +29,7 @@ public sealed class EmailLabelRepository : RepositoryBase, IEmailLabelRepository
     var sql = " INSERT INTO [dbo].[EmailLabels]  ([Name] ,[Hash],[OwnerId],[Color]) " +
               " SELECT @Name,@hash,@OwnerId,@Color WHERE NOT EXISTS(SELECT [Id] FROM [dbo].[EmailLabels] AS c " +
               " with(nolock) " +
-              " WHERE c.[Hash]=@hash);select @@IDENTITY;";
+              " WHERE c.[Hash]=@hash);SELECT TOP 1 [Id] FROM [dbo].[EmailLabels] WHERE [Hash]=@hash;";
 
     using (var connection = GetConnection())
     {
