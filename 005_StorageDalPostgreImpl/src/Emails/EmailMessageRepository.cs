@@ -1215,9 +1215,9 @@ public sealed partial class EmailMessageRepository : RepositoryBase, IEmailMessa
         if (request.FolderId != null || request.FolderIds.FastAny() ||
             (request.SearchContext != null && request.SearchContext.FolderIds.FastAny()))
         {
-            // When FolderIds is null, the search context's list is used. Adding FolderId appends
-            // to that same list instance on the request.
-            folderIds = request.FolderIds ?? request.SearchContext?.FolderIds;
+            // When FolderIds is null or empty, the search context's list is used. Adding FolderId
+            // appends to that same list instance on the request.
+            folderIds = request.FolderIds.FastAny() ? request.FolderIds : request.SearchContext?.FolderIds;
             if (request.FolderId != null)
             {
                 if (folderIds == null)

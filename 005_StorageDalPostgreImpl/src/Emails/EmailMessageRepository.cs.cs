@@ -1020,7 +1020,7 @@ namespace Storage.Dal.Postgre.Impl.Emails
 			{
 				// The request's own folder list is reused and FolderId is appended to it when
 				// missing. This changes the caller's FolderIds or SearchContext.FolderIds list.
-				var folders = request.FolderIds ?? request.SearchContext?.FolderIds;
+				var folders = request.FolderIds.FastAny() ? request.FolderIds : request.SearchContext?.FolderIds;
 				if (request.FolderId.HasValue)
 				{
 					if (folders == null)

@@ -117,7 +117,7 @@ namespace Storage.Server.Dal.Impl.Emails
             // The insert is skipped when a row with the same FolderId and Uid already exists. The
             // trailing SELECT then returns that row's Id, so saving a duplicate picks up the
             // existing id instead of adding a second row.
-            var insertSql = " INSERT INTO [dbo].[EmailMessages]  ([HasThreadAttachments],[MessageId],[Size],[Subject] ,[From],[FromAccount],[To],[Cc],[Bcc],[Body],[HtmlBody],[FolderId],[OwnerId],[Uid],[WasSent],[WasRead],[Date],[HasAttachments],[Important],[Labels]) " + " SELECT @HasThreadAttachments,@MessageId,@Size,@Subject,@From,@FromAccount,@To, @Cc, @Bcc, @Body, @HtmlBody, @FolderId, @OwnerId,@Uid,@WasSent,@WasRead,@Date,@HasAttachments,@Important,@labels " + " WHERE NOT EXISTS(SELECT [Id] FROM [dbo].[EmailMessages] AS c  WHERE c.[FolderId]=@FolderId AND c.[Uid]=@Uid);" + "SELECT [Id] FROM [dbo].[EmailMessages] AS c  WHERE c.[FolderId]=@FolderId AND c.[Uid]=@Uid";
+            var insertSql = " INSERT INTO [dbo].[EmailMessages]  ([HasThreadAttachments],[MessageId],[Size],[Subject] ,[From],[FromAccount],[To],[Cc],[Bcc],[Body],[HtmlBody],[FolderId],[OwnerId],[Uid],[WasSent],[WasRead],[Date],[HasAttachments],[Important],[Labels],[ParentId],[WasReplied],[HasChildren]) " + " SELECT @HasThreadAttachments,@MessageId,@Size,@Subject,@From,@FromAccount,@To, @Cc, @Bcc, @Body, @HtmlBody, @FolderId, @OwnerId,@Uid,@WasSent,@WasRead,@Date,@HasAttachments,@Important,@labels,@ParentId,@WasReplied,@HasChildren " + " WHERE NOT EXISTS(SELECT [Id] FROM [dbo].[EmailMessages] AS c  WHERE c.[FolderId]=@FolderId AND c.[Uid]=@Uid);" + "SELECT [Id] FROM [dbo].[EmailMessages] AS c  WHERE c.[FolderId]=@FolderId AND c.[Uid]=@Uid";
             // The update leaves Subject, Body, addresses, Date and Size unchanged. Only flags,
             // placement, labels and the parent link are rewritten. Use UpdateFull to change
             // content.
@@ -583,9 +583,9 @@ namespace Storage.Server.Dal.Impl.Emails
 
             if (request.FolderIds.FastAny() || (request.SearchContext != null && request.SearchContext.FolderIds.FastAny()))
             {
-                // request.FolderIds wins whenever it is non-null. Search-context folders are used
-                // only when it is null.
-                var folderIds = request.FolderIds ?? request.SearchContext.FolderIds;
+                // request.FolderIds wins whenever it is non-empty. Search-context folders are used
+                // only when it is null or empty.
+                var folderIds = request.FolderIds.FastAny() ? request.FolderIds : request.SearchContext.FolderIds;
                 conditions.Add("em.[FolderId] IN (" + string.Join(",", folderIds) + ")");
             }
 
@@ -606,12 +606,11 @@ namespace Storage.Server.Dal.Impl.Emails
             var searchContext = request.SearchContext;
             if (searchContext != null)
             {
-                // Only the first label is used. It has no % wildcards, so LIKE matches the whole
-                // stored Labels string exactly. With several labels stored, it matches only
-                // through SQL LIKE pattern characters inside the value.
+                // Only the first label is used. It is matched as a substring of the stored
+                // Labels string, whatever separator joined it.
                 if (searchContext.Labels.FastAny())
                 {
-                    p.Add("@likeLabel", $"{searchContext.Labels.FirstOrDefault()}");
+                    p.Add("@likeLabel", $"%{searchContext.Labels.FirstOrDefault()}%");
                     conditions.Add("(em.[Labels] LIKE @likeLabel)");
                 }
 
