@@ -81,13 +81,16 @@ namespace Storage.Server.Dal.Impl.Events
 
         public void Delete(long categoryId, long userId)
         {
-            string sql = @"DELETE FROM [dbo].[EventCategories] WHERE [Id]=@id AND [UserId]=@userId;";
+            string sql = @"DELETE FROM [dbo].[EventCategories] WHERE [Id]=@id AND [UserId]=@userId;
+IF @@ROWCOUNT > 0 BEGIN
+";
 
             // Events that used the deleted category are set to CategoryId 0; these updates run
-            // even when the delete matched no row for this user.
+            // only when the delete removed a row for this user.
             sql += @"UPDATE [dbo].[EventDetails] SET [CategoryId]=0 WHERE [CategoryId]=@id;
 ";
             sql += @"UPDATE [dbo].[EventCustomization] SET [CategoryId]=0 WHERE [CategoryId]=@id ;
+END;
 ";
 
             var prm = new { id = categoryId, userId };
