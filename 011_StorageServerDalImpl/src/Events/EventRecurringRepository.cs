@@ -14,7 +14,7 @@ namespace Storage.Server.Dal.Impl.Events
         public EventRecurring? Get(long eventId, ISessionContext? sessionContext = null)
         {
             // The nolock hint lets this read return rows from uncommitted transactions.
-            var sqlText = $@"SELECT [EventId]
+            var sqlText = $@"SELECT [Id],[EventId],[StartDate],[EndDate]
 					  ,[Type]
 					  ,[Interval]
 					   ,[Hours],[Minutes],[Seconds]
