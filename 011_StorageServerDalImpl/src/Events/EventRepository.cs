@@ -75,7 +75,7 @@ namespace Storage.Server.Dal.Impl.Events
         public List<Event> Get(EventDataRequest request, ISessionContext sessionContext = null)
         {
             ArgumentNullException.ThrowIfNull(request);
-            const string sql = @"SELECT ed.[Timestamp],ed.[TimeZoneId],ed.[EndTimeZoneId],ed.[IsAllDay],ed.[ParentId],ed.[Uid],ed.[Id]
+            const string sql = @"SELECT ed.[Timestamp],ed.[TimeZoneId],ed.[EndTimeZoneId],ed.[IsAllDay],ed.[ParentId],ed.[Uid],ed.[Id],entity.Id as EventId
 							  ,ed.[OwnerId]
 							  ,entity.[Date],er.StartDate,er.EndDate,ed.Id as [DetailId]
 							  ,ed.[CalendarId]
@@ -169,10 +169,10 @@ namespace Storage.Server.Dal.Impl.Events
             else if (request.StartDate != null)
             {
                 p.Add("@StartDate", request.StartDate);
-                // With only a start date, a row passes when its recurrence began on or before that
-                // date, which is the opposite direction from the end-date-only branch.
+                // With only a start date, a row passes when its recurrence begins on or after that
+                // date, or has no start.
                 condition.Add($"""
-								(er.StartDate is null OR @StartDate>=er.StartDate)
+								(er.StartDate is null OR er.StartDate>=@StartDate)
 								"""
                 );
             }
@@ -705,13 +705,14 @@ namespace Storage.Server.Dal.Impl.Events
 					   SET [Date] = @Date
 						  ,[Status] = @Status
 						  ,[LastModificationDate] = getutcdate()
-					 WHERE [Id]=@Id";
+					 WHERE [Id]=@singleId";
 
             // Events rows copy CalendarId, OwnerId and RecurringId from the detail on insert;
             // updates change only Date and Status.
             var pp = new
             {
                 data.Id,
+                singleId = data.SingleId is > 0 ? data.SingleId : data.Id,
                 data.Date,
                 recurringId = data.Details.Recurring?.Id,
                 detailId = data.Details.Id,
@@ -853,7 +854,7 @@ namespace Storage.Server.Dal.Impl.Events
         /// </summary>
         public Event Get(long eventId, ISessionContext sessionContext = null)
         {
-            const string sql = @"SELECT  ed.[Timestamp],ed.[TimeZoneId],ed.[EndTimeZoneId],ed.[IsAllDay],ed.[ParentId],ed.[Uid],ed.[Id]
+            const string sql = @"SELECT  ed.[Timestamp],ed.[TimeZoneId],ed.[EndTimeZoneId],ed.[IsAllDay],ed.[ParentId],ed.[Uid],ed.[Id],entity.Id as EventId
 							  ,ed.[OwnerId]
 							  ,entity.[Date],er.StartDate,er.EndDate,ed.Id as [DetailId]
 							  ,ed.[CalendarId]
