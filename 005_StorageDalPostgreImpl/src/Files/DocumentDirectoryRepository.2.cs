@@ -512,7 +512,7 @@ select ""Id"", ""Hash"" from ins;");
 		// The alternatives are OR-ed among themselves but AND-ed with every other condition.
 		if (orWhere.FastAny())
 		{
-			where.Add(string.Join(" OR ", orWhere));
+			where.Add("(" + string.Join(" OR ", orWhere) + ")");
 		}
 		p.Add(":publicType", 1);
 		if (request.User != null)

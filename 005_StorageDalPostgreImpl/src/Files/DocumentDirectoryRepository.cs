@@ -760,7 +760,7 @@ select ""Id"", ""Hash"" from ins;";
 
 			if (listOrRights.FastAny())
 			{
-				condition.Add(string.Join(" OR ", listOrRights) ?? string.Empty);
+				condition.Add("(" + string.Join(" OR ", listOrRights) + ")");
 			}
 
 			p.Add(":publicType", (int)DirectoryType.Public);

@@ -129,7 +129,8 @@ namespace Storage.Server.Dal.Impl.Files
             }
             // The insert is skipped when the same owner already has a row with the same Hash,
             // meaning the same name under the same parent. This keeps names unique per owner and
-            // parent. The trailing SELECT supplies the value that becomes item.Id.
+            // parent. The trailing SELECT supplies the value that becomes item.Id: 0 when the insert was
+            // skipped, which DirectoryService.Save reports as a name conflict.
             var sqlAddQuery = @"INSERT INTO [dbo].[DocumentDirectories]
 						   ([AuthorId],[Color],[Name],[Hash],[Size],[SourceParentId]
 						   ,[Description]
@@ -150,7 +151,7 @@ namespace Storage.Server.Dal.Impl.Files
 						   ,@Type,@PatternId,@OwnerId,@HasRights
                         WHERE (NOT EXISTS(SELECT TOP 1 1 FROM [dbo].[DocumentDirectories] dd with(nolock) 
                                                 where dd.OwnerId=@OwnerId AND dd.[Hash]=@Hash)); 
-                        SELECT @@identity;";
+                        SELECT CASE WHEN @@ROWCOUNT > 0 THEN SCOPE_IDENTITY() ELSE 0 END;";
 
             var sqlUpdateQuery = @"UPDATE [dbo].[DocumentDirectories] SET [AuthorId]=@AuthorId,[Color]=@Color,[Size]=@Size,[SourceParentId]=@SourceParentId,
 						   	[Name]=@Name, [Hash]=@Hash,[OwnerId]=@OwnerId
@@ -449,7 +450,7 @@ namespace Storage.Server.Dal.Impl.Files
                 }
                 // The id, parent and favorite clauses form one OR group, which is then ANDed with
                 // the other conditions.
-                conditions.Add(String.Join(" OR ", innerCondition) ?? "");
+                conditions.Add(innerCondition.Count > 0 ? $"({String.Join(" OR ", innerCondition)})" : "");
 
                 dynamicParams.Add("@publicType", (int)DirectoryType.PublicPersonal);
 
@@ -523,9 +524,9 @@ namespace Storage.Server.Dal.Impl.Files
             {
                 var dynamicParams = new DynamicParameters();
                 dynamicParams.Add("@customerId", customerId);
-                // Only rows with OwnerId -1 are returned, not the organization's own negative id.
+                // Only rows owned by the organization itself, stored with its negative id, are returned.
                 conditions.Add($"entity.[customerId]=@customerId");
-                conditions.Add($"entity.[OwnerId]=-1");
+                conditions.Add($"entity.[OwnerId]=-@customerId");
                 var where = SqlHelper.GetWhere(conditions, " AND ");
                 var q = string.Format(CultureInfo.InvariantCulture, sqlQuery, where);
                 var list = con.Query<DocumentDirectory>(q, dynamicParams, commandType: System.Data.CommandType.Text);
