@@ -144,7 +144,7 @@ namespace Storage.Server.Dal.Impl.Files
 			{
 				// Restricting to a user also limits the list to files with no directory, that is
 				// the user's top-level files.
-				conditions.Add($"[OwnerId] = " + options.User.Id + " AND [DirectoryId] is null");
+				conditions.Add($"f.[OwnerId] = " + options.User.Id + " AND f.[DirectoryId] is null");
 			}
 
 			if (options.Ids != null && options.Ids.Count > 0)
@@ -152,7 +152,7 @@ namespace Storage.Server.Dal.Impl.Files
 				var ids = String.Join(",", options.Ids);
 
 
-				conditions.Add("[Id] IN (" + ids + ")");
+				conditions.Add("f.[Id] IN (" + ids + ")");
 			}
 
 			if (!string.IsNullOrWhiteSpace(options.Query))
@@ -162,7 +162,7 @@ namespace Storage.Server.Dal.Impl.Files
 				param.Add("@query", "%" + options.Query + "%");
 
 
-				conditions.Add("([Name] LIKE @query OR [Description] LIKE @query)");
+				conditions.Add("(f.[Name] LIKE @query OR f.[Description] LIKE @query)");
 			}
 
 			return conditions;
@@ -182,7 +182,7 @@ namespace Storage.Server.Dal.Impl.Files
 
 
 
-			var command = $"SELECT COUNT([F].[Id]) FROM [dbo].[Files] AS [F] WITH(nolock) {SqlHelper.GetWhere(conditions, " AND ")}";
+			var command = $"SELECT COUNT(f.[Id]) FROM [dbo].[Files] AS f WITH(nolock) {SqlHelper.GetWhere(conditions, " AND ")}";
 
 			using (IDbConnection connection = GetConnection())
 			{
