@@ -75,7 +75,7 @@ public sealed partial class FlexibleTableFieldRepository : RepositoryBase, IFlex
         foreach (var item in items)
         {
             item.Id = con.ExecuteScalar<long>(
-             @" INSERT INTO [dbo].[FlexibleTableFields]  ([Name],[Pattern],[Format],[TableId],[Type]) SELECT @Name,@Pattern,@Format,@TableId,@Type WHERE NOT EXISTS(SELECT [Id] FROM [dbo].[FlexibleTableFields] AS c  WHERE c.[Name]=@Name and c.[TableId]=@TableId);select @@IDENTITY;",
+             @" INSERT INTO [dbo].[FlexibleTableFields]  ([Name],[Pattern],[Format],[TableId],[Type]) SELECT @Name,@Pattern,@Format,@TableId,@Type WHERE NOT EXISTS(SELECT [Id] FROM [dbo].[FlexibleTableFields] AS c  WHERE c.[Name]=@Name and c.[TableId]=@TableId);SELECT TOP 1 c.[Id] FROM [dbo].[FlexibleTableFields] AS c WHERE c.[Name]=@Name and c.[TableId]=@TableId ORDER BY c.[Id];",
             new
             {
                 item.Name,
