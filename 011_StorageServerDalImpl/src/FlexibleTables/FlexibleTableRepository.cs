@@ -13,6 +13,8 @@ public sealed partial class FlexibleTableRepository : RepositoryBase, IFlexibleT
     public List<FlexibleTable> Get(List<long> ids)
     {
         // ids are longs, so the joined text holds only digits and commas.
+        if (ids.Count == 0)
+            return new List<FlexibleTable>();
         var sql = $@"SELECT [Id],[Name],[CustomerId],[Description],[OwnerId],[Type],[Status] FROM [dbo].[FlexibleTables] WHERE [Id] IN (" + string.Join(',', ids) + ");";
 
         using var con = GetConnection();
