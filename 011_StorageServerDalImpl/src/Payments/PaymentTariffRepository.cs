@@ -12,7 +12,7 @@ namespace Storage.Server.Dal.Impl.Payments;
 /// </summary>
 public sealed class PaymentTariffRepository : RepositoryBase, IPaymentTariffRepository
 {
-    private static readonly string Select = "SELECT * FROM [dbo].[Tariff]";
+    private static readonly string Select = "SELECT * FROM [dbo].[Tariffs]";
     public PaymentTariffRepository() : base(ConstsRepositories.StorageServerConnection)
     {
         
