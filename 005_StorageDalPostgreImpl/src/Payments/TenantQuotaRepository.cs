@@ -29,9 +29,8 @@ public class TenantQuotaRepository: RepositoryBase, ITenantQuotaRepository
     { 
         var from = DateTime.UtcNow.Date;
         var start = from.AddDays(days);
-        // The end bound starts from the current time, not midnight, so the window runs from
-        // midnight of the target day to the same clock time on the following day.
-        var end = DateTime.UtcNow.AddDays(days+1);
+        // The end bound is midnight too, so the window is the whole target day.
+        var end = from.AddDays(days+1);
         using var connection = GetConnection();
         var sql = string.Format(CultureInfo.InvariantCulture, Query,$" WHERE \"Stamp\">=:startDate AND \"Stamp\"<:endDate");
         

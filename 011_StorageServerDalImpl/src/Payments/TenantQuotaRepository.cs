@@ -28,9 +28,9 @@ public class TenantQuotaRepository : RepositoryBase, ITenantQuotaRepository
 
 
         var endDate = startDate.AddDays(days);
-        // This bound keeps the current time of day, so the window is not whole days. With days = 3
-        // run at 10:00, rows with Stamp from midnight of day +3 up to 10:00 of day +4 match.
-        var startEndDate = DateTime.UtcNow.AddDays(days + 1);
+        // This bound starts at midnight, so the window is one whole day. With days = 3,
+        // rows with Stamp from midnight of day +3 up to midnight of day +4 match.
+        var startEndDate = startDate.AddDays(days + 1);
 
         using (var dbConnection = GetConnection())
         {
