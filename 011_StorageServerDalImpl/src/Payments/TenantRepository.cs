@@ -33,7 +33,7 @@ public class TenantRepository : RepositoryBase,ITenantRepository
     public bool HasSubscription(long userId)
     {
         var sql = @"SELECT 1 as HasSub FROM core_subscription t 
-                WHERE t.recipient = :userId and t.`action` ='send_whats_new' and t.unsubscribed=1";
+                WHERE t.recipient = @userId and t.[action] ='send_whats_new' and t.unsubscribed=1";
 
         using (var dbConnection = GetConnection())
         {
