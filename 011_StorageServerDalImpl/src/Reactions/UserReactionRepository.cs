@@ -56,13 +56,12 @@ UPDATE [dbo].[UserReactions] SET [Type]=@Type WHERE [EntityId]=@EntityId AND [En
             // Counts are recalculated from UserReactions one entity at a time, grouped by reaction
             // type.
             var cnt = CalcMetrics(ids2, entityType);
+            using (var reset = GetConnection())
+                reset.Execute(@"UPDATE [dbo].[UserReactionMetrics] SET [Count]=0 WHERE [EntityId]=@EntityId AND [EntityType]=@EntityType", new { EntityId = id, EntityType = entityType });
             foreach (var c in cnt)
             {
-                // Only the group whose type equals the new reaction uses its real count; other
-                // groups keep x = 1 and therefore only ensure a row exists for the given type.
-                var x = 1;
-                if (c.Type == type)
-                    x = c.Count;
+                // Every group writes its own recalculated count for its own type.
+                var x = c.Count;
                 var q = @"INSERT INTO [dbo].[UserReactionMetrics]
 						   ([EntityId],[EntityType]
 						   ,[Type]
@@ -74,14 +73,14 @@ UPDATE [dbo].[UserReactions] SET [Type]=@Type WHERE [EntityId]=@EntityId AND [En
 						   1 
 						   WHERE not Exists(SELECT TOP 1 1 FROM [dbo].[UserReactionMetrics] uf with(nolock) WHERE uf.[EntityId]=@EntityId AND uf.[EntityType]=@EntityType AND uf.[Type]=@Type);
 			";
-                // A count of 1 goes through the insert, which seeds Count as 1; larger counts
-                // overwrite the stored value with the recalculated one.
-                if (x > 1)
+                // The insert seeds a missing row with Count 1; the update then overwrites the
+                // stored value with the recalculated one.
+                if (x >= 1)
                 {
-                    q = @"UPDATE [dbo].[UserReactionMetrics] SET [Count]=@count WHERE [EntityId]=@EntityId AND  [EntityType]=@EntityType AND [Type]=@Type";
+                    q += @"UPDATE [dbo].[UserReactionMetrics] SET [Count]=@count WHERE [EntityId]=@EntityId AND  [EntityType]=@EntityType AND [Type]=@Type";
                 }
                 using var connection = GetConnection();
-                connection.Execute(q, new { EntityId = id, EntityType = entityType, Type = type, Count = x });
+                connection.Execute(q, new { EntityId = id, EntityType = entityType, Type = c.Type, Count = x });
             }
         }
     }
