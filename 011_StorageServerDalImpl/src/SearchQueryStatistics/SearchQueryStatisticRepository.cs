@@ -95,9 +95,9 @@ public sealed class SearchQueryStatisticRepository : RepositoryBase, ISearchQuer
 					WHERE [UserId]=@UserId AND sq.[Hash] =@Hash
 				    	ORDER BY [Count] Desc";
         using var connection = GetConnection();
-        // The hash here is computed without lower-casing, unlike Save, so a query with upper-case
-        // letters is not matched by this lookup.
-        return connection.Query<SearchQueryStatistic>(q, new { UserId = user.Id, Hash = query.ComputeMd5String() }, commandType: CommandType.Text).FirstOrDefault();
+        // The hash here is computed from the lower-cased text, as in Save, so any spelling of a
+        // query matches the same row.
+        return connection.Query<SearchQueryStatistic>(q, new { UserId = user.Id, Hash = query.ToLowerInvariantLocal().ComputeMd5String() }, commandType: CommandType.Text).FirstOrDefault();
     }
     public void Increement(SearchQueryStatistic queryStatistic)
     {
