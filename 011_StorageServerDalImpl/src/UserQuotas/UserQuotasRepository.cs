@@ -97,7 +97,7 @@ public sealed partial class UserQuotasRepository : RepositoryBase, IUserQuotasRe
 
         // Documents and files are read with nolock, so the counts can include uncommitted rows;
         // the totals are a snapshot, not a consistent figure.
-        var sql = @"SELECT  count([Id]) as FilesCount, SUM(Size) as UsedMemory FROM [dbo].[Files] f with(nolock) JOIN [dbo].[DocumentVersions] dv with(nolock) ON dv.FileId =  f.Id JOIN [dbo].[Documents] d with(nolock) ON d.Id = dv.DocumentId WHERE d.OwnerId = @userId ";
+        var sql = @"SELECT  count(f.[Id]) as FilesCount, SUM(f.[Size]) as UsedMemory FROM [dbo].[Files] f with(nolock) JOIN [dbo].[DocumentVersions] dv with(nolock) ON dv.FileId =  f.Id JOIN [dbo].[Documents] d with(nolock) ON d.Id = dv.DocumentId WHERE d.OwnerId = @userId ";
         if (excludeFolders.FastAny())
         {
             // Folder ids are written into the SQL text rather than passed as parameters;
