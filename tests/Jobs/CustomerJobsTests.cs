@@ -275,4 +275,44 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
 
         Assert.Equal(alias, connection.ExecuteScalar<string>(aliasSql, new { customerId }));
     }
+
+    /// <summary>
+    /// Job 9: an administrator gives a user two positions, one under a supervisor with a name and one under a
+    /// supervisor user without a contact (POST /api/v2/UserProfile), then searches the supervisor filter by name
+    /// (POST /api/v2/Profile/Filters): only the named supervisor is found and counted.
+    /// </summary>
+    [Fact]
+    public async Task SupervisorFilterSearchSkipsASupervisorWithoutName()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var boss = new SignedInClient(_factory);
+        var clerk = new SignedInClient(_factory);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var nameless = connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""Users"" (""CustomerId"", ""Uid"", ""Status"", ""Name"", ""Login"", ""Type"")
+              VALUES (1, :uid, :status, :name, :name, 0) RETURNING ""Id""",
+            new { uid = Guid.NewGuid(), status = (int)UserStatus.Active, name = "no-contact-" + boss.Name });
+
+        var saved = await admin.SendAsync(HttpMethod.Post, "/api/v2/UserProfile", JsonConvert.SerializeObject(new
+        {
+            type = 4,
+            data = new
+            {
+                id = clerk.UserId,
+                positions = new[]
+                {
+                    new { position = new { id = 0, name = "Clerk" }, director = new { id = boss.UserId } },
+                    new { position = new { id = 0, name = "Porter" }, director = new { id = nameless } },
+                },
+            },
+        }));
+        Assert.True(saved.Status == 200, saved.Status + " " + saved.Body);
+
+        var found = await admin.SendAsync(HttpMethod.Post, "/api/v2/Profile/Filters",
+            JsonConvert.SerializeObject(new { type = 5, query = boss.Name, count = 10 }));
+        Assert.True(found.Status == 200, found.Status + " " + found.Body);
+        var body = JToken.Parse(found.Body);
+        Assert.Equal(boss.UserId, (long)Assert.Single(body["filterItems"]!)["id"]);
+        Assert.Equal(1, (int)body["totalCount"]);
+    }
 }
