@@ -187,4 +187,24 @@ public class ChatContactsJobsTests : IClassFixture<HostFactory>
         Assert.Equal((200, "false"), await a.SendAsync(HttpMethod.Post, "/api/v2/ChatContacts/InviteContacts"));
         Assert.Equal((200, "false"), await a.SendAsync(HttpMethod.Post, "/api/v2/ChatContacts/InviteContacts", "{}"));
     }
+
+    /// <summary>
+    /// Contacts merged as an e-mail confirmation merges them (ContactService.Union): the removed contact has no phone,
+    /// so the kept one keeps its own.
+    /// </summary>
+    [Fact]
+    public void MergedContactKeepsItsPhoneWhenTheRemovedOneHasNone()
+    {
+        var contacts = _factory.Services.GetRequiredService<Storage.Server.Services.Impl.Contacts.IContactService>();
+        var suffix = Guid.NewGuid().ToString("N")[..10];
+        var saved = contacts.Save([
+            new Contact { FullName = "Kept " + suffix, PhoneNumber = "+7916" + Random.Shared.Next(1000000, 10000000), ExternalId = "kept-" + suffix },
+            new Contact { FullName = "Removed " + suffix, ExternalId = "removed-" + suffix }]);
+        var phone = contacts.GetById(saved[0].Id).PhoneNumber;
+        Assert.False(string.IsNullOrEmpty(phone));
+
+        contacts.Union(saved[0].Id, saved[1].Id);
+        Assert.Equal(phone, contacts.GetById(saved[0].Id).PhoneNumber);
+        Assert.Null(contacts.GetById(saved[1].Id));
+    }
 }
