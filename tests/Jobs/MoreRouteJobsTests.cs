@@ -221,6 +221,55 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
     }
 
     /// <summary>
+    /// Job 6: a search of the linked mailbox alice@storage.local by subject, no folder named (Email/Messages with a search
+    /// context only), runs over the user's folders and lists the one of two received messages that it names.
+    /// </summary>
+    [Fact]
+    public async Task SearchWithoutAFolderListsOnlyTheMatchingMessage()
+    {
+        var server = await SaveLocalEmailServer();
+        var user = new SignedInClient(_factory);
+        Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/SaveExistsUserEmail", Json(new
+        {
+            userId = user.UserId, email = "alice@storage.local", password = "alice-password", emailServer = new { id = (long)server["id"] },
+        })));
+        var inbox = Parse(await user.SendAsync(HttpMethod.Get, "/api/v1/Email/Folders")).Single(f => (int)f["type"] == 1);
+
+        var subjects = new[] { "wanted " + user.Name, "other " + user.Name };
+        using var imap = new MailKit.Net.Imap.ImapClient();
+        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+        await imap.AuthenticateAsync("alice", "alice-password");
+        await imap.Inbox.OpenAsync(FolderAccess.ReadWrite);
+        var uids = new List<UniqueId>();
+        try
+        {
+            foreach (var subject in subjects)
+            {
+                uids.Add((await imap.Inbox.AppendAsync(new MimeKit.MimeMessage(new[] { MimeKit.MailboxAddress.Parse("bob@storage.local") },
+                    new[] { MimeKit.MailboxAddress.Parse("alice@storage.local") }, subject, new MimeKit.TextPart("plain") { Text = "x" })))!.Value);
+            }
+            var listed = 0;
+            for (var i = 0; i < 120 && listed < 2; i++)
+            {
+                await Task.Delay(500);
+                listed = Parse(await user.SendAsync(HttpMethod.Get,
+                        $"/api/v1/Email/Messages?folderId={(long)inbox["id"]}&size=20&sortOrder=0&withoutHtmlBody=true"))["items"]
+                    .Count(m => subjects.Contains((string)m["subject"]));
+            }
+            Assert.Equal(2, listed);
+
+            var found = Parse(await user.SendAsync(HttpMethod.Post, "/api/v1/Email/Messages",
+                Json(new { searchContext = new { subject = subjects[0] }, size = 10 })));
+            Assert.Equal(subjects[0], (string)Assert.Single(found["items"])["subject"]);
+        }
+        finally
+        {
+            await imap.Inbox.AddFlagsAsync(uids, MessageFlags.Deleted, true);
+            await imap.Inbox.ExpungeAsync(uids);
+        }
+    }
+
+    /// <summary>
     /// Job 4: an event whose only participant is a guest (the organizer not listed among them) sends the guest his
     /// invitation from the organizer's linked mailbox; it reaches bob's IMAP inbox at the guest's bob+tag address.
     /// </summary>
