@@ -128,6 +128,21 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 1: the Favourites section (no root of its own) opens in a folder of the user's, not in a newer root of the
+    /// user who came after him.
+    /// </summary>
+    [Fact]
+    public async Task FavouritesSectionOpensInTheUsersOwnFolder()
+    {
+        var client = new SignedInClient(_factory);
+        await MyDocumentsAsync(client);
+        await MyDocumentsAsync(new SignedInClient(_factory));
+
+        var folder = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?type=Favorite")));
+        Assert.Equal(client.UserId, (long)folder["ownerId"]);
+    }
+
+    /// <summary>
     /// Job 3: the WebDAV root lists the user's root folders; a PUT over a file of My documents gives the document
     /// its new content as a new version, listed with its size and type, and the editor history serves each version
     /// through its link signed out.
