@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the local PostgreSQL (installing Debian's package when absent), creates the program's login
-# and database, and applies the schema in 005_StorageDalPostgreImpl/sql/ (safe to run again).
+# and database, and applies the schema in Storage.Dal.Postgre.Impl/sql/ (safe to run again).
 set -euo pipefail
 here=$(cd "$(dirname "$0")/.." && pwd)
 if [ ! -d /usr/lib/postgresql ] || ! command -v pg_ctlcluster >/dev/null; then
@@ -21,9 +21,9 @@ fi
 [ "$(as_pg "SELECT 1 FROM pg_roles WHERE rolname='storage'")" = 1 ] || as_pg "CREATE ROLE storage LOGIN PASSWORD 'storage'"
 [ "$(as_pg "SELECT 1 FROM pg_database WHERE datname='storage'")" = 1 ] || as_pg "CREATE DATABASE storage OWNER storage"
 [ "$(as_pg "SELECT 1 FROM pg_database WHERE datname='pagesdb'")" = 1 ] || as_pg "CREATE DATABASE pagesdb OWNER storage"
-for f in "$here"/005_StorageDalPostgreImpl/sql/*.sql; do
+for f in "$here"/Storage.Dal.Postgre.Impl/sql/*.sql; do
   PGPASSWORD=storage psql -q -h localhost -U storage -d storage -v ON_ERROR_STOP=1 -f "$f"
 done
-for f in "$here"/005_StorageDalPostgreImpl/sql/pages/*.sql; do
+for f in "$here"/Storage.Dal.Postgre.Impl/sql/pages/*.sql; do
   PGPASSWORD=storage psql -q -h localhost -U storage -d pagesdb -v ON_ERROR_STOP=1 -f "$f"
 done

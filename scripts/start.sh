@@ -21,6 +21,6 @@ urls=${Urls-}; unset Urls
 (cd "$here/stubs/RecognitionServer" && dotnet run -c Release >/tmp/recognition-server-stand-in.log 2>&1 &)
 # The company mail server's admin API stand-in (stubs/MailServerApi) answers on http://localhost:5094 (login admin, password mail-admin-password).
 (cd "$here/stubs/MailServerApi" && dotnet run -c Release >/tmp/mail-server-api-stand-in.log 2>&1 &)
-cd "$here/012_StorageServerHost"
+cd "$here/Storage.Server.Host"
 [ -z "$urls" ] || export Urls="$urls"
 exec dotnet run -c Release

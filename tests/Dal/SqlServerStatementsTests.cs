@@ -33,7 +33,7 @@ public class SqlServerStatementsTests
         var count = 0;
         foreach (var file in files)
         {
-            var source = File.ReadAllText(Path.Combine(root, "011_StorageServerDalImpl/src", file));
+            var source = File.ReadAllText(Path.Combine(root, "Storage.Server.Dal.Impl/src", file));
             foreach (Match literal in Regex.Matches(source, @"\$?@""((?:[^""]|"""")*)"""))
             {
                 var sql = literal.Groups[1].Value.Replace("\"\"", "\"");

@@ -51,7 +51,7 @@ public class BellNotificationBusTests
         builder.RegisterType<MessageSettingsService>().As<IMessageSettingsService>().SingleInstance();
         builder.RegisterType<BellNotificationsService>().As<IBellNotificationsService>().SingleInstance();
 
-        // As 012_StorageServerHost/src/Program.cs does.
+        // As Storage.Server.Host/src/Program.cs does.
         AutofacContainerInstaller.InstallServices(builder);
         builder.RegisterAssemblyTypes(typeof(RoleBellNotificationMessageHandler).Assembly)
             .AsClosedTypesOf(typeof(IMessageHandler<>))

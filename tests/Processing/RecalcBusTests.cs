@@ -39,7 +39,7 @@ public class RecalcBusTests
         builder.RegisterType<RecalcRequestRepository>().As<IRecalcRequestRepository>();
         builder.RegisterType<UserQuotasRepository>().As<IUserQuotasRepository>();
 
-        // As 012_StorageServerHost/src/Program.cs does.
+        // As Storage.Server.Host/src/Program.cs does.
         AutofacContainerInstaller.InstallServices(builder);
         builder.RegisterAssemblyTypes(typeof(RecalcDirectorySizeMessageHandler).Assembly)
             .AsClosedTypesOf(typeof(IMessageHandler<>))
