@@ -16,7 +16,7 @@ using static Storage.Server.Tests.Jobs.SignedInClient;
 namespace Storage.Server.Tests.Jobs;
 
 /// <summary>
-/// Issue 51 through the started program: the sign-in routes of the v2 AuthController and the password link of the v2
+/// Through the started program: the sign-in routes of the v2 AuthController and the password link of the v2
 /// ConfirmController, as the owner of a company registered the README's way.
 /// </summary>
 public class AuthJobsTests : IClassFixture<HostFactory>

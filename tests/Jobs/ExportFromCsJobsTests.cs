@@ -70,7 +70,7 @@ public sealed class ExportFromCsJobsFactory : WebApplicationFactory<Program>
 }
 
 /// <summary>
-/// Issue 67, job 17 of /work/shared/JOBS.md: the export from the earlier server, started with ExportFromCs/Start and
+/// Job 17: the export from the earlier server, started with ExportFromCs/Start and
 /// StartMail by the owner of the company. Anna owns a folder with three files (one in two versions, one shared to Bob, one
 /// not), a folder shared to Bob with a file, two calendars (one shared to Bob) and a mailbox that the owner made on the
 /// local mail server (over SSH).

@@ -78,7 +78,7 @@ public sealed class MoreRouteJobsFactory : WebApplicationFactory<Program>
 }
 
 /// <summary>
-/// Jobs 4, 6, 7, 13, 16 and 17 of /work/shared/JOBS.md: one signed-in request chain each, through the host to the real
+/// Jobs 4, 6, 7, 13, 16 and 17: one signed-in request chain each, through the host to the real
 /// controllers, services and repositories on PostgreSQL, the local mail servers and the stand-ins.
 /// </summary>
 public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>

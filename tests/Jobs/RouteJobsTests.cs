@@ -19,7 +19,7 @@ using static Storage.Server.Tests.Jobs.SignedInClient;
 namespace Storage.Server.Tests.Jobs;
 
 /// <summary>
-/// One signed-in request per job of /work/shared/JOBS.md, through the host to the real services and repositories
+/// One signed-in request per job, through the host to the real services and repositories
 /// on PostgreSQL; each answer is checked against what the request (and its user) put in.
 /// </summary>
 public class RouteJobsTests : IClassFixture<HostFactory>

@@ -6,7 +6,7 @@ using static Storage.Server.Tests.Jobs.SignedInClient;
 namespace Storage.Server.Tests.Jobs;
 
 /// <summary>
-/// Issue 57, the rows that sql/033 and sql/034 ship, through the started program as the owner of a company registered
+/// The rows that sql/033 and sql/034 ship, through the started program as the owner of a company registered
 /// the README's way (Basic sign-in).
 /// </summary>
 public class TimeZoneTariffJobsTests : IClassFixture<HostFactory>

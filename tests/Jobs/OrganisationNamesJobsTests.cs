@@ -14,11 +14,11 @@ namespace Storage.Server.Tests.Jobs;
 /// caller and its callee gave one thing differently (access policy members, quota relations of folders, an e-mail
 /// attachment's link, a custom view's privacy, a document in an events subscription).
 /// </summary>
-public class OrganisationSlipsJobsTests : IClassFixture<HostFactory>
+public class OrganisationNamesJobsTests : IClassFixture<HostFactory>
 {
     private readonly HostFactory _factory;
 
-    public OrganisationSlipsJobsTests(HostFactory factory) => _factory = factory;
+    public OrganisationNamesJobsTests(HostFactory factory) => _factory = factory;
 
     private static string Json(object value) => Newtonsoft.Json.JsonConvert.SerializeObject(value);
 

@@ -10,14 +10,14 @@ using static Storage.Server.Tests.Jobs.SignedInClient;
 namespace Storage.Server.Tests.Jobs;
 
 /// <summary>
-/// Issue 66 through the started program: an event of a calendar the reader has no right to, an e-mail attachment's
+/// Through the started program: an event of a calendar the reader has no right to, an e-mail attachment's
 /// link for the document server, and the refusals of the mail server's admin API.
 /// </summary>
-public class AccessLinkMailSlipsJobsTests : IClassFixture<HostFactory>
+public class AccessLinkMailJobsTests : IClassFixture<HostFactory>
 {
     private readonly HostFactory _factory;
 
-    public AccessLinkMailSlipsJobsTests(HostFactory factory) => _factory = factory;
+    public AccessLinkMailJobsTests(HostFactory factory) => _factory = factory;
 
     /// <summary>
     /// Job 4: a user with no right to a calendar gets its event stripped of its private details (Deny); an event of a
