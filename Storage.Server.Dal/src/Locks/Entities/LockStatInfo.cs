@@ -1,43 +1,70 @@
-namespace Storage.Server.Dal.Locks.Entities;
+using System;
 
-/// <summary>
-/// Snapshot of a lock state row.
-/// </summary>
-public sealed class LockStatInfo
+namespace Storage.Server.Dal.Locks.Entities
 {
-    /// <summary>The entity this lock applies to.</summary>
-    public int EntityType { get; set; }
+    /// <summary>
+    /// Информация о состоянии блокировки сущности
+    /// </summary>
+    public sealed class LockStatInfo
+    {
+        /// <summary>
+        /// Тип сущности (личное пространство/раздел/мероприятие)
+        /// </summary>
+        public int EntityType { get; set; }
 
-    /// <summary>The entity instance identifier.</summary>
-    public string EntityId { get; set; } = null!;
+        /// <summary>
+        /// Идентификатор сущности
+        /// </summary>
+        public string EntityId { get; set; }
 
-    /// <summary>Time of the most recent update.</summary>
-    public DateTime LastUpdated { get; set; }
+        /// <summary>
+        /// Время последнего обновления сущности
+        /// </summary>
+        public DateTime LastUpdated { get; set; }
 
-    /// <summary>Minimum gap between updates.</summary>
-    public TimeSpan MinUpdateInterval { get; set; }
+        /// <summary>
+        /// Минимальный интервал между обновлениями (TimeSpan)
+        /// </summary>
+        public TimeSpan MinUpdateInterval { get; set; }
 
-    /// <summary>Held-until time if a lock is currently held; otherwise <c>null</c>.</summary>
-    public DateTime? LockedUntil { get; set; }
+        /// <summary>
+        /// Время, до которого лейбл заблокирован (NULL - не заблокирован)
+        /// </summary>
+        public DateTime? LockedUntil { get; set; }
 
-    /// <summary>The reservation token, if held.</summary>
-    public Guid? ReservationId { get; set; }
+        /// <summary>
+        /// Идентификатор резервирования (NULL - не заблокирован)
+        /// </summary>
+        public Guid? ReservationId { get; set; }
 
-    /// <summary>Which process type currently holds the lock.</summary>
-    public int? LockOwnerType { get; set; }
+        /// <summary>
+        /// Тип процесса, который заблокировал ресурс (NULL - не заблокирован)
+        /// </summary>
+        public int? LockOwnerType { get; set; }
 
-    /// <summary>Which process instance currently holds the lock.</summary>
-    public string? LockOwnerId { get; set; }
+        /// <summary>
+        /// Идентификатор процесса, который заблокировал ресурс (NULL - не заблокирован)
+        /// </summary>
+        public string LockOwnerId { get; set; }
 
-    /// <summary>Free-form owner information.</summary>
-    public string? LockOwnerInfo { get; set; }
+        /// <summary>
+        /// Информация о процессе-владельце захватившем блокировку (NULL - не заблокирован)
+        /// </summary>
+        public string LockOwnerInfo { get; set; }
 
-    /// <summary>When the lock was acquired.</summary>
-    public DateTime? LockAcquiredAt { get; set; }
+        /// <summary>
+        /// Время захвата блокировки (NULL - не заблокирован)
+        /// </summary>
+        public DateTime? LockAcquiredAt { get; set; }
 
-    /// <summary>Number of attempts.</summary>
-    public int AttemptCount { get; set; }
+        /// <summary>
+        /// Количество попыток захвата лейбла
+        /// </summary>
+        public int AttemptCount { get; set; }
 
-    /// <summary>When the lock was last attempted.</summary>
-    public DateTime? LastAttempt { get; set; }
+        /// <summary>
+        /// Дата последней попытки захвата лейбла
+        /// </summary>
+        public DateTime? LastAttempt { get; set; }
+    }
 }

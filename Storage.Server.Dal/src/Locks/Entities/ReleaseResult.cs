@@ -1,14 +1,11 @@
-namespace Storage.Server.Dal.Locks.Entities;
-
-/// <summary>
-/// Outcome flags of a lock release.
-/// </summary>
-public sealed class ReleaseResult
+namespace Storage.Server.Dal.Locks.Entities
 {
     /// <summary>
-    /// When Success is false, Message is where the reason is reported.
+    /// Message is optional and may be null even on failure.
     /// </summary>
-    public bool Success { get; set; }
-
-    public string Message { get; set; } = null!;
+    public sealed class ReleaseResult
+    {
+        public bool Success { get; set; }
+        public string? Message { get; set; }
+    }
 }
