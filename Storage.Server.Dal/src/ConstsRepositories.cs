@@ -1,30 +1,50 @@
 namespace Storage.Server.Dal;
 
+/// <summary>
+/// Общие константы репозитория
+/// </summary>
 public static class ConstsRepositories
 {
     /// <summary>
-    /// Truncates to at most count characters, 250 by default; null or empty input returns an empty
-    /// string, so callers never get null back.
+    /// Строка подключения от сервера хранения
     /// </summary>
-    public static string GetSubstring(this string text, int count = 250)
-    {
-        if (string.IsNullOrEmpty(text)) 
-            return string.Empty;
-
-        // Math.Min keeps Substring in range: a 100-character text with count 250 returns all 100
-        // characters.
-        var substringCount = Math.Min(text.Length, count);
-        return text.Substring(0, substringCount);
-    }
+    public readonly static string StorageServerConnection = "R7StorageServer";
 
     /// <summary>
-    /// Names of connection entries looked up by repositories.
+    /// Строка подключения от GeoNames
     /// </summary>
-    public static readonly string StorageServerConnection = "R7StorageServer";
-    public static readonly string GeoNamesConnection = "GeoNames";
-    
-    public static readonly string StorageServerUserActions = "R7StorageServerUserActions";
-    
-    public static readonly string PagesConnection = "Pages";
-    
+    public readonly static string GeoNamesConnection = "GeoNames";
+
+    /// <summary>
+    /// Строка подключения пользовательских действий
+    /// </summary>
+    public readonly static string StorageServerUserActions = "R7StorageServerUserActions";
+
+    /// <summary>
+    /// Строка подключения к R7Pages
+    /// </summary>
+    public readonly static string PagesConnection = "Pages";
+
+    /// <summary>
+    /// Возвращает подстроку текста
+    /// </summary>
+    /// <param name="text">Исходный текст</param>
+    /// <param name="count">Количество символов</param>
+    /// <returns>Подстрока</returns>
+    public static string GetSubstring(this string text, int count = 250)
+    {
+        // Null and empty text both map to an empty string, so callers never receive null back from
+        // this method.
+        if (string.IsNullOrEmpty(text))
+        {
+            return string.Empty;
+        }
+
+        // The count is capped at the text length so Substring never throws for short text, e.g. a
+        // 10-character text with the default 250 returns all 10 characters. A negative count still
+        // throws.
+        var length = System.Math.Min(text.Length, count);
+
+        return text.Substring(0, length);
+    }
 }
