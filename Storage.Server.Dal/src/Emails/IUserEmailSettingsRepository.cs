@@ -4,26 +4,28 @@ using Storage.Server.Dal.Emails.Entities;
 namespace Storage.Server.Dal.Emails;
 
 /// <summary>
-/// Per-mailbox settings, read either by owning user or by mailbox ids.
+/// Mailbox settings per user; GetByEmailId takes a list despite its singular name.
 /// </summary>
 public interface IUserEmailSettingsRepository
 {
     /// <summary>
-    /// Returns the saved settings.
+    /// Сохранение настроек почтового ящика пользователя
     /// </summary>
+    /// <param name="item">Запись</param>
+    /// <returns></returns>
     UserEmailSettings Save(UserEmailSettings item);
 
     /// <summary>
-    /// Получает настройки для почтовых записей
+    /// Полчение настроек почтовых ящиков пользователя
     /// </summary>
-    /// <param name="userId">Id пользователя</param>
-    /// <returns>Список Настроек</returns>
+    /// <param name="userId">Владелец</param>
+    /// <returns>Настройки почтовых ящиков пользователя</returns>
     List<UserEmailSettings> GetByUser(long userId);
-
+    
     /// <summary>
-    /// Получить настройки по Id почты
+    /// Полчение настроек почтовых ящиков по их идентификаторам
     /// </summary>
-    /// <param name="emailIds">Id почт</param>
-    /// <returns>Настройки</returns>
+    /// <param name="emailIds">Идентификаторы почтовых ящиков</param>
+    /// <returns>Настройки почтовых ящиков</returns>
     List<UserEmailSettings> GetByEmailId(List<long> emailIds);
 }
