@@ -1,20 +1,50 @@
-using System.Collections.Generic;
 using Storage.Server.Dal.FileGroups.Entities;
+using System.Collections.Generic;
 
 namespace Storage.Server.Dal.FileGroups;
 
+/// <summary>
+/// Groups of files; deletion records who made the change.
+/// </summary>
 public interface IFileGroupsRepository
 {
+    /// <summary>
+    /// Добавление группы файлов
+    /// </summary>
+    /// <param name="group">Новая группа файлов</param>
+    /// <returns>Обновлённая группа</returns>
     FileGroup Add(FileGroup group);
+
+    /// <summary>
+    /// Обновление группы файлов
+    /// </summary>
+    /// <param name="group">Обновлённая группа</param>
+    /// <returns>Обновлённая группа</returns>
     FileGroup Update(FileGroup group);
+
     /// <summary>
-    /// updatedBy is nullable: the deletion may be recorded without a user.
+    /// Удаление группы файлов
     /// </summary>
+    /// <param name="id">Идентификатор группы</param>
+    /// <param name="updatedBy">Пользователь обновивший группу</param>
     void Delete(long id, long? updatedBy);
-    FileGroup Get(long id);
+
     /// <summary>
-    /// Restricted to the given customers.
+    /// Возвращает группу файлов по идентификатору
     /// </summary>
+    /// <param name="id">Идентификатор группы</param>
+    /// <returns>Группа файлов</returns>
+    FileGroup Get(long id);
+
+    /// <summary>
+    /// Возвращает все группы файлов
+    /// </summary>
+    /// <param name="customerIds">Идентификаторы организаций</param>
+    /// <returns>Список групп файлов</returns>
     IEnumerable<FileGroup> GetList(List<int> customerIds);
+    
+    /// <summary>
+    /// Returns groups by id without the organization filter that GetList applies.
+    /// </summary>
     IEnumerable<FileGroup> GetByIds(List<long> ids);
 }
