@@ -1,17 +1,19 @@
-using System.Collections.Generic;
 using Storage.Server.Dal.FlexibleTables.Entites;
+using System.Collections.Generic;
 
 namespace Storage.Server.Dal.FlexibleTables;
 
+/// <summary>
+/// Values of flexible fields attached to entities.
+/// </summary>
 public interface IFlexibleFieldValueRepository
 {
-    /// <summary>
-    /// Returns the stored item, which carries its id.
-    /// </summary>
     FlexibleFieldValue Save(FlexibleFieldValue item);
+
     /// <summary>
-    /// Takes entity ids, not value ids, despite the name.
+    /// Ids are entity ids, not value ids.
     /// </summary>
     List<FlexibleFieldValue> GetByIds(List<long> entityIds);
+
     List<FlexibleFieldValue> Get(FlexibleFieldValueRequest request);
 }

@@ -1,19 +1,17 @@
-using Storage.Server.Dal.FlexibleTables.Entites;
 using System.Collections.Generic;
+using Storage.Server.Dal.FlexibleTables.Entites;
 
 namespace Storage.Server.Dal.FlexibleTables;
 
-/// <summary>
-/// Values of flexible fields attached to entities.
-/// </summary>
 public interface IFlexibleFieldValueRepository
 {
-    FlexibleFieldValue Save(FlexibleFieldValue item);
-
     /// <summary>
-    /// Ids are entity ids, not value ids.
+    /// Returns the stored item, which carries its id.
+    /// </summary>
+    FlexibleFieldValue Save(FlexibleFieldValue item);
+    /// <summary>
+    /// Takes entity ids, not value ids, despite the name.
     /// </summary>
     List<FlexibleFieldValue> GetByIds(List<long> entityIds);
-
     List<FlexibleFieldValue> Get(FlexibleFieldValueRequest request);
 }
