@@ -1,29 +1,46 @@
 using Storage.Server.Contracts;
+using System;
 
 namespace Storage.Server.Dal.ProhibitingPolicies.Models;
-
 /// <summary>
-/// Membership of an entity in a policy.
+/// Участник политики проибиции
 /// </summary>
 public sealed class ProhibitingPolicyMember
 {
-	public long PolicyId { get; set; }
+    /// <summary>
+    /// Id политики запрета
+    /// </summary>
+    public long PolicyId { get; set; }
 
-	public long EntityId { get; set; }
+    ///<inheritdoc cref="Users.Models.User.Id"/>
+    public long EntityId { get; set; }
 
-	public EntityTypes EntityType { get; set; }
+    ///<inheritdoc cref="User.EntityType"/>
+    public EntityTypes EntityType { get; set; }
 
-	/// <summary>
-	/// Value equality on all three keys, so duplicate members collapse in sets and dictionaries.
-	/// </summary>
-	public override bool Equals(object obj) =>
-		obj is ProhibitingPolicyMember other &&
-		PolicyId == other.PolicyId &&
-		EntityId == other.EntityId &&
-		EntityType == other.EntityType;
 
-	/// <summary>
-	/// Hashes the same three fields used by Equals, keeping both consistent.
-	/// </summary>
-	public override int GetHashCode() => HashCode.Combine(PolicyId, EntityId, EntityType);
+    /// <summary>
+    /// Two members are equal when policy, entity id and entity type all match. The same id under a
+    /// different type, such as a user and a role, counts as a different member.
+    /// </summary>
+    public override bool Equals(object obj)
+    {
+        if (obj is not ProhibitingPolicyMember entity)
+        {
+            return false;
+        }
+
+        return PolicyId == entity.PolicyId &&
+               EntityId == entity.EntityId &&
+               EntityType == entity.EntityType;
+    }
+
+    /// <summary>
+    /// This combines the same three fields as Equals, so equal members hash alike in sets and
+    /// dictionaries.
+    /// </summary>
+    public override int GetHashCode()
+    {
+        return HashCode.Combine(PolicyId, EntityId, EntityType);
+    }
 }
