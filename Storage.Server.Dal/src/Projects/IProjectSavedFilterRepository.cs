@@ -1,46 +1,27 @@
-using System.Collections.Generic;
-using Storage.Server.Dal.Projects.Entities;
-
 namespace Storage.Server.Dal.Projects;
 
+using System.Collections.Generic;
+
+using Storage.Server.Dal.Projects.Entities;
+
 /// <summary>
-/// Saved filters, scoped by customer and owner.
+/// Saved filters; reads are scoped by customer, while writes go by id alone.
 /// </summary>
 public interface IProjectSavedFilterRepository
 {
+    ProjectSavedFilterEntity? Get( long id, int customerId );
+    
     /// <summary>
-    /// Получить сохранённый фильтр по id
+    /// projectId narrows the result to one project; null means no such narrowing.
     /// </summary>
-    ProjectSavedFilterEntity? Get(long id, int customerId);
-
+    List<ProjectSavedFilterEntity> GetAvailable( int customerId, long ownerId, long? projectId );
+    int CountByOwner( long ownerId );
     /// <summary>
-    /// Список фильтров, доступных текущему пользователю: свои + shared.
-    /// Если  projectId = null — возвращает только текстовые фильтры
+    /// excludeId leaves the filter being renamed out of the name check.
     /// </summary>
-    List<ProjectSavedFilterEntity> GetAvailable(int customerId, long ownerId, long? projectId);
-
-    /// <summary>
-    /// Количество фильтров владельца (для лимита)
-    /// </summary>
-    int CountByOwner(long ownerId);
-
-    /// <summary>
-    /// Проверка существования фильтра с таким именем у владельца.
-    /// </summary>
-    bool ExistsByName(long ownerId, string name, long excludeId);
-
-    /// <summary>
-    /// Создать фильтр. Возвращает id
-    /// </summary>
-    long Insert(ProjectSavedFilterEntity item);
-
-    /// <summary>
-    /// Обновить фильтр
-    /// </summary>
-    void Update(ProjectSavedFilterEntity item);
-
-    /// <summary>
-    /// Удалить фильтр
-    /// </summary>
-    void Delete(long id);
+    bool ExistsByName( long ownerId, string name, long excludeId );
+    
+    long Insert( ProjectSavedFilterEntity item );
+    void Update( ProjectSavedFilterEntity item );
+    void Delete( long id );
 }

@@ -1,17 +1,35 @@
+using System.Collections.Generic;
+using Storage.Server.Contracts.Projects;
+
 namespace Storage.Server.Dal.Projects;
 
 /// <summary>
-/// Filter for project flexible-table links; null lists do not restrict.
+/// Запрос на получение связей проекта с гибкими таблицами
 /// </summary>
 public sealed class ProjectFlexibleTableLinkRequest
 {
-	public List<long> Ids { get; set; }
+    /// <summary>
+    /// Id связей с гибкими таблицами
+    /// </summary>
+    public List<long> Ids { get; set; }
 
-	public List<long> TableIds { get; set; }
+    /// <summary>
+    /// Id гибких таблиц
+    /// </summary>
+    public List<long> TableIds { get; set; }
 
-	public List<long> ProjectIds { get; set; }
+    /// <summary>
+    /// Id проектов
+    /// </summary>
+    public List<long> ProjectIds { get; set; }
 
-	public int? Status { get; set; }
+    /// <summary>
+    /// Статус доступности
+    /// </summary>
+    public int? Status { get; set; }
 
-	public List<Contracts.Projects.ProjectState> States { get; set; }
+    /// <summary>
+    /// Список состояний проекта
+    /// </summary>
+    public List<ProjectState> States { get; set; }
 }
