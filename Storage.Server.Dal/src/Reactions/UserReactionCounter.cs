@@ -3,15 +3,27 @@ using Storage.Server.Contracts;
 namespace Storage.Server.Dal.Reactions;
 
 /// <summary>
-/// Reaction count of one type on one entity.
+/// Информация о реакциях пользователя на сообщение. Содержит агрегированное значение реакций по типу на сообщение  
 /// </summary>
 public sealed class UserReactionCounter
 {
-	public int Count { get; set; }
+    /// <summary>
+    /// Кол-во реакций данного типа на сообщение
+    /// </summary>
+    public int Count { get; set; }
 
-	public int Type { get; set; }
+    /// <summary>
+    /// Тип реакции на сообщение
+    /// </summary>
+    public int Type { get; set; }
 
-	public long EntityId { get; set; }
+    /// <summary>
+    /// Id сущности, к которой привязаны реакции
+    /// </summary>
+    public long EntityId { get; set; }
 
-	public EntityTypes EntityType { get; set; }
+    /// <summary>
+    /// Тип сущности, к которой привязаны реакции
+    /// </summary>
+    public EntityTypes EntityType { get; set; }
 }
