@@ -1,17 +1,32 @@
 namespace Storage.Server.Dal.SearchQueryStatistics;
 
 /// <summary>
-/// Search count per customer; Hash is stored next to the query text.
+/// Статистика поискового запроса
 /// </summary>
 public sealed class SearchQueryStatistic
 {
+    /// <summary>
+    /// Id записи
+    /// </summary>
     public long Id { get; set; }
 
+    /// <summary>
+    /// Поисковый запрос
+    /// </summary>
     public string Query { get; set; }
 
+    /// <summary>
+    /// Хэш запроса
+    /// </summary>
     public string Hash { get; set; }
 
+    /// <summary>
+    /// Id арендатора
+    /// </summary>
     public long CustomerId { get; set; }
 
+    /// <summary>
+    /// Количество запросов
+    /// </summary>
     public long Count { get; set; }
 }
