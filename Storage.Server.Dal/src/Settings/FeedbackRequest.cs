@@ -1,9 +1,7 @@
-using Storage.Server.Contracts.Entities;
-
 namespace Storage.Server.Dal.Settings;
 
 /// <summary>
-/// Empty request type with no filter fields.
+/// Запрос обратной связи
 /// </summary>
 public sealed class FeedbackRequest
 {

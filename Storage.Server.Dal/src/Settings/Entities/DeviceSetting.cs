@@ -1,16 +1,22 @@
 namespace Storage.Server.Dal.Settings.Entities;
 
 /// <summary>
-/// Per-device settings JSON, owned by the user the device is bound to.
+/// Настройки устройства
 /// </summary>
 public sealed class DeviceSetting
 {
+    /// <summary>
+    /// Id устройства
+    /// </summary>
     public long DeviceId { get; set; }
 
     /// <summary>
-    /// Пользователем к которому привязано устройство. Является владельцем настроек.
+    /// Id пользователя
     /// </summary>
     public long UserId { get; set; }
 
+    /// <summary>
+    /// Настройки в JSON
+    /// </summary>
     public string Json { get; set; }
 }

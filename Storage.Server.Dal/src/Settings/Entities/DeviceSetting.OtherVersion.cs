@@ -1,22 +1,16 @@
 namespace Storage.Server.Dal.Settings.Entities;
 
 /// <summary>
-/// Настройки устройства
+/// Per-device settings JSON, owned by the user the device is bound to.
 /// </summary>
 public sealed class DeviceSetting
 {
-    /// <summary>
-    /// Id устройства
-    /// </summary>
     public long DeviceId { get; set; }
 
     /// <summary>
-    /// Id пользователя
+    /// Пользователем к которому привязано устройство. Является владельцем настроек.
     /// </summary>
     public long UserId { get; set; }
 
-    /// <summary>
-    /// Настройки в JSON
-    /// </summary>
     public string Json { get; set; }
 }

@@ -1,7 +1,9 @@
+using Storage.Server.Contracts.Entities;
+
 namespace Storage.Server.Dal.Settings;
 
 /// <summary>
-/// Запрос обратной связи
+/// Empty request type with no filter fields.
 /// </summary>
 public sealed class FeedbackRequest
 {
