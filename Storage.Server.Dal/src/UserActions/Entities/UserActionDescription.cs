@@ -1,13 +1,22 @@
 namespace Storage.Server.Dal.UserActions.Entities;
 
+/// <summary>
+/// Локализованное описание действия пользователя
+/// </summary>
 public sealed class UserActionDescription
 {
-	/// <summary>
-	/// Localized description of an action for one culture.
-	/// </summary>
-	public long ActionId { get; set; }
+    /// <summary>
+    /// Id действия
+    /// </summary>
+    public long ActionId { get; set; }
 
-	public string Culture { get; set; }
+    /// <summary>
+    /// Культура
+    /// </summary>
+    public string Culture { get; set; }
 
-	public string Description { get; set; }
+    /// <summary>
+    /// Описание
+    /// </summary>
+    public string Description { get; set; }
 }

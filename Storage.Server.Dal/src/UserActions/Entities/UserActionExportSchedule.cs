@@ -1,20 +1,29 @@
+using System;
+
 namespace Storage.Server.Dal.UserActions.Entities;
 
 /// <summary>
-/// Описывает настройки выполнения экспорта для компании.
-/// Используется ExportActionsHostedService.
+/// Расписание выгрузки действий пользователей
 /// </summary>
 public sealed class UserActionExportSchedule
 {
-	/// <summary>
-	/// One export schedule row per customer; LastActionDate is null until something has been
-	/// exported.
-	/// </summary>
-	public long Id { get; set; }
+    /// <summary>
+    /// Id записи
+    /// </summary>
+    public long Id { get; set; }
 
-	public int CustomerId { get; set; }
+    /// <summary>
+    /// Id арендатора
+    /// </summary>
+    public int CustomerId { get; set; }
 
-	public DateTime? LastActionDate { get; set; }
+    /// <summary>
+    /// Дата последнего выгруженного действия
+    /// </summary>
+    public DateTime? LastActionDate { get; set; }
 
-	public ActionExportStatus Status { get; set; }
+    /// <summary>
+    /// Статус выгрузки
+    /// </summary>
+    public ActionExportStatus Status { get; set; }
 }
