@@ -3,11 +3,22 @@ using Storage.Server.Contracts;
 namespace Storage.Server.Dal.UserQuotas.Entities;
 
 /// <summary>
-/// Binds a quota to an entity identified by its type and id pair.
+/// Связь квоты с сущностью
 /// </summary>
 public class QuotaEntityRelation
 {
+    /// <summary>
+    /// Id квоты
+    /// </summary>
     public long QuotaId { get; set; }
+
+    /// <summary>
+    /// Тип сущности
+    /// </summary>
     public EntityTypes EntityType { get; set; }
+
+    /// <summary>
+    /// Id сущности
+    /// </summary>
     public long EntityId { get; set; }
 }

@@ -1,13 +1,22 @@
 namespace Storage.Server.Dal.UserQuotas.Entities;
 
 /// <summary>
-/// Binds a quota to a file group by their ids.
+/// Связь квоты с группой файлов
 /// </summary>
 public sealed class QuotaFileGroupRelation
 {
+    /// <summary>
+    /// Id связи
+    /// </summary>
     public long Id { get; set; }
 
+    /// <summary>
+    /// Id квоты
+    /// </summary>
     public long QuotaId { get; set; }
 
+    /// <summary>
+    /// Id группы файлов
+    /// </summary>
     public long FileGroupId { get; set; }
 }

@@ -1,27 +1,40 @@
+using System;
+
 namespace Storage.Server.Dal.UserQuotas.Entities;
 
+/// <summary>
+/// Метрики использования хранилища пользователем
+/// </summary>
 public sealed class UserMetrics
 {
     /// <summary>
-    ///  Поле не заполняется при SetUserMetricsAsync(), так как при формировании запроса id = 0 (значение по умолчанию для типа long).
-    ///  Так же метод SetUserMetricsAsync используется в репозитории для добавления и обновления сразу нескольких элементов (большое количество) для уменьшения количества запросов к БД, 
-    ///  метод может обработать в одном запросе 15_000 элементов.
+    /// Id записи
     /// </summary>
     public long Id { get; set; }
 
     /// <summary>
-    /// Counts are int here but long in CustomerQuotaMetrics, which sums many users.
+    /// Id пользователя
     /// </summary>
     public long UserId { get; set; }
 
+    /// <summary>
+    /// Количество файлов
+    /// </summary>
     public int FilesCount { get; set; }
 
+    /// <summary>
+    /// Количество документов
+    /// </summary>
     public int DocumentsCount { get; set; }
 
+    /// <summary>
+    /// Использованная память
+    /// </summary>
     public long UsedMemory { get; set; }
 
     /// <summary>
-    /// Id квоты идет только при вычислении метрик пользователя по квотам.
+    /// Id квоты
     /// </summary>
+    [Obsolete("Old field, use QuotaEntityRelations table", true)]
     public long? QuotaId { get; set; }
 }
