@@ -1,19 +1,37 @@
 namespace Storage.Server.Dal.Users;
 
 /// <summary>
-/// Links a user to a position and an optional parent user within an optional customer.
+/// Должность пользователя
 /// </summary>
 public sealed class UserPositionItem
 {
-	public long Id { get; set; }
+    /// <summary>
+    /// Id записи
+    /// </summary>
+    public long Id { get; set; }
 
-	public long UserId { get; set; }
+    /// <summary>
+    /// Id пользователя
+    /// </summary>
+    public long UserId { get; set; }
 
-	public string Position { get; set; }
+    /// <summary>
+    /// Должность
+    /// </summary>
+    public string Position { get; set; }
 
-	public long? ParentUserId { get; set; }
+    /// <summary>
+    /// Id руководителя
+    /// </summary>
+    public long? ParentUserId { get; set; }
 
-	public string ParentUserIdName { get; set; }
+    /// <summary>
+    /// Имя руководителя
+    /// </summary>
+    public string ParentUserIdName { get; set; }
 
-	public int? CustomerId { get; set; }
+    /// <summary>
+    /// Id арендатора
+    /// </summary>
+    public int? CustomerId { get; set; }
 }

@@ -1,25 +1,42 @@
 namespace Storage.Server.Dal.Users.Models;
 
 /// <summary>
-/// One row of a migration history report, joining the history outcome with the document name and
-/// size.
+/// Строка отчета по переносу файлов пользователя
 /// </summary>
 public sealed class UserDataFileMigrationHistoryReportItem
 {
-	public long DocumentId { get; set; }
+    /// <summary>
+    /// Id документа
+    /// </summary>
+    public long DocumentId { get; set; }
 
-	public string Name { get; set; }
+    /// <summary>
+    /// Наименование документа
+    /// </summary>
+    public string Name { get; set; }
 
-	/// <summary>
-	/// Nullable, so a report row can exist without a known size.
-	/// </summary>
-	public long? SizeBytes { get; set; }
+    /// <summary>
+    /// Размер в байтах
+    /// </summary>
+    public long? SizeBytes { get; set; }
 
-	public bool IsSuccess { get; set; }
+    /// <summary>
+    /// Признак успешного переноса
+    /// </summary>
+    public bool IsSuccess { get; set; }
 
-	public bool IsRolledBack { get; set; }
+    /// <summary>
+    /// Признак отката переноса
+    /// </summary>
+    public bool IsRolledBack { get; set; }
 
-	public string ErrorMessage { get; set; }
+    /// <summary>
+    /// Сообщение об ошибке
+    /// </summary>
+    public string ErrorMessage { get; set; }
 
-	public int ErrorCode { get; set; }			
+    /// <summary>
+    /// Код ошибки
+    /// </summary>
+    public int ErrorCode { get; set; }
 }
