@@ -4,47 +4,32 @@ using Storage.Server.Contracts.Events;
 namespace Storage.Server.Dal.Events;
 
 /// <summary>
-/// Внутренние контр-предложения участников переносов приглашений
+/// Counter-proposals to events, at most one per event and contact as Get and Exists imply.
 /// </summary>
 public interface IEventCounterProposalRepository
 {
     /// <summary>
-    /// Проверяет наличие контр-предложения участника
+    /// All methods require a session context, so they run inside the caller's session.
     /// </summary>
     bool Exists(long eventId, long contactId, ISessionContext sessionContext);
-
+    
     /// <summary>
-    /// Контр-предложение участника
+    /// Returns null when the contact has made no proposal for the event.
     /// </summary>
-    EventCounter Get(long eventId, long contactId, ISessionContext sessionContext);
-
-    /// <summary>
-    /// Все контр-предложения события
-    /// </summary>
+    EventCounter? Get(long eventId, long contactId, ISessionContext sessionContext);
+    
     List<EventCounter> GetByEvent(long eventId, ISessionContext sessionContext);
-
-    /// <summary>
-    /// Контр-предложение по письму с переносом
-    /// </summary>
-    EventCounter GetByMessage(long messageId, ISessionContext sessionContext);
-
-    /// <summary>
-    /// Сохраняет контр-предложение участника
-    /// </summary>
+    
+    EventCounter? GetByMessage(long messageId, ISessionContext sessionContext);
+    
     void Upsert(EventCounter item, ISessionContext sessionContext);
-
-    /// <summary>
-    /// Обновляет статус контр-предложения участника
-    /// </summary>
+    
     void UpdateStatus(long eventId, long contactId, EventCounterStatus status, ISessionContext sessionContext);
-
+    
     /// <summary>
-    /// Переводит все остальные активные контр-предложения события в состояние отклонения
+    /// Used when one proposal wins: all other contacts' proposals on the event are declined.
     /// </summary>
     void DeclineAllExcept(long eventId, long acceptedContactId, ISessionContext sessionContext);
-
-    /// <summary>
-    /// Удаляет все контр-предложения события
-    /// </summary>
+    
     void DeleteByEvent(long eventId, ISessionContext sessionContext);
 }

@@ -5,44 +5,34 @@ using Storage.Server.Dal.Events.Entities;
 namespace Storage.Server.Dal.Events;
 
 /// <summary>
-/// Overrides of single recurrence instances, grouped by recurring id. The session is optional on
-/// every member.
+/// Exceptions from a recurring series, grouped by the recurring id.
 /// </summary>
 public interface IEventExceptionRepository
 {
     /// <summary>
-    /// Сохраняет переопределение
+    /// Сохранение исключения из череды повторяющихся событий.
     /// </summary>
-    /// <param name="item">Данные для вставки</param>
+    /// <param name="item">Исключение из череды повторяющихся событий.</param>
     /// <param name="session"></param>
-    EventException Save(EventException item, ISessionContext session = null);
+    /// <returns>Исключение из череды повторяющихся событий.</returns>
+    EventException Save(EventException item, ISessionContext? session = null);
     
     /// <summary>
-    /// Сохраняет список переопределений
+    /// Batch save; options choose which fields are written, as with EventExceptionSaveOptions.
     /// </summary>
-    /// <param name="items">Список переопределений для сохранения</param>
-    /// <param name="options">Флаги сохранения</param>
-    /// <param name="session"></param>
-    void Save(List<EventException> items, EventExceptionSaveOptions options, ISessionContext session = null);
+    void Save(List<EventException> items, EventExceptionSaveOptions options, ISessionContext? session = null);
+    
+    List<EventException> GetByRecurringIds(List<long> ids, ISessionContext? session = null);
+    
+    /// <summary>
+    /// Deletes every exception of the recurring series, unlike DeleteItem which removes one.
+    /// </summary>
+    void Delete(long recurringId, ISessionContext? session = null);
 
     /// <summary>
-    /// Получить все переопределения для указанных повторений
+    /// Удаление исключения
     /// </summary>
-    /// <param name="ids">Id повторений</param>
-    /// <param name="session"></param>
-    List<EventException> GetByRecurringIds(List<long> ids, ISessionContext session = null);
-
-    /// <summary>
-    /// Удаляет переопределения указанных повторений
-    /// </summary>
-    /// <param name="recurringId">Id повторений</param>
-    /// <param name="session"></param>
-    void Delete(long recurringId, ISessionContext session = null);
-
-    /// <summary>
-    /// Удаление переопределения события по id
-    /// </summary>
-    /// <param name="id"></param>
-    /// <param name="session"></param>
-    void DeleteItem(long id, ISessionContext session = null);
+    /// <param name="id">Идентификатор</param>
+    /// <param name="session">Сессия</param>
+    void DeleteItem(long id, ISessionContext? session = null);
 }

@@ -3,8 +3,8 @@ using System;
 namespace Storage.Server.Dal.Events;
 
 /// <summary>
-/// The member of the other piece of IEventRepository (IEventRepository.cs) that its callers use and
-/// IEventRepository.2.cs lacks.
+/// The member of the other piece of IEventRepository (IEventRepository.OtherVersion.cs) that its callers use and
+/// IEventRepository.cs lacks.
 /// </summary>
 public partial interface IEventRepository
 {

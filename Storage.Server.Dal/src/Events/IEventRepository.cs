@@ -8,291 +8,304 @@ using Storage.Server.Dal.Events.Entities;
 namespace Storage.Server.Dal.Events;
 
 /// <summary>
-/// Event storage: details, participants, materials, customizations and deletions. Most members take
-/// an optional session context. GetLastModificationDateForShare requires a transactional one.
+/// Main calendar storage: event details, participants, materials, customizations and status
+/// updates.
 /// </summary>
-public interface IEventRepository
+public partial interface IEventRepository
 {
     /// <summary>
-    /// Получить данные об удаленных событиях и повторениях календаря
+    /// Deleted-event records for one uid in a calendar; a list, since one uid may be deleted more
+    /// than once.
     /// </summary>
-    /// <param name="calendarId">Id календаря</param>
-    /// <param name="time">Время синхронизации</param>
+    List<EventDeletedData> GetDeletedEvent(long calendarId, string uid);
+    /// <summary>
+    /// Without a time, all deleted events of the calendar are returned; with one, the query is
+    /// narrowed by it.
+    /// </summary>
     List<EventDeletedData> GetDeletedEvents(long calendarId, DateTime? time = null);
+    /// <summary>
+    /// Participants are attached to an event detail id, not to the event id.
+    /// </summary>
+    void InsertParticipants(long eventDetailId, List<EventParticipant> participants, ISessionContext? sessionContext = null);
+    /// <summary>
+    /// Updates existing participant rows; new participants go through InsertParticipants.
+    /// </summary>
+    void UpdateParticipants(List<EventParticipant> participants, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Заполняет таблицу участниками из указанного списка
+    /// Получение детализации события
     /// </summary>
-    void InsertParticipants(long eventDetailId, List<EventParticipant> participants, ISessionContext sessionContext = null);
-
-    /// <summary>
-    /// Загружает указанное событие из базы
-    /// </summary>
-    /// <param name="eventId">Id события</param>
+    /// <param name="eventId">Идентификатор события</param>
     /// <param name="sessionContext"></param>
-    EventDetail GetEvent(long eventId, ISessionContext sessionContext = null);
-
+    /// <returns>Детализация события</returns>
+    EventDetail GetEvent(long eventId, ISessionContext? sessionContext = null);
+    
     /// <summary>
-    /// Получить дату последнего изменения расписания события, к которому расшарен ресурс
+    /// Получение детализации событий с одинаковым uid, кроме <see cref="EventSourceType.Lamodata"/>
     /// </summary>
-    /// <param name="eventId">Id события</param>
-    DateTime? GetLastModificationDateForShare(long eventId, ITransactionalSessionContext transaction);
-
-    /// <summary>
-    /// Получить события по UID
-    /// </summary>
-    List<EventDetail> GetEventsByUid(string uid, ISessionContext sessionContext = null);
-
-    /// <summary>
-    /// Выбирает id события по его UID
-    /// </summary>
-    /// <param name="uid">UID</param>
-    /// <param name="ownerId">Id владельца</param>
+    /// <param name="uid">UID события</param>
     /// <param name="sessionContext"></param>
+    /// <returns>Детализация события</returns>
+    List<EventDetail> GetEventsByUid(string uid, ISessionContext? sessionContext = null);
+
+    /// <summary>
+    /// Выборка записей <see cref="Event"/> по UID не учитвая <see cref="EventSourceType.Lamodata"/>. Не использовать
+    /// </summary>
+    /// <returns>Идентификатор записи календаря <see cref="Event"/></returns>
     [Obsolete("Выборка по UID может вернуть несколько событий")]
-    long Get(string uid, long ownerId, ISessionContext sessionContext = null);
+    long Get(string uid, long ownerId, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Получить признак наличия события с указанным идентификатором.
+    /// Checks by external id alone, across all owners, while GetByExternalId is scoped to one
+    /// owner.
     /// </summary>
-    /// <param name="externalId">Внешний id события</param>
-    /// <returns>Признак наличия события с указанным идентификатором.</returns>
     bool IsExists(string externalId);
-    
-    /// <summary>
-    /// Возвращает одно событие по внешнему id и владельцу.
-    /// </summary>
-    /// <param name="externalId">Внешний идентификатор</param>
-    /// <param name="ownerId">Идентификатор собственника календаря</param>
-    /// <param name="sessionContext">Опциональный контекст сессии</param>
-    EventDetail GetByExternalId(string externalId, long ownerId, ISessionContext sessionContext = null);
-    
-    /// <summary>
-    /// Возвращает события данного календаря и источника в окне от <paramref name="startUtc"/> до <paramref name="endUtc"/>.
-    /// </summary>
-    IReadOnlyCollection<EventDetail> GetBySourceAndWindow(long ownerId, long calendarId,
-        EventSourceType source, DateTime startUtc, DateTime endUtc, ISessionContext sessionContext = null);
 
     /// <summary>
-    /// Выборка события по фильтрам
+    /// External id is the id the event has in the source system it was imported from.
     /// </summary>
-    /// <param name="request">Фильтры</param>
-    /// <param name="sessionContext"></param>
+    EventDetail GetByExternalId(string externalId, long ownerId, ISessionContext? sessionContext = null);
+
+    /// <summary>
+    /// Выборка записей <see cref="EventDetail"/> по каналу синхронизации по заданному окну дат.
+    /// Используется для инкрементального импорта: оконный запрос с пагинацией по id.
+    /// </summary>
+    /// <param name="ownerId">Идентификатор владельца событий</param>
+    /// <param name="calendarId">Идентификатор каталога событий</param>
+    /// <param name="source">Информационная система, из которой пришло событие</param>
+    /// <param name="startUtc">Левая граница окна UTC (включительно)</param>
+    /// <param name="endUtc">Правая граница окна UTC (исключительно)</param>
+    /// <param name="sessionContext">Сессия БД</param>
+    /// <returns>Детализации событий с непустым ExternalId интересующего канала и пересекающие окно дат</returns>
+    IReadOnlyCollection<EventDetail> GetBySourceAndWindow(long ownerId, long calendarId, EventSourceType source, DateTime startUtc, DateTime endUtc, ISessionContext? sessionContext = null);
+
+    /// <summary>
+    /// Загрузка событий по критериям
+    /// </summary>
+    /// <param name="request">Критерии выборки</param>
+    /// <param name="sessionContext">Сессия</param>
+    /// <returns>Список событий календаря в детализации</returns>
     [Obsolete]
-    List<Contracts.Events.Event> Get(EventDataRequest request, ISessionContext sessionContext = null);
-
+    List<Event> Get(EventDataRequest request, ISessionContext? sessionContext = null);
+    
     /// <summary>
-    /// GetEvents по фильтрам
+    /// Replacement for the obsolete Get with the same request; here the session context is
+    /// required.
     /// </summary>
-    /// <param name="request">Фильтры</param>
-    /// <param name="sessionContext"></param>
     List<EventDetail> GetEvents(EventDataRequest request, ISessionContext sessionContext);
-
+    
     /// <summary>
-    /// GetRecurring по фильтрам
+    /// Recurring events matching the request; runs without a session context.
     /// </summary>
-    /// <param name="request">Фильтры</param>
     List<EventDetail> GetRecurring(EventDataRequest request);
-
+    
     /// <summary>
-    /// Сохранят кастомизации событий для участников, которые не являются владельцем календаря
+    /// Takes an int user id, while the rest of the API uses long ids.
     /// </summary>
-    /// <param name="customization">Кастомизация</param>
-    /// <param name="sessionContext">Контекст сессии</param>
-    /// <returns>Кастомизация</returns>
-    EventCustomization SaveCustomization(EventCustomization customization, ISessionContext sessionContext = null);
-
+    List<EventCategory> GetCategories(int userId);
+    
+    EventCustomization SaveCustomization(EventCustomization customization, ISessionContext? sessionContext = null);
     /// <summary>
-    /// Получить кастомизации событий
+    /// Customizations of the given events for one user only.
     /// </summary>
-    /// <param name="eventIds">Id событий</param>
-    /// <param name="userId">Id пользователя</param>
-    /// <returns>Список кастомизаций</returns>
     List<EventCustomization> GetCustomizations(List<long> eventIds, long userId);
 
+    void Delete(long id, ISessionContext? sessionContext = null);
+    
     /// <summary>
-    /// Удаляет событие
+    /// Deletes by recurring id, so every event of the series is affected.
     /// </summary>
-    /// <param name="id">Id события</param>
-    /// <param name="sessionContext"></param>
-    void Delete(long id, ISessionContext sessionContext = null);
+    void DeleteRecurring(long recurringId, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Удаляет повторение
+    /// Очистка календаря
     /// </summary>
-    /// <param name="recurringId">Id повторения</param>
+    /// <param name="id">Идентификатор календаря</param>
     /// <param name="sessionContext"></param>
-    void DeleteRecurring(long recurringId, ISessionContext sessionContext = null);
-
-    /// <summary>
-    /// Clears a calendar's events. The session context is required here, unlike in Delete.
-    /// </summary>
     void ClearCalendar(long id, ISessionContext sessionContext);
 
     /// <summary>
-    /// Вставляет или обновляет данные события
+    /// Сохранение детализации события
     /// </summary>
-    /// <param name="data">Данные для вставки</param>
-    /// <param name="sessionContext"></param>
-    EventDetail Save(EventDetail data, ISessionContext sessionContext = null);
+    /// <param name="data">Событие</param>
+    /// <returns>Событие</returns>
+    EventDetail Save(EventDetail data, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Добавляет записи в таблицу документов события
+    /// Прикрепление существующего документа к событию
     /// </summary>
-    /// <param name="documentId">Id документа</param>
-    /// <param name="eventId">Id события</param>
-    /// <param name="sessionContext"></param>
-    void AddMaterial(long documentId, long eventId, ISessionContext sessionContext = null);
+    /// <param name="documentId">Идентификатор документа</param>
+    /// <param name="eventId">Идентификатор события</param>
+    void AddMaterial(long documentId, long eventId, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Удаляет записи из таблицы документов события
+    /// Открепление документа от события
     /// </summary>
-    /// <param name="documentId">Id документа</param>
-    /// <param name="eventId">Id события</param>
+    /// <param name="documentId">Идентификатор документа</param>
+    /// <param name="eventId">Идентификатор события</param>
     bool DeleteMaterial(long documentId, long eventId);
 
     /// <summary>
-    /// Обновляет UID события
+    /// Replaces the uid of an event; invite and deleted-event lookups key on uid.
     /// </summary>
-    /// <param name="id">Id записи</param>
-    /// <param name="uid">Новый id</param>
     void UpdateUid(long id, string uid);
+    
+    /// <summary>
+    /// Keeps the has-material flag in step with AddMaterial and DeleteMaterial.
+    /// </summary>
+    void UpdateHasMaterial( long eventId, bool hasMaterial, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Обновляет поле HasMaterial
+    /// Sets one notifications presence value for every listed event.
     /// </summary>
-    /// <param name="eventId">Id события</param>
-    /// <param name="hasMaterial">Есть\нет маетериалы</param>
-    /// <param name="sessionContext"></param>
-    void UpdateHasMaterial(long eventId, bool hasMaterial, ISessionContext sessionContext = null);
+    void UpdateNotificationsPresence(List<long> ids, NotificationsPresence presence, ISessionContext? context = null);
 
     /// <summary>
-    /// Обновляет поле HasNotifications
+    /// Загрузка информации о документах, связанных с событием
     /// </summary>
-    void UpdateNotificationsPresence(List<long> ids, NotificationsPresence presence, ISessionContext context = null);
-
-    /// <summary>
-    /// Получить документы, связанные с событием
-    /// </summary>
-    /// <param name="eventId">Id события</param>
-    /// <param name="sessionContext"></param>
+    /// <param name="eventId">Идентификатор события</param>
+    /// <param name="sessionContext">Сессия</param>
+    /// <returns>Идентификаторы документов</returns>
     List<long> GetMaterials(long eventId, ISessionContext sessionContext);
+    
+    /// <summary>
+    /// Only participants of the given entity type whose ids are listed are removed from the event.
+    /// </summary>
+    void RemoveParticipants(long eventId, List<long> ids, EntityTypes entityTypes, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Удаляет участников из таблицы участников события
+    /// Получение списка участников события
     /// </summary>
-    /// <param name="eventId">Id события</param>
-    /// <param name="ids">Id участников</param>
-    /// <param name="entityTypes">Условие удаления Id</param>
+    /// <param name="eventId">Идентификатор события</param>
     /// <param name="sessionContext"></param>
-    void RemoveParticipants(long eventId, List<long> ids, EntityTypes entityTypes, ISessionContext sessionContext = null);
-
+    /// <returns>Список информации об участниках события</returns>
+    List<EventParticipant> GetParticipants(long eventId, ISessionContext? sessionContext = null);
+    
     /// <summary>
-    /// Выбирает участников события
+    /// Получение списка участников события
     /// </summary>
-    /// <param name="eventId">Id события</param>
+    /// <param name="eventId">Идентификатор события</param>
     /// <param name="sessionContext"></param>
-    List<EventParticipant> GetParticipants(long eventId, ISessionContext sessionContext = null);
+    /// <returns>Список информации об участниках события</returns>
+    List<EventParticipantInfo> GetParticipantsInfo(long eventId, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Выбирает участников события
+    /// Получение списка участников событий по датам
     /// </summary>
-    /// <returns>Список участников события</returns>
-    List<EventParticipantInfo> GetParticipantsInfo(long eventId, ISessionContext sessionContext = null);
-
-    /// <summary>
-    /// Выбирает участников событий для указанного пользователя
-    /// </summary>
-    /// <param name="eventIds">Id событий</param>
-    /// <param name="contactId">Id контакта</param>
+    /// <param name="eventIds">Идентификаторы событий</param>
+    /// <param name="contactId">Контакт</param>
     /// <param name="sessionContext"></param>
-    List<EventParticipant> GetParticipants(List<long> eventIds, long contactId, ISessionContext sessionContext = null);
+    /// <returns>Список информации об участниках события</returns>
+    List<EventParticipant> GetParticipants(List<long> eventIds, long contactId, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Выбирает участников события по id контактов
+    /// Получение участников с заданными контактами. Используется для получения владельцев календарей указанных контактов.
     /// </summary>
-    /// <param name="contactIds">Id контактов</param>
+    /// <param name="contactIds">Идентификаторы контактов.</param>
+    /// <returns>Участники событий.</returns>
     List<EventParticipant> GetParticipants(List<long> contactIds);
 
     /// <summary>
-    /// Переносит событие в указанный календарь
+    /// Moves the event to another calendar; ChangeOwner also sets the owner.
     /// </summary>
     void ChangeCalendar(long calendarId, long eventId);
-
+    
     /// <summary>
-    /// Обновляет id владельца
+    /// Changes calendar and owner in one call, so both stay consistent.
     /// </summary>
     void ChangeOwner(long calendarId, long eventId, long ownerId);
 
     /// <summary>
-    /// Выбирает информацию об участнике
+    /// Получение участника события по его идентификатору
     /// </summary>
-    /// <param name="id">Id записи участника</param>
+    /// <param name="id">Идентификатор участника события</param>
     /// <param name="sessionContext"></param>
-    EventParticipant GetParticipant(long id, ISessionContext sessionContext = null);
-
-    /// <summary>
-    /// Обновляет контактные данные участника
-    /// </summary>
-    /// <param name="id">Id записи участника</param>
-    /// <param name="newId">Новый Id контакта</param>
-    void UpdateParticipantContacts(long id, long newId);
+    /// <returns>Информация об участнике события</returns>
+    EventParticipant GetParticipant(long id, ISessionContext? sessionContext = null);
     
     /// <summary>
-    /// Получить события по UID и владельцу
+    /// Repoints participant rows from contact id to newId, e.g. when contacts are merged.
     /// </summary>
-    /// <param name="uid">UID события</param>
-    /// <param name="ownerId">Id владельца события</param>
-    /// <param name="sessionContext"></param>
-    List<EventDetail> GetEvent(string uid, long ownerId, ISessionContext sessionContext);
+    void UpdateParticipantContacts(long id, long newId);
 
     /// <summary>
-    /// Has no session parameter, unlike most other reads in this repository.
+    /// Получение детализации событий по UID не учитвая <see cref="EventSourceType.Lamodata"/>
     /// </summary>
+    /// <returns>Детализации событий</returns>
+    List<EventDetail> GetEvent(string uid, long ownerId, ISessionContext sessionContext);
+    
+    /// <summary>
+    /// Получение списка событий календаря
+    /// </summary>
+    /// <param name="calendarId">Идентификатор календаря</param>
+    /// <returns>Список событий календаря</returns>
     List<EventDetail> GetCalendarItems(long calendarId);
 
     /// <summary>
-    /// Обновляет расписание события
+    /// Сохранение времени события
     /// </summary>
-    /// <param name="data">Данные для вставки</param>
+    /// <param name="data">Событие</param>
     /// <param name="sessionContext"></param>
-    void SaveTime(EventDetail data, ISessionContext sessionContext = null);
+    void SaveTime(EventDetail data, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Удаление всех записей для удаленного события
+    /// Removes the event's links only for the listed owners.
     /// </summary>
     void DeleteEventLinks(long eventId, List<long> ownerIds, ISessionContext sessionContext);
 
     /// <summary>
-    /// Reports only whether materials exist. GetMaterials returns the document ids themselves.
+    /// Requires a session, unlike GetMaterials' result count, so it can join an open session.
     /// </summary>
     bool HasMaterials(long eventId, ISessionContext sessionContext);
 
     /// <summary>
-    /// Запрос кратких сведений о событиях календаря постранично
+    /// Получение коротких детализаций событий по владельцу
     /// </summary>
-    List<EventDetailShortInfo> GetShortEventDetails(long calendarId, long userId, long offset, int pageSize, ISessionContext sessionContext = null);
+    List<EventDetailShortInfo> GetShortEventDetails(long calendarId, long userId, long offset, int pageSize, ISessionContext? sessionContext = null);
 
     /// <summary>
-    /// Обновляет статус события и, при необходимости, время статуса и доп. информацию
+    /// Изменение статуса события
     /// </summary>
-    /// <param name="updateDate">True - дата будет обновлена, false - used cancelledAt</param>
-    /// <param name="newDate">Дата обновления, если updateDate = true</param>
-    /// <param name="detailId">Id для обновления</param>
-    /// <param name="status">Статус</param>
+    /// <param name="detailId">Идентификатор детализации события</param>
+    /// <param name="status">Новый статус</param>
     /// <param name="cancelledAt">Дата отмены</param>
-    /// <param name="ctx">Транзакция</param>
-    /// <param name="newUid">Новый uid для перенесенных событий</param>
-    EventDetail UpdateEventState(long detailId, EventStatus status, DateTime? cancelledAt, bool updateDate, DateTime? newDate,
-        ISessionContext ctx, string newUid = null);
+    /// <param name="ctx">Сессия</param>
+    /// <returns>Детализация события после обновления</returns>
+    EventDetail UpdateEventState(long detailId, EventStatus status, DateTime? cancelledAt, bool updateDate, DateTime? newDate, ISessionContext ctx, string? newUid = null);
 
     /// <summary>
-    /// Обновить статус ответа для события
+    /// Обновление статуса отправки ответа на событие
     /// </summary>
+    /// <param name="eventDetail">Событие. Используются поля EventId и ResponseSendStatus</param>
+    /// <param name="fields">Поля события для сохранения</param>
+    /// <param name="ctx">Сессия</param>
     void UpdateResponseStatus(EventDetail eventDetail, EventFields fields, ISessionContext ctx);
 
     /// <summary>
-    /// Обновить статус отправки уведомлений для участников
+    /// Обновление статуса отправки уведомления получателям
     /// </summary>
+    /// <param name="status">Статус</param>
+    /// <param name="dt">Время события с позиции отправителя</param>
+    /// <param name="participants">Получатели уведомления</param>
+    /// <param name="ctx">Сессия</param>
     void UpdateParticipantNotifyStatus(EventNotifySendStatus status, DateTime dt, List<long> participants, ISessionContext ctx);
+}
+
+/// <summary>
+/// Flag set of response fields to write in UpdateResponseStatus.
+/// </summary>
+[Flags]
+public enum EventFields
+{
+    /// <summary>
+    /// Zero, so HasFlag always reports it set and it cannot be told apart from an empty set.
+    /// </summary>
+    ResponseTimestamp = 0,
+    /// <summary>
+    /// Powers of two combine, e.g. ResponseSendStatus | ResponseSendStatusTimestamp = 3.
+    /// </summary>
+    ResponseSendStatus = 1,
+    ResponseSendStatusTimestamp = 2,
+    /// <summary>The send status; the same as ResponseSendStatus.</summary>
+    ResponseStatus = ResponseSendStatus,
 }
