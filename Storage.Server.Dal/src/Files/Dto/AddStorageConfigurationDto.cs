@@ -3,17 +3,20 @@ using Storage.Server.Contracts.Files;
 namespace Storage.Server.Dal.Files.Dto;
 
 /// <summary>
-/// Only the settings object that matches Type is expected to be set.
+/// Данные для создания настроек хранилища
 /// </summary>
 public sealed class AddStorageConfigurationDto
 {
-    public string? Name { get; set; }
+    /// <summary>
+    /// Only one of the two settings objects is meant for the chosen Type.
+    /// </summary>
+    public string Name { get; set; }
 
     public StorageConfigurationType Type { get; set; }
 
-    public S3ConfigurationSettingsDto? S3ConfigurationSettings { get; set; }
+    public S3ConfigurationSettingsDto S3ConfigurationSettings { get; set; }
 
-    public FsConfigurationSettingsDto? FsConfigurationSettings { get; set; }
+    public FsConfigurationSettingsDto FsConfigurationSettings { get; set; }
 
     public bool IsEncrypted { get; set; }
 }

@@ -5,18 +5,21 @@ namespace Storage.Server.Dal.Files.Dto;
 public sealed class FsConfigurationSettingsDto
 {
     /// <summary>
-    /// Builds the settings from the API model. Throws on null.
+    /// Copies only Host from the API settings and throws on null input.
     /// </summary>
     public FsConfigurationSettingsDto(ApiFsSettings apiFsSettings)
     {
         ArgumentNullException.ThrowIfNull(apiFsSettings);
-        
+
         Host = apiFsSettings.Host;
     }
 
+    /// <summary>
+    /// Parameterless form is needed for JSON deserialization.
+    /// </summary>
     public FsConfigurationSettingsDto()
     {
     }
 
-    public string? Host { get; set; }
+    public string Host { get; set; }
 }

@@ -2,13 +2,10 @@ using Storage.Server.Contracts.FileStorages;
 
 namespace Storage.Server.Dal.Files.Dto;
 
-/// <summary>
-/// Implements IS3Settings, so it can be passed wherever the S3 settings interface is taken.
-/// </summary>
 public sealed class S3ConfigurationSettingsDto : IS3Settings
 {
     /// <summary>
-    /// Copies all five settings, including the credentials. Throws on null.
+    /// Copies every IS3Settings field, including Secret, and throws on null input.
     /// </summary>
     public S3ConfigurationSettingsDto(IS3Settings s3Settings)
     {
@@ -21,17 +18,16 @@ public sealed class S3ConfigurationSettingsDto : IS3Settings
         Url = s3Settings.Url;
     }
 
+    /// <summary>
+    /// Parameterless form is needed for JSON deserialization.
+    /// </summary>
     public S3ConfigurationSettingsDto()
     {
     }
 
-    public string? Key { get; set; }
-
-    public string? Secret { get; set; }
-
-    public string? SystemName { get; set; }
-
-    public string? Bucket { get; set; }
-    
-    public string? Url { get; set; }
+    public string Key { get; set; }
+    public string Secret { get; set; }
+    public string SystemName { get; set; }
+    public string Bucket { get; set; }
+    public string Url { get; set; }
 }

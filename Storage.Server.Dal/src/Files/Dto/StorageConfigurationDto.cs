@@ -1,8 +1,8 @@
+using Newtonsoft.Json;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts.Files;
 using Storage.Server.Dal.Files.Entities;
-using Newtonsoft.Json;
 
 namespace Storage.Server.Dal.Files.Dto;
 
@@ -14,28 +14,30 @@ public sealed class StorageConfigurationDto
 
         Id = config.Id;
         Name = config.Name;
-        // IsDefault comes from the name alone: only a configuration named exactly "default" counts
-        // as default, whatever the stored flag says.
         Status = config.Status;
         Type = config.Type;
         IsEnabled = config.IsEnabled;
+        // Default is decided by the name "default", not by config.IsDefault.
         IsDefault = config.Name == "default";
         HaveFiles = haveFiles;
         OwnerId = config.OwnerId;
 
-        // Only the settings object matching the type is filled from the stored JSON; the other
-        // stays null. An unknown type throws, so a new storage type must be added here and in
-        // GetJson.
+        // Only the settings object matching Type is filled; the other stays null. A null Json
+        // yields no settings rather than an exception is not assured, so Json is expected to hold
+        // text.
         switch (config.Type)
         {
-            case StorageConfigurationType.AmazonS3:
-            case StorageConfigurationType.S3MultiBucket:
+            case StorageConfigurationType.S3:
+            case StorageConfigurationType.S3Encrypted:
                 S3ConfigurationSettings = JsonConvert.DeserializeObject<S3ConfigurationSettingsDto>(config.Json);
                 break;
-            case StorageConfigurationType.FileStorage:
-            case StorageConfigurationType.FileStorageMultiStorage:
+
+            case StorageConfigurationType.Fs:
+            case StorageConfigurationType.FsEncrypted:
                 FsConfigurationSettings = JsonConvert.DeserializeObject<FsConfigurationSettingsDto>(config.Json);
                 break;
+
+            // Any other storage type is rejected here.
             default:
                 throw new NotSupportedException();
         }
@@ -49,9 +51,9 @@ public sealed class StorageConfigurationDto
 
     public StorageConfigurationType Type { get; set; }
 
-    public S3ConfigurationSettingsDto? S3ConfigurationSettings { get; set; }
+    public S3ConfigurationSettingsDto S3ConfigurationSettings { get; set; }
 
-    public FsConfigurationSettingsDto? FsConfigurationSettings { get; set; }
+    public FsConfigurationSettingsDto FsConfigurationSettings { get; set; }
 
     public bool IsEnabled { get; set; }
 
@@ -61,97 +63,83 @@ public sealed class StorageConfigurationDto
 
     public long OwnerId { get; init; }
 
-    /// <summary>
-    /// Serializes the settings object that matches Type. The caller must have filled that object,
-    /// because a null one is serialized without a check.
-    /// </summary>
-    public string GetJson() =>
-        
-        Type switch
+    public string GetJson()
+    {
+        // Serializes only the settings that match Type; a null settings object becomes the JSON
+        // text "null".
+        return Type switch
         {
-            StorageConfigurationType.AmazonS3 or StorageConfigurationType.S3MultiBucket =>
-                JsonConvert.SerializeObject(S3ConfigurationSettings!),
-            StorageConfigurationType.FileStorage or StorageConfigurationType.FileStorageMultiStorage =>
-                JsonConvert.SerializeObject(FsConfigurationSettings!),
+            StorageConfigurationType.S3 or StorageConfigurationType.S3Encrypted => JsonConvert.SerializeObject(
+                S3ConfigurationSettings),
+            StorageConfigurationType.Fs or StorageConfigurationType.FsEncrypted => JsonConvert.SerializeObject(
+                FsConfigurationSettings),
             _ => throw new ApiException(ApiStatusCode.BadRequest, "Unknown type of storage.")
         };
+    }
 
     /// <summary>
-    /// Returns the names of the properties that differ from the update request. An empty list means
-    /// nothing changed.
+    /// Lists the names of properties that the update would change; IsEnabled, IsEncrypted and
+    /// OwnerId are not compared.
     /// </summary>
     public ICollection<string> GetChangedFields(UpdateStorageConfigurationDto storageConfigurationDto)
     {
         ArgumentNullException.ThrowIfNull(storageConfigurationDto);
-        
-        var changedProps = new List<string>();
+
+        var fields = new List<string>();
 
         if (storageConfigurationDto.Name != Name)
         {
-            changedProps.Add(nameof(Name));
+            fields.Add(nameof(Name));
         }
 
-        // A type change marks both settings objects as changed and returns at once, so their
-        // contents are not compared.
+        // A type change marks both settings blocks as changed and returns at once, skipping the
+        // per-field checks.
         if (storageConfigurationDto.Type != Type)
         {
-            changedProps.Add(nameof(Type));
-            changedProps.Add(nameof(S3ConfigurationSettings));
-            changedProps.Add(nameof(FsConfigurationSettings));
+            fields.Add(nameof(Type));
+            fields.Add(nameof(S3ConfigurationSettings));
+            fields.Add(nameof(FsConfigurationSettings));
 
-            return changedProps;
+            return fields;
         }
 
         switch (Type)
         {
-            // Exactly one side is null, on either the request or the current settings, so the
-            // settings count as changed without comparing fields.
-            case StorageConfigurationType.AmazonS3 or StorageConfigurationType.S3MultiBucket when
-                storageConfigurationDto.S3ConfigurationSettings is null && S3ConfigurationSettings is not null or
-                    null && S3ConfigurationSettings is not null ||
-                storageConfigurationDto.S3ConfigurationSettings is not null && S3ConfigurationSettings is null or
-                    not null && S3ConfigurationSettings is null:
-
-                changedProps.Add(nameof(S3ConfigurationSettings));
-                break;
-            case StorageConfigurationType.AmazonS3 or StorageConfigurationType.S3MultiBucket:
-                var s3StorageSettings = storageConfigurationDto.S3ConfigurationSettings;
-                var s3Settings = S3ConfigurationSettings;
-
-                // Bucket, SystemName, Url, Key and Secret are compared.
-                if (s3StorageSettings?.Bucket == s3Settings?.Bucket &&
-                    s3StorageSettings?.SystemName == s3Settings?.SystemName &&
-                    s3StorageSettings?.Url == s3Settings?.Url &&
-                    s3StorageSettings?.Key == s3Settings?.Key &&
-                    s3StorageSettings?.Secret == s3Settings?.Secret)
+            case StorageConfigurationType.S3:
+            case StorageConfigurationType.S3Encrypted:
+                // Changed when exactly one side is null or any field differs; two nulls count as
+                // unchanged.
+                if ((storageConfigurationDto.S3ConfigurationSettings == null && S3ConfigurationSettings != null) ||
+                    (storageConfigurationDto.S3ConfigurationSettings != null && S3ConfigurationSettings == null) ||
+                    storageConfigurationDto.S3ConfigurationSettings?.Bucket !=
+                    S3ConfigurationSettings?.Bucket ||
+                    storageConfigurationDto.S3ConfigurationSettings?.Key != S3ConfigurationSettings?.Key ||
+                    storageConfigurationDto.S3ConfigurationSettings?.Secret != S3ConfigurationSettings?.Secret ||
+                    storageConfigurationDto.S3ConfigurationSettings?.SystemName !=
+                    S3ConfigurationSettings?.SystemName ||
+                    storageConfigurationDto.S3ConfigurationSettings?.Url != S3ConfigurationSettings?.Url)
                 {
-                    break;
+                    fields.Add(nameof(S3ConfigurationSettings));
                 }
 
-                changedProps.Add(nameof(S3ConfigurationSettings));
                 break;
-            case StorageConfigurationType.FileStorage or StorageConfigurationType.FileStorageMultiStorage when
-                storageConfigurationDto.FsConfigurationSettings is null && FsConfigurationSettings is not null or
-                    null && FsConfigurationSettings is not null ||
-                storageConfigurationDto.FsConfigurationSettings is not null && FsConfigurationSettings is null or
-                    not null && FsConfigurationSettings is null:
-
-                changedProps.Add(nameof(FsConfigurationSettings));
-                break;
-            case StorageConfigurationType.FileStorage or StorageConfigurationType.FileStorageMultiStorage:
-                var fsStorageSettings = storageConfigurationDto.FsConfigurationSettings;
-                var fsSettings = FsConfigurationSettings;
-
-                // For file storage, Host is the only field compared.
-                if (fsStorageSettings?.Host == fsSettings?.Host)
+            case StorageConfigurationType.Fs:
+            case StorageConfigurationType.FsEncrypted:
+                // Same rule for file-system settings: null on one side only, or a different Host.
+                if ((storageConfigurationDto.FsConfigurationSettings == null &&
+                     FsConfigurationSettings != null)
+                    || (storageConfigurationDto.FsConfigurationSettings != null &&
+                        FsConfigurationSettings == null)
+                    || storageConfigurationDto.FsConfigurationSettings?.Host !=
+                    FsConfigurationSettings?.Host)
                 {
-                    break;
+                    fields.Add(nameof(FsConfigurationSettings));
                 }
 
-                changedProps.Add(nameof(FsConfigurationSettings));
                 break;
         }
 
-        return changedProps;
+        // Empty when nothing differs.
+        return fields;
     }
 }

@@ -5,18 +5,17 @@ namespace Storage.Server.Dal.Files.Dto;
 public sealed class StorageMigrationInfoDto
 {
     /// <summary>
-    /// Status and Percent come from the task. The counts and the failed IDs come from the caller,
-    /// and the list is stored as given, not copied.
+    /// Status and Percent come from the task; counts and failed ids from the caller. Throws on a
+    /// null task.
     /// </summary>
-    public StorageMigrationInfoDto(
-        UserTask task,
+    public StorageMigrationInfoDto(UserTask task,
         long storageId,
         int successCount,
         int errorCount,
         ICollection<long> failedFilesIds)
     {
         ArgumentNullException.ThrowIfNull(task);
-        
+
         TaskId = task.Id;
         StorageId = storageId;
         SuccessCount = successCount;

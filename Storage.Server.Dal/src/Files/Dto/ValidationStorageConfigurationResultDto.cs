@@ -1,21 +1,22 @@
 namespace Storage.Server.Dal.Files.Dto;
 
+/// <summary>
+/// Details is optional and null when not passed.
+/// </summary>
 public class ValidationStorageConfigurationResultDto
 {
-    /// <summary>
-    /// The failed list is stored as given. Details is optional.
-    /// </summary>
-    public ValidationStorageConfigurationResultDto(bool success, ICollection<string> failedValidation, object? details = null)
+    public ValidationStorageConfigurationResultDto(bool success,
+        ICollection<string> failedValidation,
+        object details = null)
     {
         Success = success;
         FailedValidation = failedValidation;
         Details = details;
     }
 
-
     public bool Success { get; init; }
 
     public ICollection<string> FailedValidation { get; init; }
 
-    public object? Details { get; init; }
+    public object Details { get; init; }
 }
