@@ -1,11 +1,11 @@
-namespace Storage.Server.Dal.Files.Entities
+namespace Storage.Server.Dal.Files.Entities;
+
+/// <summary>
+/// Pairs an id from the source with the id it got after export.
+/// </summary>
+public sealed class ExportedDocumentOrDirectory
 {
-    /// <summary>
-    /// Maps a source id to a target id after export.
-    /// </summary>
-    public sealed class ExportedDocumentOrDirectory
-    {
-        public long FromId { get; set; }
-        public long ToId { get; set; }
-    }
+    public long FromId { get; set; }
+
+    public long ToId { get; set; }
 }

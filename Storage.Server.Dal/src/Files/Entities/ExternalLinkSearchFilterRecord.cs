@@ -1,16 +1,27 @@
-namespace Storage.Server.Dal.Files.Entities
+namespace Storage.Server.Dal.Files.Entities;
+
+/// <summary>
+/// DAL-запись фильтров внешней ссылки.
+/// </summary>
+public sealed class ExternalLinkSearchFilterRecord
 {
     /// <summary>
-    /// Saved search filter for a user. The filter itself is stored as Json text.
+    /// Идентификатор внутренней фильтра.
     /// </summary>
-    public sealed class ExternalLinkSearchFilterRecord
-    {
-        public long Id { get; set; }
+    public long Id { get; set; }
 
-        public long UserId { get; set; }
+    /// <summary>
+    /// Идентификатор пользователя.
+    /// </summary>
+    public long UserId { get; set; }
 
-        public string Name { get; set; }
+    /// <summary>
+    /// Название фильтра.
+    /// </summary>
+    public string Name { get; set; }
 
-        public string Json { get; set; }
-    }
+    /// <summary>
+    /// Поле json.
+    /// </summary>
+    public string Json { get; set; }
 }

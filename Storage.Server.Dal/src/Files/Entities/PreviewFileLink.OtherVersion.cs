@@ -3,12 +3,15 @@ using Storage.Server.Contracts;
 namespace Storage.Server.Dal.Files.Entities;
 
 /// <summary>
-/// EntityId and EntityType are nullable, so a preview link may exist without a bound entity.
+/// Links a file to its preview file, with an optional owning entity.
 /// </summary>
 public sealed class PreviewFileLink
 {
     public long FileId { get; set; }
 
+    /// <summary>
+    /// ID of the preview file generated for FileId.
+    /// </summary>
     public long PreviewFileId { get; set; }
 
     public long? EntityId { get; set; }
