@@ -2,22 +2,56 @@ using System.Collections.Generic;
 
 namespace Storage.Server.Dal.Files;
 
+/// <summary>
+/// Closure-style hierarchy: each directory is stored with all its ancestors, not only its parent.
+/// </summary>
 public interface IDirectoryHierarchyRepository
 {
     /// <summary>
-    /// The list overload returns children of all the given ids combined.
+    /// Возвращает ID каталогов, не имеющих родительского каталога среди запрашиваемых
     /// </summary>
+    /// <param name="ids">Список ID каталогоы</param>
+    /// <returns>Список ID каталогов, которые не являются потомками других запрашиваемых каталогов</returns>
     List<long> GetChildren(List<long> ids);
+    
+    /// <summary>
+    /// Возвращает ID всех потомков каталога 
+    /// </summary>
+    /// <param name="id">ID каталога</param>
+    /// <returns>Список ID дочерних каталогов</returns>
     List<long> GetChildren(long id);
+    
     /// <summary>
-    /// Records the full list of ancestors for the id, not only its direct parent.
+    /// Добавление данных о иерархии каталогов
     /// </summary>
+    /// <param name="id">ID каталога</param>
+    /// <param name="parentIds">ID всех родителей каталога, включая родителя каталога</param>
     void Add(long id, List<long> parentIds);
-    void Remove(long id);
-    List<long> GetParents(long id);
-    List<long> GetParents(List<long> ids);
+    
     /// <summary>
-    /// Moves the given ids under parentId; ancestor rows have to change with it.
+    /// Удаление данных об иерархии файлов
     /// </summary>
+    /// <param name="id">ID каталога</param>
+    void Remove(long id);
+    
+    /// <summary>
+    /// Возвращает всех родителей родительского каталога 
+    /// </summary>
+    /// <param name="id">ID родительского каталога</param>
+    /// <returns>Список родительских каталогов</returns>
+    List<long> GetParents(long id);
+
+    /// <summary>
+    /// Возвращает всех родителей родительских каталогов
+    /// </summary>
+    /// <param name="ids">ID родительских каталогов</param>
+    /// <returns>Список каталогов-родителей</returns>
+    List<long> GetParents(List<long> ids);
+
+    /// <summary>
+    /// Обновление родителей для дочерних каталогов
+    /// </summary>
+    /// <param name="ids">ID каталогов родителей</param>
+    /// <param name="parentId">ID изменяемого каталога</param>
     void UpdateParents(List<long> ids, long parentId);
 }

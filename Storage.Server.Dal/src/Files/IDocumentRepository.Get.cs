@@ -5,7 +5,7 @@ using Storage.Server.Dal.Files.Entities;
 namespace Storage.Server.Dal.Files
 {
     /// <summary>
-    /// The members of the other piece of IDocumentRepository (IDocumentRepository.2.cs) that its
+    /// The members of the other piece of IDocumentRepository (IDocumentRepository.OtherVersion.cs) that its
     /// callers use and IDocumentRepository.cs lacks.
     /// </summary>
     public partial interface IDocumentRepository

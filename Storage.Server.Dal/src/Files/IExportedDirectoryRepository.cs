@@ -1,14 +1,17 @@
-using System.Collections.Generic;
 using Storage.Server.Dal.Files.Entities;
+using System.Collections.Generic;
 
-namespace Storage.Server.Dal.Files;
-
-public interface IExportedDirectoryRepository
+namespace Storage.Server.Dal.Files
 {
-    void Save(List<ExportedDocumentOrDirectory> items);
     /// <summary>
-    /// Matches on the id the item had before export.
+    /// Mapping from a source directory to its exported copy, keyed by the source id.
     /// </summary>
-    ExportedDocumentOrDirectory GetByFromId(long id);
-    void DeleteByFrom(long id);
+    public interface IExportedDirectoryRepository
+    {
+        void Save(List<ExportedDocumentOrDirectory> items);
+
+        ExportedDocumentOrDirectory GetByFromId(long id);
+
+        void DeleteByFrom(long id);
+    }
 }

@@ -1,20 +1,21 @@
-using System.Collections.Generic;
 using Storage.Server.Dal.Files.Entities;
+using System.Collections.Generic;
 
-namespace Storage.Server.Dal.Files;
-
-public interface IExportedDocumentRepository
+namespace Storage.Server.Dal.Files
 {
     /// <summary>
-    /// fromUserId is a string while other ids are long.
+    /// Mapping from source documents to their exported copies, plus exported users.
     /// </summary>
-    void Save(string fromUserId, long toId, int tenant);
-    void Save(List<ExportedDocumentOrDirectory> items);
-    ExportedDocumentOrDirectory GetByFromId(long id);
-    List<ExportedUser> GetUsers(List<long> userIds);
-    /// <summary>
-    /// Single lookup for a customer, despite the plural name.
-    /// </summary>
-    ExportedUser GetSingleUsers(int customerId);
-    void DeleteByFromId(long id);
+    public interface IExportedDocumentRepository
+    {
+        /// <summary>
+        /// fromUserId is a string while toId is numeric; tenant selects the organization.
+        /// </summary>
+        void Save(string fromUserId, long toId, int tenant);
+        void Save(List<ExportedDocumentOrDirectory> items);
+        ExportedDocumentOrDirectory GetByFromId(long id);
+        List<ExportedUser> GetUsers(List<long> userIds);
+        ExportedUser GetSingleUsers(int customerId);
+        void DeleteByFromId(long id);
+    }
 }

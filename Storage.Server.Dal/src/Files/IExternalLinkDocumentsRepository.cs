@@ -1,18 +1,25 @@
 using System.Collections.Generic;
+
 using Storage.Server.Contracts.Entities;
 
-namespace Storage.Server.Dal.Files;
 
-public interface IExternalLinkDocumentsRepository
+namespace Storage.Server.Dal.Files
 {
-    List<ExternalLinkDocuments> Save(List<ExternalLinkDocuments> externalLinks);
     /// <summary>
-    /// Looks up by link ids.
+    /// External document links; Save returns the stored links, Get looks them up by id list.
     /// </summary>
-    List<ExternalLinkDocuments> Get(List<long> ids);
-    List<ExternalLinkDocuments> GetByDirectoryId(long directoryId);
-    /// <summary>
-    /// An empty list should remove nothing.
-    /// </summary>
-    void Remove(List<long> ids);
+    public interface IExternalLinkDocumentsRepository
+    {
+        List<ExternalLinkDocuments> Save(List<ExternalLinkDocuments> externalLinks);
+        /// <summary>
+        /// An empty id list is a valid input for lookup.
+        /// </summary>
+        List<ExternalLinkDocuments> Get(List<long> ids);
+        List<ExternalLinkDocuments> GetByDirectoryId(long directoryId);
+        /// <summary>
+        /// Полное удаление ссылок на документы из БД.
+        /// </summary>
+        /// <param name="ids">Список идентификаторов ссылок.</param>
+        void Remove(List<long> ids);
+    }
 }

@@ -3,15 +3,30 @@ using Storage.Server.Dal.Files.Entities;
 
 namespace Storage.Server.Dal.Files;
 
+/// <summary>
+/// Saved search filters for external links, owned by one user.
+/// </summary>
 public interface IExternalLinkSearchFiltersRepository
 {
+    /// <summary>
+    /// Получает список сохранённых фильтров поиска пользователя
+    /// </summary>
+    /// <param name="userId">Идентификатор пользователя</param>
+    /// <returns>Список сохранённых фильтров поиска</returns>
     List<ExternalLinkSearchFilterRecord> GetList(long userId);
+
     /// <summary>
-    /// Returns the id of the saved record.
+    /// Сохраняет фильтр используемый при поиске ссылок.
+    /// Запись фильтра хранится в сохранённых фильтрах поиска.
     /// </summary>
+    /// <param name="record">Запись фильтра поиска</param>
+    /// <returns>Идентификатор записи</returns>
     long Save(ExternalLinkSearchFilterRecord record);
+
     /// <summary>
-    /// Requires userId, so a user deletes only their own filters.
+    /// Удаляет сохранённый фильтр используемый при поиске ссылок.
     /// </summary>
+    /// <param name="id">Идентификатор сохранённого фильтра</param>
+    /// <param name="userId">Идентификатор пользователя</param>
     void Delete(long id, long userId);
 }

@@ -4,16 +4,25 @@ using Storage.Server.Dal.Files.Entities;
 
 namespace Storage.Server.Dal.Files;
 
+/// <summary>
+/// Links between stored files and their preview images.
+/// </summary>
 public interface IFilePreviewRepository
 {
     void Add(PreviewFileLink item);
+    
     IEnumerable<PreviewFileLink> GetByFileId(List<long> fileIds);
+    
     /// <summary>
-    /// The session limits results to what the current user may see.
+    /// Requires a session, while Delete takes an optional one.
     /// </summary>
     IEnumerable<PreviewFileLink> GetByEntityId(List<long> entityIds, EntityTypes entityType, ISessionContext session);
+    
     /// <summary>
-    /// A null session deletes without that restriction.
+    /// Удаляет предпросмотры в случае их удаления.
     /// </summary>
-    void Delete(List<long> entityIds, EntityTypes entityType, ISessionContext session = null);
+    /// <param name="entityIds">Список сущностей, к которым привязан предпросмотр</param>
+    /// <param name="entityType">Тип сущности</param>
+    /// <param name="session">Сессия</param>
+    void Delete(List<long> entityIds, EntityTypes entityType, ISessionContext? session = null);
 }
