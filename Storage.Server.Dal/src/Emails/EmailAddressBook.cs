@@ -22,17 +22,17 @@ namespace Storage.Server.Dal.Emails
         public string CalcHash()
         {
             var data = $"{Address.ToLowerInvariant()}_{OwnerId}";
-            var hsh = data.ComputeMd5String();
+            var hash = data.ComputeMd5String();
             // Any other count of "<" keeps the hash of the full lowercased string.
-            var sps = Address.Split("<");
-            if (sps.Length == 2)
+            var parts = Address.Split("<");
+            if (parts.Length == 2)
             {
-                var t = sps[1].Replace("<", "").Replace(">", "");
-                data = $"{t}_{OwnerId}";
-                hsh = data.ComputeMd5String();
+                var innerAddress = parts[1].Replace("<", "").Replace(">", "");
+                data = $"{innerAddress}_{OwnerId}";
+                hash = data.ComputeMd5String();
             }
 
-            return hsh;
+            return hash;
         }
     }
 }

@@ -95,8 +95,8 @@ namespace Storage.Server.Dal.Emails.Entities
                     int count = 0;
                     foreach (var raw in items)
                     {
-                        if (long.TryParse(raw, out long v))
-                            result[count++] = v;
+                        if (long.TryParse(raw, out long labelCode))
+                            result[count++] = labelCode;
                     }
                     if (count > 0)
                     {
@@ -135,8 +135,8 @@ namespace Storage.Server.Dal.Emails.Entities
                 labelList = [];
                 foreach (var s in split)
                 {
-                    if (long.TryParse(s, out long lv))
-                        labelList.Add(lv);
+                    if (long.TryParse(s, out long labelCode))
+                        labelList.Add(labelCode);
                 }
             }
             var fromModel = string.IsNullOrWhiteSpace(From)

@@ -51,23 +51,23 @@ namespace Storage.Server.Dal.Emails.Entities
         /// </summary>
         public void SetImapSendStatus(EmailProtocolConnectionStatus status, DateTime dt, string? error = null)
         {
-            var e = (string.IsNullOrEmpty(error)) ? null : error;
+            var newError = (string.IsNullOrEmpty(error)) ? null : error;
             if (Email.ImapSendStatus != status)
             {
                 Email.ImapSendStatus = status;
                 Email.ImapSendStatusTimestamp = dt;
-                Email.ImapSendError = e;
+                Email.ImapSendError = newError;
                 ImapSendStatusChanged = true;
             }
             else
             {
                 // With an unchanged status, an empty error clears the stored one only when the
                 // status is NotConnected; otherwise the old error is kept.
-                if (e != null || (status == EmailProtocolConnectionStatus.None))
+                if (newError != null || (status == EmailProtocolConnectionStatus.None))
                 {
-                    if (!string.Equals(Email.ImapSendError, e, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(Email.ImapSendError, newError, StringComparison.OrdinalIgnoreCase))
                     {
-                        Email.ImapSendError = e;
+                        Email.ImapSendError = newError;
                         ImapSendStatusChanged = true;
                     }
                 }
