@@ -3,9 +3,12 @@ using Storage.Server.Contracts.Events;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for event creation, holding the full event detail.
+/// Описание события для действия создания события
 /// </summary>
 public class AddEventUserActionJson : UserActionJsonBase
 {
-	public EventDetail Event { get; set; }
+    /// <summary>
+    /// Добавленное событие
+    /// </summary>
+    public EventDetail Event { get; set; }
 }

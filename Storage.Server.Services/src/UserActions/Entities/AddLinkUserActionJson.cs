@@ -3,12 +3,24 @@ using Storage.Server.Contracts.Entities;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for creating a link; ContextLink is kept alongside the created link.
+/// Добавленная ссылка
 /// </summary>
 public sealed class AddLinkUserActionJson : UserActionJsonBase
 {
-	public LinkItem Link { get; set; }
-	public LinkItem ContextLink { get; set; }
-	public LinkDataModel LinkDataModel { get; set; }
-	public string Name { get; set; }
+    /// <summary>
+    /// Добавленная ссылка
+    /// </summary>
+    public LinkItem Link { get; set; }
+    /// <summary>
+    /// Для добавления вложенной ссылки
+    /// </summary>
+    public LinkItem ContextLink { get; set; }
+    /// <summary>
+    /// Информация о ссылке для внешнего действия
+    /// </summary>
+    public LinkDataModel LinkDataModel { get; set; }
+    /// <summary>
+    /// Имя, указанное при создании ссылки
+    /// </summary>
+    public string Name { get; set; }
 }

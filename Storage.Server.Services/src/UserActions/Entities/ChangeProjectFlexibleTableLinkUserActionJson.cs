@@ -3,9 +3,12 @@ using Storage.Server.Contracts.Projects;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Keeps the link as it was before the change next to the new one from the base class.
+/// Смена подключенной таблицы в проекте
 /// </summary>
-public sealed class ChangeProjectFlexibleTableLinkUserActionJson : ProjectFlexibleTableLinkUserActionJson
+public sealed class ChangeProjectFlexibleTableLinkUserActionJson:ProjectFlexibleTableLinkUserActionJson
 {
-	public ProjectFlexibleTableLink OldLink { get; set; }
+    /// <summary>
+    /// Старая таблица на проекте
+    /// </summary>
+    public ProjectFlexibleTableLink OldLink { get; set; }
 }

@@ -1,9 +1,12 @@
+using Storage.Server.Dal.Files.Entities;
+
 namespace Storage.Server.Services.UserActions.Entities;
 
-/// <summary>
-/// Log record for directory deletion, storing the data-layer directory entity.
-/// </summary>
+/// <inheritdoc />
 public class DeleteDirectoryUserActionJson : UserActionJsonBase
 {
-	public Dal.Files.Entities.DocumentDirectory Directory { get; set; }
+    /// <summary>
+    /// Папка
+    /// </summary>
+    public DocumentDirectory Directory { get; set; }
 }

@@ -4,29 +4,87 @@ using Storage.Server.Contracts.Entities;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for document deletion. It snapshots the document and its file ids so they remain
-/// known after deletion.
+/// Удалённый документ
 /// </summary>
 public sealed class DeleteDocumentUserActionJson : UserActionJsonBase
 {
-	public long Id { get; set; }
-	public long FileId { get; set; }
-	public string Hash { get; set; }
-	public string Name { get; set; }
-	public string Description { get; set; }
-	public long DirectoryId { get; set; }
-	public DateTime? Timestamp { get; set; }
-	public DateTime? Date { get; set; }
-	public int Status { get; set; }
-	public DocumentType Type { get; set; }
-	public long? Favorite { get; set; }
-	public long? Read { get; set; }
-	public long Size { get; set; }
-	public long? OwnerId { get; set; }
-	public string MimeType { get; set; }
-	public string OriginalMimeType { get; set; }
-	public long? OriginalFileId { get; set; }
-	public long? PreviewFileId { get; set; }
-	public long? OfflineFileId { get; set; }
-	public string DirectoryName { get; set; }
+    /// <summary>
+    /// Идентификатор записи
+    /// </summary>
+    public long Id { get; set; }
+
+    /// <summary>
+    /// Идентификатор файла
+    /// </summary>
+    public long FileId { get; set; }
+
+    /// <summary>
+    /// Хэш
+    /// </summary>
+    public string Hash { get; set; }
+
+    /// <summary>
+    /// Название
+    /// </summary>
+    public string Name { get; set; }
+
+    /// <summary>
+    /// Описание
+    /// </summary>
+    public string Description { get; set; }
+
+    /// <summary>
+    /// Индентификатор папки
+    /// </summary>
+    public long DirectoryId { get; set; }
+
+    /// <summary>
+    /// Дата создания записи
+    /// </summary>
+    public DateTime? Timestamp { get; set; }
+    /// <summary>
+    /// Дата изменения файла
+    /// </summary>
+    public DateTime? Date { get; set; }
+
+    /// <summary>
+    /// 0 - обычный файл, 1 - например срез в АСУПД
+    /// </summary>
+    public int Status { get; set; }
+    /// <summary>
+    /// Тип документа
+    /// </summary>
+    public DocumentType Type { get; set; }
+    /// <summary>
+    /// Признак того, что документ помечен пользователем как избранный
+    /// </summary>
+    public long? Favorite { get; set; }
+
+    /// <summary>
+    /// Признак того, что пользователь открывал документ
+    /// </summary>
+    public long? Read { get; set; }
+
+    /// <summary>
+    /// Размер файла
+    /// </summary>
+    public long Size { get; set; }
+
+    /// <summary>
+    /// Владелец
+    /// </summary>
+    public long? OwnerId { get; set; }
+    /// <summary>
+    /// MIME тип
+    /// </summary>
+    public string MimeType { get; set; }
+    /// <summary>
+    /// Copies of the deleted document's alternative file ids and folder name, stored so the record
+    /// can still be read after the document and folder are gone.
+    /// </summary>
+    public string OriginalMimeType { get; set; }
+    public long? OriginalFileId { get; set; }
+    public long? PreviewFileId { get; set; }
+    public long? OfflineFileId { get; set; }
+    public string DirectoryName { get; set; }
 }

@@ -1,12 +1,14 @@
 using Storage.Server.Contracts.Events;
 
-namespace Storage.Server.Services.UserActions.Entities
+namespace Storage.Server.Services.UserActions.Entities;
+
+/// <summary>
+/// Описание события для действия удаления события
+/// </summary>
+public sealed class DeleteEventActionJson : UserActionJsonBase
 {
-	/// <summary>
-	/// Log record for event deletion, holding the removed event.
-	/// </summary>
-	public sealed class DeleteEventActionJson : UserActionJsonBase
-    {
-        public Event Event { get; set; }
-    }
+    /// <summary>
+    /// Удаленное событие
+    /// </summary>
+    public Event Event { get; set; }
 }

@@ -1,13 +1,20 @@
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Services.Documents.Entities;
 
-namespace Storage.Server.Services.UserActions.Entities;
-
-/// <summary>
-/// Log record for opening a directory by link uid, keeping the request and the link used.
-/// </summary>
-public sealed class DirectoryOpenUidUserActionJson : UserActionJsonBase
+namespace Storage.Server.Services.UserActions.Entities
 {
-	public DocumentDirectoryRequest Request { get; set; }
-	public LinkItem Link { get; set; }
+    /// <summary>
+    /// JSON для действий с атрибутами открытия папки по идентификатору ссылки
+    /// </summary>
+    public sealed class DirectoryOpenUidUserActionJson : UserActionJsonBase
+    {
+        /// <summary>
+        /// Объект запроса на выборку папки
+        /// </summary>
+        public DocumentDirectoryRequest Request { get; set; }
+        /// <summary>
+        /// Ссылка по которой открыли документы
+        /// </summary>
+        public LinkItem Link { get; set; }
+    }
 }

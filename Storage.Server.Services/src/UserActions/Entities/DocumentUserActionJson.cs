@@ -3,21 +3,57 @@ using Storage.Server.Contracts.Entities;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Base record for document actions. The file and target-directory fields are filled only by the
-/// actions that use them.
+/// Параметры атрибутов действий с документами
 /// </summary>
 public class DocumentUserActionJson : UserActionJsonBase
 {
-	public DocumentInfo Document { get; set; }
-	public string NewName { get; set; }
+    /// <summary>
+    /// Информация о документе
+    /// </summary>
+    public DocumentInfo Document { get; set; }
 
-	//File
-	public long? PrevFileId { get; set; }
-	public long? FileId { get; set; }
-	public string Name { get; set; }
-	public long? ToDirectoryId { get; set; }
-	public string ToDirectoryName { get; set; }
-	public long? NewDocumentId { get; set; }
-	public string ArchiveName { get; set; }
-	public long? ArchiveId { get; set; }
+    /// <summary>
+    /// Название после переименования
+    /// </summary>
+    public string NewName { get; set; }
+
+    /// <summary>
+    /// Удаляемый файл (для замены)
+    /// </summary>
+    public long? PrevFileId { get; set; }
+
+    /// <summary>
+    /// Идентификатор файла
+    /// </summary>
+    public long? FileId { get; set; }
+
+    /// <summary>
+    /// Имя
+    /// </summary>
+    public string Name { get; set; }
+
+    /// <summary>
+    /// Идентификатор папки, в которую перемещается или копируется документ
+    /// </summary>
+    public long? ToDirectoryId { get; set; }
+
+    /// <summary>
+    /// Имя папки, в которую перемещается или копируется документ
+    /// </summary>
+    public string ToDirectoryName { get; set; }
+
+    /// <summary>
+    /// Идентификатор нового (дублирующего/перемещаемого документа)
+    /// </summary>
+    public long? NewDocumentId { get; set; }
+
+    /// <summary>
+    /// Название выгружаемого архива с документами
+    /// </summary>
+    public string ArchiveName { get; set; }
+
+    /// <summary>
+    /// Идентификатор выгружаемого архива с документами
+    /// </summary>
+    public long? ArchiveId { get; set; }
 }

@@ -3,10 +3,17 @@ using Storage.Server.Contracts.Entities;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Download made through a shared link, recording the link and the version downloaded.
+/// Параметры атрибутов выкачивания документов по ссылкам
 /// </summary>
 public sealed class DownloadDocumentByLinkUserActionJson : DocumentUserActionJson
 {
-	public LinkItem Link { get; set; }
-	public long Version { get; set; }
+    /// <summary>
+    /// Ссылка, по которой происходит скачивание
+    /// </summary>
+    public LinkItem Link { get; set; }
+
+    /// <summary>
+    /// Запрашиваемая версия документа
+    /// </summary>
+    public long Version { get; set; }
 }

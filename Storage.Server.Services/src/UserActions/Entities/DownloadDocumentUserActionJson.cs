@@ -3,11 +3,21 @@ using Storage.Server.Contracts.Entities;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for a direct document download.
+/// Параметры действий выкачивания документов в десктоп-приложении
 /// </summary>
 public sealed class DownloadDocumentUserActionJson : UserActionJsonBase
 {
-	public LinkItem Link { get; set; }
-	public long Version { get; set; }
-	public DocumentInfo Document { get; set; }
+    /// <summary>
+    /// Идентификатор ссылки
+    /// </summary>
+    public LinkItem Link { get; set; }
+
+    /// <summary>
+    /// Запрашиваемая версия документа
+    /// </summary>
+    public long Version { get; set; }
+    /// <summary>
+    /// Данные документа
+    /// </summary>
+    public DocumentInfo Document { get; set; }
 }

@@ -3,11 +3,22 @@ using System.Collections.Generic;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for sharing entities with roles and users.
+/// Получение новое разделение
 /// </summary>
 public sealed class EntityShareUserActionJson : UserActionJsonBase
 {
-	public List<UserActionEntity> Roles { get; set; }
-	public List<UserActionEntity> Users { get; set; }
-	public List<UserActionEntity> Entities { get; set; }
+    /// <summary>
+    /// Список получивших разделение ролей
+    /// </summary>
+    public List<UserActionEntity>? Roles { get; set; }
+
+    /// <summary>
+    /// Список получивших разделение пользователей
+    /// </summary>
+    public List<UserActionEntity>? Users { get; set; }
+
+    /// <summary>
+    /// Разделяемый аспект (папка/документ/календарь/событие и т.д.)
+    /// </summary>
+    public List<UserActionEntity>? Entities { get; set; }
 }

@@ -3,9 +3,12 @@ using Storage.Server.Services.Documents.Entities;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for listing a directory's documents.
+/// Параметры атрибутов получения списка документов папки.
 /// </summary>
 public sealed class GetDocumentsUserActionJson : UserActionJsonBase
 {
-	public DocumentDirectoryDataModel Directory { get; set; }
+    /// <summary>
+    /// Информация о папке, из которой грузим файлы.
+    /// </summary>
+    public DocumentDirectoryDataModel Directory { get; set; }
 }

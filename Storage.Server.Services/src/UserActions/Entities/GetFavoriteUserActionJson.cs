@@ -1,11 +1,14 @@
 using Storage.Server.Contracts;
 
 namespace Storage.Server.Services.UserActions.Entities;
-#nullable enable
+
 /// <summary>
-/// Log record for reading favorites of one entity type.
+/// Параметры атрибутов получения списка избранного
 /// </summary>
 public sealed class GetFavoriteUserActionJson : UserActionJsonBase
 {
-	public EntityTypes Type { get; set; }
+    /// <summary>
+    /// Entity type whose favorites list was requested.
+    /// </summary>
+    public EntityTypes Type { get; set; }
 }

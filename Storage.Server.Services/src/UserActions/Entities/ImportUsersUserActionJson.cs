@@ -4,14 +4,20 @@ using Storage.Server.Contracts.UserImport;
 
 namespace Storage.Server.Services.UserActions.Entities;
 
+/// <inheritdoc />
 /// <summary>
-/// Log record for a user import. The mode is serialized by enum name, not by number, so renaming
-/// enum members changes the stored text.
+/// Сводка импорта пользователей для вывода в список действий
 /// </summary>
 public sealed class ImportUsersUserActionJson : UserActionJsonBase
 {
+    /// <summary>
+    /// Сколько пользователей создано
+    /// </summary>
     public int CreatedCount { get; set; }
 
+    /// <summary>
+    /// Режим обработки
+    /// </summary>
     [JsonConverter(typeof(StringEnumConverter))]
     public UserImportMode Mode { get; set; }
 }

@@ -4,12 +4,26 @@ using Storage.Server.Dal.Files.Entities;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for moving a document, with the old and new directory and its original name.
+/// Параметры атрибутов действия перемещения документов
 /// </summary>
 public sealed class MoveDocumentUserActionJson : UserActionJsonBase
 {
-	public DocumentInfo Document { get; set; }
-	public string OriginDocumentName { get; set; }
-	public DocumentDirectory OldDirectory { get; set; }
-	public DocumentDirectory NewDirectory { get; set; }
+    /// <summary>
+    /// Перемещаемый документ
+    /// </summary>
+
+    public DocumentInfo Document { get; set; }
+    /// <summary>
+    /// В случае перемещения с заменой имя заменяемого документа
+    /// </summary>
+    public string OriginDocumentName { get; set; }
+
+    /// <summary>
+    /// Папка-источник.
+    /// </summary>
+    public DocumentDirectory OldDirectory { get; set; }
+    /// <summary>
+    /// Папка-получатель.
+    /// </summary>
+    public DocumentDirectory NewDirectory { get; set; }
 }

@@ -3,9 +3,12 @@ using Storage.Server.Contracts.Projects;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for adding or removing a project flexible table link.
+/// Подключённый к проекту документ с таблицей
 /// </summary>
 public class ProjectFlexibleTableLinkUserActionJson : UserActionJsonBase
 {
-	public ProjectFlexibleTableLink Link { get; set; }
+    /// <summary>
+    /// Документ с таблицей
+    /// </summary>
+    public ProjectFlexibleTableLink Link { get; set; }
 }

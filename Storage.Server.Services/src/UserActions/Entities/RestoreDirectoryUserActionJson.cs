@@ -3,11 +3,21 @@ using Storage.Server.Dal.Files.Entities;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Log record for restoring a directory into a target directory, with the related task id.
+/// Параметры атрибутов действия восстановления папки
 /// </summary>
 public sealed class RestoreDirectoryUserActionJson : UserActionJsonBase
 {
-	public DocumentDirectory ToDirectory { get; set; }
-	public DocumentDirectory Directory { get; set; }
-	public long TaskId { get; set; }
+    /// <summary>
+    /// Директория для восстановления
+    /// </summary>
+    public DocumentDirectory ToDirectory { get; set; }
+    /// <summary>
+    /// Изначальная текущая директория
+    /// </summary>
+    public DocumentDirectory Directory { get; set; }
+    /// <summary>
+    /// Identifier of the background task that carries out the restore, if the restore runs as a
+    /// task.
+    /// </summary>
+    public long TaskId { get; set; }
 }

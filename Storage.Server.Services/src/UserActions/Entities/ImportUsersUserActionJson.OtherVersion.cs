@@ -4,20 +4,14 @@ using Storage.Server.Contracts.UserImport;
 
 namespace Storage.Server.Services.UserActions.Entities;
 
-/// <inheritdoc />
 /// <summary>
-/// Сводка импорта пользователей для вывода в список действий
+/// Log record for a user import. The mode is serialized by enum name, not by number, so renaming
+/// enum members changes the stored text.
 /// </summary>
 public sealed class ImportUsersUserActionJson : UserActionJsonBase
 {
-    /// <summary>
-    /// Сколько пользователей создано
-    /// </summary>
     public int CreatedCount { get; set; }
 
-    /// <summary>
-    /// Режим обработки
-    /// </summary>
     [JsonConverter(typeof(StringEnumConverter))]
     public UserImportMode Mode { get; set; }
 }

@@ -4,14 +4,10 @@ using Storage.Server.Contracts.UserTasks;
 namespace Storage.Server.Services.UserActions.Entities;
 
 /// <summary>
-/// Перенос данных с одного пользователя на другого
+/// Log record for moving one user's data to another, with file and byte totals.
 /// </summary>
 public sealed class MigrateUserDataUserActionJson : UserActionJsonBase
 {
-    /// <summary>
-    /// Payload for moving data from FromUser to ToUser; totals count the files and bytes covered by
-    /// the task.
-    /// </summary>
     public long TaskId { get; set; }
     public User FromUser { get; set; }
     public User ToUser { get; set; }
