@@ -1,10 +1,11 @@
 namespace Storage.Server.Services.UserActions;
 
 /// <summary>
-/// The stream is handed to the caller, who must dispose it.
+/// A named stream for a user-activity export.
 /// </summary>
 public sealed class UserActionExportFile
 {
     public string Name { get; set; }
-	public Stream Stream { get; set; }
+
+    public Stream Stream { get; set; }
 }

@@ -1,11 +1,10 @@
 namespace Storage.Server.Services.UserActions;
 
 /// <summary>
-/// A named stream for a user-activity export.
+/// The stream is handed to the caller, who must dispose it.
 /// </summary>
 public sealed class UserActionExportFile
 {
     public string Name { get; set; }
-
-    public Stream Stream { get; set; }
+	public Stream Stream { get; set; }
 }

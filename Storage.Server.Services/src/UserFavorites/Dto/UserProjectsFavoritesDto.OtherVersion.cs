@@ -4,11 +4,10 @@ using Storage.Server.Services.UserFavorites.Entities;
 namespace Storage.Server.Services.UserFavorites.Dto;
 
 /// <summary>
-/// A favourite entry enriched with its project and sprint.
+/// A favourite with its project and sprint attached.
 /// </summary>
 public class UserProjectsFavoritesDto : UserFavoriteDataModel
 {
     public ProjectModel Project { get; set; }
-    
     public SprintModel Sprint { get; set; }
 }
