@@ -1,11 +1,13 @@
-using Storage.Server.Contracts;
-
-namespace Storage.Server.Services.Documents;
-
-/// <summary>
-/// Refreshes open editor sessions after changes to the given entities.
-/// </summary>
-public interface IDocumentSessionService
+namespace Storage.Server.Services.Documents
 {
-    void RefreshSessions(EntityTypes entityType, IReadOnlyCollection<long> entityIds);
+    using Storage.Server.Contracts;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// Contract for refreshing editing sessions of a set of entities of one type.
+    /// </summary>
+    public interface IDocumentSessionService
+{
+        void RefreshSessions(EntityTypes entityType, IReadOnlyCollection<long> entityIds);
+    }
 }

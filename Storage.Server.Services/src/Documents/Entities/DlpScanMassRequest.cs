@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Storage.Server.Contracts.Chat.V2.Contacts;
 using Storage.Server.Contracts.Dlp;
 using Storage.Server.Contracts.Entities;
@@ -5,20 +6,43 @@ using Storage.Server.Dal.Files.Entities;
 
 namespace Storage.Server.Services.Documents.Entities;
 
+/// <summary>
+/// Запрос для массового сканирования документов DLP
+/// </summary>
 public sealed class DlpScanMassRequest
 {
     /// <summary>
-    /// Files and Documents are both nullable collections, and FileId sits beside them as a single
-    /// id, so a handler has to choose which source it reads.
+    /// Файлы для сканирования
     /// </summary>
     public ICollection<FileEntity> Files { get; set; }
-    public ICollection<DocumentInfo> Documents { get; set; }
-    public long FileId { get; set; }
-    public DocumentDirectory Directory { get; set; }
-    public long? CustomerId { get; set; }
-    public DlpScanActions Action { get; set; }
+
     /// <summary>
-    /// Module and CustomerId are nullable, so leaving them unset is distinct from any real value.
+    /// Документы для сканирования
+    /// </summary>
+    public ICollection<DocumentInfo> Documents { get; set; }
+
+    /// <summary>
+    /// Айди файла, который вызвал проверку
+    /// </summary>
+    public long FileId { get; set; }
+
+    /// <summary>
+    /// Директория модуля
+    /// </summary>
+    public DocumentDirectory Directory { get; set; }
+
+    /// <summary>
+    /// Идентификатор пользователя — источника отправки
+    /// </summary>
+    public long? CustomerId { get; set; }
+
+    /// <summary>
+    /// Действие сканирования
+    /// </summary>
+    public DlpScanActions Action { get; set; }
+
+    /// <summary>
+    /// Модуль, в котором вызвано сканирование
     /// </summary>
     public Modules? Module { get; set; }
 }

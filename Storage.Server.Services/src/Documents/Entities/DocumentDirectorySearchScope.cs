@@ -1,14 +1,28 @@
 namespace Storage.Server.Services.Documents.Entities;
 
 /// <summary>
-/// Values are explicit integers, so renumbering changes the meaning of any integer already stored
-/// or sent.
+/// Область директории поиска.
 /// </summary>
 public enum DocumentDirectorySearchScope
 {
+    /// <summary>
+    /// Везде
+    /// </summary>
     All = 0,
+    /// <summary>
+    /// Текущая директория и вложенные
+    /// </summary>
     CurrentAndChildren = 1,
+    /// <summary>
+    /// Только вложенные директории
+    /// </summary>
     ChildrenOnly = 2,
+    /// <summary>
+    /// Текущая директория 
+    /// </summary>
     CurrentOnly = 3,
+    /// <summary>
+    /// Пользовательская область 
+    /// </summary>
     Custom = 4
 }

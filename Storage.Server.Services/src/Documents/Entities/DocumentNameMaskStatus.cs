@@ -1,21 +1,22 @@
-namespace Storage.Server.Services.Documents.Entities
+namespace Storage.Server.Services.Documents.Entities;
+
+/// <summary>
+/// Статус обработки значения фильтра по названию документа
+/// </summary>
+public enum DocumentNameMaskStatus
 {
     /// <summary>
-    /// Values are explicit; Ignored is 0, so it is what an uninitialized field of this type holds.
+    /// Значение не учитывается при поиске
     /// </summary>
-    public enum DocumentNameMaskStatus
-    {
-        /// <summary>
-        /// Игнорируем
-        /// </summary>
-        Ignored = 0,
-        /// <summary>
-        /// Корректный формат маски
-        /// </summary>
-        Valid = 1,
-        /// <summary>
-        /// Неверный формат маски
-        /// </summary>
-        Invalid = 2,
-    }
+    Ignored,
+
+    /// <summary>
+    /// Маска корректна, и можно выполнить её по заполненным символам
+    /// </summary>
+    Valid,
+
+    /// <summary>
+    /// Маска некорректна, выдаётся сообщение пользователю
+    /// </summary>
+    Invalid
 }

@@ -1,20 +1,32 @@
+using System.Collections.Generic;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Dal.Files.Entities;
 
-namespace Storage.Server.Services.Documents.Entities
+namespace Storage.Server.Services.Documents.Entities;
+
+/// <summary>
+/// Запрос мапинга "документа + информация (<see cref="DocumentInfo"/>)" в "документ полный (<see cref="Document"/>)"
+/// </summary>
+public sealed class MapDocumentRequest
 {
     /// <summary>
-    /// Request to turn loaded document records into output, in the way chosen by Type.
+    /// Пользователь
     /// </summary>
-    public sealed class MapDocumentRequest
-    {
-        public User User { get; set; }
+    public User? User { get; set; }
 
-        public List<DocumentInfo> DocumentInfos { get; set; }
+    /// <summary>
+    /// Информация по документам
+    /// </summary>
+    public List<DocumentInfo> DocumentInfos { get; set; }
 
-        public GetDocument DocumentRequest { get; set; }
+    /// <summary>
+    /// <see cref="GetDocument"/>
+    /// </summary>
+    public GetDocument DocumentRequest { get; set; }
 
-        public MapDocumentRequestType Type { get; set; }
-    }
+    /// <summary>
+    /// Тип запроса мапинга
+    /// </summary>
+    public MapDocumentRequestType Type { get; set; }
 }

@@ -1,10 +1,20 @@
 namespace Storage.Server.Services.Documents.Entities;
 
 /// <summary>
-/// Default is 0, so an unset request type reads as Default rather than Search.
+/// Тип запроса мапинга документа
 /// </summary>
 public enum MapDocumentRequestType
 {
-    Default = 0,
-    Search = 1
+    /// <summary>
+    /// Обычный мапинг, по умолчанию
+    /// </summary>
+    Default,
+
+    /// <summary>
+    /// Поиск
+    /// </summary>
+    Search,
+
+    /// <summary>Mapping for a directory listing (004 DocumentService/DirectoryService of another version); a new value.</summary>
+    Directories = 2
 }

@@ -1,14 +1,32 @@
 namespace Storage.Server.Services.Documents.Entities;
 
 /// <summary>
-/// AnyTime is 0, so an unset period means no date filter. Range is the only value not tied to a
-/// fixed span.
+/// Быстрый выбор периода поиска по дате создания.
 /// </summary>
 public enum SearchDatePeriod
 {
-    AnyTime = 0,
-    Last24Hours = 1,
-    Last7Days = 2,
-    Last30Days = 3,
-    Range = 4
+    /// <summary>
+    /// Всё время.
+    /// </summary>
+    AnyTime,
+
+    /// <summary>
+    /// Последние 24 часа.
+    /// </summary>
+    Last24Hours,
+
+    /// <summary>
+    /// Последние 7 дней.
+    /// </summary>
+    Last7Days,
+
+    /// <summary>
+    /// Последние 30 дней.
+    /// </summary>
+    Last30Days,
+
+    /// <summary>
+    /// Произвольный диапазон дат.
+    /// </summary>
+    Range
 }

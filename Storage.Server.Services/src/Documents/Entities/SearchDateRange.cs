@@ -1,10 +1,10 @@
-using Storage.Server.Contracts.Files;
+using System;
+using Storage.Server.Contracts.Entities;
 
 namespace Storage.Server.Services.Documents.Entities;
 
 /// <summary>
-/// Search window with a start and an end, both in UTC: a document matches when it is at or after
-/// From and before To, and a missing bound is left open.
+/// Диапазон дат поиска по дате изменения и даты создания документа.
 /// </summary>
 public sealed class SearchDateRange
 {
@@ -15,78 +15,97 @@ public sealed class SearchDateRange
     }
 
     /// <summary>
-    /// Does the same as Resolve, but AnyTime leaves both bounds null through the missing case.
+    /// Создает диапазон дат для указанного периода даты поиска.
     /// </summary>
+    /// <param name="period">Выбранный период фильтрации.</param>
+    /// <param name="from">Дата начала, если выбран диапазон.</param>
+    /// <param name="to">Дата окончания, если выбран диапазон.</param>
     public SearchDateRange(SearchDatePeriod period, DateTime? from = null, DateTime? to = null)
     {
-        DateTime nowUtc = DateTime.UtcNow;
+        // The constructor and Resolve must give the same bounds for each period. A change to one
+        // needs the same change in the other.
+        var now = DateTime.UtcNow;
 
         switch (period)
         {
+            case SearchDatePeriod.AnyTime:
+                break;
             case SearchDatePeriod.Last24Hours:
-                // Counted in whole local days, not as a rolling window. At local 15:00 on the
-                // 10th, "last 24 hours" starts at local midnight on the 9th, which is 39 hours
-                // back.
-                From = ToUtcDayAgo(nowUtc, 1);
+                // Last24Hours starts at local midnight of the previous day, not exactly 24 hours
+                // back, so the window covers 24 to 48 hours.
+                From = ToUtcDayAgo(now, 1);
                 break;
             case SearchDatePeriod.Last7Days:
-                From = ToUtcDayAgo(nowUtc, 7);
+                From = ToUtcDayAgo(now, 7);
                 break;
             case SearchDatePeriod.Last30Days:
-                From = ToUtcDayAgo(nowUtc, 30);
+                From = ToUtcDayAgo(now, 30);
                 break;
             case SearchDatePeriod.Range:
-                From = from == null ? null : ToUtcDay(DateOnly.FromDateTime(from.Value));
-                // The end moves to the next day's midnight, so the whole last day is included: a
-                // To of the 5th gives local midnight on the 6th.
-                To = to == null ? null : ToUtcDay(DateOnly.FromDateTime(to.Value)).AddDays(1);
+                From = from.HasValue ? ToUtcDay(DateOnly.FromDateTime(from.Value)) : null;
+                // To is the start of the day after the chosen date, so it is an exclusive upper
+                // bound that keeps the whole last day. For a range ending on the 5th, To is local
+                // midnight of the 6th, in UTC.
+                To = to.HasValue ? ToUtcDay(DateOnly.FromDateTime(to.Value)).AddDays(1) : null;
+                break;
+            default:
                 break;
         }
     }
 
+    /// <summary>
+    /// Дата и время начала диапазона в UTC.
+    /// </summary>
     public DateTime? From { get; }
 
+    /// <summary>
+    /// Дата и время конца диапазона в UTC.
+    /// </summary>
     public DateTime? To { get; }
 
     /// <summary>
-    /// Both bounds missing means no date filter.
+    /// Возвращает значение, указывающее, что границы диапазона не заданы.
     /// </summary>
-    public bool IsEmpty => From == null && To == null;
+    public bool IsEmpty => !From.HasValue && !To.HasValue;
 
+    /// <summary>
+    /// Создает диапазон дат для указанного периода даты поиска.
+    /// </summary>
     public static SearchDateRange Resolve(SearchDatePeriod period, DateTime? from = null, DateTime? to = null)
     {
-        DateTime nowUtc = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
 
-        switch (period)
+        return period switch
         {
-            case SearchDatePeriod.Last24Hours:
-                return new SearchDateRange(ToUtcDayAgo(nowUtc, 1), null);
-            case SearchDatePeriod.Last7Days:
-                return new SearchDateRange(ToUtcDayAgo(nowUtc, 7), null);
-            case SearchDatePeriod.Last30Days:
-                return new SearchDateRange(ToUtcDayAgo(nowUtc, 30), null);
-            case SearchDatePeriod.Range:
-                // The time of day in the input is dropped; only its calendar date is used.
-                DateTime? dateRangeFrom = from == null ? null : ToUtcDay(DateOnly.FromDateTime(from.Value));
-                DateTime? dateRangeTo = to == null ? null : ToUtcDay(DateOnly.FromDateTime(to.Value)).AddDays(1);
-
-                return new SearchDateRange(dateRangeFrom, dateRangeTo);
-            case SearchDatePeriod.AnyTime:
-            default:
-                return new SearchDateRange(null, null);
-        }
+            SearchDatePeriod.Last24Hours => new SearchDateRange(ToUtcDayAgo(now, 1), null),
+            SearchDatePeriod.Last7Days => new SearchDateRange(ToUtcDayAgo(now, 7), null),
+            SearchDatePeriod.Last30Days => new SearchDateRange(ToUtcDayAgo(now, 30), null),
+            SearchDatePeriod.Range => new SearchDateRange(
+                from.HasValue ? ToUtcDay(DateOnly.FromDateTime(from.Value)) : null,
+                to.HasValue ? ToUtcDay(DateOnly.FromDateTime(to.Value)).AddDays(1) : null),
+            _ => new SearchDateRange(null, null)
+        };
     }
 
     /// <summary>
-    /// Local midnight of the date, in UTC. On a UTC+3 server, the 5th gives the 4th at 21:00 UTC.
+    /// Возвращает начало календарного дня в UTC.
     /// </summary>
     public static DateTime ToUtcDay(DateOnly value)
-        => DateTime.SpecifyKind(value.ToDateTime(TimeOnly.MinValue), DateTimeKind.Local).ToUniversalTime();
+    {
+        // The date is read as local server time, so the UTC result shifts with the server time
+        // zone. At UTC+3, midnight on the 5th becomes 21:00 UTC on the 4th.
+        return DateTime.SpecifyKind(value.ToDateTime(TimeOnly.MinValue), DateTimeKind.Local).ToUniversalTime();
+    }
 
     /// <summary>
-    /// Goes back the given number of local calendar days from today, then takes that day's
-    /// midnight.
+    /// Возвращает UTC-границу начала дня, вычисленного от локальной даты.
     /// </summary>
     public static DateTime ToUtcDayAgo(DateTime nowUtc, int days)
-        => ToUtcDay(DateOnly.FromDateTime(DateTime.SpecifyKind(nowUtc, DateTimeKind.Utc).ToLocalTime()).AddDays(-days));
+    {
+        // Kind is forced to Utc so that ToLocalTime converts the value even if it came in as
+        // Unspecified.
+        var dateTimeNow = DateTime.SpecifyKind(nowUtc, DateTimeKind.Utc);
+        DateOnly date = DateOnly.FromDateTime(dateTimeNow.ToLocalTime());
+        return ToUtcDay(date.AddDays(-days));
+    }
 }
