@@ -5,7 +5,8 @@ using Storage.Server.Services.Emails.Entities;
 namespace Storage.Server.Services.Emails;
 
 /// <summary>
-/// Both methods take the same request and return two different message shapes.
+/// Contract for building outgoing mail. It builds either a SendEmailMessage or an EmailMessage from
+/// the same request type.
 /// </summary>
 public interface IEmailBuilder
 {

@@ -1,25 +1,27 @@
-using Storage.Server.Contracts.Emails;
-using Storage.Server.Contracts.Models;
 using System.Collections.Generic;
+using Storage.Server.Contracts.Emails;
+using Storage.Server.Contracts.Entities.Email;
+using Storage.Server.Contracts.Models;
 
 namespace Storage.Server.Services.Emails;
 
 /// <summary>
-/// Snoozes are listed per mailbox, for the user in context.
+/// Сервис для работы с отложенными письмами (snooze)
 /// </summary>
 public interface IEmailMessageSnoozeService
 {
-    List<Contracts.Entities.Email.EmailMessageSnooze> GetSnoozesByUser(long userEmailId, User contextUser);
+    /// <summary>
+    /// Получить список активных отложенных писем для пользователя
+    /// </summary>
+    List<EmailMessageSnooze> GetSnoozesByUser(long userEmailId, User contextUser);
 
     /// <summary>
-    /// Помечает сообщение как отложенное (snoozed). Перемещает письмо в папку snooze
-    /// и устанавливает таймер возврата в папку назначения на mmail-сервере.
+    /// Отложить письмо
     /// </summary>
     void Snooze(EmailMessageSnoozeRequest request, User contextUser);
 
     /// <summary>
-    /// Удаляет отложенное сообщение (unsnooze). Возвращает письмо в исходную папку
-    /// и отменяет серверный таймер.
+    /// Вернуть письмо из отложенных (отменить отложение)
     /// </summary>
     void Unsnooze(long messageId, User contextUser);
 }

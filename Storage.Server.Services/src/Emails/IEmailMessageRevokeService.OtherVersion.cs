@@ -1,15 +1,14 @@
-using System.Collections.Generic;
 using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Models;
+using System.Collections.Generic;
 
 namespace Storage.Server.Services.Emails;
-/// <summary>
-/// Contract for recalling a sent message from chosen recipients.
-/// </summary>
+
 public interface IEmailMessageRevokeService
 {
     /// <summary>
-    /// This returns a list of email strings for the given recipients.
+    /// Returns a list of recipient emails for the message, checked in the context of the given
+    /// user.
     /// </summary>
     List<string> CanRevokeEmailMessage(long id, List<string> recipientEmails, User user);
     RevokeEmailMessageInfo RevokeEmailMessage(long id, List<string> recipientEmails, User user);

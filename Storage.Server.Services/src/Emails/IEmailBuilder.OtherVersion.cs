@@ -5,8 +5,7 @@ using Storage.Server.Services.Emails.Entities;
 namespace Storage.Server.Services.Emails;
 
 /// <summary>
-/// Contract for building outgoing mail. It builds either a SendEmailMessage or an EmailMessage from
-/// the same request type.
+/// Both methods take the same request and return two different message shapes.
 /// </summary>
 public interface IEmailBuilder
 {
