@@ -1,12 +1,13 @@
-using Storage.Server.Contracts.Interface;
+using Newtonsoft.Json;
 
 namespace Storage.Server.Services.Web
 {
     /// <summary>
-    /// Holds the auth token returned by an e-mail auth call.
+    /// Body of an authentication reply; only the "authToken" field is read from the JSON.
     /// </summary>
-    public sealed class ApiEmailAuthResponse 
+    public sealed class ApiEmailAuthResponse
     {
+        [JsonProperty("authToken")]
         public string AuthToken { get; set; }
     }
 }

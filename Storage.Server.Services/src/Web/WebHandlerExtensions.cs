@@ -1,394 +1,345 @@
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using System;
-using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
-using System.Threading.Tasks;
 using Storage.Server.Services.Helpers;
 
+// ReSharper disable PossiblyMistakenUseOfCancellationToken
+// ReSharper disable UnusedMethodReturnValue.Global
 namespace Storage.Server.Services.Web
 {
     /// <summary>
-    /// Helpers that send one JSON request, check the status and deserialize the answer.
+    /// Thin HTTP helpers that build a fresh client per call, send JSON, and turn selected error
+    /// statuses into ApiException.
     /// </summary>
     public static class WebHandlerExtensions
     {
+        private static readonly string AppJson = "application/json";
 
         /// <summary>
-        /// Every call builds a new handler, which is disposed together with its HttpClient.
+        /// Each call gets its own handler so SSL protocols come from SslHelpers and client
+        /// certificates are never picked automatically.
         /// </summary>
         public static HttpClientHandler GetHttpClientHandler()
         {
-            var handler = new HttpClientHandler()
+            var httpClientHandler = new HttpClientHandler
             {
                 SslProtocols = SslHelpers.GetSslProtocols(),
-                ClientCertificateOptions = ClientCertificateOption.Manual,
-                ServerCertificateCustomValidationCallback =
-                     (httpRequestMessage, cert, cetChain, policyErrors) =>
-                     {
-                         // Accepts the server certificate only when the platform found no policy
-                         // error.
-                         return policyErrors == SslPolicyErrors.None;
-                     }
+                ClientCertificateOptions = ClientCertificateOption.Manual
             };
-
-
-            return handler;
+            return httpClientHandler;
         }
 
-
-        private static readonly string AppJson = "application/json";
-
-
         /// <summary>
-        /// Blocks on .Result, so calling it from a context that needs the waiting thread can
-        /// deadlock.
+        /// Sends obj as JSON and deserializes the reply into T; blocks the calling thread until the
+        /// response body is read.
         /// </summary>
-        public static T Post<T>(string url, Object obj, string token = null, string authorization = "Authorization")
+        public static T Post<T>(string url, object obj, string token = null, string authorization = "Authorization")
         {
-            var handler = GetHttpClientHandler();
-            StringContent content = GetStringContent(obj);
+            var httpClientHandler = GetHttpClientHandler();
+            var stringContent = GetStringContent(obj);
 
-            using (var client = new HttpClient(handler))
+            // Disposing the client also disposes the handler, so a handler from
+            // GetHttpClientHandler must not be reused after this call.
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage
             {
-                var httpRequestMessage = new HttpRequestMessage()
-                {
-                    RequestUri = new Uri(url),
-                    Method = HttpMethod.Post,
-                    Content = content
-                };
-
-                // A null token sends no auth header; the header name defaults to Authorization but
-                // can be changed.
-                if (token != null)
-                {
-                    httpRequestMessage.Headers.Add(authorization, token);
-                }
-
-
-                var httpResponseMessage = client.SendAsync(httpRequestMessage).Result;
-
-
-                var returnContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                var statusResult = httpResponseMessage.StatusCode;
-
-                // The body is read before the status check so that error messages can include it.
-                ProcessStatus(url, statusResult, httpResponseMessage, returnContent);
-                // An empty body is an error even after a 200, because there is nothing to
-                // deserialize into T.
-                if (string.IsNullOrEmpty(returnContent))
-                {
-                    throw new ApiException(ApiStatusCode.BadRequest,
-                        $"Can post {url} content {JsonConvert.SerializeObject(obj)}");
-                }
-
-                // A body of the JSON literal null gives default(T), not an exception.
-                return JsonConvert.DeserializeObject<T>(returnContent);
+                RequestUri = new(url),
+                Method = HttpMethod.Post,
+                Content = stringContent
+            };
+            // The token is put in the header named by authorization as given, with no scheme
+            // prefix added; callers pass "Bearer ..." themselves if needed.
+            if (token != null)
+            {
+                httpRequest.Headers.Add(authorization, token);
             }
+
+            var httpResponseMessage = client.SendAsync(httpRequest).Result;
+            var json = httpResponseMessage.Content.ReadAsStringAsync().Result;
+
+            var statusCode = httpResponseMessage.StatusCode;
+            // Status is checked before the empty-body test, so a listed error status is reported
+            // with its own code rather than as BadRequest.
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
+            // An empty body on an unlisted status is reported as BadRequest; the token is masked
+            // but the request body is written into the message.
+            if (string.IsNullOrEmpty(json))
+            {
+                throw new ApiException(ApiStatusCode.BadRequest, $"Can post {url} with token; {MaskToken(token)} content {JsonConvert.SerializeObject(obj)}");
+            }
+
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
         /// <summary>
-        /// Throws only for 403, 404, 409 and 500; every other status, such as 502 or 204, returns
-        /// without error.
+        /// Throws only for the six listed statuses; any other non-OK status, such as 204 or 502,
+        /// passes through and the caller goes on to read the body.
         /// </summary>
-        private static void ProcessStatus(string url, HttpStatusCode statusCode, HttpResponseMessage httpResponseMessage, string json)
+        private static void ProcessStatus(string url, System.Net.HttpStatusCode statusCode, HttpResponseMessage httpResponseMessage, string json)
         {
             switch (statusCode)
             {
-                case HttpStatusCode.OK:
-                // 400 and 401 pass through, so callers get whatever the error body deserializes to
-                // rather than an exception.
-                case HttpStatusCode.BadRequest:
-                case HttpStatusCode.Unauthorized:
-                    return;
-                case HttpStatusCode.Forbidden:
-                case HttpStatusCode.NotFound:
-                case HttpStatusCode.Conflict:
-                case HttpStatusCode.InternalServerError:
+                case System.Net.HttpStatusCode.OK:
+                    break;
+                case System.Net.HttpStatusCode.Forbidden:
+                case System.Net.HttpStatusCode.NotFound:
+                case System.Net.HttpStatusCode.Unauthorized:
+                case System.Net.HttpStatusCode.BadRequest:
+                case System.Net.HttpStatusCode.Conflict:
+                case System.Net.HttpStatusCode.InternalServerError:
+                    // The message carries url, reason phrase and the raw response body, so the
+                    // body ends up wherever ApiException is logged.
                     throw new ApiException(statusCode, $"url:{url};{httpResponseMessage.ReasonPhrase};{json}");
             }
         }
 
         /// <summary>
-        /// Same flow as Post&lt;T&gt; but awaits without capturing the context, so it does not
-        /// block a thread.
+        /// Async twin of Post&lt;T&gt;; ConfigureAwait(false) keeps continuations off the caller's
+        /// synchronization context.
         /// </summary>
-        public static async Task<T> PostAsync<T>(string url, Object obj, string token = null, string authorization = "Authorization")
+        public static async Task<T> PostAsync<T>(string url, object obj, string token = null, string authorization = "Authorization")
         {
-            var handler = GetHttpClientHandler();
-            StringContent content = GetStringContent(obj);
+            var httpClientHandler = GetHttpClientHandler();
+            var stringContent = GetStringContent(obj);
 
-            using var client = new HttpClient(handler);
-
-            var httpRequestMessage = new HttpRequestMessage()
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage
             {
-                RequestUri = new Uri(url),
+                RequestUri = new(url),
                 Method = HttpMethod.Post,
-                Content = content
+                Content = stringContent
             };
-
             if (token != null)
             {
-                httpRequestMessage.Headers.Add(authorization, token);
+                httpRequest.Headers.Add(authorization, token);
             }
 
-            var httpResponseMessage = await client.SendAsync(httpRequestMessage).ConfigureAwait(false);
-            var returnContent = await httpResponseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
+            var httpResponseMessage = await client.SendAsync(httpRequest).ConfigureAwait(false);
+            var json = await httpResponseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
+
             var statusCode = httpResponseMessage.StatusCode;
-            ProcessStatus(url, statusCode, httpResponseMessage, returnContent);
-
-            if (string.IsNullOrEmpty(returnContent))
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
+            if (string.IsNullOrEmpty(json))
             {
-                throw new ApiException(ApiStatusCode.BadRequest,
-                    $"Can post {url} content {JsonConvert.SerializeObject(obj)}");
+                throw new ApiException(ApiStatusCode.BadRequest, $"Can post {url} with token; {MaskToken(token)} content {JsonConvert.SerializeObject(obj)}");
             }
 
-            return JsonConvert.DeserializeObject<T>(returnContent);
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
         /// <summary>
-        /// Discards the body; only the status check can fail the call.
+        /// Like Post&lt;T&gt; but ignores the response body, so an empty reply is not an error
+        /// here.
         /// </summary>
-        public static void Post(string url, Object obj, string token = null, string authorization = "Authorization")
+        public static void Post(string url, object obj, string token = null, string authorization = "Authorization")
         {
-            StringContent content = GetStringContent(obj);
+            var httpClientHandler = GetHttpClientHandler();
 
-            using (var client = new HttpClient(GetHttpClientHandler()))
+            var stringContent = GetStringContent(obj);
+
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage
             {
-                var httpRequestMessage = new HttpRequestMessage()
-                {
-                    RequestUri = new Uri(url),
-                    Method = HttpMethod.Post,
-                    Content = content
-                };
-
-                if (token != null)
-                {
-                    httpRequestMessage.Headers.Add(authorization, token);
-                }
-
-
-                var httpResponseMessage = client.SendAsync(httpRequestMessage).Result;
-                var returnContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                var status = httpResponseMessage.StatusCode;
-                ProcessStatus(url, status, httpResponseMessage, returnContent);
+                RequestUri = new(url),
+                Method = HttpMethod.Post,
+                Content = stringContent
+            };
+            if (token != null)
+            {
+                httpRequest.Headers.Add(authorization, token);
             }
+
+            var httpResponseMessage = client.SendAsync(httpRequest).Result;
+            var json = httpResponseMessage.Content.ReadAsStringAsync().Result;
+            var statusCode = httpResponseMessage.StatusCode;
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
         }
 
+        /// <summary>
+        /// Sends a GET without a body and only checks the status.
+        /// </summary>
         public static void Get(string url, string token = null, string authorization = "Authorization")
         {
-            using (var client = new HttpClient(GetHttpClientHandler()))
+            var httpClientHandler = GetHttpClientHandler();
+
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage { RequestUri = new(url), Method = HttpMethod.Get };
+            if (token != null)
             {
-                var httpRequestMessage = new HttpRequestMessage()
-                {
-                    RequestUri = new Uri(url),
-                    Method = HttpMethod.Get
-                };
-
-                if (token != null)
-                {
-                    httpRequestMessage.Headers.Add(authorization, token);
-                }
-
-
-                var httpResponseMessage = client.SendAsync(httpRequestMessage).Result;
-                var returnContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                var status = httpResponseMessage.StatusCode;
-
-                ProcessStatus(url, status, httpResponseMessage, returnContent);
-
+                httpRequest.Headers.Add(authorization, token);
             }
+
+            var httpResponseMessage = client.SendAsync(httpRequest).Result;
+            var json = httpResponseMessage.Content.ReadAsStringAsync().Result;
+            var statusCode = httpResponseMessage.StatusCode;
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
         }
 
-        /// <summary>
-        /// An empty body throws with the status and reason phrase, since T cannot be built from it.
-        /// </summary>
         public static T Get<T>(string url, string token = null, string authorization = "Authorization")
         {
-            using (var client = new HttpClient(GetHttpClientHandler()))
+            var httpClientHandler = GetHttpClientHandler();
+
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage { RequestUri = new(url), Method = HttpMethod.Get };
+            if (token != null)
             {
-                var httpRequestMessage = new HttpRequestMessage()
-                {
-                    RequestUri = new Uri(url),
-                    Method = HttpMethod.Get
-                };
-
-                if (token != null)
-                {
-                    httpRequestMessage.Headers.Add(authorization, token);
-                }
-
-                var httpResponseMessage = client.SendAsync(httpRequestMessage).Result;
-                var returnContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                var status = httpResponseMessage.StatusCode;
-
-                ProcessStatus(url, status, httpResponseMessage, returnContent);
-                if (string.IsNullOrEmpty(returnContent))
-                {
-                    throw new ApiException(ApiStatusCode.BadRequest, $"Empty response from {url} ({(int)httpResponseMessage.StatusCode} {httpResponseMessage.ReasonPhrase})");
-                }
-
-                return JsonConvert.DeserializeObject<T>(returnContent);
+                httpRequest.Headers.Add(authorization, token);
             }
+
+            var httpResponseMessage = client.SendAsync(httpRequest).Result;
+            var json = httpResponseMessage.Content.ReadAsStringAsync().Result;
+
+            // Unlike the other typed calls, the empty-body check runs before the status check, so
+            // an error status with an empty body becomes BadRequest instead of its own code.
+            if (string.IsNullOrEmpty(json))
+            {
+                throw new ApiException(ApiStatusCode.BadRequest, "Can post " + url + " with token " + MaskToken(token));
+            }
+
+            var statusCode = httpResponseMessage.StatusCode;
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
+
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
         /// <summary>
-        /// A null obj sends a PUT with no body.
+        /// obj may be null; then the request goes out with no content and no Content-Type header.
         /// </summary>
-        public static T Put<T>(string url, Object obj = null, string token = null, string authorization = "Authorization")
+        public static T Put<T>(string url, object obj = null, string token = null, string authorization = "Authorization")
         {
-            StringContent content = GetStringContent(obj);
+            var httpClientHandler = GetHttpClientHandler();
+            var stringContent = GetStringContent(obj);
 
-            using (var client = new HttpClient(GetHttpClientHandler()))
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage
             {
-                var httpRequestMessage = new HttpRequestMessage()
-                {
-                    RequestUri = new Uri(url),
-                    Method = HttpMethod.Put,
-                    Content = content
-                };
-
-                if (token != null)
-                {
-                    httpRequestMessage.Headers.Add(authorization, token);
-                }
-
-                var httpResponseMessage = client.SendAsync(httpRequestMessage).Result;
-                var returnContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                var status = httpResponseMessage.StatusCode;
-
-
-                ProcessStatus(url, status, httpResponseMessage, returnContent);
-
-
-
-                if (string.IsNullOrEmpty(returnContent))
-                {
-                    throw new ApiException(ApiStatusCode.BadRequest, $"Empty response from {url} ({(int)httpResponseMessage.StatusCode} {httpResponseMessage.ReasonPhrase})");
-                }
-
-                return JsonConvert.DeserializeObject<T>(returnContent);
-
+                RequestUri = new(url),
+                Method = HttpMethod.Put,
+                Content = stringContent
+            };
+            if (token != null)
+            {
+                httpRequest.Headers.Add(authorization, token);
             }
+
+            var httpResponseMessage = client.SendAsync(httpRequest).Result;
+            var json = httpResponseMessage.Content.ReadAsStringAsync().Result;
+
+            var statusCode = httpResponseMessage.StatusCode;
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
+            if (string.IsNullOrEmpty(json))
+            {
+                throw new ApiException(ApiStatusCode.BadRequest, $"Can post {url} with token {MaskToken(token)}");
+            }
+
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
-        public static void Put(string url, Object obj = null, string token = null, string authorization = "Authorization")
+        public static void Put(string url, object obj = null, string token = null, string authorization = "Authorization")
         {
-            var handler = GetHttpClientHandler();
+            var httpClientHandler = GetHttpClientHandler();
+            var stringContent = GetStringContent(obj);
 
-            StringContent content = GetStringContent(obj);
-
-            using (var client = new HttpClient(handler))
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage
             {
-                var httpRequestMessage = new HttpRequestMessage()
-                {
-                    RequestUri = new Uri(url),
-                    Method = HttpMethod.Put,
-                    Content = content
-                };
-
-                if (token != null)
-                {
-                    httpRequestMessage.Headers.Add(authorization, token);
-                }
-
-                var httpResponseMessage = client.SendAsync(httpRequestMessage).Result;
-                var returnContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                var status = httpResponseMessage.StatusCode;
-
-
-                ProcessStatus(url, status, httpResponseMessage, returnContent);
-
-
+                RequestUri = new(url),
+                Method = HttpMethod.Put,
+                Content = stringContent
+            };
+            if (token != null)
+            {
+                httpRequest.Headers.Add(authorization, token);
             }
-        }
 
+            var httpResponseMessage = client.SendAsync(httpRequest).Result;
+            var json = httpResponseMessage.Content.ReadAsStringAsync().Result;
+
+            var statusCode = httpResponseMessage.StatusCode;
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
+        }
 
         /// <summary>
-        /// A DELETE may carry a JSON body here; a null obj sends none.
+        /// A DELETE may carry a JSON body here when obj is not null.
         /// </summary>
-        public static T Delete<T>(string url, Object obj = null, string token = null, string authorization = "Authorization")
+        public static T Delete<T>(string url, object obj = null, string token = null, string authorization = "Authorization")
         {
+            var httpClientHandler = GetHttpClientHandler();
+            var stringContent = GetStringContent(obj);
 
-            StringContent content = GetStringContent(obj);
-
-            using (var client = new HttpClient(GetHttpClientHandler()))
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage
             {
-                var httpRequestMessage = new HttpRequestMessage()
-                {
-                    RequestUri = new Uri(url),
-                    Method = HttpMethod.Delete,
-                    Content = content
-                };
-
-                if (token != null)
-                {
-                    httpRequestMessage.Headers.Add(authorization, token);
-                }
-
-                var httpResponseMessage = client.SendAsync(httpRequestMessage).Result;
-                var returnContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                var status = httpResponseMessage.StatusCode;
-
-                ProcessStatus(url, status, httpResponseMessage, returnContent);
-
-                if (string.IsNullOrEmpty(returnContent))
-                {
-                    throw new ApiException(ApiStatusCode.BadRequest, $"Empty response from {url} ({(int)httpResponseMessage.StatusCode} {httpResponseMessage.ReasonPhrase})");
-                }
-
-                return JsonConvert.DeserializeObject<T>(returnContent);
-
+                RequestUri = new(url),
+                Method = HttpMethod.Delete,
+                Content = stringContent
+            };
+            if (token != null)
+            {
+                httpRequest.Headers.Add(authorization, token);
             }
+
+            var httpResponseMessage = client.SendAsync(httpRequest).Result;
+            var json = httpResponseMessage.Content.ReadAsStringAsync().Result;
+
+            var statusCode = httpResponseMessage.StatusCode;
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
+            if (string.IsNullOrEmpty(json))
+            {
+                throw new ApiException(ApiStatusCode.BadRequest, "Can post " + url + " with token " + MaskToken(token));
+            }
+
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
-        public static void Delete(string url, Object obj = null, string token = null, string authorization = "Authorization")
+        public static void Delete(string url, object obj = null, string token = null, string authorization = "Authorization")
         {
-            StringContent content = GetStringContent(obj);
+            var httpClientHandler = GetHttpClientHandler();
+            var stringContent = GetStringContent(obj);
 
-            using (var client = new HttpClient(GetHttpClientHandler()))
+            using var client = new HttpClient(httpClientHandler);
+            var httpRequest = new HttpRequestMessage
             {
-                var httpRequestMessage = new HttpRequestMessage()
-                {
-                    RequestUri = new Uri(url),
-                    Method = HttpMethod.Delete,
-                    Content = content
-                };
-
-                if (token != null)
-                {
-                    httpRequestMessage.Headers.Add(authorization, token);
-                }
-                
-                var httpResponseMessage = client.SendAsync(httpRequestMessage).Result;
-                var returnContent = httpResponseMessage.Content.ReadAsStringAsync().Result;
-                var status = httpResponseMessage.StatusCode;
-
-                ProcessStatus(url, status, httpResponseMessage, returnContent);
-
+                RequestUri = new(url),
+                Method = HttpMethod.Delete,
+                Content = stringContent
+            };
+            if (token != null)
+            {
+                httpRequest.Headers.Add(authorization, token);
             }
+
+            var httpResponseMessage = client.SendAsync(httpRequest).Result;
+            var json = httpResponseMessage.Content.ReadAsStringAsync().Result;
+
+            var statusCode = httpResponseMessage.StatusCode;
+            ProcessStatus(url, statusCode, httpResponseMessage, json);
         }
 
         /// <summary>
-        /// Returns null for a null obj so the request goes out with no content; otherwise UTF-8
-        /// JSON.
+        /// Returns null for a null obj so the request is sent without content; for example, an
+        /// object {a:1} becomes a UTF-8 body of type application/json.
         /// </summary>
         private static StringContent GetStringContent(object obj)
         {
-            StringContent content = null;
+            StringContent stringContent = null;
             if (obj != null)
             {
-                content = new StringContent(JsonConvert.SerializeObject(obj), Encoding.UTF8, AppJson);
+                stringContent = new StringContent(JsonConvert.SerializeObject(obj), Encoding.UTF8, AppJson);
             }
-
-            return content;
+            return stringContent;
         }
 
-
+        /// <summary>
+        /// Error messages show "***" in place of any token, or nothing when no token was given.
+        /// </summary>
+        private static string MaskToken(string token)
+        {
+            return token == null ? null : "***";
+        }
     }
 }
