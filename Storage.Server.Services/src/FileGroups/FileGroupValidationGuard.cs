@@ -61,7 +61,7 @@ public static class FileGroupValidationGuard
         // When validation is null, the message falls back to DefaultDenyMessage and the reported
         // reason to FileTypeNotAllowed.
         return new ApiException(
-            (ApiStatusCode)422,
+            ApiStatusCode.UnprocessableEntity,
             errorCode,
             validation?.Message ?? DefaultDenyMessage,
             new
