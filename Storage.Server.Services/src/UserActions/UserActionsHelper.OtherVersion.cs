@@ -49,13 +49,13 @@ namespace Storage.Server.Services.UserActions
 		{
 			// Normalizing first lets culture variants hit the same table key as the constants used
 			// above.
-			var c = culture.NormalizeCulture();
-			if (EntityTypeNames.TryGetValue(c, out var d) && d.TryGetValue(type, out var x))
-				return x;
+			var normalizedCulture = culture.NormalizeCulture();
+			if (EntityTypeNames.TryGetValue(normalizedCulture, out var typeNames) && typeNames.TryGetValue(type, out var name))
+				return name;
 			// An unknown culture, or a type missing from a known culture's table, yields the enum
 			// member name. The default culture yields an empty string, so callers must supply
 			// their own wording for it.
-			return c != CultureConst.Default ? type.ToString() : string.Empty;
+			return normalizedCulture != CultureConst.Default ? type.ToString() : string.Empty;
 		}
 
 		/// <summary>
@@ -155,8 +155,8 @@ namespace Storage.Server.Services.UserActions
 		public static string GetDocumentDownloadUrl(this IMessageSettingsService messageSettingsService, long documentId, long fileId)
 		{
 			ArgumentNullException.ThrowIfNull(messageSettingsService, nameof(messageSettingsService));
-			var c = messageSettingsService.GetDefault(MessageKeys.SiteUrl, MessageKeys.SiteUrlDefault, null);
-			return $"{c}/api/v1/Documents/Download?id={documentId}&fileId={fileId}";
+			var baseUrl = messageSettingsService.GetDefault(MessageKeys.SiteUrl, MessageKeys.SiteUrlDefault, null);
+			return $"{baseUrl}/api/v1/Documents/Download?id={documentId}&fileId={fileId}";
 		}
 
 		public static string GetFolderUrl(this IMessageSettingsService messageSettingsService, long? id)
