@@ -23,22 +23,22 @@ namespace Storage.Server.Services.Address
         /// </summary>
         public AddressElementShort GetFullPath(long id)
         {
-            AddressElementShort sh = null;
+            AddressElementShort fullPath = null;
 
             // Ordering by Level puts the parts in hierarchy order, so the names join top-down.
             var collection = _addressRepository.GetUpTree(id).OrderBy(x => x.Level);
 
             if (collection.FastAny())
             {
-                sh = new AddressElementShort
+                fullPath = new AddressElementShort
                 {
-                    Name = string.Join(" ", collection.Select(x => ((AddressElementShort) x).Name)),
-                    ObjectId = ((AddressElementShort) collection.Last()).ObjectId,
-                    PostIndex = ((AddressElementShort) collection.Last()).PostIndex
+                    Name = string.Join(" ", collection.Select(x => x.Name)),
+                    ObjectId = collection.Last().ObjectId,
+                    PostIndex = collection.Last().PostIndex
                 };
             }
 
-            return sh;
+            return fullPath;
         }
 
 
