@@ -328,9 +328,9 @@ namespace Storage.Server.Contracts.Helpers
         {
             if (source == null || predicate == null) return -1;
 
-            var c = source.Count;
+            var count = source.Count;
 
-            for (var i = 0; i < c; i++)
+            for (var i = 0; i < count; i++)
             {
                 if (predicate(source[i])) return i;
             }

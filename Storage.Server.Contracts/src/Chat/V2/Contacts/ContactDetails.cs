@@ -66,13 +66,13 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// </summary>
         public void Hide()
         {
-            List<string> z = new List<string>();
+            List<string> emptyPhones = new List<string>();
             Position = null;
             Role = null;
             Department = null;
             Company = null;
-            MobilePhone = z;
-            WorkPhone = z;
+            MobilePhone = emptyPhones;
+            WorkPhone = emptyPhones;
             LocalPhone = null;
             Email = null;
             BirthDate = null;
@@ -86,11 +86,11 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// </summary>
         public void HideFriendsOf()
         {
-            List<string> z = new List<string>();
+            List<string> emptyPhones = new List<string>();
             Position = null;
             Role = null;
-            MobilePhone = z;
-            WorkPhone = z;
+            MobilePhone = emptyPhones;
+            WorkPhone = emptyPhones;
             LocalPhone = null;
             Email = null;
             BirthDate = null;
@@ -104,9 +104,9 @@ namespace Storage.Server.Contracts.Chat.V2.Contacts
         /// </summary>
         public void HideCompany()
         {
-            List<string> z = new List<string>();
-            MobilePhone = z;
-            WorkPhone = z;
+            List<string> emptyPhones = new List<string>();
+            MobilePhone = emptyPhones;
+            WorkPhone = emptyPhones;
             LocalPhone = null;
             Email = null;
             BirthDate = null;
