@@ -2,7 +2,7 @@ namespace Storage.Server.Common.Consts
 {
     /// <summary>
     /// Application error codes of external links, sent as the ErrorCodes of an ApiException (004 SharedService);
-    /// the values are those its older copy (SharedService.2.cs) sends for the same errors.
+    /// the values are those its older copy (SharedService.OtherVersion.cs) sends for the same errors.
     /// </summary>
     public enum ServerError
     {
