@@ -1,17 +1,11 @@
-namespace Storage.Server.Services.Impl.Documents;
-
-/// <summary>
-/// Результат проверки доступности объекта по внешней ссылке и его метаданные.
-/// </summary>
-internal sealed class LinkCheckResult
+namespace Storage.Server.Services.Impl.Documents
 {
     /// <summary>
-    /// Имя объекта, если метод смог его определить.
+    /// Plain data holder for a name and MIME type.
     /// </summary>
-    public string Name { get; set; }
-
-    /// <summary>
-    /// MIME-тип объекта, если метод смог его определить.
-    /// </summary>
-    public string MimeType { get; set; }
+    internal sealed class LinkCheckResult
+    {
+        public string Name { get; set; }
+        public string MimeType { get; set; }
+    }
 }
