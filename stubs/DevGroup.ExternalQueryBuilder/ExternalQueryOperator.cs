@@ -1,5 +1,5 @@
 // Stand-in for DevGroup.ExternalQueryBuilder (not served by any registry). The project imports the
-// DevGroup.ExternalQueryBuilder namespace (004 DirectoryService.4.cs) but uses none of its members; this
+// DevGroup.ExternalQueryBuilder namespace (004 DirectoryService.FolderTree.cs) but uses none of its members; this
 // type only gives the namespace a body.
 namespace DevGroup.ExternalQueryBuilder;
 

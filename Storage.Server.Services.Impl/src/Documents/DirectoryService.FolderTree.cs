@@ -519,7 +519,7 @@ namespace Storage.Server.Services.Impl.Documents
 
         private DocumentDirectoryDataModel GetTreeRootDirectory(DirectoryType sectionType, User user)
         {
-            // Only the sections the tree filters serve (MyDocument, Local, Shared: DirectoryService.5.cs) have a
+            // Only the sections the tree filters serve (MyDocument, Local, Shared: DirectoryService.FolderTreeNodes.cs) have a
             // folder tree; any other type is rejected.
             return sectionType switch
             {
