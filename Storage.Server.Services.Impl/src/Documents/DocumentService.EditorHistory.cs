@@ -7,7 +7,7 @@ namespace Storage.Server.Services.Impl.Documents;
 public sealed partial class DocumentService
 {
     /// <summary>
-    /// One entry of the editor history (GetEditorHistory): built by HistoryItemClosure of DocumentService.12.cs.
+    /// One entry of the editor history (GetEditorHistory): built by HistoryItemClosure of DocumentService.NestedClasses.cs.
     /// </summary>
     private EditorDocumentHistoryItem MapEditorHistoryItem(long id, DocumentVersion version, Dictionary<long, User> users)
     {

@@ -10,7 +10,7 @@ using Storage.Server.Services.Documents.Entities;
 namespace Storage.Server.Services.Impl.Documents;
 
 /// <summary>
-///     Страничный поиск документов (from DocumentService.3.2.cs, the only piece that has it; its content
+///     Страничный поиск документов (from DocumentService.SearchAndRights.OtherVersion.cs, the only piece that has it; its content
 ///     search goes through ReadContentMatches and the field conditions of this version's search index).
 /// </summary>
 public sealed partial class DocumentService
