@@ -16,7 +16,7 @@ namespace Storage.Server.Services.Impl.Documents;
 
 public sealed partial class DirectoryService : IDirectoryService
 {
-    private sealed partial class uw
+    private sealed partial class DocumentOwnerAssigner
     {
         /// <summary>
         /// Sets the owner on the document and on every file version, then appends those versions to
@@ -24,24 +24,23 @@ public sealed partial class DirectoryService : IDirectoryService
         /// </summary>
         internal void AssignOwner(DocumentInfo x)
         {
-            x.OwnerId = etw.owner.Id;
-            List<FileEntity> list = System.Linq.Enumerable.ToList(etw.ett._fileRepository.GetByDocument(x.Id));
-            List<FileEntity> list2 = list;
-            // The per-file delegate is created once and cached on etw, so all documents in one
+            x.OwnerId = ownerMove.owner.Id;
+            List<FileEntity> childVersions = System.Linq.Enumerable.ToList(ownerMove.service._fileRepository.GetByDocument(x.Id));
+            // The per-file delegate is created once and cached on ownerMove, so all documents in one
             // transfer reuse it.
-            System.Action<FileEntity> obj = etw.etu;
-            if (obj == null)
+            System.Action<FileEntity> setOwner = ownerMove.setFileOwner;
+            if (setOwner == null)
             {
-                System.Action<FileEntity> val = y =>
+                System.Action<FileEntity> newSetOwner = y =>
                 {
-                    y.OwnerId = etw.owner.Id;
+                    y.OwnerId = ownerMove.owner.Id;
                 };
-                obj = val;
-                etw.etu = val;
+                setOwner = newSetOwner;
+                ownerMove.setFileOwner = newSetOwner;
             }
 
-            list2.ForEach(obj);
-            versions.AddRange(list);
+            childVersions.ForEach(setOwner);
+            versions.AddRange(childVersions);
         }
     }
 
@@ -60,7 +59,7 @@ public sealed partial class DirectoryService : IDirectoryService
                 {
                     // HasFlag matches any directory whose flags include all bits of the requested
                     // type, not only exact equals.
-                    return ((System.Enum)x.Type).HasFlag(request.Type.Value);
+                    return x.Type.HasFlag(request.Type.Value);
                 }
             }
 
@@ -93,18 +92,18 @@ public sealed partial class DirectoryService : IDirectoryService
             List<long> myRolesId = currentUser.Roles?.Select((Role x) => x.Id).ToList() ?? new List<long>(0);
             foreach (ExternalLinkRulesModel rule in linkSettings.Rules)
             {
-                List<long> source = rule.Roles?.Select((CatalogValue x) => x.Id).ToList() ?? new List<long>(0);
-                List<ExternalLinkRuleDirectory> source2 = rule.ExternalLinkRuleDirectory ?? new List<ExternalLinkRuleDirectory>(0);
+                List<long> ruleRoles = rule.Roles?.Select((CatalogValue x) => x.Id).ToList() ?? new List<long>(0);
+                List<ExternalLinkRuleDirectory> ruleDirectories = rule.ExternalLinkRuleDirectory ?? new List<ExternalLinkRuleDirectory>(0);
                 // A rule with no roles never applies, because the join with the user's roles is
                 // then empty.
-                if (!myRolesId.Join(source, (long x) => x, (long y) => y, (long x, long y) => x)
+                if (!myRolesId.Join(ruleRoles, (long x) => x, (long y) => y, (long x, long y) => x)
                         .FastAny())
                 {
                     continue;
                 }
 
                 // An empty directory list in a rule means it applies to every folder kind.
-                if (source2.FastAny() && !source2.Contains(DirectoryService.MapDirectoryType(type)))
+                if (ruleDirectories.FastAny() && !ruleDirectories.Contains(DirectoryService.MapDirectoryType(type)))
                 {
                     continue;
                 }
