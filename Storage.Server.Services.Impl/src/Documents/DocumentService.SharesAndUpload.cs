@@ -81,7 +81,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			break;
 		}
 		}
-		List<UserActionData> list = new List<UserActionData>();
+		List<UserActionData> actions = new List<UserActionData>();
 		// For an entity type other than document or directory the dictionary stays null, and an
 		// empty list is saved.
 		if (dictionary != null)
@@ -90,7 +90,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			{
 				// The indexer throws KeyNotFoundException if the repository returned no row for an
 				// id.
-				UserActionData item = new UserActionData
+				UserActionData action = new UserActionData
 				{
 					UserId = user.Id,
 					Type = type,
@@ -106,7 +106,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 						Users = users
 					}
 				};
-				list.Add(item);
+				actions.Add(action);
 				// An entity with no parent, such as a root directory, gets only its own record.
 				// Otherwise a copy flagged IsAdditional is filed under the parent directory so it
 				// shows in that directory's history.
@@ -114,27 +114,27 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				{
 					continue;
 				}
-				UserActionData item2 = item.Clone();
-				item2.EntityType = EntityTypes.Directory;
-				item2.EntityId = parentId.Value;
-				item2.IsAdditional = true;
-				list.Add(item2);
+				UserActionData parentAction = action.Clone();
+				parentAction.EntityType = EntityTypes.Directory;
+				parentAction.EntityId = parentId.Value;
+				parentAction.IsAdditional = true;
+				actions.Add(parentAction);
 			}
 		}
-		_userActionService.Save(list);
+		_userActionService.Save(actions);
 	}
 
 	private List<long> GetAffectedUserIds(IEnumerable<long>? userIds, IEnumerable<long>? roleIds)
 	{
 		// Non-positive ids are dropped from both inputs and from the role members, and a user
 		// reached both directly and through a role appears once.
-		List<long> list = userIds?.Where((long x) => x > 0).ToList() ?? new List<long>();
-		List<long> list2 = roleIds?.Where((long x) => x > 0).Distinct().ToList();
-		if (list2.FastAny())
+		List<long> affectedUserIds = userIds?.Where((long x) => x > 0).ToList() ?? new List<long>();
+		List<long> positiveRoleIds = roleIds?.Where((long x) => x > 0).Distinct().ToList();
+		if (positiveRoleIds.FastAny())
 		{
-			list.AddRange(_roleRepository.GetUserIds(list2));
+			affectedUserIds.AddRange(_roleRepository.GetUserIds(positiveRoleIds));
 		}
-		return list.Where((long x) => x > 0).Distinct().ToList();
+		return affectedUserIds.Where((long x) => x > 0).Distinct().ToList();
 	}
 
 	/// <summary>
@@ -162,7 +162,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 			return;
 		}
 		// Ids with no matching user are dropped rather than failing the whole batch.
-		List<User> list = (from x in _userRepository.GetByIds(userIds.ToList())
+		List<User> users = (from x in _userRepository.GetByIds(userIds.ToList())
 			where x != null
 			select x).ToList();
 		// One correlation id is shared by every event of this call, so consumers can group the
@@ -171,22 +171,22 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		{
 			correlationId = CreateAccessChangeCorrelationId();
 		}
-		foreach (User item in list)
+		foreach (User user in users)
 		{
 			// HasRightsToDocuments returns the subset of ids the user can still create on. An
 			// event goes out only for documents the user lost that right to, so users who keep
 			// access get nothing.
-			HashSet<long> hashSet = HasRightsToDocuments(item, AccessType.Write, accessChangedDocumentIds).ToHashSet();
-			foreach (long item2 in accessChangedDocumentIds)
+			HashSet<long> writableDocumentIds = HasRightsToDocuments(user, AccessType.Write, accessChangedDocumentIds).ToHashSet();
+			foreach (long documentId in accessChangedDocumentIds)
 			{
-				if (hashSet.Contains(item2))
+				if (writableDocumentIds.Contains(documentId))
 				{
 					continue;
 				}
 				DocumentAccessChangedMessage message = new DocumentAccessChangedMessage
 				{
-					DocumentId = item2,
-					UserId = item.Id,
+					DocumentId = documentId,
+					UserId = user.Id,
 					ChangeType = changeType,
 					CorrelationId = correlationId
 				};
@@ -196,13 +196,13 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 				{
 					if (_logger.IsEnabled(LogLevel.Information))
 					{
-						_logger.LogInformation("Публикация события прерывания редакторской сессии. DocumentId={DocumentId}; UserId={UserId}; ChangeType={ChangeType}; CorrelationId={CorrelationId}", item2, item.Id, changeType, correlationId);
+						_logger.LogInformation("Публикация события прерывания редакторской сессии. DocumentId={DocumentId}; UserId={UserId}; ChangeType={ChangeType}; CorrelationId={CorrelationId}", documentId, user.Id, changeType, correlationId);
 					}
 					_singleRmqBus.Publish(message);
 				}
 				catch (Exception exception)
 				{
-					_logger.LogError(exception, "Ошибка публикации события прерывания редакторской сессии. DocumentId={DocumentId}; UserId={UserId}; ChangeType={ChangeType}; CorrelationId={CorrelationId}", item2, item.Id, changeType, correlationId);
+					_logger.LogError(exception, "Ошибка публикации события прерывания редакторской сессии. DocumentId={DocumentId}; UserId={UserId}; ChangeType={ChangeType}; CorrelationId={CorrelationId}", documentId, user.Id, changeType, correlationId);
 				}
 			}
 		}
