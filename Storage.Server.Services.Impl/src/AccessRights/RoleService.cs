@@ -170,19 +170,19 @@ public sealed class RoleService(
                         role.ViewAccessRoles = new List<RoleShortInfo>(0);
                         if (roleVisibilityDictionary.TryGetValue(
                                 role.Id,
-                                out List<long> value2))
+                                out List<long> viewerRoleIds))
                         {
-                            for (int i = 0; i < value2.Count; i++)
+                            for (int i = 0; i < viewerRoleIds.Count; i++)
                             {
-                                long num = value2[i];
+                                long viewerRoleId = viewerRoleIds[i];
                                 // Principals that are not in the snapshot are skipped, so
                                 // ViewAccessRoles holds only roles that exist.
-                                if (dictionary.TryGetValue(num, out var value3))
+                                if (dictionary.TryGetValue(viewerRoleId, out var viewerRole))
                                 {
                                     role.ViewAccessRoles.Add(new RoleShortInfo
                                     {
-                                        Id = value3.Id,
-                                        Name = value3.Name
+                                        Id = viewerRole.Id,
+                                        Name = viewerRole.Name
                                     });
                                 }
                             }
@@ -244,32 +244,32 @@ public sealed class RoleService(
     {
         ArgumentNullException.ThrowIfNull(user, nameof(user));
         long id = user.Id;
-        List<Role> list = new List<Role>();
-        List<Role> list2 = null;
+        List<Role> expandedRoles = new List<Role>();
+        List<Role> roles = null;
         if (!noCache)
         {
-            list2 = _rolesCache[id];
+            roles = _rolesCache[id];
         }
 
-        if (list2 == null)
+        if (roles == null)
         {
-            list2 = _roleRepository.GetByUser(user);
-            foreach (Role item in list2)
+            roles = _roleRepository.GetByUser(user);
+            foreach (Role assignedRole in roles)
             {
-                if (All.TryGetValue(item.Id, out var value))
+                if (All.TryGetValue(assignedRole.Id, out var value))
                 {
                     List<Role> all = value.GetAll();
-                    list.AddRange(all);
+                    expandedRoles.AddRange(all);
                 }
             }
 
             // Distinct works on Role references, which match here because every role comes from
             // the same snapshot.
-            list2 = list.Distinct().ToList();
-            _rolesCache[id] = list2;
+            roles = expandedRoles.Distinct().ToList();
+            _rolesCache[id] = roles;
         }
 
-        return list2;
+        return roles;
     }
 
     /// <inheritdoc />
@@ -427,23 +427,22 @@ public sealed class RoleService(
             return;
         }
 
-        List<long> list = new List<long>();
+        List<long> userIds = new List<long>();
         List<int> customerIds = new List<int>();
-        User[] array2 = array;
-        foreach (User user2 in array2)
+        foreach (User listedUser in array)
         {
-            list.Add(user2.Id);
-            if (!customerIds.Contains(user2.CustomerId))
+            userIds.Add(listedUser.Id);
+            if (!customerIds.Contains(listedUser.CustomerId))
             {
-                customerIds.Add(user2.CustomerId);
+                customerIds.Add(listedUser.CustomerId);
             }
         }
 
         List<Role> customerRoles = _roleRepository.GetByCustomer(customerIds, null, RoleType.Customer)
             .ToList();
-        List<RoleUserRelation> assignedRoleUsers = _roleRepository.GetRoleUserRelations(list).ToList();
+        List<RoleUserRelation> assignedRoleUsers = _roleRepository.GetRoleUserRelations(userIds).ToList();
         Dictionary<long, List<RoleUserRelation>> roleUserDictionary =
-            new Dictionary<long, List<RoleUserRelation>>(list.Count);
+            new Dictionary<long, List<RoleUserRelation>>(userIds.Count);
         // Used only as a set of distinct role ids, so Role rows are fetched once per role rather
         // than once per relation.
         Dictionary<long, long> rolesIdDictionary = new Dictionary<long, long>(100);
@@ -451,18 +450,18 @@ public sealed class RoleService(
         {
             foreach (RoleUserRelation assignedRoleUser in assignedRoleUsers)
             {
-                List<RoleUserRelation> list2;
+                List<RoleUserRelation> userRelations;
                 if (roleUserDictionary.TryGetValue(assignedRoleUser.UserId, out var value))
                 {
-                    list2 = value;
+                    userRelations = value;
                 }
                 else
                 {
-                    list2 = new List<RoleUserRelation>();
-                    roleUserDictionary.Add(assignedRoleUser.UserId, list2);
+                    userRelations = new List<RoleUserRelation>();
+                    roleUserDictionary.Add(assignedRoleUser.UserId, userRelations);
                 }
 
-                list2.Add(assignedRoleUser);
+                userRelations.Add(assignedRoleUser);
                 if (!rolesIdDictionary.ContainsKey(assignedRoleUser.RoleId))
                 {
                     rolesIdDictionary.Add(assignedRoleUser.RoleId, assignedRoleUser.RoleId);
@@ -473,24 +472,23 @@ public sealed class RoleService(
         List<long> assignedRoleIds = rolesIdDictionary.Keys.ToList();
         Dictionary<long, Role> assignedRoleDictionary =
             _roleRepository.Get(assignedRoleIds).ToDictionary((Role x) => x.Id);
-        User[] array3 = array;
-        foreach (User user3 in array3)
+        foreach (User listedUser in array)
         {
-            List<Role> list3 = new List<Role>();
-            List<RoleUserRelation> value2;
-            if (roleUserDictionary.TryGetValue(user3.Id, out value2))
+            List<Role> roles = new List<Role>();
+            List<RoleUserRelation> relations;
+            if (roleUserDictionary.TryGetValue(listedUser.Id, out relations))
             {
-                foreach (long item in value2.Select((RoleUserRelation x) => x.RoleId))
+                foreach (long roleId in relations.Select((RoleUserRelation x) => x.RoleId))
                 {
-                    if (assignedRoleDictionary.TryGetValue(item, out var value3))
+                    if (assignedRoleDictionary.TryGetValue(roleId, out var role))
                     {
-                        list3.Add(value3);
+                        roles.Add(role);
                     }
                 }
             }
 
-            list3.AddRange(customerRoles.Where((Role x) => x.CustomerId == user3.CustomerId));
-            user3.Roles = list3;
+            roles.AddRange(customerRoles.Where((Role x) => x.CustomerId == listedUser.CustomerId));
+            listedUser.Roles = roles;
         }
     }
 
@@ -615,16 +613,16 @@ public sealed class RoleService(
             role.ViewAccessRoles = new List<RoleShortInfo>(0);
             if (roleVisibilityDictionary.TryGetValue(
                     role.Id,
-                    out List<long> value2))
+                    out List<long> viewerRoleIds))
             {
-                foreach (long num in value2)
+                foreach (long viewerRoleId in viewerRoleIds)
                 {
-                    if (All.TryGetValue(num, out var value3))
+                    if (All.TryGetValue(viewerRoleId, out var viewerRole))
                     {
                         role.ViewAccessRoles.Add(new RoleShortInfo
                         {
-                            Id = value3.Id,
-                            Name = value3.Name
+                            Id = viewerRole.Id,
+                            Name = viewerRole.Name
                         });
                     }
                 }
@@ -658,17 +656,17 @@ public sealed class RoleService(
             return result;
         }
 
-        Dictionary<int, int> value = _customerRepository.UsersCount(misses).ToDictionary(
+        Dictionary<int, int> counts = _customerRepository.UsersCount(misses).ToDictionary(
             (CounterContainer<int> x) => x.Entity,
             (CounterContainer<int> y) => y.Count);
-        foreach (int item in misses)
+        foreach (int customerId in misses)
         {
-            value.TryGetValue(item, out var value2);
-            _customerUsersCountCache.SetValue(GetKey(item), new CounterContainer
+            counts.TryGetValue(customerId, out var usersCount);
+            _customerUsersCountCache.SetValue(GetKey(customerId), new CounterContainer
             {
-                Count = value2,
+                Count = usersCount,
             });
-            result[item] = value2;
+            result[customerId] = usersCount;
         }
 
         return result;
