@@ -1,32 +1,67 @@
-using System.Security.Claims;
-using System.Security.Principal;
-
-namespace Storage.Server.Controllers.Common;
-
-/// <summary>
-/// Класс-обертка над классом <see cref="ClaimsPrincipal">ClaimsPrincipal</see>.
-/// Класс предоставляет  возможность извлечь данные пользователя из <see cref="IIdentity" />
-/// </summary>
-public sealed class LocalClaimsPrincipal : ClaimsPrincipal, IIdentity
+namespace Storage.Server.Controllers.Common
 {
-  private readonly IIdentity _identity;
+    using System.Security.Claims;
+    using System.Security.Principal;
 
-  public LocalClaimsPrincipal(IIdentity identity) : base(identity)
-  {
-    _identity = identity;
-  }
+    /// <summary>
+    /// Локальный claims principal с привязкой к переданной identity.
+    /// </summary>
+    public sealed class LocalClaimsPrincipal : ClaimsPrincipal, IIdentity
+    {
+        /// <summary>
+        /// The identity passed in is kept so the IIdentity members of this principal can forward to
+        /// it directly.
+        /// </summary>
+        private readonly IIdentity _identity;
 
-  public string AuthenticationType => _identity.AuthenticationType;
+        /// <summary>
+        /// Инициализирует новый экземпляр класса <see cref="LocalClaimsPrincipal"/>.
+        /// </summary>
+        /// <param name="identity">Identity текущего principal.</param>
+        public LocalClaimsPrincipal(IIdentity identity)
+            : base(identity)
+        {
+            // A null identity is stored as given; only Name checks for null, so AuthenticationType
+            // and IsAuthenticated would throw.
+            _identity = identity;
+        }
 
-  public bool IsAuthenticated => _identity.IsAuthenticated;
+        /// <summary>
+        /// Тип аутентификации.
+        /// </summary>
+        public string AuthenticationType
+        {
+            get
+            {
+                return _identity.AuthenticationType;
+            }
+        }
 
-  /// <summary>
-  /// Hides ClaimsPrincipal.Name; this applies only when called through this type.
-  /// </summary>
-  public new string? Name => _identity?.Name;
+        /// <summary>
+        /// Признак аутентификации текущего пользователя.
+        /// </summary>
+        public bool IsAuthenticated
+        {
+            get
+            {
+                return _identity.IsAuthenticated;
+            }
+        }
 
-  /// <summary>
-  /// Исходный <see cref="IIdentity" />, переданный в конструктор.
-  /// </summary>
-  public IIdentity CurrentIdentity => _identity;
+        /// <summary>
+        /// Логин пользователя.
+        /// </summary>
+        public string Name
+        {
+            get
+            {
+                return _identity?.Name;
+            }
+        }
+
+        /// <summary>
+        /// Текущий идентификатор пользователя
+        /// </summary>
+        public IIdentity CurrentIdentity => _identity;
+    }
 }

@@ -1,13 +1,20 @@
-using Storage.Server.Contracts.Notifications;
-
-namespace Storage.Server.Controllers.Common;
-
-/// <summary>
-/// Target state for a notification; Id may be null.
-/// </summary>
-public class NotificationMark
+namespace Storage.Server.Controllers.Common
 {
-  public NotificationState State { get; set; }
+    using Storage.Server.Contracts.Notifications;
 
-  public long? Id { get; set; }
+    /// <summary>
+    /// Отметка уведомления.
+    /// </summary>
+    public class NotificationMark
+    {
+        /// <summary>
+        /// Состояение.
+        /// </summary>
+        public NotificationState State { get; set; }
+
+        /// <summary>
+        /// Идишник.
+        /// </summary>
+        public long? Id { get; set; }
+    }
 }

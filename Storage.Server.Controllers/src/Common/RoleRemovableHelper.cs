@@ -2,49 +2,42 @@ using System;
 using System.Linq;
 using Storage.Server.Contracts.Models;
 
-namespace Storage.Server.Controllers.Common;
-
-public static class RoleRemovableHelper
+namespace Storage.Server.Controllers.Common
 {
-  /// <summary>
-  /// Moderator roles are never removable. An Admin can remove any other role but not their own
-  /// Admin role; an AdminToPlace can remove anything except Admin, but not their own AdminToPlace
-  /// role. Everyone else can remove nothing.
-  /// </summary>
-  public static bool IsRemovable(this User user, Role role, bool isSelf)
-  {
-    ArgumentNullException.ThrowIfNull(role);
-    ArgumentNullException.ThrowIfNull(user);
-
-    if (role.Type == RoleType.Moderator)
+    /// <summary>
+    /// Decides whether a role may be taken away by the given user.
+    /// </summary>
+    public static class RoleRemovableHelper
     {
-      return false;
+        public static bool IsRemovable(this User user, Role role, bool isSelf)
+        {
+            _ = role ?? throw new ArgumentNullException(nameof(role));
+            _ = user ?? throw new ArgumentNullException(nameof(user));
+
+            // Default roles can never be removed.
+            if (role.Type == RoleType.Default)
+                return false;
+
+            var isSuperAdmin = user.Roles.Any(x => x.Type == RoleType.Superuser);
+            var isAdmin = user.Roles.Any(x => x.Type == RoleType.Admin);
+            // Admins may remove any role except their own Admin role; removing another user's
+            // Admin role is allowed.
+            if (isAdmin && role.Type == RoleType.Admin)
+                return !isSelf;
+
+            if (isAdmin)
+                return true;
+
+            // Superusers may remove Superuser roles except their own, and may remove any other
+            // non-Admin role. Users who are neither get false.
+            if (isSuperAdmin && role.Type == RoleType.Superuser)
+                return !isSelf;
+
+
+            if (isSuperAdmin && role.Type != RoleType.Admin)
+                return true;
+
+            return false;
+        }
     }
-
-    var toPlace = user.Roles.Any(x => x.Type == RoleType.AdminToPlace);
-
-    var admin = user.Roles.Any(x => x.Type == RoleType.Admin);
-
-    if (admin && role.Type == RoleType.Admin)
-    {
-      return !isSelf;
-    }
-
-    if (admin)
-    {
-      return true;
-    }
-
-    if (toPlace && role.Type == RoleType.AdminToPlace)
-    {
-      return !isSelf;
-    }
-
-    if (toPlace && role.Type != RoleType.Admin)
-    {
-      return true;
-    }
-
-    return false;
-  }
 }

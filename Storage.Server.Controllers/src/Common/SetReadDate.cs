@@ -1,12 +1,15 @@
-using System;
-
 namespace Storage.Server.Controllers.Common
 {
-  /// <summary>
-  /// Request body carrying a single read date.
-  /// </summary>
-  public class SetReadDate
-  {
-    public DateTime Date { get; set; }
-  }
+    using System;
+
+    /// <summary>
+    /// Определяет момент, до которого уведомления считаются прочитанными.
+    /// </summary>
+    public class SetReadDate
+    {
+        /// <summary>
+        /// Дата на которую нужно установить уведомления прочитанными.
+        /// </summary>
+        public DateTime Date { get; set; }
+    }
 }

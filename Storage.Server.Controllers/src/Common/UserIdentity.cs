@@ -1,86 +1,160 @@
-using System;
-using System.Security.Principal;
-using Storage.Server.Common.Consts;
-using Storage.Server.Common.Exceptions;
-using Storage.Server.Common.Extensions;
-using Storage.Server.Contracts.Models;
-using Storage.Server.Dal.Auth;
-using Storage.Server.Services.Impl.Auth;
-
 namespace Storage.Server.Controllers.Common
 {
-  /// <summary>
-  /// Identity for a request authenticated by an access token; the device is loaded on first access.
-  /// </summary>
-  public sealed class UserIdentity : IIdentity
-  {
-    private readonly IDeviceRepository _deviceRepository;
+    using System;
+    using System.Security.Principal;
 
-    private readonly string _authenticationType;
-
-    private readonly AccessToken _accessToken;
-    private User _user;
-    private Device _device;
-
-    public UserIdentity(AccessToken accessToken, User user, IDeviceRepository deviceRepository, ApiContext apiContext = null)
-    {
-      ArgumentNullException.ThrowIfNull(accessToken);
-
-      // Failing here stops a token whose user no longer exists from producing an identity.
-      if (user is null)
-      {
-        throw new ApiException(ApiStatusCode.NotAcceptable, $"Not found user for access token: {accessToken};ipAddress:{apiContext?.Ip}");
-      }
-
-      _authenticationType = "Jwt";
-      _accessToken = accessToken;
-      _user = user;
-      // The user and the API context are linked, and the context takes the token string.
-      _user.ApiContext = apiContext;
-      if (apiContext != null)
-      {
-        apiContext.Token = accessToken.Token;
-      }
-
-      _deviceRepository = deviceRepository;
-    }
-
-    public string AuthenticationType => _authenticationType;
+    using Storage.Server.Common.Consts;
+    using Storage.Server.Common.Exceptions;
+    using Storage.Server.Contracts.Models;
+    using Storage.Server.Dal.Auth;
 
     /// <summary>
-    /// Validity is checked against the current UTC time on every read, so an identity can become
-    /// unauthenticated during its lifetime.
+    /// Identity текущего пользователя на базе access token и данных пользователя.
     /// </summary>
-    public bool IsAuthenticated => _accessToken is not null && AccessTokenValidity.IsStatusAcceptable(_accessToken, DateTime.UtcNow);
-
-    public long UserId => _accessToken.UserId;
-
-    public string Name => User?.Name;
-
-    public User User => _user;
-    public Device Device
+    public sealed class UserIdentity : IIdentity
     {
-      get
-      {
-        if (_device == null &&
-            _accessToken?.DeviceId != null)
+        private readonly IDeviceRepository _deviceRepository;
+        private readonly string _authenticationType;
+        private readonly AccessToken _accessToken;
+
+        private User _user;
+        private Device _device;
+
+        /// <summary>
+        /// Инициализирует новый экземпляр класса <see cref="UserIdentity"/>.
+        /// </summary>
+        /// <param name="accessToken">Access token пользователя.</param>
+        /// <param name="user">Данные пользователя.</param>
+        /// <param name="deviceRepository">Репозиторий устройств.</param>
+        /// <param name="apiContext">Контекст API-запроса.</param>
+        public UserIdentity(AccessToken accessToken, User user, IDeviceRepository deviceRepository, ApiContext apiContext = null)
         {
-          // Repository lookup runs only once, and only when the token names a device.
-          _device = _deviceRepository.GetById(_accessToken.DeviceId.Value);
+            // A missing user becomes an Unauthorized ApiException that includes the token and IP
+            // in its message.
+            _ = accessToken ?? throw new ArgumentNullException(nameof(accessToken));
+
+            if (user == null)
+            {
+                var error = ApiStatusCode.Unauthorized;
+                throw new ApiException(error, $"Not found user for access token: {accessToken};ipAddress:{apiContext?.Ip}");
+            }
+
+            _authenticationType = "Jwt";
+            _accessToken = accessToken;
+
+            _user = user;
+            // The request context is attached to the user, and it gets the raw token string.
+            _user.ApiContext = apiContext;
+            if (apiContext != null)
+            {
+                apiContext.Token = accessToken.Token;
+            }
+
+            _deviceRepository = deviceRepository;
         }
 
-        return _device;
-      }
+        public string AuthenticationType
+        {
+            get
+            {
+                return _authenticationType;
+            }
+        }
+
+        /// <summary>
+        /// Признак того, что identity аутентифицирован.
+        /// </summary>
+        public bool IsAuthenticated
+        {
+            get
+            {
+                if (_accessToken == null)
+                {
+                    return false;
+                }
+
+                // Only tokens with Active status count as authenticated.
+                return _accessToken.Status == AccessTokenStatus.Active;
+            }
+        }
+
+        /// <summary>
+        /// Системный идентификатор пользователя
+        /// </summary>
+        public long UserId
+        {
+            get
+            {
+                return _accessToken.UserId;
+            }
+        }
+
+        /// <summary>
+        /// Логин пользователя.
+        /// </summary>
+        public string Name
+        {
+            get
+            {
+                return User?.Name;
+            }
+        }
+
+        /// <summary>
+        /// Данные пользователя.
+        /// </summary>
+        public User User
+        {
+            get
+            {
+                return _user;
+            }
+        }
+
+        /// <summary>
+        /// Данные устройства пользователя.
+        /// </summary>
+        public Device Device
+        {
+            get
+            {
+                // The device is loaded once, on first access, and only when the token carries a
+                // device id; the result is cached afterwards.
+                if (_device == null && _accessToken?.DeviceId != null)
+                {
+                    _device = _deviceRepository.GetById(_accessToken.DeviceId.Value);
+                }
+
+                return _device;
+            }
+        }
+
+        /// <summary>
+        /// Системный идентификатор устройства пользователя
+        /// </summary>
+        public long? DeviceId
+        {
+            get
+            {
+                // Returns the token's device id without loading the device from the repository.
+                if (_device == null && _accessToken?.DeviceId != null)
+                {
+                    return _accessToken?.DeviceId;
+                }
+
+                return _device?.Id;
+            }
+        }
+
+        /// <summary>
+        /// Access token текущей сессии.
+        /// </summary>
+        public AccessToken AccessToken
+        {
+            get
+            {
+                return _accessToken;
+            }
+        }
     }
-
-    /// <summary>
-    /// Reading this does not load the device; it falls back to the token's device id.
-    /// </summary>
-    public long? DeviceId => _device?.Id ??
-                             (_accessToken?.DeviceId is null
-                              ? null
-                              : _accessToken.DeviceId);
-
-    public AccessToken AccessToken => _accessToken;
-  }
 }

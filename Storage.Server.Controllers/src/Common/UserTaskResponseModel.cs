@@ -1,10 +1,12 @@
-namespace Storage.Server.Controllers.Common
+namespace Storage.Server.Controllers.Common;
+
+/// <summary>
+/// Идентификатор созданной долгой задачи.
+/// </summary>
+public sealed class UserTaskResponseModel
 {
-  /// <summary>
-  /// Returns the id of a queued user task.
-  /// </summary>
-  public sealed class UserTaskResponseModel
-  {
+    /// <summary>
+    /// Идентификатор созданной пользовательской задачи.
+    /// </summary>
     public long TaskId { get; set; }
-  }
 }
