@@ -1,354 +1,296 @@
+using System;
+using System.Linq;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Storage.Server.Common.Consts;
-using Storage.Server.Common.Exceptions;
-using Storage.Server.Contracts;
-using Storage.Server.Contracts.Entities;
-using Storage.Server.Contracts.Messages;
 using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Controllers.Helpers;
 using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Models.Links;
 using Storage.Server.Controllers.Services;
-using Storage.Server.Dal.Auth;
-using Storage.Server.Dal.Files;
 using Storage.Server.Services;
+using Storage.Server.Contracts;
+using Storage.Server.Contracts.Entities;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 using Storage.Server.Services.AccessRights;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Documents.Entities;
+using Storage.Server.Dal.Auth;
+using Storage.Server.Dal.Files;
 
-namespace Storage.Server.Controllers.Controllers;
-
-/// <summary>
-/// Endpoints for shared links. Anonymous actions read the current user, who may be null; the
-/// authorized ones assume a signed-in user.
-/// </summary>
-[Route("api/v1/[controller]")]
-public class LinkController(
-    IDirectoryService directoryService,
-    ILinkService linkService,
-    IUserRepository userRepository,
-    ILinkItemRepository linkItemRepository,
-    ILocalLinkService localLinkService,
-    ISharedLinkAccessService sharedLinkAccessService,
-    IShortLinkService shortLinkService)
-    : BaseController2
+namespace Storage.Server.Controllers.Controllers
 {
-    private readonly IDirectoryService _directoryService = directoryService;
-    private readonly ILinkService _linkService = linkService;
-    private readonly IUserRepository _userRepository = userRepository;
-    private readonly ILinkItemRepository _linkItemRepository = linkItemRepository;
-    private readonly ILocalLinkService _localLinkService = localLinkService;
-    private readonly ISharedLinkAccessService _sharedLinkAccessService = sharedLinkAccessService;
-    private readonly IShortLinkService _shortLinkService = shortLinkService;
-
-    [Authorize]
-    [HttpDelete]
-    [Route("")]
-    public IActionResult Delete(string uid)
+    [Route("api/v1/[controller]")]
+    public class LinkController : BaseController2
     {
-        _linkService.Delete(uid, CurrentUser);
-        return Ok();
-    }
+        private readonly IDirectoryService _directoryService;
 
-    [HttpGet]
-    [Route("Generate")]
-    public IActionResult GenerateLink([FromQuery] GenerateLinkRequest request)
-    {
-        LinkDataModel generatedLink = _localLinkService.GenerateLink(request, CurrentUser);
-        return Ok(generatedLink);
-    }
+        private readonly ILinkService _linkService;
+        private readonly IUserRepository _userRepository;
+        private readonly ILinkItemRepository _linkItemRepository;
 
-    [AllowAnonymous]
-    [HttpGet]
-    [Route("CheckRights")]
-    public IActionResult CheckRights([FromQuery] string uid)
-    {
-        var user = CurrentUser;
-        LinkItem linkItem = _linkService.GetLink(uid);
-        // An unknown uid gives 404, with an empty body when uid is null.
-        if (linkItem == null) return NotFound(uid ?? "");
-        //visitor
-        if (linkItem.LifeTime == LinkLifeTimeType.Visitor) return Ok(true);
-        //entity
-        if (user is null) throw new ApiException(ApiStatusCode.Unauthorized, "Access denied to internal link " + uid);
-        // Entity links need a signed-in user and a per-type rights check; any failure comes back
-        // as an exception rather than false.
-        _localLinkService.CheckLinkRightsByType(uid, user, linkItem);
-        return Ok(true);
-    }
+        private readonly ILocalLinkService _localLinkService;
+        private readonly ISharedLinkAccessService _sharedLinkAccessService;
+        private readonly IShortLinkService _shortLinkService;
 
-    [AllowAnonymous]
-    [HttpGet]
-    [Route("")]
-    public IActionResult GetLink([FromQuery] GetLinkRequest request)
-    {
-        ArgumentNullException.ThrowIfNull(request);
-        return GetLinkInternal(request);
-    }
-
-    [AllowAnonymous]
-    [HttpGet]
-    [Route("ds")]
-    public IActionResult GetLinkDs([FromQuery] GetLinkRequest request)
-    {
-        return GetLinkInternal(request, true);
-    }
-
-    /// <summary>
-    /// Serves only one kind of link per call: DS links through "ds" and all others through the
-    /// plain route. A link of the other kind gives 400 before any access checks run.
-    /// </summary>
-    private IActionResult GetLinkInternal(GetLinkRequest request, bool isDs = false) // Only ds or only not ds
-    {
-        // check user
-        var user = CurrentUser;
-
-        // The scope comes from the raw uid. A missing scope or a scope without a link both give
-        // 404.
-        SharedLinkAccessScope accessScope = _sharedLinkAccessService.ResolveAccessScope(request.Uid);
-        var link = accessScope?.Link;
-        if (link is null) return NotFound("Link not found");
-
-        // check fixed guards
-        if (link.LifeTime == LinkLifeTimeType.Ds)
+        public LinkController(IDirectoryService directoryService, ILinkService linkService,
+            IUserRepository userRepository, ILinkItemRepository linkItemRepository, ILocalLinkService localLinkService,
+            ISharedLinkAccessService sharedLinkAccessService,
+            IShortLinkService shortLinkService)
         {
-            if (!isDs) throw new ApiException(ApiStatusCode.BadRequest, $"Can not call LinkId={link.Id} is DS {link.LifeTime}");
-        }
-        else
-        {
-            if (isDs) throw new ApiException(ApiStatusCode.BadRequest, $"Can not call LinkId={link.Id} is not DS {link.LifeTime}");
+            _directoryService = directoryService;
+            _linkService = linkService;
+            _userRepository = userRepository;
+            _linkItemRepository = linkItemRepository;
+            _localLinkService = localLinkService;
+            _sharedLinkAccessService = sharedLinkAccessService;
+            _shortLinkService = shortLinkService;
         }
 
-        //visitor or entity using cookies
-        HttpContext.Request.Cookies.TryGetValue(TokenResponseExtension.UtmHash, out var cookieValue);
-        // Both visitor and entity links are validated against the UtmHash cookie. A missing cookie
-        // is passed on as null.
-        SharedLinkAccessValidationResult validationResult = _sharedLinkAccessService.ResolveValidatedScope(new SharedLinkAccessValidationRequest
+        [Authorize]
+        [HttpDelete]
+        [Route("")]
+        public IActionResult Delete(string uid)
         {
-            AccessScope = accessScope,
-            CookieValue = cookieValue,
-            EntityType = link.EntityType,
-            EntityId = link.EntityId
-        });
-        if (!validationResult.IsValidated)
-        {
-            // A 406 with a boxed true tells the client to prompt for access instead of failing
-            // outright.
-            return StatusCode(StatusCodes.Status406NotAcceptable, new Boxed<bool>(true)); //prompt v.2
-        }
-        SharedLinkAccessScope validatedScope = validationResult.ValidatedScope;
-
-        // The lifetime check runs on the validated link, after cookie validation and before the
-        // entity scope check.
-        _localLinkService.CheckLinkLifetime(HttpContext, request, user, validatedScope.Link);
-
-        // Even with a validated scope, the link's own entity must lie inside it. Otherwise the
-        // client gets the same prompt response.
-        if (!_sharedLinkAccessService.IsEntityInsideScope(validatedScope, link.EntityType, link.EntityId))
-        {
-            return StatusCode(StatusCodes.Status406NotAcceptable, new Boxed<bool>(true));
+            _linkService.Delete(uid, CurrentUser);
+            return Ok();
         }
 
-        // The owner may be null. Only the Authorization branch rejects a missing owner; the share
-        // branches receive it as is.
-        var userOwner = _userRepository.Get(link.UserId);
-
-        //call by entity
-        switch (link.EntityType)
+        [HttpGet]
+        [Route("Generate")]
+        public IActionResult GenerateLink([FromQuery] GenerateLinkRequest request)
         {
-            case EntityTypes.Authorization:
-                if (userOwner == null)
-                {
-                    throw new ApiException(ApiStatusCode.BadRequest, $"User not found {link.UserId}");
-                }
-                return _localLinkService.GetAuthRedirectAndAddCookies(HttpContext, request, link, userOwner);
-            case EntityTypes.Files:
+            var model = _localLinkService.GenerateLink(request, CurrentUser);
+            return Ok(model);
+        }
+
+        [AllowAnonymous]
+        [HttpGet]
+        [Route("CheckRights")]
+        public IActionResult CheckRights([FromQuery] string uid)
+        {
+            var user = CurrentUser;
+
+            var link = _linkService.GetLink(uid);
+            if (link == null) return NotFound(uid ?? "");
+            if (link.LifeTime == LinkLifeTimeType.RevocationKey) return Ok(true);
+            if (user == null)
+                throw new ApiException(ApiStatusCode.ApiNotAuthorized, $"Access denied to internal link {uid}");
+
+            _localLinkService.CheckLinkRightsByType(uid, user, link);
+
+            return Ok(true);
+        }
+
+        [AllowAnonymous]
+        [HttpGet]
+        [Route("")]
+        public IActionResult GetLink([FromQuery] Storage.Server.Controllers.Models.Links.GetLinkRequest request)
+        {
+            ArgumentNullException.ThrowIfNull(request);
+            return GetLinkInternal(request);
+        }
+
+        [AllowAnonymous]
+        [HttpGet]
+        [Route("ds")]
+        public IActionResult GetLinkDs([FromQuery] Storage.Server.Controllers.Models.Links.GetLinkRequest request)
+        {
+            return GetLinkInternal(request, true);
+        }
+
+        private IActionResult GetLinkInternal(Storage.Server.Controllers.Models.Links.GetLinkRequest request, bool isDs = false)
+        {
+            var user = CurrentUser;
+            var accessScope = _sharedLinkAccessService.ResolveAccessScope(request.Uid);
+            var link = accessScope?.Link;
+            if (link == null) return NotFound("Link not found");
+            if (link.LifeTime == LinkLifeTimeType.DsSingleCall)
             {
-                // Passing RequestAborted lets the stream stop when the client disconnects.
-                FileStreamResultLocal result = _localLinkService.GetFileStreamResult(link, Request.HttpContext.RequestAborted, request.Download);
+                if (!isDs)
+                    throw new ApiException(ApiStatusCode.BadRequest,
+                        $"Can not call LinkId={link.Id} is DS {link.LifeTime}");
+            }
+            else
+            {
+                // A Day link is the document server's too: LinkService.GetMapLink sends it to /ds.
+                if (isDs && link.LifeTime != LinkLifeTimeType.Day)
+                    throw new ApiException(ApiStatusCode.BadRequest,
+                        $"Can not call LinkId={link.Id} is not DS {link.LifeTime}");
+            }
 
-                // The secure policy is added before the null check, so it is set even when the
-                // file is missing and the request ends in 404.
-                AddSecurePolicy();
+            Request.Cookies.TryGetValue(TokenResponseExtension.UtmHash, out var cookieValue);
+            var accessRequest = new SharedLinkAccessValidationRequest
+            {
+                AccessScope = accessScope,
+                CookieValue = cookieValue,
+                EntityType = link.EntityType,
+                EntityId = link.EntityId
+            };
+            var accessResult = _sharedLinkAccessService.ResolveValidatedScope(accessRequest);
+            if (!accessResult.IsValidated)
+                return StatusCode(406, new ApiResult<bool>(true));
+            var validatedAccessScope = accessResult.ValidatedScope;
+                
+            _localLinkService.CheckLinkLifetime(HttpContext, request, user, validatedAccessScope.Link);
+            if (!_sharedLinkAccessService.IsEntityInsideScope(validatedAccessScope, link.EntityType, link.EntityId))
+                return StatusCode(406, new ApiResult<bool>(true));
+            
+            var owner = _userRepository.Get(link.UserId);
 
-                    if (result is not null)
+            switch (link.EntityType)
+            {
+                case EntityTypes.AuthorizeLink:
+
+                    if (owner == null) throw new ApiException(ApiStatusCode.BadRequest,  $"User not found {link.UserId}");
+
+                    return _localLinkService.GetAuthRedirectAndAddCookies(HttpContext, request, link, owner);
+                case EntityTypes.File:
+                    var fileStream = _localLinkService.GetFileStreamResult(link, Request.HttpContext.RequestAborted, request.Download);
+                    AddSecurePolicy();
+                    if (fileStream != null)
                     {
-                        // The last access date is updated only when content is actually returned.
                         _linkService.UpdateLastAccessDate(link.Id);
-                        return result;
+                        return fileStream;
                     }
-                }
-                break;
-            case EntityTypes.Email:
-            {
-                AddSecurePolicy();
-                // The user is passed by ref, so this call may replace the current user for the
-                // rest of the request.
-                FileStreamResultLocal data = _localLinkService.GetEmailAttachmentFileResult(request, ref user, link);
-                if (data is not null)
-                {
+
+                    break;
+                case EntityTypes.EmailAttachment:
+                    AddSecurePolicy();
+                    var emailAttachmentFileStream = _localLinkService.GetEmailAttachmentFileResult(request, ref user, link);
+                    if (emailAttachmentFileStream != null)
+                    {
+                        _linkService.UpdateLastAccessDate(link.Id);
+                        return emailAttachmentFileStream;
+                    }
+
+                    break;
+                case EntityTypes.ProjectAttachment:
+                    AddSecurePolicy();
+                    var attachmentStream = _localLinkService.GetProjectAttachmentStream(link, user, true);
+                    if (attachmentStream != null)
+                    {
+                        _linkService.UpdateLastAccessDate(link.Id);
+                        return attachmentStream;
+                    }
+                    break;
+                case EntityTypes.ShortLink:
+                case EntityTypes.Document:
+                    AddSecurePolicy();
+                    return _localLinkService.GetDocumentFileStreamResult(HttpContext, request, user, link);
+                case EntityTypes.Directory:
+                    var directory = _directoryService.GetDirectory(link.EntityId);
+                    if (directory == null) return NotFound($"Directory not found {link.EntityId}");
+
+                    var result = _directoryService.GetDirectoryTree(new DocumentDirectoryRequest()
+                    {
+                        Id = link.EntityId,
+                        AccessByLink = validatedAccessScope.Link
+                    });
+
                     _linkService.UpdateLastAccessDate(link.Id);
-                    return data;
-                }
-                break;
+
+                    return Ok(result);
+                case EntityTypes.EmailMessage:
+                    var msg = _localLinkService.ShareEntity(HttpContext, owner, user, link);
+                    return Ok(msg);
+                case EntityTypes.Project:
+                    var project = _localLinkService.ShareProject(HttpContext, owner, user, link);
+                    return Ok(project);
+                default:
+                    return NotFound("Link not found");
             }
-            case EntityTypes.Project:
+
+            return NotFound("Link not found");
+        }
+
+        [AllowAnonymous]
+        [HttpGet]
+        [Route("Info")]
+        public IActionResult Info([FromQuery] GetLinkInfoRequest request)
+        {
+            ArgumentNullException.ThrowIfNull(request);
+            
+            if (request.Uid == null) return BadRequest("uid or id is not filled");
+
+            var user = CurrentUser;
+            var accessScope = _sharedLinkAccessService.ResolveAccessScope(request.Uid);
+            var link = accessScope == null ? null : _linkService.GetLink(accessScope.NormalizedUid, user, true);
+            if (link == null)
             {
-                AddSecurePolicy();
-
-                var result = _localLinkService.GetProjectAttachmentStream(link, user);
-                if (result is not null)
-                {
-                    _linkService.UpdateLastAccessDate(link.Id);
-                    return result;
-                }
-
-                break;
+                return NotFound("Link not found");
             }
-            case EntityTypes.DocumentFile:
-            case EntityTypes.DocumentVersion:
-                AddSecurePolicy();
-                // Document files and versions return whatever the service gives, without a null
-                // check or an access-date update.
-                return _localLinkService.GetDocumentFileStreamResult(HttpContext, request, user, link);
-            case EntityTypes.DocumentDirectory:
+
+            if ((link.LifeTime == LinkLifeTimeType.AuthDownload && user == null))
+                throw new ApiException(ApiStatusCode.NotAcceptable, "Access denied to internal link");
+
+            Request.Cookies.TryGetValue(TokenResponseExtension.UtmHash, out var cookieValue);
+            var accessResult = _sharedLinkAccessService.ResolveValidatedScope(new SharedLinkAccessValidationRequest
             {
-                var directory = _directoryService.GetDirectory(link.EntityId);
-                if (directory == null)
-                {
-                    return NotFound($"Directory not found {link.EntityId}");
-                }
+                AccessScope = accessScope,
+                CookieValue = cookieValue,
+                EntityType = link.EntityType,
+                EntityId = link.EntityId
+            });
+            if (!accessResult.IsValidated)
+                return StatusCode(406, new ApiResult<bool>(true));
+            var validatedAccessScope = accessResult.ValidatedScope;
+            
+            if (!_sharedLinkAccessService.IsEntityInsideScope(validatedAccessScope, link.EntityType, link.EntityId))
+                return StatusCode(406, new ApiResult<bool>(true));
 
-                List<DocumentDirectoryDataModel> result = _directoryService.GetDirectoryTree(new DocumentDirectoryRequest
-                {
-                    Id = link.EntityId,
-                    AccessByLink = validatedScope.Link,
-                });
-                _linkService.UpdateLastAccessDate(link.Id);
-                return Ok(result);
-            }
-            case EntityTypes.Responsibles:
-            {
-                ShareEntityRequest result = _localLinkService.ShareEntity(HttpContext, userOwner, user, link);
-                return Ok(result);
-            }
-            case EntityTypes.ProjectShare:
-            {
-                var ds = _localLinkService.ShareProject(HttpContext, userOwner, user, link);
-                return Ok(ds);
-            }
+            var result = _localLinkService.GetInfoResponseByLinkEntityType(request, link, user);
+            return Ok(result);
         }
 
-        //response not created
-        return NotFound("Link not found");        
-    }
 
-    [AllowAnonymous]
-    [HttpGet]
-    [Route("Info")]
-    public IActionResult Info([FromQuery] GetLinkInfoRequest request)
-    {
-        ArgumentNullException.ThrowIfNull(request);
-        // The uid is required; a null uid gives 400 before any lookup.
-        if (request.Uid == null) return BadRequest("uid or id is not filled");
-        //check user
-        var user = CurrentUser;
-        SharedLinkAccessScope accessScope = _sharedLinkAccessService.ResolveAccessScope(request.Uid);
-        // The link is read again through the normalized uid with the current user, not taken from
-        // the scope.
-        LinkItem link = accessScope is null ? null : _linkService.GetLink(accessScope.NormalizedUid, user, true);
-        if (link is null) return NotFound("Link not found");
-
-        // check access link
-        if (link.LifeTime == LinkLifeTimeType.Entity && user == null)
+        [Authorize]
+        [HttpGet]
+        [Route("All")]
+        public IActionResult GetAll([FromQuery] GetAllLinksRequest request)
         {
-            throw new ApiException(ApiStatusCode.NotAcceptable, "Access denied to internal link");
+            ArgumentNullException.ThrowIfNull(request);
+
+            var links = _linkItemRepository.GetLinks(CurrentUser.Id, request.Type).Skip(request.Offset ?? 0)
+                .Take(request.Count ?? 30).ToList();
+
+            _shortLinkService.PopulateAliases(links);
+
+            return Ok(links);
         }
 
-        //visitor or entity using cookies
-        HttpContext.Request.Cookies.TryGetValue(TokenResponseExtension.UtmHash, out var cookieValue);
-        SharedLinkAccessValidationResult validationResult = _sharedLinkAccessService.ResolveValidatedScope(new SharedLinkAccessValidationRequest
-        {
-            AccessScope = accessScope,
-            CookieValue = cookieValue,
-            EntityType = link.EntityType,
-            EntityId = link.EntityId
-        });
-        if (!validationResult.IsValidated)
-        {
-            return StatusCode(StatusCodes.Status406NotAcceptable, new Boxed<bool>(true)); //prompt v.2
-        }
-        SharedLinkAccessScope validatedScope = validationResult.ValidatedScope;
 
-        if (!_sharedLinkAccessService.IsEntityInsideScope(validatedScope, link.EntityType, link.EntityId))
+        /// <summary>
+        /// Редактирует ссылку
+        /// </summary>
+        [Authorize]
+        [HttpPut]
+        [Route("Edit")]
+        public IActionResult Edit([FromBody] EditLinkRequest request)
         {
-            return StatusCode(StatusCodes.Status406NotAcceptable, new Boxed<bool>(true));
+            if (request == null)
+                return BadRequest();
+
+            var link = _localLinkService.EditLink(request, CurrentUser);
+            return Ok(link);
         }
 
-        // The client IP is optional; a null API context passes null.
-        var result = _localLinkService.GetInfoResponseByLinkEntityType(request, link, user, Request.GetApiContext()?.Ip);
-        return Ok(result);
-    }
-
-    /// <summary>
-    /// Get all links
-    /// </summary>
-    [Authorize]
-    [HttpGet]
-    [Route("All")]
-    public IActionResult GetAll([FromQuery] GetAllLinksRequest request)
-    {
-        ArgumentNullException.ThrowIfNull(request);
-        // Paging happens after GetLinks returns, so the whole list is loaded first. The defaults
-        // are offset 0 and 30 items.
-        List<LinkItem> result = _linkItemRepository
-            .GetLinks(CurrentUser.Id, request.Type)
-            .Skip(request.Offset ?? 0)
-            .Take(request.Count ?? 30)
-            .ToList();
-        // Aliases are filled in on the page only, after paging.
-        _shortLinkService.PopulateAliases(result);
-        return Ok(result);
-    }
-
-    /// <summary>
-    /// Edit access level & date life time of generated link
-    /// </summary>
-    [Authorize]
-    [HttpPut]
-    [Route("Edit")]
-    public IActionResult Edit([FromBody] EditLinkRequest request)
-    {
-        if (request == null)
+        /// <summary>
+        /// Получает список ссылок по массиву идентификаторов
+        /// </summary>
+        [Authorize]
+        [HttpPost]
+        [Route("GetByIds")]
+        public IActionResult GetByIds([FromBody] GetLinksListRequest request)
         {
-            return BadRequest();
+            if (request?.Ids == null)
+                return BadRequest();
+
+            if (!request.EntityType.HasValue)
+                return BadRequest("request.EntityType can not be empty");
+
+            var links = _localLinkService.GetLinksByIds(request, CurrentUser);
+            return Ok(links);
         }
-
-        LinkItem result = _localLinkService.EditLink(request, CurrentUser);
-        return Ok(result);
-    }
-
-    /// <summary>
-    /// Get links by ids (do not required uid)
-    /// </summary>
-    [Authorize]
-    [HttpPost]
-    [Route("GetByIds")]
-    public IActionResult GetByIds([FromBody] GetLinksListRequest request)
-    {
-        // Ids and EntityType must both be present; only a missing EntityType gives a message.
-        if (request?.Ids == null)
-        {
-            return BadRequest();
-        }
-
-        if (!request.EntityType.HasValue)
-        {
-            return BadRequest("request.EntityType can not be empty");
-        }
-
-        List<LinkItem> result = _localLinkService.GetLinksByIds(request, CurrentUser);
-        return Ok(result);
     }
 }

@@ -1,13 +1,25 @@
 namespace Storage.Server.Controllers.Controllers.Entities
 {
-  /// <summary>
-  /// Which user fields an existence check compares against.
-  /// </summary>
-  public enum ExistField
-  {
-    Login,
-    Email,
-    Phone,
-    LoginAndEmail
-  }
+    /// <summary>
+    /// Представляет поле, по которому выполняется проверка уникальности пользователя.
+    /// </summary>
+    public enum ExistField
+    {
+        /// <summary>
+        /// Логин пользователя.
+        /// </summary>
+        Login,
+        /// <summary>
+        /// Email пользователя.
+        /// </summary>
+        Email,
+        /// <summary>
+        /// Номер телефона пользователя.
+        /// </summary>
+        Phone,
+        /// <summary>
+        /// Одновременно логин и email пользователя.
+        /// </summary>
+        LoginAndEmail,
+    }
 }

@@ -1,11 +1,17 @@
 namespace Storage.Server.Controllers.Controllers.Payments.Entities
 {
-  /// <summary>
-  /// Whether a user's tariff is switched on.
-  /// </summary>
-  public enum UserTariffStatus
-  {
-    Disabled,
-    Enabled
-  }
+    /// <summary>
+    /// Указывает статус тарифа пользователя.
+    /// </summary>
+    public enum UserTariffStatus
+    {
+        /// <summary>
+        /// Тариф отключен.
+        /// </summary>
+        Disabled,
+        /// <summary>
+        /// Тариф включен.
+        /// </summary>
+        Enabled,
+    }
 }
