@@ -1,12 +1,10 @@
-using Microsoft.AspNetCore.Mvc.Filters;
+namespace Storage.Server.Controllers.Filters;
 
-namespace Storage.Server.Controllers.Filters
+/// <summary>
+/// Контракт расчёта effective-прав текущего ApiContext.
+/// </summary>
+public interface IResolvedPermissionResolver
 {
-  /// <summary>
-  /// Резолвит <see cref="ResolvedPermissionResult"/> для одного action за вызов.
-  /// </summary>
-  public interface IResolvedPermissionResolver
-  {
-    ResolvedPermissionResult Resolve(ActionExecutingContext context);
-  }
+    /// <summary>Рассчитать effective-права для контроллера текущего запроса.</summary>
+    ResolvedPermissionResult Resolve(Microsoft.AspNetCore.Mvc.Filters.ActionExecutingContext context);
 }
