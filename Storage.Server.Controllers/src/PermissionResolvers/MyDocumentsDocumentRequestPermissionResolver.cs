@@ -1,83 +1,109 @@
 using Microsoft.AspNetCore.Mvc.Filters;
+using System.Security.Claims;
+using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Controllers.Entities;
 using Storage.Server.Controllers.Filters;
 using Storage.Server.Controllers.Models.Documents;
 using Storage.Server.Controllers.Services.Impl;
 using Storage.Server.Dal.Files;
+using Storage.Server.Dal.Files.Entities;
+using Storage.Server.Services.Customers;
 using Storage.Server.Services.Documents;
+using Storage.Server.Services.Documents.Entities;
+using Storage.Server.Services.Files.Entities;
 
 namespace Storage.Server.Controllers.PermissionResolvers;
 
 /// <summary>
-/// Permission resolver for document request models.
+/// Picks the directory, document and file ids to check from the request body type.
 /// </summary>
-public sealed class MyDocumentsDocumentRequestPermissionResolver(
-    IDirectoryService directoryService,
-    IDocumentRepository documentRepository) : IResolvedPermissionResolver
+public sealed class MyDocumentsDocumentRequestPermissionResolver : IResolvedPermissionResolver
 {
-    private readonly IDirectoryService _directoryService = directoryService;
-    private readonly IDocumentRepository _documentRepository = documentRepository;
+    private readonly IDirectoryService _directoryService;
+    private readonly IDocumentRepository _documentRepository;
 
-    /// <inheritdoc />
+    public MyDocumentsDocumentRequestPermissionResolver(
+        IDirectoryService directoryService,
+        IDocumentRepository documentRepository)
+    {
+        _directoryService = directoryService;
+        _documentRepository = documentRepository;
+    }
+
     public ResolvedPermissionResult Resolve(ActionExecutingContext context)
     {
-        // No "request" argument, or a null one, needs nothing from this resolver.
-        if (!context.ActionArguments.TryGetValue("request", out var requestObj) || requestObj is null)
+        object request;
+        if (!context.ActionArguments.TryGetValue("request", out request!) || request == null)
         {
             return ResolvedPermissionResult.NoOp();
         }
 
-        // Unlike the directory resolver, ids in mass and copy requests are treated as documents
-        // here, with the target directory checked separately.
-        return requestObj switch
+        object obj = request;
+
+        switch (obj)
         {
-            DocumentRequestModel document => MyDocumentsResolverHelper.ResolveDocuments(
-                context,
-                _documentRepository,
-                _directoryService,
-                document.Ids),
-            MassOperationRequest mass => MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
-                context,
-                _directoryService,
-                _documentRepository,
-                [mass.ToDirectoryId ?? 0],
-                mass.Ids),
-            DocumentCopyRequestModel copy => MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
-                context,
-                _directoryService,
-                _documentRepository,
-                [copy.ToDirectoryId ?? 0],
-                copy.Ids),
-            MassOperationRequest[] massOperations => MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
-                context,
-                _directoryService,
-                _documentRepository,
-                massOperations
-                    .Where(x => x is not null)
-                    .Select(x => x.ToDirectoryId ?? 0),
-                massOperations
-                    .Where(x => x is not null)
-                    .SelectMany(x => x.Ids ?? [])),
-            DocumentDeleteVersionModel delete => MyDocumentsResolverHelper.ResolveFileAndDocumentIds(
-                context,
-                _directoryService,
-                _documentRepository,
-                delete.FileIds,
-                [delete.DocumentId ?? 0]),
-            CreateDocumentRequest create => MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
-                context,
-                _directoryService,
-                _documentRepository,
-                [create.DirectoryId ?? 0],
-                requestUid: create.Uid),
-            FileUploadRequest upload => MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
-                context,
-                _directoryService,
-                _documentRepository,
-                [upload.DirectoryId ?? 0],
-                [upload.DocumentId ?? 0],
-                upload.DirectoryUid),
-            _ => ResolvedPermissionResult.NoOp()
-        };
+            case DocumentRequestModel documentRequest:
+                return MyDocumentsResolverHelper.ResolveDocuments(
+                    context,
+                    _documentRepository,
+                    _directoryService,
+                    documentRequest.Ids);
+
+            // Ids here are documents and ToDirectoryId is the target folder, unlike the directory
+            // resolver, which treats Ids as directories.
+            case MassOperationRequest massOperationRequest:
+                return MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
+                    context,
+                    _directoryService,
+                    _documentRepository,
+                    new[] { massOperationRequest.ToDirectoryId ?? 0 },
+                    massOperationRequest.Ids);
+
+            case DocumentCopyRequestModel documentCopyRequest:
+                return MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
+                    context,
+                    _directoryService,
+                    _documentRepository,
+                    new[] { documentCopyRequest.ToDirectoryId ?? 0 },
+                    documentCopyRequest.Ids);
+
+            case MassOperationRequest[] massOperations:
+                return MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
+                    context,
+                    _directoryService,
+                    _documentRepository,
+                    massOperations.Where(x => x != null).Select(x => x.ToDirectoryId ?? 0),
+                    massOperations.Where(x => x != null).SelectMany(x => x.Ids ?? Array.Empty<long>()));
+
+            // Checks the version files along with their document; a missing DocumentId becomes 0.
+            case DocumentDeleteVersionModel deleteVersionModel:
+                return MyDocumentsResolverHelper.ResolveFileAndDocumentIds(
+                    context,
+                    _directoryService,
+                    _documentRepository,
+                    deleteVersionModel.FileIds,
+                    new[] { deleteVersionModel.DocumentId ?? 0 });
+
+            case Services.CreateDocumentRequest createDocumentRequest when string.IsNullOrWhiteSpace(createDocumentRequest.Uid):
+                return MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
+                    context,
+                    _directoryService,
+                    _documentRepository,
+                    new[] { createDocumentRequest.DirectoryId ?? 0 },
+                    Enumerable.Empty<long>());
+
+            // Uploads addressed by DirectoryUid fall to the default and need no permission from
+            // this resolver; a missing DocumentId becomes 0.
+            case FileUploadRequest fileUploadRequest when string.IsNullOrWhiteSpace(fileUploadRequest.DirectoryUid):
+                return MyDocumentsResolverHelper.ResolveDirectoryAndDocumentIds(
+                    context,
+                    _directoryService,
+                    _documentRepository,
+                    new[] { fileUploadRequest.DirectoryId ?? 0 },
+                    new[] { fileUploadRequest.DocumentId ?? 0 });
+
+            default:
+                return ResolvedPermissionResult.NoOp();
+        }
     }
 }
