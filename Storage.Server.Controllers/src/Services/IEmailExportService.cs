@@ -4,11 +4,11 @@ using Storage.Server.Controllers.Models.Email;
 
 namespace Storage.Server.Controllers.Services
 {
-  /// <summary>
-  /// Принимает задачу экспорта писем пользователя в PST-архив.
-  /// </summary>
-  public interface IEmailExportService
-  {
-    UserTask EnqueuePstExport(User currentUser, ExportPstArchiveRequest request);
-  }
+    public interface IEmailExportService
+    {
+        /// <summary>
+        /// Queues a PST archive export as a user task for the current user.
+        /// </summary>
+        UserTask EnqueuePstExport(User currentUser, ExportPstArchiveRequest request);
+    }
 }

@@ -3,14 +3,14 @@ using Storage.Server.Controllers.Controllers.Entities;
 
 namespace Storage.Server.Controllers.Services
 {
-  /// <summary>
-  /// Searches participants across entities and returns untyped results.
-  /// </summary>
-  public interface IEntityParticipantsSearchService
-  {
     /// <summary>
-    /// Поиск участников сущностей.
+    /// Поиск потенциальных участников для сервиса совместной работы.
     /// </summary>
-    IEnumerable<object> SearchEntityParticipants(EntityParticipantsSearchRequest request);
-  }
+    public interface IEntityParticipantsSearchService
+    {
+        /// <summary>
+        /// Выполняет поиск и возвращает объекты нужного формата.
+        /// </summary>
+        IEnumerable<object> SearchEntityParticipants(EntityParticipantsSearchRequest request);
+    }
 }

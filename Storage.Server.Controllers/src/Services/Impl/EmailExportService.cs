@@ -1,25 +1,36 @@
-using System;
 using System.Globalization;
-using System.Linq;
+using Bsa.Msa.RabbitMq.Core.Interfaces;
+using MimeKit;
 using Newtonsoft.Json;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
+using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Contracts.UserTasks;
 using Storage.Server.Controllers.Models.Email;
-using Storage.Server.Dal.Emails.Entities;
-using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Services;
 using Storage.Server.Services.AccessRights;
 using Storage.Server.Services.Emails;
 using Storage.Server.Services.Files;
 using Storage.Server.Services.Users;
-using Bsa.Msa.RabbitMq.Core.Interfaces;
 
 namespace Storage.Server.Controllers.Services.Impl;
+
+public sealed class CreateDocumentRequest
+{
+    public long? DirectoryId { get; set; }
+
+    public string? Name { get; set; }
+
+    public string? MimeType { get; set; }
+
+    public LinkItem? AccessByLink { get; set; }
+
+    public string? Uid { get; set; }
+}
 
 public sealed class EmailExportService : IEmailExportService
 {
@@ -53,8 +64,8 @@ public sealed class EmailExportService : IEmailExportService
     }
 
     /// <summary>
-    /// Checks access to the archive file and write access to the target mailbox, saves a task, then
-    /// publishes the import message that carries the saved task's id.
+    /// Validates the file and mailbox access, saves a task marked InProgress, and then publishes
+    /// the message. The task is saved first so its id can serve as the correlation id.
     /// </summary>
     public UserTask EnqueuePstExport(User currentUser, ExportPstArchiveRequest request)
     {
@@ -62,115 +73,122 @@ public sealed class EmailExportService : IEmailExportService
 
         if (request == null)
         {
-            throw new ApiException(ApiStatusCode.InvalidArgument, "Request can not be null or empty");
+            throw new ApiException(ApiStatusCode.BadRequest, "Request can not be null or empty");
         }
 
         if (request.FileId <= 0)
         {
-            throw new ApiException(ApiStatusCode.InvalidArgument, "FileId is required");
+            throw new ApiException(ApiStatusCode.BadRequest, "FileId is required");
         }
 
-        if (request.UserEmailId == null && string.IsNullOrWhiteSpace(request.Email))
+        if (!request.UserEmailId.HasValue && string.IsNullOrWhiteSpace(request.Email))
         {
-            throw new ApiException(ApiStatusCode.InvalidArgument, "Email or UserEmailId is required");
+            throw new ApiException(ApiStatusCode.BadRequest, "Email or UserEmailId is required");
         }
 
-        var file = _fileService.GetFileInfo(request.FileId);
-        if (file == null)
+        var fileInfo = _fileService.GetFileInfo(request.FileId);
+        if (fileInfo == null)
         {
-            throw new ApiException(ApiStatusCode.NotFound, "File not found");
+            throw new ApiException(ApiStatusCode.NotFoundInDb, "File not found");
         }
 
-        // Super admins and the file owner skip the read-rights check.
+        // A super admin or the file owner passes without an explicit rights check. Everyone else
+        // needs Read on the file.
         if (!currentUser.IsSuperAdmin()
-            && file.OwnerId != currentUser.Id
-            && !_accessRightsService.HasRights(request.FileId, currentUser, EntityTypes.File, AccessType.R))
+            && fileInfo.OwnerId != currentUser.Id
+            && !_accessRightsService.HasRights(
+                request.FileId,
+                currentUser,
+                EntityTypes.File,
+                AccessType.Read))
         {
             throw new ApiException(ApiStatusCode.Forbidden, "Access denied to file");
         }
 
+        // ownerUser is set only when a mailbox is returned, and each null case is reported
+        // separately.
         var userEmail = ResolveUserEmail(currentUser, request, out var ownerUser);
         if (userEmail == null)
         {
-            throw new ApiException(ApiStatusCode.NotFound, "Mailbox not found");
+            throw new ApiException(ApiStatusCode.NotFoundInDb, "Mailbox not found");
         }
 
-        // Resolution returns null for the mailbox whenever the owner is missing, so this branch
-        // only guards the out value.
         if (ownerUser == null)
         {
-            throw new ApiException(ApiStatusCode.NotFound, "Mailbox owner not found");
+            throw new ApiException(ApiStatusCode.NotFoundInDb, "Mailbox owner not found");
         }
 
-        // Write rights on the mailbox are checked after it is resolved, so a caller who names
-        // someone else's mailbox by id still has to hold those rights.
+        // Write on the mailbox is checked after it is resolved, including for mailboxes found
+        // through sharing.
         if (!currentUser.IsSuperAdmin()
-            && !_emailService.HasRights(userEmail.Id, currentUser, AccessType.W))
+            && !_emailService.HasRights(userEmail.Id, currentUser, AccessType.Write))
         {
             throw new ApiException(ApiStatusCode.Forbidden, "Access denied to mailbox");
         }
 
-        // The folder is resolved before saving so that a bad folder fails the request without
-        // leaving an orphan task.
-        var targetFolder = ResolveTargetFolder(request, userEmail, ownerUser);
-        var task = new UserTask
+        // Throws if the folder is missing or belongs to another mailbox.
+        var folder = ResolveTargetFolder(request, userEmail, ownerUser);
+
+        var userTask = new UserTask
         {
             OwnerId = currentUser.Id,
             UserId = currentUser.Id,
-            Status = UserTaskStatus.New,
-            Type = UserTaskType.EmailExportPstArchive,
+            Status = UserTaskStatus.InProgress,
+            Type = UserTaskType.ExportPstArchive,
             Json = JsonConvert.SerializeObject(new
             {
                 request.FileId,
                 request.FolderId,
                 request.UserEmailId,
                 request.Email,
-                ResolvedUserEmailId = userEmail.Id
+                targetUserEmailId = userEmail.Id
             })
         };
 
-        // Saved first because the message's correlation id is the id assigned here.
-        task = _taskRepository.Save(task);
+        // Save may return a different instance, and the returned one carries the id that the
+        // message uses.
+        userTask = _taskRepository.Save(userTask);
 
         var message = new ExportPstArchiveMessage
         {
             FileId = request.FileId,
-            FolderId = targetFolder.Id,
+            FolderId = folder.Id,
             UserEmailId = userEmail.Id,
             OwnerUserId = ownerUser.Id,
             InitiatorUserId = currentUser.Id,
-            CorrelationId = task.Id.ToString(CultureInfo.InvariantCulture),
-            Task = task
+            CorrelationId = userTask.Id.ToString(CultureInfo.InvariantCulture),
+            Task = userTask
         };
 
         _bus.Publish(message);
-
-        return task;
+        return userTask;
     }
-
+    
     /// <summary>
-    /// A mailbox id takes precedence over an address; the owner comes back through the out
-    /// parameter and is null whenever the result is null.
+    /// An explicit UserEmailId takes precedence over Email. Otherwise the address is first matched
+    /// against mailboxes shared with the user. Only a super admin may then fall back to any user's
+    /// own mailbox with that address.
     /// </summary>
-    private UserEmail? ResolveUserEmail(User currentUser, ExportPstArchiveRequest request, out User? ownerUser)
+    private Storage.Server.Dal.Emails.Entities.UserEmail? ResolveUserEmail(User currentUser, ExportPstArchiveRequest request, out User? ownerUser)
     {
         ownerUser = null;
 
-        if (request.UserEmailId != null)
+        if (request.UserEmailId.HasValue)
         {
-            var userEmailById = _userEmailService.GetUserEmail(request.UserEmailId.Value);
-            if (userEmailById == null)
+            var ownedEmail = _userEmailService.GetUserEmail(request.UserEmailId.Value);
+            if (ownedEmail == null)
             {
                 return null;
             }
 
-            ownerUser = _userService.Get(userEmailById.UserId, false);
+            ownerUser = _userService.Get(ownedEmail.UserId);
+
             if (ownerUser == null)
             {
                 return null;
             }
 
-            return userEmailById;
+            return ownedEmail;
         }
 
         var normalizedEmail = NormalizeEmail(request.Email);
@@ -179,67 +197,72 @@ public sealed class EmailExportService : IEmailExportService
             return null;
         }
 
-        // Address lookup first searches mailboxes shared with the caller, comparing without regard
-        // to case.
-        var ownedEmail = _userEmailService.GetSharedEmails(currentUser).FirstOrDefault(x =>
-            string.Equals(x.Email, normalizedEmail, StringComparison.OrdinalIgnoreCase));
-        if (ownedEmail != null)
+        var sharedMailbox = _userEmailService.GetSharedEmails(currentUser)
+            .FirstOrDefault(x => string.Equals(x.Email, normalizedEmail, StringComparison.OrdinalIgnoreCase));
+
+        if (sharedMailbox != null)
         {
-            ownerUser = _userService.Get(ownedEmail.UserId, false);
-            return ownerUser == null ? null : ownedEmail;
+            ownerUser = _userService.Get(sharedMailbox.UserId);
+
+            if (ownerUser == null)
+            {
+                return null;
+            }
+
+            return sharedMailbox;
         }
 
-        // Only super admins may reach mailboxes outside those shared with them, through the user
-        // registered under that address.
         if (!currentUser.IsSuperAdmin())
         {
             return null;
         }
 
-        var mailboxOwner = _userService.GetByEmail(normalizedEmail);
-        if (mailboxOwner == null)
+        var targetUser = _userService.GetByEmail(normalizedEmail);
+        if (targetUser == null)
         {
             return null;
         }
 
-        var mailbox = _userEmailService.GetUserEmails(mailboxOwner, false).FirstOrDefault(x =>
-            string.Equals(x.Email, normalizedEmail, StringComparison.OrdinalIgnoreCase));
-        ownerUser = mailbox == null ? null : mailboxOwner;
+        var mailbox = _userEmailService.GetUserEmails(targetUser, false)
+            .FirstOrDefault(x => string.Equals(x.Email, normalizedEmail, StringComparison.OrdinalIgnoreCase));
+
+        ownerUser = mailbox != null ? targetUser : null;
         return mailbox;
     }
 
-    /// <summary>
-    /// Uses the requested folder, opened with write access as the mailbox owner and required to
-    /// belong to the same mailbox; with no folder given, the mailbox's Inbox is used.
-    /// </summary>
-    private EmailFolder ResolveTargetFolder(ExportPstArchiveRequest request, UserEmail userEmail, User ownerUser)
+    private EmailFolder ResolveTargetFolder(ExportPstArchiveRequest request, Storage.Server.Dal.Emails.Entities.UserEmail userEmail, User ownerUser)
     {
-        EmailFolder? targetFolder;
-        if (request.FolderId != null)
+        if (request.FolderId.HasValue)
         {
-            targetFolder = _emailFolderService.GetFolder(request.FolderId.Value, ownerUser, AccessType.W);
-            if (targetFolder == null)
+            // Folder access is checked on behalf of the mailbox owner, not the initiator.
+            var folder = _emailFolderService.GetFolder(request.FolderId.Value, ownerUser, AccessType.Write);
+            if (folder == null)
             {
-                throw new ApiException(ApiStatusCode.NotFound, "Folder not found");
+                throw new ApiException(ApiStatusCode.NotFoundInDb, "Folder not found");
             }
 
-            if (targetFolder.UserEmailId != userEmail.Id)
+            if (folder.UserEmailId != userEmail.Id)
             {
-                throw new ApiException(ApiStatusCode.InvalidArgument, "Folder does not belong to the selected mailbox");
+                throw new ApiException(ApiStatusCode.BadRequest, "Folder does not belong to the selected mailbox");
             }
-        }
-        else
-        {
-            targetFolder = _emailFolderService.GetSpecialFolder(userEmail.Id, EmailFolderType.Inbox, null);
-            if (targetFolder == null)
-            {
-                throw new ApiException(ApiStatusCode.NotFound, "Inbox folder not found");
-            }
+
+            return folder;
         }
 
-        return targetFolder;
+        // When no folder is given, the mailbox's Inbox is the default target.
+        var inbox = _emailFolderService.GetSpecialFolder(userEmail.Id, EmailFolderType.Inbox);
+        if (inbox == null)
+        {
+            throw new ApiException(ApiStatusCode.NotFoundInDb, "Inbox folder not found");
+        }
+
+        return inbox;
     }
 
+    /// <summary>
+    /// A display form such as "Name &lt;a@b&gt;" is reduced to the bare address. Input that cannot
+    /// be parsed is only trimmed.
+    /// </summary>
     private static string? NormalizeEmail(string? email)
     {
         if (string.IsNullOrWhiteSpace(email))
@@ -247,8 +270,12 @@ public sealed class EmailExportService : IEmailExportService
             return null;
         }
 
-        return MimeKit.MailboxAddress.TryParse(email, out var parsed) && !string.IsNullOrWhiteSpace(parsed.Address)
-            ? parsed.Address.Trim()
-            : email.Trim();
+        if (MailboxAddress.TryParse(email, out var mailboxAddress)
+            && !string.IsNullOrWhiteSpace(mailboxAddress.Address))
+        {
+            return mailboxAddress.Address.Trim();
+        }
+
+        return email.Trim();
     }
 }

@@ -1,20 +1,13 @@
 using Storage.Server.Contracts;
 
 namespace Storage.Server.Controllers.UserHiddenEntities.Entities
-{
+{   
     /// <summary>
-    /// Запрос для работы со скрытыми сущностями.
+    /// Bound from the JSON body of both Add and Delete; the id and type together name the item.
     /// </summary>
     public sealed class UserHiddenEntitiesRequest
     {
-        /// <summary>
-        /// Gets or sets Идентификатор субьекта.
-        /// </summary>
         public long EntityId { get; set; }
-
-        /// <summary>
-        /// Gets or sets тип сущности.
-        /// </summary>
         public EntityTypes EntityType { get; set; }
     }
 }
