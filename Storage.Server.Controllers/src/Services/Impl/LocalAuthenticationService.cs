@@ -543,9 +543,9 @@ public class LocalAuthenticationService : ILocalAuthenticationService
 
             if (!string.IsNullOrEmpty(CurrentIdentity.AccessToken.Type) && CurrentIdentity.AccessToken.Type == "saml2")
             {
-                return Ok(new bv<string>(_auth20Service.GetLogoutUrl()));
+                return Ok(new ValueResponse<string>(_auth20Service.GetLogoutUrl()));
             }
-            return Ok(new bv<string>(""));
+            return Ok(new ValueResponse<string>(""));
         }
 
         /// <summary>

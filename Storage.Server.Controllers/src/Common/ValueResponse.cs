@@ -4,9 +4,9 @@ namespace Storage.Server.Controllers.Common;
 /// A boxed value answered in an object, under the name LocalAuthenticationService gives it (the
 /// sign-out answers the outside provider's logout address in it: { value: "..." }).
 /// </summary>
-public sealed class bv<T>
+public sealed class ValueResponse<T>
 {
-    public bv(T value)
+    public ValueResponse(T value)
     {
         Value = value;
     }
