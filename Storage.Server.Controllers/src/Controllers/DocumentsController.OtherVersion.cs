@@ -1528,9 +1528,9 @@ public class DocumentsController : BaseController2
             info.Directories = [request.DirectoryId.Value];
         }
 
-        var result2 = _localDocumentService.Upload(request.File, currentUser, info);
+        var uploadResult = _localDocumentService.Upload(request.File, currentUser, info);
 
-        return Ok(result2);
+        return Ok(uploadResult);
     }
 
     /// <summary>
@@ -2046,9 +2046,9 @@ public class DocumentsController : BaseController2
                         foreach (var ch in changes)
                         {
                             var userId = ch?.User?.Id;
-                            if (long.TryParse(userId, out var uid1))
+                            if (long.TryParse(userId, out var changeUserId))
                             {
-                                currentUser = _userRepository.Get(uid1);
+                                currentUser = _userRepository.Get(changeUserId);
                                 if (currentUser != null)
                                 {
                                     callbackUsers.Add(currentUser);

@@ -274,18 +274,18 @@ namespace Storage.Server.Controllers.Controllers
                 {
                     // Each role is checked and written one at a time. An access failure part-way
                     // leaves the earlier roles already updated.
-                    var role1 = GetAccessibleRole(role.Id, currentUser);
-                    if (role.ParentId.HasValue && role.ParentId != role1.ParentId)
+                    var accessibleRole = GetAccessibleRole(role.Id, currentUser);
+                    if (role.ParentId.HasValue && role.ParentId != accessibleRole.ParentId)
                     {
                         // A parent is only checked when it changes. Sending null leaves ParentId
                         // unchecked, and the update may clear it.
                         GetAccessibleRole(role.ParentId.Value, currentUser);
                     }
 
-                    role.CustomerId = role1.CustomerId;
-                    role.Type = role1.Type;
+                    role.CustomerId = accessibleRole.CustomerId;
+                    role.Type = accessibleRole.Type;
                     ApplyPermissionRoleId(role);
-                    PermissionRoleBindingGuard.EnsureCanBind(currentUser, role.PermissionRoleId, role1.PermissionRoleId, _permissionRoleRepository);
+                    PermissionRoleBindingGuard.EnsureCanBind(currentUser, role.PermissionRoleId, accessibleRole.PermissionRoleId, _permissionRoleRepository);
                     _roleRepository.Update(role);
                 }
             }

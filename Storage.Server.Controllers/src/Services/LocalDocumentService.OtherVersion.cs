@@ -1507,12 +1507,12 @@ namespace Storage.Server.Controllers.Services
                         }
                     };
 
-                    var dir2 = action.Clone();
-                    dir2.EntityId = request.DirectoryId;
-                    dir2.EntityType = EntityTypes.Directory;
-                    dir2.IsAdditional = true;
+                    var directoryAction = action.Clone();
+                    directoryAction.EntityId = request.DirectoryId;
+                    directoryAction.EntityType = EntityTypes.Directory;
+                    directoryAction.IsAdditional = true;
 
-                    _actionService.Save(new List<UserActionData>() { action, dir2 });
+                    _actionService.Save(new List<UserActionData>() { action, directoryAction });
                 }
 
                 return docs;

@@ -1198,8 +1198,8 @@ namespace Storage.Server.Controllers.Services
 
             try
             {
-                var customerId1 = _directoryService.GetDirectory(directoryId)?.CustomerId;
-                customerId = customerId1 == null ? null : (long?)customerId1;
+                var foundCustomerId = _directoryService.GetDirectory(directoryId)?.CustomerId;
+                customerId = foundCustomerId == null ? null : (long?)foundCustomerId;
             }
             catch (Exception ex)
             {

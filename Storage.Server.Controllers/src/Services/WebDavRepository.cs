@@ -405,10 +405,10 @@ namespace Storage.Server.Controllers.Services
                     Context = user?.ApiContext
                 }
             };
-            var res2 = res.Clone();
-            res2.EntityId = currentDirectory.Id;
-            res2.IsAdditional = true;
-            var toSave = new List<UserActionData> { res, res2 };
+            var additional = res.Clone();
+            additional.EntityId = currentDirectory.Id;
+            additional.IsAdditional = true;
+            var toSave = new List<UserActionData> { res, additional };
             _userActionService.Save(toSave);
         }
 

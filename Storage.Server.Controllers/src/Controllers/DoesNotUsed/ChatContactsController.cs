@@ -70,8 +70,8 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                 var forResponse = _contactsService.Get(userId, (ChatUserRelationState)state.Value);
                 return Ok(_contactAccessService.CheckPermissions(forResponse, CurrentUser).ToList());
             }
-            var forResponse2 = _contactsService.Get(userId);
-            return Ok(_contactAccessService.CheckPermissions(forResponse2, CurrentUser).ToList());
+            var allContacts = _contactsService.Get(userId);
+            return Ok(_contactAccessService.CheckPermissions(allContacts, CurrentUser).ToList());
         }
 
         [HttpGet]

@@ -229,7 +229,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
 
             if (!string.Equals(room.Title, roomEntity.Title))
             { 
-                var request1 = new SendChatPushRequest
+                var pushRequest = new SendChatPushRequest
                 {
                     Setting =  string.IsNullOrEmpty(room.Title) ? PushMessageSettings.NameAdd : PushMessageSettings.NameChange,
                     Room = room,
@@ -240,7 +240,7 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                 if (!string.IsNullOrEmpty(room.Title))
                     _chatMemberManager.SendGroupNameChangedPush(CurrentUser.Id, room.GroupUid, room.Title);
                 else
-                    _chatMemberManager.SendChatPush(request1);
+                    _chatMemberManager.SendChatPush(pushRequest);
             }
         }
 

@@ -46,8 +46,8 @@ namespace Storage.Server.Controllers.Controllers.V2 {
                 // Нужно вернуть только группы файлов, к которым у пользователя есть доступ.
                 var customerIds = this._customerScopeAccessService.GetAccessibleCustomerIds(CurrentUser);
                 // If the caller can reach no customers, this returns an empty list instead of 406.
-                var data2 = this._fileGroupsService.GetList(customerIds).Select(MapToModel).ToList();
-                return Ok(data2);
+                var accessibleGroups = this._fileGroupsService.GetList(customerIds).Select(MapToModel).ToList();
+                return Ok(accessibleGroups);
             }
         }
 

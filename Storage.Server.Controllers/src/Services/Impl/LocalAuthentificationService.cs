@@ -1025,9 +1025,9 @@ namespace Storage.Server.Controllers.Services.Impl
 
                 if (value.Length > 50)
                 {
-                    if (AuthByEncryptCookie(out var result1, value, request, ip, response, scheme))
+                    if (AuthByEncryptCookie(out var cookieResult, value, request, ip, response, scheme))
                     {
-                        return result1;
+                        return cookieResult;
                     }
                 }
 

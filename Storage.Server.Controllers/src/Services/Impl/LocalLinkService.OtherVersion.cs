@@ -779,8 +779,8 @@ namespace Storage.Server.Controllers.Services.Impl
             }
             else
             {
-              var currentUser2 = _userRepository.Get(currentUser.Id);
-              var accessRights = _projectService.GetMaxAccessRights(currentUser2, link.EntityId);
+              var storedUser = _userRepository.Get(currentUser.Id);
+              var accessRights = _projectService.GetMaxAccessRights(storedUser, link.EntityId);
               projectModel.AccessType = accessRights?.Type;
             }
           }

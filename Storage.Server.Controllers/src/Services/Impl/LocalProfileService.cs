@@ -690,11 +690,11 @@ public sealed class LocalProfileService : ILocalProfileService
                 ?? throw new ApiException(ApiStatusCode.NotFound, "User not found");
         }
 
-        var request2 = MapUpdateProfile(request);
+        var updateProfileRequest = MapUpdateProfile(request);
 
         var updateResult = _userManager.UpdateProfile(new UpdateProfileData
         {
-            NewProfile = request2,
+            NewProfile = updateProfileRequest,
             User = profileUser,
             Device = device,
             UrlServerName = GetServerUrl(context.Request),
@@ -716,7 +716,7 @@ public sealed class LocalProfileService : ILocalProfileService
 
         _rabbitMqService.Publish(new UpdateProfileMessage
         {
-            NewProfile = request2,
+            NewProfile = updateProfileRequest,
             User = profileUser,
         });
     }

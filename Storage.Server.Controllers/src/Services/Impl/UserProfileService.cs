@@ -355,7 +355,7 @@ public sealed class UserProfileService : IUserProfileService
         var customerSetting = _customerSettingsService.Get(targetCustomerId);
         var userEmail = CheckNewUserAndTryCreateEmail(currentUser, customerSetting, userData);
 
-        var request1 = new AddAdminUserRequest
+        var addUserRequest = new AddAdminUserRequest
         {
             IsNewUser = userData.Id == 0,
             AlreadyCallTryFound = true,
@@ -379,7 +379,7 @@ public sealed class UserProfileService : IUserProfileService
             AdditionalEmail = userData.Credentials?.AdditionalEmail,
         };
 
-        var result = _registrationService.AddUserByAdmin(request1);
+        var result = _registrationService.AddUserByAdmin(addUserRequest);
 
         var savedUser = _userService.GetByIds(new List<long> { result.Id }, false)
             .FirstOrDefault();
@@ -1191,19 +1191,19 @@ public sealed class UserProfileService : IUserProfileService
         var fileSourse = _fileRepository.Get(userData.AvatarId.Value);
         var service = _externalStorageFactory.GetDefaultAsync().Result;
 
-        var mStream1 = service.GetStream(new PersistStorageRequest
+        var avatarStream = service.GetStream(new PersistStorageRequest
         {
             ExternalId = fileSourse.ExternalId,
             StorageName = FileStorageConsts.DocDefault
         });
 
-        if (mStream1 == null)
+        if (avatarStream == null)
         {
             _logger.LogWarning("Stream found FileStorageId:{FileExternalId};", fileSourse.ExternalId);
             return;
         }
 
-        _logger.LogWarning("Stream found FileStorageId:{FileExternalId};Length:{StreamLength};", fileSourse.ExternalId, mStream1.Length);
+        _logger.LogWarning("Stream found FileStorageId:{FileExternalId};Length:{StreamLength};", fileSourse.ExternalId, avatarStream.Length);
 
         var list = new List<PersistAvatarEntity>();
         var userAvatar = new PersistAvatarEntity { Id = contactId, Type = AvatarType.User };
@@ -1221,9 +1221,9 @@ public sealed class UserProfileService : IUserProfileService
 
         try
         {
-            mStream1.Position = 0;
+            avatarStream.Position = 0;
 
-            var streamType = FileMimeType.GetContentType(mStream1)
+            var streamType = FileMimeType.GetContentType(avatarStream)
                 .ToLowerInvariantLocal();
 
             var mimeTypesValid = false;
@@ -1240,8 +1240,8 @@ public sealed class UserProfileService : IUserProfileService
                 return;
             }
 
-            mStream1.Position = 0;
-            message.FileStorageId = service.Save(new PersistStorageRequest { ExternalId = userAvatar.ExtId ?? "", Stream = mStream1 });
+            avatarStream.Position = 0;
+            message.FileStorageId = service.Save(new PersistStorageRequest { ExternalId = userAvatar.ExtId ?? "", Stream = avatarStream });
 
             _bus.Publish(message);
 
