@@ -84,7 +84,7 @@ namespace Storage.Server.Controllers.Controllers
         [Route("api/v1/oidc/jwks")]
         public IActionResult Jwks()
         {
-            return Ok((IDictionary<string, object>)_oAuth20ServerService.GetJwks());
+            return Ok(_oAuth20ServerService.GetJwks());
         }
 
         /// <summary>

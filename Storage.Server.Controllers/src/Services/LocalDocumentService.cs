@@ -336,7 +336,7 @@ namespace Storage.Server.Controllers.Services
             }
 
             var uploadDlpStatus = IsDiskModule(user) && _fileDlpProcessingService != null
-                ? (DlpUploadStatus)_fileDlpProcessingService.GetUploadStatus(saved.Id, customerId)
+                ? _fileDlpProcessingService.GetUploadStatus(saved.Id, customerId)
                 : DlpUploadStatus.None;
 
             var result = new FileEntityExt

@@ -90,8 +90,8 @@ namespace Storage.Server.Controllers.Services
                 new CatalogValue
                 {
                     Name = "Все",
-                    Id = 4,
-                    Count = counters.FirstOrDefault(x => x.Entity == (RoleType)4)?.Count ?? 0
+                    Id = (int) RoleType.All,
+                    Count = counters.FirstOrDefault(x => x.Entity == RoleType.All)?.Count ?? 0
                 },
             };
         }

@@ -32,7 +32,7 @@ public class MenuTailsController(
     {
         if (id < 1)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                 "Tail id must be filled.");
         }
 
@@ -46,7 +46,7 @@ public class MenuTailsController(
     {
         if (customerId < 1)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                 "Param \"customerId\" must be filled.");
         }
 
@@ -60,19 +60,19 @@ public class MenuTailsController(
     {
         if (request == null)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation);
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation);
         }
 
         var titles = new Dictionary<string, string>();
         MergeTitles(titles, request.TitleLocals, request.TitleRu, request.TitleEn);
         if (!titles.FastAny())
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                 "Title must be filled.");
         }
 
         string base64Data = request.IconBase64 ??
-                            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+                            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                                 "Base64 data must be filled.");
 
         if (base64Data.Contains(','))
@@ -104,13 +104,13 @@ public class MenuTailsController(
     {
         if (request == null)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation);
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation);
         }
 
         var model = _menuTailsService.GetTailById(id);
         if (model == null)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.NotFound,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.NotFound,
                 $"Menu tail with id \"{id}\" not found.");
         }
 
@@ -167,7 +167,7 @@ public class MenuTailsController(
     {
         if (id < 1)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                 "Tail id must be filled.");
         }
 
@@ -181,18 +181,18 @@ public class MenuTailsController(
     {
         if (request == null)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation);
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation);
         }
 
         if (id < 1)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation, "Tail id must be filled.");
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation, "Tail id must be filled.");
         }
 
         if ((request.RoleIds == null || request.RoleIds.Count < 1) &&
             (request.UserIds == null || request.UserIds.Count < 1))
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                 "RoleIds or UserIds must be filled.");
         }
 
@@ -208,18 +208,18 @@ public class MenuTailsController(
     {
         if (request == null)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation);
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation);
         }
         if (id < 1)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                 "Tail id must be filled.");
         }
 
         if ((request.RoleIds == null || request.RoleIds.Count < 1) &&
             (request.UserIds == null || request.UserIds.Count < 1))
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                 "RoleIds or UserIds must be filled.");
         }
 
@@ -235,7 +235,7 @@ public class MenuTailsController(
     {
         if (id < 1)
         {
-            throw new ApiException(ApiStatusCode.Status400BadRequest, (int)ErrorCode.Validation,
+            throw new ApiException(ApiStatusCode.Status400BadRequest, ErrorCode.Validation,
                 "Tail id must be filled.");
         }
 

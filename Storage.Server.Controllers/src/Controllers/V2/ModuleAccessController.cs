@@ -71,9 +71,9 @@ public class ModuleAccessController : BaseControllerV2
     {
         customerId ??= CurrentUser.CustomerId;
         if (!_customerScopeAccessService.HasAccess(CurrentUser, customerId.Value))
-            throw new ApiException(ApiStatusCode.NotAcceptable, (int)ErrorCode.NoRights, "NoRights");
+            throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCode.NoRights, "NoRights");
         if (module == Modules.None)
-            throw new ApiException(ApiStatusCode.BadRequest, (int)ErrorCode.EmptyParameter, "EmptyParameter");
+            throw new ApiException(ApiStatusCode.BadRequest, ErrorCode.EmptyParameter, "EmptyParameter");
 
         return customerId;
     }
@@ -137,26 +137,26 @@ public class ModuleAccessController : BaseControllerV2
     private void Validate(AddRightsRequestModel request)
     {
         if (request == null)
-            throw new ApiException(ApiStatusCode.BadRequest, (int)ErrorCode.EmptyParameter, "EmptyParameter");
+            throw new ApiException(ApiStatusCode.BadRequest, ErrorCode.EmptyParameter, "EmptyParameter");
 
         if (request.Module == Modules.None)
-            throw new ApiException(ApiStatusCode.BadRequest, (int)ErrorCode.EmptyParameter, "EmptyParameter");
+            throw new ApiException(ApiStatusCode.BadRequest, ErrorCode.EmptyParameter, "EmptyParameter");
 
         if (!_customerScopeAccessService.HasAccess(CurrentUser, CurrentUser.CustomerId))
-            throw new ApiException(ApiStatusCode.NotAcceptable, (int)ErrorCode.NoRights, "NoRights");
+            throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCode.NoRights, "NoRights");
     }
 
     private void ValidateUsers(AddRightsRequestModel request)
     {
         var customerIds = _userService.GetByIds(request.Ids, false).Select(x => x.CustomerId).ToList();
         if (customerIds.Any(x => !_customerScopeAccessService.HasAccess(CurrentUser, x)))
-            throw new ApiException(ApiStatusCode.NotAcceptable, (int)ErrorCode.NoRights, "NoRights");
+            throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCode.NoRights, "NoRights");
     }
 
     private void ValidateRoles(AddRightsRequestModel request)
     {
         var customerIds = request.Ids.Select(x => _roleService.GetRole(x)).Select(x => x.CustomerId).ToList();
         if (customerIds.Any(x => !x.HasValue || !_customerScopeAccessService.HasAccess(CurrentUser, x.Value)))
-            throw new ApiException(ApiStatusCode.NotAcceptable, (int)ErrorCode.NoRights, "NoRights");
+            throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCode.NoRights, "NoRights");
     }
 }

@@ -292,7 +292,7 @@ namespace Storage.Server.Controllers.Controllers.V2 {
         }
         private static bool HasFilialChanges(FullUserInfoModel request, User user) {
             // A missing customer means no change. Only a different id counts.
-            var requestedCustomerId = (long?)request.GeneralInformation?.Customer?.Id;
+            var requestedCustomerId = request.GeneralInformation?.Customer?.Id;
             return requestedCustomerId.HasValue && requestedCustomerId.Value != user.CustomerId;
         }
         private bool HasRolesChanges(FullUserInfoModel request, User user) {

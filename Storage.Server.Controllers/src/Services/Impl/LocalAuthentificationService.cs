@@ -488,13 +488,13 @@ namespace Storage.Server.Controllers.Services.Impl
 
         public bool CanAccessByModule(long userId, HttpRequest httpRequest)
         {
-            if (!httpRequest.Headers.ContainsKey((string)TokenResponseExtension.NameModuleHeader) ||
+            if (!httpRequest.Headers.ContainsKey(TokenResponseExtension.NameModuleHeader) ||
                 httpRequest.Path.Value.Contains("/api/v1/settings"))
             {
                 return true;
             }
 
-            if (!Enum.TryParse(httpRequest.Headers[(string)TokenResponseExtension.NameModuleHeader],
+            if (!Enum.TryParse(httpRequest.Headers[TokenResponseExtension.NameModuleHeader],
                 out Storage.Server.Contracts.Chat.V2.Contacts.Modules module))
             {
                 return false;

@@ -1118,7 +1118,7 @@ public sealed class UserProfileService : IUserProfileService
             throw new ApiException(ApiStatusCode.NotAcceptable, ErrorCode.NoRights, Txt.NoRights);
         }
 
-        if (_customersService.GetById((int)customerId) == null)
+        if (_customersService.GetById(customerId) == null)
         {
             throw new ApiException(ApiStatusCode.BadRequest, ApiError.CustomerIsNotExists, Txt.CustomerIsNotExists);
         }
