@@ -7,7 +7,7 @@ using MailKit.Search;
 using Microsoft.Extensions.Logging;
 
 // The IMAP operations the DeleteFolder task needs, behind an interface so the task can
-// be tested without a real IMAP server (IEmailFolderDeleteImap, declared in EmailFolderDeleteImap.2.cs).
+// be tested without a real IMAP server (IEmailFolderDeleteImap, declared in EmailFolderDeleteImap.InterfaceAndStatus.cs).
 
 // Production implementation of IEmailFolderDeleteImap: plain IMAP via MailKit
 // (UID MOVE with the COPYUID mapping, folder DELETE).
