@@ -113,7 +113,7 @@ namespace Storage.Server.Contracts.Emails
     {
         Default = 0,
         Shared = 1,
-        /// <summary> A mail gateway mailbox (004 EmailService.7); the next free value </summary>
+        /// <summary> A mail gateway mailbox (004 EmailService.ImapMoveAndSave); the next free value </summary>
         EmailGateway = 2
     }
 }

@@ -12,7 +12,7 @@ namespace Storage.Server.Services.Emails
         Invalid = 3,
         /// <summary> The mailbox has no server integration set up; the next free value (004 ApiEmailServerIntegrationService) </summary>
         NoServerIntegrationSetting = 4,
-        /// <summary> The mail server answered with a gateway fault; the next free value (004 EmailService.7) </summary>
+        /// <summary> The mail server answered with a gateway fault; the next free value (004 EmailService.ImapMoveAndSave) </summary>
         BadGatewayFault = 5
     }
 }

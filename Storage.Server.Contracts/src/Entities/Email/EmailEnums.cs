@@ -27,7 +27,7 @@ namespace Storage.Server.Contracts.Entities.Email
         Remove = 1,
         AutoReply = 2,
         SentCopy = 3,
-        /// <summary> A copy sent to any address of the filter's copy list (004 EmailService.2); the next free single action </summary>
+        /// <summary> A copy sent to any address of the filter's copy list (004 EmailService.CountersAndFilters); the next free single action </summary>
         AnyoneSent = 4,
         All = 16
     }
@@ -126,9 +126,9 @@ namespace Storage.Server.Contracts.Entities.Email
         Pinned = 65536,
         /// <summary> Corporate folder, left out of the search of all folders; the next free power of two (004 EmailService) </summary>
         Corporation = 131072,
-        /// <summary> Reviews folder, where no auto-reply is sent; the next free power of two (004 EmailService.2) </summary>
+        /// <summary> Reviews folder, where no auto-reply is sent; the next free power of two (004 EmailService.CountersAndFilters) </summary>
         Reviews = 262144,
-        /// <summary> Auto-archived messages, no filter target; the next free power of two (004 EmailService.4) </summary>
+        /// <summary> Auto-archived messages, no filter target; the next free power of two (004 EmailService.JunkAndBlockedSenders) </summary>
         AutoArchived = 524288,
         /// <summary> Type not known; 0, which no other member takes (004 EmailFetchService: never synced) </summary>
         Unknown = 0,

@@ -30,6 +30,6 @@ public enum EmailMessageDataItems
     HasChildren =   1 << 13,
     HasAttachments = 1 << 14,
     MdnSent = 1 << 15,
-    /// <summary>The folder version stored with the folder id (004 EmailService.7); the next free bit.</summary>
+    /// <summary>The folder version stored with the folder id (004 EmailService.ImapMoveAndSave); the next free bit.</summary>
     FolderVersion = 1 << 16,
 }
