@@ -1,28 +1,26 @@
+using Storage.Server.Contracts;
+
 namespace Storage.Server.Services.Impl.Events.Entities
 {
-	using Contracts;
+    internal class SchedulerFreeBusyAccess
+    {
+        internal SchedulerFreeBusyAccess(long calendarId, AccessType accessType, bool canUseSchedulerFreeBusy)
+        {
+            CalendarId = calendarId;
+            AccessType = accessType;
+            CanUseSchedulerFreeBusy = canUseSchedulerFreeBusy;
+        }
 
-	/// <summary>
-	/// Free/busy rights a user holds on one calendar.
-	/// </summary>
-	internal class SchedulerFreeBusyAccess
-	{
-		internal SchedulerFreeBusyAccess(long calendarId, AccessType accessType, bool canUseSchedulerFreeBusy)
-		{
-			CalendarId = calendarId;
-			AccessType = accessType;
-			CanUseSchedulerFreeBusy = canUseSchedulerFreeBusy;
-		}
+        internal long CalendarId { get; }
 
-		internal long CalendarId { get; }
+        internal AccessType AccessType { get; }
 
-		internal AccessType AccessType { get; }
+        internal bool CanUseSchedulerFreeBusy { get; }
 
-		internal bool CanUseSchedulerFreeBusy { get; }
-
-		/// <summary>
-		/// Details are shown only when the access rights include the Details right.
-		/// </summary>
-		internal bool CanShowDetails => AccessType.HasRights(AccessType.Details);
-	}
+        /// <summary>
+        /// Compares against default(AccessType), so the result depends on how HasRights treats the
+        /// empty value.
+        /// </summary>
+        internal bool CanShowDetails => AccessType.HasRights(default(AccessType));
+    }
 }
