@@ -8,7 +8,7 @@ namespace Storage.Server.Services.Impl.Events;
 public sealed partial class EventService
 {
     /// <summary>
-    /// Stores a contact's response to an event (the body of the older EventService.2.2.cs
+    /// Stores a contact's response to an event (the body of the older EventService.FreeBusy.OtherVersion.cs
     /// SaveAttending). sendReaction tells whether a response was stored, so the caller sends the
     /// reaction to the organizer; an unchanged response stores nothing and sends none.
     /// </summary>
