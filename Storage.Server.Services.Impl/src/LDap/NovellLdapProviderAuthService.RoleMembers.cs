@@ -9,7 +9,7 @@ using Storage.Server.Services.Settings.Entities.CustomerSetting;
 namespace Storage.Server.Services.Impl.LDap;
 
 /// <summary>
-/// Members of one directory group (from NovellLdapProviderAuthService.2.cs, the only piece that has it;
+/// Members of one directory group (from NovellLdapProviderAuthService.OtherVersion.cs, the only piece that has it;
 /// ImportGroupMembersMessageHandler reads a role's members through it).
 /// </summary>
 public sealed partial class NovellLdapProviderAuthService

@@ -1,27 +1,27 @@
 namespace Storage.Server.Services.Impl.Profiles;
 
 /// <summary>
-/// Модель с информацией о должности
+/// Модель информации о должности
 /// </summary>
 public sealed class PositionInfoModel
 {
     /// <summary>
-    /// Идентификатор организационной структуры
+    /// Идентификатор
     /// </summary>
     public long Id { get; set; }
 
     /// <summary>
     /// Должность
     /// </summary>
-    public string? Position { get; set; }
+    public string Position { get; set; }
 
     /// <summary>
-    /// Идентификатор пользовательской модели руководителя
+    /// Идентификатор родительского пользователя
     /// </summary>
     public long? ParentUserId { get; set; }
 
     /// <summary>
-    /// Имя пользовательской модели руководителя
+    /// Имя родительского пользователя
     /// </summary>
-    public string? ParentUserName { get; set; }
+    public string ParentUserName { get; set; }
 }
