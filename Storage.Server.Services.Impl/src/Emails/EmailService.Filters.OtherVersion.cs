@@ -86,19 +86,19 @@ public sealed partial class EmailService : IEmailService
 	/// </summary>
 	private static bool AreRecipientsEqual(System.Collections.Generic.List<string> first, System.Collections.Generic.List<string> second)
 	{
-		System.Collections.Generic.List<string> list = (first ?? new System.Collections.Generic.List<string>()).Select((string x) => x.Trim().ToLowerInvariant()).Where((string x) => !string.IsNullOrWhiteSpace(x))
+		System.Collections.Generic.List<string> sortedFirst = (first ?? new System.Collections.Generic.List<string>()).Select((string x) => x.Trim().ToLowerInvariant()).Where((string x) => !string.IsNullOrWhiteSpace(x))
 			.OrderBy((string x) => x)
 			.ToList();
-		System.Collections.Generic.List<string> list2 = (second ?? new System.Collections.Generic.List<string>()).Select((string x) => x.Trim().ToLowerInvariant()).Where((string x) => !string.IsNullOrWhiteSpace(x))
+		System.Collections.Generic.List<string> sortedSecond = (second ?? new System.Collections.Generic.List<string>()).Select((string x) => x.Trim().ToLowerInvariant()).Where((string x) => !string.IsNullOrWhiteSpace(x))
 			.OrderBy((string x) => x)
 			.ToList();
-		if (list.Count != list2.Count)
+		if (sortedFirst.Count != sortedSecond.Count)
 		{
 			return false;
 		}
-		for (int i = 0; i < list.Count; i++)
+		for (int i = 0; i < sortedFirst.Count; i++)
 		{
-			if (!string.Equals(list[i], list2[i], System.StringComparison.Ordinal))
+			if (!string.Equals(sortedFirst[i], sortedSecond[i], System.StringComparison.Ordinal))
 			{
 				return false;
 			}
@@ -383,18 +383,18 @@ public sealed partial class EmailService : IEmailService
 		{
 			return;
 		}
-		System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailSettingsFilter> list = item.Struct.Filters.Where((Storage.Server.Contracts.Entities.Email.EmailSettingsFilter x) => x?.Action?.SendCopyToEmails != null && x.Action.SendCopyToEmails.Count > 0).Where((Storage.Server.Contracts.Entities.Email.EmailSettingsFilter x) => !x.IsDisabled).ToList();
-		if (list.Count == 0)
+		System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailSettingsFilter> filtersWithCopy = item.Struct.Filters.Where((Storage.Server.Contracts.Entities.Email.EmailSettingsFilter x) => x?.Action?.SendCopyToEmails != null && x.Action.SendCopyToEmails.Count > 0).Where((Storage.Server.Contracts.Entities.Email.EmailSettingsFilter x) => !x.IsDisabled).ToList();
+		if (filtersWithCopy.Count == 0)
 		{
 			return;
 		}
-		Storage.Server.Contracts.Models.User user2 = user;
+		Storage.Server.Contracts.Models.User ownerUser = user;
 		if (settings.UserId != user.Id)
 		{
 			// For a shared mailbox, filters are matched as the mailbox owner, because address-book
 			// conditions are checked against that user's books. If the owner cannot be loaded, the
 			// caller is used instead.
-			user2 = _userRepository.Get(settings.UserId) ?? user;
+			ownerUser = _userRepository.Get(settings.UserId) ?? user;
 		}
 		Storage.Server.Contracts.Entities.Email.EmailFolder specialFolder = _emailFolderService.GetSpecialFolder(settings.UserEmailId, Contracts.Entities.Email.EmailFolderType.Inbox);
 		if (specialFolder == null)
@@ -405,70 +405,70 @@ public sealed partial class EmailService : IEmailService
 		{
 			FolderId = specialFolder.Id
 		};
-		System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessage> list2 = _emailMessageRepository.Get(request);
-		if (list2.Count == 0)
+		System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessage> messages = _emailMessageRepository.Get(request);
+		if (messages.Count == 0)
 		{
 			return;
 		}
 		// Each inbox message is keyed by an MD5 of its id and date, so a message whose id and date
 		// stay the same keeps the key across runs. That key, together with mailbox, recipient and
 		// action type, is what records a forward as done.
-		System.Collections.Generic.List<(string, Storage.Server.Contracts.Entities.Email.EmailMessage)> list3 = list2.Select((Storage.Server.Contracts.Entities.Email.EmailMessage s) => ($"{s.Id}_{s.Date}".ComputeMd5String(), s)).ToList();
-		System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessageAutoActions> list4 = _emailMessageAutoActionsRepository.Get(list3.Select(((string HashCode, Storage.Server.Contracts.Entities.Email.EmailMessage Item2) h) => h.HashCode).ToList(), specialFolder.UserEmailId);
-		System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessageAutoActions> list5 = new System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessageAutoActions>();
-		foreach (Storage.Server.Contracts.Entities.Email.EmailSettingsFilter item2 in list)
+		System.Collections.Generic.List<(string, Storage.Server.Contracts.Entities.Email.EmailMessage)> messagesList = messages.Select((Storage.Server.Contracts.Entities.Email.EmailMessage s) => ($"{s.Id}_{s.Date}".ComputeMd5String(), s)).ToList();
+		System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessageAutoActions> autoActions = _emailMessageAutoActionsRepository.Get(messagesList.Select(((string HashCode, Storage.Server.Contracts.Entities.Email.EmailMessage Item2) h) => h.HashCode).ToList(), specialFolder.UserEmailId);
+		System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessageAutoActions> saveAllAutoActions = new System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessageAutoActions>();
+		foreach (Storage.Server.Contracts.Entities.Email.EmailSettingsFilter filter in filtersWithCopy)
 		{
-			System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessage> list6 = new System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessage>();
-			foreach (Storage.Server.Contracts.Entities.Email.EmailMessage item3 in list2)
+			System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessage> matches = new System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessage>();
+			foreach (Storage.Server.Contracts.Entities.Email.EmailMessage message in messages)
 			{
-				if (IsMatch(item3, item2, user2))
+				if (IsMatch(message, filter, ownerUser))
 				{
-					list6.Add(item3);
+					matches.Add(message);
 				}
 			}
-			if (list6.Count <= 0)
+			if (matches.Count <= 0)
 			{
 				continue;
 			}
 			if (_logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information))
 			{
-				_logger.LogInformation("ForwardCopy retro: folderId:{FolderInboxId}; filter:{FilterName}; matches:{MatchesCount}", specialFolder.Id, item2.Name, list6.Count);
+				_logger.LogInformation("ForwardCopy retro: folderId:{FolderInboxId}; filter:{FilterName}; matches:{MatchesCount}", specialFolder.Id, filter.Name, matches.Count);
 			}
-			System.Collections.Generic.List<string> sendCopyToEmails = item2.Action.SendCopyToEmails;
-			System.Collections.Generic.List<(string, Storage.Server.Contracts.Entities.Email.EmailMessage)> list7 = list6.Select((Storage.Server.Contracts.Entities.Email.EmailMessage s) => ($"{s.Id}_{s.Date}".ComputeMd5String(), s)).ToList();
-			foreach (string item4 in sendCopyToEmails)
+			System.Collections.Generic.List<string> sendCopyToEmails = filter.Action.SendCopyToEmails;
+			System.Collections.Generic.List<(string, Storage.Server.Contracts.Entities.Email.EmailMessage)> template = matches.Select((Storage.Server.Contracts.Entities.Email.EmailMessage s) => ($"{s.Id}_{s.Date}".ComputeMd5String(), s)).ToList();
+			foreach (string email in sendCopyToEmails)
 			{
-				System.Collections.Generic.List<(string, Storage.Server.Contracts.Entities.Email.EmailMessage)> notSentMessages = GetNotSentMessages(list4, item4, list7, Storage.Server.Contracts.Entities.Email.EmailFilterAction.Forward);
+				System.Collections.Generic.List<(string, Storage.Server.Contracts.Entities.Email.EmailMessage)> notSentMessages = GetNotSentMessages(autoActions, email, template, Storage.Server.Contracts.Entities.Email.EmailFilterAction.Forward);
 				if (!notSentMessages.FastAny())
 				{
 					continue;
 				}
 				System.Collections.Generic.List<Storage.Server.Contracts.Entities.Email.EmailMessage> emailMessages = (from m in notSentMessages
 					select m.Item2).ToList();
-				SendCopyReply(specialFolder.UserEmailId, user2, emailMessages, new System.Collections.Generic.List<string> { item4 });
-				foreach (var item5 in notSentMessages)
+				SendCopyReply(specialFolder.UserEmailId, ownerUser, emailMessages, new System.Collections.Generic.List<string> { email });
+				foreach (var messageTuple in notSentMessages)
 				{
 					Storage.Server.Contracts.Entities.Email.EmailMessageAutoActions emailMessageAutoActions = new Storage.Server.Contracts.Entities.Email.EmailMessageAutoActions
 					{
-						HashCode = item5.Item1,
+						HashCode = messageTuple.Item1,
 						UserEmailId = specialFolder.UserEmailId,
-						ToSend = item4.Trim().ToLowerInvariantLocal(),
+						ToSend = email.Trim().ToLowerInvariantLocal(),
 						ActionType = Storage.Server.Contracts.Entities.Email.EmailFilterAction.Forward
 					};
-					list5.Add(emailMessageAutoActions);
+					saveAllAutoActions.Add(emailMessageAutoActions);
 					// The new record also goes into the list of known actions, so a later filter
 					// that forwards to the same address skips the messages this filter already
 					// forwarded.
-					list4.Add(emailMessageAutoActions);
+					autoActions.Add(emailMessageAutoActions);
 				}
 			}
 		}
-		if (list5.FastAny())
+		if (saveAllAutoActions.FastAny())
 		{
 			// Records are saved only after every filter has run, all in one batch. If sending or
 			// saving fails part way, nothing from this run is recorded, and those messages are
 			// forwarded again on the next run.
-			_emailMessageAutoActionsRepository.Save(list5);
+			_emailMessageAutoActionsRepository.Save(saveAllAutoActions);
 		}
 	}
 
