@@ -193,12 +193,12 @@ namespace Storage.Server.Services.Impl.Events
 					}
 					break;
 				case EventRecurringType.Year:
-					var month1 = detail.StartDate.Day;
-					var day1 = detail.StartDate.Month;
+					var dayNumber = detail.StartDate.Day;
+					var monthNumber = detail.StartDate.Month;
 					if (detail.Recurring.MonthNumber != null && detail.Recurring.DayNumber != null)
 					{
-						month1 = detail.Recurring.DayNumber.Value;
-						day1 = detail.Recurring.MonthNumber.Value;
+						dayNumber = detail.Recurring.DayNumber.Value;
+						monthNumber = detail.Recurring.MonthNumber.Value;
 
 						if (start.Month > detail.Recurring.MonthNumber.Value)
 							start = new DateTime(start.Year + 1, detail.Recurring.MonthNumber.Value, 01, 00, 00, 00, DateTimeKind.Utc);
@@ -222,8 +222,8 @@ namespace Storage.Server.Services.Impl.Events
 							var shift = weekDay1 - firstDayOfMonthDayOfWeek + 1;
 							if (shift < 1)
 								shift += 7;
-							if (day1 > 1)
-								shift += (7 * (day1 - 1));
+							if (monthNumber > 1)
+								shift += (7 * (monthNumber - 1));
 
 							start = new DateTime(year, start.Month, shift, 00, 00, 00, DateTimeKind.Utc);
 							if (start > stop)
@@ -251,14 +251,14 @@ namespace Storage.Server.Services.Impl.Events
 							if (count == maxCount)
 								break;
 
-							if (month1 < 0) //>=minus 31
+							if (dayNumber < 0) //>=minus 31
 							{
 								// A negative day is recomputed each year against that year's month
 								// length.
 								var year = eventStartDate.Year + (interval * ++yearCounter);
 								var month = eventStartDate.Month;
 								var daysInMonth = DateTime.DaysInMonth(year, month);
-								start = new DateTime(year, month, daysInMonth + month1 + 1, 0, 0, 0, DateTimeKind.Utc);
+								start = new DateTime(year, month, daysInMonth + dayNumber + 1, 0, 0, 0, DateTimeKind.Utc);
 							}
 							else
 								start = eventStartDate.AddYears(interval * ++yearCounter);
