@@ -206,7 +206,7 @@ namespace Storage.Server.Services.Impl.Events {
             // Changes go through a second session bound to the event owner and the Outlook
             // channel. It is disposed in the finally block, while the outer session is disposed by
             // its using statement.
-            var session2 = CreateSession(session, NotifyChannels.Outlook, eventOwner, EventSourceType.None);
+            var modificationSession = CreateSession(session, NotifyChannels.Outlook, eventOwner, EventSourceType.None);
             try {
                 var recurring = originalEvent.Recurring;
 
@@ -254,19 +254,19 @@ namespace Storage.Server.Services.Impl.Events {
                                 if (!hasNotProcessedEvents) {
                                     // All occurrences are cancelled or excepted, so the master and
                                     // its series are removed instead of keeping an empty series.
-                                    DeleteMasterEventInternal(originalEvent, null, session2, true);
+                                    DeleteMasterEventInternal(originalEvent, null, modificationSession, true);
                                 }
                                 else {
-                                    CreateException(originalEvent, dateToDelete.Value, EventStatus.Canceled, session2);
+                                    CreateException(originalEvent, dateToDelete.Value, EventStatus.Canceled, modificationSession);
                                 }
                             }
                             else {
-                                CreateException(originalEvent, dateToDelete.Value, EventStatus.Canceled, session2);
+                                CreateException(originalEvent, dateToDelete.Value, EventStatus.Canceled, modificationSession);
                             }
                         }
                         else if (recurring.StartDate.Value == dateToDelete.Value) {
                             // delete all
-                            DeleteMasterEventInternal(originalEvent, null, session2, true);
+                            DeleteMasterEventInternal(originalEvent, null, modificationSession, true);
                         }
                         else {
                             // Recalculate count from zero to date
@@ -303,12 +303,12 @@ namespace Storage.Server.Services.Impl.Events {
                             // This save runs on the owner session context, while the exception
                             // deletes above run on the outer session.
                             _eventRecurringRepository.Save(originalEvent.Recurring,
-                                SaveEventRecurringOptions.Full, session2.DbContext);
+                                SaveEventRecurringOptions.Full, modificationSession.DbContext);
 
                             // Participants are told about the shortened series using the snapshot
                             // taken before the change.
                             _calendarEventNotificationDispatcher.SendUpdate(originalEvent, oldEvent,
-                                originalEvent.Participants, user, session2.DbContext);
+                                originalEvent.Participants, user, modificationSession.DbContext);
                         }
 
                         break;
@@ -326,20 +326,20 @@ namespace Storage.Server.Services.Impl.Events {
                             if (originalEvent.StartDate == dateToDelete.Value) {
                                 if (data.Event.SaveType == EventSaveType.All) {
                                     // Update master wit new start time, make it not recurring
-                                    Move(originalEvent, newEvent, originalEvent.DurationInSeconds, session2);
+                                    Move(originalEvent, newEvent, originalEvent.DurationInSeconds, modificationSession);
                                     _userEventNotificationsService.Process(new SaveUserEventNotificationsRequest() {
                                         Event = originalEvent,
                                         Notifications = data.Event.Notifications,
                                         User = user
-                                    }, session2.DbContext);
+                                    }, modificationSession.DbContext);
                                 } else {
                                     // Update master event to have new value
-                                    UpdateMasterEvent(newEvent, originalEvent, session2);
+                                    UpdateMasterEvent(newEvent, originalEvent, modificationSession);
                                     _userEventNotificationsService.Process(new SaveUserEventNotificationsRequest() {
                                         Event = newEvent,
                                         Notifications = data.Event.Notifications,
                                         User = user
-                                    }, session2.DbContext);
+                                    }, modificationSession.DbContext);
                                 }
                             } else {
                                 // The second half becomes its own series, so it needs a new Uid.
@@ -357,7 +357,7 @@ namespace Storage.Server.Services.Impl.Events {
 
                                 // Materials are read before the new event exists and copied onto
                                 // it once it has an id.
-                                var eventMaterials = _eventRepository.GetMaterials(originalEvent.Id, session2.DbContext);
+                                var eventMaterials = _eventRepository.GetMaterials(originalEvent.Id, modificationSession.DbContext);
                                 newEvent.HasMaterials = eventMaterials.FastAny();
 
                                 // update master event
@@ -410,7 +410,7 @@ namespace Storage.Server.Services.Impl.Events {
 
                                 // The new series must be created before reminders and materials,
                                 // because both need newEvent.Id.
-                                CreateMasterEvent(newEvent, session2);
+                                CreateMasterEvent(newEvent, modificationSession);
                                 if (data.Event.Notifications != null) {
                                     foreach (var itemUserEventsNotification in data.Event.Notifications) {
                                         itemUserEventsNotification.Id = 0;
@@ -443,7 +443,7 @@ namespace Storage.Server.Services.Impl.Events {
                         } else {
                             // Make exceptional existing event, start data.StartDate end
                             var newEvent = EventExtensions.MapEvent(data.Event, user.Id).Details;
-                            var eventMaterials = _eventRepository.GetMaterials(originalEvent.Id, session2.DbContext);
+                            var eventMaterials = _eventRepository.GetMaterials(originalEvent.Id, modificationSession.DbContext);
                             newEvent.HasMaterials = eventMaterials.FastAny();
                             newEvent.OrganizerId = originalEvent.OrganizerId;
                             // The exception is saved as a new single event. It keeps the series
@@ -469,7 +469,7 @@ namespace Storage.Server.Services.Impl.Events {
                             }
 
                             var match =
-                                CreateEventRecurrenceFromWeb(originalEvent, newEvent, eventMaterials, session2);
+                                CreateEventRecurrenceFromWeb(originalEvent, newEvent, eventMaterials, modificationSession);
 
                             // Reminders are attached to the created detail event, not to the
                             // master.
@@ -493,7 +493,7 @@ namespace Storage.Server.Services.Impl.Events {
                 return null;
             }
             finally {
-                session2?.Dispose();
+                modificationSession?.Dispose();
             }
         }
     }
