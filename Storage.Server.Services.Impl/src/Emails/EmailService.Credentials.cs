@@ -335,13 +335,13 @@ namespace Storage.Server.Services.Impl.Emails
 
             // The passed user is reused when it matches email.UserId, or when UserId is 0. In the
             // UserId 0 case a null user leads to the UserIsNotExists error.
-            var user1 = email.UserId == 0 || user?.Id == email.UserId ? user : _userService.GetByIds(new List<long>() {email.UserId}, false).FirstOrDefault();
-            if (user1 == null)
+            var emailOwner = email.UserId == 0 || user?.Id == email.UserId ? user : _userService.GetByIds(new List<long>() {email.UserId}, false).FirstOrDefault();
+            if (emailOwner == null)
             {
                 throw new ApiException(ApiStatusCode.BadRequest, IncomingEmailsRules.UserIsNotExists, "UserIsNotExists");
             }
 
-            var servers = FindServerByDomain(email.Email, user1.CustomerId);
+            var servers = FindServerByDomain(email.Email, emailOwner.CustomerId);
 
             var server = servers.FirstOrDefault();
 

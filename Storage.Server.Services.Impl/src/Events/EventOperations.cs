@@ -40,21 +40,21 @@ namespace Storage.Server.Services.Impl.Events
                     bool founded = false;
                     for (int i = 0; i < existed.Count; i++)
                     {
-                        var occurrence1 = existed[i];
-                        if (occurrence1 == null)
+                        var existedOccurrence = existed[i];
+                        if (existedOccurrence == null)
                             continue;
 
-                        if (occurrence1.RecurrenceDt.HasValue)
+                        if (existedOccurrence.RecurrenceDt.HasValue)
                         {
                             // Only the stored side is checked for a value; the incoming
                             // occurrence's RecurrenceDt is read directly.
-                            if (occurrence1.RecurrenceDt.Value == occurrence.RecurrenceDt.Value)
+                            if (existedOccurrence.RecurrenceDt.Value == occurrence.RecurrenceDt.Value)
                             {
                                 founded = true;
                                 // Nulling the matched slot keeps it from matching a second
                                 // exception and keeps it out of the delete pass below.
                                 existed[i] = null;
-                                eventService.UpdateEventRecurrence(occurrence, occurrence1, session);
+                                eventService.UpdateEventRecurrence(occurrence, existedOccurrence, session);
                                 break;
                             }
                         }

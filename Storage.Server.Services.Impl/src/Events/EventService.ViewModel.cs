@@ -390,10 +390,10 @@ public sealed partial class EventService : IEventService
             // Without a date, the contact's first attendance is returned whatever its StartDate.
             if (dateStart is null)
             {
-                var result1 = eventDetails.Attendees.FirstOrDefault(x => x.ContactId == contactId);
-                if (result1 is not null)
+                var attendee = eventDetails.Attendees.FirstOrDefault(x => x.ContactId == contactId);
+                if (attendee is not null)
                 {
-                    return result1.Type;
+                    return attendee.Type;
                 }
             }
             else

@@ -212,15 +212,15 @@ public sealed partial class ProjectService : IProjectService, IDisposable
             {
                 foreach (var item in groupState.GroupBy(x => x.Item2))
                 {
-                    List<long> ids1 = item.Select(x => x.Item1).Distinct().ToList();
+                    List<long> projectIds = item.Select(x => x.Item1).Distinct().ToList();
 
-                    List<long> childrenIds = GetRecursiveChildren(ids1)
+                    List<long> childrenIds = GetRecursiveChildren(projectIds)
                         .Select(x => x.Id)
                         .Distinct()
                         .ToList();
                     // Restored projects and all of their descendants receive the same mapped
                     // state, which overrides the Closed written to descendants above.
-                    _projectRepository.UpdateState(ids1, item.Key, user.Id);
+                    _projectRepository.UpdateState(projectIds, item.Key, user.Id);
                     _projectRepository.UpdateState(childrenIds, item.Key, user.Id);
                 }
             }

@@ -484,15 +484,15 @@ public sealed partial class ProjectService
             // copying.
             var childrenTask = GetChildrenAsync(new GetProjectTaskRequest { ParentId = oldTaskId, User = user }).Result;
 
-            foreach (var task2 in childrenTask)
+            foreach (var childTask in childrenTask)
             {
-                var oldId = task2.Id;
+                var oldId = childTask.Id;
                 // Children are re-parented to the new copy before recursing. isRoot=false keeps
                 // request.Title from renaming them.
-                task2.ParentId = projectTask.Id;
-                CopyTaskInternal(request, task2, project, false);
+                childTask.ParentId = projectTask.Id;
+                CopyTaskInternal(request, childTask, project, false);
 
-                ids[oldId] = task2.Id;
+                ids[oldId] = childTask.Id;
             }
         }
 
