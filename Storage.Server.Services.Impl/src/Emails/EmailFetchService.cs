@@ -1337,7 +1337,7 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
             EmailFolderType.Unknown => true,
             EmailFolderType.RemovedByUser => true,
             EmailFolderType.NewMail => true,
-            _ => (int)folderType == -1 || (int)folderType == -3 || (int)folderType == -2
+            _ => folderType == EmailFolderType.PersonalNamespace || folderType == EmailFolderType.OtherNamespace || folderType == EmailFolderType.SharedNamespace
                 || folderType == EmailFolderType.Draft,
         };
     }
