@@ -780,9 +780,9 @@ public sealed class EmailFetchService : IEmailFetchService, IDisposable
         return folder.Type != EmailFolderType.Unknown
             && folder.Type != EmailFolderType.RemovedByUser
             && folder.Type != EmailFolderType.NewMail
-            && (int)folder.Type != -1
-            && (int)folder.Type != -3
-            && (int)folder.Type != -2
+            && folder.Type != EmailFolderType.PersonalNamespace
+            && folder.Type != EmailFolderType.OtherNamespace
+            && folder.Type != EmailFolderType.SharedNamespace
             && folder.Type != EmailFolderType.Draft;
     }
 
