@@ -1769,7 +1769,7 @@ public sealed partial class NovellLdapProviderAuthService : ILdapProviderAuthSer
         LdapVirtualListResponse control = results?.ResponseControls?
             .Select(c => new { c, r = c as LdapVirtualListResponse })
             .Where(a => a.r != null)
-            .Select(a => (LdapVirtualListResponse)a.r)
+            .Select(a => a.r)
             .SingleOrDefault();
 
         if (control != null)
