@@ -578,7 +578,6 @@ public sealed class EmailNotifyService : IEmailNotifyService
     private string CreateCounterProposalHtml(EventDetail eventData, Storage.Server.Services.Events.Entities.CounterInvitationRequest request, User user, string proposerFullName)
     {
         const string templateKey = "Email.EventProposalDate|BodyHtml";
-        var ownerName = proposerFullName;
         var culture = !string.IsNullOrWhiteSpace(user.Culture) ? user.Culture : CultureConst.Default;
         var cultureInfo = culture.TryGetUserCultureInfo();
         var timeZone = _userSettingsService.GetTimeZone(user);
@@ -592,7 +591,7 @@ public sealed class EmailNotifyService : IEmailNotifyService
                             ?? string.Empty;
 
         return emailTemplate
-               .Replace("@ownername", EncodeHtml(ownerName))
+               .Replace("@ownername", EncodeHtml(proposerFullName))
                .Replace("@eventname", EncodeHtml(eventData.Name))
                .Replace("@eventdate", Storage.Server.Services.Impl.Events.CalendarEventNotificationDispatcher.EncodeEmailHtmlValue(eventDate))
                .Replace("@eventproposeddate", Storage.Server.Services.Impl.Events.CalendarEventNotificationDispatcher.EncodeEmailHtmlValue(requestedDate))

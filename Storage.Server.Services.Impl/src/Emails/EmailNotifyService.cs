@@ -1216,8 +1216,6 @@ namespace Storage.Server.Services.Impl.Emails
         {
             var templateKey = "Email.EventProposalDate|BodyHtml";
 
-            var ownerName = proposerFullName;
-
             var emailDateFormat = EmailDateFormat.Create(_messageSettingsService, culture);
             var timeZone = _userSettingsService.GetTimeZone(user);
 
@@ -1247,7 +1245,7 @@ namespace Storage.Server.Services.Impl.Emails
 
             return message
                 .Replace("@ownername",
-                    EmailTemplatesHelper.EncodeHtml(ownerName))
+                    EmailTemplatesHelper.EncodeHtml(proposerFullName))
                 .Replace("@eventname",
                     EmailTemplatesHelper.EncodeHtml(eventData.Name))
                 .Replace("@eventdate",
