@@ -203,9 +203,7 @@ public sealed class EmailTasksService : IDisposable, IEmailTasksService
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         foreach (var worker in _workers)
         {
-            var workerInstance = worker;
-            // The worker is copied to a local so each lambda captures its own instance.
-            _backgroundTasks.Add(Task.Run(() => workerInstance.ExecuteAsync(_cts.Token), _cts.Token));
+            _backgroundTasks.Add(Task.Run(() => worker.ExecuteAsync(_cts.Token), _cts.Token));
         }
 
         _backgroundTasks.Add(Task.Run(() => RunFillLoopAsync(_cts.Token), _cts.Token));
