@@ -402,8 +402,7 @@ namespace Storage.Server.Services.Impl.Events
                 // listing that finds none.
                 if (availableCalendars.Values.All(x => x.Type != CalendarType.Main))
                 {
-                    var currentUser = user;
-                    var calendar = AddMainCalendar(currentUser, dbContext);
+                    var calendar = AddMainCalendar(user, dbContext);
                     availableCalendars.Add(calendar.Id, calendar);
                 }
 

@@ -269,9 +269,7 @@ namespace Storage.Server.Services.Impl.Projects
 
 			if (taskProjectId < 1) return result;
 
-			var projectId = taskProjectId;
-
-			var project = _projectRepository.GetByIds([projectId]).FirstOrDefault();
+			var project = _projectRepository.GetByIds([taskProjectId]).FirstOrDefault();
 
 			if (project != null)
 			{

@@ -425,8 +425,7 @@ namespace Storage.Server.Services.Impl.Projects
             // root's sequence, for example "ABC" and 42 give "ABC-42". Subprojects walk up through
             // ParentId so that they share the root's numbering.
             var taskKeyPrefix = string.Empty;
-            var prId = taskProjectId;
-            var project = _projectRepository.GetByIds(new List<long> { prId }).FirstOrDefault();
+            var project = _projectRepository.GetByIds(new List<long> { taskProjectId }).FirstOrDefault();
             if (project != null)
             {
                 while (project != null && project.ParentId.HasValue)
