@@ -16,7 +16,7 @@ namespace Storage.Server.Services.Impl.Emails
     /// Unsaved edits to existing drafts are held in memory. A background thread writes a draft to
     /// storage once it has been edited and then left untouched for _draftsCacheTimeout seconds.
     /// </summary>
-    public class EmailDratfsService : IEmailDraftsService, IDisposable
+    public class EmailDraftsService : IEmailDraftsService, IDisposable
     {
         private readonly IEmailService _emailService;
         private readonly ISystemClock _clock;
@@ -31,7 +31,7 @@ namespace Storage.Server.Services.Impl.Emails
         private int _heartbeatInterval = 10000; //милисекунд
 
 
-        public EmailDratfsService(IEmailService emailService, ISystemClock clock,
+        public EmailDraftsService(IEmailService emailService, ISystemClock clock,
                                   ISessionProvider sessionProvider, ISingleRmqBus singleRmqBus,
                                   ILocalLogger localLogger)
         {
