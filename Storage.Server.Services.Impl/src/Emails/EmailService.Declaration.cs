@@ -1,0 +1,6 @@
+using Storage.Server.Services.Emails;
+
+namespace Storage.Server.Services.Impl.Emails;
+
+public sealed partial class EmailService : IEmailService {
+}
