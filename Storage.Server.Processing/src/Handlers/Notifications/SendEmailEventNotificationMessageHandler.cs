@@ -1,5 +1,4 @@
 using Bsa.Msa.Common.Services.MessageHandling;
-using FileStorage.Core.Helpers;
 using Microsoft.Extensions.Logging;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
@@ -11,56 +10,58 @@ using Storage.Server.Services.Messages;
 namespace Storage.Server.Processing.Handlers.Notifications;
 
 /// <summary>
-/// Sends each event email in the message and records the resulting status for each one.
+/// Emails each event notification in a message and records its delivery status.
 /// </summary>
-public sealed class SendEmailEventNotificationMessageHandler(IEmailNotifyService emailNotifyService, ILoggerFactory loggerFactory, INotificationService notificationService)
-    : IMessageHandler<SendEventNotificationMessage>
+public sealed class SendEmailEventNotificationMessageHandler : IMessageHandler<SendEventNotificationMessage>
 {
-    private readonly IEmailNotifyService _emailNotifyService = emailNotifyService;
-    private readonly ILogger _logger = loggerFactory.CreateLogger<SendEmailEventNotificationMessageHandler>();
-    private readonly INotificationService _notificationService = notificationService;
+    private readonly IEmailNotifyService _emailNotifyService;
+    private readonly INotificationService _notificationService;
+    private readonly ILogger _logger;
+
+    public SendEmailEventNotificationMessageHandler(IEmailNotifyService emailNotifyService, ILoggerFactory loggerFactory, INotificationService notificationService)
+    {
+        _emailNotifyService = emailNotifyService;
+        _logger = loggerFactory.CreateLogger<SendEmailEventNotificationMessageHandler>();
+        _notificationService = notificationService;
+    }
 
     public void Handle(SendEventNotificationMessage message)
     {
         ArgumentNullException.ThrowIfNull(message);
-        // A null or empty event list ends handling without any calls.
+        // A null or empty event list is a no-op.
         if (!message.Events.FastAny())
         {
             return;
         }
 
-        // Each event is isolated. A failure marks that event as Error, and the loop goes on with
-        // the rest.
-        foreach (EventNotification? notification in message.Events)
+        foreach (EventNotification item in message.Events)
         {
+            // Each event is handled independently, so one failure does not stop the remaining
+            // events.
             try
             {
                 if (_logger.IsEnabled(LogLevel.Information))
                 {
-                    _logger.LogInformation("Start send notify: {ItemEntityId}, EntityType: {ItemEntityType} ",
-                        notification.EntityId, notification.EntityType);
+                    _logger.LogInformation("Start send notify: {ItemEntityId}, EntityType: {ItemEntityType} ", item.EntityId, item.EntityType);
                 }
-                EventNotificationStatus status = _emailNotifyService.SendEventNotification(notification, message.User);
-
-                // Outbox entries are sent but never get a status written, both on success and on
-                // failure.
-                if (notification.EntityType != EntityTypes.EMailOutbox &&
-                    notification.EntityType != EntityTypes.EMailOutboxSMTPSettings)
+                
+                EventNotificationStatus status = _emailNotifyService.SendEventNotification(item, message.User);
+                // Sprint events get no stored status; every other entity type has its status
+                // updated after sending.
+                if (item.EntityType != EntityTypes.Sprint)
                 {
-                    _notificationService.UpdateEventStatus(notification.Id, status);
+                    _notificationService.UpdateEventStatus(item.Id, status);
                 }
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                if (notification.EntityType != EntityTypes.EMailOutbox && 
-                    notification.EntityType != EntityTypes.EMailOutboxSMTPSettings)
+                // Failed non-sprint events are marked Error and the exception is logged rather
+                // than rethrown.
+                if (item.EntityType != EntityTypes.Sprint)
                 {
-                    _notificationService.UpdateEventStatus(notification.Id, EventNotificationStatus.Error);
+                    _notificationService.UpdateEventStatus(item.Id, EventNotificationStatus.Error);
                 }
-                // The exception is logged but not rethrown, so the message counts as handled even
-                // when every send failed.
-                _logger.LogError(ex, "Send email notify error for EntityId: {ItemEntityId}, EntityType: {ItemEntityType} ",
-                    notification.EntityId, notification.EntityType);
+                _logger.LogError(e, "Send email notify error for EntityId: {ItemEntityId}, EntityType: {ItemEntityType} ", item.EntityId, item.EntityType);
             }
         }
     }
