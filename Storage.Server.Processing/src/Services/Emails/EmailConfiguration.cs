@@ -1,61 +1,75 @@
-using System.Diagnostics.CodeAnalysis;
+namespace Storage.Server.Processing.Services.Emails;
+
+#region using;
+
 using System.Net;
 using System.Net.Mail;
 
-namespace Storage.Server.Processing.Services.Emails
+#endregion
+
+/// <summary>
+/// Конфигурация для почтового клиента.
+/// </summary>
+public sealed class EmailConfiguration
 {
     /// <summary>
-    /// Конфигурация для отправки электронной почты
+    /// Credentials.
     /// </summary>
-    public sealed class EmailConfiguration
+    private NetworkCredential? _networkCredential;
+
+    /// <summary>
+    /// Gets or sets the used login.
+    /// </summary>
+    public string Login { get; set; } = default!;
+
+    /// <summary>
+    /// Gets or sets the used password.
+    /// </summary>
+    public string Password { get; set; } = default!;
+
+    /// <summary>
+    /// Gets or sets a value indicating whether is SSL enabled.
+    /// </summary>
+    public bool EnableSsl { get; set; } = true;
+
+    /// <summary>
+    /// Gets or sets the smtp host address.
+    /// </summary>
+    public string Host { get; set; } = default!;
+
+    /// <summary>
+    /// Gets or sets the smtp port.
+    /// </summary>
+    public int Port { get; set; }
+
+    /// <summary>
+    /// Gets or sets a value indicating whether use default credentials for SMTP.
+    /// </summary>
+    public bool UseDefaultCredentials { get; set; }
+
+    /// <summary>
+    /// Gets or sets the email credentials.
+    /// </summary>
+    public NetworkCredential Credentials
     {
-        private NetworkCredential? _networkCredential;
-
-        /// <summary>
-        /// Учетная запись пользователя электронной почты
-        /// </summary>
-        public String Login { get; set; } = null!;
-
-        /// <summary>
-        /// Пароль учетной записи пользователя
-        /// </summary>
-        public String Password { get; set; } = null!;
-
-        /// <summary>
-        /// Хост smpt сервера
-        /// </summary>
-        public String Host { get; set; } = null!;
-
-        /// <summary>
-        /// Порт для соединения с smtp сервером
-        /// </summary>
-        public Int32 Port { get; set; }
-
-        /// <summary>
-        /// Использовать дефолтные учетные данные?
-        /// </summary>
-        public Boolean UseDefaultCredentials { get; set; }
-
-        /// <summary>
-        /// Использовать безопасное соединение (SSL)?
-        /// </summary>
-        [SuppressMessage("Sonar", "S1075", Justification = "По умолчанию используем безопасное соединение")]
-        public Boolean EnableSsl { get; set; } = true;
-
-        /// <summary>
-        /// Способ отправки почты
-        /// </summary>
-        public SmtpDeliveryMethod DeliveryMethod { get; set; }
-
-        /// <summary>
-        /// Учетные данные на почтовом сервере
-        /// </summary>
-        public NetworkCredential Credentials
+        get
         {
-            // Built lazily from Login and Password on first read; later changes to those do not
-            // affect an already created credential unless Credentials is set again.
-            get => _networkCredential ??= new NetworkCredential(Login, Password);
-            set => _networkCredential = value;
+            // Credentials are built lazily from Login and Password on first read and cached, so
+            // changing Login or Password afterwards does not change the returned value unless
+            // Credentials is set again.
+            return _networkCredential ??= new NetworkCredential(Login, Password);
+        }
+
+        set
+        {
+            // An explicitly set credential replaces the cached one; setting null makes the next
+            // read rebuild it from Login and Password.
+            _networkCredential = value;
         }
     }
+
+    /// <summary>
+    /// Gets or sets the SMTP delivery method.
+    /// </summary>
+    public SmtpDeliveryMethod DeliveryMethod { get; set; }
 }

@@ -1,53 +1,59 @@
+namespace Storage.Server.Processing.Services.Emails;
+
 using System.Net.Mail;
 
-namespace Storage.Server.Processing.Services.Emails
+/// <summary>
+/// Почтовый клиент.
+/// </summary>
+public sealed class MailSender
 {
     /// <summary>
-    /// Представляет сущность отвечающую за отправку электронных писем
+    /// Инициализирует новый экземпляр класса <see cref="MailSender"/>
     /// </summary>
-    public sealed class MailSender
+    /// <param name="configuration">Конфигурация.</param>
+    public MailSender(EmailConfiguration configuration)
+        : this(new SmtpClient
+        {
+            Port = configuration.Port,
+            Host = configuration.Host,
+            DeliveryMethod = configuration.DeliveryMethod,
+            UseDefaultCredentials = configuration.UseDefaultCredentials,
+            Credentials = configuration.Credentials,
+            EnableSsl = configuration.EnableSsl,
+        })
     {
-        private readonly SmtpClient _smtpClient;
+        // This check runs after the chained constructor has already read the configuration, so a
+        // null configuration fails with a NullReferenceException there before reaching this line.
+        ArgumentNullException.ThrowIfNull(configuration);
+    }
 
-        /// <summary>
-        /// Инициализирует экземпляр класса <see cref="MailSender"/>
-        /// </summary>
-        /// <param name="configuration">Конфигурация почтовой службы</param>
-        public MailSender(EmailConfiguration configuration)
-            : this(new SmtpClient
-            {
-                Port = configuration.Port,
-                Host = configuration.Host,
-                DeliveryMethod = configuration.DeliveryMethod,
-                UseDefaultCredentials = configuration.UseDefaultCredentials,
-                Credentials = configuration.Credentials,
-                EnableSsl = configuration.EnableSsl
-            })
-        {
-            ArgumentNullException.ThrowIfNull(configuration);
-        }
+    /// <summary>
+    /// Инициализирует новый экземпляр класса <see cref="MailSender"/>
+    /// </summary>
+    /// <param name="smtpClient">Smtp клиент.</param>
+    public MailSender(SmtpClient smtpClient)
+    {
+        ArgumentNullException.ThrowIfNull(smtpClient);
 
-        /// <summary>
-        /// Инициализирует экземпляр класса <see cref="MailSender"/>
-        /// </summary>
-        /// <param name="smtpClient">Smtp-клиент</param>
-        public MailSender(SmtpClient smtpClient)
-        {
-            ArgumentNullException.ThrowIfNull(smtpClient);
+        // The client is owned by this instance and never disposed here; it is shared by every Send
+        // call.
+        _smtpClient = smtpClient;
+    }
 
-            _smtpClient = smtpClient;
-        }
+    /// <summary>
+    /// Smtp клиент.
+    /// </summary>
+    private readonly SmtpClient _smtpClient;
 
-        /// <summary>
-        /// Отправить письмо с вложенными файлами
-        /// </summary>
-        /// <param name="message">Письмо</param>
-        public void Send(MailMessage message)
-        {
-            ArgumentNullException.ThrowIfNull(message);
+    /// <summary>
+    /// Отправляет почту.
+    /// </summary>
+    /// <param name="message">Email.</param>
+    public void Send(MailMessage message)
+    {
+        ArgumentNullException.ThrowIfNull(message);
 
-            // Synchronous send; SMTP errors reach the caller unchanged.
-            _smtpClient.Send(message);
-        }
+        // Sending is synchronous and SMTP errors propagate to the caller unchanged.
+        _smtpClient.Send(message);
     }
 }

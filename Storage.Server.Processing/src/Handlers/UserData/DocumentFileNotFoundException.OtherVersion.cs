@@ -1,7 +1,9 @@
-using System;
-
 namespace Storage.Server.Processing.Handlers.UserData;
 
+/// <summary>
+/// Carries the id of the document whose file could not be found; the constructors without an id
+/// leave DocumentId at zero.
+/// </summary>
 [Serializable]
 public sealed class DocumentFileNotFoundException : Exception
 {
@@ -11,10 +13,19 @@ public sealed class DocumentFileNotFoundException : Exception
         DocumentId = documentId;
     }
 
-    public DocumentFileNotFoundException() { }
-    public DocumentFileNotFoundException(string message) : base(message) { }
+    public DocumentFileNotFoundException()
+    {
+    }
+
+    public DocumentFileNotFoundException(string message)
+        : base(message)
+    {
+    }
+
     public DocumentFileNotFoundException(string message, Exception innerException)
-        : base(message, innerException) { }
+        : base(message, innerException)
+    {
+    }
 
     public long DocumentId { get; }
 }
