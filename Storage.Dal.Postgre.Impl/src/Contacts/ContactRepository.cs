@@ -1,545 +1,497 @@
+using System.Data;
+using System.Globalization;
 using Dapper;
-using Npgsql;
+using Storage.Server.Common.Extensions;
+using Storage.Server.Contracts;
+using Storage.Server.Contracts.Entities;
+using Storage.Server.Contracts.Helpers;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Auth.Entities;
 using Storage.Server.Dal.Contacts;
-using Storage.Server.Contracts;
-using Storage.Server.Contracts.Entities;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Linq;
-using System.Security.Cryptography;
-using System;
-using System.Data;
-using Storage.Server.Contracts.Helpers;
-using Storage.Server.Common.Extensions;
 
 namespace Storage.Dal.Postgre.Impl.Contacts;
-
-public sealed class ContactRepository : RepositoryBase, IContactRepository
+public sealed class ContactRepository(IConnectionProvider connectionProvider) : RepositoryBase(connectionProvider, ConstsRepositories.StorageServerConnection), IContactRepository
 {
-    #region Queries
+    private const string SelectQuery = """
+        SELECT c."City", c."Company", c."Department",c."Id", c."Type", c."Jid", c."BirthDate",c."Email",c."IsConfirmed",c."ImportedByUserId", c."ImageId", c."Login", c."Notes", c."ArchivedDate", c."State", c."ExternalId", c."PhoneNumber", u."Id" as "UserId", u."PhotoId" as "PhotoId",c."FullName",c."FirstName",c."Surname",c."MiddleName",c."Json",c."Address",c."CreatedAt",c."Timestamp" FROM public."Contacts" AS c 
+        LEFT JOIN public."Users" AS u 
+        ON u."ContactId"=c."Id" 
+        """;
+
 
     /// <summary>
-    /// Shared column list. The LEFT JOIN keeps contacts that have no user, in which case UserId and
-    /// PhotoId come back null.
+    /// Passing a null imageId clears the avatar. This runs whatever the contact's State is.
     /// </summary>
-    private const string SelectQuery = "SELECT c.\"City\", c.\"Company\", c.\"Department\",c.\"Id\", c.\"Type\", c.\"Jid\", c.\"BirthDate\",c.\"Email\",c.\"IsConfirmed\",c.\"ImportedByUserId\", c.\"ImageId\", c.\"Login\", c.\"Notes\", c.\"ArchivedDate\", c.\"State\", c.\"ExternalId\", c.\"PhoneNumber\", u.\"Id\" as \"UserId\", u.\"PhotoId\" as \"PhotoId\",c.\"FullName\",c.\"FirstName\",c.\"Surname\",c.\"MiddleName\",c.\"Json\",c.\"Address\",c.\"CreatedAt\",c.\"Timestamp\" FROM public.\"Contacts\" AS c  LEFT JOIN public.\"Users\" AS u  ON u.\"ContactId\"=c.\"Id\" ";
-
-    #endregion
-
-    #region Constructors
-
-    public ContactRepository(IConnectionProvider connectionProvider)
-        : base(connectionProvider, ConstsRepositories.StorageServerConnection)
-    {
-    }
-
-    #endregion
-    #region Implementation of IRepository
-
     public void UpdateAvatar(long id, long? imageId)
     {
-        using IDbConnection conn = GetConnection();
-        conn.Execute("update public.\"Contacts\"  set \"ImageId\"=:ImageId WHERE \"Id\"= :id", new { imageId, id });
+        using var connect = GetConnection();
+
+        var query = $"""
+                     update public."Contacts" 
+                     set "ImageId"=:ImageId WHERE "Id"= :id
+                     """;
+
+
+        connect.Execute(query, new { id, imageId });
+
     }
 
-    /// <summary>
-    /// Returns contacts that are not deleted. ORDER BY on Id is added only when size is given, so
-    /// an offset without a size pages over rows in no fixed order.
-    /// </summary>
     public List<Contact> GetAll(long? offset = null, int? size = null)
     {
-        var limitPart = string.Empty;
-        if (size.HasValue)
+        var where = string.Empty;
+        // Without a size, no ORDER BY is added, so an offset alone skips rows from an unordered
+        // result.
+        if (size != null)
         {
-            limitPart = "ORDER BY c.\"Id\" EVBERA LIMIT " + size;
+            where += $"""ORDER BY c."Id"  LIMIT {size}""";
         }
 
-
-        if (offset.HasValue)
+        if (offset != null)
         {
-            limitPart += " OFFSET " + offset;
+            where += $" OFFSET {offset}";
         }
 
-        var sql = SelectQuery + " WHERE c.\"State\" <> :deleted " + limitPart;
-                
-        using IDbConnection conn = GetConnection();
-        
-        return conn.Query<Contact>(sql, new
-        {
-            deleted = (int) ActivityState.Deleted
-        }, buffered: true).ToList();
+        var query = SelectQuery + $"""
+         WHERE c."State" <> :deleted {where}
+         """;
+
+        using var connection = GetConnection();
+        return connection.Query<Contact>(query, new { deleted = ContactStateConstants.Deleted }).ToList();
     }
 
-    /// <summary>
-    /// Soft delete: the row stays and only its State changes, which the read methods then filter
-    /// out.
-    /// </summary>
     public void Delete(long id)
     {
-        var sql = " UPDATE public.\"Contacts\"" +
-            $" SET \"State\"={(int)ActivityState.Deleted}" +
-            " WHERE \"Id\"=:id";
-        using IDbConnection conn = GetConnection();
-        conn.Execute(sql, new { id = id }, commandType: CommandType.Text);
+        using var connect = GetConnection();
+        // This is a soft delete: the row stays but gets the Deleted state, and all readers here
+        // filter that state out.
+        var query = $""" UPDATE public."Contacts" SET "State"={ContactStateConstants.Deleted} WHERE "Id"=:id""";
+
+        connect.Execute(query, new { id }, commandType: CommandType.Text);
     }
 
-    public Contact Get(long id, ISessionContext sessionContext = null)
-    {
-        var p = new DynamicParameters();
-        p.Add(":id", id);
-        p.Add(":deleted", (int)ActivityState.Deleted);
-        using var connection = GetConnection(sessionContext);
-        return connection.Query<Contact>("SELECT c.\"City\", c.\"Company\", c.\"Department\",c.\"Id\", c.\"Type\", c.\"Jid\", c.\"BirthDate\",c.\"Email\",c.\"IsConfirmed\",c.\"ImportedByUserId\", c.\"ImageId\", c.\"Login\", c.\"Notes\", c.\"ArchivedDate\", c.\"State\", c.\"ExternalId\", c.\"PhoneNumber\", u.\"Id\" as \"UserId\", u.\"PhotoId\" as \"PhotoId\",c.\"FullName\",c.\"FirstName\",c.\"Surname\",c.\"MiddleName\",c.\"Json\",c.\"Address\",c.\"CreatedAt\",c.\"Timestamp\" FROM public.\"Contacts\" AS c  LEFT JOIN public.\"Users\" AS u  ON u.\"ContactId\"=c.\"Id\"  where c.\"Id\" =:id AND c.\"State\" <> :deleted", p, commandType: CommandType.Text).FirstOrDefault();
-    }
 
     /// <summary>
-    /// An empty or null id list returns an empty list without querying.
+    /// Soft-deleted contacts are not returned, so the result is null for them as well as for
+    /// unknown ids.
     /// </summary>
-    public List<Contact> Get(List<long> ids, ISessionContext sessionContext = null)
+    public Contact? Get(long id, ISessionContext? sessionContext = null)
     {
-        if (!ids.FastAny())
-        {
-            return new List<Contact>(0);
-        }
-        var p = new DynamicParameters();
-        var filter = string.Join(",", ids);
-        var sql = SelectQuery + " where c.\"Id\" IN(" + filter +") AND c.\"State\" <>  :deleted";
-        p.Add("deleted", (int)ActivityState.Deleted);
-        using var connection = GetConnection(sessionContext);
-        return connection.Query<Contact>(sql, p, commandType: CommandType.Text).ToList();
+        using var connect = GetConnection(sessionContext);
+        var query = SelectQuery + $"""
+                 where c."Id" =:id AND c."State" <> :deleted
+                 """;
+        var sqlParams = new DynamicParameters();
+        sqlParams.Add(":id", id);
+        sqlParams.Add(":deleted", ContactStateConstants.Deleted);
+        return connect.Query<Contact>(query, sqlParams, commandType: CommandType.Text).FirstOrDefault();
     }
 
-    /// <summary>
-    /// Phones are passed as one array parameter and expanded with unnest, so the match is exact
-    /// against the stored PhoneNumber.
-    /// </summary>
+    public List<Contact> Get(List<long> ids, ISessionContext? sessionContext = null)
+    {
+        // An empty or null list returns at once, because "IN ()" is not valid SQL.
+        if (!ids.FastAny()) return new List<Contact>(0);
+        using var connect = GetConnection(sessionContext);
+        // The ids are long values, so inlining them into the SQL text cannot inject anything. Long
+        // lists make long statements.
+        var query = SelectQuery + $"""
+             where c."Id" IN({string.Join(",", ids)}) AND c."State" <>  :deleted
+             """;
+        var sqlParams = new DynamicParameters();
+        sqlParams.Add("deleted", ContactStateConstants.Deleted);
+
+        return connect.Query<Contact>(query, sqlParams, commandType: CommandType.Text).ToList();
+    }
+
     public List<Contact> GetUsersByPhones(List<string> phones)
     {
-        var p = new DynamicParameters();
-        p.Add("ids", phones);
-        p.Add("deleted", (int)ActivityState.Deleted);
-        var sql = SelectQuery + " where c.\"PhoneNumber\" IN (SELECT unnest(:ids))" +
-            " AND c.\"State\" <> @deleted";
-        using IDbConnection conn = GetConnection();
-        return conn.Query<Contact>(sql, p, commandType: CommandType.Text).ToList();
+        // Duplicate phones are dropped before they are sent as an array that the statement reads as the
+        // table "ids" (PostgreSQL has no table-valued parameters). The query matches the phone text exactly,
+        // with no normalization here.
+        var ids = phones.Distinct().ToArray();
+        var query = """WITH ids AS (SELECT unnest(@ids) AS "Id") """ + SelectQuery + $"""
+             where c."PhoneNumber" IN (SELECT "Id" FROM ids)
+             AND c."State" <> @deleted
+             """;
+
+        using var connect = GetConnection();
+        var sqlParams = new DynamicParameters();
+        sqlParams.Add("ids", ids);
+        sqlParams.Add("deleted", ContactStateConstants.Deleted);
+        return connect.Query<Contact>(query, sqlParams, commandType: CommandType.Text).ToList();
     }
 
-
-    /// <summary>
-    /// Saves each contact as an insert (Id 0 or less) or an update (Id above 0) over one
-    /// connection. Null entries are skipped. The list is returned with Jid, OriginalType, Email,
-    /// FullName and, for new rows, Id filled in.
-    /// </summary>
     public List<Contact> Save(List<Contact> items)
     {
         ArgumentNullException.ThrowIfNull(items, nameof(items));
-        // The insert is skipped when a row with the same ExternalId already exists. Either way the
-        // trailing SELECT returns the Id of the row holding that ExternalId, so saving a duplicate
-        // yields the existing row's Id instead of a second row.
-        const string InsertSql = " INSERT INTO public.\"Contacts\"" +
-                " (\"City\" , \"Company\" , \"Department\",\"Type\" ,\"FullName\",\"FirstName\",\"Surname\",\"MiddleName\",\"Json\" ,\"Email\",\"IsConfirmed\",\"Jid\",\"ImportedByUserId\"" +
-                " ,\"BirthDate\" ,\"ImageId\" ,\"Login\" ,\"Notes\" ,\"ArchivedDate\" ,\"State\" ,\"ExternalId\" ,\"PhoneNumber\",\"AddressId\",\"Address\")" +
-                " SELECT :City,:Company,:Department,:Type,:FullName,:FirstName,:Surname,:MiddleName,:Json,:Email,:IsConfirmed,:Jid,:ImportedByUserId" +
-                " ,:BirthDate ,:ImageId ,:Login ,:Notes ,:ArchivedDate ,:State ,:ExternalId  ,:PhoneNumber, :AddressId, :Address " +
-                " WHERE NOT EXISTS(SELECT \"Id\" FROM public.\"Contacts\" AS c  WHERE c.\"ExternalId\"=:ExternalId);" +
-                " SELECT \"Id\" FROM public.\"Contacts\" AS c   WHERE c.\"ExternalId\"=:ExternalId";
+        // The insert is skipped when a row with the same ExternalId already exists. Either way,
+        // the trailing SELECT returns the Id of the row that holds that ExternalId, so a duplicate
+        // maps the item to the existing contact.
+        var queryInsert = """ INSERT INTO public."Contacts"  ("City" , "Company" , "Department","Type" ,"FullName","FirstName","Surname","MiddleName","Json" ,"Email","IsConfirmed","Jid","ImportedByUserId" ,"BirthDate" ,"ImageId" ,"Login" ,"Notes" ,"ArchivedDate" ,"State" ,"ExternalId" ,"PhoneNumber","AddressId","Address") SELECT :City,:Company,:Department,:Type,:FullName,:FirstName,:Surname,:MiddleName,:Json,:Email,:IsConfirmed,:Jid,:ImportedByUserId ,:BirthDate ,:ImageId ,:Login ,:Notes ,:ArchivedDate ,:State ,:ExternalId  ,:PhoneNumber, :AddressId, :Address  WHERE NOT EXISTS(SELECT "Id" FROM public."Contacts" AS c  WHERE c."ExternalId"=:ExternalId); SELECT "Id" FROM public."Contacts" AS c   WHERE c."ExternalId"=:ExternalId""";
+        var queryUpdate = """UPDATE public."Contacts"  SET "City"=:City , "Company"=:Company , "Department"=:Department, "Type"=:Type ,"FullName"=:FullName,"FirstName"=:FirstName,"Surname"=:Surname,"MiddleName"=:MiddleName,"Json"=:Json ,"BirthDate"=:BirthDate ,"ImageId"=:ImageId ,"Login"=:Login,"Email"=:Email,"IsConfirmed"=:IsConfirmed,"Jid"=:Jid,"ImportedByUserId"=:ImportedByUserId ,"Notes"=:Notes ,"ArchivedDate"=:ArchivedDate ,"State"=:State,"ExternalId"=:ExternalId ,"PhoneNumber"=:PhoneNumber, "AddressId"=:AddressId, "Address"=:Address, "Timestamp"=NOW()  WHERE "Id"=:Id; SELECT :Id """;
 
-        // Refreshes Timestamp on every update, which Search relies on when filtering by
-        // request.Timestamp. SELECT :Id echoes the given Id back as the scalar result.
-        const string UpdateSql = "UPDATE public.\"Contacts\"" +
-            " SET \"City\"=:City , \"Company\"=:Company , \"Department\"=:Department, \"Type\"=:Type ,\"FullName\"=:FullName,\"FirstName\"=:FirstName,\"Surname\"=:Surname,\"MiddleName\"=:MiddleName,\"Json\"=:Json" +
-            " ,\"BirthDate\"=:BirthDate ,\"ImageId\"=:ImageId ,\"Login\"=:Login,\"Email\"=:Email,\"IsConfirmed\"=:IsConfirmed,\"Jid\"=:Jid,\"ImportedByUserId\"=:ImportedByUserId" +
-            " ,\"Notes\"=:Notes ,\"ArchivedDate\"=:ArchivedDate ,\"State\"=:State,\"ExternalId\"=:ExternalId" +
-            " ,\"PhoneNumber\"=:PhoneNumber, \"AddressId\"=:AddressId, \"Address\"=:Address, \"Timestamp\"=NOW() " +
-            " WHERE \"Id\"=:Id; SELECT :Id ";
 
-        using var conn = GetConnection();
-        foreach (Contact item in items)
+        using var connect = GetConnection();
+        foreach (var item in items)
         {
-            if (item == null)
-            {
-                continue;
-            }
-            // Every saved contact gets a Jid. A missing or empty one is generated before the row
-            // is written.
+            // Null entries are skipped but stay in the returned list.
+            if (item == null) continue;
             if (string.IsNullOrEmpty(item.Jid))
             {
                 item.Jid = GetNewJidNumber();
             }
+            // OriginalType records the Type as it was at save time. Jid is assigned before the
+            // query runs, so every saved contact carries a Jid.
             item.OriginalType = item.Type;
             item.Email = item.Email?.ToLowerInvariantLocal();
-            string sql = InsertSql;
+            var query = queryInsert;
+            // Any positive Id selects an update. An Id of zero or less inserts a new row.
             if (item.Id > 0)
             {
-                sql = UpdateSql;
+                query = queryUpdate;
             }
             item.FullName = item.GetFullName();
-            // ExternalId is taken from the first non-null of ExternalId, Email, Login. The two
-            // checks below also cover the case where that value is blank while Email or Login is
-            // not. When all of them are blank, a new GUID is used, so the insert's NOT EXISTS
-            // check never matches on an empty key.
-            string login = item.ExternalId ?? item.Email ?? item.Login;
-            if (string.IsNullOrWhiteSpace(login) && !string.IsNullOrWhiteSpace(item.Email))
+            // ExternalId is the dedupe key for inserts. It falls back from ExternalId to Email to
+            // Login, and then to a new Guid, so that every insert has a non-empty key. The Email
+            // used here has already been lowercased above.
+            var externalId = item.ExternalId ?? item.Email ?? item.Login;
+            if (string.IsNullOrWhiteSpace(externalId) && !string.IsNullOrWhiteSpace(item.Email))
             {
-                login = item.Email;
+                externalId = item.Email;
+            }
+            if (string.IsNullOrWhiteSpace(externalId) && !string.IsNullOrWhiteSpace(item.Login))
+            {
+                externalId = item.Login;
             }
 
-            if (string.IsNullOrWhiteSpace(login) && !string.IsNullOrWhiteSpace(item.Login))
+            if (string.IsNullOrWhiteSpace(externalId))
             {
-                login = item.Login;
+                externalId = Guid.NewGuid().ToString();
             }
-            if (string.IsNullOrWhiteSpace(login))
+
+
+            // State is always written as Active, so saving a soft-deleted contact makes it active
+            // again. FullName falls back to Login when GetFullName returns null, and the phone is
+            // normalized before it is stored.
+            var result = connect.ExecuteScalar<long>(query, new
             {
-                login = Guid.NewGuid().ToString();
-            }
-            // State is always written as Active, so saving a soft-deleted contact brings it back.
-            long id = conn.ExecuteScalar<long>(sql, new
-            {
-                Type          = (int) item.Type,
-                item.ImportedByUserId,
-                item.Jid,
-                item.Email,
-                item.IsConfirmed,
-                item.MiddleName,
-                item.FirstName,
-                item.Json,
-                item.Surname,
-                FullName     = item.FullName ?? item.Login,
-                item.BirthDate,
-                item.ImageId,
-                item.Login,
-                Notes        = item.Comment,
-                item.ArchivedDate,
-                State        = (int)ActivityState.Active,
-                item.UserId,
-                ExternalId   = login,
-                item.Id,
-                PhoneNumber  = item.PhoneNumber.NormalizePhone(),
-                item.AddressId,
-                item.Address,
-                item.Company,
-                item.City,
-                item.Department
+                Type = (int)item.Type, item.ImportedByUserId, item.Jid, item.Email, item.IsConfirmed, item.MiddleName, item.FirstName, item.Json, item.Surname, FullName = item.FullName ?? item.Login, item.BirthDate, item.ImageId, item.Login, Notes = item.Comment, item.ArchivedDate, State = ContactStateConstants.Active, item.UserId, ExternalId = externalId, item.Id, PhoneNumber = item.PhoneNumber.NormalizePhone(), item.AddressId, item.Address, item.Company, item.City, item.Department
             }, commandType: CommandType.Text);
-            // Only contacts that arrived with Id 0 take the returned Id. For an update, the echoed
-            // Id equals the existing one.
+            // Only new items take the returned Id. Updated items keep their own Id, which the
+            // update query echoes back.
             if (item.Id == 0)
             {
-                item.Id = id;
+                item.Id = result;
             }
         }
+
         return items;
     }
 
-    /// <summary>
-    /// Builds one SELECT from optional filters, always joined with AND. Id, customer, group and
-    /// role lists are joined into the SQL text as numbers, while text and value filters go in as
-    /// parameters. Deleted contacts are always excluded.
-    /// </summary>
     public List<Contact> Search(ContactSearchRequest request)
     {
-        var sql = SelectQuery;
         ArgumentNullException.ThrowIfNull(request, nameof(request));
-        
-        var whereParts = new List<string>();
+        var query = SelectQuery;
 
-        string query = request.Query;
+        var where = new List<string>();
+
+        var whereExt = request.Query;
         if (request.AllCustomerIds.FastAny())
         {
-            var customerIds = string.Join(",", request.AllCustomerIds);
-            string partSql = "(u.\"CustomerId\" IN (" + customerIds + "))";
-            whereParts.Add(partSql);
-        }
+            var ids = string.Join(",", request.AllCustomerIds);
 
-        // When CustomerIds are given, a contact matches if its user belongs to one of those
-        // customers, is in one of the groups, or holds an access right above Deleted on one of
-        // those customer entities.
+            where.Add($"""(u."CustomerId" IN ({ids}))""");
+        }
+        // With customer ids, a contact matches when its user belongs to one of those customers, or
+        // is in one of the groups, or holds a customer access right above the read-only level.
+        // Explicit Ids are combined with that condition by AND, or by OR only when IsConcut is set
+        // and a text query is present.
         if (request.CustomerIds.FastAny())
         {
+            // во всех кастомерс где есть хоть чтото
             var customerIds = string.Join(",", request.CustomerIds);
-            string cr = $"u.\"Id\" IN (SELECT DISTINCT uar.\"UserId\" FROM public.\"UserAccessRights\" AS  uar " +
-                $" WHERE uar.\"EntityId\" IN ({customerIds}) AND uar.\"EntityType\"={(int)ContactAccessEntityType.User}" +
-                $" AND  uar.\"Type\">{(int)AccessRightType.Deleted})";
-            string groupFilter = string.Empty;
+            //пользователи из источников кастомерс
+            string userIds = $"""u."Id" IN (SELECT DISTINCT uar."UserId" FROM public."UserAccessRights" AS  uar  WHERE uar."EntityId" IN ({customerIds}) AND uar."EntityType"={(int)EntityTypes.Customer} AND  uar."Type">{(int)AccessType.Deny})""";
+
+            var groups = string.Empty;
             if (request.GroupIds.FastAny())
             {
                 var groupIds = string.Join(",", request.GroupIds);
-                groupFilter = " OR c.\"Id\" IN (SELECT \"EntityId\" " +
-                              " FROM public.\"GroupEntityRelations\" ger" +
-                              " WHERE ger.\"GroupId\" IN(" + groupIds + ")) ";
+                groups = $""" OR c."Id" IN (SELECT "EntityId"  FROM public."GroupEntityRelations" ger WHERE ger."GroupId" IN({groupIds})) """;
             }
 
-            string dt = $"(u.\"CustomerId\" IN ({customerIds}) {groupFilter} OR {cr})";
+            string or = $"""(u."CustomerId" IN ({customerIds}) {groups} OR {userIds})""";
 
-            // Explicit Ids widen the customer filter (OR) only when IsConcut is set and a query
-            // text is present. Otherwise they narrow it (AND).
+
             if (request.Ids.FastAny())
             {
-                string or = " OR ";
+                var conjunction = " OR ";
                 if (!request.IsConcut || string.IsNullOrWhiteSpace(request.Query))
                 {
-                    or = " AND ";
+                    conjunction = " AND ";
                 }
-
-                string filter = $"(c.\"Id\" IN ({string.Join(",", request.Ids)}) {or} {dt})";
-                whereParts.Add(filter);
+                where.Add($"""(c."Id" IN ({string.Join(",", request.Ids)}) {conjunction} {or})""");
             }
             else
             {
-                whereParts.Add(dt);
+                where.Add(or);
             }
         }
         else
         {
+            // Without customer ids, Ids and GroupIds each narrow the result on their own, and
+            // their conditions are combined by AND.
             if (request.Ids.FastAny())
             {
-                whereParts.Add("c.\"Id\" IN (" + string.Join(",", request.Ids) + ")");
+                where.Add("""c."Id" IN (""" + string.Join(",", request.Ids) + ")");
             }
+
             if (request.GroupIds.FastAny())
             {
                 var groupIds = string.Join(",", request.GroupIds);
-                string groupFilter = "c.\"Id\" IN (SELECT \"EntityId\" " +
-                                     " FROM public.\"GroupEntityRelations\" ger" +
-                                     " WHERE ger.\"GroupId\" IN(" + groupIds + "))";
-                whereParts.Add(groupFilter);
+                where.Add($"""c."Id" IN (SELECT "EntityId"  FROM public."GroupEntityRelations" ger WHERE ger."GroupId" IN({groupIds}))""");
             }
         }
 
         if (request.RoleIds.FastAny())
         {
-            var roleFilter = string.Join(",", request.RoleIds);
-            
-            whereParts.Add("u.\"Id\" IN (SELECT rur.\"UserId\" FROM" +
-                               " public.\"RoleUserRelations\" rur" +
-                               " WHERE rur.\"RoleId\" IN(" + roleFilter + "))");
+            var roleIds = string.Join(",", request.RoleIds);
+            where.Add($"""u."Id" IN (SELECT rur."UserId" FROM public."RoleUserRelations" rur WHERE rur."RoleId" IN({roleIds}))""");
         }
 
-        var p = new DynamicParameters();
-
-        var list = new List<string>();
-        if (request.Timestamp.HasValue)
+        var sqlParams = new DynamicParameters();
+        var secondWhere = new List<string>();
+        if (request.Timestamp != null)
         {
-            p.Add(":Timestamp", request.Timestamp.Value);
-            whereParts.Add("c.\"Timestamp\">=:Timestamp");
+            sqlParams.Add(":Timestamp", request.Timestamp.Value);
+            where.Add("c.\"Timestamp\">=:Timestamp");
         }
 
-        // Email and phone are gathered into one OR group, so a contact matching either one passes.
         if (!string.IsNullOrWhiteSpace(request.Email))
         {
-            p.Add(":email", request.Email);
-            list.Add("c.\"Email\"=:email");
+            sqlParams.Add(":email", request.Email);
+            secondWhere.Add("c.\"Email\"=:email");
         }
 
         if (!string.IsNullOrWhiteSpace(request.Phone))
         {
-            p.Add(":phone", request.Phone);
-            list.Add("c.\"PhoneNumber\"=:phone");
+            sqlParams.Add(":phone", request.Phone);
+            secondWhere.Add("c.\"PhoneNumber\"=:phone");
         }
 
-        if (request.State.HasValue)
+        if (request.State != null)
         {
-            whereParts.Add("c.\"State\"=:state");
-            p.Add(":state", (int)request.State.Value);
+            where.Add($"""c."State"=:state""");
+            sqlParams.Add(":state", (int)request.State);
         }
 
-        if (list.FastAny())
-        {
-            whereParts.Add("(" + string.Join(" OR ", list) + ")");
-        }
-        
-        if (!string.IsNullOrEmpty(query))
+        // Email and phone are alternatives of each other, but together they are combined by AND
+        // with every other filter.
+        if (secondWhere.FastAny()) where.Add("(" + string.Join(" OR ", secondWhere) + ")");
+
+        if (!string.IsNullOrEmpty(whereExt))
         {
             if (request.UseLike)
             {
-                // With UseLike, queries under 4 characters match as a prefix ("ab" becomes "ab%")
-                // and longer ones match anywhere ("abcd" becomes "%abcd%"), both case-insensitive.
-                p.Add(":query", query.Length < 4 ? query + "%" : "%" + query + "%");
-                whereParts.Add("(c.\"FullName\" ILIKE :query OR c.\"Email\" ILIKE :query)");
+                // Queries shorter than 4 characters match only as a prefix. Longer ones match
+                // anywhere, so "an" becomes "an%" and "anna" becomes "%anna%".
+                if (whereExt.Length < 4)
+                {
+                    sqlParams.Add(":query", whereExt + "%");
+                }
+                else
+                {
+                    sqlParams.Add(":query", "%" + whereExt + "%");
+                }
+                where.Add($"""(c."FullName" ILIKE :query OR c."Email" ILIKE :query)""");
             }
             else
             {
-                p.Add(":query", query ?? string.Empty);
-                whereParts.Add("(c.\"MiddleName\" = :query OR c.\"Surname\" = :query " +
-                                 "OR c.\"FirstName\" = :query OR c.\"FullName\" = :query OR c.\"Email\" = :query)");
+                // Without UseLike, the query must equal one name part, the full name or the email
+                // exactly, and the comparison is case-sensitive.
+                sqlParams.Add(":query", whereExt ?? "");
+                where.Add($"""(c."MiddleName" = :query OR c."Surname" = :query OR c."FirstName" = :query OR c."FullName" = :query OR c."Email" = :query)""");
             }
         }
 
-        whereParts.Add("c.\"State\" <> :deleted");
-        p.Add(":deleted", (int)ActivityState.Deleted);
+        where.Add("c.\"State\" <> :deleted");
+        sqlParams.Add(":deleted", ContactStateConstants.Deleted);
 
-        string sortOrderField = "c.\"FullName\"";
-        var sortOrder = string.Empty;
-        if (request.SortOrderField.HasValue)
+        string fieldName = "c.\"FullName\"";
+        string orderDirection = string.Empty;
+        // Rows are ordered only when a sort field is given. Without one, the order across pages is
+        // not defined. SortOrder defaults to its enum's zero value.
+        if (request.SortOrderField != null)
         {
-            // Sort fields outside this list fall back to FullName. ORDER BY is added only when
-            // SortOrderField is set, so otherwise the row order is up to the database. The Login
-            // sort reads the joined user's column.
-            switch (request.SortOrderField.Value)
+            switch (request.SortOrderField)
             {
                 case UserSortField.City:
-                    sortOrderField = "c.\"City\"";
+                    fieldName = "c.\"City\"";
                     break;
                 case UserSortField.Department:
-                    sortOrderField = "c.\"Department\"";
+                    fieldName = "c.\"Department\"";
+
                     break;
-                case UserSortField.CompanyFullName:
-                    sortOrderField = "c.\"Company\"";
+                case UserSortField.Company:
+                    fieldName = "c.\"Company\"";
+
                     break;
                 case UserSortField.Email:
-                    sortOrderField = "c.\"Email\"";
+                    fieldName = "c.\"Email\"";
                     break;
-                case UserSortField.LastName:
-                    sortOrderField = "c.\"Surname\"";
+                case UserSortField.Surname:
+                    fieldName = "c.\"Surname\"";
                     break;
                 case UserSortField.Login:
-                    sortOrderField = "u.\"Login\"";
+                    fieldName = "u.\"Login\"";
                     break;
                 case UserSortField.Timestamp:
-                    sortOrderField = "c.\"Timestamp\"";
+                    fieldName = "c.\"Timestamp\"";
                     break;
                 default:
+                    fieldName = "c.\"FullName\"";
                     break;
             }
-            SortMode direction = request.SortOrder.GetValueOrDefault();
-            sortOrder = $"ORDER BY {sortOrderField} {direction}";
+
+            orderDirection = $"ORDER BY {fieldName} {(request.SortOrder == SortMode.Desc ? "DESC" : "")}";
         }
 
-        // A size of zero or less means 20 rows. OFFSET is left out when offset is 0.
         var offset = request.Offset;
-        var size = request.Size;
-        if (size <= 0)
-        {
-            size = 20;
-        }
-
-        string limitPart;
+        var take = request.Size;
+        // A size of zero or less falls back to pages of 20. For example, Size 0 with Offset 40
+        // gives LIMIT(20) OFFSET 40.
+        if (take <= 0)
+        { take = 20; }
+        string limitOffset = string.Empty;
         if (offset == 0)
         {
-            limitPart = $" LIMIT({size});";
+            limitOffset = $" LIMIT({take});";
         }
         else
         {
-            limitPart = $" LIMIT({size}) OFFSET {offset};";
+            limitOffset = $" LIMIT({take}) OFFSET {offset};";
         }
+        using var connect = GetConnection();
 
-        string newQuery = sql + " " + SqlHelper.GetWhere(whereParts, " AND ") +
-                       " " + sortOrder + " " + limitPart;
+        query += $" {SqlHelper.GetWhere(where, " AND ")} {orderDirection} {limitOffset}";
+        return connect.Query<Contact>(query, sqlParams, commandType: CommandType.Text).ToList();
+    }
 
-        using var conn = GetConnection();
-        return conn.Query<Contact>(newQuery, p, commandType: CommandType.Text).ToList();
+    public Contact? GetByPhone(string phone)
+    {
+        using var connect = GetConnection();
+        // The value is checked against Login as well as PhoneNumber, and only the first match is
+        // returned when several contacts share it.
+        var query = SelectQuery + """ where (c."Login"=:phone OR c."PhoneNumber"=:phone) AND c."State" <> :deleted LIMIT 1""";
+
+        return connect.QueryFirstOrDefault<Contact>(query, new { phone, deleted = ContactStateConstants.Deleted }, commandType: CommandType.Text);
+    }
+
+    public Contact? GetByJid(string jid)
+    {
+        using var connect = GetConnection();
+        var query = SelectQuery + """ where (c."Jid"=:jid) AND c."State" <> :deleted LIMIT 1""";
+
+        return connect.QueryFirstOrDefault<Contact>(query, new { jid, deleted = ContactStateConstants.Deleted }, commandType: CommandType.Text);
+    }
+
+    public Contact? GetByEmail(string email)
+    {
+        using var connect = GetConnection();
+        // The value is checked against Login as well as Email. Save stores Email lowercased, so
+        // callers should pass the email lowercased too.
+        var query = SelectQuery + """ where (c."Login"=:email OR c."Email"=:email) AND c."State" <> :deleted LIMIT 1""";
+        var sqlParams = new DynamicParameters();
+        sqlParams.Add(":email", email);
+        sqlParams.Add(":deleted", ContactStateConstants.Deleted);
+
+        return connect.QueryFirstOrDefault<Contact>(query, sqlParams, commandType: CommandType.Text);
     }
 
     /// <summary>
-    /// The phone value is compared with both Login and PhoneNumber. When several contacts match,
-    /// one arbitrary row is returned.
-    /// </summary>
-    public Contact GetByPhone(string phone)
-    {
-        var p = new DynamicParameters();
-        p.Add("phone", phone);
-        p.Add("deleted", (int) ActivityState.Deleted);
-
-        var sql = SelectQuery + " where (c.\"Login\"=:phone OR c.\"PhoneNumber\"=:phone) AND c.\"State\" <> :deleted LIMIT 1";
-
-        using IDbConnection conn = GetConnection();
-        return conn.QueryFirstOrDefault<Contact>(sql, p, commandType: CommandType.Text);
-    }
-
-    public Contact GetByJid(string jid)
-    {
-        var p = new DynamicParameters();
-        p.Add("jid", jid);
-        p.Add("deleted", (int)ActivityState.Deleted);
-
-        var sql = SelectQuery + " where (c.\"Jid\"=:jid) AND c.\"State\" <> :deleted LIMIT 1";
-
-        using IDbConnection conn = GetConnection();
-        return conn.QueryFirstOrDefault<Contact>(sql, p, commandType: CommandType.Text);
-    }
-
-    /// <summary>
-    /// The e-mail is compared as given with both Login and Email. Save stores Email lower-cased, so
-    /// callers should pass lower-case input to match on Email.
-    /// </summary>
-    public Contact GetByEmail(string email)
-    {
-        var p = new DynamicParameters();
-        p.Add(":email", email);
-        p.Add(":deleted", (int)ActivityState.Deleted);
-
-        var sql = SelectQuery + " where (c.\"Login\"=:email OR c.\"Email\"=:email) AND c.\"State\" <> :deleted LIMIT 1";
-
-        using IDbConnection conn = GetConnection();
-        return conn.QueryFirstOrDefault<Contact>(sql, p, commandType: CommandType.Text);
-    }
-
-    /// <summary>
-    /// Moves users, recommendations, phones, e-mails, locations, geolocation and relations from
-    /// deleteId to id, then removes the deleteId contact and copies its phone number and Jid, where
-    /// set, onto id. Recommendations are dropped first where the same owner already has one for id, so the
-    /// move creates no duplicates.
+    /// Moves every reference from deleteId to id, then removes the deleteId row and copies its
+    /// PhoneNumber and Jid, where set, onto the kept contact. A recommendation for the removed contact is
+    /// dropped when the same owner already has one for the kept contact, so the move creates no
+    /// duplicate per owner. The removed row is physically deleted here, not soft-deleted.
     /// </summary>
     public void Union(long id, long deleteId)
     {
-        using IDbConnection conn = GetConnection();
-        conn.Execute(
-            "UPDATE public.\"Users\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from ;" +
-            "DELETE " +
-            " FROM public.\"ChatUserRecommendations\" rec " +
-            "  WHERE \"ContactId\"= @from AND " +
-            "EXISTS(SELECT \"Id\" FROM public.\"ChatUserRecommendations\" r " +
-            " WHERE r.\"ContactId\" = @id AND rec.\"OwnerId\" = r.\"OwnerId\");  " +
-            "UPDATE public.\"ChatUserRecommendations\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from;   " +
-            "UPDATE public.\"ChatContactPhones\" SET \"ChatContactId\" = @id WHERE \"ChatContactId\" = @from;   " +
-            "UPDATE public.\"ChatGeolocation\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from;  " +
-            "UPDATE public.\"ChatUserRelations\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from; " +
-            "UPDATE public.\"ChatContactEmails\" SET \"ChatContactId\" = @id WHERE \"ChatContactId\" = @from;  " +
-            "UPDATE public.\"ChatContactLocations\" SET \"ContactId\" = @id WHERE \"ContactId\" = @from;  " +
-            "WITH removed AS (  " +
-            "DELETE FROM public.\"Contacts\" " +
-            " WHERE \"Id\" = @from " +
-            " RETURNING \"PhoneNumber\", \"Jid\") " +
-            "   " +
-            "UPDATE public.\"Contacts\" SET \"PhoneNumber\" = COALESCE((SELECT \"PhoneNumber\" FROM removed LIMIT 1), \"PhoneNumber\"),  " +
-            " \"Jid\" = COALESCE((SELECT \"Jid\" FROM removed LIMIT 1), \"Jid\") " +
-            " WHERE \"Id\" = @id ",
-        new { id = id, from = deleteId}, commandType: CommandType.Text);
+        using var connect = GetConnection();
+        var query = $"""
+                    UPDATE public."Users" SET "ContactId" = @id WHERE "ContactId" = @from;
+
+                    DELETE
+                    FROM public."ChatUserRecommendations" rec 
+                    WHERE rec."ContactId" = @from 
+                    AND EXISTS(SELECT "Id" FROM public."ChatUserRecommendations" r WHERE r."ContactId" = @id AND rec."OwnerId" = r."OwnerId");
+
+
+                    UPDATE public."ChatUserRecommendations"
+                    SET "ContactId" = @id
+                    WHERE "ContactId" = @from;  
+
+                    UPDATE public."ChatContactPhones"
+                    SET "ChatContactId" = @id
+                    WHERE "ChatContactId" = @from;  
+
+                    UPDATE public."ChatGeolocation"
+                    SET "ContactId" = @id
+                    WHERE "ContactId" = @from; 
+
+                    UPDATE public."ChatUserRelations"
+                    SET "ContactId" = @id
+                    WHERE "ContactId" = @from;
+
+                    UPDATE public."ChatContactEmails"
+                    SET "ChatContactId" = @id
+                    WHERE "ChatContactId" = @from; 
+
+                    UPDATE public."ChatContactLocations"
+                    SET "ContactId" = @id
+                    WHERE "ContactId" = @from; 
+
+                    WITH removed AS (
+                    DELETE FROM public."Contacts"
+                    WHERE "Id" = @from
+                    RETURNING "PhoneNumber", "Jid")
+                    UPDATE public."Contacts"
+                    SET "PhoneNumber" = COALESCE((SELECT "PhoneNumber" FROM removed LIMIT 1), "PhoneNumber"),
+                    "Jid" = COALESCE((SELECT "Jid" FROM removed LIMIT 1), "Jid")
+                    WHERE "Id" = @id;
+                    """;
+        connect.Execute(query, new { id, from = deleteId }, commandType: CommandType.Text);
     }
 
-
     /// <summary>
-    /// Issues a chat id that no contact row currently holds: 8 random bytes read as an unsigned
-    /// 64-bit number, written in invariant digits and left-padded with zeros to 20 characters. A
-    /// ulong has at most 20 decimal digits, so every id has the same length, e.g. 42 becomes
-    /// "00000000000000000042". The loop retries until the database has no row with that value.
+    /// Draws 8 random bytes, reads them as an unsigned 64-bit number and pads it to 20 digits,
+    /// which is the width of ulong.MaxValue (18446744073709551615). For example, 42 becomes
+    /// "00000000000000000042". It draws again while the value is already stored as a Jid, so the
+    /// result is unique only at the moment of the check.
     /// </summary>
     public string GetNewJidNumber()
     {
-        using var rnd = RandomNumberGenerator.Create();
-        byte[] rand = new byte[8];
-        string r;
+        using var csp = System.Security.Cryptography.RandomNumberGenerator.Create();
+        byte[] bytes = new byte[8];
+
+        ulong result;
+        string resultString;
         do
         {
-            rnd.GetBytes(rand);
-            ulong number = BitConverter.ToUInt64(rand, 0);
-            r = number.ToString(CultureInfo.InvariantCulture).PadLeft(20, '0');
+            csp.GetBytes(bytes);
+            result = BitConverter.ToUInt64(bytes, 0);
+            resultString = result.ToString(CultureInfo.InvariantCulture).PadLeft(20, '0') ?? "";
         }
-        while (ExistJid(r));
-        return r;
+        while (ExistJid(resultString));
+        return resultString;
     }
 
+
     /// <summary>
-    /// Checks for an existing Jid across all rows, including soft-deleted ones, so a deleted
-    /// contact's id is never handed out again.
+    /// Matches on the exact Jid string, so callers must pass the same 20-digit padded form that
+    /// GetNewJidNumber produces.
     /// </summary>
     private bool ExistJid(string jid)
     {
-        using IDbConnection conn = GetConnection();
-        return conn.Query("SELECT \"Jid\" FROM public.\"Contacts\"  WHERE \"Jid\" = :Jid",
-            new { Jid = jid }).Any();
+        using var connect = GetConnection();
+        return connect.Query("""SELECT "Jid" FROM public."Contacts"  WHERE "Jid" = :Jid""", new { Jid = jid }).Any();
     }
-
-    #endregion
 }
