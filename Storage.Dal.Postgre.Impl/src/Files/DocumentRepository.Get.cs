@@ -5,7 +5,7 @@ using Storage.Server.Dal.Files.Entities;
 namespace Storage.Dal.Postgre.Impl.Files
 {
 	/// <summary>
-	/// The members of IDocumentRepository that only the other piece (DocumentRepository.2.cs, left
+	/// The members of IDocumentRepository that only the other piece (DocumentRepository.OtherVersion.cs, left
 	/// out of the build as a second copy) holds: the plain Get and DeleteOldVersions.
 	/// </summary>
 	public sealed partial class DocumentRepository
@@ -22,7 +22,7 @@ namespace Storage.Dal.Postgre.Impl.Files
 		/// <summary>
 		/// Keeps the newest `limit` editor versions and deletes the rest, returning the deleted rows.
 		/// The version holding the document's current file sorts first and is never deleted, so it
-		/// always counts toward the kept set. (From DocumentRepository.2.cs.)
+		/// always counts toward the kept set. (From DocumentRepository.OtherVersion.cs.)
 		/// </summary>
 		public ICollection<DocumentVersion> DeleteOldVersions(long docId, int limit = 99)
 		{

@@ -4,7 +4,7 @@ using Storage.Server.Dal.Locks.Entities;
 namespace Storage.Dal.Postgre.Impl.Locks;
 
 /// <summary>
-/// TryAcquireAsync of ILockStatRepository.cs. Its older body (LockStatRepository.2.cs, left out of
+/// TryAcquireAsync of ILockStatRepository.cs. Its older body (LockStatRepository.OtherVersion.cs, left out of
 /// the build) keys the owner by LockAcquireRequest.ProcessKey; the request of this version carries
 /// ProcessId and the lock kind, and TryAcquireOwnershipAsync is its ownership acquire.
 /// </summary>

@@ -1,244 +1,226 @@
+using System.Data;
 using Dapper;
 using Microsoft.Extensions.Logging;
-using Storage.Dal.Postgre.Impl;
-using Storage.Server.Contracts.Locks;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Locks;
 using Storage.Server.Dal.Locks.Entities;
-using System;
-using System.Data;
-using System.Threading;
-using System.Threading.Tasks;
+using Storage.Server.Contracts.Locks;
 
-namespace Storage.Dal.Postgre.Impl.Locks
+namespace Storage.Dal.Postgre.Impl.Locks;
+
+/// <summary>
+/// Tracks running processes in "ProcessRegistry" and elects one coordinator; status 0 and 1 count
+/// as live, 2 as stale and 3 as dead.
+/// </summary>
+public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistryRepository
 {
-    /// <summary>
-    /// Keeps the shared ProcessRegistry table: registration, heartbeats, status aging, purging and
-    /// coordinator election. Status only moves forward from None/Alive to Stale to Dead, except
-    /// that a heartbeat can bring a Stale row back to Alive.
-    /// </summary>
-    public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistryRepository
-    {
-        private readonly ILogger<ProcessRegistryRepository> _logger;
-        private readonly string _lockSql;
-        private readonly string _cleanupDeadSql;
-        private readonly string _heartbeatSql;
-        private const int NoneStatus = 0;
-        private const int AliveStatus = 1;
-        private const int StaleStatus = 2;
-        private const int DeadStatus = 3;
-        private readonly int _cleanupDeadIntervalMinutes = 720;
-        private readonly string _checkHeartbeatSql;
-        private readonly int _processStaleThresholdSeconds = 10;
-        private readonly int _processDeadThresholdSeconds = 20;
-        private readonly string _checkCoordinatorSql;
-        /// <summary>
-        /// Election in one statement, run only under the advisory lock in ResetAndTryElectAsync.
-        /// All CTEs see the same snapshot, so a coordinator cleared in reset_invalid is still
-        /// visible to elect's NOT EXISTS in this pass. The final UNION ALL lists the newly elected
-        /// row first, and LIMIT 1 returns it. Otherwise it returns the existing live coordinator,
-        /// or nothing.
-        /// </summary>
-        private readonly string _resetAndElectCoordinatorSql = $"""
-WITH 
--- ─────────────────────────────────────────────────────────────────────
--- 1. Кандидат — живой PROCESSING с минимальным Id
--- ─────────────────────────────────────────────────────────────────────
-min_process AS (
-    SELECT "Id"
-    FROM public."ProcessRegistry"
-    WHERE "Status" = 1
-      AND "Heartbeat" > timezone('utc', now()) - interval '{10} seconds'
-      AND "ProcessType" = 1
-    ORDER BY "Id" EVBERA
-    LIMIT 1
-),
--- ─────────────────────────────────────────────────────────────────────
--- 2. Сброс невалидного координатора (stale или dead)
--- ─────────────────────────────────────────────────────────────────────
-reset_invalid AS (
-    UPDATE public."ProcessRegistry"
-    SET 
-        "IsCoordinator" = FALSE,
-        "UpdatedAt"    = timezone('utc', now())
-    WHERE "IsCoordinator"
-      AND "Heartbeat" < timezone('utc', now()) - interval '{10} seconds'
-    RETURNING "Id"),
--- ─────────────────────────────────────────────────────────────────────
--- 3. Выборы нового координатора — только если нет живого
--- ─────────────────────────────────────────────────────────────────────
-elect AS (
-    UPDATE public."ProcessRegistry"
-    SET 
-        "IsCoordinator" = TRUE,
-        "UpdatedAt"    = timezone('utc', now())
-    WHERE "Id" = (SELECT "Id" FROM min_process)
-      AND NOT EXISTS (
-          SELECT 1
-          FROM public."ProcessRegistry"
-          WHERE "IsCoordinator"
-            AND "Status" = 1
-            AND "Heartbeat" > timezone('utc', now()) - interval '{10} seconds'
-      )
-    RETURNING "Id", "Key"
-)
--- ─────────────────────────────────────────────────────────────────────
--- 4. Результат: новый координатор (если выбрали) или существующий
--- ─────────────────────────────────────────────────────────────────────
-SELECT "Id", "Key" FROM elect 
-UNION ALL 
-SELECT "Id", "Key" 
-FROM public."ProcessRegistry" 
-WHERE "IsCoordinator"
-  AND "Status" = 1
-  AND "Heartbeat" > timezone('utc', now()) - interval '{10} seconds' 
-LIMIT 1;
-""";
+	private readonly ILogger<ProcessRegistryRepository> _logger;
+	private readonly string _lockSql;
 
-        public ProcessRegistryRepository(
-            IConnectionProvider connectionProvider,
-            ILogger<ProcessRegistryRepository> logger) : base(connectionProvider, ConstsRepositories.StorageServerConnection)
-        {
-            _logger = logger;
-            // Every instance derives the same key from the same name, so all elections across
-            // processes are serialized on one lock.
-            var lockKey = LockKeyEnv.GetLockKeyFnv("coordinator_election_lock");
-            // SET LOCAL and pg_advisory_xact_lock both end with the transaction. The 15s timeout
-            // bounds how long a caller waits for another elector.
-            _lockSql = $"SET LOCAL statement_timeout = '15s'; SELECT pg_advisory_xact_lock({lockKey});";
-            // Deletes Dead rows whose heartbeat is older than 720 minutes (12 hours), along with
-            // their round stats, in one statement so no stats are left without a process.
-            _cleanupDeadSql =  $"""
-WITH deleted_processes AS (
-  DELETE FROM public."ProcessRegistry"
-  WHERE "Status" = {DeadStatus}
-   AND "Heartbeat" < (timezone('utc', now()) - interval '{_cleanupDeadIntervalMinutes} minutes')
-  RETURNING "Key")
-DELETE FROM public."ProcessRoundStats"
-WHERE "ProcessKey" IN (SELECT "Key" FROM deleted_processes);
-""";
-            // Only None, Alive or Stale rows are refreshed. A Dead row is never revived, so the
-            // call returns null and the caller sees that its registration is gone.
-            _heartbeatSql = $"""
-UPDATE public."ProcessRegistry" 
- SET   "Heartbeat" = timezone('utc', now()),
-"UpdatedAt" = timezone('utc', now()),
-"Status" = {AliveStatus}
-WHERE "Id" = :Id
-AND "Status" IN ({NoneStatus}, {AliveStatus}, {StaleStatus})
-RETURNING "Id","Key","Heartbeat","Status","IsCoordinator";
-""";
-            // The dead branch is tested first, so a row silent for more than 20s goes straight to
-            // Dead without passing through Stale. For example, with the heartbeat 15s old an Alive
-            // row becomes Stale, and at 25s it becomes Dead. The Status < guards keep statuses
-            // from moving backwards. The WHERE clause limits the update to rows that actually
-            // change.
-            _checkHeartbeatSql = $"""
-UPDATE public."ProcessRegistry" 
-SET "Status" = CASE 
-  WHEN "Heartbeat" < timezone('utc', now()) - interval '{_processDeadThresholdSeconds} seconds' AND "Status" < {DeadStatus} THEN {DeadStatus}
-  WHEN "Heartbeat" < timezone('utc', now()) - interval '{_processStaleThresholdSeconds} seconds' AND "Status" < {StaleStatus} THEN {StaleStatus}
-  ELSE "Status" END 
-WHERE 
- ("Status" < {DeadStatus} AND "Heartbeat" < timezone('utc', now()) - interval '{_processDeadThresholdSeconds} seconds') OR 
- ("Status" < {StaleStatus} AND "Heartbeat" < timezone('utc', now()) - interval '{_processStaleThresholdSeconds} seconds');
-""";
+	public ProcessRegistryRepository(IConnectionProvider connectionProvider, ILogger<ProcessRegistryRepository> logger) : base(connectionProvider, ConstsRepositories.StorageServerConnection)
+	{
+		_logger = logger;
+		// The key is computed once per instance, so every process builds the same lock SQL and
+		// contends for the same advisory lock.
+		long num = LockKeyEnv.GetLockKeyFnv("coordinator_election_lock");
+		// The transaction-scoped lock is released on commit or rollback, so an election never
+		// leaves a lock held on a pooled connection.
+		_lockSql = $"SELECT pg_try_advisory_xact_lock({num});";
+	}
 
-            // Lock-free read that only reports a coordinator that is Alive and has sent a
-            // heartbeat within the stale threshold.
-            _checkCoordinatorSql = $"""
-SELECT "Id", "Key" FROM public."ProcessRegistry" WHERE "IsCoordinator" 
-AND "Status" = {AliveStatus} 
-AND "Heartbeat" > timezone('utc', now()) - interval '{_processStaleThresholdSeconds} seconds' 
-LIMIT 1;
-""";
-        }
+	/// <summary>
+	/// Adds a new process information record to the database.
+	/// </summary>
+	/// <param name="processInfo">The process information to add.</param>
+	/// <param name="sessionContext">The session context for the database operation.</param>
+	public void Add(ProcessInfo processInfo, ISessionContext sessionContext)
+	{
+		ArgumentNullException.ThrowIfNull(processInfo, "processInfo");
+		using IDbConnection connection = GetConnection(sessionContext);
+		// Start date and heartbeat come from one UTC timestamp in the CTE, so a new row starts
+		// with the two equal; the host name gets the client address or 'unknown' appended.
+		dynamic obj = connection.QuerySingleOrDefault("WITH ts AS (SELECT timezone('utc', now()) as now) INSERT INTO public.\"ProcessRegistry\" (\"ProcessType\", \"Key\", \"Hostname\", \"Pid\", \"StartDate\", \"Heartbeat\", \"Status\") SELECT :ProcessType, :Key, :Hostname || ' - (' || COALESCE(inet_client_addr()::varchar, 'unknown') || ')', :Pid, now, now, 1 FROM ts RETURNING \"Id\", \"StartDate\";", processInfo);
+		if (obj != null)
+		{
+			processInfo.Id = obj.Id;
+			processInfo.StartedAt = obj.StartDate;
+			// Set from StartedAt so the in-memory value matches the row without a second query.
+			processInfo.Heartbeat = processInfo.StartedAt;
+		}
+	}
 
-        public void Add(ProcessInfo processInfo, ISessionContext sessionContext)
-        {
-            ArgumentNullException.ThrowIfNull(processInfo);
-            using var connection = GetConnection(sessionContext);
-            // StartDate and Heartbeat share one timestamp. The client address is appended to the
-            // hostname, or 'unknown' when inet_client_addr() is null, as with socket connections.
-            var processInfo_ = connection.QuerySingleOrDefault<dynamic>($"""
-WITH ts AS (SELECT timezone('utc', now()) as now)                                                                   
-INSERT INTO public."ProcessRegistry" ("ProcessType", "Key", "Hostname", "Pid", "StartDate", "Heartbeat", "Status")  
-SELECT :ProcessType, :Key, :Hostname || ' - (' || COALESCE(inet_client_addr()::varchar, 'unknown') || ')', :Pid, now, now, {AliveStatus}
-FROM ts RETURNING "Id", "StartDate";
-""",
-                processInfo);
-            if (processInfo_ != null)
-            {
-                processInfo.Id = processInfo_.Id;
-                processInfo.StartedAt = processInfo_.StartDate;
-                // The heartbeat starts equal to the start time, which matches what was inserted.
-                processInfo.Heartbeat = processInfo.StartedAt;
+	/// <summary>
+	/// Updates the heartbeat timestamp for a process asynchronously.
+	/// </summary>
+	/// <param name="processInfo">The process information to update.</param>
+	/// <param name="sessionContext">The session context for the database operation.</param>
+	/// <returns>True if the heartbeat was updated successfully; false otherwise.</returns>
+	public async Task<bool> HeartbeatAsync(ProcessInfo processInfo, ISessionContext sessionContext)
+	{
+		ArgumentNullException.ThrowIfNull(processInfo, "processInfo");
+		IDbConnection con = GetConnection(sessionContext);
+		try
+		{
+			// Status 3 is left out, so a process already marked dead gets false and cannot revive
+			// its row; status 2 is brought back to 1.
+			dynamic obj = await con.QuerySingleOrDefaultAsync("UPDATE public.\"ProcessRegistry\"  SET   \"Heartbeat\" = timezone('utc', now()),  \"UpdatedAt\" = timezone('utc', now()),  \"Status\" = 1   WHERE \"Id\" = :Id AND \"Status\" IN (0, 1, 2) RETURNING \"Key\",\"Heartbeat\",\"Status\";", processInfo).ConfigureAwait(continueOnCapturedContext: false);
+			if (obj == null)
+			{
+				return false;
+			}
+			processInfo.Heartbeat = (DateTime)obj.Heartbeat;
+			return true;
+		}
+		finally
+		{
+			if (con != null)
+			{
+				((IDisposable)con).Dispose();
+			}
+		}
+	}
 
-            }
-            else
-            {
-                // The insert returned no row, so the process could not be registered.
-                throw new InvalidOperationException();
-            }
-        }
+	/// <summary>
+	/// Checks and updates the status of processes based on their heartbeat timestamps asynchronously.
+	/// </summary>
+	/// <param name="sessionContext">The session context for the database operation.</param>
+	public async Task CheckHeartbeatAsync(ISessionContext sessionContext)
+	{
+		IDbConnection con = GetConnection(sessionContext);
+		try
+		{
+			// The 120-second branch is tested first, so a row silent for 150 seconds moves
+			// straight to 3 even from status 1, while one silent for 30 seconds moves only to 2.
+			await con.ExecuteAsync("UPDATE public.\"ProcessRegistry\"  SET \"Status\" = CASE   WHEN \"Heartbeat\" < timezone('utc', now()) - interval '120 seconds' AND \"Status\" < 3 THEN 3   WHEN \"Heartbeat\" < timezone('utc', now()) - interval '20 seconds' AND \"Status\" < 2 THEN 2   ELSE \"Status\" END  WHERE  (\"Status\" < 3 AND \"Heartbeat\" < timezone('utc', now()) - interval '120 seconds') OR (\"Status\" < 2 AND \"Heartbeat\" < timezone('utc', now()) - interval '20 seconds');").ConfigureAwait(continueOnCapturedContext: false);
+		}
+		finally
+		{
+			if (con != null)
+			{
+				((IDisposable)con).Dispose();
+			}
+		}
+	}
 
-        public async Task<ProcessCheckResult?> HeartbeatAsync(ProcessInfo processInfo, ISessionContext sessionContext, CancellationToken cancellationToken)
-        {
-            ArgumentNullException.ThrowIfNull(processInfo);
-            using var connection = GetConnection(sessionContext);
-            return await connection.QuerySingleOrDefaultAsync<ProcessCheckResult>
-                (new CommandDefinition(_heartbeatSql, processInfo, flags: CommandFlags.Buffered, cancellationToken: cancellationToken)).ConfigureAwait(false);
-        }
+	/// <summary>
+	/// Deletes process registry entries in status 3 whose last heartbeat is older than 12 hours asynchronously.
+	/// </summary>
+	/// <param name="sessionContext">The session context for the database operation.</param>
+	public async Task CleanupAsync(ISessionContext sessionContext)
+	{
+		IDbConnection con = GetConnection(sessionContext);
+		try
+		{
+			// Only rows first marked 3 by the heartbeat check are purged, so a live process is
+			// never deleted by age alone.
+			await con.ExecuteAsync("delete from public.\"ProcessRegistry\" where \"Status\" = 3 and \"Heartbeat\" < (timezone('utc', now()) - interval '12 hours');").ConfigureAwait(continueOnCapturedContext: false);
+		}
+		finally
+		{
+			if (con != null)
+			{
+				((IDisposable)con).Dispose();
+			}
+		}
+	}
 
-        public async Task CheckHeartbeatAsync(ISessionContext sessionContext, CancellationToken cancellationToken)
-        {
-            using var connection = GetConnection(sessionContext);
-            await connection.ExecuteAsync
-                (new CommandDefinition(_checkHeartbeatSql, flags: CommandFlags.Buffered, cancellationToken: cancellationToken)).ConfigureAwait(false);
-        }
+	/// <summary>
+	/// Checks the current coordinator and returns its identity if it has been recently active asynchronously.
+	/// </summary>
+	/// <param name="heartbeatTimeout">The timeout duration for considering a heartbeat active.</param>
+	/// <param name="sessionContext">The session context for the database operation.</param>
+	/// <returns>Result containing the coordinator process information, or an unsuccessful result if no active coordinator found.</returns>
+	public async Task<CoordinatorCheckResult> CheckCoordinatorAsync(TimeSpan heartbeatTimeout, ISessionContext sessionContext)
+	{
+		IDbConnection con = GetConnection(sessionContext);
+		CoordinatorCheckResult result;
+		try
+		{
+			// The window is fixed at 15 seconds in the SQL; the heartbeatTimeout argument is sent
+			// only under an unused parameter name.
+			result = await con.QuerySingleOrDefaultAsync<CoordinatorCheckResult>("SELECT \"Id\", \"Key\" FROM public.\"ProcessRegistry\" WHERE \"IsCoordinator\" AND \"Status\" in (0, 1) AND \"Heartbeat\" > timezone('utc', now()) - interval '15 seconds' LIMIT 1;", new { HeartbehTimeout = heartbeatTimeout }).ConfigureAwait(continueOnCapturedContext: false);
+			if (result == null)
+			{
+				// A fresh result carries Success false, telling the caller there is no active
+				// coordinator.
+				result = new CoordinatorCheckResult();
+				return result;
+			}
+			result.Success = true;
+			return result;
+		}
+		finally
+		{
+			if (con != null)
+			{
+				((IDisposable)con).Dispose();
+			}
+		}
+	}
 
-        public async Task CleanupAsync(ISessionContext sessionContext, CancellationToken cancellationToken)
-        {
-            using var connection = GetConnection(sessionContext);
-            await connection.ExecuteAsync
-                (new CommandDefinition(_cleanupDeadSql, flags: CommandFlags.Buffered, cancellationToken: cancellationToken)).ConfigureAwait(false);
-        }
-
-        public async Task<ProcessCheckResult?> CheckCoordinatorAsync(ISessionContext sessionContext, CancellationToken cancellationToken)
-        {
-            using var connection = GetConnection(sessionContext);
-            return await connection.QuerySingleOrDefaultAsync<ProcessCheckResult?>(_checkCoordinatorSql).ConfigureAwait(false);
-        }
-
-        public async Task<ProcessCheckResult?> ResetAndTryElectAsync(ISessionContext sessionContext, CancellationToken cancellationToken)
-        {
-            using var connection = GetConnection(sessionContext);
-            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted);
-            try
-            {
-                // The lock must be taken before the election query so that two processes cannot
-                // both see no coordinator and elect different rows.
-                await connection.ExecuteAsync(new
-                    CommandDefinition(_lockSql, transaction: transaction, flags: CommandFlags.Buffered, cancellationToken: cancellationToken)).ConfigureAwait(false);
-                var result = await connection.QueryFirstOrDefaultAsync<ProcessCheckResult>
-                    (new CommandDefinition(_resetAndElectCoordinatorSql, transaction: transaction, flags: CommandFlags.Buffered, cancellationToken: cancellationToken))
-                    .ConfigureAwait(false);
-                // Committing releases the advisory lock. Logging happens after the commit so the
-                // lock is not held while logging.
-                transaction.Commit();
-                if (_logger.IsEnabled(LogLevel.Debug))
-                {
-                    _logger.LogDebug("Coordinator after elections: Id={Id}, Key={Key}",result?.Id, result?.Key);
-                }
-                return result;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error while trying to reset/elect coordinator");
-                // Rolling back also releases the advisory lock before the exception propagates.
-                transaction.Rollback();
-                throw;
-            }
-        }
-    }
+	/// <summary>
+	/// Resets the coordinator status for non-active processes and attempts to elect a new coordinator asynchronously.
+	/// </summary>
+	/// <param name="heartbeatTimeout">The timeout duration for considering a heartbeat active.</param>
+	/// <param name="sessionContext">The session context for the database operation.</param>
+	/// <returns>Result containing the elected coordinator process information or null if no suitable candidate found.</returns>
+	public async Task<CoordinatorCheckResult> ResetAndTryElectAsync(TimeSpan heartbeatTimeout, ISessionContext sessionContext)
+	{
+		IDbConnection con = GetConnection(sessionContext);
+		try
+		{
+			IDbTransaction transaction = con.BeginTransaction(IsolationLevel.ReadCommitted);
+			try
+			{
+				bool success = await con.ExecuteScalarAsync<bool>(_lockSql, transaction).ConfigureAwait(continueOnCapturedContext: false);
+				// Another process holds the lock and is running the election, so this one backs
+				// off without waiting.
+				if (!success)
+				{
+					transaction.Rollback();
+					return new CoordinatorCheckResult
+					{
+						Success = false
+					};
+				}
+				// Coordinators silent for more than 15 seconds lose the role and are marked stale
+				// before a new one is picked.
+				await con.ExecuteAsync("UPDATE public.\"ProcessRegistry\" SET \"IsCoordinator\" = FALSE, \"Status\" = 2, \"UpdatedAt\" = timezone('utc', now()) WHERE \"IsCoordinator\" AND ( \"Heartbeat\" < timezone('utc', now()) - interval '15 seconds')", new { HeartbehTimeout = heartbeatTimeout }, transaction).ConfigureAwait(continueOnCapturedContext: false);
+				// Committing here releases the advisory lock, so the pick below runs with no lock
+				// held.
+				transaction.Commit();
+				transaction = con.BeginTransaction(IsolationLevel.ReadCommitted);
+				// The lowest Id among live type-1 processes with a heartbeat in the last 10
+				// seconds wins, so concurrent electors pick the same row.
+				CoordinatorCheckResult result = await con.QueryFirstOrDefaultAsync<CoordinatorCheckResult>("WITH min_process AS ( SELECT \"Id\" FROM public.\"ProcessRegistry\" WHERE \"Status\" in (0, 1) AND \"Heartbeat\" > timezone('utc', now()) - interval '10 seconds' AND \"ProcessType\" = 1 ORDER BY \"Id\"  LIMIT 1) UPDATE public.\"ProcessRegistry\" SET \"IsCoordinator\" = TRUE,\"UpdatedAt\" = timezone('utc', now()) WHERE \"Id\" = (SELECT \"Id\" FROM min_process) RETURNING \"Id\", \"Key\";", new { HeartbehTimeout = heartbeatTimeout }, transaction).ConfigureAwait(continueOnCapturedContext: false);
+				if (result != null && result.Key.HasValue && result.Id.HasValue)
+				{
+					result.Success = true;
+				}
+				transaction.Commit();
+				// Null when no candidate qualified; callers must handle that as well as Success
+				// false.
+				return result;
+			}
+			catch (Exception exception)
+			{
+				_logger.LogError(exception, "Error while trying to reset coordinator");
+				transaction.Rollback();
+			}
+			finally
+			{
+				((IDisposable)transaction)?.Dispose();
+			}
+		}
+		finally
+		{
+			if (con != null)
+			{
+				((IDisposable)con).Dispose();
+			}
+		}
+		// Reached only after an exception was logged and rolled back; it returns an unsuccessful
+		// result.
+		return new CoordinatorCheckResult();
+	}
 }
