@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Dapper;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Chat.V2.Contacts;
@@ -10,185 +12,192 @@ using Storage.Server.Dal.MenuTails.Entities;
 namespace Storage.Dal.Postgre.Impl.MenuTails;
 
 /// <summary>
-/// Stores menu tiles per customer; deleting a tile also removes its role and user access rights in
-/// one transaction.
+/// Menu tiles per customer; tiles are read ordered by Order and are deleted together with their
+/// access rights.
 /// </summary>
 public sealed class MenuTailsRepository : RepositoryBase, IMenuTailsRepository
 {
-	public MenuTailsRepository(IConnectionProvider connectionProvider) : base(connectionProvider,
-		ConstsRepositories.StorageServerConnection)
-	{
-	}
+    /// <summary>
+    /// Order appears twice in the column list; Dapper maps the same value to the same property.
+    /// </summary>
+    private const string _Select = "SELECT \"Id\", \"Order\", \"TitlesJson\", \"Url\", \"TailType\", \"Module\", \"IconFileId\", \"CustomerId\", \"Order\" FROM public.\"MenuTails\" ";
 
-	private const string _Select =
-		"SELECT \"Id\", \"Order\", \"TitlesJson\", \"Url\", \"TailType\", \"Module\", \"IconFileId\", \"CustomerId\", \"Order\" FROM public.\"MenuTails\" ";
+    public MenuTailsRepository(IConnectionProvider connectionProvider) : base(connectionProvider
+    , ConstsRepositories.StorageServerConnection)
+    {
+    }
 
-	public MenuTail Upsert(MenuTail tail)
-	{
-		// Null input yields null rather than an exception, so callers must check the result.
-		if (tail == null)
-		{
-			return null;
-		}
+    /// <summary>
+    /// A null tile returns null. Id above zero updates, otherwise inserts and writes the new Id
+    /// back into the tile.
+    /// </summary>
+    public MenuTail Upsert(MenuTail tail)
+    {
+        if (tail is null)
+        {
+            return default;
+        }
 
-		var insert =
-			$"INSERT INTO public.\"MenuTails\" (\"TitlesJson\", \"Url\", \"TailType\", \"Module\", \"Order\", \"IconFileId\", \"CustomerId\") VALUES( :TitlesJson, :Url, :TailType, :Module, :Order, :IconFileId, :CustomerId ) RETURNING \"Id\"; ";
-		var update =
-			$"UPDATE public.\"MenuTails\" SET \"TitlesJson\" = :TitlesJson, \"Url\" = :Url, \"TailType\" = :TailType, \"Module\" = :Module, \"IconFileId\" = :IconFileId, \"CustomerId\" = :CustomerId  WHERE \"Id\" = :Id ;";
+        var insertQuery = "INSERT INTO public.\"MenuTails\" (\"TitlesJson\", \"Url\", \"TailType\", \"Module\", \"Order\", \"IconFileId\", \"CustomerId\") VALUES( :TitlesJson, :Url, :TailType, :Module, :Order, :IconFileId, :CustomerId ) RETURNING \"Id\"; ";
+        // Update leaves Order untouched; order is changed only through SetOrder.
+        var updateQuery = "UPDATE public.\"MenuTails\" SET \"TitlesJson\" = :TitlesJson, \"Url\" = :Url, \"TailType\" = :TailType, \"Module\" = :Module, \"IconFileId\" = :IconFileId, \"CustomerId\" = :CustomerId " +
+            " WHERE \"Id\" = :Id ;";
 
-		using var con = GetConnection();
-		// A positive Id means an existing row; zero or negative inserts a new one and writes the
-		// generated Id back onto the tile.
-		if (tail.Id > 0)
-		{
-			// The update leaves Order untouched; tile order changes only through SetOrder.
-			con.Query(update, new
-			{
-				tail.Id,
-				tail.TitlesJson,
-				tail.Url,
-				tail.TailType,
-				tail.Module,
-				tail.IconFileId,
-				tail.CustomerId
-			});
-		}
-		else
-		{
-			tail.Id = con.ExecuteScalar<long>(insert,
-				new
-				{
-					tail.TitlesJson,
-					tail.Url,
-					tail.TailType,
-					tail.Module,
-					tail.Order,
-					tail.IconFileId,
-					tail.CustomerId
-				});
-		}
+        using var con = GetConnection();
 
-		return tail;
-	}
+        if (tail.Id > 0)
+        {
+            con.Query(updateQuery,
+                new
+                {
+                    tail.Id,
+                    tail.TitlesJson,
+                    tail.Url,
+                    tail.TailType,
+                    tail.Module,
+                    tail.IconFileId,
+                    tail.CustomerId
+                });
+        }
+        else
+        {
+            tail.Id = con.ExecuteScalar<long>(insertQuery,
+                new
+                {
+                    tail.TitlesJson,
+                    tail.Url,
+                    tail.TailType,
+                    tail.Module,
+                    tail.Order,
+                    tail.IconFileId,
+                    tail.CustomerId
+                });
+        }
 
-	/// <summary>
-	/// Inserts without IconFileId, so the new row gets the column default; the tile is always
-	/// inserted, even if Id is set.
-	/// </summary>
-	public MenuTail AddDefaultModuleMenuTail(MenuTail tail)
-	{
-		if (tail == null)
-		{
-			return null;
-		}
+        return tail;
+    }
 
-		var insert =
-			$"INSERT INTO public.\"MenuTails\" (\"TitlesJson\", \"Url\", \"TailType\", \"Module\", \"Order\", \"CustomerId\") VALUES( :TitlesJson, :Url, :TailType, :Module, :Order, :CustomerId ) RETURNING \"Id\"; ";
+    /// <summary>
+    /// Always inserts, with no IconFileId, even when the tile already has an Id.
+    /// </summary>
+    public MenuTail AddDefaultModuleMenuTail(MenuTail tail)
+    {
+        if (tail is null)
+        {
+            return default;
+        }
 
-		using var con = GetConnection();
+        var insertQuery = "INSERT INTO public.\"MenuTails\" (\"TitlesJson\", \"Url\", \"TailType\", \"Module\", \"Order\", \"CustomerId\") VALUES( :TitlesJson, :Url, :TailType, :Module, :Order, :CustomerId ) RETURNING \"Id\"; ";
 
-		tail.Id = con.ExecuteScalar<long>(insert,
-			new
-			{
-				tail.TitlesJson, tail.Url, tail.TailType, tail.Module, tail.Order, tail.CustomerId
-			});
+        using var con = GetConnection();
+        tail.Id = con.ExecuteScalar<long>(insertQuery,
+            new
+            {
+                tail.TitlesJson,
+                tail.Url,
+                tail.TailType,
+                tail.Module,
+                tail.Order,
+                tail.CustomerId
+            });
 
-		return tail;
-	}
+        return tail;
+    }
 
-	public void Delete(long id)
-	{
-		using var con = GetConnection();
-		using var transaction = con.BeginTransaction();
+    /// <summary>
+    /// Role rights, user rights and the tile are removed in one transaction, so a failure in any
+    /// step rolls back all three and no rights outlive a deleted tile, or the reverse.
+    /// </summary>
+    public void Delete(long id)
+    {
+        using var con = GetConnection();
+        using var transaction = con.BeginTransaction();
+        {
+            var parameters = new
+            {
+                entityType = EntityTypes.MenuTail,
+                id
+            };
 
-		// The access-right rows are matched by entity type as well as id, because those tables
-		// hold rights for other entity kinds too.
-		var param = new { entityType = EntityTypes.MenuTail, id };
+            var deleteRoleRightsQuery = "DELETE FROM public.\"RoleAccessRights\" WHERE \"EntityType\" = :entityType AND \"EntityId\" = :id";
+            var deleteUserRightsQuery = "DELETE FROM public.\"UserAccessRights\" WHERE \"EntityType\" = :entityType AND \"EntityId\" = :id";
+            var deleteMenuTailQuery = "DELETE FROM public.\"MenuTails\" WHERE \"Id\" = :id";
 
-		try
-		{
-			// Rights are removed before the tile inside one transaction, so a failure leaves the
-			// tile and all its rights in place.
-			con.Execute(
-				"DELETE FROM public.\"RoleAccessRights\" WHERE \"EntityType\" = :entityType AND \"EntityId\" = :id",
-				param, transaction);
+            try
+            {
+                con.Execute(deleteRoleRightsQuery, parameters, transaction);
+                con.Execute(deleteUserRightsQuery, parameters, transaction);
 
-			con.Execute(
-				"DELETE FROM public.\"UserAccessRights\" WHERE \"EntityType\" = :entityType AND \"EntityId\" = :id",
-				param, transaction);
+                con.Execute(deleteMenuTailQuery, new { id }, transaction);
 
-			con.Execute("DELETE FROM public.\"MenuTails\" WHERE \"Id\" = :id", new { id }, transaction);
+                transaction.Commit();
+            }
+            catch
+            {
+                transaction.Rollback();
+                throw;
+            }
+        }
+    }
 
-			transaction.Commit();
-		}
-		catch
-		{
-			transaction.Rollback();
-			throw;
-		}
-	}
+    /// <summary>
+    /// All order updates commit together; an exception before Commit leaves none applied once the
+    /// connection is disposed. An empty sequence commits nothing.
+    /// </summary>
+    public void SetOrder(IEnumerable<MenuTailOrder> orders)
+    {
+        ArgumentNullException.ThrowIfNull(orders, nameof(orders));
 
-	public void SetOrder(IEnumerable<MenuTailOrder> orders)
-	{
-		ArgumentNullException.ThrowIfNull(orders);
+        var updateQuery = "UPDATE public.\"MenuTails\" SET \"Order\" = :Order WHERE \"Id\" = :TailId ;";
 
-		var update = @"UPDATE public.""MenuTails"" SET ""Order"" = :Order WHERE ""Id"" = :TailId ;";
+        using var con = GetConnection();
+        var transaction = con.BeginTransaction();
 
-		using var con = GetConnection();
-		var transaction = con.BeginTransaction();
+        foreach (var item in orders)
+        {
+            con.Execute(updateQuery, new { item.Order, item.TailId }, transaction);
+        }
 
-		foreach (var order in orders)
-		{
-			// Each pair updates one row; an unknown TailId changes nothing, and an empty sequence
-			// commits an empty transaction.
-			con.Execute(update, new { order.Order, TailId = order.TailId }, transaction);
-		}
+        transaction.Commit();
+    }
 
-		transaction.Commit();
-	}
+    public List<MenuTail> GetTails(long customerId, List<Modules> modules = default)
+    {
+        var query = _Select;
+        List<string> conditions = new(2);
 
-	public List<MenuTail> GetTails(long customerId, List<Modules> modules = null)
-	{
-		var strWhere = new List<string>(2) { @"""CustomerId"" = :CustomerId" };
+        conditions.Add("\"CustomerId\" = :CustomerId");
 
-		// Module values are written into the SQL as integers from an enum cast, so no text from
-		// callers reaches the statement.
-		if (modules.FastAny())
-		{
-			strWhere.Add("\"Module\" in (" + string.Join(",",
-				modules.Select(x => ((int)x).ToString())) + ")");
-		}
+        // Module codes come from the enum and are inlined as integers; null or empty modules
+        // returns tiles of every module.
+        if (modules.FastAny())
+        {
+            conditions.Add("\"Module\" in (" + string.Join(",", modules.Select(x => ((int)x).ToString())) + ")");
+        }
 
-		// Example: customer 5 with modules [1, 3] gives WHERE "CustomerId" = :CustomerId AND
-		// "Module" in (1,3).
-		var sql = _Select + "WHERE " + string.Join(" AND ", strWhere) + " ORDER BY \"Order\"";
+        query += "WHERE " + string.Join(" AND ", conditions) + " ORDER BY \"Order\" ";
 
-		using var con = GetConnection();
+        using var con = GetConnection();
+        return con.Query<MenuTail>(query, new { CustomerId = customerId }).ToList();
+    }
 
-		var result = con.Query<MenuTail>(sql, new { CustomerId = customerId });
+    public MenuTail GetTailById(long id)
+    {
+        var query = _Select + "WHERE \"Id\" = :Id";
 
-		return result.ToList();
-	}
+        using var con = GetConnection();
+        return con.QueryFirstOrDefault<MenuTail>(query, new { Id = id });
+    }
 
-	public MenuTail GetTailById(long id)
-	{
-		var sql =
-			"SELECT \"Id\", \"Order\", \"TitlesJson\", \"Url\", \"TailType\", \"Module\", \"IconFileId\", \"CustomerId\", \"Order\" FROM public.\"MenuTails\" WHERE \"Id\" = :Id";
+    /// <summary>
+    /// Sets the address on every tile of this module across all customers.
+    /// </summary>
+    public void SetModuleUrl(Modules module, string url)
+    {
+        string query = "UPDATE public.\"MenuTails\" SET \"Url\" = :url" +
+                       " WHERE \"Module\" = :module";
 
-		using var con = GetConnection();
-		var result = con.QueryFirstOrDefault<MenuTail>(sql, new { Id = id });
-
-		return result;
-	}
-
-	/// <summary>
-	/// Changes the Url of every tile of the module across all customers.
-	/// </summary>
-	public void SetModuleUrl(Modules module, string url)
-	{
-		var sql = "UPDATE public.\"MenuTails\" SET \"Url\" = :url WHERE \"Module\" = :module";
-		using var con = GetConnection();
-
-		con.Query<MenuTail>(sql, new { url, module });
-	}
+        using var con = GetConnection();
+        con.Query<MenuTail>(query, new { url = url, module = module });
+    }
 }
