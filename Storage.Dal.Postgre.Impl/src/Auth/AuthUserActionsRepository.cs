@@ -47,38 +47,37 @@ public class AuthUserActionsRepository : RepositoryBase, IAuthUserActionsReposit
 	public IEnumerable<AuthUserAction> GetList(AuthUserActionsConditions request)
 	{
 		ArgumentNullException.ThrowIfNull(request, "request");
-		string value;
+		string sortField;
 		switch (request.SortField)
 		{
 		case AuthUserActionsSortField.AuthActionType:
-			value = "aa.\"AuthActionType\"";
+			sortField = "aa.\"AuthActionType\"";
 			break;
 		case AuthUserActionsSortField.Ip:
-			value = "aa.\"Ip\"";
+			sortField = "aa.\"Ip\"";
 			break;
 		case AuthUserActionsSortField.Os:
-			value = "aa.\"Os\"";
+			sortField = "aa.\"Os\"";
 			break;
 		case AuthUserActionsSortField.Browser:
-			value = "aa.\"Browser\"";
+			sortField = "aa.\"Browser\"";
 			break;
 		case AuthUserActionsSortField.DeviceType:
-			value = "aa.\"DeviceType\"";
+			sortField = "aa.\"DeviceType\"";
 			break;
 		case AuthUserActionsSortField.Name:
 			// Sorting by name falls back to the login when the user has no name.
-			value = "coalesce(u.\"Name\",aa.\"Login\")";
+			sortField = "coalesce(u.\"Name\",aa.\"Login\")";
 			break;
 		default:
-			value = "aa.\"Date\"";
+			sortField = "aa.\"Date\"";
 			break;
 		}
-		string text = value;
 		List<string> conditions = GetConditions(request);
-		string value2 = "SELECT aa.\"AuthActionType\",aa.\"UserId\",aa.\"Os\",aa.\"Browser\",aa.\"DeviceType\",aa.\"Ip\",aa.\"Date\", c.\"FullName\" as Name FROM public.\"AuthUserActions\" aa LEFT JOIN public.\"Users\" u ON u.\"Id\" = aa.\"UserId\" LEFT JOIN public.\"Contacts\" c ON c.\"Id\" = u.\"ContactId\" ";
+		string selectSql = "SELECT aa.\"AuthActionType\",aa.\"UserId\",aa.\"Os\",aa.\"Browser\",aa.\"DeviceType\",aa.\"Ip\",aa.\"Date\", c.\"FullName\" as Name FROM public.\"AuthUserActions\" aa LEFT JOIN public.\"Users\" u ON u.\"Id\" = aa.\"UserId\" LEFT JOIN public.\"Contacts\" c ON c.\"Id\" = u.\"ContactId\" ";
 		// Count and Offset are formatted straight into the SQL as numbers; only dateFrom, dateTo
 		// and like go as parameters.
-		string sql = value2 + $"{SqlHelper.GetWhere(conditions, " AND ")} ORDER BY {text} {((request.SortDirection == SortMode.DESC) ? "DESC" : "")} LIMIT {request.Count} OFFSET {request.Offset}";
+		string sql = selectSql + $"{SqlHelper.GetWhere(conditions, " AND ")} ORDER BY {sortField} {((request.SortDirection == SortMode.DESC) ? "DESC" : "")} LIMIT {request.Count} OFFSET {request.Offset}";
 		using IDbConnection cnn = GetConnection();
 		// Every parameter is always sent even when its condition is absent; unused ones are simply
 		// ignored by the query.
