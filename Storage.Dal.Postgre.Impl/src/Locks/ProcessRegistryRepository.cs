@@ -22,10 +22,10 @@ public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistry
 		_logger = logger;
 		// The key is computed once per instance, so every process builds the same lock SQL and
 		// contends for the same advisory lock.
-		long num = LockKeyEnv.GetLockKeyFnv("coordinator_election_lock");
+		long lockKey = LockKeyEnv.GetLockKeyFnv("coordinator_election_lock");
 		// The transaction-scoped lock is released on commit or rollback, so an election never
 		// leaves a lock held on a pooled connection.
-		_lockSql = $"SELECT pg_try_advisory_xact_lock({num});";
+		_lockSql = $"SELECT pg_try_advisory_xact_lock({lockKey});";
 	}
 
 	/// <summary>
@@ -39,11 +39,11 @@ public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistry
 		using IDbConnection connection = GetConnection(sessionContext);
 		// Start date and heartbeat come from one UTC timestamp in the CTE, so a new row starts
 		// with the two equal; the host name gets the client address or 'unknown' appended.
-		dynamic obj = connection.QuerySingleOrDefault("WITH ts AS (SELECT timezone('utc', now()) as now) INSERT INTO public.\"ProcessRegistry\" (\"ProcessType\", \"Key\", \"Hostname\", \"Pid\", \"StartDate\", \"Heartbeat\", \"Status\") SELECT :ProcessType, :Key, :Hostname || ' - (' || COALESCE(inet_client_addr()::varchar, 'unknown') || ')', :Pid, now, now, 1 FROM ts RETURNING \"Id\", \"StartDate\";", processInfo);
-		if (obj != null)
+		dynamic row = connection.QuerySingleOrDefault("WITH ts AS (SELECT timezone('utc', now()) as now) INSERT INTO public.\"ProcessRegistry\" (\"ProcessType\", \"Key\", \"Hostname\", \"Pid\", \"StartDate\", \"Heartbeat\", \"Status\") SELECT :ProcessType, :Key, :Hostname || ' - (' || COALESCE(inet_client_addr()::varchar, 'unknown') || ')', :Pid, now, now, 1 FROM ts RETURNING \"Id\", \"StartDate\";", processInfo);
+		if (row != null)
 		{
-			processInfo.Id = obj.Id;
-			processInfo.StartedAt = obj.StartDate;
+			processInfo.Id = row.Id;
+			processInfo.StartedAt = row.StartDate;
 			// Set from StartedAt so the in-memory value matches the row without a second query.
 			processInfo.Heartbeat = processInfo.StartedAt;
 		}
@@ -63,19 +63,19 @@ public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistry
 		{
 			// Status 3 is left out, so a process already marked dead gets false and cannot revive
 			// its row; status 2 is brought back to 1.
-			dynamic obj = await con.QuerySingleOrDefaultAsync("UPDATE public.\"ProcessRegistry\"  SET   \"Heartbeat\" = timezone('utc', now()),  \"UpdatedAt\" = timezone('utc', now()),  \"Status\" = 1   WHERE \"Id\" = :Id AND \"Status\" IN (0, 1, 2) RETURNING \"Key\",\"Heartbeat\",\"Status\";", processInfo).ConfigureAwait(continueOnCapturedContext: false);
-			if (obj == null)
+			dynamic row = await con.QuerySingleOrDefaultAsync("UPDATE public.\"ProcessRegistry\"  SET   \"Heartbeat\" = timezone('utc', now()),  \"UpdatedAt\" = timezone('utc', now()),  \"Status\" = 1   WHERE \"Id\" = :Id AND \"Status\" IN (0, 1, 2) RETURNING \"Key\",\"Heartbeat\",\"Status\";", processInfo).ConfigureAwait(continueOnCapturedContext: false);
+			if (row == null)
 			{
 				return false;
 			}
-			processInfo.Heartbeat = (DateTime)obj.Heartbeat;
+			processInfo.Heartbeat = (DateTime)row.Heartbeat;
 			return true;
 		}
 		finally
 		{
 			if (con != null)
 			{
-				((IDisposable)con).Dispose();
+				con.Dispose();
 			}
 		}
 	}
@@ -97,7 +97,7 @@ public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistry
 		{
 			if (con != null)
 			{
-				((IDisposable)con).Dispose();
+				con.Dispose();
 			}
 		}
 	}
@@ -119,7 +119,7 @@ public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistry
 		{
 			if (con != null)
 			{
-				((IDisposable)con).Dispose();
+				con.Dispose();
 			}
 		}
 	}
@@ -153,7 +153,7 @@ public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistry
 		{
 			if (con != null)
 			{
-				((IDisposable)con).Dispose();
+				con.Dispose();
 			}
 		}
 	}
@@ -216,7 +216,7 @@ public sealed class ProcessRegistryRepository : RepositoryBase, IProcessRegistry
 		{
 			if (con != null)
 			{
-				((IDisposable)con).Dispose();
+				con.Dispose();
 			}
 		}
 		// Reached only after an exception was logged and rolled back; it returns an unsuccessful
