@@ -307,10 +307,9 @@ namespace Storage.Dal.Postgre.Impl.Emails
 
         public List<UserEmail> GetAll()
         {
-            string query = Select;
             using (var connection = GetConnection())
             {
-                return connection.Query<UserEmailData>(query)
+                return connection.Query<UserEmailData>(Select)
                                  .Select(x => MapUserEmail(x))
                                  .ToList();
             }

@@ -43,7 +43,7 @@ public sealed class PermissionRoleRepository : RepositoryBase, IPermissionRoleRe
 		return Dapper.SqlMapper.Query<PermissionRoleEntity>(
 			connection,
 			sql,
-			(object?)parameters,
+			parameters,
 			null,
 			true,
 			null,
