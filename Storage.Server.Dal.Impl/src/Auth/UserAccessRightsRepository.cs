@@ -40,7 +40,7 @@ namespace Storage.Server.Dal.Impl.Auth
 			  		INSERT INTO [dbo].[UserAccessRights] ([UserId], [EntityId], [EntityType], [Type],[OwnerId])
 			  			VALUES (@userId, @entityId, @entityType, @accessType,@ownerId);
 			  	END;
-			", new { userId = item.PrincipalId, entityId = item.EntityId, entityType = (int)item.EntityType, accessType = (int)item.Type, item.OwnerId });
+			", new { userId = item.PrincipalId, entityId = item.EntityId, entityType = item.EntityType, accessType = (int)item.Type, item.OwnerId });
 			}
 
 			// Returns the same list instance it was given, unchanged.

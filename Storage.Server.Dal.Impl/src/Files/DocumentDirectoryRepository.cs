@@ -180,14 +180,12 @@ namespace Storage.Server.Dal.Impl.Files
                     if (item.Id == 0)
                     {
                         // добавление
-                        var sql = sqlAddQuery;
-                        item.Id = con.ExecuteScalar<long>(sql, item);
+                        item.Id = con.ExecuteScalar<long>(sqlAddQuery, item);
                     }
                     else
                     {
                         // обновление
-                        var sql = sqlUpdateQuery;
-                        con.Execute(sql, item);
+                        con.Execute(sqlUpdateQuery, item);
                     }
                 }
             }

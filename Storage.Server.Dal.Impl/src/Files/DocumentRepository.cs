@@ -94,7 +94,7 @@ namespace Storage.Server.Dal.Impl.Files
                         ,item.Hash
                         ,item.Description
                         , Name=name, item.FileId, item.Date, item.DirectoryId
-                        , Status = (int)item.Status
+                        , Status = item.Status
                         , Type = (int)item.Type,
                         OriginalFileId = item.OriginalFileId ?? item.FileId,
                         PreviewFileId=item.PreviewFileId,
