@@ -57,7 +57,6 @@ public sealed class PersistAvatarImageMessageHandler : IMessageHandler<PersistAv
             // Logged at warning level so the start of each avatar copy shows up even when
             // informational logs are filtered out.
             _logger.LogWarning("Start FileStorageId:{MessageFileStorageId};Entities:{EntitiesCount};{MessageContentLength};{Name}", message.FileStorageId, message.Entities?.Count, message.ContentLength, _persistFileStorageService.GetType().Name);
-            var storage = _persistFileStorageService;
             // The storage key is the id the publisher's save returned for the file it stored under
             // the first entity's ExtId (a new id when that is empty).
             var request = new PersistStorageRequest
@@ -65,7 +64,7 @@ public sealed class PersistAvatarImageMessageHandler : IMessageHandler<PersistAv
                 ExternalId = message.FileStorageId
             };
 
-            using var stream = storage.GetStream(request);
+            using var stream = _persistFileStorageService.GetStream(request);
             // A missing file is only logged: the task stays Running and no exception is raised, so
             // the message is treated as handled.
             if (stream == null)

@@ -147,7 +147,7 @@ namespace Storage.Server.Processing.Handlers
                 // the role again.
                 if (user.Role != null)
                 {
-                    _roleRepository.AddUserRole(targetUser.Id, (long)user.Role.Id);
+                    _roleRepository.AddUserRole(targetUser.Id, user.Role.Id);
                 }
 
                 // Root directories and the user are written back onto the incoming item, mutating

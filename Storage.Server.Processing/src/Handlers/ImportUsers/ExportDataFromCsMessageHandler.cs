@@ -204,7 +204,6 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
             // only counts published messages for the progress logs.
             Parallel.ForEach(groupByTenant, groups =>
             {
-                var tenantFolder = _fileFolder;
                 var customerId = groups.Key;
                 // Users with tenant 0 fall back to the configured customer id.
                 if (customerId == 0)
@@ -220,7 +219,7 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
                 var d1 = customerId % (100*100*100) / (100*100);
 
                 var tenantPath = Path.Combine($"{d1:00}", $"{d2:00}", $"{d3:00}");
-                var folder = Path.Combine(tenantFolder, tenantPath);
+                var folder = Path.Combine(_fileFolder, tenantPath);
                 foreach (var user in groups)
                 {
                     var foldersData = GetFolderExportDatas(tree, user);
