@@ -421,7 +421,7 @@ namespace Storage.Server.Dal.Impl.Files
                 {
                     // A Type of 0 applies no type filter. Other values are tested as bit flags, so
                     // a row matches when all requested bits are set.
-                    if (request.Type != 0)
+                    if (request.Type != DirectoryType.Default)
                     {
                         dynamicParams.Add("@EntityTypes", (int)EntityTypes.Directory);
                         dynamicParams.Add("@Type", (int)request.Type);

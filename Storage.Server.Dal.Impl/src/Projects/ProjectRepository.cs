@@ -137,7 +137,7 @@ public sealed class ProjectRepository : RepositoryBase, IProjectRepository
 		connection.Execute(@"DELETE FROM [dbo].[Projects] WHERE [Id] = @id;
 							DELETE FROM [dbo].[ProjectTaskTypes] WHERE [ProjectId] = @id;
 							DELETE FROM [dbo].[ProjectStatuses] WHERE [EntityType] = @entityType AND [EntityId] = @id;
-							DELETE FROM [dbo].[ProjectFlexibleTableLinks] WHERE [ProjectId] = @id;", new { id, entityType = 38 });
+							DELETE FROM [dbo].[ProjectFlexibleTableLinks] WHERE [ProjectId] = @id;", new { id, entityType = (int)EntityTypes.Project });
 	}
 
 	public List<Project> GetByIds(ICollection<long> ids)
