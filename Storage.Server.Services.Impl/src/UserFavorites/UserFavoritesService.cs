@@ -1,9 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
-using Storage.Server.Dal.Favorites;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Models;
+using Storage.Server.Dal.Favorites;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Impl.Mappings;
 using Storage.Server.Services.UserFavorites.Dto;
@@ -14,8 +17,8 @@ using Storage.Server.Services.UserFavorites.Services;
 namespace Storage.Server.Services.Impl.UserFavorites;
 
 /// <summary>
-/// Stores user favourites and filters documents and folders by current view rights when they are
-/// read back.
+/// Manages user favourites across documents, directories, projects and sprints, filtering out
+/// entries the user can no longer read.
 /// </summary>
 public class UserFavoritesService : IUserFavoritesService
 {
@@ -25,8 +28,8 @@ public class UserFavoritesService : IUserFavoritesService
     private readonly IUserFavoriteRepository _favoriteRepository;
 
     public UserFavoritesService(
-        IUserFavoritesProjectsHelper userFavoritesProjectsHelper,
-        IDocumentService documentService,
+        IUserFavoritesProjectsHelper userFavoritesProjectsHelper, 
+        IDocumentService documentService, 
         IDirectoryService directoryService,
         IUserFavoriteRepository favoriteRepository)
     {
@@ -36,59 +39,63 @@ public class UserFavoritesService : IUserFavoritesService
         _userFavoritesProjectsHelper = userFavoritesProjectsHelper;
     }
 
-    public bool CreateUserFavorites(long[] ids, EntityTypes entityType, User user)
+    public bool CreateUserFavorites(long[] ids, EntityTypes entityType, Contracts.Models.User user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        // A refused check returns false and writes nothing, so a batch is all or nothing.
-        if (CheckRights(ids, entityType, user) == false)
+        // Adding is all-or-nothing: on any denied id nothing is stored and false is returned.
+        if (!CheckRights(ids, entityType, user))
         {
             return false;
         }
 
-        // Folder and other types have no branch in CheckRights and are added without any rights
-        // check.
         _favoriteRepository.Add(ids, user.Id, entityType);
+
         return true;
     }
 
     public ICollection<UserFavoriteDataModel> GetUserFavorites(User user, EntityTypes? entityType = null)
     {
         ArgumentNullException.ThrowIfNull(user);
-        var favoritePaginated = (entityType == null
+
+        // Постфильтрация по отсутствию удалённых документов и каталогов среди избранных
+        var allUserFavorites = (entityType is null
                 ? _favoriteRepository.Get(user.Id)
-                : _favoriteRepository.Get(user.Id, entityType.Value)).Select(x => x.Map())
-            .ToList();
+                : _favoriteRepository.Get(user.Id, entityType.Value))
+            .Select(DocumentsExtensions.Map).ToList();
+        
+        // Attachments are checked through the document rights path, same as documents.
+        var documentFavorites = allUserFavorites.Where(x => 
+            x.Type == (int) EntityTypes.Document ||
+            x.Type == (int) EntityTypes.Attachment
+        ).ToList();
 
-        var favoriteDocuments = favoritePaginated
-            .Where(x => x.Type is EntityTypes.Document or EntityTypes.DocumentVersion).ToList();
-
-        var favoriteDirectories = favoritePaginated.Where(x => x.Type is EntityTypes.Directory).ToList();
-
-        var allowedDocumentIds = _documentService
-            .HasRightsToDocuments(user, AccessType.View, favoriteDocuments.Select(x => x.EntityId).ToList())
-            .ToHashSet();
-        var allowedDirectoryIds = _directoryService.HasRightsToDirectories(
-                favoriteDirectories
-                    .Select(x => x.EntityId)
-                    .ToList(),
-                user,
-                AccessType.View)
+        var directoryFavorites = allUserFavorites.Where(x => x.Type == (int) EntityTypes.Directory).ToList();
+        
+        var allowedDocumentIds =
+            _documentService.HasRightsToDocuments(user, AccessType.Read, documentFavorites.Select(x => x.EntityId).ToList())
+                .ToHashSet();
+        
+        var allowedDirectoryIds = _directoryService
+            .HasRightsToDirectories(directoryFavorites.Select(x=>x.EntityId).ToList(), user, AccessType.Read)
             .ToHashSet();
         
-        // Types other than documents and folders pass through unfiltered. Documents and folders
-        // are kept only while the user still has view rights, so favourites whose access was
-        // revoked stay stored but are hidden.
-        return favoritePaginated.Where(x => 
-                (x.Type is not (EntityTypes.Document or EntityTypes.DocumentVersion or EntityTypes.Directory)
-                       || (x.Type is (EntityTypes.Document or EntityTypes.DocumentVersion) && allowedDocumentIds.Contains(x.EntityId))
-                       || (x.Type == EntityTypes.Directory && allowedDirectoryIds.Contains(x.EntityId))))
+        // Types other than document, attachment and directory are returned without any rights
+        // filtering; the rest are kept only if still readable.
+        var userFavorites = allUserFavorites
+            .Where(x =>
+                  (x.Type != (int)EntityTypes.Document && x.Type != (int)EntityTypes.Attachment && x.Type != (int)EntityTypes.Directory) ||
+                  ((x.Type == (int)EntityTypes.Document || x.Type == (int)EntityTypes.Attachment) && allowedDocumentIds.Contains(x.EntityId)) ||
+                  (x.Type == (int)EntityTypes.Directory && allowedDirectoryIds.Contains(x.EntityId)))
             .ToList();
+
+        return userFavorites;
     }
 
-    public bool DeleteUserFavorites(long[] ids, EntityTypes entityType, User user)
+    public bool DeleteUserFavorites(long[] ids, EntityTypes entityType, Contracts.Models.User user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        if (CheckRights(ids, entityType, user) == false)
+
+        if (!CheckRights(ids, entityType, user))
         {
             return false;
         }
@@ -97,10 +104,12 @@ public class UserFavoritesService : IUserFavoritesService
         return true;
     }
 
+    /// <summary>
+    /// Bulk removals skip the rights check since they only touch the caller's own favourites.
+    /// </summary>
     public bool DeleteUserFavorites(User user, EntityTypes entityType)
     {
         ArgumentNullException.ThrowIfNull(user);
-        // Bulk removal skips rights checks because it touches only this user's own rows.
         _favoriteRepository.RemoveAll(user.Id, entityType);
         return true;
     }
@@ -108,6 +117,7 @@ public class UserFavoritesService : IUserFavoritesService
     public bool DeleteUserFavorites(User user)
     {
         ArgumentNullException.ThrowIfNull(user);
+
         _favoriteRepository.RemoveAll(user.Id);
         return true;
     }
@@ -116,40 +126,46 @@ public class UserFavoritesService : IUserFavoritesService
     {
         if (user == null)
         {
-            // Unlike the other methods, a null user here is reported as an API Unauthorized error
-            // instead of ArgumentNullException.
-            throw new ApiException(ApiStatusCode.Unauthorized, 51017, "User is null");
+            throw new ApiException(ApiStatusCode.UnauthorizedOperation, 51017, "User is null");
         }
 
-        var favorites = _favoriteRepository.Get(user.Id)
-            .Select(x => x.Map())
-            .Where(x => x.Type is EntityTypes.Project or EntityTypes.ProjectSprint)
-            .OrderByDescending(x => x.Timestamp)
-            .ToList();
-
-        return _userFavoritesProjectsHelper.MapToFavoriteProjects(user, favorites);
+        // Newest favourites first; the helper preserves this order.
+        var favoriteData = _favoriteRepository.Get(user.Id).Select(DocumentsExtensions.Map).Where(x =>
+                x.Type == (int) EntityTypes.Project ||
+                x.Type == (int) EntityTypes.Sprint)
+            .OrderByDescending(x => x.Timestamp).ToList();
+        var mappedData = _userFavoritesProjectsHelper.MapToFavoriteProjects(user, favoriteData);
+        return mappedData;
     }
-
     private bool CheckRights(long[] ids, EntityTypes entityType, User user)
     {
-        var hasRights = true;
+        bool hasRights = true;
+        // Directory and other types fall outside both cases and pass with true.
         switch (entityType)
         {
             case EntityTypes.Document:
-            case EntityTypes.DocumentVersion:
-                var allDocument = _documentService.HasRightsToDocuments(user, AccessType.View, ids.ToList());
-                // The batch is refused unless every requested id comes back as viewable, so one
-                // inaccessible or duplicate id fails the whole request.
-                if (allDocument.Count != ids.Length)
+            case EntityTypes.Attachment:
                 {
-                    hasRights = false;
-                }
+                    var hasRightsDocuments =
+                        _documentService.HasRightsToDocuments(user, AccessType.Read, ids
+                            .ToList());
 
-                break;
+                    // Duplicate ids in the request can make the counts differ and deny an
+                    // otherwise allowed batch.
+                    if (hasRightsDocuments.Count != ids.Length)
+                    {
+                        // 1 нет прав -> запрет добавления
+                        hasRights = false;
+                    }
+                    break;
+                }
             case EntityTypes.Project:
-            case EntityTypes.ProjectSprint:
-                hasRights = _userFavoritesProjectsHelper.CheckRights(ids, entityType, user);
-                break;
+            case EntityTypes.Sprint:
+                {
+                    hasRights = _userFavoritesProjectsHelper.CheckRights(ids, entityType, user);
+                        
+                    break;
+                }
         }
 
         return hasRights;
