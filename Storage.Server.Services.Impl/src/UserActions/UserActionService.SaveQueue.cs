@@ -633,7 +633,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         return response;
     }
 
-#if USER_ACTION_SERVICE_10_VIEW_LIST // ViewListAsync and GetUserActionRequest are built from UserActionService.cs (fuller: audit customers, Customers filter, monitoring marks)
+#if USER_ACTION_SERVICE_OLDER_VIEW_LIST // ViewListAsync and GetUserActionRequest are built from UserActionService.cs (fuller: audit customers, Customers filter, monitoring marks)
     public async Task<GetUserActionsPagesResponse> ViewListAsync(BasePagedRequest request, User user,
         CancellationToken cancellationToken)
     {
