@@ -38,7 +38,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			// Unlike the other fillers, a missing document leaves ObjectId null here rather than
 			// an empty string.
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture);
-			item.Page = UserActionsHelper.GetDocumentUrl(blu._messageSettingsService, json?.Document?.Id);
+			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id);
 		}
 
 		internal void FillUploadDocument(UploadDocumentUserActionJson json, UserActionExportItem item)
@@ -56,7 +56,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = id;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetDocumentUrl(blu._messageSettingsService, json?.Document?.Id);
+			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id);
 		}
 
 		internal void FillDownloadDocumentByLink(DownloadDocumentByLinkUserActionJson json, UserActionExportItem item)
@@ -74,7 +74,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = id;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetLinkUrl(blu._messageSettingsService, json?.Link);
+			item.Page = UserActionsHelper.GetLinkUrl(service._messageSettingsService, json?.Link);
 		}
 
 		internal void FillDocumentOpen(DocumentOpenUserActionJson json, UserActionExportItem item)
@@ -92,7 +92,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = id;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetLinkUrl(blu._messageSettingsService, json?.Link);
+			item.Page = UserActionsHelper.GetLinkUrl(service._messageSettingsService, json?.Link);
 			if (json?.IsAnonymous == true)
 			{
 				// Anonymous opens replace the acting user with a localized "anonymous" label.
@@ -114,7 +114,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = documentId;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetDocumentUrl(blu._messageSettingsService, json?.DocumentId);
+			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.DocumentId);
 			if (json?.IsAnonymous == true)
 			{
 				// Anonymous edits replace the acting user with a localized "anonymous" label.
@@ -136,7 +136,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = documentId;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetDocumentUrl(blu._messageSettingsService, json?.DocumentId);
+			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.DocumentId);
 			item.PeriodStart = json?.PeriodStart;
 			item.PeriodEnd = json?.PeriodEnd;
 			string value = ", ";
@@ -189,7 +189,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = num2;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetFolderUrl(blu._messageSettingsService, json?.Directory?.Id);
+			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.Directory?.Id);
 		}
 
 		internal void FillRestoreDirectory(RestoreDirectoryUserActionJson json, UserActionExportItem item)
@@ -207,7 +207,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = id;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetFolderUrl(blu._messageSettingsService, json?.Directory?.Id);
+			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.Directory?.Id);
 		}
 
 		internal void FillMoveDocument(MoveDocumentUserActionJson json, UserActionExportItem item)
@@ -225,7 +225,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = id;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetDocumentUrl(blu._messageSettingsService, json?.Document?.Id);
+			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id);
 		}
 
 		internal void FillDeleteUser(DeleteUserUserActionJson json, UserActionExportItem item)
@@ -245,7 +245,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			// Page is built as a folder URL from the user id, the same helper used for
 			// directories.
-			item.Page = UserActionsHelper.GetFolderUrl(blu._messageSettingsService, json?.FromUser?.Id);
+			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.FromUser?.Id);
 		}
 
 		internal void FillBlockUser(BlockUserUserActionJson json, UserActionExportItem item)
@@ -263,7 +263,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = id;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetFolderUrl(blu._messageSettingsService, json?.FromUser?.Id);
+			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.FromUser?.Id);
 		}
 
 		internal void FillCustomer(UserActionJsonBase json, UserActionExportItem item)
@@ -287,7 +287,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			// Without a customer id Page is an empty string rather than a URL built from null.
 			if (json != null && json.CustomerId.HasValue)
 			{
-				IMessageSettingsService messageSettingsService = blu._messageSettingsService;
+				IMessageSettingsService messageSettingsService = service._messageSettingsService;
 				long value = json.CustomerId.Value;
 				page = UserActionsHelper.GetFolderUrl(messageSettingsService, value);
 			}
@@ -325,7 +325,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = directoryId;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetFolderUrl(blu._messageSettingsService, json?.DirectoryId);
+			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.DirectoryId);
 		}
 
 		internal void FillDocument(DocumentUserActionJson json, UserActionExportItem item)
@@ -343,7 +343,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = id;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetDocumentUrl(blu._messageSettingsService, json?.Document?.Id);
+			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id);
 		}
 
 		internal void FillAddEvent(AddEventUserActionJson json, UserActionExportItem item)
@@ -363,7 +363,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			// The event URL takes both id and start date; either may be null when Event is
 			// missing.
-			item.Page = UserActionsHelper.GetEventUrl(blu._messageSettingsService, json?.Event?.Id, json?.Event?.StartDate);
+			item.Page = UserActionsHelper.GetEventUrl(service._messageSettingsService, json?.Event?.Id, json?.Event?.StartDate);
 		}
 
 		internal void FillDirectoryOpenUid(DirectoryOpenUidUserActionJson json, UserActionExportItem item)
@@ -384,7 +384,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			// Link is dereferenced without ?. so a non-null json with a null Link throws; a null
 			// json passes null to GetFolderUrl.
-			item.Page = UserActionsHelper.GetFolderUrl(blu._messageSettingsService, json?.Link.EntityId);
+			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.Link.EntityId);
 		}
 
 		internal void FillProjectFlexibleTableLink(ProjectFlexibleTableLinkUserActionJson json, UserActionExportItem item)
@@ -402,7 +402,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				num = id;
 			}
 			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetProjectUrl(blu._messageSettingsService, json?.Link?.ProjectId);
+			item.Page = UserActionsHelper.GetProjectUrl(service._messageSettingsService, json?.Link?.ProjectId);
 		}
 
 		internal void FillAssignCategory(AssignCategoryUserActionJson json, UserActionExportItem item)
@@ -411,7 +411,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			item.ObjectId = json?.CategoryId.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			// Page depends on EntityType already set on item before this call: Document links to
 			// the document page, Folder to the folder page, any other type gets an empty Page.
-			item.Page = ((item != null && item.EntityType == EntityTypes.Document) ? UserActionsHelper.GetDocumentUrl(blu._messageSettingsService, json?.EntityId) : ((item != null && item.EntityType == EntityTypes.Folder) ? UserActionsHelper.GetFolderUrl(blu._messageSettingsService, json?.EntityId) : string.Empty));
+			item.Page = ((item != null && item.EntityType == EntityTypes.Document) ? UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.EntityId) : ((item != null && item.EntityType == EntityTypes.Folder) ? UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.EntityId) : string.Empty));
 		}
 	}
 

@@ -11,13 +11,13 @@ namespace Storage.Server.Services.Impl.UserActions;
 
 public sealed partial class UserActionService : IUserActionService, IDisposable
 {
-	private sealed partial class ck
+	private sealed partial class ExportItemFiller
 	{
 		internal void FillProjectFlexibleTableLinkItem(ProjectFlexibleTableLinkUserActionJson json, UserActionExportItem item)
 		{
 			// A missing link leaves ObjectId empty rather than null.
 			item.ObjectId = json?.Link?.Id.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
-			item.Page = UserActionsHelper.GetProjectUrl(aqh._messageSettingsService, json?.Link?.ProjectId);
+			item.Page = UserActionsHelper.GetProjectUrl(service._messageSettingsService, json?.Link?.ProjectId);
 		}
 	}
 
