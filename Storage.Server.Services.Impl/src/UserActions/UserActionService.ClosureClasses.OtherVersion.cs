@@ -23,75 +23,71 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 	{
 		internal void FillDownloadDocument(DownloadDocumentUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			DocumentInfo document = json?.Document;
-			long? num;
+			long? objectId;
 			if (document == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = document.Id;
-				num = id;
+				objectId = id;
 			}
 			// Unlike the other fillers, a missing document leaves ObjectId null here rather than
 			// an empty string.
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture);
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture);
 			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id);
 		}
 
 		internal void FillUploadDocument(UploadDocumentUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			DocumentInfo document = json?.Document;
-			long? num;
+			long? objectId;
 			if (document == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = document.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id);
 		}
 
 		internal void FillDownloadDocumentByLink(DownloadDocumentByLinkUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			DocumentInfo document = json?.Document;
-			long? num;
+			long? objectId;
 			if (document == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = document.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetLinkUrl(service._messageSettingsService, json?.Link);
 		}
 
 		internal void FillDocumentOpen(DocumentOpenUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			DocumentInfo document = json?.Document;
-			long? num;
+			long? objectId;
 			if (document == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = document.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetLinkUrl(service._messageSettingsService, json?.Link);
 			if (json?.IsAnonymous == true)
 			{
@@ -102,18 +98,17 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal void FillDocumentEdit(DocumentEditUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
-			long? num;
+			long? objectId;
 			if (json == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long documentId = json.DocumentId;
-				num = documentId;
+				objectId = documentId;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.DocumentId);
 			if (json?.IsAnonymous == true)
 			{
@@ -124,39 +119,38 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal void FillDocumentCollaboration(DocumentCollaborationUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
-			long? num;
+			long? objectId;
 			if (json == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long documentId = json.DocumentId;
-				num = documentId;
+				objectId = documentId;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.DocumentId);
 			item.PeriodStart = json?.PeriodStart;
 			item.PeriodEnd = json?.PeriodEnd;
-			string value = ", ";
-			string[] value2;
+			string separator = ", ";
+			string[] participantNames;
 			if (json == null)
 			{
-				value2 = null;
+				participantNames = null;
 			}
 			else
 			{
 				List<DocumentCollaborationParticipantJson> participants = json.Participants;
-				value2 = participants?.Select((DocumentCollaborationParticipantJson x) => x.UserName).ToArray();
+				participantNames = participants?.Select((DocumentCollaborationParticipantJson x) => x.UserName).ToArray();
 			}
-			if (value2 == null)
+			if (participantNames == null)
 			{
-				value2 = Array.Empty<string>();
+				participantNames = Array.Empty<string>();
 			}
 			// Participant names are joined with ", ", e.g. [Ann, Bob] gives "Ann, Bob"; a null
 			// participant list joins to an empty string.
-			string text = string.Join(value, value2);
+			string text = string.Join(separator, participantNames);
 			// The acting user is only overwritten when at least one participant name is non-blank;
 			// otherwise the existing User stays.
 			if (!string.IsNullOrWhiteSpace(text))
@@ -167,82 +161,78 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal void FillGetDocuments(GetDocumentsUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
-			long? num;
+			long? objectId;
 			if (json == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				DocumentDirectoryDataModel directory = json.Directory;
-				long? num2;
+				long? directoryId;
 				if (directory == null)
 				{
-					num2 = null;
+					directoryId = null;
 				}
 				else
 				{
 					long id = directory.Id;
-					num2 = id;
+					directoryId = id;
 				}
-				num = num2;
+				objectId = directoryId;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.Directory?.Id);
 		}
 
 		internal void FillRestoreDirectory(RestoreDirectoryUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			DocumentDirectory directory = json?.Directory;
-			long? num;
+			long? objectId;
 			if (directory == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = directory.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.Directory?.Id);
 		}
 
 		internal void FillMoveDocument(MoveDocumentUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			DocumentInfo document = json?.Document;
-			long? num;
+			long? objectId;
 			if (document == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = document.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id);
 		}
 
 		internal void FillDeleteUser(DeleteUserUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			User fromUser = json?.FromUser;
-			long? num;
+			long? objectId;
 			if (fromUser == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = fromUser.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			// Page is built as a folder URL from the user id, the same helper used for
 			// directories.
 			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.FromUser?.Id);
@@ -250,19 +240,18 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal void FillBlockUser(BlockUserUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			User fromUser = json?.FromUser;
-			long? num;
+			long? objectId;
 			if (fromUser == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = fromUser.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.FromUser?.Id);
 		}
 
@@ -270,19 +259,17 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 		{
 			// Customer rows always get the Customer entity type, whatever was set before.
 			item.EntityType = EntityTypes.Customer;
-			UserActionExportItem userActionExportItem = item;
-			string obj;
+			string objectId;
 			if (json == null)
 			{
-				obj = null;
+				objectId = null;
 			}
 			else
 			{
 				long? customerId = json.CustomerId;
-				obj = customerId?.ToString(CultureInfo.InvariantCulture);
+				objectId = customerId?.ToString(CultureInfo.InvariantCulture);
 			}
-			userActionExportItem.ObjectId = obj ?? string.Empty;
-			UserActionExportItem userActionExportItem2 = item;
+			item.ObjectId = objectId ?? string.Empty;
 			string page;
 			// Without a customer id Page is an empty string rather than a URL built from null.
 			if (json != null && json.CustomerId.HasValue)
@@ -295,7 +282,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			{
 				page = string.Empty;
 			}
-			userActionExportItem2.Page = page;
+			item.Page = page;
 			item.OldValue = json?.OldValue;
 			item.NewValue = json?.NewValue;
 			// When keyed OldValues exist they replace the plain OldValue, formatted as key=values
@@ -313,54 +300,51 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal void FillDirectory(DirectoryUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
-			long? num;
+			long? objectId;
 			if (json == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long directoryId = json.DirectoryId;
-				num = directoryId;
+				objectId = directoryId;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.DirectoryId);
 		}
 
 		internal void FillDocument(DocumentUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			DocumentInfo document = json?.Document;
-			long? num;
+			long? objectId;
 			if (document == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = document.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetDocumentUrl(service._messageSettingsService, json?.Document?.Id);
 		}
 
 		internal void FillAddEvent(AddEventUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
-			EventDetail obj = json?.Event;
-			long? num;
-			if (obj == null)
+			EventDetail eventDetail = json?.Event;
+			long? objectId;
+			if (eventDetail == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
-				long id = obj.Id;
-				num = id;
+				long id = eventDetail.Id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			// The event URL takes both id and start date; either may be null when Event is
 			// missing.
 			item.Page = UserActionsHelper.GetEventUrl(service._messageSettingsService, json?.Event?.Id, json?.Event?.StartDate);
@@ -368,20 +352,19 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal void FillDirectoryOpenUid(DirectoryOpenUidUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
-			long? num;
+			long? objectId;
 			if (json == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				// Request and Request.Current are not null-checked; only json itself is, so a row
 				// with json present but no Request throws here.
 				long id = json.Request.Current.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			// Link is dereferenced without ?. so a non-null json with a null Link throws; a null
 			// json passes null to GetFolderUrl.
 			item.Page = UserActionsHelper.GetFolderUrl(service._messageSettingsService, json?.Link.EntityId);
@@ -389,19 +372,18 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal void FillProjectFlexibleTableLink(ProjectFlexibleTableLinkUserActionJson json, UserActionExportItem item)
 		{
-			UserActionExportItem userActionExportItem = item;
 			ProjectFlexibleTableLink link = json?.Link;
-			long? num;
+			long? objectId;
 			if (link == null)
 			{
-				num = null;
+				objectId = null;
 			}
 			else
 			{
 				long id = link.Id;
-				num = id;
+				objectId = id;
 			}
-			userActionExportItem.ObjectId = num?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+			item.ObjectId = objectId?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 			item.Page = UserActionsHelper.GetProjectUrl(service._messageSettingsService, json?.Link?.ProjectId);
 		}
 
@@ -425,30 +407,29 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal string FormatAddDocument(AddDocumentUserActionJson json, string template)
 		{
-			CultureInfo invariantCulture = CultureInfo.InvariantCulture;
 			// The name falls back to the request's name when the action itself has none.
-			string arg = json?.Name ?? json?.Request?.Name;
-			string obj;
+			string name = json?.Name ?? json?.Request?.Name;
+			string requestDirectoryId;
 			if (json == null)
 			{
-				obj = null;
+				requestDirectoryId = null;
 			}
 			else
 			{
 				AddDocumentUserActionJson request = json.Request;
 				if (request == null)
 				{
-					obj = null;
+					requestDirectoryId = null;
 				}
 				else
 				{
 					// A request with no directory id yields "0", formatted with the current
 					// culture rather than the invariant one.
-					obj = request.DirectoryId.GetValueOrDefault().ToString();
+					requestDirectoryId = request.DirectoryId.GetValueOrDefault().ToString();
 				}
 			}
 			// DirectoryName takes priority; the request's directory id string is only a fallback.
-			return string.Format(invariantCulture, template, arg, UserActionService.LocalizeDirectoryName(json?.DirectoryName ?? obj, culture));
+			return string.Format(CultureInfo.InvariantCulture, template, name, UserActionService.LocalizeDirectoryName(json?.DirectoryName ?? requestDirectoryId, culture));
 		}
 
 		internal string FormatAddLink(AddLinkUserActionJson json, string template)
@@ -470,32 +451,31 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal string FormatDeleteDocument(DeleteDocumentUserActionJson json, string template)
 		{
-			CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-			string arg = json?.Name;
-			string obj = json?.DirectoryName;
+			string name = json?.Name;
+			string directoryName = json?.DirectoryName;
 			// Without a directory name the directory id is shown instead; both missing gives null.
-			if (obj == null)
+			if (directoryName == null)
 			{
 				long? directoryId = json?.DirectoryId;
-				obj = directoryId?.ToString(CultureInfo.InvariantCulture);
+				directoryName = directoryId?.ToString(CultureInfo.InvariantCulture);
 			}
-			return string.Format(invariantCulture, template, arg, UserActionService.LocalizeDirectoryName(obj, culture));
+			return string.Format(CultureInfo.InvariantCulture, template, name, UserActionService.LocalizeDirectoryName(directoryName, culture));
 		}
 
 		internal string FormatShareLocalized(EntityShareUserActionJson json, string template)
 		{
-			List<string> obj;
+			List<string> userNames;
 			if (json == null)
 			{
-				obj = null;
+				userNames = null;
 			}
 			else
 			{
 				List<UserActionEntity> users = json.Users;
-				obj = users?.Select((UserActionEntity x) => x.Name).ToList();
+				userNames = users?.Select((UserActionEntity x) => x.Name).ToList();
 			}
-			List<string> obj2 = obj ?? new List<string>();
-			List<string> list = obj2 ?? new List<string>();
+			List<string> names = userNames ?? new List<string>();
+			List<string> list = names ?? new List<string>();
 			IEnumerable<string> collection;
 			if (json == null)
 			{
@@ -509,9 +489,9 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			collection = collection ?? new List<string>();
 			list.AddRange(collection);
 			// Argument {1} is the user names only; role names are appended to list, which is the
-			// same instance as obj2 (obj2 is never null), so after AddRange the join also includes
+			// same instance as names (names is never null), so after AddRange the join also includes
 			// roles. Example: users [A], roles [R] gives "A,R".
-			string text = string.Format(CultureInfo.InvariantCulture, template, UserActionService.JoinEntityNames(json?.Entities, type, culture), string.Join(",", obj2));
+			string text = string.Format(CultureInfo.InvariantCulture, template, UserActionService.JoinEntityNames(json?.Entities, type, culture), string.Join(",", names));
 			// NewValues holds key/value-list pairs; FirstOrDefault on a missing key yields a
 			// default pair whose Value is null, which the next check treats as absent.
 			KeyValuePair<UserActionJsonValueKeys, List<string>>? keyValuePair = json?.NewValues?.FirstOrDefault((KeyValuePair<UserActionJsonValueKeys, List<string>> x) => x.Key == UserActionJsonValueKeys.Access);
@@ -526,18 +506,18 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal string FormatShare(EntityShareUserActionJson json, string template)
 		{
-			List<string> obj;
+			List<string> userNames;
 			if (json == null)
 			{
-				obj = null;
+				userNames = null;
 			}
 			else
 			{
 				List<UserActionEntity> users = json.Users;
-				obj = users?.Select((UserActionEntity x) => x.Name).ToList();
+				userNames = users?.Select((UserActionEntity x) => x.Name).ToList();
 			}
-			List<string> obj2 = obj ?? new List<string>();
-			List<string> list = obj2 ?? new List<string>();
+			List<string> names = userNames ?? new List<string>();
+			List<string> list = names ?? new List<string>();
 			IEnumerable<string> collection;
 			if (json == null)
 			{
@@ -550,7 +530,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			}
 			collection = collection ?? new List<string>();
 			list.AddRange(collection);
-			string text = string.Format(CultureInfo.InvariantCulture, template, UserActionService.JoinEntityNames(json?.Entities, type, culture), string.Join(",", obj2));
+			string text = string.Format(CultureInfo.InvariantCulture, template, UserActionService.JoinEntityNames(json?.Entities, type, culture), string.Join(",", names));
 			KeyValuePair<UserActionJsonValueKeys, List<string>>? keyValuePair = json?.NewValues?.FirstOrDefault((KeyValuePair<UserActionJsonValueKeys, List<string>> x) => x.Key == UserActionJsonValueKeys.Access);
 			if (keyValuePair?.Value?.FirstOrDefault() != null)
 			{
@@ -563,26 +543,23 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
 		internal string FormatDirectoryWithParent(DirectoryUserActionJson json, string template)
 		{
-			CultureInfo invariantCulture = CultureInfo.InvariantCulture;
 			// For delete actions the deleted directory's own name is preferred over json.Name.
-			string arg = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
+			string directoryName = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
 			// A missing parent name is passed as an empty string rather than null.
-			return string.Format(invariantCulture, template, UserActionService.LocalizeDirectoryName(arg, culture), UserActionService.LocalizeDirectoryName(json?.ParentName ?? string.Empty, culture));
+			return string.Format(CultureInfo.InvariantCulture, template, UserActionService.LocalizeDirectoryName(directoryName, culture), UserActionService.LocalizeDirectoryName(json?.ParentName ?? string.Empty, culture));
 		}
 
 		internal string FormatDirectory(DirectoryUserActionJson json, string template)
 		{
-			CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-			string arg = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
-			return string.Format(invariantCulture, template, UserActionService.LocalizeDirectoryName(arg, culture));
+			string directoryName = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
+			return string.Format(CultureInfo.InvariantCulture, template, UserActionService.LocalizeDirectoryName(directoryName, culture));
 		}
 
 		internal string FormatDirectoryRename(DirectoryUserActionJson json, string template)
 		{
-			CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-			string arg = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
+			string directoryName = (json as DeleteDirectoryUserActionJson)?.Directory?.Name ?? json?.Name;
 			// {0} is the old name and {1} the new name, both localized.
-			return string.Format(invariantCulture, template, UserActionService.LocalizeDirectoryName(arg, culture), UserActionService.LocalizeDirectoryName(json?.NewName, culture));
+			return string.Format(CultureInfo.InvariantCulture, template, UserActionService.LocalizeDirectoryName(directoryName, culture), UserActionService.LocalizeDirectoryName(json?.NewName, culture));
 		}
 	}
 }
