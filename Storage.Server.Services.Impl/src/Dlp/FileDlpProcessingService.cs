@@ -344,7 +344,7 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
       };
     }
 
-    var result2 = new FileDlpAccessDecision
+    var decision = new FileDlpAccessDecision
     {
       IsAllowed = true,
       HasActiveScan = false
@@ -411,33 +411,33 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
       switch (entry.Status)
       {
         case FileDlpProcessingStatus.Blocked:
-          result2.IsAllowed = false;
-          result2.BlockingStatus = entry.Status;
-          result2.Message = entry.LastError ?? "Доступ к файлу запрещён системой DLP/антивирусом.";
-          return result2;
+          decision.IsAllowed = false;
+          decision.BlockingStatus = entry.Status;
+          decision.Message = entry.LastError ?? "Доступ к файлу запрещён системой DLP/антивирусом.";
+          return decision;
 
         // A failed check blocks unless the profile allows skipping on ICAP errors; a null profile
         // counts as not allowing it.
         case FileDlpProcessingStatus.Error:
           if (!(profile?.SkipOnIcapErrors ?? false))
           {
-            result2.IsAllowed = false;
-            result2.BlockingStatus = entry.Status;
-            result2.Message = entry.LastError ?? "Файл заблокирован системой DLP из-за ошибки проверки.";
-            return result2;
+            decision.IsAllowed = false;
+            decision.BlockingStatus = entry.Status;
+            decision.Message = entry.LastError ?? "Файл заблокирован системой DLP из-за ошибки проверки.";
+            return decision;
           }
 
           break;
 
         case FileDlpProcessingStatus.Pending:
         case FileDlpProcessingStatus.InProgress:
-          result2.IsAllowed = false;
-          result2.BlockingStatus = entry.Status;
-          result2.HasActiveScan = true;
+          decision.IsAllowed = false;
+          decision.BlockingStatus = entry.Status;
+          decision.HasActiveScan = true;
           // Message is null at this point, because every earlier status that sets Message returns
           // straight away.
-          result2.Message ??= "Проверка файла системой DLP/антивирусом ещё не завершена.";
-          return result2;
+          decision.Message ??= "Проверка файла системой DLP/антивирусом ещё не завершена.";
+          return decision;
 
         case FileDlpProcessingStatus.Completed:
         case FileDlpProcessingStatus.Skipped:
@@ -446,28 +446,28 @@ public sealed class FileDlpProcessingService : IFileDlpProcessingService, IDispo
         // Any status not listed above blocks access, so a newly added status is denied until it is
         // handled here.
         default:
-          result2.IsAllowed = false;
-          result2.BlockingStatus = entry.Status;
-          result2.Message ??= "Статус проверки файла не позволяет выполнить операцию.";
-          return result2;
+          decision.IsAllowed = false;
+          decision.BlockingStatus = entry.Status;
+          decision.Message ??= "Статус проверки файла не позволяет выполнить операцию.";
+          return decision;
       }
     }
 
     // Always false when reached, since New and Processing entries return from inside the loop; it
     // is kept as the final value.
-    result2.HasActiveScan = activeEntries.Any(x => x.Status is FileDlpProcessingStatus.Pending or FileDlpProcessingStatus.InProgress);
+    decision.HasActiveScan = activeEntries.Any(x => x.Status is FileDlpProcessingStatus.Pending or FileDlpProcessingStatus.InProgress);
     if (_logger.IsEnabled(LogLevel.Debug))
     {
       _logger.LogDebug(
           "DLP access decision: FileId={FileId}, CustomerId={CustomerId}, IsAllowed={DecisionIsAllowed}, BlockingStatus={FileDlpProcessingStatus}, HasActiveScan={DecisionHasActiveScan}.",
           fileId,
           customerId,
-          result2.IsAllowed,
-          result2.BlockingStatus,
-          result2.HasActiveScan);
+          decision.IsAllowed,
+          decision.BlockingStatus,
+          decision.HasActiveScan);
     }
 
-    return result2;
+    return decision;
   }
 
   public void EnsureAllowed(long fileId, long? customerId, DlpScanActions action, long? documentId = null)

@@ -155,13 +155,13 @@ namespace Storage.Server.Services.Impl.Searcher
             var result = new List<long>();
             try
             {
-                var result1 = RandomService.RunFunc(_searchServices, (searchService) => searchService.Search(docR));
-                foreach (var doc in result1.Hits)
+                var searchResult = RandomService.RunFunc(_searchServices, (searchService) => searchService.Search(docR));
+                foreach (var doc in searchResult.Hits)
                 {
                     // Hits whose Id is not a long are dropped without notice.
-                    if (long.TryParse(doc.Id, out long id1))
+                    if (long.TryParse(doc.Id, out long id))
                     {
-                        result.Add(id1);
+                        result.Add(id);
                     }
                 }
             }

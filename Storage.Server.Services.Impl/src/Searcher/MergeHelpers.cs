@@ -54,20 +54,20 @@ namespace Storage.Server.Services.Impl.Searcher
 
             var pageSize = 100;
             int page = 0;
-            var chrs = ids.Skip(page).Take(pageSize).ToArray();
-            while (chrs.FastAny())
+            var pageIds = ids.Skip(page).Take(pageSize).ToArray();
+            while (pageIds.FastAny())
             {
                 var request = new DeleteDocumentRequest()
                 {
                     IndexName = indexName,
-                    Ids = chrs.ToList()
+                    Ids = pageIds.ToList()
                 };
 
                 documentSearchService.DeleteDocument(request);
 
                 page += pageSize;
 
-                chrs = ids.Skip(page).Take(pageSize).ToArray();
+                pageIds = ids.Skip(page).Take(pageSize).ToArray();
             }
         }
 
