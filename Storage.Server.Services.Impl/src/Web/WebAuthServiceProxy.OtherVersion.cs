@@ -60,12 +60,12 @@ public sealed class WebAuthServiceProxy : IWebAuthServiceProxy
 		{
 			apiAuthResponse = requestString.Post<ApiEmailAuthResponse>(new { login = info.Login, password = info.Password }, contentTypeHeader: "Authorization");
 		}
-		catch (ApiException ex) when ((int)ex.Code == 401)
+		catch (ApiException ex) when (ex.Code == ApiStatusCode.Unauthorized)
 		{
 			_logger.LogError(ex, "Mail API integration authorization failed. Message: \"{Message}\"", ex.Message);
 			throw new ApiException(ApiStatusCode.BadRequest, 54025, $"Mail API integration authorization failed. Host: \"{info.Host}\"; Login: \"{info.Login}\"");
 		}
-		catch (ApiException ex) when ((int)ex.Code == 500)
+		catch (ApiException ex) when (ex.Code == ApiStatusCode.InternalServerError)
 		{
 			_logger.LogError(ex, "Mail API integration email server internal server error. Message: \"{Message}\"", ex.Message);
 			throw new ApiException(ApiStatusCode.BadRequest, 54017, $"Mail API integration email server internal server error. Host: \"{info.Host}\"; Login: \"{info.Login}\"");
