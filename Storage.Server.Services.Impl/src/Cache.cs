@@ -44,8 +44,7 @@ public class Cache<TKey, TValue> : ICache<TKey, TValue> where TValue : class
 
     public void SetValue(TKey key, TValue value)
     {
-        var seconds = _seconds;
-        SetValue(key, value, seconds);
+        SetValue(key, value, _seconds);
     }
 
     public void Delete(TKey key)

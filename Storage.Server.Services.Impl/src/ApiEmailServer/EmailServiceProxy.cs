@@ -70,7 +70,7 @@ public sealed class EmailServiceProxy: ServiceProxyBase,IEmailServiceProxy
         if (domain != null)
         {
             // This writes back into the caller's request object.
-            request.DomainId = (int)domain.Id;
+            request.DomainId = domain.Id;
             request.FullName = request.Email;
             return await PostAsync<MailUser>(hostInfo, "api/v1/User", request).ConfigureAwait(false);
         }
