@@ -216,6 +216,23 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal(406, (await plain.SendAsync(HttpMethod.Get, "/api/v1/Role")).Status);
     }
 
+    /// <summary>Job 10: the filtered role list of a company's owner, filtered by his and another company's users, holds only his company's roles.</summary>
+    [Fact]
+    public async Task FilteredRoleListHoldsOnlyTheOwnersCompanyRoles()
+    {
+        var admin = new SignedInClient(_factory, RoleType.Admin);
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var list = Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Role/FilteredList",
+            "{\"count\":100,\"filters\":{\"userIds\":[" + admin.UserId + "," + owner.UserId + "]}}"));
+        List<long> ownRoles;
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            ownRoles = connection.Query<long>(@"SELECT ""Id"" FROM public.""Roles"" WHERE ""CustomerId"" = :customerId", new { customerId }).ToList();
+        }
+        Assert.NotEmpty(list["roles"]);
+        Assert.All(list["roles"], r => Assert.Contains((long)r["id"], ownRoles));
+    }
+
     /// <summary>Job 12: a quota added by a super user is read back by its id; a zero size is refused by the controller.</summary>
     [Fact]
     public async Task AddedQuotaIsReadBackAndZeroSizeIsRefused()

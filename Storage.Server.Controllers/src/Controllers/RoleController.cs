@@ -240,7 +240,8 @@ namespace Storage.Server.Controllers.Controllers
                 ChangeFrom = request.Filters?.ChangeRange?.From,
                 ChangeTo = request.Filters?.ChangeRange?.To,
                 CreateFrom = request.Filters?.CreateRange?.From,
-                CreateTo = request.Filters?.CreateRange?.To
+                CreateTo = request.Filters?.CreateRange?.To,
+                CustomerIds = _customerScopeAccessService.GetAccessibleCustomerIds(CurrentUser)
             };
 
             var response = new GetFilteredRolesListResponse();

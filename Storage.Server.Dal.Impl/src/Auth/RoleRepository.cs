@@ -429,6 +429,11 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
         {
             where.Add("r.Name like @like");
         }
+
+        if (request.CustomerIds.FastAny())
+        {
+            where.Add("r.CustomerId IN (" + string.Join(",", request.CustomerIds) + ")");
+        }
     }
     public int GetRoleInfoCount(RoleListOptionsExtended request)
     {
