@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Storage.Server.Controllers.Common;
+using Storage.Server.Services.Customers;
 using Storage.Server.Services.Notifications;
 using Storage.Server.Services.Settings;
 using Storage.Server.Services.Settings.Entities.CustomerSetting;
@@ -15,15 +16,19 @@ namespace Storage.Server.Controllers.Controllers
     [Route("api/v1/telegramsettings/{customerId}")]
     public class TelegramSettingsController : BaseController
     {
+        private const string MaskedTokenPrefix = "***";
         private readonly ICustomerSettingsService _customerSettingsService;
         private readonly ITelegramNotificationService _telegramService;
+        private readonly ICustomersService _customersService;
 
         public TelegramSettingsController(
             ICustomerSettingsService customerSettingsService,
-            ITelegramNotificationService telegramService)
+            ITelegramNotificationService telegramService,
+            ICustomersService customersService)
         {
             _customerSettingsService = customerSettingsService;
             _telegramService = telegramService;
+            _customersService = customersService;
         }
 
         /// <summary>
@@ -32,8 +37,14 @@ namespace Storage.Server.Controllers.Controllers
         [HttpGet]
         public IActionResult Get(int customerId)
         {
+            if (!CanManage(customerId))
+            {
+                return StatusCode(403);
+            }
+
             var setting = _customerSettingsService.Get(customerId);
-            var telegramSettings = setting?.Telegram ?? new TelegramSettings();
+            var telegramSettings = (setting?.Telegram ?? new TelegramSettings()).Clone();
+            telegramSettings.BotToken = MaskToken(telegramSettings.BotToken);
             return Ok(telegramSettings);
         }
 
@@ -46,6 +57,11 @@ namespace Storage.Server.Controllers.Controllers
             [FromBody] TelegramSettings model)
         {
             var setting = _customerSettingsService.Get(customerId) ?? new CustomerSettingDataModel();
+            // A token starting with the mask prefix is the value Get returned, so the stored token is kept.
+            if (model.BotToken != null && model.BotToken.StartsWith(MaskedTokenPrefix, System.StringComparison.Ordinal))
+            {
+                model.BotToken = setting.Telegram?.BotToken;
+            }
             setting.Telegram = model;
             _customerSettingsService.Save(customerId, setting);
 
@@ -60,6 +76,31 @@ namespace Storage.Server.Controllers.Controllers
             }
 
             return Ok();
+        }
+
+        private bool CanManage(int customerId)
+        {
+            var user = CurrentUser;
+            if (user == null)
+            {
+                return false;
+            }
+            // Super admins may manage any organization; others only where they are admin.
+            return user.IsSuperAdmin() || _customersService.IsAdmin(user, customerId);
+        }
+
+        private static string MaskToken(string token)
+        {
+            if (string.IsNullOrEmpty(token))
+            {
+                return token;
+            }
+            // Tokens of eight characters or fewer show no tail; longer ones keep the last four.
+            if (token.Length <= 8)
+            {
+                return MaskedTokenPrefix;
+            }
+            return MaskedTokenPrefix + token.Substring(token.Length - 4);
         }
     }
 }
