@@ -56,6 +56,11 @@ namespace Storage.Server.Controllers.Controllers
         public async Task<IActionResult> Update(int customerId,
             [FromBody] TelegramSettings model)
         {
+            if (!CanManage(customerId))
+            {
+                return StatusCode(403);
+            }
+
             var setting = _customerSettingsService.Get(customerId) ?? new CustomerSettingDataModel();
             // A token starting with the mask prefix is the value Get returned, so the stored token is kept.
             if (model.BotToken != null && model.BotToken.StartsWith(MaskedTokenPrefix, System.StringComparison.Ordinal))
