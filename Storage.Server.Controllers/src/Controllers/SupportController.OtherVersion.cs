@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -7,6 +8,7 @@ using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Filters;
 using Storage.Server.Controllers.Services;
 using Storage.Server.Controllers.Services.Impl;
+using Storage.Server.Dal.Files;
 using Storage.Server.Dal.Files.Entities;
 using Storage.Server.Dal.Settings;
 
@@ -19,19 +21,23 @@ namespace Storage.Server.Controllers.Controllers
     public class SupportController : BaseController
     {
         private const int MaxFileSize = 3097152;
+        private const long AnonymousOwnerId = -1;
 
         private readonly IFeedbackRepository _feedbackRepository;
         private readonly ILocalDocumentService _localDocumentService;
+        private readonly IFileRepository _fileRepository;
 
         /// <summary>
         /// Support controller constructor.
         /// </summary>
         public SupportController(
             IFeedbackRepository feedbackRepository,
-            ILocalDocumentService localDocumentService)
+            ILocalDocumentService localDocumentService,
+            IFileRepository fileRepository)
         {
             _feedbackRepository = feedbackRepository;
             _localDocumentService = localDocumentService;
+            _fileRepository = fileRepository;
         }
 
         /// <summary>
@@ -61,12 +67,30 @@ namespace Storage.Server.Controllers.Controllers
                 Ip = request.Ip ?? Request.GetIp(),
                 OsVersion = request.OsVersion,
                 License = request.License,
-                FileIds = request.FileIds,
+                FileIds = FilterFileIds(request.FileIds, Request.GetIp()),
                 Type = request.Type,
                 From = request.From
             });
 
             return Ok(feedback);
+        }
+
+        /// <summary>
+        /// Keeps the files the caller owns, and anonymous support uploads made from the caller's address.
+        /// </summary>
+        private long[] FilterFileIds(long[] fileIds, string ip)
+        {
+            if (fileIds == null || fileIds.Length == 0)
+            {
+                return fileIds;
+            }
+
+            var currentUserId = CurrentUser?.Id;
+            var files = _fileRepository.GetByIds(fileIds.Distinct().ToList()) ?? new System.Collections.Generic.List<FileEntity>(0);
+            return files.Where(x => (currentUserId.HasValue && x.OwnerId == currentUserId.Value) ||
+                                    (x.OwnerId == AnonymousOwnerId && SupportUploadTracker.IsUploadedFrom(x.Id, ip)))
+                        .Select(x => x.Id)
+                        .ToArray();
         }
 
         /// <summary>
@@ -149,12 +173,22 @@ namespace Storage.Server.Controllers.Controllers
                 };
 
                 var result = _localDocumentService.SaveFileEntityExt(requestWithMultipart.Stream, fileEntity, actor, skipTextExtraction: true);
+                RegisterAnonymousUpload(CurrentUser == null, result);
 
                 return Ok(result);
             }
 
             var resultData = _localDocumentService.SaveFile(file, accessModifier, actor);
+            RegisterAnonymousUpload(CurrentUser == null, resultData);
             return Ok(resultData);
+        }
+
+        private void RegisterAnonymousUpload(bool isAnonymous, FileEntityExt file)
+        {
+            if (isAnonymous && file != null)
+            {
+                SupportUploadTracker.Register(file.Id, Request.GetIp());
+            }
         }
     }
 
