@@ -365,7 +365,8 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
             createto = request.CreateTo.GetValueOrDefault(),
             changefrom = request.ChangeFrom.GetValueOrDefault(),
             changeto = request.ChangeTo.GetValueOrDefault(),
-            like = "%" + request.Query + "%"
+            like = "%" + request.Query + "%",
+            customerids = request.CustomerIds
         }, commandType: CommandType.Text).ToList();
     }
 
@@ -432,7 +433,7 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
 
         if (request.CustomerIds.FastAny())
         {
-            where.Add("r.CustomerId IN (" + string.Join(",", request.CustomerIds) + ")");
+            where.Add("r.CustomerId IN @customerids");
         }
     }
     public int GetRoleInfoCount(RoleListOptionsExtended request)
@@ -470,7 +471,8 @@ public sealed partial class RoleRepository: RepositoryBase, IRoleRepository
             createto = request.CreateTo.GetValueOrDefault(),
             changefrom = request.ChangeFrom.GetValueOrDefault(),
             changeto = request.ChangeTo.GetValueOrDefault(),
-            like = "%" + request.Query + "%"
+            like = "%" + request.Query + "%",
+            customerids = request.CustomerIds
         }, commandType: CommandType.Text).First();
     }
 
