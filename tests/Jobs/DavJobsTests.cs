@@ -192,6 +192,36 @@ public class DavJobsTests : IClassFixture<HostFactory>
         Assert.Contains("EMAIL:" + email, card.Body);
     }
 
+    /// <summary>
+    /// Job 5: an address put by CardDAV into one user's personal book counts as contained for him, and not for another
+    /// user who names that book beside his own (the address book check of a mail filter).
+    /// </summary>
+    [Fact]
+    public async Task AnotherUsersBookDoesNotCountForAContainedAddress()
+    {
+        var owner = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        using var http = _factory.CreateClient();
+        using var scope = _factory.Services.CreateScope();
+        var services = scope.ServiceProvider;
+        UserAddressBook PersonalBook(ICardDavPrincipal principal, long userId) => services.GetRequiredService<IAddressBookProvider>()
+            .GetAddressBooks(principal).OfType<UserAddressBook>().Single(b => b.OwnerId == userId && b.Type == UserAddressBookType.Private);
+        var principals = services.GetRequiredService<ICardDavPrincipalProvider>();
+        var ownerPrincipal = principals.GetPricipal(owner.UserId.ToString());
+        var otherPrincipal = principals.GetPricipal(other.UserId.ToString());
+        var ids = new List<long> { PersonalBook(ownerPrincipal, owner.UserId).Id, PersonalBook(otherPrincipal, other.UserId).Id };
+
+        var email = "boris-" + owner.Name + "@example.test";
+        var put = await SendAsync(http, owner, "PUT", "/api/v1/carddav/addressbooks/" + ids[0] + "/boris.vcf", null,
+            "BEGIN:VCARD\r\nVERSION:3.0\r\nFN:Boris\r\nN:;Boris;;;\r\nEMAIL;TYPE=INTERNET:" + email + "\r\nEND:VCARD\r\n", "text/vcard");
+        Assert.True(put.Status == 201, put.Status + " " + put.Body);
+
+        var books = services.GetRequiredService<IAddressBookService>();
+        Assert.Equal(ids[0], Assert.Single(books.GetContainsContactInAdBooks(ids, email,
+            ((Storage.Server.Services.CardDav.CardDavPrincipal)ownerPrincipal).User)).AddressBookId);
+        Assert.Empty(books.GetContainsContactInAdBooks(ids, email, ((Storage.Server.Services.CardDav.CardDavPrincipal)otherPrincipal).User));
+    }
+
     private static async Task<(int Status, string Body, string? Location)> SendAsync(HttpClient http, SignedInClient client, string method,
         string url, (string, string)[]? headers, string? body, string? contentType)
     {

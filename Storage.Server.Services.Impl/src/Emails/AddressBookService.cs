@@ -843,8 +843,15 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
     {
         ArgumentNullException.ThrowIfNull(user);
 
-        // 1. Загружаем адресные книги пользователя по переданным id
-        var addressBooks = _userAddressBookRepository.GetByIds(ids);
+        // 1. Загружаем адресные книги пользователя по переданным id: только те, что он вправе читать
+        var addressBooks = GetUserAddressBooks(user)
+            .Where(x => ids.Contains(x.Id) && (x.OwnerId == user.Id || _accessRightsService.HasRights(x.Id, user, EntityTypes.AddressBook, AccessType.Read)))
+            .ToList();
+        if (addressBooks.Count == 0)
+        {
+            return new List<UserAddressBookLink>(0);
+        }
+        ids = addressBooks.Select(x => x.Id).ToList();
 
         // 2. Ищем все контакты по email
         var contacts = _contactService.Search(new ContactSearchRequest { Email = email });
