@@ -346,6 +346,24 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
         Assert.Equal(1, Count("Files", kept.File));
     }
 
+    /// <summary>
+    /// Job 6: the owner (an administrator) of another registered company is refused the deletion of a user's mailbox
+    /// (Email/DeleteUserEmail), which stays.
+    /// </summary>
+    [Fact]
+    public async Task AdministratorOfAnotherCompanyCannotDeleteAMailbox()
+    {
+        var user = new SignedInClient(_factory);
+        var (admin, _) = await RegisterOwnerAsync(_factory);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var mailbox = connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""UserEmails"" (""Email"", ""Login"", ""UserId"") VALUES (:email, :email, :userId) RETURNING ""Id""",
+            new { email = user.Name + "@example.test", userId = user.UserId });
+
+        Assert.Equal(406, (await admin.SendAsync(HttpMethod.Delete, "/api/v1/Email/DeleteUserEmail?emailId=" + mailbox)).Status);
+        Assert.Equal(1, connection.ExecuteScalar<long>(@"SELECT COUNT(*) FROM public.""UserEmails"" WHERE ""Id"" = :mailbox", new { mailbox }));
+    }
+
     /// <summary>The local postfix and dovecot as a mail server of customer 1, saved by a super user.</summary>
     private async Task<JToken> SaveLocalEmailServer()
     {

@@ -11,6 +11,7 @@ using Storage.Server.Services.Auth;
 using Storage.Server.Services.Emails;
 using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Storage.Server.Dal.Emails;
+using Storage.Server.Dal.Auth;
 using Storage.Server.Services.Users;
 using Storage.Server.Contracts.Entities.Email;
 
@@ -24,6 +25,7 @@ public sealed class UserEmailService : IUserEmailService, IDisposable
     private readonly IAccessRightsService _accessRightsService;
     private readonly ICsCryptoStorageService _cryptoStorageService;
     private readonly ISingleRmqBus _singleRmqBus;
+    private readonly IUserRepository _userRepository;
     /// <summary>
     /// Per-user mailbox lists keyed by user id, filled only by the useCache paths of GetUserEmails
     /// and GetUsersEmails.
@@ -36,13 +38,15 @@ public sealed class UserEmailService : IUserEmailService, IDisposable
         IAdminService adminService,
         IAccessRightsService accessRightsService,
         ICsCryptoStorageService cryptoStorageService,
-        ISingleRmqBus singleRmqBus)
+        ISingleRmqBus singleRmqBus,
+        IUserRepository userRepository)
     {
         _userEmailRepository = userEmailRepository;
         _adminService = adminService;
         _accessRightsService = accessRightsService;
         _cryptoStorageService = cryptoStorageService;
         _singleRmqBus = singleRmqBus;
+        _userRepository = userRepository;
     }
 
     public UserEmail GetUserEmail(long userEmailId)
@@ -281,8 +285,9 @@ public sealed class UserEmailService : IUserEmailService, IDisposable
             throw new ApiException(ApiStatusCode.BadRequest);
         }
 
-        // Someone other than the owner may delete only as an admin of their own customer.
-        if (entity.UserId != user.Id && !_adminService.IsAdmin(user, user.CustomerId))
+        // Someone other than the owner may delete only as an admin of the owner's customer.
+        var owner = entity.UserId != user.Id ? _userRepository.GetByIds(new List<long> { entity.UserId }).FirstOrDefault() : null;
+        if (entity.UserId != user.Id && (owner == null || !_adminService.IsAdmin(user, owner.CustomerId)))
         {
             throw new ApiException(ApiStatusCode.NotAcceptable);
         }
