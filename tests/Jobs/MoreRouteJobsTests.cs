@@ -364,6 +364,34 @@ public class MoreRouteJobsTests : IClassFixture<MoreRouteJobsFactory>
         Assert.Equal(1, connection.ExecuteScalar<long>(@"SELECT COUNT(*) FROM public.""UserEmails"" WHERE ""Id"" = :mailbox", new { mailbox }));
     }
 
+    /// <summary>
+    /// Job 6: the sending status of a user's message (Email/messages/{id}/sending-status) is answered to him and refused
+    /// to another user.
+    /// </summary>
+    [Fact]
+    public async Task SendingStatusIsAnsweredOnlyToTheMessagesOwner()
+    {
+        var user = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var mailbox = connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""UserEmails"" (""Email"", ""Login"", ""UserId"") VALUES (:email, :email, :userId) RETURNING ""Id""",
+            new { email = user.Name + "@example.test", userId = user.UserId });
+        var folder = connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""EmailFolders"" (""Name"", ""OwnerId"", ""Type"", ""UserEmailId"", ""Status"", ""Path"", ""Version"")
+              VALUES ('Sent', :userId, 4, :mailbox, 0, 'Sent', 1) RETURNING ""Id""", new { userId = user.UserId, mailbox });
+        var message = connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""EmailMessages"" (""FolderId"", ""OwnerId"", ""Subject"") VALUES (:folder, :userId, 'sent') RETURNING ""Id""",
+            new { folder, userId = user.UserId });
+        connection.Execute(
+            @"INSERT INTO public.""EmailMessageSendItems"" (""EmailMessageId"", ""UserEmailId"", ""SmtpStatus"", ""LastSmtpError"")
+              VALUES (:message, :mailbox, 1, 'refused')", new { message, mailbox });
+
+        var url = $"/api/v1/Email/messages/{message}/sending-status";
+        Assert.Equal("refused", (string)Parse(await user.SendAsync(HttpMethod.Get, url))["lastSmtpError"]);
+        Assert.Equal(403, (await other.SendAsync(HttpMethod.Get, url)).Status);
+    }
+
     /// <summary>The local postfix and dovecot as a mail server of customer 1, saved by a super user.</summary>
     private async Task<JToken> SaveLocalEmailServer()
     {

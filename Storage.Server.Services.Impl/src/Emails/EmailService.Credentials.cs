@@ -767,8 +767,15 @@ namespace Storage.Server.Services.Impl.Emails
             }
         }
 
-        public SendingStatusItem GetSendingStatus(long messageId)
+        public SendingStatusItem GetSendingStatus(long messageId, User user)
         {
+            ArgumentNullException.ThrowIfNull(user);
+            var message = _emailMessageRepository.GetByIds(new List<long> { messageId }).FirstOrDefault();
+            if (message == null || !HasRights(user, message, AccessType.Read))
+            {
+                throw new ApiException(ApiStatusCode.NotAcceptable, $"Message not found {messageId}");
+            }
+
             using (var session = _sessionProvider.Get())
             {
                 return _emailMessageSendItemsRepository.GetSendingStatus(messageId, session);

@@ -116,8 +116,9 @@ public interface IEmailService
     /// Получить детализацию по статусу отправки письма
     /// </summary>
     /// <param name="messageId">messageId</param>
+    /// <param name="user">Пользователь, запрашивающий статус</param>
     /// <returns>SendingStatusItem</returns>
-    SendingStatusItem GetSendingStatus(long messageId);
+    SendingStatusItem GetSendingStatus(long messageId, User user);
     /// <summary>
     /// The only asynchronous member of this interface; callers must await it.
     /// </summary>

@@ -678,7 +678,7 @@ namespace Storage.Server.Controllers.Controllers.Emails
 		[HttpGet, Route("messages/{messageId}/sending-status")]
 		public IActionResult GetSendingStatus(long messageId)
 		{
-			var sendingStatus = _emailService.GetSendingStatus(messageId);
+			var sendingStatus = _emailService.GetSendingStatus(messageId, CurrentUser);
 			return Ok(sendingStatus);
 		}
 
