@@ -16,6 +16,7 @@ namespace Storage.Server.Services.Impl
 
     using Newtonsoft.Json;
     using Storage.Server.Services.Users;
+    using Storage.Server.Services.Auth;
     using Storage.Server.Services.Auth.Exceptions;
 
     public sealed class UserManager : IUserManager
@@ -26,8 +27,9 @@ namespace Storage.Server.Services.Impl
         private readonly IUserSettingsRepository _userSettingsRepository;
         private readonly INewsFeedRepository _newsFeedRepository;
         private readonly IAccessTokenRepository _accessTokenRepository;
+        private readonly IPasswordService _passwordService;
 
-        public UserManager(IUserRepository userRepository, IRoleRepository roleRepository, IUserService userService, IUserSettingsRepository userSettingsRepository, INewsFeedRepository newsFeedRepository, IAccessTokenRepository accessTokenRepository)
+        public UserManager(IUserRepository userRepository, IRoleRepository roleRepository, IUserService userService, IUserSettingsRepository userSettingsRepository, INewsFeedRepository newsFeedRepository, IAccessTokenRepository accessTokenRepository, IPasswordService passwordService)
         {
             _userRepository = userRepository;
             _roleRepository = roleRepository;
@@ -35,6 +37,7 @@ namespace Storage.Server.Services.Impl
             _userSettingsRepository = userSettingsRepository;
             _newsFeedRepository = newsFeedRepository;
             _accessTokenRepository = accessTokenRepository;
+            _passwordService = passwordService;
         }
 
         public bool Create(UserCreateOptions options)
@@ -82,7 +85,7 @@ namespace Storage.Server.Services.Impl
             user.Status = options.Status;
             if (!string.IsNullOrWhiteSpace(options.Password))
             {
-                user.PasswordHash = GetPasswordHash(options.Password);
+                user.PasswordHash = _passwordService.GetHash(options.Password, user.Contact?.ExternalId);
             }
 
             _userService.Update(user);

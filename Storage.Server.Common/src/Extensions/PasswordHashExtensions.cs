@@ -6,7 +6,7 @@ namespace Storage.Server.Common.Extensions
 {
     /// <summary>
     /// The password hash of accounts made before the current hashing (salted by the contact's external id):
-    /// Base64 of SHA-512 over the password's ASCII bytes, as UserManager still stores it.
+    /// Base64 of SHA-512 over the password's ASCII bytes, as UserManager.Create still stores it.
     /// </summary>
     public static class PasswordHashExtensions
     {
