@@ -61,6 +61,11 @@ public class OAuth20Controller : Controller
                 return BadRequest(new {error = "invalid_request"});
             var authCode = _clientsRepository.GetCode(code);
             if (authCode == null) return BadRequest(new {error = "invalid_grant"});
+            if (authCode.ClientId != clientId.ToString())
+            {
+                _clientsRepository.DeleteCode(code);
+                return BadRequest(new {error = "invalid_grant"});
+            }
             if (authCode.Timestamp.AddMinutes(5) < DateTime.UtcNow)
             {
                 _clientsRepository.DeleteCode(code);
