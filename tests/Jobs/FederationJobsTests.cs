@@ -39,4 +39,39 @@ public class FederationJobsTests : IClassFixture<HostFactory>
         var before = await RenameAndReadVersionAsync("Olga");
         Assert.True(await RenameAndReadVersionAsync("Olya") > before);
     }
+
+    /// <summary>A peer's exchange file imported by the owner (POST Import): the peer and its OAuth client.</summary>
+    private static async Task<(Guid Uid, string Key, string Endpoint)> ImportPeerAsync(SignedInClient owner, int customerId)
+    {
+        var uid = Guid.NewGuid();
+        var key = "key-" + uid.ToString("N");
+        var endpoint = "https://peer-" + uid.ToString("N")[..8] + ".example.test";
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Federation/Import?customerId=" + customerId,
+            "{\"uid\":\"" + uid + "\",\"endpoint\":\"" + endpoint + "\",\"serviceKey\":\"" + key + "\",\"oAuthClientSecret\":\"s-" + key + "\"}"));
+        return (uid, key, endpoint);
+    }
+
+    /// <summary>A peer registers its OAuth client under the client id this server keeps for it, not under another peer's.</summary>
+    [Fact]
+    public async Task PeerRegistersOnlyItsOwnOAuthClient()
+    {
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var first = await ImportPeerAsync(owner, customerId);
+        var second = await ImportPeerAsync(owner, customerId);
+
+        async Task<int> RegisterAsync(Guid clientId)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/federation/register-oauth-client")
+            {
+                Content = new StringContent("{\"clientId\":\"" + clientId + "\",\"clientSecret\":\"new-secret\",\"redirectUri\":\"" +
+                    first.Endpoint + "/api/federation/oauth/callback\"}", System.Text.Encoding.UTF8, "application/json"),
+            };
+            request.Headers.Add("X-Federation-Key", first.Key);
+            using var response = await _factory.CreateClient().SendAsync(request);
+            return (int)response.StatusCode;
+        }
+
+        Assert.Equal(200, await RegisterAsync(first.Uid));
+        Assert.Equal(403, await RegisterAsync(second.Uid));
+    }
 }

@@ -30,15 +30,18 @@ public sealed class FederationController : BaseController
     private readonly IFederationSnapshotRepository _snapshotRepository;
     private readonly IClientsRepository _clientsRepository;
     private readonly IAvatarManager _avatarManager;
+    private readonly IFederationServerRepository _serverRepository;
 
     public FederationController(
         IFederationFeedService feedService,
         OAuth20ServerService oAuth20ServerService,
         IFederationSnapshotRepository snapshotRepository,
         IClientsRepository clientsRepository,
-        IAvatarManager avatarManager)
+        IAvatarManager avatarManager,
+        IFederationServerRepository serverRepository)
     {
         _avatarManager = avatarManager;
+        _serverRepository = serverRepository;
         _feedService = feedService;
         _oAuth20ServerService = oAuth20ServerService;
         _snapshotRepository = snapshotRepository;
@@ -254,12 +257,19 @@ public sealed class FederationController : BaseController
             ? Array.Empty<string>()
             : new[] { dto.RedirectUri };
 
-        // A ClientId already owned by a non-federation client is refused, so a peer can only
-        // overwrite its own federation clients, never an ordinary application.
+        // A ClientId already owned by a non-federation client is refused, and a peer registers only
+        // the ClientId this server keeps for it, so it can only overwrite its own federation client,
+        // never another peer's or an ordinary application.
         var existing = _clientsRepository.GetByClientId(dto.ClientId);
         if (existing != null && existing.ClientType != AuthClientType.Federation)
         {
             return Conflict("ClientId is already used by another application");
+        }
+
+        var server = await _serverRepository.GetByIdAsync(caller.ServerId, cancellationToken).ConfigureAwait(false);
+        if (server is null || !string.Equals(dto.ClientId, server.OAuthClientId, StringComparison.Ordinal))
+        {
+            return StatusCode(StatusCodes.Status403Forbidden, "Forbidden");
         }
 
         // Upsert keyed by ClientId: registering again replaces secret and redirects. Password
