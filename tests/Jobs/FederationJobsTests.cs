@@ -74,4 +74,19 @@ public class FederationJobsTests : IClassFixture<HostFactory>
         Assert.Equal(200, await RegisterAsync(first.Uid));
         Assert.Equal(403, await RegisterAsync(second.Uid));
     }
+
+    /// <summary>A peer's user signing in here gets his code sent to that peer's callback only, not to another host's.</summary>
+    [Fact]
+    public async Task AuthorizationCodeGoesOnlyToThePeersCallback()
+    {
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var peer = await ImportPeerAsync(owner, customerId);
+
+        async Task<int> AuthorizeAsync(string host) => (await owner.SendAsync(HttpMethod.Get,
+            $"/api/v1/OAuth20/authorize?client_id={peer.Uid}&response_type=code&state=s&redirect_uri=" +
+            Uri.EscapeDataString(host + "/api/federation/oauth/callback"))).Status;
+
+        Assert.Equal(200, await AuthorizeAsync(peer.Endpoint));
+        Assert.Equal(400, await AuthorizeAsync("https://elsewhere.example.test"));
+    }
 }

@@ -196,6 +196,7 @@ public class OAuth20Controller : BaseControllerV2
         var isFederationClient = client.ClientType == AuthClientType.Federation;
         var isValidRedirectUri = isFederationClient
             ? string.Equals(callbackUri.AbsolutePath, "/api/federation/oauth/callback", StringComparison.OrdinalIgnoreCase)
+              && IsRedirectUriValid(redirect_uri, client.ValidRedirectUris(), allowAnyWhenEmpty: false)
             : IsRedirectUriValid(redirect_uri, client.ValidRedirectUris(),
                 allowAnyWhenEmpty: client.ClientType == AuthClientType.Legacy);
 
