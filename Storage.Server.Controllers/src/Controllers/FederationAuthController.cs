@@ -127,9 +127,10 @@ namespace Storage.Server.Controllers.Controllers
             if (info == null || info.Uid == Guid.Empty)
                 return BadRequest("Userinfo failed");
 
-            // Провиженинг уже прошёл: находим локальную реплику по Uid.
+            // Провиженинг уже прошёл: находим локальную реплику по Uid; годится только реплика с этого домашнего сервера.
             var localUserId = await _snapshotRepository.GetLocalUserIdByUidAsync(info.Uid, cancellationToken).ConfigureAwait(false);
-            if (!localUserId.HasValue)
+            if (!localUserId.HasValue
+                || (await _snapshotRepository.GetUserSnapshotByLocalIdAsync(localUserId.Value, cancellationToken).ConfigureAwait(false))?.HomeServerId != server.Id)
             {
                 _logger.LogWarning("Federation SSO: нет локальной реплики для Uid {Uid} (сервер {Server})", info.Uid, server.Name);
                 return NotFound("Replica not found");

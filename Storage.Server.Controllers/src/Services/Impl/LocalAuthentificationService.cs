@@ -779,7 +779,8 @@ namespace Storage.Server.Controllers.Services.Impl
                 }
 
                 long? localUserId = snapshot.GetLocalUserIdByUidAsync(remote.Uid).GetAwaiter().GetResult();
-                if (localUserId is null)
+                if (localUserId is null
+                    || snapshot.GetUserSnapshotByLocalIdAsync(localUserId.Value).GetAwaiter().GetResult()?.HomeServerId != answered.Id)
                 {
                     _logger.LogWarning("Federation auth: токен подтверждён на {Server}, но локальной реплики для Uid {Uid} нет",
                         answered?.Name, remote.Uid);
