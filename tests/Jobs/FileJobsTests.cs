@@ -324,4 +324,31 @@ public class FileJobsTests : IClassFixture<HostFactory>
             "{\"id\":" + folderId + ",\"color\":\"#00ff00\"}"));
         Assert.Equal((folderId, "#00ff00"), ((long)updated["id"], (string)updated["color"]));
     }
+
+    /// <summary>
+    /// Job 2: a recursive unshare of a folder by a user who may manage its shares takes a third user's access away from
+    /// the folder, but not from a subfolder where the unsharing user may only read.
+    /// </summary>
+    [Fact]
+    public async Task RecursiveUnshareSkipsASubfolderTheUserMayNotShare()
+    {
+        var owner = new SignedInClient(_factory);
+        var manager = new SignedInClient(_factory);
+        var third = new SignedInClient(_factory);
+        var folderId = owner.CreateFolder();
+        var childId = (long)Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/DocumentDirectory/AddSubDirectory",
+            "{\"parentId\":" + folderId + ",\"name\":\"child\"}"))["id"];
+        foreach (var (id, user, type) in new[] { (folderId, third, 0), (childId, third, 0), (childId, manager, 0), (folderId, manager, 262144) })
+        {
+            Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+                "{\"ids\":[" + id + "],\"userIds\":[" + user.UserId + "],\"type\":" + type + ",\"entityType\":3}"));
+        }
+        async Task<int> ThirdReads(long id) =>
+            (await third.SendAsync(HttpMethod.Get, "/api/v1/Share/Access?entityType=3&entityId=" + id)).Status;
+        Assert.Equal(200, await ThirdReads(childId));
+
+        Assert.Equal(200, (await manager.SendAsync(HttpMethod.Post, "/api/v1/DocumentDirectory/UnShare",
+            "{\"ids\":[" + folderId + "],\"toUserIds\":[" + third.UserId + "],\"accessType\":0}")).Status);
+        Assert.Equal((406, 200), (await ThirdReads(folderId), await ThirdReads(childId)));
+    }
 }

@@ -421,9 +421,9 @@ namespace Storage.Server.Services.Impl.Documents
                         var idsRecursive = _directoryHierarchyRepository.GetChildren(ids);
                         foreach (var item in idsRecursive)
                         {
-                            // A child is included only if the user holds the requested access type
-                            // on it.
-                            if (_directoryService.HasRightsToDirectory(item, request.User, request.Type))
+                            // A child is included only if the user holds Admin rights on it, as
+                            // CheckRights asks of the given ids.
+                            if (_directoryService.HasRightsToDirectory(item, request.User, AccessType.Admin))
                             {
                                 ids.Add(item);
                             }

@@ -371,9 +371,9 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             // UnShareEntity) grows too. Only the returned list is deduplicated.
             foreach (var id in _directoryHierarchyRepository.GetChildren(ids))
             {
-                // Children are filtered by the requested access type, not by Sharing, and only the
-                // given ids pass CheckRights.
-                if (_directoryService.HasRightsToDirectory(id, request.User, request.Type))
+                // A child is kept only where the user holds Sharing rights, as CheckRights asks of
+                // the given ids.
+                if (_directoryService.HasRightsToDirectory(id, request.User, AccessType.ShareManage))
                 {
                     ids.Add(id);
                 }
