@@ -1,8 +1,13 @@
 using System.Net.Http.Headers;
 using System.Text;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Storage.Server.Contracts;
+using Storage.Server.Contracts.Entities;
 using Storage.Server.Dal;
+using Storage.Server.Services.AccessRights;
+using Storage.Server.Services.Users;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
@@ -254,5 +259,23 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
 
         Assert.Equal((200, "true"), await owner.SendAsync(HttpMethod.Get, "/api/v1/Link/CheckRights?uid=" + uid));
         Assert.NotEqual(200, (await new SignedInClient(_factory).SendAsync(HttpMethod.Get, "/api/v1/Link/CheckRights?uid=" + uid)).Status);
+    }
+
+    /// <summary>Job 2: a link saved for a user with no right to its document is refused and not kept.</summary>
+    [Fact]
+    public async Task LinkRefusedToAUserWithoutRightsIsNotKept()
+    {
+        var owner = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        var id = await UploadAsync(owner, owner.CreateFolder(), "private.txt", "private");
+        var links = _factory.Services.GetRequiredService<ILinkService>();
+        var user = _factory.Services.GetRequiredService<IUserService>().Get(other.UserId);
+        var uid = Guid.NewGuid().ToString();
+
+        Assert.ThrowsAny<Exception>(() => links.Save(new LinkItem
+        {
+            EntityId = id, EntityType = EntityTypes.Document, LifeTime = LinkLifeTimeType.GetKeyFive, UserId = other.UserId, Uid = uid
+        }, user));
+        Assert.Null(links.GetLink(uid));
     }
 }

@@ -112,8 +112,8 @@ namespace Storage.Server.Services.Impl.Documents
         {
             ArgumentNullException.ThrowIfNull(link);
 
-            var result = _linkItemRepository.Save(link);
             _ = CheckLinkRightsResult(link, user, null);
+            var result = _linkItemRepository.Save(link);
             return result;
         }
 
