@@ -278,4 +278,23 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         }, user));
         Assert.Null(links.GetLink(uid));
     }
+
+    /// <summary>
+    /// Job 2: a document's link for writers creates a document signed out beside the linked one, but not in another
+    /// folder.
+    /// </summary>
+    [Fact]
+    public async Task DocumentLinkCreatesOnlyBesideItsDocument()
+    {
+        var owner = new SignedInClient(_factory);
+        var folderId = owner.CreateFolder();
+        var id = await UploadAsync(owner, folderId, "linked.txt", "linked");
+        var uid = (string)Parse(await owner.SendAsync(HttpMethod.Get,
+            "/api/v1/Link/Generate?id=" + id + "&type=Document&lifeTime=Unlimited&accessType=Write"))["uid"];
+        Task<(int, string)> Create(long directoryId) => SendAsync(null, HttpMethod.Post, "/api/v1/Documents/Create",
+            new StringContent("{\"directoryId\":" + directoryId + ",\"name\":\"new.txt\",\"uid\":\"" + uid + "\"}", Encoding.UTF8, "application/json"));
+
+        Assert.NotEqual(200, (await Create(new SignedInClient(_factory).CreateFolder())).Item1);
+        Parse(await Create(folderId));
+    }
 }

@@ -396,8 +396,8 @@ public sealed partial class DocumentService : IDocumentService
     }
 
     /// <summary>
-    /// For a document link only the linked document's rights count, and directoryId is not
-    /// consulted. Link types other than Document and Directory always yield false.
+    /// For a document link only the linked document's rights count, and directoryId must be that
+    /// document's directory. Link types other than Document and Directory always yield false.
     /// </summary>
     private bool CheckRightsByLink(long directoryId, LinkItem link)
     {
@@ -405,8 +405,9 @@ public sealed partial class DocumentService : IDocumentService
         {
             case EntityTypes.Document:
                 var doc = GetDocuments([link.EntityId]).FirstOrDefault();
-                if (HasRightDocument(link, doc, AccessType.Upload) ||
-                    HasRightDocument(link, doc, AccessType.CreateOnlyText))
+                if (doc?.DirectoryId == directoryId &&
+                    (HasRightDocument(link, doc, AccessType.Upload) ||
+                     HasRightDocument(link, doc, AccessType.CreateOnlyText)))
                 {
                     return true;
                 }

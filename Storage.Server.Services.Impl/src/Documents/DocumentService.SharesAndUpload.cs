@@ -298,12 +298,12 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 	{
 		switch (link.EntityType)
 		{
-		// For a document link the rights are taken from the linked document, and directoryId is
-		// not consulted.
+		// For a document link the rights are taken from the linked document, and directoryId must
+		// be that document's directory.
 		case EntityTypes.Document:
 		{
 			DocumentInfo documentInfo = GetDocuments(new List<long> { link.EntityId }).FirstOrDefault();
-			if (HasRightDocument(link, documentInfo, AccessType.Write) || HasRightDocument(link, documentInfo, AccessType.OnlyUpload))
+			if (documentInfo?.DirectoryId == directoryId && (HasRightDocument(link, documentInfo, AccessType.Write) || HasRightDocument(link, documentInfo, AccessType.OnlyUpload)))
 			{
 				return true;
 			}
