@@ -261,6 +261,25 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         Assert.NotEqual(200, (await new SignedInClient(_factory).SendAsync(HttpMethod.Get, "/api/v1/Link/CheckRights?uid=" + uid)).Status);
     }
 
+    /// <summary>
+    /// Job 2: a full-rights link to one folder gives no link with its rights to a document of another folder, even to a
+    /// user who may read that document.
+    /// </summary>
+    [Fact]
+    public async Task FolderLinkGivesNoLinkToADocumentOutsideTheFolder()
+    {
+        var owner = new SignedInClient(_factory);
+        var reader = new SignedInClient(_factory);
+        var id = await UploadAsync(owner, owner.CreateFolder(), "outside.txt", "outside");
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            "{\"ids\":[" + id + "],\"userIds\":[" + reader.UserId + "],\"type\":0,\"entityType\":2}"));
+        var uid = (string)Parse(await owner.SendAsync(HttpMethod.Get,
+            "/api/v1/Link/Generate?id=" + owner.CreateFolder() + "&type=Directory&lifeTime=Unlimited&accessType=Full"))["uid"];
+
+        Assert.NotEqual(200, (await reader.SendAsync(HttpMethod.Get,
+            "/api/v1/Link/Generate?id=" + id + "&type=Document&lifeTime=Unlimited&accessType=Read&uid=" + uid)).Status);
+    }
+
     /// <summary>Job 2: a link saved for a user with no right to its document is refused and not kept.</summary>
     [Fact]
     public async Task LinkRefusedToAUserWithoutRightsIsNotKept()

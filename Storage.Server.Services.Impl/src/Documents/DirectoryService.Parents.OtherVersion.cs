@@ -123,13 +123,13 @@ public sealed partial class DirectoryService : IDirectoryService
         }
 
         // System access is granted only by an explicit System entry in AccessTypes, without the
-        // usual rights check.
-        if (accessType == WebAccessess.System)
+        // usual rights check; the directory must still be within the link's scope below.
+        if (accessType == WebAccessess.System && !contextLink.AccessTypes.Contains(AccessType.System))
         {
-            return contextLink.AccessTypes.Contains(AccessType.System);
+            return false;
         }
 
-        if (!contextLink.AccessType.HasRights(accessType))
+        if (accessType != WebAccessess.System && !contextLink.AccessType.HasRights(accessType))
         {
             return false;
         }

@@ -92,8 +92,8 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
     /// <summary>
     /// Link-based access check. The link must carry a right to read at least (Functions of another
     /// version; as Full only a full-rights link opened a folder, never one for readers); Full is refused
-    /// when the link allows LockCopy. Otherwise a vault link matches only its own id, and a
-    /// directory link matches itself and any of its descendants.
+    /// when the link allows LockCopy. Otherwise the link must carry the asked right, a vault link
+    /// matches only its own id, and a directory link matches itself and any of its descendants.
     /// </summary>
     public bool HasRightToDirectory(LinkItem contextLink, long id, AccessType accessType)
     {
@@ -103,8 +103,8 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
         if (!contextLink.AccessType.HasRights(AccessType.Read))
             return false;
 
-        if (accessType == AccessType.Full)
-            return !contextLink.AccessTypes.Contains(AccessType.LockCopy);
+        if (accessType == AccessType.Full && contextLink.AccessTypes.Contains(AccessType.LockCopy))
+            return false;
 
         if (!contextLink.AccessType.HasRights(accessType))
             return false;
