@@ -1553,7 +1553,7 @@ namespace Storage.Server.Controllers.Services
             if (user != null)
             {
                 if (_documentService
-                    .HasRightsToDocuments(user, AccessType.Any, new List<long>() { id }).FastAny())
+                    .HasRightsToDocuments(user, type, new List<long>() { id }).FastAny())
                 {
                     return doc;
                 }
