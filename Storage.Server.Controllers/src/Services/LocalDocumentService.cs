@@ -2058,12 +2058,23 @@ namespace Storage.Server.Controllers.Services
                 return false;
             }
 
-            if (docHeaderInfo.AccessByLink.AccessType == AccessType.OnlyUpload)
+            // The link's own access holds only in the folder it was given for (for a document link, the document's
+            // folder) and, for a folder link, in the folders below it.
+            var link = docHeaderInfo.AccessByLink;
+            var linkDirectoryId = link.EntityType switch
+            {
+                EntityTypes.Directory or EntityTypes.DocVault => link.EntityId,
+                EntityTypes.Document => _documentService.GetDocuments([link.EntityId]).FirstOrDefault()?.DirectoryId,
+                _ => null
+            };
+            var inLinkScope = linkDirectoryId == dirId || (link.EntityType == EntityTypes.Directory && _directoryService.IsChild(link.EntityId, dirId));
+
+            if (docHeaderInfo.AccessByLink.AccessType == AccessType.OnlyUpload && inLinkScope)
             {
                 return true;
             }
 
-            if (docHeaderInfo.AccessByLink.AccessType >= AccessType.Write)
+            if (docHeaderInfo.AccessByLink.AccessType >= AccessType.Write && inLinkScope)
             {
                 return true;
             }
