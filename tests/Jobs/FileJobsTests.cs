@@ -351,4 +351,22 @@ public class FileJobsTests : IClassFixture<HostFactory>
             "{\"ids\":[" + folderId + "],\"toUserIds\":[" + third.UserId + "],\"accessType\":0}")).Status);
         Assert.Equal((406, 200), (await ThirdReads(folderId), await ThirdReads(childId)));
     }
+
+    /// <summary>
+    /// Job 1: a file given by its address (a new version, the editor's save) is read only from the document server
+    /// (DocumentServerUrl); another server of this machine is not asked.
+    /// </summary>
+    [Fact]
+    public async Task FileIsReadByAddressOnlyFromTheDocumentServer()
+    {
+        using var listener = new System.Net.HttpListener();
+        var url = StandInProcess.FreeUrl() + "/";
+        listener.Prefixes.Add(url);
+        listener.Start();
+        var asked = listener.GetContextAsync().ContinueWith(context => context.Result.Response.Close());
+
+        var service = _factory.Services.GetRequiredService<Storage.Server.Controllers.Services.ILocalDocumentService>();
+        Assert.Throws<Storage.Server.Common.Exceptions.ApiException>(() => service.GetBytes(url + "file.txt"));
+        Assert.NotSame(asked, await Task.WhenAny(asked, Task.Delay(500)));
+    }
 }

@@ -27,6 +27,7 @@ using Storage.Server.Common.Utils;
 using Storage.Server.Contracts.Models;
 using Storage.Server.Controllers.Controllers.Entities;
 using Storage.Server.Controllers.Controllers.Helpers;
+using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Models.Chat;
 using Storage.Server.Controllers.Models.Documents;
@@ -1375,6 +1376,8 @@ namespace Storage.Server.Controllers.Services
         /// <inheritdoc />
         public byte[] GetBytes(string url)
         {
+            // Only the configured document server is read from: the callers pass the addresses it serves its files at.
+            DocumentServerUrlGuard.EnsureAllowed(url, _messageSettingsService.GetDefault(MessageKeys.DocumentServerUrl, MessageKeys.DocumentServerUrlDefault));
             byte[] res = null;
 
             using (var handler = new HttpClientHandler

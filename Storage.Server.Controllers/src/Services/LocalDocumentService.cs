@@ -58,6 +58,7 @@ using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Common.Helpers;
+using Storage.Server.Controllers.Common;
 using Storage.Server.Controllers.Extensions;
 using Storage.Server.Controllers.Services.Entities;
 using Storage.Server.Controllers.Services.Impl;
@@ -1577,6 +1578,8 @@ namespace Storage.Server.Controllers.Services
 
         public byte[] GetBytes(string url)
         {
+            // Only the configured document server is read from: the callers pass the addresses it serves its files at.
+            DocumentServerUrlGuard.EnsureAllowed(url, _messageSettingsService.GetDefault(MessageKeys.DocumentServerUrl, MessageKeys.DocumentServerUrlDefault));
             var messageHandler = new HttpClientHandler
             {
                 SslProtocols = SslHelpers.GetSslProtocols(),
