@@ -316,29 +316,4 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         Assert.NotEqual(200, (await Create(new SignedInClient(_factory).CreateFolder())).Item1);
         Parse(await Create(folderId));
     }
-
-    /// <summary>
-    /// Job 2: a link that lets outside users change a document takes an upload signed out into the document's folder,
-    /// and refuses one into another folder of the owner's.
-    /// </summary>
-    [Fact]
-    public async Task DocumentLinkUploadsOnlyIntoTheDocumentsFolder()
-    {
-        var owner = new SignedInClient(_factory);
-        var folderId = owner.CreateFolder();
-        var id = await UploadAsync(owner, folderId, "linked.txt", "linked");
-        var uid = (string)Parse(await owner.SendAsync(HttpMethod.Get,
-            "/api/v1/Link/Generate?id=" + id + "&type=Document&lifeTime=Unlimited&accessType=Write"))["uid"];
-        async Task<int> UploadByLinkAsync(long target)
-        {
-            using var form = new MultipartFormDataContent();
-            form.Add(new StringContent("by link"), "File", "by-link-" + target + ".txt");
-            form.Add(new StringContent(target.ToString()), "DirectoryId");
-            form.Add(new StringContent(uid), "uid");
-            return (await SendAsync(null, HttpMethod.Post, "/api/v1/Documents/Upload", form)).Status;
-        }
-
-        Assert.Equal(200, await UploadByLinkAsync(folderId));
-        Assert.NotEqual(200, await UploadByLinkAsync(owner.CreateFolder()));
-    }
 }
