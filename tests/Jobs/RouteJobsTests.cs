@@ -204,6 +204,25 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.DoesNotContain(user.UserId, listed.Select(x => (long)x["id"]));
     }
 
+    /// <summary>
+    /// An owner taking a module tile's access off a user of his company and a user of another company takes it off his
+    /// own user only.
+    /// </summary>
+    [Fact]
+    public async Task ModuleTileAccessIsTakenOffOnlyTheTilesCompany()
+    {
+        var admin = new SignedInClient(_factory, RoleType.SuperUser);
+        var stranger = new SignedInClient(_factory);
+        Parse(await admin.SendAsync(HttpMethod.Post, "/api/v2/ModuleAccess/users", "{\"module\":1,\"ids\":[" + stranger.UserId + "]}"));
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var tile = "/api/v2/MenuTails/" + (long)Parse(await owner.SendAsync(HttpMethod.Get, "/api/v2/MenuTails?customerId=" + customerId)).First(x => (int)x["module"] == 1)["id"] + "/access";
+        Assert.Equal(204, (await owner.SendAsync(HttpMethod.Post, tile, "{\"userIds\":[" + owner.UserId + "]}")).Status);
+
+        Assert.Equal(204, (await owner.SendAsync(HttpMethod.Delete, tile, "{\"userIds\":[" + owner.UserId + "," + stranger.UserId + "]}")).Status);
+        Assert.DoesNotContain(owner.UserId, Parse(await owner.SendAsync(HttpMethod.Get, tile))["users"]!.Select(x => (long)x["id"]));
+        Assert.Contains(stranger.UserId, Parse(await admin.SendAsync(HttpMethod.Get, "/api/v2/ModuleAccess/users?module=1"))["items"]!.Select(x => (long)x["id"]));
+    }
+
     /// <summary>Job 10: an administrator lists the roles it holds; a user without rights is refused.</summary>
     [Fact]
     public async Task AdministratorListsItsRolesAndPlainUserIsRefused()

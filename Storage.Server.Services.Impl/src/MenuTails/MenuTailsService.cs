@@ -425,7 +425,7 @@ namespace Storage.Server.Services.Impl.MenuTails
 
 
         /// <summary>
-        /// Revoke, unlike GrantAccess, does not filter ids by organisation.
+        /// Revoke, like GrantAccess, drops the ids of other organisations.
         /// </summary>
         public void RevokeAccess(long id, RevokeMenuTailAccessRequest request)
         {
@@ -434,6 +434,10 @@ namespace Storage.Server.Services.Impl.MenuTails
             var tail = _menuTailsRepository.GetTailById(id);
             if (tail == null)
                 throw new ApiException(ApiStatusCode.BadRequest, 51019, "NotFoundAll");
+
+            // Users and roles from other organisations are dropped before anything is revoked.
+            var filtered = FilterByCustomer(new GrantMenuTailAccessRequest { UserIds = request.UserIds, RoleIds = request.RoleIds }, tail.CustomerId);
+            request = new RevokeMenuTailAccessRequest { UserIds = filtered.UserIds, RoleIds = filtered.RoleIds };
 
             if (tail.Module == Modules.None)
             {
@@ -488,7 +492,7 @@ namespace Storage.Server.Services.Impl.MenuTails
                 roleIds?.Count != request.RoleIds?.Count))
             {
                 _logger.LogWarning(
-                    "Пропущены пользователи/роли другой организации при выдаче доступа к плитке (CustomerId {CustomerId})", customerId);
+                    "Пропущены пользователи/роли другой организации при выдаче или снятии доступа к плитке (CustomerId {CustomerId})", customerId);
             }
 
             return new GrantMenuTailAccessRequest { UserIds = userIds, RoleIds = roleIds, AccessType = request.AccessType };
