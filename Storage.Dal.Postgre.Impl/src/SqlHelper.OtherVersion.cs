@@ -51,7 +51,7 @@ namespace Storage.Dal.Postgre.Impl
                     condition.Add($"EXISTS (" +
                         $"SELECT rar.\"EntityId\" " +
                         $"FROM public.\"RoleAccessRights\" rar " +
-                        $" WHERE rar.\"EntityId\"={field} AND rar.\"EntityType\"={(int)entityTypes} AND rar.\"RoleId\" IN ({roleIds}) AND rar.\"Type\">={-4096} " +
+                        $" WHERE rar.\"EntityId\"={field} AND rar.\"EntityType\"={(int)entityTypes} AND rar.\"RoleId\" IN ({roleIds}) AND rar.\"Type\">{-4096} " +
                         $"      AND NOT EXISTS ( " +
                         $"          SELECT 1 FROM public.\"UserAccessExcludes\" uae " +
                         $"          WHERE uae.\"EntityId\" = rar.\"EntityId\" " +
@@ -79,7 +79,7 @@ namespace Storage.Dal.Postgre.Impl
                 condition.Add($"EXISTS (" +
                         $"SELECT uar.\"EntityId\" " +
                         $"FROM public.\"UserAccessRights\" uar " +
-                        $" WHERE uar.\"EntityId\"={field} AND uar.\"EntityType\"={(int)entityTypes} AND uar.\"UserId\"={user.Id} AND uar.\"Type\">={-4096} " +
+                        $" WHERE uar.\"EntityId\"={field} AND uar.\"EntityType\"={(int)entityTypes} AND uar.\"UserId\"={user.Id} AND uar.\"Type\">{-4096} " +
                         $"      AND NOT EXISTS ( " +
                         $"          SELECT 1 FROM public.\"UserAccessExcludes\" uae " +
                         $"          WHERE uae.\"EntityId\" = uar.\"EntityId\" " +
@@ -110,7 +110,7 @@ namespace Storage.Dal.Postgre.Impl
             // in by string.Format below.
             var conditionValue = $"SELECT DISTINCT ua.\"EntityId\" FROM public.\"UserAccessRights\" AS ua " +
                                  $" WHERE ua.\"UserId\" = :userId AND ua.\"EntityType\"=:type " +
-                                 $" AND ua.\"Type\">={-4096} " +
+                                 $" AND ua.\"Type\">{-4096} " +
                                  $"AND NOT EXISTS (" +
                                  $"  SELECT 1 FROM public.\"UserAccessExcludes\" AS uae" +
                                  $"  WHERE uae.\"EntityId\" = ua.\"EntityId\" AND uae.\"UserId\" = :userId AND uae.\"EntityType\" = :type " +
@@ -123,7 +123,7 @@ namespace Storage.Dal.Postgre.Impl
                 var roleIds = string.Join(",", user.Roles.Select(x => x.Id));
                 conditionValue = string.Format(conditionValue, $" UNION SELECT DISTINCT ra.\"EntityId\" FROM public.\"RoleAccessRights\" AS ra " +
                                                                $" WHERE ra.\"RoleId\" IN({roleIds}) AND ra.\"EntityType\"=:type" +
-                                                               $" AND ra.\"Type\">={-4096} " +
+                                                               $" AND ra.\"Type\">{-4096} " +
                                                                $"AND NOT EXISTS ( " +
                                                                $" SELECT 1 FROM public.\"UserAccessExcludes\" AS uae " +
                                                                $" WHERE uae.\"EntityId\" = ra.\"EntityId\" AND uae.\"UserId\" = :userId AND uae.\"EntityType\" = :type " +

@@ -14,7 +14,7 @@ public static partial class SqlHelper
 {
 	/// <summary>
 	/// A grant whose Type is at or below this value counts as deleted. Every rights filter here
-	/// compares against it with &gt; or &gt;=.
+	/// compares against it with &gt;.
 	/// </summary>
 	private const int DeletedRight = -4096;
 	private const int ViewRight = 0;
@@ -46,13 +46,6 @@ public static partial class SqlHelper
 			return conditions;
 		}
 
-		// For documents and folders a Type equal to DeletedRight is excluded. For other entity types
-		// it still matches.
-		string typeCompare = entityTypes == EntityTypes.Document ||
-		                     entityTypes == EntityTypes.Folder
-			? ">"
-			: ">=";
-
 		if (user != null)
 		{
 			if (user.Roles?.Count > 0)
@@ -70,7 +63,7 @@ public static partial class SqlHelper
 
 				conditions.Add(
 					$"EXISTS (SELECT rar.\"EntityId\" FROM public.\"RoleAccessRights\" rar " +
-					$" WHERE rar.\"EntityId\"={field} AND rar.\"EntityType\"={(int)entityTypes} AND rar.\"RoleId\" IN ({ls}) AND rar.\"Type\"{typeCompare}{DeletedRight} " +
+					$" WHERE rar.\"EntityId\"={field} AND rar.\"EntityType\"={(int)entityTypes} AND rar.\"RoleId\" IN ({ls}) AND rar.\"Type\">{DeletedRight} " +
 					$"{(requireReadAccess ? " AND " + GetSharedReadAccessCondition("rar", user, true) + " " : string.Empty)}" +
 					$"     AND NOT EXISTS ( " +
 					$"          SELECT 1 FROM public.\"UserAccessExcludes\" uae " +
@@ -94,7 +87,7 @@ public static partial class SqlHelper
 			// The personal grant is always added for a non-null user. Callers OR the clauses, so
 			// any one grant path is enough.
 			conditions.Add($"EXISTS (SELECT uar.\"EntityId\" FROM public.\"UserAccessRights\" uar " +
-			               $" WHERE uar.\"EntityId\"={field} AND uar.\"EntityType\"={(int)entityTypes} AND uar.\"UserId\"={user.Id} AND uar.\"Type\"{typeCompare}{DeletedRight} " +
+			               $" WHERE uar.\"EntityId\"={field} AND uar.\"EntityType\"={(int)entityTypes} AND uar.\"UserId\"={user.Id} AND uar.\"Type\">{DeletedRight} " +
 			               $"{(requireReadAccess ? " AND " + GetSharedReadAccessCondition("uar", user, false) + " " : string.Empty)}" +
 			               $"     AND NOT EXISTS ( " +
 			               $"          SELECT 1 FROM public.\"UserAccessExcludes\" uae " +

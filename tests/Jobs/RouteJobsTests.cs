@@ -51,6 +51,21 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal("Room 5", (string)read["place"]);
     }
 
+    /// <summary>Job 4: a user a calendar is shared with as denied (-4096) can not take another user's share of it off.</summary>
+    [Fact]
+    public async Task UserDeniedACalendarCanNotTakeOffAnotherUsersShare()
+    {
+        var owner = new SignedInClient(_factory);
+        var denied = new SignedInClient(_factory);
+        var reader = new SignedInClient(_factory);
+        var calendarId = (long)Parse(await owner.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+        foreach (var (user, type) in new[] { (denied, -4096), (reader, 0) })
+            Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share", "{\"ids\":[" + calendarId + "],\"userIds\":[" + user.UserId + "],\"type\":" + type + ",\"entityType\":14}"));
+
+        Assert.Equal(406, (await denied.SendAsync(HttpMethod.Delete, "/api/v1/Share/Delete?entityType=14&entityId=" + calendarId + "&userId=" + reader.UserId)).Status);
+        Assert.Contains(Parse(await reader.SendAsync(HttpMethod.Get, "/api/v1/Calendars")), x => (long)x["id"] == calendarId);
+    }
+
     /// <summary>Job 4: an invited user (its contact active) is listed among the event's participants, by its contact.</summary>
     [Fact]
     public async Task InvitedUserIsListedAmongTheEventsParticipants()
