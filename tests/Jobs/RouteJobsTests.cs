@@ -87,6 +87,32 @@ public class RouteJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 4: a guest's copy of an event that stands as a counter-proposal (status 9) shows a user without rights to the
+    /// guest's calendar no name, while the guest reads it.
+    /// </summary>
+    [Fact]
+    public async Task CounterProposalCopyShowsAUserWithoutRightsNoName()
+    {
+        var organizer = new SignedInClient(_factory);
+        var guest = new SignedInClient(_factory);
+        var stranger = new SignedInClient(_factory);
+        long copyId;
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(@"UPDATE public.""Contacts"" SET ""State"" = 1 WHERE ""Id"" = (SELECT ""ContactId"" FROM public.""Users"" WHERE ""Id"" = :id)", new { id = guest.UserId });
+            var guestContactId = (long)Parse(await guest.SendAsync(HttpMethod.Get, "/api/v1/User"))["contactId"];
+            var calendarId = (long)Parse(await organizer.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+            var saved = Parse(await organizer.SendAsync(HttpMethod.Post, "/api/v1/Events/Save", "{\"name\":\"Review\",\"calendarId\":" + calendarId +
+                ",\"startDate\":\"2031-03-10T09:00:00Z\",\"endDate\":\"2031-03-10T10:00:00Z\",\"participants\":[{\"contactId\":" + guestContactId + "}]}"));
+            copyId = connection.ExecuteScalar<long>(@"UPDATE public.""EventDetails"" SET ""Status"" = 9 WHERE ""OriginalId"" = :id AND ""OwnerId"" = :guest RETURNING ""Id""",
+                new { id = (long)saved["id"], guest = guest.UserId });
+        }
+
+        Assert.Equal("Review", (string)Parse(await guest.SendAsync(HttpMethod.Get, "/api/v1/Events?id=" + copyId))["name"]);
+        Assert.Null((string)Parse(await stranger.SendAsync(HttpMethod.Get, "/api/v1/Events?id=" + copyId))["name"]);
+    }
+
+    /// <summary>
     /// Job 4: another user deleting the id of a user's event category (DELETE /api/v1/Events/Categories) deletes nothing,
     /// and the user's event keeps its category (the events of that id lost it all the same).
     /// </summary>

@@ -90,11 +90,11 @@ public sealed partial class EventService : IEventService
         // authoritative participant list.
         if (eventDetails.OriginalId > 00)
         {
-            // A counter-proposal copy is returned as Client for the current user without checking
-            // calendar access or loading the original.
+            // A counter-proposal copy is returned for the current user as Client, capped by the
+            // calendar access, without loading the original.
             if (eventDetails.Status == EventStatus.CounterProposal)
             {
-                return new EventOriginals(eventDetails, currentUser, AccessType.Read);
+                return new EventOriginals(eventDetails, currentUser, eventAccessType < AccessType.Read ? eventAccessType : AccessType.Read);
             }
 
             eventDetails.OriginalDetail = _eventRepository.GetEvent(eventDetails.OriginalId, dbContext);
