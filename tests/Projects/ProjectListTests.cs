@@ -33,6 +33,18 @@ public sealed class ProjectListTests : IClassFixture<HostFactory>
         Assert.Contains(JObject.Parse(filtered.Body)["projects"]!, x => (long)x["id"] == id);
     }
 
+    /// <summary>A user without rights to another user's project can not archive it: it stays in its owner's list.</summary>
+    [Fact]
+    public async Task ProjectIsNotArchivedByAUserWithoutRights()
+    {
+        var owner = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        var id = (long)JToken.Parse((await owner.SendAsync(HttpMethod.Post, "/api/v1/Project", "{\"name\":\"Kept " + owner.Name + "\"}")).Body)["id"];
+
+        Assert.Equal(404, (await other.SendAsync(HttpMethod.Put, "/api/v1/Project/ChangeState?id=" + id + "&state=Archived")).Status);
+        Assert.Contains(JArray.Parse((await owner.SendAsync(HttpMethod.Get, "/api/v1/Project/Items")).Body), x => (long)x["id"] == id);
+    }
+
     /// <summary>The tasks of a new project are numbered from 1 on its key (sql/021: its task counter starts at 0).</summary>
     [Fact]
     public async Task TasksOfANewProjectGetNumberedKeys()

@@ -163,7 +163,7 @@ public sealed partial class ProjectService : IProjectService, IDisposable
         ArgumentNullException.ThrowIfNull(user);
         ArgumentNullException.ThrowIfNull(ids);
 
-        ICollection<Project> projects = _projectAccessRightService.HasRights(user, ids, AccessType.Delete, true);
+        ICollection<Project> projects = _projectAccessRightService.HasRights(user, ids, AccessType.Delete);
         List<long> recursiveChildrenProjectIds = GetRecursiveChildren(ids)
             .Select(x => x.Id)
             .Distinct()
