@@ -46,6 +46,13 @@ public static partial class SqlHelper
 			return conditions;
 		}
 
+		// A Type equal to DeletedRight is excluded, for documents and folders as for other entity
+		// types.
+		string typeCompare = entityTypes == EntityTypes.Document ||
+		                     entityTypes == EntityTypes.Folder
+			? ">"
+			: ">";
+
 		if (user != null)
 		{
 			if (user.Roles?.Count > 0)
@@ -63,7 +70,7 @@ public static partial class SqlHelper
 
 				conditions.Add(
 					$"EXISTS (SELECT rar.\"EntityId\" FROM public.\"RoleAccessRights\" rar " +
-					$" WHERE rar.\"EntityId\"={field} AND rar.\"EntityType\"={(int)entityTypes} AND rar.\"RoleId\" IN ({ls}) AND rar.\"Type\">{DeletedRight} " +
+					$" WHERE rar.\"EntityId\"={field} AND rar.\"EntityType\"={(int)entityTypes} AND rar.\"RoleId\" IN ({ls}) AND rar.\"Type\"{typeCompare}{DeletedRight} " +
 					$"{(requireReadAccess ? " AND " + GetSharedReadAccessCondition("rar", user, true) + " " : string.Empty)}" +
 					$"     AND NOT EXISTS ( " +
 					$"          SELECT 1 FROM public.\"UserAccessExcludes\" uae " +
@@ -87,7 +94,7 @@ public static partial class SqlHelper
 			// The personal grant is always added for a non-null user. Callers OR the clauses, so
 			// any one grant path is enough.
 			conditions.Add($"EXISTS (SELECT uar.\"EntityId\" FROM public.\"UserAccessRights\" uar " +
-			               $" WHERE uar.\"EntityId\"={field} AND uar.\"EntityType\"={(int)entityTypes} AND uar.\"UserId\"={user.Id} AND uar.\"Type\">{DeletedRight} " +
+			               $" WHERE uar.\"EntityId\"={field} AND uar.\"EntityType\"={(int)entityTypes} AND uar.\"UserId\"={user.Id} AND uar.\"Type\"{typeCompare}{DeletedRight} " +
 			               $"{(requireReadAccess ? " AND " + GetSharedReadAccessCondition("uar", user, false) + " " : string.Empty)}" +
 			               $"     AND NOT EXISTS ( " +
 			               $"          SELECT 1 FROM public.\"UserAccessExcludes\" uae " +
