@@ -110,6 +110,16 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         Assert.Empty(await Listed("id=" + folderId));
     }
 
+    /// <summary>Job 1: a clear refused to a user without the right to delete in the folder leaves him no task running.</summary>
+    [Fact]
+    public async Task RefusedClearLeavesNoTaskRunning()
+    {
+        var other = new SignedInClient(_factory);
+        var folderId = new SignedInClient(_factory).CreateFolder();
+        Assert.Equal(406, (await other.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Clear?id=" + folderId)).Status);
+        Assert.Empty(Parse(await other.SendAsync(HttpMethod.Get, "/api/v1/UserTask")));
+    }
+
     /// <summary>
     /// Job 1: the folder tree of the My documents section lists the user's subfolder, that of the Shared section a
     /// folder another user shared; a section the tree does not serve is refused.

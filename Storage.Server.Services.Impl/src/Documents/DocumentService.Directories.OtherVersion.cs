@@ -226,22 +226,22 @@ public sealed partial class DocumentService : IDocumentService
             throw new ApiException(ApiStatusCode.NotFound, "Directories not found " + string.Join(",", directoryIds));
         }
 
+        foreach (var directory in directories)
+        {
+            // Any directory without DELETE rights aborts the whole request before anything is
+            // saved or published.
+            if (!_directoryService.HasRightsToDirectory(directory, user, AccessType.DELETE))
+            {
+                throw new ApiException(ApiStatusCode.ErrosAccessRights, $"Can not clear directory {directory.Id}, because user does not have access rigths");
+            }
+        }
+
         var task = _taskRepository.Save(new()
         {
             Status = UserTaskStatus.InProgress,
             Type = UserTaskType.DeleteDirectory,
             UserId = user.Id
         });
-
-        foreach (var directory in directories)
-        {
-            // Any directory without DELETE rights aborts the whole request before anything is
-            // published.
-            if (!_directoryService.HasRightsToDirectory(directory, user, AccessType.DELETE))
-            {
-                throw new ApiException(ApiStatusCode.ErrosAccessRights, $"Can not clear directory {directory.Id}, because user does not have access rigths");
-            }
-        }
 
         // The requested ids are published as given, not only those that were found.
         _singleRmqBus.Publish(new ClearDirectoryMessage

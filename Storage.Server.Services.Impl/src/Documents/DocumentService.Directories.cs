@@ -214,14 +214,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
         if (!directories.FastAny())
             throw new ApiException(ApiStatusCode.NotFound, "Directories not found " + string.Join(",", directoryIds));
 
-        var userTask = _taskRepository.Save(new UserTask()
-        {
-            Status = UserTaskStatus.Running,
-            Type = UserTaskType.DeleteDirectory,
-            UserId = user.Id,
-        });
-
-        // Every directory is checked before the message is published. One refusal throws and no
+        // Every directory is checked before the task is saved. One refusal throws and no
         // clearing starts.
         foreach (var dir in directories)
         {
@@ -230,6 +223,13 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
                 throw new ApiException(ApiStatusCode.NotUseRights, $"Can not clear directory {dir.Id}, because user does not have access rigths");
             }
         }
+
+        var userTask = _taskRepository.Save(new UserTask()
+        {
+            Status = UserTaskStatus.Running,
+            Type = UserTaskType.DeleteDirectory,
+            UserId = user.Id,
+        });
 
         // The clearing runs in the background. The caller only gets the task id to follow it.
         _singleRmqBus.Publish(new ClearDirectoryMessage()
