@@ -121,6 +121,29 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 1: deleting a trashed document for good together with one shared read-only, which is kept, leaves the kept
+    /// one among the user's favourites.
+    /// </summary>
+    [Fact]
+    public async Task DeletionForGoodKeepsTheFavouriteOfAKeptDocument()
+    {
+        var owner = new SignedInClient(_factory);
+        var reader = new SignedInClient(_factory);
+        var shared = await UploadAsync(owner, owner.CreateFolder(), "shared.txt", "shared");
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            "{\"ids\":[" + shared + "],\"userIds\":[" + reader.UserId + "],\"type\":0,\"entityType\":2}"));
+        var trashed = await UploadAsync(reader, reader.CreateFolder(), "trashed.txt", "trashed");
+        Parse(await reader.SendAsync(HttpMethod.Get, "/api/v1/Documents/Favorite?status=1&id=" + shared));
+        Parse(await reader.SendAsync(HttpMethod.Delete, "/api/v1/Documents?id=" + trashed));
+        Parse(await reader.SendAsync(HttpMethod.Get, "/api/v1/Documents/Favorite?status=1&id=" + trashed));
+
+        Parse(await reader.SendAsync(HttpMethod.Post, "/api/v1/Documents/Delete", "{\"ids\":[" + trashed + "," + shared + "],\"ignoreCache\":true}"));
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        Assert.Equal(new[] { shared }, connection.Query<long>(
+            @"SELECT ""EntityId"" FROM public.""UserFavorites"" WHERE ""UserId"" = :userId", new { userId = reader.UserId }));
+    }
+
+    /// <summary>
     /// Job 1: the folder tree of the My documents section lists the user's subfolder, that of the Shared section a
     /// folder another user shared; a section the tree does not serve is refused.
     /// </summary>

@@ -483,7 +483,7 @@ partial class DocumentService
                     DeleteDocumentFull( document );
                 }
 
-                _favoriteRepository.Remove( idsList, thirdEntityType );
+                _favoriteRepository.Remove( [ document.Id ], thirdEntityType );
 
                 isClearProtocols = true;
             }

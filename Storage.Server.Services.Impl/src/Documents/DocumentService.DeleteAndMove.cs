@@ -53,8 +53,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 		var result = false;
 
 
-		// docIds has duplicates removed, but originalIds keeps every requested id. Favorites are
-		// later removed for all of originalIds.
+		// docIds has duplicates removed, but originalIds keeps every requested id.
 		var docIds = ids.Distinct().ToList();
 		var docsInfo = _documentRepository.GetShort(docIds).ToList();
 		var originalIds = ids.ToList();
@@ -197,8 +196,7 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
 					DeleteDocumentFull(docInfo);
 				}
 
-				// This runs once per deleted document, but always with every requested id.
-				_favoriteRepository.Remove(originalIds, entityTypeFavorite);
+				_favoriteRepository.Remove(new[] { docInfo.Id }.ToList(), entityTypeFavorite);
 				AddRecalcOwner(ownersForRecalc, docInfo);
 			}
 
