@@ -1,10 +1,12 @@
 using System.Net.Http.Headers;
 using System.Text;
+using Bsa.Msa.RabbitMq.Core;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
+using Storage.Server.Contracts.Messages;
 using Storage.Server.Dal;
 using Storage.Server.Services.AccessRights;
 using Storage.Server.Services.Users;
@@ -141,6 +143,29 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
         Assert.Equal(new[] { shared }, connection.Query<long>(
             @"SELECT ""EntityId"" FROM public.""UserFavorites"" WHERE ""UserId"" = :userId", new { userId = reader.UserId }));
+    }
+
+    /// <summary>
+    /// Job 2: a reader's Write on a document turned into the right to share it, which writes nothing, is published as an
+    /// access change (which ends his editor session); the Write granted first is not.
+    /// </summary>
+    [Fact]
+    public async Task ShareRightInPlaceOfWriteIsPublishedAsAnAccessChange()
+    {
+        var owner = new SignedInClient(_factory);
+        var reader = new SignedInClient(_factory);
+        var id = await UploadAsync(owner, owner.CreateFolder(), "shared.txt", "shared");
+        var bus = _factory.Services.GetRequiredService<BusManager>();
+        var changed = new System.Collections.Concurrent.ConcurrentQueue<long>();
+        using var responder = bus.Respond<DocumentAccessChangedMessage, object>(x => { changed.Enqueue(x.UserId); return null; });
+        foreach (var type in new[] { AccessType.Write, AccessType.ShareManage })
+        {
+            Assert.Equal(200, (await owner.SendAsync(HttpMethod.Post, "/api/v1/Documents/Share",
+                "{\"ids\":[" + id + "],\"toUserIds\":[" + reader.UserId + "],\"accessType\":" + (int)type + "}")).Status);
+        }
+
+        Assert.True(await bus.WaitForIdleAsync(TimeSpan.FromSeconds(30)));
+        Assert.Equal(new[] { reader.UserId }, changed);
     }
 
     /// <summary>

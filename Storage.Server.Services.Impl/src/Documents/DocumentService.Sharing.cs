@@ -100,9 +100,9 @@ public sealed partial class DocumentService : IDocumentService, IDisposable
             _accessRightsService.AddRoles(ids, roleIds, request.EntityType, accessType, user.Id);
         }
 
-        // Access changes are published for a grant only when the type does not include Sharing.
-        // Revokes always publish.
-        if (!accessType.HasRights(AccessType.ShareManage))
+        // Access changes are published for a grant unless it is Full, which leaves every grantee
+        // able to write. Revokes always publish.
+        if (!accessType.HasRights(AccessType.Full))
         {
             PublishDocumentAccessChanges(
                 request.EntityType,
