@@ -43,8 +43,8 @@ namespace Storage.Server.Contracts.Projects
         /// <summary>
         /// The values are built by shifts, so Archive = 2, ArchiveParent = 4, DeleteParent = 8 and
         /// Delete = 16. The combined states are DeleteFromArchive = 18 and DeleteParentArchive =
-        /// 12, which is the sum of the two parent markers.
+        /// 20, which is Delete plus the archive parent marker, as the archive operation type has it.
         /// </summary>
-        DeleteParentArchive = DeleteParent + ArchiveParent
+        DeleteParentArchive = Delete + ArchiveParent
     }
 }
