@@ -86,6 +86,23 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal(guest.Name, (string)participant["name"]);
     }
 
+    /// <summary>Job 4: a guest who replied to a daily series from its 2nd day, then from its 3rd, is shown on the 5th with the later reply.</summary>
+    [Fact]
+    public async Task SeriesShowsTheGuestsLatestReplyBeforeTheShownDay()
+    {
+        var organizer = new SignedInClient(_factory);
+        var guest = new SignedInClient(_factory);
+        var contactId = (long)Parse(await guest.SendAsync(HttpMethod.Get, "/api/v1/User"))["contactId"];
+        var calendarId = (long)Parse(await organizer.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        connection.Execute(@"UPDATE public.""Contacts"" SET ""State"" = 1 WHERE ""Id"" = :contactId", new { contactId });
+        var id = (long)Parse(await organizer.SendAsync(HttpMethod.Post, "/api/v1/Events/Save", "{\"name\":\"Standup\",\"calendarId\":" + calendarId +
+            ",\"startDate\":\"2031-04-01T09:00:00Z\",\"endDate\":\"2031-04-01T09:30:00Z\",\"type\":1,\"recurring\":{\"interval\":1},\"participants\":[{\"contactId\":" + contactId + "}]}"))["id"];
+        connection.Execute(@"INSERT INTO public.""EventAttending"" (""EventId"", ""ContactId"", ""StartDate"", ""Type"") VALUES (:id, :contactId, '2031-04-02 09:00', 1), (:id, :contactId, '2031-04-03 09:00', 2)", new { id, contactId });
+        var read = Parse(await organizer.SendAsync(HttpMethod.Get, "/api/v1/Events?id=" + id + "&date=2031-04-05T09:00:00Z"));
+        Assert.Equal(2, (int)Assert.Single(read["participants"])["attendingType"]);
+    }
+
     /// <summary>
     /// Job 4: a guest's copy of an event that stands as a counter-proposal (status 9) shows a user without rights to the
     /// guest's calendar no name, while the guest reads it.

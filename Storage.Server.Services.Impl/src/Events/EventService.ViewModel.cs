@@ -322,7 +322,7 @@ public sealed partial class EventService : IEventService
                                     {
                                         // Keeps the later response already found. An equal start
                                         // date also keeps the earlier-found entry.
-                                        if (findAttending.StartDate!.Value <= attending.StartDate.Value)
+                                        if (findAttending.StartDate!.Value >= attending.StartDate.Value)
                                         {
                                             continue;
                                         }
