@@ -103,6 +103,19 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         Assert.Equal(2, (int)Assert.Single(read["participants"])["attendingType"]);
     }
 
+    /// <summary>Job 4: a daily series of ten, cancelled from its 5th day on (Events/AddException, status 2), keeps four days.</summary>
+    [Fact]
+    public async Task SeriesCancelledFromADayKeepsTheDaysBeforeIt()
+    {
+        var client = new SignedInClient(_factory);
+        var calendarId = (long)Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+        var id = (long)Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events/Save", "{\"name\":\"Course\",\"calendarId\":" + calendarId +
+            ",\"startDate\":\"2031-04-01T10:00:00Z\",\"endDate\":\"2031-04-01T11:00:00Z\",\"type\":1,\"recurring\":{\"interval\":1,\"count\":10}}"))["id"];
+        Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events/AddException", "{\"eventId\":" + id + ",\"startDate\":\"2031-04-05T10:00:00Z\",\"status\":2}"));
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        Assert.Equal(4, connection.ExecuteScalar<int>(@"SELECT r.""Count"" FROM public.""EventRecurring"" r JOIN public.""EventDetails"" e ON e.""RecurringId"" = r.""Id"" WHERE e.""Id"" = :id", new { id }));
+    }
+
     /// <summary>
     /// Job 4: a guest's copy of an event that stands as a counter-proposal (status 9) shows a user without rights to the
     /// guest's calendar no name, while the guest reads it.

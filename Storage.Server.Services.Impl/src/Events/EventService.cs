@@ -275,11 +275,10 @@ namespace Storage.Server.Services.Impl.Events {
                                 if (originalEvent.TimeZoneId != null)
                                     eventTimeZone = _calendarService.GetTimeZonesById(originalEvent.TimeZoneId.Value);
 
-                                // Counts occurrences before the day after the cancelled date.
-                                // Example: a daily series from the 1st, cut on the 5th, counts up
-                                // to the 6th.
+                                // Counts occurrences before the cancelled date. Example: a daily
+                                // series from the 1st, cut on the 5th, keeps the 1st to the 4th.
                                 recurring.Count = RecurrenceIterator.Count(originalEvent, eventTimeZone,
-                                    recurring.StartDate.Value, dateToDelete.Value.AddDays(1));
+                                    recurring.StartDate.Value, dateToDelete.Value);
                             }
                             else {
                                 // The series ends the day before the cancelled date. Example: a
@@ -308,7 +307,7 @@ namespace Storage.Server.Services.Impl.Events {
                             // Participants are told about the shortened series using the snapshot
                             // taken before the change.
                             _calendarEventNotificationDispatcher.SendUpdate(originalEvent, oldEvent,
-                                originalEvent.Participants, user, modificationSession.DbContext);
+                                originalEvent.Participants ?? [], user, modificationSession.DbContext);
                         }
 
                         break;
