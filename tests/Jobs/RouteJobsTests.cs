@@ -436,4 +436,19 @@ public class RouteJobsTests : IClassFixture<HostFactory>
         var view = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/GenericView?type=3&id=" + folderId)));
         Assert.Equal("size", (string)view["value"]["sort"]);
     }
+
+    /// <summary>Job 8: sprint views asked with no sprint id and none saved give the stored default, under the placeholder id -1.</summary>
+    [Fact]
+    public async Task SprintViewsWithoutAnIdGiveTheStoredDefault()
+    {
+        var client = new SignedInClient(_factory);
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(@"INSERT INTO public.""MessageSettings"" (""Key"", ""Value"", ""Lang"") SELECT 'GenericView.Sprint.Default', '{""title"":{""order"":0}}', ''
+                WHERE NOT EXISTS (SELECT 1 FROM public.""MessageSettings"" WHERE ""Key"" = 'GenericView.Sprint.Default')");
+        }
+        var view = Assert.Single(Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/GenericView?type=41")));
+        Assert.Equal(-1L, (long)view["entityId"]);
+        Assert.NotNull(view["value"]["title"]);
+    }
 }

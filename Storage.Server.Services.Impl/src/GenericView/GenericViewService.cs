@@ -198,10 +198,10 @@ public sealed class GenericViewService : IGenericViewService
         EntityTypes entityType)
     {
         var values = JsonConvert.DeserializeObject<Dictionary<string, GenericFieldView>>(json) ?? new Dictionary<string, GenericFieldView>();
-        if (entityType == EntityTypes.Sprint && entityId.HasValue)
+        if (entityType == EntityTypes.Sprint && entityId is > -1L)
         {
             // A sprint view takes its settings from the sprint's root project, or from its own
-            // project when it has no root.
+            // project when it has no root; the -1 placeholder id has no sprint to look up.
             var sprint = _projectSprintRepository.GetById(entityId.Value);
             //если Sprint - это подпроет, то нужно получить id корня проекта
             entityId = sprint.RootProjectId ?? sprint.ProjectId;
