@@ -4,6 +4,8 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using HtmlToOpenXml;
 using Storage.Server.Common;
+using Storage.Server.Common.Consts;
+using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
 using Storage.Server.Contracts.Entities;
@@ -219,8 +221,10 @@ public sealed class ProjectExportService : IProjectExportService
         var currentUser = _userService.Get(message.Request.User.Id);
         var timezone = _userSettingsService.GetTimeZone(currentUser);
 
-        // A null task here is not checked before MapProjectTaskModel and the Key access below.
+        // A task not found (or not reachable by the user) is reported as not found.
         var projectTask = GetProjectTask(message.Request);
+        if (projectTask == null)
+            throw new ApiException(ApiStatusCode.NotFound, "Task not found");
         result.ProjectTask = projectTask;
         var docxFileType = "docx";
 
