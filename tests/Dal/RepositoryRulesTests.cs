@@ -1,8 +1,10 @@
 using Dapper;
+using Storage.Dal.Postgre.Impl.Chats;
 using Storage.Dal.Postgre.Impl.Contacts;
 using Storage.Dal.Postgre.Impl.Emails;
 using Storage.Dal.Postgre.Impl.Events;
 using Storage.Dal.Postgre.Impl.Projects;
+using Storage.Server.Contracts.Chat.Entities;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Events;
 using Storage.Server.Contracts.Projects;
@@ -153,5 +155,14 @@ public class RepositoryRulesTests
         Assert.Equal((int)ProjectState.Active, StateOf("Projects", projectId));
         Assert.Equal((int)ProjectState.Active, StateOf("ProjectTasks", markedTaskId));
         Assert.Equal((int)ProjectState.Deleted, StateOf("ProjectTasks", otherTaskId));
+    }
+
+    [Fact]
+    public void ChatMessageSaveStoresTheMessageWithItsTextAndAnswersItsId()
+    {
+        var text = "p005-" + Guid.NewGuid();
+        var saved = new ChatMessageRepository(Database.Provider).Save(new ChatMessage { FromId = 1, RoomId = 7, Text = text, Date = DateTime.UtcNow });
+        using var connection = Connection();
+        Assert.Equal(text, connection.ExecuteScalar<string>(@"SELECT ""Text"" FROM public.""ChatMessageContents"" WHERE ""ChatMessageId"" = :id", new { id = saved.Id }));
     }
 }

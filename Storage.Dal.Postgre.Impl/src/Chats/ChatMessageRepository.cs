@@ -21,7 +21,7 @@ namespace Storage.Dal.Postgre.Impl.Chats
             using IDbConnection dbConnection = this.GetConnection();
             // The message row and its text row are written in one statement, and the same instance
             // is returned with Id assigned.
-            message.Id = dbConnection.ExecuteScalar<long>(sql: @"DO $$ DECLARE id bigint;  BEGIN INSERT INTO public.""ChatMessages"" (""FromId"",  ""RoomId"",   ""Status"",   ""Date"",  ""IsEncrypt"",  ""Type"",""ExternalId"")  VALUES(:FromId,    :RoomId,     :Status,   :Date,   :IsEncrypt,   :Type,:ExternalId)  RETURNING ""Id"" INTO id;  INSERT INTO public.""ChatMessageContents"" (""ChatMessageId"", ""Text"") VALUES(:id, :text); select id; END $$;", param: new { FromId=message.FromId, Type=message.Type, text=message.Text, Status = message.Status, RoomId=message.RoomId, Date = message.Date, IsEncrypt = message.IsEncrypt, ExternalId = message.ExternalId });
+            message.Id = dbConnection.ExecuteScalar<long>(sql: @"WITH m AS (INSERT INTO public.""ChatMessages"" (""FromId"",  ""RoomId"",   ""Status"",   ""Date"",  ""IsEncrypt"",  ""Type"",""ExternalId"")  VALUES(:FromId,    :RoomId,     :Status,   :Date,   :IsEncrypt,   :Type,:ExternalId)  RETURNING ""Id""), c AS (INSERT INTO public.""ChatMessageContents"" (""ChatMessageId"", ""Text"") SELECT ""Id"", :text FROM m) SELECT ""Id"" FROM m;", param: new { FromId=message.FromId, Type=message.Type, text=message.Text, Status = message.Status, RoomId=message.RoomId, Date = message.Date, IsEncrypt = message.IsEncrypt, ExternalId = message.ExternalId });
             return message;
         }
 
