@@ -1,4 +1,5 @@
 using Dapper;
+using Storage.Dal.Postgre.Impl.Addresses;
 using Storage.Dal.Postgre.Impl.Chats;
 using Storage.Dal.Postgre.Impl.Contacts;
 using Storage.Dal.Postgre.Impl.Emails;
@@ -8,6 +9,7 @@ using Storage.Server.Contracts.Chat.Entities;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Events;
 using Storage.Server.Contracts.Projects;
+using Storage.Server.Dal.Addresses.Entities;
 using Xunit;
 
 namespace Storage.Server.Tests.Dal;
@@ -164,5 +166,20 @@ public class RepositoryRulesTests
         var saved = new ChatMessageRepository(Database.Provider).Save(new ChatMessage { FromId = 1, RoomId = 7, Text = text, Date = DateTime.UtcNow });
         using var connection = Connection();
         Assert.Equal(text, connection.ExecuteScalar<string>(@"SELECT ""Text"" FROM public.""ChatMessageContents"" WHERE ""ChatMessageId"" = :id", new { id = saved.Id }));
+    }
+
+    [Fact]
+    public void AddressSearchKeepsTheElementsNamedByATerm()
+    {
+        var parentId = Random.Shared.NextInt64(1_000_000_000, 1_000_000_000_000_000);
+        using (var connection = Connection())
+        {
+            connection.Execute(@"INSERT INTO public.""AddressTypes"" (""Id"", ""ShortName"") VALUES (-5, 'st') ON CONFLICT DO NOTHING;
+                INSERT INTO public.""Address"" (""ObjectId"", ""Name"", ""TypeId"") VALUES (:parentId + 1, 'Lenina', -5), (:parentId + 2, 'Mira', -5);
+                INSERT INTO public.""Relations"" (""ParentId"", ""ObjectId"") VALUES (:parentId, :parentId + 1), (:parentId, :parentId + 2);", new { parentId });
+        }
+
+        var found = new AddressRepository(Database.Provider).Search(["lenin"], [parentId], AddressObjType.Address);
+        Assert.Equal(parentId + 1, Assert.Single(found).ObjectId);
     }
 }

@@ -121,9 +121,15 @@ public sealed class AddressRepository
 			sql += """ WHERE r."ParentId" = ANY(:ParentIds)""";
 		}
 
+		// Search terms keep the elements whose own name holds any of them, case aside; with none,
+		// no name filter is added.
+		if (search.FastAny())
+		{
+			sql += (parentIds.FastAny() ? " AND" : " WHERE") + """ a."Name" ILIKE ANY(:Search)""";
+		}
+
 		using var connection = GetConnection();
 
-		// The search terms are never used in the query.
-		return connection.Query<AddressElement>(sql, new { ParentIds = parentIds?.ToArray() });
+		return connection.Query<AddressElement>(sql, new { ParentIds = parentIds?.ToArray(), Search = search?.Select(x => "%" + x + "%").ToArray() });
 	}
 }

@@ -150,9 +150,15 @@ namespace Storage.Server.Dal.Impl.Addresses
 				// "IN(5,7)".
 				objQuery += $" WHERE r.ParentId IN({string.Join(",", parentIds)})";
 			}
+			// Search terms keep the objects whose own name holds any of them; with none, no name
+			// filter is added. The terms go in as one JSON parameter.
+			if (search.FastAny())
+			{
+				objQuery += (parentIds.FastAny() ? " AND" : " WHERE") + " EXISTS (SELECT 1 FROM OPENJSON(@search) s WHERE a.Name LIKE '%' + s.[value] + '%')";
+			}
 			using IDbConnection cnn = GetConnection();
 
-			return cnn.Query<AddressElement>(objQuery).ToList();
+			return cnn.Query<AddressElement>(objQuery, new { search = System.Text.Json.JsonSerializer.Serialize(search) }).ToList();
 		}
 	}
 }
