@@ -1,7 +1,10 @@
 using System.Net.Http.Headers;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Dal;
+using Storage.Server.Services.CustomViews;
+using Storage.Server.Services.Users;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
@@ -123,6 +126,27 @@ public class OrganisationNamesJobsTests : IClassFixture<HostFactory>
         Assert.True((bool)Assert.Single(listed)["isPrivate"]);
         var other = Parse(await new SignedInClient(_factory).SendAsync(HttpMethod.Post, "/api/v1/CustomViews/ShortItems?type=3&entityIds=" + folderId));
         Assert.DoesNotContain(other, x => (long)x["id"] == (long)view["id"]);
+    }
+
+    /// <summary>Job 11: removing all views of a folder asks for the right to delete it: a reader is refused, the owner is not.</summary>
+    [Fact]
+    public async Task OnlyAUserWhoMayDeleteTheFolderRemovesAllItsViews()
+    {
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var folderId = await FolderAsync(owner, "Plans");
+        using var http = _factory.CreateClient();
+        var (_, readerId) = await AddUserAsync(http, owner.Name, customerId, OwnerPassword);
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share", Json(new { ids = new[] { folderId }, roleIds = new[] { RoleId(customerId, 1) }, type = 8, entityType = 3 })));
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share", Json(new { ids = new[] { folderId }, userIds = new[] { readerId }, type = 0, entityType = 3 })));
+        var view = (long)Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/CustomViews",
+            Json(new { name = "Mine", entityType = 3, entityId = folderId, isPrivate = true, order = 1, value = new { columns = new[] { "name" } } })))["id"];
+        var (views, users) = (_factory.Services.GetRequiredService<ICustomViewService>(), _factory.Services.GetRequiredService<IUserService>());
+        async Task<bool> Listed() => Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/CustomViews/ShortItems?type=3&entityIds=" + folderId)).Any(x => (long)x["id"] == view);
+
+        Assert.Throws<Storage.Server.Common.Exceptions.ApiException>(() => views.RemoveByEntity(folderId, Storage.Server.Contracts.EntityTypes.Directory, users.Get(readerId)));
+        Assert.True(await Listed());
+        views.RemoveByEntity(folderId, Storage.Server.Contracts.EntityTypes.Directory, users.Get(owner.UserId));
+        Assert.False(await Listed());
     }
 
     /// <summary>Job 11: a document sent in an events subscription is kept and listed with its name (it was refused).</summary>

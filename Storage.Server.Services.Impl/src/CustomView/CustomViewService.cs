@@ -358,7 +358,8 @@ namespace Storage.Server.Services.Impl.CustomView
 				throw new ApiException(ApiStatusCode.NotAcceptable, "EntityType or EntityId is incorrect");
 			}
 
-			if (!HasRights(entityId, type, user)) {
+			// Every user's views of the entity go, so the right to delete the entity is asked.
+			if (!HasRights(entityId, type, user, AccessType.Delete)) {
 				throw new ApiException(ApiStatusCode.NotAcceptable, $"User does not have access to {type} {entityId} ");
 			}
 
@@ -368,7 +369,7 @@ namespace Storage.Server.Services.Impl.CustomView
 		private bool HasRights(long entityId, EntityTypes entityType, User user, AccessType accessType = AccessType.Read)
 		{
 			if (entityType == EntityTypes.Project || entityType == EntityTypes.Sprint) {
-				return _projectAccessRightService.HasRightToEntity(entityId, entityType, user, AccessType.Read);
+				return _projectAccessRightService.HasRightToEntity(entityId, entityType, user, accessType);
 			}
 
 			var rights = _accessRightsService.GetRights(new List<long>() { entityId }, user, entityType, accessType);
