@@ -112,4 +112,22 @@ public class ProhibitingPolicyTests
             service.DeletePolicy(created.Id);
         }
     }
+
+    [Fact]
+    public void UpdateWithAMissingCategoryMemberLeavesThePolicyAsItWas()
+    {
+        using var service = CreateService();
+        var name = "policy-" + Guid.NewGuid().ToString("N");
+        var created = service.AddPolicy(new ProhibitingPolicy { Name = name, CustomerId = Random.Shared.NextInt64(1_000_000, 9_000_000) });
+        try
+        {
+            var member = new ProhibitingPolicyMember { PolicyId = created.Id, EntityId = long.MaxValue, EntityType = EntityTypes.Category };
+            Assert.Throws<ApiException>(() => service.UpdatePolicy(new ProhibitingPolicy { Id = created.Id, Name = name + "-new" }, [member]));
+            Assert.Equal(name, new ProhibitingPoliciesRepository(Database.Provider).GetPolicyById(created.Id).Name);
+        }
+        finally
+        {
+            service.DeletePolicy(created.Id);
+        }
+    }
 }

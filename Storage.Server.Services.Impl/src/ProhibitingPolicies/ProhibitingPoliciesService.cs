@@ -189,22 +189,29 @@ namespace Storage.Server.Services.Impl.ProhibitingPolicies
         }
 
         /// <summary>
-        /// This runs the policy update first and then replaces the members for each type. Only the
-        /// entity types that appear in members are replaced, so an update that lists only users
-        /// leaves groups and categories as they are.
+        /// This validates the members, runs the policy update and then replaces the members for
+        /// each type. Only the entity types that appear in members are replaced, so an update that
+        /// lists only users leaves groups and categories as they are.
         /// </summary>
         public ProhibitingPolicy UpdatePolicy(ProhibitingPolicy policy, ICollection<ProhibitingPolicyMember> members)
         {
+            // The members are validated before the policy is written, so a bad member leaves the
+            // stored policy as it was. Category ownership is checked against the customer the
+            // policy has after the update (the request's, else the stored one).
+            if (members != null && members.Any())
+            {
+                ValidateMembers(members);
+                ValidateCategoryMembers(members, policy?.CustomerId is null or 0
+                    ? _prohibitingPoliciesRepository.GetPolicyById(policy?.Id ?? 0)?.CustomerId ?? 0
+                    : policy.CustomerId);
+            }
+
             var upsertResult = UpdatePolicy(policy);
 
             // A null or empty members collection leaves all members untouched. It is not read as
             // "remove every member".
             if (members != null && members.Any())
             {
-                ValidateMembers(members);
-                // Category ownership is checked against the customer the policy has after the
-                // update, not the one it had before.
-                ValidateCategoryMembers(members, upsertResult.CustomerId);
                 UpdateMembersByType(policy.Id, members, EntityTypes.Role);
                 UpdateMembersByType(policy.Id, members, EntityTypes.User);
                 UpdateMembersByType(policy.Id, members, EntityTypes.Category);
