@@ -60,10 +60,10 @@ namespace Storage.Server.Controllers.Controllers
             var domain = _messageSettingsService.GetDefault(TokenResponseExtension.KeyDomain,
                 TokenResponseExtension.DefaultDomain);
             
-            AddDeviceUid(domain);
+            var deviceUid = AddDeviceUid(domain);
             
             var referer = Request.Headers["Referer"];
-            var url = _service.GetRequestUrl(referer);
+            var url = _service.GetRequestUrl(referer, deviceUid);
 
             if (!string.IsNullOrEmpty(type))
             {
@@ -184,7 +184,7 @@ namespace Storage.Server.Controllers.Controllers
             string mySchoolToken = Request.Cookies[TokenResponseExtension.MySchoolToken];
 
             var authResult = _service.GetAuthResult(code, deviceUid, mySchoolToken,
-                session_state ?? state, apiContext);
+                state, apiContext);
 
             if (!string.IsNullOrEmpty(authResult.Error))
             {

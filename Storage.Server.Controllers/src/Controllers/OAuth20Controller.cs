@@ -48,9 +48,9 @@ public class OAuth20Controller : BaseControllerV2
         var domain = _messageSettingsService.GetDefault(TokenResponseExtension.KeyDomain,
             TokenResponseExtension.DefaultDomain);
         
-        AddDeviceUid(domain);
+        var deviceUid = AddDeviceUid(domain);
         Request.Headers.TryGetValue("Referer", out var referer);
-        var redirectUri = _service.GetRequestUrl(referer!);
+        var redirectUri = _service.GetRequestUrl(referer!, deviceUid);
         
         if (!string.IsNullOrEmpty(type))
             Response.AddCookie(TokenResponseExtension.AuthServiceType, type, DateTime.UtcNow.AddMinutes(5), 
@@ -145,7 +145,7 @@ public class OAuth20Controller : BaseControllerV2
         }
 
         var mySchoolToken = Request.Cookies[TokenResponseExtension.MySchoolToken];
-        var authResult = _service.GetAuthResult(code, deviceUid, mySchoolToken, session_state ?? state, apiContext);
+        var authResult = _service.GetAuthResult(code, deviceUid, mySchoolToken, state, apiContext);
 
         if (!string.IsNullOrEmpty(authResult.Error))
         {

@@ -56,7 +56,7 @@ public abstract class ExternalSignInStandIn : IAuth20Service
     /// <summary>
     /// There is no outside authorize page to send the browser to.
     /// </summary>
-    public string GetRequestUrl(string referer = null)
+    public string GetRequestUrl(string referer = null, string deviceUid = null)
     {
         throw Refuse("authorize address");
     }

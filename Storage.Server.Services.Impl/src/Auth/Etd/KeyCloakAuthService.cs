@@ -320,16 +320,19 @@ namespace Storage.Server.Services.Impl.Auth.Etd
         }
 
 
-        public string GetRequestUrl(string referer = null)
+        public string GetRequestUrl(string referer = null, string deviceUid = null)
         {
             var redirectSite = _messageSettingsService.GetDefault(MessageKeys.SiteUrl, MessageKeys.SiteUrlDefault);
             var redirectUrl = GetRedirectUrl(redirectSite);
             var etdSettings = GetSettings();
             var clientId = System.Web.HttpUtility.UrlEncode(etdSettings.ClientId);
             var scope = "openid";
+            // A random state, kept for the device (browser) that asked, which GetAuthResult checks.
+            var state = Guid.NewGuid().ToString("N");
+            _cache.SetValue(state, deviceUid);
             var oauthUrl =
                 $"{etdSettings.KeyCloakUrl}/realms/{etdSettings.Realm}/protocol/{etdSettings.Protocol}/auth?response_type=code&client_id={clientId}&scope={scope}&redirect_uri={System.Web.HttpUtility.UrlEncode(redirectUrl)}" +
-                $"";
+                $"&state={state}";
             return oauthUrl;
         }
 
@@ -353,9 +356,13 @@ namespace Storage.Server.Services.Impl.Auth.Etd
             {
                 OAuthAccessToken accessTokenInfo = null;
                 // The authorization code is only exchanged when the caller did not already supply
-                // an access token.
+                // an access token, and only for the device whose request GetRequestUrl gave this state.
                 if (string.IsNullOrEmpty(accessToken))
                 {
+                    if (string.IsNullOrEmpty(deviceUid) || _cache[state] != deviceUid)
+                    {
+                        throw new ApiException(ApiStatusCode.Unauthorized, "Invalid state");
+                    }
                     accessTokenInfo = GetAccessToken(code, state);
                     accessToken = accessTokenInfo.AccessToken;
                 }

@@ -47,7 +47,7 @@ public sealed class Saml2Service : IAuth20Service
     /// <summary>
     /// The referer is ignored; the login path is relative to the current host.
     /// </summary>
-    public string GetRequestUrl(string referer = null)
+    public string GetRequestUrl(string referer = null, string deviceUid = null)
     {
         return $"/saml2/Auth/login";
     }

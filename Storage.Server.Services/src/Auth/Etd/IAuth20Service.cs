@@ -19,9 +19,10 @@ namespace Storage.Server.Services.Auth.Etd
         OAuthUserInfo GetUserInfo(string oauthToken);
 
         /// <summary>
-        /// referer is optional and defaults to null.
+        /// referer is optional and defaults to null. deviceUid is the id of the browser (device)
+        /// that the sign-in state is kept for; GetAuthResult gets the same id with that state.
         /// </summary>
-        string GetRequestUrl(string referer = null);
+        string GetRequestUrl(string referer = null, string deviceUid = null);
 
         OAuthAuthResponse GetAuthResult(string code, string deviceUid, string accessToken, string state, ApiContext context);
 
