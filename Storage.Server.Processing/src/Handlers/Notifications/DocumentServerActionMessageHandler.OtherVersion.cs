@@ -6,6 +6,7 @@ using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Common.Exceptions;
 using Storage.Server.Common.Helpers;
+using Storage.Server.Contracts;
 using Storage.Server.Dal.Emails.Filters;
 using Storage.Server.Dal.Files;
 using Storage.Server.Services.Documents;
@@ -69,7 +70,10 @@ public sealed class DocumentServerActionMessageHandler : IMessageHandler<Documen
         // Serialized once and stored unchanged in every task created below.
         var jsonObj = JsonConvert.SerializeObject(message);
 
-        var users = _userRepository.GetByIds(message.UserIds);
+        // Users without read rights to this document get neither an email nor a task.
+        var users = _userRepository.GetByIds(message.UserIds)
+            .Where(x => _documentService.HasRightsToDocuments(x, AccessType.Read, docIds).Contains(doc.Id))
+            .ToList();
         // One sender, chosen by the requesting user's customer, is used for every recipient.
         var defaultEmailSender = _emailNotifyService.GetSendUser(message.User.CustomerId);
         
