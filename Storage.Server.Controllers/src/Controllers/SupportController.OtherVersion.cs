@@ -140,7 +140,10 @@ namespace Storage.Server.Controllers.Controllers
             }
 
             var file = request.File;
-            var accessModifier = request.FileAccessModifier ?? Dal.Files.Entities.FileAccessModifier.Public;
+            // An anonymous upload is always public; a signed-in user may keep his private, any other choice is public.
+            var accessModifier = CurrentUser == null || request.FileAccessModifier != Dal.Files.Entities.FileAccessModifier.Private
+                ? Dal.Files.Entities.FileAccessModifier.Public
+                : Dal.Files.Entities.FileAccessModifier.Private;
 
             var actor = CurrentUser ?? new Contracts.Models.User { Id = -1 };
             if (file == null)
