@@ -267,18 +267,22 @@ public sealed class MaskedResponseFieldsFilter : IAsyncResultFilter
     /// </summary>
     private static void TrySetMaskedValue(object owner, PropertyInfo property)
     {
-        // A read-only property keeps its value and is returned unmasked.
-        if (!property.CanWrite)
+        // A get-only auto-property is masked through its backing field. A computed property has
+        // none, so it keeps its value and is returned unmasked.
+        var backingField = property.CanWrite ? null
+            : property.DeclaringType?.GetField($"<{property.Name}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
+        if (!property.CanWrite && backingField == null)
         {
             return;
         }
+        Action<object?> setValue = backingField == null ? masked => property.SetValue(owner, masked) : masked => backingField.SetValue(owner, masked);
 
         var propertyType = property.PropertyType;
         // A collection is replaced by an empty instance rather than null, so clients still receive
         // the same shape, for example [] instead of null.
         if (TryCreateEmptyCollection(propertyType, out var emptyCollection))
         {
-            property.SetValue(owner, emptyCollection);
+            setValue(emptyCollection);
             return;
         }
 
@@ -288,7 +292,7 @@ public sealed class MaskedResponseFieldsFilter : IAsyncResultFilter
             return;
         }
 
-        property.SetValue(owner, null);
+        setValue(null);
     }
 
     /// <summary>
