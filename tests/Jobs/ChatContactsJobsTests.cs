@@ -13,7 +13,8 @@ namespace Storage.Server.Tests.Jobs;
 
 /// <summary>
 /// Chat contacts: the contact import of ChatUserContactsController (ImportContactMessage → ImportContactMessageHandler →
-/// TryFindUserRecommendationMessage → TryFindUserRecommendationMessageHandler) and the routes of ChatContactsController.
+/// TryFindUserRecommendationMessage → TryFindUserRecommendationMessageHandler), the routes of ChatContactsController and
+/// the role change of the v2 ChatController.
 /// </summary>
 public class ChatContactsJobsTests : IClassFixture<HostFactory>
 {
@@ -177,6 +178,30 @@ public class ChatContactsJobsTests : IClassFixture<HostFactory>
             $"/api/v2/ChatContacts/InviteContacts?ids={ContactId(b)}&ids={ContactId(c)}&groupUid={group}"));
         Assert.Equal(1L, await Invites(ContactId(c)));
         Assert.Equal(1L, await Invites(ContactId(b)));
+    }
+
+    /// <summary>
+    /// UpdateRole of the v2 ChatController changes roles for an admin of the room only: the owner makes b an admin,
+    /// and c, a plain member, is refused when he takes it back.
+    /// </summary>
+    [Fact]
+    public async Task ChatRolesAreChangedByARoomAdminOnly()
+    {
+        var (a, b, c) = (User(), User(), User());
+        var group = "group-" + Guid.NewGuid().ToString("N");
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(@"INSERT INTO public.""Chats"" (""GroupUid"", ""OwnerId"") VALUES (:group, :id)", new { group, id = a.UserId });
+            foreach (var u in new[] { a, b, c })
+                connection.Execute(@"INSERT INTO public.""ChatMembers"" (""GroupUid"", ""Jid"", ""UserId"", ""IsAdmin"") VALUES (:group, :jid, :id, :admin)",
+                    new { group, jid = u.Name, id = u.UserId, admin = u == a });
+        }
+        string Role(string isAdmin) => $"[{{\"groupUid\":\"{group}\",\"membersJid\":\"{b.Name}\",\"isAdmin\":{isAdmin}}}]";
+
+        Assert.Equal(200, (await a.SendAsync(HttpMethod.Post, "/api/v2/Chat/UpdateRole", Role("true"))).Item1);
+        Assert.NotEqual(200, (await c.SendAsync(HttpMethod.Post, "/api/v2/Chat/UpdateRole", Role("false"))).Item1);
+        Assert.True(Scalar<bool>(@"SELECT ""IsAdmin"" FROM public.""ChatMembers"" WHERE ""GroupUid"" = :group AND ""UserId"" = :id",
+            new { group, id = b.UserId }));
     }
 
     /// <summary>InviteContacts answers false when no invitation (no body, or no ids) is given.</summary>

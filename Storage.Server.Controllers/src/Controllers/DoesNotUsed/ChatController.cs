@@ -446,6 +446,12 @@ namespace Storage.Server.Controllers.Controllers.DoesNotUsed
                 return BadRequest();
             }
 
+            // Only an admin of each room named may change its members' roles.
+            if (request.Any(x => !string.IsNullOrEmpty(x?.GroupUid) && !_chatMemberRepository.IsAdmin(x.GroupUid, CurrentUser.Id)))
+            {
+                throw new AccessDeniedException("Forbidden");
+            }
+
             _chatMemberManager.UpdateRole(request.ToList());
 
             return Ok();
