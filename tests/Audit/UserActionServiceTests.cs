@@ -81,4 +81,25 @@ public class UserActionServiceTests
             new FilterCondition { Type = FilterType.KindUserAction, NumValues = new[] { kindId } }), admin, CancellationToken.None);
         Assert.Equal(0, otherUser.TotalCount);
     }
+
+    [Fact]
+    public async Task RootFolderTitleIsShownInTheViewersCulture()
+    {
+        var userId = 900_000_000L + Random.Shared.Next(1, 99_999_999);
+        var service = CreateService();
+        await service.StartAsync(CancellationToken.None);
+        await service.SaveAsync(new List<UserActionData>
+        {
+            new() { UserId = userId, UserName = "auditor", Type = UserActionType.EditDirectory, EntityType = EntityTypes.Directory,
+                Date = DateTime.UtcNow, Obj = new DirectoryUserActionJson { Name = "Корзина" } }
+        });
+        await service.StopAsync(CancellationToken.None);
+        service.Dispose();
+
+        var admin = new User { Id = 1, Culture = "en", Roles = new List<Role> { new() { Type = RoleType.SuperAdministrator } } };
+        var listed = await CreateService().ViewListAsync(Request(
+            new FilterCondition { Type = FilterType.Users, NumValues = new[] { userId } }), admin, CancellationToken.None);
+
+        Assert.Equal("Recycle bin", Assert.Single(Assert.Single(listed.Items).Titles).Title);
+    }
 }

@@ -38,7 +38,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
             case UserActionType.FileAdd:
             case UserActionType.FolderAdd:
                 return GetView<AddDocumentUserActionJson>(data, view,
-                    static (json, item) =>
+                    (json, item) =>
                     {
                         item.StorageId = json.StorageId;
                         item.Project = json.Project;
@@ -49,7 +49,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
                         AddToTitles(json.Path, UserActionUrlBuilder.BuildForPath(json.Path, json.UidFolderName),
                             item, json.UidFolderName == "00000000-0000-0000-0000-000000000004"
                                 ? EntityTypes.Directory
-                                : EntityTypes.Document);
+                                : EntityTypes.Document, culture);
                     }, culture);
 
             case UserActionType.ImpersonationLogin:
@@ -315,7 +315,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
             case UserActionType.FolderDownload:
                 return GetView<DirectoryUserActionJson>(data, view,
-                    static (json, item) =>
+                    (json, item) =>
                     {
                         item.DirectoryPath = json.DirectoryPath;
                         item.DownloadType = json.DownloadType;
@@ -327,7 +327,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
                         item.Project = json.Project;
                         // Folder downloads link to the directory view and are titled as
                         // directories, so well-known folder names get localized.
-                        AddToTitles(json.Name, UserActionUrlBuilder.BuildForDirectory(json.Uid, json.Project), item, EntityTypes.Directory);
+                        AddToTitles(json.Name, UserActionUrlBuilder.BuildForDirectory(json.Uid, json.Project), item, EntityTypes.Directory, culture);
                     }, culture);
 
             // Library events copy path, download type and library only. They add no title and no
@@ -394,13 +394,13 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 
             case UserActionType.FolderAddComment:
                 return GetView<DirectoryUserActionJson>(data, view,
-                    static (json, item) =>
+                    (json, item) =>
                     {
                         item.DirectoryPath = json.DirectoryPath;
                         item.DownloadType = json.DownloadType;
                         item.Uid = json.Uid;
                         item.Project = json.Project;
-                        AddToTitles(json.Name, UserActionUrlBuilder.BuildForDirectory(json.Uid, json.Project), item, EntityTypes.Directory);
+                        AddToTitles(json.Name, UserActionUrlBuilder.BuildForDirectory(json.Uid, json.Project), item, EntityTypes.Directory, culture);
                     }, culture);
 
             case UserActionType.DocumentDeferredConversion:
@@ -538,8 +538,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
         // Only directory titles are localized. Document names are shown exactly as recorded.
         if (type == Contracts.EntityTypes.Directory)
         {
-            // No caller in this method passes the culture, so the lookup here gets null.
-            // GetDirectoryNames then decides which table applies.
+            // The caller passes the interface culture, and GetDirectoryNames picks its table.
             name = LocalizeDirectoryName(name, culture);
         }
 

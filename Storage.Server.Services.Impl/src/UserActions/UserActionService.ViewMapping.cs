@@ -41,11 +41,8 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			//добавление документа/папки
 			case UserActionType.UploadDocument:
 			case UserActionType.UploadVersion:
-				// Culture is passed to GetView, but AddToTitles is called here without it, so
-				// directory names are localized with a null culture, which normalizes to the
-				// default.
 				return GetView<AddDocumentUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory); },
+					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory, culture); },
 					culture);
 
 			//загрузка с диска
@@ -83,7 +80,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			case UserActionType.DeleteDocument:
 			case UserActionType.DeleteDocuments:
 				return GetView<DeleteDocumentUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory, culture); }, culture);
 
 			//удаление события
 			case UserActionType.DeleteCalendar:
@@ -101,7 +98,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 					data, view,
 					(json, v) =>
 					{
-						AddToTitles((json.Type == Storage.Server.Dal.Favorites.FavoriteTypes.Directory ? json.Entity?.Name : null), null, v, EntityTypes.Directory);
+						AddToTitles((json.Type == Storage.Server.Dal.Favorites.FavoriteTypes.Directory ? json.Entity?.Name : null), null, v, EntityTypes.Directory, culture);
 						AddToTitles((json.Type != Storage.Server.Dal.Favorites.FavoriteTypes.Directory ? json.Entity?.Name : null), null, v, EntityTypes.Document);
 					}, culture);
 
@@ -115,7 +112,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<AddLinkUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles((json.Link?.EntityType == EntityTypes.Directory ? json.Name : null), null, v, EntityTypes.Directory);
+						AddToTitles((json.Link?.EntityType == EntityTypes.Directory ? json.Name : null), null, v, EntityTypes.Directory, culture);
 						AddToTitles((json.Link?.EntityType != EntityTypes.Directory ? json.Name : null), null, v, EntityTypes.Document);
 					}, culture);
 
@@ -123,7 +120,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				// Calendar links record only the folder, unlike document links, which also carry a
 				// document title.
 				return GetView<AddLinkUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory, culture); }, culture);
 
 			//скачивание	
 			case UserActionType.DownloadDocument:
@@ -143,7 +140,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<UploadDocumentUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory);
+						AddToTitles(json.DirectoryName, null, v, EntityTypes.Directory, culture);
 						AddToTitles(json.Document?.Name, null, v, EntityTypes.Document);
 					}, culture);
 
@@ -194,21 +191,21 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DeleteEventActionJson>(
 					data, view, (json, v) =>
 					{
-						AddToTitles(json.Event?.Details?.Name, null, v, EntityTypes.Directory);
+						AddToTitles(json.Event?.Details?.Name, null, v, EntityTypes.Directory, culture);
 					}, culture);
 
 			case UserActionType.GetDocuments:
 				return GetView<GetDocumentsUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.Directory?.Name, null, v, EntityTypes.Directory);
+						AddToTitles(json.Directory?.Name, null, v, EntityTypes.Directory, culture);
 					}, culture);
 
 			case UserActionType.RestoreDirectory:
 				return GetView<RestoreDirectoryUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.Directory?.Name, null, v, EntityTypes.Directory);
+						AddToTitles(json.Directory?.Name, null, v, EntityTypes.Directory, culture);
 					}, culture);
 
 			case UserActionType.Move:
@@ -216,7 +213,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<MoveDocumentUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.NewDirectory?.Name, null, v, EntityTypes.Directory);
+						AddToTitles(json.NewDirectory?.Name, null, v, EntityTypes.Directory, culture);
 						AddToTitles(json.Document?.Name, null, v, EntityTypes.Document);
 					}, culture);
 
@@ -224,7 +221,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DirectoryUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.Name, null, v, EntityTypes.Directory);
+						AddToTitles(json.Name, null, v, EntityTypes.Directory, culture);
 					}, culture);
 
 			case UserActionType.RemoveDirectory:
@@ -234,7 +231,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DirectoryUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.Name, null, v, EntityTypes.Directory);
+						AddToTitles(json.Name, null, v, EntityTypes.Directory, culture);
 					}, culture);
 
 			case UserActionType.DeleteForever:
@@ -250,7 +247,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 				return GetView<DirectoryUserActionJson>(data, view,
 					(json, v) =>
 					{
-						AddToTitles(json.Name, null, v, EntityTypes.Directory);
+						AddToTitles(json.Name, null, v, EntityTypes.Directory, culture);
 					}, culture);
 
 			case UserActionType.ShareDocumentFilesPublicLink:
@@ -281,7 +278,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			//календарь
 			case UserActionType.EditCalendar:
 				return GetView<DirectoryUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory, culture); }, culture);
 
 			case UserActionType.NewCalendarEvent:
 				return GetView<DocumentUserActionJson>(data, view,
@@ -290,7 +287,7 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			//календарь -> коллеги
 			case UserActionType.NewCalendar:
 				return GetView<DirectoryUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Name, null, v, EntityTypes.Directory, culture); }, culture);
 
 			case UserActionType.EditEvent:
 				return GetView<DocumentUserActionJson>(data, view,
@@ -303,11 +300,11 @@ public sealed partial class UserActionService : IUserActionService, IDisposable
 			//создание события календаря
 			case UserActionType.AddEvent:
 				return GetView<AddEventUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.Event?.Name, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Event?.Name, null, v, EntityTypes.Directory, culture); }, culture);
 
 			case UserActionType.DirectoryOpenUid:
 				return GetView<DirectoryOpenUidUserActionJson>(data, view,
-					(json, v) => { AddToTitles(json.Request?.Name, null, v, EntityTypes.Directory); }, culture);
+					(json, v) => { AddToTitles(json.Request?.Name, null, v, EntityTypes.Directory, culture); }, culture);
 
 			case UserActionType.ProjectFlexibleTableLink:
 			case UserActionType.EditProjectFlexibleTableLink:
