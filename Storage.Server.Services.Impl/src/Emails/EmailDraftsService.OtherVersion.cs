@@ -109,8 +109,8 @@ namespace Storage.Server.Services.Impl.Emails
         {
             lock (_draftsCache)
             {
-                // The existing entry and its Message object are updated in place. AddingTime is
-                // unchanged, so the entry becomes eligible for flushing.
+                // The existing entry and its Message object are updated in place. The new
+                // ModifyingTime restarts the timeout before the entry is flushed.
                 if (_draftsCache.TryGetValue(message.Id, out var c))
                 {
                     c.ModifyingTime = _clock.UtcNow.UtcDateTime;
