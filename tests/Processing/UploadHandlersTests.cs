@@ -1,7 +1,10 @@
 using System.Net.Http.Headers;
+using Dapper;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using Storage.Server.Contracts.Models;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Storage.Server.Tests.Jobs;
 using Xunit;
@@ -99,5 +102,34 @@ public class UploadHandlersTests : IClassFixture<HostFactory>
         });
         using var image = SKBitmap.Decode(Convert.FromBase64String(preview));
         Assert.Equal((140, 140), (image.Width, image.Height));
+    }
+
+    /// <summary>
+    /// A document with a preview, deleted for good (DocumentRepository.Delete), takes the preview's link with it and
+    /// leaves the other document of its folder; the link was looked up by the document's id taken as a file id.
+    /// </summary>
+    [Fact]
+    public async Task DocumentDeletedForGoodTakesItsPreviewLinkAndLeavesTheOtherDocument()
+    {
+        var client = new SignedInClient(_factory);
+        var folderId = client.CreateFolder().ToString();
+        var upload = await SendAsync(client, "/api/v1/Documents/Upload", Form("File", "picture.png", "image/png", Png(), ("DirectoryId", folderId)));
+        var id = (long)JArray.Parse(System.Text.Encoding.UTF8.GetString(upload.Body))[0]["id"];
+        Assert.NotNull(await EventuallyAsync(async () =>
+        {
+            var (_, body) = await client.SendAsync(HttpMethod.Post, "/api/v1/Documents/FilePreviews", "{\"documentIds\":[" + id + "]}");
+            return (string)JArray.Parse(body)[0]["base64"];
+        }));
+        var note = await SendAsync(client, "/api/v1/Documents/Upload", Form("File", "note.txt", "text/plain", "note"u8.ToArray(), ("DirectoryId", folderId)));
+        var kept = (long)JArray.Parse(System.Text.Encoding.UTF8.GetString(note.Body))[0]["id"];
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var fileId = connection.ExecuteScalar<long>(@"SELECT ""FileId"" FROM public.""Documents"" WHERE ""Id"" = :id", new { id });
+
+        await client.SendAsync(HttpMethod.Delete, "/api/v1/Documents?id=" + id);
+        await client.SendAsync(HttpMethod.Post, "/api/v1/Documents/Delete", "{\"ids\":[" + id + "],\"ignoreCache\":true}");
+
+        Assert.Equal(0L, connection.ExecuteScalar<long>(@"SELECT COUNT(*) FROM public.""FilePreviewLinks"" WHERE ""FileId"" = :fileId", new { fileId }));
+        var folder = SignedInClient.Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/DocumentDirectory/Get?id=" + folderId));
+        Assert.Equal(new[] { kept }, folder[0]["documents"].Select(x => (long)x["id"]).ToArray());
     }
 }

@@ -927,8 +927,8 @@ public sealed class DocumentRepository(IConnectionProvider connectionProvider)
 	}
 
 	/// <summary>
-	/// Removes version rows for the files, then the Documents rows whose Id equals a preview file
-	/// id listed in FilePreviewLinks, then the links themselves. Returns true when any statement
+	/// Removes version rows for the files, then the preview files listed for them in
+	/// FilePreviewLinks, then the links themselves. Returns true when any statement
 	/// affected a row; an empty list returns false.
 	/// </summary>
 	public bool DeleteVersions(List<long> fileIds)
@@ -940,7 +940,7 @@ public sealed class DocumentRepository(IConnectionProvider connectionProvider)
 
 		var joinIds = string.Join(",", fileIds);
 		var sql = @"DELETE FROM public.""DocumentVersions"" WHERE ""FileId"" IN (" + joinIds + "); "
-		          + "DELETE FROM public.\"Documents\" WHERE \"Id\" IN (SELECT \"PreviewFileId\" FROM public.\"FilePreviewLinks\" WHERE \"FileId\" IN (" + joinIds + ")); DELETE FROM public.\"FilePreviewLinks\" WHERE \"FileId\" IN (" + joinIds + "); ";
+		          + "DELETE FROM public.\"Files\" WHERE \"Id\" IN (SELECT \"PreviewFileId\" FROM public.\"FilePreviewLinks\" WHERE \"FileId\" IN (" + joinIds + ")); DELETE FROM public.\"FilePreviewLinks\" WHERE \"FileId\" IN (" + joinIds + "); ";
 
 		using (var connection = GetConnection())
 		{
@@ -949,16 +949,17 @@ public sealed class DocumentRepository(IConnectionProvider connectionProvider)
 	}
 
 	/// <summary>
-	/// Deletes the document and its versions, then runs the same preview cleanup with the document
-	/// id used as a FileId.
+	/// Runs the same preview cleanup for the files of the document and its versions, then deletes the
+	/// document and its versions.
 	/// </summary>
 	public bool Delete(long id)
 	{
 		using var connection = GetConnection();
-		var sql = @"DELETE FROM public.""Documents"" WHERE ""Id"" =:id; "
-		          + @"DELETE FROM public.""DocumentVersions"" WHERE ""DocumentId"" = :id; "
-		          + @"DELETE FROM public.""Documents"" WHERE ""Id"" IN (SELECT ""PreviewFileId"" FROM public.""FilePreviewLinks"" WHERE ""FileId"" = :id); "
-		          + @"DELETE FROM public.""FilePreviewLinks"" WHERE ""FileId"" = :id; ";
+		var files = @"(SELECT ""FileId"" FROM public.""Documents"" WHERE ""Id"" = :id UNION SELECT ""FileId"" FROM public.""DocumentVersions"" WHERE ""DocumentId"" = :id)";
+		var sql = @"DELETE FROM public.""Files"" WHERE ""Id"" IN (SELECT ""PreviewFileId"" FROM public.""FilePreviewLinks"" WHERE ""FileId"" IN " + files + "); "
+		          + @"DELETE FROM public.""FilePreviewLinks"" WHERE ""FileId"" IN " + files + "; "
+		          + @"DELETE FROM public.""Documents"" WHERE ""Id"" =:id; "
+		          + @"DELETE FROM public.""DocumentVersions"" WHERE ""DocumentId"" = :id; ";
 
 		return connection.Execute(sql, new { id }) > 0;
 	}

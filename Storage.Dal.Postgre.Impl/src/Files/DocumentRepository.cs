@@ -2096,11 +2096,15 @@ namespace Storage.Dal.Postgre.Impl.Files
 			{
 				// Runs as one batch; the result is the total affected rows over all statements, so
 				// true does not prove the document row itself existed.
-				const string sql = "DELETE FROM public.\"Documents\" WHERE \"Id\" =:id; " +
-				                   "DELETE FROM public.\"DocumentVersions\" WHERE \"DocumentId\" = :id; " +
-				                   "DELETE FROM public.\"Documents\" WHERE \"Id\" IN " +
-				                   "(SELECT \"PreviewFileId\" FROM public.\"FilePreviewLinks\" WHERE \"FileId\" = :id); " +
-				                   "DELETE FROM public.\"FilePreviewLinks\" WHERE \"FileId\" = :id; ";
+				// The preview files and links of the document's files go first, while its rows still
+				// name those files.
+				const string files = "(SELECT \"FileId\" FROM public.\"Documents\" WHERE \"Id\" = :id " +
+				                     "UNION SELECT \"FileId\" FROM public.\"DocumentVersions\" WHERE \"DocumentId\" = :id)";
+				const string sql = "DELETE FROM public.\"Files\" WHERE \"Id\" IN " +
+				                   "(SELECT \"PreviewFileId\" FROM public.\"FilePreviewLinks\" WHERE \"FileId\" IN " + files + "); " +
+				                   "DELETE FROM public.\"FilePreviewLinks\" WHERE \"FileId\" IN " + files + "; " +
+				                   "DELETE FROM public.\"Documents\" WHERE \"Id\" =:id; " +
+				                   "DELETE FROM public.\"DocumentVersions\" WHERE \"DocumentId\" = :id; ";
 				var result = connection.Execute(
 					sql,
 					new
