@@ -1,8 +1,11 @@
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Storage.Server.Controllers.Models.V2.Profile;
+using Storage.Server.Contracts.Entities.Geo;
 using Storage.Server.Dal;
+using Storage.Server.Dal.Geo;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
@@ -158,5 +161,24 @@ public class UncalledPartsJobsTests : IClassFixture<HostFactory>, IClassFixture<
         var tasks = Parse(await SendBasicAsync(client, HttpMethod.Post, "/api/v2/Profile/SafeDeleteUsers", owner,
             json: "{\"users\":[{\"userId\":" + ivoId + "}]}"))["taskIds"];
         Assert.Single(tasks);
+    }
+
+    /// <summary>
+    /// The geo names catalogue (GeoNamesRepository, which no route saves to): a country, a city and a place are saved, a
+    /// second save of the city by its name in other case answers the same id, and the place is found by name with both.
+    /// </summary>
+    [Fact]
+    public void PlaceSavedWithItsCountryAndCityIsFoundByName()
+    {
+        var geo = _factory.Services.GetRequiredService<IGeoNamesRepository>();
+        var tag = Guid.NewGuid().ToString("N");
+        var country = geo.Save(new Country { LocalName = "Country " + tag, Name = "Country " + tag });
+        var city = geo.Save(new City { LocalName = "City " + tag, Name = "City " + tag });
+        Assert.Equal(city.Id, geo.Save(new City { LocalName = "CITY " + tag, Name = "City " + tag }).Id);
+        geo.Save(new GeoName { Name = "Place " + tag, Country = country, City = city, Latitude = 1.5m, Longitude = 2.5m });
+
+        var found = geo.GetByName("place " + tag);
+        Assert.Equal((country.Id, city.Id, 1.5m), (found.Country.Id, found.City.Id, found.Latitude));
+        Assert.NotEqual(country.Id, 0);
     }
 }

@@ -96,9 +96,9 @@ namespace Storage.Dal.Postgre.Impl.Geo
             city.Id = context.ExecuteScalar<long>(
                 "INSERT INTO \"Cities\"(\"LocalName\",\"Name\",\"Json\",\"Hash\") " +
                 " (SELECT :LocalName, :Name,:Json,:Hash where not exists(select \"Id\" FROM \"Cities\" o " +
-                " where o.Hash=:Hash))" +
-                " SELECT ID FROM \"Cities\" o " +
-                " where o.Hash=:Hash",
+                " where o.\"Hash\"=:Hash));" +
+                " SELECT \"Id\" FROM \"Cities\" o " +
+                " where o.\"Hash\"=:Hash",
                 new
                 {
                     city.Name,
@@ -123,9 +123,9 @@ namespace Storage.Dal.Postgre.Impl.Geo
             country.Id = context.ExecuteScalar<long>(
                 "INSERT INTO \"Countries\"(\"LocalName\",\"Name\",\"Json\",\"Hash\") " +
                 " (SELECT :LocalName, :Name,:Json,:Hash where not exists(select \"Id\" FROM \"Countries\" o " +
-                " where o.Hash=:Hash))" +
-                " SELECT ID FROM \"Countries\" o " +
-                " where o.Hash=:Hash ",
+                " where o.\"Hash\"=:Hash));" +
+                " SELECT \"Id\" FROM \"Countries\" o " +
+                " where o.\"Hash\"=:Hash ",
                 new
                 {
                     country.Name,
@@ -155,9 +155,9 @@ namespace Storage.Dal.Postgre.Impl.Geo
             geo.Id = context.ExecuteScalar<long>(
                 "INSERT INTO \"GeoNames\"(\"Name\",\"Hash\",\"CountryId\",\"CityId\",\"Latitude\",\"Longitude\",\"Json\") " +
                 " (SELECT @Name,@Hash,@CountryId,@CityId,@Latitude,@Longitude,@Json where not exists(select \"Id\"" +
-                " FROM \"GeoNames\" o  where o.Hash=@Hash))" +
-                " SELECT ID FROM \"GeoNames\" o " +
-                " where o.Hash=@Hash ",
+                " FROM \"GeoNames\" o  where o.\"Hash\"=@Hash));" +
+                " SELECT \"Id\" FROM \"GeoNames\" o " +
+                " where o.\"Hash\"=@Hash ",
                 new
                 {
                     geo.Name,
