@@ -172,7 +172,7 @@ namespace Storage.Dal.Postgre.Impl.Profile
 
 			// Default is ascending with nulls first; only SortOrder 1 switches to descending with
 			// nulls last, and any other value keeps ascending.
-			string order = @"EVBERA NULLS FIRST";
+			string order = @" NULLS FIRST";
 			if (request.SortOrder.HasValue)
 			{
 				if (request.SortOrder.Value == 1)
