@@ -163,6 +163,34 @@ public class AuthJobsTests : IClassFixture<HostFactory>
         Assert.Equal(chosen, (string)added["response"]["value"]["login"]);
     }
 
+    /// <summary>
+    /// The owner signs in twice and then refreshes the older sign-in's token: GET /api/v2/UserInfo/Common answers the
+    /// later sign-in as his last visit (the token of the rotation, the newest row, carries the older sign-in's time).
+    /// </summary>
+    [Fact]
+    public async Task LastVisitIsTheLatestSignInAfterAnOlderOneIsRefreshed()
+    {
+        using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var (email, ownerId, _) = await RegisterCompanyAsync(client);
+        var (_, first) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Login", null, new { login = email, password = OwnerPassword });
+        var (_, second) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Login", null, new { login = email, password = OwnerPassword });
+        DateTime secondAt;
+        string device;
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            secondAt = connection.ExecuteScalar<DateTime>(@"SELECT ""Timestamp"" FROM public.""AccessTokens"" WHERE ""Token"" = :token", new { token = Token(second) });
+            device = connection.ExecuteScalar<string>(@"SELECT d.""DeviceUid"" FROM public.""AccessTokens"" t JOIN public.""Devices"" d ON d.""Id"" = t.""DeviceId"" WHERE t.""Token"" = :token",
+                new { token = Token(first) });
+        }
+
+        var (_, refreshed) = await SendAsync(client, HttpMethod.Post, "/api/v2/Auth/Refresh", null,
+            new { token = Token(first), refreshToken = (string)JToken.Parse(first)["response"]["value"]["tokens"]["refreshToken"], deviceId = device });
+        Assert.NotNull(JToken.Parse(refreshed)["response"]["value"]["tokens"]?["authToken"]);
+
+        var info = JToken.Parse((await SendAsync(client, HttpMethod.Get, "/api/v2/UserInfo/Common?userId=" + ownerId, Token(second))).Body);
+        Assert.Equal(secondAt, (DateTime)info["additionalInformation"]["lastVisit"]);
+    }
+
     /// <summary>The access token of a Login answer.</summary>
     private static string Token(string login) => (string)JToken.Parse(login)["response"]["value"]["tokens"]["authToken"];
 

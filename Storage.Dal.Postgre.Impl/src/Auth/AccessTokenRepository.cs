@@ -721,7 +721,7 @@ namespace Storage.Dal.Postgre.Impl.Auth
 			using var connection = GetConnection();
 			return connection.QueryFirstOrDefault<DateTime?>(
 				"SELECT \"Timestamp\" FROM public.\"AccessTokens\" " +
-				"WHERE \"UserId\" = :userId ORDER BY \"Id\" DESC LIMIT 1",
+				"WHERE \"UserId\" = :userId ORDER BY \"Timestamp\" DESC NULLS LAST LIMIT 1",
 				new { userId });
 		}
 
