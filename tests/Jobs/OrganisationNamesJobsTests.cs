@@ -128,6 +128,28 @@ public class OrganisationNamesJobsTests : IClassFixture<HostFactory>
         Assert.DoesNotContain(other, x => (long)x["id"] == (long)view["id"]);
     }
 
+    /// <summary>
+    /// Job 11: a view saved at the place of the first of two views in a row moves both of them one down: the folder's
+    /// views are listed at 1, 2 and 3 (only the view at 1 moved, onto the one at 2).
+    /// </summary>
+    [Fact]
+    public async Task NewCustomViewMovesTheViewsAfterItsPlaceDown()
+    {
+        var (owner, customerId) = await RegisterOwnerAsync(_factory);
+        var folderId = await FolderAsync(owner, "Plans");
+        Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+            Json(new { ids = new[] { folderId }, roleIds = new[] { RoleId(customerId, 1) }, type = 0, entityType = 3 })));
+        foreach (var (name, order) in new[] { ("First", 1), ("Second", 2), ("New", 1) })
+        {
+            Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/CustomViews",
+                Json(new { name, entityType = 3, entityId = folderId, isPrivate = true, order, value = new { columns = new[] { "name" } } })));
+        }
+
+        var listed = Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/CustomViews/ShortItems?type=3&entityIds=" + folderId));
+        Assert.Equal(new[] { "New", "First", "Second" }, listed.OrderBy(x => (long)x["order"]).Select(x => (string)x["name"]));
+        Assert.Equal(new long[] { 1, 2, 3 }, listed.Select(x => (long)x["order"]).Order());
+    }
+
     /// <summary>Job 11: removing all views of a folder asks for the right to delete it: a reader is refused, the owner is not.</summary>
     [Fact]
     public async Task OnlyAUserWhoMayDeleteTheFolderRemovesAllItsViews()

@@ -51,17 +51,17 @@ namespace Storage.Dal.Postgre.Impl.CustomViews
             item.Timestamp = DateTime.Now;
             string key =
                 $"{item.EntityId}_{item.EntityType}_{item.OwnerId}_{item.Name}_{item.Type}_{item.Timestamp}";
-            // Runs before the insert: the owner's order row sitting at the requested position for
-            // the same entity is pushed one step down, so the new view can take that slot. Only
-            // rows equal to :Order move, not the ones after it.
+            // Runs before the insert: the owner's order rows at or after the requested position for
+            // the same entity are pushed one step down, so the new view can take that slot and the
+            // ones after it keep distinct positions.
             const string decreaseOrders = """
                                           UPDATE public."CustomViewOrders" cvo
                                           SET "Order" = cvo."Order" + 1
                                           FROM public."CustomViews" cv
                                           WHERE cvo."CustomViewId" = cv."Id"
-                                            AND cvo."Order" =:Order 
+                                            AND cvo."Order" >=:Order 
                                             AND cvo."UserId" = :OwnerId 
-                                            AND cvo."Order" = :Order 
+                                            AND cvo."Order" >= :Order 
                                             AND cv."EntityId" = :EntityId 
                                             AND cv."EntityType" = :EntityType; 
                                           """;

@@ -18,8 +18,8 @@ public sealed partial class CustomViewRepository
                                     LEFT JOIN [dbo].[CustomViewOrders] cvo with(nolock) ON cw.[Id] = cvo.[CustomViewId] AND cvo.[UserId] = @UserId";
 
     /// <summary>
-    /// Id 0 adds the view and the owner's order row for it (moving the owner's view at that order of
-    /// the same entity one down); any other Id updates value, name, icon and privacy. The returned
+    /// Id 0 adds the view and the owner's order row for it (moving the owner's views at or after that
+    /// order of the same entity one down); any other Id updates value, name, icon and privacy. The returned
     /// item carries no Json.
     /// </summary>
     public CustomView Save(CustomView item)
@@ -50,7 +50,7 @@ public sealed partial class CustomViewRepository
             const string insert = @"UPDATE cvo SET cvo.[Order] = cvo.[Order] + 1
                                     FROM [dbo].[CustomViewOrders] cvo
                                     INNER JOIN [dbo].[CustomViews] cv ON cvo.[CustomViewId] = cv.[Id]
-                                    WHERE cvo.[Order] = @Order AND cvo.[UserId] = @OwnerId AND cv.[EntityId] = @EntityId AND cv.[EntityType] = @EntityType;
+                                    WHERE cvo.[Order] >= @Order AND cvo.[UserId] = @OwnerId AND cv.[EntityId] = @EntityId AND cv.[EntityType] = @EntityType;
                                     INSERT INTO [dbo].[CustomViews] ([Hash],[Type],[EntityId],[EntityType],[OwnerId],[Value],[Name],[IconId],[Order],[IsDefault],[IsPrivate])
                                     OUTPUT INSERTED.[Id]
                                     VALUES (@Hash,@Type,@EntityId,@EntityType,@OwnerId,@Value,@Name,@IconId,@Order,@IsDefault,@IsPrivate);";
