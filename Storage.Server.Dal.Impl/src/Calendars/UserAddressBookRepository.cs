@@ -182,9 +182,10 @@ namespace Storage.Server.Dal.Impl.Calendars
                 whereItems.Add("(" + string.Join(" OR ", contactWhereParams) + ")");
 
             // When SortOrderField holds a value the switch does not list, the sort falls back to
-            // the contact's full name. When SortOrderField is null there is no ORDER BY at all.
+            // the contact's full name. When SortOrderField is null the rows are ordered by the link's
+            // Id, since SQL Server accepts OFFSET only after an ORDER BY.
             var orderBy = "c.[FullName]";
-            var orderBlock = string.Empty;
+            var orderBlock = "ORDER BY ua.[Id]";
             if (request.SortOrderField.HasValue)
             {
                 switch (request.SortOrderField.Value)
