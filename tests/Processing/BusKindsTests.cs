@@ -5,7 +5,9 @@ using Bsa.Msa.RabbitMq.Core.Interfaces;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Storage.Server.Contracts;
 using Storage.Server.Contracts.Emails;
+using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Messages;
 using Storage.Server.Contracts.Models;
@@ -13,7 +15,10 @@ using Storage.Server.Contracts.Notifications;
 using Storage.Server.Contracts.ServerSettings;
 using Storage.Server.Dal;
 using Storage.Server.Services.Settings;
+using Storage.Server.Services.Settings.Entities;
 using Storage.Server.Services.Settings.Entities.CustomerSetting;
+using Storage.Server.Services.Users;
+using Storage.Server.Tests.Email;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Storage.Server.Tests.Jobs;
@@ -126,5 +131,36 @@ public class BusKindsTests : IClassFixture<HostFactory>
         Assert.Equal((int)UserNotificationType.NewEmailMessage, (int)item["notificationType"]);
         Assert.Equal("Alice", (string)item["name"]);
         Assert.EndsWith("/message/4711", (string)item["payload"]!["url"]);
+    }
+
+    /// <summary>
+    /// Notification: InviteLinkMessage → InviteLinkMessageHandler → the invite mail, from the company's notification
+    /// sender (its settings' SMTP block, the local mailbox alice), reaches the invited user's address (bob+tag).
+    /// </summary>
+    [Fact]
+    public async Task InviteLinkMailReachesTheInvitedUser()
+    {
+        using var client = _factory.CreateClient();
+        var (_, ownerId, customerId) = await SignedInClient.RegisterCompanyAsync(client);
+        var settingsService = _factory.Services.GetRequiredService<ICustomerSettingsService>();
+        var settings = settingsService.Get(customerId);
+        settings.Smtp = new EmailSettingsSerialize
+        {
+            EmailId = 1, Email = "alice@storage.local", Login = "alice", Password = "alice-password", IsNotPasswordEncrypted = true,
+            SmtpServer = "127.0.0.1", SmtpPort = 25, SmtpLoginType = EmailLoginType.Login,
+        };
+        settingsService.Save(customerId, settings);
+        var address = "bob+invite-" + Guid.NewGuid().ToString("N")[..10] + "@storage.local";
+
+        Bus.Publish(new InviteLinkMessage
+        {
+            LinkItem = new LinkItem { EntityId = 4711, EntityType = EntityTypes.Document },
+            User = _factory.Services.GetRequiredService<IUserService>().Get(ownerId),
+            ToUser = new User { Email = address, CustomerId = customerId },
+        });
+
+        var mail = await LocalMailboxes.WaitForMailAsync("bob", MailKit.Search.SearchQuery.ToContains(address));
+        Assert.NotNull(mail);
+        Assert.Equal("alice@storage.local", mail.From.Mailboxes.Single().Address);
     }
 }

@@ -5,6 +5,7 @@ using MimeKit;
 using Storage.Server.Common;
 using Storage.Server.Common.Consts;
 using Storage.Server.Contracts;
+using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Helpers;
 using Storage.Server.Contracts.Messages;
@@ -12,6 +13,7 @@ using Storage.Server.Dal.Emails.Entities;
 using Storage.Server.Dal.Projects;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Emails;
+using Storage.Server.Services.Emails.Entities;
 using Storage.Server.Services.Impl.Helpers;
 
 namespace Storage.Server.Processing.Handlers.Notifications;
@@ -26,6 +28,8 @@ public sealed class InviteLinkMessageHandler : IMessageHandler<InviteLinkMessage
     private readonly IProjectRepository _projectRepository;
     private readonly IDirectoryService _directoryService;
     private readonly IEmailNotifyService _emailNotifyService;
+    private readonly IEmailMessageOutboxService _emailMessageOutboxService;
+    private readonly IMimeMessageBuilder _mimeMessageBuilder;
     private readonly ILogger _logger;
 
     
@@ -36,19 +40,23 @@ public sealed class InviteLinkMessageHandler : IMessageHandler<InviteLinkMessage
         IDocumentService documentService,
         IProjectRepository projectRepository,
         IDirectoryService directoryService,
-        IEmailNotifyService emailNotifyService)
+        IEmailNotifyService emailNotifyService,
+        IEmailMessageOutboxService emailMessageOutboxService,
+        IMimeMessageBuilder mimeMessageBuilder)
     {
         _messageSettingsService = messageSettingsService;
         _documentService = documentService;
         _projectRepository = projectRepository;
         _directoryService = directoryService;
         _emailNotifyService = emailNotifyService;
+        _emailMessageOutboxService = emailMessageOutboxService;
+        _mimeMessageBuilder = mimeMessageBuilder;
         _logger = loggerFactory.CreateLogger<InviteLinkMessageHandler>();
     }
     
     /// <summary>
-    /// Builds one invite email for the link item, addressed from the customer's notification user;
-    /// the list always holds exactly one message.
+    /// Builds one invite email for the link item, addressed from the customer's notification user to
+    /// ToUser (else the inviting user); the list always holds exactly one message.
     /// </summary>
     private List<EmailMessage> GetSendEmailMessage(InviteLinkMessage message, UserEmail customerUser)
     {
@@ -123,7 +131,8 @@ public sealed class InviteLinkMessageHandler : IMessageHandler<InviteLinkMessage
             {
                 Subject = titleMail,
                 HtmlBody = bodyMail,
-                From = to
+                From = to,
+                To = new List<string> { (message.ToUser ?? user).Email }
             };
             
             resultMessages.Add(emailMessage);
@@ -136,8 +145,7 @@ public sealed class InviteLinkMessageHandler : IMessageHandler<InviteLinkMessage
     /// </summary>
     public void Handle(InviteLinkMessage message)
     {
-        // Handle sends nothing itself: the built message list is discarded after
-        // GetSendEmailMessage returns.
+        // Each built message is queued for sending from the customer's notification user.
         ArgumentNullException.ThrowIfNull(message);
 
         try
@@ -157,7 +165,15 @@ public sealed class InviteLinkMessageHandler : IMessageHandler<InviteLinkMessage
                 return;
             }
 
-            GetSendEmailMessage(message, sendUser);
+            foreach (var emailMessage in GetSendEmailMessage(message, sendUser))
+            {
+                _emailMessageOutboxService.EnqueueSmtpSend(_mimeMessageBuilder.ToMimeMessage(emailMessage), new EnqueueSmtpSendRequest
+                {
+                    EmailId = sendUser.Id,
+                    CustomerId = message.User.CustomerId,
+                    Type = EmailMessageSendType.Notify
+                });
+            }
             
         }
         catch (Exception e)

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Storage.Server.Common;
 using Storage.Server.Common.Extensions;
 using Storage.Server.Contracts;
+using Storage.Server.Contracts.Emails;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Contracts.Entities.Email;
 using Storage.Server.Contracts.Helpers;
@@ -16,6 +17,7 @@ using Storage.Server.Dal.Projects;
 using Storage.Server.Services.Customers;
 using Storage.Server.Services.Documents;
 using Storage.Server.Services.Emails;
+using Storage.Server.Services.Emails.Entities;
 using Storage.Server.Services.Impl.Helpers;
 // ReSharper disable ArrangeMissingParentheses
 
@@ -27,7 +29,8 @@ namespace Storage.Server.Processing.Handlers.Notifications;
 /// </summary>
 public sealed class InviteLinkMessageHandler(IMessageSettingsService messageSettingsService, ILoggerFactory loggerFactory,
     IDocumentService documentService, IProjectRepository projectRepository, IDirectoryService directoryService,
-    IEmailNotifyService emailNotifyService, ICustomersService customersService) : IMessageHandler<InviteLinkMessage>
+    IEmailNotifyService emailNotifyService, ICustomersService customersService,
+    IEmailMessageOutboxService emailMessageOutboxService, IMimeMessageBuilder mimeMessageBuilder) : IMessageHandler<InviteLinkMessage>
 {
     private readonly IMessageSettingsService _messageSettingsService = messageSettingsService;
     private readonly IDocumentService _documentService = documentService;
@@ -35,6 +38,8 @@ public sealed class InviteLinkMessageHandler(IMessageSettingsService messageSett
     private readonly IDirectoryService _directoryService = directoryService;
     private readonly IEmailNotifyService _emailNotifyService = emailNotifyService;
     private readonly ICustomersService _customersService = customersService;
+    private readonly IEmailMessageOutboxService _emailMessageOutboxService = emailMessageOutboxService;
+    private readonly IMimeMessageBuilder _mimeMessageBuilder = mimeMessageBuilder;
 
     private readonly ILogger _logger = loggerFactory.CreateLogger<InviteLinkMessageHandler>();
 
@@ -98,7 +103,7 @@ public sealed class InviteLinkMessageHandler(IMessageSettingsService messageSett
                 break;
         }
 
-        // The recipient is used here only to find the customer whose culture serves as the last
+        // The recipient is the mail's addressee; his customer's culture serves as the last
         // fallback.
         User recipient = message.ToUser ?? user;
 
@@ -134,7 +139,8 @@ public sealed class InviteLinkMessageHandler(IMessageSettingsService messageSett
         {
             Subject = subject,
             HtmlBody = body,
-            From = @from
+            From = @from,
+            To = new List<string> { recipient.Email }
         };
 
         emailList.Add(emailMessage);
@@ -165,7 +171,15 @@ public sealed class InviteLinkMessageHandler(IMessageSettingsService messageSett
                 return;
             }
 
-            GetSendEmailMessage(message, customerUser);
+            foreach (EmailMessage emailMessage in GetSendEmailMessage(message, customerUser))
+            {
+                _emailMessageOutboxService.EnqueueSmtpSend(_mimeMessageBuilder.ToMimeMessage(emailMessage), new EnqueueSmtpSendRequest
+                {
+                    EmailId = customerUser.Id,
+                    CustomerId = message.User.CustomerId,
+                    Type = EmailMessageSendType.Notify
+                });
+            }
         }
         catch (Exception ex)
         {
