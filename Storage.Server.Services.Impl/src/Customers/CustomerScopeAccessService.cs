@@ -57,9 +57,9 @@ public sealed class CustomerScopeAccessService : ICustomerScopeAccessService
             PermissionRoleType.GlobalCustomerZoneFullAccess |
             PermissionRoleType.GlobalCustomerZoneCustomView;
 
-        // A role counts only if it carries both global flags. A role with just one of them does
-        // not grant global access.
-        return GetRoleTypes(roleIds).Any(x => (x & globalScopeType) == globalScopeType);
+        // A role counts if it carries either global flag: full access to the global customer zone
+        // or a custom view of it.
+        return GetRoleTypes(roleIds).Any(x => (x & globalScopeType) != 0);
     }
 
     /// <summary>
