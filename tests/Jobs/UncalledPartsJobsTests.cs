@@ -2,10 +2,13 @@ using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Storage.Server.Contracts.Entities;
 using Storage.Server.Controllers.Models.V2.Profile;
 using Storage.Server.Contracts.Entities.Geo;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Geo;
+using Storage.Server.Services.Emails;
+using Storage.Server.Services.Users;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
@@ -180,5 +183,31 @@ public class UncalledPartsJobsTests : IClassFixture<HostFactory>, IClassFixture<
         var found = geo.GetByName("place " + tag);
         Assert.Equal((country.Id, city.Id, 1.5m), (found.Country.Id, found.City.Id, found.Latitude));
         Assert.NotEqual(country.Id, 0);
+    }
+
+    /// <summary>
+    /// The addresses of an e-mail's list that belong to two contacts no user holds, taken twice
+    /// (AddressBookService.SaveLink), are linked in the user's Other book once each, each to its own contact.
+    /// </summary>
+    [Fact]
+    public void EmailAddressesOfExistingContactsAreLinkedOnceEachToTheirContacts()
+    {
+        var reader = new SignedInClient(_factory);
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var contactIds = new[] { "pat", "sam" }.Select(name => connection.ExecuteScalar<long>(
+            @"INSERT INTO public.""Contacts"" (""FullName"", ""FirstName"", ""Email"", ""Login"", ""Type"", ""Uid"", ""State"")
+              VALUES (:name, :name, :email, :email, 0, :uid, :state) RETURNING ""Id""",
+            new { name, email = name + "-" + tag + "@example.test", uid = Guid.NewGuid(), state = ContactStateConstants.Active })).ToList();
+        var user = _factory.Services.GetRequiredService<IUserService>().Get(reader.UserId);
+        var book = _factory.Services.GetRequiredService<IAddressBookService>();
+        var emails = new[] { "Pat <pat-" + tag + "@example.test>", "sam-" + tag + "@example.test" };
+
+        book.SaveLink(emails, user);
+        book.SaveLink(emails, user);
+
+        Assert.Equal(contactIds, connection.Query<long>(
+            @"SELECT ""ContactId"" FROM public.""UserAddressBookLinks"" WHERE ""OwnerId"" = :userId ORDER BY ""ContactId""",
+            new { userId = reader.UserId }));
     }
 }

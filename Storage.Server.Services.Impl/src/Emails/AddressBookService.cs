@@ -679,6 +679,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
                 else
                 {
                     FillLinkFromContact(link);
+                    link.ContactId = contact.Id;
                 }
 
                 // Links are stored only for contacts not bound to a user account. Colleagues are
