@@ -117,6 +117,28 @@ public class RouteJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 4: a daily series whose 3rd and 5th days were each cancelled alone, then cancelled from its 5th day on, keeps
+    /// the exception of the 3rd and drops that of the 5th, a day the series no longer reaches.
+    /// </summary>
+    [Fact]
+    public async Task SeriesCancelledFromADayDropsTheExceptionOnThatDay()
+    {
+        var client = new SignedInClient(_factory);
+        var calendarId = (long)Parse(await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars"))[0]["id"];
+        var id = (long)Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events/Save", "{\"name\":\"Course\",\"calendarId\":" + calendarId +
+            ",\"startDate\":\"2031-04-01T10:00:00Z\",\"endDate\":\"2031-04-01T11:00:00Z\",\"type\":1,\"recurring\":{\"interval\":1,\"count\":10}}"))["id"];
+        foreach (var day in new[] { "03", "05" })
+        {
+            Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events/AddException", "{\"eventId\":" + id +
+                ",\"startDate\":\"2031-04-" + day + "T10:00:00Z\",\"endDate\":\"2031-04-" + day + "T11:00:00Z\",\"status\":2}"));
+        }
+        Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Events/AddException", "{\"eventId\":" + id + ",\"startDate\":\"2031-04-05T10:00:00Z\",\"status\":2}"));
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        Assert.Equal(new DateTime(2031, 4, 3, 10, 0, 0), Assert.Single(connection.Query<DateTime>(@"SELECT x.""StartDate"" FROM public.""EventExceptions"" x
+            JOIN public.""EventDetails"" e ON e.""RecurringId"" = x.""FromRecurringId"" WHERE e.""Id"" = :id", new { id })));
+    }
+
+    /// <summary>
     /// Job 4: a guest's copy of an event that stands as a counter-proposal (status 9) shows a user without rights to the
     /// guest's calendar no name, while the guest reads it.
     /// </summary>

@@ -286,10 +286,10 @@ namespace Storage.Server.Services.Impl.Events {
                                 recurring.EndDate = dateToDelete.Value.AddDays(-1);
                             }
 
-                            //Deleting any exceptions after date deleted
+                            //Deleting any exceptions from date deleted on, as the series now ends before it
                             foreach (var exception in _eventExceptionRepository.GetByRecurringIds(new List<long> {
                                 recurring.Id
-                            }, session).Where(m => m.StartDate > dateToDelete.Value)) {
+                            }, session).Where(m => m.StartDate >= dateToDelete.Value)) {
                                 // An exception may own a detail event with the moved data, so that
                                 // event is removed together with the exception row.
                                 if (exception.DetailId != null) {
