@@ -233,6 +233,13 @@ public sealed partial class DirectoryService : IDirectoryService
                             dir.SourceParentId = parent;
 
                             Save(dir);
+                            // The short view and a returned model follow the stored record, so the
+                            // parent is not linked back under its child below.
+                            parentUsr.ParentId = parent;
+                            if (result.TryGetValue(parentUsr.Id, out var moved))
+                            {
+                                moved.ParentId = parent;
+                            }
                             _directoryHierarchyRepository.UpdateParents(new List<long> { p.Id }, parent);
                         }
                     }

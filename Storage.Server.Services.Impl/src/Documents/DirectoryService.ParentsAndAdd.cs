@@ -198,6 +198,11 @@ public sealed partial class DirectoryService : IDirectoryService, IDisposable
                         doc.ParentId = ownerId;
                         doc.SourceParentId = ownerId;
                         Save(doc);
+                        // The short node and a returned model follow the stored record, so the
+                        // parent is not linked back under its child below.
+                        parent.ParentId = ownerId;
+                        if (result.TryGetValue(parent.Id, out var moved))
+                            moved.ParentId = ownerId;
                         _directoryHierarchyRepository.UpdateParents([r.Id], ownerId);
                     }
                 }
