@@ -161,11 +161,30 @@ namespace Storage.Server.Services.Impl.Emails
                 }
             }
 
-            // Saving happens outside the lock so slow storage does not block SaveDraft. One failed
-            // draft is logged and the rest are still saved.
+            // Saving happens outside the lock so slow storage does not block SaveDraft. A draft that
+            // fails, or all of them when no session can be had, is logged and put back in the cache
+            // for a later heartbeat (an entry edited meanwhile is kept); the rest are still saved.
             if (resend.Count > 0)
             {
-                using (var session = _sessionProvider.Get())
+                ISessionContext session;
+                try
+                {
+                    session = _sessionProvider.Get();
+                }
+                catch (Exception ex)
+                {
+                    _localLogger.Error(ex.Message, ex);
+                    lock (_draftsCache)
+                    {
+                        foreach (var r in resend)
+                        {
+                            _draftsCache.TryAdd(r.Item1.Id, new DraftCacheItem(r.Item1, r.Item2, _clock.UtcNow.UtcDateTime));
+                        }
+                    }
+                    return;
+                }
+
+                using (session)
                 {
                     foreach (var r in resend)
                     {
@@ -176,6 +195,10 @@ namespace Storage.Server.Services.Impl.Emails
                         catch (Exception ex)
                         {
                             _localLogger.Error(ex.Message, ex);
+                            lock (_draftsCache)
+                            {
+                                _draftsCache.TryAdd(r.Item1.Id, new DraftCacheItem(r.Item1, r.Item2, _clock.UtcNow.UtcDateTime));
+                            }
                         }
                     }
                 }
