@@ -223,6 +223,36 @@ public class ExportFromCsJobsTests : IClassFixture<ExportFromCsJobsFactory>
         Assert.Contains(folders, x => (int)x["type"] == 1);
     }
 
+    /// <summary>
+    /// A file whose document its owner deleted for good comes back on the next run of her files (StartSingleUser), and
+    /// the file's mapping names the new document (the run removed the mapping keyed by the document id instead of the
+    /// file id, so it kept naming the deleted document).
+    /// </summary>
+    [Fact]
+    public async Task FileWhoseDocumentWasDeletedIsMappedToItsNewDocument()
+    {
+        var earlier = await _factory.ImportedAsync();
+        var deleted = Document(earlier.Diary);
+        const string exists = @"SELECT count(*) FROM public.""Documents"" WHERE ""Id"" = :deleted";
+        for (var i = 0; i < 3 && Scalar<int>(exists, new { deleted }) > 0; i++)
+        {
+            Assert.Equal(200, (await As(earlier.Anna, "/api/v1/Documents/Delete", HttpMethod.Post, new { ids = new[] { deleted }, ignoreCache = true })).Status);
+        }
+        Assert.Equal(0, Scalar<int>(exists, new { deleted }));
+        await File.WriteAllTextAsync(Path.Combine(_factory.DataFolder, "users.json"), Json(new[]
+        {
+            new { externalId = "cs-anna-" + earlier.Tag, login = earlier.Anna, email = earlier.Anna, tenant = 1, status = 1 },
+        }));
+
+        Assert.Equal("true", (await SendBasicAsync(_factory.CreateClient(), HttpMethod.Get,
+            "/api/v1/ExportFromCs/StartSingleUser?onlyFiles=true&userId=cs-anna-" + earlier.Tag, _factory.Company.Owner)).Body);
+        for (var i = 0; i < 240 && Document(earlier.Diary) == deleted; i++)
+        {
+            await Task.Delay(250);
+        }
+        Assert.Equal((200, "Anna's diary"), await As(earlier.Anna, "/api/v1/Documents/Download?id=" + Document(earlier.Diary)));
+    }
+
     /// <summary>Mend 5: StartMail makes a user of the earlier server not exported yet in the handler's customer.</summary>
     [Fact]
     public async Task StartMailMakesItsNewUsersInTheCompany()

@@ -1572,7 +1572,7 @@ public sealed class ExportUsersService : IExportUsersService
                 .FirstOrDefault();
             if (exported == null)
             {
-                _exportedDocumentRepository.DeleteByFromId(documentOrDirectory.ToId);
+                _exportedDocumentRepository.DeleteByFromId(documentOrDirectory.FromId);
             }
             else if (_logger.IsEnabled(LogLevel.Information))
             {
