@@ -105,5 +105,26 @@ public class LdapJobsTests : IClassFixture<HostFactory>
             directory.SendRequest(new DeleteRequest(dn));
         }
     }
+
+    /// <summary>
+    /// The owner saves his company's LDAP settings with LDAP off (POST /api/v2/Customer/settings, type 5): the company
+    /// keeps the default sign-in type, not LDAP.
+    /// </summary>
+    [Fact]
+    public async Task LdapSettingsSavedOffLeaveTheCompanyOnDefaultSignIn()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await SignedInClient.RegisterCompanyAsync(client);
+        var (status, body) = await SignedInClient.SendBasicAsync(client, HttpMethod.Post, "/api/v2/Customer/settings", owner,
+            json: Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                customerId, type = 5, settings = new { ldap = new { enabled = false, server = "127.0.0.1", port = 389, dn = UsersDn } },
+            }));
+        Assert.True(status == 200, status + " " + body);
+
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        Assert.Equal((int)CustomerAuthType.Default,
+            connection.ExecuteScalar<int?>(@"SELECT ""AuthType"" FROM public.""Customers"" WHERE ""Id"" = :customerId", new { customerId }));
+    }
 }
 

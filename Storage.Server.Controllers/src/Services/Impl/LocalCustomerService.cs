@@ -471,7 +471,7 @@ namespace Storage.Server.Controllers.Services.Impl
             else
             {
                 currentSettings.Ldap.Mapping = _customerSettingsService.GetDefaultLdapMapFields();
-                _customerRepository.UpdateAuthType(settings.CustomerId, Contracts.Models.CustomerAuthType.Ldap);
+                _customerRepository.UpdateAuthType(settings.CustomerId, Contracts.Models.CustomerAuthType.Default);
                 _ldapSyncScheduleRepository.SetLastDate(new LdapSyncSchedule { CustomerId = settings.CustomerId });
             }
 
