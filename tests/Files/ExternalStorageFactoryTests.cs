@@ -130,6 +130,29 @@ public sealed class ExternalStorageFactoryTests : IDisposable
         }));
     }
 
+    /// <summary>
+    /// A file of an encrypted storage synced into its folder storage (SyncFileAsync) is stored as cipher and read back
+    /// as it was: its record keeps the encryption metadata.
+    /// </summary>
+    [Fact]
+    public async Task FileSyncedIntoAnEncryptedFolderStorageReadsBackPlain()
+    {
+        var keyMaterial = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+        var storageId = AddConfiguration(StorageConfigurationType.FsEncrypted,
+            "{\"encryption\":{\"enabled\":true,\"defaultKeyId\":\"k1\",\"keys\":[{\"keyId\":\"k1\",\"base64Key\":\"" + keyMaterial + "\"}]}}");
+        var storage = await _factory.GetFolderAsync(storageId);
+        var file = AddFile("folder-sync-" + Guid.NewGuid().ToString("N"));
+        file.StorageId = storageId;
+        _files.Update(file);
+        var content = Encoding.UTF8.GetBytes("synced content " + Guid.NewGuid());
+
+        await storage.SyncFileAsync(new Storage.Server.Contracts.UserTasks.UserTask(),
+            new FolderOriginalData { FolderId = 7, FileId = file.Id, StorageId = storageId }, new MemoryStream(content));
+
+        Assert.NotEqual(content, await File.ReadAllBytesAsync(storage.GetFullFileName(7, file.Id)));
+        Assert.Equal(content, storage.Get(7, file.Id));
+    }
+
     private long AddConfiguration(StorageConfigurationType type, string json)
     {
         var saved = _configurations.Save(new StorageConfiguration

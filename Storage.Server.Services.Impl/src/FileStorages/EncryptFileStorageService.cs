@@ -53,15 +53,23 @@ namespace Storage.Server.Services.Impl.FileStorages
 
 			var encryptOptions = _encryptionPolicy.CreateEncryptOptions(originalData.StorageId);
 
-			// The produced metadata is discarded here, so a synced file carries no encryption
-			// metadata from this call. The encrypted stream is disposed only when it is a new
-			// wrapper; if Encrypt returns the caller's stream unchanged, the caller keeps
-			// ownership of it.
-			Stream	innerStream = _streamEncryptionService.Encrypt(fileStream, encryptOptions, out var _, CancellationToken.None);
+			// The produced metadata goes into the record of the synced file (FileId), from which
+			// reads without metadata of their own take it. The encrypted stream is disposed only
+			// when it is a new wrapper; if Encrypt returns the caller's stream unchanged, the caller
+			// keeps ownership of it.
+			Stream	innerStream = _streamEncryptionService.Encrypt(fileStream, encryptOptions, out var metadata, CancellationToken.None);
 			try
 				{ await _inner.SyncFileAsync(task, originalData, innerStream).ConfigureAwait(false); }
 			finally
 				{ if (!ReferenceEquals(innerStream, fileStream)) await innerStream.DisposeAsync().ConfigureAwait(false); }
+
+			var file = long.TryParse(originalData.FileId, out var fileId) ? _fileRepository.Get(fileId) : null;
+			if (file != null)
+			{
+				file.Json			= _encryptionPolicy.UpdateFileEncryptionMetadata(file.Json, metadata);
+				file.IsEncrypted	= metadata.IsEncrypted;
+				_fileRepository.Update(file);
+			}
 		}
 
 		#endregion

@@ -48,13 +48,22 @@ namespace Storage.Server.Services.Impl.FileStorages
 
 			var encryptOptions = _encryptionPolicy.CreateEncryptOptions(folderOriginalData.StorageId);
 
-			// Metadata from encryption is discarded; the caller's stream is disposed only if
-			// Encrypt returned a different stream object.
-			Stream	innerStream = _streamEncryptionService.Encrypt(fileStream, encryptOptions, out var _, CancellationToken.None);
+			// The metadata from encryption goes into the file record once the content is synced, as
+			// reads take it from there; the caller's stream is disposed only if Encrypt returned a
+			// different stream object.
+			Stream	innerStream = _streamEncryptionService.Encrypt(fileStream, encryptOptions, out var metadata, CancellationToken.None);
 			try
 				{ await _inner.SyncFileAsync(task, folderOriginalData, innerStream).ConfigureAwait(false); }
 			finally
 				{ if (!ReferenceEquals(innerStream, fileStream)) await innerStream.DisposeAsync().ConfigureAwait(false); }
+
+			var file = _fileRepository.Get(folderOriginalData.FileId);
+			if (file != null)
+			{
+				file.Json			= _encryptionPolicy.UpdateFileEncryptionMetadata(file.Json, metadata);
+				file.IsEncrypted	= metadata.IsEncrypted;
+				_fileRepository.Update(file);
+			}
 		}
 
 		#endregion
