@@ -277,7 +277,8 @@ public sealed partial class ProjectService : IProjectService, IDisposable
                 // on the caller's checks.
                 CheckRights(user, id, AccessType.Delete);
                 // Вызываем удаление для каждого вложенного проекта
-                foreach (Project childrenProject in projects)
+                // Only the direct children: each call removes its own subtree.
+                foreach (Project childrenProject in projects.Where(x => x.ParentId == id))
                     DeleteProjectLocal(childrenProject.Id, user, childrenProject);
 
                 // File ids must be collected before the attachment rows are deleted below,
