@@ -1,7 +1,11 @@
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Storage.Server.Contracts;
+using Storage.Server.Contracts.Entities;
 using Storage.Server.Dal;
+using Storage.Server.Dal.Files;
 using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
@@ -50,7 +54,7 @@ public class AccessLinkMailJobsTests : IClassFixture<HostFactory>
 
     /// <summary>
     /// Job 2: the document server's address of an e-mail attachment (GetRights, a Day link at /api/v1/Link/ds) answers
-    /// the attachment's bytes to a caller who is not signed in.
+    /// the attachment's bytes to a caller who is not signed in, though a document of the same id has an editor key link.
     /// </summary>
     [Fact]
     public async Task EmailAttachmentLinkForTheDocumentServerAnswersItsBytes()
@@ -64,6 +68,11 @@ public class AccessLinkMailJobsTests : IClassFixture<HostFactory>
             id = connection.ExecuteScalar<long>(@"INSERT INTO public.""EmailAttachments"" (""MessageId"", ""OwnerId"", ""FileId"", ""FileName"", ""MimeType"", ""Size"")
                 VALUES (0, :owner, :fileId, 'minutes.txt', 'text/plain', 7) RETURNING ""Id""", new { owner = owner.UserId, fileId });
         }
+
+        _factory.Services.GetRequiredService<ILinkItemRepository>().Save(new LinkItem
+        {
+            EntityId = id, EntityType = EntityTypes.Document, LifeTime = LinkLifeTimeType.GetKeyOne, UserId = owner.UserId
+        });
 
         var url = new Uri((string)Parse(await owner.SendAsync(HttpMethod.Get, "/api/v1/EmailAttachment/GetRights?id=" + id))["link"]["internalUrl"]);
         Assert.Equal("/api/v1/Link/ds", url.AbsolutePath);

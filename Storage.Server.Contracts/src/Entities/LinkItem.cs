@@ -49,11 +49,11 @@ public sealed class LinkItem
     public string ShortUid { get; set; }
 
     /// <summary>
-    /// The key depends only on EntityId, so every link to the same entity shares it.
+    /// The key depends only on the entity (id and type), so every link to the same entity shares it.
     /// </summary>
     public string GetKey()
     {
-        return StringHelper.GetSha1Hash($"{EntityId}_");
+        return StringHelper.GetSha1Hash($"{EntityId}_{EntityType}");
     }
 
     public static string GetVersion(string uid, long version)
