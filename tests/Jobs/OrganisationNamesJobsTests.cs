@@ -130,7 +130,7 @@ public class OrganisationNamesJobsTests : IClassFixture<HostFactory>
 
     /// <summary>
     /// Job 11: a view saved at the place of the first of two views in a row moves both of them one down: the folder's
-    /// views are listed at 1, 2 and 3 (only the view at 1 moved, onto the one at 2).
+    /// views are listed at 1, 2 and 3, not with the view at 1 moved onto the one at 2.
     /// </summary>
     [Fact]
     public async Task NewCustomViewMovesTheViewsAfterItsPlaceDown()
