@@ -160,6 +160,40 @@ public class FileJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 2: a user who leaves a shared folder, and then one whose access the owner revokes, loses his personal
+    /// category on it; the owner's own personal category stays.
+    /// </summary>
+    [Fact]
+    public async Task LeavingOrRevokedShareTakesOnlyThatUsersPersonalCategory()
+    {
+        var owner = new SignedInClient(_factory);
+        var other = new SignedInClient(_factory);
+        var folderId = owner.CreateFolder();
+        async Task<long> Category(SignedInClient client) =>
+            (long)Parse(await client.SendAsync(HttpMethod.Post, "/api/v1/Category", "{\"name\":\"Mine\",\"type\":2}"))["id"];
+        var (ownerCategory, otherCategory) = (await Category(owner), await Category(other));
+        async Task ShareAndAssignAsync(SignedInClient client, long category)
+        {
+            Parse(await owner.SendAsync(HttpMethod.Post, "/api/v1/Share",
+                "{\"ids\":[" + folderId + "],\"userIds\":[" + other.UserId + "],\"type\":4,\"entityType\":3}"));
+            Assert.Equal(200, (await client.SendAsync(HttpMethod.Post, "/api/v1/Category/Assign",
+                "{\"categoryId\":" + category + ",\"entityId\":" + folderId + ",\"entityType\":3}")).Status);
+        }
+        async Task<long[]> CategoriesAsync() => Parse(await owner.SendAsync(HttpMethod.Get,
+            "/api/v1/Category/ByEntity?entityType=3&entityId=" + folderId))["categories"].Select(x => (long)x["id"]).ToArray();
+
+        await ShareAndAssignAsync(owner, ownerCategory);
+        await ShareAndAssignAsync(other, otherCategory);
+        Assert.Equal(200, (await other.SendAsync(HttpMethod.Put, "/api/v1/Share/UnShare?entityType=3&entityId=" + folderId)).Status);
+        Assert.Equal(new[] { ownerCategory }, await CategoriesAsync());
+
+        await ShareAndAssignAsync(other, otherCategory);
+        Assert.Equal(200, (await owner.SendAsync(HttpMethod.Delete,
+            "/api/v1/Share/Delete?entityType=3&entityId=" + folderId + "&userId=" + other.UserId)).Status);
+        Assert.Equal(new[] { ownerCategory }, await CategoriesAsync());
+    }
+
+    /// <summary>
     /// Job 3: a LOCK on DavWWWRoot answers the lock with the requested depth, owner and timeout and a new token; another
     /// user's LOCK is refused as locked and their UNLOCK without the token forbidden; with the token the lock goes.
     /// </summary>

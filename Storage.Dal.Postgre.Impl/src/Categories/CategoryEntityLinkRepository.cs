@@ -103,7 +103,7 @@ namespace Storage.Dal.Postgre.Impl.Categories
 			connection.Execute(query, queryParameters);
 		}
 
-		public void RemoveByEntity(long entityId, EntityTypes entityType, CategoryType? categoryType = null)
+		public void RemoveByEntity(long entityId, EntityTypes entityType, CategoryType? categoryType = null, long? ownerId = null)
 		{
 			var whereParts = new List<string>
 			{
@@ -119,6 +119,12 @@ namespace Storage.Dal.Postgre.Impl.Categories
 			{
 				whereParts.Add(@"c.""Type"" = :CategoryType");
 				queryParameterStorage.Add("CategoryType", (int)categoryType.Value);
+			}
+
+			if (ownerId.HasValue)
+			{
+				whereParts.Add(@"c.""OwnerId"" = :OwnerId");
+				queryParameterStorage.Add("OwnerId", ownerId.Value);
 			}
 
 			// Joins Category through USING so the optional filter can test c."Type". The join

@@ -14,8 +14,9 @@ public interface ICategoryEntityLinkRepository
     CategoryEntityLink Save(CategoryEntityLink item);
     void RemoveById(List<long> ids);
     /// <summary>
-    /// With categoryType null, links of every category type are removed for the entity.
+    /// With categoryType null, links of every category type are removed for the entity; with ownerId,
+    /// only links to categories that user owns.
     /// </summary>
-    void RemoveByEntity(long entityId, EntityTypes entityType, CategoryType? categoryType = null);
+    void RemoveByEntity(long entityId, EntityTypes entityType, CategoryType? categoryType = null, long? ownerId = null);
     void Remove(long categoryId, long entityId, EntityTypes entityType);
 }

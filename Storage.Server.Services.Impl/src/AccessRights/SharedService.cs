@@ -447,11 +447,11 @@ public sealed class SharedService : ISharedService
                     break;
             }
 
-            // Personal categories are cleared for the entity as a whole, not only for this user's
-            // links.
+            // Only this user's personal categories are cleared from the entity; other users keep
+            // theirs.
             _accessRightsService.RevokeUserAccessToEntity(userIds, entityType, entityId);
             _userHiddenEntitiesRepository.Remove(entityType, entityId, user.Id);
-            _categoryEntityLinkRepository.RemoveByEntity(entityId, entityType, CategoryType.User);
+            _categoryEntityLinkRepository.RemoveByEntity(entityId, entityType, CategoryType.User, user.Id);
         }
     }
 
@@ -490,7 +490,7 @@ public sealed class SharedService : ISharedService
             userIds.Add(userId.Value);
             _accessRightsService.RevokeUserAccessToEntity(userIds, entityType, entityId);
             _userHiddenEntitiesRepository.Remove(entityType, entityId, userId.Value);
-            _categoryEntityLinkRepository.RemoveByEntity(entityId, entityType, CategoryType.User);
+            _categoryEntityLinkRepository.RemoveByEntity(entityId, entityType, CategoryType.User, userId.Value);
         }
 
         // Revoking on a project also revokes on the child projects the caller may share.
