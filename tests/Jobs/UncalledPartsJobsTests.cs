@@ -210,4 +210,22 @@ public class UncalledPartsJobsTests : IClassFixture<HostFactory>, IClassFixture<
             @"SELECT ""ContactId"" FROM public.""UserAddressBookLinks"" WHERE ""OwnerId"" = :userId ORDER BY ""ContactId""",
             new { userId = reader.UserId }));
     }
+
+    /// <summary>
+    /// A book that its owner saves and then deletes (AddressBookService.Delete) leaves his list of books at once.
+    /// </summary>
+    [Fact]
+    public void DeletedAddressBookLeavesTheOwnersBooks()
+    {
+        var reader = new SignedInClient(_factory);
+        var user = _factory.Services.GetRequiredService<IUserService>().Get(reader.UserId);
+        var books = _factory.Services.GetRequiredService<IAddressBookService>();
+        var saved = books.Save(new Storage.Server.Dal.Addresses.Entities.UserAddressBook
+            { Name = "Club", Type = Storage.Server.Dal.Addresses.Entities.UserAddressBookType.User }, user);
+        Assert.Contains(books.GetUserAddressBooks(user), x => x.Id == saved.Id);
+
+        books.Delete(saved.Id, user);
+
+        Assert.DoesNotContain(books.GetUserAddressBooks(user), x => x.Id == saved.Id);
+    }
 }

@@ -516,6 +516,7 @@ public sealed class AddressBookService : IAddressBookService, IAddressBookProvid
     {
         CheckRights(id, currentUser, AccessType.Full);
         _userAddressBookRepository.Delete(id);
+        _cacheAddressBook.Delete(currentUser.Id);
         return true;
     }
 
