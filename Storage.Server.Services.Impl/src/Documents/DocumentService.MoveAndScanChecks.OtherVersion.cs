@@ -257,7 +257,7 @@ namespace Storage.Server.Services.Impl.Documents
             foreach (var document in documents)
             {
                 var file = _fileService.GetFileInfo(document.FileId);
-                toDirectoryId = ChangeRestoreDirectory(file.DirectoryId.Value, user);
+                toDirectoryId = file.DirectoryId.HasValue ? ChangeRestoreDirectory(file.DirectoryId.Value, user) : null;
                 // success reflects only the last document moved here. An earlier success is
                 // overwritten by a later failure.
                 success = MoveDocument([document.Id], user, toDirectoryId, UserActionType.UndeleteMove);
