@@ -90,7 +90,7 @@ public sealed class UserAccessExcludesService : IUserAccessExcludesService
             foreach (var entityId in entityIds)
             {
                 // Пользовательские категории снимаются с исключенных сущностей.
-                _categoryEntityLinkRepository.RemoveByEntity(entityId, entityTypes, CategoryType.User);
+                _categoryEntityLinkRepository.RemoveByEntity(entityId, entityTypes, CategoryType.User, user.Id);
             }
         }
 
