@@ -1,6 +1,6 @@
 -- The e-mail templates that EmailNotifyService and CalendarEventNotificationDispatcher read by key and no other file
 -- gives, in their plainest form, under the language '' that every lookup falls back to (safe to run again). Without
--- them a user added by an administrator (POST /api/v2/Profile/Add, GET /api/v1/Profile/Add) is answered 400
+-- them a user added by an administrator (POST /api/v2/Profile/Add, GET or POST /api/v1/Profile/Add) is answered 400
 -- NotExistsEmailConfirmTemplate, a password reset (EmailNotifyService.ResetPasswordByUser) sends nothing, the reminder an
 -- hour before an event and a proposal of another date go out with no subject and an empty body, and an event's change
 -- with an empty HTML part, as do an invitation and a cancellation; a reminder sent through Events/SendReminder (and its

@@ -132,6 +132,26 @@ public class CustomerJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 9: the v1 add takes the user and password as a POST body too (POST /api/v1/Profile/Add), for clients that
+    /// send no body with a GET, its only verb before, which answered a POST 405; the user signs in with that password.
+    /// </summary>
+    [Fact]
+    public async Task OwnerAddsUserThroughV1WhoSignsInWithThePasswordGiven()
+    {
+        using var client = _factory.CreateClient();
+        var (owner, _, customerId) = await RegisterCompanyAsync(client);
+        var email = "una-" + Guid.NewGuid().ToString("N")[..8] + "@example.test";
+
+        await SendAsync(client, HttpMethod.Post, "/api/v1/Profile/Add", Basic(owner), JsonConvert.SerializeObject(new
+        {
+            password = "Una-pass12", user = new { firstName = "Una", surname = "User", email, roles = Array.Empty<object>() }
+        }));
+
+        var (_, user) = await SendAsync(client, HttpMethod.Get, "/api/v1/User", Basic(email, "Una-pass12"));
+        Assert.Equal(customerId, (int)Assert.Single(user["roles"])["customerId"]);
+    }
+
+    /// <summary>
     /// Job 9: the owner imports two users from a CSV file into his group (api/v1/users/import: file/preview, then
     /// confirm with the column mapping), one naming it in the groups column with a blank role cell, the other in the role
     /// column with a blank groups cell; a blank cell reads as null, which the name lookup refused with 500.

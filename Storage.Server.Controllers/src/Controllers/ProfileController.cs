@@ -148,6 +148,7 @@ namespace Storage.Server.Controllers.Controllers
         }
 
         [HttpGet]
+        [HttpPost]
         [Authorize]
         [Route("Add")]
         [RequiresPermission(new[] { "users.create" })]
