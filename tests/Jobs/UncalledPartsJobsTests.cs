@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Storage.Server.Contracts.Entities;
 using Storage.Server.Controllers.Models.V2.Profile;
 using Storage.Server.Contracts.Entities.Geo;
+using Storage.Server.Controllers.Services;
 using Storage.Server.Dal;
 using Storage.Server.Dal.Geo;
 using Storage.Server.Services.Emails;
@@ -183,6 +184,22 @@ public class UncalledPartsJobsTests : IClassFixture<HostFactory>, IClassFixture<
         var found = geo.GetByName("place " + tag);
         Assert.Equal((country.Id, city.Id, 1.5m), (found.Country.Id, found.City.Id, found.Latitude));
         Assert.NotEqual(country.Id, 0);
+    }
+
+    /// <summary>
+    /// An editor session's part read back (DocumentPartialUploadService.GetStream, which no route calls) is removed from
+    /// the temp folder once its stream is closed, instead of the cleanup aiming at the session's folder.
+    /// </summary>
+    [Fact]
+    public void PartReadBackIsRemovedWhenItsStreamIsClosed()
+    {
+        var parts = _factory.Services.GetRequiredService<IDocumentPartialUploadService>();
+        var session = Guid.NewGuid().ToString("N");
+        Assert.False(parts.WriteBatch(session, "part.txt", new MemoryStream(new byte[] { 1, 2, 3 }), 10, null, _ => { }));
+
+        parts.GetStream(session, "part.txt").Dispose();
+
+        Assert.False(parts.IsExists(session, "part.txt"));
     }
 
     /// <summary>

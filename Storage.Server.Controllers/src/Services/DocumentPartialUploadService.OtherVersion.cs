@@ -191,8 +191,8 @@ public sealed class DocumentPartialUploadService : IDocumentPartialUploadService
                 {
                     try
                     {
-                        if (File.Exists(folder))
-                            File.Delete(folder);
+                        if (File.Exists(path))
+                            File.Delete(path);
                     }
                     catch (Exception)
                     {
