@@ -47,42 +47,46 @@ public sealed class DocumentPartialUploadService : IDocumentPartialUploadService
         string path = GetPath(session, fileName);
 
         FileStream outFileStream = GetStream(path);
-        // The shared stream keeps its position from earlier chunks, so each copy lands after the
-        // previous one. For example, chunks of 40 and 60 bytes against size 100 make the second
-        // call complete.
-        from.CopyTo(outFileStream);
+        // Chunks of one file share this stream, so each copies and checks the size under its lock.
+        lock (outFileStream)
+        {
+            // The shared stream keeps its position from earlier chunks, so each copy lands after the
+            // previous one. For example, chunks of 40 and 60 bytes against size 100 make the second
+            // call complete.
+            from.CopyTo(outFileStream);
         
-        if(from is FileStream fileStream)
-            from.Close();
+            if(from is FileStream fileStream)
+                from.Close();
 
-        long wroteSize = outFileStream.Length;
+            long wroteSize = outFileStream.Length;
 
-        // A total over the declared size discards everything written so far, so the client has to
-        // restart from zero.
-        if (wroteSize > size)
-        {
-            DeleteFile(path, outFileStream);
-            throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, $"File size out of range fileName:{fileName}; {wroteSize}>{size}");
-        }
-
-        var complete = wroteSize == size;
-        if (complete)
-        {
-            // The stream is rewound so the action reads from the start, not from the end where the
-            // copy stopped.
-            outFileStream.Flush(flushToDisk: true);
-            outFileStream.Position = 0;
-            try
-            {
-                action(outFileStream);
-            }
-            finally
+            // A total over the declared size discards everything written so far, so the client has to
+            // restart from zero.
+            if (wroteSize > size)
             {
                 DeleteFile(path, outFileStream);
+                throw new ApiException(Storage.Server.Common.Consts.ApiStatusCode.BadRequest, $"File size out of range fileName:{fileName}; {wroteSize}>{size}");
             }
-        }
 
-        return complete;
+            var complete = wroteSize == size;
+            if (complete)
+            {
+                // The stream is rewound so the action reads from the start, not from the end where the
+                // copy stopped.
+                outFileStream.Flush(flushToDisk: true);
+                outFileStream.Position = 0;
+                try
+                {
+                    action(outFileStream);
+                }
+                finally
+                {
+                    DeleteFile(path, outFileStream);
+                }
+            }
+
+            return complete;
+        }
     }
 
     private string GetSessionDir(string session)
