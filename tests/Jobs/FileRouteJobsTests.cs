@@ -374,4 +374,19 @@ public class FileRouteJobsTests : IClassFixture<HostFactory>
         Assert.NotEqual(200, (await Create(new SignedInClient(_factory).CreateFolder())).Item1);
         Parse(await Create(folderId));
     }
+
+    /// <summary>
+    /// Job 1: the editor's reference request (POST /api/v1/Documents/reference) with the uid of a folder's link for writers
+    /// answers 404, as one with the id of a missing document does, instead of reading the folder's id as a document's.
+    /// </summary>
+    [Fact]
+    public async Task ReferenceByAFolderLinkAnswersNotFound()
+    {
+        var owner = new SignedInClient(_factory);
+        var uid = (string)Parse(await owner.SendAsync(HttpMethod.Get,
+            "/api/v1/Link/Generate?id=" + owner.CreateFolder() + "&type=Directory&lifeTime=Unlimited&accessType=Write"))["uid"];
+
+        Assert.Equal(404, (await owner.SendAsync(HttpMethod.Post, "/api/v1/Documents/reference",
+            "{\"link\":\"http://localhost/doc?uid=" + uid + "\"}")).Status);
+    }
 }

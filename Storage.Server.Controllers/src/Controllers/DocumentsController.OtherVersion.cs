@@ -1978,6 +1978,11 @@ public class DocumentsController : BaseController2
             {
                 var docInfos = _documentService.GetDocuments([link.EntityId]);
                 var docInfo = docInfos.FirstOrDefault();
+                if (docInfo == null || link.EntityType != EntityTypes.Document)
+                {
+                    throw new ApiException(ApiStatusCode.NotFound, $"Document not found {link.EntityId}");
+                }
+
                 var linkModel = _linkService.CreateLink(
                     link,
                     currentUser,

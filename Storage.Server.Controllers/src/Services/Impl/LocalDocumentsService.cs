@@ -1528,6 +1528,9 @@ namespace Storage.Server.Controllers.Services.Impl
                 {
                     var document = _documentService.GetDocuments(new List<long> { link.EntityId })
                         .FirstOrDefault();
+                    if (document == null || link.EntityType != EntityTypes.Document)
+                        throw new Storage.Server.Common.Exceptions.ApiException(Storage.Server.Common.Consts.ApiStatusCode.NotFound,
+                            $"Document not found {link.EntityId}");
 
                     var linkDataModel = _linkService.CreateLink(link, currentUser, context: GetApiContext());
                     var res = new Dictionary<string, object>();
