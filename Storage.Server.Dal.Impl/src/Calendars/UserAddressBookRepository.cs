@@ -67,7 +67,7 @@ namespace Storage.Server.Dal.Impl.Calendars
 						 SELECT
 							   @OwnerId,@LocalPhone,@BirthDate,@Surname,@MiddleName,@FirstName,@Company,@PhoneNumbers ,@Email ,@About ,@Address ,@Position ,@Department,@Name ,@AddressBookId  ,@ContactId "
 + whereInsert + @";
-			        select @@identity;";
+			        SELECT CASE WHEN @@ROWCOUNT > 0 THEN SCOPE_IDENTITY() ELSE 0 END;";
 
             // OwnerId and ContactId are left out of the SET list, so an update can move an entry
             // to another book but never to another owner or contact.
@@ -116,9 +116,8 @@ namespace Storage.Server.Dal.Impl.Calendars
 
             using (var connection = GetConnection())
             {
-                // Id 0 means a new row. If the NOT EXISTS guard stops the insert, @@identity holds
-                // whatever identity this session last produced, or NULL, and that value is written
-                // back into item.Id, so the caller cannot tell the insert was skipped.
+                // Id 0 means a new row. If the NOT EXISTS guard stops the insert, the trailing SELECT
+                // gives 0, so the returned item keeps Id 0.
                 if (item.Id == 0)
                     item.Id = connection.ExecuteScalar<long>(insertSql, param, commandType: CommandType.Text);
                 else
@@ -315,7 +314,7 @@ namespace Storage.Server.Dal.Impl.Calendars
 							   ([Name] ,[Color], [OwnerId],[Type])
 						 SELECT
 							   @Name ,@Color  ,@OwnerId,@Type " + whereInsert + @";
-			        select @@identity;";
+			        SELECT CASE WHEN @@ROWCOUNT > 0 THEN SCOPE_IDENTITY() ELSE 0 END;";
 
             var updateSql = @"UPDATE [dbo].[UserAddressBooks]
 					   SET [Name] = @Name  ,[Color]=@Color , [Type]=@Type
@@ -331,8 +330,7 @@ namespace Storage.Server.Dal.Impl.Calendars
 
             using (var connection = GetConnection())
             {
-                // The same rule applies here as in SaveLink: a skipped insert returns @@identity,
-                // so item.Id may not point at a new row.
+                // The same rule applies here as in SaveLink: a skipped insert leaves item.Id at 0.
                 if (item.Id == 0)
                     item.Id = connection.ExecuteScalar<long>(insertSql, param, commandType: CommandType.Text);
                 else
