@@ -23,9 +23,6 @@ namespace Storage.Server.Dal.Impl.Events
 		private readonly IEventRecurringRepository _eventRecurringRepository;
 
 		
-		private IEventRepository _iEventRepositoryImplementation ;
-
-		
 		public EventRepository(IEventRecurringRepository eventRecurringRepository) : base(ConstsRepositories.StorageServerConnection)
 		{
 			_eventRecurringRepository = eventRecurringRepository;
@@ -581,9 +578,12 @@ namespace Storage.Server.Dal.Impl.Events
 
         public void UpdateParticipants(List<EventParticipant> participants, ISessionContext sessionContext = null)
         {
-            // This field is never assigned in the constructor, so the call depends on it being set
-            // elsewhere.
-            _iEventRepositoryImplementation.UpdateParticipants(participants, sessionContext);
+            ArgumentNullException.ThrowIfNull(participants);
+
+            using var conn = GetConnection();
+            // Only AccessType changes. Each item's Id must already be set.
+            foreach (var item in participants)
+                conn.Execute("UPDATE [dbo].[EventParticipants] SET [AccessType]=@AccessType WHERE [Id]=@Id", new { item.Id, AccessType = (int)item.AccessType });
         }
 
 
