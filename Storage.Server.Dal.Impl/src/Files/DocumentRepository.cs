@@ -238,7 +238,7 @@ namespace Storage.Server.Dal.Impl.Files
                 if (!string.IsNullOrEmpty(documentCond))
                     accessConds.Add(documentCond);
               
-                if (!string.IsNullOrEmpty(documentCond))
+                if (!string.IsNullOrEmpty(directoryCond))
                     accessConds.Add(directoryCond);
             }
 
@@ -676,7 +676,7 @@ namespace Storage.Server.Dal.Impl.Files
                 if (!string.IsNullOrEmpty(documentCond))
                     cond.Add(documentCond);
               
-                if (!string.IsNullOrEmpty(documentCond))
+                if (!string.IsNullOrEmpty(directoryCond))
                     cond.Add(directoryCond);
             }
 
