@@ -1,4 +1,7 @@
+using Dapper;
 using Newtonsoft.Json.Linq;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
 using static Storage.Server.Tests.Jobs.SignedInClient;
@@ -50,5 +53,21 @@ public class TimeZoneTariffJobsTests : IClassFixture<HostFactory>
         var order = Parse(await owner.SendAsync(HttpMethod.Post, "/api/Payment/calc", Json(new { tariffId = (int)tariff["id"], quantity = 2 })));
         Assert.Equal(600, (double)order["amount"]);
         Assert.Equal((int)tariff["id"], (int)order["type"]);
+    }
+
+    /// <summary>GET /api/Tariff lists a monthly tariff of 1000 at 10% off at a total of 900 (it answered 1100).</summary>
+    [Fact]
+    public async Task MonthlyTariffIsListedWithItsDiscountTakenOff()
+    {
+        var (owner, _) = await RegisterOwnerAsync(_factory);
+        var name = "Discounted " + Guid.NewGuid();
+        using (var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection))
+        {
+            connection.Execute(@"INSERT INTO public.""Tariffs"" (""Name"", ""Price"", ""Type"", ""Period"", ""IsEnabled"", ""DiskSpace"", ""DiskSpacePrice"", ""Discount"", ""PeriodType"")
+                                 VALUES (:name, 1000, 0, 1, 1, 10240, 0, 10, 0)", new { name });
+        }
+
+        var tariff = Assert.Single((JArray)Parse(await owner.SendAsync(HttpMethod.Get, "/api/Tariff")), t => (string)t["name"] == name);
+        Assert.Equal(900m, (decimal)tariff["totalPrice"]);
     }
 }

@@ -55,9 +55,9 @@ public sealed class PaymentTariffRepository : RepositoryBase,IPaymentTariffRepos
         {
             case PeriodType.Month:
             {
-                // Monthly total adds the discount percentage on top: Price 100, Discount 20 gives
-                // TotalPrice 120, in the numeric type of Price.
-                var totalPrice = t.Price + t.Price * t.Discount / 100;
+                // Monthly total takes the discount percentage off: Price 100, Discount 20 gives
+                // TotalPrice 80, in the numeric type of Price.
+                var totalPrice = t.Price - t.Price * t.Discount / 100;
                 t.TotalPrice = totalPrice;
             }
                 break;

@@ -39,7 +39,7 @@ public sealed class PaymentTariffRepository : RepositoryBase, IPaymentTariffRepo
     }
 
     /// <summary>
-    /// Derives prices in place. Month: 1000 at 10% gives TotalPrice 1100. Year: 1200 at 10% gives
+    /// Derives prices in place. Month: 1000 at 10% gives TotalPrice 900. Year: 1200 at 10% gives
     /// TotalPrice 1080 and Price 90 per month. A null tariff or another period type leaves prices
     /// untouched.
     /// </summary>
@@ -53,7 +53,7 @@ public sealed class PaymentTariffRepository : RepositoryBase, IPaymentTariffRepo
         switch (t.PeriodType)
         {
             case Contracts.Payments.Models.PeriodType.Month:
-                t.TotalPrice = t.Price + ((t.Price * t.Discount) / 100);
+                t.TotalPrice = t.Price - ((t.Price * t.Discount) / 100);
                 break;
             case Contracts.Payments.Models.PeriodType.Year:
                 // The int cast drops the fraction before the monthly split, and integer division
