@@ -23,6 +23,9 @@ namespace Storage.Server.Dal.Impl.Events
 		private readonly IEventRecurringRepository _eventRecurringRepository;
 
 		
+		private IEventRepository _iEventRepositoryImplementation ;
+
+		
 		public EventRepository(IEventRecurringRepository eventRecurringRepository) : base(ConstsRepositories.StorageServerConnection)
 		{
 			_eventRecurringRepository = eventRecurringRepository;
@@ -578,8 +581,6 @@ namespace Storage.Server.Dal.Impl.Events
 
         public void UpdateParticipants(List<EventParticipant> participants, ISessionContext sessionContext = null)
         {
-            ArgumentNullException.ThrowIfNull(participants);
-
             using var conn = GetConnection();
             // Only AccessType changes. Each item's Id must already be set.
             foreach (var item in participants)
