@@ -122,6 +122,17 @@ public class DavJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
+    /// Job 4: a yearly event on the second Tuesday of November is listed on the second Tuesdays of November.
+    /// </summary>
+    [Fact]
+    public async Task YearlyWeekdayOccurrencesFallOnTheRulesWeek()
+    {
+        var client = new SignedInClient(_factory);
+        var starts = await PutAndListAsync(client, "RRULE:FREQ=YEARLY;COUNT=3;BYMONTH=11;BYDAY=2TU", "20241112T090000Z", "2024-01-01T00:00:00Z");
+        Assert.Equal(new[] { new DateTime(2024, 11, 12), new DateTime(2025, 11, 11) }, starts.Select(x => x.Date));
+    }
+
+    /// <summary>
     /// PUTs a one-hour event with the given rule into the user's main calendar through CalDAV and lists its
     /// occurrences from <paramref name="from"/> to April 2026 through the events list, as UTC starts.
     /// </summary>

@@ -222,8 +222,8 @@ namespace Storage.Server.Services.Impl.Events
 							var shift = weekDay1 - firstDayOfMonthDayOfWeek + 1;
 							if (shift < 1)
 								shift += 7;
-							if (monthNumber > 1)
-								shift += (7 * (monthNumber - 1));
+							if (detail.Recurring.WeekNumber > 1)
+								shift += (7 * (detail.Recurring.WeekNumber.Value - 1));
 
 							start = new DateTime(year, start.Month, shift, 00, 00, 00, DateTimeKind.Utc);
 							if (start > stop)

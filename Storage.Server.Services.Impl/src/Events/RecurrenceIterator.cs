@@ -266,10 +266,10 @@ namespace Storage.Server.Services.Impl.Events
                             var dayOfMonth = 1 + dayOfWeek - firstDayOfWeek;
                             if (dayOfMonth < 1)
                                 dayOfMonth = 7 + dayOfMonth;
-                            // In this branch 'month' is used as the week ordinal within the month:
-                            // value 3 adds two weeks to the first matching weekday.
-                            if (month > 1)
-                                dayOfMonth = dayOfMonth + 7 * (month - 1);
+                            // WeekNumber is the week ordinal within the month: value 3 adds two
+                            // weeks to the first matching weekday.
+                            if (detail.Recurring.WeekNumber > 1)
+                                dayOfMonth = dayOfMonth + 7 * (detail.Recurring.WeekNumber.Value - 1);
 
                             startTime = new DateTime(ix, startTime.Month, dayOfMonth, 0, 0, 0, DateTimeKind.Utc);
 
