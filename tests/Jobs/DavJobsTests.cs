@@ -1,10 +1,13 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Xml.Linq;
+using Dapper;
 using DevGroup.CardDav;
 using Microsoft.Extensions.DependencyInjection;
+using Storage.Server.Dal;
 using Storage.Server.Dal.Addresses.Entities;
 using Storage.Server.Services.Emails;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Xunit;
 
@@ -130,6 +133,32 @@ public class DavJobsTests : IClassFixture<HostFactory>
         var client = new SignedInClient(_factory);
         var starts = await PutAndListAsync(client, "RRULE:FREQ=YEARLY;COUNT=3;BYMONTH=11;BYDAY=2TU", "20241112T090000Z", "2024-01-01T00:00:00Z");
         Assert.Equal(new[] { new DateTime(2024, 11, 12), new DateTime(2025, 11, 11) }, starts.Select(x => x.Date));
+    }
+
+    /// <summary>
+    /// Job 4: a daily series of ten put through CalDAV without an organizer, moved in the web from its 4th day on with
+    /// the viewer's reply (Events/AddException, status 6), is split: the series keeps three days, the new one seven.
+    /// </summary>
+    [Fact]
+    public async Task SeriesWithoutOrganizerMovedFromADayIsSplit()
+    {
+        var client = new SignedInClient(_factory);
+        using var http = _factory.CreateClient();
+        var main = Newtonsoft.Json.Linq.JArray.Parse((await client.SendAsync(HttpMethod.Get, "/api/v1/Calendars")).Body).Single();
+        var uid = Guid.NewGuid().ToString();
+        Assert.Equal(201, (await SendAsync(http, client, "PUT", "/api/v1/caldav/" + main["uid"] + "/" + uid + ".ics", null,
+            "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//tests//EN\r\nBEGIN:VEVENT\r\nUID:" + uid + "\r\nDTSTART:20310401T100000Z\r\n" +
+            "DTEND:20310401T110000Z\r\nRRULE:FREQ=DAILY;COUNT=10\r\nSUMMARY:Course\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n", "text/calendar")).Status);
+        using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+        var id = connection.ExecuteScalar<long>(@"SELECT ""Id"" FROM public.""EventDetails"" WHERE ""Uid"" = :uid", new { uid });
+
+        var moved = await client.SendAsync(HttpMethod.Post, "/api/v1/Events/AddException", "{\"eventId\":" + id +
+            ",\"startDate\":\"2031-04-04T10:00:00Z\",\"toDate\":\"2031-04-04T12:00:00Z\",\"status\":6,\"event\":{\"name\":\"Course\",\"calendarId\":" +
+            main["id"] + ",\"startDate\":\"2031-04-04T12:00:00Z\",\"endDate\":\"2031-04-04T13:00:00Z\",\"type\":1,\"recurring\":{\"interval\":1,\"count\":10}," +
+            "\"participantInfo\":{\"attendingType\":1}}}");
+        Assert.True(moved.Status == 200, moved.Status + " " + moved.Body);
+        Assert.Equal(new[] { 3, 7 }, connection.Query<int>(@"SELECT r.""Count"" FROM public.""EventRecurring"" r JOIN public.""EventDetails"" e
+            ON e.""RecurringId"" = r.""Id"" WHERE e.""CalendarId"" = :calendarId ORDER BY e.""Id""", new { calendarId = (long)main["id"] }));
     }
 
     /// <summary>

@@ -138,8 +138,8 @@ namespace Storage.Server.Services.Impl.Events {
 
             // Check allow organizer
             var isShowNotification = false;
-            // Zero when there is no organizer; it is only used as a contact id when OrganizerId
-            // has a value.
+            // Zero when there is no organizer, which the attendee added below for a split or moved
+            // occurrence then carries.
             var organizerUserId = originalEvent.OrganizerId.GetValueOrDefault();
             if (originalEvent.OrganizerId.HasValue) {
 
@@ -399,7 +399,7 @@ namespace Storage.Server.Services.Impl.Events {
                                 if (data.Event.ParticipantInfo != null) {
                                     newEvent.Attendees ??= new List<EventAttending>();
                                     newEvent.Attendees.Add(new EventAttending {
-                                        ContactId = originalEvent.OrganizerId.Value,
+                                        ContactId = organizerUserId,
                                         Type = data.Event.ParticipantInfo.AttendingType ??
                                                AttendingType.Required,
                                         StartDate = newEvent.StartDate,
