@@ -125,14 +125,15 @@ public class DavJobsTests : IClassFixture<HostFactory>
     }
 
     /// <summary>
-    /// Job 4: a yearly event on the second Tuesday of November is listed on the second Tuesdays of November.
+    /// Job 4: a yearly event on the second Tuesday of November at 09:00 is listed at 09:00 on the second Tuesdays of
+    /// November, not at midnight.
     /// </summary>
     [Fact]
     public async Task YearlyWeekdayOccurrencesFallOnTheRulesWeek()
     {
         var client = new SignedInClient(_factory);
         var starts = await PutAndListAsync(client, "RRULE:FREQ=YEARLY;COUNT=3;BYMONTH=11;BYDAY=2TU", "20241112T090000Z", "2024-01-01T00:00:00Z");
-        Assert.Equal(new[] { new DateTime(2024, 11, 12), new DateTime(2025, 11, 11) }, starts.Select(x => x.Date));
+        Assert.Equal(new[] { new DateTime(2024, 11, 12, 9, 0, 0), new DateTime(2025, 11, 11, 9, 0, 0) }, starts);
     }
 
     /// <summary>

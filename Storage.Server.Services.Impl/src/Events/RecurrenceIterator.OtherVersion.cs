@@ -225,7 +225,7 @@ namespace Storage.Server.Services.Impl.Events
 							if (detail.Recurring.WeekNumber > 1)
 								shift += (7 * (detail.Recurring.WeekNumber.Value - 1));
 
-							start = new DateTime(year, start.Month, shift, 00, 00, 00, DateTimeKind.Utc);
+							start = new DateTime(year, start.Month, shift, hour, minute, 00, DateTimeKind.Utc);
 							if (start > stop)
 								break;
 

@@ -271,7 +271,7 @@ namespace Storage.Server.Services.Impl.Events
                             if (detail.Recurring.WeekNumber > 1)
                                 dayOfMonth = dayOfMonth + 7 * (detail.Recurring.WeekNumber.Value - 1);
 
-                            startTime = new DateTime(ix, startTime.Month, dayOfMonth, 0, 0, 0, DateTimeKind.Utc);
+                            startTime = new DateTime(ix, startTime.Month, dayOfMonth, hour, minute, 0, DateTimeKind.Utc);
 
                             if (startTime > maxEnd)
                                 break;
