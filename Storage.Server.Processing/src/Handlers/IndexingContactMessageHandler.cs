@@ -80,7 +80,20 @@ public sealed class IndexingContactMessageHandler : IMessageHandler<IndexingCont
 
                     if (items != null)
                     {
-                        _contactsIndexingService.Index(items);
+                        try
+                        {
+                            _contactsIndexingService.Index(items);
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failed batch goes back to the front of the buffer, so the pass
+                            // after the sleep below indexes it again.
+                            lock (_lock)
+                            {
+                                _buffer.InsertRange(0, items);
+                            }
+                            _logger.LogError(ex, "{ExMessage}", ex.Message);
+                        }
                     }
                 }
                 else if (i < 5)
@@ -92,8 +105,7 @@ public sealed class IndexingContactMessageHandler : IMessageHandler<IndexingCont
             }
             catch (Exception ex)
             {
-                // Errors are logged and the loop keeps going; buffered items from a failed Index
-                // call are not restored.
+                // Errors are logged and the loop keeps going.
                 _logger.LogError(ex, "{ExMessage}", ex.Message);
             }
         }
