@@ -308,21 +308,20 @@ namespace Storage.Server.Processing.Handlers.ImportUsers
             return foldersData;
         }
         
-        private static void AddChildren(ExportUserInfo user, FolderExportData folderExport, List<FolderExportData> folders)
+        private static void AddChildren(ExportUserInfo user, FolderExportData folderExport, List<FolderExportData> folders, bool all = false)
         {
             foreach (var child in folderExport.Children)
             {
-                if (child.CreateBy == user.ExternalId)
+                if (all || child.CreateBy == user.ExternalId)
                 {
                     folders.Add(child.CloneLite());
                     if (child.Children.FastAny())
                     {
-                        // This writes into the shared tree, not a clone. Every nested folder under
-                        // a folder this user created is reassigned to this user, so the recursion
-                        // below collects the whole subtree. The new creator stays on those nodes
-                        // for every later user and tenant.
-                        child.Children.ForEach(x => { x.CreateBy = user.ExternalId;});
-                        AddChildren(user, child, folders);
+                        // Every nested folder under a folder this user created is taken with it,
+                        // whoever created it, so the recursion below collects the whole subtree.
+                        // The shared tree, which every user and tenant reads at once, keeps its
+                        // creators.
+                        AddChildren(user, child, folders, true);
                     }
                 }
             }
