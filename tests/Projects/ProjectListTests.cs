@@ -1,4 +1,10 @@
+using System.Text;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Storage.Server.Common;
+using Storage.Server.Dal;
+using Storage.Server.Tests.Dal;
 using Storage.Server.Tests.Host;
 using Storage.Server.Tests.Jobs;
 using Xunit;
@@ -114,6 +120,44 @@ public sealed class ProjectListTests : IClassFixture<HostFactory>
         var copied = (long)Assert.Single(JArray.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Items", "{\"projectIds\":[" + to + "]}")).Body))["id"];
         var activities = JArray.Parse((await client.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Activities", "{\"taskId\":" + copied + "}")).Body);
         Assert.Equal(to, (long)Assert.Single(activities, x => (int)x["type"] == 1 && (string)x["description"] == "Note")["projectId"]);
+    }
+
+    /// <summary>
+    /// With the company's notification mailbox and the comment template set, the mail of a comment on a task that has an
+    /// attachment carries the comment to the performer, and the attachment's name (the newest attachment's link took
+    /// the comment's place).
+    /// </summary>
+    [Fact]
+    public async Task CommentMailOfATaskWithAnAttachmentKeepsTheComment()
+    {
+        var (owner, customerId) = await SignedInClient.RegisterOwnerAsync(_factory);
+        using var http = _factory.CreateClient();
+        var (_, performer) = await SignedInClient.AddUserAsync(http, owner.Name, customerId, "Mel-pass12");
+        Assert.Equal(200, (await owner.SendAsync(HttpMethod.Post, "/api/v2/Customer/settings", "{\"customerId\":" + customerId +
+            ",\"type\":6,\"settings\":{\"smtp\":{\"email\":{\"id\":1},\"emailAddress\":\"notify@storage.local\",\"smtpServer\":\"127.0.0.1\",\"smtpPort\":25}}}")).Status);
+        var templates = _factory.Services.GetRequiredService<IMessageSettingsService>();
+        templates.Add("Notification.ProjectAddComment.Subject", "{{name}}", string.Empty);
+        templates.Add("Notification.ProjectAddComment.Html", "<p>{{value}}</p><p>{{attachment}}</p>", string.Empty);
+        var project = (long)JToken.Parse((await owner.SendAsync(HttpMethod.Post, "/api/v1/Project", "{\"name\":\"Mail\",\"taskStatuses\":[{\"name\":\"Open\",\"type\":2,\"order\":1}]}")).Body)["id"];
+        var sprint = (long)JToken.Parse((await owner.SendAsync(HttpMethod.Post, "/api/v1/Project/SaveSprint", "{\"name\":\"S\",\"projectId\":" + project + "}")).Body)["id"];
+        var task = (long)JToken.Parse((await owner.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask",
+            "{\"title\":\"Beds\",\"projectId\":" + project + ",\"sprintId\":" + sprint + ",\"performers\":[" + performer + "]}")).Body)["id"];
+        var document = await owner.UploadAsync(owner.CreateFolder(), "plan.txt", "beds");
+        var fileId = (long)JToken.Parse((await owner.SendAsync(HttpMethod.Get, "/api/v1/Documents?id=" + document)).Body)["fileId"];
+        Assert.Equal(200, (await owner.SendAsync(HttpMethod.Put, "/api/v1/Project/LinkAttachment?name=plan.txt&entityId=" + task + "&fileId=" + fileId)).Status);
+
+        Assert.Equal(200, (await owner.SendAsync(HttpMethod.Post, "/api/v1/ProjectTask/Activity",
+            "{\"taskId\":" + task + ",\"projectId\":" + project + ",\"type\":1,\"description\":\"Water the beds at dawn\"}")).Status);
+        string mail = null;
+        for (var i = 0; i < 120 && mail == null; i++)
+        {
+            await Task.Delay(250);
+            using var connection = Database.Provider.GetConnection(ConstsRepositories.StorageServerConnection);
+            mail = connection.ExecuteScalar<string>(@"SELECT ""Message"" FROM public.""EmailMessageSendItems"" WHERE ""CustomerId"" = :customerId", new { customerId });
+        }
+        var html = MimeKit.MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(mail))).HtmlBody;
+        Assert.Contains("<p>Water the beds at dawn</p>", html);
+        Assert.Contains("<p>plan.txt</p>", html);
     }
 
     /// <summary>

@@ -101,7 +101,10 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
             if (lastPA != null)
             {
                 attachmentName = lastPA.Name;
-                value = $"<a href=\"{projectUrl}/api/v1/Project/Attachment?id={lastPA.Id}\">{WebUtility.HtmlEncode(attachmentName)}</a>";
+                // The link stands in for the text only when the activity has none, so a comment or
+                // status text is kept.
+                if (string.IsNullOrEmpty(value))
+                    value = $"<a href=\"{projectUrl}/api/v1/Project/Attachment?id={lastPA.Id}\">{WebUtility.HtmlEncode(attachmentName)}</a>";
             }
         }
 

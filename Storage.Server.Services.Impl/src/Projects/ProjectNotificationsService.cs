@@ -124,15 +124,19 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
         }
 
         var attachment = string.Empty;
-        // When the task has attachments, the newest one (highest Id) replaces the activity text in
-        // {{value}} with a download link.
+        // When the task has attachments, the newest one (highest Id) fills {{attachment}}, and its
+        // download link stands in {{value}} only for an activity without text, so a comment or
+        // status text is kept.
         if (projectAttachments != null && projectAttachments.FastAny())
         {
             var projectAttachment = projectAttachments.MaxBy(x => x.Id);
             if (projectAttachment != null)
             {
                 attachment = projectAttachment.Name;
-                value = $"<a href=\"{projectsUrl}/api/v1/Project/Attachment?id={projectAttachment.Id}\">{EncodeText(attachment)}</a>";
+                if (string.IsNullOrEmpty(value))
+                {
+                    value = $"<a href=\"{projectsUrl}/api/v1/Project/Attachment?id={projectAttachment.Id}\">{EncodeText(attachment)}</a>";
+                }
             }
         }
 
