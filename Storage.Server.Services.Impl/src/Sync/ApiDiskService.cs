@@ -2,6 +2,8 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Security.Authentication;
+using System.Text;
+using Newtonsoft.Json;
 using Storage.Server.Common;
 using System;
 using System.Net.Security;
@@ -22,7 +24,8 @@ namespace Storage.Server.Services.Impl.Sync
                 var request = new HttpRequestMessage
                 {
                     RequestUri = new Uri(requestUrl),
-                    Method = HttpMethod.Get
+                    Method = HttpMethod.Post,
+                    Content = new StringContent(JsonConvert.SerializeObject(new { login = userName, password }), Encoding.UTF8, "application/json")
                 };
                 request.Headers.TryAddWithoutValidation("Content-Type", "application/json; charset=utf-8");
 
