@@ -250,7 +250,7 @@ public sealed class ProjectNotificationsService : IProjectNotificationsService
                     {
                         foreach (var x in projectTaskActivity.ChangeItems)
                         {
-                            if (x.NewValue != null && x.OldValue != null)
+                            if (x.NewValue != null || x.OldValue != null)
                                 sb.AppendLine($"{x.OldValue ?? "Empty"}->{x.NewValue ?? "Empty"}");
                         }
                     }
